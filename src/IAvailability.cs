@@ -1,0 +1,10 @@
+/// <summary>
+/// Lets callers test support before use instead of catching a failure.
+/// </summary>
+internal interface IAvailability
+{
+	bool IsAvailable
+	{
+		get;
+	}
+}

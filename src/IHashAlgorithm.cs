@@ -1,0 +1,18 @@
+using System;
+
+/// <summary>
+/// Call HashCore2 once or more, then HashFinal. Reset starts a new hash on the same instance.
+/// </summary>
+internal interface IHashAlgorithm : IDisposable
+{
+	int HashSize
+	{
+		get;
+	}
+
+	void HashCore2(byte[] buffer, int offset, int count);
+
+	byte[] HashFinal();
+
+	void Reset();
+}

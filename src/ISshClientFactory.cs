@@ -1,0 +1,11 @@
+using System.Net;
+
+/// <summary>
+/// Supplies the algorithm registry and a per-user key handler for each connection.
+/// </summary>
+internal interface ISshClientFactory
+{
+	IAlgorithmRegistry GetAlgorithmRegistry();
+
+	ISshKeyHandler CreateKeyHandler(ISshConnection connection, EndPoint endPoint, string userName, string serviceName);
+}

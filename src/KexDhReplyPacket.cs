@@ -1,0 +1,15 @@
+using Rebex.Net.Protocols.Ssh.Packets;
+
+/// <summary>
+/// Concrete key exchange reply that fixes the message type.
+/// </summary>
+internal class KexDhReplyPacket : KexDhReplyBase
+{
+    public KexDhReplyPacket(BinaryBuffer packet) : base(packet, SshPacketType.SSH_MSG_KEXDH_REPLY)
+    {
+    }
+
+    public KexDhReplyPacket(byte[] rsaKeyBlob, byte[] e, byte[] signature) : base(rsaKeyBlob, e, signature, SshPacketType.SSH_MSG_KEXDH_REPLY)
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// A disposable whose Dispose does nothing.
+/// </summary>
+struct NoOpDisposable : IDisposable
+{
+	public void Dispose()
+	{
+	}
+}

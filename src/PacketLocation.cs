@@ -1,0 +1,9 @@
+/// <summary>
+/// Offset and length of a packet within a buffer.
+/// </summary>
+internal struct PacketLocation
+{
+	public int Offset;
+
+	public int Length;
+}

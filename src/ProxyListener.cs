@@ -1,0 +1,130 @@
+using Rebex.Net;
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+internal class ProxyListener : ProxyConnectorBase
+{
+    private Socket _listener;
+
+    public override EndPoint Connect(EndPoint localEP)
+    {
+        IPEndPoint ep = localEP as IPEndPoint;
+        if (ep == null)
+        {
+            DnsEndPoint ep3 = localEP as DnsEndPoint;
+            if (ep3 == null)
+            {
+                // Only IP or DNS endpoints are accepted.
+                throw new ProxySocketException(StringLookup.GetString(17043), ProxySocketExceptionStatus.UnclassifiableError);
+            }
+            ep = ResolveHost(ep3.Host, ep3.Port, ProxySocketExceptionStatus.NameResolutionFailure);
+        }
+        ConnectSocket(ep);
+        return Socket.RemoteEndPoint2;
+    }
+
+    public override EndPoint Bind(ProxiedSocket group)
+    {
+        // The listener uses the group's address family and address, so it listens on a local
+        // address of the same kind.
+        IPEndPoint iPEndPoint = (IPEndPoint)group.RemoteIPEndPoint;
+        object sync = SyncRoot;
+        bool lockTaken = false;
+        try
+        {
+            Monitor.Enter(sync, ref lockTaken);
+            _listener = new Socket(iPEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+        }
+        finally
+        {
+            if (lockTaken)
+            {
+                Monitor.Exit(sync);
+            }
+        }
+        // Buffer sizes are applied only when HasRuntimeType is false.
+        if (!CoreUtilities.HasRuntimeType)
+        {
+            if (ReceiveBufferSize.HasValue)
+            {
+                _listener.ReceiveBufferSize = ReceiveBufferSize.Value;
+            }
+            if (SendBufferSize.HasValue)
+            {
+                _listener.SendBufferSize = SendBufferSize.Value;
+            }
+        }
+        _listener.SendTimeout = Timeout;
+        _listener.ReceiveTimeout = Timeout;
+        _listener.NoDelay = true;
+        LocalPortRange.BindToAvailablePort(_listener, iPEndPoint.Address);
+        // Backlog 0 leaves the queue length to the system; only one connection is ever accepted.
+        _listener.Listen(0);
+        // The actual bound endpoint is returned, which matters when the range is Any and the port
+        // came from the system.
+        iPEndPoint = (IPEndPoint)_listener.LocalEndPoint;
+        return iPEndPoint;
+    }
+
+    public override EndPoint GetLocalEndPoint()
+    {
+        object sync = SyncRoot;
+        bool lockTaken = false;
+        Socket tcpSocket;
+        try
+        {
+            Monitor.Enter(sync, ref lockTaken);
+            tcpSocket = _listener;
+            // The listener is taken out under the lock so Close3 and a second call cannot both use
+            // it; a second call throws.
+            _listener = null;
+        }
+        finally
+        {
+            if (lockTaken)
+            {
+                Monitor.Exit(sync);
+            }
+        }
+        if (tcpSocket == null)
+        {
+            throw new InvalidOperationException(StringLookup.GetString(16809));
+        }
+        // Blocks until one peer connects, then the listener is closed because no further
+        // connections are accepted.
+        Socket socket = tcpSocket.Accept();
+        tcpSocket.Close();
+        SocketWrapper socket2 = new SocketWrapper(socket);
+        SetSocket(socket2);
+        return socket.RemoteEndPoint;
+    }
+
+    public override void Close3()
+    {
+        base.Close3();
+        object sync = SyncRoot;
+        Socket listener;
+        bool lockTaken = false;
+        try
+        {
+            Monitor.Enter(sync, ref lockTaken);
+            // Swaps the listener out under the lock so it is closed at most once, even when
+            // GetLocalEndPoint runs at the same time.
+            listener = _listener;
+            _listener = null;
+        }
+        finally
+        {
+            if (lockTaken)
+            {
+                Monitor.Exit(sync);
+            }
+        }
+        if (listener != null)
+        {
+            listener.Close();
+        }
+    }
+}

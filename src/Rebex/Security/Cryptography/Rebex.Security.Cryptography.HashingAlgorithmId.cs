@@ -1,0 +1,14 @@
+namespace Rebex.Security.Cryptography {
+	/// <summary>
+	/// Values start at 1, so a zero (default) value names no algorithm.
+	/// </summary>
+	public enum HashingAlgorithmId {
+		SHA1 = 1,
+		SHA224 = 2,
+		SHA256 = 3,
+		SHA384 = 4,
+		SHA512 = 5,
+		MD4 = 6,
+		MD5 = 7
+	}
+}

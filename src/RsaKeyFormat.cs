@@ -1,0 +1,36 @@
+using System.Security.Cryptography;
+
+using Rebex.Security.Cryptography.Pkcs;
+
+internal class RsaKeyFormat : IKeyParser
+{
+// Methods
+public PrivateKeyInfo DecodePrivateKey(BinaryBuffer reader, string keyType)
+{
+RSAParameters rSAParameters = new RSAParameters
+{
+Modulus = reader.ReadTerminatedBytes(),
+Exponent = reader.ReadTerminatedBytes(),
+D = reader.ReadTerminatedBytes(),
+InverseQ = reader.ReadTerminatedBytes(),
+P = reader.ReadTerminatedBytes(),
+Q = reader.ReadTerminatedBytes()
+};
+return (new PrivateKeyInfo(rSAParameters));
+}
+
+public KeyParts __n3deeac1ec3399c3703e6b7cf(PrivateKeyInfo key)
+{
+RSAParameters rSAParameters = key.xac();
+
+BinaryBuffer privateData = new BinaryBuffer();
+privateData.WriteEncodedBytes(rSAParameters.Modulus);
+privateData.WriteEncodedBytes(rSAParameters.Exponent);
+privateData.WriteEncodedBytes(rSAParameters.D);
+privateData.WriteEncodedBytes(rSAParameters.InverseQ);
+privateData.WriteEncodedBytes(rSAParameters.P);
+privateData.WriteEncodedBytes(rSAParameters.Q);
+byte[] publicKey = key.wzz().xbz();
+return new KeyParts(publicKey, privateData.ToArray());
+}
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Same order and values as SocketShutdown.
+/// </summary>
+internal enum ShutdownMode
+{
+	None,
+	Receive,
+	Send,
+	Both
+}

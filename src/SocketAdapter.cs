@@ -1,0 +1,54 @@
+using System.Net.Sockets;
+
+/// <summary>
+/// Adapts an ISocket to ITimedStream. Poll waits only for readability.
+/// </summary>
+internal class SocketAdapter : ITimedStream
+{
+    public SocketAdapter(ISocket socket)
+    {
+        this.socket = socket;
+    }
+
+    public int Timeout
+    {
+        get
+        {
+            return this.socket.Timeout;
+        }
+        set
+        {
+            this.socket.Timeout = value;
+        }
+    }
+
+    public void Close()
+    {
+        this.socket.Close();
+    }
+
+    public bool Poll(int microseconds)
+    {
+        return this.socket.Poll(microseconds, ConnectFlags.SelectRead);
+    }
+
+    /// <summary>
+    /// Receive calls socket.Send, so data is sent rather than received through this method.
+    /// </summary>
+    public int Receive(byte[] buffer, int offset, int count)
+    {
+        return this.socket.Send(buffer, offset, count, SocketFlags.None);
+    }
+
+    public int __neac246d156cce3167223053c(byte[] buffer, int offset, int count)
+    {
+        return this.socket.__neac246d156cce3167223053c(buffer, offset, count, SocketFlags.None);
+    }
+
+    public ISocket GetSocket()
+    {
+        return this.socket;
+    }
+
+    private readonly ISocket socket;
+}

@@ -1,0 +1,1044 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
+using Rebex.Security.Certificates;
+
+/// <summary>
+/// One shared registry of optional service slots. Every slot starts Empty, and the slots are filled
+/// by assignment.
+/// </summary>
+internal class ExtensionRegistry
+{
+	private Option<CipherSuiteBase> rbStore;
+	private Option<CertificateIdentity> rhStore;
+	private Option<NamedGroupFactory> seStore;
+	private Option<HashResolver> shStore;
+	private Option<KeyProvider3> sqStore;
+	private Option<sp> spStore;
+	private Option<CertificateSource> slStore;
+	private Option<HandshakeSettings> tiStore;
+	private Option<IBufferConverter> afvStore;
+	private Option<IEntryComparer> acgStore;
+	private Option<TicketIssuer> ttStore;
+	private Option<KeyScheduler> trStore;
+
+	public ExtensionRegistry()
+	{
+		RbStore = Option<CipherSuiteBase>.Empty;
+		RhStore = Option<CertificateIdentity>.Empty;
+		SeStore = Option<NamedGroupFactory>.Empty;
+		ShStore = Option<HashResolver>.Empty;
+		SqStore = Option<KeyProvider3>.Empty;
+		SpStore = Option<sp>.Empty;
+		SlStore = Option<CertificateSource>.Empty;
+		TiStore = Option<HandshakeSettings>.Empty;
+		AfvStore = Option<IBufferConverter>.Empty;
+		AcgStore = Option<IEntryComparer>.Empty;
+		TrStore = Option<KeyScheduler>.Empty;
+		TtStore = Option<TicketIssuer>.Empty;
+	}
+
+	public Option<CipherSuiteBase> RbStore
+	{
+		get
+		{
+			return rbStore;
+		}
+		set
+		{
+			rbStore = value;
+		}
+	}
+
+	public Option<CertificateIdentity> RhStore
+	{
+		get
+		{
+			return rhStore;
+		}
+		set
+		{
+			rhStore = value;
+		}
+	}
+
+	public Option<NamedGroupFactory> SeStore
+	{
+		get
+		{
+			return seStore;
+		}
+		set
+		{
+			seStore = value;
+		}
+	}
+
+	public Option<HashResolver> ShStore
+	{
+		get
+		{
+			return shStore;
+		}
+		set
+		{
+			shStore = value;
+		}
+	}
+
+	public Option<KeyProvider3> SqStore
+	{
+		get
+		{
+			return sqStore;
+		}
+		set
+		{
+			sqStore = value;
+		}
+	}
+
+	/// <summary>
+	/// The setter is private, so outside this class the slot stays as the constructor set it.
+	/// </summary>
+	public Option<sp> SpStore
+	{
+		get
+		{
+			return spStore;
+		}
+		private set
+		{
+			spStore = value;
+		}
+	}
+
+	public Option<CertificateSource> SlStore
+	{
+		get
+		{
+			return slStore;
+		}
+		set
+		{
+			slStore = value;
+		}
+	}
+
+	public Option<HandshakeSettings> TiStore
+	{
+		get
+		{
+			return tiStore;
+		}
+		set
+		{
+			tiStore = value;
+		}
+	}
+
+	public Option<IBufferConverter> AfvStore
+	{
+		get
+		{
+			return afvStore;
+		}
+		set
+		{
+			afvStore = value;
+		}
+	}
+
+	public Option<IEntryComparer> AcgStore
+	{
+		get
+		{
+			return acgStore;
+		}
+		set
+		{
+			acgStore = value;
+		}
+	}
+
+	public Option<TicketIssuer> TtStore
+	{
+		get
+		{
+			return ttStore;
+		}
+		set
+		{
+			ttStore = value;
+		}
+	}
+
+	public Option<KeyScheduler> TrStore
+	{
+		get
+		{
+			return trStore;
+		}
+		set
+		{
+			trStore = value;
+		}
+	}
+
+	/// <summary>
+	/// The instance is created when the type initialises, so every caller sees the same registry.
+	/// </summary>
+	public static ExtensionRegistry Instance
+	{
+		get
+		{
+			return instance;
+		}
+	}
+
+	private static readonly ExtensionRegistry instance = new ExtensionRegistry();
+}
+
+internal struct AlpnExtension : IEquatable<AlpnExtension>
+{
+	private const int MinListLength = 2;
+
+	private const int MaxListLength = 65535;
+
+	private const int MinNameLength = 1;
+
+	private const int MaxNameLength = 255;
+
+	private const string InvalidNameLengthMessage = "AppLayerProtocolNegotiation extension - invalid length of the utf8 encoded protocol name.";
+
+	[FieldOnly]
+	private RecordType role;
+
+	[FieldOnly]
+	private Segment<string> protocolNames;
+
+	[FieldOnly]
+	private bool isProtocolList;
+
+	[FieldOnly]
+	private bool isSingleProtocol;
+
+	[FieldOnly]
+	private bool isInitialized;
+
+	[FieldOnly]
+	private string protocolName;
+
+	/// <summary>
+	/// An empty segment (afpc) is refused, so a list-form value always holds at least one name.
+	/// </summary>
+	public AlpnExtension(Segment<string> a, RecordType b)
+	{
+		this = default(AlpnExtension);
+		if (a.afpc)
+		{
+			throw new ArgumentException(StringLookup.GetString(51836));
+		}
+		role = b;
+		protocolNames = a;
+		isProtocolList = true;
+		isSingleProtocol = false;
+		isInitialized = true;
+	}
+
+	public AlpnExtension(string a, RecordType b)
+	{
+		this = default(AlpnExtension);
+		if (string.IsNullOrEmpty(StringLookup.GetString(51819)))
+		{
+			throw new ArgumentException(StringLookup.GetString(51819));
+		}
+		role = b;
+		protocolName = a;
+		isProtocolList = false;
+		isSingleProtocol = true;
+		isInitialized = true;
+	}
+
+	public RecordType Role
+	{
+		get
+		{
+			return role;
+		}
+	}
+
+	public Segment<string> ProtocolNames
+	{
+		get
+		{
+			return protocolNames;
+		}
+	}
+
+	public bool IsProtocolList
+	{
+		get
+		{
+			return isProtocolList;
+		}
+	}
+
+	public bool IsSingleProtocol
+	{
+		get
+		{
+			return isSingleProtocol;
+		}
+	}
+
+	public bool IsInitialized
+	{
+		get
+		{
+			return isInitialized;
+		}
+	}
+
+	public string ProtocolName
+	{
+		get
+		{
+			return protocolName;
+		}
+	}
+
+	public static Func<TlsExtension, AlpnExtension> Parser
+	{
+		get
+		{
+			return parser;
+		}
+	}
+
+	public static implicit operator TlsExtension(AlpnExtension appLayerProtocolNegotiationExtensionExtension)
+	{
+		return appLayerProtocolNegotiationExtensionExtension.ToExtension();
+	}
+
+	public static explicit operator AlpnExtension(TlsExtension @extension)
+	{
+		return Parse(@extension);
+	}
+
+	private static AlpnExtension Parse(TlsExtension a)
+	{
+		if (a.ExtensionType != ExtensionType.ApplicationLayerProtocolNegotiation)
+		{
+			throw new InvalidCastException();
+		}
+		// The extension's Flags carry the handshake message it came from, and that is also the
+		// role kept on the parsed value.
+		Segment<byte> m = a.Data;
+		// Only a ClientHello is read as a list of names. Any other role is read as exactly one
+		// name, and ParseSingle keeps only the name that ynq selects.
+		if (a.Flags != RecordType.ClientHello)
+		{
+			return ParseSingle(m, a.Flags);
+		}
+		return ParseList(m, a.Flags);
+	}
+
+	public TlsExtension ToExtension()
+	{
+		if (!IsInitialized)
+		{
+			ExceptionHelpers.ThrowInvalidType<AlpnExtension>();
+		}
+		ushort a;
+		// A list entry becomes the list writer and a single name becomes the single writer, so the
+		// encoded form always matches the constructor that built the value. The out length is the
+		// extension length the writer puts first.
+		Action<BinaryBuffer> b = (!IsSingleProtocol) ? CreateListWriter(out a) : CreateSingleWriter(out a);
+		return new TypedExtension<AlpnExtension>(ExtensionType.ApplicationLayerProtocolNegotiation, this, b, role, a);
+	}
+
+	/// <summary>
+	/// Equality and the hash both go through the newline-joined text from FormatNames plus the
+	/// three flags, so equal values always hash alike. Role is not part of either.
+	/// </summary>
+	public bool Equals(AlpnExtension other)
+	{
+		if (isProtocolList == other.isProtocolList && isSingleProtocol == other.isSingleProtocol && isInitialized == other.isInitialized)
+		{
+			return FormatNames().Equals(other.FormatNames());
+		}
+		return false;
+	}
+
+	public override bool Equals(object obj)
+	{
+		if (!object.ReferenceEquals(null, obj))
+		{
+			if (obj is AlpnExtension)
+			{
+				return Equals((AlpnExtension)obj);
+			}
+			return false;
+		}
+		return false;
+	}
+
+	public override int GetHashCode()
+	{
+		int num = ((object)FormatNames()).GetHashCode();
+		num = num * 397 ^ isProtocolList.GetHashCode();
+		num = num * 397 ^ isSingleProtocol.GetHashCode();
+		return num * 397 ^ isInitialized.GetHashCode();
+	}
+
+	public override string ToString()
+	{
+		if (IsSingleProtocol)
+		{
+			return StringUtilities.Format(StringLookup.GetString(51720), new object[1]
+			{
+				ProtocolName
+			});
+		}
+		return StringUtilities.Format(StringLookup.GetString(51735), new object[1]
+		{
+			FormatNames()
+		});
+	}
+
+	private static AlpnExtension ParseSingle(Segment<byte> a, RecordType b)
+	{
+		IStreamBuffer a2 = new BinaryBuffer(a);
+		ushort num = a2.ReadUInt16BigEndian();
+		CheckListLength(num);
+		ushort listLength = a2.ReadUInt16BigEndian();
+		// The reader is handed the declared list length, so the entries have to fit within it. The
+		// IsAtEnd check below rejects any bytes left after the list.
+		string item = ReadProtocolNames(a2, listLength).ynq();
+		if (ByteReaderExtensions.IsAtEnd(a2))
+		{
+			return new AlpnExtension(item, b);
+		}
+		throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+	}
+
+	private static string DecodeName(byte[] a)
+	{
+		return TextEncodings.Utf8WithoutBom.GetString(a);
+	}
+
+	private static AlpnExtension ParseList(Segment<byte> a, RecordType b)
+	{
+		IStreamBuffer a2 = new BinaryBuffer(a);
+		ushort num = a2.ReadUInt16BigEndian();
+		CheckListLength(num);
+		ushort listLength = a2.ReadUInt16BigEndian();
+		string[] item = ReadProtocolNames(a2, listLength).yng();
+		if (ByteReaderExtensions.IsAtEnd(a2))
+		{
+			return new AlpnExtension((Segment<string>)item, b);
+		}
+		throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+	}
+
+	private static Segment<string> ReadProtocolNames(IStreamBuffer a, int b)
+	{
+		return ByteReaderExtensions.ReadList<string>(a, protocolNameReader, b);
+	}
+
+	/// <summary>
+	/// Each name is a 1-byte length followed by that many UTF-8 bytes. A zero length is rejected
+	/// before reading, so an empty name never decodes.
+	/// </summary>
+	private static string ReadProtocolName(IStreamBuffer a)
+	{
+		byte b = a.ReadByte();
+		CheckNameLength(b);
+		byte[] bytes = a.ReadBytes((int)b);
+		return DecodeName(bytes);
+	}
+
+	/// <summary>
+	/// Each name is followed by a line break. For a single name the bare name is returned with no
+	/// break, so it never equals a one-item list, and the flags keep those apart too.
+	/// </summary>
+	private string FormatNames()
+	{
+		if (!IsSingleProtocol)
+		{
+			Segment<string> a = ProtocolNames;
+			return ((object)a.yob<StringBuilder>(new StringBuilder(), new Func<StringBuilder, string, StringBuilder>(AppendName))).ToString();
+		}
+		return ProtocolName;
+	}
+
+	/// <summary>
+	/// Each name is UTF-8 encoded and checked for 1..255 bytes before any length is summed, so a
+	/// bad name fails here and never during writing. Worked example: "h2" (2 bytes) and "http/1.1"
+	/// (8 bytes) give entries of 3 and 9, a list length of 12 and an extension length of 14.
+	/// </summary>
+	private Action<BinaryBuffer> CreateListWriter(out ushort a)
+	{
+		ProtocolListBuilder builder = new ProtocolListBuilder();
+		IEnumerable<Segment<byte>> encoded = Enumerable.Select<string, Segment<byte>>((IEnumerable<string>)ProtocolNames, new Func<string, Segment<byte>>(EncodeName));
+		// Peek runs the check as each name is enumerated, and ToArray forces it, so every name is
+		// checked once, in order, before the sums below.
+		builder.Names = Enumerable.ToArray<Segment<byte>>(SequenceExtensions.Peek<Segment<byte>>(encoded, new Action<Segment<byte>>(CheckEncodedNameLength)));
+		builder.ListLength = Enumerable.Sum<Segment<byte>>((IEnumerable<Segment<byte>>)builder.Names, new Func<Segment<byte>, int>(GetEntryLength));
+		// The extension length is the list length plus its own 2-byte list-length field, and it
+		// must land in 2..65535.
+		builder.ExtensionLength = (ushort)(builder.ListLength + 2);
+		CheckListLength(builder.ExtensionLength);
+		a = builder.ExtensionLength;
+		return new Action<BinaryBuffer>(builder.WriteTo);
+	}
+
+	/// <summary>
+	/// Worked example: "h2" is 2 bytes, giving an entry length of 3 (length byte plus name) and an
+	/// extension length of 5. WriteSingle then emits 5, 3, 2 and the two name bytes.
+	/// </summary>
+	private Action<BinaryBuffer> CreateSingleWriter(out ushort a)
+	{
+		SingleProtocolWriter writer = new SingleProtocolWriter();
+		writer.NameBytes = EncodeName(ProtocolName);
+		CheckNameLength(writer.NameBytes.afoy);
+		writer.EntryLength = writer.NameBytes.afoy + 1;
+		writer.ExtensionLength = (ushort)(writer.EntryLength + 2);
+		CheckListLength(writer.ExtensionLength);
+		a = writer.ExtensionLength;
+		return new Action<BinaryBuffer>(writer.WriteSingle);
+	}
+
+	/// <summary>
+	/// 2 is the smallest valid value, because the 2-byte list-length field alone is counted in it.
+	/// </summary>
+	private static void CheckListLength(int a)
+	{
+		if (a >= 2 && a <= 65535)
+		{
+			return;
+		}
+		throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+	}
+
+	private static Segment<byte> EncodeName(string a)
+	{
+		return (Segment<byte>)TextEncodings.Utf8WithoutBom.GetBytes(a);
+	}
+
+	private static void CheckNameLength(int a)
+	{
+		if (a >= 1 && a <= 255)
+		{
+			return;
+		}
+		throw new Tls13DecodeErrorException(StringLookup.GetString(51913));
+	}
+
+	private static StringBuilder AppendName(StringBuilder a, string b)
+	{
+		return a.AppendLine(b);
+	}
+
+	private static void CheckEncodedNameLength(Segment<byte> a)
+	{
+		CheckNameLength(a.afoy);
+	}
+
+	private static int GetEntryLength(Segment<byte> a)
+	{
+		return a.afoy + 1;
+	}
+
+	[FieldOnly]
+	private static readonly Func<IStreamBuffer, string> protocolNameReader = ReadProtocolName;
+
+	[FieldOnly]
+	private static readonly Func<TlsExtension, AlpnExtension> parser = Parse;
+
+	private sealed class ProtocolListBuilder
+	{
+		public Segment<byte>[] Names;
+
+		public int ListLength;
+
+		public ushort ExtensionLength;
+
+		public ProtocolListBuilder()
+		{
+		}
+
+		/// <summary>
+		/// The order is fixed: extension length, list length, then each name as a length byte plus
+		/// its bytes.
+		/// </summary>
+		public void WriteTo(BinaryBuffer a)
+		{
+			ProtocolWriteState state = new ProtocolWriteState();
+			state.Owner = this;
+			state.Writer = a;
+			state.Writer.WriteUInt16BigEndian(ExtensionLength);
+			state.Writer.WriteUInt16BigEndian((ushort)ListLength);
+			SequenceExtensions.ForEach<Segment<byte>>(Names, new Action<Segment<byte>>(state.WriteProtocol));
+		}
+
+		internal sealed class ProtocolWriteState
+		{
+			public ProtocolListBuilder Owner;
+
+			public BinaryBuffer Writer;
+
+			public ProtocolWriteState()
+			{
+			}
+
+			public void WriteProtocol(Segment<byte> a)
+			{
+				Writer.WriteByte((byte)a.afoy);
+				ByteWriterExtensions.WriteBuffer(Writer, a);
+			}
+		}
+	}
+
+	private sealed class SingleProtocolWriter
+	{
+		public Segment<byte> NameBytes;
+
+		public int EntryLength;
+
+		public ushort ExtensionLength;
+
+		public SingleProtocolWriter()
+		{
+		}
+
+		public void WriteSingle(BinaryBuffer a)
+		{
+			a.WriteUInt16BigEndian(ExtensionLength);
+			a.WriteUInt16BigEndian((ushort)EntryLength);
+			a.WriteByte((byte)NameBytes.afoy);
+			ByteWriterExtensions.WriteBuffer(a, NameBytes);
+		}
+	}
+}
+
+internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthoritiesExtension>
+{
+	public const int MinPayloadLength = 5;
+
+	public const int MaxPayloadLength = 65535;
+
+	public const int MinNameEntryLength = 3;
+
+	public const int MaxNameLength = 65535;
+
+	public const int MinNameLength = 1;
+
+	public const int MaxListLength = 65535;
+
+	[FieldOnly]
+	private Segment<DistinguishedName> authorities;
+
+	[FieldOnly]
+	private bool hasAuthorities;
+
+	/// <summary>
+	/// An empty segment is refused, so HasAuthorities being true means there is at least one name.
+	/// A default value has HasAuthorities false, and ToExtension rejects it.
+	/// </summary>
+	public CertificateAuthoritiesExtension(Segment<DistinguishedName> a)
+	{
+		this = default(CertificateAuthoritiesExtension);
+		if (a.afpc)
+		{
+			throw new ArgumentException(StringLookup.GetString(51887));
+		}
+		authorities = a;
+		hasAuthorities = true;
+	}
+
+	public bool HasAuthorities
+	{
+		get
+		{
+			return hasAuthorities;
+		}
+	}
+
+	public Segment<DistinguishedName> Authorities
+	{
+		get
+		{
+			return authorities;
+		}
+	}
+
+	public static Func<TlsExtension, CertificateAuthoritiesExtension> Parser
+	{
+		get
+		{
+			return parser;
+		}
+	}
+
+	public bool Equals(CertificateAuthoritiesExtension other)
+	{
+		return FormatAuthorities().Equals(other.FormatAuthorities());
+	}
+
+	public override string ToString()
+	{
+		return FormatAuthorities();
+	}
+
+	public override bool Equals(object obj)
+	{
+		if (!object.ReferenceEquals(null, obj))
+		{
+			if (obj is CertificateAuthoritiesExtension)
+			{
+				return Equals((CertificateAuthoritiesExtension)obj);
+			}
+			return false;
+		}
+		return false;
+	}
+
+	public override int GetHashCode()
+	{
+		return ((object)FormatAuthorities()).GetHashCode();
+	}
+
+	public static implicit operator TlsExtension(CertificateAuthoritiesExtension authoritiesExtension)
+	{
+		return authoritiesExtension.ToExtension();
+	}
+
+	public static explicit operator CertificateAuthoritiesExtension(TlsExtension @extension)
+	{
+		return Parse(@extension);
+	}
+
+	/// <summary>
+	/// The layout is a 2-byte extension length of at least 5, then a 2-byte list length of at least
+	/// 3, then entries of a 2-byte length plus name bytes. Data after the list is a decode error.
+	/// </summary>
+	private static CertificateAuthoritiesExtension Parse(TlsExtension a)
+	{
+		if (a.ExtensionType != ExtensionType.CertificateAuthorities)
+		{
+			throw new InvalidCastException();
+		}
+		Segment<byte> v = a.Data;
+		IStreamBuffer a2 = new BinaryBuffer(v);
+		ushort num = a2.ReadUInt16BigEndian();
+		if (num < 5)
+		{
+			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+		}
+		if (num > 65535)
+		{
+			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+		}
+		ushort n = a2.ReadUInt16BigEndian();
+		if (n >= 3 && num <= 65535)
+		{
+			Segment<DistinguishedName> o = ByteReaderExtensions.ReadList<DistinguishedName>(a2, nameReader, n);
+			if (ByteReaderExtensions.IsAtEnd(a2))
+			{
+				return new CertificateAuthoritiesExtension(o);
+			}
+			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+		}
+		throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+	}
+
+	/// <summary>
+	/// Worked example: encoded names of 10 and 20 bytes give entries of 12 and 22 (each with a
+	/// 2-byte length), a list length of 34 and an extension length of 36.
+	/// </summary>
+	public TlsExtension ToExtension()
+	{
+		AuthorityListBuilder a = new AuthorityListBuilder();
+		if (!HasAuthorities)
+		{
+			ExceptionHelpers.ThrowInvalidType<CertificateAuthoritiesExtension>();
+		}
+		AuthorityListBuilder obj = a;
+		IEnumerable<DistinguishedName> module = (IEnumerable<DistinguishedName>)Authorities;
+		obj.Encoded = Enumerable.ToArray<byte[]>(Enumerable.Select<DistinguishedName, byte[]>(module, new Func<DistinguishedName, byte[]>(EncodeName)));
+		AuthorityListBuilder obj2 = a;
+		byte[][] array = a.Encoded;
+		int num = 0;
+		obj2.ListLength = (ushort)Enumerable.Aggregate<byte[], int>((IEnumerable<byte[]>)array, num, new Func<int, byte[], int>(AddEntryLength));
+		a.ExtensionLength = (ushort)(a.ListLength + 2);
+		return new TypedExtension<CertificateAuthoritiesExtension>(ExtensionType.CertificateAuthorities, this, new Action<BinaryBuffer>(a.WriteTo), a.ExtensionLength);
+	}
+
+	/// <summary>
+	/// A name must hold at least one byte. Its bytes are read as they stand and wrapped in a
+	/// DistinguishedName.
+	/// </summary>
+	private static DistinguishedName ReadName(IStreamBuffer a)
+	{
+		ushort num = a.ReadUInt16BigEndian();
+		if (num < 1)
+		{
+			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+		}
+		if (num > 65535)
+		{
+			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
+		}
+		byte[] bytes = a.ReadBytes((int)num);
+		return new DistinguishedName(bytes);
+	}
+
+	/// <summary>
+	/// Names are joined with ';' in list order, and an empty list gives an empty string. Equals,
+	/// GetHashCode and ToString all use this text, so two values are equal exactly when their
+	/// joined names read the same.
+	/// </summary>
+	private string FormatAuthorities()
+	{
+		Segment<DistinguishedName> a = Authorities;
+		string a2 = string.Empty;
+		return a.yob<string>(a2, new Func<string, DistinguishedName, string>(AppendAuthority));
+	}
+
+	private static byte[] EncodeName(DistinguishedName a)
+	{
+		return a.CloneBytes();
+	}
+
+	private static int AddEntryLength(int a, byte[] b)
+	{
+		return a + b.Length + 2;
+	}
+
+	/// <summary>
+	/// The first name is added without a separator, and every later one is preceded by ';'.
+	/// </summary>
+	private static string AppendAuthority(string a, DistinguishedName b)
+	{
+		if (!(a == string.Empty))
+		{
+			return string.Concat(a, (object)';', b);
+		}
+		return b.ToString();
+	}
+
+	[FieldOnly]
+	private static readonly Func<IStreamBuffer, DistinguishedName> nameReader = ReadName;
+
+	[FieldOnly]
+	private static readonly Func<TlsExtension, CertificateAuthoritiesExtension> parser = Parse;
+
+	private sealed class AuthorityListBuilder
+	{
+		public byte[][] Encoded;
+
+		public ushort ListLength;
+
+		public ushort ExtensionLength;
+
+		public AuthorityListBuilder()
+		{
+		}
+
+		/// <summary>
+		/// The order is fixed: extension length, list length, then each name as a 2-byte length
+		/// plus its bytes.
+		/// </summary>
+		public void WriteTo(BinaryBuffer a)
+		{
+			AuthorityWriteState state = new AuthorityWriteState();
+			state.Owner = this;
+			state.Writer = a;
+			state.Writer.WriteUInt16BigEndian(ExtensionLength);
+			state.Writer.WriteUInt16BigEndian(ListLength);
+			SequenceExtensions.ForEach<byte[]>(Encoded, new Action<byte[]>(state.WriteAuthority));
+		}
+
+		internal sealed class AuthorityWriteState
+		{
+			public AuthorityListBuilder Owner;
+
+			public BinaryBuffer Writer;
+
+			public AuthorityWriteState()
+			{
+			}
+
+			public void WriteAuthority(byte[] a)
+			{
+				Writer.WriteUInt16BigEndian((ushort)a.Length);
+				Writer.WriteBytes(a);
+			}
+		}
+	}
+}
+
+internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionCollection
+{
+	public const string EntryTypeName = "CertificateEntry";
+
+	[FieldOnly]
+	private ProtocolFlag kind;
+
+	[FieldOnly]
+	private Segment<byte> publicKey;
+
+	[FieldOnly]
+	private Segment<byte> certificate;
+
+	[FieldOnly]
+	private Segment<TlsExtension> extensions;
+
+	[FieldOnly]
+	private IExtensionCollection extensionSet;
+
+	/// <summary>
+	/// The kind decides which bytes are required: X509 needs a non-empty certificate and
+	/// RawPublicKey a non-empty public key. The other segment is stored without any check. Any
+	/// other kind throws.
+	/// </summary>
+	public CertificateEntry(ProtocolFlag a, Segment<byte> b, Segment<byte> i, Segment<TlsExtension> m)
+	{
+		this = default(CertificateEntry);
+		switch (a)
+		{
+			case ProtocolFlag.X509:
+				if (i.afpc)
+				{
+					throw new ArgumentNullException(StringLookup.GetString(51875));
+				}
+				break;
+			case ProtocolFlag.RawPublicKey:
+				if (b.afpc)
+				{
+					throw new ArgumentNullException(StringLookup.GetString(52058));
+				}
+				break;
+			default:
+				throw new ArgumentException(StringLookup.GetString(16862));
+		}
+		kind = a;
+		publicKey = b;
+		certificate = i;
+		extensions = m;
+		// Lookups by extension type go through this collection, which is built once from the same
+		// segment that Extensions2 returns.
+		extensionSet = ExtensionCollection.Create(extensions);
+	}
+
+	public ProtocolFlag Kind
+	{
+		get
+		{
+			return kind;
+		}
+	}
+
+	public Segment<byte> PublicKey
+	{
+		get
+		{
+			return publicKey;
+		}
+	}
+
+	public Segment<byte> Certificate
+	{
+		get
+		{
+			return certificate;
+		}
+	}
+
+	/// <summary>
+	/// The payload follows the kind: the certificate for X509 and the public key otherwise.
+	/// </summary>
+	public Segment<byte> SelectBytes()
+	{
+		if (Kind != ProtocolFlag.X509)
+		{
+			return PublicKey;
+		}
+		return Certificate;
+	}
+
+	public Segment<TlsExtension> Extensions2
+	{
+		get
+		{
+			return extensions;
+		}
+	}
+
+	public IExtensionCollection ExtensionSet
+	{
+		get
+		{
+			return extensionSet;
+		}
+	}
+
+	public IEnumerable<TlsExtension> GetExtensions(ExtensionType a)
+	{
+		return ExtensionSet.GetExtensions(a);
+	}
+
+	public int GetExtensionCount()
+	{
+		return ExtensionSet.GetExtensionCount();
+	}
+
+	public bool HasExtension(ExtensionType a)
+	{
+		return ExtensionSet.HasExtension(a);
+	}
+
+	/// <summary>
+	/// All four parts must match. The hash mixes the same four parts with the factor 397, so it
+	/// stays consistent with Equals.
+	/// </summary>
+	public bool Equals(CertificateEntry other)
+	{
+		if (Kind == other.Kind && PublicKey.Equals(other.PublicKey) && Certificate.Equals(other.Certificate))
+		{
+			return Extensions2.Equals(other.Extensions2);
+		}
+		return false;
+	}
+
+	public override bool Equals(object obj)
+	{
+		if (!object.ReferenceEquals(null, obj))
+		{
+			if (obj is CertificateEntry)
+			{
+				return Equals((CertificateEntry)obj);
+			}
+			return false;
+		}
+		return false;
+	}
+
+	public override int GetHashCode()
+	{
+		int num = (byte)Kind;
+		num = num * 397 ^ PublicKey.GetHashCode();
+		num = num * 397 ^ Certificate.GetHashCode();
+		return num * 397 ^ Extensions2.GetHashCode();
+	}
+
+	public override string ToString()
+	{
+		return ExtensionWriters.WriteCertificateExtensions(this, new IndentedTextWriter()).ToString();
+	}
+}
