@@ -315,7 +315,7 @@ internal class DerWriter
 
         stream.WriteByte((byte)first);
         WriteLength((int)node.Length);
-        node.WriteTo(stream);
+        node.WriteValueToStream(stream);
     }
 
     /// <summary>

@@ -104,7 +104,7 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 		// Valid ports are 1 to 65535; zero is rejected because the private filter treats it as no
 		// port.
 		if (port <= 0 || port > 65535) {
-			throw ExceptionFactory.CreateArgumentException(StringLookup.GetString(29679), port, StringLookup.GetString(130509));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(29679), port, StringLookup.GetString(130509));
 		}
 
 		// The address filter is null, so entries without an IP address (Address returns null) also

@@ -369,7 +369,7 @@ internal static class AlgorithmNames {
 			}
 			break;
 		case AsymmetricKeyAlgorithmId.DSA:
-			if (keySize >= 256 && keySize <= FeatureFlags2.GetMaxDsaKeySize()) {
+			if (keySize >= 256 && keySize <= DsaAlgorithm.MaxKeySize) {
 				return StringLookup.GetString(97271) + keySize;
 			}
 			break;

@@ -17,7 +17,7 @@ internal struct AuthenticationTag : System.IEquatable<AuthenticationTag>
         {
             throw new System.ArgumentException(StringLookup.GetString(26928));
         }
-        tag = data.Clone();
+        tag = data.Copy();
         tagLength = length;
         isValid = true;
     }

@@ -6,7 +6,7 @@ static class AwaitHelpers
 {
 	static AwaitHelpers()
 	{
-		CompletedTasks.ykl();
+		CompletedTasks.EnsureInitialized();
 	}
 
 	internal static void ScheduleContinuation(Task task, Action continuation, bool continueOnCapturedContext)

@@ -37,7 +37,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     {
         this.encoding = System.Text.Encoding.UTF8;
         this.position = 0;
-        this.length = segment.afoy;
+        this.length = segment.Count;
         this.buffer = segment;
     }
 
@@ -60,7 +60,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     {
         byte[] result = new byte[this.length];
 
-        this.buffer.ynf(0, this.length).yni(result);
+        this.buffer.Slice(0, this.length).CopyTo(result);
 
         return result;
     }
@@ -73,8 +73,8 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     {
         int newLength = this.length - count;
 
-        Segment<byte> rest = this.buffer.yne(count);
-        rest.yni(this.buffer);
+        Segment<byte> rest = this.buffer.Slice(count);
+        rest.CopyTo(this.buffer);
         this.length = newLength;
 
         this.position -= count;
@@ -97,7 +97,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
             // The length only grows storage when it exceeds the current capacity. Space is
             // reserved relative to the position, not to zero.
-            if (newLength > this.buffer.afoy)
+            if (newLength > this.buffer.Count)
             {
                 int needed = value - this.position;
                 this.EnsureSpace(needed);
@@ -127,18 +127,18 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public int Capacity2
     {
-        get { return this.buffer.afoy; }
+        get { return this.buffer.Count; }
     }
 
     public byte[] GetBuffer()
     {
-        if (!this.buffer.afpa)
+        if (!this.buffer.IsContiguous)
             throw new ItemStateException(StringLookup.GetString(39129));
 
-        if (this.buffer.afox != 0)
+        if (this.buffer.Offset != 0)
             throw new ItemStateException(StringLookup.GetString(39073));
 
-        return this.buffer.afow;
+        return this.buffer.Array;
     }
 
     [System.Runtime.CompilerServices.IndexerName("Item")]
@@ -191,8 +191,8 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
         while (newPosition > this.length)
             throw new ItemStateException(StringLookup.GetString(55369));
 
-        Segment<byte> source = this.buffer.ynf(this.position, count);
-        source.yni(ArrayExtensions.SliceRange<byte>(data, offset, count));
+        Segment<byte> source = this.buffer.Slice(this.position, count);
+        source.CopyTo(ArrayExtensions.SliceRange<byte>(data, offset, count));
 
         this.position = newPosition;
     }
@@ -204,7 +204,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
         return data;
     }
 
-    public byte[] ReadRemaining()
+    public byte[] ReadToEnd()
     {
         return ReadBytes(this.length - this.position);
     }
@@ -229,12 +229,12 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public void EnsureCapacity(int capacity)
     {
-        if (this.buffer.afoy < capacity)
+        if (this.buffer.Count < capacity)
         {
             // Rounds the new size up to a multiple of 4096. A request for 5000 allocates 8192, and
             // a request for 4096 allocates exactly 4096.
             byte[] newBuffer = new byte[(capacity + 4095) & ~4095];
-            this.buffer.yni(newBuffer);
+            this.buffer.CopyTo(newBuffer);
             this.buffer = newBuffer;
         }
     }
@@ -324,7 +324,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
         CoreUtilities.ValidateBufferRange(data, offset, count);
 
         EnsureSpace(count);
-        ArrayExtensions.SliceRange<byte>(data, offset, count).yni(this.buffer.ynf(this.position, count));
+        ArrayExtensions.SliceRange<byte>(data, offset, count).CopyTo(this.buffer.Slice(this.position, count));
         this.position += count;
         UpdateLength();
     }
@@ -456,7 +456,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public void Accept(IHandler handler)
     {
-        handler.__n42825cb2f8ce69d3fd913986(this);
+        handler.Handle(this);
     }
 
     public bool ReadBool()
@@ -632,14 +632,15 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     private byte[] GetRawArray(out int offset)
     {
         byte[] data;
-        bool copied = this.buffer.afoz;
+        bool copied = !this.buffer.IsContiguous;
         if (copied)
-            data = this.buffer.yng();
+            data = this.buffer.ToArray();
         else
-            data = this.buffer.afow;
+            data = this.buffer.Array;
         // When the array is used in place, the offset combines the read position with the
-        // segment's own start. A copied array is indexed from zero.
-        offset = copied ? (0) : (this.position + this.buffer.afox);
+        // segment's own start. A copied array starts at the segment's start, so only the read
+        // position is added.
+        offset = copied ? (this.position) : (this.position + this.buffer.Offset);
         return data;
     }
 
@@ -656,7 +657,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     /// <summary>
     /// Splitting an empty string yields one empty element, not an empty array.
     /// </summary>
-    public string[] ReadStringList()
+    public string[] ReadStringArray()
     {
         string value = ReadBlockString();
         return value.Split(',');

@@ -114,7 +114,7 @@ class BlockCipherTransform : ICryptoTransform
 		if (inputOffset > input.Length)
 			throw new ArgumentException(StringLookup.GetString(78499));
 		if (inputOffset < 0)
-			throw ExceptionFactory.OutOfRange(StringLookup.GetString(88196), inputOffset, StringLookup.GetString(78499));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(88196), inputOffset, StringLookup.GetString(78499));
 		if ((count < 0) || (inputOffset + count > input.Length))
 			throw new ArgumentException(StringLookup.GetString(78707), StringLookup.GetString(35954));
 
@@ -291,7 +291,7 @@ class BlockCipherTransform : ICryptoTransform
 			throw new ArgumentException(StringLookup.GetString(78499));
 
 		if (inputOffset < 0)
-			throw ExceptionFactory.OutOfRange(StringLookup.GetString(88196), inputOffset, StringLookup.GetString(78499));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(88196), inputOffset, StringLookup.GetString(78499));
 
 		if ((count < 0) || (inputOffset + count > input.Length))
 			throw new ArgumentException(StringLookup.GetString(78707), StringLookup.GetString(35954));

@@ -65,7 +65,7 @@ internal static class ByteReaderExtensions
 			throw new ArgumentNullException(StringLookup.GetString(57249));
 		}
 		// True only when every byte up to Capacity has been consumed.
-		return reader.Position == reader.Capacity;
+		return reader.Position2 == reader.Length;
 	}
 
 	/// <exception cref="T:System.ArgumentNullException"><paramref name="reader" /> is <see langword="null" />.</exception>
@@ -82,13 +82,13 @@ internal static class ByteReaderExtensions
 			throw new ArgumentOutOfRangeException(StringLookup.GetString(58145));
 		}
 		// Checked before decoding so a short buffer throws instead of decoding past the data.
-		if (length > reader.Capacity - reader.Position)
+		if (length > reader.Length - reader.Position2)
 		{
 			throw new ItemStateException(StringLookup.GetString(55369));
 		}
 		// The buffer is flattened so ASCII decoding can index it at the reader's current position.
-		Segment<byte> buffer = reader.GetBuffer().Flatten();
-		string text = TextEncodings.AsciiEncoding.GetString(buffer.Array, reader.Position, length);
+		Segment<byte> buffer = reader.GetBufferView().Flatten();
+		string text = TextEncodings.AsciiEncoding.GetString(buffer.Array, buffer.Offset + reader.Position2, length);
 		reader.Advance(length);
 		return text;
 	}
@@ -101,7 +101,7 @@ internal static class ByteReaderExtensions
 			throw new ArgumentNullException(StringLookup.GetString(57249));
 		}
 		// Returns the unread tail without advancing the reader.
-		return reader.GetBuffer().Slice(reader.Position);
+		return reader.GetBufferView().Slice(reader.Position2);
 	}
 
 	/// <exception cref="T:Tls13DecodeErrorException">The items read do not end at <paramref name="count" /> bytes.</exception>
@@ -113,10 +113,10 @@ internal static class ByteReaderExtensions
 		// A zero or negative count yields an empty list without calling read.
 		while (num < count)
 		{
-			int position = reader.Position;
+			int position = reader.Position2;
 			T0 item = read(reader);
 			list.Add(item);
-			num += reader.Position - position;
+			num += reader.Position2 - position;
 		}
 		// The loop stops only at or past count; overshooting means the last item crossed the
 		// declared length.

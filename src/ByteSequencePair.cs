@@ -19,9 +19,9 @@ internal struct ByteSequencePair
 		: this()
 	{
 		// Both sequences must be non-default; empty segments are still accepted.
-		if (first.IsDefault)
+		if (first.IsNull)
 			throw new ArgumentNullException(StringLookup.GetString(54403));
-		if (second.IsDefault)
+		if (second.IsNull)
 			throw new ArgumentNullException(StringLookup.GetString(54401));
 
 		First = first;

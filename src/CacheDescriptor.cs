@@ -12,7 +12,7 @@ internal struct CacheDescriptor : System.IEquatable<CacheDescriptor>
 
     #region Constructor
     public CacheDescriptor(AlertLevel kind, Segment<byte> data, NamedGroup owner)
-    { this = default(CacheDescriptor); if (data.afpc) { throw new System.ArgumentNullException(StringLookup.GetString(56742)); } TlsValues.ValidateContentType(kind); this.kind = kind; this.data = data; this.owner = owner; }
+    { this = default(CacheDescriptor); if (data.IsNull) { throw new System.ArgumentNullException(StringLookup.GetString(56742)); } TlsValues.ValidateContentType(kind); this.kind = kind; this.data = data; this.owner = owner; }
     #endregion
 
     #region Properties
@@ -21,7 +21,7 @@ internal struct CacheDescriptor : System.IEquatable<CacheDescriptor>
     /// <summary>
     /// Narrowed to ushort, so any bits above the low 16 are dropped.
     /// </summary>
-    public ushort Code => (ushort)Data.afoy;
+    public ushort Code => (ushort)Data.Count;
     public Segment<byte> Data => data;
     #endregion
 

@@ -173,7 +173,7 @@ class CertificateIssuer
                     x.GenerateKeyImpl(AsymmetricKeyAlgorithmId.EdDsa, "Ed25519", b);
                     break;
                 default:
-                    throw ExceptionFactory.rjn("Unrecognized key algorithm value was detected", a, "algorithm");
+                    throw ExceptionFactory.ArgumentOutOfRange("algorithm", a, "Unrecognized key algorithm value was detected");
             }
 
             // The private key is exported before the helper is disposed at the end of the using

@@ -1,5 +1,4 @@
 using System;
-using Rebex.Diagnostics;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 

@@ -52,7 +52,7 @@ internal class CertificateMessageDeserializer : MessageDeserializer<CertificateM
 				throw new Tls13DecodeErrorException(InvalidCertificateEntryLength);
 
 			// Rewinds so ReadExtensions reads the same 2-byte length again itself.
-			input.Position -= 2;
+			input.Position2 -= 2;
 
 			Segment<TlsExtension> extensions = ReadExtensions(input, meta);
 			// Entries read here always use ProtocolFlag.None and an empty first segment.

@@ -177,12 +177,12 @@ internal static class CertificateRequestHandler
 		CertificateVerifyMessage verify = new CertificateVerifyMessage(signature.Algorithm, signature.Data);
 		entries.Add(new DisposableGuard(verify, cipher));
 
-		Tls13Result<Pair<HandshakeMessage2, UnitValue>> sent = MonadExtensions.Bind2<HandshakeMessage2, UnitValue, Pair<HandshakeMessage2, UnitValue>>(
+		Tls13Result<PairThree<HandshakeMessage2, UnitValue>> sent = MonadExtensions.Bind2<HandshakeMessage2, UnitValue, PairThree<HandshakeMessage2, UnitValue>>(
 			messages.EncodeMessage(verify),
 			message => messages.ReceiveMessage(message),
-			(message, unit) => new Pair<HandshakeMessage2, UnitValue>(message, unit));
+			(message, unit) => new PairThree<HandshakeMessage2, UnitValue>(message, unit));
 
-		return MonadExtensions.Bind2<Pair<HandshakeMessage2, UnitValue>, UnitValue, List<DisposableGuard>>(
+		return MonadExtensions.Bind2<PairThree<HandshakeMessage2, UnitValue>, UnitValue, List<DisposableGuard>>(
 			sent,
 			pair => AppendCertificateVerifyToTranscript(writer, request, verify),
 			(pair, unit) => entries);

@@ -495,7 +495,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 			if (CoreUtilities.HasRuntimeType && key != null)
 			{
 				string containerName = certificate.GetKeyContainerName();
-				AsymmetricKeyAdapter.BuildCspParameters(key, containerName, FeatureFlags2.UseMachineKeySet);
+				AsymmetricKeyAdapter.BuildCspParameters(key, containerName, FeatureFlags2.UseMachineKeyStore);
 			}
 
 			_store.Add(certificate.CertData);

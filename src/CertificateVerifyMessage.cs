@@ -44,7 +44,7 @@ internal class CertificateVerifyMessage
 		}
 
 		// The signature must be non-default; an empty one is accepted.
-		if (signature.IsDefault)
+		if (signature.IsNull)
 			throw new ArgumentException(StringLookup.GetString(11305));
 
 		// The scheme is validated before any field is assigned, so an invalid scheme leaves no

@@ -35,7 +35,7 @@ internal static class ChunkReaderNode {
                     break;
                 }
 
-                currentBuffer = currentBuffer.Skip(bytesRead);
+                currentBuffer = currentBuffer.Slice(bytesRead);
             }
 
             // The limit is reset to 0 once the chunk is read, so the next read needs a new limit
@@ -44,7 +44,7 @@ internal static class ChunkReaderNode {
             var stateUpdate = MonadExtensions.Wrap(outputBuffer.Slice(0, currentByteCount));
             // The unread tail of the buffer is kept in the new state so the next call can reuse
             // it.
-            outputBuffer = outputBuffer.Skip(currentByteCount);
+            outputBuffer = outputBuffer.Slice(currentByteCount);
             var newState = new ChunkReaderNode.ReceiveBufferState(state, outputBuffer);
             return ResultFactory.CreateValue(newState, stateUpdate);
         });

@@ -5,12 +5,12 @@ using System.Threading.Tasks;
 /// <summary>
 /// Writes an outgoing payload and wipes it when the transfer ends.
 /// </summary>
-internal class ChunkWriter : TransferOperation, IChunkSource, IVisitable
+internal class ChunkWriter : TransferOperation, ITransferRequest, IVisitable
 {
 	private readonly Option<CipherState> m_state;
 
 	public ChunkWriter(PayloadEnvelope request, int pieceLimit, int appendLimitMultiplier, Option<CipherState> state, TaskCompleter<int> completer, CancellationToken cancellationToken, CancellationTokenSource cancellationTokenSource, int headerId)
-		: base(DelayKind.Output, request.Payload, completer, pieceLimit, appendLimitMultiplier, cancellationToken, cancellationTokenSource, headerId)
+		: base(DelayKind.Send, request.Payload, completer, pieceLimit, appendLimitMultiplier, cancellationToken, cancellationTokenSource, headerId)
 	{
 		if (request == null)
 			throw new ArgumentNullException(StringLookup.GetString(62641));
@@ -70,17 +70,17 @@ internal class ChunkWriter : TransferOperation, IChunkSource, IVisitable
 
 	Task IVisitable.AcceptVisitor(IAsyncStream visitor)
 	{
-		return visitor.HandleAsync((IChunkSource)this);
+		return visitor.HandleAsync((ITransferRequest)this);
 	}
 
-	ChunkWriter IChunkSource.Writer
+	ChunkWriter ITransferRequest.Writer
 	{
 		get { return this; }
 	}
 
-	int IChunkSource.Length
+	int ITransferRequest.BytesWritten
 	{
-		// Length reports the base stream's count, not Payload's.
+		// BytesWritten reports the base stream's count, not Payload's.
 		get { return Stream.Count; }
 	}
 }

@@ -37,7 +37,7 @@ internal static partial class ClientHelloExtensions
 		Segment<UInt16> tls_versions = GetSupportedVersionsBody(selection);
 
 		// ciphersuites
-		UInt16[] ciphersuites = tls_versions.Combine(client.CipherSuites).GetArray();
+		UInt16[] ciphersuites = SegmentExtensions.Concat(tls_versions, client.CipherSuites).GetArray();
 
 		// extensions
 		Segment<TlsExtension> custom_extensions = client.Extensions6;
@@ -119,6 +119,6 @@ internal static partial class ClientHelloExtensions
 		if (ticket.IsEmpty)
 			throw new ArgumentException(StringLookup.GetString(58765));
 
-		return new ClientHello2(ticket.GetArray(), ticket.Offset, ticket.Count);
+		return new ClientHello2(ticket.GetArray(), 0, ticket.Count);
 	}
 }

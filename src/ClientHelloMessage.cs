@@ -311,7 +311,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 
 		// Overwrites the last slot, so the pre-shared-key extension it replaces must already sit
 		// at the end of the list.
-		this.messageExtensions[this.messageExtensions.Length - 1] = extension;
+		this.messageExtensions[this.messageExtensions.Count - 1] = extension;
 		// Rebuilds the lookup because the array it was built from has just changed.
 		this.loggerContext = ExtensionCollection.Create(this.messageExtensions);
 		this.extensionList = Option<PreSharedKeyExtension>.Empty;
@@ -344,9 +344,9 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		// suite list prefix with 2 bytes per suite, a 1-byte compression prefix with its methods,
 		// and a 2-byte extension prefix.
 		return 35 +
-			SessionId.Length +
-			sizeof(UInt16) + CipherSuites.Length * sizeof(UInt16) +
-			sizeof(Byte) + CompressionMethods.Length +
+			SessionId.Count +
+			sizeof(UInt16) + CipherSuites.Count * sizeof(UInt16) +
+			sizeof(Byte) + CompressionMethods.Count +
 			sizeof(UInt16) +
 			this.GetExtensionCount();
 	}

@@ -144,7 +144,7 @@ internal abstract class CompressingCipherBase : MacPacketCipherBase
 
             // A status other than finished means the output space in dest ran out before all input
             // was compressed.
-            if (compressor.Status != SeekOrigin2.Finished)
+            if (compressor.State != CompressionState.Finished)
             {
                 throw new SshException(ErrorLevel.UnknownError, StringLookup.GetString(22121), new InvalidOperationException(StringLookup.GetString(22027)));
             }

@@ -98,7 +98,7 @@ internal class TransferOperation : IRetryPolicy {
 
     public Segment<byte> Stream { get; private set; }
 
-    public bool CanRead { get { return Stream.afpc; } }
+    public bool CanRead { get { return Stream.IsNull; } }
 
     public int ActiveCount { get { return Interlocked.CompareExchange(ref m_ActiveCount, -1, -1); } }
 

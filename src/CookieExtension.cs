@@ -22,7 +22,7 @@ internal struct CookieExtension : IEquatable<CookieExtension>
 	/// </summary>
 	public CookieExtension(Segment<byte> cookie) : this()
 	{
-		if (cookie.IsDefault)
+		if (cookie.IsNull)
 		{
 			throw new ArgumentNullException(nameof(cookie));
 		}

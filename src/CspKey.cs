@@ -403,7 +403,7 @@ internal class CspKey : CertificateKeyBase
         // export rather than from the parsed blob's D.
         prv.D = null;
 
-        if (FeatureFlags2.IsRsaParameterImportUnsupported)
+        if (FeatureFlags2.ManagedRsaDisabled)
             throw new CryptographicException(StringLookup.GetString(84988));
 
         var coreRSA = new ManagedRsa();

@@ -32,7 +32,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     /// One shared, already-completed task stands for "no chain yet", so every new instance starts
     /// with an empty chain result without allocating a task.
     /// </summary>
-    private static readonly Task<Option<CertificateChain>> NoCertificateChainTask = CompletedTasks.yjj<Option<CertificateChain>>(Option<CertificateChain>.Empty);
+    private static readonly Task<Option<CertificateChain>> NoCertificateChainTask = CompletedTasks.FromResult<Option<CertificateChain>>(Option<CertificateChain>.Empty);
 
     private readonly AtomicReference<TaskCompleter<object>> handshakeCompleter;
 
@@ -501,7 +501,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     private Task CollectSessionTicketsAsync(Tls13Result<HandshakeContext> message)
     {
         message.Switch(error => { }, this.CollectSessionTickets);
-        return CompletedTasks.afoo;
+        return CompletedTasks.Completed;
     }
 
     private async Task HandleHandshakeMessageAsync(HandshakeContext transform, IExecutionContext request)
@@ -542,7 +542,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
             this.cipher = transform.Ciphers;
         }
 
-        return CompletedTasks.afoo;
+        return CompletedTasks.Completed;
     }
 
     private async Task UpdateCertificateChainAsync(HandshakeContext transform)
@@ -554,7 +554,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         }
 
         await TaskExtensions2.ConfigureAwait2(this.certificateChainTask, false);
-        this.certificateChainTask = CompletedTasks.yjj<Option<CertificateChain>>(chain);
+        this.certificateChainTask = CompletedTasks.FromResult<Option<CertificateChain>>(chain);
     }
 
     /// <summary>

@@ -117,7 +117,7 @@ internal abstract class DecompressingCipherBase : MacPacketCipherBase
                 // much larger than the input.
                 count += inflater.Deflate(outputBuffer, count, outputBuffer.Length - count);
 
-                if (inflater.State == SeekOrigin2.Finished)
+                if (inflater.State == CompressionState.Finished)
                 {
                     dest = outputBuffer;
                     result = count;

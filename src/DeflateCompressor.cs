@@ -9,9 +9,9 @@ internal class DeflateCompressor : IStreamReader {
 			if (!this.configurable)
 				throw new System.InvalidOperationException(StringLookup.GetString(36308));
 			if (value < 0)
-				throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8210));
+				throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8210));
 			if (value > 9)
-				throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8210));
+				throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8210));
 			this.level = value;
 			if (this.matchFinder != null)
 				this.matchFinder.Level = value;
@@ -31,21 +31,21 @@ internal class DeflateCompressor : IStreamReader {
 		}
 	}
 
-	public SeekOrigin2 Status {
+	public CompressionState State {
 		get {
 			return this.status;
 		}
 	}
 
 	public void SetInput(byte[] data, int offset, int count, ReadOptions options) {
-		if (this.status != SeekOrigin2.NeedsInput)
+		if (this.status != CompressionState.NeedsInput)
 			throw new System.InvalidOperationException(StringLookup.GetString(36271));
 		if (data == null)
 			throw new System.ArgumentNullException(StringLookup.GetString(29800), StringLookup.GetString(36452));
 		if (offset < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(7007), offset, StringLookup.GetString(36093));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(7007), offset, StringLookup.GetString(36093));
 		if (count < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(35954), count, StringLookup.GetString(36073));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(35954), count, StringLookup.GetString(36073));
 		if (offset + count > data.Length)
 			throw new System.ArgumentException(StringLookup.GetString(35990));
 		if (this.buffer == null) {
@@ -68,28 +68,28 @@ internal class DeflateCompressor : IStreamReader {
 			this.inputOffset = offset;
 			this.inputCount = count;
 			this.blockState = FileAccess2.StartBlock;
-			this.status = SeekOrigin2.NeedsOutput;
+			this.status = CompressionState.HasOutput;
 		}
 		// After the first input, level and mode are locked until ResetState.
 		this.configurable = false;
 	}
 
 	public int Deflate(byte[] data, int offset, int count) {
-		if (this.status != SeekOrigin2.NeedsOutput)
+		if (this.status != CompressionState.HasOutput)
 			throw new System.InvalidOperationException(StringLookup.GetString(36359));
 		if (data == null)
 			throw new System.ArgumentNullException(StringLookup.GetString(9072), StringLookup.GetString(36603));
 		if (offset < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(7007), offset, StringLookup.GetString(36093));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(7007), offset, StringLookup.GetString(36093));
 		if (count < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(35954), count, StringLookup.GetString(36073));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(35954), count, StringLookup.GetString(36073));
 		if (offset + count > data.Length)
 			throw new System.ArgumentException(StringLookup.GetString(35990));
 		this.output = data;
 		this.outputOffset = offset;
 		this.outputCount = count;
 		this.written = 0;
-		this.status = SeekOrigin2.Processing;
+		this.status = CompressionState.Running;
 
 		// Bits left over from a previous call must precede anything new, or the bit stream would
 		// be shifted.
@@ -173,7 +173,7 @@ internal class DeflateCompressor : IStreamReader {
 				}
 				// Data writers change status when the output is full or the block ends, which ends
 				// this call.
-				if (this.status != SeekOrigin2.Processing)
+				if (this.status != CompressionState.Running)
 					return this.written;
 				break;
 			}
@@ -181,12 +181,12 @@ internal class DeflateCompressor : IStreamReader {
 				throw new System.InvalidOperationException(StringLookup.GetString(36815));
 			}
 		}
-		this.status = SeekOrigin2.NeedsOutput;
+		this.status = CompressionState.HasOutput;
 		return this.written;
 	}
 
 	public int EndStream() {
-		if (this.status != SeekOrigin2.Finished)
+		if (this.status != CompressionState.Finished)
 			throw new System.InvalidOperationException(StringLookup.GetString(36859));
 		this.ResetState();
 		return 0;
@@ -199,7 +199,7 @@ internal class DeflateCompressor : IStreamReader {
 		this.treeHeader = null;
 		this.literalLengths = (this.literalCodes = (this.distanceLengths = (this.distanceCodes = null)));
 		this.matchFinder = null;
-		this.status = SeekOrigin2.NeedsInput;
+		this.status = CompressionState.NeedsInput;
 		this.blockNumber = -1;
 		this.configurable = true;
 	}
@@ -399,7 +399,7 @@ internal class DeflateCompressor : IStreamReader {
 			this.EndBlock();
 			return;
 		}
-		this.status = SeekOrigin2.NeedsOutput;
+		this.status = CompressionState.HasOutput;
 	}
 
 	/// <summary>
@@ -484,7 +484,7 @@ internal class DeflateCompressor : IStreamReader {
 			}
 			this.symbolIndex++;
 		}
-		this.status = SeekOrigin2.NeedsOutput;
+		this.status = CompressionState.HasOutput;
 	}
 
 	/// <summary>
@@ -494,7 +494,7 @@ internal class DeflateCompressor : IStreamReader {
 	private void EndBlock() {
 		if (this.pending == 0) {
 			if (this.finish) {
-				this.status = SeekOrigin2.Finished;
+				this.status = CompressionState.Finished;
 				// The final partial byte is counted as output so the stream ends byte-aligned.
 				if (this.bitPosition > 0) {
 					this.bitPosition = 0;
@@ -515,13 +515,13 @@ internal class DeflateCompressor : IStreamReader {
 					this.WriteBits(2, 10);
 				}
 				if (this.pendingBitCount > 0) {
-					this.status = SeekOrigin2.NeedsOutput;
+					this.status = CompressionState.HasOutput;
 					return;
 				}
-				this.status = SeekOrigin2.NeedsInput;
+				this.status = CompressionState.NeedsInput;
 				return;
 			}
-			this.status = SeekOrigin2.NeedsInput;
+			this.status = CompressionState.NeedsInput;
 			if (this.bitPosition <= 0) {
 				return;
 			}
@@ -548,7 +548,7 @@ internal class DeflateCompressor : IStreamReader {
 			this.blockState = FileAccess2.StartBlock;
 			return;
 		}
-		this.status = SeekOrigin2.NeedsInput;
+		this.status = CompressionState.NeedsInput;
 		if (this.bitPosition > 0) {
 			this.pendingBits = this.output[this.outputOffset];
 			this.pendingBitCount = this.bitPosition;
@@ -613,7 +613,7 @@ internal class DeflateCompressor : IStreamReader {
 
 	private int pendingBitCount;
 
-	private SeekOrigin2 status = SeekOrigin2.NeedsInput;
+	private CompressionState status = CompressionState.NeedsInput;
 
 	private int[] symbols;
 
@@ -691,9 +691,9 @@ internal class DeflateCompressor : IStreamReader {
 	public DeflateCompressor(bool deflate64, int level, int bufferSize, int maxLevel, ILogSink log) {
 		// The 65535 limit matches the largest stored block length.
 		if (bufferSize < 4096 || bufferSize > 65535)
-			throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(36184), bufferSize, StringLookup.GetString(36174));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(36184), bufferSize, StringLookup.GetString(36174));
 		if (level < 0 || level > maxLevel)
-			throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(36119), level, StringLookup.GetString(36102) + 9 + StringLookup.GetString(18389));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(36119), level, StringLookup.GetString(36102) + 9 + StringLookup.GetString(18389));
 		
 		this.level = level;
 		this.bufferSize = bufferSize;

@@ -341,7 +341,7 @@ public class DiffieHellmanHelper : IDisposable
         if (keySize == 0)
             return SeekOrigin3.Supported;
 
-        if (keySize >= 512 && keySize <= FeatureFlags2.GetMaxDiffieHellmanKeySize())
+        if (keySize >= 512 && keySize <= ManagedDiffieHellman.GetMaxKeySize())
             return SeekOrigin3.Supported;
 
         return SeekOrigin3.Unsupported;

@@ -59,7 +59,7 @@
 			// 8 random bytes give a 16-character lowercase hex client nonce, reused for every
 			// response from this instance.
 			byte[] nonceBytes = new byte[8];
-			FeatureFlags2.GetRandom().GetBytes(nonceBytes);
+			FeatureFlags2.CreateRandomGenerator().GetBytes(nonceBytes);
 
 			clientNonce = BitConverter.ToString(nonceBytes).Replace(StringLookup.GetString(21872), "").ToLower(CultureInfo.InvariantCulture);
 		}

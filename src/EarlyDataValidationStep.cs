@@ -14,27 +14,27 @@ internal class EarlyDataValidationStep : HandshakeMessage4 {
         var hellos = MonadExtensions.Select(
             MonadExtensions.Select(
                 ReceiveMessage(message),
-                unit => new Couple2<UnitValue, ClientHelloMessage>(unit, MessagesOfType<ClientHelloMessage>().Last())),
-            withClientHello => new Duo3<Couple2<UnitValue, ClientHelloMessage>, ServerHelloMessage>(withClientHello, MessagesOfType<ServerHelloMessage>().Last()));
+                unit => new PairOne<UnitValue, ClientHelloMessage>(unit, MessagesOfType<ClientHelloMessage>().Last())),
+            withClientHello => new PairOne<PairOne<UnitValue, ClientHelloMessage>, ServerHelloMessage>(withClientHello, MessagesOfType<ServerHelloMessage>().Last()));
 
         // The order matters. Duplicates are checked against the last ClientHello before early data
         // is looked at, and a failure in either check short-circuits the chain so no next entry is
         // registered.
         var extensionsChecked = MonadExtensions.Bind2(
             hellos,
-            hello => CheckDuplicateExtensions(hello.Left.Second.Extensions6, message.Extensions7),
-            (hello, unit) => new Twin3<Duo3<Couple2<UnitValue, ClientHelloMessage>, ServerHelloMessage>, UnitValue>(hello, unit));
+            hello => CheckDuplicateExtensions(hello.LeftValue.RightValue.Extensions6, message.Extensions7),
+            (hello, unit) => new PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, ServerHelloMessage>, UnitValue>(hello, unit));
 
         var earlyDataChecked = MonadExtensions.Bind2(
             extensionsChecked,
-            checkedHello => ValidateEarlyData(message, checkedHello.Origin.Right),
-            (checkedHello, unit) => new Match3<Twin3<Duo3<Couple2<UnitValue, ClientHelloMessage>, ServerHelloMessage>, UnitValue>, UnitValue>(checkedHello, unit));
+            checkedHello => ValidateEarlyData(message, checkedHello.LeftValue.RightValue),
+            (checkedHello, unit) => new PairOne<PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, ServerHelloMessage>, UnitValue>, UnitValue>(checkedHello, unit));
 
         var withEntry = MonadExtensions.Select(
             earlyDataChecked,
-            validated => new Binding3<Match3<Twin3<Duo3<Couple2<UnitValue, ClientHelloMessage>, ServerHelloMessage>, UnitValue>, UnitValue>, IStreamEntry>(validated, CreateNextEntry(validated.Source.Origin.Right)));
+            validated => new PairOne<PairOne<PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, ServerHelloMessage>, UnitValue>, UnitValue>, IStreamEntry>(validated, CreateNextEntry(validated.LeftValue.LeftValue.RightValue)));
 
-        return MonadExtensions.Select(withEntry, bound => new HandshakeContext(bound.Value));
+        return MonadExtensions.Select(withEntry, bound => new HandshakeContext(bound.RightValue));
     }
 
     private static Tls13Result<UnitValue> ValidateEarlyData(EncryptedExtensionsMessage encryptedExtensions, ServerHelloMessage serverHello) {

@@ -21,7 +21,7 @@ internal class EmptyTransferContext : IExecutionContext {
         TaskCompleter<int> completer = new TaskCompleter<int>();
         // Capacity and length are -1 and the delay defaults to -1 ms; the cancellation source is
         // never cancelled here.
-        Operation = new TransferOperation(default(DelayKind), Segment<byte>.afov, completer, -1, -1, CancellationToken.None, new CancellationTokenSource());
+        Operation = new TransferOperation(default(DelayKind), Segment<byte>.Empty, completer, -1, -1, CancellationToken.None, new CancellationTokenSource());
         IsClosed = false;
     }
 

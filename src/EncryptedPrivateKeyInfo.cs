@@ -55,7 +55,7 @@ internal class EncryptedPrivateKeyInfo : IAsn1Node
     {
         using (var cipher = new SymmetricCryptoSettings(cipherOid.Value))
         {
-            byte[] salt = FeatureFlags2.vfs(cipher.BlockSize / 8);
+            byte[] salt = FeatureFlags2.GetRandomBytes(cipher.BlockSize / 8);
             // The iteration count is written into the parameters, so a reader uses whatever value
             // was stored rather than this constant.
             int iterations = 2048;

@@ -13,7 +13,7 @@ internal class EntryCollector : TransferOperation, ITransfer, IVisitable
 	private readonly Option<EntryCollector> m_self;
 
 	public EntryCollector(Segment<byte> payload, int pieceLimit, int appendLimitMultiplier, Option<CipherState> state, TaskCompleter<int> completer, CancellationToken cancellationToken, CancellationTokenSource cancellationTokenSource, int headerId)
-		: base(DelayKind.Input, payload, completer, pieceLimit, appendLimitMultiplier, cancellationToken, cancellationTokenSource, headerId)
+		: base(DelayKind.Receive, payload, completer, pieceLimit, appendLimitMultiplier, cancellationToken, cancellationTokenSource, headerId)
 	{
 		// A null option is treated as empty, so Roots becomes empty and Context gets fresh
 		// SequenceCounters.
@@ -22,7 +22,7 @@ internal class EntryCollector : TransferOperation, ITransfer, IVisitable
 		Context = state.Match(s => s.Buffer, () => new SequenceCounters());
 		m_entries = new List<HandshakeParameters>();
 		Limit = null;
-		// Cached once so ITransfer.Collector hands out the same option each time.
+		// Cached once so Collector hands out the same option each time.
 		m_self = (Option<EntryCollector>)this;
 	}
 
@@ -66,7 +66,7 @@ internal class EntryCollector : TransferOperation, ITransfer, IVisitable
 		get { return m_entries.Any(e => e.ThirdBytes.Count > 0 || e.FirstBytes.Count > 0); }
 	}
 
-	public Segment<byte> Payload
+	public Segment<byte> Data
 	{
 		get
 		{
@@ -168,7 +168,7 @@ internal class EntryCollector : TransferOperation, ITransfer, IVisitable
 		get { return this; }
 	}
 
-	AlertLevel ITransfer.Level
+	AlertLevel ITransfer.ContentType
 	{
 		get
 		{
@@ -181,12 +181,12 @@ internal class EntryCollector : TransferOperation, ITransfer, IVisitable
 		}
 	}
 
-	Option<EntryCollector> ITransfer.Collector
+	public Option<EntryCollector> Collector
 	{
 		get { return m_self; }
 	}
 
-	bool ITransfer.IsDone
+	public bool IsDone
 	{
 		get { return AllCompleted; }
 	}

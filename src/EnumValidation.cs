@@ -33,7 +33,7 @@ internal static class EnumValidation
             case 5:
                 return;
             default:
-                throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+                throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 
@@ -47,7 +47,7 @@ internal static class EnumValidation
             case 3:
                 return;
             default:
-                throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+                throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 
@@ -59,7 +59,7 @@ internal static class EnumValidation
             case 1:
                 return;
             default:
-                throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+                throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 
@@ -78,7 +78,7 @@ internal static class EnumValidation
             case 7:
                 return;
             default:
-                throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+                throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 
@@ -91,7 +91,7 @@ internal static class EnumValidation
             case 2:
                 return;
             default:
-                throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+                throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 
@@ -103,7 +103,7 @@ internal static class EnumValidation
             case 1:
                 return;
             default:
-                throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+                throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 
@@ -115,7 +115,7 @@ internal static class EnumValidation
             case 1:
                 return;
             default:
-                throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+                throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 
@@ -125,7 +125,7 @@ internal static class EnumValidation
         // higher bit throws, e.g. 9 fails because of bit 8.
         if (((int)value & ~7) != 0)
         {
-            throw ExceptionFactory.rjn(paramName, (object)value, StringLookup.GetString(48697));
+            throw ExceptionFactory.ArgumentOutOfRange(paramName, (object)value, StringLookup.GetString(48697));
         }
     }
 }

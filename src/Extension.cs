@@ -111,7 +111,7 @@ internal abstract class TlsExtension : IEquatable<TlsExtension>
 		// new buffer; nothing is cached here.
 		get
 		{
-			if (_extensionData.IsDefault)
+			if (_extensionData.IsNull)
 			{
 				var buffer = new BinaryBuffer();
 				Writer(buffer);
@@ -161,7 +161,7 @@ internal abstract class TlsExtension : IEquatable<TlsExtension>
 	/// </summary>
 	public TlsExtension Materialize()
 	{
-		if (_extensionData.IsDefault)
+		if (_extensionData.IsNull)
 		{
 			var writer = new BinaryBuffer();
 			var writerAction = Writer;

@@ -36,7 +36,7 @@ internal class ExtensionCollection : IExtensionCollection
 	/// </summary>
 	public static IExtensionCollection Create(Segment<TlsExtension> all)
 	{
-		if (!all.IsDefault)
+		if (!all.IsNull)
 		{
 			return new ExtensionCollection(all);
 		}

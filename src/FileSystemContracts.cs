@@ -299,9 +299,9 @@ internal interface INodeCollection : INode, IEnumerable<INode>, System.Collectio
 
     INode GetLast();
 
-    ContentStream OpenRead();
+    StreamWrapper2 OpenRead();
 
-    ContentStream OpenWrite();
+    StreamWrapper2 OpenWrite();
 }
 
 /// <summary>

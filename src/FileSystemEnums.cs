@@ -317,6 +317,10 @@ internal enum Feature
     Bit13 = 8192,
     Bit14 = 16384,
     /// <summary>
+    /// The licence feature of the SFTP products; it takes the value between Bit14 and Bit16.
+    /// </summary>
+    Sftp = 32768,
+    /// <summary>
     /// There is no Bit15; the values jump from 16384 to 65536.
     /// </summary>
     Bit16 = 65536,
@@ -335,6 +339,9 @@ internal enum Choice
 {
     Default = 0,
     Alternate = 1,
+    // The licence check's names for the same two values.
+    Licensed = 0,
+    Trial = 1,
 }
 
 internal enum Stage
@@ -342,6 +349,10 @@ internal enum Stage
     Initial = 0,
     Running = 1,
     Finished = 2,
+    // The licence check's names for the same three values.
+    None = 0,
+    Release = 1,
+    Embedded = 2,
 }
 
 internal enum Mask

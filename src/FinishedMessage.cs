@@ -67,7 +67,7 @@ internal class FinishedMessage : HandshakeMessage2
 	protected override Int32 ComputeBodyLength()
 	{
 		// The body is exactly the verify data, with no length prefix.
-		return VerifyData.Length;
+		return VerifyData.Count;
 	}
 
 	protected override RecordType GetHandshakeType()

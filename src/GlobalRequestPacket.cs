@@ -32,7 +32,7 @@ internal class GlobalRequestPacket : ChannelPacket
             this.requestName = packet.ReadBlockString();
             this.wantReply = packet.ReadBool();
             // Takes all remaining bytes, whatever their layout.
-            this.data = packet.ReadRemainingBytes();
+            this.data = packet.ReadToEnd();
         }
         catch (Exception exception)
         {

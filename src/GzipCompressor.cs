@@ -10,7 +10,7 @@ internal class GzipCompressor: IStreamReader
 {
 	private readonly DeflateCompressor deflater;
 	private GzipFormat.WriteState writeState;
-	private SeekOrigin2 status;
+	private CompressionState status;
 	private uint totalLength;
 	private byte[] outputBuffer;
 	private int outputOffset;
@@ -51,7 +51,7 @@ internal class GzipCompressor: IStreamReader
 		// The trailing 9 and false are passed through unchanged; the gzip header and trailer are
 		// added here, never by the deflater.
 		deflater = new DeflateCompressor(false, level, bufferSize, 9);
-		status = SeekOrigin2.Init;
+		status = CompressionState.NeedsInput;
 		writeState = GzipFormat.WriteState.Header;
 	}
 	
@@ -266,7 +266,7 @@ internal class GzipCompressor: IStreamReader
 		}
 	}
 	
-	public SeekOrigin2 Status
+	public CompressionState State
 	{
 		get
 		{
@@ -276,17 +276,17 @@ internal class GzipCompressor: IStreamReader
 	
 	public void SetInput(byte[] buffer, int offset, int count, ReadOptions options)
 	{
-		if (status != SeekOrigin2.Init)
+		if (status != CompressionState.NeedsInput)
 			throw new InvalidOperationException("Cannot write to a closed encoder.");
 
 		if (buffer == null)
 			throw new ArgumentNullException("buffer", StringLookup.GetString(36452));
 
 		if (offset < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("offset", offset, "offset cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("offset", offset, "offset cannot be negative.");
 
 		if (count < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("count", count, "count cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("count", count, "count cannot be negative.");
 
 		if ((offset + count) > buffer.Length)
 			throw new ArgumentException("The sum of offset and count is greater than buffer length.");
@@ -302,22 +302,22 @@ internal class GzipCompressor: IStreamReader
 
 		deflater.SetInput(buffer, offset, count, options);
 		
-		status = deflater.Status;
+		status = deflater.State;
 	}
 	
 	public int Deflate(byte[] buffer, int offset, int count)
 	{
-		if (status != SeekOrigin2.HasOutput)
+		if (status != CompressionState.HasOutput)
 			throw new InvalidOperationException("Cannot read from a flushed encoder.");
 
 		if (buffer == null)
 			throw new ArgumentNullException("buffer", StringLookup.GetString(36603));
 
 		if (offset < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("offset", offset, "offset cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("offset", offset, "offset cannot be negative.");
 
 		if (count < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("count", count, "count cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("count", count, "count cannot be negative.");
 
 		if ((offset + count) > buffer.Length)
 			throw new ArgumentException("The sum of offset and count is greater than buffer length.");
@@ -338,7 +338,7 @@ internal class GzipCompressor: IStreamReader
 				case GzipFormat.WriteState.Body:
 					int n1 = deflater.Deflate(buffer, offset, count);
 					n += n1;
-					if (deflater.Status == SeekOrigin2.Flushed)
+					if (deflater.State == CompressionState.Finished)
 					{
 						// Only advanced on the flushed path; otherwise the method returns, so
 						// offset and count are not needed again.
@@ -350,14 +350,14 @@ internal class GzipCompressor: IStreamReader
 					}
 					else
 					{
-						status = deflater.Status;
+						status = deflater.State;
 						return n;
 					}
 
 				case GzipFormat.WriteState.Trailer:
 					n += CopyFromBuffer(buffer, ref offset, ref count);
 					if (outputLength == 0)
-						status = SeekOrigin2.Flushed;
+						status = CompressionState.Finished;
 					// Returns after one copy even if the trailer is only partly out; the next call
 					// continues from outputOffset.
 					return n;
@@ -369,7 +369,7 @@ internal class GzipCompressor: IStreamReader
 	
 	public int EndStream()
 	{
-		if (status != SeekOrigin2.Flushed)
+		if (status != CompressionState.Finished)
 			throw new InvalidOperationException("Cannot close a closed encoder.");
 		
 		// Dropping the buffer and resetting state lets the same object start a new gzip member
@@ -380,7 +380,7 @@ internal class GzipCompressor: IStreamReader
 
 		totalLength = 0;
 		writeState = GzipFormat.WriteState.Header;
-		status = SeekOrigin2.Init;
+		status = CompressionState.NeedsInput;
 		
 		headerWritten = false;
 		

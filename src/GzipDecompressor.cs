@@ -15,7 +15,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 	private int inputOffset;
 	private int inputCount;
 	private GzipFormat.WriteState state;
-	private SeekOrigin2 status;
+	private CompressionState status;
 	private uint totalLength;
 	private MemoryStream headerStream;
 	private int bytesNeeded;
@@ -38,7 +38,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 		}
 	}
 	
-	public SeekOrigin2 Status
+	public CompressionState State
 	{
 		get
 		{
@@ -54,7 +54,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 		bytesNeeded = 10;
 		
 		inflater = new Inflater();
-		status = SeekOrigin2.Init;
+		status = CompressionState.NeedsInput;
 		state = GzipFormat.WriteState.Header;
 	}
 	
@@ -118,7 +118,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 	
 	public void SetInput(byte[] buffer, int offset, int count, ReadOptions options)
 	{
-		if (status != SeekOrigin2.Init)
+		if (status != CompressionState.NeedsInput)
 			throw new InvalidOperationException("Cannot write to a closed encoder.");
 
 		if (options != default(ReadOptions))
@@ -128,10 +128,10 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 			throw new ArgumentNullException("buffer", StringLookup.GetString(36452));
 
 		if (offset < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("offset", offset, "offset cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("offset", offset, "offset cannot be negative.");
 
 		if (count < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("count", count, "count cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("count", count, "count cannot be negative.");
 
 		if ((offset + count) > buffer.Length)
 			throw new ArgumentException("The sum of offset and count is greater than buffer length.");
@@ -264,7 +264,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 					if (BitConverter.ToUInt32(headerStream.GetBuffer(), 4) != totalLength)
 						throw new InvalidCompressedDataException(StringLookup.GetString(38406));
 
-					status = SeekOrigin2.Flushed;
+					status = CompressionState.Finished;
 					// Bytes after the trailer stay in the input range for the next gzip member.
 					inputOffset = offset;
 					inputCount = count;
@@ -275,17 +275,17 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 	
 	public int Deflate(byte[] buffer, int offset, int count)
 	{
-		if (status != SeekOrigin2.HasOutput)
+		if (status != CompressionState.HasOutput)
 			throw new InvalidOperationException("Cannot read from a flushed decoder.");
 
 		if (buffer == null)
 			throw new ArgumentNullException("buffer", StringLookup.GetString(36603));
 
 		if (offset < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("offset", offset, "offset cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("offset", offset, "offset cannot be negative.");
 
 		if (count < 0)
-			throw ExceptionFactory.CreateArgumentOutOfRangeException("count", count, "count cannot be negative.");
+			throw ExceptionFactory.ArgumentOutOfRange("count", count, "count cannot be negative.");
 
 		if ((offset + count) > buffer.Length)
 			throw new System.ArgumentException("The sum of offset and count is greater than buffer length.");
@@ -297,15 +297,15 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 		crc.HashCore2(buffer, offset, n);
 		totalLength += (uint)n;
 		
-		if (status == SeekOrigin2.Flushed)
+		if (status == CompressionState.Finished)
 		{
 			// check the lengths & checksums
 			headerStream.Position = 0;
 			bytesNeeded = 8;
 			state = GzipFormat.WriteState.Trailer;
-			// SetInput rejects any status except Init, so it is set before feeding the leftover
+			// SetInput rejects any status except NeedsInput, so it is set before feeding the leftover
 			// input.
-			status = SeekOrigin2.Init;
+			status = CompressionState.NeedsInput;
 			
 			// feed the input the inflater did not consume to the trailer parser
 			int p = inflater.EndStream();
@@ -317,7 +317,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 	
 	public int EndStream()
 	{
-		if (status != SeekOrigin2.Flushed)
+		if (status != CompressionState.Finished)
 			throw new InvalidOperationException("Cannot close a closed decoder.");
 		
 		FileName = null;
@@ -331,7 +331,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 		totalLength = 0;
 		bytesNeeded = 10;
 		
-		status = SeekOrigin2.Init;
+		status = CompressionState.NeedsInput;
 		state = GzipFormat.WriteState.Header;
 		
 		// Returns the count of input bytes after the trailer, which belong to the next member.
@@ -345,13 +345,13 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 		{
 			// Also true in the Header state, so a stream that ends between members counts as
 			// finished.
-			return ((status == SeekOrigin2.Flushed) || (state == GzipFormat.WriteState.Header));
+			return ((status == CompressionState.Finished) || (state == GzipFormat.WriteState.Header));
 		}
 	}
 	
 	public bool TryReadFromStream(IO.Stream stream, byte[] buffer)
 	{
-		if (status == SeekOrigin2.Flushed) // trailer verified, continue with the input that follows it
+		if (status == CompressionState.Finished) // trailer verified, continue with the input that follows it
 		{
 			byte[] remaining = inputBuffer;
 			int end = inputOffset + inputCount;

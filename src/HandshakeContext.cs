@@ -33,7 +33,7 @@ internal partial class HandshakeContext
 	}
 
 	public HandshakeContext(IStreamEntry context, HandshakeMessage2 message)
-		: this(context, message, Option<CertificateChain>.Empty)
+		: this(context, (Segment<HandshakeMessage2>)new HandshakeMessage2[] { message }, Option<CertificateChain>.Empty)
 	{
 	}
 

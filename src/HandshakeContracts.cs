@@ -83,7 +83,7 @@ internal interface IAsyncStream : IConnection, IAsyncReader, IAsyncWriter, IAsyn
 
     Task<IExecutionContext> RunPipelineAsync();
 
-    IRequestHandler<Tls13Result<IVisitable>> Handler { get; }
+    IRequestHandler<Tls13Result<IVisitable>> Pipeline { get; }
 
     /// <summary>
     /// Swaps the underlying transports to a new cipher state, as after a key change.
@@ -219,13 +219,13 @@ internal interface IBufferConverter
 
 internal interface IAsyncConnection : IConnection, IAsyncReader, ICertificateSource, IAsyncWriter, IAsyncSource, IFlushable, IDisposable, IClosable
 {
-    int ChannelId { get; }
+    int Id { get; }
 
-    Task<IConnection> Channel { get; }
+    Task<IConnection> ConnectTask { get; }
 
-    Task OpenAsync { get; }
+    Task CompletionTask { get; }
 
-    Task<EntryKind> ReadStateAsync { get; }
+    Task<EntryKind> SessionInfoTask { get; }
 
     Task SendMessageAsync(HandshakeState state);
 }

@@ -36,7 +36,7 @@ internal static class HandshakeExtensionReader
             ushort dataLength = reader.ReadUInt16BigEndian();
             // The segment starts at the 2-byte length field, so it holds the prefix plus the data:
             // dataLength + 2 bytes.
-            Segment<byte> data = reader.__n44eb6066f6a64165dbebab16().ynf(offset, dataLength + 2);
+            Segment<byte> data = reader.GetBufferView().Slice(offset, dataLength + 2);
             reader.Advance(dataLength);
             yield return TlsExtension.Create(extensionType, data, RecordType.ClientHello);
         }

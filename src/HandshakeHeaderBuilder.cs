@@ -14,6 +14,6 @@ internal static class HandshakeHeaderBuilder {
     buffer.WriteUInt16BigEndian(771);
     // The length is cast to ushort, so values above 65535 are truncated.
     buffer.WriteUInt16BigEndian((ushort) length);
-    return new AeadAdditionalData2(buffer.__n44eb6066f6a64165dbebab16());
+    return new AeadAdditionalData2(buffer.GetBufferView());
   }
 }

@@ -144,6 +144,6 @@ internal abstract class HandshakeMessage2 : IDisposable
 	private void UpdateHeaderLength()
 	{
 		// Setting Body goes through Header, which creates the header first if none was supplied.
-		Header.LengthBytes = body.IsDefault ? Segment<byte>.Empty : body.Slice(0, 4);
+		Header.LengthBytes = body.IsNull ? Segment<byte>.Empty : body.Slice(0, 4);
 	}
 }

@@ -18,7 +18,7 @@ internal class HandshakeParameters {
   static HandshakeParameters() {
     // The default instance uses status 3, empty segments, message type 23, no resumption flag and
     // no messages. It is shared by every caller.
-    Default = new HandshakeParameters((HandshakeStatus) 3, Segment<byte>.afov, Segment<byte>.afov, Segment<byte>.afov, (AlertLevel) 23, default(System.Nullable<bool>), Option<RecordHeader>.Empty, 0);
+    Default = new HandshakeParameters((HandshakeStatus) 3, Segment<byte>.Empty, Segment<byte>.Empty, Segment<byte>.Empty, (AlertLevel) 23, default(System.Nullable<bool>), Option<RecordHeader>.Empty, 0);
   }
 
   public HandshakeParameters(HandshakeStatus version, Segment<byte> firstBytes, Segment<byte> secondBytes, Segment<byte> thirdBytes, AlertLevel messageType, System.Nullable<bool> sessionResumed, Option<RecordHeader> messages, int flags = 0) {

@@ -24,11 +24,11 @@ internal class HandshakeState : IDisposable
 	public HandshakeState(Segment<SignatureScheme> supportedGroups, Segment<ExtensionType2> cipherSuites, Segment<CipherSuite> signatureSchemes)
 	{
 		// All three lists must be non-default; empty lists still pass this check.
-		if (supportedGroups.IsDefault)
+		if (supportedGroups.IsNull)
 			throw new ArgumentException(StringLookup.GetString(54700), StringLookup.GetString(54864));
-		if (cipherSuites.IsDefault)
+		if (cipherSuites.IsNull)
 			throw new ArgumentException(StringLookup.GetString(54700), StringLookup.GetString(60566));
-		if (signatureSchemes.IsDefault)
+		if (signatureSchemes.IsNull)
 			throw new ArgumentException(StringLookup.GetString(54700), StringLookup.GetString(54851));
 
 		this.supportedGroups = supportedGroups;

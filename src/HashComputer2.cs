@@ -80,7 +80,7 @@ internal class HashComputer2: IDisposable
 	
 	internal static void ValidateAlgorithm(HashingAlgorithmId algorithm, bool useLongHashes)
 	{
-		bool fipsEnforced = FeatureFlags2.IsFipsEnforced;
+		bool fipsEnforced = FeatureFlags2.FipsOnly;
 
 		switch (algorithm)
 		{
@@ -119,7 +119,7 @@ internal class HashComputer2: IDisposable
 			case HashingAlgorithmId.MD5:
 			case HashingAlgorithmId.MD2:
 				// Mirrors ValidateAlgorithm but returns false where that method throws.
-				if (FeatureFlags2.IsFipsEnforced)
+				if (FeatureFlags2.FipsOnly)
 					return useLongHashes;
 				return true;
 
@@ -194,7 +194,7 @@ internal class HashComputer2: IDisposable
 		{}
 
 		// Falling through to the non-CSP factories is not allowed under FIPS.
-		if (FeatureFlags2.IsFipsEnforced)
+		if (FeatureFlags2.FipsOnly)
 			throw new CryptographicException(StringLookup.GetString(79098) + algorithm + StringLookup.GetString(79082));
 
 		try
@@ -333,7 +333,7 @@ internal class HashComputer2: IDisposable
 			return ret;
 
 		// Reached only when no system implementation was produced.
-		if (FeatureFlags2.IsFipsEnforced)
+		if (FeatureFlags2.FipsOnly)
 		{
 			if (useLongHashes == false)
 				throw new CryptographicException(StringLookup.GetString(78885) + algorithm + StringLookup.GetString(79065));

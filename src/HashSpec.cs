@@ -66,7 +66,7 @@ internal class HashSpec: IAvailability
 
 	void Validate()
 	{
-		if (this.RequiresValidation && FeatureFlags2.IsFipsEnforced)
+		if (this.RequiresValidation && FeatureFlags2.FipsOnly)
 		{
 			string detail = this.UsesDistinctHashes ? StringLookup.GetString(79357) : StringLookup.GetString(79322);
 			throw new CryptographicException(StringLookup.GetString(86362) + detail + StringLookup.GetString(79330));

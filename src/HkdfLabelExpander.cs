@@ -33,9 +33,9 @@ internal static class HkdfLabelExpander {
   /// </summary>
   private static Segment<byte> BuildHkdfLabel(ProtocolLabel label, ValidatedBytes context, int length) {
     Segment<byte> contextBytes = context.Bytes;
-    int contextLength = contextBytes.afoy;
+    int contextLength = contextBytes.Count;
     Segment<byte> labelBytes = label.Bytes;
-    int labelLength = labelBytes.afoy;
+    int labelLength = labelBytes.Count;
     int total = 4 + labelLength + contextLength;
     Segment<byte> result = ArrayExtensions.SliceRange<byte>(ObjectPool<byte>.Shared.Rent(total), 0, total);
     BinaryBuffer writer = new BinaryBuffer(result);
@@ -58,10 +58,10 @@ internal static class HkdfLabelExpander {
         // The mode is set before SetKey and only on the first pass, so later blocks reuse the same
         // HMAC key.
         computer.State = (ChannelMode) 1;
-        this.hmac.SetKey(key.ynh());
+        this.hmac.SetKey(key.GetArray());
         this.firstPass = false;
       }
-      return (Segment<byte>) this.hmac.ComputeHash(data.ynh());
+      return (Segment<byte>) this.hmac.ComputeHash(data.GetArray());
     }
   }
 }

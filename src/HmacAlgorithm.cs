@@ -74,7 +74,7 @@ internal class HmacAlgorithm: KeyedHashAlgorithm, IHashAlgorithm, IDisposable
 		// generate key if not specified
 		if (key == null)
 		{
-			RandomNumberGenerator rnd = FeatureFlags2.CreateRandomNumberGenerator();
+			RandomNumberGenerator rnd = FeatureFlags2.CreateRandomGenerator();
 			// Generated keys are always 64 bytes, which fits both block sizes.
 			KeyValue = new byte[64];
 			rnd.GetBytes(KeyValue);

@@ -165,8 +165,8 @@ internal class HttpResponseStream : StreamBase
             // the data ends.
             while (count > 0 && !endOfData)
             {
-                SeekOrigin2 state = this.decompressor.aeow;
-                if (state == SeekOrigin2.NeedsInput)
+                CompressionState state = this.decompressor.State;
+                if (state == CompressionState.NeedsInput)
                 {
                     int read = this.ReadRaw(this.inputBuffer, 0, InputBufferSize);
                     if (read == 0)
@@ -185,7 +185,7 @@ internal class HttpResponseStream : StreamBase
                         this.decompressor.SetInput(this.inputBuffer, 0, read, ReadOptions.None);
                     }
                 }
-                else if (state == SeekOrigin2.HasOutput)
+                else if (state == CompressionState.HasOutput)
                 {
                     int decoded = this.decompressor.Deflate(buffer, offset, count);
                     this.bytesRead += (long)decoded;
@@ -193,7 +193,7 @@ internal class HttpResponseStream : StreamBase
                     offset += decoded;
                     count -= decoded;
                 }
-                else if (state == SeekOrigin2.Finished)
+                else if (state == CompressionState.Finished)
                 {
                     int result = this.decompressor.EndStream();
                     if (result != 0)

@@ -46,7 +46,7 @@ internal class IndentedTextWriter
 		// Rejected because a negative level would give a negative string length.
 		if (indentLevel < 0)
 		{
-			throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(55731), indentLevel, StringLookup.GetString(55718));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(55731), indentLevel, StringLookup.GetString(55718));
 		}
 		builder = new StringBuilder(128);
 		// For example, level 1 gives a base indent of 2 spaces and level 3 gives 6.

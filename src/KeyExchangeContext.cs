@@ -110,7 +110,7 @@ internal class KeyExchangeContext : EventArgs
     {
         if (code == CertificateAlert.Accept)
         {
-            throw ExceptionFactory.rjn(StringLookup.GetString(1620), code, StringLookup.GetString(1613));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(1620), code, StringLookup.GetString(1613));
         }
 
         Outcome = code;
@@ -123,7 +123,7 @@ internal class KeyExchangeContext : EventArgs
     {
         if (status == 0)
         {
-            throw ExceptionFactory.rjn(StringLookup.GetString(1651), status, StringLookup.GetString(1644));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(1651), status, StringLookup.GetString(1644));
         }
 
         Outcome = CertificateValidation.ToAlertDescription(status);

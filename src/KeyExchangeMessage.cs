@@ -148,7 +148,7 @@ internal class KeyExchangeMessage
 	{
 		CheckDisposed();
 		// A default segment means no context, while an empty one still counts as present.
-		return !requestContext.IsDefault;
+		return !requestContext.IsNull;
 	}
 
 	public override string GetDescription()

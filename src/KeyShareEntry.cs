@@ -23,7 +23,7 @@ internal struct KeyShareEntry : IEquatable<KeyShareEntry>
 		ExtensionType2 group, 
 		Segment<byte> keyExchange) : this()
 	{
-		if (keyExchange.IsDefault)
+		if (keyExchange.IsNull)
 		{
 			throw new ArgumentNullException(nameof(keyExchange));
 		}

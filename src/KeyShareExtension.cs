@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
 
 #pragma warning disable 1591

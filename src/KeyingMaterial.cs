@@ -9,7 +9,7 @@ internal struct KeyingMaterial : IEquatable<KeyingMaterial> {
   public KeyingMaterial(Segment<byte> key) {
     this = default(KeyingMaterial);
     // The constructor rejects a segment that the Segment type flags through afpc.
-    if (key.afpc) {
+    if (key.IsNull) {
       throw new ArgumentNullException(StringLookup.GetString(23397));
     }
     this.key = key;

@@ -1273,6 +1273,6 @@ internal class LargeInteger : System.IComparable {
     static LargeInteger() {
         // All RandomInRange calls share this generator, so it must be set before any random value
         // is drawn.
-        random = FeatureFlags2.vfz();
+        random = FeatureFlags2.CreateRandomGenerator();
     }
 }

@@ -24,7 +24,7 @@ internal class LazyTransport: IConnection, IAsyncReader, IAsyncSource, IFlushabl
     }
 
     public void Dispose() {
-        // With DisableWrite set, Dispose and CloseAsync build the connection just to dispose or
+        // With NoDelay set, Dispose and CloseAsync build the connection just to dispose or
         // close it; otherwise an unbuilt connection is skipped.
         if (!this.lazy.IsValueCreated && !this.IsWriteDisabled())
             return;
@@ -49,7 +49,7 @@ internal class LazyTransport: IConnection, IAsyncReader, IAsyncSource, IFlushabl
 
     public Task CloseAsync2()
     {
-        // CloseAsync2 ignores DisableWrite and never builds the connection.
+        // CloseAsync2 ignores NoDelay and never builds the connection.
         if (!this.lazy.IsValueCreated)
             return CompletedTasks.Completed;
 
@@ -66,6 +66,6 @@ internal class LazyTransport: IConnection, IAsyncReader, IAsyncSource, IFlushabl
     private readonly Lazy<IConnection> lazy;
 
     private bool IsWriteDisabled() {
-        return (flags & ConnectionOptions.DisableWrite) != 0;
+        return (flags & ConnectionOptions.NoDelay) != 0;
     }
 }

@@ -160,7 +160,7 @@ internal static class LicenseValidator
 		byte[] exponent = new byte[3] { 1, 0, 1 };
 		parameters.Modulus = array;
 		parameters.Exponent = exponent;
-		ManagedRsa rsa = new ManagedRsa(useBlinding: true);
+		ManagedRsa rsa = new ManagedRsa(true);
 		rsa.ImportParameters(parameters);
 		// Byte 0 is the type prefix and is not part of the RSA input.
 		byte[] array2 = new byte[key.Length - 1];
@@ -257,7 +257,7 @@ internal static class LicenseValidator
 		{
 			if (signer == null)
 			{
-				DsaAlgorithm dsa = new DsaAlgorithm(useBlinding: true);
+				DsaAlgorithm dsa = new DsaAlgorithm(true);
 				dsa.ImportParameters(publicKeyInfo.GetDsaParameters());
 				signer = dsa;
 			}

@@ -19,7 +19,7 @@ static class LogForwarder {
 			message.context = context ;
 			// When logging is off, the description closures are never built or run.
 			if ( this.logger.Level == Rebex.LogLevel.Off ) {
-				return CompletedTasks.Done ;
+				return CompletedTasks.Completed ;
 			}
 			// The text is produced lazily, so the formatting cost is paid only when Verbose output
 			// is enabled.
@@ -29,7 +29,7 @@ static class LogForwarder {
 				string format = StringLookup.GetString ( 28292 ) ;
 				LoggerExtensions.LogLazy ( this.logger , Rebex.LogLevel.Verbose , format , new System.Func<string> ( message.DescribeMessage ) ) ;
 			}
-			return CompletedTasks.Done ;
+			return CompletedTasks.Completed ;
 		}
 		internal sealed class LogMessageClosure {
 			public LogForwarder.LogClosure owner;

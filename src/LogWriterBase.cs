@@ -93,10 +93,10 @@ if (buffer == null) {
 throw new ArgumentNullException (StringLookup.GetString (20084), StringLookup.GetString (45580));
 }
 if (offset < 0) {
-throw ExceptionFactory.CreateArgumentOutOfRange (StringLookup.GetString (7007), offset, StringLookup.GetString (8343));
+throw ExceptionFactory.ArgumentOutOfRange (StringLookup.GetString (7007), offset, StringLookup.GetString (8343));
 }
 if (length < 0) {
-throw ExceptionFactory.CreateArgumentOutOfRange (StringLookup.GetString (58145), length, StringLookup.GetString (8343));
+throw ExceptionFactory.ArgumentOutOfRange (StringLookup.GetString (58145), length, StringLookup.GetString (8343));
 }
 // Subtraction instead of offset + length so large values cannot overflow; offset is within the
 // array range once this passes.
@@ -172,7 +172,7 @@ info.Description
 };
 
 var data = StringUtilities.ConcatAll (parts);
-var suffix = (choice == Choice.Yes) ? StringLookup.GetString (45709) : "";
+var suffix = (choice == Choice.Trial) ? StringLookup.GetString (45709) : "";
 var level = informational ? Rebex.LogLevel.Info : Rebex.LogLevel.Error;
 writer.Write (level, objectType, objectId, StringLookup.GetString (881), StringUtilities.Format (StringLookup.GetString (45700), new object[] { data, suffix }));
 writer.Write (level, objectType, objectId, StringLookup.GetString (881), CoreUtilities.GetOperatingSystemDescription ());

@@ -33,7 +33,7 @@ internal static class LoggerExtensions
 		Segment<byte> buffer)
 	{
 		if (writer.Level <= level)
-			writer.Write(level, category, format, buffer.Buffer, buffer.Offset, buffer.Count);
+			writer.Write(level, category, format, buffer.Array, buffer.Offset, buffer.Count);
 	}
 
 	public static void LogException(this ILogSink writer, LogLevel level, string category, string format,

@@ -24,7 +24,7 @@ internal class ManagedDiffieHellman : DiffieHellmanBase {
         System.Security.Cryptography.KeySizes[] legalSizes = new System.Security.Cryptography.KeySizes[1];
         legalSizes[0] = new System.Security.Cryptography.KeySizes(128, maxKeySize, 8);
         LegalKeySizesValue = legalSizes;
-        random = FeatureFlags2.vfz();
+        random = FeatureFlags2.CreateRandomGenerator();
     }
 
     public override string SignatureAlgorithm {

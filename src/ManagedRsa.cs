@@ -41,13 +41,13 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 	}
 
 	/// <summary>
-	/// Construction fails when requestPrivateCsp is false and FeatureFlags2.WindowsDefaultCspWorks
+	/// Construction fails when requestPrivateCsp is false and FeatureFlags2.ManagedRsaDisabled
 	/// is set, so only callers passing true get a managed instance in that case. The size check
 	/// runs after that gate.
 	/// </summary>
 	private ManagedRsa(int keySize, bool requestPrivateCsp)
 	{
-		if (!requestPrivateCsp && FeatureFlags2.WindowsDefaultCspWorks)
+		if (!requestPrivateCsp && FeatureFlags2.ManagedRsaDisabled)
 		{
 			throw new System.Security.Cryptography.CryptographicException(
 				StringLookup.GetString(76128));
@@ -829,11 +829,11 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 
 	/// <summary>
 	/// Returns null rather than throwing for any name it does not handle, including when
-	/// FeatureFlags2.WindowsDefaultCspWorks is set.
+	/// FeatureFlags2.ManagedRsaDisabled is set.
 	/// </summary>
 	internal static IKeyFactory GetKeyFactory(string name)
 	{
-		if (FeatureFlags2.WindowsDefaultCspWorks)
+		if (FeatureFlags2.ManagedRsaDisabled)
 		{
 			return null;
 		}
@@ -857,7 +857,7 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 		public IKeyAlgorithm CreatePrivateKey(Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo privateKeyInfo)
 		{
 			var parameters = privateKeyInfo.GetRsaParameters();
-			// The default constructor runs the FeatureFlags2.WindowsDefaultCspWorks check.
+			// The default constructor runs the FeatureFlags2.ManagedRsaDisabled check.
 			// GetKeyFactory returns a factory only when that flag is unset.
 			var rsa = new ManagedRsa();
 			rsa.ImportParameters(parameters);

@@ -107,12 +107,12 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 	{
 		const int MinimalProtocolSize = 4;
 
-		if (input.Capacity >= MinimalProtocolSize) {
+		if (input.Length >= MinimalProtocolSize) {
 			RecordType type = (RecordType) input.ReadByte();
 			MessageHeader meta = new MessageHeader(type, ByteReaderExtensions.ReadUInt24(input));
 			// Without this rewind, ReadFramedMessage would take its start position 4 bytes too
 			// late.
-			input.Position -= MinimalProtocolSize;
+			input.Position2 -= MinimalProtocolSize;
 
 			return new ParseResult<HandshakeMessage2>((Option<MessageHeader>) meta, ByteReaderExtensions.ReadRemaining(input));
 		}
@@ -133,7 +133,7 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 
 		// Compared with the buffer's Capacity, which caps the declared length but does not account
 		// for bytes already read.
-		if (extensionsLength > input.Capacity)
+		if (extensionsLength > input.Length)
 			throw new Tls13DecodeErrorException(s_invalidExtensionsLength);
 
 		int index = 0;
@@ -162,7 +162,7 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 
 			// Steps back over the length field so the raw segment handed to TlsExtension.Create
 			// holds the 2-byte length followed by the data.
-			input.Position -= 2;
+			input.Position2 -= 2;
 			Segment<byte> raw = ByteReaderExtensions.ReadBytes(input, 2 + extensionLength);
 			TlsExtension extension = TlsExtension.Create(t, raw, meta.MessageType);
 			retval.Add(extension);
@@ -180,9 +180,9 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 	{
 		// The body is read through a separate buffer over a slice, so an over-long body read
 		// cannot run into the next message.
-		int start = input.Position;
-		int bodyStart = input.Position + 4;
-		int available = input.Capacity - bodyStart;
+		int start = input.Position2;
+		int bodyStart = input.Position2 + 4;
+		int available = input.Length - bodyStart;
 
 		// The header's 24-bit length is held in ProtocolVersion. If the body is not complete, a
 		// protected record fails, otherwise the header and all input are returned so more bytes
@@ -201,8 +201,8 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 
 		// Body keeps a copy of the whole framed message, header included, e.g. a length of 20
 		// copies 24 bytes.
-		Segment<byte> raw = input.GetSegment().Slice(start, total);
+		Segment<byte> raw = input.GetBufferView().Slice(start, total);
 		value.Body = (Segment<byte>) raw.ToArray();
-		return new ParseResult<HandshakeMessage2>((Option<HandshakeMessage2>) (HandshakeMessage2) value, ByteReaderExtensions.ReadRemaining(input).Skip(total));
+		return new ParseResult<HandshakeMessage2>((Option<HandshakeMessage2>) (HandshakeMessage2) value, ByteReaderExtensions.ReadRemaining(input).Slice(total));
 	}
 }

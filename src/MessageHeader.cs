@@ -56,7 +56,7 @@ internal class MessageHeader
 		set
 		{
 			// Accepts only empty or exactly HeaderLength bytes: 1 type byte plus 3 length bytes.
-			if (!(value.IsEmpty || value.Length == HeaderLength))
+			if (!(value.IsEmpty || value.Count == HeaderLength))
 				throw new ArgumentException(StringLookup.GetString(26928));
 
 			lengthInBytes = value;

@@ -65,7 +65,7 @@ class AsyncQueue<T> : IDisposableStore<T>, IDisposable
     {
         ThrowIfDisposed();
         DoAdd(item);
-        return CompletedTasks.CompletedTask;
+        return CompletedTasks.Completed;
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ class TaskRunner : IDisposable
     /// Tail of the chain. Each caller swaps in its own task and awaits the previous one, so work
     /// runs in call order.
     /// </summary>
-    Task _serializedWorker = CompletedTasks.CompletedTask;
+    Task _serializedWorker = CompletedTasks.Completed;
     readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
     async Task<TaskCompletionSource<object?>> AcquireSerializationAsync()

@@ -148,7 +148,7 @@ sealed class AsyncSemaphore : IDisposable
             if (_currentCount > 0)
             {
                 --_currentCount;
-                return CompletedTasks.CompletedTask;
+                return CompletedTasks.Completed;
             }
             TaskCompleter<object> handle = new TaskCompleter<object>();
             // The token's callback removes this handle from the queue and cancels its task. It

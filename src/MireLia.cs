@@ -559,11 +559,11 @@ internal struct PinnedByteArraySpan : IEquatable<PinnedByteArraySpan>
 	public static implicit operator PinnedByteArraySpan(Segment<byte> arrayView)
 	{
 		// The segment is rejected before the constructor runs, so no handle is pinned for it.
-		if (arrayView.afoz)
+		if (!arrayView.IsContiguous)
 		{
 			throw new InvalidOperationException("Could not cast chained (non-contiguous) ArrayView to PinnedByteArraySpan. Consider using Coalesce method before cast.");
 		}
-		return new PinnedByteArraySpan(arrayView.afow, arrayView.afox, arrayView.afoy);
+		return new PinnedByteArraySpan(arrayView.Array, arrayView.Offset, arrayView.Count);
 	}
 	public static bool operator ==(PinnedByteArraySpan left, PinnedByteArraySpan right)
 	{

@@ -36,7 +36,7 @@ internal class NativeCipherTransform : BcryptTransformBase {
 
 	private int TransformCore(byte[] input, int inOffset, int inCount, byte[] output, int outOffset) {
 		// Returns 0 without transforming when this check on input and output holds.
-		if (PlatformChecks.ucd(input, output))
+		if (PlatformChecks.IsEmptyTransform(input, output))
 			return 0;
 
 		// The native call may write into a substitute buffer; its offset is used in place of the

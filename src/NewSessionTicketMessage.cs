@@ -169,9 +169,9 @@ internal class NewSessionTicketMessage : HandshakeMessage2, IExtensionCollection
 		// 9 is 4 lifetime bytes + 4 age-add bytes + 1 nonce length byte. Then come the ticket with
 		// its 2-byte prefix, the nonce, and a 2-byte extension prefix.
 		return 9 +
-			Ticket.Length +
+			Ticket.Count +
 			sizeof(UInt16) +
-			TicketNonce.Length +
+			TicketNonce.Count +
 			sizeof(UInt16) +
 			this.GetExtensionCount();
 	}

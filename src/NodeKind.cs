@@ -5,12 +5,12 @@ using System;
 /// </summary>
 internal class NodeKind : IEquatable<NodeKind>
 {
-    public NodeKind(Usage type)
+    public NodeKind(ItemKind type)
     {
         Type = type;
     }
 
-    public Usage Type { get; private set; }
+    public ItemKind Type { get; private set; }
 
     public bool Equals(NodeKind other)
     {
@@ -62,9 +62,9 @@ internal class NodeKind : IEquatable<NodeKind>
 
     /// <summary>
     /// Shared instances for the three kinds; equality is by value, so a new NodeKind with the same
-    /// Usage equals these.
+    /// ItemKind equals these.
     /// </summary>
-    public static readonly NodeKind File = new NodeKind(Usage.File);
-    public static readonly NodeKind Directory = new NodeKind(Usage.Directory);
-    public static readonly NodeKind Link = new NodeKind(Usage.Link);
+    public static readonly NodeKind File = new NodeKind(ItemKind.File);
+    public static readonly NodeKind Directory = new NodeKind(ItemKind.Directory);
+    public static readonly NodeKind Link = new NodeKind(ItemKind.Link);
 }

@@ -95,7 +95,7 @@ internal class OctetStringNode : Asn1Node, IAsn1Node
     }
     internal void ForEachChunk(Action<byte[],int> action)
     {
-        m_data.Iterate(action);
+        m_data.ForEachBlock(action);
     }
 
     internal IIndexedList<byte> GetByteSource()

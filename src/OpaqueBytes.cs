@@ -16,7 +16,7 @@ internal struct OpaqueBytes : IEquatable<OpaqueBytes>
 	{
 		// The range check also rejects anything the one-byte prefix in WriteTo could not hold, so
 		// the cast there never truncates.
-		if (data.IsEmpty || data.Length < MinLength || data.Length > MaxLength)
+		if (data.IsEmpty || data.Count < MinLength || data.Count > MaxLength)
 		{
 			throw new ArgumentException(StringLookup.GetString(26928));
 		}
@@ -67,7 +67,7 @@ internal struct OpaqueBytes : IEquatable<OpaqueBytes>
 	{
 		this.EnsureHasValue();
 		// One prefix byte plus the payload, e.g. a 32-byte value encodes as 33 bytes.
-		return 1 + this.Data.Length;
+		return 1 + this.Data.Count;
 	}
 
 	public void WriteTo(BinaryBuffer writer)
@@ -77,7 +77,7 @@ internal struct OpaqueBytes : IEquatable<OpaqueBytes>
 			throw new ArgumentNullException(StringLookup.GetString(58757));
 		}
 		this.EnsureHasValue();
-		writer.WriteByte((byte)this.data.Length);
+		writer.WriteByte((byte)this.data.Count);
 		ByteWriterExtensions.WriteBuffer(writer, this.data);
 	}
 

@@ -183,7 +183,7 @@ kdfOptions = new byte[0];
 encrypted = data;
 return;
 }
-byte[] salt = FeatureFlags2.vfs(128);
+byte[] salt = FeatureFlags2.GetRandomBytes(128);
 Pkcs12KeyDerivation derivation = CreateKeyDerivation(password, salt, 16, cipher);
 BinaryBuffer options = new BinaryBuffer();
 options.WriteBlock(derivation.Salt);
@@ -218,7 +218,7 @@ return result;
 private byte[] BuildPrivateBlock(byte[] privateData, string keyType, int blockSize)
 {
 BinaryBuffer buffer = new BinaryBuffer();
-uint checkValue = FeatureFlags2.vfu(FeatureFlags2.vga(4), 0U);
+uint checkValue = ByteUtils.ReadUInt32BigEndian(FeatureFlags2.GetRandomBytes(4), 0);
 buffer.WriteUInt32BigEndian(checkValue);
 buffer.WriteUInt32BigEndian(checkValue);
 buffer.WriteString(keyType);

@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using Rebex;
 using Rebex.Security.Cryptography;
-using Rebex.Helpers;
 /// <summary>
 /// Derives key material per the PKCS#12 scheme: each block hashes a purpose-filled diversifier plus
 /// salt and password, and each block is then folded back into that input.

@@ -2,8 +2,6 @@ using System;
 using System.Security.Cryptography;
 using Rebex;
 using Rebex.Security.Cryptography;
-using Rebex.Security.Cryptography.Internal;
-using Rebex.Helpers;
 /// <summary>
 /// Poly1305 one-time authenticator: the first 16 key bytes give r, the last 16 give s, and the tag
 /// is ((sum of blocks times r) mod 2^130-5) + s, truncated to 16 bytes.

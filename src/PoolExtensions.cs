@@ -75,7 +75,7 @@ internal static class PoolExtensions {
     public static Pooled<Segment<T0>> CreateChunk<T0>(T0[] array, int offset, int count, ObjectPool<T0> pool) {
         Segment<T0> segment;
         segment = new Segment<T0>(array, offset, count);
-        return new Pooled<Segment<T0>>(segment, s => pool.Return(s.afow));
+        return new Pooled<Segment<T0>>(segment, s => pool.Return(s.Array));
     }
 
     private static Tuple<T0[], int> Concat<T0>(params T0[][] arrays) {

@@ -17,7 +17,7 @@ internal struct PreBaseSecret : IEquatable<PreBaseSecret> {
     this.length = length;
     // A mismatch throws after the fields are assigned, but the instance is never returned, so no
     // partly valid value escapes.
-    if (secret.Bytes.afoy != (int) length) {
+    if (secret.Bytes.Count != (int) length) {
       throw new ArgumentException(StringLookup.GetString(53406));
     }
     this.isValid = true;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 /// <summary>
 /// PSK offer from a ClientHello: parallel identity and binder lists, both non-empty, fully
@@ -36,7 +37,7 @@ internal struct PreSharedKeyIdentitiesAndBinders : IEquatable<PreSharedKeyIdenti
 			throw new ArgumentException(StringLookup.GetString(52107));
 
 		// Unequal counts would leave an identity without a binder, so construction fails.
-		if (identities.Length != binders.Length)
+		if (identities.Count != binders.Count)
 			throw new ArgumentException(StringLookup.GetString(52099));
 
 		m_identities = identities;

@@ -895,12 +895,12 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 		Close();
 	}
 
-	Option<ISocket> HandledSocket.Instance
+	Option<ISocket> HandledSocket.SocketObject
 	{
 		get { return this; }
 	}
 
-	Option<Socket> HandledSocket.Socket
+	Option<Socket> HandledSocket.NativeSocket
 	{
 		get { return Socket; }
 	}

@@ -10,7 +10,7 @@ internal struct PseudoRandomKey : IEquatable<PseudoRandomKey> {
     this = default(PseudoRandomKey);
     // The constructor rejects a segment flagged through afpc with ArgumentException, while Secret
     // rejects the same case with ArgumentNullException.
-    if (key.afpc) {
+    if (key.IsNull) {
       throw new ArgumentException(StringLookup.GetString(23397));
     }
     this.key = key;

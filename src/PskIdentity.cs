@@ -15,7 +15,7 @@ internal struct PskIdentity : IEquatable<PskIdentity>
 
 	public PskIdentity(Segment<byte> identity, uint obfuscatedTicketAge) : this()
 	{
-		if (identity.IsEmpty || identity.Length > MaxLength || identity.Length < MinLength)
+		if (identity.IsEmpty || identity.Count > MaxLength || identity.Count < MinLength)
 		{
 			throw new ArgumentException(StringLookup.GetString(54328));
 		}
@@ -79,7 +79,7 @@ internal struct PskIdentity : IEquatable<PskIdentity>
 	{
 		this.EnsureHasValue();
 		// Two length bytes, the identity, then four age bytes, e.g. a 10-byte identity gives 16.
-		return 2 + this.identity.Length + 4;
+		return 2 + this.identity.Count + 4;
 	}
 
 	public static PskIdentity Read(IStreamBuffer reader)
@@ -103,7 +103,7 @@ internal struct PskIdentity : IEquatable<PskIdentity>
 		}
 		this.EnsureHasValue();
 		// The constructor caps the length at 65535, so this cast never truncates.
-		writer.WriteUInt16BigEndian((ushort)this.identity.Length);
+		writer.WriteUInt16BigEndian((ushort)this.identity.Count);
 		ByteWriterExtensions.WriteBuffer(writer, this.identity);
 		writer.WriteUInt32BigEndian(this.obfuscatedTicketAge);
 	}

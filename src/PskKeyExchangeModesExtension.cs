@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
 
 /// <summary>
@@ -112,7 +113,7 @@ internal struct PskKeyExchangeModesExtension : IEquatable<PskKeyExchangeModesExt
 		}
 		bodyWriter.modes = this.Modes;
 		// The count is written later as one byte, so more than 255 modes would be truncated.
-		bodyWriter.length = bodyWriter.modes.Length;
+		bodyWriter.length = bodyWriter.modes.Count;
 		// One count byte plus one byte per mode, e.g. two modes give 3.
 		bodyWriter.extensionLength = (ushort)(bodyWriter.length + 1);
 		return new TypedExtension<PskKeyExchangeModesExtension>(ExtensionType.PskKeyExchangeModes, this, new Action<BinaryBuffer>(bodyWriter.WriteBody), bodyWriter.extensionLength);

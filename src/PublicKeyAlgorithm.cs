@@ -5,7 +5,7 @@ using Rebex.Security.Cryptography;
 
 /// <summary>
 /// Registry of public-key algorithms keyed by name, with category lists and a two-way counterpart
-/// map. All static state is built in the static constructor, so when FeatureFlags2.IsAvailable is
+/// map. All static state is built in the static constructor, so when FeatureFlags2.IsCngAvailable is
 /// false every static field stays null and the lookups return null instead.
 /// </summary>
 internal class PublicKeyAlgorithm
@@ -28,7 +28,7 @@ internal class PublicKeyAlgorithm
 	{
 		// Leaving early keeps algorithmsByName, lookup and the lists null; GetByName and
 		// GetByKeyInfo check the same flag so they never touch those fields.
-		if (!FeatureFlags2.IsAvailable)
+		if (!FeatureFlags2.IsCngAvailable)
 			return;
 		// Resolvers must exist before the registry, because InitializeRegistry calls GetByName,
 		// whose fallback path goes through nameResolver.
@@ -89,7 +89,7 @@ internal class PublicKeyAlgorithm
 	public bool IsEnabled
 	{
 		// The global flag is checked on every call and is not cached, unlike the category tests.
-		get { return FeatureFlags2.IsAvailable && isEnabled(); }
+		get { return FeatureFlags2.IsCngAvailable && isEnabled(); }
 	}
 
 	public KeySpec Descriptor
@@ -158,7 +158,7 @@ internal class PublicKeyAlgorithm
 	{
 		if (algName == null)
 			throw new ArgumentNullException(StringLookup.GetString(88926));
-		if (!FeatureFlags2.IsAvailable)
+		if (!FeatureFlags2.IsCngAvailable)
 			return null;
 		return lookup(algName);
 	}
@@ -174,7 +174,7 @@ internal class PublicKeyAlgorithm
 		// name suggests.
 		if (info.IsValid())
 			throw new ArgumentException(StringLookup.GetString(88906));
-		if (!FeatureFlags2.IsAvailable)
+		if (!FeatureFlags2.IsCngAvailable)
 			return null;
 		// Both the name built here and the registered keys must come out in the same form, or the
 		// lookup misses.

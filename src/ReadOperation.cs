@@ -19,12 +19,12 @@ internal class ReadOperation : TransferOperation, ITransfer, IVisitable
 	/// <summary>
 	/// Double dispatch: the stream picks the handling that fits ITransfer.
 	/// </summary>
-	Task IVisitable.Accept(IAsyncStream stream)
+	Task IVisitable.AcceptVisitor(IAsyncStream stream)
 	{
 		return stream.HandleAsync((ITransfer)this);
 	}
 
-	TransferOperation ITransfer.Transfer
+	TransferOperation ITransfer.Operation
 	{
 		get
 		{
@@ -32,7 +32,7 @@ internal class ReadOperation : TransferOperation, ITransfer, IVisitable
 		}
 	}
 
-	AlertLevel ITransfer.Kind
+	AlertLevel ITransfer.ContentType
 	{
 		get
 		{
@@ -41,7 +41,7 @@ internal class ReadOperation : TransferOperation, ITransfer, IVisitable
 		}
 	}
 
-	Option<EntryCollector> ITransfer.Continuation
+	public Option<EntryCollector> Continuation
 	{
 		get
 		{
@@ -49,7 +49,7 @@ internal class ReadOperation : TransferOperation, ITransfer, IVisitable
 		}
 	}
 
-	bool ITransfer.IsSynchronous
+	public bool IsSynchronous
 	{
 		get
 		{

@@ -233,20 +233,20 @@ internal class RecordDecryptor : IHandshakeFactory
 		// The checks run in order: plaintext length, then the empty-payload rule, then splitting
 		// off the bytes that follow this record, then building the result. The first error stops
 		// the chain.
-		Tls13Result<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>> lengthChecked = MonadExtensions.Bind2<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord, Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>>(
+		Tls13Result<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>> lengthChecked = MonadExtensions.Bind2<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord, PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>>(
 			decoded,
 			record => RecordDecryptor.CheckPlainTextLength(record),
-			(record, checkedRecord) => new Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>(record, checkedRecord));
-		Tls13Result<Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>> contentChecked = MonadExtensions.Bind2<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord, Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>>(
+			(record, checkedRecord) => new PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>(record, checkedRecord));
+		Tls13Result<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>> contentChecked = MonadExtensions.Bind2<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord, PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>>(
 			lengthChecked,
-			pair => RecordDecryptor.CheckNotEmpty(pair.Second),
-			(pair, checkedRecord) => new Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>(pair, checkedRecord));
-		Tls13Result<Link3<Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>> withRemainder = MonadExtensions.Select<Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Link3<Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>>(
+			pair => RecordDecryptor.CheckNotEmpty(pair.RightValue),
+			(pair, checkedRecord) => new PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>(pair, checkedRecord));
+		Tls13Result<PairOne<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>> withRemainder = MonadExtensions.Select<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, PairOne<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>>(
 			contentChecked,
-			bond => new Link3<Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>(bond, remaining.Slice(recordHeader.Length)));
-		Tls13Result<HandshakeParameters> result = MonadExtensions.Bind2<Link3<Bond4<Match5<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>, HandshakeParameters, HandshakeParameters>(
+			bond => new PairOne<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>(bond, remaining.Slice(recordHeader.Length)));
+		Tls13Result<HandshakeParameters> result = MonadExtensions.Bind2<PairOne<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>, HandshakeParameters, HandshakeParameters>(
 			withRemainder,
-			link => RecordDecryptor.CreateParameters(link.First.Second, recordHeader, link.Second, input.Slice(0, 5 + link.First.Second.Payload.Count)),
+			link => RecordDecryptor.CreateParameters(link.LeftValue.RightValue, recordHeader, link.RightValue, input.Slice(0, 5 + link.LeftValue.RightValue.Payload.Count)),
 			(link, parameters) => parameters);
 		// The read sequence advances only after a record has been fully accepted, and never for
 		// change-cipher-spec records, so the next decryption uses the right nonce.

@@ -90,17 +90,17 @@ internal class RecordEncoder : IHandshakeBuilder
 				break;
 			}
 			Tls13Result<CacheDescriptor> fragment = RecordEncoder.CreateFragment(chunk, contentType, version);
-			Tls13Result<Join<CacheDescriptor, ushort>> joined = MonadExtensions.Select<CacheDescriptor, Join<CacheDescriptor, ushort>>(
+			Tls13Result<PairOne<CacheDescriptor, ushort>> joined = MonadExtensions.Select<CacheDescriptor, PairOne<CacheDescriptor, ushort>>(
 				fragment,
-				descriptor => new Join<CacheDescriptor, ushort>(descriptor, descriptor.Code));
-			Tls13Result<Tie<Join<CacheDescriptor, ushort>, CacheKey>> tied = MonadExtensions.Bind2<Join<CacheDescriptor, ushort>, CacheKey, Tie<Join<CacheDescriptor, ushort>, CacheKey>>(
+				descriptor => new PairOne<CacheDescriptor, ushort>(descriptor, descriptor.Code));
+			Tls13Result<PairOne<PairOne<CacheDescriptor, ushort>, CacheKey>> tied = MonadExtensions.Bind2<PairOne<CacheDescriptor, ushort>, CacheKey, PairOne<PairOne<CacheDescriptor, ushort>, CacheKey>>(
 				joined,
-				join => RecordEncoder.CreateCacheKey(join.First),
-				(join, key) => new Tie<Join<CacheDescriptor, ushort>, CacheKey>(join, key));
-			result = MonadExtensions.Bind2<Tie<Join<CacheDescriptor, ushort>, CacheKey>, BinaryBuffer, RecordEncoder.EncodedPayload>(
+				join => RecordEncoder.CreateCacheKey(join.LeftValue),
+				(join, key) => new PairOne<PairOne<CacheDescriptor, ushort>, CacheKey>(join, key));
+			result = MonadExtensions.Bind2<PairOne<PairOne<CacheDescriptor, ushort>, CacheKey>, BinaryBuffer, RecordEncoder.EncodedPayload>(
 				tied,
-				tie => this.EncodeSegment(tie.First.First, tie.Second, settings, context, writer),
-				(tie, written) => new RecordEncoder.EncodedPayload(chunk.Slice(tie.First.Second), writer));
+				tie => this.EncodeSegment(tie.LeftValue.LeftValue, tie.RightValue, settings, context, writer),
+				(tie, written) => new RecordEncoder.EncodedPayload(chunk.Slice(tie.LeftValue.RightValue), writer));
 			// Each record successfully written consumes one write sequence number.
 			if (result.HasValue)
 			{

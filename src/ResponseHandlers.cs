@@ -30,14 +30,14 @@ internal static class ResponseHandlers
 		switch (status)
 		{
 		case AlertLevel.ChangeCipherSpec:
-			logger.Log(LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(61070));
+			logger.Write(LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(61070));
 			return;
 		case AlertLevel.Alert:
 		{
 			CipherSpec2 spec = writer.Extras.ValueOr(null) as CipherSpec2;
 			if (spec == null)
 			{
-				logger.Log(LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(61268));
+				logger.Write(LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(61268));
 				return;
 			}
 			// Descriptions are only built when debug logging is enabled.
@@ -55,7 +55,7 @@ internal static class ResponseHandlers
 			HandshakeMessage2 message = writer.Extras.ValueOr(null) as HandshakeMessage2;
 			if (message == null)
 			{
-				logger.Log(LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(61215));
+				logger.Write(LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(61215));
 				return;
 			}
 			if (LoggerExtensions.IsEnabled(logger, LogLevel.Debug))

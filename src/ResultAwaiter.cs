@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 
-struct ResultAwaiter<T> : IActionQueue
+struct ResultAwaiter<T> : IActionQueue, System.Runtime.CompilerServices.INotifyCompletion
 {
 	ResultTaskAwaiter<T> awaiter;
 

@@ -18,7 +18,7 @@ internal struct ResumptionSecret : IEquatable<ResumptionSecret> {
     this.secret = secret;
     this.length = length;
     // A length mismatch throws, so a ResumptionSecret always matches its declared length.
-    if (secret.Bytes.afoy != (int) length) {
+    if (secret.Bytes.Count != (int) length) {
       throw new ArgumentException(StringLookup.GetString(53406));
     }
     this.isValid = true;

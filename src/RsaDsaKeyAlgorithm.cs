@@ -191,7 +191,7 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
             if (!IsSupportedRsaHash(signature.SignatureHash)) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(87037));
             // The hash name is the enum's ToString text, so renaming an enum member changes the
             // name passed on.
-            return FeatureFlags2.SignHash(rsa, hash, signature.SignatureHash.ToString());
+            return ManagedRsa.CreatePkcs1Signature(rsa, hash, signature.SignatureHash.ToString());
         }
 
         System.Security.Cryptography.DSA dsa = WrappedAlgorithm as System.Security.Cryptography.DSA;
@@ -214,7 +214,7 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
         {
             if (signature.KeyType != ComparisonResult.Ok) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(85029));
             if (!IsSupportedRsaHash(signature.SignatureHash)) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(87037));
-            return FeatureFlags2.VerifyHash(rsa, hash, signature.SignatureHash.ToString(), signatureData);
+            return ManagedRsa.VerifyPkcs1Signature(rsa, hash, signature.SignatureHash.ToString(), signatureData);
         }
 
         System.Security.Cryptography.DSA dsa = WrappedAlgorithm as System.Security.Cryptography.DSA;

@@ -7,7 +7,7 @@ using System.Diagnostics;
 /// Forwards to an optional inner writer, filling in a default type and event id, and is the parent
 /// of context writers that add prefixes or downgrade errors.
 /// </summary>
-internal class ScopedLogWriter : LogWriterBase2, Rebex.ILogWriter, ILogSink {
+internal class ScopedLogWriter : LogWriterBase, Rebex.ILogWriter, ILogSink {
     /// <summary>
     /// Built with the private constructor, so its default type is null, its event id is 0 and it
     /// has no inner writer until one is assigned.
@@ -152,7 +152,7 @@ internal class ScopedLogWriter : LogWriterBase2, Rebex.ILogWriter, ILogSink {
         return new ContextLogWriter(this, defaultType, defaultEventId, null, true);
     }
 
-    public LogWriterBase2 CreateSubWriter(Type? type, int? eventId) {
+    public LogWriterBase CreateSubWriter(Type? type, int? eventId) {
         return new ContextLogWriter(this, type ?? defaultType, eventId ?? defaultEventId, null, false);
     }
 
@@ -178,7 +178,7 @@ internal class ScopedLogWriter : LogWriterBase2, Rebex.ILogWriter, ILogSink {
     /// Writes through its owner with a fixed type, event id and optional prefix, and always follows
     /// the owner's current level.
     /// </summary>
-    private class ContextLogWriter : LogWriterBase2, Rebex.ILogWriter, ILogSink {
+    private class ContextLogWriter : LogWriterBase, Rebex.ILogWriter, ILogSink {
         private readonly ScopedLogWriter owner;
         private readonly Type type;
         private readonly int eventId;

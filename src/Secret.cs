@@ -11,7 +11,7 @@ internal struct Secret : IEquatable<Secret> {
     this = default(Secret);
     // The afpc check is shared with the other wrappers, so every conversion into Secret applies
     // the same rejection.
-    if (bytes.afpc) {
+    if (bytes.IsNull) {
       throw new ArgumentNullException(StringLookup.GetString(53406));
     }
     this.bytes = bytes;

@@ -56,7 +56,7 @@ static class SegmentExtensions
 	{
 		// The zeroing writes through the segment, so the bytes it covers are cleared in place as
 		// well as being returned.
-		for (int index = 0; index < segment.Length; ++index)
+		for (int index = 0; index < segment.Count; ++index)
 			segment[index] = (byte)0;
 		
 		return segment;
@@ -90,7 +90,7 @@ static class SegmentExtensions
 			return segment;
 		
 		T[] ar = new T[count];
-		return segment.Append((Segment<T>)ar);
+		return Concat(segment, (Segment<T>)ar);
 	}
 
 	public static int SumInt32(this Segment<int> segment)
@@ -99,9 +99,9 @@ static class SegmentExtensions
 			return 0;
 
 		int num1 = 0;
-		int length = segment.Length;
+		int length = segment.Count;
 		
-		for (int index = segment.Offset; index < length; ++index)
+		for (int index = 0; index < length; ++index)
 			num1 = checked(num1 + segment[index]);
 		
 		return num1;
@@ -113,9 +113,9 @@ static class SegmentExtensions
 			return 0L;
 
 		long num1 = 0L;
-		int length = segment.Length;
+		int length = segment.Count;
 		
-		for (int index = segment.Offset; index < length; ++index)
+		for (int index = 0; index < length; ++index)
 			num1 = checked(num1 + segment[index]);
 		
 		return num1;

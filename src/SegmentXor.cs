@@ -11,11 +11,11 @@ class SegmentXor
 		if (left.IsEmpty && right.IsEmpty && output.IsEmpty)
 			return output;
 
-		if (left.Length != right.Length || left.Length != output.Length)
+		if (left.Count != right.Count || left.Count != output.Count)
 			throw new ArgumentException(StringLookup.GetString(127024));
 
 		// Combines the left and right bytes into output over the shared length.
-		ByteArrayUtilities.CopyBlock(left.GetArray(), 0, right.GetArray(), 0, output.GetArray(), 0, left.Length);
+		ByteArrayUtilities.CopyBlock(left.GetArray(), 0, right.GetArray(), 0, output.GetArray(), 0, left.Count);
 		return output;
 	}
 }

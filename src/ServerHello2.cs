@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Rebex.Diagnostics;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;

@@ -64,11 +64,11 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 	protected override Tls13Result<HandshakeContext> BuildResult(RecordStore records) {
 		// Steps run in order and stop at the first error: receive, build the ClientHello, encode
 		// it, record it, then add the next entry.
-		var created = MonadExtensions.Bind2(ReceiveMessage(records), received => CreateClientHello(records), (received, clientHello) => new Couple2<UnitValue, ClientHelloMessage>(received, clientHello));
-		var encoded = MonadExtensions.Bind2(created, pair => EncodeMessage(pair.Second), (pair, message) => new Twin2<Couple2<UnitValue, ClientHelloMessage>, HandshakeMessage2>(pair, message));
-		var sent = MonadExtensions.Bind2(encoded, pair => ReceiveMessage(pair.First.Second), (pair, received) => new Doublet2<Twin2<Couple2<UnitValue, ClientHelloMessage>, HandshakeMessage2>, UnitValue>(pair, received));
-		var added = MonadExtensions.Select(sent, pair => new Match2<Doublet2<Twin2<Couple2<UnitValue, ClientHelloMessage>, HandshakeMessage2>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, (EntryKind)2)));
-		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.Second, pair.First.First.Second));
+		var created = MonadExtensions.Bind2(ReceiveMessage(records), received => CreateClientHello(records), (received, clientHello) => new PairOne<UnitValue, ClientHelloMessage>(received, clientHello));
+		var encoded = MonadExtensions.Bind2(created, pair => EncodeMessage(pair.RightValue), (pair, message) => new PairOne<PairOne<UnitValue, ClientHelloMessage>, HandshakeMessage2>(pair, message));
+		var sent = MonadExtensions.Bind2(encoded, pair => ReceiveMessage(pair.LeftValue.RightValue), (pair, received) => new PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, HandshakeMessage2>, UnitValue>(pair, received));
+		var added = MonadExtensions.Select(sent, pair => new PairOne<PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, HandshakeMessage2>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, (EntryKind)2)));
+		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.RightValue, pair.LeftValue.LeftValue.RightValue));
 	}
 
 
@@ -180,8 +180,8 @@ internal class SignatureStep : HandshakeMessage4 {
 
 
 	protected override Tls13Result<HandshakeContext> BuildResult(CertificateMessage message) {
-		var added = MonadExtensions.Select(ReceiveMessage(message), received => new Duplet<UnitValue, IStreamEntry>(received, Context.AddEntry(this, (EntryKind)7)));
-		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.Second));
+		var added = MonadExtensions.Select(ReceiveMessage(message), received => new PairOne<UnitValue, IStreamEntry>(received, Context.AddEntry(this, (EntryKind)7)));
+		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.RightValue));
 	}
 }
 
@@ -195,11 +195,11 @@ internal class KeyExchangeStep : SignatureStep {
 	protected override Tls13Result<HandshakeContext> BuildResult(KeyExchangeMessage message) {
 		// The certificate request context must be empty and the signature_algorithms and
 		// certificate_authorities extensions must pass before the message is accepted.
-		var algorithms = MonadExtensions.Bind2(CertificateRequestHandler.ValidateRequestContextIsZeroLength(message), requestContext => CertificateRequestHandler.ValidateSignatureAlgorithmsExtension(message), (requestContext, signatureAlgorithms) => new Binding2<UnitValue, UnitValue>(requestContext, signatureAlgorithms));
-		var authorities = MonadExtensions.Bind2(algorithms, pair => CertificateRequestHandler.ValidateCertificateAuthoritiesExtension(message), (pair, certificateAuthorities) => new Link<Binding2<UnitValue, UnitValue>, UnitValue>(pair, certificateAuthorities));
-		var received = MonadExtensions.Bind2(authorities, pair => ReceiveMessage(message), (pair, unit) => new Association<Link<Binding2<UnitValue, UnitValue>, UnitValue>, UnitValue>(pair, unit));
-		var added = MonadExtensions.Select(received, pair => new Mapping<Association<Link<Binding2<UnitValue, UnitValue>, UnitValue>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, (EntryKind)6)));
-		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.Second));
+		var algorithms = MonadExtensions.Bind2(CertificateRequestHandler.ValidateRequestContextIsZeroLength(message), requestContext => CertificateRequestHandler.ValidateSignatureAlgorithmsExtension(message), (requestContext, signatureAlgorithms) => new PairOne<UnitValue, UnitValue>(requestContext, signatureAlgorithms));
+		var authorities = MonadExtensions.Bind2(algorithms, pair => CertificateRequestHandler.ValidateCertificateAuthoritiesExtension(message), (pair, certificateAuthorities) => new PairOne<PairOne<UnitValue, UnitValue>, UnitValue>(pair, certificateAuthorities));
+		var received = MonadExtensions.Bind2(authorities, pair => ReceiveMessage(message), (pair, unit) => new PairOne<PairOne<PairOne<UnitValue, UnitValue>, UnitValue>, UnitValue>(pair, unit));
+		var added = MonadExtensions.Select(received, pair => new PairOne<PairOne<PairOne<PairOne<UnitValue, UnitValue>, UnitValue>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, (EntryKind)6)));
+		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.RightValue));
 	}
 }
 
@@ -235,9 +235,9 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 
 
 	protected override Tls13Result<HandshakeContext> BuildResult(CertificateVerifyMessage message) {
-		var verified = MonadExtensions.Bind2(ValidateSignature(message), chain => ReceiveMessage(message), (chain, received) => new Bond<Rebex.Security.Certificates.CertificateChain, UnitValue>(chain, received));
+		var verified = MonadExtensions.Bind2(ValidateSignature(message), chain => ReceiveMessage(message), (chain, received) => new PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue>(chain, received));
 		var added = MonadExtensions.Select(verified, pair => AddVerifyEntry(pair));
-		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.Second, (Option<Rebex.Security.Certificates.CertificateChain>)pair.First.First));
+		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.RightValue, (Option<Rebex.Security.Certificates.CertificateChain>)pair.LeftValue.LeftValue));
 	}
 
 
@@ -280,7 +280,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 		// Order matters: the chain and host name are checked first, the transcript hash is taken
 		// next, and the signature is verified over that hash last, so a failed chain never reaches
 		// signature verification.
-		return MonadExtensions.Bind2(MonadExtensions.Select(VerifyChain(identity, certificateChain, state.Session), unit => AttachTranscript(unit)), transcript => VerifySignature(certificateChain, message, (Segment<byte>)transcript.Tail), (transcript, unit) => certificateChain);
+		return MonadExtensions.Bind2(MonadExtensions.Select(VerifyChain(identity, certificateChain, state.Session), unit => AttachTranscript(unit)), transcript => VerifySignature(certificateChain, message, (Segment<byte>)transcript.RightValue), (transcript, unit) => certificateChain);
 	}
 
 
@@ -320,12 +320,12 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 	}
 
 
-	private Pair3<Bond<Rebex.Security.Certificates.CertificateChain, UnitValue>, IStreamEntry> AddVerifyEntry(Bond<Rebex.Security.Certificates.CertificateChain, UnitValue> verified) {
-		return new Pair3<Bond<Rebex.Security.Certificates.CertificateChain, UnitValue>, IStreamEntry>(verified, Context.AddEntry(this, (EntryKind)4));
+	private PairOne<PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue>, IStreamEntry> AddVerifyEntry(PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue> verified) {
+		return new PairOne<PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue>, IStreamEntry>(verified, Context.AddEntry(this, (EntryKind)4));
 	}
 
 
-	private Couple3<UnitValue, TranscriptHash> AttachTranscript(UnitValue unit) {
-		return new Couple3<UnitValue, TranscriptHash>(unit, Records.GetValue().adkw);
+	private PairOne<UnitValue, TranscriptHash> AttachTranscript(UnitValue unit) {
+		return new PairOne<UnitValue, TranscriptHash>(unit, Records.GetValue().adkw);
 	}
 }

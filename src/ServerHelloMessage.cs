@@ -257,9 +257,9 @@ internal class ServerHelloMessage : HandshakeMessage2, IExtensionCollection
 		// The body has 2 version bytes, the random, a 1-byte session-id length, the session id, 2
 		// suite bytes, 1 compression byte and a 2-byte extension prefix.
 		return sizeof(UInt16) +
-			Random.Length +
+			Random.Count +
 			sizeof(Byte) +
-			SessionId.Length +
+			SessionId.Count +
 			sizeof(UInt16) +
 			1 +
 			sizeof(UInt16) +
@@ -277,8 +277,8 @@ internal class ServerHelloMessage : HandshakeMessage2, IExtensionCollection
 	/// </summary>
 	private bool RandomEndsWith(Segment<byte> marker)
 	{
-		int markerLength = marker.Length;
-		int offset = Random.Length - markerLength;
+		int markerLength = marker.Count;
+		int offset = Random.Count - markerLength;
 		return ByteArrayUtilities.RangeEqualsConstantTime(Random.ToArray(), offset, marker.ToArray(), 0, markerLength);
 	}
 }

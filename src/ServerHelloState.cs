@@ -561,8 +561,8 @@ internal class ServerHelloState : HandshakeMessage4
         Segment<byte> sessionIdEcho = serverHello.SessionId;
         // The lengths are compared first, so the constant-time comparison always works over equal
         // lengths. Two empty session ids pass the check.
-        if (sessionIdEcho.Length != clientHello.SessionId.Length
-            || !ByteArrayUtilities.RangeEqualsConstantTime(serverHello.SessionId.ToArray(), 0, clientHello.SessionId.ToArray(), 0, clientHello.SessionId.Length))
+        if (sessionIdEcho.Count != clientHello.SessionId.Count
+            || !ByteArrayUtilities.RangeEqualsConstantTime(serverHello.SessionId.ToArray(), 0, clientHello.SessionId.ToArray(), 0, clientHello.SessionId.Count))
         {
             return Tls13Error.IllegalParameter(StringLookup.GetString(52674));
         }
@@ -603,7 +603,7 @@ internal class ServerHelloState : HandshakeMessage4
 
         Attachments.AddRange(tickets);
         PreSharedKeyExtension preSharedKey = SignatureRequestFactory.CreateRequestFromItems(tickets.Select(t => t.Session));
-        extensions = extensions.Append((Segment<TlsExtension>)new TlsExtension[] { preSharedKey });
+        extensions = SegmentExtensions.Concat(extensions, (Segment<TlsExtension>)new TlsExtension[] { preSharedKey });
         ClientHelloMessage result = new ClientHelloMessage(clientHello.LegacyVersion, clientHello.Random, clientHello.SessionId,
             (Segment<ushort>)new ushort[] { (ushort)cipherSuite }, clientHello.CompressionMethods, extensions,
             (Option<PreSharedKeyExtension>)preSharedKey);

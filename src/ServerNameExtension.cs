@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
 
 /// <summary>
@@ -121,7 +122,7 @@ internal struct ServerNameExtension : IEquatable<ServerNameExtension>
 		int listLength = reader.ReadUInt16BigEndian();
 		// The list must end exactly at the data end, with four bytes for the two length fields: a
 		// list length of 10 needs 14 bytes of data.
-		if (listLength < MinListCount || listLength > MaxListLength || 4 + listLength != data.Length)
+		if (listLength < MinListCount || listLength > MaxListLength || 4 + listLength != data.Count)
 		{
 			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 		}

@@ -14,7 +14,7 @@ internal struct ServerSecret : IEquatable<ServerSecret> {
     this.secret = secret;
     this.length = length;
     // A mismatched byte count throws, so a valid instance always holds exactly length bytes.
-    if (secret.Bytes.afoy != (int) length) {
+    if (secret.Bytes.Count != (int) length) {
       throw new ArgumentException(StringLookup.GetString(53406));
     }
     this.isValid = true;

@@ -40,13 +40,13 @@ internal static class SignatureRequestFactory
 		// must precede them exactly as hashed.
 		Segment<byte> transcript = SegmentExtensions.Concat<byte>(prefix, clientHello.Binders);
 
-		IEnumerable<Doublet5<BinderSecret, HashingAlgorithmId>> secrets = tickets.Select(
-			t => new Doublet5<BinderSecret, HashingAlgorithmId>(t.Ticket.Resource.BinderKey, t.Algorithm));
+		IEnumerable<PairOne<BinderSecret, HashingAlgorithmId>> secrets = tickets.Select(
+			t => new PairOne<BinderSecret, HashingAlgorithmId>(t.Ticket.Resource.BinderKey, t.Algorithm));
 
 		// Binders come out in ticket order and must line up index for index with the identities
 		// segment.
 		OpaqueBytes[] binders = secrets.Select(
-			s => verifier.DeriveSecret((Secret)s.First, transcript, s.Second)).ToArray();
+			s => verifier.DeriveSecret((Secret)s.LeftValue, transcript, s.RightValue)).ToArray();
 
 		var extension = new PreSharedKeyExtension(new PreSharedKeyIdentitiesAndBinders(identities, (Segment<OpaqueBytes>)binders));
 		return (Tls13Result<ClientHelloMessage>)clientHello.AddExtension(extension);

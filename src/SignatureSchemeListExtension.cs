@@ -100,7 +100,7 @@ internal struct SignatureSchemeListExtension : IEquatable<SignatureSchemeListExt
 		}
 		bodyWriter.schemes = this.Schemes;
 		// At 32768 or more schemes the ushort casts here wrap.
-		bodyWriter.listLength = (ushort)(bodyWriter.schemes.Length * 2);
+		bodyWriter.listLength = (ushort)(bodyWriter.schemes.Count * 2);
 		// The outer length counts the list-length field too, e.g. 3 schemes give a list length of
 		// 6 and an outer length of 8.
 		bodyWriter.extensionLength = (ushort)(bodyWriter.listLength + 2);

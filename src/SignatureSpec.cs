@@ -77,7 +77,7 @@ internal class SignatureSpec: IAvailability
 	
 	void Validate()
 	{
-		if (RequiresValidation && FeatureFlags2.IsFipsEnforced)
+		if (RequiresValidation && FeatureFlags2.FipsOnly)
 		{
 			string detail = this.UsesDistinctHashes ? StringLookup.GetString(79357) : StringLookup.GetString(79322);
 			throw new CryptographicException(StringLookup.GetString(79285) + detail + StringLookup.GetString(79330));

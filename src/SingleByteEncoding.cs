@@ -31,13 +31,13 @@ internal class SingleByteEncoding : System.Text.Encoding {
         // An index equal to the array length is allowed, so an empty range at the end passes the
         // check.
         if (charIndex < 0 || charIndex > chars.Length) {
-            throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(127133), charIndex, StringLookup.GetString(78499));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(127133), charIndex, StringLookup.GetString(78499));
         }
         if (charCount < 0 || charIndex + charCount > chars.Length) {
-            throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(127123), charCount, StringLookup.GetString(78707));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(127123), charCount, StringLookup.GetString(78707));
         }
         if (byteIndex < 0 || byteIndex > bytes.Length) {
-            throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(127113), byteIndex, StringLookup.GetString(78602));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(127113), byteIndex, StringLookup.GetString(78602));
         }
         // Each char takes exactly one byte, so the output needs charCount free slots starting at
         // byteIndex.
@@ -64,13 +64,13 @@ internal class SingleByteEncoding : System.Text.Encoding {
             throw new System.ArgumentNullException(StringLookup.GetString(127209));
         }
         if (byteIndex < 0 || byteIndex > bytes.Length) {
-            throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(127113), byteIndex, StringLookup.GetString(78499));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(127113), byteIndex, StringLookup.GetString(78499));
         }
         if (byteCount < 0 || byteIndex + byteCount > bytes.Length) {
-            throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(39363), byteCount, StringLookup.GetString(78707));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(39363), byteCount, StringLookup.GetString(78707));
         }
         if (charIndex < 0 || charIndex > chars.Length) {
-            throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(127133), charIndex, StringLookup.GetString(78602));
+            throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(127133), charIndex, StringLookup.GetString(78602));
         }
         // Each byte yields exactly one char, so the output needs byteCount free slots starting at
         // charIndex.

@@ -270,7 +270,7 @@ internal class SocketConnection : IConnection, IAsyncReader, IAsyncSource, IFlus
 		return socket.SendAsync(args);
 	}
 
-    Option<ISocket> HandledSocket.Stream
+    Option<ISocket> HandledSocket.SocketObject
     {
         get
         {
@@ -278,7 +278,7 @@ internal class SocketConnection : IConnection, IAsyncReader, IAsyncSource, IFlus
         }
     }
 
-    Option<System.Net.Sockets.Socket> HandledSocket.SocketHandle
+    Option<System.Net.Sockets.Socket> HandledSocket.NativeSocket
     {
         get
         {

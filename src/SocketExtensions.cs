@@ -47,7 +47,7 @@ internal static class SocketExtensions
 		HandledSocket handledSocket = socket as HandledSocket;
 		if (handledSocket != null)
 		{
-			return new SocketExtensions.SocketHandleInfo(true, handledSocket.acll);
+			return new SocketExtensions.SocketHandleInfo(true, handledSocket.NativeSocket);
 		}
 		return new SocketExtensions.SocketHandleInfo(false, OptionBase.None<Socket>());
 	}

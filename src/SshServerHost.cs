@@ -680,7 +680,7 @@ internal class SshServerHost : SessionHandlerBase
                     this._buffer.Position2 += count;
                     // The loop stops once all input is consumed. Otherwise the output was full, so
                     // it grows by 4096 bytes and continues.
-                    if (this._inflater.State == SeekOrigin2.NeedsInput)
+                    if (this._inflater.State == CompressionState.NeedsInput)
                         break;
                     this._buffer.EnsureCapacity(this._buffer.Capacity2 + 4096);
                 }
@@ -714,7 +714,7 @@ internal class SshServerHost : SessionHandlerBase
                     int count = this._compressor.Deflate(output.GetBuffer(), output.Position2, output.Capacity2 - output.Position2);
                     output.Position2 += count;
                     // Output grows 4096 bytes at a time until the compressor has taken all input.
-                    if (this._compressor.Status == SeekOrigin2.NeedsInput)
+                    if (this._compressor.State == CompressionState.NeedsInput)
                         return;
                     output.EnsureCapacity(output.Capacity2 + 4096);
                 }

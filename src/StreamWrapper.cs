@@ -1,6 +1,6 @@
 /// <summary>
-/// Wraps an ISocket with blocking calls run on a task; ReadSegmentAsync2 sends and ReadSegmentAsync
-/// receives, the reverse of the names.
+/// Wraps an ISocket with blocking calls run on a task; ReadSegmentAsync2 receives into the segment
+/// and ReadSegmentAsync sends from it.
 /// </summary>
 internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, IFlushable, System.IDisposable, IClosable, HandledSocket
 {
@@ -40,13 +40,13 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
 				int result;
 				try
 				{
-					result = this.socket.Send(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
+					result = this.socket.Receive(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
 				}
 				catch (System.Net.Sockets.SocketException ex)
 				{
 					int errorCode = NetworkHelper.ErrorCode(ex);
-					// An interrupted, aborted or would-block send is reported as 0 bytes instead
-					// of an error, as is a send on an already disposed socket.
+					// An interrupted, aborted or would-block receive is reported as 0 bytes
+					// instead of an error, as is a receive on an already disposed socket.
 					if (errorCode != 10004 && errorCode != 995 && errorCode != 10035)
 					{
 						throw ;
@@ -60,7 +60,7 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
 				finally
 				{
 					// EndRead runs on every path so the gate never stays marked busy after a
-					// failed send.
+					// failed receive.
 					this.gate.EndRead();
 				}
 				return result;
@@ -77,7 +77,7 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
 				int result;
 				try
 				{
-					result = this.socket.Receive(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
+					result = this.socket.Send(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
 				}
 				finally
 				{
@@ -121,7 +121,7 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
 		return this.gate.RunShutdown(new System.Func<System.Threading.Tasks.Task>(this.ShutdownSocketCore));
 	}
 
-    public Option<ISocket> Stream
+    public Option<ISocket> SocketObject
     {
         get
         {
@@ -129,7 +129,7 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
         }
     }
 
-    public Option<System.Net.Sockets.Socket> SocketHandle
+    public Option<System.Net.Sockets.Socket> NativeSocket
     {
         get
         {

@@ -32,7 +32,7 @@ internal sealed class StreamWrapper2 : IDisposable, IConfigSource
 
         // Direct mode wraps the caller's stream in a buffering adapter; other modes keep the
         // stream as given.
-        _innerStream = new AtomicReference<Stream>(mode == StreamMode.Direct ? new BufferedStreamWrapper(new StreamAdapter(innerStream, true), true) : innerStream);
+        _innerStream = new AtomicReference<Stream>(mode == StreamMode.Direct ? new BufferedStreamWrapper(new NonClosingStream(innerStream, true), true) : innerStream);
         _mode = mode;
 
         _disposed = false;

@@ -92,7 +92,7 @@ internal struct SupportedGroupsExtension : IEquatable<SupportedGroupsExtension>
 		var namedGroups = NamedGroups;
 		// The cast applies to Length before the multiplication, so sizeByte is an int; it is
 		// narrowed to ushort when written.
-		var sizeByte = (ushort)namedGroups.Length * 2;
+		var sizeByte = (ushort)namedGroups.Count * 2;
 		// The outer length adds the two-byte inner prefix, so 3 groups give sizeByte 6 and length
 		// 8.
 		var length = (ushort)(sizeByte + 2);

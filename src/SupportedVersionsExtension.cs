@@ -67,7 +67,7 @@ internal struct SupportedVersionsExtension
 	{
 		// A default segment is rejected here, but an empty one passes and serializes as a
 		// zero-length list.
-		if (protocolVersions.IsDefault)
+		if (protocolVersions.IsNull)
 			throw new ArgumentNullException("protocolVersions");
 
 		// Both flags are set explicitly so that exactly one of IsVersionList and IsSingleVersion

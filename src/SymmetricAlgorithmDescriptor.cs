@@ -27,7 +27,7 @@ internal class SymmetricAlgorithmDescriptor {
 	/// before it ever reads it.
 	/// </summary>
 	static SymmetricAlgorithmDescriptor() {
-		if (!FeatureFlags2.afeu)
+		if (!FeatureFlags2.IsCngAvailable)
 			return;
 
 		var providers = new Dictionary<string, SymmetricAlgorithmDescriptor>();
@@ -139,7 +139,7 @@ internal class SymmetricAlgorithmDescriptor {
 
 
 	public byte[] GenerateRandomBytes(int length) {
-		return FeatureFlags2.vga(length);
+		return FeatureFlags2.GetRandomBytes(length);
 	}
 
 
@@ -155,7 +155,7 @@ internal class SymmetricAlgorithmDescriptor {
 	internal static SymmetricAlgorithmDescriptor CreateWithProvider(AlgorithmName algorithm, string chainMode) {
 		if (algorithm == null)
 			throw new ArgumentNullException(StringLookup.GetString(88104));
-		if (!FeatureFlags2.afeu)
+		if (!FeatureFlags2.IsCngAvailable)
 			return null;
 
 		var providerId = GetProviderKey(algorithm, chainMode);

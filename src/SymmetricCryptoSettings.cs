@@ -223,11 +223,11 @@ internal class SymmetricCryptoSettings : IDisposable
 	}
 	public void GenerateRandomKey()
 	{
-		this.key = FeatureFlags2.vfs(this.KeySize / 8);
+		this.key = FeatureFlags2.GetRandomBytes(this.KeySize / 8);
 	}
 	public void GenerateRandomIv()
 	{
-		this.iv = FeatureFlags2.vfs(this.BlockSize / 8);
+		this.iv = FeatureFlags2.GetRandomBytes(this.BlockSize / 8);
 	}
 
 	public void SetKey(byte[] key)
@@ -263,13 +263,13 @@ internal class SymmetricCryptoSettings : IDisposable
 		switch (this.AlgorithmId)
 		{
 			case SymmetricKeyAlgorithmId.AES:
-				if (FeatureFlags2.afeu && this.BlockSize == 128 && this.padding == PaddingMode.None)
+				if (FeatureFlags2.IsCngAvailable && this.BlockSize == 128 && this.padding == PaddingMode.None)
 				{
 					SymmetricAlgorithmDescriptor config = SymmetricAlgorithmDescriptor.CreateWithProviderMode(AlgorithmName.BaseTwelve, this.mode);
 					if (config != null)
 					{
 						ISymmetricAlgorithm impl = config.CreateTransform();
-						FeatureFlags2.vft(ref this.key, ref this.iv, this.keySize, this.blockSize, this.mode, impl.LegalKeySizes);
+						FeatureFlags2.CheckAndTransformKey(ref this.key, ref this.iv, this.keySize, this.blockSize, this.mode, impl.LegalKeySizes);
 						if (forEncryption)
 							return impl.CreateDecryptor(this.key, this.iv);
 						return impl.CreateEncryptor(this.key, this.iv);
@@ -344,7 +344,7 @@ internal class SymmetricCryptoSettings : IDisposable
 		switch (this.algorithm)
 		{
 			case SymmetricKeyAlgorithmId.AES:
-				if (!FeatureFlags2.afer)
+				if (!FeatureFlags2.IsAesRestricted)
 				{
 					provider = new AesCryptoServiceProvider();
 				}
@@ -357,7 +357,7 @@ internal class SymmetricCryptoSettings : IDisposable
 
 		if (provider == null)
 		{
-			if (FeatureFlags2.afet && !this.forceManaged)
+			if (FeatureFlags2.FipsOnly && !this.forceManaged)
 			{
 				if (this.algorithm == SymmetricKeyAlgorithmId.AES)
 					throw new CryptographicException(StringLookup.GetString(81804));
@@ -376,7 +376,7 @@ internal class SymmetricCryptoSettings : IDisposable
 
 				case SymmetricKeyAlgorithmId.ArcTwo:
 					RC2 rc2;
-					if ((this.effectiveKeySize == 0 || this.effectiveKeySize == this.keySize) && !FeatureFlags2.afes)
+					if ((this.effectiveKeySize == 0 || this.effectiveKeySize == this.keySize) && !FeatureFlags2.IsDesRc2Restricted)
 					{
 						rc2 = RC2.Create();
 					}
@@ -564,12 +564,12 @@ internal class SymmetricCryptoSettings : IDisposable
 		int convertedAlgorithm = (int)algorithm & 0xFFFF;
 		algorithm = (SymmetricKeyAlgorithmId)convertedAlgorithm;
 
-		if (!FeatureFlags2.afet || managed)
+		if (!FeatureFlags2.FipsOnly || managed)
 		{
 			switch (algorithm)
 			{
 				case SymmetricKeyAlgorithmId.DES:
-					return !FeatureFlags2.afes;
+					return !FeatureFlags2.IsDesRc2Restricted;
 
 				case SymmetricKeyAlgorithmId.AES:
 				case SymmetricKeyAlgorithmId.Twofish:
@@ -586,7 +586,7 @@ internal class SymmetricCryptoSettings : IDisposable
 				return true;
 
 			case SymmetricKeyAlgorithmId.AES:
-				return !FeatureFlags2.afer;
+				return !FeatureFlags2.IsAesRestricted;
 
 			default:
 				return false;

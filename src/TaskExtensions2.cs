@@ -125,7 +125,7 @@ internal static class TaskExtensions2
 
     public static Task<T> ToTask<T>(this T value)
     {
-        return CompletedTasks.yjj<T>(value);
+        return CompletedTasks.FromResult<T>(value);
     }
 
     public static void WaitFirstException(this Task task)
@@ -212,7 +212,7 @@ internal static class TaskExtensions2
 
         // TotalMilliseconds is cast to int, so spans beyond int range wrap or truncate; -1 ms from
         // the int overload passes straight through.
-        var onlyOn = CompletedTasks.yjr((int)timeout.TotalMilliseconds, timeoutCancellationTokenSource.Token);
+        var onlyOn = CompletedTasks.Delay((int)timeout.TotalMilliseconds, timeoutCancellationTokenSource.Token);
 
         // When the source finished first it cancels this token, the timer task ends canceled, and
         // the IsCanceled check in the timeout handler then leaves the result alone.
@@ -235,7 +235,7 @@ internal static class TaskExtensions2
         var completionSource = new TaskCompletionSource<object>(timeoutCancellationTokenSource);
         ContinueWithState(task, SourceCompletedHandler, completionSource);
 
-        var onlyOn = CompletedTasks.yjr((int)timeout.TotalMilliseconds, timeoutCancellationTokenSource.Token);
+        var onlyOn = CompletedTasks.Delay((int)timeout.TotalMilliseconds, timeoutCancellationTokenSource.Token);
 
         ContinueWithState(onlyOn, TimeoutElapsedHandler, completionSource);
 

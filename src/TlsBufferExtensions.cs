@@ -20,26 +20,26 @@ internal static class TlsBufferExtensions
             return;
         }
 
-        if (@this.IsEmptyClearableContent)
+        if (@this.IsEmpty)
         {
             return;
         }
 
-        if (@this.IsSimpleClearableContent)
+        if (@this.IsContiguous)
         {
             // Zeroing depends on Flags.Ready, but the array goes back to the pool either way; only
             // the first Count bytes are cleared.
             if (Flags.Ready)
             {
-                Array.Clear(@this.Content, 0, @this.Count);
+                Array.Clear(@this.Array, 0, @this.Count);
             }
-            ObjectPool<byte>.Shared.Return(@this.Content);
+            ObjectPool<byte>.Shared.Return(@this.Array);
             return;
         }
 
         // Composite segments can share arrays, so Distinct stops the same array from going back to
         // the pool twice. These arrays are returned without being zeroed.
-        SequenceExtensions.ForEach(@this.Disposables.SelectMany(BuffersSequence).Distinct(), ObjectPool<byte>.Shared.Return);
+        SequenceExtensions.ForEach(@this.Segments.SelectMany(BuffersSequence).Distinct(), ObjectPool<byte>.Shared.Return);
     }
 
     /// <summary>
@@ -55,8 +55,8 @@ internal static class TlsBufferExtensions
 
         // Simple and composite segments are collected separately, then merged through one
         // Distinct, so an array shared across segments is returned only once.
-        var simpleBuffers    = @this.Where(e => !e.IsEmptyClearableContent && !e.IsCompositeClearableContent).Select(e => e.Content);
-        var compositeBuffers = @this.Where(e => e.IsCompositeClearableContent).SelectMany(e => BuffersSequence(e));
+        var simpleBuffers    = @this.Where(e => !e.IsEmpty && e.IsContiguous).Select(e => e.Array);
+        var compositeBuffers = @this.Where(e => !e.IsContiguous).SelectMany(e => BuffersSequence(e));
         SequenceExtensions.ForEach(simpleBuffers.Concat(compositeBuffers).Distinct(), ObjectPool<byte>.Shared.Return);
     }
 
@@ -69,17 +69,17 @@ internal static class TlsBufferExtensions
     /// <returns>A sequence of byte arrays.</returns>
     public static IEnumerable<byte[]> SegmentsOf(this Segment<byte> @this)
     {
-        if (@this.IsEmptyClearableContent)
+        if (@this.IsEmpty)
         {
             return Enumerable.Empty<byte[]>();
         }
 
-        if (@this.IsSimpleClearableContent)
+        if (@this.IsContiguous)
         {
-            return new[] { @this.Content };
+            return new[] { @this.Array };
         }
 
-        return @this.Disposables.SelectMany(innerDisposable => BuffersSequence(innerDisposable)).Distinct();
+        return @this.Segments.SelectMany(innerDisposable => BuffersSequence(innerDisposable)).Distinct();
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ internal static class TlsBufferExtensions
     private static Func<Segment<byte>, IEnumerable<byte[]>> CreateDisposablesSequence()
     {
         Func<Segment<byte>, IEnumerable<byte[]>> recursion = null;
-        recursion = a => (a.IsSimpleClearableContent ? EnumerableExtensions.ToSingleton(a.Content) : a.Disposables.SelectMany(recursion));
+        recursion = a => (a.IsContiguous ? EnumerableExtensions.ToSingleton(a.Array) : a.Segments.SelectMany(recursion));
         return recursion;
     }
 

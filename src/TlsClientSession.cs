@@ -118,7 +118,7 @@ internal class TlsClientSession : IAsyncConnection, IConnection, IAsyncReader, I
         async System.Threading.Tasks.Task CloseReaderCore()
         {
             ThrowIfDisposed();
-            log.__nbc07fdc0d074166add6118ab(LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(56886));
+            log.Write(LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(56886));
             // The TLS reader is closed before the underlying connection's read side. Errors from
             // either are swallowed.
             await TaskExtensions2.ConfigureAwait(DelegateExtensions.SwallowAsync(new System.Func<System.Threading.Tasks.Task>(reader.CloseAsync2)), false);
@@ -159,13 +159,13 @@ internal class TlsClientSession : IAsyncConnection, IConnection, IAsyncReader, I
             disposed = true;
         }
     }
-    System.Threading.Tasks.Task<int> IStreamProvider.ReadEndAsync()
+    System.Threading.Tasks.Task<int> IStreamProvider.GetBufferedCountAsync()
     {
         return ReadEndCore();
         async System.Threading.Tasks.Task<int> ReadEndCore()
         {
             ThrowIfDisposed();
-            return await TaskExtensions2.ConfigureAwait2(GetStreamProvider().ReadEndAsync(), false);
+            return await TaskExtensions2.ConfigureAwait2(GetStreamProvider().GetBufferedCountAsync(), false);
         }
     }
     /// <summary>
@@ -230,23 +230,23 @@ internal class TlsClientSession : IAsyncConnection, IConnection, IAsyncReader, I
             return handshake.GetSessionAsync();
         }
     }
-    Option<ISocket> HandledSocket.aclk
+    Option<ISocket> HandledSocket.SocketObject
     {
         get
         {
             ThrowIfDisposed();
             // This is empty when the inner connection is not a HandledSocket.
             Option<HandledSocket> socket = AsHandledSocket();
-            return OptionExtensions.Flatten(OptionExtensions.Select(socket, (HandledSocket s) => s.aclk));
+            return OptionExtensions.Flatten(OptionExtensions.Select(socket, (HandledSocket s) => s.SocketObject));
         }
     }
-    Option<System.Net.Sockets.Socket> HandledSocket.acll
+    Option<System.Net.Sockets.Socket> HandledSocket.NativeSocket
     {
         get
         {
             ThrowIfDisposed();
             Option<HandledSocket> socket = AsHandledSocket();
-            return OptionExtensions.Flatten(OptionExtensions.Select(socket, (HandledSocket s) => s.acll));
+            return OptionExtensions.Flatten(OptionExtensions.Select(socket, (HandledSocket s) => s.NativeSocket));
         }
     }
     protected void ThrowIfDisposed()
@@ -308,7 +308,7 @@ internal class TlsClientSession : IAsyncConnection, IConnection, IAsyncReader, I
     }
     private async System.Threading.Tasks.Task CloseConnectionReaderAsync()
     {
-        log.__nbc07fdc0d074166add6118ab(LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(56928));
+        log.Write(LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(56928));
         // Closing waits for the connection task. If that task never completes, the close never
         // completes either.
         IConnection connection = await TaskExtensions2.ConfigureAwait2(ConnectTask, false);
@@ -316,7 +316,7 @@ internal class TlsClientSession : IAsyncConnection, IConnection, IAsyncReader, I
     }
     private async System.Threading.Tasks.Task CloseConnectionAsync()
     {
-        log.__nbc07fdc0d074166add6118ab(LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(57048));
+        log.Write(LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(57048));
         IConnection connection = await TaskExtensions2.ConfigureAwait2(ConnectTask, false);
         await TaskExtensions2.ConfigureAwait(((IClosable)connection).CloseAsync(), false);
     }

@@ -402,7 +402,7 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 		}
 	}
 
-	public virtual async Task HandleAsync(WriteCompletion completion)
+	public virtual async Task HandleAsync(ITransferRequest completion)
 	{
 		EnsureNotDisposed();
 		BeginShutdown();

@@ -59,7 +59,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 	/// </summary>
 	public Socket Socket
 	{
-		get { return SocketExtensions.GetSocketInfo(implementationSocket).SocketReference.GetValue(null); }
+		get { return SocketExtensions.GetSocketInfo(implementationSocket).Handle.ValueOr(null); }
 	}
 
 	private IAsyncSocket BaseSocket
@@ -953,7 +953,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 	{
 		HandshakeSession channel = securitySocket;
 		if (channel == null)
-			return StreamExtensions2.ReadSegmentAsync(internalSocket, segment, Timeout);
+			return StreamExtensions2.ReadSegmentAsync((IAsyncSource)internalSocket, segment, Timeout);
 		else
 			return TaskExtensions2.WithTimeout<int>(channel.ReadAsyncInternal(segment.Array, segment.Offset, segment.Count, false), Timeout);
 	}

@@ -85,7 +85,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     /// </summary>
     public Socket UnderlyingSocket
     {
-        get { return SocketExtensions.GetSocketInfo(innerSocket).acrq.zcs(null); }
+        get { return SocketExtensions.GetSocketInfo(innerSocket).Handle.ValueOr(null); }
     }
 
     private IAsyncSocket GetAsyncSocket()

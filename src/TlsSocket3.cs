@@ -919,7 +919,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	private IConnection CreateTransport(ISocket socket, AtomicFlag enabled)
 	{
 		Func<IConnection> factory = () => CreateChannel(socket, enabled);
-		return StreamExtensions3.WrapWithOptions(new LazyTransport(factory, ConnectionOptions.Deferred), enabled);
+		return StreamExtensions3.WrapWithOptions(new LazyTransport(factory, ConnectionOptions.NoDelay), enabled);
 	}
 
 	/// <summary>
@@ -936,7 +936,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 			return NullConnection.Instance;
 		}
 
-		SocketHandleInfo info = SocketExtensions.GetSocketInfo(socket);
+		SocketExtensions.SocketHandleInfo info = SocketExtensions.GetSocketInfo(socket);
 		if (!info.IsWrapped)
 		{
 			m_logger.Write(LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(58587));

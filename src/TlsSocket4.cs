@@ -349,7 +349,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		get
 		{
-			return SocketExtensions.GetSocketInfo(socket).Socket.ValueOr(null);
+			return SocketExtensions.GetSocketInfo(socket).Handle.ValueOr(null);
 		}
 	}
 
@@ -719,7 +719,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 
 	private static int ReadEmptyStream()
 	{
-		return ZeroReadStream.Instance.ReadEndAsync().Result;
+		return ZeroReadStream.Instance.GetBufferedCountAsync().Result;
 	}
 
 	private int GetBufferedCount(IAsyncConnection stream)
@@ -729,12 +729,12 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		{
 			return ReadEmptyStream();
 		}
-		return streamProvider.GetValue().ReadEndAsync().Result;
+		return streamProvider.GetValue().GetBufferedCountAsync().Result;
 	}
 
 	private static void WaitForOpen(IAsyncConnection stream)
 	{
-		TaskExtensions2.WaitFirstException(stream.OpenAsync);
+		TaskExtensions2.WaitFirstException(stream.CompletionTask);
 	}
 
 	/// <summary>
@@ -893,10 +893,10 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		TlsClientSession clientSession = new TlsClientSession(connection, recordProcessor, logSink, configuration);
 		// The providers and streams are all assigned before the first message is sent. This way
 		// the properties and ReleaseLayers can reach the session even if the send fails.
-		streamProvider = (IStreamProvider)clientSession;
+		streamProvider = OptionBase.Some((IStreamProvider)clientSession);
 		certificateChainProvider = (ICertificateChainProvider)clientSession;
 		cipherProvider = (ITlsCipherProvider)clientSession;
-		Option<IAsyncConnection> stream = (IAsyncConnection)clientSession;
+		Option<IAsyncConnection> stream = OptionBase.Some((IAsyncConnection)clientSession);
 		ownedConnection = stream;
 		tlsStream = stream;
 		HandshakeState handshake = CreateHandshakeState();

@@ -11,7 +11,7 @@ internal struct TranscriptHash : IEquatable<TranscriptHash> {
     this = default(TranscriptHash);
     // A hash of the wrong length is rejected. For example, a 32-byte digest passes only for an
     // algorithm whose digest size is 32.
-    if (hash.afoy != (int) HashBufferCache.ToDigest(algorithm)) {
+    if (hash.Count != (int) HashBufferCache.ToDigest(algorithm)) {
       throw new ArgumentException(StringLookup.GetString(11310));
     }
     this.hash = hash;
@@ -28,7 +28,7 @@ internal struct TranscriptHash : IEquatable<TranscriptHash> {
 
   public int HashLength {
     get {
-      return this.Hash.afoy;
+      return this.Hash.Count;
     }
 
   }

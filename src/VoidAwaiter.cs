@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 
-struct VoidAwaiter : IActionQueue
+struct VoidAwaiter : IActionQueue, System.Runtime.CompilerServices.INotifyCompletion
 {
 	TaskAwaiter awaiter;
 

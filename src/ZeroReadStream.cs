@@ -12,7 +12,7 @@ internal class ZeroReadStream : IStreamProvider
 		get { return s_instance; }
 	}
 
-	public Task<int> ReadEndAsync()
+	public Task<int> GetBufferedCountAsync()
 	{
 		return TaskExtensions2.ToTask(0);
 	}

@@ -15,7 +15,7 @@ internal class ZlibCompressor : IStreamReader
     private DeflatePhase _phase;
     private bool _deflate64;
     private bool _trailerDeferred;
-    private SeekOrigin2 _state = SeekOrigin2.NeedsInput;
+    private CompressionState _state = CompressionState.NeedsInput;
     private uint _adler = 1u;
 
     public ZlibCompressor() : this(false, 6, 49152, true, true)
@@ -40,14 +40,14 @@ internal class ZlibCompressor : IStreamReader
         _deflate64 = deflate64;
     }
 
-    public SeekOrigin2 State
+    public CompressionState State
     {
         get { return _state; }
     }
 
     public void SetInput(byte[] buffer, int offset, int count, ReadOptions options)
     {
-        if (_state != SeekOrigin2.NeedsInput)
+        if (_state != CompressionState.NeedsInput)
             throw new InvalidOperationException(StringLookup.GetString(36271));
         if (buffer == null)
             throw new ArgumentNullException(StringLookup.GetString(29800), StringLookup.GetString(36452));
@@ -64,12 +64,12 @@ internal class ZlibCompressor : IStreamReader
             _adler = Adler32.Update(_adler, buffer, offset, count);
 
         _compressor.SetInput(buffer, offset, count, options);
-        _state = _compressor.Status;
+        _state = _compressor.State;
     }
 
     public int Deflate(byte[] buffer, int offset, int count)
     {
-        if (_state != SeekOrigin2.HasOutput)
+        if (_state != CompressionState.HasOutput)
             throw new InvalidOperationException(StringLookup.GetString(36359));
         if (buffer == null)
             throw new ArgumentNullException(StringLookup.GetString(9072), StringLookup.GetString(36603));
@@ -134,14 +134,14 @@ internal class ZlibCompressor : IStreamReader
                         _produced += written;
                         // When the compressor finishes and a trailer is needed, the remaining
                         // buffer space is passed on to the Trailer phase in the same call.
-                        if (_compressor.Status == SeekOrigin2.Finished && _computeChecksum)
+                        if (_compressor.State == CompressionState.Finished && _computeChecksum)
                         {
                             offset += written;
                             count -= written;
                             _phase = DeflatePhase.Trailer;
                             break;
                         }
-                        _state = _compressor.Status;
+                        _state = _compressor.State;
                         return _produced;
                     }
 
@@ -151,12 +151,12 @@ internal class ZlibCompressor : IStreamReader
                     if (_trailerDeferred)
                     {
                         _trailerDeferred = false;
-                        _state = SeekOrigin2.Finished;
+                        _state = CompressionState.Finished;
                         return _produced;
                     }
                     if (WriteBigEndian(_adler, 4, buffer, ref offset, ref count))
                     {
-                        _state = SeekOrigin2.Finished;
+                        _state = CompressionState.Finished;
                         return _produced;
                     }
                     _trailerDeferred = true;
@@ -164,7 +164,7 @@ internal class ZlibCompressor : IStreamReader
             }
         }
 
-        _state = SeekOrigin2.HasOutput;
+        _state = CompressionState.HasOutput;
         return _produced;
     }
 
@@ -189,20 +189,20 @@ internal class ZlibCompressor : IStreamReader
         // output.
         _pendingValue = value;
         _pendingBytes = byteCount;
-        _state = SeekOrigin2.HasOutput;
+        _state = CompressionState.HasOutput;
         return false;
     }
 
     public int EndStream()
     {
-        if (_state != SeekOrigin2.Finished)
+        if (_state != CompressionState.Finished)
             throw new InvalidOperationException(StringLookup.GetString(36859));
 
         // Resetting the checksum and phase lets the same instance compress another stream after
         // EndStream.
         _adler = 1;
         _phase = _writeHeader ? DeflatePhase.Header : DeflatePhase.Body;
-        _state = SeekOrigin2.NeedsInput;
+        _state = CompressionState.NeedsInput;
         return _compressor.EndStream();
     }
 

@@ -13,7 +13,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
     private byte[] _inputBuffer;
     private int _inputOffset;
     private int _inputCount;
-    private SeekOrigin2 _state;
+    private CompressionState _state;
     private uint _adler;
     private int _pendingCount;
     private InflatePhase _phase;
@@ -53,7 +53,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
         get { return _inflater.IsAtBlockStart; }
     }
 
-    public SeekOrigin2 State
+    public CompressionState State
     {
         get { return _state; }
     }
@@ -76,12 +76,12 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
         _isFresh = true;
         _inputBuffer = null;
         _adler = 1u;
-        _state = SeekOrigin2.NeedsInput;
+        _state = CompressionState.NeedsInput;
     }
 
     protected void CheckArguments(byte[] buffer, int offset, int count, ReadOptions options)
     {
-        if (_state != SeekOrigin2.NeedsInput)
+        if (_state != CompressionState.NeedsInput)
             throw new InvalidOperationException(StringLookup.GetString(36271));
         if (options != ReadOptions.None)
             throw new ArgumentException(StringLookup.GetString(34932), StringLookup.GetString(34829));
@@ -178,7 +178,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
             if (checksum != _adler)
                 throw new InvalidCompressedDataException(StringLookup.GetString(36968));
 
-            _state = SeekOrigin2.Finished;
+            _state = CompressionState.Finished;
             // Input bytes left after the trailer are kept for the value returned by EndStream.
             _inputCount = count;
         }
@@ -186,7 +186,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
 
     public int Deflate(byte[] buffer, int offset, int count)
     {
-        if (_state != SeekOrigin2.HasOutput)
+        if (_state != CompressionState.HasOutput)
             throw new InvalidOperationException(StringLookup.GetString(36359));
         if (buffer == null)
             throw new ArgumentNullException(StringLookup.GetString(9072), StringLookup.GetString(36603));
@@ -204,7 +204,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
         if (_verifyChecksum)
             _adler = Adler32.Update(_adler, buffer, offset, produced);
 
-        if (_state == SeekOrigin2.Finished)
+        if (_state == CompressionState.Finished)
         {
             // The inflater returns how many input bytes it left unused; the trailer starts at the
             // first of them.
@@ -215,7 +215,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
                 _phase = InflatePhase.Trailer;
                 _pendingCount = 4;
                 // The state is set to NeedsInput first because SetInput rejects any other state.
-                _state = SeekOrigin2.NeedsInput;
+                _state = CompressionState.NeedsInput;
                 SetInput(_inputBuffer, _inputOffset + _inputCount - remaining, remaining, ReadOptions.None);
             }
             else
@@ -230,7 +230,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
 
     public int EndStream()
     {
-        if (_state != SeekOrigin2.Finished)
+        if (_state != CompressionState.Finished)
             throw new InvalidOperationException(StringLookup.GetString(36859));
 
         Reset();

@@ -238,7 +238,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 	public AlpnExtension(Segment<string> a, RecordType b)
 	{
 		this = default(AlpnExtension);
-		if (a.afpc)
+		if (a.IsNull)
 		{
 			throw new ArgumentException(StringLookup.GetString(51836));
 		}
@@ -418,7 +418,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		ushort listLength = a2.ReadUInt16BigEndian();
 		// The reader is handed the declared list length, so the entries have to fit within it. The
 		// IsAtEnd check below rejects any bytes left after the list.
-		string item = ReadProtocolNames(a2, listLength).ynq();
+		string item = ReadProtocolNames(a2, listLength).Single();
 		if (ByteReaderExtensions.IsAtEnd(a2))
 		{
 			return new AlpnExtension(item, b);
@@ -437,7 +437,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		ushort num = a2.ReadUInt16BigEndian();
 		CheckListLength(num);
 		ushort listLength = a2.ReadUInt16BigEndian();
-		string[] item = ReadProtocolNames(a2, listLength).yng();
+		string[] item = ReadProtocolNames(a2, listLength).ToArray();
 		if (ByteReaderExtensions.IsAtEnd(a2))
 		{
 			return new AlpnExtension((Segment<string>)item, b);
@@ -471,7 +471,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		if (!IsSingleProtocol)
 		{
 			Segment<string> a = ProtocolNames;
-			return ((object)a.yob<StringBuilder>(new StringBuilder(), new Func<StringBuilder, string, StringBuilder>(AppendName))).ToString();
+			return ((object)a.Aggregate(new StringBuilder(), new Func<StringBuilder, string, StringBuilder>(AppendName))).ToString();
 		}
 		return ProtocolName;
 	}
@@ -505,8 +505,8 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 	{
 		SingleProtocolWriter writer = new SingleProtocolWriter();
 		writer.NameBytes = EncodeName(ProtocolName);
-		CheckNameLength(writer.NameBytes.afoy);
-		writer.EntryLength = writer.NameBytes.afoy + 1;
+		CheckNameLength(writer.NameBytes.Count);
+		writer.EntryLength = writer.NameBytes.Count + 1;
 		writer.ExtensionLength = (ushort)(writer.EntryLength + 2);
 		CheckListLength(writer.ExtensionLength);
 		a = writer.ExtensionLength;
@@ -546,12 +546,12 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 
 	private static void CheckEncodedNameLength(Segment<byte> a)
 	{
-		CheckNameLength(a.afoy);
+		CheckNameLength(a.Count);
 	}
 
 	private static int GetEntryLength(Segment<byte> a)
 	{
-		return a.afoy + 1;
+		return a.Count + 1;
 	}
 
 	[FieldOnly]
@@ -598,7 +598,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 
 			public void WriteProtocol(Segment<byte> a)
 			{
-				Writer.WriteByte((byte)a.afoy);
+				Writer.WriteByte((byte)a.Count);
 				ByteWriterExtensions.WriteBuffer(Writer, a);
 			}
 		}
@@ -620,7 +620,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		{
 			a.WriteUInt16BigEndian(ExtensionLength);
 			a.WriteUInt16BigEndian((ushort)EntryLength);
-			a.WriteByte((byte)NameBytes.afoy);
+			a.WriteByte((byte)NameBytes.Count);
 			ByteWriterExtensions.WriteBuffer(a, NameBytes);
 		}
 	}
@@ -653,7 +653,7 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 	public CertificateAuthoritiesExtension(Segment<DistinguishedName> a)
 	{
 		this = default(CertificateAuthoritiesExtension);
-		if (a.afpc)
+		if (a.IsNull)
 		{
 			throw new ArgumentException(StringLookup.GetString(51887));
 		}
@@ -807,7 +807,7 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 	{
 		Segment<DistinguishedName> a = Authorities;
 		string a2 = string.Empty;
-		return a.yob<string>(a2, new Func<string, DistinguishedName, string>(AppendAuthority));
+		return a.Aggregate(a2, new Func<string, DistinguishedName, string>(AppendAuthority));
 	}
 
 	private static byte[] EncodeName(DistinguishedName a)
@@ -913,13 +913,13 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 		switch (a)
 		{
 			case ProtocolFlag.X509:
-				if (i.afpc)
+				if (i.IsNull)
 				{
 					throw new ArgumentNullException(StringLookup.GetString(51875));
 				}
 				break;
 			case ProtocolFlag.RawPublicKey:
-				if (b.afpc)
+				if (b.IsNull)
 				{
 					throw new ArgumentNullException(StringLookup.GetString(52058));
 				}

@@ -60,7 +60,7 @@ public class UserAccount
             {
                 // Each account gets its own 64-byte salt, used as the HMAC key, so equal passwords
                 // give different stored hashes.
-                _salt = FeatureFlags2.vga(64);
+                _salt = FeatureFlags2.GetRandomBytes(64);
                 hash.State = ChannelMode.Hmac;
                 hash.SetKey(_salt);
                 _passwordHash = hash.ComputeHash(data);

@@ -203,9 +203,9 @@ class NewSessionTicketWriter : MessageSerializer<NewSessionTicketMessage> {
         buffer.WriteUInt32BigEndian(message.TicketAgeAdd);
         // The nonce length prefix is one byte and the ticket prefix is two, so nonces above 255
         // bytes and tickets above 65535 bytes cannot round-trip through NewSessionTicketReader.
-        buffer.WriteByte((byte)message.TicketNonce.afoy);
+        buffer.WriteByte((byte)message.TicketNonce.Count);
         ByteWriterExtensions.WriteBuffer(buffer, message.TicketNonce);
-        buffer.WriteUInt16BigEndian((ushort)message.Ticket.afoy);
+        buffer.WriteUInt16BigEndian((ushort)message.Ticket.Count);
         ByteWriterExtensions.WriteBuffer(buffer, message.Ticket);
         WriteExtensions(buffer, message);
     }
@@ -233,7 +233,7 @@ class ServerHelloReader : MessageDeserializer<ServerHelloMessage> {
         if (message.NeedsSupportedVersions()) {
             return message;
         }
-        using (var enumerator = message.Extensions9.ynj()) {
+        using (var enumerator = message.Extensions9.GetEnumerator()) {
             while (enumerator.MoveNext()) {
                 var extensionType = enumerator.Current.ExtensionType;
                 // Any single disallowed known extension rejects the whole message with an
@@ -253,7 +253,7 @@ class ServerHelloWriter : MessageSerializer<ServerHelloMessage> {
         // id, cipher suite, compression, then extensions.
         buffer.WriteUInt16BigEndian((ushort)message.LegacyVersion);
         ByteWriterExtensions.WriteBuffer(buffer, message.Random);
-        buffer.WriteByte((byte)message.SessionId.afoy);
+        buffer.WriteByte((byte)message.SessionId.Count);
         ByteWriterExtensions.WriteBuffer(buffer, message.SessionId);
         buffer.WriteUInt16BigEndian(message.CipherSuite);
         buffer.WriteByte(message.CompressionMethod);
@@ -271,7 +271,7 @@ struct BaseSecret : IEquatable<BaseSecret> {
         hashSuite.ThrowIfNoValue();
         // The length check ties the key to its suite. For example, a suite whose value is 32 only
         // accepts a 32-byte key.
-        if (key.Key.afoy != (int)hashSuite) {
+        if (key.Key.Count != (int)hashSuite) {
             throw new ArgumentException(StringLookup.GetString(53406));
         }
         secretKey = key;
@@ -359,7 +359,7 @@ struct BinderSecret : IEquatable<BinderSecret> {
     public BinderSecret(Secret secret, NonNegativeCount hashSuite) {
         secret.Validate();
         hashSuite.ThrowIfNoValue();
-        if (secret.Bytes.afoy != (int)hashSuite) {
+        if (secret.Bytes.Count != (int)hashSuite) {
             throw new ArgumentException(StringLookup.GetString(53406));
         }
         this.secret = secret;
@@ -436,7 +436,7 @@ struct ClientSecret : IEquatable<ClientSecret> {
     public ClientSecret(Secret secret, NonNegativeCount hashSuite) {
         secret.Validate();
         hashSuite.ThrowIfNoValue();
-        if (secret.Bytes.afoy != (int)hashSuite) {
+        if (secret.Bytes.Count != (int)hashSuite) {
             throw new ArgumentException(StringLookup.GetString(53406));
         }
         this.secret = secret;
@@ -576,7 +576,7 @@ class Hkdf {
             throw new ArgumentOutOfRangeException(StringLookup.GetString(53565));
         }
         Segment<byte> keyMaterial = inputKeyMaterial.KeyMaterial;
-        if (keyMaterial.afpc) {
+        if (keyMaterial.IsNull) {
             throw new ArgumentException(StringLookup.GetString(53549));
         }
         if (hashAlgo == null) {
@@ -584,13 +584,13 @@ class Hkdf {
         }
         // An empty salt is replaced by outputLen zero bytes. HKDF defines the missing salt as a
         // string of zeros one hash length long, so callers pass the hash length here.
-        Segment<byte> actualSalt = salt.afpc ? (Segment<byte>)new byte[outputLen] : salt;
+        Segment<byte> actualSalt = salt.IsNull ? (Segment<byte>)new byte[outputLen] : salt;
         var key = hashAlgo(actualSalt, (Segment<byte>)inputKeyMaterial);
         return new PseudoRandomKey(key);
     }
 
     public static KeyingMaterial Expand(PseudoRandomKey prk, Segment<byte> info, int hashLen, int outputLen, Func<Segment<byte>, Segment<byte>, Segment<byte>> hashAlgo) {
-        if (prk.Key.afpc) {
+        if (prk.Key.IsNull) {
             throw new ArgumentException(StringLookup.GetString(23397));
         }
         if (outputLen <= 0) {
@@ -604,10 +604,10 @@ class Hkdf {
         }
         // The PRK must be at least one hash length long. For example, a 32-byte hashLen rejects
         // any PRK shorter than 32 bytes.
-        if (prk.Key.afoy < hashLen) {
+        if (prk.Key.Count < hashLen) {
             throw new ArgumentException(StringLookup.GetString(23397));
         }
-        Segment<byte> actualInfo = info.afpc ? (Segment<byte>)TlsConstants.EmptyBytes : info;
+        Segment<byte> actualInfo = info.IsNull ? (Segment<byte>)TlsConstants.EmptyBytes : info;
         Segment<byte> output = ArrayExtensions.AsSlice(new byte[outputLen]);
         Segment<byte> previous = ArrayExtensions.AsSlice(new byte[0]);
         var remaining = outputLen;
@@ -615,11 +615,11 @@ class Hkdf {
         // from an empty T(0). With hashLen 32 and outputLen 80, three passes copy 32, 32 and 16
         // bytes, and the last hash output is cut to 16.
         for (var counter = 1; remaining > 0; counter++) {
-            var blockLength = previous.afoy + info.afoy + 1;
+            var blockLength = previous.Count + info.Count + 1;
             Segment<byte> block = ArrayExtensions.AsSlice(new byte[blockLength]);
-            previous.yni(block);
-            Segment<byte> infoPart = block.yne(previous.afoy);
-            actualInfo.yni(infoPart);
+            previous.CopyTo(block);
+            Segment<byte> infoPart = block.Slice(previous.Count);
+            actualInfo.CopyTo(infoPart);
             // The counter takes the final byte of the block. The (byte) cast keeps only its low 8
             // bits, so outputs longer than 255 blocks would repeat counter values.
             block[blockLength - 1] = (byte)counter;
@@ -627,14 +627,14 @@ class Hkdf {
             // Only the last block is shortened. Every earlier block is a full hashLen, so the next
             // pass chains on complete hash outputs.
             var take = Math.Min(remaining, hashLen);
-            previous = previous.ynf(0, take);
-            previous.yni(output);
+            previous = previous.Slice(0, take);
+            previous.CopyTo(output);
             // The output slice moves forward by the bytes just copied. The value returned is built
             // from the underlying array, not from this moving slice.
-            output = output.yne(take);
-            remaining -= previous.afoy;
+            output = output.Slice(take);
+            remaining -= previous.Count;
         }
-        return new KeyingMaterial(ArrayExtensions.AsSlice(output.afow));
+        return new KeyingMaterial(ArrayExtensions.AsSlice(output.Array));
     }
 }
 
@@ -645,7 +645,7 @@ class Hkdf {
 struct InputKeyMaterial : IEquatable<InputKeyMaterial> {
     public InputKeyMaterial(Segment<byte> keyMaterial) {
         this = new InputKeyMaterial();
-        if (keyMaterial.afpc) {
+        if (keyMaterial.IsNull) {
             throw new ArgumentNullException(StringLookup.GetString(23397));
         }
         this.keyMaterial = keyMaterial;

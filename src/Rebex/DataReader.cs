@@ -248,8 +248,8 @@ internal abstract class SerializableBase
 	}
 	public static void WriteSegment(EncodedMemoryStream stream, byte[] value, int offset, int count, bool omitLength)
 	{
-		if (offset < 0) throw ExceptionFactory.rjn(StringLookup.GetString(7007), offset, StringUtilities.Format(StringLookup.GetString(125218), offset));
-		if (count < 0) throw ExceptionFactory.rjn(StringLookup.GetString(35954), count, StringUtilities.Format(StringLookup.GetString(125387), count));
+		if (offset < 0) throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(7007), offset, StringUtilities.Format(StringLookup.GetString(125218), offset));
+		if (count < 0) throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(35954), count, StringUtilities.Format(StringLookup.GetString(125387), count));
 		if (!omitLength) WriteUInt32(stream, (uint)count);
 		stream.Write(value, offset, count);
 	}

@@ -67,7 +67,7 @@ namespace Rebex.Net
 				case ErrorReporting.Scp: return new DefaultKeyLoader();
 				case ErrorReporting.SftpDumpServer: return new KeyLoader();
 				case ErrorReporting.SftpDumpClient: return new NullLoader();
-				default: throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(130559), protocol, StringLookup.GetString(115206));
+				default: throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(130559), protocol, StringLookup.GetString(115206));
 			}
 		}
 

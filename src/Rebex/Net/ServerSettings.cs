@@ -134,7 +134,7 @@ namespace Rebex.Net
 				// 1024 * 1024 * 16 = 16777216; any smaller value except the sentinels 0 and -1 is
 				// refused, so those two stay usable as special settings.
 				if (value < 1024 * 1024 * 16 && value != 0 && value != -1)
-					throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
 
 				this.connection_window_size = value;
 			}
@@ -152,7 +152,7 @@ namespace Rebex.Net
 			{
 				// Values from 1 to 299 and values below -1 throw; 0 and -1 pass as sentinels.
 				if (value < 300 && value != 0 && value != -1)
-					throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
 
 				this.idle_timeout_seconds = value;
 			}
@@ -170,7 +170,7 @@ namespace Rebex.Net
 			{
 				// The read and write timeouts keep the same 30-second floor; change them together.
 				if (value < 30 && value != 0 && value != -1)
-					throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
 
 				this.read_timeout_seconds = value;
 			}
@@ -187,7 +187,7 @@ namespace Rebex.Net
 			set
 			{
 				if (value < 30 && value != 0 && value != -1)
-					throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(128042));
 
 				this.write_timeout_seconds = value;
 			}
@@ -214,7 +214,7 @@ namespace Rebex.Net
 			set
 			{
 				if (value < 1 || value > 65535)
-					throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8343));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8343));
 
 				this.listen_port = value;
 			}

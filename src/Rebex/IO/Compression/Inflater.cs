@@ -62,7 +62,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     private bool _lastBlock;
 
     // state of the inflater
-    private SeekOrigin2 _state = SeekOrigin2.NeedsInput;
+    private CompressionState _state = CompressionState.NeedsInput;
 
     // current parsing state of the block
     private FileAccess2 _blockStage;
@@ -164,7 +164,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     /// <summary>
     /// Gets the state of the inflater.
     /// </summary>
-    public SeekOrigin2 State
+    public CompressionState State
     {
         get
         {
@@ -181,7 +181,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     /// <param name="options">Read options</param>
     public void SetInput(byte[] buffer, int index, int count, ReadOptions options)
     {
-        if (_state != SeekOrigin2.NeedsInput)
+        if (_state != CompressionState.NeedsInput)
             throw new InvalidOperationException(StringLookup.GetString(36271));
         if (options != ReadOptions.None)
             throw new ArgumentException(StringLookup.GetString(34932), StringLookup.GetString(34829));
@@ -200,7 +200,7 @@ internal class Inflater : IBufferedStream, IStreamReader
         _compressedData = buffer;
         _compressedDataOffset = index;
         _compressedDataLength = count;
-        _state = SeekOrigin2.Ready;
+        _state = CompressionState.HasOutput;
         _canConfigure = false;
     }
 
@@ -214,7 +214,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     /// <returns>Number of inflated bytes</returns>
     public int Deflate(byte[] buffer, int index, int count)
     {
-        if (_state != SeekOrigin2.Ready)
+        if (_state != CompressionState.HasOutput)
             throw new InvalidOperationException(StringLookup.GetString(36359));
         if (buffer == null)
             throw new ArgumentNullException(StringLookup.GetString(9072), StringLookup.GetString(36603));
@@ -229,9 +229,9 @@ internal class Inflater : IBufferedStream, IStreamReader
             return 0;
 
         int requested = count;
-        _state = SeekOrigin2.Running;
+        _state = CompressionState.Running;
 
-        while (_state == SeekOrigin2.Running)
+        while (_state == CompressionState.Running)
         {
             // try to make sure that there are at least 2 bytes in the bit buffer (16 bits)
             while (_compressedDataLength > 0 && _bitCount < 16)
@@ -328,7 +328,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     /// <returns>Number of input bytes that were not consumed</returns>
     public int EndStream()
     {
-        if (_state != SeekOrigin2.Finished)
+        if (_state != CompressionState.Finished)
             throw new InvalidOperationException(StringLookup.GetString(36859));
         if ((_bitCount & 7) != 0)
             throw new InvalidOperationException(StringLookup.GetString(35052));
@@ -341,7 +341,7 @@ internal class Inflater : IBufferedStream, IStreamReader
         _bitCount = 0;
         _bitBuffer = 0;
         _currentBlockIndex = -1;
-        _state = SeekOrigin2.NeedsInput;
+        _state = CompressionState.NeedsInput;
         _canConfigure = true;
 
         return _compressedDataLength;
@@ -361,7 +361,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     {
         if (_bitCount < count)
         {
-            _state = SeekOrigin2.NeedsInput;
+            _state = CompressionState.NeedsInput;
             return -1;
         }
 
@@ -377,7 +377,7 @@ internal class Inflater : IBufferedStream, IStreamReader
         int skip = _bitCount & 7;
         _bitBuffer >>= skip;
         _bitCount -= skip;
-        _state = SeekOrigin2.Finished;
+        _state = CompressionState.Finished;
     }
 
     private void InflateBlockData(byte[] buffer, ref int index, ref int count)
@@ -432,25 +432,25 @@ internal class Inflater : IBufferedStream, IStreamReader
             _blockStage = FileAccess2.ReadFinalFlag;
             if (_lastBlock)
             {
-                _state = SeekOrigin2.Finished;
+                _state = CompressionState.Finished;
                 return;
             }
         }
 
         if (_compressedDataLength == 0)
         {
-            _state = SeekOrigin2.NeedsInput;
+            _state = CompressionState.NeedsInput;
             return;
         }
 
         if (count == 0)
-            _state = SeekOrigin2.Ready;
+            _state = CompressionState.HasOutput;
     }
 
     // read the header of a dynamic huffman block
     private void ReadDynamicHuffmanHeader()
     {
-        while (_state == SeekOrigin2.Running)
+        while (_state == CompressionState.Running)
         {
             while (_compressedDataLength > 0 && _bitCount < 24)
                 FetchByte();
@@ -531,7 +531,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                         break;
                     }
 
-                    _state = SeekOrigin2.NeedsInput;
+                    _state = CompressionState.NeedsInput;
                     break;
 
                 case DecodeStage.DecodeSymbols:
@@ -780,14 +780,14 @@ internal class Inflater : IBufferedStream, IStreamReader
                         if (count != 0)
                             continue;
 
-                        _state = SeekOrigin2.Ready;
+                        _state = CompressionState.HasOutput;
                         return;
                     }
 
                     symbol = _literalTable.Decode(ref _bitBuffer, ref _bitCount);
                     if (symbol < 0)
                     {
-                        _state = SeekOrigin2.NeedsInput;
+                        _state = CompressionState.NeedsInput;
                         return;
                     }
 
@@ -804,7 +804,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                         if (count != 0)
                             continue;
 
-                        _state = SeekOrigin2.Ready;
+                        _state = CompressionState.HasOutput;
                         return;
                     }
 
@@ -822,7 +822,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                 case DecodeStage.ReadLengthExtra:
                     if (_bitCount < _extraBits)
                     {
-                        _state = SeekOrigin2.NeedsInput;
+                        _state = CompressionState.NeedsInput;
                         return;
                     }
 
@@ -836,7 +836,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                     symbol = _distanceTable.Decode(ref _bitBuffer, ref _bitCount);
                     if (symbol < 0)
                     {
-                        _state = SeekOrigin2.NeedsInput;
+                        _state = CompressionState.NeedsInput;
                         return;
                     }
 
@@ -846,7 +846,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                 case DecodeStage.ReadDistanceExtra:
                     if (_bitCount < _extraBits)
                     {
-                        _state = SeekOrigin2.NeedsInput;
+                        _state = CompressionState.NeedsInput;
                         return;
                     }
 
@@ -880,7 +880,7 @@ internal class Inflater : IBufferedStream, IStreamReader
         _outputWindow.CopyMatchTo(_huffmanDistance, count, buffer, index);
         index += count;
         count = 0;
-        _state = SeekOrigin2.Ready;
+        _state = CompressionState.HasOutput;
     }
 
     // prepares the match length for a length symbol

@@ -277,7 +277,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				// This key algorithm allows only SHA512 or no hash choice at all; any other
 				// requested hash is rejected.
 				if (digestAlgorithmId.HasValue && digestAlgorithmId != SignatureHashAlgorithm.SHA512)
-					throw ExceptionFactory.CreateInvalidValue(StringLookup.GetString(80828), digestAlgorithmId, StringLookup.GetString(80805));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(80828), digestAlgorithmId, StringLookup.GetString(80805));
 				return new AlgorithmIdentifier((ObjectIdentifier)StringLookup.GetString(8308), null);
 			}
 
@@ -319,7 +319,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                     break;
 
                 default:
-					throw ExceptionFactory.CreateInvalidValue(StringLookup.GetString(80828), algorithm, StringLookup.GetString(80805));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(80828), algorithm, StringLookup.GetString(80805));
 			}
 			return new AlgorithmIdentifier((ObjectIdentifier)id, new NullValue().EncodeToBytes());
 		}
@@ -334,7 +334,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return new AlgorithmIdentifier((ObjectIdentifier)StringLookup.GetString(82091));
 
 				default:
-					throw ExceptionFactory.CreateInvalidValue(StringLookup.GetString(80828), algorithm, StringLookup.GetString(80805));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(80828), algorithm, StringLookup.GetString(80805));
 			}
 		}
 
@@ -367,7 +367,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                     break;
 
                 default:
-					throw ExceptionFactory.CreateInvalidValue(StringLookup.GetString(80828), algorithm, StringLookup.GetString(80805));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(80828), algorithm, StringLookup.GetString(80805));
 			}
 
 			var parameters = new ObjectIdentifier(curve).Encode(true);

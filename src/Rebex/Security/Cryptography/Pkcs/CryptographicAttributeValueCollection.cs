@@ -30,7 +30,7 @@ namespace Rebex.Security.Cryptography.Pkcs {
                 throw new System.ArgumentNullException(StringLookup.GetString(67024));
             }
             if (index < 0) {
-                throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(35960), index, StringLookup.GetString(67018));
+                throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(35960), index, StringLookup.GetString(67018));
             }
             if (index + _list.Count > array.Length) {
                 throw new System.ArgumentException(StringLookup.GetString(67067), StringLookup.GetString(35960));
