@@ -677,7 +677,7 @@ internal class IntegerValue : PrimitiveNode
             source,
             start,
             length,
-            FeatureFlags2.CreateException);
+            FeatureFlags2.CreateCryptographicException);
     }
 
     public static bool AreEqual(

@@ -11,5 +11,7 @@ public enum ActionFlags : long
 	Browse = 4L,
 	Download = 8L,
 	Upload = 0x10L,
+	Create = 0x20L,
+	Delete = 0x40L,
 	All = 0x7FFL
 }

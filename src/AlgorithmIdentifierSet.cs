@@ -7,7 +7,7 @@
         }
         Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.AddChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool constructed, int index) {
             Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier algorithm = new Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier();
-            Items.Add(algorithm);
+            InnerList.Add(algorithm);
             return algorithm;
         }
     }

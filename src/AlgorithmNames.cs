@@ -49,24 +49,24 @@ internal static class AlgorithmNames {
 		return false;
 	}
 
-	public static string ToHashName(Priority hashCode) {
+	public static string ToHashName(HashingAlgorithmId hashCode) {
 		switch (hashCode) {
-		case Priority.Ripemd160:
+		case Ripemd160HashId:
 			return StringLookup.GetString(97062);
-		case Priority.Md5:
+		case HashingAlgorithmId.MD5:
 			return StringLookup.GetString(97056);
-		case Priority.Sha1:
+		case HashingAlgorithmId.SHA1:
 			return StringLookup.GetString(97244);
-		case Priority.Sha224:
+		case HashingAlgorithmId.SHA224:
 			return StringLookup.GetString(97239);
-		case Priority.Sha256:
+		case HashingAlgorithmId.SHA256:
 			return StringLookup.GetString(97232);
-		case Priority.Sha384:
+		case HashingAlgorithmId.SHA384:
 			return StringLookup.GetString(97225);
-		case Priority.Sha512:
+		case HashingAlgorithmId.SHA512:
 			return StringLookup.GetString(97218);
 		default:
-			throw ExceptionFactory.CreateUnsupportedValue(StringLookup.GetString(8559), hashCode, StringLookup.GetString(8343));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(8559), hashCode, StringLookup.GetString(8343));
 		}
 	}
 	/// <summary>
@@ -87,18 +87,18 @@ internal static class AlgorithmNames {
 	/// Accepts exactly the values ToHashName can name, so a value that passes here never throws
 	/// there.
 	/// </summary>
-	public static void ValidateHashCode(Priority hashCode, string parameterName) {
+	public static void ValidateHashCode(HashingAlgorithmId hashCode, string parameterName) {
 		switch (hashCode) {
-		case Priority.Sha1:
-		case Priority.Sha224:
-		case Priority.Sha256:
-		case Priority.Sha384:
-		case Priority.Sha512:
-		case Priority.Md5:
-		case Priority.Ripemd160:
+		case HashingAlgorithmId.SHA1:
+		case HashingAlgorithmId.SHA224:
+		case HashingAlgorithmId.SHA256:
+		case HashingAlgorithmId.SHA384:
+		case HashingAlgorithmId.SHA512:
+		case HashingAlgorithmId.MD5:
+		case Ripemd160HashId:
 			break;
 		default:
-			throw ExceptionFactory.CreateUnsupportedValue(parameterName, hashCode, StringLookup.GetString(8343));
+			throw ExceptionFactory.ArgumentOutOfRange(parameterName, hashCode, StringLookup.GetString(8343));
 		}
 	}
 	/// <summary>
@@ -634,7 +634,7 @@ internal static class AlgorithmNames {
 		if (size.HasValue) {
 			return size.Value;
 		}
-		throw ExceptionFactory.CreateUnsupportedValue(StringLookup.GetString(83903), algorithm, StringLookup.GetString(83899));
+		throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(83903), algorithm, StringLookup.GetString(83899));
 	}
 	public static HashingAlgorithmId ToHashAlgorithmId(SignatureHashAlgorithm algorithm) {
 		switch (algorithm) {
@@ -808,7 +808,7 @@ internal static class AlgorithmNames {
 	public static AsymmetricKeyAlgorithmId GetAsymmetricKeyAlgorithm(KeyAlgorithm algorithm, bool throwIfUnknown) {
 		AsymmetricKeyAlgorithmId asymmetricKeyAlgorithmId = ToAsymmetricKeyAlgorithm(algorithm);
 		if (asymmetricKeyAlgorithmId == UnknownKeyAlgorithmId && throwIfUnknown) {
-			throw ExceptionFactory.CreateUnsupportedValue(StringLookup.GetString(8559), algorithm, StringLookup.GetString(8343));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(8559), algorithm, StringLookup.GetString(8343));
 		}
 		return asymmetricKeyAlgorithmId;
 	}

@@ -73,7 +73,7 @@ internal class Asn1DecodingStream : StreamBase
 		decodingStream.Write(b, i, m);
 		// Checks that the data ended on a complete element; a truncated input throws here instead
 		// of passing silently.
-		decodingStream.oor();
+		decodingStream.CloseStream();
 	}
 
 	public static bool IsNonNegative(byte[] a, int b, int i)
@@ -91,7 +91,7 @@ internal class Asn1DecodingStream : StreamBase
 	{
 	}
 
-	protected override void ValidateEnd()
+	protected override void ReleaseResources()
 	{
 		// Closes every element whose content ends exactly at the current position, then requires
 		// the outermost one to be finished.
@@ -119,6 +119,10 @@ internal class Asn1DecodingStream : StreamBase
 	/// </summary>
 	internal static void ValidateTagType(Asn1Type a, Asn1Type b, bool i)
 	{
+		if (a == Asn1Type.Any || a == Asn1Type.Choice)
+		{
+			return;
+		}
 		Asn1Type asn1Type = b;
 		switch (asn1Type)
 		{

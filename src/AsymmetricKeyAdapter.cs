@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Runtime.CompilerServices; using System.Security.Cryptography; using Rebex.Security.Cryptography;using Rebex.Security.Cryptography.Pkcs;internal abstract class AsymmetricKeyAdapter:CryptoKeyBase,IKeyAlgorithm,IKeyCipher,ISignatureAlgorithm,IKeyExporter{protected readonly AsymmetricAlgorithm WrappedAlgorithm;private readonly bool ownsAlgorithm;public abstract AsymmetricKeyAlgorithmId Algorithm{get;}public abstract string AlgorithmName{get;}public int
+using System; using System.IO; using System.Runtime.CompilerServices; using System.Security.Cryptography; using Rebex.Security.Cryptography;using Rebex.Security.Cryptography.Pkcs;internal abstract class AsymmetricKeyAdapter:CryptoKeyBase,IKeyAlgorithm,IKeyCipher,ISignatureAlgorithm,IKeyExporter{protected readonly AsymmetricAlgorithm WrappedAlgorithm;private readonly bool ownsAlgorithm;public abstract AsymmetricKeyAlgorithmId Algorithm{get;}public abstract string AlgorithmName{get;}string IKeyAlgorithm.Name{get{return AlgorithmName;}}AsymmetricKeyAlgorithmId IKeyAlgorithm.AlgorithmId{get{return Algorithm;}}public int
 KeySize{get{return WrappedAlgorithm.KeySize;}}protected AsymmetricKeyAdapter(AsymmetricAlgorithm algorithm,bool ownsAlgorithm){WrappedAlgorithm=algorithm;this.ownsAlgorithm=ownsAlgorithm;}public static AsymmetricKeyAdapter Create(AsymmetricAlgorithm algorithm,bool ownsAlgorithm){RsaDsaKeyAlgorithm rsaDsa=RsaDsaKeyAlgorithm.Create2(algorithm,ownsAlgorithm);if(rsaDsa!=null)return rsaDsa;if(FeatureFlags2.IsCngAvailable){AsymmetricKeyAdapter cng=CreateCngAdapter(algorithm,ownsAlgorithm);if(cng!=null)return cng;}return null;}
 /// <summary>
 /// Kept out of line so the CNG types are only resolved when this method runs, which happens only
@@ -19,14 +19,14 @@ CryptographicException("Unsupportedasymmetricalgorithm");}public override Privat
 public override CspParameters GetCspParameters(){return null;}protected static CspParameters ToCspParameters(CspKeyContainerInfo info){if(info==null)return null;if(info.KeyContainerName==null)return null;CspParameters
 parameters=new CspParameters();parameters.ProviderName=info.ProviderName;parameters.ProviderType=info.ProviderType;parameters.KeyContainerName=info.KeyContainerName;parameters.KeyNumber=(int)info.KeyNumber;parameters.Flags=CspProviderFlags.UseExistingKey;if(info.MachineKeyStore)
 parameters.Flags|=CspProviderFlags.UseMachineKeyStore;return parameters;}public static CspParameters BuildCspParameters(PrivateKeyInfo privateKey,string containerName,bool machineKeyStore){CspParameters parameters=new CspParameters();parameters.KeyContainerName=containerName;parameters.Flags=machineKeyStore?CspProviderFlags.UseMachineKeyStore
-:CspProviderFlags.NoFlags;switch(privateKey.KeyAlgorithm.GetAsymmetricKeyAlgorithmId()){case AsymmetricKeyAlgorithmId.RSA:RSAParameters rsaParameters=privateKey.ExtractRsaParameters();using(RSACryptoServiceProvider rsa=new RSACryptoServiceProvider(parameters)){if(CoreUtilities.HasRuntimeType){rsa.PersistKeyInCsp=false;
+:CspProviderFlags.NoFlags;switch(privateKey.KeyAlgorithm.GetAsymmetricKeyAlgorithmId()){case AsymmetricKeyAlgorithmId.RSA:RSAParameters rsaParameters=privateKey.GetRsaParameters();using(RSACryptoServiceProvider rsa=new RSACryptoServiceProvider(parameters)){if(CoreUtilities.HasRuntimeType){rsa.PersistKeyInCsp=false;
 // With a runtime type present, the key is imported before persistence is switched on, so the
 // container only keeps the imported key and not one generated on construction; otherwise
 // persistence is set first and the import follows.
 rsa.ImportParameters(rsaParameters);rsa.PersistKeyInCsp=true;}else{rsa.PersistKeyInCsp=true;rsa.ImportParameters(rsaParameters);}return ToCspParameters(rsa.CspKeyContainerInfo);}
 // Without a runtime type, DSA needs an explicit provider, key number and provider type, because
 // the defaults in CspParameters would not select a DSS provider.
-case AsymmetricKeyAlgorithmId.DSA:if(!CoreUtilities.HasRuntimeType){parameters.ProviderName="MicrosoftBaseDSSandDiffie-HellmanCryptographicProvider";parameters.KeyNumber=2;parameters.ProviderType=13;}DSAParameters dsaParameters=privateKey.ExtractDsaParameters();using(
+case AsymmetricKeyAlgorithmId.DSA:if(!CoreUtilities.HasRuntimeType){parameters.ProviderName="MicrosoftBaseDSSandDiffie-HellmanCryptographicProvider";parameters.KeyNumber=2;parameters.ProviderType=13;}DSAParameters dsaParameters=privateKey.GetDsaParameters();using(
 DSACryptoServiceProvider dsa=new DSACryptoServiceProvider(parameters)){if(CoreUtilities.HasRuntimeType){dsa.PersistKeyInCsp=false;dsa.ImportParameters(dsaParameters);dsa.PersistKeyInCsp=true;Type
 dsaType=dsa.GetType();dsaType.InvokeMember("OnKeyGenerated",System.Reflection.BindingFlags.InvokeMethod|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance,null,dsa,new
 object[]{dsa,EventArgs.Empty});}else{dsa.PersistKeyInCsp=true;dsa.ImportParameters(dsaParameters);}CspParameters result=ToCspParameters(dsa.CspKeyContainerInfo);
@@ -47,20 +47,20 @@ curveId,out curveBits);}private CngEcKeyAdapter(ECDiffieHellmanCng algorithm,boo
 /// </summary>
 private static void ResolveCurve(string cngAlgorithmName,out string name,out string curve,out int bits){if(!AlgorithmNames.TryGetCurveParameters(cngAlgorithmName,out name,out var keyAlgorithm,out curve,out var keySize,out bits,out var hashSize,out var hashAlgorithm)){throw new CryptographicException("UnsupportedasymmetricalgorithmOID:"+cngAlgorithmName+StringLookup.GetString(93060));
 }}public override AsymmetricKeyAlgorithmId Algorithm{get{return algorithmId;}}public override string AlgorithmName{get{return algorithmName;}}public override bool
-CanHandleSignature(SignatureSpec spec){if(WrappedAlgorithm is ECDsa)return spec.KeyType==ComparisonResult.SHA3;return base.CanHandleSignature(spec);}public override byte[] Sign(byte[]hash,SignatureSpec spec){ECDsa
-ecdsa=WrappedAlgorithm as ECDsa;if(ecdsa!=null){if(spec.KeyType!=ComparisonResult.SHA3)throw new CryptographicException("InvalidhashingalgorithmforECDSAkeyscheme");return ecdsa.SignHash(hash);}return base.Sign(hash,spec);
-}public override bool VerifyHash(byte[]hash,byte[]signature,SignatureSpec spec){ECDsa ecdsa=WrappedAlgorithm as ECDsa;if(ecdsa!=null){if(spec.KeyType!=ComparisonResult.SHA3)throw new CryptographicException("InvalidhashingalgorithmforECDSAkeyscheme");
+CanHandleSignature(SignatureSpec spec){if(WrappedAlgorithm is ECDsa)return spec.KeyType==SignaturePaddingScheme.Default;return base.CanHandleSignature(spec);}public override byte[] Sign(byte[]hash,SignatureSpec spec){ECDsa
+ecdsa=WrappedAlgorithm as ECDsa;if(ecdsa!=null){if(spec.KeyType!=SignaturePaddingScheme.Default)throw new CryptographicException("InvalidhashingalgorithmforECDSAkeyscheme");return ecdsa.SignHash(hash);}return base.Sign(hash,spec);
+}public override bool VerifyHash(byte[]hash,byte[]signature,SignatureSpec spec){ECDsa ecdsa=WrappedAlgorithm as ECDsa;if(ecdsa!=null){if(spec.KeyType!=SignaturePaddingScheme.Default)throw new CryptographicException("InvalidhashingalgorithmforECDSAkeyscheme");
 // Signing and verification only accept specs whose KeyType is SHA3 and throw for any other; an
 // ECDH key falls through to the base members, which throw.
 return ecdsa.VerifyHash(hash,signature);}return base.VerifyHash(hash,signature,spec);}public virtual KeyAgreement CreateEncryptor(PublicKeyInfo publicKey){ECDiffieHellmanCng ecdh=WrappedAlgorithm as ECDiffieHellmanCng;
 // The peer key bytes are rebuilt as an ECC public blob with the ECDH magic and this key's curve
 // size, then imported on the same provider as the local key.
-if(ecdh==null)throw new CryptographicException("Unsupportedasymmetricalgorithm");byte[] keyBytes=publicKey.GetKeyBytes();byte[] blob=CurveTables.EncodeKeyInfo(keyBytes,ErrorCode2.EcdhPublicMagic,curveBits,false);CngKey otherKey=CngKey.Import(blob,CngKeyBlobFormat.EccPublicBlob,
+if(ecdh==null)throw new CryptographicException("Unsupportedasymmetricalgorithm");byte[] keyBytes=publicKey.GetKeyBytes();byte[] blob=CurveTables.EncodeKeyInfo(keyBytes,ErrorCode2.Eck,curveBits,false);CngKey otherKey=CngKey.Import(blob,CngKeyBlobFormat.EccPublicBlob,
 cngKey.Provider);return new EcdhKeyAgreement(ecdh,otherKey);}public override PublicKeyInfo ExportPublicKey(){CngKey key=null;ECDsaCng ecdsa=WrappedAlgorithm as ECDsaCng;if(ecdsa!=null)key=ecdsa.Key;ECDiffieHellmanCng ecdh=WrappedAlgorithm as
 ECDiffieHellmanCng;if(ecdh!=null)key=ecdh.Key;if(key!=null){byte[]blob=key.Export(CngKeyBlobFormat.EccPublicBlob);byte[]keyBytes=CurveTables.DecodeKeyInfo(blob,false);AlgorithmIdentifier algorithmIdentifier=AlgorithmIdentifier.FromSignatureOids(
 (ObjectIdentifier)"1.2.840.10045.2.1",(ObjectIdentifier)curveId);PublicKeyInfo publicKeyInfo=new PublicKeyInfo(algorithmIdentifier,keyBytes);return publicKeyInfo;}return base.ExportPublicKey();}public override PrivateKeyInfo
 GetPrivateKeyInfo(bool forceExport){CngKey key=cngKey;if(key!=null){if((key.ExportPolicy&CngExportPolicies.AllowPlaintextExport)==0)throw new System.Security.Cryptography.CryptographicException(
-"KeyisnotexportableasplaintextPkcs#8");byte[]blob=key.Export(CngKeyBlobFormat.Pkcs8PrivateBlob);PrivateKeyInfo privateKeyInfo=new PrivateKeyInfo();privateKeyInfo.LoadPkcs8(blob,null);privateKeyInfo.SetKeyAlgorithm(algorithmId);return privateKeyInfo;}
+"KeyisnotexportableasplaintextPkcs#8");byte[]blob=key.Export(CngKeyBlobFormat.Pkcs8PrivateBlob);PrivateKeyInfo privateKeyInfo=new PrivateKeyInfo();privateKeyInfo.Load(blob,null);privateKeyInfo.SetKeyAlgorithm(algorithmId);return privateKeyInfo;}
 // Plaintext PKCS#8 export fails before any export is attempted unless the key was created with
 // AllowPlaintextExport; keys from CreateExportableKey always have it.
 return base.GetPrivateKeyInfo(forceExport);}public override CspParameters GetCspParameters(){CngKey key=cngKey;if(key!=null){string keyName=key.KeyName;if(keyName!=null){CspParameters parameters=new CspParameters();parameters.KeyContainerName=key.KeyName;parameters.ProviderName
@@ -77,13 +77,13 @@ creationParameters=new CngKeyCreationParameters{ExportPolicy=CngExportPolicies.A
 // Keys are created with plaintext export allowed, so GetPrivateKeyInfo can later write them out as
 // PKCS#8.
 return key;}public static CngEcKeyAdapter ImportPrivateKey(AsymmetricKeyAlgorithmId algorithm,PrivateKeyInfo privateKey){switch(algorithm){case AsymmetricKeyAlgorithmId.ECDsa:{CngKey
-key=ImportPrivateBlob(privateKey,ErrorCode2.EcdsaPublicMagic);ECDsaCng ecdsa=new ECDsaCng(key);return new CngEcKeyAdapter(ecdsa,true);}case AsymmetricKeyAlgorithmId.ECDH:{CngKey key=ImportPrivateBlob(privateKey,ErrorCode2.EcdhPublicMagic);ECDiffieHellmanCng ecdh=new
+key=ImportPrivateBlob(privateKey,ErrorCode2.Ecs);ECDsaCng ecdsa=new ECDsaCng(key);return new CngEcKeyAdapter(ecdsa,true);}case AsymmetricKeyAlgorithmId.ECDH:{CngKey key=ImportPrivateBlob(privateKey,ErrorCode2.Eck);ECDiffieHellmanCng ecdh=new
 ECDiffieHellmanCng(key);return new CngEcKeyAdapter(ecdh,true);}default:return null;}}public static CngEcKeyAdapter ImportPublicKey(AsymmetricKeyAlgorithmId algorithm,int bits,PublicKeyInfo publicKey){switch(algorithm){case
-AsymmetricKeyAlgorithmId.ECDsa:{CngKey key=ImportPublicBlob(publicKey,ErrorCode2.EcdsaPublicMagic,bits);ECDsaCng ecdsa=new ECDsaCng(key);return new CngEcKeyAdapter(ecdsa,true);}case AsymmetricKeyAlgorithmId.ECDH:{CngKey key=ImportPublicBlob(publicKey,ErrorCode2.EcdhPublicMagic,bits);
+AsymmetricKeyAlgorithmId.ECDsa:{CngKey key=ImportPublicBlob(publicKey,ErrorCode2.Ecs,bits);ECDsaCng ecdsa=new ECDsaCng(key);return new CngEcKeyAdapter(ecdsa,true);}case AsymmetricKeyAlgorithmId.ECDH:{CngKey key=ImportPublicBlob(publicKey,ErrorCode2.Eck,bits);
 // Unknown algorithms return null here, while ImportFromName throws for them; callers must handle
 // both outcomes.
 ECDiffieHellmanCng ecdh=new ECDiffieHellmanCng(key);return new CngEcKeyAdapter(ecdh,true);}default:return null;}}private static CngKey ImportPrivateBlob(PrivateKeyInfo privateKey,ErrorCode2 magic){byte[]
-pkcs8;using(MemoryStream stream=new MemoryStream()){privateKey.WriteTo(stream,null,PrivateKeyFormat.RawPkcs8);pkcs8=stream.ToArray();}{CngKey key=CngKey.Import(pkcs8,CngKeyBlobFormat.Pkcs8PrivateBlob);
+pkcs8;using(MemoryStream stream=new MemoryStream()){privateKey.Save(stream,null,PrivateKeyFormat.RawPkcs8);pkcs8=stream.ToArray();}{CngKey key=CngKey.Import(pkcs8,CngKeyBlobFormat.Pkcs8PrivateBlob);
 // The key is written as raw PKCS#8 and imported through the Pkcs8PrivateBlob format; the magic
 // argument is not used on this path.
 return key;}}private static CngKey ImportPublicBlob(PublicKeyInfo publicKey,ErrorCode2 magic,int bits){byte[]keyBytes=publicKey.GetKeyBytes();byte[]source=keyBytes;byte[]blob=CurveTables.EncodeKeyInfo(source,magic,bits,false);CngKey key=CngKey.Import(blob,CngKeyBlobFormat.EccPublicBlob);

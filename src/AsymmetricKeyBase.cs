@@ -98,7 +98,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 	/// <summary>
 	/// Asymmetric key algorithm.
 	/// </summary>
-	public virtual AsymmetricKeyAlgorithmId AlgorithmId3
+	public virtual AsymmetricKeyAlgorithmId AlgorithmId
 	{
 		get
 		{
@@ -111,7 +111,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 	/// <summary>
 	/// The algorithm name.
 	/// </summary>
-	public virtual string AlgorithmName
+	public virtual string Name
 	{
 		get
 		{
@@ -238,7 +238,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 	public virtual void LoadPrivateKey(PrivateKeyInfo data)
 	{
 		ThrowIfDisposed();
-		byte[] encodedData = Formatter.FromPrivateKeyInfo(data);
+		byte[] encodedData = Formatter.EncodePrivateKey(data);
 		LoadPrivateKey(encodedData);
 	}
 
@@ -268,7 +268,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 	public virtual void ImportKey(PublicKeyInfo data)
 	{
 		ThrowIfDisposed();
-		byte[] importedData = Formatter.FromPublicKeyInfo(data);
+		byte[] importedData = Formatter.EncodePublicKey(data);
 		ReplaceKeyData(importedData);
 	}
 
@@ -280,7 +280,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 	{
 		ThrowIfDisposed();
 		byte[] exportedData = ExportPublicKeyData();
-		return Formatter.ToPublicKeyInfo(exportedData);
+		return Formatter.DecodePublicKey(exportedData);
 	}
 
 
@@ -292,7 +292,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 	{
 		ThrowIfDisposed();
 		byte[] exportedData = ExportPrivateKeyData();
-		return Formatter.ToPrivateKeyInfo(exportedData);
+		return Formatter.DecodePrivateKey(exportedData);
 	}
 
 
@@ -516,7 +516,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 
 		// Only OAEP takes a padding-info structure. Any other kind uses PKCS#1 padding with a null
 		// info pointer.
-		bool useOaep = spec.Kind == ChannelState.Oaep;
+		bool useOaep = spec.Kind == PaddingMode3.Oaep;
 
 		ManagedHashKey paddingInfo;
 		if (useOaep)
@@ -688,13 +688,13 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 	{
 		// A spec with no key type makes an argument object with no owner, a zero pointer and no
 		// padding flag, and disposing that object does nothing.
-		if (spec.KeyType == ComparisonResult.None)
+		if (spec.KeyType == SignaturePaddingScheme.Default)
 			return new KeyHandle(null, IntPtr.Zero, 0u);
 
 		if (spec.SignatureHash == UnsupportedSignatureHash)
 			throw new CryptographicException(StringLookup.GetString(88822));
 
-		if (spec.KeyType == ComparisonResult.Pkcs1)
+		if (spec.KeyType == SignaturePaddingScheme.Pkcs1)
 		{
 			ManagedSignatureHash pkcs1Info = new ManagedSignatureHash(spec.SignatureHash);
 			return new KeyHandle(pkcs1Info, pkcs1Info.GetInfoPointer(), PaddingPkcs1);

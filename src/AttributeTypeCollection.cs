@@ -7,7 +7,7 @@ internal class AttributeTypeCollection : Asn1Collection<Asn1Oid>, Rebex.Security
     }
     Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.AddChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool constructed, int index) {
         Asn1Oid oid = new Asn1Oid();
-        Items.Add(oid);
+        InnerList.Add(oid);
         return oid;
     }
     [System.Runtime.CompilerServices.IndexerName("OidItem")]

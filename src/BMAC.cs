@@ -16,27 +16,27 @@ internal class RecordEncryptor : RecordTransform
 		this.cipher = cipher;
 	}
 
-	public override int TransformFinalBlock(byte[] b, int length)
+	public override int ProcessRecord(byte[] b, int length)
 	{
 		// Associated data is the 8-byte big-endian sequence number followed by the 5-byte header,
 		// so the counter must advance once per record and never repeat.
-		ByteArrayUtilities.WriteInt64BigEndian(m_digest, 0, totalBytesProcessed);
+		ByteArrayUtilities.WriteInt64BigEndian(scratch, 0, totalBytesProcessed);
 		totalBytesProcessed++;
 
 		// process the record header
-		Array.Copy(b, 0, m_digest, 8, 5);
+		Array.Copy(b, 0, scratch, 8, 5);
 
-		cipher.SetAssociatedData(m_digest);
+		cipher.SetAssociatedData(scratch);
 
 		// Nonce is the fixed IV with the sequence number XORed into its last 8 bytes; starting
 		// from a fresh copy keeps earlier records' XORs from accumulating.
-		m_buffer.CopyTo(m_iv, 0);
+		key.CopyTo(nonce, 0);
 
 		int i;
 		for (i = 0; i < 8; i++)
-			m_iv[i + 4] ^= m_digest[i];
+			nonce[i + 4] ^= scratch[i];
 
-		cipher.SetNonce(m_iv);
+		cipher.SetNonce(nonce);
 
 		int outputSize = cipher.TransformFinalBlock(b, 5, length - 5, b, 5);
 		outputSize += cipher.CopyTag(b, 5 + outputSize);
@@ -49,7 +49,7 @@ internal class RecordEncryptor : RecordTransform
 		return outputSize;
 	}
 
-	public override void Dispose6()
+	public override void Release()
 	{
 		cipher.Dispose();
 	}
@@ -70,7 +70,7 @@ internal class RecordDecryptor2 : RecordTransform
 		this.cipher = cipher;
 	}
 
-	public override int TransformFinalBlock(byte[] b, int length)
+	public override int ProcessRecord(byte[] b, int length)
 	{
 		cipher.SetTag(b, length - 16, 16);
 		length -= 16;
@@ -78,20 +78,20 @@ internal class RecordDecryptor2 : RecordTransform
 		// process the record header
 		b[3] = (byte)((length - 5) >> 8);
 		b[4] = (byte)((length - 5) & 0xFF);
-		Array.Copy(b, 0, m_digest, 8, 5);
+		Array.Copy(b, 0, scratch, 8, 5);
 
-		ByteArrayUtilities.WriteInt64BigEndian(m_digest, 0, totalBytesProcessed);
+		ByteArrayUtilities.WriteInt64BigEndian(scratch, 0, totalBytesProcessed);
 		totalBytesProcessed++;
 
-		cipher.SetAssociatedData(m_digest);
+		cipher.SetAssociatedData(scratch);
 
-		m_buffer.CopyTo(m_iv, 0);
+		key.CopyTo(nonce, 0);
 
 		int i;
 		for (i = 0; i < 8; i++)
-			m_iv[i + 4] ^= m_digest[i];
+			nonce[i + 4] ^= scratch[i];
 
-		cipher.SetNonce(m_iv);
+		cipher.SetNonce(nonce);
 
 		try
 		{
@@ -104,7 +104,7 @@ internal class RecordDecryptor2 : RecordTransform
 		}
 	}
 
-	public override void Dispose7()
+	public override void Release()
 	{
 		cipher.Dispose();
 	}

@@ -23,8 +23,8 @@ internal sealed class BcryptAlgorithmHandle : IDisposable
 		this.algorithm = algorithm;
 		// Opening failure is reported by the status check below, so no object is left holding a
 		// failed handle.
-		uint ntStatus = DsaStructures.txc(out handle, algorithm.PrimaryName, null, flags); // null uses the default provider instance
-		DsaStructures.tyb(ntStatus);
+		uint ntStatus = DsaStructures.OpenAlgorithm(out handle, algorithm.PrimaryName, null, flags); // null uses the default provider instance
+		DsaStructures.ThrowOnError(ntStatus);
 
 		// The variant is set only once the handle is open, because the property is written onto
 		// that handle.
@@ -58,8 +58,8 @@ internal sealed class BcryptAlgorithmHandle : IDisposable
 		// terminator.
 		byte[] value = Encoding.Unicode.GetBytes(algorithm.VariantTerminated);
 
-		uint ntStatus = DsaStructures.txv(handle, StringLookup.GetString(84787), value, value.Length, 0);
-		DsaStructures.tyb(ntStatus);
+		uint ntStatus = DsaStructures.SetProperty(handle, StringLookup.GetString(84787), value, value.Length, 0);
+		DsaStructures.ThrowOnError(ntStatus);
 	}
 
 	private void DisposeCore(bool disposing)

@@ -55,7 +55,7 @@ this.state = combined;
 for (int index = 0; index < this.iterations; index += 1)
 {
 this.hash.HashCore2(this.state, 0, this.state.Length);
-this.state = this.hash.__n1f3fc9ca5ea8221fcac930e2();
+this.state = this.hash.HashFinal2();
 this.hash.Reset();
 }
 return (this.state);

@@ -72,7 +72,7 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	/// Gets or sets the key for the algorithm.
 	/// A random key is generated when none has been set.
 	/// </summary>
-	public virtual byte[] KeyBytes
+	public virtual byte[] Key
 	{
 		get
 		{
@@ -115,7 +115,7 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	/// <exception cref="ArgumentOutOfRangeException">
 	/// The value of the property does not have a valid size.
 	/// </exception>
-	public virtual byte[] InitVector
+	public virtual byte[] IV
 	{
 		get
 		{
@@ -134,7 +134,7 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	/// <summary>
 	/// Gets the legal key sizes of the provider.
 	/// </summary>
-	public virtual KeySizes[] SupportedKeySizes
+	public virtual KeySizes[] LegalKeySizes
 	{
 		get
 		{
@@ -143,15 +143,15 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	}
 
 	/// <summary>
-	/// Creates a symmetric encryptor object with the current key (<see cref="KeyBytes"/>)
-	/// and initialization vector (<see cref="InitVector"/>) properties.
+	/// Creates a symmetric encryptor object with the current key (<see cref="Key"/>)
+	/// and initialization vector (<see cref="IV"/>) properties.
 	/// </summary>
 	/// <returns>
 	/// A symmetric encryptor object.
 	/// </returns>
 	public virtual ICryptoTransform CreateEncryptor()
 	{
-		return CreateEncryptor(KeyBytes, InitVector);
+		return CreateEncryptor(Key, IV);
 	}
 
 	/// <summary>
@@ -168,15 +168,15 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	}
 
 	/// <summary>
-	/// Creates a symmetric decryptor object with the current key (<see cref="KeyBytes"/>)
-	/// and initialization vector (<see cref="InitVector"/>) properties.
+	/// Creates a symmetric decryptor object with the current key (<see cref="Key"/>)
+	/// and initialization vector (<see cref="IV"/>) properties.
 	/// </summary>
 	/// <returns>
 	/// A symmetric decryptor object.
 	/// </returns>
 	public virtual ICryptoTransform CreateDecryptor()
 	{
-		return CreateDecryptor(KeyBytes, InitVector);
+		return CreateDecryptor(Key, IV);
 	}
 
 	/// <summary>
@@ -199,7 +199,7 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	{
 		// The random IV is sized by the descriptor's default size, the same value IsValidIVSize
 		// compares against, so the setter's check always passes here.
-		this.InitVector = descriptor.GenerateDefaultKey();
+		this.IV = descriptor.GenerateDefaultKey();
 	}
 
 	/// <summary>
@@ -209,7 +209,7 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	{
 		// KeyLengthBits is converted to bytes for generation; for example 256 bits gives a 32-byte
 		// key.
-		KeyBytes = descriptor.GenerateKey(DsaBlobUtil.BitsToBytes(KeyLengthBits));
+		Key = descriptor.GenerateKey(DsaBlobUtil.BitsToBytes(KeyLengthBits));
 	}
 
 	/// <summary>

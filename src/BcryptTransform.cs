@@ -47,27 +47,27 @@ class BcryptTransform : IDisposable
 			{
 				DsaStructures.NativeKeyHandle encryptor;
 				uint statusCode = DsaStructures.CreateObject(algorithm, out encryptor, memoryBlock, objLength, null, 0, 0u);
-				DsaStructures.ThrowIfFailed(statusCode);
+				DsaStructures.ThrowOnError(statusCode);
 
 				using (encryptor)
 				{
 					// A zero-length buffer is still processed, so empty input yields the output
 					// for no data.
 					statusCode = DsaStructures.ProcessData(encryptor, buffer, buffer.Length, 0u);
-					DsaStructures.ThrowIfFailed(statusCode);
+					DsaStructures.ThrowOnError(statusCode);
 
 					byte[] blockLength = new byte[4];
 					int size = 0;
 					// The output length is read from the object rather than fixed, so the returned
 					// array always matches the algorithm's output size.
 					statusCode = DsaStructures.GetProperty(encryptor, StringLookup.GetString(75053), blockLength, blockLength.Length, ref size, 0);
-					DsaStructures.ThrowIfFailed(statusCode);
+					DsaStructures.ThrowOnError(statusCode);
 
 					int count = BitConverter.ToInt32(blockLength, 0);
 					byte[] counterBlock = new byte[count];
 					// Finishing consumes the object, so each call must create a new one as above.
 					statusCode = DsaStructures.FinishObject(encryptor, counterBlock, count, 0u);
-					DsaStructures.ThrowIfFailed(statusCode);
+					DsaStructures.ThrowOnError(statusCode);
 					return counterBlock;
 				}
 			}

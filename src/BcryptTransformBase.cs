@@ -37,7 +37,7 @@ internal abstract class BcryptTransformBase : ICryptoTransform, IDisposable
 	{
 		if (args == null) throw new ArgumentNullException(StringLookup.GetString(88294));
 
-		transformFunction = (args.Direction == BlockMode.Decrypt) ? new DsaStructures.TransformFunction(DsaStructures.txz) : new DsaStructures.TransformFunction(DsaStructures.txx);
+		transformFunction = (args.Direction == BlockMode.Decrypt) ? new DsaStructures.TransformFunction(DsaStructures.DecryptBuffer) : new DsaStructures.TransformFunction(DsaStructures.EncryptBuffer);
 		// This field takes the key bytes from args; CreateKeyHandle builds the native key from it,
 		// despite the name.
 		iv = args.Key;
@@ -315,8 +315,8 @@ internal abstract class BcryptTransformBase : ICryptoTransform, IDisposable
 	private void CreateKeyHandle()
 	{
 		keyHandle = DsaBlobUtil.AllocateBuffer(AlgorithmHandle);
-		uint ntStatus = DsaStructures.tya((DsaStructures.AlgorithmHandle)AlgorithmHandle, out keyHandle, keyHandle.afdm, keyHandle.afdn, IV, BlockSizeBytes, 0);
-		DsaStructures.tyb(ntStatus);
+		uint ntStatus = DsaStructures.GenerateSymmetricKey((DsaStructures.AlgorithmHandle)AlgorithmHandle, out keyHandle, keyHandle.KeyObject, keyHandle.KeyObjectLength, IV, BlockSizeBytes, 0);
+		DsaStructures.ThrowOnError(ntStatus);
 	}
 
 	private byte[] GetScratchBuffer(int minSize)

@@ -1,6 +1,6 @@
 /// <summary>
 /// Base for block-buffered digests: input is split into BlockSize chunks, partial data waits in
-/// buffer, and HashFinal pads and appends a big-endian bit count.
+/// buffer, and HashFinal2 pads and appends a big-endian bit count.
 /// </summary>
 internal abstract class BlockHashBase : IHashAlgorithm, System.IDisposable
 {
@@ -100,7 +100,7 @@ internal abstract class BlockHashBase : IHashAlgorithm, System.IDisposable
 	/// Uses the buffer and counters as they stand and does not reset them; call Reset before
 	/// hashing new data.
 	/// </summary>
-	public byte[] HashFinal()
+	public byte[] HashFinal2()
 	{
 		// The single 0x80 marker byte always fits, since bufferLength stays below BlockSize
 		// between calls.

@@ -5,5 +5,11 @@ internal enum BlockMode
 {
 	Ecb,
 	Cbc,
-	Ctr
+	Ctr,
+	/// <summary>
+	/// Encrypt and Decrypt give the direction of a bcrypt cipher transform (CipherOperationParams accepts
+	/// only these two).
+	/// </summary>
+	Encrypt,
+	Decrypt
 }

@@ -25,10 +25,10 @@ internal class CertificateChainBuilder : CertificateVerifyHandler
 	/// </summary>
 	public override CertificateChain SelectClientCertificateChain(Segment<DistinguishedName> issuers, EntryState state)
 	{
-		return this.settings.CertificateRequestHandler.RequestCertificate(this.socket, issuers.ToArray());
+		return this.settings.CertificateRequestHandler.GetCertificateChain(this.socket, issuers.ToArray());
 	}
 
-	public override CertificateAlert VerifyServerCertificate(CertificateChain chain, HostName hostName)
+	public override CertificateAlert ValidateCertificateChain(CertificateChain chain, HostName hostName)
 	{
 		this.ThrowIfDisposed();
 		// An unset host name reaches the verifier as an empty string, never null.

@@ -57,7 +57,7 @@ internal abstract class CertificateValidator
 	/// </summary>
 	internal virtual CertificateChain BuildChain(Certificate certificate, CertificateStore store)
 	{
-		return BuildChain(certificate, (IEnumerable<Certificate>)(store != null ? store.FindAll(Flags3.None) : null));
+		return BuildChain(certificate, (IEnumerable<Certificate>)(store != null ? store.FindAll(CertificateFindOptions.None) : null));
 	}
 
 	public abstract void Import(Certificate certificate, PrivateKeyInfo privateKey, PrivateKeyContext context);
@@ -129,7 +129,7 @@ internal abstract class CertificateValidator
 internal class ValidationParameters
 {
 	private ValidationOptions _options;
-	private Mode2 _mode;
+	private RevocationCheckMode _mode;
 	private string _hostName;
 
 	/// <summary>
@@ -147,7 +147,7 @@ internal class ValidationParameters
 	/// <summary>
 	/// Gets or sets the mode.
 	/// </summary>
-	internal Mode2 Mode
+	internal RevocationCheckMode Mode
 	{
 		get { return _mode; }
 		set { _mode = value; }
@@ -165,7 +165,7 @@ internal class ValidationParameters
 		set { _hostName = value; }
 	}
 
-	internal ValidationParameters(ValidationOptions options, string hostnameOrEmail, Mode2 mode)
+	internal ValidationParameters(ValidationOptions options, string hostnameOrEmail, RevocationCheckMode mode)
 	{
 		Options = options;
 		HostName = hostnameOrEmail;
@@ -176,7 +176,7 @@ internal class ValidationParameters
 	/// Initializes a new instance.
 	/// </summary>
 	public ValidationParameters()
-		: this(ValidationOptions.None, null, Mode2.Offline)
+		: this(ValidationOptions.None, null, RevocationCheckMode.Offline)
 	{
 	}
 }

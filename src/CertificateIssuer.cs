@@ -37,8 +37,8 @@ class CertificateIssuer
     {
         CmsSigner c = new CmsSigner(a, m);
 
-        DistinguishedName issuer = a.rzl();
-        byte[] authorityKeyIdentifier = a.rzr();
+        DistinguishedName issuer = a.GetSubject();
+        byte[] authorityKeyIdentifier = a.GetKeyIdentifier();
         // An empty identifier is treated as absent so that no empty extension gets written.
         if (authorityKeyIdentifier != null && authorityKeyIdentifier.Length == 0)
             authorityKeyIdentifier = null;
@@ -52,7 +52,7 @@ class CertificateIssuer
             extensionValue = DerWriter.Encode(b.IpAddresses);
         else
         {
-            CertificateExtension issuerExtension = a.rzy(CertificateExtension.SubjectKeyIdentifierOid);
+            CertificateExtension issuerExtension = a.Extensions[CertificateExtension.SubjectKeyIdentifierOid];
             if (issuerExtension != null && issuerExtension.Value.Length > 0)
                 extensionValue = issuerExtension.Value;
             else
@@ -199,7 +199,7 @@ class CertificateIssuer
         byte[] keyIdentifier = HashComputer2.ComputeHash(HashingAlgorithmId.SHA1, b2);
         byte[] serial = m.GetSerialNumber();
         DistinguishedName subjectName = m.SubjectName;
-        Color keyUsage = m.KeyUsage;
+        KeyUses keyUsage = m.KeyUsage;
         string[] extendedKeyUsageOids = m.GetPurposes();
         DateTime notBefore = m.NotBefore;
         DateTime notAfter = m.NotAfter;
@@ -207,7 +207,7 @@ class CertificateIssuer
         CertificateExtensionCollection extensions = new CertificateExtensionCollection();
         // Caller-supplied extensions are copied first; SetExtension calls below replace any with
         // the same OID, while the key usage Add does not replace.
-        using (IEnumerator<CertificateExtension> enumerator = m.Extensions.scx())
+        using (IEnumerator<CertificateExtension> enumerator = m.Extensions.GetItemEnumerator())
         {
             while (enumerator.MoveNext())
                 extensions.Add(enumerator.Current);
@@ -231,7 +231,7 @@ class CertificateIssuer
         // Key Usage
         extensions.Add(CertificateExtension.CreateKeyUsage(keyUsage));
 
-        if ((keyUsage & Color.KeyCertSign) != 0)
+        if ((keyUsage & KeyUses.KeyCertSign) != 0)
             SetExtension(extensions, new CertificateExtension(new ObjectIdentifier("2.5.29.19"), true, new byte[] { 0x30, 0x03, 0x01, 0x01, 0xFF }));
 
         SetExtension(extensions, new CertificateExtension(
@@ -259,7 +259,7 @@ class CertificateIssuer
         GeneralNameCollection names2 = new GeneralNameCollection();
 
         if (url != null)
-            names2.AddTextName(url, ProxyMode.Rfc822Name);
+            names2.AddTextName(url, GeneralNameKind.Rfc822Name);
 
         if (names != null)
         {
@@ -273,7 +273,7 @@ class CertificateIssuer
                 if (ipAddress != null)
                     names2.AddIPAddress(ipAddress);
                 else
-                    names2.AddTextName(name, ProxyMode.DnsName);
+                    names2.AddTextName(name, GeneralNameKind.DnsName);
             }
         }
 

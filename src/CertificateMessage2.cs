@@ -31,7 +31,7 @@ internal class CertificateMessage2 : HandshakeMessage3
         offset += 3;
         for (int i = 0; i < chain.Count; i++)
         {
-            byte[] array = chain[i].sae();
+            byte[] array = chain[i].GetRawCertData();
             buffer[offset] = (byte)((array.Length >> 16) & 0xFF);
             buffer[offset + 1] = (byte)((array.Length >> 8) & 0xFF);
             buffer[offset + 2] = (byte)(array.Length & 0xFF);
@@ -84,7 +84,7 @@ internal class CertificateMessage2 : HandshakeMessage3
             byte[] array = new byte[num2];
             Array.Copy(buffer, num + 3, array, 0, num2);
             Certificate certificate = new Certificate(array);
-            chain.sbq(certificate);
+            chain.Add(certificate);
             num += 3 + num2;
         }
     }
@@ -96,7 +96,7 @@ internal class CertificateMessage2 : HandshakeMessage3
         chainLength = 0;
         for (int i = 0; i < chain.Count; i++)
         {
-            chainLength += 3 + chain[i].sae().Length;
+            chainLength += 3 + chain[i].GetRawCertData().Length;
         }
     }
 }

@@ -10,7 +10,7 @@ class CertificateOptions
     /// <summary>
     /// Default key usage is digital signature plus key encipherment.
     /// </summary>
-    Color keyUsage = Color.DigitalSignature | Color.KeyEncipherment;
+    KeyUses keyUsage = KeyUses.DigitalSignature | KeyUses.KeyEncipherment;
     String[] purposes = new String[0];
     DateTime notBefore;
     DateTime notAfter;
@@ -69,7 +69,7 @@ class CertificateOptions
         }
     }
 
-    public Color KeyUsage
+    public KeyUses KeyUsage
     {
         get { return this.keyUsage; }
         set { this.keyUsage = value; }

@@ -326,8 +326,8 @@ internal class CertificateRequest2 : IAsn1Node
 		}
 
 		// re-encode PKCS#9 atributes
-		extensions.Reload();
-		contents.Attributes.Reload();
+		extensions.SetReadOnly();
+		contents.Attributes.SetReadOnly();
 		byte[] pecs9Attributes = DerWriter.Encode(contents);
 
 		// The exact bytes that are signed are kept as rawContents, so GetEncoded and Verify work
@@ -413,7 +413,7 @@ internal class CertificateRequest2 : IAsn1Node
 
 		// DNS names come first in the result, then IP addresses as text; other general-name kinds
 		// are left out.
-		foreach (string name in nameContainer.GetTextNames(ProxyMode.DnsName))
+		foreach (string name in nameContainer.GetTextNames(GeneralNameKind.DnsName))
 		{
 			names.Add(name);
 		}
@@ -514,7 +514,7 @@ internal class CertificateRequest2 : IAsn1Node
 
 		// Each matching attribute replaces the extensions collection, so with several extension
 		// attributes the last one wins; only the first value of each is read.
-		using (IEnumerator<CryptographicAttributeNode> nodes = contents.Attributes.GetNodeEnumerator())
+		using (IEnumerator<CryptographicAttributeNode> nodes = contents.Attributes.GetItemEnumerator())
 		{
 			while (nodes.MoveNext())
 			{
@@ -523,7 +523,7 @@ internal class CertificateRequest2 : IAsn1Node
 					continue;
 				byte[] value = node.Values[0];
 				extensions = new CertificateExtensionCollection(value);
-				extensions.Reload();
+				extensions.SetReadOnly();
 			}
 		}
 

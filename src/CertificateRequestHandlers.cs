@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.X509Certificates;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 
@@ -64,8 +65,8 @@ internal abstract class CertificateRequestHandlers
 		/// </summary>
 		public CertificateChain GetCertificateChain(TlsSocket3 socket, DistinguishedName[] issuers)
 		{
-			Flags3 options = Flags3.IsTimeValid | Flags3.HasPrivateKey | Flags3.ClientAuthentication | Flags3.IsValidChain;
-			CertificateStore store = new CertificateStore(Weight.My);
+			CertificateFindOptions options = CertificateFindOptions.IsTimeValid | CertificateFindOptions.RequirePrivateKey | CertificateFindOptions.KeyUsageForClientAuthentication | CertificateFindOptions.RequireValidationResult;
+			CertificateStore store = new CertificateStore(StoreName.My);
 
 			Certificate[] certificates;
 			if (issuers == null || issuers.Length <= 0)

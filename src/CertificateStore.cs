@@ -63,7 +63,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <summary>
 	/// Collection access.
 	/// </summary>
-	readonly Format _collectionAccess;
+	readonly CertificateChainEngine _collectionAccess;
 
 	#endregion
 
@@ -84,9 +84,9 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 		// the cached list.
 		if (FeatureFlags.UseNativeStore)
 		{
-			foreach (Certificate cert in FindAll(Flags3.None))
+			foreach (Certificate cert in FindAll(CertificateFindOptions.None))
 			{
-				certificates.Add(cert.CertData);
+				certificates.Add(cert.WindowsCertificate);
 			}
 			return;
 		}
@@ -117,29 +117,29 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 
 	internal string Name { get { return _collectionName; } }
 
-	internal Format Scope { get { return _collectionAccess; } }
+	internal CertificateChainEngine Scope { get { return _collectionAccess; } }
 
 	#endregion
 
-	private static string GetStoreName(Weight storeName)
+	private static string GetStoreName(StoreName storeName)
 	{
 		switch (storeName)
 		{
-			case Weight.AddressBook:
+			case StoreName.AddressBook:
 				return StringLookup.GetString(95750);
-			case Weight.AuthRoot:
+			case StoreName.AuthRoot:
 				return StringLookup.GetString(95802);
-			case Weight.CertificateAuthority:
+			case StoreName.CertificateAuthority:
 				return StringLookup.GetString(95793);
-			case Weight.Disallowed:
+			case StoreName.Disallowed:
 				return StringLookup.GetString(95790);
-			case Weight.My:
+			case StoreName.My:
 				return StringLookup.GetString(95779);
-			case Weight.Root:
+			case StoreName.Root:
 				return StringLookup.GetString(95776);
-			case Weight.TrustedPeople:
+			case StoreName.TrustedPeople:
 				return StringLookup.GetString(95963);
-			case Weight.TrustedPublisher:
+			case StoreName.TrustedPublisher:
 				return StringLookup.GetString(95949);
 			default:
 				throw new ArgumentException(StringLookup.GetString(95996), StringLookup.GetString(95976));
@@ -180,7 +180,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <exception cref="CertificateException">Store cannot be opened with requested access or does not exist.</exception>
 	/// <exception cref="ArgumentNullException"><c>collectionName</c> is null.</exception>
 	/// <exception cref="ArgumentException">Name of the certificate store is empty or access is zero.</exception>
-	public CertificateStore(string collectionName, Format collectionAccess)
+	public CertificateStore(string collectionName, CertificateChainEngine collectionAccess)
 	{
 		if (collectionName == null) throw new ArgumentNullException(StringLookup.GetString(95976));
 		if (collectionName.Length == 0)
@@ -208,31 +208,31 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <summary>
 	/// Initializes new instance using the store specified by collection name and given access.
 	/// </summary>
-	/// <param name="collectionName">One of the enumerated <see cref="Weight" /> values.</param>
+	/// <param name="collectionName">One of the enumerated <see cref="StoreName" /> values.</param>
 	/// <param name="collectionAccess">The location of the store.</param>
-	public CertificateStore(Weight collectionName, Format collectionAccess)
+	public CertificateStore(StoreName collectionName, CertificateChainEngine collectionAccess)
 		: this(GetStoreName(collectionName), collectionAccess) { }
 
 	/// <summary>
 	/// Initializes new instance of CertificateStore class using the current user's system store specified by collection name.
 	/// </summary>
 	/// <param name="collectionName">The store name.</param>
-	public CertificateStore(string collectionName) : this(collectionName, Format.CurrentUser) { }
+	public CertificateStore(string collectionName) : this(collectionName, CertificateChainEngine.CurrentUser) { }
 
 	/// <summary>
 	/// Initializes new instance using the current user's store specified by collection name.
 	/// </summary>
-	/// <param name="collectionName">One of the enumerated <see cref="Weight" /> values.</param>
-	public CertificateStore(Weight collectionName)
-		: this(GetStoreName(collectionName), Format.CurrentUser) { }
+	/// <param name="collectionName">One of the enumerated <see cref="StoreName" /> values.</param>
+	public CertificateStore(StoreName collectionName)
+		: this(GetStoreName(collectionName), CertificateChainEngine.CurrentUser) { }
 
-	private static X509Store OpenX509Store(string collectionName, Format access, bool writable)
+	private static X509Store OpenX509Store(string collectionName, CertificateChainEngine access, bool writable)
 	{
 		StoreLocation location;
 
-		if (access == Format.CurrentUser)
+		if (access == CertificateChainEngine.CurrentUser)
 			location = StoreLocation.CurrentUser;
-		else if (access == Format.LocalMachine)
+		else if (access == CertificateChainEngine.LocalMachine)
 			location = StoreLocation.LocalMachine;
 		else
 			throw new CertificateException(StringLookup.GetString(96066));
@@ -342,12 +342,12 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <summary>
 	/// Determines whether the store name and location are among the known ones.
 	/// </summary>
-	private static bool IsKnownStore(string collectionName, Format access)
+	private static bool IsKnownStore(string collectionName, CertificateChainEngine access)
 	{
 		if (!CoreUtilities.IsCompactPlatform)
 			return true;
 
-		if (access != Format.CurrentUser && access != Format.LocalMachine)
+		if (access != CertificateChainEngine.CurrentUser && access != CertificateChainEngine.LocalMachine)
 			return false;
 
 		string name = collectionName.ToLower(CultureInfo.InvariantCulture);
@@ -366,7 +366,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>collectionName</c> is null.</exception>
 	/// <exception cref="ArgumentException"><c>collectionName</c> is empty.</exception>
-	public static bool Exists(string collectionName, Format collectionAccess)
+	public static bool Exists(string collectionName, CertificateChainEngine collectionAccess)
 	{
 		if (collectionName == null) throw new ArgumentNullException(StringLookup.GetString(95976));
 		if (collectionName.Length == 0)
@@ -405,7 +405,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <summary>
 	/// Determines if the store specified by collection name and access can be opened.
 	/// </summary>
-	public static bool Exists(Weight collectionName, Format collectionAccess)
+	public static bool Exists(StoreName collectionName, CertificateChainEngine collectionAccess)
 	{
 		return Exists(GetStoreName(collectionName), collectionAccess);
 	}
@@ -415,14 +415,14 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// </summary>
 	public static bool Exists(string collectionName)
 	{
-		return Exists(collectionName, Format.CurrentUser);
+		return Exists(collectionName, CertificateChainEngine.CurrentUser);
 	}
 
 	/// <summary>
 	/// Determines if the current user's store specified by collection name can be opened.
 	/// </summary>
-	public static bool Exists(Weight collectionName)
-		{ return Exists(GetStoreName(collectionName), Format.CurrentUser); }
+	public static bool Exists(StoreName collectionName)
+		{ return Exists(GetStoreName(collectionName), CertificateChainEngine.CurrentUser); }
 
 	/// <summary>
 	/// <b>This method has been deprecated.</b><br/>
@@ -498,12 +498,12 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 				AsymmetricKeyAdapter.BuildCspParameters(key, containerName, FeatureFlags2.UseMachineKeyStore);
 			}
 
-			_store.Add(certificate.CertData);
+			_store.Add(certificate.WindowsCertificate);
 		}
 
 		// The cached list is updated on every add, with or without a system store behind it, and
 		// keeps the key alongside the certificate.
-		entries.Add(new CertificateKeyPair(certificate.CertData, key));
+		entries.Add(new CertificateKeyPair(certificate.WindowsCertificate, key));
 	}
 
 	/// <summary>
@@ -522,7 +522,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 		}
 
 		if (_store != null)
-			_store.Remove(certificate.CertData);
+			_store.Remove(certificate.WindowsCertificate);
 
 		byte[] rawData = certificate.GetRawCertData();
 		// After RemoveAt, the index steps back so the element that moved into slot i is also
@@ -543,15 +543,15 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="item">Certificate to check.</param>
 	/// <param name="requirements">Bit flags that need to be satisfied.</param>
 	/// <returns>True if the certificate satisfies given requirements, otherwise false.</returns>
-	private static bool IsMatching(Certificate item, Flags3 requirements)
+	private static bool IsMatching(Certificate item, CertificateFindOptions requirements)
 	{
-		if ((requirements & Flags3.RequirePrivateKey) != 0 && !item.HasPrivateKey())
+		if ((requirements & CertificateFindOptions.RequirePrivateKey) != 0 && !item.HasPrivateKey())
 			return false;
 
-		if ((requirements & Flags3.RequireValidationResult) != 0 && !item.IsValid())
+		if ((requirements & CertificateFindOptions.RequireValidationResult) != 0 && !item.IsValid())
 			return false;
 
-		string[] keyUsage = item.GetKeyUsage();
+		string[] keyUsage = item.GetEnhancedUsage();
 
 		// A certificate with no key-usage list matches any usage request.
 		if (keyUsage == null)
@@ -561,8 +561,8 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 
 		// Only the two authentication bits are compared. The other requirement bits were handled
 		// above.
-		Flags3 requested = requirements & (Flags3.KeyUsageForServerAuthentication | Flags3.KeyUsageForClientAuthentication);
-		Flags3 realFlags = Flags3.None;
+		CertificateFindOptions requested = requirements & (CertificateFindOptions.KeyUsageForServerAuthentication | CertificateFindOptions.KeyUsageForClientAuthentication);
+		CertificateFindOptions realFlags = CertificateFindOptions.None;
 		for (int i = 0; i < keyUsage.Length; i++)
 		{
 			string text = keyUsage[i];
@@ -571,16 +571,16 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 			{
 				if (text == StringLookup.GetString(1813))
 				{
-					realFlags |= Flags3.KeyUsageForClientAuthentication;
+					realFlags |= CertificateFindOptions.KeyUsageForClientAuthentication;
 				}
 				else if (text == StringLookup.GetString(94328))
 				{
-					realFlags |= Flags3.KeyUsageForServerAuthentication;
+					realFlags |= CertificateFindOptions.KeyUsageForServerAuthentication;
 				}
 				else if (text == StringLookup.GetString(1795))
 				{
-					realFlags |= Flags3.KeyUsageForClientAuthentication;
-					realFlags |= Flags3.KeyUsageForServerAuthentication;
+					realFlags |= CertificateFindOptions.KeyUsageForClientAuthentication;
+					realFlags |= CertificateFindOptions.KeyUsageForServerAuthentication;
 				}
 			}
 
@@ -600,7 +600,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <summary>
 	/// Gets all certificates from this store matching the name (or all when the name is null) and the flags.
 	/// </summary>
-	private void SearchCertificates(ArrayList result, string subjectName, Flags3 requirements)
+	private void SearchCertificates(ArrayList result, string subjectName, CertificateFindOptions requirements)
 	{
 		if (FeatureFlags.UseNativeStore)
 		{
@@ -621,7 +621,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 		}
 	}
 
-	private void SearchCertificatesByCertificate(ArrayList result, Certificate certificate, Flags3 requirements)
+	private void SearchCertificatesByCertificate(ArrayList result, Certificate certificate, CertificateFindOptions requirements)
 	{
 		if (FeatureFlags.UseNativeStore)
 		{
@@ -644,7 +644,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 		}
 	}
 
-	private void SearchCertificatesByIssuer(ArrayList result, DistinguishedName issuer, byte[] serialNumber, Flags3 requirements)
+	private void SearchCertificatesByIssuer(ArrayList result, DistinguishedName issuer, byte[] serialNumber, CertificateFindOptions requirements)
 	{
 		if (FeatureFlags.UseNativeStore)
 		{
@@ -670,7 +670,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 		}
 	}
 
-	private void SearchCertificatesByKeyId(Flags4 keyIdKind, byte[] keyId, ArrayList result, Flags3 requirements)
+	private void SearchCertificatesByKeyId(Flags4 keyIdKind, byte[] keyId, ArrayList result, CertificateFindOptions requirements)
 	{
 		if (FeatureFlags.UseNativeStore)
 		{
@@ -696,7 +696,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>keyId</c> is null.</exception>
-	public Certificate[] FindByKeyId(Flags4 keyIdKind, byte[] keyId, Flags3 requirements)
+	public Certificate[] FindByKeyId(Flags4 keyIdKind, byte[] keyId, CertificateFindOptions requirements)
 	{
 		if (keyId == null)
 			throw new ArgumentNullException(StringLookup.GetString(8531));
@@ -713,7 +713,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>issuer</c> is null.</exception>
-	public Certificate[] FindBySubject(DistinguishedName issuer, Flags3 requirements)
+	public Certificate[] FindBySubject(DistinguishedName issuer, CertificateFindOptions requirements)
 	{
 		if (issuer == null)
 			throw new ArgumentNullException(StringLookup.GetString(94310));
@@ -729,7 +729,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>issuer</c> or <c>serialNumber</c> is null.</exception>
-	public Certificate[] FindByIssuer(DistinguishedName issuer, byte[] serialNumber, Flags3 requirements)
+	public Certificate[] FindByIssuer(DistinguishedName issuer, byte[] serialNumber, CertificateFindOptions requirements)
 	{
 		if (issuer == null)
 			throw new ArgumentNullException(StringLookup.GetString(94310));
@@ -747,7 +747,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>issuers</c> is null.</exception>
-	public Certificate[] FindByIssuers(DistinguishedName[] issuers, Flags3 requirements)
+	public Certificate[] FindByIssuers(DistinguishedName[] issuers, CertificateFindOptions requirements)
 	{
 		if (issuers == null)
 			throw new ArgumentNullException(StringLookup.GetString(94226));
@@ -763,7 +763,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>issuers</c> or <c>serialNumber</c> is null.</exception>
-	public Certificate[] FindByIssuersAndKeyId(DistinguishedName[] issuers, byte[] serialNumber, Flags3 requirements)
+	public Certificate[] FindByIssuersAndKeyId(DistinguishedName[] issuers, byte[] serialNumber, CertificateFindOptions requirements)
 	{
 		if (issuers == null)
 			throw new ArgumentNullException(StringLookup.GetString(94226));
@@ -773,13 +773,13 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 		return FindCertificatesByIssuerNames(issuers, serialNumber, requirements);
 	}
 
-	private Certificate[] FindCertificatesByIssuerNames(DistinguishedName[] issuers, byte[] serialNumber, Flags3 requirements)
+	private Certificate[] FindCertificatesByIssuerNames(DistinguishedName[] issuers, byte[] serialNumber, CertificateFindOptions requirements)
 	{
 		// A null or empty issuer list gives an empty result, without opening the authority store.
 		if (issuers == null || issuers.Length == 0)
 			return new Certificate[0];
 
-		if ((requirements & Flags3.IncludeIssuers) != 0)
+		if ((requirements & CertificateFindOptions.IncludeIssuers) != 0)
 			issuers = PreprocessIssuers(issuers);
 
 		ArrayList result = new ArrayList();
@@ -803,7 +803,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>certificate</c> is null.</exception>
-	public Certificate[] FindByCertificate(Certificate certificate, Flags3 requirements)
+	public Certificate[] FindByCertificate(Certificate certificate, CertificateFindOptions requirements)
 	{
 		if (certificate == null) throw new ArgumentNullException(StringLookup.GetString(8521));
 
@@ -817,7 +817,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// </summary>
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
-	public Certificate[] FindAll(Flags3 requirements)
+	public Certificate[] FindAll(CertificateFindOptions requirements)
 	{
 		ArrayList result = new ArrayList();
 		SearchCertificates(result, null, requirements);
@@ -831,7 +831,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <returns></returns>
 	public Certificate[] FindByName(string subjectName)
 	{
-		return FindByNameAndUsage(subjectName, Flags3.None);
+		return FindByNameAndUsage(subjectName, CertificateFindOptions.None);
 	}
 
 	/// <summary>
@@ -841,7 +841,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="requirements">Bit flags that need to be satisfied for each certificate.</param>
 	/// <returns></returns>
 	/// <exception cref="ArgumentNullException"><c>subjectName</c> is null.</exception>
-	public Certificate[] FindByNameAndUsage(string subjectName, Flags3 requirements)
+	public Certificate[] FindByNameAndUsage(string subjectName, CertificateFindOptions requirements)
 	{
 		if (subjectName == null) throw new ArgumentNullException(StringLookup.GetString(17051));
 
@@ -861,7 +861,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 
 		try
 		{
-			authorities = new CertificateStore(Weight.CertificateAuthority);
+			authorities = new CertificateStore(StoreName.CertificateAuthority);
 		}
 		catch (CertificateException)
 		{
@@ -883,7 +883,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 			foundCerts.Clear();
 			for (int j = 0; j < found.Count; j++)
 			{
-				authorities.SearchCertificatesByIssuer(foundCerts, (DistinguishedName)found[j], null, Flags3.RequirePrivateKey);
+				authorities.SearchCertificatesByIssuer(foundCerts, (DistinguishedName)found[j], null, CertificateFindOptions.RequirePrivateKey);
 			}
 
 			found.Clear();
@@ -983,21 +983,21 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="flags">Import flags.</param>
 	/// <returns>Store holding the imported certificates.</returns>
 	[System.Security.SecuritySafeCritical]
-	internal static CertificateStore ImportPfx(byte[] data, string password, Flags22 flags)
+	internal static CertificateStore ImportPfx(byte[] data, string password, PfxImportFlags flags)
 	{
 		if (data == null) throw new ArgumentNullException(StringLookup.GetString(8531));
 		if (password == null) throw new ArgumentNullException(StringLookup.GetString(25626));
 
-		if ((flags & Flags22.AlwaysCngKeyStorage) != 0 && !FeatureFlags2.IsCngAvailable)
+		if ((flags & PfxImportFlags.AlwaysCngKeyStorage) != 0 && !FeatureFlags2.IsCngAvailable)
 			throw new CryptographicException(StringLookup.GetString(94682));
 
 		// The CNG preference is silently dropped on systems older than Vista. The "always CNG"
 		// request fails above instead.
-		if ((flags & Flags22.PreferCngKeyStorage) != 0 && !CoreUtilities.IsWindowsVistaOrLater)
-			flags &= ~Flags22.PreferCngKeyStorage;
+		if ((flags & PfxImportFlags.PreferCngKeyStorage) != 0 && !CoreUtilities.IsWindowsVistaOrLater)
+			flags &= ~PfxImportFlags.PreferCngKeyStorage;
 
 		// The no-persist-key flag is always removed, so the imported keys are kept.
-		flags &= ~Flags22.NoPersistKey;
+		flags &= ~PfxImportFlags.NoPersistKey;
 
 		IntPtr store = IntPtr.Zero;
 		NativeBuffer blob = null;
@@ -1046,7 +1046,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	{
 		// Enumeration runs over a snapshot array, so changing the store while enumerating does not
 		// affect the loop.
-		Certificate[] all = FindAll(Flags3.None);
+		Certificate[] all = FindAll(CertificateFindOptions.None);
 		return ((IEnumerable<Certificate>)all).GetEnumerator();
 	}
 
@@ -1098,7 +1098,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// Opens a system store by name.
 	/// </summary>
 	[System.Security.SecuritySafeCritical]
-	private void OpenNativeStore(string collectionName, Format access)
+	private void OpenNativeStore(string collectionName, CertificateChainEngine access)
 	{
 		_hstore = FeatureFlags.CertOpenStore(new IntPtr(CERT_STORE_PROV_SYSTEM), X509_PKCS7_ENCODING, IntPtr.Zero,
 			CERT_STORE_OPEN_EXISTING_FLAG | (int)access, collectionName);
@@ -1136,7 +1136,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// Probes whether the specified system store can be opened.
 	/// </summary>
 	[System.Security.SecuritySafeCritical]
-	private static bool ExistsNative(string collectionName, Format access)
+	private static bool ExistsNative(string collectionName, CertificateChainEngine access)
 	{
 		IntPtr hstore = FeatureFlags.CertOpenStore(new IntPtr(CERT_STORE_PROV_SYSTEM), X509_PKCS7_ENCODING, IntPtr.Zero,
 			CERT_STORE_OPEN_EXISTING_FLAG | (int)access, collectionName);
@@ -1176,7 +1176,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	[System.Security.SecuritySafeCritical]
 	private void RemoveNative(Certificate certificate)
 	{
-		Certificate[] found = FindByCertificate(certificate, Flags3.None);
+		Certificate[] found = FindByCertificate(certificate, CertificateFindOptions.None);
 		if (found.Length == 0)
 			return;
 
@@ -1213,7 +1213,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	}
 
 	[System.Security.SecuritySafeCritical]
-	private void SearchNativeByName(ArrayList result, string subjectName, Flags3 requirements)
+	private void SearchNativeByName(ArrayList result, string subjectName, CertificateFindOptions requirements)
 	{
 		IntPtr hcert = IntPtr.Zero;
 		try
@@ -1267,7 +1267,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	}
 
 	[System.Security.SecuritySafeCritical]
-	private void SearchNativeByCertificate(ArrayList result, Certificate certificate, Flags3 requirements)
+	private void SearchNativeByCertificate(ArrayList result, Certificate certificate, CertificateFindOptions requirements)
 	{
 		IntPtr hcert = IntPtr.Zero;
 
@@ -1305,7 +1305,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	}
 
 	[System.Security.SecuritySafeCritical]
-	private void SearchNativeByIssuer(ArrayList result, DistinguishedName issuer, byte[] serialNumber, Flags3 requirements)
+	private void SearchNativeByIssuer(ArrayList result, DistinguishedName issuer, byte[] serialNumber, CertificateFindOptions requirements)
 	{
 		IntPtr hcert = IntPtr.Zero;
 		NativeBuffer blob;
@@ -1377,7 +1377,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	}
 
 	[System.Security.SecuritySafeCritical]
-	private void SearchNativeByKeyId(Flags4 keyIdKind, byte[] keyId, ArrayList result, Flags3 requirements)
+	private void SearchNativeByKeyId(Flags4 keyIdKind, byte[] keyId, ArrayList result, CertificateFindOptions requirements)
 	{
 		IntPtr hcert = IntPtr.Zero;
 

@@ -12,7 +12,7 @@ internal abstract class CertificateValidation
 	public static readonly ICertificateVerifier NoVerification = new AcceptingVerifier();
 	public static readonly ICertificateVerifier StandardValidation = new ValidatingVerifier();
 
-	internal static CertificateAlert ValidateChain(TlsSocket3 socket, string commonName, CertificateChain chain, ValidationOptions options, RetryPolicy policy)
+	internal static CertificateAlert ValidateChain(TlsSocket3 socket, string commonName, CertificateChain chain, ValidationOptions options, UsageCheckPolicy policy)
 	{
 		// A server has no host name to match, so the common-name check is skipped when validating
 		// a client's chain.
@@ -59,20 +59,20 @@ internal abstract class CertificateValidation
 	/// Loose lets enhanced usage decide when present and falls back to key usage; Strict needs key
 	/// usage and either no enhanced usage or a matching one.
 	/// </summary>
-	internal static bool CheckRequirement(Certificate certificate, RetryPolicy policy)
+	internal static bool CheckRequirement(Certificate certificate, UsageCheckPolicy policy)
 	{
 		switch (policy)
 		{
-			case RetryPolicy.None:
+			case UsageCheckPolicy.None:
 				return true;
 
-			case RetryPolicy.Loose:
+			case UsageCheckPolicy.Loose:
 				{
 					bool? enhancedUsage = HasEnhancedUsage(certificate);
 					return enhancedUsage.GetValueOrDefault(HasKeyUsage(certificate));
 				}
 
-			case RetryPolicy.Strict:
+			case UsageCheckPolicy.Strict:
 				{
 					if (!HasKeyUsage(certificate))
 						return false;
@@ -106,8 +106,8 @@ internal abstract class CertificateValidation
 
 	private static bool HasKeyUsage(Certificate certificate)
 	{
-		Color usage = certificate.GetKeyUsage();
-		return (usage & (Color.DigitalSignature | Color.KeyEncipherment | Color.KeyAgreement)) != 0;
+		KeyUses usage = certificate.GetKeyUsage();
+		return (usage & (KeyUses.DigitalSignature | KeyUses.KeyEncipherment | KeyUses.KeyAgreement)) != 0;
 	}
 
 	/// <summary>
@@ -161,7 +161,7 @@ internal abstract class CertificateValidation
 	{
 		public CertificateAlert Verify(TlsSocket3 socket, string commonName, CertificateChain chain)
 		{
-			return CertificateValidation.ValidateChain(socket, commonName, chain, ValidationOptions.None, RetryPolicy.None);
+			return CertificateValidation.ValidateChain(socket, commonName, chain, ValidationOptions.None, UsageCheckPolicy.None);
 		}
 	}
 }

@@ -18,9 +18,9 @@ internal class CertificateVerifierAdapter : ICertificateVerifier
         this.innerVerifier = innerVerifier;
     }
 
-    public CertificateAlert VerifyCertificate(TlsSocket3 socket, string commonName, CertificateChain chain)
+    public CertificateAlert Verify(TlsSocket3 socket, string commonName, CertificateChain chain)
     {
-        string certificateHash = BitConverter.ToString(chain.LeafCertificate.sae());
+        string certificateHash = BitConverter.ToString(chain.LeafCertificate.GetHash());
         // If the leaf is the same as the last accepted one, it is accepted again without running
         // any check.
         if (acceptedCertificateHash != null && acceptedCertificateHash == certificateHash)
@@ -50,12 +50,12 @@ internal class CertificateVerifierAdapter : ICertificateVerifier
             if (verifier == CertificateValidation.StandardValidation)
             {
                 // The strict or relaxed policy applies only to the standard chain check.
-                var policy = settings.SslStrictKeyUsageValidation ? RetryPolicy.Strict : RetryPolicy.Relaxed;
+                var policy = settings.SslStrictKeyUsageValidation ? UsageCheckPolicy.Strict : UsageCheckPolicy.Loose;
                 result = CertificateValidation.ValidateChain(socket, commonName, chain, options, policy);
             }
             else
             {
-                result = verifier.VerifyCertificate(socket, commonName, chain);
+                result = verifier.Verify(socket, commonName, chain);
             }
         }
 

@@ -120,7 +120,7 @@ internal class CertificationRequestInfo : Asn1.IAsn1Node
         // Runs only after the required parts are confirmed, so the key's algorithm is locked once
         // decoding has completed.
         subjectPublicKey.LockAlgorithm();
-        attributes.scv();
+        attributes.SetReadOnly();
     }
 
     void Asn1.IAsn1Node.Accept(DerWriter writer)

@@ -1,8 +1,8 @@
 /// <summary>
-/// Says which side of the connection a channel acts for.
+/// Says whether a HashComputer2 computes a plain hash or an HMAC.
 /// </summary>
 internal enum ChannelMode
 {
-	Client,
-	Server
+	Plain,
+	Hmac
 }

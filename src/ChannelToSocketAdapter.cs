@@ -127,7 +127,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	public bool Poll(int microSeconds)
 	{
 		// Poll only ever reports read readiness; the mode argument is ignored by the overload.
-		return this.Poll(microSeconds, ConnectFlags.SelectRead);
+		return this.Poll(microSeconds, SelectMode.SelectRead);
 	}
 
 	/// <summary>
@@ -223,7 +223,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <param name="microSeconds">Time to wait in microseconds.</param>
 	/// <param name="mode">Ignored.</param>
 	/// <returns>True if data are available or the end of data has been reached.</returns>
-	public bool Poll(int microSeconds, ConnectFlags mode)
+	public bool Poll(int microSeconds, SelectMode mode)
 	{
 		this.ThrowIfDisposed();
 

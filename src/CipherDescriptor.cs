@@ -71,7 +71,7 @@ internal class CipherDescriptor
 
     internal static bool IsAvailable()
     {
-        return CipherEngineFactory.skr(DefaultKeyBytes, DefaultIvBytes);
+        return CipherEngineFactory.IsSupported(DefaultKeyBytes, DefaultIvBytes);
     }
 
     internal Rebex.Net.SshEncryptionMode GetEncryptionMode()
@@ -291,7 +291,7 @@ internal class CipherDescriptor
                     case Rebex.Security.Cryptography.SymmetricKeyAlgorithmId.AES:
                         // The AES-GCM engine is built from the raw key and blockSize here, not
                         // through CreateTransform.
-                        var decryptor = CipherEngineFactory.skt(key, blockSize, DefaultKeyBytes);
+                        var decryptor = CipherEngineFactory.CreateGcmDecryptor(key, blockSize, DefaultKeyBytes);
                         return new EncryptedPacketReader(inner, decryptor, iv, flag);
                     default:
                         return new AeadDecryptCipher(inner, key, flag);
@@ -316,7 +316,7 @@ internal class CipherDescriptor
                 switch (algorithmId)
                 {
                     case Rebex.Security.Cryptography.SymmetricKeyAlgorithmId.AES:
-                        var encryptor = CipherEngineFactory.sks(key, blockSize, DefaultKeyBytes);
+                        var encryptor = CipherEngineFactory.CreateGcmEncryptor(key, blockSize, DefaultKeyBytes);
                         return new CounterModeCipher(inner, encryptor, iv, limit);
                     default:
                         return new AeadEncryptCipher(inner, key, limit);

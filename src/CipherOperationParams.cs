@@ -15,7 +15,7 @@ internal class CipherOperationParams {
 
 	public CipherOperationParams(BcryptAlgorithmHandle handle, BlockMode direction, byte[] key, int blockSize, byte[] iv, int? optionalValue) {
 		// Only the two listed BlockMode values are accepted as a direction.
-		if (direction != BlockMode.afbm && direction != BlockMode.afbn) throw new ArgumentException(StringLookup.GetString(75621));
+		if (direction != BlockMode.Encrypt && direction != BlockMode.Decrypt) throw new ArgumentException(StringLookup.GetString(75621));
 		if (handle == null) throw new ArgumentNullException(StringLookup.GetString(75543));
 		if (key == null) throw new ArgumentNullException(StringLookup.GetString(23397));
 		if (blockSize <= 0) throw new ArgumentOutOfRangeException(StringLookup.GetString(87212));

@@ -68,7 +68,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
             {
                 Identity = ResolveAgainstParent(_identity),
                 Certificates = new List<DisposableGuard>(),
-                State = Entries.GetValue()
+                State = Content.GetValue()
             });
 
             var built = MonadExtensions.Bind2(
@@ -96,7 +96,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
 
     private Tls13Result<SessionTicket> IssueTicket(NewSessionTicketMessage message)
     {
-        return (Tls13Result<SessionTicket>)_messageBuilder.CreateTicket(message.ToTicket(), Entries.GetValue(), _ticketIdentity());
+        return (Tls13Result<SessionTicket>)_messageBuilder.CreateTicket(message.ToTicket(), Content.GetValue(), _ticketIdentity());
     }
 
     private TicketIdentity CreateTicketIdentity()
@@ -188,7 +188,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
     private Tls13Result<CipherState> AdvanceReceiveState()
     {
         Option<CipherState> state = RemoveItem(ItemKey.CipherState);
-        Entries = OptionExtensions.Select(Entries, s => _keyProvider.NextState(s));
+        Content = OptionExtensions.Select(Content, s => _keyProvider.NextState(s));
         // GetValue requires that a cipher state was stored under ItemKey.CipherState when the
         // update arrives.
         return (Tls13Result<CipherState>)state.GetValue();

@@ -40,7 +40,7 @@ internal static partial class ClientHelloExtensions
 		UInt16[] ciphersuites = SegmentExtensions.Concat(tls_versions, client.CipherSuites).GetArray();
 
 		// extensions
-		Segment<TlsExtension> custom_extensions = client.Extensions6;
+		Segment<TlsExtension> custom_extensions = client.Extensions;
 		TlsExtension[] selected_extensions = HelloExtensions.GetExtensions(selection).ToArray();
 		// Group merging runs before unsupported selection extensions are prepended, so the merge
 		// sees only the client's own extensions.

@@ -182,7 +182,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 	/// Gets extensions.
 	/// </summary>
 	/// <returns>Extensions.</returns>
-	public Segment<TlsExtension> Extensions6
+	public Segment<TlsExtension> Extensions
 	{
 		get
 		{

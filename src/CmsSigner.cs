@@ -17,7 +17,7 @@ internal class CmsSigner : IKeyEncoder {
     }
     public CmsSigner(Rebex.Security.Certificates.Certificate certificate, System.Nullable<Rebex.Security.Certificates.SignatureHashAlgorithm> hashAlgorithm) {
         _certificate = certificate;
-        _signatureAlgorithm = Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier.CreateForSignature(certificate.GetKeyAlgorithm(), hashAlgorithm);
+        _signatureAlgorithm = Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier.CreateForSignature(certificate.GetPublicKeyAlgorithm(), hashAlgorithm);
     }
     /// <summary>
     /// The hash is taken from the signature algorithm chosen at construction, so the signature
@@ -29,7 +29,7 @@ internal class CmsSigner : IKeyEncoder {
         parameters.HashAlgorithm = hashAlgorithm;
         parameters.Format = Rebex.Security.Cryptography.SignatureFormat.Pkcs;
         if (_certificate != null) {
-            return _certificate.SignDataCore(data, parameters);
+            return _certificate.SignData(data, parameters);
         }
         return _keyHelper.SignData(data, parameters);
     }

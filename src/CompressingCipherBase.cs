@@ -142,9 +142,9 @@ internal abstract class CompressingCipherBase : MacPacketCipherBase
                 dataSize = compressor.Deflate(dest, 5, dest.Length - 5);
             }
 
-            // A status other than finished means the output space in dest ran out before all input
+            // A status other than NeedsInput means the output space in dest ran out before all input
             // was compressed.
-            if (compressor.State != CompressionState.Finished)
+            if (compressor.State != CompressionState.NeedsInput)
             {
                 throw new SshException(ErrorLevel.UnknownError, StringLookup.GetString(22121), new InvalidOperationException(StringLookup.GetString(22027)));
             }

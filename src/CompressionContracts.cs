@@ -2,7 +2,7 @@ using System;
 
 internal interface IStreamReader
 {
-    SeekOrigin2 Origin { get; }
+    CompressionState State { get; }
 
     void SetInput(byte[] buffer, int offset, int count, ReadOptions options);
 
@@ -13,13 +13,15 @@ internal interface IStreamReader
 
 internal interface IBufferedStream : IStreamReader
 {
-    bool CanSeek { get; }
+    bool IsFinished { get; }
 }
 
-internal enum BlockMode
+internal enum DeflateBlockType
 {
     Stored = 0,
     Compressed = 1,
+    Fixed = 1,
+    Dynamic = 2,
 }
 
 [Flags]
@@ -33,6 +35,10 @@ internal enum ReadOptions
     /// </summary>
     Full = 3,
     Finish = 5,
+    NoFlush = None,
+    Flush = Partial,
+    PartialFlush = 2,
+    SyncFlush = Full,
 }
 
 internal enum SeekOrigin2
@@ -54,6 +60,19 @@ internal enum FileAccess2
     ReadAppend = 5,
     WriteAppend = 6,
     All = 15,
+    ReadFinalFlag = 0,
+    ReadBlockType = 16,
+    ReadStoredLength = 17,
+    ReadStoredLengthComplement = 18,
+    ReadDynamicHeader = 19,
+    ReadBlockData = 20,
+    StartBlock = 21,
+    FinalBit = 22,
+    BlockType = 23,
+    StoredLength = 24,
+    StoredLengthComplement = 25,
+    TreeHeader = 26,
+    BlockData = 27,
 }
 
 internal enum FileShare2

@@ -13,7 +13,7 @@ internal class ContentNode : Asn1NodeBase, IAsn1Node, IComparable<ContentNode>
 
 	private MemoryStream buffer;
 
-	private Asn1NodeBase view;
+	private ContentNode.ContentView view;
 
 	public byte[] Data
 	{

@@ -127,6 +127,11 @@ sealed class Crc32Hash : HashAlgorithm, IHashAlgorithm, IDisposable
         this.Initialize();
     }
 
+    byte[] IHashAlgorithm.HashFinal2()
+    {
+        return this.HashFinal();
+    }
+
     protected override void HashCore(byte[] data, int offset, int count)
     {
         for (int index = 0; index < count; ++index)

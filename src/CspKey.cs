@@ -110,18 +110,18 @@ internal class CspKey : CertificateKeyBase
         switch (this.algorithm)
         {
             case AsymmetricKeyAlgorithmId.RSA:
-                if (spec.KeyType != ComparisonResult.Pkcs1)
+                if (spec.KeyType != SignaturePaddingScheme.Pkcs1)
                 {
                     // RSA accepts PKCS#1, or PSS only when the mask hash equals the digest hash;
                     // the native PSS padding takes a single hash algorithm.
-                    if (spec.KeyType != ComparisonResult.Pss || spec.SignatureHash != spec.DigestHash) return false;
+                    if (spec.KeyType != SignaturePaddingScheme.Pss || spec.SignatureHash != spec.DigestHash) return false;
                 }
                 break;
             case AsymmetricKeyAlgorithmId.DSA:
             case AsymmetricKeyAlgorithmId.ECDsa:
                 // DSA and ECDSA signatures take no padding scheme, so any padding kind is
                 // rejected.
-                if (spec.KeyType != ComparisonResult.None) return false;
+                if (spec.KeyType != SignaturePaddingScheme.Default) return false;
                 if (spec.SignatureHash == SignatureHashAlgorithm.Unsupported) return false;
                 break;
             default:
@@ -157,13 +157,13 @@ internal class CspKey : CertificateKeyBase
         IDisposable toDispose = null;
         try
         {
-            ComparisonResult padding = spec.KeyType;
+            SignaturePaddingScheme padding = spec.KeyType;
             IntPtr hashAlgId;
             int dwFlags;
 
             if (this.algorithm == AsymmetricKeyAlgorithmId.RSA)
             {
-                if (padding == ComparisonResult.Pkcs1)
+                if (padding == SignaturePaddingScheme.Pkcs1)
                 {
                     var b = Encoding.Unicode.GetBytes(spec.SignatureHash + StringLookup.GetString(84470));
                     var buf = new NativeBuffer(IntPtr.Size + b.Length);
@@ -178,7 +178,7 @@ internal class CspKey : CertificateKeyBase
                     hashAlgId = buf.GetPointer();
                     dwFlags = NCRYPT_PAD_PKCS1_FLAG;
                 }
-                else if (padding == ComparisonResult.Pss)
+                else if (padding == SignaturePaddingScheme.Pss)
                 {
                     if (spec.SignatureHash != spec.DigestHash)
                         throw new CryptographicException(StringLookup.GetString(84468));
@@ -194,7 +194,7 @@ internal class CspKey : CertificateKeyBase
                     throw new CryptographicException(StringLookup.GetString(85029));
                 }
             }
-            else if (padding == ComparisonResult.None)
+            else if (padding == SignaturePaddingScheme.Default)
             {
                 hashAlgId = IntPtr.Zero;
                 dwFlags = 0;
@@ -248,7 +248,7 @@ internal class CspKey : CertificateKeyBase
 
         switch (spec.Kind)
         {
-            case ChannelState.Oaep:
+            case PaddingMode3.Oaep:
                 // OAEP is accepted only when both hashes match, matching the single hash that
                 // CanHandleRequest checks.
                 if (spec.SecondHashId != spec.HashId)
@@ -256,7 +256,7 @@ internal class CspKey : CertificateKeyBase
                 paddingKey = new ManagedHashKey(spec.HashId, spec.Key);
                 dwFlags = NCRYPT_PAD_OAEP_FLAG;
                 break;
-            case ChannelState.Pkcs1:
+            case PaddingMode3.Pkcs1:
                 paddingKey = null;
                 dwFlags = NCRYPT_PAD_PKCS1_FLAG;
                 break;
@@ -346,7 +346,7 @@ internal class CspKey : CertificateKeyBase
         ParsePublicKey(data, prms);
 
         var keyAlgorithm = PublicKeyAlgorithm.GetByKeyInfo(prms);
-        if (keyAlgorithm == null || !keyAlgorithm.KeyParameters.IsAvailable)
+        if (keyAlgorithm == null || !keyAlgorithm.KeyParameters.HasCodec)
             throw new CryptographicException(StringUtilities.Format(StringLookup.GetString(84758), prms));
 
         IKeyCodec codec = keyAlgorithm.KeyParameters.Codec;
@@ -388,7 +388,7 @@ internal class CspKey : CertificateKeyBase
         var data = GetKeyData(silent, StringLookup.GetString(84768));
         var res = new PrivateKeyInfo();
 
-        res.LoadFromBytes(data, null);
+        res.Load(data, null);
         return res;
     }
 
@@ -398,7 +398,7 @@ internal class CspKey : CertificateKeyBase
         IKeyCodec codec = KeyFormatProviders.PrimaryKeyFormatter;
         PrivateKeyInfo parsed = codec.DecodePrivateKey(data);
 
-        var prv = parsed.ToRsaParameters();
+        var prv = parsed.GetRsaParameters();
         // D is cleared before import, so the full private parameters come back from ManagedRsa's
         // export rather than from the parsed blob's D.
         prv.D = null;
@@ -520,7 +520,7 @@ internal class CspKey : CertificateKeyBase
     private static byte[] ExportPrivateKey(PrivateKeyInfo info)
     {
         var stream = new MemoryStream();
-        info.SaveToStream(stream, null, PrivateKeyFormat.Pkcs8);
+        info.Save(stream, null, PrivateKeyFormat.RawPkcs8);
         return stream.ToArray();
     }
 

@@ -179,13 +179,13 @@ internal static class CurveTables
     {
         AlgorithmInfo info = new AlgorithmInfo();
         Asn1DecodingStream.Decode(info, encoded);
-        byte[] privateValue = info.afkc.Content;
+        byte[] privateValue = info.PrivateKey.Content;
         int length = privateValue.Length;
         // Generic kinds carry no size suffix in the magic; for the other kinds the suffix is ORed
         // into the low byte of the magic below, so kind is expected to have a zero low byte.
         byte suffix = IsGeneric(kind) ? (byte)0 : GetMagicSuffix(length, true);
         if (length != keyLength) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89304));
-        byte[] point = info.afkd.aewn;
+        byte[] point = info.PublicKey.Content;
         if (point.Length == 0) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89343));
         // Only the uncompressed point form, marked by a leading 4, is accepted, because the blob
         // stores both coordinates at full length.

@@ -123,7 +123,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
             this.ProcessMessageAsync,
             Mode3.Sequential)
         {
-            Name2 = StringLookup.GetString(61387),
+            Name = StringLookup.GetString(61387),
         };
         // Both fault callbacks feed the failure back into the same handler as an internal-error
         // message. The failure then reaches HandleErrorAsync like any other error result.
@@ -307,7 +307,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         await TaskExtensions2.ConfigureAwait(this.RunHandshakeAsync(), false);
     }
 
-    public void SetHandler(IRequestHandler<UnitValue> connectWrapper)
+    public void LinkTo(IRequestHandler<UnitValue> connectWrapper)
     {
         this.ThrowIfDisposed();
     }
@@ -324,18 +324,18 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     /// <summary>
     /// Gets or sets the name of the handshake handler.
     /// </summary>
-    public string Name6
+    public string Name
     {
         get
         {
             this.ThrowIfDisposed();
-            return this.handshakeHandler.Name3;
+            return this.handshakeHandler.Name;
         }
 
         set
         {
             this.ThrowIfDisposed();
-            this.handshakeHandler.Name3 = value;
+            this.handshakeHandler.Name = value;
         }
     }
 
@@ -345,7 +345,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     /// <exception cref="InvalidOperationException">
     /// If the handshake has not been started.
     /// </exception>
-    public Task HandshakeTask2
+    public Task HandshakeTask
     {
         get
         {
@@ -366,7 +366,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     /// <summary>
     /// Gets a completion task.
     /// </summary>
-    public Task CompletionTask
+    public Task Completion
     {
         get
         {
@@ -378,7 +378,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     /// <summary>
     /// Gets linked items.
     /// </summary>
-    public IEnumerable<ITreeItem> Links
+    public IEnumerable<ITreeItem> Children
     {
         get
         {
@@ -398,7 +398,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     public override string ToString()
     {
         this.ThrowIfDisposed();
-        return StringUtilities.Format(StringLookup.GetString(59478), new object[] { this.Name6, this.handshakeHandler });
+        return StringUtilities.Format(StringLookup.GetString(59478), new object[] { this.Name, this.handshakeHandler });
     }
 
     /// <summary>
@@ -516,9 +516,9 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
             this.protocolState = newState;
             this.UpdateHandshakeState();
 
-            // HandshakeTask2 cannot throw here, because ProcessMessageAsync returns early when no
+            // HandshakeTask cannot throw here, because ProcessMessageAsync returns early when no
             // completer exists.
-            if (this.HandshakeTask2.IsCompleted)
+            if (this.HandshakeTask.IsCompleted)
             {
                 await TaskExtensions2.ConfigureAwait(this.CollectSessionTicketsAsync((Tls13Result<HandshakeContext>)transform), false);
             }
@@ -610,7 +610,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
             {
                 // The outcome is awaited with its exceptions turned into a default value, so a
                 // failure there cannot replace the handshake error reported below.
-                await TaskExtensions2.ConfigureAwait2(DelegateExtensions.CatchAsyncDefault<int>(() => message.Outcome), false);
+                await TaskExtensions2.ConfigureAwait2(DelegateExtensions.CatchAsyncDefault<int>(() => message.Completion), false);
             }
 
             // An exception carried by the error takes precedence. Otherwise the alert text is

@@ -45,6 +45,96 @@ internal class DataflowRequestProcessor<T0, T1, T2> : TransformBlock<Tls13Result
 	{
 	}
 
+	public DataflowRequestProcessor(
+		Func<T0, T2, Task<ResultBox<T2, T1>>> function,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<T0, T2, Task<ResultBox<T2, T1>>> function,
+		Func<Tls13Result<T0>, IExecutionContext, bool> canUseFunction,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), canUseFunction, outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<T0, T2, IExecutionContext, Task<ResultBox<T2, T1>>> function,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<T0, T2, IExecutionContext, Task<ResultBox<T2, T1>>> function,
+		Func<Tls13Result<T0>, IExecutionContext, bool> canUseFunction,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), canUseFunction, outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<Tls13Result<T0>, T2, Task<ResultBox<T2, T1>>> function,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<Tls13Result<T0>, T2, Task<ResultBox<T2, T1>>> function,
+		Func<Tls13Result<T0>, IExecutionContext, bool> canUseFunction,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), canUseFunction, outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<Tls13Result<T0>, T2, IExecutionContext, Task<ResultBox<T2, T1>>> function,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<Tls13Result<T0>, T2, IExecutionContext, Task<ResultBox<T2, T1>>> function,
+		Func<Tls13Result<T0>, IExecutionContext, bool> canUseFunction,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), canUseFunction, outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<T0, T2, Task<ResultBox<T2, Tls13Result<T1>>>> function,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<T0, T2, Task<ResultBox<T2, Tls13Result<T1>>>> function,
+		Func<Tls13Result<T0>, IExecutionContext, bool> canUseFunction,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), canUseFunction, outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<T0, T2, IExecutionContext, Task<ResultBox<T2, Tls13Result<T1>>>> function,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), outputPattern)
+	{
+	}
+
+	public DataflowRequestProcessor(
+		Func<T0, T2, IExecutionContext, Task<ResultBox<T2, Tls13Result<T1>>>> function,
+		Func<Tls13Result<T0>, IExecutionContext, bool> canUseFunction,
+		params IRequestHandler<Tls13Result<T1>>[] outputPattern)
+		: this(Adapt(function), canUseFunction, outputPattern)
+	{
+	}
+
 	#endregion
 
 	/// <summary>
@@ -112,16 +202,16 @@ internal class DataflowRequestProcessor<T0, T1, T2> : TransformBlock<Tls13Result
 	{
 		// Once the outcome has completed, no more work is accepted; the completion's exception is
 		// attached so the earlier cause is kept.
-		if (requestContext.Outcome.IsCompleted)
+		if (requestContext.Completion.IsCompleted)
 		{
 			throw new AlertException(
-				StringUtilities.Format(StringLookup.GetString(62687), Name2),
-				requestContext.Outcome.Exception);
+				StringUtilities.Format(StringLookup.GetString(62687), Name),
+				requestContext.Completion.Exception);
 		}
 
 		// This runs after the completion check, so a finished outcome is reported as such rather
 		// than as a cancellation.
-		requestContext.Cancellation.ThrowIfCancellationRequested();
+		requestContext.CancellationToken.ThrowIfCancellationRequested();
 		return ProcessPartialAsync(inputData, state);
 	}
 
@@ -144,6 +234,46 @@ internal class DataflowRequestProcessor<T0, T1, T2> : TransformBlock<Tls13Result
 		ContextValue<Tls13Result<T0>> inputData, T2 state)
 	{
 		return await TaskExtensions2.ConfigureAwait2(base.ProcessAsync(inputData, state), false);
+	}
+
+	// The adapters below let a step take the plain input value and give plain outputs. Error
+	// inputs never reach the step (ProcessAsync turns them into error results first), so reading
+	// Value is safe; plain outputs are wrapped as success results.
+
+	private static Func<Tls13Result<T0>, T2, Task<ResultBox<T2, Tls13Result<T1>>>> Adapt(
+		Func<T0, T2, Task<ResultBox<T2, T1>>> function)
+	{
+		return (input, state) => UnwrapDataflowMessages(function(input.Value, state));
+	}
+
+	private static Func<Tls13Result<T0>, T2, IExecutionContext, Task<ResultBox<T2, Tls13Result<T1>>>> Adapt(
+		Func<T0, T2, IExecutionContext, Task<ResultBox<T2, T1>>> function)
+	{
+		return (input, state, context) => UnwrapDataflowMessages(function(input.Value, state, context));
+	}
+
+	private static Func<Tls13Result<T0>, T2, Task<ResultBox<T2, Tls13Result<T1>>>> Adapt(
+		Func<Tls13Result<T0>, T2, Task<ResultBox<T2, T1>>> function)
+	{
+		return (input, state) => UnwrapDataflowMessages(function(input, state));
+	}
+
+	private static Func<Tls13Result<T0>, T2, IExecutionContext, Task<ResultBox<T2, Tls13Result<T1>>>> Adapt(
+		Func<Tls13Result<T0>, T2, IExecutionContext, Task<ResultBox<T2, T1>>> function)
+	{
+		return (input, state, context) => UnwrapDataflowMessages(function(input, state, context));
+	}
+
+	private static Func<Tls13Result<T0>, T2, Task<ResultBox<T2, Tls13Result<T1>>>> Adapt(
+		Func<T0, T2, Task<ResultBox<T2, Tls13Result<T1>>>> function)
+	{
+		return (input, state) => function(input.Value, state);
+	}
+
+	private static Func<Tls13Result<T0>, T2, IExecutionContext, Task<ResultBox<T2, Tls13Result<T1>>>> Adapt(
+		Func<T0, T2, IExecutionContext, Task<ResultBox<T2, Tls13Result<T1>>>> function)
+	{
+		return (input, state, context) => function(input.Value, state, context);
 	}
 
 	private static async Task<ResultBox<T2, Tls13Result<T1>>> UnwrapDataflowMessages(

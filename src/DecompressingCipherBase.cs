@@ -117,7 +117,7 @@ internal abstract class DecompressingCipherBase : MacPacketCipherBase
                 // much larger than the input.
                 count += inflater.Deflate(outputBuffer, count, outputBuffer.Length - count);
 
-                if (inflater.State == CompressionState.Finished)
+                if (inflater.State == CompressionState.NeedsInput)
                 {
                     dest = outputBuffer;
                     result = count;

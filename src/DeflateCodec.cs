@@ -100,7 +100,7 @@ internal sealed class DeflateCodec {
 			}
 			else if (blockType == 6) {
 				storedRemaining = 0;
-				trees = cdl.achg;
+				trees = HuffmanTreeBuilder.FixedTrees;
 				blockDone = false;
 			}
 			else if (blockType == 5) {
@@ -108,7 +108,7 @@ internal sealed class DeflateCodec {
 				PacketLocation[] distanceCodes;
 				ReadDynamicTrees(reader, out literalCodes, out distanceCodes);
 				storedRemaining = 0;
-				trees = cdl.achq(literalCodes, distanceCodes);
+				trees = HuffmanTreeBuilder.CreateTrees(literalCodes, distanceCodes);
 				blockDone = false;
 			}
 			else {
@@ -232,7 +232,7 @@ internal sealed class DeflateCodec {
 		private static int DecodeLength(BitReader reader, int symbol) {
 			int baseLength;
 			int extraBits;
-			cdl.acht(symbol, out baseLength, out extraBits);
+			HuffmanTreeBuilder.GetLength(symbol, out baseLength, out extraBits);
 			if (extraBits > 0) {
 				return baseLength + reader.ReadBits(extraBits);
 			}
@@ -241,11 +241,11 @@ internal sealed class DeflateCodec {
 
 		private static int DecodeDistance(BitReader reader, HuffmanNode node) {
 			int code = DecodeSymbol(reader, node);
-			if (code < 0 || code >= cdl.achk.Length || code >= cdl.achl.Length) {
+			if (code < 0 || code >= HuffmanTreeBuilder.DistanceBase.Length || code >= HuffmanTreeBuilder.DistanceExtraBits.Length) {
 				throw new InvalidDataException("Invalid distance code.");
 			}
-			int baseDistance = cdl.achk[code];
-			int extraBits = cdl.achl[code];
+			int baseDistance = HuffmanTreeBuilder.DistanceBase[code];
+			int extraBits = HuffmanTreeBuilder.DistanceExtraBits[code];
 			if (extraBits > 0) {
 				int extra = reader.ReadBits(extraBits);
 				return baseDistance + extra;
@@ -259,26 +259,26 @@ internal sealed class DeflateCodec {
 			int literalCount = reader.ReadBits(5) + 257;
 			int distanceCount = reader.ReadBits(5) + 1;
 			int codeLengthCount = reader.ReadBits(4) + 4;
-			int[] order = cdl.achh;
+			int[] order = HuffmanTreeBuilder.CodeLengthOrder;
 			int[] codeLengths = new int[19];
 			for (int index = 0; index < codeLengthCount; index++) {
 				// The code-length code lengths arrive in a permuted order, and any entries not
 				// sent stay 0.
 				codeLengths[order[index]] = reader.ReadBits(3);
 			}
-			HuffmanNode codeLengthTree = cdl.achr(cdl.acho(codeLengths));
+			HuffmanNode codeLengthTree = HuffmanTreeBuilder.BuildTree(HuffmanTreeBuilder.CreateCodes(codeLengths));
 			// Literal and distance lengths are read as one run, so repeats can span both tables.
 			int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
 			literalCodes = new PacketLocation[literalCount];
 			for (int index = 0; index < literalCount; index++) {
-				literalCodes[index].acin = lengths[index];
+				literalCodes[index].Length = lengths[index];
 			}
-			cdl.achp(literalCodes);
+			HuffmanTreeBuilder.AssignCodes(literalCodes);
 			distanceCodes = new PacketLocation[distanceCount];
 			for (int index = 0; index < distanceCount; index++) {
-				distanceCodes[index].acin = lengths[index + literalCount];
+				distanceCodes[index].Length = lengths[index + literalCount];
 			}
-			cdl.achp(distanceCodes);
+			HuffmanTreeBuilder.AssignCodes(distanceCodes);
 		}
 
 		private static int[] ReadCodeLengths(BitReader reader, HuffmanNode tree, int total) {

@@ -116,15 +116,15 @@ internal class DeflateCompressor : IStreamReader {
 			case FileAccess2.BlockType: {
 				this.WriteBits((int)this.blockType, 2);
 				switch (this.blockType) {
-				case FileShare2.Stored:
+				case DeflateBlockType.Stored:
 					LoggerExtensions.LogFormat(this.log, Rebex.LogLevel.Verbose, StringLookup.GetString(36509), StringLookup.GetString(36702), new object[] { this.blockNumber });
 					this.blockState = FileAccess2.StoredLength;
 					break;
-				case FileShare2.Fixed:
+				case DeflateBlockType.Fixed:
 					LoggerExtensions.LogFormat(this.log, Rebex.LogLevel.Verbose, StringLookup.GetString(36509), StringLookup.GetString(36731), new object[] { this.blockNumber });
 					this.blockState = FileAccess2.BlockData;
 					break;
-				case FileShare2.Dynamic:
+				case DeflateBlockType.Dynamic:
 					LoggerExtensions.LogFormat(this.log, Rebex.LogLevel.Verbose, StringLookup.GetString(36509), StringLookup.GetString(36628), new object[] { this.blockNumber });
 					this.blockState = FileAccess2.TreeHeader;
 					break;
@@ -161,11 +161,11 @@ internal class DeflateCompressor : IStreamReader {
 			}
 			case FileAccess2.BlockData: {
 				switch (this.blockType) {
-				case FileShare2.Stored:
+				case DeflateBlockType.Stored:
 					this.WriteStoredData();
 					break;
-				case FileShare2.Fixed:
-				case FileShare2.Dynamic:
+				case DeflateBlockType.Fixed:
+				case DeflateBlockType.Dynamic:
 					this.WriteCompressedData();
 					break;
 				default:
@@ -260,7 +260,7 @@ internal class DeflateCompressor : IStreamReader {
 		// so an empty stored block is emitted as the sync marker.
 		if (this.level != 0 && (!this.partialFlush || this.pending != 0)) {
 			this.symbolIndex = (this.symbolCount = 0);
-			this.blockType = FileShare2.Fixed;
+			this.blockType = DeflateBlockType.Fixed;
 			if (this.blockSize > 0) {
 				if (this.symbols == null) {
 					// Sized for the worst case where every byte is a literal plus some slack for
@@ -311,7 +311,7 @@ internal class DeflateCompressor : IStreamReader {
 						HuffmanTables.BuildTreeHeader(this.treeHeader, out this.treeHeaderBytes, out this.treeHeaderBits, this.literalLengths, literalCount, this.distanceLengths, distanceCount);
 						dynamicBits += (this.treeHeaderBytes << 3) + this.treeHeaderBits;
 						if (dynamicBits < compressedBits - 256) {
-							this.blockType = FileShare2.Dynamic;
+							this.blockType = DeflateBlockType.Dynamic;
 							compressedBits = dynamicBits;
 						}
 					}
@@ -335,7 +335,7 @@ internal class DeflateCompressor : IStreamReader {
 				return;
 			}
 		}
-		this.blockType = FileShare2.Stored;
+		this.blockType = DeflateBlockType.Stored;
 		// A stored block's length field is 16 bits, so it can carry at most 65535 bytes; any
 		// remainder goes into later blocks.
 		this.blockSize = System.Math.Min(this.blockSize, 65535);
@@ -433,7 +433,7 @@ internal class DeflateCompressor : IStreamReader {
 						this.EndBlock();
 						return;
 					}
-					if (this.blockType == FileShare2.Fixed) {
+					if (this.blockType == DeflateBlockType.Fixed) {
 						this.WriteBits(HuffmanTables.FixedLiteralCodes[256], HuffmanTables.FixedLiteralLengths[256]);
 					} else {
 						this.WriteBits(this.literalCodes[256], this.literalLengths[256]);
@@ -441,7 +441,7 @@ internal class DeflateCompressor : IStreamReader {
 					break;
 				}
 				this.symbol = this.symbols[this.symbolIndex];
-				if (this.blockType == FileShare2.Fixed) {
+				if (this.blockType == DeflateBlockType.Fixed) {
 					this.WriteBits(HuffmanTables.FixedLiteralCodes[this.symbol], HuffmanTables.FixedLiteralLengths[this.symbol]);
 				} else {
 					this.WriteBits(this.literalCodes[this.symbol], this.literalLengths[this.symbol]);
@@ -465,7 +465,7 @@ internal class DeflateCompressor : IStreamReader {
 			}
 			case DeflateCompressor.MatchState.DistanceCode: {
 				this.symbol = this.symbols[this.symbolIndex];
-				if (this.blockType == FileShare2.Fixed) {
+				if (this.blockType == DeflateBlockType.Fixed) {
 					this.WriteBits(HuffmanTables.FixedDistanceCodes[this.symbol], HuffmanTables.FixedDistanceLengths[this.symbol]);
 				} else {
 					this.WriteBits(this.distanceCodes[this.symbol], this.distanceLengths[this.symbol]);
@@ -647,7 +647,7 @@ internal class DeflateCompressor : IStreamReader {
 
 	private FileAccess2 blockState;
 
-	private FileShare2 blockType;
+	private DeflateBlockType blockType;
 
 	private int[] literalLengths;
 

@@ -32,7 +32,7 @@ internal abstract class DiffieHellmanBase : AsymmetricAlgorithm, IKeyAlgorithm, 
     /// <returns>Shared secret (big endian, possibly prefixed with zeroed byte if necessary).</returns>
     internal abstract byte[] DeriveSharedSecret(byte[] otherPublicKey, bool paddHighBit);
 
-    byte[] IKeyBlobProvider.GetPublicKey()
+    byte[] IKeyBlobProvider.GetKeyBlob()
     {
         return this.ExportPublicKey();
     }
@@ -65,12 +65,12 @@ internal abstract class DiffieHellmanBase : AsymmetricAlgorithm, IKeyAlgorithm, 
     /// <param name="includePrivateParameters">Pass true if the private parameters should be exported, otherwise false.</param>
     public abstract DiffieHellmanParameters ExportParameters(bool includePrivateParameters);
 
-    AsymmetricKeyAlgorithmId IKeyAlgorithm.Type
+    AsymmetricKeyAlgorithmId IKeyAlgorithm.AlgorithmId
     {
         get { return AsymmetricKeyAlgorithmId.DiffieHellman; }
     }
 
-    string IKeyAlgorithm.KeyAlgorithmName
+    string IKeyAlgorithm.Name
     {
         get { return StringLookup.GetString(97267); }
     }

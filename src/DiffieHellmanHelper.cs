@@ -180,7 +180,7 @@ public class DiffieHellmanHelper : IDisposable
         EnsureUsable(true);
         IKeyBlobProvider provider = _key as IKeyBlobProvider;
         if (provider != null)
-            return provider.GetRawPublicKey();
+            return provider.GetKeyBlob();
         return ExportPublicKeyInfo().GetKeyBytes();
     }
 
@@ -214,7 +214,7 @@ public class DiffieHellmanHelper : IDisposable
     {
         EnsureUsable(false);
         ReleaseKey();
-        string algorithmName = privateKey.GetAlgorithmName();
+        string algorithmName = privateKey.GetSignatureAlgorithmName();
         IKeyFactory factory = GetKeyFactory(algorithmName);
         _key = factory.CreatePrivateKey(privateKey);
         _ownsKey = true;
@@ -298,7 +298,7 @@ public class DiffieHellmanHelper : IDisposable
                 return;
 
             default:
-                throw ExceptionFactory.CreateArgumentOutOfRange(StringLookup.GetString(8966), format, StringLookup.GetString(89964));
+                throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(8966), format, StringLookup.GetString(89964));
         }
     }
 
@@ -357,7 +357,7 @@ public class DiffieHellmanHelper : IDisposable
 
     internal static DiffieHellmanParameters GetDiffieHellmanParameters(int keySize)
     {
-        return DiffieHellmanPresets.GetParameters(keySize);
+        return DiffieHellmanPresets.GetWellKnownGroup(keySize);
     }
 
     public void GenerateKeyBySize(AsymmetricKeyAlgorithmId algorithm, int keySize)
@@ -468,7 +468,7 @@ public class DiffieHellmanHelper : IDisposable
 
         // When the resolved spec names no key type, a key that can hash and sign in one step is
         // preferred; otherwise the data is hashed here and signed as a hash.
-        if (spec.KeyType == ComparisonResult.None)
+        if (spec.KeyType == SignaturePaddingScheme.Default)
         {
             IHashSignatureAlgorithm dataSigner = _key as IHashSignatureAlgorithm;
             if (dataSigner != null)
@@ -562,7 +562,7 @@ public class DiffieHellmanHelper : IDisposable
         SignatureSpec spec;
         SignatureParameters.Resolve(parameters, _key.AlgorithmId, _key.KeySize, out format, out hashAlgorithm, out spec);
 
-        if (spec.KeyType == ComparisonResult.None)
+        if (spec.KeyType == SignaturePaddingScheme.Default)
         {
             IHashSignatureAlgorithm dataVerifier = _key as IHashSignatureAlgorithm;
             if (dataVerifier != null)
@@ -608,7 +608,7 @@ public class DiffieHellmanHelper : IDisposable
         // An empty input on a key that exposes a raw public key returns that key instead of
         // ciphertext; any non-empty input on such a key falls through to the exception below.
         if (provider != null && data.Length == 0)
-            return provider.GetRawPublicKey();
+            return provider.GetKeyBlob();
 
         throw new CryptographicException(StringLookup.GetString(86318));
     }

@@ -21,7 +21,7 @@ internal static class DigestHelper
 			// reused with a different key.
 			using (HashComputer2 hashingAlgorithm = hashResolver.CreateHashComputer(algorithm))
 			{
-				hashingAlgorithm.State = ChannelMode.Server;
+				hashingAlgorithm.State = ChannelMode.Hmac;
 				// The key has to be set before ComputeHash, or the digest is not keyed by the
 				// finished secret.
 				hashingAlgorithm.SetKey(finishedKey.Bytes.ToArray());

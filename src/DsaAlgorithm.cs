@@ -381,7 +381,7 @@ internal class DsaAlgorithm : DSA, IKeyAlgorithm, ISignatureAlgorithm, IKeyExpor
 		{
 			return false;
 		}
-		if (spec.KeyType != ComparisonResult.Asn1)
+		if (spec.KeyType != SignaturePaddingScheme.Default)
 		{
 			return false;
 		}
@@ -399,7 +399,7 @@ internal class DsaAlgorithm : DSA, IKeyAlgorithm, ISignatureAlgorithm, IKeyExpor
 		{
 			throw new CryptographicException(StringLookup.GetString(83899));
 		}
-		if (spec.KeyType != ComparisonResult.Asn1)
+		if (spec.KeyType != SignaturePaddingScheme.Default)
 		{
 			throw new CryptographicException(StringLookup.GetString(76348));
 		}

@@ -66,7 +66,7 @@ static class DsaBlobUtil
 		int y = 0;
 
 		uint u = DsaStructures.GetProperty(handle, property, x, x.Length, ref y, 0);
-		DsaStructures.ThrowIfFailed(u);
+		DsaStructures.ThrowOnError(u);
 		return BitConverter.ToInt32(x, 0);
 	}
 	/// <summary>
@@ -188,7 +188,7 @@ static class DsaBlobUtil
 			int resultSize = 0;
 			uint nCryptStatusCode = DsaStructures.GetPropertyToPointer(handle, property,
 				block.DangerousGetHandle(), expectedSize, ref resultSize, 0);
-			DsaStructures.ThrowIfFailed(nCryptStatusCode);
+			DsaStructures.ThrowOnError(nCryptStatusCode);
 			// The structure is copied out before the block is freed at the end of the using scope.
 			T ret = (T) Marshal.PtrToStructure(block.DangerousGetHandle(), t);
 			return ret;

@@ -18,9 +18,9 @@ X = reader.ReadBlock()
 return (new PrivateKeyInfo(dsaParameters));
 }
 
-public KeyParts __n3deeac1ec3399c3703e6b7cf(PrivateKeyInfo key)
+public KeyParts GetKeyParts(PrivateKeyInfo key)
 {
-DSAParameters availableDSAParameters = key.xaa();
+DSAParameters availableDSAParameters = key.GetDsaParameters();
 BinaryBuffer privateData = new BinaryBuffer();
 privateData.WriteEncodedBytes(availableDSAParameters.P);
 privateData.WriteEncodedBytes(availableDSAParameters.Q);

@@ -22,7 +22,7 @@ internal class EarlyDataValidationStep : HandshakeMessage4 {
         // registered.
         var extensionsChecked = MonadExtensions.Bind2(
             hellos,
-            hello => CheckDuplicateExtensions(hello.LeftValue.RightValue.Extensions6, message.Extensions7),
+            hello => CheckDuplicateExtensions(hello.LeftValue.RightValue.Extensions, message.Extensions),
             (hello, unit) => new PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, ServerHelloMessage>, UnitValue>(hello, unit));
 
         var earlyDataChecked = MonadExtensions.Bind2(

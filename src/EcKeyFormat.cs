@@ -14,21 +14,21 @@ AlgorithmInfo d = new AlgorithmInfo(y, x, (ObjectIdentifier)item);
 return (new PrivateKeyInfo(d, AsymmetricKeyAlgorithmId.ECDsa));
 }
 
-public KeyParts __n3deeac1ec3399c3703e6b7cf(PrivateKeyInfo key)
+public KeyParts GetKeyParts(PrivateKeyInfo key)
 {
-byte[] b = key.wzz().xbz();
+byte[] b = key.GetPublicKeyInfo().GetKeyBytes();
 
 BinaryBuffer privateData = new BinaryBuffer();
 string curveOid = AlgorithmNames.GetHashNameOf(key.KeyAlgorithm);
 privateData.WriteString(curveOid);
 privateData.WriteBlock(b);
-byte[] encodedKey = key.wzv();
+byte[] encodedKey = key.GetPrivateKeyBytes();
 AlgorithmInfo keyInfo = new AlgorithmInfo();
 Asn1DecodingStream.Decode(keyInfo, encodedKey);
-privateData.WriteEncodedBytes(keyInfo.afkc.aewk);
+privateData.WriteEncodedBytes(keyInfo.PrivateKey.Content);
 
 BinaryBuffer publicKey = new BinaryBuffer();
-publicKey.WriteString(key.afki);
+publicKey.WriteString(key.SshKeyType);
 publicKey.WriteString(curveOid);
 publicKey.WriteBlock(b);
 return (new KeyParts(publicKey.ToArray(), privateData.ToArray()));

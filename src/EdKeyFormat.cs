@@ -27,12 +27,12 @@ AlgorithmIdentifier algorithm = new AlgorithmIdentifier((ObjectIdentifier)String
 return (new PrivateKeyInfo(algorithm, array2, null, AsymmetricKeyAlgorithmId.EdDsa));
 }
 
-public KeyParts __n3deeac1ec3399c3703e6b7cf(PrivateKeyInfo key)
+public KeyParts GetKeyParts(PrivateKeyInfo key)
 {
-byte[] publicPoint = key.wzz().xbz();
+byte[] publicPoint = key.GetPublicKeyInfo().GetKeyBytes();
 BinaryBuffer privateData = new BinaryBuffer();
 privateData.WriteBlock(publicPoint);
-privateData.WriteBlock(key.wzv());
+privateData.WriteBlock(key.GetPrivateKeyBytes());
 BinaryBuffer publicKey = new BinaryBuffer();
 publicKey.WriteString(StringLookup.GetString(22495));
 publicKey.WriteBlock(publicPoint);

@@ -46,7 +46,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage2, IExtensionCollect
 	/// Gets extensions.
 	/// </summary>
 	/// <returns>Extensions.</returns>
-	public Segment<TlsExtension> Extensions7
+	public Segment<TlsExtension> Extensions
 	{
 		get
 		{

@@ -220,7 +220,7 @@ internal class EncryptedPrivateKeyInfo : IAsn1Node
         byte[] data = this._encryptedData.Content;
         ICryptoTransform decryptor = cipher.CreateDecryptor();
         data = decryptor.TransformFinalBlock(data, 0, data.Length);
-        return PrivateKeyInfo.xbb(data, data.Length, cipher.BlockSize / 8);
+        return PrivateKeyInfo.RemovePadding(data, data.Length, cipher.BlockSize / 8);
     }
 
     void IAsn1Node.WriteTag(Asn1Type type, bool constructed, int index)

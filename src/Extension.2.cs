@@ -33,7 +33,7 @@ internal class Extension:IAsn1Node
 
 	public ObjectIdentifier ObjectId
 	{
-		get{return contentType.ObjectIdentifier;}
+		get{return contentType.Oid;}
 	}
 
 	public byte[] Value

@@ -18,7 +18,7 @@ internal class ExtensionCollection : IExtensionCollection
 
 	public ExtensionCollection(Segment<TlsExtension> all)
 	{
-		Extensions3 = all;
+		Extensions = all;
 		_extensionsByType = new Func<ExtensionType, IEnumerable<TlsExtension>>(FilterByType);
 		// Lookups are cached per type; the filtered arrays are computed once and reused.
 		_extensionsByType = DelegateExtensions.MemoizeConcurrent(_extensionsByType);
@@ -26,7 +26,7 @@ internal class ExtensionCollection : IExtensionCollection
 		_totalBytes = DelegateExtensions.MemoizeOnce(_totalBytes);
 	}
 	
-	public Segment<TlsExtension> Extensions3 { get; }
+	public Segment<TlsExtension> Extensions { get; }
 
 	public static IExtensionCollection Empty => _empty;
 
@@ -46,7 +46,7 @@ internal class ExtensionCollection : IExtensionCollection
 
 	private class EmptyExtensionCollection : IExtensionCollection
 	{
-		public Segment<TlsExtension> Extensions4 => Segment<TlsExtension>.Empty;
+		public Segment<TlsExtension> Extensions => Segment<TlsExtension>.Empty;
 
 		public IEnumerable<TlsExtension> GetExtensions(ExtensionType type)
 		{
@@ -86,12 +86,12 @@ internal class ExtensionCollection : IExtensionCollection
 	public IEnumerable<TlsExtension> FilterByType(ExtensionType type)
 	{
 		// ToArray fixes the result so the cached value is not re-enumerated on every lookup.
-		return Extensions3.Where(e => e.ExtensionType == type).ToArray();
+		return Extensions.Where(e => e.ExtensionType == type).ToArray();
 	}
 
 	private int GetBytesTotal()
 	{
-		return Extensions3.Aggregate(0, WriteExtension);
+		return Extensions.Aggregate(0, WriteExtension);
 	}
 
 	private static int WriteExtension(int a, TlsExtension b)

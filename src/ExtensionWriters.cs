@@ -17,7 +17,7 @@ internal static class ExtensionWriters
 		writer.WriteMappedList<byte>(StringLookup.GetString(55359), message.CompressionMethods, (byte a) => TlsValues.GetPointFormatName((CompressionLevel)a));
 		// Each extension is written through WriteExtension, which falls back to raw data for
 		// unhandled types.
-		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions6, (TlsExtension e) => e.WriteExtension(writer));
+		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions, (TlsExtension e) => e.WriteExtension(writer));
 		return writer.EndList();
 	}
 
@@ -29,7 +29,7 @@ internal static class ExtensionWriters
 		writer.WriteBytesKeyValueLine(StringLookup.GetString(55332), message.SessionId, IndentedTextWriter.ValueFormat.Null);
 		writer.WriteKeyValueLine(StringLookup.GetString(55501), TlsValues.GetCipherSuiteName((SignatureScheme)message.CipherSuite));
 		writer.WriteKeyValueLine(StringLookup.GetString(55488), TlsValues.GetPointFormatName((CompressionLevel)message.CompressionMethod));
-		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions9, (TlsExtension e) => e.WriteExtension(writer));
+		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions, (TlsExtension e) => e.WriteExtension(writer));
 		return writer.EndList();
 	}
 
@@ -47,14 +47,14 @@ internal static class ExtensionWriters
 		writer.WriteKeyValueLine(StringLookup.GetString(55464), TlsValues.GetCompressionMethodName(entry.Kind));
 		writer.WriteBytesKeyValueLine(StringLookup.GetString(55639), entry.PublicKey, IndentedTextWriter.ValueFormat.Null);
 		writer.WriteBytesKeyValueLine(StringLookup.GetString(55677), entry.Certificate, IndentedTextWriter.ValueFormat.Null);
-		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), entry.Extensions2, (TlsExtension e) => e.WriteExtension(writer));
+		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), entry.Extensions, (TlsExtension e) => e.WriteExtension(writer));
 		return writer.EndList();
 	}
 
 	public static IndentedTextWriter WriteEncryptedExtensions(this EncryptedExtensionsMessage message, IndentedTextWriter writer)
 	{
 		writer.WriteBlockHeader(message.GetDescription());
-		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions7, (TlsExtension e) => e.WriteExtension(writer));
+		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions, (TlsExtension e) => e.WriteExtension(writer));
 		return writer.EndList();
 	}
 
@@ -62,7 +62,7 @@ internal static class ExtensionWriters
 	{
 		writer.WriteBlockHeader(message.GetDescription());
 		writer.WriteBytesKeyValueLine(StringLookup.GetString(55526), message.RequestContext, IndentedTextWriter.ValueFormat.Null);
-		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions5, (TlsExtension e) => e.WriteExtension(writer));
+		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions, (TlsExtension e) => e.WriteExtension(writer));
 		return writer.EndList();
 	}
 
@@ -95,7 +95,7 @@ internal static class ExtensionWriters
 		writer.WriteKeyValueLine(StringLookup.GetString(55560), message.TicketAgeAdd);
 		writer.WriteBytesKeyValueLine(StringLookup.GetString(55609), message.TicketNonce, IndentedTextWriter.ValueFormat.Null);
 		writer.WriteBytesKeyValueLine(StringLookup.GetString(60554), message.Ticket, IndentedTextWriter.ValueFormat.Null);
-		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions8, (TlsExtension e) => e.WriteExtension(writer));
+		writer.WriteBlockList<TlsExtension>(StringLookup.GetString(54927), message.Extensions, (TlsExtension e) => e.WriteExtension(writer));
 		return writer.EndList();
 	}
 

@@ -90,9 +90,9 @@ internal class FaultTolerantHandler<T> : IChainedHandler<T, UnitValue>, IRequest
         }
     }
 
-    public Task SendAsync(T item, IExecutionContext context)
+    public Task ProcessAsync(T item, IExecutionContext context)
     {
-        return inner.SendAsync(item, context);
+        return inner.ProcessAsync(item, context);
     }
 
     public void Process(T item, IExecutionContext context)
@@ -105,18 +105,18 @@ internal class FaultTolerantHandler<T> : IChainedHandler<T, UnitValue>, IRequest
         return inner.TryProcess(item, context);
     }
 
-    public IEnumerable<ITreeItem> Subscribers
+    public IEnumerable<ITreeItem> Children
     {
         get { return inner.Children; }
     }
 
-    public string Name3
+    public string Name
     {
         get { return inner.Name; }
         set { inner.Name = value; }
     }
 
-    public Task Termination
+    public Task Completion
     {
         get { return inner.Completion; }
     }

@@ -49,9 +49,9 @@ internal class FileCommand : TerminalSessionBase
 		this.commandName = commandName;
 		this.parser = args;
 
-		this.transport = owner.Context;
+		this.transport = owner.Transport;
 		this.currentDirectory = owner.CurrentDirectory;
-		this.fileSystem = owner.Backend;
+		this.fileSystem = owner.FileSystem;
 		this.pathSyntax = this.fileSystem.GetPathSyntax();
 		// Both separators are matched only when they differ, so a path syntax with a single
 		// separator searches for one character.
@@ -120,7 +120,7 @@ internal class FileCommand : TerminalSessionBase
 		foreach (string arg in this.parser.Arguments)
 		{
 			string part = this.pathSyntax.Combine(this.currentDirectory, arg);
-			this.fileSystem.DeleteFolder(part);
+			this.fileSystem.DeleteDirectory(part);
 		}
 	}
 
@@ -186,7 +186,7 @@ internal class FileCommand : TerminalSessionBase
 		string originalDestination = destination;
 		destination = this.pathSyntax.Combine(this.currentDirectory, destination);
 
-		ItemInfo destinationInfo = this.fileSystem.GetInfo(destination);
+		ItemInfo destinationInfo = this.fileSystem.GetItemInfo(destination);
 
 		// Count is taken after the destination was removed, so this means more than one source.
 		if (this.parser.Arguments.Count > 1)
@@ -215,7 +215,7 @@ internal class FileCommand : TerminalSessionBase
 		{
 			string path = this.pathSyntax.Combine(this.currentDirectory, sourcePath);
 
-			ItemInfo info = this.fileSystem.GetInfo(path);
+			ItemInfo info = this.fileSystem.GetItemInfo(path);
 			if (info == null)
 			{
 				this.errorMessage = StringUtilities.Format(StringLookup.GetString(129651), new object[] { commandName, path });
@@ -282,11 +282,11 @@ internal class FileCommand : TerminalSessionBase
 
 			if (move)
 			{
-				this.fileSystem.Move(path, newResourcePath);
+				this.fileSystem.MoveItem(path, newResourcePath);
 			}
 			else
 			{
-				this.fileSystem.Copy(path, newResourcePath);
+				this.fileSystem.CopyItem(path, newResourcePath);
 			}
 
 			if (verbose)
@@ -303,7 +303,7 @@ internal class FileCommand : TerminalSessionBase
 	/// </summary>
 	private bool PrepareTarget(string commandName, string path, string newResourcePath, bool verbose, bool force, bool noOverwrite)
 	{
-		ItemInfo existing = this.fileSystem.GetInfo(newResourcePath);
+		ItemInfo existing = this.fileSystem.GetItemInfo(newResourcePath);
 		if (existing == null)
 			return true;
 
@@ -408,7 +408,7 @@ internal class FileCommand : TerminalSessionBase
 
 		if (parentInfo == null)
 		{
-			parentInfo = this.fileSystem.GetInfo(name);
+			parentInfo = this.fileSystem.GetItemInfo(name);
 		}
 
 		if (parentInfo == null)
@@ -458,7 +458,7 @@ internal class FileCommand : TerminalSessionBase
 					if (!this.RemoveItem(x, null, verbose, force, recursive))
 						return false;
 
-					this.fileSystem.DeleteFolder(name);
+					this.fileSystem.DeleteDirectory(name);
 
 					if (verbose)
 						this.WriteLine(StringLookup.GetString(130010) + name + StringLookup.GetString(130000), new object[0]);
@@ -478,7 +478,7 @@ internal class FileCommand : TerminalSessionBase
 		string outputFormat;
 		// The format value may be missing; TryGetValue then leaves it null and small sizes are
 		// used.
-		this.session.Values.TryGetValue(StringLookup.GetString(130619), out outputFormat);
+		this.session.Environment.TryGetValue(StringLookup.GetString(130619), out outputFormat);
 
 		bool largeSizes;
 		if (outputFormat != null && outputFormat.StartsWith(StringLookup.GetString(130608)))
@@ -526,7 +526,7 @@ internal class FileCommand : TerminalSessionBase
 			pathOrPattern = this.SplitPattern(pathOrPattern, out pattern);
 			if (pattern == null)
 			{
-				ItemInfo info = this.fileSystem.GetInfo(pathOrPattern);
+				ItemInfo info = this.fileSystem.GetItemInfo(pathOrPattern);
 				// Paths that do not exist are skipped silently and add no error.
 				if (info == null)
 					continue;
@@ -538,7 +538,7 @@ internal class FileCommand : TerminalSessionBase
 					// The builder is reused: it is cleared before each line and flushed right
 					// after.
 					output.Length = 0;
-					PathFormatter.AppendListing(output, info, date, largeSizes, this.transport.ServerCodePage, sizeRound);
+					PathFormatter.AppendListing(output, info, date, largeSizes, this.transport.UserName, sizeRound);
 					output.Append('\n');
 					this.Write(output.ToString(), new object[0]);
 					continue;
@@ -569,7 +569,7 @@ internal class FileCommand : TerminalSessionBase
 					}
 
 					output.Length = 0;
-					PathFormatter.AppendListing(output, info, date, largeSizes, this.transport.ServerCodePage, sizeRound);
+					PathFormatter.AppendListing(output, info, date, largeSizes, this.transport.UserName, sizeRound);
 					output.Append('\n');
 					this.Write(output.ToString(), new object[0]);
 				}

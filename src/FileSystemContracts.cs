@@ -12,16 +12,16 @@ internal interface IFileSystem
     /// <summary>
     /// Opens a directory listing for the path, filtered by the mask.
     /// </summary>
-    IFileWriter OpenList(string path, string mask);
+    IFileWriter EnumerateItems(string path, string mask);
 
     /// <summary>
     /// The Operation value sets create or truncate behaviour; the flags set read or write access.
     /// </summary>
-    IFileStream Open(string path, Operation operation, OpenFlags2 flags);
+    IFileStream OpenFile(string path, Operation mode, OpenFlags2 access);
 
     void CreateDirectory(string path);
 
-    void RemoveDirectory(string path);
+    void DeleteDirectory(string path);
 
     void DeleteFile(string path);
 
@@ -29,9 +29,9 @@ internal interface IFileSystem
 
     void SetItemInfo(string path, ItemInfo info);
 
-    void Rename(string sourcePath, string targetPath);
+    void CopyItem(string sourcePath, string targetPath);
 
-    void CreateLink(string linkPath, string targetPath);
+    void MoveItem(string sourcePath, string targetPath);
 
     PathSyntax GetPathSyntax();
 }
@@ -309,9 +309,9 @@ internal interface INodeCollection : INode, IEnumerable<INode>, System.Collectio
 /// </summary>
 internal interface IStreamBuffer : IDisposable
 {
-    int Capacity { get; }
+    int Length { get; }
 
-    int Position { get; set; }
+    int Position2 { get; set; }
 
     /// <summary>
     /// Moves Position forward without reading the bytes.
@@ -346,13 +346,13 @@ internal interface IStreamBuffer : IDisposable
 
     string ReadBlockString();
 
-    string[] ReadStringList();
+    string[] ReadStringArray();
 
     byte[] ReadTerminatedBytes();
 
     string ReadBlockStringRaw();
 
-    Segment<byte> ReadSegment();
+    Segment<byte> GetBufferView();
 }
 
 internal interface IHandler

@@ -112,6 +112,10 @@ internal enum Port
     AlreadyExists = 183,
     FileNameExceedsRange = 206,
     Directory = 267,
+    /// <summary>
+    /// No error; it still gets its own message when passed as an error code.
+    /// </summary>
+    Success = 0,
 }
 
 internal enum ItemKind
@@ -119,6 +123,10 @@ internal enum ItemKind
     File = 1,
     Directory = 2,
     Link = 3,
+    /// <summary>
+    /// Path matching's name for the third kind: a directory whose contents are walked.
+    /// </summary>
+    TraversedDirectory = 3,
 }
 
 internal enum LinkType
@@ -148,18 +156,24 @@ internal enum MatchFlags
     All = -1,
 }
 
+/// <summary>
+/// The values are those of System.IO.FileMode; None marks an open request that names no valid mode.
+/// </summary>
 internal enum Operation
 {
+    None = 0,
     CreateNew = 1,
     CreateTruncate = 2,
     OpenExisting = 3,
     OpenOrCreate = 4,
     TruncateExisting = 5,
+    Append = 6,
 }
 
 [Flags]
 internal enum OpenFlags2
 {
+    None = 0,
     Read = 1,
     Write = 2,
     ReadWrite = 3,
@@ -175,12 +189,12 @@ internal enum Origin
 [Flags]
 internal enum Permission
 {
-    Read = 1,
-    Write = 2,
-    Execute = 4,
-    ReadAttributes = 32,
-    Delete = 512,
-    WriteAttributes = 1024,
+    ReadOnly = 1,
+    Hidden = 2,
+    System = 4,
+    Archive = 32,
+    SparseFile = 512,
+    ReparsePoint = 1024,
     /// <summary>
     /// All is the sum of every listed permission: 1+2+4+32+512+1024 = 1575.
     /// </summary>
@@ -197,6 +211,8 @@ internal enum Flags2
     CreationTime = 16,
     ModificationTime = 32,
     Owner = 64,
+    ItemType = 128,
+    Name = 256,
     /// <summary>
     /// Default is 111 = 1+2+4+8+32+64: every flag but CreationTime.
     /// </summary>
@@ -221,6 +237,18 @@ internal enum ErrorKind
     IsADirectory = 13,
     InvalidParameter = 14,
     Failure = 15,
+    Unknown = 16,
+    PathNotFound = 17,
+    ReadOnly = 18,
+    InputOutputError = 19,
+    PathTooLong = 20,
+    ConnectionClosed = 21,
+    ConnectionAborted = 22,
+    SocketTimeout = 23,
+    ConnectionFailed = 24,
+    AuthenticationFailed = 25,
+    InvalidData = 26,
+    CommandExecutionFailed = 27,
 }
 
 internal enum Status
@@ -233,12 +261,16 @@ internal enum Status
     Cancelled = 5,
 }
 
+/// <summary>
+/// How a path pattern walks the tree: with its subdirectories, in one directory only, or matching
+/// files alone, in one directory or in all.
+/// </summary>
 internal enum ItemInfo2
 {
-    Unknown = 0,
-    File = 1,
-    Directory = 2,
-    Link = 3,
+    Recursive = 0,
+    NonRecursive = 1,
+    MatchFilesShallow = 2,
+    MatchFilesDeep = 3,
 }
 
 internal enum Mode

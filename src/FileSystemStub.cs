@@ -7,12 +7,12 @@ using Rebex.IO;
 /// </summary>
 internal class FileSystemStub : IFileSystem
 {
-    IFileWriter IFileSystem.OpenWriter(string path, string mode)
+    IFileWriter IFileSystem.EnumerateItems(string path, string mode)
     {
         throw GetException();
     }
 
-    IFileStream IFileSystem.Open(string path, Operation operation, OpenFlags2 flags)
+    IFileStream IFileSystem.OpenFile(string path, Operation operation, OpenFlags2 flags)
     {
         throw GetException();
     }
@@ -49,12 +49,12 @@ internal class FileSystemStub : IFileSystem
         throw GetException();
     }
 
-    void IFileSystem.Rename(string oldPath, string newPath)
+    void IFileSystem.CopyItem(string oldPath, string newPath)
     {
         throw GetException();
     }
 
-    void IFileSystem.CreateLink(string path, string target)
+    void IFileSystem.MoveItem(string path, string target)
     {
         throw GetException();
     }

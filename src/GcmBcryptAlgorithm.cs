@@ -119,7 +119,7 @@ internal class GcmBcryptAlgorithm : BcryptSymmetricAlgorithm, ITransformFactory
 	{
 		// GCM uses a 12-byte IV instead of the descriptor's default size, matching IsValidIVSize
 		// below.
-		this.InitVector = Provider.GenerateIV(12);
+		this.IV = Provider.GenerateIV(12);
 	}
 
 	/// <summary>

@@ -96,7 +96,7 @@ internal class GcmCryptoTransform : BcryptTransformBase, IEncryptTransform, IDec
 		Tag = tag;
 	}
 
-	public virtual void SetChainBuffer(byte[] value)
+	public virtual void SetNonce(byte[] value)
 	{
 		ThrowIfDisposed();
 		ThrowIfBusy();
@@ -283,7 +283,7 @@ internal class GcmCryptoTransform : BcryptTransformBase, IEncryptTransform, IDec
 			outputBuffer.GetPointer(), outputBuffer.Length, out count, 0);
 		// A failing native status is handed to the status check straight after the call, before
 		// count is used.
-		DsaStructures.tyb(ntStatus);
+		DsaStructures.ThrowOnError(ntStatus);
 		return count;
 	}
 

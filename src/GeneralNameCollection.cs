@@ -49,7 +49,7 @@ internal class GeneralNameCollection:Asn1Collection<Asn1TaggedNode>,IAsn1Node
 
 	#endregion
 
-	public void AddTextName(string name,ProxyMode kind)
+	public void AddTextName(string name,GeneralNameKind kind)
 	{
 		// The kind value is used directly as the context tag, so it must match one of the
 		// IA5String tags.
@@ -61,7 +61,7 @@ internal class GeneralNameCollection:Asn1Collection<Asn1TaggedNode>,IAsn1Node
 		Add(new Asn1TaggedNode(new OctetStringValue(address.GetAddressBytes()),IPAddressTag,Asn1Type.OctetString));
 	}
 
-	public string[] GetTextNames(ProxyMode kind)
+	public string[] GetTextNames(GeneralNameKind kind)
 	{
 		int tag=(int)kind;
 		List<string> names=new List<string>();

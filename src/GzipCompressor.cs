@@ -169,7 +169,7 @@ internal class GzipCompressor: IStreamReader
     // Write the CRC32 and the total number of bytes into the output buffer.
 	private void WriteTrailer()
 	{
-		uint compressedCrc = crc.HashValue;
+		uint compressedCrc = (uint)crc.HashValue;
 		
 		outputBuffer[0] = (byte)(compressedCrc);
 		outputBuffer[1] = (byte)(compressedCrc >> 8);

@@ -34,7 +34,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 		{
 			// Reports whether the inflater sits at a block boundary, not whether the whole member
 			// has ended.
-			return inflater.IsAtBlockStart;
+			return inflater.IsFinished;
 		}
 	}
 	

@@ -46,9 +46,9 @@ internal interface IHandshakeSession : ICertificateChainProvider, ICertificateSo
 /// </summary>
 internal interface IRecordCounter : IVisitable
 {
-    TaskCompleter<int> Sequence { get; }
+    TaskCompleter<int> ResultSource { get; }
 
-    Task WaitAsync();
+    Task RunAsync();
 }
 
 internal interface IAsyncWriter : IAsyncSource, IFlushable, IDisposable, IClosable
@@ -101,17 +101,17 @@ internal interface IRecordProcessor : IClosable
 /// </summary>
 internal interface IStreamEntry : IDisposable
 {
-    EntryState State { get; }
+    EntryState Kind { get; }
 
     EntryKind Key { get; }
 
-    long Length { get; }
+    long SequenceNumber { get; }
 
-    IEnumerable<IStreamEntry> Children { get; }
+    IEnumerable<IStreamEntry> Ancestors { get; }
 
     Option<IStreamEntry> Parent { get; }
 
-    IEnumerable<HandshakeMessage2> Extensions { get; }
+    IEnumerable<HandshakeMessage2> PendingMessages { get; }
 
     Option<CipherState> Content { get; }
 
@@ -236,7 +236,7 @@ internal interface IAsyncConnection : IConnection, IAsyncReader, ICertificateSou
 /// </summary>
 internal interface ISequenced
 {
-    ulong SequenceNumber2 { get; }
+    ulong ReadSequence { get; }
 }
 
 internal interface ISequencedWriter : ISequenced

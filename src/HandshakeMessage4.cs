@@ -256,7 +256,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
     }
 
     /// <summary>
-    /// Every stored cipher state is disposed and the dictionary is emptied, then Entries is reset
+    /// Every stored cipher state is disposed and the dictionary is emptied, then Content is reset
     /// to an empty option. The items are shared, so this affects every step in the chain.
     /// </summary>
     public void Dispose2()
@@ -267,7 +267,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
 
         items.Clear();
 
-        Entries = new Option<CipherState>();
+        Content = new Option<CipherState>();
     }
 
     /// <summary>
@@ -310,7 +310,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
         return false;
     }
 
-    public Option<CipherState> Entries
+    public Option<CipherState> Content
     {
         get
         {
@@ -360,7 +360,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
         }
     }
 
-    public Option<IStreamEntry> Children2
+    public Option<IStreamEntry> Parent
     {
         get
         {
@@ -390,7 +390,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
         }
     }
 
-    public EntryKind Role
+    public EntryKind Key
     {
         get
         {
@@ -490,7 +490,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
 
     public virtual Tls13Result<HandshakeMessage2> EncodeMessage(HandshakeMessage2 a)
     {
-        Segment<byte> b = Version.Encode(a);
+        Segment<byte> b = Version.Serialize(a);
 
         a.Body = b;
 
@@ -510,7 +510,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
     {
         // When this step already has the early-data-ended kind it returns itself. Otherwise it
         // asks the factory for a new step of that kind.
-        return (Tls13Result<HandshakeContext>)(Role == EntryKind.EarlyDataEnded ? new HandshakeContext((IStreamEntry)this) : new HandshakeContext(Context.AddEntry(this, EntryKind.EarlyDataEnded)));
+        return (Tls13Result<HandshakeContext>)(Key == EntryKind.EarlyDataEnded ? new HandshakeContext((IStreamEntry)this) : new HandshakeContext(Context.AddEntry(this, EntryKind.EarlyDataEnded)));
     }
 
     protected virtual Tls13Result<HandshakeContext> BuildResult(KeyExchangeMessage a)
@@ -671,7 +671,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
         children = (Option<IStreamEntry>)a;
         pendingMessages = a.pendingMessages;
         ancestors = a.ancestors;
-        entries = a.Entries;
+        entries = a.Content;
         logger = a.Logger;
         finishedCount = a.finishedCount;
         attachments = a.attachments;

@@ -53,12 +53,12 @@ internal class HashComputer2: IDisposable
 			switch (value) 
 			{
 				case ChannelMode.Plain:
-				case ChannelMode.Keyed:
+				case ChannelMode.Hmac:
 					_mode = value;
 					break;
 
 				default:
-					throw ExceptionFactory.CreateInvalidEnumValueException(StringLookup.GetString(26928), value, StringLookup.GetString(78907));
+					throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(78907));
 			}
 		}
 	}
@@ -247,7 +247,7 @@ internal class HashComputer2: IDisposable
 			return result;
 		}
 
-		if (_mode != ChannelMode.Keyed)
+		if (_mode != ChannelMode.Hmac)
 			throw new CryptographicException(StringLookup.GetString(37138));
 
 		bool hasKey = (_key != null);

@@ -3,14 +3,14 @@ using Rebex.Security.Cryptography;
 
 internal class HashSpec: IAvailability
 {
-	readonly ChannelState _kind;
+	readonly PaddingMode3 _kind;
 	readonly byte[] _key;
 	readonly HashingAlgorithmId _hashId, _secondHashId;
 	internal static readonly HashSpec Empty =
-		new HashSpec(ChannelState.None, default(HashingAlgorithmId), default(HashingAlgorithmId), null);
+		new HashSpec(PaddingMode3.Pkcs1, default(HashingAlgorithmId), default(HashingAlgorithmId), null);
 
 
-	public ChannelState Kind
+	public PaddingMode3 Kind
 	{
 		get { return _kind; }
 	}
@@ -34,11 +34,11 @@ internal class HashSpec: IAvailability
 	/// </summary>
 	public bool UsesDistinctHashes
 	{
-		get { return _kind == ChannelState.Hmac && !(_hashId == _secondHashId); }
+		get { return _kind == PaddingMode3.Oaep && !(_hashId == _secondHashId); }
 	}
 	
 	
-	public bool RequiresValidation
+	public bool RequiresManaged
 	{
 		// Distinct hashes or SHA224 are rejected outright when FIPS is enforced.
 		get { return this.UsesDistinctHashes || _hashId == HashingAlgorithmId.SHA224; }
@@ -51,7 +51,7 @@ internal class HashSpec: IAvailability
 	}
 	
 	
-	public HashSpec(ChannelState kind,
+	public HashSpec(PaddingMode3 kind,
 		HashingAlgorithmId hashId, HashingAlgorithmId secondHashId, byte[] key)
 	{
 		_kind = kind;
@@ -66,13 +66,13 @@ internal class HashSpec: IAvailability
 
 	void Validate()
 	{
-		if (this.RequiresValidation && FeatureFlags2.FipsOnly)
+		if (this.RequiresManaged && FeatureFlags2.FipsOnly)
 		{
 			string detail = this.UsesDistinctHashes ? StringLookup.GetString(79357) : StringLookup.GetString(79322);
 			throw new CryptographicException(StringLookup.GetString(86362) + detail + StringLookup.GetString(79330));
 		}
 
-		if (Kind == ChannelState.Hmac)
+		if (Kind == PaddingMode3.Oaep)
 		{
 			// Both ids are checked without the long-hash flag, so under FIPS the MD family and
 			// SHA224 fail here too.

@@ -11,7 +11,7 @@ internal class Hmac : IHashAlgorithm, IDisposable
     private HashingAlgorithmId algorithm;
     private byte[] innerPad;
     private byte[] outerPad;
-    private CloseReason mode;
+    private Ssl3MacMode mode;
     private byte[] key;
     private int hashSize;
 
@@ -21,11 +21,11 @@ internal class Hmac : IHashAlgorithm, IDisposable
         private set { this.hashSize = value; }
     }
 
-    public Hmac(HashingAlgorithmId hashAlg, CloseReason mode) : this(hashAlg, null, mode)
+    public Hmac(HashingAlgorithmId hashAlg, Ssl3MacMode mode) : this(hashAlg, null, mode)
     {
     }
 
-    public Hmac(HashingAlgorithmId hashAlg, byte[] key, CloseReason mode)
+    public Hmac(HashingAlgorithmId hashAlg, byte[] key, Ssl3MacMode mode)
     {
         int auBlocksize;
         switch (hashAlg)
@@ -84,7 +84,7 @@ internal class Hmac : IHashAlgorithm, IDisposable
 
             // Record mode puts the key and inner pad before the data; other modes add them at
             // finalization.
-            if (this.mode == CloseReason.Record)
+            if (this.mode == Ssl3MacMode.Record)
             {
                 this.inner.HashCore2(this.key, 0, this.key.Length);
                 this.inner.HashCore2(this.innerPad, 0, this.innerPad.Length);
@@ -93,7 +93,7 @@ internal class Hmac : IHashAlgorithm, IDisposable
         this.inner.HashCore2(array, offset, count);
     }
 
-    public byte[] Compute()
+    public byte[] HashFinal2()
     {
         return this.ComputeHmac(this.inner);
     }
@@ -102,7 +102,7 @@ internal class Hmac : IHashAlgorithm, IDisposable
     {
         // The caller's running hash gets the key and inner pad appended and is finalized, so it
         // cannot be used again afterward.
-        if (this.mode != CloseReason.Record)
+        if (this.mode != Ssl3MacMode.Record)
         {
             mac.HashCore2(this.key, 0, this.key.Length);
             mac.HashCore2(this.innerPad, 0, this.innerPad.Length);
@@ -111,10 +111,10 @@ internal class Hmac : IHashAlgorithm, IDisposable
         IHashAlgorithm outer = new HashComputer2(this.algorithm).CreateHashTransform();
         outer.HashCore2(this.key, 0, this.key.Length);
         outer.HashCore2(this.outerPad, 0, this.outerPad.Length);
-        byte[] auResult = mac.Compute();
+        byte[] auResult = mac.HashFinal2();
         outer.HashCore2(auResult, 0, auResult.Length);
 
-        byte[] auFinal = outer.Compute();
+        byte[] auFinal = outer.HashFinal2();
 
         outer.Dispose();
 

@@ -42,7 +42,7 @@ abstract class HttpClientBase: IDisposable
   }
   internal void LogBytes(LogLevel level, string source, string message, byte[] buffer, int offset, int count)
   {
-    this._logger.LogBytes(level, source, message, buffer, offset, count);
+    this._logger.Write(level, source, message, buffer, offset, count);
   }
 
   protected ScopedLogWriter LogSource => this._logger;
@@ -238,7 +238,7 @@ abstract class HttpClientBase: IDisposable
       SocketReader reader = this._reader;
       if (reader == null || this.IsCancelled)
         return false;
-      if (this._reader.HasFailed(false))
+      if (this._reader.EnsureData(false))
         return false;
       if (this._reader.IsClosed)
         return false;
@@ -386,7 +386,7 @@ abstract class HttpClientBase: IDisposable
     int position = 0;
     if (!this._chunked)
     {
-      buffer.ForEachChunk((Action<ArraySegment<byte>>) (segment =>
+      buffer.ForEachSegment((Action<ArraySegment<byte>>) (segment =>
       {
         byte[] array = segment.Array;
         int offset = segment.Offset;
@@ -406,7 +406,7 @@ abstract class HttpClientBase: IDisposable
       MemoryStream tempBuffer = new MemoryStream();
       try
       {
-        buffer.ForEachChunk((Action<ArraySegment<byte>>) (segment =>
+        buffer.ForEachSegment((Action<ArraySegment<byte>>) (segment =>
         {
           int num = segment.Count;
           string str = num.ToString(StringLookup.GetString(29487), (IFormatProvider) CoreUtilities.InvariantCulture);
@@ -550,7 +550,7 @@ abstract class HttpClientBase: IDisposable
         this.WriteRequest(authType == StringLookup.GetString(30602));
         // When expecting continue and WaitForData returns true, the body is held back so the
         // server's first answer can be read before any body bytes.
-        if (this._body != null && (!this._expectContinue || !this._reader.WaitForData(this.MaxHeaderLength)))
+        if (this._body != null && (!this._expectContinue || !this._reader.EnsureData(this.MaxHeaderLength)))
           this.SendRequestBody();
         HttpClientResponse httpClientResponse = this.ReadResponseOrClose();
         if (httpClientResponse == null)

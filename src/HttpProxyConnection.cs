@@ -49,7 +49,7 @@ internal class HttpProxyConnection : HttpClientBase
 		}
 		if (port <= 0 || port > 65535)
 		{
-			throw ExceptionFactory.rjn(StringLookup.GetString(29679), port, StringLookup.GetString(29674));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(29679), port, StringLookup.GetString(29674));
 		}
 		try
 		{
@@ -77,7 +77,7 @@ internal class HttpProxyConnection : HttpClientBase
 	/// </summary>
 	protected override ITimedStream CreateConnection(string host, int port, bool secure)
 	{
-		ISocket socket = _socketFactory.__nfab1b845b43430d5b3727e2c();
+		ISocket socket = _socketFactory.CreateSocket();
 		socket.Timeout = Timeout;
 		socket.Connect(host, port);
 		// The TLS wrapper must get timeout, log and settings before OpenChannel, because the
@@ -201,7 +201,7 @@ internal class HttpProxyConnection : HttpClientBase
 	public IConnection CreateResponseStream()
 	{
 		SocketReader reader = DetachSocketReader();
-		ITimedStream stream = reader.djg(out ArraySegment<byte> buffered);
+		ITimedStream stream = reader.Detach(out ArraySegment<byte> buffered);
 		ISocket socket = stream as ISocket;
 		if (socket == null)
 		{

@@ -172,8 +172,8 @@ internal class HttpResponseStream : StreamBase
                     if (read == 0)
                     {
                         // The input ran out before the decoder reached its end. This is an error
-                        // unless the decoder's CanSeek reports that it may stop here.
-                        if (!this.decompressor.CanSeek)
+                        // unless the decoder's IsFinished reports that it may stop here.
+                        if (!this.decompressor.IsFinished)
                         {
                             throw this.CreateException(StringLookup.GetString(32681), HttpExceptionStatus.ReceiveFailure);
                         }

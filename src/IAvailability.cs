@@ -3,7 +3,7 @@
 /// </summary>
 internal interface IAvailability
 {
-	bool IsAvailable
+	bool RequiresManaged
 	{
 		get;
 	}

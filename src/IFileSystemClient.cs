@@ -179,9 +179,9 @@ internal interface IFileSystemClient : IDisposable
 	/// BeginTransfer returns a HashComputer for the given path. The offset and length overload
 	/// limits it to a range of the file.
 	/// </summary>
-	HashComputer BeginTransfer(string path, Priority priority);
+	HashComputer BeginTransfer(string path, Rebex.Security.Cryptography.HashingAlgorithmId algorithm);
 
-	HashComputer BeginTransfer(string path, Priority priority, long offset, long length);
+	HashComputer BeginTransfer(string path, Rebex.Security.Cryptography.HashingAlgorithmId algorithm, long offset, long length);
 
 	event EventHandler<ListItemReceivedEventArgs> ListItemReceived;
 

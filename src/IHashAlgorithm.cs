@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Call HashCore2 once or more, then HashFinal. Reset starts a new hash on the same instance.
+/// Call HashCore2 once or more, then HashFinal2. Reset starts a new hash on the same instance.
 /// </summary>
 internal interface IHashAlgorithm : IDisposable
 {
@@ -12,7 +12,7 @@ internal interface IHashAlgorithm : IDisposable
 
 	void HashCore2(byte[] buffer, int offset, int count);
 
-	byte[] HashFinal();
+	byte[] HashFinal2();
 
 	void Reset();
 }

@@ -1,11 +1,11 @@
 using Rebex.Security.Cryptography.Pkcs;
 
 /// <summary>
-/// Signs data under the algorithm named by the Algorithm property.
+/// Signs data under the algorithm named by the SignatureAlgorithm property.
 /// </summary>
 internal interface IKeyEncoder
 {
-	Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier Algorithm
+	Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier SignatureAlgorithm
 	{
 		get;
 	}

@@ -4,6 +4,9 @@ internal enum Mode3 {
 	Read = 0,
 	Write = 1,
 	ReadWrite = 2,
+	Default = 3,
+	Sequential = 4,
+	Multiple = 5,
 }
 
 /// <summary>
@@ -11,23 +14,23 @@ internal enum Mode3 {
 /// wait.
 /// </summary>
 internal interface IRetryPolicy {
-	System.Threading.Tasks.Task<int> Outcome {
+	System.Threading.Tasks.Task<int> Completion {
 		get;
 	}
 
-	Segment<byte> Buffer {
+	Segment<byte> Stream {
 		get;
 	}
 
-	long Length {
+	long Length3 {
 		get;
 	}
 
-	System.Threading.CancellationToken Cancellation {
+	System.Threading.CancellationToken CancellationToken {
 		get;
 	}
 
-	bool CanRetry {
+	bool CanRead {
 		get;
 	}
 
@@ -39,19 +42,19 @@ internal interface IRetryPolicy {
 		get;
 	}
 
-	DelayKind Backoff {
+	DelayKind Source {
 		get;
 	}
 
-	TimeSpan Interval {
+	TimeSpan Delay {
 		get;
 	}
 
-	System.Collections.Generic.IEnumerable<Exception> Failures {
+	System.Collections.Generic.IEnumerable<Exception> Errors {
 		get;
 	}
 
-	Option<Exception> FailureQueue {
+	Option<Exception> FirstError {
 		get;
 	}
 
@@ -76,4 +79,8 @@ internal enum DelayKind {
 	Fixed = 1,
 	Linear = 2,
 	Exponential = 3,
+	Send = 4,
+	Receive = 5,
+	Read = 6,
+	Cancelled = 7,
 }

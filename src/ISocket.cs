@@ -27,7 +27,7 @@ internal interface ISocket {
 	System.Net.EndPoint RemoteEndPoint {
 		get;
 	}
-	bool Poll(int microseconds, ConnectFlags mode);
+	bool Poll(int microseconds, System.Net.Sockets.SelectMode mode);
 	void Connect(System.Net.EndPoint endPoint);
 	void Connect(string host, int port);
 	/// <summary>

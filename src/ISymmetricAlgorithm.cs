@@ -18,7 +18,7 @@ internal interface ISymmetricAlgorithm
 		set;
 	}
 
-	int BlockSize
+	int KeyLengthBits
 	{
 		get;
 		set;

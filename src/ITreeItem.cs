@@ -12,7 +12,7 @@ internal interface ITreeItem {
 		set;
 	}
 	void Start();
-	void Stop();
+	void Complete();
 	void Fail(Exception error);
 	System.Threading.Tasks.Task Completion {
 		get;
@@ -32,5 +32,5 @@ internal interface IRequestHandler<in T0> : ITreeItem {
 /// A handler that forwards its output type to the next handler in a chain.
 /// </summary>
 internal interface IChainedHandler<in T0, out T1> : IRequestHandler<T0> {
-	void SetNext(IRequestHandler<T1> next);
+	void LinkTo(IRequestHandler<T1> target);
 }

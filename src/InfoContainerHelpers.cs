@@ -165,7 +165,7 @@ internal class KeyTransRecipientInfo : RecipientInfo, IAsn1Node
         if (cert.KeyAlgorithm != KeyAlgorithm.RSA)
             throw new CryptographicException(StringLookup.GetString(70317));
 
-        int keyLength = cert.GetPublicKeyLength();
+        int keyLength = cert.GetKeySize();
         HashSpec padding;
         EncryptionParameters.BuildPaddingInfo(
             encryptionParams,
@@ -179,11 +179,11 @@ internal class KeyTransRecipientInfo : RecipientInfo, IAsn1Node
         // other padding kind is refused.
         switch (padding.Kind)
         {
-            case ChannelState.Oaep:
+            case PaddingMode3.Oaep:
                 RsaOaepParameters parameterData = new RsaOaepParameters(padding);
                 this.keyEncryptionAlgorithm = new AlgorithmIdentifier((ObjectIdentifier)StringLookup.GetString(66576), DerWriter.Encode(parameterData));
                 break;
-            case ChannelState.EmePkcs1v15:
+            case PaddingMode3.Pkcs1:
                 this.keyEncryptionAlgorithm = new AlgorithmIdentifier(new ObjectIdentifier(StringLookup.GetString(11644)), new NullValue().EncodeToBytes());
                 break;
             default:
@@ -384,7 +384,7 @@ internal class KeyTransRecipientInfo : RecipientInfo, IAsn1Node
         // With no certificate available, the key-usage check passes by default.
         if (certificate == null)
             return true;
-        return (certificate.GetKeyUsage() & Color.KeyEncipherment) != 0;
+        return (certificate.GetKeyUsage() & KeyUses.KeyEncipherment) != 0;
     }
 
 

@@ -47,19 +47,19 @@ internal class ItemInfo
 
         if (created.HasValue)
         {
-            Fields |= Flags2.Created;
+            Fields |= Flags2.CreationTime;
             Created = created.Value;
         }
         
         if (accessed.HasValue)
         {
-            Fields |= Flags2.Accessed;
+            Fields |= Flags2.AccessTime;
             Accessed = accessed.Value;
         }
 
         if (modified.HasValue)
         {
-            Fields |= Flags2.Modified;
+            Fields |= Flags2.ModificationTime;
             Modified = modified.Value;
         }
     }

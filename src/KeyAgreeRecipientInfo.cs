@@ -259,7 +259,7 @@ internal class KeyAgreeRecipientInfo: RecipientInfo, Rebex.Security.Cryptography
 			// With no known certificate the key-usage check does not reject the recipient.
 			return true;
 		}
-		return (cert.GetKeyUsage() & Color.KeyAgreement) != 0;
+		return (cert.GetKeyUsage() & KeyUses.KeyAgreement) != 0;
 	}
 
 	#region IAsn1Node members

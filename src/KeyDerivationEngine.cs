@@ -13,11 +13,11 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 
 	private readonly CipherSuiteBase cipherSuite;
 	private readonly KeySchedule keySchedule;
-	private readonly KeyAgreementFactory keyAgreementFactory;
+	private readonly INamedGroupProvider keyAgreementFactory;
 	private readonly HashResolver hashResolver;
 	private bool disposed;
 
-	public KeyDerivationEngine(KeySchedule keySchedule, KeyAgreementFactory keyAgreementFactory, HashResolver hashResolver, CipherSuiteBase cipherSuite)
+	public KeyDerivationEngine(KeySchedule keySchedule, INamedGroupProvider keyAgreementFactory, HashResolver hashResolver, CipherSuiteBase cipherSuite)
 	{
 		if (keySchedule == null)
 			throw new ArgumentNullException(StringLookup.GetString(58362));
@@ -391,14 +391,14 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	private Secret ComputeSharedSecret(HandshakeWriter writer, PrivateKeyHandle privateKey, ExtensionType2 group, PreBaseSecret derivedSecret)
 	{
 		Secret result;
-		using (KeyAgreement agreement = this.keyAgreementFactory.CreateKeyAgreement(group, privateKey.Disposables.GetValue()))
+		using (IKeyExchange agreement = this.keyAgreementFactory.Create(group, privateKey.Disposables.GetValue()))
 		{
 			Segment<byte> keyBytes = privateKey.KeyBytes;
 			HashRequest request = new HashRequest();
 			request.Algorithm = writer.HashAlgorithm;
 			request.Key = derivedSecret.SecretBytes.ToArray();
 			request.AlgorithmName = StringLookup.GetString(60483);
-			result = agreement.ComputeSharedSecret(keyBytes, request);
+			result = agreement.Decrypt(keyBytes, request);
 		}
 		return result;
 	}

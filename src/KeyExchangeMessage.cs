@@ -93,7 +93,7 @@ internal class KeyExchangeMessage
 	/// <summary>
 	/// Advertised extensions.
 	/// </summary>
-	public Segment<TlsExtension> Extensions5
+	public Segment<TlsExtension> Extensions
 	{
 		get
 		{

@@ -51,7 +51,7 @@ internal static class KeyExchangeUtilities
 		if (oid == AlgorithmNames.GetHashOid(text))
 		{
 			DiffieHellmanHelper key = new DiffieHellmanHelper();
-			key.ImportRaw(algorithm, oid, array, PublicKeyFormat.OpenSsh);
+			key.ImportRaw(algorithm, oid, array, PublicKeyFormat.PublicKey);
 			return key;
 		}
 		throw new CryptographicException(StringLookup.GetString(9333));

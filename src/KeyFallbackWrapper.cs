@@ -206,7 +206,7 @@ internal sealed class KeyFallbackWrapper : IKeyAlgorithm, ISignatureAlgorithm, I
 		// null sends the request back to the native key.
 		if (spec.SignatureHash == SignatureHashAlgorithm.MD5SHA1)
 		{
-			if (spec.KeyType != ComparisonResult.Rsa)
+			if (spec.KeyType != SignaturePaddingScheme.Pkcs1)
 			{
 				return null;
 			}
@@ -229,7 +229,7 @@ internal sealed class KeyFallbackWrapper : IKeyAlgorithm, ISignatureAlgorithm, I
 		{
 			throw new CryptographicException(StringLookup.GetString(85384) + providerName + StringLookup.GetString(85592), ex);
 		}
-		string algorithmName = keyInfo.GetKeyAlgorithmName();
+		string algorithmName = keyInfo.GetSignatureAlgorithmName();
 		IKeyFactory factory = getFactory(algorithmName);
 		// A missing factory yields null, and callers then use the native key.
 		if (factory == null)
@@ -294,7 +294,7 @@ internal sealed class KeyFallbackWrapper : IKeyAlgorithm, ISignatureAlgorithm, I
 		}
 		if (spec.SignatureHash == SignatureHashAlgorithm.MD5SHA1)
 		{
-			if (spec.KeyType != ComparisonResult.Rsa)
+			if (spec.KeyType != SignaturePaddingScheme.Pkcs1)
 			{
 				return null;
 			}
@@ -316,7 +316,7 @@ internal sealed class KeyFallbackWrapper : IKeyAlgorithm, ISignatureAlgorithm, I
 		}
 		// Encryption fallback is used only for OAEP padding; other paddings go to the public key
 		// directly.
-		if (spec.Kind != ChannelState.Oaep)
+		if (spec.Kind != PaddingMode3.Oaep)
 		{
 			return null;
 		}

@@ -5,7 +5,7 @@ internal static class KeyFormatProviders {
 	private static readonly IKeyCodec primaryKeyFormatter = new RsaKeyBlobEncoder();
 	private static readonly IKeyCodec alternateKeyFormatter = new DsaKeyCodec();
 	private static readonly IKeyCodec fallbackKeyFormatter = new DsaBcryptKeyCodec();
-	private static readonly IPublicKeyCodec signatureKeyFormatter = new bdp();
+	private static readonly IPublicKeyCodec signatureKeyFormatter = new RsaPublicBlobCodec();
 
 	public static IKeyCodec PrimaryKeyFormatter { get { return primaryKeyFormatter; } }
 	public static IKeyCodec AlternateKeyFormatter { get { return alternateKeyFormatter; } }

@@ -75,7 +75,7 @@ class KeyPairCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 		{
 			throw new ArgumentNullException(StringLookup.GetString(75107));
 		}
-		byte[] d = privateKeyInfo.GetKeyData();
+		byte[] d = privateKeyInfo.GetPrivateKeyBytes();
 		// The private form uses the primary format for the mode, while EncodePublicKey uses the
 		// secondary one.
 		ErrorCode2 asymKeyFormat = CurveTables.GetPrimary(this.keySpec.Mode);
@@ -83,7 +83,7 @@ class KeyPairCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 		int size = this.keySize.Bytes;
 		if (privateKeyInfo.KeyAlgorithm.Oid.Value == StringLookup.GetString(20780))
 		{
-			byte[] privateKeyComponent = privateKeyInfo.GetExtraKeyData();
+			byte[] privateKeyComponent = privateKeyInfo.GetPublicKeyBytes();
 			return CurveTables.EncodePair(d, privateKeyComponent, asymKeyFormat, size);
 		}
 		// Without the extra component, only the key data is written as a single value.

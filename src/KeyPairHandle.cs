@@ -107,13 +107,13 @@ class KeyPairHandle : KeyAgreement
 		using (DsaStructures.ProviderSafeHandle handle = CreateSecretHandle())
 		{
 			List<ParameterBuffer> list = new List<ParameterBuffer>();
-			ParameterBuffer item1 = new ParameterBuffer(DsaStructures.BlobKind.Label, request.Data);
-			ParameterBuffer item2 = new ParameterBuffer(DsaStructures.BlobKind.Seed, request.Payload);
+			ParameterBuffer item1 = new ParameterBuffer(DsaStructures.BlobKind.TlsPrfLabel, request.Data);
+			ParameterBuffer item2 = new ParameterBuffer(DsaStructures.BlobKind.TlsPrfSeed, request.Payload);
 			list.AddRange(new ParameterBuffer[] { item1, item2 });
 			// The protocol parameter is sent only when Offset is non-zero.
 			if (request.Offset != 0)
 			{
-				ParameterBuffer item = new ParameterBuffer(DsaStructures.BlobKind.Protocol, (object)request.Offset);
+				ParameterBuffer item = new ParameterBuffer(DsaStructures.BlobKind.TlsPrfProtocol, (object)request.Offset);
 				list.Add(item);
 			}
 			AddAlgorithm(request, list);
@@ -178,7 +178,7 @@ class KeyPairHandle : KeyAgreement
 	}
 	static void Check(uint status)
 	{
-		DsaStructures.ThrowIfFailed(status);
+		DsaStructures.ThrowOnError(status);
 	}
 	DsaStructures.ProviderSafeHandle CreateSecretHandle()
 	{

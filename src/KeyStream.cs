@@ -39,7 +39,7 @@ internal class KeyStream : IDerivedTransform
 		{
 			this.hash.HashCore2(suffix, 0, suffix.Length);
 		}
-		result = this.hash.HashFinal();
+		result = this.hash.HashFinal2();
 		this.hash.Reset();
 		return result;
 	}

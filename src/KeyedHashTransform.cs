@@ -16,7 +16,7 @@ private HashingAlgorithmId defaultAlgorithm;
 		if (args == null) throw new ArgumentNullException("arguments");
 
 		// Unspecified on the request means the algorithm chosen at construction is used instead.
-		HashingAlgorithmId algorithm = args.Algorithm != HashingAlgorithmId.Unspecified
+		HashingAlgorithmId algorithm = args.Algorithm != HashingAlgorithmId.None
 			? args.Algorithm
 			: this.defaultAlgorithm;
 

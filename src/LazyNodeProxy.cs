@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Defers creation of the real node until the first member is used; every call, including the Name4
+/// Defers creation of the real node until the first member is used; every call, including the Name
 /// getter, forces Lazy.Value.
 /// </summary>
 internal class LazyNodeProxy<T0, T1> : IChainedHandler<T0, T1>, IRequestHandler<T0>, ITreeItem {
@@ -37,8 +37,8 @@ internal class LazyNodeProxy<T0, T1> : IChainedHandler<T0, T1>, IRequestHandler<
         GetNode().Fail(error);
     }
 
-    public Task SendAsync(T0 input, IExecutionContext context) {
-        return GetNode().SendAsync(input, context);
+    public Task ProcessAsync(T0 input, IExecutionContext context) {
+        return GetNode().ProcessAsync(input, context);
     }
 
     public void Process(T0 input, IExecutionContext context) {
@@ -49,16 +49,16 @@ internal class LazyNodeProxy<T0, T1> : IChainedHandler<T0, T1>, IRequestHandler<
         return GetNode().TryProcess(input, context);
     }
 
-    public IEnumerable<ITreeItem> LinkedTargets {
+    public IEnumerable<ITreeItem> Children {
         get { return GetNode().Children; }
     }
 
-    public string Name4 {
+    public string Name {
         get { return GetNode().Name; }
         set { GetNode().Name = value; }
     }
 
-    public Task Completion3 {
+    public Task Completion {
         get { return GetNode().Completion; }
     }
 

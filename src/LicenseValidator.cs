@@ -249,7 +249,7 @@ internal static class LicenseValidator
 		IKeyFactory factory = KeyProvider.LoadKeyFromSource(StringLookup.GetString(126526));
 		if (factory != null)
 		{
-			IKeyAlgorithm keyAlgorithm = factory.CreateAlgorithm(publicKeyInfo);
+			IKeyAlgorithm keyAlgorithm = factory.CreatePublicKey(publicKeyInfo);
 			signer = keyAlgorithm as ISignatureAlgorithm;
 			disposable = keyAlgorithm as System.IDisposable;
 		}

@@ -4,7 +4,7 @@
 /// </summary>
 internal class LocalFileSystem : FileSystemBase
 {
-	public override IFileWriter EnumerateEntries(string path, string filter)
+	public override IFileWriter EnumerateItems(string path, string filter)
 	{
 		if (path == null)
 		{
@@ -18,7 +18,7 @@ internal class LocalFileSystem : FileSystemBase
 		System.IO.FileSystemInfo entry = GetDirectoryInfo(path);
 		if (!entry.Exists)
 		{
-			throw FileSystemBase.CreateException(ErrorKind.DirectoryNotFound);
+			throw FileSystemBase.CreateException(ErrorKind.PathNotFound);
 		}
 		// Synthetic entries for the directory itself and its parent are built from the listed
 		// directory's own info. They are returned before any entry read from disk.
@@ -66,8 +66,8 @@ internal class LocalFileSystem : FileSystemBase
 				switch (mode)
 				{
 				case Operation.CreateNew:
-				case Operation.Create:
-				case Operation.Truncate:
+				case Operation.CreateTruncate:
+				case Operation.TruncateExisting:
 					fileAccess = OpenFlags2.ReadWrite;
 					break;
 				}
@@ -127,7 +127,7 @@ internal class LocalFileSystem : FileSystemBase
 		System.IO.FileInfo entry = GetFileInfo(path);
 		if (!entry.Exists)
 		{
-			throw FileSystemBase.CreateException(ErrorKind.FileNotFound);
+			throw FileSystemBase.CreateException(ErrorKind.NotFound);
 		}
 		try
 		{
@@ -206,15 +206,15 @@ internal class LocalFileSystem : FileSystemBase
 			{
 				return;
 			}
-			throw FileSystemBase.CreateException(ErrorKind.DirectoryNotFound);
+			throw FileSystemBase.CreateException(ErrorKind.PathNotFound);
 		}
-		if ((fse.Fields & (Flags2.CreationTime | Flags2.LastWriteTime | Flags2.LastAccessTime)) != 0)
+		if ((fse.Fields & (Flags2.CreationTime | Flags2.AccessTime | Flags2.ModificationTime)) != 0)
 		{
-			if ((fse.Fields & Flags2.LastAccessTime) != 0)
+			if ((fse.Fields & Flags2.ModificationTime) != 0)
 			{
 				fi.LastAccessTime = fse.Modified;
 			}
-			if ((fse.Fields & Flags2.LastWriteTime) != 0)
+			if ((fse.Fields & Flags2.AccessTime) != 0)
 			{
 				fi.LastWriteTime = fse.Accessed;
 			}
@@ -224,7 +224,7 @@ internal class LocalFileSystem : FileSystemBase
 			}
 		}
 		// The length change opens the file separately and can either extend or truncate it.
-		if ((fse.Fields & Flags2.Length) != 0)
+		if ((fse.Fields & Flags2.Size) != 0)
 		{
 			try
 			{
@@ -240,7 +240,7 @@ internal class LocalFileSystem : FileSystemBase
 		}
 	}
 
-	public override void CopyFile(string sourcePath, string destinationPath)
+	public override void CopyItem(string sourcePath, string destinationPath)
 	{
 		if (sourcePath == null)
 		{
@@ -267,7 +267,7 @@ internal class LocalFileSystem : FileSystemBase
 		}
 	}
 
-	public override void MoveDirectory(string sourcePath, string destinationPath)
+	public override void MoveItem(string sourcePath, string destinationPath)
 	{
 		if (sourcePath == null)
 		{
@@ -287,7 +287,7 @@ internal class LocalFileSystem : FileSystemBase
 		}
 	}
 
-	public override PathSyntax GetPathFormat()
+	public override PathSyntax GetPathSyntax()
 	{
 		bool isInSandbox = true;
 		return new PathSyntax(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.VolumeSeparatorChar, false, isInSandbox, CoreUtilities.GetInvalidPathChars());
@@ -351,11 +351,11 @@ internal class LocalFileSystem : FileSystemBase
 		}
 		if (originalException is System.IO.FileNotFoundException)
 		{
-			return FileSystemBase.CreateException(ErrorKind.FileNotFound);
+			return FileSystemBase.CreateException(ErrorKind.NotFound);
 		}
 		if (originalException is System.IO.DirectoryNotFoundException)
 		{
-			return FileSystemBase.CreateException(ErrorKind.DirectoryNotFound);
+			return FileSystemBase.CreateException(ErrorKind.PathNotFound);
 		}
 		if (originalException is System.IO.DriveNotFoundException)
 		{
@@ -468,7 +468,7 @@ internal class LocalFileSystem : FileSystemBase
 			this.nativeStream = nativeStream;
 		}
 
-		public override void Dispose4(bool disposing)
+		public override void Dispose3(bool disposing)
 		{
 			if (nativeStream != null)
 			{
@@ -479,33 +479,33 @@ internal class LocalFileSystem : FileSystemBase
 			}
 		}
 
-		public override int Read2(byte[] buffer, int offset, int count)
+		public override int Read(byte[] buffer, int offset, int count)
 		{
 			CoreUtilities.ValidateBufferRange(buffer, offset, count);
 			EnsureNotDisposed();
-			ValidateCanRead();
+			RequireReadAccess();
 			try
 			{
 				return nativeStream.Read(buffer, offset, count);
 			}
 			catch (System.Exception originalException)
 			{
-				throw FileSystemBase.WrapException(ErrorKind.ReadFailed, originalException);
+				throw FileSystemBase.CreateExceptionWithInner(ErrorKind.InputOutputError, originalException);
 			}
 		}
 
-		public override void Write2(byte[] buffer, int offset, int count)
+		public override void Write(byte[] buffer, int offset, int count)
 		{
 			CoreUtilities.ValidateBufferRange(buffer, offset, count);
 			EnsureNotDisposed();
-			ValidateCanWrite();
+			RequireWriteAccess();
 			try
 			{
 				nativeStream.Write(buffer, offset, count);
 			}
 			catch (System.Exception originalException)
 			{
-				throw FileSystemBase.WrapException(ErrorKind.WriteFailed, originalException);
+				throw FileSystemBase.CreateExceptionWithInner(ErrorKind.InputOutputError, originalException);
 			}
 		}
 
@@ -518,7 +518,7 @@ internal class LocalFileSystem : FileSystemBase
 			}
 			catch (System.Exception originalException)
 			{
-				throw FileSystemBase.WrapException(ErrorKind.SeekFailed, originalException);
+				throw FileSystemBase.CreateExceptionWithInner(ErrorKind.InputOutputError, originalException);
 			}
 		}
 
@@ -527,7 +527,7 @@ internal class LocalFileSystem : FileSystemBase
 			EnsureNotDisposed();
 			try
 			{
-				if ((fse.Fields & Flags2.Length) != 0)
+				if ((fse.Fields & Flags2.Size) != 0)
 				{
 					nativeStream.SetLength(fse.Size);
 				}

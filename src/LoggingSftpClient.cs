@@ -1,5 +1,6 @@
 using System;
 using Rebex;
+using Rebex.Net;
 
 /// <summary>
 /// File system wrapper that asks the host to approve each action, logs every result, and counts the
@@ -29,7 +30,7 @@ internal class LoggingSftpClient : IFileSystem
 		this.logger = logger;
 		showHiddenFiles = host.Options2.ShowHiddenFiles;
 		// With this option set, reading an item's details needs List permission instead of Read.
-		infoFlags = host.Options2.RequireListPermissionForInfo ? ActionFlags.List : ActionFlags.Read;
+		infoFlags = host.Options2.RequireListPermissionForInfo ? ActionFlags.Browse : ActionFlags.Download;
 		using (this.session.EnterScope())
 		{
 			fileSystem = new SubPathFileSystem(rootPath, inner);
@@ -55,12 +56,12 @@ internal class LoggingSftpClient : IFileSystem
 		}
 		catch (Exception ex)
 		{
-			logger.WriteLog(LogLevel.Off, StringLookup.GetString(106924), new object[] { ex });
+			logger.Log(LogLevel.Off, StringLookup.GetString(106924), new object[] { ex });
 			allowed = false;
 		}
 		if (!allowed)
 		{
-			throw new ErrorCodeException(ErrorKind.PermissionDenied);
+			throw new ErrorCodeException(ErrorKind.AccessDenied);
 		}
 	}
 
@@ -77,7 +78,7 @@ internal class LoggingSftpClient : IFileSystem
 		}
 		catch (Exception ex)
 		{
-			logger.WriteLog(LogLevel.Off, StringLookup.GetString(106924), new object[] { ex });
+			logger.Log(LogLevel.Off, StringLookup.GetString(106924), new object[] { ex });
 		}
 	}
 
@@ -90,19 +91,19 @@ internal class LoggingSftpClient : IFileSystem
 		}
 		catch (Exception ex)
 		{
-			logger.WriteLog(LogLevel.Off, StringLookup.GetString(106924), new object[] { ex });
+			logger.Log(LogLevel.Off, StringLookup.GetString(106924), new object[] { ex });
 		}
 	}
 
-	IFileWriter IFileSystem.CreateLink(string path, string pattern)
+	IFileWriter IFileSystem.EnumerateItems(string path, string pattern)
 	{
 		using (session.EnterScope())
 		{
 			bool success = false;
 			try
 			{
-				CheckAccess(path, ActionFlags.List, FileActionKind.List);
-				IFileWriter listing = fileSystem.CreateLink(path, pattern);
+				CheckAccess(path, ActionFlags.Browse, FileActionKind.ListDirectory);
+				IFileWriter listing = fileSystem.EnumerateItems(path, pattern);
 				success = true;
 				// The listing is wrapped so its items are counted and hidden entries filtered as
 				// it is read.
@@ -110,8 +111,30 @@ internal class LoggingSftpClient : IFileSystem
 			}
 			finally
 			{
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107076), new object[] { path, ResultText(success) });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107076), new object[] { path, ResultText(success) });
 			}
+		}
+	}
+
+	/// <summary>
+	/// A file that the open may create or truncate is checked as an upload with Create; the wrapper
+	/// reports the bytes moved when it is disposed.
+	/// </summary>
+	IFileStream IFileSystem.OpenFile(string path, Operation mode, OpenFlags2 access)
+	{
+		using (session.EnterScope())
+		{
+			bool isNew = mode != Operation.OpenExisting && (mode != Operation.OpenOrCreate && mode != Operation.Append || fileSystem.GetItemInfo(path) == null);
+			if ((access & OpenFlags2.Write) != 0 || isNew)
+			{
+				CheckAccess(path, isNew ? ActionFlags.Upload | ActionFlags.Create : ActionFlags.Upload, FileActionKind.OpenFile);
+			}
+			if ((access & OpenFlags2.Read) != 0)
+			{
+				CheckAccess(path, ActionFlags.Download, FileActionKind.OpenFile);
+			}
+			IFileStream stream = fileSystem.OpenFile(path, mode, access);
+			return new TrackedRemoteStream(this, stream, path, isNew);
 		}
 	}
 
@@ -122,13 +145,13 @@ internal class LoggingSftpClient : IFileSystem
 			bool success = false;
 			try
 			{
-				CheckAccess(path, ActionFlags.Create, FileActionKind.MakeDirectory);
+				CheckAccess(path, ActionFlags.Create, FileActionKind.CreateDirectory);
 				fileSystem.CreateDirectory(path);
 				success = true;
 			}
 			finally
 			{
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107010), new object[] { path, ResultText(success) });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107010), new object[] { path, ResultText(success) });
 			}
 		}
 	}
@@ -140,13 +163,13 @@ internal class LoggingSftpClient : IFileSystem
 			bool success = false;
 			try
 			{
-				CheckAccess(path, ActionFlags.Delete, FileActionKind.RemoveDirectory);
+				CheckAccess(path, ActionFlags.Delete, FileActionKind.DeleteFile);
 				fileSystem.DeleteFile(path);
 				success = true;
 			}
 			finally
 			{
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107043), new object[] { path, ResultText(success) });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107043), new object[] { path, ResultText(success) });
 			}
 		}
 	}
@@ -158,18 +181,18 @@ internal class LoggingSftpClient : IFileSystem
 			bool success = false;
 			try
 			{
-				CheckAccess(path, ActionFlags.Delete, FileActionKind.RemoveFile);
+				CheckAccess(path, ActionFlags.Delete, FileActionKind.DeleteDirectory);
 				fileSystem.DeleteDirectory(path);
 				success = true;
 			}
 			finally
 			{
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107204), new object[] { path, ResultText(success) });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107204), new object[] { path, ResultText(success) });
 			}
 		}
 	}
 
-	ItemInfo IFileSystem.GetFileEntry(string path)
+	ItemInfo IFileSystem.GetItemInfo(string path)
 	{
 		using (session.EnterScope())
 		{
@@ -177,8 +200,8 @@ internal class LoggingSftpClient : IFileSystem
 			bool success = false;
 			try
 			{
-				CheckAccess(path, infoFlags, FileActionKind.Stat);
-				info = fileSystem.GetFileEntry(path);
+				CheckAccess(path, infoFlags, FileActionKind.GetInfo);
+				info = fileSystem.GetItemInfo(path);
 				success = true;
 			}
 			finally
@@ -186,33 +209,33 @@ internal class LoggingSftpClient : IFileSystem
 				// A successful lookup that returns no item is logged with its own message, apart
 				// from success or failure.
 				string result = success && info == null ? StringLookup.GetString(107242) : ResultText(success);
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107232), new object[] { path, result });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107232), new object[] { path, result });
 			}
 			return info;
 		}
 	}
 
-	void IFileSystem.SetFileEntry(string path, ItemInfo info)
+	void IFileSystem.SetItemInfo(string path, ItemInfo info)
 	{
 		using (session.EnterScope())
 		{
 			// Unlike the other actions, a denial here throws before the try block, so no result
 			// line is logged.
-			CheckAccess(path, ActionFlags.Write, FileActionKind.SetStat);
+			CheckAccess(path, ActionFlags.Upload, FileActionKind.SetInfo);
 			bool success = false;
 			try
 			{
-				fileSystem.SetFileEntry(path, info);
+				fileSystem.SetItemInfo(path, info);
 				success = true;
 			}
 			finally
 			{
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107199), new object[] { path, ResultText(success) });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107199), new object[] { path, ResultText(success) });
 			}
 		}
 	}
 
-	void IFileSystem.MoveEntry(string source, string target)
+	void IFileSystem.CopyItem(string source, string target)
 	{
 		using (session.EnterScope())
 		{
@@ -221,19 +244,19 @@ internal class LoggingSftpClient : IFileSystem
 			{
 				// The target is checked before the source; both must pass before anything is
 				// moved.
-				CheckAccess(target, ActionFlags.Write | ActionFlags.Create, FileActionKind.Upload);
-				CheckAccess(source, ActionFlags.Read, FileActionKind.Upload);
-				fileSystem.MoveEntry(source, target);
+				CheckAccess(target, ActionFlags.Upload | ActionFlags.Create, FileActionKind.OpenFile);
+				CheckAccess(source, ActionFlags.Download, FileActionKind.OpenFile);
+				fileSystem.CopyItem(source, target);
 				success = true;
 			}
 			finally
 			{
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107358), new object[] { source, target, ResultText(success) });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107358), new object[] { source, target, ResultText(success) });
 			}
 		}
 	}
 
-	void IFileSystem.RenameEntry(string source, string target)
+	void IFileSystem.MoveItem(string source, string target)
 	{
 		using (session.EnterScope())
 		{
@@ -244,33 +267,33 @@ internal class LoggingSftpClient : IFileSystem
 				// check would pass anyway.
 				if (host.HasAuthenticatingHandlers)
 				{
-					ItemInfo info = fileSystem.GetFileEntry(source);
+					ItemInfo info = fileSystem.GetItemInfo(source);
 					// A directory is checked as making and removing a directory; anything else,
 					// including a missing item, as an upload plus a file removal.
 					if (info != null && info.ItemType == Rebex.IO.ItemType.Directory)
 					{
-						CheckAccess(target, ActionFlags.Create, FileActionKind.MakeDirectory);
-						CheckAccess(source, ActionFlags.Delete, FileActionKind.RemoveDirectory);
+						CheckAccess(target, ActionFlags.Create, FileActionKind.CreateDirectory);
+						CheckAccess(source, ActionFlags.Delete, FileActionKind.DeleteDirectory);
 					}
 					else
 					{
-						CheckAccess(target, ActionFlags.Write | ActionFlags.Create, FileActionKind.Upload);
-						CheckAccess(source, ActionFlags.Delete, FileActionKind.RemoveFile);
+						CheckAccess(target, ActionFlags.Upload | ActionFlags.Create, FileActionKind.OpenFile);
+						CheckAccess(source, ActionFlags.Delete, FileActionKind.DeleteFile);
 					}
 				}
-				fileSystem.RenameEntry(source, target);
+				fileSystem.MoveItem(source, target);
 				success = true;
 			}
 			finally
 			{
-				logger.WriteLog(LogLevel.Info, StringLookup.GetString(107329), new object[] { source, target, ResultText(success) });
+				logger.Log(LogLevel.Info, StringLookup.GetString(107329), new object[] { source, target, ResultText(success) });
 			}
 		}
 	}
 
-	PathSyntax IFileSystem.GetPathFilter()
+	PathSyntax IFileSystem.GetPathSyntax()
 	{
-		return fileSystem.GetPathFilter();
+		return fileSystem.GetPathSyntax();
 	}
 
 	private IDisposable EnterScope()
@@ -280,7 +303,7 @@ internal class LoggingSftpClient : IFileSystem
 
 	private void Log(LogLevel level, string format, params object[] args)
 	{
-		logger.WriteLog(level, format, args);
+		logger.Log(level, format, args);
 	}
 
 	/// <summary>

@@ -104,9 +104,9 @@ internal class MacDescriptor
             inner.HashCore2(buffer, offset, count);
         }
 
-        byte[] IHashAlgorithm.__n1f3fc9ca5ea8221fcac930e2()
+        byte[] IHashAlgorithm.HashFinal2()
         {
-            byte[] full = inner.__n1f3fc9ca5ea8221fcac930e2();
+            byte[] full = inner.HashFinal2();
 
             byte[] truncated = new byte[length];
             // Copies the leading bytes of the full digest. A truncated length larger than the

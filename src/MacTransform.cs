@@ -1,15 +1,15 @@
-internal class MacTransform : biv
+internal class MacTransform : GhashBase
 {
 	public MacTransform(System.Security.Cryptography.ICryptoTransform a) : base(a)
 	{
 	}
 
 	/// <summary>
-	/// Multiplies the block in a by the subkey held in wbw and writes the 16-byte product to b.
+	/// Multiplies the block in a by the subkey held in hashSubkey and writes the 16-byte product to b.
 	/// </summary>
 	protected override void ComputeTag(byte[] a, byte[] b)
 	{
-		MultiplyBySubkey(a, wbw, b);
+		MultiplyBySubkey(a, hashSubkey, b);
 	}
 
 	private void MultiplyBySubkey(byte[] a, byte[] b, byte[] c)
@@ -20,30 +20,30 @@ internal class MacTransform : biv
 		// then the next byte.
 		if (ReadNextBit(a, ref byteIndex, ref bitMask))
 		{
-			System.Buffer.BlockCopy(b, 0, wcc, 0, 16);
+			System.Buffer.BlockCopy(b, 0, product, 0, 16);
 		}
 		else
 		{
-			System.Array.Clear(wcc, 0, 16);
+			System.Array.Clear(product, 0, 16);
 		}
-		biv.wcy(b, 0, wca, 0);
+		GhashBase.MultiplyByX(b, 0, multiple, 0);
 		// The first and last of the 128 bits are handled outside the loop, so it runs for 126
 		// bits.
 		for (int j = 1; j < 127; j = j + 1)
 		{
 			if (ReadNextBit(a, ref byteIndex, ref bitMask))
 			{
-				wcs(wcc, wca, wcc);
+				Xor(product, multiple, product);
 			}
-			biv.wcy(wca, 0, wca, 0);
+			GhashBase.MultiplyByX(multiple, 0, multiple, 0);
 		}
-		// The last bit writes straight into c, so no further shift of wca is done.
+		// The last bit writes straight into c, so no further shift of multiple is done.
 		if (ReadNextBit(a, ref byteIndex, ref bitMask))
 		{
-			wcs(wcc, wca, c);
+			Xor(product, multiple, c);
 			return;
 		}
-		System.Buffer.BlockCopy(wcc, 0, c, 0, 16);
+		System.Buffer.BlockCopy(product, 0, c, 0, 16);
 	}
 
 	private static bool ReadNextBit(byte[] a, ref int i, ref int j)

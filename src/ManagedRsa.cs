@@ -72,9 +72,9 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 		get { return StringLookup.GetString(77854); }
 	}
 
-	string IKeyAlgorithm.ObjectIdentifier { get { return StringLookup.GetString(97275) + KeySizeValue; } }
+	string IKeyAlgorithm.Name { get { return StringLookup.GetString(97275) + KeySizeValue; } }
 
-	Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId IKeyAlgorithm.Algorithm { get { return Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId.RSA; } }
+	Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId IKeyAlgorithm.AlgorithmId { get { return Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId.RSA; } }
 
 	private void ThrowIfNotInitialized()
 	{
@@ -447,8 +447,8 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 	{
 		switch (data.Kind)
 		{
-			case ChannelState.Pkcs1:
-			case ChannelState.Oaep:
+			case PaddingMode3.Pkcs1:
+			case PaddingMode3.Oaep:
 				return true;
 
 			default:
@@ -576,11 +576,11 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 	{
 		switch (options.Kind)
 		{
-			case ChannelState.Oaep:
+			case PaddingMode3.Oaep:
 				useOaep = true;
 				return;
 
-			case ChannelState.Pkcs1:
+			case PaddingMode3.Pkcs1:
 				useOaep = false;
 				return;
 
@@ -598,8 +598,8 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 	{
 		switch (options.KeyType)
 		{
-			case ComparisonResult.Pkcs1:
-			case ComparisonResult.Pss:
+			case SignaturePaddingScheme.Pkcs1:
+			case SignaturePaddingScheme.Pss:
 				return true;
 
 			default:
@@ -629,11 +629,11 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 		string hashingAlgorithmOid;
 		switch (options.KeyType)
 		{
-			case ComparisonResult.Pkcs1:
+			case SignaturePaddingScheme.Pkcs1:
 				hashingAlgorithmOid = options.SignatureHash.ToString();
 				break;
 
-			case ComparisonResult.Pss:
+			case SignaturePaddingScheme.Pss:
 				var hashingAlgorithm = AlgorithmNames.ToHashAlgorithmId(options.SignatureHash);
 				var maskGeneratorHashingAlgorithm = AlgorithmNames.ToHashAlgorithmId(options.DigestHash);
 				var hashProvider = new HashComputer2(hashingAlgorithm);
@@ -730,11 +730,11 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 		string hashingAlgorithmOid;
 		switch (options.KeyType)
 		{
-			case ComparisonResult.Pkcs1:
+			case SignaturePaddingScheme.Pkcs1:
 				hashingAlgorithmOid = options.SignatureHash.ToString();
 				break;
 
-			case ComparisonResult.Pss:
+			case SignaturePaddingScheme.Pss:
 				var hashingAlgorithm = AlgorithmNames.ToHashAlgorithmId(options.SignatureHash);
 				var maskGeneratorHashingAlgorithm = AlgorithmNames.ToHashAlgorithmId(options.DigestHash);
 				var hashProvider = new HashComputer2(hashingAlgorithm);

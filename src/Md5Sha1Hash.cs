@@ -1,4 +1,5 @@
 using System;
+using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 
 /// <summary>
@@ -11,6 +12,44 @@ internal class Md5Sha1Hash : IHashAlgorithm, IDisposable
     /// </summary>
     private IHashAlgorithm md5;
     private IHashAlgorithm sha1;
+
+    /// <summary>
+    /// MD5SHA1 runs both hashes; any other algorithm runs alone in the md5 slot, so HashFinal2
+    /// returns its plain digest.
+    /// </summary>
+    public Md5Sha1Hash(SignatureHashAlgorithm hashAlgorithm)
+    {
+        switch (hashAlgorithm)
+        {
+            case SignatureHashAlgorithm.MD5SHA1:
+                this.md5 = new HashComputer2(HashingAlgorithmId.MD5).CreateHashTransform();
+                this.sha1 = new HashComputer2(HashingAlgorithmId.SHA1).CreateHashTransform();
+                break;
+            case SignatureHashAlgorithm.MD5:
+                this.md5 = new HashComputer2(HashingAlgorithmId.MD5).CreateHashTransform();
+                break;
+            case SignatureHashAlgorithm.SHA1:
+                this.md5 = new HashComputer2(HashingAlgorithmId.SHA1).CreateHashTransform();
+                break;
+            case SignatureHashAlgorithm.MD4:
+                this.md5 = new HashComputer2(HashingAlgorithmId.MD4).CreateHashTransform();
+                break;
+            case SignatureHashAlgorithm.SHA224:
+                this.md5 = new HashComputer2(HashingAlgorithmId.SHA224).CreateHashTransform();
+                break;
+            case SignatureHashAlgorithm.SHA256:
+                this.md5 = new HashComputer2(HashingAlgorithmId.SHA256).CreateHashTransform();
+                break;
+            case SignatureHashAlgorithm.SHA384:
+                this.md5 = new HashComputer2(HashingAlgorithmId.SHA384).CreateHashTransform();
+                break;
+            case SignatureHashAlgorithm.SHA512:
+                this.md5 = new HashComputer2(HashingAlgorithmId.SHA512).CreateHashTransform();
+                break;
+            default:
+                throw new NotSupportedException();
+        }
+    }
 
     public int HashSize
     {
@@ -34,15 +73,15 @@ internal class Md5Sha1Hash : IHashAlgorithm, IDisposable
             this.sha1.HashCore2(array, offset, count);
     }
 
-    public byte[] Compute()
+    public byte[] HashFinal2()
     {
         // With no SHA-1 part only the 16-byte MD5 result is returned, not the 36-byte layout.
         if (this.sha1 == null)
-            return this.md5.Compute();
+            return this.md5.HashFinal2();
 
         byte[] hash = new byte[36];
-        Array.Copy(this.md5.Compute(), 0, hash, 0, 16);
-        Array.Copy(this.sha1.Compute(), 0, hash, 16, 20);
+        Array.Copy(this.md5.HashFinal2(), 0, hash, 0, 16);
+        Array.Copy(this.sha1.HashFinal2(), 0, hash, 16, 20);
         return hash;
     }
 
@@ -55,13 +94,13 @@ internal class Md5Sha1Hash : IHashAlgorithm, IDisposable
         {
             // Handshake mode makes Hmac add the key and inner pad to the running hash at the end,
             // after the message.
-            Hmac mac1 = new Hmac(HashingAlgorithmId.MD5, secret, CloseReason.Handshake);
+            Hmac mac1 = new Hmac(HashingAlgorithmId.MD5, secret, Ssl3MacMode.Handshake);
             byte[] subhash = mac1.ComputeHmac(this.md5);
             Array.Copy(subhash, 0, hash, 0, 16);
         }
         if (this.sha1 != null)
         {
-            Hmac mac2 = new Hmac(HashingAlgorithmId.SHA1, secret, CloseReason.Handshake);
+            Hmac mac2 = new Hmac(HashingAlgorithmId.SHA1, secret, Ssl3MacMode.Handshake);
             byte[] subhash = mac2.ComputeHmac(this.sha1);
             Array.Copy(subhash, 0, hash, 16, 20);
         }

@@ -41,7 +41,7 @@ internal class Mgf1
 						WriteCounter(counterValue++, counter);
 						hashAlgorithm.HashCore2(seed, offset, count);
 						hashAlgorithm.HashCore2(counter, 0, 4);
-						byte[] digest = hashAlgorithm.HashFinal();
+						byte[] digest = hashAlgorithm.HashFinal2();
 						// Reset before the next counter so that each block hashes only the seed
 						// and its own counter.
 						hashAlgorithm.Reset();

@@ -424,7 +424,7 @@ internal interface IDataConnection : IDisposable
 
 	System.Net.EndPoint RemoteEndPoint { get; }
 
-	ConnectionEndPoints Channel { get; }
+	ConnectionEndPoints Stream { get; }
 
 	bool IsOpen { get; }
 
@@ -432,9 +432,9 @@ internal interface IDataConnection : IDisposable
 
 	string Host { get; }
 
-	Rebex.Net.TlsSession TlsSession { get; }
+	Rebex.Net.TlsSession Session { get; }
 
-	Rebex.Net.TlsCipher TlsCipher { get; }
+	Rebex.Net.TlsCipher Cipher { get; }
 
 	Rebex.Security.Certificates.CertificateChain LocalCertificates { get; }
 
@@ -442,34 +442,34 @@ internal interface IDataConnection : IDisposable
 
 	bool IsSecure { get; }
 
-	KeyUsage KeyExchange { get; }
+	KeyUsage Mode { get; }
 
 	AuthState ExchangeMode { get; }
 
 	TlsSettings Options { get; set; }
 
-	SslVersion Mode { get; set; }
+	SslVersion DebugLevel { get; set; }
 
-	Rebex.ILogWriter Log { get; set; }
+	Rebex.ILogWriter LogWriter { get; set; }
 
 	Rebex.Net.ISocketFactory SocketFactory { get; }
 
 	SocketState GetState();
 
-	bool Poll(int microseconds, ConnectFlags flags);
+	bool Poll(int microseconds, System.Net.Sockets.SelectMode flags);
 
 	/// <summary>
-	/// The Transmit overloads mirror the Receive overloads one for one. Both return an int count.
+	/// The SendData overloads mirror the Receive overloads one for one. Both return an int count.
 	/// </summary>
-	int Transmit(byte[] buffer);
+	int SendData(byte[] buffer);
 
-	int Transmit(byte[] buffer, System.Net.Sockets.SocketFlags flags);
+	int SendData(byte[] buffer, System.Net.Sockets.SocketFlags flags);
 
-	int Transmit(byte[] buffer, int count, System.Net.Sockets.SocketFlags flags);
+	int SendData(byte[] buffer, int count, System.Net.Sockets.SocketFlags flags);
 
-	int Transmit(byte[] buffer, int offset, int count);
+	int SendData(byte[] buffer, int offset, int count);
 
-	int Transmit(System.ArraySegment<byte> buffer);
+	int SendData(System.ArraySegment<byte> buffer);
 
 	int Receive(byte[] buffer);
 
@@ -509,7 +509,7 @@ internal interface IDataConnection : IDisposable
 
 	ISocket GetPeer();
 
-	int Transmit(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags);
+	int SendData(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags);
 
 	IAsyncResult BeginReceive(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags, AsyncCallback callback, object state);
 

@@ -6,6 +6,7 @@ using System;
 [Flags]
 internal enum ModeFlags : uint
 {
+	None = 0u,
 	Read = 1u,
 	Write = 2u,
 	Append = 4u,

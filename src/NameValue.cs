@@ -16,7 +16,7 @@ internal class NameValue : IAsn1Node
 				return null;
 
 			// Only the first URI-form name is used; the result is null if there is none.
-			string[] names = _fullName.GetTextNames(ProxyMode.Uri);
+			string[] names = _fullName.GetTextNames(GeneralNameKind.Uri);
 			if (names.Length == 0)
 				return null;
 
@@ -27,7 +27,7 @@ internal class NameValue : IAsn1Node
 			// Clearing the relative name lets Accept write the full name.
 			_relativeName = null;
 			_fullName = new GeneralNameCollection();
-			_fullName.AddTextName(value, ProxyMode.Uri);
+			_fullName.AddTextName(value, GeneralNameKind.Uri);
 		}
 	}
 

@@ -26,7 +26,7 @@ internal class NativeCipherTransform : BcryptTransformBase {
 		try {
 			int cbOutput;
 			uint value = TransformDelegate.Invoke(CurrentKeyHandle, inputSpan.GetPointer(), inputSpan.Length, new DsaStructures.KeyReference(IntPtr.Zero), ChainBuffer, GetChainBufferLength(), IntPtr.Zero, 0, out cbOutput, 0);
-			DsaStructures.tyb(value);
+			DsaStructures.ThrowOnError(value);
 			return cbOutput;
 
 		} finally {
@@ -50,7 +50,7 @@ internal class NativeCipherTransform : BcryptTransformBase {
 		try {
 			int cbResult;
 			uint value = TransformDelegate.Invoke(CurrentKeyHandle, inputSpan.GetPointer(), inputSpan.Length, new DsaStructures.KeyReference(IntPtr.Zero), ChainBuffer, GetChainBufferLength(), outputSpan.GetPointer(), outputSpan.Length, out cbResult, 0);
-			DsaStructures.tyb(value);
+			DsaStructures.ThrowOnError(value);
 
 			// ugly work around
 			if (!ReferenceEquals(buffer, output))

@@ -131,7 +131,7 @@ internal class NewSessionTicketMessage : HandshakeMessage2, IExtensionCollection
 	/// Gets extensions.
 	/// </summary>
 	/// <returns>Extensions.</returns>
-	public Segment<TlsExtension> Extensions8
+	public Segment<TlsExtension> Extensions
 	{
 		get
 		{

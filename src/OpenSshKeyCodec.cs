@@ -78,7 +78,7 @@ byteArray = array;
 }
 else
 {
-byteArray = PrivateKeyInfo.xbd(byteArray, key, iv, cipher);
+byteArray = PrivateKeyInfo.Decrypt(byteArray, key, iv, cipher);
 }
 BinaryBuffer privateReader = new BinaryBuffer(byteArray);
 PrivateKeyInfo result = this.ReadPrivateKey(privateReader);
@@ -112,11 +112,11 @@ if ((encrypt) && (cipherName == StringLookup.GetString(27622)))
 throw new ArgumentException(StringLookup.GetString(79551));
 }
 IKeyParser parser;
-if (!(keyParsers.TryGetValue(key.afki, out parser)))
+if (!(keyParsers.TryGetValue(key.SshKeyType, out parser)))
 {
-throw new NotSupportedException(StringLookup.GetString(79683) + key.afki + StringLookup.GetString(79739));
+throw new NotSupportedException(StringLookup.GetString(79683) + key.SshKeyType + StringLookup.GetString(79739));
 }
-KeyParts parts = parser.__n3deeac1ec3399c3703e6b7cf(key);
+KeyParts parts = parser.GetKeyParts(key);
 SymmetricCryptoSettings cipher = encrypt ? SymmetricCryptoSettings.CreateFromName(cipherName) : null;
 try
 {
@@ -124,7 +124,7 @@ writer.WriteString(encrypt ? cipher.DisplayName : StringLookup.GetString(27622))
 writer.WriteString(encrypt ? StringLookup.GetString(79720) : StringLookup.GetString(27622));
 
 int blockSize = cipher != null ? cipher.BlockSize : 8;
-byte[] privateBlock = this.BuildPrivateBlock(parts.PrivateData, key.afki, blockSize);
+byte[] privateBlock = this.BuildPrivateBlock(parts.PrivateData, key.SshKeyType, blockSize);
 byte[] kdfOptions;
 byte[] encryptedBlock;
 this.EncryptPrivateData(privateBlock, cipher, password, out encryptedBlock, out kdfOptions);
@@ -192,7 +192,7 @@ options.WriteInt32BigEndian(derivation.IterationCount);
 kdfOptions = options.ToArray();
 byte[] key = derivation.GetBytes(cipher.KeySize / 8);
 byte[] iv = derivation.GetBytes(cipher.BlockSize / 8);
-encrypted = PrivateKeyInfo.xbf(data, key, iv, cipher);
+encrypted = PrivateKeyInfo.Encrypt(data, key, iv, cipher);
 }
 
 private PrivateKeyInfo ReadPrivateKey(BinaryBuffer reader)

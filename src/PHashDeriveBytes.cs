@@ -38,12 +38,12 @@ internal class PHashDeriveBytes : DeriveBytes
         while (this.output.Length < count)
         {
             this.hmac.HashCore2(this.chainValue, 0, this.chainValue.Length);
-            this.chainValue = this.hmac.Compute();
+            this.chainValue = this.hmac.HashFinal2();
             this.hmac.Reset();
 
             this.hmac.HashCore2(this.chainValue, 0, this.chainValue.Length);
             this.hmac.HashCore2(this.seed, 0, this.seed.Length);
-            byte[] block = this.hmac.Compute();
+            byte[] block = this.hmac.HashFinal2();
             this.hmac.Reset();
             this.output.Write(block, 0, block.Length);
         }

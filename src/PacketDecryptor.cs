@@ -85,7 +85,7 @@ internal class PacketDecryptor : PacketCipherBase
                 base.transform.TransformBlock(paddingBuffer, paddingOffset, offset, paddingBuffer, paddingOffset);
             }
             base.hash.HashCore2(paddingBuffer, paddingOffset, offset);
-            byte[] hmacValue = base.hash.GetHash();
+            byte[] hmacValue = base.hash.HashFinal2();
             for (int i = 0; i < this.hashLength; i++)
             {
                 // Throws on the first byte that differs from the received MAC.

@@ -86,7 +86,7 @@ internal class PacketEncryptor : PacketCipherBase
             this.hash.HashCore2(this.SequenceBuffer, 0, 4);
             this.hash.HashCore2(buffer, startIndex, packetLength);
             base.transform.TransformBlock(buffer, startIndex, packetLength, buffer, startIndex);
-            packet.WriteBytes(this.hash.GetHash());
+            packet.WriteBytes(this.hash.HashFinal2());
             packetLength += this.hashLength;
         }
         // The sequence advances for every packet, even without a cipher.

@@ -3,7 +3,7 @@
 /// header is missing or names another method, the matching handler runs and inflation goes on with
 /// header and checksum checks off.
 /// </summary>
-internal class PendingByteDecoder : ZlibInflater, IBufferedStream, IStreamReader
+internal class PendingByteDecoder : ZlibDecompressor, IBufferedStream, IStreamReader
 {
 	private byte? pendingByte;
 

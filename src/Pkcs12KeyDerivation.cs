@@ -136,7 +136,7 @@ internal class Pkcs12KeyDerivation : DeriveBytes
 				IHashAlgorithm transform = hashComputer.CreateHashTransform();
 				transform.HashCore2(salt, 0, salt.Length);
 				transform.HashCore2(countBytes, 0, countBytes.Length);
-				saltHash = transform.HashFinal();
+				saltHash = transform.HashFinal2();
 			}
 			byte[] roundOutput = TransformBlock(passwordHash, saltHash);
 			Array.Copy(roundOutput, block, block.Length);

@@ -146,7 +146,7 @@ internal class Pkcs12KeyDerivation2 : DeriveBytes
       for( int round = 0 ; round < iterationCount ; round++ )
       {
          hash.HashCore2( block , 0 , block.Length );
-         block = hash.__n1f3fc9ca5ea8221fcac930e2();
+         block = hash.HashFinal2();
          hash.Reset();
       }
       // Expanded to 64 bytes so it matches each 64-byte slice of input in AddBlock.

@@ -11,7 +11,7 @@ internal class Pkcs1SignatureAlgorithm : AsymmetricKeyBase, ISignatureAlgorithm 
 	public override bool CanHandleSignature(SignatureSpec part) {
 		this.ThrowIfDisposed();
 
-		if (part.KeyType != (ComparisonResult)(-1))
+		if (part.KeyType != Rebex.Security.Cryptography.SignaturePaddingScheme.Default)
 			return false;
 
 		return part.SignatureHash != Rebex.Security.Certificates.SignatureHashAlgorithm.MD5SHA1;

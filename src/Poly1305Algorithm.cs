@@ -80,7 +80,7 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
          return 16;
       }
    }
-   public byte[] __n1f3fc9ca5ea8221fcac930e2()
+   public byte[] HashFinal2()
    {
       byte[] tag = new byte[16];
       WriteTag( tag , 0 );
@@ -158,6 +158,6 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
          throw new InvalidOperationException( StringLookup.GetString( 79787 ) );
       }
       FinishTag();
-      return __n1f3fc9ca5ea8221fcac930e2();
+      return HashFinal2();
    }
 }

@@ -1,4 +1,4 @@
-internal abstract class PrecomputedMacBase : biv
+internal abstract class PrecomputedMacBase : GhashBase
 {
 	protected byte[] precomputedTable;
 
@@ -34,12 +34,12 @@ internal abstract class PrecomputedMacBase : biv
 		{
 			if (a == 0)
 			{
-				CopyToTable(wbw, 0, a, entryCount / 2);
+				CopyToTable(hashSubkey, 0, a, entryCount / 2);
 				// Halving steps fill entries at indexes 2^k below the midpoint from the entry at
 				// twice that index.
 				for (int b = entryCount / 4; b > 0; b >>= 1)
 				{
-					biv.wcy(precomputedTable, GetOffset(a, b << 1), precomputedTable, GetOffset(a, b));
+					GhashBase.MultiplyByX(precomputedTable, GetOffset(a, b << 1), precomputedTable, GetOffset(a, b));
 				}
 			}
 			else
@@ -84,7 +84,7 @@ internal abstract class PrecomputedMacBase : biv
 		{
 			// The table is cleared before its reference is dropped, so the key material does not
 			// stay in memory.
-			if (!wbs && precomputedTable != null)
+			if (!disposed && precomputedTable != null)
 			{
 				System.Array.Clear(precomputedTable, 0, precomputedTable.Length);
 				precomputedTable = null;

@@ -46,8 +46,8 @@ internal class PrefixedStream : IConnection, IAsyncReader, IAsyncSource, IFlusha
 		// A read never spans buffer and connection, e.g. 10 buffered bytes and a 4 byte request
 		// give reads of 4, 4, 2, then the connection.
 		var to_copy = Math.Min(m_data.Count, buffer.Count);
-		m_data.Take(0, to_copy).CopyTo((Segment<byte>)buffer);
-		m_data = m_data.Remove(to_copy);
+		m_data.Slice(0, to_copy).CopyTo((Segment<byte>)buffer);
+		m_data = m_data.Slice(to_copy);
 		return CompletedTasks.FromResult(to_copy);
 	}
 

@@ -1,9 +1,9 @@
 /// <summary>
-/// Numbering starts at 0, so the default value is Pkcs8.
+/// Numbering starts at 0, so the default value is Default.
 /// </summary>
 internal enum PrivateKeyFormat2
 {
-	Pkcs8,
-	OpenSsh,
-	Putty
+	Default = 0,
+	Managed,
+	Provider
 }

@@ -22,7 +22,7 @@ internal class PrivateKeyFormatDetector : IAsn1Node
     /// first child with exactly two children is either encrypted PKCS#8 (an octet string second) or
     /// a bit string form.
     /// </summary>
-    public static bool TryDetect(byte[] data, int length, out PrivateKeyInfo.blk format, out KeyAlgorithm algorithm, out string name)
+    public static bool TryDetect(byte[] data, int length, out PrivateKeyInfo.KeyFormat format, out KeyAlgorithm algorithm, out string name)
     {
         var detector = new PrivateKeyFormatDetector();
         Asn1DecodingStream.Decode(detector, data, 0, length);
@@ -30,7 +30,7 @@ internal class PrivateKeyFormatDetector : IAsn1Node
         // -1 stands for no algorithm when detection fails.
         int unknownAlgorithm = -1;
         algorithm = (KeyAlgorithm)unknownAlgorithm;
-        format = PrivateKeyInfo.blk.None;
+        format = PrivateKeyInfo.KeyFormat.None;
 
         if (detector._types[0] != Asn1Type.Integer)
         {
@@ -40,7 +40,7 @@ internal class PrivateKeyFormatDetector : IAsn1Node
             }
             if (detector._types[1] == Asn1Type.OctetString)
             {
-                format = PrivateKeyInfo.blk.EncryptedPkcs8;
+                format = PrivateKeyInfo.KeyFormat.EncryptedPkcs8;
                 algorithm = KeyAlgorithm.Unsupported;
                 return true;
             }
@@ -48,8 +48,16 @@ internal class PrivateKeyFormatDetector : IAsn1Node
             {
                 return false;
             }
-            format = PrivateKeyInfo.blk.None;
+            format = PrivateKeyInfo.KeyFormat.SubjectPublicKeyInfo;
             algorithm = KeyAlgorithm.Unsupported;
+            return true;
+        }
+
+        // Two integers alone are an RSA public key: the modulus and the exponent.
+        if (detector._count == 2 && detector._types[1] == Asn1Type.Integer)
+        {
+            format = PrivateKeyInfo.KeyFormat.RsaPublicKey;
+            algorithm = KeyAlgorithm.RSA;
             return true;
         }
 
@@ -65,7 +73,7 @@ internal class PrivateKeyFormatDetector : IAsn1Node
                 return false;
             }
             name = "";
-            format = PrivateKeyInfo.blk.Traditional;
+            format = PrivateKeyInfo.KeyFormat.Traditional;
             if (detector._count == 6)
             {
                 algorithm = KeyAlgorithm.DSA;
@@ -83,7 +91,7 @@ internal class PrivateKeyFormatDetector : IAsn1Node
 
         if (detector._types[2] == Asn1Type.OctetString)
         {
-            format = PrivateKeyInfo.blk.Pkcs8;
+            format = PrivateKeyInfo.KeyFormat.Pkcs8;
             algorithm = KeyAlgorithm.Unsupported;
             return true;
         }

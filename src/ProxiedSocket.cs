@@ -324,7 +324,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	}
 
 	// waits the specified time for the socket state
-	public bool Poll(int microSeconds, ConnectFlags selectMode)
+	public bool Poll(int microSeconds, SelectMode selectMode)
 	{
 		SocketWrapper locked = LockStateLocked(SocketState.Connected);
 		if (locked == null)
@@ -350,7 +350,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 
 	bool ITimedStream.Poll(int microSeconds)
 	{
-		return Poll(microSeconds, ConnectFlags.SelectRead);
+		return Poll(microSeconds, SelectMode.SelectRead);
 	}
 
 	public bool Connected
@@ -381,7 +381,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 
 		// A connected socket that polls readable with no bytes available has reached end of
 		// stream, so the peer has closed it.
-		if (!locked.Poll(100, ConnectFlags.SelectRead))
+		if (!locked.Poll(100, SelectMode.SelectRead))
 			return global::SocketState.Connected;
 
 		return locked.Available > 0 ? global::SocketState.Connected : global::SocketState.Disconnected;

@@ -5,5 +5,8 @@ public enum PublicKeyFormat
 {
 	Ssh2Base64 = 1,
 	OpenSsh,
-	Pkcs8
+	Pkcs8,
+	PublicKey,
+	PrivateKey,
+	ECPrivateKey
 }

@@ -87,7 +87,7 @@ static class RecordPipeline {
 		// Reports the index of the last collected record, so three records report 2.
 		if ( state.collected.Count != 0 ) {
 			int lastIndex = state.collected.Count - 1 ;
-			context.RetryPolicy.Report ( lastIndex ) ;
+			context.RetryPolicy.Record ( lastIndex ) ;
 		} else {
 			// When nothing was collected, a CountedMessage carrying a computed count stands in, so
 			// callers never receive an empty sequence.

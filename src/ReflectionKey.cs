@@ -24,6 +24,12 @@ internal class ReflectionKey : IKeyAlgorithm, ISignatureAlgorithm, IHashSignatur
 	/// </summary>
 	public AsymmetricKeyAlgorithmId KeyAlgorithm => _keyAlgorithmId;
 
+	string IKeyAlgorithm.Name => _keyAlgorithmName;
+
+	AsymmetricKeyAlgorithmId IKeyAlgorithm.AlgorithmId => _keyAlgorithmId;
+
+	byte[] IKeyBlobProvider.GetKeyBlob() => GetPublicKeyBytes();
+
 	#region Construction 
 	private ReflectionKey(string keyAlgorithmName, object sourceKey)
 	{
@@ -175,7 +181,7 @@ internal class ReflectionKey : IKeyAlgorithm, ISignatureAlgorithm, IHashSignatur
 
 	public bool CanHandleSignature(SignatureSpec spec)
 	{
-		return spec.KeyType == ComparisonResult.Less;
+		return spec.KeyType == SignaturePaddingScheme.Default;
 	}
 
 	/// <summary>
@@ -193,7 +199,7 @@ internal class ReflectionKey : IKeyAlgorithm, ISignatureAlgorithm, IHashSignatur
 			throw new CryptographicException(StringLookup.GetString(85015));
 		}
 
-		if (spec.KeyType != ComparisonResult.Less)
+		if (spec.KeyType != SignaturePaddingScheme.Default)
 		{
 			throw new CryptographicException(StringLookup.GetString(85029));
 		}
@@ -218,7 +224,7 @@ internal class ReflectionKey : IKeyAlgorithm, ISignatureAlgorithm, IHashSignatur
 			throw new CryptographicException(StringLookup.GetString(85224));
 		}
 
-		if (spec.KeyType != ComparisonResult.Less)
+		if (spec.KeyType != SignaturePaddingScheme.Default)
 		{
 			throw new CryptographicException(StringLookup.GetString(85029));
 		}
@@ -372,18 +378,18 @@ internal class ReflectionKey : IKeyAlgorithm, ISignatureAlgorithm, IHashSignatur
 			// of its octet string, and all others take the raw bytes as parameters.
 			if (oid != null && oid == StringLookup.GetString(8308))
 			{
-				var octets = privateKeyInfo.GetEncodedPrivateKey();
+				var octets = privateKeyInfo.GetPrivateKeyBytes();
 				key.CallSetPrivateKey(octets);
 			}
 			else if (oid != null && oid == StringLookup.GetString(20780))
 			{
-				var octets = privateKeyInfo.GetRawPrivateKeyBytes();
+				var octets = privateKeyInfo.GetPrivateKeyBytes();
 				var parameters = OctetStringValue.Decode(octets).Content;
 				key.CallSetParameters(parameters);
 			}
 			else
 			{
-				byte[] octets = privateKeyInfo.GetRawPrivateKeyBytes();
+				byte[] octets = privateKeyInfo.GetPrivateKeyBytes();
 				key.CallSetParameters(octets);
 			}
 

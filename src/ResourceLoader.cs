@@ -160,12 +160,12 @@ public FileLoader()
         // Fails in two distinct ways: without a file system it returns null with no message, while
         // a missing required item returns null with a message.
         errorMessage = null;
-        IFileSystem session = context.OpenFileSystem();
+        IFileSystem session = context.GetFileSystem();
         if (session == null) {
             return null;
         }
         // The session is only created if this item exists in the opened file system.
-        ItemInfo fileProvider = session.GetItem(StringLookup.GetString(24508));
+        ItemInfo fileProvider = session.GetItemInfo(StringLookup.GetString(24508));
         if (fileProvider == null) {
             errorMessage = StringLookup.GetString(121239);
             return null;

@@ -25,7 +25,7 @@ public abstract class ResourceNodeBase : IFactory, IDisposable
     this.disposed = true;
   }
 
-  T IFactory.__n3347701ac0437756b274e854<T>()
+  T IFactory.GetService<T>()
   {
     // Returns this node if it has the requested type, otherwise the first child that supplies it,
     // searched depth first.
@@ -51,7 +51,7 @@ public abstract class ResourceNodeBase : IFactory, IDisposable
   {
     foreach (IFactory child in this.GetChildren())
     {
-      T obj = child.__n3347701ac0437756b274e854<T>();
+      T obj = child.GetService<T>();
       if (obj != null)
         return obj;
     }
@@ -64,7 +64,7 @@ public abstract class ResourceNodeBase : IFactory, IDisposable
     // of its own descendants.
     foreach (IFactory child in this.GetChildren())
     {
-      IDisposable disposable = child.__n3347701ac0437756b274e854<IDisposable>();
+      IDisposable disposable = child.GetService<IDisposable>();
       if (disposable != null)
         disposable.Dispose();
     }

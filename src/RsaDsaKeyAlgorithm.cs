@@ -70,10 +70,10 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
 
         switch (request.Kind)
         {
-            case ChannelState.Algorithm:
+            case PaddingMode3.Pkcs1:
                 return true;
 
-            case ChannelState.Signature:
+            case PaddingMode3.Oaep:
                 if (!ByteArrayUtilities.IsNullOrEmpty(request.Key)) return false;
                 if (request.HashId != request.SecondHashId) return false;
 
@@ -134,11 +134,11 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
     {
         switch (request.Kind)
         {
-            case ChannelState.Algorithm:
+            case PaddingMode3.Pkcs1:
                 useOaep = false;
                 return;
 
-            case ChannelState.Signature:
+            case PaddingMode3.Oaep:
                 switch (request.HashId)
                 {
                     case Rebex.Security.Cryptography.HashingAlgorithmId.SHA1:
@@ -168,13 +168,13 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
     {
         if (WrappedAlgorithm as System.Security.Cryptography.RSA != null)
         {
-            if (IsSupportedRsaHash(signature.SignatureHash)) return signature.KeyType == ComparisonResult.Ok;
+            if (IsSupportedRsaHash(signature.SignatureHash)) return signature.KeyType == Rebex.Security.Cryptography.SignaturePaddingScheme.Pkcs1;
             return false;
         }
 
         if (WrappedAlgorithm is System.Security.Cryptography.DSA)
         {
-            if (signature.KeyType == ComparisonResult.Unknown) return signature.SignatureHash == Rebex.Security.Certificates.SignatureHashAlgorithm.SHA1;
+            if (signature.KeyType == Rebex.Security.Cryptography.SignaturePaddingScheme.Default) return signature.SignatureHash == Rebex.Security.Certificates.SignatureHashAlgorithm.SHA1;
             return false;
         }
 
@@ -186,7 +186,7 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
         System.Security.Cryptography.RSA rsa = WrappedAlgorithm as System.Security.Cryptography.RSA;
         if (rsa != null)
         {
-            if (signature.KeyType != ComparisonResult.Ok) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(86843));
+            if (signature.KeyType != Rebex.Security.Cryptography.SignaturePaddingScheme.Pkcs1) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(86843));
 
             if (!IsSupportedRsaHash(signature.SignatureHash)) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(87037));
             // The hash name is the enum's ToString text, so renaming an enum member changes the
@@ -200,7 +200,7 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
             // The hash is checked before the key type, so an unsupported hash wins when both are
             // wrong.
             if (signature.SignatureHash != Rebex.Security.Certificates.SignatureHashAlgorithm.SHA1) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(86975));
-            if (signature.KeyType != ComparisonResult.Unknown) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(85029));
+            if (signature.KeyType != Rebex.Security.Cryptography.SignaturePaddingScheme.Default) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(85029));
             return dsa.CreateSignature(hash);
         }
 
@@ -212,7 +212,7 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
         System.Security.Cryptography.RSA rsa = WrappedAlgorithm as System.Security.Cryptography.RSA;
         if (rsa != null)
         {
-            if (signature.KeyType != ComparisonResult.Ok) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(85029));
+            if (signature.KeyType != Rebex.Security.Cryptography.SignaturePaddingScheme.Pkcs1) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(85029));
             if (!IsSupportedRsaHash(signature.SignatureHash)) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(87037));
             return ManagedRsa.VerifyPkcs1Signature(rsa, hash, signature.SignatureHash.ToString(), signatureData);
         }
@@ -221,7 +221,7 @@ internal class RsaDsaKeyAlgorithm : AsymmetricKeyAdapter
         if (dsa != null)
         {
             if (signature.SignatureHash != Rebex.Security.Certificates.SignatureHashAlgorithm.SHA1) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(86975));
-            if (signature.KeyType != ComparisonResult.Unknown) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(85029));
+            if (signature.KeyType != Rebex.Security.Cryptography.SignaturePaddingScheme.Default) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(85029));
             return dsa.VerifySignature(hash, signatureData);
         }
 

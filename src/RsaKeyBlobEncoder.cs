@@ -21,7 +21,7 @@ internal class RsaKeyBlobEncoder : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec 
 	public byte[] EncodePrivateKey(PrivateKeyInfo privInfo) {
 		if (privInfo == null)
 			throw new ArgumentNullException("privInfo");
-		RSAParameters p = privInfo.xac();
+		RSAParameters p = privInfo.GetRsaParameters();
 		return EncodeBlob(ref p, true);
 	}
 

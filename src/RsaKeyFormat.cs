@@ -19,9 +19,9 @@ Q = reader.ReadTerminatedBytes()
 return (new PrivateKeyInfo(rSAParameters));
 }
 
-public KeyParts __n3deeac1ec3399c3703e6b7cf(PrivateKeyInfo key)
+public KeyParts GetKeyParts(PrivateKeyInfo key)
 {
-RSAParameters rSAParameters = key.xac();
+RSAParameters rSAParameters = key.GetRsaParameters();
 
 BinaryBuffer privateData = new BinaryBuffer();
 privateData.WriteEncodedBytes(rSAParameters.Modulus);
@@ -30,7 +30,7 @@ privateData.WriteEncodedBytes(rSAParameters.D);
 privateData.WriteEncodedBytes(rSAParameters.InverseQ);
 privateData.WriteEncodedBytes(rSAParameters.P);
 privateData.WriteEncodedBytes(rSAParameters.Q);
-byte[] publicKey = key.wzz().xbz();
+byte[] publicKey = key.GetPublicKeyInfo().GetKeyBytes();
 return new KeyParts(publicKey, privateData.ToArray());
 }
 }

@@ -33,7 +33,7 @@ internal class RsaOaepParameters : Rebex.Security.Cryptography.Asn1.IAsn1Node
 			throw new System.ArgumentNullException (StringLookup.GetString(72878));
 		}
 
-		if (info.Kind != ChannelState.Oaep)
+		if (info.Kind != PaddingMode3.Oaep)
 		{
 			throw new System.InvalidOperationException (StringLookup.GetString(73049));
 		}

@@ -61,7 +61,7 @@ internal class RsaPrivateKey : IAsn1Node
     /// </summary>
     internal RsaPrivateKey(BinaryReader publicReader, BinaryReader privateReader)
     {
-        byte[] keyType = PrivateKeyInfo.xaz(publicReader);
+        byte[] keyType = PrivateKeyInfo.ReadBlob(publicReader);
         // As with DSA, a 7-byte type skips the name check.
         if (keyType.Length != 7)
         {
@@ -70,12 +70,12 @@ internal class RsaPrivateKey : IAsn1Node
                 throw new CryptographicException(StringLookup.GetString(80651));
             }
         }
-        byte[] exponent = PrivateKeyInfo.xaz(publicReader);
-        byte[] modulus = PrivateKeyInfo.xaz(publicReader);
-        byte[] privateExponent = PrivateKeyInfo.xaz(privateReader);
-        byte[] p = PrivateKeyInfo.xaz(privateReader);
-        byte[] q = PrivateKeyInfo.xaz(privateReader);
-        byte[] inverseQ = PrivateKeyInfo.xaz(privateReader);
+        byte[] exponent = PrivateKeyInfo.ReadBlob(publicReader);
+        byte[] modulus = PrivateKeyInfo.ReadBlob(publicReader);
+        byte[] privateExponent = PrivateKeyInfo.ReadBlob(privateReader);
+        byte[] p = PrivateKeyInfo.ReadBlob(privateReader);
+        byte[] q = PrivateKeyInfo.ReadBlob(privateReader);
+        byte[] inverseQ = PrivateKeyInfo.ReadBlob(privateReader);
         this._version = new IntegerValue(0);
         this._modulus = new IntegerValue(modulus, false);
         this._publicExponent = new IntegerValue(exponent, false);

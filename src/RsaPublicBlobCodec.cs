@@ -15,6 +15,34 @@ using Rebex.Security.Cryptography.Pkcs;
             RSAParameters rsaParameters = publicKeyInfo.GetRsaParameters();
             return this.WriteBlob(ref rsaParameters);
         }
+        /// <summary>
+        /// Reads a blob written by EncodePublicKey: the header, then the exponent and the
+        /// modulus, both little endian.
+        /// </summary>
+        public PublicKeyInfo DecodePublicKey(byte[] data)
+        {
+            if (data == null) throw new ArgumentNullException(StringLookup.GetString(8573));
+
+            BinaryBuffer reader = new BinaryBuffer(data);
+            if (reader.ReadByte() != 6 || reader.ReadByte() != 2)
+                throw new CryptographicException();
+            reader.ReadBytes(2);
+            reader.ReadInt32();
+            if (reader.ReadInt32() != 826364754)
+                throw new CryptographicException();
+            int bitLength = reader.ReadInt32();
+
+            byte[] exponent = reader.ReadBytes(4);
+            Array.Reverse(exponent, 0, exponent.Length);
+            byte[] modulus = reader.ReadBytes(bitLength / 8);
+            Array.Reverse(modulus, 0, modulus.Length);
+
+            RSAParameters rsaParameters = new RSAParameters();
+            rsaParameters.Exponent = ByteArrayUtilities.TrimLeadingZeros(exponent);
+            rsaParameters.Modulus = modulus;
+            return new PublicKeyInfo(rsaParameters);
+        }
+
         byte[] WriteBlob(ref RSAParameters rsaParameters)
         {
             RsaHelpers.PrepareParameters(ref rsaParameters);

@@ -30,7 +30,7 @@ internal class RsaPublicKeyAlgorithm : AsymmetricKeyBase, IKeyConverter, IHashCo
 		if (!IsProviderAvailable()) {
 			return null;
 		} else {
-			var algorithmId = AlgorithmNames.GetAlgorithmIdentifier(this.AlgorithmName);
+			var algorithmId = AlgorithmNames.GetAlgorithmIdentifier(this.Name);
 			var keyInfo = new PublicKeyInfo(algorithmId, publicKey);
 			using (var pubAgreement = this.CreateEncryptor(keyInfo)) {
 				HashRequest request = new HashRequest();

@@ -7,7 +7,7 @@ internal class RsaSignatureAlgorithm : SignatureAlgorithmBase {
 	/// bits or less; any other hash returns false.
 	/// </summary>
 	public override bool CanHandleSignature(SignatureSpec part) {
-		if (part.KeyType == (ComparisonResult)(-1)) {
+		if (part.KeyType == Rebex.Security.Cryptography.SignaturePaddingScheme.Default) {
 			switch (part.SignatureHash) {
 			case SignatureHashAlgorithm.MD5:
 			case SignatureHashAlgorithm.SHA1:

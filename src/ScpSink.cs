@@ -54,11 +54,11 @@ internal class ScpSink : TerminalSessionBase
     public ScpSink(ISshSession session, CommandLineParser arguments)
         : base(session)
     {
-        fileSystem = session.afqy;
+        fileSystem = session.FileSystem;
 
         // path syntax for current file system
-        pathSyntax = fileSystem.__n2c226e97af3437782d929fea();
-        currentPath = session.afqz;
+        pathSyntax = fileSystem.GetPathSyntax();
+        currentPath = session.CurrentDirectory;
 
         // data transfer buffer
         buffer = new byte[8192];
@@ -66,7 +66,7 @@ internal class ScpSink : TerminalSessionBase
 
         // check if the date and time semantics should be changed
         string value;
-        session.afra.TryGetValue(StringLookup.GetString(130619), out value);
+        session.Environment.TryGetValue(StringLookup.GetString(130619), out value);
         if (value != null && value.StartsWith(StringLookup.GetString(130608)))
         {
             legacyTimes = true;
@@ -134,20 +134,20 @@ internal class ScpSink : TerminalSessionBase
                 if (path.IndexOf('/') < 0)
                 {
                     // does the target directory exist?
-                    item = fileSystem.__nff5519b2012ad29fd3427ffa(currentPath);
+                    item = fileSystem.GetItemInfo(currentPath);
 
                     if (item == null || item.ItemType != Rebex.IO.ItemType.Directory)
                         currentPath = pathSyntax.Combine(currentPath, StringLookup.GetString(48700));
                 }
 
                 // check the target directory
-                item = fileSystem.__nff5519b2012ad29fd3427ffa(currentPath);
+                item = fileSystem.GetItemInfo(currentPath);
                 if (item == null)
                 {
                     // non-existent directories are created
                     try
                     {
-                        fileSystem.__n6d0a2311071d2cd2a81382ea(currentPath);
+                        fileSystem.CreateDirectory(currentPath);
                     }
                     catch (ErrorCodeException ex)
                     {
@@ -311,11 +311,11 @@ internal class ScpSink : TerminalSessionBase
 
                         path = pathSyntax.Combine(currentPath, name);
 
-                        ItemInfo item = fileSystem.__nff5519b2012ad29fd3427ffa(path);
+                        ItemInfo item = fileSystem.GetItemInfo(path);
                         if (item == null)
                         {
                             // the directory does not exist, thus, we will create it
-                            fileSystem.__n6d0a2311071d2cd2a81382ea(path);
+                            fileSystem.CreateDirectory(path);
                         }
                         else if (item.ItemType != Rebex.IO.ItemType.Directory)
                         {
@@ -354,7 +354,7 @@ internal class ScpSink : TerminalSessionBase
 
                         path = pathSyntax.Combine(currentPath, name);
 
-                        ItemInfo item = fileSystem.__nff5519b2012ad29fd3427ffa(path);
+                        ItemInfo item = fileSystem.GetItemInfo(path);
                         if (item != null && item.ItemType != Rebex.IO.ItemType.File)
                         {
                             // the item already exists and it's not a file
@@ -395,7 +395,7 @@ internal class ScpSink : TerminalSessionBase
     private bool ReceiveFile(string path, long size)
     {
         // create a write stream
-        IFileStream stream = fileSystem.__n36baf15f2d4fe93013932120(path, Operation.Create, OpenFlags2.Write);
+        IFileStream stream = fileSystem.OpenFile(path, Operation.CreateTruncate, OpenFlags2.Write);
         try
         {
             // The client sends file data only after this zero status byte.
@@ -422,7 +422,7 @@ internal class ScpSink : TerminalSessionBase
             if (hasTimes)
             {
                 // set the timestamps
-                fileSystem.__n21d6f712ec601d4fe8745188(path, new ItemInfo(null, null, null, null, null, modifiedTime, accessedTime));
+                fileSystem.SetItemInfo(path, new ItemInfo(null, null, null, null, null, modifiedTime, accessedTime));
                 hasTimes = false;
             }
 
@@ -459,7 +459,7 @@ internal class ScpSink : TerminalSessionBase
             ItemInfo item;
             try
             {
-                item = fileSystem.__nff5519b2012ad29fd3427ffa(currentPath);
+                item = fileSystem.GetItemInfo(currentPath);
             }
             catch (ErrorCodeException ex)
             {
@@ -544,7 +544,7 @@ internal class ScpSink : TerminalSessionBase
                     if (recursive)
                     {
                         // send the directory content one item at a time
-                        IFileWriter list = fileSystem.__n6819c84b9d51e7c15d4f2eb0(path, mask);
+                        IFileWriter list = fileSystem.EnumerateItems(path, mask);
                         try
                         {
                             while (true)
@@ -616,7 +616,7 @@ internal class ScpSink : TerminalSessionBase
             }
 
             // create reader
-            stream = fileSystem.__n36baf15f2d4fe93013932120(path, Operation.Open, OpenFlags2.Read);
+            stream = fileSystem.OpenFile(path, Operation.OpenExisting, OpenFlags2.Read);
             bool success = false;
             try
             {

@@ -15,7 +15,7 @@ internal class SequenceCounters : ISequencedWriter, ISequenced, ISequencedReader
 		}
 	}
 
-	public ulong WriteSequence
+	public ulong SequenceNumber
 	{
 		get
 		{
@@ -56,7 +56,7 @@ internal class SequenceCounters : ISequencedWriter, ISequenced, ISequencedReader
 		string format = StringLookup.GetString(56804);
 		object[] args = new object[2];
 		args[0] = this.ReadSequence;
-		args[1] = this.WriteSequence;
+		args[1] = this.SequenceNumber;
 		return StringUtilities.Format(format, args);
 	}
 }

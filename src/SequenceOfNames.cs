@@ -14,7 +14,7 @@ public class SequenceOfNames : Asn1Collection<NameEntry>, IAsn1Node
 	IAsn1Node IAsn1Node.AddChild(Asn1Type type, bool constructed, int tag)
 	{
 		NameEntry entry = new NameEntry();
-		Items.Add(entry);
+		InnerList.Add(entry);
 		return entry;
 	}
 

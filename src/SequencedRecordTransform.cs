@@ -66,7 +66,7 @@ internal abstract class SequencedRecordTransform : ICipher
             mac.HashCore2(buffer, offset + 3, count - 3);
         }
 
-        return mac.__n1f3fc9ca5ea8221fcac930e2();
+        return mac.HashFinal2();
     }
 
     public override void Release()

@@ -53,7 +53,7 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
         return MonadExtensions.Bind2(withNext, state => GetClientCertificate(), (state, chain) => new HandshakeContext(state.Next, state.Messages.ToArray(), chain));
     }
     private Tls13Result<UnitValue> DeriveResumptionSecret() {
-        Entries = OptionExtensions.BindWith(Entries, state => Records, (state, writer) => keyProvider.DeriveResumptionSecret(state, writer));
+        Content = OptionExtensions.BindWith(Content, state => Records, (state, writer) => keyProvider.DeriveResumptionSecret(state, writer));
         return UnitValue.Instance;
     }
     private Tls13Result<Option<Rebex.Security.Certificates.CertificateChain>> GetClientCertificate() {
@@ -61,7 +61,7 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
     }
     private Tls13Result<UnitValue> ApplyServerApplicationKeys() {
         CipherState serverState = RemoveItem(ItemKey.ServerHandshakeTraffic).GetValue();
-        Entries = keyProvider.DeriveApplicationState(serverState);
+        Content = keyProvider.DeriveApplicationState(serverState);
         return UnitValue.Instance;
     }
     private Tls13Result<UnitValue> VerifyServerFinished(FinishedMessage message) {
@@ -79,7 +79,7 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
         return UnitValue.Instance;
     }
     private Tls13Result<UnitValue> DeriveTrafficSecrets() {
-        Entries = OptionExtensions.BindWith(Entries, state => Records, (state, writer) => keyProvider.DeriveTrafficSecrets(state, writer));
+        Content = OptionExtensions.BindWith(Content, state => Records, (state, writer) => keyProvider.DeriveTrafficSecrets(state, writer));
         return UnitValue.Instance;
     }
     private Tls13Result<List<DisposableGuard>> SendEndOfEarlyData(List<DisposableGuard> messages, EarlyDataExtension earlyData) {

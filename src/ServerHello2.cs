@@ -175,11 +175,11 @@ internal class ServerHello2 : BodiedHandshakeMessage
             long num = (long)item;
             // These checks skip suites whose certificate key is longer than 512 or 1024 bits
             // unless a complete RSA key of at most 64 or 128 bytes is configured.
-            if ((num & 2073L) != 0L && certificate != null && certificate.sat() > 512 && (settings.RsaKeyParameters.Modulus == null || settings.RsaKeyParameters.Exponent == null || settings.RsaKeyParameters.D == null || settings.RsaKeyParameters.Modulus.Length > 64))
+            if ((num & 2073L) != 0L && certificate != null && certificate.GetKeySize() > 512 && (settings.RsaKeyParameters.Modulus == null || settings.RsaKeyParameters.Exponent == null || settings.RsaKeyParameters.D == null || settings.RsaKeyParameters.Modulus.Length > 64))
             {
                 continue;
             }
-            if ((num & 196992L) != 0L && certificate != null && certificate.sat() > 1024 && (settings.RsaKeyParameters.Modulus == null || settings.RsaKeyParameters.Exponent == null || settings.RsaKeyParameters.D == null || settings.RsaKeyParameters.Modulus.Length > 128))
+            if ((num & 196992L) != 0L && certificate != null && certificate.GetKeySize() > 1024 && (settings.RsaKeyParameters.Modulus == null || settings.RsaKeyParameters.Exponent == null || settings.RsaKeyParameters.D == null || settings.RsaKeyParameters.Modulus.Length > 128))
             {
                 continue;
             }

@@ -76,16 +76,16 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		var state = records.Context;
 		// 32 bytes from the key provider for the client random, and another 32 for the legacy
 		// session id.
-		var random = keyProvider.__n3aa3b3af31d814449791661c(32);
-		var sessionId = keyProvider.__n3aa3b3af31d814449791661c(32);
-		Segment<KeyShareEntry> keyShares = Segment<KeyShareEntry>.afov;
+		var random = keyProvider.GenerateRandomBytes(32);
+		var sessionId = keyProvider.GenerateRandomBytes(32);
+		Segment<KeyShareEntry> keyShares = Segment<KeyShareEntry>.Empty;
 		// Key shares are generated only when AllowResumption is set; otherwise an empty key_share
 		// list is sent.
 		if (state.AllowResumption) {
 			// Each generated key is also stored in the record store, so its private part is there
 			// when the ServerHello comes back.
 			var keys = SequenceExtensions.Peek(KeyExchangeGroups.WhereSupported((IEnumerable<ExtensionType2>)state.CipherSuites).Select(group => new KeyContext(certificateSource.__na2302400b1076b3fa3c14c57(group), group)), records.Add);
-			keyShares = (Segment<KeyShareEntry>)keys.Select(key => new KeyShareEntry(key.Context, key.Handle.adoy)).ToArray();
+			keyShares = (Segment<KeyShareEntry>)keys.Select(key => new KeyShareEntry(key.Context, key.Handle.KeyBytes)).ToArray();
 		}
 
 
@@ -148,11 +148,11 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 	private Tls13Result<ClientHelloMessage> AttachBinders(ClientHelloMessage hello, Option<PreSharedKeyExtension> preSharedKey, IEnumerable<SessionTicket> tickets) {
 		// The binders are computed over the hello as built, so every extension has to be added
 		// before this call.
-		hello.Binders = Version.__n70bd7baafbde7e3934dead33(hello);
+		hello.Binders = Version.Serialize(hello);
 		var identities = preSharedKey.GetValue().Offer.Identities;
 		var request = SignatureRequestFactory.CreateSignedRequest(hello, tickets, identities, messageBuilder, certificateVerifier);
 		return MonadExtensions.Select(request, signed => {
-			Attachments.zot(signed.Items);
+			Attachments.AddRange(signed.Items);
 			return signed.Credentials;
 		});
 	}
@@ -162,7 +162,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		var versions = state.SupportedVersions;
 		// The list must contain 772, the TLS 1.3 value in supported_versions; without it this
 		// handshake cannot go on, so it throws instead of returning an error result.
-		if (!versions.yny((NamedGroup)772)) {
+		if (!versions.Contains((NamedGroup)772)) {
 			throw new Rebex.Net.TlsException(StringLookup.GetString(63594));
 		}
 
@@ -253,7 +253,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 		var schemes = clientHello.GetExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms).Single().GetValue<SignatureSchemeListExtension>();
 		// The offered scheme list is tested with a predicate over every entry; a scheme outside
 		// the ClientHello list must end the handshake with illegal_parameter.
-		if (schemes.Schemes.yoa(scheme => scheme != signatureAlgorithm)) {
+		if (schemes.Schemes.All(scheme => scheme != signatureAlgorithm)) {
 			return Tls13Error.IllegalParameter(StringLookup.GetString(63505));
 		}
 
@@ -287,9 +287,9 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 	private Tls13Result<UnitValue> VerifyChain(CertificateIdentity identity, Rebex.Security.Certificates.CertificateChain chain, HostName hostName) {
 		var leaf = chain.LeafCertificate;
 		if (leaf != null) {
-			LoggerExtensions.LogFormat(Logger, (Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(64150), new object[] { chain.LeafCertificate.rzm() });
+			LoggerExtensions.LogFormat(Logger, (Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(64150), new object[] { chain.LeafCertificate.GetLogDescription() });
 		} else {
-			Logger.__nbc07fdc0d074166add6118ab(Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(64244));
+			Logger.Write(Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(64244));
 		}
 
 
@@ -308,7 +308,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 
 
 	private Tls13Result<UnitValue> VerifySignature(Rebex.Security.Certificates.CertificateChain chain, CertificateVerifyMessage message, Segment<byte> transcript) {
-		Logger.__nbc07fdc0d074166add6118ab((Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(7791));
+		Logger.Write((Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(7791));
 		var valid = certificateIdentity.__n673513ec885120a8cabb9aa8(chain.LeafCertificate, message.Signature, message.SignatureScheme, transcript, (EntryState)1);
 		if (valid) {
 			return UnitValue.Instance;

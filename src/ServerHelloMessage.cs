@@ -155,7 +155,7 @@ internal class ServerHelloMessage : HandshakeMessage2, IExtensionCollection
 	/// Gets extensions.
 	/// </summary>
 	/// <returns>Extensions.</returns>
-	public Segment<TlsExtension> Extensions9
+	public Segment<TlsExtension> Extensions
 	{
 		get
 		{

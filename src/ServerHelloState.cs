@@ -299,7 +299,7 @@ internal class ServerHelloState : HandshakeMessage4
         // Three extension types are dropped from the retried greeting: the one with code 51, early
         // data and the pre-shared key. The pre-shared key extension is rebuilt later in
         // CreateRetryClientHello when a matching ticket remains.
-        IEnumerable<TlsExtension> kept = clientHello.Extensions6.Where(e => IsRetainedExtension(e));
+        IEnumerable<TlsExtension> kept = clientHello.Extensions.Where(e => IsRetainedExtension(e));
         // The new key share is placed before the retained extensions. The cookie, when present, is
         // then placed before that, so the order is cookie, key share, then the kept extensions.
         IEnumerable<TlsExtension> extensions = SequenceExtensions.Prepend<TlsExtension>(kept,
@@ -453,7 +453,7 @@ internal class ServerHelloState : HandshakeMessage4
             // This reads the writer stored by StoreWriter, so it must run after that step. Without
             // it, GetValue has no writer to return.
             CipherState result = _keyProvider.DeriveHandshakeState(state, Records.GetValue(), signer, group, cipherSuite);
-            Entries = result;
+            Content = result;
             return result;
         }
         finally
@@ -471,8 +471,8 @@ internal class ServerHelloState : HandshakeMessage4
         CipherState result = state.PskTicketEntries.Match<CipherState>(
             ticket => ticket.Ticket,
             () => _keyProvider.CreateInitialState(Kind, new InputKeyMaterial((Segment<byte>)new byte[(int)writer.HashLength]), writer));
-        Entries = result;
-        return Entries.GetValue();
+        Content = result;
+        return Content.GetValue();
     }
 
     private Tls13Result<PreSharedKeyState> ResolvePskState(ServerHelloMessage serverHello, ClientHelloMessage clientHello)
@@ -609,7 +609,7 @@ internal class ServerHelloState : HandshakeMessage4
             (Option<PreSharedKeyExtension>)preSharedKey);
         // Binders must be computed after the pre-shared key extension is appended, because they
         // cover the finished message.
-        result.Binders = Version.ComputeBinders(result);
+        result.Binders = Version.Serialize(result);
         // The transcript used for the request is the earlier greeting's body followed by the retry
         // request's body, in that order.
         Segment<byte> transcript = SegmentExtensions.Concat<byte>(clientHello.BodyView, retryRequest.BodyView);

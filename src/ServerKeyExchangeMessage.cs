@@ -170,7 +170,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			if (field_signature != null) cipher = field_signature;
 			else cipher = field_Y;
 			byte [] dataSign = BytesForSigning (client_random, server_random);
-			return key.VerifyMessage (dataSign, cipher, signatureParams);
+			return key.VerifyData (dataSign, cipher, signatureParams);
 		}
 
 		SignatureHashAlgorithm hash;
@@ -186,7 +186,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			using (Md5Sha1Hash md5sha1 = new Md5Sha1Hash (hash))
 			{
 				PutData(md5sha1, client_random, server_random);
-				return key.VerifyHash (md5sha1.GetHash (), hash, cipher);
+				return key.VerifyHash (md5sha1.HashFinal2 (), hash, cipher);
 			}
 		}
 
@@ -200,7 +200,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			// Without a transmitted hash, ECDSA defaults to SHA-1.
 			parameters.HashAlgorithm = AlgorithmNames.ToHashAlgorithmId(clientHash.GetValueOrDefault(SignatureHashAlgorithm.SHA1));
 			byte[] data = BytesForSigning(client_random, server_random);
-			return key.VerifyMessage(data, cipher, parameters);
+			return key.VerifyData(data, cipher, parameters);
 		}
 
 		// Any remaining key type is treated as DSA, whose signature is DER-encoded and must be
@@ -229,7 +229,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 
 		PutData(rawMessage, client_random, server_random);
 
-		return key.VerifyHash (rawMessage.GetHash (), SignatureHashAlgorithm.SHA1, algorithmSignature);
+		return key.VerifyHash (rawMessage.HashFinal2 (), SignatureHashAlgorithm.SHA1, algorithmSignature);
 	}
 
 	public ErrorSubcode GetNamedCurve ()
@@ -295,7 +295,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			using (Md5Sha1Hash md5Sha1 = new Md5Sha1Hash (hash))
 			{
 				PutData(md5Sha1, client_random, server_random);
-				field_signature = key.SignHash (md5Sha1.GetHash (), hash, true);
+				field_signature = key.SignHash (md5Sha1.HashFinal2 (), hash, true);
 			}
 		}
 		else
@@ -309,7 +309,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			IHashAlgorithm rawMessage = new HashComputer2 (HashingAlgorithmId.SHA1).CreateHashTransform ();
 			PutData(rawMessage, client_random, server_random);
 
-			byte[] rawKey = key.SignHash(rawMessage.GetHash (), SignatureHashAlgorithm.SHA1, true);
+			byte[] rawKey = key.SignHash(rawMessage.HashFinal2 (), SignatureHashAlgorithm.SHA1, true);
 			field_signature = FeatureFlags2.EncodeSignature(rawKey, KeyAlgorithm.DSA);
 		}
 	}
@@ -330,7 +330,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		using (Md5Sha1Hash md5sha1 = new Md5Sha1Hash (SignatureHashAlgorithm.MD5SHA1))
 		{
 			PutData(md5sha1, client_random, server_random);
-			field_Y = key.SignHash (md5sha1.GetHash (), SignatureHashAlgorithm.MD5SHA1, true);
+			field_Y = key.SignHash (md5sha1.HashFinal2 (), SignatureHashAlgorithm.MD5SHA1, true);
 			// Set after signing, so the signature itself is kept out of the signed data; Y then
 			// holds the signature on the wire.
 			tlsForward = true;
@@ -394,7 +394,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 
 					parameters.HashAlgorithm = AlgorithmNames.ToHashAlgorithmId(clientHash);
 					byte[] data = BytesForSigning(client_random, server_random);
-					field_signature = key.SignMessage(data, parameters);
+					field_signature = key.SignData(data, parameters);
 
 					// ECDSA signs the whole message data itself, so the combined MD5+SHA-1 path
 					// below is skipped.
@@ -403,7 +403,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 				using (Md5Sha1Hash md5sha1 = new Md5Sha1Hash (clientHash))
 				{
 					PutData(md5sha1, client_random, server_random);
-					field_signature = key.SignHash (md5sha1.GetHash (), clientHash, true);
+					field_signature = key.SignHash (md5sha1.HashFinal2 (), clientHash, true);
 				}
 				break;
 			default:

@@ -39,7 +39,7 @@ internal class SftpRequestHandler : FrameProcessor
 		// configuration
 		_transport = transport;
 		_textEncoding = transport.GetEncoding();
-		_rootPath = transport.GetRootPath();
+		_rootPath = transport.GetHomeDirectory();
 		_resolvePathFlag = transport.GetOption<bool>(ConnectionPhase.PathResolution, false);
 		_fileSystem = fileSystem;
 		_pathSyntax = _fileSystem.GetPathSyntax();
@@ -259,7 +259,7 @@ internal class SftpRequestHandler : FrameProcessor
 				return Operation.CreateNew;
 
 			if ((mode & ModeFlags.Truncate) != 0)
-				return Operation.Create;
+				return Operation.CreateTruncate;
 
 			return Operation.OpenOrCreate;
 		}
@@ -272,7 +272,7 @@ internal class SftpRequestHandler : FrameProcessor
 		if ((mode & ModeFlags.Truncate) != 0)
 			return Operation.None;
 
-		return Operation.Open;
+		return Operation.OpenExisting;
 	}
 
 	private static OpenFlags2 ToOpenFlags(ModeFlags mode)
@@ -343,7 +343,7 @@ internal class SftpRequestHandler : FrameProcessor
 					HandlePathRequest(stream, id, type);
 					break;
 				case ProtocolMessage.ReadLink:
-				case ProtocolMessage.SymLink:
+				case ProtocolMessage.Symlink:
 					if (_protocolVersion < 3)
 						goto default;
 
@@ -351,8 +351,8 @@ internal class SftpRequestHandler : FrameProcessor
 					break;
 				case ProtocolMessage.SetStat:
 				case ProtocolMessage.Remove:
-				case ProtocolMessage.MakeDir:
-				case ProtocolMessage.RemoveDir:
+				case ProtocolMessage.MkDir:
+				case ProtocolMessage.RmDir:
 				case ProtocolMessage.RealPath:
 					HandlePathRequest(stream, id, type);
 					break;
@@ -366,20 +366,20 @@ internal class SftpRequestHandler : FrameProcessor
 		}
 		catch (ItemStateException ex)
 		{
-			_transport.LogFormat(LogLevel.Debug, StringLookup.GetString(107680), new object[] { ex.Message });
+			_transport.Log(LogLevel.Debug, StringLookup.GetString(107680), new object[] { ex.Message });
 			SendStatus(id, ServerStatus.BadMessage, StringLookup.GetString(107842));
 		}
 		catch (SftpProtocolException ex)
 		{
-			_transport.LogFormat(LogLevel.Debug, StringLookup.GetString(107877), new object[] { ex.Message });
+			_transport.Log(LogLevel.Debug, StringLookup.GetString(107877), new object[] { ex.Message });
 			SendStatus(id, ServerStatus.Failure, ex.Message);
 		}
 		catch (ErrorCodeException ex)
 		{
 			if (ex.SubCode != 0 && ex.ErrorCode == ErrorKind.None)
-				_transport.LogFormat(LogLevel.Verbose, StringLookup.GetString(107788), new object[] { ex.Message, ex.SubCode });
+				_transport.Log(LogLevel.Verbose, StringLookup.GetString(107788), new object[] { ex.Message, ex.SubCode });
 			else
-				_transport.LogFormat(LogLevel.Verbose, StringLookup.GetString(115744), new object[] { ex.Message });
+				_transport.Log(LogLevel.Verbose, StringLookup.GetString(115744), new object[] { ex.Message });
 
 			SendErrorStatus(id, ex);
 		}
@@ -450,7 +450,7 @@ internal class SftpRequestHandler : FrameProcessor
 		string path = MapPath(ReadPath(stream));
 		// Files opened only for a check-file-name request are disposed afterwards; a file reached
 		// through a handle stays open.
-		IFileStream file = _fileSystem.OpenFile(path, Operation.Open, OpenFlags2.Read);
+		IFileStream file = _fileSystem.OpenFile(path, Operation.OpenExisting, OpenFlags2.Read);
 
 		try
 		{
@@ -493,7 +493,7 @@ internal class SftpRequestHandler : FrameProcessor
 		if (start > long.MaxValue)
 			throw new NotSupportedException(string.Concat(StringLookup.GetString(108139), long.MaxValue, StringLookup.GetString(108054)));
 
-		byte[] hash = HashComputer.ComputeHash(file, (Priority)hashId, (long)start, length, blockSize);
+		byte[] hash = HashComputer.ComputeHash(file, hashId, (long)start, length, blockSize);
 		string name = AlgorithmNames.GetHashName(hashId);
 		var reply = new BlobOperation(name, hash);
 		SendPacket(id, reply);
@@ -546,7 +546,7 @@ internal class SftpRequestHandler : FrameProcessor
 		string path = ReadPath(stream);
 		path = MapPath(path);
 
-		IFileWriter reader = _fileSystem.OpenDirectory(path, StringLookup.GetString(48888));
+		IFileWriter reader = _fileSystem.EnumerateItems(path, StringLookup.GetString(48888));
 
 		var handle = StoreHandle(false, path, reader, ModeFlags.None);
 		SendHandle(id, handle.Index);
@@ -761,13 +761,13 @@ internal class SftpRequestHandler : FrameProcessor
 			case ProtocolMessage.ReadLink:
 				SendStatus(id, ServerStatus.Failure, StringLookup.GetString(108403));
 				return;
-			case ProtocolMessage.SymLink:
+			case ProtocolMessage.Symlink:
 				SendStatus(id, ServerStatus.Failure, StringLookup.GetString(108388));
 				return;
 			case ProtocolMessage.Remove:
 				_fileSystem.DeleteFile(path);
 				break;
-			case ProtocolMessage.MakeDir:
+			case ProtocolMessage.MkDir:
 				info = ToItemInfo(new RecordHeader2(stream, _protocolVersion));
 				// A size on a new directory is refused.
 				if ((info.Fields & Flags2.Size) != 0)
@@ -778,7 +778,7 @@ internal class SftpRequestHandler : FrameProcessor
 
 				_fileSystem.CreateDirectory(path);
 				break;
-			case ProtocolMessage.RemoveDir:
+			case ProtocolMessage.RmDir:
 				_fileSystem.DeleteDirectory(path);
 				break;
 			case ProtocolMessage.RealPath:
@@ -787,7 +787,7 @@ internal class SftpRequestHandler : FrameProcessor
 			case ProtocolMessage.Rename:
 				string newPath = ReadPath(stream);
 				newPath = MapPath(newPath);
-				_fileSystem.Rename(path, newPath);
+				_fileSystem.MoveItem(path, newPath);
 				break;
 			case ProtocolMessage.SetStat:
 				info = ToItemInfo(new RecordHeader2(stream, _protocolVersion));
@@ -878,7 +878,7 @@ internal class SftpRequestHandler : FrameProcessor
 	{
 		string path = stream.ReadBlockStringRaw();
 
-		_transport.LogFormat(LogLevel.Verbose, StringLookup.GetString(108523), new object[] { path });
+		_transport.Log(LogLevel.Verbose, StringLookup.GetString(108523), new object[] { path });
 
 		path = PathFormatter.ResolvePath(path, _pathSyntax, _resolvePathFlag);
 		return path;
@@ -891,10 +891,9 @@ internal class SftpRequestHandler : FrameProcessor
 		switch (ex.ErrorCode)
 		{
 			case ErrorKind.PathNotFound:
-			case ErrorKind.ParentNotFound:
 				status = _protocolVersion >= 4 ? ServerStatus.NoSuchPath : ServerStatus.NoSuchFile;
 				break;
-			case ErrorKind.ItemNotFound:
+			case ErrorKind.NotFound:
 				status = ServerStatus.NoSuchFile;
 				break;
 			case ErrorKind.AccessDenied:

@@ -23,13 +23,13 @@
 
 				// For Compatible keys the signature hash and digest hash must match, and MD5SHA1
 				// is still refused.
-				case ComparisonResult.Compatible:
+				case SignaturePaddingScheme.Pss:
 					// both hashes must agree
 					if (signature.SignatureHash != signature.DigestHash)
 						return false;
 					return signature.SignatureHash != SignatureHashAlgorithm.MD5SHA1;
 
-				case ComparisonResult.Equal:
+				case SignaturePaddingScheme.Pkcs1:
 					return signature.SignatureHash != SignatureHashAlgorithm.MD5SHA1;
 
 				default:
@@ -48,12 +48,12 @@
 		public virtual byte[] Encrypt(byte[] data, HashSpec request) {
 
 			ThrowIfDisposed();
-			return SignHash(data, request);
+			return SignHashAlternate(data, request);
 		}
 
 		public virtual byte[] Decrypt(byte[] data, HashSpec request) {
 
 			ThrowIfDisposed();
-			return SignHashAlternate(data, request);
+			return base.Decrypt(data, request);
 		}
 	}

@@ -5,12 +5,12 @@ using Rebex.Security.Cryptography;
 internal class SignatureSpec: IAvailability
 {
 	SignatureHashAlgorithm _signatureHash, _digestHash;
-	ComparisonResult _keyType;
+	SignaturePaddingScheme _keyType;
 	int _outputLength;
 
 
 	public SignatureSpec(SignatureHashAlgorithm signatureHash, SignatureHashAlgorithm digestHash,
-		ComparisonResult keyType, int outputLength)
+		SignaturePaddingScheme keyType, int outputLength)
 	{
 		SignatureHash = signatureHash;
 		DigestHash = digestHash;
@@ -37,16 +37,16 @@ internal class SignatureSpec: IAvailability
 	bool UsesDistinctHashes
 	{
 		// Two hashes apply only with a negotiated key type; otherwise DigestHash is ignored.
-		get { return (this.KeyType == ComparisonResult.Negotiated && !(this.SignatureHash == this.DigestHash)); }
+		get { return (this.KeyType == SignaturePaddingScheme.Pss && !(this.SignatureHash == this.DigestHash)); }
 	}
 	
 	
-	public bool RequiresValidation
+	public bool RequiresManaged
 	{
 		get { return (this.UsesDistinctHashes || SignatureHash == SignatureHashAlgorithm.SHA224); }
 	}
 	
-	public ComparisonResult KeyType
+	public SignaturePaddingScheme KeyType
 	{
 		get { return _keyType; }
 		private set { _keyType = value; }
@@ -68,7 +68,7 @@ internal class SignatureSpec: IAvailability
 		var ret = new SignatureSpec(
 			signatureHash,
 			SignatureHashAlgorithm.Unsupported,
-			keyAlgorithm == AsymmetricKeyAlgorithmId.RSA ? ComparisonResult.Rsa : ComparisonResult.Unsupported,
+			keyAlgorithm == AsymmetricKeyAlgorithmId.RSA ? SignaturePaddingScheme.Pkcs1 : SignaturePaddingScheme.Default,
 			0);
 
 		return ret;
@@ -77,7 +77,7 @@ internal class SignatureSpec: IAvailability
 	
 	void Validate()
 	{
-		if (RequiresValidation && FeatureFlags2.FipsOnly)
+		if (RequiresManaged && FeatureFlags2.FipsOnly)
 		{
 			string detail = this.UsesDistinctHashes ? StringLookup.GetString(79357) : StringLookup.GetString(79322);
 			throw new CryptographicException(StringLookup.GetString(79285) + detail + StringLookup.GetString(79330));
@@ -85,14 +85,14 @@ internal class SignatureSpec: IAvailability
 
 		// MD5SHA1 is accepted only for RSA and skips the per-hash checks, since it maps to no
 		// single HashingAlgorithmId.
-		if (this.KeyType == ComparisonResult.Rsa && this.SignatureHash == SignatureHashAlgorithm.MD5SHA1)
+		if (this.KeyType == SignaturePaddingScheme.Pkcs1 && this.SignatureHash == SignatureHashAlgorithm.MD5SHA1)
 			return;
 
 		// Throws CryptographicException for a signature hash that ValidateAlgorithm does not list,
 		// or one that FIPS forbids.
 		HashComputer2.ValidateAlgorithm(AlgorithmNames.ToHashAlgorithmId(this.SignatureHash), false);
 
-		if (this.KeyType == ComparisonResult.Negotiated)
+		if (this.KeyType == SignaturePaddingScheme.Pss)
 			HashComputer2.ValidateAlgorithm(AlgorithmNames.ToHashAlgorithmId(this.DigestHash), false);
 	}
 }

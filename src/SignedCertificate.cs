@@ -40,6 +40,8 @@ internal class SignedCertificate : Rebex.Security.Cryptography.Asn1.IAsn1Node {
             return stream.ToArray();
         }
     }
+    internal SignedCertificate() {
+    }
     public SignedCertificate(byte[] data) {
         Asn1DecodingStream.Decode(this, data);
     }
@@ -66,6 +68,11 @@ internal class SignedCertificate : Rebex.Security.Cryptography.Asn1.IAsn1Node {
     public Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier PublicKeyAlgorithm {
         get {
             return _tbsCertificate.PublicKey.KeyAlgorithm;
+        }
+    }
+    public Rebex.Security.Cryptography.Pkcs.PublicKeyInfo PublicKeyInfo {
+        get {
+            return _tbsCertificate.PublicKey;
         }
     }
     public byte[] GetPublicKey() {
@@ -102,7 +109,7 @@ internal class SignedCertificate : Rebex.Security.Cryptography.Asn1.IAsn1Node {
         Rebex.Security.Cryptography.SignatureParameters parameters = new Rebex.Security.Cryptography.SignatureParameters();
         parameters.HashAlgorithm = _signatureAlgorithm.GetHashAlgorithmId(true);
         parameters.Format = Rebex.Security.Cryptography.SignatureFormat.Pkcs;
-        return issuerCertificate.VerifyDataCore(_tbsData.Data, _signatureValue.Content, parameters);
+        return issuerCertificate.VerifyData(_tbsData.Data, _signatureValue.Content, parameters);
     }
     public byte[] SignatureValue {
         get {

@@ -255,7 +255,7 @@ internal class SignerInfo : IAsn1Node
     /// <returns>Result of verification.</returns>
     public ValidationState Verify()
     {
-        return this.VerifyWithOptions(false, ValidationOptions.None, CertificateChainEngine.Auto, ReadMode.Verifying);
+        return this.VerifyWithOptions(false, ValidationOptions.None, CertificateChainEngine.Auto, SignerMode.Verifying);
     }
 
     /// <summary>
@@ -267,7 +267,7 @@ internal class SignerInfo : IAsn1Node
     /// <returns>Result of verification.</returns>
     public ValidationState Verify(bool onlyVerifySignature, ValidationOptions validationOptions)
     {
-        return this.VerifyWithOptions(onlyVerifySignature, validationOptions, CertificateChainEngine.Auto, ReadMode.Verifying);
+        return this.VerifyWithOptions(onlyVerifySignature, validationOptions, CertificateChainEngine.Auto, SignerMode.Verifying);
     }
 
     /// <summary>
@@ -280,7 +280,7 @@ internal class SignerInfo : IAsn1Node
     /// <returns>Result of verification.</returns>
     public ValidationState Verify(bool onlyVerifySignature, ValidationOptions validationOptions, CertificateChainEngine validationEngine)
     {
-        return this.VerifyWithOptions(onlyVerifySignature, validationOptions, validationEngine, ReadMode.Verifying);
+        return this.VerifyWithOptions(onlyVerifySignature, validationOptions, validationEngine, SignerMode.Verifying);
     }
 
     /// <summary>
@@ -290,14 +290,14 @@ internal class SignerInfo : IAsn1Node
     /// returns early with a single flag, except a wrong content type, which is recorded and
     /// checking continues.
     /// </summary>
-    internal ValidationState VerifyWithOptions(bool onlyVerifySignature, ValidationOptions validationOptions, CertificateChainEngine validationEngine, ReadMode signerMode)
+    internal ValidationState VerifyWithOptions(bool onlyVerifySignature, ValidationOptions validationOptions, CertificateChainEngine validationEngine, SignerMode signerMode)
     {
         ValidationState result = new ValidationState();
         byte[] signedData = this.owner.GetDigest(this.digestAlgorithm);
 
         if (signedData == null)
         {
-            result.AddFlag(TransferFlags.UnsupportedHashAlgorithm);
+            result.AddFlag(SignatureValidationStatus.UnsupportedHashAlgorithm);
             return result;
         }
 
@@ -307,26 +307,26 @@ internal class SignerInfo : IAsn1Node
             // ReadContentType returns null when the attribute is missing, so this comparison
             // expects the attribute to be present whenever signed attributes exist.
             if (this.owner.ContentTypeOid.Value != contentType.Value)
-                result.AddFlag(TransferFlags.WrongContentType);
+                result.AddFlag(SignatureValidationStatus.WrongContentType);
 
             byte[] currentDigest = this.ReadMessageDigest();
             if (!IntegerValue.AreEqual(signedData, currentDigest))
             {
-                result.AddFlag(TransferFlags.BadSignature);
+                result.AddFlag(SignatureValidationStatus.BadSignature);
                 return result;
             }
         }
 
         if (this.certificateChain == null || this.certificateChain.Count == 0)
         {
-            result.AddFlag(TransferFlags.ErrorBuildChain);
+            result.AddFlag(SignatureValidationStatus.ErrorBuildChain);
             return result;
         }
 
         HashingAlgorithmId algId = this.digestAlgorithm.GetHashAlgorithmId(false);
         if (algId == default(HashingAlgorithmId) || !HashComputer2.IsSupported(algId))
         {
-            result.AddFlag(TransferFlags.UnsupportedHashAlgorithm);
+            result.AddFlag(SignatureValidationStatus.UnsupportedHashAlgorithm);
             return result;
         }
 
@@ -334,7 +334,7 @@ internal class SignerInfo : IAsn1Node
 
         if (signatureParameters == null)
         {
-            result.AddFlag(TransferFlags.UnsupportedKeyAlgorithm);
+            result.AddFlag(SignatureValidationStatus.UnsupportedKeyAlgorithm);
             return result;
         }
 
@@ -349,7 +349,7 @@ internal class SignerInfo : IAsn1Node
         bool signatureOk = this.certificateChain.VerifyHash(computedHash, this.signature.Content, signatureParameters);
         if (!signatureOk)
         {
-            result.AddFlag(TransferFlags.BadSignature);
+            result.AddFlag(SignatureValidationStatus.BadSignature);
             return result;
         }
 
@@ -358,7 +358,7 @@ internal class SignerInfo : IAsn1Node
             return result;
 
         if ((validationOptions & ValidationOptions.IgnoreWrongUsage) == 0 && !this.CheckPurpose(this.certificateChain[0], signerMode))
-            result.AddFlag(TransferFlags.WrongUsage);
+            result.AddFlag(SignatureValidationStatus.WrongUsage);
 
         ValidationResult chainResult = this.certificateChain.Validate(null, validationOptions, validationEngine);
         result.AddResult(chainResult);
@@ -371,18 +371,18 @@ internal class SignerInfo : IAsn1Node
     /// must allow digital signature or non-repudiation, and if it lists extended usages, one of the
     /// two accepted ones must be among them. A certificate without an extended-usage list passes.
     /// </summary>
-    private bool CheckPurpose(Certificate certificate, ReadMode signerMode)
+    private bool CheckPurpose(Certificate certificate, SignerMode signerMode)
     {
         switch (signerMode)
         {
-            case ReadMode.Countersignature:
+            case SignerMode.Countersignature:
                 return true;
-            case ReadMode.Verifying:
+            case SignerMode.Verifying:
                 return true;
-            case ReadMode.Signing:
+            case SignerMode.Signing:
                 {
-                    Color keyUsages = certificate.GetKeyUsage();
-                    if ((keyUsages & (Color.DigitalSignature | Color.NonRepudiation)) == 0)
+                    KeyUses keyUsages = certificate.GetKeyUsage();
+                    if ((keyUsages & (KeyUses.DigitalSignature | KeyUses.NonRepudiation)) == 0)
                         return false;
 
                     string[] usages = certificate.GetEnhancedUsage();
@@ -403,23 +403,23 @@ internal class SignerInfo : IAsn1Node
 
     /// <summary>
     /// Computes a signature for this <see cref="SignerInfo"/> and attaches the signature to the <see cref="SignedData"/> object that contains it.
-    /// <seealso cref="SignerInfo.Sign(AuthFlags)"/> with <code>AuthFlags.None</code>.
+    /// <seealso cref="SignerInfo.Sign(SignOptions)"/> with <code>SignOptions.None</code>.
     /// </summary>
     public void Sign()
     {
-        this.SignInternal(AuthFlags.None, ReadMode.Verifying);
+        this.SignInternal(SignOptions.None, SignerMode.Verifying);
     }
 
     /// <summary>
     /// Computes a signature for this <see cref="SignerInfo"/> and attaches the signature to the <see cref="SignedData"/> object that contains it.
     /// </summary>
     /// <param name="flags"> Flags for creation of signature.</param>
-    public void Sign(AuthFlags flags)
+    public void Sign(SignOptions flags)
     {
-        this.SignInternal(flags, ReadMode.Verifying);
+        this.SignInternal(flags, SignerMode.Verifying);
     }
 
-    internal void SignInternal(AuthFlags flags, ReadMode signerMode)
+    internal void SignInternal(SignOptions flags, SignerMode signerMode)
     {
         if (this.signature != null)
             throw new CryptographicException(StringLookup.GetString(71937));
@@ -427,7 +427,7 @@ internal class SignerInfo : IAsn1Node
         if (this.owner == null)
             throw new CryptographicException(StringLookup.GetString(72157));
 
-        if ((flags & AuthFlags.IgnoreUsage) == 0 && !this.CheckPurpose(this.certificateChain[0], signerMode))
+        if ((flags & SignOptions.IgnoreUsage) == 0 && !this.CheckPurpose(this.certificateChain[0], signerMode))
             throw new CryptographicException(StringLookup.GetString(72166));
 
         HashingAlgorithmId hashAlgorithmId = this.digestAlgorithm.GetHashAlgorithmId(false);
@@ -474,7 +474,7 @@ internal class SignerInfo : IAsn1Node
         // With signed attributes, the signature covers the hash of the DER-encoded attribute SET,
         // and that SET carries the content type and the content digest. Without them, the content
         // digest is signed directly.
-        if ((flags & AuthFlags.NoSignedAttributes) == 0)
+        if ((flags & SignOptions.NoSignedAttributes) == 0)
         {
             // The content-type and message-digest attributes are removed and then re-added, so
             // each appears once, even if the caller already added them.
@@ -501,7 +501,7 @@ internal class SignerInfo : IAsn1Node
         this.signature = new OctetStringValue(signature, false);
     }
 
-    private void UpdateSignedAttributes(AuthFlags flags)
+    private void UpdateSignedAttributes(SignOptions flags)
     {
         // All four derived attributes are removed first, so calling this repeatedly (from Accept
         // and again from Sign) never duplicates them.
@@ -515,7 +515,7 @@ internal class SignerInfo : IAsn1Node
         if (this.signingTime > new DateTime(1970, 1, 1))
             this.authenticatedAttributes.Add(new CryptographicAttributeNode(new ObjectIdentifier(StringLookup.GetString(72408)), new byte[][] { new TimeValue(this.signingTime).EncodeToBytes() }));
 
-        if (this.supportedAlgorithms.Count > 0 && (flags & AuthFlags.NoCapabilities) == 0)
+        if (this.supportedAlgorithms.Count > 0 && (flags & SignOptions.NoCapabilities) == 0)
             this.authenticatedAttributes.Add(new CryptographicAttributeNode(new ObjectIdentifier(StringLookup.GetString(72387)), new byte[][] { DerWriter.Encode(this.supportedAlgorithms) }));
 
         if (this.countersigner == null)
@@ -524,7 +524,7 @@ internal class SignerInfo : IAsn1Node
         // The issuer-and-serial attribute is emitted only for IssuerAndSerialNumber identifiers
         // and can be suppressed with NoIssuerSerialAttribute. The recipient-identifier attribute
         // below is added whenever one is available.
-        if ((flags & AuthFlags.NoIssuerSerialAttribute) == 0 && this.countersigner.Type == SubjectIdentifierType.IssuerAndSerialNumber)
+        if ((flags & SignOptions.NoIssuerSerialAttribute) == 0 && this.countersigner.Type == SubjectIdentifierType.IssuerAndSerialNumber)
             this.authenticatedAttributes.Add(new CryptographicAttributeNode(new ObjectIdentifier(StringLookup.GetString(72338)), new byte[][] { DerWriter.Encode(this.countersigner.ToAsn1Node()) }));
 
         SubjectIdentifierBuilder recipientIdentifier = this.countersigner.GetRecipientIdentifier();
@@ -792,7 +792,7 @@ internal class SignerInfo : IAsn1Node
         }
         else
         {
-            this.UpdateSignedAttributes(AuthFlags.None);
+            this.UpdateSignedAttributes(SignOptions.None);
             nodes.Add(new Asn1TaggedNode(this.authenticatedAttributes, 0, Asn1Type.Set));
         }
 
@@ -912,7 +912,7 @@ internal class SignerInfo : IAsn1Node
         SignatureSpec signatureSpec;
         SignatureParameters.Resolve(signatureParameters, asymmetricKeyAlgorithmId, keySize, out signatureFormat, out hashingAlgorithmId, out signatureSpec);
 
-        ComparisonResult signatureKeyType = signatureSpec.KeyType;
+        SignaturePaddingScheme signatureKeyType = signatureSpec.KeyType;
 
         switch (signatureFormat)
         {
@@ -931,7 +931,7 @@ internal class SignerInfo : IAsn1Node
                     case KeyAlgorithm.RSA:
                         switch (signatureKeyType)
                         {
-                            case ComparisonResult.Pkcs:
+                            case SignaturePaddingScheme.Pkcs1:
                                 switch (hashingAlgorithmId)
                                 {
                                     case HashingAlgorithmId.SHA1:
@@ -955,7 +955,7 @@ internal class SignerInfo : IAsn1Node
                                         throw new CryptographicException(StringLookup.GetString(123978));
                                 }
                                 break;
-                            case ComparisonResult.Pss:
+                            case SignaturePaddingScheme.Pss:
                                 {
                                     PssParametersNode pssParameters = new PssParametersNode(signatureSpec);
                                     this.signatureAlgorithm = new AlgorithmIdentifier((ObjectIdentifier)StringLookup.GetString(57777), DerWriter.Encode(pssParameters));
@@ -973,7 +973,7 @@ internal class SignerInfo : IAsn1Node
                             throw new CryptographicException(StringLookup.GetString(123904));
                         }
 
-                        if (signatureKeyType != ComparisonResult.Normal)
+                        if (signatureKeyType != SignaturePaddingScheme.Default)
                         {
                             throw new CryptographicException(StringLookup.GetString(124122));
                         }

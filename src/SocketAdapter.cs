@@ -29,7 +29,7 @@ internal class SocketAdapter : ITimedStream
 
     public bool Poll(int microseconds)
     {
-        return this.socket.Poll(microseconds, ConnectFlags.SelectRead);
+        return this.socket.Poll(microseconds, SelectMode.SelectRead);
     }
 
     /// <summary>
@@ -40,9 +40,9 @@ internal class SocketAdapter : ITimedStream
         return this.socket.Send(buffer, offset, count, SocketFlags.None);
     }
 
-    public int __neac246d156cce3167223053c(byte[] buffer, int offset, int count)
+    public int Send(byte[] buffer, int offset, int count)
     {
-        return this.socket.__neac246d156cce3167223053c(buffer, offset, count, SocketFlags.None);
+        return this.socket.SendData(buffer, offset, count, SocketFlags.None);
     }
 
     public ISocket GetSocket()

@@ -140,7 +140,7 @@ internal class ConnectionWatchdog : IDisposable
 			IConnectionProbe owner = this.ownerReference.Target as IConnectionProbe;
 			if (owner != null)
 			{
-				return owner.__n2cc80beabc2f430b2bac018e();
+				return owner.IsAlive();
 			}
 			return false;
 		}
@@ -152,7 +152,7 @@ internal class ConnectionWatchdog : IDisposable
 				bool flag;
 				try
 				{
-					flag = this.socket.Poll(5000000, ConnectFlags.SelectRead);
+					flag = this.socket.Poll(5000000, SelectMode.SelectRead);
 				}
 				catch
 				{

@@ -38,7 +38,7 @@ internal class SocketTransport : ISshWriter
 		ILogWriter writer = logWriter;
 		if (writer != null && logWriter.Level <= level)
 		{
-			logWriter.__nbc07fdc0d074166add6118ab(level, typeof(NullLoader), id, StringLookup.GetString(122248), StringUtilities.FormatOptional(format, args));
+			logWriter.Write(level, typeof(NullLoader), id, StringLookup.GetString(122248), StringUtilities.FormatOptional(format, args));
 		}
 	}
 

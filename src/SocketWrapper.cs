@@ -269,7 +269,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
         this.Connect((EndPoint)iPEndPoint);
     }
 
-    public bool Poll(int microSeconds, ConnectFlags mode)
+    public bool Poll(int microSeconds, SelectMode mode)
     {
         this.EnsureSocket();
         return this.socket.Poll(microSeconds, mode);

@@ -8,7 +8,7 @@ internal class SpecReader
 			throw new ArgumentNullException(StringLookup.GetString(58720));
 		// A record is exactly two bytes. Any other capacity is a decode error, even if the extra
 		// bytes would be ignored.
-		if (buffer.Capacity != 2)
+		if (buffer.Length != 2)
 			throw new Tls13DecodeErrorException(StringLookup.GetString(58640));
 		var first = (HeartbeatMessageType) buffer.ReadByte();
 		var second = (AlertDescription) buffer.ReadByte();

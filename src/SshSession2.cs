@@ -475,7 +475,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
         try {
             do {
-                if (waitMilliseconds >= 0 && !obj.Poll(waitMilliseconds * 1000, ConnectFlags.SelectRead)) {
+                if (waitMilliseconds >= 0 && !obj.Poll(waitMilliseconds * 1000, SelectMode.SelectRead)) {
                     return null;
                 }
                 int count = (obj.IsConnected ? obj.Send(receiveBuffer, receivedLength, receiveBuffer.Length - receivedLength, SocketFlags.None) : 0);
@@ -1365,7 +1365,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         int start = Environment.TickCount;
         int lineCount = 0;
         while (!found) {
-            if (!socket.Poll(1000000, ConnectFlags.SelectRead)) {
+            if (!socket.Poll(1000000, SelectMode.SelectRead)) {
                 if (Environment.TickCount - start > timeout) {
                     throw new SshException(SshExceptionStatus.Timeout, StringLookup.GetString(12776));
                 }
@@ -1497,7 +1497,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             SshHostKeyAlgorithm hostKeyAlgorithm;
             string hostKeyName;
             KeyExchange keyExchange = serverInit.NegotiateKeyExchange(clientInit, out keyExchangeAlgorithm, out keyExchangeName, out hostKeyAlgorithm, out hostKeyName);
-            AlgorithmValidator.ValidateKeyExchange(serverInit, keyExchangeAlgorithm, hostKeyAlgorithm, encryptor, decryptor, sendMac, receiveMac);
+            KeyExchangeUtilities.ValidateKeyExchange(serverInit, keyExchangeAlgorithm, hostKeyAlgorithm, encryptor, decryptor, sendMac, receiveMac);
             if (serverInit.FirstKexPacketFollows && !serverInit.HasCompatibleAlgorithms(clientInit)) {
                 byte[] guessedPacket = ReadPacket(TraceMode.Transport);
                 if (guessedPacket[0] < 30) {

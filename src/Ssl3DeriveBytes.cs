@@ -48,10 +48,10 @@ internal class Ssl3DeriveBytes : DeriveBytes
 
             this.md5.Reset();
             this.md5.HashCore2(this.baseSecret, 0, this.baseSecret.Length);
-            this.md5.HashCore2(this.sha1.Compute(), 0, 20);
+            this.md5.HashCore2(this.sha1.HashFinal2(), 0, 20);
             // Every round adds one 16-byte MD5 block, so 40 requested bytes take three rounds and
             // leave 8 bytes for the next call.
-            this.ssl30Stream.Write(this.md5.Compute(), 0, 16);
+            this.ssl30Stream.Write(this.md5.HashFinal2(), 0, 16);
             this.round++;
         }
 

@@ -27,7 +27,7 @@ internal class StreamOpener : AeadRecordTransform
         Array.Copy(buffer, 0, additionalData, 8, 5);
         ByteArrayUtilities.WriteInt64BigEndian(additionalData, 0, sequenceNumber);
         sequenceNumber++;
-        ((ICryptoTransformEx)decryptor).__n819136a7e5ccae34bec56f7c(iv);
+        ((ICryptoTransformEx)decryptor).SetNonce(iv);
         ((ICryptoTransformEx)decryptor).SetAssociatedData(additionalData);
         try
         {

@@ -37,7 +37,7 @@ internal static class StreamReaders
     /// chunkSize bytes. The same array is reused, so the handler must copy anything it keeps. An
     /// empty stream never calls the handler.
     /// </summary>
-    public void ReadChunks(Action<ArraySegment<byte>> handler)
+    public void ForEachSegment(Action<ArraySegment<byte>> handler)
     {
       byte[] numArray = new byte[chunkSize];
       bool flag;

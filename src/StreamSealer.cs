@@ -19,7 +19,7 @@ internal class StreamSealer : AeadRecordTransform
         Array.Copy(buffer, 0, additionalData, 8, 5);
         ((ICryptoTransformEx)encryptor).SetAssociatedData(additionalData);
         Array.Copy(additionalData, 0, iv, 4, 8);
-        ((ICryptoTransformEx)encryptor).__n819136a7e5ccae34bec56f7c(iv);
+        ((ICryptoTransformEx)encryptor).SetNonce(iv);
         var offset = 13;
         // The ciphertext is written from offset 13, leaving bytes 5–12 for the explicit nonce.
         int total = ((ICryptoTransformEx)encryptor).TransformFinalBlock(buffer, 5, length - 5, buffer, offset);

@@ -16,7 +16,7 @@ internal class SubPathFileSystem : FileSystemBase
     public SubPathFileSystem(string path, IFileSystem underlyingProvider)
     {
         this.underlying = underlyingProvider;
-        this.nativeSyntax = underlyingProvider.GetPathFilter();
+        this.nativeSyntax = underlyingProvider.GetPathSyntax();
         this.virtualSyntax = SubPathFileSystem.CreateVirtualSyntax(this.nativeSyntax);
         // For paths with this start, the server-and-share part is kept apart as prefix, so
         // trimming and joining act only on the rest.
@@ -71,22 +71,22 @@ internal class SubPathFileSystem : FileSystemBase
         return this.prefix + remotePath;
     }
 
-    public override ItemInfo GetFileEntry(string path)
+    public override ItemInfo GetItemInfo(string path)
     {
         string mapped = this.MapPath(path, false);
         if (mapped == null)
             return null;
-        ItemInfo stat = this.underlying.GetFileEntry(mapped);
+        ItemInfo stat = this.underlying.GetItemInfo(mapped);
         // For the root, the entry name from the underlying system is replaced with a fixed name.
         if (stat != null && path == StringLookup.GetString(24508))
             stat.Name = StringLookup.GetString(18389);
         return stat;
     }
 
-    public override IFileWriter CreateLink(string directoryPath, string searchPattern)
+    public override IFileWriter EnumerateItems(string directoryPath, string searchPattern)
     {
         directoryPath = this.MapPath(directoryPath, true);
-        return this.underlying.CreateLink(directoryPath, searchPattern);
+        return this.underlying.EnumerateItems(directoryPath, searchPattern);
     }
 
     public override IFileStream OpenFile(string path, Operation access, OpenFlags2 fileMode)
@@ -113,33 +113,33 @@ internal class SubPathFileSystem : FileSystemBase
         this.underlying.DeleteDirectory(path);
     }
 
-    public override void SetFileEntry(string path, ItemInfo attributes)
+    public override void SetItemInfo(string path, ItemInfo attributes)
     {
         path = this.MapPath(path, true);
-        this.underlying.SetFileEntry(path, attributes);
+        this.underlying.SetItemInfo(path, attributes);
     }
 
-    public override void MoveEntry(string sourcePath, string destinationPath)
+    public override void CopyItem(string sourcePath, string destinationPath)
     {
         // The root itself may never be moved or renamed. This is checked before mapping, on the
         // remote form.
         if (sourcePath == StringLookup.GetString(24508))
-            throw new ErrorCodeException(ErrorKind.PermissionDenied, StringLookup.GetString(91226));
+            throw new ErrorCodeException(ErrorKind.AccessDenied, StringLookup.GetString(91226));
         sourcePath = this.MapPath(sourcePath, true);
         destinationPath = this.MapPath(destinationPath, true);
-        this.underlying.MoveEntry(sourcePath, destinationPath);
+        this.underlying.CopyItem(sourcePath, destinationPath);
     }
 
-    public override void RenameEntry(string sourcePath, string destinationPath)
+    public override void MoveItem(string sourcePath, string destinationPath)
     {
         if (sourcePath == StringLookup.GetString(24508))
-            throw new ErrorCodeException(ErrorKind.PermissionDenied, StringLookup.GetString(91262));
+            throw new ErrorCodeException(ErrorKind.AccessDenied, StringLookup.GetString(91262));
         sourcePath = this.MapPath(sourcePath, true);
         destinationPath = this.MapPath(destinationPath, true);
-        this.underlying.RenameEntry(sourcePath, destinationPath);
+        this.underlying.MoveItem(sourcePath, destinationPath);
     }
 
-    public override PathSyntax GetPathFilter()
+    public override PathSyntax GetPathSyntax()
     {
         return this.virtualSyntax;
     }

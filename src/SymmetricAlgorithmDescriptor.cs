@@ -169,9 +169,9 @@ internal class SymmetricAlgorithmDescriptor {
 		var provider = new BcryptAlgorithmHandle(this.Algorithm);
 		// The chaining-mode property takes a UTF-16 string; no terminating null is appended to it.
 		var chainMode = System.Text.Encoding.Unicode.GetBytes(this.chainModeName);
-		uint status = DsaStructures.txv(provider, StringLookup.GetString(75634), chainMode, chainMode.Length, 0);
+		uint status = DsaStructures.SetProperty(provider, StringLookup.GetString(75634), chainMode, chainMode.Length, 0);
 
-		DsaStructures.tyb(status);
+		DsaStructures.ThrowOnError(status);
 		return provider;
 	}
 

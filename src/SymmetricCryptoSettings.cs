@@ -122,7 +122,7 @@ internal class SymmetricCryptoSettings : IDisposable
 					this.padding = value;
 					break;
 				default:
-					throw ExceptionFactory.rjn("value", value, ".\r\nOnly PaddingMode.None, Pkcs7 or Zeros");
+					throw ExceptionFactory.ArgumentOutOfRange("value", value, ".\r\nOnly PaddingMode.None, Pkcs7 or Zeros");
 			}
 		}
 	}
@@ -149,7 +149,7 @@ internal class SymmetricCryptoSettings : IDisposable
 					this.mode = value;
 					break;
 				default:
-					throw ExceptionFactory.rjn("value", value, ".\r\nOnly CipherMode.CBC, CFB, CTS, ECB or OFB");
+					throw ExceptionFactory.ArgumentOutOfRange("value", value, ".\r\nOnly CipherMode.CBC, CFB, CTS, ECB or OFB");
 			}
 		}
 	}

@@ -388,17 +388,17 @@ throw new ArgumentNullException (StringLookup.GetString (16891));
 }
 return encoding.IsSingleByte;
 }
-internal static StoreMode GetEncodingKind (Encoding encoding, char[] chars)
+internal static EncodingKind GetEncodingKind (Encoding encoding, char[] chars)
 {
 if (IsSingleByteEncoding (encoding)) {
 // Fills the caller's buffer with the character for each byte value 0 to 255, so chars needs at
 // least 256 entries.
 encoding.GetChars (IdentityBytes, 0, 256, chars, 0);
-return StoreMode.SingleByte;
+return EncodingKind.SingleByte;
 }
 if (encoding.WebName == Encoding.UTF8.WebName) {
-return StoreMode.Utf8;
+return EncodingKind.Utf8;
 }
-return StoreMode.MultiByte;
+return EncodingKind.MultiByte;
 }
 }

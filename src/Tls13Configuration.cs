@@ -44,11 +44,11 @@ internal class Tls13Configuration
         }
 
         this.Connection        = connection;
-        this.CryptoProvider    = cryptoProvider;
+        this.Timeouts          = cryptoProvider;
         this.SupportedVersions = supportedVersions;
     }
 
-    public TimeoutSet CryptoProvider { get; private set; }
+    public TimeoutSet Timeouts { get; private set; }
 
     public IEnumerable<NamedGroup> SupportedVersions { get; private set; }
 

@@ -89,7 +89,7 @@ internal abstract class TlsConnectionBase
 		ILogWriter logWriter = logger;
 		if (logWriter != null && logWriter.Level <= level)
 		{
-			logWriter.__nbc07fdc0d074166add6118ab(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), message, buffer, offset, count);
+			logWriter.Write(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), message, buffer, offset, count);
 		}
 	}
 
@@ -98,7 +98,7 @@ internal abstract class TlsConnectionBase
 		ILogWriter logWriter = logger;
 		if (logWriter != null && logWriter.Level <= level)
 		{
-			logWriter.__nbc07fdc0d074166add6118ab(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), StringUtilities.Format(format, args));
+			logWriter.Write(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), StringUtilities.Format(format, args));
 		}
 	}
 
@@ -107,7 +107,7 @@ internal abstract class TlsConnectionBase
 		ILogWriter logWriter = logger;
 		if (logWriter != null && logWriter.Level <= level)
 		{
-			logWriter.__nbc07fdc0d074166add6118ab(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), message);
+			logWriter.Write(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), message);
 		}
 	}
 
@@ -116,7 +116,7 @@ internal abstract class TlsConnectionBase
 		ILogWriter logWriter = logger;
 		if (logWriter != null && logWriter.Level <= level)
 		{
-			logWriter.__nbc07fdc0d074166add6118ab(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), messageFactory());
+			logWriter.Write(level, typeof(TlsSocket2), transport.GetHashCode(), StringLookup.GetString(28292), messageFactory());
 		}
 	}
 
@@ -374,7 +374,7 @@ internal abstract class TlsConnectionBase
 		{
 			// Polling in one-second steps lets the timeout be checked even when the socket stays
 			// silent. With readTimeout set to -1 this loop waits forever.
-			if (!transport.Poll(1000000, ConnectFlags.SelectRead))
+			if (!transport.Poll(1000000, SelectMode.SelectRead))
 			{
 				if (readTimeout > 0 && Environment.TickCount - start > readTimeout)
 				{
@@ -497,7 +497,7 @@ internal abstract class TlsConnectionBase
 				if (recordVersion < 768)
 				{
 					byte[] array = new byte[5] { 128, 3, 0, 0, 1 };
-					transport.__neac246d156cce3167223053c(array, 0, array.Length, SocketFlags.None);
+					transport.SendData(array, 0, array.Length, SocketFlags.None);
 				}
 				version = recordVersion;
 			}
@@ -648,7 +648,7 @@ internal abstract class TlsConnectionBase
 			}
 			try
 			{
-				transport.__neac246d156cce3167223053c(outgoing.GetBuffer(), 0, (int)outgoing.Length, SocketFlags.None);
+				transport.SendData(outgoing.GetBuffer(), 0, (int)outgoing.Length, SocketFlags.None);
 			}
 			finally
 			{

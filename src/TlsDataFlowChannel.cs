@@ -447,8 +447,8 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 		}
 		if (error != null)
 		{
-			await TaskExtensions2.ConfigureAwait(HandleFailureAsync(error, (Option<TaskCompleter<int>>)counter.Sequence), false);
-			counter.Sequence.TrySetException(error);
+			await TaskExtensions2.ConfigureAwait(HandleFailureAsync(error, (Option<TaskCompleter<int>>)counter.ResultSource), false);
+			counter.ResultSource.TrySetException(error);
 		}
 	}
 
@@ -763,7 +763,7 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 				_runningFlag.TryClear();
 				await TaskExtensions2.ConfigureAwait(DelegateExtensions.SwallowAsync(_pipeline.ExecuteAsync), false);
 				_logger.Write(Rebex.LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(63391));
-				await TaskExtensions2.ConfigureAwait(DelegateExtensions.SwallowAsync(() => _pipeline.Termination), false);
+				await TaskExtensions2.ConfigureAwait(DelegateExtensions.SwallowAsync(() => _pipeline.Completion), false);
 				_logger.Write(Rebex.LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(63413));
 				WipeBuffers();
 				_logger.Write(Rebex.LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(61517));
@@ -902,13 +902,13 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 		if (!_pipeline.TryProcess(wrapper, new EmptyTransferContext()))
 		{
 			Exception error;
-			if (!_pipeline.Termination.IsFaulted)
+			if (!_pipeline.Completion.IsFaulted)
 			{
 				error = new InvalidOperationException();
 			}
 			else
 			{
-				error = _pipeline.Termination.Exception;
+				error = _pipeline.Completion.Exception;
 			}
 			AlertException alert = AlertException.Wrap(error);
 			await TaskExtensions2.ConfigureAwait(_errorHandler((Tls13Error)(Exception)alert, EmptyTransferContext.Empty), false);
@@ -1007,8 +1007,8 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 			Segment<byte> chunk = _currentBuffer.Slice(0, count);
 			chunk.CopyTo(destination);
 			read += count;
-			destination = destination.Skip(count);
-			_currentBuffer = _currentBuffer.Skip(count);
+			destination = destination.Slice(count);
+			_currentBuffer = _currentBuffer.Slice(count);
 			if (_currentBuffer.IsEmpty)
 			{
 				// The owner is wiped only once its whole slice is used up; wiping earlier would
@@ -1109,7 +1109,7 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 
 	private static bool IsSendShutdown(IRetryPolicy policy, bool noSuccess)
 	{
-		return noSuccess && policy.Backoff == DelayKind.Send;
+		return noSuccess && policy.Source == DelayKind.Send;
 	}
 
 	/// <summary>
@@ -1243,7 +1243,7 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 
 	private static bool CannotRetry(IRetryPolicy policy)
 	{
-		return !policy.CanRetry;
+		return !policy.CanRead;
 	}
 
 	/// <summary>

@@ -197,25 +197,25 @@ internal class TlsKeyMaterial {
 			md5Hash.HashCore2(clientWriteKey, 0, clientWriteKey.Length);
 			md5Hash.HashCore2(clientServerRandom, 0, clientServerRandom.Length);
 			clientWriteKey = new byte[cipher.KeySize];
-			System.Array.Copy(md5Hash.GetHash(), 0, clientWriteKey, 0, cipher.KeySize);
+			System.Array.Copy(md5Hash.HashFinal2(), 0, clientWriteKey, 0, cipher.KeySize);
 			// Reset is required before each reuse, or the next digest would also cover the
 			// previous inputs.
 			md5Hash.Reset();
 			md5Hash.HashCore2(serverWriteKey, 0, serverWriteKey.Length);
 			md5Hash.HashCore2(serverClientRandom, 0, serverClientRandom.Length);
 			serverWriteKey = new byte[cipher.KeySize];
-			System.Array.Copy(md5Hash.GetHash(), 0, serverWriteKey, 0, cipher.KeySize);
+			System.Array.Copy(md5Hash.HashFinal2(), 0, serverWriteKey, 0, cipher.KeySize);
 			// The export IVs hash only the random pairs, again in opposite orders per side.
 			// BlockSize must also fit within the MD5 digest.
 			if (cipher.Cbc) {
 				md5Hash.Reset();
 				md5Hash.HashCore2(clientServerRandom, 0, clientServerRandom.Length);
 				clientIv = new byte[cipher.BlockSize];
-				System.Array.Copy(md5Hash.GetHash(), 0, clientIv, 0, cipher.BlockSize);
+				System.Array.Copy(md5Hash.HashFinal2(), 0, clientIv, 0, cipher.BlockSize);
 				md5Hash.Reset();
 				md5Hash.HashCore2(serverClientRandom, 0, serverClientRandom.Length);
 				serverIv = new byte[cipher.BlockSize];
-				System.Array.Copy(md5Hash.GetHash(), 0, serverIv, 0, cipher.BlockSize);
+				System.Array.Copy(md5Hash.HashFinal2(), 0, serverIv, 0, cipher.BlockSize);
 			}
 		} else if (cipher.Cbc) {
 			clientIv = keyBlock.GetBytes(cipher.BlockSize);
@@ -429,7 +429,7 @@ internal class TlsKeyMaterial {
 		byte[] result;
 		using (IHashAlgorithm hash = new HashComputer2(hashAlgorithm).CreateHashTransform()) {
 			hash.HashCore2(handshakeMessages.GetBuffer(), 0, (int) handshakeMessages.Length);
-			result = hash.GetHash();
+			result = hash.HashFinal2();
 		}
 		return result;
 	}
@@ -485,7 +485,7 @@ internal class TlsKeyMaterial {
 		byte[] handshakeHash;
 		using (Md5Sha1Hash hash = new Md5Sha1Hash(prfHash)) {
 			hash.HashCore2(handshakeMessages.GetBuffer(), 0, (int) handshakeMessages.Length);
-			handshakeHash = hash.GetHash();
+			handshakeHash = hash.HashFinal2();
 		}
 		System.Security.Cryptography.DeriveBytes deriveBytes = new CombinedPrfDeriveBytes(prfHash, masterSecret, label, handshakeHash);
 		// TLS Finished data is always 12 bytes of PRF output.
@@ -523,7 +523,7 @@ internal class TlsKeyMaterial {
 		}
 		public IHashAlgorithm CreateHmac(Rebex.Net.TlsProtocol tlsProtocol) {
 			if (tlsProtocol == Rebex.Net.TlsProtocol.SSL30) {
-				return new Hmac(hashAlgorithm, key, CloseReason.Hmac);
+				return new Hmac(hashAlgorithm, key, Ssl3MacMode.Record);
 			}
 			HashComputer2 hashComputer = new HashComputer2(hashAlgorithm);
 			hashComputer.State = ChannelMode.Hmac;

@@ -110,7 +110,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 	/// <summary>
 	/// Gets the remote endpoint.
 	/// </summary>
-	public EndPoint RemoteEndPoint5
+	public EndPoint RemoteEndPoint
 	{
 		get { return this.implementationSocket.RemoteEndPoint; }
 	}
@@ -118,12 +118,12 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 	/// <summary>
 	/// Gets the local endpoint.
 	/// </summary>
-	public EndPoint LocalEndPoint4
+	public EndPoint LocalEndPoint
 	{
 		get { return this.implementationSocket.LocalEndPoint; }
 	}
 
-	public ConnectionEndPoints Stream2
+	public ConnectionEndPoints Stream
 	{
 		get
 		{
@@ -192,7 +192,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		return SocketState.None;
 	}
 
-	public bool Poll(int microSeconds, ConnectFlags mode)
+	public bool Poll(int microSeconds, SelectMode mode)
 	{
 		HandshakeSession channel = securitySocket;
 		if (channel == null)
@@ -223,7 +223,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	bool ITimedStream.Poll(int microSeconds)
 	{
-		return Poll(microSeconds, ConnectFlags.None);
+		return Poll(microSeconds, SelectMode.SelectRead);
 	}
 
 	[EditorBrowsable(EditorBrowsableState.Never)]
@@ -262,7 +262,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		}
 	}
 
-	public CertificateChain LocalCertificateChain
+	public CertificateChain LocalCertificates
 	{
 		get
 		{
@@ -271,7 +271,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		}
 	}
 
-	public CertificateChain PeerCertificateChain
+	public CertificateChain RemoteCertificates
 	{
 		get
 		{
@@ -722,9 +722,9 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		return BaseSocket.BeginAccept(controlSocket, callback, state);
 	}
 
-	public EndPoint EndBind(IAsyncResult asyncResult)
+	public EndPoint EndAccept(IAsyncResult asyncResult)
 	{
-		return BaseSocket.EndBind(asyncResult);
+		return BaseSocket.EndAccept(asyncResult);
 	}
 
 	/// <summary>
@@ -737,9 +737,9 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		return new TlsSocket(peer);
 	}
 
-	public IAsyncResult BeginListen(AsyncCallback callback, object state)
+	public IAsyncResult BeginDisconnect(AsyncCallback callback, object state)
 	{
-		return BaseSocket.BeginListen(callback, state);
+		return BaseSocket.BeginDisconnect(callback, state);
 	}
 
 	public ISocket EndDisconnect(IAsyncResult asyncResult)
@@ -761,12 +761,12 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	public IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
-		return CompletedTasks.BeginRun<int>(() => SendData(buffer, offset, size, socketFlags), callback, state);
+		return CompletedTasks.BeginInvoke<int>(() => SendData(buffer, offset, size, socketFlags), callback, state);
 	}
 
 	public int EndReceive(IAsyncResult asyncResult)
 	{
-		return CompletedTasks.EndRun<int>(asyncResult);
+		return CompletedTasks.EndInvoke<int>(asyncResult);
 	}
 
 	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
@@ -787,12 +787,12 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	public IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
-		return CompletedTasks.BeginRun<int>(() => Send(buffer, offset, size, socketFlags), callback, state);
+		return CompletedTasks.BeginInvoke<int>(() => Send(buffer, offset, size, socketFlags), callback, state);
 	}
 
 	public int EndSend(IAsyncResult asyncResult)
 	{
-		return CompletedTasks.EndRun<int>(asyncResult);
+		return CompletedTasks.EndInvoke<int>(asyncResult);
 	}
 
 	public object GetService(object serviceType)

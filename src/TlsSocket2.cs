@@ -83,7 +83,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     /// <summary>
     /// Gets the underlying <see cref="Socket"/>.
     /// </summary>
-    public Socket UnderlyingSocket
+    public Socket Socket
     {
         get { return SocketExtensions.GetSocketInfo(innerSocket).Handle.ValueOr(null); }
     }
@@ -115,7 +115,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         {
             if (value < -1)
             {
-                throw ExceptionFactory.rjn(StringLookup.GetString(26928), value, StringLookup.GetString(16654));
+                throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(16654));
             }
             if (value < 1)
             {
@@ -146,12 +146,12 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         }
     }
 
-    public EndPoint LocalEndPoint5
+    public EndPoint LocalEndPoint
     {
         get { return innerSocket.RemoteEndPoint; }
     }
 
-    public EndPoint RemoteEndPoint6
+    public EndPoint RemoteEndPoint
     {
         get { return innerSocket.LocalEndPoint; }
     }
@@ -161,7 +161,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     /// <summary>
     /// Gets the information about lower-level connection.
     /// </summary>
-    public ConnectionEndPoints Transport
+    public ConnectionEndPoints Stream
     {
         get { return new ConnectionEndPoints(innerSocket); }
     }
@@ -247,7 +247,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     /// <summary>
     /// Determines the status of the underlying stream, taking buffered data into account.
     /// </summary>
-    public bool Poll(int microSeconds, ConnectFlags mode)
+    public bool Poll(int microSeconds, SelectMode mode)
     {
         TlsHandshake tls = connection;
         if (tls == null)
@@ -282,7 +282,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     bool ITimedStream.Poll(int microSeconds)
     {
-        return Poll(microSeconds, ConnectFlags.None);
+        return Poll(microSeconds, SelectMode.SelectRead);
     }
 
     /// <summary>
@@ -352,7 +352,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         }
     }
 
-    public CertificateChain PeerCertificates
+    public CertificateChain RemoteCertificates
     {
         get
         {
@@ -467,11 +467,11 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
                 {
                     return;
                 }
-                logWriter.__nbc07fdc0d074166add6118ab(LogLevel.Info, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), StringUtilities.Format(StringLookup.GetString(702), new object[] { Cipher }));
+                logWriter.Write(LogLevel.Info, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), StringUtilities.Format(StringLookup.GetString(702), new object[] { Cipher }));
                 // Assumes the connection is set when this event fires; the session ID is read from
                 // it without a null check.
                 byte[] buffer = connection.SessionId;
-                logWriter.__nbc07fdc0d074166add6118ab(LogLevel.Verbose, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), StringLookup.GetString(856), buffer, 0, buffer.Length);
+                logWriter.Write(LogLevel.Verbose, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), StringLookup.GetString(856), buffer, 0, buffer.Length);
                 return;
         }
         sb.Append(GetGroupName(group));
@@ -487,7 +487,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
                 break;
         }
         // Important events are logged at Info level; all other severities go out at Debug level.
-        logWriter.__nbc07fdc0d074166add6118ab(severity == SslVersion.Important ? LogLevel.Info : LogLevel.Debug, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), sb.ToString());
+        logWriter.Write(severity == SslVersion.Important ? LogLevel.Info : LogLevel.Debug, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), sb.ToString());
     }
 
     private static string GetGroupName(TlsDebugEventGroup group)
@@ -786,29 +786,29 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     #region Send/Receive overloads
 
-    public int __neac246d156cce3167223053c(byte[] buffer)
+    public int SendData(byte[] buffer)
     {
-        return __neac246d156cce3167223053c(buffer, 0, buffer.Length, SocketFlags.None);
+        return SendData(buffer, 0, buffer.Length, SocketFlags.None);
     }
 
-    public int __neac246d156cce3167223053c(byte[] buffer, SocketFlags socketFlags)
+    public int SendData(byte[] buffer, SocketFlags socketFlags)
     {
-        return __neac246d156cce3167223053c(buffer, 0, buffer.Length, socketFlags);
+        return SendData(buffer, 0, buffer.Length, socketFlags);
     }
 
-    public int __neac246d156cce3167223053c(byte[] buffer, int size, SocketFlags socketFlags)
+    public int SendData(byte[] buffer, int size, SocketFlags socketFlags)
     {
-        return __neac246d156cce3167223053c(buffer, 0, size, socketFlags);
+        return SendData(buffer, 0, size, socketFlags);
     }
 
-    public int __neac246d156cce3167223053c(byte[] buffer, int offset, int size)
+    public int SendData(byte[] buffer, int offset, int size)
     {
-        return __neac246d156cce3167223053c(buffer, offset, size, SocketFlags.None);
+        return SendData(buffer, offset, size, SocketFlags.None);
     }
 
-    public int __neac246d156cce3167223053c(ArraySegment<byte> segment)
+    public int SendData(ArraySegment<byte> segment)
     {
-        return __neac246d156cce3167223053c(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
+        return SendData(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
     }
 
     public int Receive(byte[] buffer)
@@ -1008,9 +1008,9 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         return GetAsyncSocket().BeginAccept(socket, callback, state);
     }
 
-    public EndPoint __n8cd7613cbba05ca501511efb(IAsyncResult asyncResult)
+    public EndPoint EndAccept(IAsyncResult asyncResult)
     {
-        return GetAsyncSocket().__n8cd7613cbba05ca501511efb(asyncResult);
+        return GetAsyncSocket().EndAccept(asyncResult);
     }
 
     /// <summary>
@@ -1023,9 +1023,9 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         return new TlsSocket2(socket);
     }
 
-    public IAsyncResult __nae8aeff2a6485ebee034a547(AsyncCallback callback, object state)
+    public IAsyncResult BeginDisconnect(AsyncCallback callback, object state)
     {
-        return GetAsyncSocket().__nae8aeff2a6485ebee034a547(callback, state);
+        return GetAsyncSocket().BeginDisconnect(callback, state);
     }
 
     public ISocket EndDisconnect(IAsyncResult asyncResult)
@@ -1038,14 +1038,14 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     #region Send
 
-    public int __neac246d156cce3167223053c(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+    public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
     {
         TlsHandshake tls = connection;
         // With no TLS layer, bytes pass straight to the inner socket. With one, the full size is
         // reported as written once Write5 returns.
         if (tls == null)
         {
-            return innerSocket.__neac246d156cce3167223053c(buffer, offset, size, socketFlags);
+            return innerSocket.SendData(buffer, offset, size, socketFlags);
         }
         tls.Write5(buffer, offset, size);
         return size;
@@ -1061,12 +1061,12 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         operation.owner = this;
         // The operation runs through CompletedTasks with the captured arguments; the state object
         // holds them until Execute is called.
-        return CompletedTasks.yke<int>(new Func<int>(operation.Execute), callback, state);
+        return CompletedTasks.BeginInvoke<int>(new Func<int>(operation.Execute), callback, state);
     }
 
     public int EndReceive(IAsyncResult asyncResult)
     {
-        return CompletedTasks.ykf<int>(asyncResult);
+        return CompletedTasks.EndInvoke<int>(asyncResult);
     }
 
     #endregion
@@ -1107,12 +1107,12 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         operation.size = size;
         operation.flags = socketFlags;
         operation.owner = this;
-        return CompletedTasks.yke<int>(new Func<int>(operation.Execute), callback, state);
+        return CompletedTasks.BeginInvoke<int>(new Func<int>(operation.Execute), callback, state);
     }
 
     public int EndSend(IAsyncResult asyncResult)
     {
-        return CompletedTasks.ykf<int>(asyncResult);
+        return CompletedTasks.EndInvoke<int>(asyncResult);
     }
 
     #endregion
@@ -1142,11 +1142,11 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         }
         if (key == StringLookup.GetString(3293))
         {
-            return tls.PendingReadCipher.adai;
+            return tls.PendingReadCipher.CryptoTransform;
         }
         if (key == StringLookup.GetString(3277))
         {
-            return tls.PendingWriteCipher.adai;
+            return tls.PendingWriteCipher.CryptoTransform;
         }
         return null;
     }
@@ -1278,7 +1278,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         /// Creates the object.
         /// </summary>
         /// <returns>The object.</returns>
-        public ISocket __nfab1b845b43430d5b3727e2c()
+        public ISocket CreateSocket()
         {
             return new TlsSocket2();
         }
@@ -1302,7 +1302,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
         public int Execute()
         {
-            return owner.__neac246d156cce3167223053c(buffer, offset, size, flags);
+            return owner.SendData(buffer, offset, size, flags);
         }
     }
 

@@ -150,7 +150,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 			m_logger = new ScopedLogWriter(GetType(), m_negotiationId, (ILogWriter)null);
 		}
 
-		((IDataConnection)m_socketCurrent).ChannelLogger = m_logger;
+		((IDataConnection)m_socketCurrent).LogWriter = m_logger;
 		m_tlsDebugs = new List<EventHandler<TlsDebugEventArgs>>();
 	}
 
@@ -233,7 +233,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		return ((IDataConnection)m_socketCurrent).GetState();
 	}
 
-	public bool Poll(int microSeconds, ConnectFlags mode)
+	public bool Poll(int microSeconds, SelectMode mode)
 	{
 		ThrowIfDisposed();
 		return ((IDataConnection)m_socketCurrent).Poll(microSeconds, mode);
@@ -298,7 +298,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	bool ITimedStream.Poll(int microSeconds)
 	{
 		ThrowIfDisposed();
-		return ((IDataConnection)m_socketCurrent).Poll(microSeconds, default(ConnectFlags));
+		return ((IDataConnection)m_socketCurrent).Poll(microSeconds, default(SelectMode));
 	}
 
 	public int Receive(byte[] buffer, int offset, int size)
@@ -699,7 +699,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		target.Timeout = timeout;
 		target.SecurityParameters = ((IDataConnection)m_socketCurrent).SecurityParameters;
 		target.DebugCallback = ((IDataConnection)m_socketCurrent).DebugCallback;
-		target.ChannelLogger = ((IDataConnection)m_socketCurrent).ChannelLogger;
+		target.LogWriter = ((IDataConnection)m_socketCurrent).LogWriter;
 	}
 
 	private TlsSocket4 CreateTls13Socket()
@@ -793,16 +793,16 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		return ((IDataConnection)m_socketCurrent).BeginAccept(listener, callback, state);
 	}
 
-	public EndPoint EndListen(IAsyncResult asyncResult)
+	public EndPoint EndAccept(IAsyncResult asyncResult)
 	{
 		ThrowIfDisposed();
-		return ((IDataConnection)m_socketCurrent).EndListen(asyncResult);
+		return ((IDataConnection)m_socketCurrent).EndAccept(asyncResult);
 	}
 
-	public IAsyncResult BeginListen(AsyncCallback callback, object state)
+	public IAsyncResult BeginDisconnect(AsyncCallback callback, object state)
 	{
 		ThrowIfDisposed();
-		return ((IDataConnection)m_socketCurrent).BeginListen(callback, state);
+		return ((IDataConnection)m_socketCurrent).BeginDisconnect(callback, state);
 	}
 
 	public ISocket EndDisconnect(IAsyncResult asyncResult)

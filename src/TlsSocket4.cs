@@ -61,7 +61,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	/// An already-completed task lets PollConnection read a result on the first call, before any
 	/// background read exists.
 	/// </summary>
-	private static readonly Task<int> defaultTask = TaskExtensions2.FromResult<int>(1);
+	private static readonly Task<int> defaultTask = CompletedTasks.FromResult<int>(1);
 
 	public event EventHandler<TlsDebugEventArgs> StateChanged;
 
@@ -92,7 +92,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		receiveShutDown = new AtomicFlag();
 	}
 
-	public bool Poll(int microSeconds, ConnectFlags mode)
+	public bool Poll(int microSeconds, SelectMode mode)
 	{
 		try
 		{
@@ -175,32 +175,32 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		return new TlsException(ex.Message, ex);
 	}
 
-	public int Write(byte[] buffer)
+	public int SendData(byte[] buffer)
 	{
-		return Write(buffer, 0, buffer.Length, SocketFlags.None);
+		return SendData(buffer, 0, buffer.Length, SocketFlags.None);
 	}
 
-	public int Write(byte[] buffer, SocketFlags socketFlags)
+	public int SendData(byte[] buffer, SocketFlags socketFlags)
 	{
-		return Write(buffer, 0, buffer.Length, socketFlags);
+		return SendData(buffer, 0, buffer.Length, socketFlags);
 	}
 
-	public int Write(byte[] buffer, int size, SocketFlags socketFlags)
+	public int SendData(byte[] buffer, int size, SocketFlags socketFlags)
 	{
-		return Write(buffer, 0, size, socketFlags);
+		return SendData(buffer, 0, size, socketFlags);
 	}
 
-	public int Write(byte[] buffer, int offset, int size)
+	public int SendData(byte[] buffer, int offset, int size)
 	{
-		return Write(buffer, offset, size, SocketFlags.None);
+		return SendData(buffer, offset, size, SocketFlags.None);
 	}
 
-	public int Write(ArraySegment<byte> segment)
+	public int SendData(ArraySegment<byte> segment)
 	{
-		return Write(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
+		return SendData(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
 	}
 
-	public int Write(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		try
 		{
@@ -345,7 +345,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		Close();
 	}
 
-	public Socket InnerSocket
+	public Socket Socket
 	{
 		get
 		{
@@ -403,7 +403,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 	}
 
-	public ConnectionEndPoints NetworkStream
+	public ConnectionEndPoints Stream
 	{
 		get
 		{
@@ -606,7 +606,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 
 	public bool CanRead(int checkTimeout)
 	{
-		return Poll(checkTimeout, ConnectFlags.Read);
+		return Poll(checkTimeout, SelectMode.SelectRead);
 	}
 
 	/// <summary>
@@ -894,8 +894,8 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		// The providers and streams are all assigned before the first message is sent. This way
 		// the properties and ReleaseLayers can reach the session even if the send fails.
 		streamProvider = OptionBase.Some((IStreamProvider)clientSession);
-		certificateChainProvider = (ICertificateChainProvider)clientSession;
-		cipherProvider = (ITlsCipherProvider)clientSession;
+		certificateChainProvider = OptionBase.Some((ICertificateChainProvider)clientSession);
+		cipherProvider = OptionBase.Some((ITlsCipherProvider)clientSession);
 		Option<IAsyncConnection> stream = OptionBase.Some((IAsyncConnection)clientSession);
 		ownedConnection = stream;
 		tlsStream = stream;

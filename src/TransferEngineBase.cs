@@ -132,9 +132,9 @@ internal abstract class TransferEngineBase
         get { return default(Options); }
     }
 
-    protected virtual ConnectionState TimeToleranceOption
+    protected virtual DateTimePrecision TimeToleranceOption
     {
-        get { return default(ConnectionState); }
+        get { return default(DateTimePrecision); }
     }
 
     protected virtual Priority ItemOptionsDefault

@@ -7,10 +7,10 @@ using Rebex.Security.Certificates;
 /// </summary>
 internal class ValidationState
 {
-	private TransferFlags _flags;
+	private SignatureValidationStatus _flags;
 	private ValidationStatus _status;
 
-	public TransferFlags Flags
+	public SignatureValidationStatus Flags
 	{
 		get{return _flags;}
 	}
@@ -28,7 +28,7 @@ internal class ValidationState
 		get{return _flags==0;}
 	}
 
-	internal void AddFlag(TransferFlags flag)
+	internal void AddFlag(SignatureValidationStatus flag)
 	{
 		_flags|=flag;
 	}
@@ -45,7 +45,7 @@ internal class ValidationState
 		// Any single invalid result marks the whole merged state invalid.
 		if(!result.Valid)
 		{
-			_flags|=TransferFlags.Invalid;
+			_flags|=SignatureValidationStatus.Invalid;
 		}
 	}
 

@@ -175,7 +175,7 @@ internal class WindowsFileSystem : FileSystemBase
             }
             name = this.NormalizePath(name);
             NativeFile.FileAttributeData data;
-            if (!NativeFile.GetFileAttributesEx(name, NativeFile.GetFileExInfoLevel.Standard, out data))
+            if (!NativeFile.GetFileAttributesEx(name, NativeFile.GetFileExInfoLevel.InfoStandard, out data))
             {
                 // A missing file (2), a missing path (3) or a sharing violation (32) reports the
                 // item as absent by returning null instead of throwing.
@@ -201,7 +201,7 @@ internal class WindowsFileSystem : FileSystemBase
             {
                 throw new System.ArgumentNullException(StringLookup.GetString(8526));
             }
-            FileSystemBase.CheckOpenArguments(mode, options);
+            FileSystemBase.ValidateOpenMode(mode, options);
             return this.OpenHandleStream(this.NormalizePath(path), mode, options);
         }
 
@@ -288,12 +288,12 @@ internal class WindowsFileSystem : FileSystemBase
             name = this.NormalizePath(name);
             // When none of the size or time fields are set, the call returns before touching the
             // file system.
-            if ((info.Fields & (Flags2.Size | Flags2.Created | Flags2.Accessed | Flags2.Modified)) == 0)
+            if ((info.Fields & (Flags2.Size | Flags2.CreationTime | Flags2.AccessTime | Flags2.ModificationTime)) == 0)
             {
                 return;
             }
             NativeFile.FileAttributeData data;
-            if (!NativeFile.GetFileAttributesEx(name, NativeFile.GetFileExInfoLevel.Standard, out data))
+            if (!NativeFile.GetFileAttributesEx(name, NativeFile.GetFileExInfoLevel.InfoStandard, out data))
             {
                 throw WindowsFileSystem.CreateLastException();
             }
@@ -311,7 +311,7 @@ internal class WindowsFileSystem : FileSystemBase
             }
             finally
             {
-                stream.Dispose5(true);
+                stream.Dispose3(true);
             }
         }
 
@@ -343,7 +343,7 @@ internal class WindowsFileSystem : FileSystemBase
             // a move leaves that to the native call.
             if (!move)
             {
-                if (!NativeFile.GetFileAttributesEx(src, NativeFile.GetFileExInfoLevel.Standard, out data))
+                if (!NativeFile.GetFileAttributesEx(src, NativeFile.GetFileExInfoLevel.InfoStandard, out data))
                 {
                     throw WindowsFileSystem.CreateLastException();
                 }
@@ -354,7 +354,7 @@ internal class WindowsFileSystem : FileSystemBase
             }
             // If the destination exists, the call fails with "already exists" instead of
             // overwriting it.
-            if (NativeFile.GetFileAttributesEx(dst, NativeFile.GetFileExInfoLevel.Standard, out data))
+            if (NativeFile.GetFileAttributesEx(dst, NativeFile.GetFileExInfoLevel.InfoStandard, out data))
             {
                 throw WindowsFileSystem.CreateException(Port.AlreadyExists);
             }
@@ -371,7 +371,7 @@ internal class WindowsFileSystem : FileSystemBase
             string parent = dst.Substring(0, num);
             // A bare drive such as "C:" gets a trailing separator so it refers to the drive root.
             parent = this.EnsureRootSeparator(parent);
-            if (!NativeFile.GetFileAttributesEx(parent, NativeFile.GetFileExInfoLevel.Standard, out data))
+            if (!NativeFile.GetFileAttributesEx(parent, NativeFile.GetFileExInfoLevel.InfoStandard, out data))
             {
                 throw WindowsFileSystem.CreateLastException();
             }
@@ -436,7 +436,7 @@ internal class WindowsFileSystem : FileSystemBase
                     reason = ErrorKind.Unknown;
                     return StringLookup.GetString(91155);
                 case Port.FileNotFound:
-                    reason = ErrorKind.FileNotFound;
+                    reason = ErrorKind.NotFound;
                     break;
                 case Port.PathNotFound:
                     reason = ErrorKind.PathNotFound;
@@ -448,13 +448,13 @@ internal class WindowsFileSystem : FileSystemBase
                     reason = ErrorKind.InvalidHandle;
                     break;
                 case Port.Seek:
-                    reason = ErrorKind.SeekError;
+                    reason = ErrorKind.InputOutputError;
                     break;
                 case Port.WriteFault:
-                    reason = ErrorKind.WriteFault;
+                    reason = ErrorKind.InputOutputError;
                     break;
                 case Port.ReadFault:
-                    reason = ErrorKind.ReadFault;
+                    reason = ErrorKind.InputOutputError;
                     break;
                 case Port.SharingViolation:
                     reason = ErrorKind.SharingViolation;
@@ -468,17 +468,17 @@ internal class WindowsFileSystem : FileSystemBase
                     reason = ErrorKind.AlreadyExists;
                     break;
                 case Port.OpenFailed:
-                    reason = ErrorKind.OpenFailed;
+                    reason = ErrorKind.InputOutputError;
                     break;
                 case Port.InvalidName:
-                case Port.DirectoryInvalid:
+                case Port.Directory:
                     reason = ErrorKind.InvalidPath;
                     break;
-                case Port.DirNotEmpty:
-                    reason = ErrorKind.DirectoryNotEmpty;
+                case Port.DirectoryNotEmpty:
+                    reason = ErrorKind.NotEmpty;
                     break;
                 // Too-long names share the invalid-path kind but keep a more specific message.
-                case Port.FilenameTooLong:
+                case Port.FileNameExceedsRange:
                     reason = ErrorKind.InvalidPath;
                     return StringLookup.GetString(91192);
                 default:
@@ -612,7 +612,7 @@ internal class WindowsFileSystem : FileSystemBase
             }
 
             [System.Security.SecuritySafeCritical]
-            public override void Dispose5(bool disposing)
+            public override void Dispose3(bool disposing)
             {
                 ((System.Runtime.InteropServices.SafeHandle) this.fileHandle).Dispose();
             }
@@ -622,7 +622,7 @@ internal class WindowsFileSystem : FileSystemBase
             {
                 CoreUtilities.ValidateBufferRange(buffer, offset, count);
                 uint toRead = (uint) count;
-                this.CheckReadable();
+                this.RequireReadAccess();
                 uint bytesRead;
                 bool result;
                 // The buffer is pinned so the native read can write into it safely, and the offset
@@ -649,7 +649,7 @@ internal class WindowsFileSystem : FileSystemBase
             public override void Write(byte[] buffer, int offset, int count)
             {
                 CoreUtilities.ValidateBufferRange(buffer, offset, count);
-                this.CheckWritable();
+                this.RequireWriteAccess();
                 uint toWrite = (uint) count;
                 uint bytesWritten;
                 bool result;
@@ -728,15 +728,15 @@ internal class WindowsFileSystem : FileSystemBase
                 NativeFile.FileTime[] created = null;
                 NativeFile.FileTime[] modified = null;
                 NativeFile.FileTime[] accessed = null;
-                if ((info.Fields & Flags2.Created) != 0)
+                if ((info.Fields & Flags2.CreationTime) != 0)
                 {
                     created = new NativeFile.FileTime[] { WindowsFileSystem.ToFileTime(info.Created) };
                 }
-                if ((info.Fields & Flags2.Modified) != 0)
+                if ((info.Fields & Flags2.ModificationTime) != 0)
                 {
                     modified = new NativeFile.FileTime[] { WindowsFileSystem.ToFileTime(info.Modified) };
                 }
-                if ((info.Fields & Flags2.Accessed) != 0)
+                if ((info.Fields & Flags2.AccessTime) != 0)
                 {
                     accessed = new NativeFile.FileTime[] { WindowsFileSystem.ToFileTime(info.Accessed) };
                 }

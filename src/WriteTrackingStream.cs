@@ -128,7 +128,7 @@ internal class WriteTrackingStream : global::StreamBase
     /// <summary>
     /// Runs once: a second call, or one made while the first is still running, returns at once.
     /// </summary>
-    protected override void Dispose()
+    protected override void ReleaseResources()
     {
         lock (this.syncRoot)
         {
@@ -146,10 +146,10 @@ internal class WriteTrackingStream : global::StreamBase
             if (this.written)
             {
                 this.Position = 0;
-                this.node.__n3d54e3112bd2ae0c26a853cd(this.wrapper);
+                this.node.SetContent(this.wrapper);
             }
             this.innerStream.Dispose();
-            base.Dispose();
+            base.ReleaseResources();
         }
         finally
         {

@@ -50,7 +50,7 @@ internal class ZlibDecompressor : IBufferedStream, IStreamReader
 
     public bool IsFinished
     {
-        get { return _inflater.IsAtBlockStart; }
+        get { return _inflater.IsFinished; }
     }
 
     public CompressionState State

@@ -122,7 +122,7 @@ internal static class PathFormatter
         // are returned as given.
         if (syntax.ContainsInvalidChars(path))
         {
-            throw new ErrorCodeException(ErrorKind.PathDoesNotExist);
+            throw new ErrorCodeException(ErrorKind.PathNotFound);
         }
         return path;
     }
@@ -158,7 +158,7 @@ internal static class PathFormatter
         }
         else if (letter < 'a' || letter > 'z')
         {
-            throw new ErrorCodeException(ErrorKind.PathDoesNotExist);
+            throw new ErrorCodeException(ErrorKind.PathNotFound);
         }
         offset += 2;
         string manipulatedPath = StringLookup.GetString(24508) + letter;
@@ -172,7 +172,7 @@ internal static class PathFormatter
         // Anything other than a separator right after the colon throws, so C:dir is rejected.
         if (!IsSeparator(delimiter))
         {
-            throw new ErrorCodeException(ErrorKind.PathDoesNotExist);
+            throw new ErrorCodeException(ErrorKind.PathNotFound);
         }
         offset += 1;
         // The remainder has its separators unified before it is combined under the drive root.

@@ -74,7 +74,7 @@ internal class AttributeSequence : Asn1Collection<AttributeSet>, IAsn1Node
 		// Each child element becomes a new set, and the index is ignored, so sets are kept in the
 		// order they are read.
 		AttributeSet value = new AttributeSet();
-		((ICollection<AttributeSet>)Items).Add(value);
+		((ICollection<AttributeSet>)InnerList).Add(value);
 		return value;
 	}
 }
@@ -96,7 +96,7 @@ internal class AttributeSet : Asn1Collection<AttributeEntry>, IAsn1Node
 	{
 		// Each child of a set is read as one entry in the order it arrives.
 		AttributeEntry value = new AttributeEntry();
-		((ICollection<AttributeEntry>)Items).Add(value);
+		((ICollection<AttributeEntry>)InnerList).Add(value);
 		return value;
 	}
 }
@@ -130,7 +130,7 @@ internal class AttributeEntry : IAsn1Node
 	{
 		get
 		{
-			return _oid.ObjectIdentifier;
+			return _oid.Oid;
 		}
 	}
 

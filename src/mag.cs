@@ -932,7 +932,7 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 		certificate = i;
 		extensions = m;
 		// Lookups by extension type go through this collection, which is built once from the same
-		// segment that Extensions2 returns.
+		// segment that Extensions returns.
 		extensionSet = ExtensionCollection.Create(extensions);
 	}
 
@@ -972,7 +972,7 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 		return Certificate;
 	}
 
-	public Segment<TlsExtension> Extensions2
+	public Segment<TlsExtension> Extensions
 	{
 		get
 		{
@@ -1011,7 +1011,7 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 	{
 		if (Kind == other.Kind && PublicKey.Equals(other.PublicKey) && Certificate.Equals(other.Certificate))
 		{
-			return Extensions2.Equals(other.Extensions2);
+			return Extensions.Equals(other.Extensions);
 		}
 		return false;
 	}
@@ -1034,7 +1034,7 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 		int num = (byte)Kind;
 		num = num * 397 ^ PublicKey.GetHashCode();
 		num = num * 397 ^ Certificate.GetHashCode();
-		return num * 397 ^ Extensions2.GetHashCode();
+		return num * 397 ^ Extensions.GetHashCode();
 	}
 
 	public override string ToString()

@@ -179,7 +179,7 @@ public class UserHomeAccount : UserAccount
                 _accessMode = mode;
                 return;
             default:
-                throw ExceptionFactory.rjn(StringLookup.GetString(118012), mode, StringLookup.GetString(118002));
+                throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(118012), mode, StringLookup.GetString(118002));
         }
     }
 
@@ -252,12 +252,12 @@ public class UserHomeAccount : UserAccount
             IFactory factory = fileSystem;
             if (factory != null)
             {
-                INodeTree tree = factory.__n3347701ac0437756b274e854<INodeTree>();
-                IConnectionContext context = factory.__n3347701ac0437756b274e854<IConnectionContext>();
+                INodeTree tree = factory.GetService<INodeTree>();
+                IConnectionContext context = factory.GetService<IConnectionContext>();
                 if (tree != null && context != null)
                 {
                     NodePath nodePath = new NodePath(tree.Name + StringLookup.GetString(29297) + rootPath);
-                    if (!((ITreeQuery)tree).__ndc9da6a0f195d2ccb3b9f31b(nodePath))
+                    if (!((ITreeQuery)tree).Exists(nodePath))
                     {
                         throw new ArgumentException(StringLookup.GetString(117942), StringLookup.GetString(117894));
                     }

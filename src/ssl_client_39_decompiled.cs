@@ -169,10 +169,10 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		sendHandler.Name = StringLookup.GetString(62108);
 		IChainedHandler<Tls13Result<HandshakeContext>, Tls13Result<IVisitable>> sessionHandler = PipelineFactory2.CreateRawContextTransform<HandshakeContext, IVisitable, UnitValue>(ResultSelectors.GetSessionFactory(), new IRequestHandler<Tls13Result<IVisitable>>[0]);
 		sessionHandler.Name = StringLookup.GetString(62085);
-		// The lambda reads `pipeline.HandshakeTask2` when the rule runs, not now. `pipeline` has
+		// The lambda reads `pipeline.HandshakeTask` when the rule runs, not now. `pipeline` has
 		// been assigned by this point, so the read cannot hit a null reference, but it returns
 		// whatever task the controller holds at that moment.
-		IChainedHandler<Tls13Result<HandshakeParameters>, Tls13Result<HandshakeParameters>> chainedRule = PipelineFactory2.CreateTransformWithContext<HandshakeParameters, HandshakeParameters, HandshakeParameters>(HandshakeRules.CreateChainedRule(() => pipeline.HandshakeTask2), new Func<Tls13Result<HandshakeParameters>, IExecutionContext, bool>(HandshakeRules.HasHandshakeRecord), new IRequestHandler<Tls13Result<HandshakeParameters>>[0]);
+		IChainedHandler<Tls13Result<HandshakeParameters>, Tls13Result<HandshakeParameters>> chainedRule = PipelineFactory2.CreateTransformWithContext<HandshakeParameters, HandshakeParameters, HandshakeParameters>(HandshakeRules.CreateChainedRule(() => pipeline.HandshakeTask), new Func<Tls13Result<HandshakeParameters>, IExecutionContext, bool>(HandshakeRules.HasHandshakeRecord), new IRequestHandler<Tls13Result<HandshakeParameters>>[0]);
 		chainedRule.Name = StringLookup.GetString(62124);
 		IChainedHandler<Tls13Result<HandshakeParameters>, Tls13Result<HandshakeParameters>> defaultRule = PipelineFactory2.CreateFilteredAsyncTransform<HandshakeParameters, HandshakeParameters>(HandshakeRules.GetDefaultProcessor(), new Func<Tls13Result<HandshakeParameters>, IExecutionContext, bool>(HandshakeRules.HasAlertRecord), new IRequestHandler<Tls13Result<HandshakeParameters>>[0]);
 		defaultRule.Name = StringLookup.GetString(62295);
@@ -194,7 +194,7 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		PendingState pendingState = new PendingState();
 		// This handler filters with `HandshakeStateMachine.IsTransitionValid`, the same predicate
 		// `transitionHandler` uses.
-		IChainedHandler<Tls13Result<HandshakeMessage2>, Tls13Result<HandshakeMessage2>> readerHandler = PipelineFactory2.CreateTransformWithContext<HandshakeMessage2, HandshakeMessage2, UnitValue>(AsyncReaders.CreateReaderDelegate(pendingState), new Func<Tls13Result<HandshakeMessage2>, IExecutionContext, bool>(HandshakeStateMachine.IsTransitionValid), new IRequestHandler<Tls13Result<HandshakeMessage2>>[0]);
+		IChainedHandler<Tls13Result<HandshakeMessage2>, Tls13Result<HandshakeMessage2>> readerHandler = PipelineFactory2.CreateFilteredTransform<HandshakeMessage2, HandshakeMessage2, UnitValue>(AsyncReaders.CreateReaderDelegate(pendingState), new Func<Tls13Result<HandshakeMessage2>, IExecutionContext, bool>(HandshakeStateMachine.IsTransitionValid), new IRequestHandler<Tls13Result<HandshakeMessage2>>[0]);
 		IChainedHandler<Tls13Result<HandshakeContext>, Tls13Result<HandshakeContext>> writerHandler = PipelineFactory2.CreateContextTransform<HandshakeContext, HandshakeContext, UnitValue>(AsyncReaders.CreateWriterDelegate(pendingState), new IRequestHandler<Tls13Result<HandshakeContext>>[0]);
 		// The reader and writer handlers share one name and one `PendingState` instance, so state
 		// set by one is visible to the other.
@@ -204,13 +204,13 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		requestHandler.Name = StringLookup.GetString(62264);
 		// The `byteCounter` and `countReceiver` call is made before `receiveTask` is assigned. The
 		// remaining calls of the same method follow that assignment.
-		byteCounter.__n7251274eafa01bbf49e54d46(countReceiver);
+		byteCounter.LinkTo(countReceiver);
 		// `receiveTask` combines the completion tasks of the controller, the three result
 		// handlers, the request handler and the log handler. A handler left out of this array is
 		// not part of the task that the `() => receiveTask` lambda returns.
-		receiveTask = CompletedTasks.yju(new Task[]
+		receiveTask = CompletedTasks.WhenAll(new Task[]
 		{
-			pipeline.CompletionTask,
+			pipeline.Completion,
 			resultHandler.Completion,
 			sessionResultHandler.Completion,
 			sessionHandler.Completion,
@@ -221,43 +221,43 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		// pass earlier handlers again, for example `moreDataHandler` with `chunkReader` and
 		// `alertHandler` with `responseHandler`, so the same handler appears on both sides of
 		// these calls.
-		emptySource.__n7251274eafa01bbf49e54d46(responseHandler);
-		chunkReader.__n7251274eafa01bbf49e54d46(responseHandler);
-		responseHandler.__n7251274eafa01bbf49e54d46(chainedRule);
-		responseHandler.__n7251274eafa01bbf49e54d46(defaultRule);
-		chainedRule.__n7251274eafa01bbf49e54d46(recordHandler);
-		chainedRule.__n7251274eafa01bbf49e54d46(parametersReceiver);
-		chainedRule.__n7251274eafa01bbf49e54d46(specHandler);
-		chainedRule.__n7251274eafa01bbf49e54d46(alertHandler);
-		chainedRule.__n7251274eafa01bbf49e54d46(moreDataHandler);
+		emptySource.LinkTo(responseHandler);
+		chunkReader.LinkTo(responseHandler);
+		responseHandler.LinkTo(chainedRule);
+		responseHandler.LinkTo(defaultRule);
+		chainedRule.LinkTo(recordHandler);
+		chainedRule.LinkTo(parametersReceiver);
+		chainedRule.LinkTo(specHandler);
+		chainedRule.LinkTo(alertHandler);
+		chainedRule.LinkTo(moreDataHandler);
 		// `defaultRule` makes the same five calls as `chainedRule` above, in a different order.
-		defaultRule.__n7251274eafa01bbf49e54d46(moreDataHandler);
-		defaultRule.__n7251274eafa01bbf49e54d46(recordHandler);
-		defaultRule.__n7251274eafa01bbf49e54d46(parametersReceiver);
-		defaultRule.__n7251274eafa01bbf49e54d46(specHandler);
-		defaultRule.__n7251274eafa01bbf49e54d46(alertHandler);
-		alertHandler.__n7251274eafa01bbf49e54d46(responseHandler);
-		parametersReceiver.__n7251274eafa01bbf49e54d46(sessionResultHandler);
-		moreDataHandler.__n7251274eafa01bbf49e54d46(chunkReader);
-		recordHandler.__n7251274eafa01bbf49e54d46(sizeHandler);
-		recordHandler.__n7251274eafa01bbf49e54d46(readerHandler);
-		readerHandler.__n7251274eafa01bbf49e54d46(transitionHandler);
-		sizeHandler.__n7251274eafa01bbf49e54d46(emptySource);
-		transitionHandler.__n7251274eafa01bbf49e54d46(writerHandler);
-		writerHandler.__n7251274eafa01bbf49e54d46(sendHandler);
-		contextReceiver.__n7251274eafa01bbf49e54d46(sessionHandler);
-		contextReceiver.__n7251274eafa01bbf49e54d46(pipeline);
-		sendHandler.__n7251274eafa01bbf49e54d46(contextReceiver);
-		specHandler.__n7251274eafa01bbf49e54d46(specReceiver);
-		specReceiver.__n7251274eafa01bbf49e54d46(resultHandler);
+		defaultRule.LinkTo(moreDataHandler);
+		defaultRule.LinkTo(recordHandler);
+		defaultRule.LinkTo(parametersReceiver);
+		defaultRule.LinkTo(specHandler);
+		defaultRule.LinkTo(alertHandler);
+		alertHandler.LinkTo(responseHandler);
+		parametersReceiver.LinkTo(sessionResultHandler);
+		moreDataHandler.LinkTo(chunkReader);
+		recordHandler.LinkTo(sizeHandler);
+		recordHandler.LinkTo(readerHandler);
+		readerHandler.LinkTo(transitionHandler);
+		sizeHandler.LinkTo(emptySource);
+		transitionHandler.LinkTo(writerHandler);
+		writerHandler.LinkTo(sendHandler);
+		contextReceiver.LinkTo(sessionHandler);
+		contextReceiver.LinkTo(pipeline);
+		sendHandler.LinkTo(contextReceiver);
+		specHandler.LinkTo(specReceiver);
+		specReceiver.LinkTo(resultHandler);
 		// Three handlers, and `requestHandler` below, make this call with the same
 		// `channel.Pipeline`.
-		sessionHandler.__n7251274eafa01bbf49e54d46(channel.Pipeline);
-		sessionResultHandler.__n7251274eafa01bbf49e54d46(channel.Pipeline);
-		resultHandler.__n7251274eafa01bbf49e54d46(channel.Pipeline);
-		recordProcessor.__n7251274eafa01bbf49e54d46(byteCounter);
-		countReceiver.__n7251274eafa01bbf49e54d46(requestHandler);
-		requestHandler.__n7251274eafa01bbf49e54d46(channel.Pipeline);
+		sessionHandler.LinkTo(channel.Pipeline);
+		sessionResultHandler.LinkTo(channel.Pipeline);
+		resultHandler.LinkTo(channel.Pipeline);
+		recordProcessor.LinkTo(byteCounter);
+		countReceiver.LinkTo(requestHandler);
+		requestHandler.LinkTo(channel.Pipeline);
 		// The result is built from the channel, which is passed twice, and the controller before
 		// `channel.Shutdown()` is called on that same channel.
 		ServiceHost result = new ServiceHost(channel, channel, pipeline);
@@ -280,7 +280,7 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 	protected virtual Task DisposeTransportAsync()
 	{
 		entryFactory.Dispose();
-		return CompletedTasks.afoo;
+		return CompletedTasks.Completed;
 	}
 
 	protected void WarnIfNotDisposed()
@@ -296,11 +296,11 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		// The exception handler returns an already completed task. A failed send therefore never
 		// faults the caller's task and only leaves a verbose log entry.
 		return handler => (message, context) => DelegateExtensions.CatchAsync(
-			() => handler.__nc52c5cb159fd21bc7eede5ba((Tls13Result<HandshakeContext>)message, context),
+			() => handler.ProcessAsync((Tls13Result<HandshakeContext>)message, context),
 			error =>
 			{
 				LoggerExtensions.LogFormat(logger, LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(62426), new object[] { error });
-				return CompletedTasks.afoo;
+				return CompletedTasks.Completed;
 			});
 	}
 

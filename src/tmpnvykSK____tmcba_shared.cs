@@ -462,7 +462,7 @@ internal static class CoreUtilities
     /// Returns null if either value is missing. Otherwise it returns the CompareTo sign after both
     /// values are truncated to the chosen precision.
     /// </summary>
-    public static int? CompareDateTimesWithPrecision(DateTime? first, DateTime? second, ConnectionState precision)
+    public static int? CompareDateTimesWithPrecision(DateTime? first, DateTime? second, DateTimePrecision precision)
     {
         bool hasFirst = first.HasValue;
         bool hasSecond = second.HasValue;
@@ -478,27 +478,27 @@ internal static class CoreUtilities
             right = right.ToUniversalTime();
         }
 
-        ConnectionState mode = precision;
+        DateTimePrecision mode = precision;
         switch (mode)
         {
-            case ConnectionState.Seconds:
+            case DateTimePrecision.Seconds:
                 // The new DateTime values have Unspecified kind, but both sides are truncated the
                 // same way, so only the ordering matters.
                 left = new DateTime(left.Year, left.Month, left.Day, left.Hour, left.Minute, left.Second);
                 right = new DateTime(right.Year, right.Month, right.Day, right.Hour, right.Minute, right.Second);
                 break;
-            case ConnectionState.FAT:
+            case DateTimePrecision.FAT:
                 // Clears the low bit of the seconds to get 2-second granularity. For example,
                 // 12:00:07 and 12:00:06 compare equal.
                 left = new DateTime(left.Year, left.Month, left.Day, left.Hour, left.Minute, left.Second & ~1);
                 right = new DateTime(right.Year, right.Month, right.Day, right.Hour, right.Minute, right.Second & ~1);
                 break;
-            case ConnectionState.Days:
+            case DateTimePrecision.Days:
                 // Date keeps Kind, so mixed kinds were already converted to UTC above.
                 left = left.Date;
                 right = right.Date;
                 break;
-            case ConnectionState.None:
+            case DateTimePrecision.None:
                 break;
             default:
                 throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(123346), precision, StringLookup.GetString(48697));

@@ -144,7 +144,7 @@ class MessageDispatcher : IBufferConverter {
     /// The converter is chosen by the message's header type. Null and empty messages are rejected
     /// before any lookup.
     /// </summary>
-    public Segment<byte> __n70bd7baafbde7e3934dead33(HandshakeMessage2 message) {
+    public Segment<byte> Serialize(HandshakeMessage2 message) {
         if (message == null) {
             throw new ArgumentNullException(StringLookup.GetString(53479));
         }
@@ -154,7 +154,7 @@ class MessageDispatcher : IBufferConverter {
         IBufferConverter converter;
         var messageType = message.Header.MessageType;
         converters.TryGetValue(messageType, out converter);
-        return converter.__n70bd7baafbde7e3934dead33(message);
+        return converter.Serialize(message);
     }
 }
 
@@ -233,7 +233,7 @@ class ServerHelloReader : MessageDeserializer<ServerHelloMessage> {
         if (message.NeedsSupportedVersions()) {
             return message;
         }
-        using (var enumerator = message.Extensions9.GetEnumerator()) {
+        using (var enumerator = message.Extensions.GetEnumerator()) {
             while (enumerator.MoveNext()) {
                 var extensionType = enumerator.Current.ExtensionType;
                 // Any single disallowed known extension rejects the whole message with an

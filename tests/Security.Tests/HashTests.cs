@@ -10,7 +10,7 @@ public class HashTests
 		BlockHashBase hash = BlockHashBase.Create(HashingAlgorithmId.SHA256);
 		byte[] data = Encoding.ASCII.GetBytes(text);
 		hash.HashCore2(data, 0, data.Length);
-		return BitConverter.ToString(hash.HashFinal()).Replace("-", "").ToLowerInvariant();
+		return BitConverter.ToString(hash.HashFinal2()).Replace("-", "").ToLowerInvariant();
 	}
 
 	[Fact]

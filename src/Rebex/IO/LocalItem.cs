@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Rebex.Security.Cryptography;
 
 namespace Rebex.IO
 {
@@ -237,7 +238,7 @@ namespace Rebex.IO
 		/// Gets last write time of this item.
 		/// </summary>
 		/// <exception cref="InvalidOperationException">Item does not exist.</exception>
-		protected override DateTime? GetLastWriteTimeCore()
+		protected override DateTime? GetLastWriteTime()
 		{
 			ValidateExistence();
 			return _lastWriteTime;
@@ -263,7 +264,7 @@ namespace Rebex.IO
 		/// Gets last access time of this item.
 		/// </summary>
 		/// <exception cref="InvalidOperationException">Item does not exist.</exception>
-		protected override DateTime? GetLastAccessTimeCore()
+		protected override DateTime? GetLastAccessTime()
 		{
 			ValidateExistence();
 			return _lastAccessTime;
@@ -287,7 +288,7 @@ namespace Rebex.IO
 		/// Gets creation time of this item.
 		/// </summary>
 		/// <exception cref="InvalidOperationException">Item does not exist.</exception>
-		protected override DateTime? GetCreationTimeCore()
+		protected override DateTime? GetCreationTime()
 		{
 			ValidateExistence();
 			return _creationTime;
@@ -510,7 +511,7 @@ namespace Rebex.IO
 		/// <param name="path">File to checksum.</param>
 		/// <param name="hashAlgorithm">Requested algorithm.</param>
 		/// <returns>Checksum in <see cref="HashComputer"/>.</returns>
-		public static HashComputer ReadFile(string path, Priority hashAlgorithm)
+		public static HashComputer ReadFile(string path, HashingAlgorithmId hashAlgorithm)
 		{
 			// A length of -1 asks for everything from offset 0 to the end of the file.
 			return ReadFileRange(path, hashAlgorithm, 0, -1);
@@ -524,12 +525,12 @@ namespace Rebex.IO
 		/// <param name="offset">Start position</param>
 		/// <param name="length">Number of bytes to checksum (negative means up to end of file).</param>
 		/// <returns>Checksum in <see cref="HashComputer"/>.</returns>
-		public static HashComputer ReadFileRange(string path, Priority hashAlgorithm, long offset, long length)
+		public static HashComputer ReadFileRange(string path, HashingAlgorithmId hashAlgorithm, long offset, long length)
 		{
 			return ReadFileWithOptions(path, hashAlgorithm, offset, length, null);
 		}
 
-		internal static HashComputer ReadFileWithOptions(string path, Priority hashAlgorithm, long offset, long length, FileHelper.ExceptionFactory exceptionFactory)
+		internal static HashComputer ReadFileWithOptions(string path, HashingAlgorithmId hashAlgorithm, long offset, long length, FileHelper.ExceptionFactory exceptionFactory)
 		{
 			// The algorithm is checked before the file is opened, so an invalid algorithm never
 			// leaves a stream open.
@@ -559,7 +560,7 @@ namespace Rebex.IO
 			}
 		}
 
-		internal static HashComputer ReadFromStream(Stream stream, Priority hashAlgorithm, long length)
+		internal static HashComputer ReadFromStream(Stream stream, HashingAlgorithmId hashAlgorithm, long length)
 		{
 			// A negative length is passed as 0, which the whole-file call relies on to mean up to
 			// the end of the stream.

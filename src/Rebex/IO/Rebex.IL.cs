@@ -328,16 +328,16 @@ class BufferedStreamWrapper : StreamBase
 
 abstract class FileSystemBase : IFileSystem
 {
-    public abstract IFileWriter BeginTransfer(string path, string value);
+    public abstract IFileWriter EnumerateItems(string path, string value);
     public abstract IFileStream OpenFile(string path, Operation mode, OpenFlags2 access);
     public abstract void CreateDirectory(string path);
     public abstract void DeleteFile(string path);
     public abstract void DeleteDirectory(string path);
-    public abstract ItemInfo GetItem(string path);
-    public abstract void RenameItem(string oldPath, string newPath);
+    public abstract ItemInfo GetItemInfo(string path);
+    public abstract void CopyItem(string oldPath, string newPath);
     public abstract void MoveItem(string oldPath, string newPath);
-    public abstract void UpdateItem(string path, ItemInfo from);
-    public abstract PathSyntax GetCapabilities();
+    public abstract void SetItemInfo(string path, ItemInfo from);
+    public abstract PathSyntax GetPathSyntax();
 
     /// <summary>
     /// Only the listed modes and exactly Read, Write or ReadWrite are accepted; any other value
@@ -348,9 +348,9 @@ abstract class FileSystemBase : IFileSystem
         switch (mode)
         {
             case Operation.Append:
-            case Operation.Create:
+            case Operation.CreateTruncate:
             case Operation.CreateNew:
-            case Operation.Open:
+            case Operation.OpenExisting:
             case Operation.OpenOrCreate:
                 break;
             default:
@@ -388,13 +388,13 @@ abstract class FileSystemBase : IFileSystem
             case ErrorKind.ConnectionFailed: return "Connection failed";
             case ErrorKind.AuthenticationFailed: return "Authentication failed";
             case ErrorKind.PathTooLong: return "Path is too long";
-            case ErrorKind.ResourceNotFound: return "Resource not found";
-            case ErrorKind.ResourceExists: return "Resource already exists";
+            case ErrorKind.NotFound: return "Resource not found";
+            case ErrorKind.AlreadyExists: return "Resource already exists";
             case ErrorKind.AccessDenied: return "Access denied";
             case ErrorKind.InvalidData: return "Invalid data";
             case ErrorKind.InputOutputError: return "I/O operation failed";
-            case ErrorKind.InvalidFileName: return "File name is invalid";
-            case ErrorKind.InvalidArgument: return "Invalid argument";
+            case ErrorKind.InvalidPath: return "File name is invalid";
+            case ErrorKind.InvalidParameter: return "Invalid argument";
             case ErrorKind.CommandExecutionFailed: return "Command execution failed";
             default: return "Unknown error";
         }
@@ -443,13 +443,13 @@ abstract class HandleStream : IFileStream, IFileOptions
     public static void CheckReadAccess(OpenFlags2 acc)
     {
         if ((acc & OpenFlags2.Read) == 0)
-            throw new ErrorCodeException(ErrorKind.ResourceNotFound, "Read operation is not supported.");
+            throw new ErrorCodeException(ErrorKind.Unsupported, "Read operation is not supported.");
     }
 
     public static void CheckWriteAccess(OpenFlags2 acc)
     {
         if ((acc & OpenFlags2.Write) == 0)
-            throw new ErrorCodeException(ErrorKind.PathTooLong, "Write operation is not supported.");
+            throw new ErrorCodeException(ErrorKind.Unsupported, "Write operation is not supported.");
     }
 
     public bool AllowsWrite { get { return (access & OpenFlags2.Write) != 0; } }
@@ -670,10 +670,10 @@ abstract class RequestItem
                 case ItemKind.File:
                 case ItemKind.Directory:
                     return true;
-                case ItemKind.Link:
+                case ItemKind.TraversedDirectory:
                     return this.fileSystem.MatchesPath(".", caseAction);
                 default:
-                    throw ExceptionFactory.CreateInvalidEnumException("caseAction", caseAction, "InternalProcessing");
+                    throw ExceptionFactory.ArgumentOutOfRange("caseAction", caseAction, "InternalProcessing");
             }
         }
 
@@ -786,7 +786,7 @@ abstract class RequestItem
                         IsRecursive = true;
                         break;
                     default:
-                        throw ExceptionFactory.CreateInvalidEnumException("transferAction", transferAction, "TransferAction");
+                        throw ExceptionFactory.ArgumentOutOfRange("transferAction", transferAction, "TransferAction");
                 }
                 return;
             case ItemInfo2.Compensation:
@@ -821,7 +821,7 @@ abstract class RequestItem
                         IsRecursive = true;
                         break;
                     default:
-                        throw ExceptionFactory.CreateInvalidEnumException("transferAction", transferAction, "TransferAction");
+                        throw ExceptionFactory.ArgumentOutOfRange("transferAction", transferAction, "TransferAction");
                 }
                 return;
             case ItemInfo2.Recursive:
@@ -846,7 +846,7 @@ abstract class RequestItem
                 fileSystem.AddIncludeMode(p.Substring(folderIndexOfSeparator + 1), caseAction);
                 return;
             default:
-                throw ExceptionFactory.CreateInvalidEnumException("caseAction", caseAction, "InternalProcessing");
+                throw ExceptionFactory.ArgumentOutOfRange("caseAction", caseAction, "InternalProcessing");
         }
     }
 

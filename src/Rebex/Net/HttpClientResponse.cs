@@ -295,7 +295,7 @@ namespace Rebex.Net
 		{
 			if (_response != null)
 			{
-				_response.oor();
+				_response.DrainResponse();
 			}
 		}
 

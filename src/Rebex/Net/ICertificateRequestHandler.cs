@@ -7,6 +7,6 @@ namespace Rebex.Net
 		/// <summary>
 		/// Returns the chain to use as client certificate for socket, given allowedCAs.
 		/// </summary>
-		CertificateChain SelectClientCertificate(TlsSocket3 socket, DistinguishedName[] allowedCAs);
+		CertificateChain GetCertificateChain(TlsSocket3 socket, DistinguishedName[] allowedCAs);
 	}
 }

@@ -7,6 +7,6 @@ namespace Rebex.Net
 		/// <summary>
 		/// The returned CertificateAlert is the verdict on chain for the given host.
 		/// </summary>
-		CertificateAlert VerifyCertificate(TlsSocket3 socket, string host, CertificateChain chain);
+		CertificateAlert Verify(TlsSocket3 socket, string host, CertificateChain chain);
 	}
 }

@@ -212,10 +212,10 @@ namespace Rebex.Net
             return total;
         }
 
-        public int __neac246d156cce3167223053c(byte[] buffer, int offset, int count)
+        public int Send(byte[] buffer, int offset, int count)
         {
             _client.ThrowIfCancelled();
-            return _socket.__neac246d156cce3167223053c(buffer, offset, count);
+            return _socket.Send(buffer, offset, count);
         }
 
         public bool IsClosed

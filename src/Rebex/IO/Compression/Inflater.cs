@@ -68,7 +68,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     private FileAccess2 _blockStage;
 
     // type of the current block
-    private FileShare2 _blockType;
+    private DeflateBlockType _blockType;
 
     // current index of the current block being inflated
     private int _currentBlockIndex = -1;
@@ -153,7 +153,7 @@ internal class Inflater : IBufferedStream, IStreamReader
     /// <summary>
     /// Gets whether the inflater is about to read the next block header.
     /// </summary>
-    public bool IsAtBlockStart
+    public bool IsFinished
     {
         get
         {
@@ -256,7 +256,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                     switch (bits)
                     {
                         case 0: // Stored block
-                            _blockType = FileShare2.Stored;
+                            _blockType = DeflateBlockType.Stored;
                             _blockStage = FileAccess2.ReadStoredLength;
                             int skip = _bitCount % 8;
                             _bitBuffer >>= skip;
@@ -264,7 +264,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                             _logWriter.LogFormat(LogLevel.Verbose, StringLookup.GetString(36509), StringLookup.GetString(36702), new object[] { _currentBlockIndex });
                             break;
                         case 1: // Static block
-                            _blockType = FileShare2.Fixed;
+                            _blockType = DeflateBlockType.Fixed;
                             _decodeStage = DecodeStage.DecodeLiteral;
                             _literalTable = HuffmanTables.FixedLiterals;
                             _distanceTable = HuffmanTables.FixedDistances;
@@ -272,7 +272,7 @@ internal class Inflater : IBufferedStream, IStreamReader
                             _logWriter.LogFormat(LogLevel.Verbose, StringLookup.GetString(36509), StringLookup.GetString(36731), new object[] { _currentBlockIndex });
                             break;
                         case 2: // Dynamic block
-                            _blockType = FileShare2.Dynamic;
+                            _blockType = DeflateBlockType.Dynamic;
                             _decodeStage = DecodeStage.ReadLiteralCount;
                             _blockStage = FileAccess2.ReadDynamicHeader;
                             _logWriter.LogFormat(LogLevel.Verbose, StringLookup.GetString(36509), StringLookup.GetString(36628), new object[] { _currentBlockIndex });
@@ -384,11 +384,11 @@ internal class Inflater : IBufferedStream, IStreamReader
     {
         switch (_blockType)
         {
-            case FileShare2.Stored:
+            case DeflateBlockType.Stored:
                 InflateStored(buffer, ref index, ref count);
                 break;
-            case FileShare2.Fixed:
-            case FileShare2.Dynamic:
+            case DeflateBlockType.Fixed:
+            case DeflateBlockType.Dynamic:
                 InflateHuffman(buffer, ref index, ref count);
                 break;
             default:

@@ -25,7 +25,7 @@ namespace Rebex.Security.Certificates
 		IAsn1Node IAsn1Node.AddChild(Asn1Type type, bool isConstructed, int length)
 		{
 			var item = new Certificate();
-			certificates.Add(item);
+			InnerList.Add(item);
 			return item;
 		}
 

@@ -15,6 +15,9 @@ namespace Rebex.Security.Certificates
 	/// </example>
 	public class CertificateExtension : IAsn1Node
 	{
+		internal const string SubjectKeyIdentifierOid = "2.5.29.14";
+		internal const string AuthorityKeyIdentifierOid = "2.5.29.35";
+
 		private Asn1Oid _oid;
 		private BooleanNode _critical;
 		private OctetStringValue _value;
@@ -73,7 +76,7 @@ namespace Rebex.Security.Certificates
 		/// </summary>
 		/// <param name="usage">Required key usages.</param>
 		/// <returns>The CertificateExtension object representing the keyUsage flags.</returns>
-		public static CertificateExtension CreateKeyUsage(Color usage)
+		public static CertificateExtension CreateKeyUsage(KeyUses usage)
 		{
 			BitStringNode b = ToBitString(usage);
 
@@ -87,38 +90,38 @@ namespace Rebex.Security.Certificates
 		/// to the eighth fit in one byte; decipherOnly needs a second byte and 16 minus the count
 		/// unused bits.
 		/// </summary>
-		private static BitStringNode ToBitString(Color keyUsage)
+		private static BitStringNode ToBitString(KeyUses keyUsage)
 		{
 			// Only the low 16 bits of the flags are kept, matching the at most two bytes written
 			// below.
 			int value = (int)keyUsage & 0xffff;
 			int bitCount = 0;
 
-			if ((keyUsage & Color.digitalSignature) != 0)
+			if ((keyUsage & KeyUses.DigitalSignature) != 0)
 				bitCount = 1;
 
-			if ((keyUsage & Color.nonRepudiation) != 0)
+			if ((keyUsage & KeyUses.NonRepudiation) != 0)
 				bitCount = 2;
 
-			if ((keyUsage & Color.keyEncipherment) != 0)
+			if ((keyUsage & KeyUses.KeyEncipherment) != 0)
 				bitCount = 3;
 
-			if ((keyUsage & Color.dataEncipherment) != 0)
+			if ((keyUsage & KeyUses.DataEncipherment) != 0)
 				bitCount = 4;
 
-			if ((keyUsage & Color.keyAgreement) != 0)
+			if ((keyUsage & KeyUses.KeyAgreement) != 0)
 				bitCount = 5;
 
-			if ((keyUsage & Color.keyCertSign) != 0)
+			if ((keyUsage & KeyUses.KeyCertSign) != 0)
 				bitCount = 6;
 
-			if ((keyUsage & Color.cRLSign) != 0)
+			if ((keyUsage & KeyUses.CrlSign) != 0)
 				bitCount = 7;
 
-			if ((keyUsage & Color.encipherOnly) != 0)
+			if ((keyUsage & KeyUses.EncipherOnly) != 0)
 				bitCount = 8;
 
-			if ((keyUsage & Color.decipherOnly) != 0)
+			if ((keyUsage & KeyUses.DecipherOnly) != 0)
 				bitCount = 9;
 
 			if (bitCount <= 8)
@@ -151,7 +154,7 @@ namespace Rebex.Security.Certificates
 		/// </remarks>
 		public string Oid
 		{
-			get { return _oid.ObjectIdentifier.Value; }
+			get { return _oid.Oid.Value; }
 		}
 
 		/// <summary>

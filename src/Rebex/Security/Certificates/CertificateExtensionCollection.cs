@@ -39,7 +39,7 @@ namespace Rebex.Security.Certificates
 		IAsn1Node IAsn1Node.AddChild(Asn1Type type, bool isConstructed, int length)
 		{
 			var newExtension = new CertificateExtension();
-			certificates.Add(newExtension);
+			InnerList.Add(newExtension);
 			return newExtension;
 		}
 

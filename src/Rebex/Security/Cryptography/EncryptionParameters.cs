@@ -26,7 +26,7 @@ public class EncryptionParameters
 		set
 		{
 			_hashAlgorithm = value;
-			MgfHashAlgorithm = HashingAlgorithmId.Unknown;
+			MgfHashAlgorithm = HashingAlgorithmId.None;
 		}
 	}
 
@@ -89,7 +89,7 @@ public class EncryptionParameters
 		}
 		HashingAlgorithmId hashAlgorithm = parameters.HashAlgorithm;
 		// An Unknown hash falls back to DefaultHashAlgorithm, which the constructor sets to SHA-1.
-		if (hashAlgorithm == HashingAlgorithmId.Unknown)
+		if (hashAlgorithm == HashingAlgorithmId.None)
 		{
 			hashAlgorithm = parameters.DefaultHashAlgorithm;
 		}
@@ -132,7 +132,7 @@ public class EncryptionParameters
 				throw new CryptographicException(StringLookup.GetString(76465));
 			}
 			HashingAlgorithmId hashAlgorithm = parameters.HashAlgorithm;
-			if (hashAlgorithm == HashingAlgorithmId.Unknown)
+			if (hashAlgorithm == HashingAlgorithmId.None)
 			{
 				hashAlgorithm = parameters.DefaultHashAlgorithm;
 			}
@@ -143,7 +143,7 @@ public class EncryptionParameters
 			// An MGF hash left Unknown defaults to the main OAEP hash; an explicitly set one must
 			// have a known name.
 			HashingAlgorithmId mgfHash = parameters.MgfHashAlgorithm;
-			if (mgfHash == HashingAlgorithmId.Unknown)
+			if (mgfHash == HashingAlgorithmId.None)
 			{
 				mgfHash = hashAlgorithm;
 			}
@@ -152,7 +152,7 @@ public class EncryptionParameters
 				throw new CryptographicException(StringLookup.GetString(83899));
 			}
 			ValidateMessageLength(parameters, algorithm, keySize, messageLength, (string message) => new CryptographicException(message));
-			paddingInfo = new HashSpec(ChannelState.Oaep, hashAlgorithm, mgfHash, parameters.Label);
+			paddingInfo = new HashSpec(PaddingMode3.Oaep, hashAlgorithm, mgfHash, parameters.Label);
 			break;
 		}
 		}

@@ -37,7 +37,7 @@ return new ObjectIdentifier(oid);
 
 public static ObjectIdentifier DecodeFrom(byte[] data)
 {
-return Asn1Oid.wza(data).afkh;
+return Asn1Oid.Decode(data).Oid;
 }
 
 internal ObjectIdentifier(string oid, string friendlyName)
@@ -88,14 +88,14 @@ public byte[] Encode(bool derEncoded)
 {
 if (!derEncoded)
 {
-return (Asn1Oid.wyy(this._oid));
+return (Asn1Oid.EncodeOid(this._oid));
 }
 return (DerWriter.Encode(new Asn1Oid(this._oid)));
 }
 
 private static void Validate(string oid)
 {
-Asn1Oid.wyy(oid);
+Asn1Oid.EncodeOid(oid);
 }
 
 public override string ToString()

@@ -113,8 +113,8 @@ namespace Rebex.Security.Cryptography
 			HashingAlgorithmId hashingAlgorithmId = default(HashingAlgorithmId);
 			HashingAlgorithmId mgfHashAlgorithm = default(HashingAlgorithmId);
 			int? num2 = null;
-			// Padding kind carried in the spec: 1 for PKCS#1, 2 for PSS, -1 for non-RSA keys.
-			num = (keyAlgorithm == AsymmetricKeyAlgorithmId.RSA) ? 1 : (-1);
+			// Padding kind carried in the spec: 1 for PKCS#1, 2 for PSS, 0 (none) for non-RSA keys.
+			num = (keyAlgorithm == AsymmetricKeyAlgorithmId.RSA) ? 1 : 0;
 			if (parameters != null)
 			{
 				format = parameters.GetValidatedFormat();
@@ -204,7 +204,7 @@ namespace Rebex.Security.Cryptography
 					num2 = 0;
 				}
 			}
-			signatureHints = new SignatureSpec(signatureHashAlgorithm, signatureHashAlgorithm2, (ComparisonResult)num, num2.Value);
+			signatureHints = new SignatureSpec(signatureHashAlgorithm, signatureHashAlgorithm2, (SignaturePaddingScheme)num, num2.Value);
 		}
 	}
 }

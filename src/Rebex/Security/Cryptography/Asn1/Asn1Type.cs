@@ -8,6 +8,11 @@ namespace Rebex.Security.Cryptography.Asn1 {
 		/// <summary>
 		/// Negative values are internal markers with no universal tag number.
 		/// </summary>
+		/// <summary>
+		/// Wildcards for ANY and CHOICE handlers, which accept whatever tag arrives.
+		/// </summary>
+		Choice = -6,
+		Any = -5,
 		AnyString = -4,
 		AnyTime = -3,
 		Unknown = -2,

@@ -13,7 +13,7 @@ internal class CertificateRevocationListCollection : Asn1Collection<CertificateR
     Asn1.IAsn1Node Asn1.IAsn1Node.AddChild(Asn1.Asn1Type tagType, bool constructed, int index)
     {
         CertificateRevocationList certificateRevocationList = new CertificateRevocationList();
-        aexf.Add(certificateRevocationList);
+        InnerList.Add(certificateRevocationList);
         return certificateRevocationList;
     }
 
@@ -31,13 +31,13 @@ internal class CertificateRevocationListCollection : Asn1Collection<CertificateR
     }
 
     /// <summary>
-    /// Once the set is fully decoded, wrg is run on every contained list.
+    /// Once the set is fully decoded, DecodeContent is run on every contained list.
     /// </summary>
     void Asn1.IAsn1Node.Close2()
     {
         for (int i = 0; i < base.Count; i++)
         {
-            this[i].wrg();
+            this[i].DecodeContent();
         }
     }
 }

@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs {
         }
         Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.AddChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool constructed, int index) {
             CryptographicAttributeNode attribute = new CryptographicAttributeNode();
-            Items.Add(attribute);
+            InnerList.Add(attribute);
             return attribute;
         }
         public new CryptographicAttributeNode this[int index] {
@@ -38,7 +38,7 @@ namespace Rebex.Security.Cryptography.Pkcs {
                 return null;
             }
         }
-        internal void RemoveAll(string oid) {
+        internal void Remove(string oid) {
             if (oid == null) {
                 throw new System.ArgumentNullException(StringLookup.GetString(95754));
             }

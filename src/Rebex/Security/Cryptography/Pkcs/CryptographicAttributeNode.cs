@@ -57,7 +57,7 @@ namespace Rebex.Security.Cryptography.Pkcs {
         /// <summary>
         /// With no values this returns an empty array rather than null, so callers can test Length.
         /// </summary>
-        internal byte[] FirstValue {
+        internal byte[] Raw {
             get {
                 if (_attrValues.Count == 0) {
                     return new byte[0];

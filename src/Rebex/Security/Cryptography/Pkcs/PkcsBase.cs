@@ -108,7 +108,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                             Silent = this.silent
                         };
 
-                        sd.xfk(this);
+                        sd.SetParser(this);
 
                         this.content = sd;
                         return sd;
@@ -117,7 +117,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                         EnvelopedData ed = new EnvelopedData();
                         ed.CertificateFinder = this.certificateFinder;
                         ed.Silent = this.silent;
-                        ed.wxr(this);
+                        ed.SetParser(this);
 
                         this.content = ed;
                         return ed;

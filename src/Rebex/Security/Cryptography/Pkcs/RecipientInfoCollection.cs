@@ -33,7 +33,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <exclude/>
 		public RecipientInfoCollection(): base(Asn1Type.Set)
 		{
-			OnCreateRequired();
+			Initialize();
 		}
 
 		/// <exclude/>
@@ -54,7 +54,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		#region Methods overriding CollectionBase
 
 		/// <exclude/>
-		internal override void Add2 (RecipientInfo value)
+		internal override void InsertItem (RecipientInfo value)
 		{
 			if (value == null)
 			{
@@ -67,9 +67,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 			// Called before the item is appended and before its envelope is set, so an exception
 			// here leaves the collection and the item unchanged.
-			OnRemove();
+			CheckWritable();
 
-			base.Add2 (value);
+			base.InsertItem (value);
 
 			// The envelope is set only after the base add succeeds; a RecipientInfo already bound
 			// to an envelope was rejected above, so one item is never shared between two
@@ -95,7 +95,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <exclude/>
-		internal override bool Remove(RecipientInfo item)
+		internal override bool RemoveItem(RecipientInfo item)
 		{
 			if (item == null)
 			{
@@ -107,7 +107,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new System.Security.Cryptography.CryptographicException (StringLookup.GetString(72933));
 			}
 
-			if (!base.Remove (item))
+			if (!base.RemoveItem (item))
 			{
 				return false;
 			}
@@ -146,7 +146,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <exclude/>
-		internal override void SetItem(int index, RecipientInfo newValue)
+		internal override void ReplaceItem(int index, RecipientInfo newValue)
 		{
 			RecipientInfo existingValue = this[index];
 			// Assigning the same instance again must not detach it, or it would stay in the list
@@ -158,7 +158,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 			RecipientInfo item = newValue;
 
-			// Unlike Add2 and Insert, this path neither checks newValue for null or an existing
+			// Unlike InsertItem and Insert, this path neither checks newValue for null or an existing
 			// envelope nor binds it to _envelopedData.
 			this[index] = item;
 

@@ -86,11 +86,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			switch(type)
 			{
 				case SubjectIdentifierType.IssuerAndSerialNumber:
-					_isn=new IssuerAndSerialNumber2(cert.GetEncodedIssuer(),cert.GetSerialNumberBytes());
+					_isn=new IssuerAndSerialNumber2(cert.GetIssuer(),cert.GetSerialNumber());
 					break;
 
 				case SubjectIdentifierType.SubjectKeyIdentifier:
-					_keyId=new OctetStringValue(cert.GetSubjectKeyIdentifierBytes(),false);
+					_keyId=new OctetStringValue(cert.GetKeyIdentifier(),false);
 					break;
 				case SubjectIdentifierType.PublicKey:
 					throw new NotSupportedException("The operation is not supported");

@@ -1,0 +1,23 @@
+using System.Security.Cryptography;
+
+/// <summary>
+/// Helpers for RSA key parameters.
+/// </summary>
+internal static class RsaHelpers
+{
+	/// <summary>
+	/// Brings the public parameters to the form the native key blobs take: the modulus and the
+	/// exponent without leading zero bytes, and an exponent of at most four bytes.
+	/// </summary>
+	public static void PrepareParameters(ref RSAParameters parameters)
+	{
+		if (parameters.Modulus == null || parameters.Exponent == null)
+			throw new CryptographicException();
+
+		parameters.Modulus = ByteArrayUtilities.TrimLeadingZeros(parameters.Modulus);
+		parameters.Exponent = ByteArrayUtilities.TrimLeadingZeros(parameters.Exponent);
+
+		if (parameters.Exponent.Length > 4)
+			throw new CryptographicException();
+	}
+}
