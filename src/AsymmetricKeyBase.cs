@@ -72,7 +72,7 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 		this.algorithmName = algorithm.Descriptor.Name;
 		// New keys always use the descriptor's default size, and nothing else in this class
 		// changes keySize.
-		this.keySize = algorithm.KeyParameters.SizeRange.DefaultSize;
+		this.keySize = algorithm.KeyParameters.Size.Bits;
 		this.formatter = algorithm.KeyParameters.Codec;
 	}
 
@@ -638,13 +638,13 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 
 	private string GetPrivateBlobType()
 	{
-		return Descriptor.KeyParameters.PrivateBlobType;
+		return Descriptor.KeyParameters.Algorithm;
 	}
 
 
 	private string GetPrivateImportBlobType()
 	{
-		return Descriptor.KeyParameters.PrivateImportBlobType;
+		return Descriptor.KeyParameters.Variant;
 	}
 
 
@@ -657,13 +657,13 @@ internal abstract class AsymmetricKeyBase : IDisposable, IKeyExporter, IKeyAlgor
 
 	private string GetPublicBlobType()
 	{
-		return Descriptor.KeyParameters.PublicBlobType;
+		return Descriptor.KeyParameters.BaseName;
 	}
 
 
 	private string GetPublicImportBlobType()
 	{
-		return Descriptor.KeyParameters.PublicImportBlobType;
+		return Descriptor.KeyParameters.Name;
 	}
 
 

@@ -6,5 +6,6 @@ public enum CompressionLevel2
 	None = 1,
 	Low,
 	Medium,
-	High
+	High,
+	Revoked
 }

@@ -38,6 +38,20 @@ internal enum TransferStep
     Rename = 18,
     ReadLink = 19,
     Symlink = 20,
+
+    // Transfer engine progress steps, mapped to the public progress states by OperationCodes.
+    Nothing = 0,
+    hierarchyRetrieving = 21,
+    hierarchyRetrieved,
+    directoryRetrieving,
+    directoryRetrieved,
+    directoryProcessing,
+    fileProcessing,
+    fileTransferred,
+    fileDeleted,
+    directoryDeleted,
+    dataBlockProcessed,
+    Completed,
 }
 
 /// <summary>

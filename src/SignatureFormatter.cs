@@ -8,9 +8,9 @@ internal static class SignatureFormatter
 {
 	public static byte[] PadSignature(IKeyAlgorithm key, byte[] signature, SignatureFormat format)
 	{
-		// Only the Cryptography format is converted; every other format, and RSA in any format,
+		// Only the Pkcs format is converted; every other format, and RSA in any format,
 		// passes through unchanged.
-		if (format != SignatureFormat.Cryptography)
+		if (format != SignatureFormat.Pkcs)
 		{
 			return signature;
 		}
@@ -39,7 +39,7 @@ internal static class SignatureFormatter
 
 	public static byte[] UnpadSignature(IKeyAlgorithm key, byte[] signature, SignatureFormat format)
 	{
-		if (format != SignatureFormat.Cryptography)
+		if (format != SignatureFormat.Pkcs)
 		{
 			return signature;
 		}

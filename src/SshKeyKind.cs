@@ -5,5 +5,7 @@ internal enum SshKeyKind
 {
 	Unknown,
 	Public,
-	Private
+	Private,
+	User,
+	Machine
 }

@@ -696,7 +696,7 @@ abstract class RequestItem
         // rejected.
         switch (caseAction) {
             case ItemInfo2.Recursive:
-            case ItemInfo2.RecursiveFromRoot:
+            case ItemInfo2.MatchFilesDeep:
                 if(directory || mustExist) 
                     throw new ArgumentException("option C cannot be used with directory or relative path.", "path");
                       break;
@@ -728,7 +728,7 @@ abstract class RequestItem
             fileSystem.AddIncludeMode(itemName, caseAction);
             // For a plain wildcard upload or download from a local source, only files match;
             // directories are left out.
-            if ((caseAction == ItemInfo2.None) && IsLocal && (transferAction == Rebex.IO.TransferAction.Uploading || transferAction == Rebex.IO.TransferAction.Downloading))
+            if ((caseAction == ItemInfo2.NonRecursive) && IsLocal && (transferAction == Rebex.IO.TransferAction.Uploading || transferAction == Rebex.IO.TransferAction.Downloading))
             {
                 fileSystem.MatchDirectories = false;
             }
@@ -736,7 +736,7 @@ abstract class RequestItem
         }
         switch (caseAction)
         {
-            case ItemInfo2.None:
+            case ItemInfo2.NonRecursive:
                 switch (transferAction)
                 {
                     case Rebex.IO.TransferAction.Uploading:
@@ -744,7 +744,7 @@ abstract class RequestItem
                         // A local source includes itself as "." and excludes directories.
                         if (IsLocal)
                         {
-                            fileSystem.AddIncludeMode(@".", ItemInfo2.None);
+                            fileSystem.AddIncludeMode(@".", ItemInfo2.NonRecursive);
                             fileSystem.MatchDirectories = false;
                         }
                         // A plain name with no trailing separator and no dot form is walked
@@ -772,7 +772,7 @@ abstract class RequestItem
                     case Rebex.IO.TransferAction.Listing:
                         if (IsLocal)
                         {
-                            fileSystem.AddIncludeMode(@".", ItemInfo2.None);
+                            fileSystem.AddIncludeMode(@".", ItemInfo2.NonRecursive);
                         }
                         else
                         {
@@ -789,8 +789,8 @@ abstract class RequestItem
                         throw ExceptionFactory.ArgumentOutOfRange("transferAction", transferAction, "TransferAction");
                 }
                 return;
-            case ItemInfo2.Compensation:
-                fileSystem.AddIncludeMode(@".", ItemInfo2.Compensation);
+            case ItemInfo2.MatchFilesShallow:
+                fileSystem.AddIncludeMode(@".", ItemInfo2.MatchFilesShallow);
                 switch (transferAction)
                 {
                     case Rebex.IO.TransferAction.Uploading:
@@ -825,7 +825,7 @@ abstract class RequestItem
                 }
                 return;
             case ItemInfo2.Recursive:
-            case ItemInfo2.RecursiveFromRoot:
+            case ItemInfo2.MatchFilesDeep:
                 // As in the wildcard case, the last segment becomes the mask. A leading separator
                 // keeps "/" as the root, and a path with no separator uses ".".
                 int folderIndexOfSeparator = p.LastIndexOf(pathSeparators[0]);
