@@ -87,7 +87,7 @@ internal class AeadDecryptCipher : DecompressingCipherBase
         }
         catch (Exception e)
         {
-            throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22219), e);
+            throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22219), e);
         }
 
         return 4;
@@ -111,7 +111,7 @@ internal class AeadDecryptCipher : DecompressingCipherBase
             return length + 4 + 16;
         }
 
-        throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+        throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
     }
 
     /// <exclude/>
@@ -172,25 +172,25 @@ internal class AeadDecryptCipher : DecompressingCipherBase
             }
             catch (Exception e)
             {
-                throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22219), e);
+                throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22219), e);
             }
 
             if (!valid)
             {
-                throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22254));
+                throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22254));
             }
 
             var paddingSize = buffer[4];
             // Padding is checked only after decryption, since it is encrypted too.
             if (paddingSize < 4)
             {
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
             }
 
             var payloadLength = packetLength - paddingSize - 1;
             if (payloadLength < 1)
             {
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
             }
 
             var result = DecompressPayload(buffer, out dest, payloadLength);

@@ -5,7 +5,7 @@ internal class AuthDataMessage : SerializableBase
 {
 	private byte[] data;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 61);
 		// Data is written length-prefixed, matching what the parsing constructor reads back.
@@ -32,7 +32,7 @@ internal class AuthDataMessage : SerializableBase
 		// Type 61 is shared with the prompt response message.
 		if (b != 61)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		this.data = packetReader.ReadSmallBytes();
 	}

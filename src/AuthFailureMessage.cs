@@ -29,7 +29,7 @@ internal class AuthFailureMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 51)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Allowed methods come first, then the partial success flag, matching wire order.
 		this.allowedMethods = packetReader.ReadStringArray();

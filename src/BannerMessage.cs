@@ -19,7 +19,7 @@ internal class BannerMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 53)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Control characters other than newline, and DEL, are replaced with spaces before the
 		// banner is exposed.

@@ -47,7 +47,7 @@ internal class BigIntegerPairPacket : ChannelPacket {
             this.firstValue = buffer.ReadTerminatedBytes();
             this.secondValue = buffer.ReadTerminatedBytes();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -4,7 +4,7 @@ internal class BinaryPayloadMessage : SerializableBase
 {
 	private byte[] payload;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 66);
 		// The payload is written with a length prefix after the type byte.

@@ -130,7 +130,7 @@ internal class ChaCha20Transform : ICryptoTransformEx, ICryptoTransform, IDispos
         }
     }
 
-    public void SetInitializationVector(byte[] iv)
+    public void SetNonce(byte[] iv)
     {
         throw new NotSupportedException();
     }

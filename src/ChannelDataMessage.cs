@@ -10,7 +10,7 @@ internal class ChannelDataMessage : SerializableBase
 
 	private int length;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 94);
 		SerializableBase.WriteUInt32(writer, this.remoteChannel);

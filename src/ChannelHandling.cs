@@ -33,7 +33,7 @@ internal abstract class ChannelPacket : IHandler
 	/// <summary>
 	/// The packet type byte must come before the payload, since the other side dispatches on it.
 	/// </summary>
-	void IHandler.WritePacket(BinaryBuffer a)
+	void IHandler.Handle(BinaryBuffer a)
 	{
 		// write packet type
 		a.WriteByte((byte)packetType);
@@ -92,7 +92,7 @@ internal abstract class ChannelHost
 	/// </summary>
 	/// <param name="type">Packet type.</param>
 	/// <param name="data">Packet data.</param>
-	protected internal abstract void OnPacketReceived(SshPacketType type, BinaryBuffer data);
+	protected internal abstract void HandlePacket(SshPacketType type, BinaryBuffer data);
 
 	/// <summary>
 	/// Called when closing the connection, closes all channels.

@@ -49,7 +49,7 @@ internal class ChannelOpenConfirmationMessage : SerializableBase
 		}
 	}
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 91);
 		SerializableBase.WriteUInt32(writer, this.recipientChannel);
@@ -65,7 +65,7 @@ internal class ChannelOpenConfirmationMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 91)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		this.recipientChannel = packetReader.ReadUInt32();
 		this.senderChannel = packetReader.ReadUInt32();

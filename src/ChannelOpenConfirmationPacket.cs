@@ -30,7 +30,7 @@ internal class ChannelOpenConfirmationPacket : ChannelPacket
         }
         catch (Exception exception)
         {
-            throw new ProtocolException(false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993), exception);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), exception);
         }
     }
 

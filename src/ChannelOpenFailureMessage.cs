@@ -11,7 +11,7 @@ internal class ChannelOpenFailureMessage : SerializableBase
 
 	private string languageTag;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 92);
 		// Fields are recipient channel, reason code, description, then language tag.
@@ -60,7 +60,7 @@ internal class ChannelOpenFailureMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 92)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Read order mirrors Save; changes must keep both in step.
 		this.recipientChannel = packetReader.ReadUInt32();

@@ -7,7 +7,7 @@ using Rebex.Net.Protocols.Ssh.Packets;
 internal class ChannelOpenFailurePacket : ChannelPacket
 {
     private int recipientChannel;
-    private LogCategory reason;
+    private ChannelOpenFailureReason reason;
     private string description;
 
     protected override void WritePayload(BinaryBuffer buffer)
@@ -26,17 +26,17 @@ internal class ChannelOpenFailurePacket : ChannelPacket
             this.recipientChannel = packet.ReadInt32BigEndian();
             // Any integer is accepted here. Codes with no named value go to ToString's default
             // branch.
-            this.reason = (LogCategory) packet.ReadInt32BigEndian();
+            this.reason = (ChannelOpenFailureReason) packet.ReadInt32BigEndian();
             this.description = packet.ReadBlockString();
             packet.ReadBlockString();
         }
         catch (Exception exception)
         {
-            throw new ProtocolException(false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993), exception);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), exception);
         }
     }
 
-    public ChannelOpenFailurePacket(int clientChannel, LogCategory reason, string message) : base(SshPacketType.SSH_MSG_CHANNEL_OPEN_FAILURE)
+    public ChannelOpenFailurePacket(int clientChannel, ChannelOpenFailureReason reason, string message) : base(SshPacketType.SSH_MSG_CHANNEL_OPEN_FAILURE)
     {
         this.recipientChannel = clientChannel;
         this.reason = reason;
@@ -51,7 +51,7 @@ internal class ChannelOpenFailurePacket : ChannelPacket
         }
     }
 
-    public LogCategory Reason
+    public ChannelOpenFailureReason Reason
     {
         get
         {
@@ -72,19 +72,19 @@ internal class ChannelOpenFailurePacket : ChannelPacket
         string str = StringLookup.GetString(119982);
         switch (this.reason)
         {
-            case LogCategory.SSH_OPEN_ADMINISTRATIVELY_PROHIBITED:
+            case ChannelOpenFailureReason.AdministrativelyProhibited:
                 str = str + StringLookup.GetString(120150);
                 break;
 
-            case LogCategory.SSH_OPEN_CONNECT_FAILED:
+            case ChannelOpenFailureReason.ConnectFailed:
                 str = str + StringLookup.GetString(120184);
                 break;
 
-            case LogCategory.SSH_OPEN_UNKNOWN_CHANNEL_TYPE:
+            case ChannelOpenFailureReason.UnknownChannelType:
                 str = str + StringLookup.GetString(120083);
                 break;
 
-            case LogCategory.SSH_OPEN_RESOURCE_SHORTAGE:
+            case ChannelOpenFailureReason.ResourceShortage:
                 str = str + StringLookup.GetString(120167);
                 break;
 

@@ -11,7 +11,7 @@ internal class ChannelOpenMessage : SerializableBase
 
 	private string languageTag;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 64);
 		// The two values are cast to unsigned on write and read back as signed, so negatives
@@ -45,7 +45,7 @@ internal class ChannelOpenMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 64)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Reads mirror Save field for field; changing one order requires changing the other.
 		this.firstValue = packetReader.ReadInt32();

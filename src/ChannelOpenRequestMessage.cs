@@ -60,7 +60,7 @@ internal class ChannelOpenRequestMessage : SerializableBase
 		}
 	}
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 90);
 		SerializableBase.WriteString(writer, this.channelType);
@@ -76,7 +76,7 @@ internal class ChannelOpenRequestMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 90)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		this.channelType = packetReader.ReadString();
 		this.senderChannel = packetReader.ReadUInt32();
@@ -112,7 +112,7 @@ internal class ChannelOpenRequestMessage : SerializableBase
 		packetSize = Math.Min(session.MaxPacketSize, packetSize);
 		switch (session.ParentHost)
 		{
-		case KeepAliveMode.Session:
+		case SshChannelType.Session:
 			this.channelType = StringLookup.GetString(21044);
 			// Session channels accept no extra data; any supplied item throws.
 			if (additionalData.Length != 0)
@@ -120,7 +120,7 @@ internal class ChannelOpenRequestMessage : SerializableBase
 				throw new NotSupportedException();
 			}
 			break;
-		case KeepAliveMode.Forwarded:
+		case SshChannelType.DirectTcpip:
 			this.channelType = StringLookup.GetString(21212);
 			this.channelData = new object[4];
 			// Expects a string host and int port; the originator is a fixed string with port zero.
@@ -129,7 +129,7 @@ internal class ChannelOpenRequestMessage : SerializableBase
 			this.channelData[2] = StringLookup.GetString(21199);
 			this.channelData[3] = 0u;
 			break;
-		case KeepAliveMode.Direct:
+		case SshChannelType.ForwardedTcpip:
 			this.channelType = StringLookup.GetString(21036);
 			this.channelData = new object[4];
 			this.channelData[0] = (string)additionalData[0];

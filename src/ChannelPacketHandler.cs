@@ -41,7 +41,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 		case SshPacketType.SSH_MSG_REQUEST_FAILURE:
 		case SshPacketType.SSH_MSG_CHANNEL_OPEN_CONFIRMATION:
 		case SshPacketType.SSH_MSG_CHANNEL_OPEN_FAILURE:
-			throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+			throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 		case SshPacketType.SSH_MSG_CHANNEL_OPEN:
 		{
 			ChannelOpenPacket openRequest = new ChannelOpenPacket(buffer);
@@ -56,7 +56,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 			}
 			else
 			{
-				SendOpenFailure(openRequest, LogCategory.UnknownChannelType, StringLookup.GetString(117019));
+				SendOpenFailure(openRequest, ChannelOpenFailureReason.UnknownChannelType, StringLookup.GetString(117019));
 			}
 			return;
 		}
@@ -78,7 +78,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 			}
 			catch (Exception innerException)
 			{
-				throw new ProtocolException(isProtocolError: false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993), innerException);
+				throw new ProtocolException(isProtocolError: false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), innerException);
 			}
 			SshChannel channel = GetChannel(channelId);
 			// The channel handles the message before it is unregistered, so a close can still be
@@ -91,7 +91,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 			return;
 		}
 		default:
-			throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116907));
+			throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116907));
 		}
 	}
 
@@ -104,7 +104,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 		// OnOpenCompleted. A false return means the target was refused outright.
 		if (!OpenHandler(state.Request.Host, state.Request.Port, state.OnOpenCompleted))
 		{
-			SendOpenFailure(state.Request, LogCategory.AdministrativelyProhibited, StringLookup.GetString(117029));
+			SendOpenFailure(state.Request, ChannelOpenFailureReason.AdministrativelyProhibited, StringLookup.GetString(117029));
 		}
 	}
 
@@ -117,7 +117,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 		try
 		{
 			ChannelOpenConfirmationPacket confirmation = new ChannelOpenConfirmationPacket(request.SenderChannel, channelId, transport.ServerSide ? 1u : 0u);
-			SshChannel channel = new SshChannel(transport, this, request, confirmation, isSession: false);
+			SshChannel channel = new SshChannel(transport, this, request, confirmation, server: false);
 			RegisterChannel(channelId, channel);
 			transport.SendPacket(confirmation);
 			registered = true;
@@ -132,7 +132,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 		}
 	}
 
-	private void SendOpenFailure(ChannelOpenPacket request, LogCategory reason, string message)
+	private void SendOpenFailure(ChannelOpenPacket request, ChannelOpenFailureReason reason, string message)
 	{
 		ChannelOpenFailurePacket value = new ChannelOpenFailurePacket(request.SenderChannel, reason, message);
 		transport.SendPacket(value);
@@ -158,7 +158,7 @@ internal class ChannelPacketHandler : ChannelRegistry
 			}
 			else
 			{
-				Handler.SendOpenFailure(Request, LogCategory.ConnectFailed, StringLookup.GetString(117029));
+				Handler.SendOpenFailure(Request, ChannelOpenFailureReason.ConnectFailed, StringLookup.GetString(117029));
 			}
 		}
 	}

@@ -160,11 +160,11 @@ internal abstract class ChannelRegistry : ChannelHost
 
 	internal bool OpenHandler(string name, int port, Action<ISshWriter> callback)
 	{
-		return keyStore.OpenHandler(name, port, callback);
+		return keyStore.TryConnect(name, port, callback);
 	}
 
 	internal object CreateChannelToken()
 	{
-		return keyStore.CreateChannelToken();
+		return keyStore.GetUser();
 	}
 }

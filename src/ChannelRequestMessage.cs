@@ -34,7 +34,7 @@ internal class ChannelRequestMessage : SerializableBase
 		if (type == StringLookup.GetString(21191))
 		{
 			uint value = packetReader.ReadUInt32();
-			info.OnExitStatus(value);
+			info.SetSequenceNumber(value);
 			return;
 		}
 		if (type == StringLookup.GetString(21243))
@@ -44,11 +44,11 @@ internal class ChannelRequestMessage : SerializableBase
 			string value2 = packetReader.ReadString();
 			bool value3 = packetReader.ReadBool();
 			string value4 = packetReader.ReadString();
-			info.OnExitSignal(value2, value3, value4);
+			info.SetPrompt(value2, value3, value4);
 		}
 	}
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 98);
 		SerializableBase.WriteUInt32(writer, this.recipientChannel);
@@ -101,7 +101,7 @@ internal class ChannelRequestMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 98)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		this.recipientChannel = packetReader.ReadUInt32();
 		this.requestType = packetReader.ReadString();

@@ -62,7 +62,7 @@ internal class ChannelRequestPacket : ChannelMessageBase
         }
         catch (Exception exception)
         {
-            throw new ProtocolException(false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993), exception);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), exception);
         }
     }
 

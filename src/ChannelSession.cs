@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text;
 using Rebex;
 using Rebex.Net;
+using Rebex.Net.Protocols.Ssh.Packets;
 
 internal class ChannelSession : IDisposable
 {
@@ -22,7 +23,7 @@ internal class ChannelSession : IDisposable
 
 	Encoding encoding;
 
-	KeepAliveMode parentHost;
+	SshChannelType parentHost;
 
 	int localWindow;
 
@@ -44,15 +45,15 @@ internal class ChannelSession : IDisposable
 
 	internal uint RemoteChannelId { get { return remoteChannelId; } }
 
-	public KeepAliveMode ParentHost { get { return parentHost; } }
+	public SshChannelType ParentHost { get { return parentHost; } }
 
 	internal int LocalWindow { get { return localWindow; } }
 
 	internal int MaxPacketSize { get { return maxPacketSize; } }
 
-	CompressionLevel3 state;
+	ChannelStatus state = ChannelStatus.Opening;
 
-	public CompressionLevel3 State { get { return closed ? CompressionLevel3.Closed : state; } }
+	public ChannelStatus State { get { return closed ? ChannelStatus.Closed : state; } }
 
 	ChannelRequestInfo channelInfo;
 
@@ -73,7 +74,7 @@ internal class ChannelSession : IDisposable
 
 	object remoteWindowLock = new object();
 
-	OperationPriority requestResult;
+	ChannelRequestResult requestResult;
 
 	internal SshException CloseException { get { return closeException; } }
 
@@ -83,9 +84,9 @@ internal class ChannelSession : IDisposable
 
 	CircularBuffer buffer;
 
-	SignatureMode extendedDataMode;
+	ExtendedDataMode extendedDataMode;
 
-	public SignatureMode ExtendedDataMode { get { return extendedDataMode; } set { extendedDataMode = value; } }
+	public ExtendedDataMode ExtendedDataMode { get { return extendedDataMode; } set { extendedDataMode = value; } }
 
 	Queue<SshExtendedDataReceivedEventArgs> eventQueue = new Queue<SshExtendedDataReceivedEventArgs>();
 
@@ -99,7 +100,7 @@ internal class ChannelSession : IDisposable
 
 	public int TerminalHeight { get { return terminalHeight; } }
 
-	internal ChannelSession(SshSession2 session, uint localChannelId, KeepAliveMode parentHost, int windowSize, int maxPacketSize, Encoding encoding)
+	internal ChannelSession(SshSession2 session, uint localChannelId, SshChannelType parentHost, int windowSize, int maxPacketSize, Encoding encoding)
 	{
 		this.session = session;
 		this.localChannelId = localChannelId;
@@ -109,24 +110,24 @@ internal class ChannelSession : IDisposable
 		buffer = new CircularBuffer(windowSize);
 		this.encoding = encoding;
 		// Flow control is on unless the session options disable it.
-		flowControlEnabled = ((session.Options & SocketOptions.DisableFlowControl) == 0);
+		flowControlEnabled = ((session.Options & SshOptions.DisableFlowControl) == 0);
 	}
 
 	internal void HandleIncoming(byte[] data, int offset, int length)
 	{
 		switch (state)
 		{
-		case CompressionLevel3.Opening:
+		case ChannelStatus.Opening:
 			HandleOpenResponse(data, offset, length);
 			return;
-		case CompressionLevel3.Open:
+		case ChannelStatus.Open:
 			break;
 		default:
 			// Once the channel is no longer open, only extended data (95) and channel requests
 			// (98) may still arrive, which are the SSH message numbers; anything else is rejected.
 			if (data[offset] != 95 && data[offset] != 98)
 			{
-				throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { data[offset] }));
+				throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { data[offset] }));
 			}
 			break;
 		}
@@ -142,12 +143,12 @@ internal class ChannelSession : IDisposable
 					{
 						closed = true;
 						SendEof();
-						session.Send(new ChannelPacketHeader(PacketType.SSH_MSG_CHANNEL_CLOSE, remoteChannelId));
+						session.Send(new ChannelPacketHeader(SshPacketType.SSH_MSG_CHANNEL_CLOSE, remoteChannelId));
 					}
 				}
 				if (ExtendedDataReceived != null)
 				{
-					if (extendedDataMode == SignatureMode.Events)
+					if (extendedDataMode == ExtendedDataMode.Events)
 					{
 						// An empty event with type 0 and length 0 tells subscribers the stream has
 						// ended.
@@ -163,12 +164,12 @@ internal class ChannelSession : IDisposable
 					if (!closed)
 					{
 						closed = true;
-						session.Send(new ChannelPacketHeader(PacketType.SSH_MSG_CHANNEL_CLOSE, remoteChannelId));
+						session.Send(new ChannelPacketHeader(SshPacketType.SSH_MSG_CHANNEL_CLOSE, remoteChannelId));
 					}
-					state = CompressionLevel3.Closed;
+					state = ChannelStatus.Closed;
 					session.ReleaseChannel(this);
 				}
-				if ((ExtendedDataReceived != null) && (extendedDataMode == SignatureMode.Events))
+				if ((ExtendedDataReceived != null) && (extendedDataMode == ExtendedDataMode.Events))
 				{
 					QueueExtendedData(new SshExtendedDataReceivedEventArgs(0, new byte[0], 0, 0));
 				}
@@ -177,10 +178,10 @@ internal class ChannelSession : IDisposable
 				HandleChannelRequest(data, offset, length);
 				break;
 			case 99:
-				requestResult = OperationPriority.Success;
+				requestResult = ChannelRequestResult.Success;
 				break;
 			case 100:
-				requestResult = OperationPriority.Failure;
+				requestResult = ChannelRequestResult.Failure;
 				break;
 			case 93:
 			{
@@ -195,7 +196,7 @@ internal class ChannelSession : IDisposable
 					// wrapping.
 					if (remoteWindow < oldWindow)
 					{
-						throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(23605));
+						throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(23605));
 					}
 					newWindow = remoteWindow;
 				}
@@ -225,7 +226,7 @@ internal class ChannelSession : IDisposable
 				if (dataLength > available)
 				{
 					session.LogFormat(LogLevel.Error, StringLookup.GetString(21420), new object[] { available, dataLength });
-					throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(23571));
+					throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(23571));
 				}
 				lock (localWindowLock)
 				{
@@ -244,12 +245,12 @@ internal class ChannelSession : IDisposable
 					}
 					// Extended data only enters the shared buffer in Merged mode; in other modes
 					// it is delivered through events or discarded.
-					if (!extended || extendedDataMode == SignatureMode.Merged)
+					if (!extended || extendedDataMode == ExtendedDataMode.Merged)
 					{
 						buffer.Write(data, offset + headerLength + 4, dataLength);
 					}
 				}
-				if ((!extended && extendedDataMode != SignatureMode.Events) || (ExtendedDataReceived == null))
+				if ((!extended && extendedDataMode != ExtendedDataMode.Events) || (ExtendedDataReceived == null))
 				{
 					break;
 				}
@@ -257,7 +258,7 @@ internal class ChannelSession : IDisposable
 				break;
 			}
 			default:
-				throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), new object[] { data[offset] }));
+				throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), new object[] { data[offset] }));
 		}
 	}
 
@@ -323,7 +324,7 @@ internal class ChannelSession : IDisposable
 		}
 		if (!closed)
 		{
-			SendIfOpen(new ChannelPacketHeader(PacketType.SSH_MSG_CHANNEL_FAILURE, remoteChannelId));
+			SendIfOpen(new ChannelPacketHeader(SshPacketType.SSH_MSG_CHANNEL_FAILURE, remoteChannelId));
 		}
 	}
 
@@ -351,7 +352,7 @@ internal class ChannelSession : IDisposable
 		// The packet size we use is the smaller of our limit and the peer's, so every chunk we
 		// send fits both sides.
 		this.remotePacketSize = (int)Math.Min((uint)this.maxPacketSize, request.MaximumPacketSize);
-		state = CompressionLevel3.Open;
+		state = ChannelStatus.Open;
 		return new ChannelOpenConfirmationMessage(this.remoteChannelId, this.localChannelId, (uint)this.localWindow, (uint)this.remotePacketSize);
 	}
 
@@ -364,7 +365,7 @@ internal class ChannelSession : IDisposable
 				return;
 			}
 			eofSent = true;
-			session.Send(new ChannelPacketHeader(PacketType.SSH_MSG_CHANNEL_EOF, this.remoteChannelId));
+			session.Send(new ChannelPacketHeader(SshPacketType.SSH_MSG_CHANNEL_EOF, this.remoteChannelId));
 		}
 	}
 
@@ -378,7 +379,7 @@ internal class ChannelSession : IDisposable
 			this.remoteChannelId = confirmation.SenderChannel;
 			this.remoteWindow = confirmation.InitialWindowSize;
 			this.remotePacketSize = Math.Min(this.maxPacketSize, confirmation.MaximumPacketSize);
-			state = CompressionLevel3.Open;
+			state = ChannelStatus.Open;
 			break;
 		}
 		case 92:
@@ -387,7 +388,7 @@ internal class ChannelSession : IDisposable
 			// The channel is released before the exception is stored, so the id can be reused even
 			// if the caller never reads CloseException.
 			session.ReleaseChannel(this);
-			this.state = CompressionLevel3.Closed;
+			this.state = ChannelStatus.Closed;
 			string reason = GetReasonText(failure.ReasonCode);
 			string description = failure.Description;
 			// The peer's description is capitalised and its trailing dots removed so it reads as
@@ -402,8 +403,8 @@ internal class ChannelSession : IDisposable
 		}
 		default:
 			session.ReleaseChannel(this);
-			this.state = CompressionLevel3.Closed;
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), new object[] { data[offset] }));
+			this.state = ChannelStatus.Closed;
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), new object[] { data[offset] }));
 		}
 	}
 
@@ -411,7 +412,7 @@ internal class ChannelSession : IDisposable
 	{
 		// A count of -1 signals a closed channel to waiters, distinct from 0, which means still
 		// waiting.
-		if (closed || (state == CompressionLevel3.Closed))
+		if (closed || (state == ChannelStatus.Closed))
 		{
 			count = -1;
 		}
@@ -432,9 +433,9 @@ internal class ChannelSession : IDisposable
 		{
 			// If the session dropped while waiting, the channel is marked closed so later calls
 			// fail fast instead of waiting again.
-			if (session.State == StatusCode.Disconnected)
+			if (session.State == SshSessionState.Closed)
 			{
-				state = CompressionLevel3.Closed;
+				state = ChannelStatus.Closed;
 			}
 		}
 	}
@@ -447,9 +448,9 @@ internal class ChannelSession : IDisposable
 		}
 		finally
 		{
-			if (session.State == StatusCode.Disconnected)
+			if (session.State == SshSessionState.Closed)
 			{
-				state = CompressionLevel3.Closed;
+				state = ChannelStatus.Closed;
 			}
 		}
 	}
@@ -466,15 +467,15 @@ internal class ChannelSession : IDisposable
 		}
 	}
 
-	private bool IsRequestCompleted(out OperationPriority result, object context)
+	private bool IsRequestCompleted(out ChannelRequestResult result, object context)
 	{
 		result = this.requestResult;
 		// A pending result stays unfinished until a SUCCESS or FAILURE reply arrives or the
 		// channel closes; closing ends the wait with Pending, which SendRequest reports as a
 		// timeout.
-		if (result == OperationPriority.Pending)
+		if (result == ChannelRequestResult.Pending)
 		{
-			if (state == CompressionLevel3.Closed)
+			if (state == ChannelStatus.Closed)
 			{
 				return true;
 			}
@@ -489,14 +490,14 @@ internal class ChannelSession : IDisposable
 		{
 			// The result is reset before sending so a reply to an earlier request cannot satisfy
 			// this one.
-			requestResult = OperationPriority.Pending;
+			requestResult = ChannelRequestResult.Pending;
 			SendIfOpen(request);
-			OperationPriority result = Wait<OperationPriority, object>(IsRequestCompleted, null);
+			ChannelRequestResult result = Wait<ChannelRequestResult, object>(IsRequestCompleted, null);
 			switch (result)
 			{
-			case OperationPriority.Pending:
+			case ChannelRequestResult.Pending:
 				throw new SshException(SshExceptionStatus.Timeout, StringLookup.GetString(24030));
-			case OperationPriority.Success:
+			case ChannelRequestResult.Success:
 				return;
 			default:
 				throw new SshException(SshExceptionStatus.ProtocolError, StringUtilities.Format(StringLookup.GetString(23965), new object[] { request.RequestType }));
@@ -616,7 +617,7 @@ internal class ChannelSession : IDisposable
 			{
 				// eofSent and endOfStream are set before anything is sent, so concurrent writers
 				// and readers stop at once even if sending below fails.
-				if (state == CompressionLevel3.Closed)
+				if (state == ChannelStatus.Closed)
 				{
 					return;
 				}
@@ -645,9 +646,9 @@ internal class ChannelSession : IDisposable
 			}
 			if (!eofAlreadySent)
 			{
-				session.Send(new ChannelPacketHeader(PacketType.SSH_MSG_CHANNEL_EOF, this.remoteChannelId));
+				session.Send(new ChannelPacketHeader(SshPacketType.SSH_MSG_CHANNEL_EOF, this.remoteChannelId));
 			}
-			session.Send(new ChannelPacketHeader(PacketType.SSH_MSG_CHANNEL_CLOSE, this.remoteChannelId));
+			session.Send(new ChannelPacketHeader(SshPacketType.SSH_MSG_CHANNEL_CLOSE, this.remoteChannelId));
 		}
 		catch (Exception ex)
 		{
@@ -659,7 +660,7 @@ internal class ChannelSession : IDisposable
 	private bool IsChannelClosed(out object result, object context)
 	{
 		result = null;
-		return state == CompressionLevel3.Closed;
+		return state == ChannelStatus.Closed;
 	}
 
 	public void CloseAndWait()
@@ -758,7 +759,7 @@ internal class ChannelSession : IDisposable
 	private bool HasReadableData(out object result, object context)
 	{
 		result = null;
-		if (closed || (state == CompressionLevel3.Closed))
+		if (closed || (state == ChannelStatus.Closed))
 		{
 			return true;
 		}
@@ -793,8 +794,8 @@ internal class ChannelSession : IDisposable
 	{
 		switch (state)
 		{
-		case CompressionLevel3.Open:
-		case CompressionLevel3.Closed:
+		case ChannelStatus.Open:
+		case ChannelStatus.Closed:
 			break;
 		default:
 			throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(24440));
@@ -819,7 +820,7 @@ internal class ChannelSession : IDisposable
 			{
 				Wait<object, object>(HasReadableData, null);
 				int more = buffer.Read(data, offset, count);
-				if (more == 0 && state == CompressionLevel3.Closed)
+				if (more == 0 && state == ChannelStatus.Closed)
 				{
 					endOfStream = true;
 				}
@@ -836,7 +837,7 @@ internal class ChannelSession : IDisposable
 		result = null;
 		if (!closed)
 		{
-			if (state != CompressionLevel3.Closed)
+			if (state != ChannelStatus.Closed)
 			{
 				lock (remoteWindowLock)
 				{
@@ -874,7 +875,7 @@ internal class ChannelSession : IDisposable
 	{
 		switch (state)
 		{
-		case CompressionLevel3.Open:
+		case ChannelStatus.Open:
 		{
 			if (count == 0)
 			{
@@ -919,9 +920,9 @@ internal class ChannelSession : IDisposable
 				}
 				catch (SshException)
 				{
-					if (session.State == StatusCode.Disconnected)
+					if (session.State == SshSessionState.Closed)
 					{
-						state = CompressionLevel3.Closed;
+						state = ChannelStatus.Closed;
 					}
 					throw;
 				}
@@ -936,7 +937,7 @@ internal class ChannelSession : IDisposable
 			}
 			return total;
 		}
-		case CompressionLevel3.Closed:
+		case ChannelStatus.Closed:
 			throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(23867));
 		default:
 			throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(24440));

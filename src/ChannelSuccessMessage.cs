@@ -3,7 +3,7 @@ using Rebex.Net;
 
 internal class ChannelSuccessMessage : SerializableBase
 {
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		// Only the type byte is written; no channel number follows.
 		SerializableBase.WriteByte2(writer, 82);
@@ -16,7 +16,7 @@ internal class ChannelSuccessMessage : SerializableBase
 		// The parser checks only the type byte and ignores any following bytes.
 		if (b != 82)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 	}
 

@@ -24,14 +24,14 @@ internal class CommandSession : TerminalSessionBase {
         transport = session.Transport;
         fileSystem = session.FileSystem;
         pathSyntax = fileSystem.GetPathSyntax();
-        hostName = transport.GetSetting<string>(ConnectionPhase.HostName, StringLookup.GetString(18399));
-        systemName = transport.GetSetting<string>(ConnectionPhase.SystemName, StringLookup.GetString(130025));
+        hostName = transport.GetOption<string>(ConnectionPhase.HostName, StringLookup.GetString(18399));
+        systemName = transport.GetOption<string>(ConnectionPhase.SystemName, StringLookup.GetString(130025));
         // The three Replace calls turn placeholders in the configured prompt into format slots
         // that WritePrompt fills with user name, host name and current directory.
-        prompt = transport.GetSetting<string>(ConnectionPhase.Prompt, StringLookup.GetString(129941)).Replace(StringLookup.GetString(129967), StringLookup.GetString(15504)).Replace(StringLookup.GetString(129956), StringLookup.GetString(115801)).Replace(StringLookup.GetString(115797), StringLookup.GetString(115783));
+        prompt = transport.GetOption<string>(ConnectionPhase.Prompt, StringLookup.GetString(129941)).Replace(StringLookup.GetString(129967), StringLookup.GetString(15504)).Replace(StringLookup.GetString(129956), StringLookup.GetString(115801)).Replace(StringLookup.GetString(115797), StringLookup.GetString(115783));
         string helpHint = session.IsCommandEnabled(StringLookup.GetString(115779)) ? StringLookup.GetString(115838) : "";
         ConnectionPhase greetingKey = session.HasTerminal ? ConnectionPhase.TerminalGreeting : ConnectionPhase.PlainGreeting;
-        greeting = transport.GetSetting<string>(greetingKey, StringUtilities.Format(StringLookup.GetString(115726), new object[] { systemName, helpHint }));
+        greeting = transport.GetOption<string>(greetingKey, StringUtilities.Format(StringLookup.GetString(115726), new object[] { systemName, helpHint }));
         // An empty configured greeting means no greeting is printed at all.
         if (greeting == string.Empty) {
             greeting = null;
@@ -60,7 +60,7 @@ internal class CommandSession : TerminalSessionBase {
             ISshChannel channel;
             // An external handler registered for the shell start takes over the whole session; a
             // returned channel is run instead of the built-in loop.
-            if (transport.TryRunCommand(session, this, StringLookup.GetString(115767), null, out exitCode, out channel)) {
+            if (transport.TryExecuteCommand(session, this, StringLookup.GetString(115767), null, out exitCode, out channel)) {
                 if (channel != null) {
                     session.RunChannel(channel);
                 } else {
@@ -233,7 +233,7 @@ internal class CommandSession : TerminalSessionBase {
             CommandLineParser raw = new CommandLineParser(argumentText, session.Environment, false);
             ISshChannel channel = null;
             // External handlers get first chance, so they can override built-ins of the same name.
-            if (!transport.TryRunCommand(session, this, name, raw, out status, out channel)) {
+            if (!transport.TryExecuteCommand(session, this, name, raw, out status, out channel)) {
                 string requestedName = name;
                 // A disabled built-in is reported as not found, using the name as typed.
                 if (!session.IsCommandEnabled(name)) {

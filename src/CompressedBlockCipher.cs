@@ -77,7 +77,7 @@ internal class CompressedBlockCipher : CompressingCipherBase
         var length = dataSize + paddingSize + 1;
         if (length > 16777215)
         {
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(21920), new object[] { length }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(21920), new object[] { length }));
         }
 
         ByteArrayUtilities.WriteInt32BigEndian(buffer, 0, length); // 5 bytes header + data + padding

@@ -78,7 +78,7 @@ internal class CompressedStreamCipher : CompressingCipherBase
         var length = dataSize + paddingSize + 1;
         if (length > 16777215)
         {
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(21920), new object[] { length }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(21920), new object[] { length }));
         }
 
         ByteArrayUtilities.WriteInt32BigEndian(buffer, 0, length); // 4 bytes length + 1 byte padding + data + padding

@@ -146,12 +146,12 @@ internal abstract class CompressingCipherBase : MacPacketCipherBase
             // was compressed.
             if (compressor.State != CompressionState.NeedsInput)
             {
-                throw new SshException(ErrorLevel.UnknownError, StringLookup.GetString(22121), new InvalidOperationException(StringLookup.GetString(22027)));
+                throw new SshException(SshDisconnectReason.CompressionError, StringLookup.GetString(22121), new InvalidOperationException(StringLookup.GetString(22027)));
             }
         }
         catch (Exception e)
         {
-            throw new SshException(ErrorLevel.UnknownError, StringLookup.GetString(22121), e);
+            throw new SshException(SshDisconnectReason.CompressionError, StringLookup.GetString(22121), e);
         }
 
         return dataSize;

@@ -61,6 +61,7 @@ internal enum Trace2
 {
     Enabled = 16,
     Disabled = 0,
+    Native = 16,
 }
 
 [Flags]
@@ -74,6 +75,11 @@ internal enum TraceFlags
     /// </summary>
     Verbose = 2048,
     Data = 65536,
+    None = 0,
+    Delegate = 1,
+    MutualAuth = 2,
+    Confidentiality = 16,
+    Integrity = 65536,
 }
 
 [Flags]
@@ -81,4 +87,5 @@ internal enum TraceOption
 {
     Timestamp = 1,
     ThreadId = 2,
+    Inbound = 1,
 }

@@ -24,7 +24,7 @@ internal class DebugMessage : SerializableBase
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 4)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         alwaysDisplay = reader.ReadBool();
         message = reader.ReadString();

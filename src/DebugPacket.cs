@@ -44,7 +44,7 @@ internal class DebugPacket : ChannelPacket {
             // language tag
             this.languageTag = buffer.ReadBlockString();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -72,7 +72,7 @@ internal class DecompressedBlockCipher : DecompressingCipherBase
         }
         catch (Exception e)
         {
-            throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22219), e);
+            throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22219), e);
         }
 
         return blockSize;
@@ -93,13 +93,13 @@ internal class DecompressedBlockCipher : DecompressingCipherBase
             // At least 4 bytes of padding are required.
             if ((paddingLength = buffer[4]) < 4)
             {
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
             }
 
             var length = packetLength - paddingLength - 1;
             if (length < 1)
             {
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
             }
 
             payloadLength = length;
@@ -107,7 +107,7 @@ internal class DecompressedBlockCipher : DecompressingCipherBase
             return packetLength + 4 + macSize;
         }
 
-        throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+        throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
     }
 
     /// <exclude/>
@@ -131,7 +131,7 @@ internal class DecompressedBlockCipher : DecompressingCipherBase
                 }
                 catch (Exception e)
                 {
-                    throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22219), e);
+                    throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22219), e);
                 }
             }
 
@@ -148,7 +148,7 @@ internal class DecompressedBlockCipher : DecompressingCipherBase
 
             if (mismatch)
             {
-                throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22254));
+                throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22254));
             }
 
             var result = DecompressPayload(buffer, out dest, payloadLength);

@@ -83,7 +83,7 @@ internal class DecompressedStreamCipher : DecompressingCipherBase
             return length + 4 + macSize; // packet length + size of MAC
         }
 
-        throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+        throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
     }
 
     /// <exclude/>
@@ -108,7 +108,7 @@ internal class DecompressedStreamCipher : DecompressingCipherBase
 
             if (mismatch)
             {
-                throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22254));
+                throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22254));
             }
 
             try
@@ -117,7 +117,7 @@ internal class DecompressedStreamCipher : DecompressingCipherBase
             }
             catch (Exception e)
             {
-                throw new SshException(ErrorLevel.CryptographicError, StringLookup.GetString(22219), e);
+                throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22219), e);
             }
 
             // The padding byte can only be read after decryption; the payload is what remains

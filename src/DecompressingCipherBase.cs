@@ -137,7 +137,7 @@ internal abstract class DecompressingCipherBase : MacPacketCipherBase
         catch (Exception e)
         {
             // Any inflater failure is reported as a compression error.
-            throw new SshException(ErrorLevel.CompressionError, StringLookup.GetString(22059), e);
+            throw new SshException(SshDisconnectReason.CompressionError, StringLookup.GetString(22059), e);
         }
 
         return result;

@@ -8,7 +8,7 @@ internal class DhGexRequestMessage : SerializableBase
 
 	private readonly int maximumBits;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		// Writes the message type byte first, then the three bit sizes as unsigned 32-bit values
 		// in min, preferred, max order.

@@ -4,7 +4,7 @@ internal class DhInitMessage : SerializableBase
 {
 	private readonly int value;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		// The value is written as one unsigned 32-bit field after the type byte.
 		SerializableBase.WriteByte2(writer, 30);

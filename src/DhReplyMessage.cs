@@ -25,7 +25,7 @@ internal class DhReplyMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 31)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Host key and signature are read in wire order; swapping these reads would misparse every
 		// reply.

@@ -43,7 +43,7 @@ internal class DiffieHellmanGroupExchangeKeyExchange : KeyExchange
 			clientPublic = PrependZeroIfHighBit(helper.ExportPublicKeyData());
 			KeyExchangePayloadMessage init = new KeyExchangePayloadMessage(clientPublic);
 			session.SendPacket(init, true);
-			byte[] payload = session.ReadPacket(TraceMode.None);
+			byte[] payload = session.ReadPacket(PacketQueue.None);
 			KeyExchangeReplyMessage reply = new KeyExchangeReplyMessage(payload, 0, payload.Length, TextEncodings.AsciiEncoding);
 			signature = reply.GetSignatureBlob();
 			serverHostKey = reply.GetHostKey();

@@ -63,7 +63,7 @@ internal class DiffieHellmanKeyExchange : KeyExchangeBase
 				replyType = SshPacketType.SSH_MSG_KEXGSS_GROUP;
 				break;
 			default:
-				throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+				throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 			}
 			groupSizes = new KexDhGexSizesPacket(buffer, packetType);
 			int[] sizes = registry.GetGroupSizes();
@@ -87,7 +87,7 @@ internal class DiffieHellmanKeyExchange : KeyExchangeBase
 			// Zero means no offered size fit the client's range.
 			if (selectedSize == 0 || !registry.TryGetGroupParameters(selectedSize, out parameters))
 			{
-				throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(117182));
+				throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(117182));
 			}
 			BigIntegerPairPacket groupPacket = new BigIntegerPairPacket(parameters.P, parameters.G, replyType);
 			Transport.SendPacket(groupPacket);
@@ -99,7 +99,7 @@ internal class DiffieHellmanKeyExchange : KeyExchangeBase
 		{
 			if (packetType != SshPacketType.SSH_MSG_KEX_DH_GEX_INIT)
 			{
-				throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+				throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 			}
 			initPacket = new KexDhGexInitPacket(buffer);
 		}
@@ -107,7 +107,7 @@ internal class DiffieHellmanKeyExchange : KeyExchangeBase
 		{
 			if (packetType != SshPacketType.SSH_MSG_KEXDH_INIT)
 			{
-				throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+				throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 			}
 			initPacket = new KexDhInitPacket(buffer);
 		}

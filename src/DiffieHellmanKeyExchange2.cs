@@ -43,7 +43,7 @@ internal class DiffieHellmanKeyExchange2 : KeyExchange
 			DhGexRequestMessage packet = new DhGexRequestMessage(min, preferred, max);
 			session.SendPacket(packet, true);
 		}
-		byte[] payload = session.ReadPacket(TraceMode.None);
+		byte[] payload = session.ReadPacket(PacketQueue.None);
 		DhReplyMessage group = new DhReplyMessage(payload, 0, payload.Length, TextEncodings.AsciiEncoding);
 		session.LogMessage(LogLevel.Debug, StringLookup.GetString(9819));
 		// The reply's accessors are reused here: the first field holds the group prime and the
@@ -69,12 +69,12 @@ internal class DiffieHellmanKeyExchange2 : KeyExchange
 			// Groups smaller than the configured minimum are rejected before any key is sent.
 			if (keySize < minimumSize)
 			{
-				throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(9728));
+				throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(9728));
 			}
 			clientPublic = PrependZeroIfHighBit(helper.ExportPublicKeyData());
 			KeyExchangeGexRequestMessage init = new KeyExchangeGexRequestMessage(clientPublic);
 			session.SendPacket(init, true);
-			payload = session.ReadPacket(TraceMode.None);
+			payload = session.ReadPacket(PacketQueue.None);
 			KeyDerivation reply = new KeyDerivation(payload, 0, payload.Length, TextEncodings.AsciiEncoding);
 			signature = reply.GetSignatureBlob();
 			serverHostKey = reply.GetHostKey();

@@ -10,15 +10,15 @@ internal class DisconnectMessage : SerializableBase
     private string description;
     private string language;
 
-    public ErrorLevel ReasonCode
+    public SshDisconnectReason ReasonCode
     {
         get
         {
             // Codes outside 1 to 15 map to Unknown instead of an undefined enum value.
             if (reasonCode < 1 || reasonCode > 15)
-                return ErrorLevel.Unknown;
+                return SshDisconnectReason.Unknown;
 
-            return (ErrorLevel)(int)reasonCode;
+            return (SshDisconnectReason)(int)reasonCode;
         }
     }
 
@@ -30,7 +30,7 @@ internal class DisconnectMessage : SerializableBase
         }
     }
 
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 1);
         WriteUInt32(stream, reasonCode);
@@ -52,7 +52,7 @@ internal class DisconnectMessage : SerializableBase
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 1)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         reasonCode = reader.ReadUInt32();
         description = reader.ReadString();

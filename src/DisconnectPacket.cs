@@ -51,16 +51,16 @@ internal class DisconnectPacket : ChannelPacket {
         } catch (Exception e) {
             // Errors other than ItemStateException, such as a missing reason code, become a
             // ProtocolException.
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 
     /// <summary> Initializes a new instance of the object. </summary>
     /// <param name="code">Reason for disconnect.</param>
     /// <param name="description">Disconnect description.</param>
-    public DisconnectPacket(ErrorCodeRange code, string description) : base(SshPacketType.SSH_MSG_DISCONNECT) {
+    public DisconnectPacket(SshDisconnectReason code, string description) : base(SshPacketType.SSH_MSG_DISCONNECT) {
         
-        // The ErrorCodeRange value is cast directly to an int and sent as the reason code, so the
+        // The SshDisconnectReason value is cast directly to an int and sent as the reason code, so the
         // enum values must match the wire codes.
         this.reasonCode = (int)code;
         this.message = description;

@@ -27,7 +27,7 @@ internal class EllipticCurveKeyExchange : KeyExchange
 		byte[] clientPublic = helper.ExportPublicKeyData();
 		KeyExchangeInitMessage2 init = new KeyExchangeInitMessage2(clientPublic);
 		session.SendPacket(init, true);
-		byte[] payload = session.ReadPacket(TraceMode.None);
+		byte[] payload = session.ReadPacket(PacketQueue.None);
 		KeyExchangeReplyMessage2 reply = new KeyExchangeReplyMessage2(payload, 0, payload.Length, TextEncodings.AsciiEncoding);
 		byte[] serverHostKey = reply.GetHostKey();
 		byte[] serverPublic = reply.GetExchangeValue();
@@ -82,7 +82,7 @@ internal class EllipticCurveKeyExchange : KeyExchange
 		if (agreementStream != null)
 		{
 			session.LogMessage(LogLevel.Info, StringLookup.GetString(10110));
-			ex.Hint = StringLookup.GetString(10032);
+			ex.Code = StringLookup.GetString(10032);
 		}
 		throw ex;
 	}

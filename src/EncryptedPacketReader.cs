@@ -51,7 +51,7 @@ internal class EncryptedPacketReader : DecompressingCipherBase
         // A nonzero top byte is rejected, so lengths stay below 16,777,216 and the sum below
         // cannot overflow.
         if (buffer[0] != 0)
-            throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
 
         int length = buffer[1] * 65536 + buffer[2] * 256 + buffer[3];
         packetLength = length;
@@ -84,13 +84,13 @@ internal class EncryptedPacketReader : DecompressingCipherBase
 
             int paddingLength = buffer[4];
             if (paddingLength < 4)
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
 
             // One byte holds the padding length itself; for example length 32 with padding 6
             // leaves 25 payload bytes.
             payloadLength = packetLength - paddingLength - 1;
             if (payloadLength < 1)
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
 
             // Cleared only on success, so after any failure the reader stays in mid-packet and
             // refuses the next one.
@@ -99,7 +99,7 @@ internal class EncryptedPacketReader : DecompressingCipherBase
         catch (Exception ex)
         {
             // Every decrypt or format failure is reported as a MAC error.
-            throw new SshException(ErrorLevel.MacError, StringLookup.GetString(22219), ex);
+            throw new SshException(SshDisconnectReason.MacError, StringLookup.GetString(22219), ex);
         }
 
         // The sequence moves only after a packet is fully accepted.

@@ -5,7 +5,7 @@ internal class ExtensionDataMessage : SerializableBase
 {
 	private byte[] data;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 65);
 		SerializableBase.WriteBytes(writer, this.data, false);
@@ -31,7 +31,7 @@ internal class ExtensionDataMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 65)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Data is a length-prefixed byte string.
 		this.data = packetReader.ReadSmallBytes();

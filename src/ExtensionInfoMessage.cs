@@ -20,7 +20,7 @@ internal class ExtensionInfoMessage : SerializableBase
         return TextEncodings.AsciiEncoding.GetString(value);
     }
 
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 7);
         WriteInt64(stream, extensions.Count);
@@ -36,7 +36,7 @@ internal class ExtensionInfoMessage : SerializableBase
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 7)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         int count = reader.ReadInt32();
         while (count-- > 0)

@@ -1,14 +1,12 @@
 using System;
 
 /// <summary>
-/// Bit flags. All is 7, the three permission bits combined.
+/// Sign-in methods a server allows, as bit flags. Password also covers keyboard-interactive.
 /// </summary>
 [Flags]
 public enum FileAttributesFlags : int
 {
 	None = 0,
-	Read = 1,
-	Write = 2,
-	Execute = 4,
-	All = 7
+	Password = 1,
+	PublicKey = 2
 }

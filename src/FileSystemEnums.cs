@@ -52,6 +52,28 @@ internal enum TransferStep
     directoryDeleted,
     dataBlockProcessed,
     Completed,
+
+    // The transfer engine's names for the steps above, and the steps it reports only to itself.
+    HierarchyRetrieving = hierarchyRetrieving,
+    HierarchyRetrieved = hierarchyRetrieved,
+    DirectoryListing = directoryRetrieving,
+    DirectoryListed = directoryRetrieved,
+    DirectoryProcessing = directoryProcessing,
+    FileProcessing = fileProcessing,
+    FileTransferred = fileTransferred,
+    FileDeleted = fileDeleted,
+    DirectoryDeleted = directoryDeleted,
+    BatchCompleted = Completed,
+    HierarchyRetrievalFailed = 40,
+    TransferringFile,
+    FileSkipped,
+    FileFailed,
+    DirectoryCreated,
+    DirectorySkipped,
+    DirectoryFailed,
+    DirectoryListingFailed,
+    DirectoryListingAborted,
+    Unsupported,
 }
 
 /// <summary>

@@ -113,7 +113,7 @@ internal abstract class FrameProcessor : ISshWriter {
         get { return 0x20000 - this.bufferUsed; }
     }
 
-    void ISshWriter.StartBlock(string id, int contentBytesCount, int contentMaxBytesCount) {
+    void ISshWriter.SetTerminal(string id, int contentBytesCount, int contentMaxBytesCount) {
     }
     void ISshWriter.Attach(ISshStream stream, string language) {
         this.stream = stream;
@@ -294,10 +294,10 @@ internal abstract class FrameProcessor : ISshWriter {
         this.OnFinish();
     }
 
-    void ISshWriter.Abort() {
+    void ISshWriter.CloseInput() {
         CloseAndFinish();
     }
-    void ISshWriter.Disconnect() {
+    void ISshWriter.Close() {
         CloseAndFinish();
     }
 

@@ -22,7 +22,7 @@ internal class GlobalRequestMessage : SerializableBase
 		}
 	}
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 80);
 		SerializableBase.WriteString(writer, this.requestName);
@@ -46,7 +46,7 @@ internal class GlobalRequestMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 80)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Parsing stops after the reply flag; any request-specific fields are not read.
 		this.requestName = packetReader.ReadString();

@@ -778,7 +778,7 @@ abstract class HttpClientBase: IDisposable
     if (name != null)
     {
       this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(29052), (object) name, (object) (str1 == null ? StringLookup.GetString(28952) : ""));
-      context = new SspiContext(name, Trace2.Confidentiality, this._host, TraceFlags.None, str1, str2, (string) null);
+      context = new SspiContext(name, Trace2.Native, this._host, TraceFlags.None, str1, str2, (string) null);
       byte[] authenticationStepMessage = context.GetNextToken((byte[]) null, out completed);
       this.SetAuthorization(name, authenticationStepMessage);
       return name;

@@ -21,7 +21,7 @@ internal interface IAlgorithmRegistry
 
 	IKeyMaterial GetHostKey(string algorithm);
 
-	string[] GetCipherAlgorithms();
+	string[] GetEncryptionAlgorithms();
 
 	CipherDescriptor CreateCipher(string algorithm, bool encrypt);
 

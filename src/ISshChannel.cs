@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Read ExitCode only after the channel has closed. Wait takes a timeout and returns whether it
+/// Read ExitCode only after the channel has completed. Wait takes a timeout and returns whether it
 /// finished.
 /// </summary>
 internal interface ISshChannel
@@ -11,7 +11,7 @@ internal interface ISshChannel
 		get;
 	}
 
-	bool IsClosed
+	bool IsRunning
 	{
 		get;
 	}
@@ -27,5 +27,5 @@ internal interface ISshChannel
 	/// </summary>
 	void Abort();
 
-	event EventHandler Closed;
+	event EventHandler Completed;
 }

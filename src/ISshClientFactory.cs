@@ -7,5 +7,5 @@ internal interface ISshClientFactory
 {
 	IAlgorithmRegistry GetAlgorithmRegistry();
 
-	ISshKeyHandler CreateKeyHandler(ISshConnection connection, EndPoint endPoint, string userName, string serviceName);
+	ISshKeyHandler CreateAuthenticator(ISshConnection connection, EndPoint endPoint, string serviceName, string userName);
 }

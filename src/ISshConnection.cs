@@ -3,11 +3,11 @@ using System;
 using System.Net;
 
 /// <summary>
-/// Lock on SyncRoot when reading several members together, so they stay consistent with each other.
+/// One SSH connection as the server host sees it.
 /// </summary>
 internal interface ISshConnection : IDisposable
 {
-	int Id
+	int ConnectionId
 	{
 		get;
 	}
@@ -18,12 +18,10 @@ internal interface ISshConnection : IDisposable
 		set;
 	}
 
-	object SyncRoot
-	{
-		get;
-	}
-
-	string UserName
+	/// <summary>
+	/// The identification line the other side sent.
+	/// </summary>
+	string ServerVersion
 	{
 		get;
 	}
@@ -39,18 +37,27 @@ internal interface ISshConnection : IDisposable
 		set;
 	}
 
-	ISshStreamEx[] GetStreams();
+	ISshStreamEx[] GetChannels();
+
+	/// <summary>
+	/// The signed-in user, or null before sign-in.
+	/// </summary>
+	object ChannelToken
+	{
+		get;
+	}
 
 	void Connect();
 
 	void RequestDisconnect();
 
 	/// <summary>
-	/// Raised with the exception wrapped in ValueEventArgs.
+	/// Raised when the connection ends, with the exception wrapped in ValueEventArgs (null on a
+	/// normal close).
 	/// </summary>
 	event EventHandler<ValueEventArgs<Exception>> Error;
 
-	ChannelStatus Status
+	SshConnectionStatus Status
 	{
 		get;
 	}

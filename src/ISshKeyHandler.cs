@@ -5,9 +5,9 @@ using Rebex.Net;
 /// </summary>
 internal interface ISshKeyHandler
 {
-	bool IsAuthenticated();
+	bool IsServiceAllowed();
 
-	bool AcceptsKey(SshPublicKey publicKey);
+	bool IsKeyAcceptable(SshPublicKey publicKey);
 
 	ISshKeyStore Authenticate();
 
@@ -18,9 +18,9 @@ internal interface ISshKeyHandler
 	/// <summary>
 	/// Drives keyboard-interactive prompts through ISshKeyEnumerator.
 	/// </summary>
-	ISshKeyEnumerator GetKeyEnumerator();
+	ISshKeyEnumerator CreateKeyboardInteractive();
 
-	bool CheckPassword(string userName, string password);
+	bool ChangePassword(string oldPassword, string newPassword);
 
-	string[] GetAllowedMethods();
+	string[] GetAuthenticationMethods();
 }

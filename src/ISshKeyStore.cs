@@ -1,17 +1,20 @@
 using System;
 
+/// <summary>
+/// Services of a signed-in user: channel handlers by subsystem name, tunnels, and the user itself.
+/// </summary>
 internal interface ISshKeyStore
 {
-	object GetState();
+	object GetUser();
 
 	/// <summary>
 	/// On failure, the reason is returned through the error out parameter.
 	/// </summary>
-	ISshWriter OpenWriter(string name, string type, out string error);
+	ISshWriter CreateHandler(string subsystem, string command, out string error);
 
 	/// <summary>
 	/// Non-blocking form: returns whether the request was accepted and delivers the writer through
 	/// the callback.
 	/// </summary>
-	bool TryOpenWriter(string name, int timeout, Action<ISshWriter> callback);
+	bool TryConnect(string host, int port, Action<ISshWriter> callback);
 }

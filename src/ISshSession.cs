@@ -36,7 +36,7 @@ internal interface ISshSession
 		get;
 	}
 
-	bool IsInteractive
+	bool HasTerminal
 	{
 		get;
 	}
@@ -51,7 +51,7 @@ internal interface ISshSession
 	/// </summary>
 	int RunChannel(ISshChannel channel);
 
-	bool TryExecute(string command);
+	bool IsCommandEnabled(string command);
 
 	Stream GetInputStream();
 

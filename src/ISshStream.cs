@@ -4,12 +4,12 @@
 /// </summary>
 internal interface ISshStream
 {
-	bool CanWrite
+	bool IsClosed
 	{
 		get;
 	}
 
-	int WindowSize
+	int ChannelId
 	{
 		get;
 	}
@@ -28,9 +28,15 @@ internal interface ISshStream
 	/// </summary>
 	void Close(int? exitCode);
 
-	void Flush();
+	/// <summary>
+	/// Signals the end of data; the stream stays open until Close.
+	/// </summary>
+	void SendEof();
 
-	string Name
+	/// <summary>
+	/// The identification line of the client.
+	/// </summary>
+	string ClientVersion
 	{
 		get;
 	}

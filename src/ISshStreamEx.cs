@@ -1,16 +1,16 @@
 using System;
 
 /// <summary>
-/// Adds description, creation time and byte counters for monitoring.
+/// Adds the handler, creation time and byte counters for monitoring.
 /// </summary>
 internal interface ISshStreamEx : ISshStream
 {
-	string Description
+	string HandlerName
 	{
 		get;
 	}
 
-	System.DateTime CreatedAt
+	System.DateTime CreatedUtc
 	{
 		get;
 	}
@@ -27,7 +27,7 @@ internal interface ISshStreamEx : ISshStream
 
 	void AttachHandler(ISshWriter writer, string name);
 
-	ISshWriter Writer
+	ISshWriter Handler
 	{
 		get;
 	}

@@ -3,7 +3,7 @@ using System.Text;
 
 /// <summary>
 /// Per-connection services for sessions. GetOption returns defaultValue when no value is set for
-/// the phase.
+/// the option.
 /// </summary>
 internal interface ISshTransport
 {
@@ -13,7 +13,10 @@ internal interface ISshTransport
 
 	string GetHomeDirectory();
 
-	object SyncRoot
+	/// <summary>
+	/// The signed-in account.
+	/// </summary>
+	object Account
 	{
 		get;
 	}
@@ -26,7 +29,7 @@ internal interface ISshTransport
 	/// <summary>
 	/// On a false return, check exitCode. The channel is set only when the call returns true.
 	/// </summary>
-	bool TryCreateChannel(ISshSession session, ILogSink2 log, string command, CommandLineParser parser, out int exitCode, out ISshChannel channel);
+	bool TryExecuteCommand(ISshSession session, ILogSink2 log, string command, CommandLineParser parser, out int exitCode, out ISshChannel channel);
 
 	Encoding GetEncoding();
 

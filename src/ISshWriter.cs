@@ -1,5 +1,6 @@
 /// <summary>
-/// Call Open before Start. MaxPacketSize caps each Write.
+/// Handler of a channel's data. SetTerminal and Attach come before Start; MaxPacketSize is how much
+/// the handler takes in before the channel window is reopened.
 /// </summary>
 internal interface ISshWriter
 {
@@ -13,18 +14,18 @@ internal interface ISshWriter
 		get;
 	}
 
-	void Open(string name, int windowSize, int packetSize);
+	void SetTerminal(string terminalType, int columns, int rows);
 
-	void Attach(ISshStream stream, string name);
+	void Attach(ISshStream stream, string command);
 
 	void Start();
 
 	void Write(byte[] buffer, int offset, int count);
 
 	/// <summary>
-	/// SendEof signals the end of data while the writer stays open, and Close ends it.
+	/// CloseInput is called when the other side sends EOF, and Close when the channel closes.
 	/// </summary>
-	void SendEof();
+	void CloseInput();
 
 	void Close();
 }

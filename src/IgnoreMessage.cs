@@ -10,7 +10,7 @@ internal class IgnoreMessage : SerializableBase
 
     private byte[] data;
 
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 2);
         // Null data is written as a zero length, so it reads back as an empty block.
@@ -30,7 +30,7 @@ internal class IgnoreMessage : SerializableBase
         DataReader reader = new DataReader(buffer, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 2)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         data = reader.ReadSmallBytes();
     }

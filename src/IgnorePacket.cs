@@ -34,7 +34,7 @@ internal class IgnorePacket : ChannelPacket {
         try {
             this.data = buffer.ReadBlock();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -4,7 +4,7 @@ internal class InfoResponseMessage : SerializableBase
 {
 	private string[] responses;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 61);
 		// The count is written before the strings; an empty array writes just a zero count.

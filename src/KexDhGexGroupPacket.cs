@@ -29,7 +29,7 @@ internal class KexDhGexGroupPacket : ChannelPacket {
         try {
             this.hostKey = buffer.ReadBlock();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

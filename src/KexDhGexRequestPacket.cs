@@ -47,7 +47,7 @@ internal class KexDhGexRequestPacket : ChannelPacket {
             // stored.
             buffer.ReadBlockString();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -69,7 +69,7 @@ internal class KexDhGexSizesPacket : ChannelPacket {
                 this.maxSize = Math.Max(2048, this.preferredSize);
             }
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -33,7 +33,7 @@ internal class KexDhInitExtendedPacket : KexDhPacketBase {
         try {
             this.extraData = buffer.ReadBlock();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
         base.ReadPayload(buffer);
     }

@@ -27,7 +27,7 @@ internal class KexDhInitPacket2 : ChannelPacket {
         try {
             this.exchangeValue = buffer.ReadBlock();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

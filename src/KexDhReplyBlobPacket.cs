@@ -36,7 +36,7 @@ internal class KexDhReplyBlobPacket : ChannelPacket {
             // interpreted.
             this.payloadBlob = buffer.ReadBlock();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -39,7 +39,7 @@ internal class KexDhReplyPacket2 : ChannelPacket {
             this.publicValue = buffer.ReadBlock();
             this.signature = buffer.ReadBlock();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

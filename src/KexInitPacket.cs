@@ -106,7 +106,7 @@ internal class KexInitPacket : ChannelPacket {
             // extensions
             buffer.ReadUInt32BigEndian();  // reserved
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -43,7 +43,7 @@ internal abstract class KeyExchange
 	/// </summary>
 	protected SshException VerifySignature(byte[] hostKey, byte[] hash, byte[] signature, out SshPublicKey pubKey)
 	{
-		SshHostKeyAlgorithm sshHostKeyAlgorithm = SshPublicKey.ParseHostKeyAlgorithm(this.hostKeyAlgorithm);
+		SshHostKeyAlgorithm sshHostKeyAlgorithm = SshPublicKey.GetAlgorithm(this.hostKeyAlgorithm);
 		if (sshHostKeyAlgorithm == SshHostKeyAlgorithm.Certificate)
 		{
 			Certificate cert = new Certificate(hostKey);
@@ -54,12 +54,12 @@ internal abstract class KeyExchange
 			pubKey = new SshPublicKey(hostKey);
 			if (pubKey.KeyAlgorithm != sshHostKeyAlgorithm)
 			{
-				throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(9669));
+				throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(9669));
 			}
 		}
-		if (!pubKey.VerifyHash(hash, signature, this.hostKeyAlgorithm))
+		if (!pubKey.VerifySignature(hash, signature, this.hostKeyAlgorithm))
 		{
-			return new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(9704));
+			return new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(9704));
 		}
 		return null;
 	}

@@ -3,7 +3,7 @@
 /// </summary>
 internal class KeyExchangeGexRequestMessage : KeyExchangePayloadMessage
 {
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 32);
         WriteBytes(stream, GetPayload(), false);

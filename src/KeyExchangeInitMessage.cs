@@ -359,7 +359,7 @@ internal class KeyExchangeInitMessage : SerializableBase
         }
     }
 
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         // Field order is fixed by the wire format; reading and writing must keep the same
         // sequence.
@@ -400,7 +400,7 @@ internal class KeyExchangeInitMessage : SerializableBase
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 20)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         // The cookie is a raw 16 bytes with no length prefix.
         cookie = reader.ReadBytes(16);

@@ -7,7 +7,7 @@ internal class KeyExchangeInitMessage2 : SerializableBase
 	/// <summary>
 	/// Writes the type byte and the public key as a length-prefixed byte string.
 	/// </summary>
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 30);
 		SerializableBase.WriteBytes(writer, this.publicKey, false);

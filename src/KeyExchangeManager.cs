@@ -135,23 +135,23 @@ internal class KeyExchangeManager
 		serverToClientCompression = serverInit.NegotiateCompressionServerToClient(clientInit);
 		if (text2 == null)
 		{
-			throw new ProtocolException(true, true, ErrorCodeRange.KeyExchangeFailed, StringLookup.GetString(117368));
+			throw new ProtocolException(true, true, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117368));
 		}
 		if (text == null || keyExchange == null)
 		{
-			throw new ProtocolException(true, true, ErrorCodeRange.KeyExchangeFailed, StringLookup.GetString(117273));
+			throw new ProtocolException(true, true, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117273));
 		}
 		if (clientToServerCipher == null || serverToClientCipher == null)
 		{
-			throw new ProtocolException(true, true, ErrorCodeRange.KeyExchangeFailed, StringLookup.GetString(117302));
+			throw new ProtocolException(true, true, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117302));
 		}
 		if (clientToServerMac == null || serverToClientMac == null)
 		{
-			throw new ProtocolException(true, true, ErrorCodeRange.KeyExchangeFailed, StringLookup.GetString(117465));
+			throw new ProtocolException(true, true, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117465));
 		}
 		if (clientToServerCompression == null || serverToClientCompression == null)
 		{
-			throw new ProtocolException(true, true, ErrorCodeRange.KeyExchangeFailed, StringLookup.GetString(117503));
+			throw new ProtocolException(true, true, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117503));
 		}
 		// A guessed first packet from the peer must be discarded when its guess of the
 		// key-exchange or host-key algorithm was wrong.
@@ -160,7 +160,7 @@ internal class KeyExchangeManager
 		kexHash = registry.CreateKeyExchangeHash(text);
 		if (kexHash == null)
 		{
-			throw new ProtocolException(isProtocolError: false, ErrorCodeRange.KeyExchangeFailed, StringLookup.GetString(117405));
+			throw new ProtocolException(isProtocolError: false, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117405));
 		}
 		string text7 = StringLookup.GetString(117438);
 		object[] arg = new object[2] { text4, text6 };
@@ -293,8 +293,8 @@ internal class KeyExchangeManager
 		}
 		catch (Exception innerException2)
 		{
-			throw new ProtocolException(isProtocolError: false, ErrorCodeRange.KeyExchangeFailed, StringLookup.GetString(117506), innerException2);
+			throw new ProtocolException(isProtocolError: false, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117506), innerException2);
 		}
-		throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+		throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 	}
 }

@@ -6,7 +6,7 @@ internal class KeyExchangePayloadMessage : SerializableBase
 {
     private byte[] payload;
 
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 30);
         WriteBytes(stream, payload, false);

@@ -1,5 +1,6 @@
 using System.Text;
 using Rebex.Net;
+using Rebex.Net.Protocols.Ssh.Packets;
 
 /// <summary>
 /// Key exchange reply: host key, signature and signature blob, read in that order.
@@ -43,14 +44,14 @@ internal class KeyExchangeReplyMessage : SerializableBase
         return hostKey;
     }
 
-    protected KeyExchangeReplyMessage(byte[] data, int offset, int length, PacketType packetType, Encoding encoding)
+    protected KeyExchangeReplyMessage(byte[] data, int offset, int length, SshPacketType packetType, Encoding encoding)
     {
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         // The type is given as a parameter so a subclass can read the same layout under another
         // message number.
         if (type != (byte)packetType)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         hostKey = reader.ReadSmallBytes();
         signature = reader.ReadSmallBytes();
@@ -58,7 +59,7 @@ internal class KeyExchangeReplyMessage : SerializableBase
     }
 
     public KeyExchangeReplyMessage(byte[] data, int offset, int length, Encoding encoding)
-        : this(data, offset, length, (PacketType)ReplyMessageType, encoding)
+        : this(data, offset, length, (SshPacketType)ReplyMessageType, encoding)
     {
     }
 }

@@ -1,5 +1,6 @@
 using System.Text;
 using Rebex.Net;
+using Rebex.Net.Protocols.Ssh.Packets;
 
 internal class KeyExchangeReplyMessage2 : SerializableBase
 {
@@ -28,14 +29,14 @@ internal class KeyExchangeReplyMessage2 : SerializableBase
 	/// The expected type is a parameter so subclasses can reuse this parser for other reply types
 	/// with the same field layout.
 	/// </summary>
-	protected KeyExchangeReplyMessage2(byte[] buffer, int offset, int length, Rebex.Net.PacketType packetType, Encoding currentEncoding)
+	protected KeyExchangeReplyMessage2(byte[] buffer, int offset, int length, SshPacketType packetType, Encoding currentEncoding)
 	{
 		DataReader packetReader = new DataReader(buffer, offset, length, currentEncoding);
 		byte b = packetReader.ReadByte();
 		// Any type byte other than the expected one is a protocol error; no fields are read.
 		if (b != (byte)packetType)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		// Field order is host key, exchange value, signature.
 		this.hostKey = packetReader.ReadSmallBytes();
@@ -46,7 +47,7 @@ internal class KeyExchangeReplyMessage2 : SerializableBase
 	/// <summary>
 	/// Defaults to the plain key-exchange reply type.
 	/// </summary>
-	public KeyExchangeReplyMessage2(byte[] buffer, int offset, int length, Encoding currentEncoding) : this(buffer, offset, length, Rebex.Net.PacketType.SSH_MSG_KEXDH_REPLY, currentEncoding)
+	public KeyExchangeReplyMessage2(byte[] buffer, int offset, int length, Encoding currentEncoding) : this(buffer, offset, length, SshPacketType.SSH_MSG_KEXDH_REPLY, currentEncoding)
 	{
 	}
 }

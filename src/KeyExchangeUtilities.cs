@@ -94,7 +94,7 @@ internal static class KeyExchangeUtilities
 			category = StringLookup.GetString(9314);
 			source = DescribeMismatch(message.KeyExchangeAlgorithms, array);
 		}
-		else if (hostKey == SshHostKeyAlgorithm.Unknown)
+		else if (hostKey == SshHostKeyAlgorithm.None)
 		{
 			string[] array2 = SshSettings.GetAllHostKeyNames();
 			category = StringLookup.GetString(9237);

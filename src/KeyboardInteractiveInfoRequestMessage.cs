@@ -52,7 +52,7 @@ internal class KeyboardInteractiveInfoRequestMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 60)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		this.name = packetReader.ReadString();
 		this.instruction = packetReader.ReadString();

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Rebex.Net;
 
 /// <summary>
 /// Provides the user context of this application.
@@ -74,11 +75,11 @@ internal class LoadContext : ISshTransport {
         }
         return defaultValue;
     }
-    IFileSystem ISshTransport.OpenFileSystem() {
+    IFileSystem ISshTransport.GetFileSystem() {
         return (this.host == null ? null : this.account.OpenFileSystem(this.host, this.session, this));
     }
 
-    string ISshTransport.GetAlias() {
+    string ISshTransport.GetHomeDirectory() {
         return this.account.GetAlias();
     }
 

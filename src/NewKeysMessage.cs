@@ -6,7 +6,7 @@ using Rebex.Net;
 /// </summary>
 internal class NewKeysMessage : SerializableBase
 {
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 21);
     }
@@ -20,6 +20,6 @@ internal class NewKeysMessage : SerializableBase
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 21)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
     }
 }

@@ -76,14 +76,14 @@ internal class NullPacketCipher : PacketCipher
                 // The SSH protocol requires at least 4 bytes of random padding.
                 if (paddingLength < 4)
                 {
-                    throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                    throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
                 }
 
                 payloadLength = packetLength - paddingLength - 1;
                 // A packet must carry at least one payload byte (the message type).
                 if (payloadLength < 1)
                 {
-                    throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                    throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
                 }
 
                 if (payloadBuffer.Length < payloadLength)
@@ -98,7 +98,7 @@ internal class NullPacketCipher : PacketCipher
             }
             else
             {
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(21945));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(21945));
             }
         }
 
@@ -151,7 +151,7 @@ internal class NullPacketCipher : PacketCipher
         // The receive side only accepts lengths whose top byte is zero.
         if (length > 16777215)
         {
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(21920), new object[] { length }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(21920), new object[] { length }));
         }
 
         ByteArrayUtilities.WriteInt32BigEndian(dest, 0, length); // 5 bytes header + data + padding

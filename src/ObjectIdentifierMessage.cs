@@ -22,7 +22,7 @@ internal class ObjectIdentifierMessage : SerializableBase
 		// negotiated method.
 		if (b != 60)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		byte[] ber = packetReader.ReadSmallBytes();
 		// The identifier bytes are decoded as an encoded object identifier; malformed data fails

@@ -34,31 +34,31 @@ internal class PacketDecryptor : PacketCipherBase
         // The length's top byte must be zero, which keeps every accepted length below 16 MB.
         if (packet[0] != 0)
         {
-            throw new ProtocolException(false, true, ErrorCodeRange.ProtocolError, StringLookup.GetString(117549));
+            throw new ProtocolException(false, true, SshDisconnectReason.ProtocolError, StringLookup.GetString(117549));
         }
         // Big-endian length from bytes 1 to 3. For example, 00 00 00 1C gives 28.
         int packetLength = ((packet[1] * 0x10000) + (packet[2] * 0x100)) + packet[3];
         if (packetLength == 0)
         {
-            throw new ProtocolException(false, true, ErrorCodeRange.ProtocolError, StringLookup.GetString(117704));
+            throw new ProtocolException(false, true, SshDisconnectReason.ProtocolError, StringLookup.GetString(117704));
         }
         // Adding the 4-byte length field gives the size that must be a multiple of the block size.
         // For example, 28 + 4 = 32, which fits 8- or 16-byte blocks.
         packetLength += 4;
         if ((packetLength % this.inputBlockSize) != 0)
         {
-            throw new ProtocolException(false, true, ErrorCodeRange.ProtocolError, StringLookup.GetString(117730));
+            throw new ProtocolException(false, true, SshDisconnectReason.ProtocolError, StringLookup.GetString(117730));
         }
         int paddingLength = packet[4];
         if (paddingLength < 4)
         {
-            throw new ProtocolException(false, true, ErrorCodeRange.ProtocolError, StringLookup.GetString(117673));
+            throw new ProtocolException(false, true, SshDisconnectReason.ProtocolError, StringLookup.GetString(117673));
         }
         // The padding must leave room inside the packet, or the payload length computed later
         // would go negative.
         if (packetLength <= paddingLength)
         {
-            throw new ProtocolException(false, true, ErrorCodeRange.ProtocolError, StringLookup.GetString(119930));
+            throw new ProtocolException(false, true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119930));
         }
         // The sequence advances only after every check has passed, so a rejected packet does not
         // use a number.
@@ -91,7 +91,7 @@ internal class PacketDecryptor : PacketCipherBase
                 // Throws on the first byte that differs from the received MAC.
                 if (hmacValue[i] != packet[(packetLength - this.hashLength) + i])
                 {
-                    throw new ProtocolException(false, true, ErrorCodeRange.MacVerificationFailed, StringLookup.GetString(119823));
+                    throw new ProtocolException(false, true, SshDisconnectReason.MacError, StringLookup.GetString(119823));
                 }
             }
         }

@@ -34,19 +34,19 @@ internal class PacketEncryptor : PacketCipherBase
             }
             catch (Exception exception)
             {
-                throw new ProtocolException(false, ErrorCodeRange.InternalError, StringLookup.GetString(119843), exception);
+                throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(119843), exception);
             }
         }
         else
         {
-            message.WriteTo(packet);
+            message.Handle(packet);
         }
         int packetLength = packet.Position2 - startIndex;
         // The limit keeps the length inside the two bytes written further down. The top two length
         // bytes stay zero.
         if (packetLength >= 35000)
         {
-            throw new ProtocolException(false, ErrorCodeRange.InternalError, StringLookup.GetString(120062));
+            throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(120062));
         }
         // Rounds up to a whole block, and at least 4 padding bytes are required. For example, with
         // 8-byte blocks, 27 gives 5; 29 gives 3, which becomes 11 for a total of 40.

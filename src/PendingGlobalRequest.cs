@@ -7,7 +7,7 @@ internal class PendingGlobalRequest
 
 	private readonly GlobalRequestMessage request;
 
-	private readonly ShutdownMode2 type;
+	private readonly GlobalRequestReplyMode type;
 
 	private bool completed;
 
@@ -47,9 +47,9 @@ internal class PendingGlobalRequest
 
 	public GlobalRequestMessage Request => this.request;
 
-	public ShutdownMode2 Type => this.type;
+	public GlobalRequestReplyMode Type => this.type;
 
-	public PendingGlobalRequest(GlobalRequestMessage request, ShutdownMode2 type)
+	public PendingGlobalRequest(GlobalRequestMessage request, GlobalRequestReplyMode type)
 	{
 		this.syncRoot = new object();
 		this.request = request;

@@ -33,12 +33,12 @@ internal class ProgressEventFactory {
 		}
 		return percent;
 	}
-	public static int GetExitCode(Rebex.IO.TransferAction action, TransferStep step, double percent) {
+	public static int GetExitCode(Rebex.IO.TransferAction action, VerificationStep step, double percent) {
 		// For this action only the Source and Destination steps report 100, and all other steps
 		// report 0, whatever the percent.
 		if ((int)action == ActionWithoutProgress) {
 			switch(step) {
-			case TransferStep.Destination: case TransferStep.Source:
+			case VerificationStep.Destination: case VerificationStep.Source:
 			return 100;
 			default:
 			return 0;
@@ -46,7 +46,7 @@ internal class ProgressEventFactory {
 		}
 		// Steps with no byte progress report 0. The rest truncate percent, so 99.9 gives 99.
 		switch(step) {
-		case TransferStep.Both: case TransferStep.Size: case TransferStep.Checksum: case TransferStep.ChecksumSent: case TransferStep.ChecksumReceived:
+		case VerificationStep.Both: case VerificationStep.Size: case VerificationStep.Checksum: case VerificationStep.ChecksumSent: case VerificationStep.ChecksumReceived:
 		return 0;
 		default:
 		return (int)(percent);
@@ -192,75 +192,75 @@ internal class ProgressEventFactory {
 		}
 	}
 	/// <summary>
-	/// Keys must stay unique, since Add throws on a duplicate. Keys 21 and 26 both come from aeoh,
-	/// as reaction and as condition. An aeoh outside ToTransferReaction's cases makes the whole
+	/// Keys must stay unique, since Add throws on a duplicate. Keys 21 and 26 both come from Reaction,
+	/// as reaction and as condition. A Reaction outside ToTransferReaction's cases makes the whole
 	/// build throw.
 	/// </summary>
 	public static Dictionary<int, object> BuildProblemData(ProblemReport report) {
 		Dictionary<int, object> data = new Dictionary<int, object>();
-		data.Add(1, report.aenx);
-		data.Add(15, report.aenw);
-		data.Add(16, report.aeny);
-		data.Add(19, report.aenz);
-		data.Add(17, report.aeoa);
-		data.Add(20, report.aeob);
-		data.Add(18, report.aeoc);
-		data.Add(21, ToTransferReaction(report.aeoh));
-		data.Add(22, ToPossibleReactions(report.aeod));
-		data.Add(26, ToOverwriteCondition(report.aeoh));
-		data.Add(25, report.aeoi);
-		data.Add(23, report.aeoe);
-		data.Add(27, report.aeof);
-		data.Add(14, report.aeog);
+		data.Add(1, report.LocalPath);
+		data.Add(15, report.Exception);
+		data.Add(16, report.ProblemType);
+		data.Add(19, report.RemotePath);
+		data.Add(17, report.LocalItem);
+		data.Add(20, report.RemoteItem);
+		data.Add(18, report.Action);
+		data.Add(21, ToTransferReaction(report.Reaction));
+		data.Add(22, ToPossibleReactions(report.PossibleReactions));
+		data.Add(26, ToOverwriteCondition(report.Reaction));
+		data.Add(25, report.Item);
+		data.Add(23, report.InvalidCharacters);
+		data.Add(27, report.ItemOptions);
+		data.Add(14, report.UserState);
 		return data;
 	}
 	/// <summary>
 	/// Keys 1, 2, 3, 7, 10 and 14 are shared with BuildProgressData, but key 2 holds a
 	/// TraversingState here. Readers must ask GetOrDefault for the type that matches the event.
 	/// </summary>
-	public static Dictionary<int, object> BuildTraversingData(Rebex.IO.TraversingState state, TransferState transfer) {
+	public static Dictionary<int, object> CreateStartedArgs(Rebex.IO.TraversingState state, TransferState transfer) {
 		Dictionary<int, object> data = new Dictionary<int, object>();
 		data.Add(2, state);
-		data.Add(1, transfer.aend);
-		data.Add(3, transfer.aene);
-		data.Add(7, transfer.aenk);
-		data.Add(10, transfer.aenn);
-		data.Add(14, transfer.aenr);
+		data.Add(1, transfer.LocalPath);
+		data.Add(3, transfer.RemotePath);
+		data.Add(7, transfer.FilesTotal);
+		data.Add(10, transfer.BytesTotal);
+		data.Add(14, transfer.UserState);
 		return data;
 	}
-	public static Dictionary<int, object> BuildProgressData(Rebex.IO.TransferProgressState state, TransferState transfer, long bytesTransferred, int exitCode) {
+	public static Dictionary<int, object> CreateProgressArgs(Rebex.IO.TransferProgressState state, TransferState transfer, long bytesTransferred, int exitCode) {
 		Dictionary<int, object> data = new Dictionary<int, object>();
 		data.Add(2, state);
-		data.Add(1, transfer.aend);
-		data.Add(3, transfer.aene);
-		data.Add(4, transfer.aenf);
-		data.Add(5, transfer.aeni);
-		data.Add(6, transfer.aenj);
-		data.Add(7, transfer.aenk);
-		data.Add(8, transfer.aenl);
-		data.Add(9, transfer.aenm);
-		data.Add(10, transfer.aenn);
-		data.Add(11, transfer.aeno);
+		data.Add(1, transfer.LocalPath);
+		data.Add(3, transfer.RemotePath);
+		data.Add(4, transfer.CurrentItem);
+		data.Add(5, transfer.CurrentFileLength);
+		data.Add(6, transfer.CurrentFileTransferred);
+		data.Add(7, transfer.FilesTotal);
+		data.Add(8, transfer.FilesProcessed);
+		data.Add(9, transfer.FilesTransferred);
+		data.Add(10, transfer.BytesTotal);
+		data.Add(11, transfer.Action);
 		data.Add(12, exitCode);
-		data.Add(13, transfer.aenq);
-		// Percent counts aenp plus the bytes of this call against aenn. Example: aenp 4096,
-		// bytesTransferred 1024 and aenn 10240 give 50.0.
-		data.Add(24, CalculatePercent(transfer.aenp + bytesTransferred, transfer.aenn));
-		data.Add(14, transfer.aenr);
+		data.Add(13, transfer.IsResumable);
+		// Percent counts BytesProcessed plus the bytes of this call against BytesTotal. Example: BytesProcessed 4096,
+		// bytesTransferred 1024 and BytesTotal 10240 give 50.0.
+		data.Add(24, CalculatePercent(transfer.BytesProcessed + bytesTransferred, transfer.BytesTotal));
+		data.Add(14, transfer.UserState);
 		return data;
 	}
 	/// <summary>
 	/// Key 2 holds a DeleteProgressState here. Keys 1 and 10 are not set, so reading them from
 	/// delete data throws KeyNotFoundException.
 	/// </summary>
-	public static Dictionary<int, object> BuildDeleteData(Rebex.IO.DeleteProgressState state, TransferState transfer) {
+	public static Dictionary<int, object> CreateCompletedArgs(Rebex.IO.DeleteProgressState state, TransferState transfer) {
 		Dictionary<int, object> data = new Dictionary<int, object>();
 		data.Add(2, state);
-		data.Add(3, transfer.aene);
-		data.Add(7, transfer.aenk);
-		data.Add(8, transfer.aenl);
-		data.Add(9, transfer.aenm);
-		data.Add(14, transfer.aenr);
+		data.Add(3, transfer.RemotePath);
+		data.Add(7, transfer.FilesTotal);
+		data.Add(8, transfer.FilesProcessed);
+		data.Add(9, transfer.FilesTransferred);
+		data.Add(14, transfer.UserState);
 		return data;
 	}
 }

@@ -6,13 +6,13 @@ internal class ProtocolException : Exception
 
 	private readonly bool isRetryable;
 
-	private readonly ErrorCodeRange errorKind;
+	private readonly SshDisconnectReason errorKind;
 
 	public bool IsTransient => isTransient;
 
 	public bool IsRetryable => isRetryable;
 
-	public ErrorCodeRange ErrorKind => errorKind;
+	public SshDisconnectReason ErrorKind => errorKind;
 
 	/// <summary>
 	/// Copies every flag and the message from the given exception and keeps it as the inner
@@ -24,8 +24,8 @@ internal class ProtocolException : Exception
 		isRetryable = other.IsRetryable;
 	}
 
-	public ProtocolException(bool transient, ErrorCodeRange kind, string message)
-		: this(transient, kind, message, (Exception)null)
+	public ProtocolException(bool isProtocolError, SshDisconnectReason kind, string message)
+		: this(isProtocolError, kind, message, (Exception)null)
 	{
 	}
 
@@ -33,16 +33,16 @@ internal class ProtocolException : Exception
 	/// Only this overload and the copy constructor set the retryable flag; the others leave it
 	/// false.
 	/// </summary>
-	public ProtocolException(bool transient, bool retryable, ErrorCodeRange kind, string message)
-		: this(transient, kind, message, (Exception)null)
+	public ProtocolException(bool isProtocolError, bool retryable, SshDisconnectReason kind, string message)
+		: this(isProtocolError, kind, message, (Exception)null)
 	{
 		isRetryable = retryable;
 	}
 
-	public ProtocolException(bool transient, ErrorCodeRange kind, string message, Exception innerException)
+	public ProtocolException(bool isProtocolError, SshDisconnectReason kind, string message, Exception innerException)
 		: base(message, innerException)
 	{
-		isTransient = transient;
+		isTransient = isProtocolError;
 		errorKind = kind;
 	}
 }

@@ -15,14 +15,14 @@ internal class QueuedStream : Stream, ISshStream {
     private BufferedAsyncResult readResult;        
 public QueuedStream(ISshWriter conn, string language) {
     this.writer = conn;
-    // A null language is stored as an empty string, so Language never returns null.
+    // A null language is stored as an empty string, so ClientVersion never returns null.
     this.language = language ?? "";
     this.readResult = new BufferedAsyncResult();
 }
 /// <summary>
-/// Always 0: data is handed straight to the pending read and never buffered here.
+/// Always 0: no SSH channel stands behind this stream.
 /// </summary>
-int ISshStream.PendingBytes { get { return 0; } }
+int ISshStream.ChannelId { get { return 0; } }
 bool ISshStream.IsClosed { get { return closed; } }
 
 /// <summary>
@@ -51,14 +51,14 @@ void ISshStream.AdjustWindow() {
 }
 
 void ISshStream.Close(int? timeOutMs) { CloseCore(); }
-void ISshStream.Terminate() { CloseCore(); }
+void ISshStream.SendEof() { CloseCore(); }
 
     /// <summary>
     /// A close from the user also disconnects the writer, while a close from the SSH side only
     /// marks the stream closed, which avoids calling back into the writer.
     /// </summary>
     public override void Close() {
-        this.writer.Disconnect();
+        this.writer.Close();
         CloseCore();
     }
 
@@ -101,7 +101,7 @@ void ISshStream.Terminate() { CloseCore(); }
     }
 
     /// <summary>Gets the language of this connection.</summary>
-    string ISshStream.Language { get { return this.language; } }
+    string ISshStream.ClientVersion { get { return this.language; } }
 
     /// <summary>Gets a value that indicates whether the current stream supports reading.</summary>
     public override bool CanRead {

@@ -1,8 +1,8 @@
 /// <summary>
-/// Shell is 0 and Exec is 1.
+/// The side of an SSH connection: Server is 0 and Client is 1.
 /// </summary>
 internal enum RequestKind
 {
-	Shell,
-	Exec
+	Server,
+	Client
 }

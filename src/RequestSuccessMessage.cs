@@ -1,3 +1,4 @@
+using System.Text;
 using Rebex.Net;
 
 internal class RequestSuccessMessage : SerializableBase
@@ -12,7 +13,7 @@ internal class RequestSuccessMessage : SerializableBase
 		}
 	}
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 81);
 		// Response data stays null unless set elsewhere; what that writes depends on WriteObjects.
@@ -21,5 +22,16 @@ internal class RequestSuccessMessage : SerializableBase
 
 	public RequestSuccessMessage()
 	{
+	}
+
+	public RequestSuccessMessage(byte[] buffer, int offset, int length, Encoding currentEncoding, GlobalRequestReplyMode mode)
+	{
+		DataReader packetReader = new DataReader(buffer, offset, length, currentEncoding);
+		byte b = packetReader.ReadByte();
+		if (b != 81)
+		{
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+		}
+		this.responseData = mode == GlobalRequestReplyMode.PortInReply ? new object[] { packetReader.ReadUInt32() } : new object[0];
 	}
 }

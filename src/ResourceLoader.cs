@@ -14,7 +14,7 @@ using Rebex.Net;
 internal abstract class ResourceLoader : NamedItem {
 
     private string name5;
-    private ErrorReporting kind;
+    private ServerProtocol kind;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ResourceLoader" /> class.
@@ -22,7 +22,7 @@ internal abstract class ResourceLoader : NamedItem {
     /// <param name="name">The name of the user.</param>
     /// <param name="type">The type of the user.</param>
     public ResourceLoader(string name, string type)
-        : this(name, type, ErrorReporting.FtpUser) {
+        : this(name, type, ServerProtocol.Sftp) {
     }
 
     /// <summary>
@@ -30,8 +30,8 @@ internal abstract class ResourceLoader : NamedItem {
     /// </summary>
     /// <param name="name">The name of the user.</param>
     /// <param name="type">The type of the user.</param>
-    /// <param name="isAnyUser">Is a <see cref="ErrorReporting.Any" /> pseudo (wildcard) account.</param>
-    internal ResourceLoader(string name, string type, ErrorReporting isAnyUser)
+    /// <param name="isAnyUser">Is a <see cref="ServerProtocol.Shell" /> pseudo (wildcard) account.</param>
+    internal ResourceLoader(string name, string type, ServerProtocol isAnyUser)
         : base(name) {
         this.Name5 = type;
         this.Kind = isAnyUser;
@@ -54,7 +54,7 @@ internal abstract class ResourceLoader : NamedItem {
     /// <value>
     /// Is this wildcard account?
     /// </value>
-    public ErrorReporting Kind {
+    public ServerProtocol Kind {
         get { return this.kind; }
         private set { this.kind = value; }
     }
@@ -75,7 +75,7 @@ internal abstract class ResourceLoader : NamedItem {
     /// </summary>
     internal static TransferDirection GetKeyKind(ISshTransport context) {
         UserHomeAccount user = context.Account as UserHomeAccount;
-        return user == null ? TransferDirection.Denied : user.AccessMode;
+        return user == null ? TransferDirection.None : user.AccessMode;
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ internal class FileLoader : ResourceLoader {
 /// </summary>
 public FileLoader()
     : base(StringLookup.GetString(121313), StringLookup.GetString(121244),
-        ErrorReporting.FtpWebsiteRootAccount) {
+        ServerProtocol.Sftp) {
 }
 
     /// <summary>
@@ -185,10 +185,10 @@ internal class KeyLoader : ResourceLoader {
 /// subclasses supply their own kind.
 /// </summary>
 public KeyLoader()
-    : base(StringLookup.GetString(28296), StringLookup.GetString(24306), ErrorReporting.Any) {
+    : base(StringLookup.GetString(28296), StringLookup.GetString(24306), ServerProtocol.Shell) {
 }
 
-    internal KeyLoader(string name, string type, ErrorReporting isAnyUser)
+    internal KeyLoader(string name, string type, ServerProtocol isAnyUser)
         : base(name, type, isAnyUser) {
     }
 
@@ -221,7 +221,7 @@ internal class DefaultKeyLoader : KeyLoader {
 /// </summary>
 public DefaultKeyLoader()
     : base(StringLookup.GetString(121264), StringLookup.GetString(24306),
-        ErrorReporting.FtpVisitorAccount) {
+        ServerProtocol.Scp) {
 }
 }
 
@@ -231,7 +231,7 @@ public DefaultKeyLoader()
 internal class NullLoader : ResourceLoader {
     public NullLoader()
         : base(StringLookup.GetString(121260), StringLookup.GetString(120886),
-            ErrorReporting.Cdn) {
+            ServerProtocol.Tunneling) {
     }
 
     /// <summary>

@@ -30,7 +30,10 @@ privateData.WriteEncodedBytes(rSAParameters.D);
 privateData.WriteEncodedBytes(rSAParameters.InverseQ);
 privateData.WriteEncodedBytes(rSAParameters.P);
 privateData.WriteEncodedBytes(rSAParameters.Q);
-byte[] publicKey = key.GetPublicKeyInfo().GetKeyBytes();
-return new KeyParts(publicKey, privateData.ToArray());
+BinaryBuffer publicKey = new BinaryBuffer();
+publicKey.WriteString(StringLookup.GetString(22367));
+publicKey.WriteEncodedBytes(rSAParameters.Exponent);
+publicKey.WriteEncodedBytes(rSAParameters.Modulus);
+return new KeyParts(publicKey.ToArray(), privateData.ToArray());
 }
 }

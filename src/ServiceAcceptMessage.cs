@@ -8,7 +8,7 @@ internal class ServiceAcceptMessage : SerializableBase
 {
     private string serviceName;
 
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 6);
         WriteString(stream, serviceName);
@@ -24,7 +24,7 @@ internal class ServiceAcceptMessage : SerializableBase
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 6)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         serviceName = reader.ReadString();
     }

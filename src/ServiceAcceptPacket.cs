@@ -28,7 +28,7 @@ internal class ServiceAcceptPacket : ChannelPacket {
             // service name
             this.serviceName = buffer.ReadBlockString();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -13,7 +13,7 @@ public class SessionLogger
 
 	private readonly string categoryName;
 
-	public UserAccount Channel => transport.agaz as UserAccount;
+	public UserAccount Channel => transport.Account as UserAccount;
 
 	public bool IsEnabled => isEnabled;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using Rebex.Net;
 using Rebex.Security.Cryptography;
 
 /// <summary>
@@ -24,6 +25,8 @@ public class SftpSession : ServerSettings, IPropertyStore
     private bool m_useEncryption;
     private bool m_useIntegrity;
     private bool m_strictMode;
+    private bool m_showHiddenFiles;
+    private bool m_requireListPermissionForInfo;
 
     internal SftpSession(ProtocolHost host)
     {
@@ -127,6 +130,18 @@ public class SftpSession : ServerSettings, IPropertyStore
     {
         get { return m_strictMode; }
         set { m_strictMode = value; }
+    }
+
+    public bool ShowHiddenFiles
+    {
+        get { return m_showHiddenFiles; }
+        set { m_showHiddenFiles = value; }
+    }
+
+    public bool RequireListPermissionForInfo
+    {
+        get { return m_requireListPermissionForInfo; }
+        set { m_requireListPermissionForInfo = value; }
     }
 
     public Encoding PrimaryEncoding

@@ -41,7 +41,7 @@ internal class SignedDiffieHellmanKeyExchange : DiffieHellmanKeyExchange
 				// error.
 				if (clientValue != null || serverValue != null)
 				{
-					throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+					throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 				}
 				// An empty host key takes the host key's place in the exchange hash, since this
 				// method uses no host key.
@@ -55,7 +55,7 @@ internal class SignedDiffieHellmanKeyExchange : DiffieHellmanKeyExchange
 			{
 				if (clientValue == null || serverValue == null || hostKey == null)
 				{
-					throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+					throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 				}
 				KexDhReplyBlobPacket continuePacket = new KexDhReplyBlobPacket(buffer);
 				token = context.GetNextToken(continuePacket.PayloadBlob, out completed);
@@ -64,7 +64,7 @@ internal class SignedDiffieHellmanKeyExchange : DiffieHellmanKeyExchange
 			case SshPacketType.SSH_MSG_KEXGSS_GROUPREQ:
 				return base.ProcessMessage(packetType, buffer);
 			default:
-				throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+				throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 			}
 			ChannelPacket reply;
 			if (completed)
@@ -89,7 +89,7 @@ internal class SignedDiffieHellmanKeyExchange : DiffieHellmanKeyExchange
 			// The peer is told about the failure before the exchange is aborted with an
 			// application-level error.
 			Transport.SendPacket(new KexDhGexRequestPacket(0, 0, text));
-			throw new ProtocolException(isProtocolError: true, ErrorCodeRange.ByApplication, text);
+			throw new ProtocolException(isProtocolError: true, SshDisconnectReason.ByApplication, text);
 		}
 	}
 }

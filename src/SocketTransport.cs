@@ -61,7 +61,7 @@ internal class SocketTransport : ISshWriter
 	/// <summary>
 	/// Half-closes only the sending side; any error turns into a full close.
 	/// </summary>
-	void ISshWriter.__nb99b9ab030c4f78a3b9baed9()
+	void ISshWriter.CloseInput()
 	{
 		try
 		{
@@ -77,7 +77,7 @@ internal class SocketTransport : ISshWriter
 	/// <summary>
 	/// A stream can be attached only once; a second call throws.
 	/// </summary>
-	void ISshWriter.__n81c91f9af4dff0ac55c1f27d(ISshStream target, string name)
+	void ISshWriter.Attach(ISshStream target, string name)
 	{
 		if (stream != null)
 		{
@@ -92,7 +92,7 @@ internal class SocketTransport : ISshWriter
 	/// Loops because Send may accept fewer bytes than asked; each pass advances offset and shrinks
 	/// count by the amount sent.
 	/// </summary>
-	void ISshWriter.__n131dedb412da738e70ef9bec(byte[] data, int offset, int count)
+	void ISshWriter.Write(byte[] data, int offset, int count)
 	{
 		if (closed)
 		{
@@ -127,11 +127,11 @@ internal class SocketTransport : ISshWriter
 		}
 	}
 
-	void ISshWriter.__n02a19daa2d776590a85347aa(string name, int first, int second)
+	void ISshWriter.SetTerminal(string name, int first, int second)
 	{
 	}
 
-	void ISshWriter.__n5a62fe946c77c9aa5e5fdb14()
+	void ISshWriter.Close()
 	{
 		Close(null);
 	}
@@ -182,7 +182,7 @@ internal class SocketTransport : ISshWriter
 	/// <summary>
 	/// Receiving needs the attached stream and buffer, so starting before attachment throws.
 	/// </summary>
-	void ISshWriter.__nbe69e2f6771d167e48e70dbe()
+	void ISshWriter.Start()
 	{
 		if (stream == null)
 		{

@@ -47,30 +47,30 @@ internal class SshAuthenticator : ISshKeyHandler {
         FileAttributesFlags allowed = server.InvokeSessionStarting(session, userName);
         System.Collections.Generic.List<string> methods = new System.Collections.Generic.List<string>();
         SshServerHost host = handler as SshServerHost;
-        ItemAttributes supported = host == null ? ItemAttributes.All : host.AlgorithmSettings.AuthenticationMethods;
+        AuthFlags supported = host == null ? AuthFlags.Password | AuthFlags.PublicKey | AuthFlags.KeyboardInteractive | AuthFlags.Gssapi : host.AlgorithmSettings.AuthenticationMethods;
         if ((allowed & FileAttributesFlags.Password) == FileAttributesFlags.Password) {
-            if ((supported & ItemAttributes.Password) != 0) {
+            if ((supported & AuthFlags.Password) != 0) {
                 methods.Add(StringLookup.GetString(25626));
             }
-            if ((supported & ItemAttributes.KeyboardInteractive) != 0) {
+            if ((supported & AuthFlags.KeyboardInteractive) != 0) {
                 methods.Add(StringLookup.GetString(21110));
             }
         }
-        if ((allowed & FileAttributesFlags.PublicKey) == FileAttributesFlags.PublicKey && (supported & ItemAttributes.PublicKey) != 0) {
+        if ((allowed & FileAttributesFlags.PublicKey) == FileAttributesFlags.PublicKey && (supported & AuthFlags.PublicKey) != 0) {
             methods.Add(StringLookup.GetString(21089));
         }
         return methods.ToArray();
     }
-    bool ISshKeyHandler.IsEnabled() {
+    bool ISshKeyHandler.IsServiceAllowed() {
         return enabled;
     }
-    string[] ISshKeyHandler.GetAllowedMethods() {
+    string[] ISshKeyHandler.GetAuthenticationMethods() {
         return allowedMethods;
     }
     ISshKeyStore ISshKeyHandler.Authenticate() {
         return null;
     }
-    ISshKeyEnumerator ISshKeyHandler.GetKeyEnumerator() {
+    ISshKeyEnumerator ISshKeyHandler.CreateKeyboardInteractive() {
         return null;
     }
     bool ISshKeyHandler.ChangePassword(string oldPassword, string newPassword) {
@@ -95,13 +95,13 @@ internal class SshAuthenticator : ISshKeyHandler {
         partialSuccess = true;
         return new KeyExchangeSettings(new string[] { StringLookup.GetString(21089) });
     }
-    bool ISshKeyHandler.IsKeyAcceptable(Rebex.Net.SshPublicKey key) {
+    bool ISshKeyHandler.IsKeyAcceptable(SshPublicKey key) {
         if (!enabled) {
             return false;
         }
         return true;
     }
-    KeyExchangeSettings ISshKeyHandler.Authenticate(Rebex.Net.SshPublicKey key) {
+    KeyExchangeSettings ISshKeyHandler.Authenticate(SshPublicKey key) {
         if (!enabled) {
             return null;
         }
@@ -141,11 +141,11 @@ internal class SshAuthenticator : ISshKeyHandler {
             this.session = session;
             this.user = user;
         }
-        ISshWriter ISshKeyStore.OpenFile(string path, string mode, out string error) {
-            return handler.OpenFile(user, session, path, out error);
+        ISshWriter ISshKeyStore.CreateHandler(string subsystem, string command, out string error) {
+            return handler.OpenFile(user, session, subsystem, out error);
         }
-        bool ISshKeyStore.RunCommand(string command, int timeout, System.Action<ISshWriter> callback) {
-            return handler.RunCommand(user, session, command, timeout, callback);
+        bool ISshKeyStore.TryConnect(string host, int port, System.Action<ISshWriter> callback) {
+            return handler.TryOpenFile(user, session, host, port, callback);
         }
         object ISshKeyStore.GetUser() {
             return user;

@@ -35,7 +35,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 
 	private long bytesSent;
 
-	private ProtocolFlags state;
+	private StateFlags state;
 
 	private ISshWriter channelHandler;
 
@@ -98,12 +98,12 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		get { return peerId; }
 	}
 
-	bool ISshStream.IsFullyClosed
+	bool ISshStream.IsClosed
 	{
-		get { return (state & ProtocolFlags.RemoteClosed) == ProtocolFlags.RemoteClosed; }
+		get { return (state & StateFlags.RemoteClosed) == StateFlags.RemoteClosed; }
 	}
 
-	int ISshStream.LocalId2
+	int ISshStream.ChannelId
 	{
 		get { return id; }
 	}
@@ -117,7 +117,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 				return StringLookup.GetString(27622);
 			}
 
-			return channelHandler.Name;
+			return channelHandler.TransportName;
 		}
 	}
 
@@ -141,7 +141,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		get { return bytesSent; }
 	}
 
-	string ISshStream.TypeName
+	string ISshStream.ClientVersion
 	{
 		get { return transport.ServerVersion; }
 	}
@@ -156,12 +156,12 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		{
 			// Close is idempotent. A second call, or a call after Abort, sends nothing, so
 			// CHANNEL_CLOSE goes out at most once.
-			if ((state & ProtocolFlags.LocalClosed) == ProtocolFlags.LocalClosed || (state & ProtocolFlags.Aborted) == ProtocolFlags.Aborted)
+			if ((state & StateFlags.LocalClosed) == StateFlags.LocalClosed || (state & StateFlags.Aborted) == StateFlags.Aborted)
 			{
 				// already closed, supress
 				return;
 			}
-			state |= ProtocolFlags.LocalClosed;
+			state |= StateFlags.LocalClosed;
 			// The exit status request has to go out before CHANNEL_CLOSE, because nothing may be
 			// sent on the channel after it.
 			if (exitCode != null)
@@ -175,17 +175,17 @@ internal class SshChannel : ISshStreamEx, ISshStream
 	/// <summary>
 	/// Closes output by the channel. No data can be sent afterwards.
 	/// </summary>
-	public void CloseOutput()
+	public void SendEof()
 	{
 		lock (syncRoot)
 		{
 			// EOF is sent at most once and never after Abort.
-			if ((state & ProtocolFlags.LocalEof) == ProtocolFlags.LocalEof || (state & ProtocolFlags.Aborted) == ProtocolFlags.Aborted)
+			if ((state & StateFlags.LocalEof) == StateFlags.LocalEof || (state & StateFlags.Aborted) == StateFlags.Aborted)
 			{
 				// already closed, supress
 				return;
 			}
-			state |= ProtocolFlags.LocalEof;
+			state |= StateFlags.LocalEof;
 			SendPacket(SshPacketType.SSH_MSG_CHANNEL_EOF);
 		}
 	}
@@ -215,13 +215,13 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			lock (syncRoot)
 			{
 				// if the channel has been aborted, report all data as sent
-				if ((state & ProtocolFlags.Aborted) == ProtocolFlags.Aborted)
+				if ((state & StateFlags.Aborted) == StateFlags.Aborted)
 				{
 					return sentSize + length;
 				}
 
 				// check output state
-				if ((state & (ProtocolFlags.Started | ProtocolFlags.LocalEof)) != ProtocolFlags.Started)
+				if ((state & (StateFlags.Started | StateFlags.LocalEof)) != StateFlags.Started)
 				{
 					// Writing is only allowed after Started and before local EOF.
 					throw new ProtocolException(false, ErrorCodeRange.InvalidOperation, StringLookup.GetString(118609));
@@ -292,7 +292,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 
 	private void DeliverData(byte[] buffer, int offset, int count)
 	{
-		channelHandler.ProcessData(buffer, offset, count);
+		channelHandler.Write(buffer, offset, count);
 		AdjustWindow();
 	}
 
@@ -305,7 +305,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		lock (syncRoot)
 		{
 			adjust = 0;
-			int allowedReceive = channelHandler.WindowSize;
+			int allowedReceive = channelHandler.MaxPacketSize;
 			// If the current window already exceeds the handler's size, no adjust is sent, which
 			// keeps the subtraction non-negative.
 			if (allowedReceive >= receiveWindow && receiveWindow < allowedReceive / 2)
@@ -347,12 +347,12 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		// start.
 		channelHandler.SetTerminal(typeString, width, height);
 
-		var req = handler.Name;
+		var req = handler.TransportName;
 		// A null or known request name gets the request type chosen by whether cmd is null; any
 		// other handler name is sent as the argument of another request type.
 		if (req == null || req == StringLookup.GetString(24211) || req == StringLookup.GetString(24306))
 		{
-			channelHandler.Initialize(this, cmd);
+			channelHandler.Attach(this, cmd);
 			if (cmd == null)
 			{
 				req = StringLookup.GetString(24306);
@@ -364,8 +364,8 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		}
 		else
 		{
-			channelHandler.Initialize(this, null);
-			cmd = handler.Name;
+			channelHandler.Attach(this, null);
+			cmd = handler.TransportName;
 			req = StringLookup.GetString(24242);
 		}
 
@@ -409,7 +409,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			if (channelHandler != null)
 			{
 				channelHandler.SetTerminal(typeString, width, height);
-				channelHandler.Initialize(this, subsystem);
+				channelHandler.Attach(this, subsystem);
 				started = true;
 			}
 		}
@@ -434,7 +434,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		// window grant is accepted.
 		lock (syncRoot)
 		{
-			state |= ProtocolFlags.Started;
+			state |= StateFlags.Started;
 			channelHandler.Start();
 			AdjustWindow();
 
@@ -475,7 +475,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 
 		lock (syncRoot)
 		{
-			state |= ProtocolFlags.Started;
+			state |= StateFlags.Started;
 			channelHandler.Start();
 			AdjustWindow();
 		}
@@ -486,7 +486,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 	internal void ProcessMessage(SshPacketType a, BinaryBuffer b)
 	{
 		// Once the channel is aborted, any further packet for it is a protocol error.
-		if ((state & ProtocolFlags.Aborted) == ProtocolFlags.Aborted)
+		if ((state & StateFlags.Aborted) == StateFlags.Aborted)
 		{
 			throw new ProtocolException(true, ErrorCodeRange.InvalidOperation, StringLookup.GetString(118678));
 		}
@@ -532,7 +532,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					lock (syncRoot)
 					{
 						// verify that the channel accepts data
-						if ((state & (ProtocolFlags.Started | ProtocolFlags.RemoteEof)) != ProtocolFlags.Started)
+						if ((state & (StateFlags.Started | StateFlags.RemoteEof)) != StateFlags.Started)
 						{
 							throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116809));
 						}
@@ -560,11 +560,11 @@ internal class SshChannel : ISshStreamEx, ISshStream
 				// mark as EOF received
 				lock (syncRoot)
 				{
-					if ((state & ProtocolFlags.RemoteEof) == ProtocolFlags.RemoteEof)
+					if ((state & StateFlags.RemoteEof) == StateFlags.RemoteEof)
 					{
 						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116770));
 					}
-					state |= ProtocolFlags.RemoteEof;
+					state |= StateFlags.RemoteEof;
 
 					// An EOF on a channel with no handler ends the channel from our side as well.
 					if (channelHandler == null)
@@ -575,25 +575,25 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					}
 				}
 
-				channelHandler.OnInputEnd();
+				channelHandler.CloseInput();
 				return;
 			case SshPacketType.SSH_MSG_CHANNEL_CLOSE:
 				// mark as closed by the other side
 				lock (syncRoot)
 				{
 					// A repeated CLOSE from the other side is a protocol error.
-					if ((state & ProtocolFlags.RemoteClosed) == ProtocolFlags.RemoteClosed)
+					if ((state & StateFlags.RemoteClosed) == StateFlags.RemoteClosed)
 					{
 						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116770));
 					}
-					state |= ProtocolFlags.RemoteClosed;
+					state |= StateFlags.RemoteClosed;
 					if (channelHandler == null)
 					{
 						return;
 					}
 				}
 
-				channelHandler.OnChannelClosed();
+				channelHandler.Close();
 				return;
 			case SshPacketType.SSH_MSG_CHANNEL_REQUEST:
 				{
@@ -691,7 +691,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 						// remote succeeded; start the handler
 						lock (syncRoot)
 						{
-							state |= ProtocolFlags.Started;
+							state |= StateFlags.Started;
 						}
 						channelHandler.Start();
 						AdjustWindow();
@@ -699,7 +699,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					else
 					{
 						// remote end failed to accept our request
-						channelHandler.OnChannelClosed();
+						channelHandler.Close();
 					}
 					return;
 				}
@@ -712,14 +712,14 @@ internal class SshChannel : ISshStreamEx, ISshStream
 	{
 		lock (syncRoot)
 		{
-			state |= ProtocolFlags.Aborted;
+			state |= StateFlags.Aborted;
 			if (channelHandler == null)
 			{
 				return;
 			}
 		}
 
-		channelHandler.OnChannelClosed();
+		channelHandler.Close();
 	}
 
 	/// <summary>
@@ -821,6 +821,17 @@ internal class SshChannel : ISshStreamEx, ISshStream
 				return request.WantReply;
 			}
 		}
+	}
+
+	[Flags]
+	private enum StateFlags
+	{
+		Started = 1,
+		LocalEof = 2,
+		RemoteEof = 4,
+		LocalClosed = 8,
+		RemoteClosed = 16,
+		Aborted = 32,
 	}
 
 	private enum PendingReplyKind

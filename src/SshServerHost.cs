@@ -94,7 +94,7 @@ internal class SshServerHost : SessionHandlerBase
         return result;
     }
 
-    internal override bool TryConnect(UserAccount account, ThreadSession session, string host, int port, Action<ISshWriter> callback)
+    internal override bool TryOpenFile(UserAccount account, ThreadSession session, string host, int port, Action<ISshWriter> callback)
     {
         ResourceLoader sshSubsystem;
         this._subsystems.TryGetValue(StringLookup.GetString(120886), out sshSubsystem);
@@ -123,7 +123,7 @@ internal class SshServerHost : SessionHandlerBase
         }
     }
 
-    protected internal override void DispatchSession(Socket socket)
+    protected internal override void AcceptSocket(Socket socket)
     {
         ISshConnection session = null;
         ThreadSession s = null;
@@ -195,7 +195,7 @@ internal class SshServerHost : SessionHandlerBase
             session.LogWriter = this._server.LogWriter;
             // Subscribe before Connect so the end of negotiation is always observed. The handler
             // is what removes the session from the table.
-            session.Negotiate += SftpSession_Negotiate;
+            session.Error += SftpSession_Negotiate;
             session.Connect();
         }
         catch (Exception e)
@@ -225,7 +225,7 @@ internal class SshServerHost : SessionHandlerBase
     {
         ISshConnection connection = (ISshConnection)sender;
         ThreadSession session = (ThreadSession)connection.Tag;
-        var id = connection.SessionId;
+        var id = connection.ConnectionId;
 
         lock (this._lock)
         {
@@ -251,14 +251,14 @@ internal class SshServerHost : SessionHandlerBase
     private ISshConnection CreateSshSession(Socket socket, int id)
     {
         SshSession session = new SshSession(socket, this._logSource, this._parentSessionId, id, this._algorithmProvider);
-        session.UserName = this._server.Options.UserName;
+        session.UserName = this._server.Options.ServerName;
         session.ClientVersion = this._algorithmSettings.GetSoftwareVersionString(StringLookup.GetString(12785), CoreUtilities.GetTypeAssemblyVersion(this.GetType()));
         session.RetryCount = this._server.Options.RetryCount;
-        session.RekeyByteLimit = this._server.Options.RekeyByteLimit;
+        session.RekeyByteLimit = this._server.Options.ConnectionWindowSize;
         session.RekeyIntervalSeconds = this._server.Options.RekeyIntervalSeconds;
         session.KeepAliveInterval = this._server.Options.KeepAliveInterval;
         session.UseDataTimeForKeepAlive = this._server.Options.UseDataTimeForKeepAlive;
-        session.KeepAliveFailureCount = this._server.Options.KeepAliveFailureCount;
+        session.KeepAliveFailureCount = this._server.Options.IdleTimeoutSeconds;
         session.ServerSide = this._server.Options.ServerSide;
         return session;
     }
@@ -370,7 +370,7 @@ internal class SshServerHost : SessionHandlerBase
             this._parent = parent;
         }
 
-        bool IAlgorithmRegistry.GetDiffieHellmanParameters(int minBits, out DiffieHellmanParameters parameters)
+        bool IAlgorithmRegistry.TryGetGroupParameters(int minBits, out DiffieHellmanParameters parameters)
         {
             SshSettings settings = this._parent.AlgorithmSettings;
             // Requests below the ReceiveBufferSize setting are refused. The method then returns
@@ -385,13 +385,13 @@ internal class SshServerHost : SessionHandlerBase
             return true;
         }
 
-        int[] IAlgorithmRegistry.GetPreferredDiffieHellmanParameterSizes()
+        int[] IAlgorithmRegistry.GetGroupSizes()
         {
             // Offers only pool sizes below the same ReceiveBufferSize threshold.
             return this._parent.KeyStore.GetSizesBelow(this._parent.AlgorithmSettings.ReceiveBufferSize);
         }
 
-        string[] IAlgorithmRegistry.GetEnabledHostKeyAlgorithms()
+        string[] IAlgorithmRegistry.GetHostKeyAlgorithms()
         {
             var settings = this._parent.AlgorithmSettings;
             SshHostKeyAlgorithm builtInHostKeyTypes = SshHostKeyAlgorithm.None;
@@ -419,7 +419,7 @@ internal class SshServerHost : SessionHandlerBase
             return settings.BuildHostKeyNames(false, builtInHostKeyTypes, certificateKeyTypes);
         }
 
-        IKeyMaterial IAlgorithmRegistry.GetHostKeyProvider(string alg)
+        IKeyMaterial IAlgorithmRegistry.GetHostKey(string alg)
         {
             SshPrivateKey provider = GetHostKeyProvider(alg);
             // The signer keeps the negotiated name, because one RSA key can sign under several
@@ -457,10 +457,10 @@ internal class SshServerHost : SessionHandlerBase
             return null;
         }
 
-        ISshKeyHandler ISshClientFactory.CreateAuthenticator(ISshConnection connection, EndPoint remoteEndPoint, string userName, string serviceName)
+        ISshKeyHandler ISshClientFactory.CreateAuthenticator(ISshConnection connection, EndPoint remoteEndPoint, string serviceName, string userName)
         {
             ThreadSession session = (ThreadSession)connection.Tag;
-            return new SshAuthenticator(this._server, this._parent, session, remoteEndPoint, userName, serviceName);
+            return new SshAuthenticator(this._server, this._parent, session, remoteEndPoint, serviceName, userName);
         }
 
         IAlgorithmRegistry ISshClientFactory.GetAlgorithmRegistry()
@@ -468,7 +468,7 @@ internal class SshServerHost : SessionHandlerBase
             return this;
         }
 
-        string[] IAlgorithmRegistry.GetEnabledEncryptionAlgorithms()
+        string[] IAlgorithmRegistry.GetEncryptionAlgorithms()
         {
             SshSettings settings = this._parent.AlgorithmSettings;
             var serverCaps = settings.GetEncryptionNameOverrides();
@@ -538,20 +538,20 @@ internal class SshServerHost : SessionHandlerBase
             return enabled.ToArray();
         }
 
-        CipherDescriptor IAlgorithmRegistry.GetCipher(string name, bool encrypt)
+        CipherDescriptor IAlgorithmRegistry.CreateCipher(string name, bool encrypt)
         {
             if (name == null)
                 return null;
             return new CipherDescriptor(name, encrypt);
         }
 
-        string[] IAlgorithmRegistry.GetEnabledHmacTypes()
+        string[] IAlgorithmRegistry.GetMacAlgorithms()
         {
             SshSettings settings = this._parent.AlgorithmSettings;
             return settings.BuildMacNames(null, false, true);
         }
 
-        HashComputer2 IAlgorithmRegistry.GetHmacProvider(string name, out int keySize)
+        HashComputer2 IAlgorithmRegistry.CreateMac(string name, out int keySize)
         {
             HashingAlgorithmId algorithm;
             switch (name)
@@ -581,13 +581,13 @@ internal class SshServerHost : SessionHandlerBase
             return new HashComputer2(algorithm) { State = ChannelMode.Hmac };
         }
 
-        string[] IAlgorithmRegistry.GetEnabledKexAlgorithms()
+        string[] IAlgorithmRegistry.GetKeyExchangeAlgorithms()
         {
             SshSettings settings = this._parent.AlgorithmSettings;
             return settings.GetKeyExchangeNames(false);
         }
 
-        HashComputer2 IAlgorithmRegistry.GetKexHashAlgorithm(string name)
+        HashComputer2 IAlgorithmRegistry.CreateKeyExchangeHash(string name)
         {
             // The kex hash follows the suffix of the method name. Unknown methods return null.
             switch (name)
@@ -613,7 +613,7 @@ internal class SshServerHost : SessionHandlerBase
             }
         }
 
-        string[] IAlgorithmRegistry.GetEnabledCompressionTypes()
+        string[] IAlgorithmRegistry.GetCompressionAlgorithms()
         {
             SshSettings settings = this._parent.AlgorithmSettings;
             // "none" is always offered first, so a peer without zlib can still connect.
@@ -625,7 +625,7 @@ internal class SshServerHost : SessionHandlerBase
             return enabled.ToArray();
         }
 
-        IKeyAgreement IAlgorithmRegistry.GetCompressionProvider(string name)
+        IKeyAgreement IAlgorithmRegistry.CreateCompression(string name)
         {
             // Only zlib has a provider. "none" and unknown names return null.
             if (name != "zlib")
@@ -704,7 +704,7 @@ internal class SshServerHost : SessionHandlerBase
                 }
 
                 this._buffer.Clear();
-                source.WriteTo(this._buffer);
+                source.Handle(this._buffer);
                 // SyncFlush ends each packet on a byte boundary, so the peer can decompress it
                 // fully without waiting for later packets.
                 this._compressor.SetInput(this._buffer.GetBuffer(), 0, this._buffer.Length, ReadOptions.SyncFlush);

@@ -58,15 +58,15 @@ internal class SshSession : SshTransport
 
 	internal override KeyExchangeManager CreateKeyExchange()
 	{
-		return new KeyExchangeManager(clientFactory.__nf7cfedd90e27b531867ff6be(), this, RequestKind.Server);
+		return new KeyExchangeManager(clientFactory.GetAlgorithmRegistry(), this, RequestKind.Server);
 	}
 
 	internal override KeyExchangeBase CreateServerIdentity(string algorithmName, string hostKeyAlgorithm)
 	{
 		// The host key must resolve first, so an unknown host key algorithm fails with a protocol
 		// error even when the method name would match.
-		IAlgorithmRegistry registry = clientFactory.__nf7cfedd90e27b531867ff6be();
-		IKeyMaterial keyMaterial = registry.__n4f0dd1f554f36175afd79e79(hostKeyAlgorithm);
+		IAlgorithmRegistry registry = clientFactory.GetAlgorithmRegistry();
+		IKeyMaterial keyMaterial = registry.GetHostKey(hostKeyAlgorithm);
 		if (keyMaterial == null)
 		{
 			throw new ProtocolException(false, ErrorCodeRange.ByApplication, StringLookup.GetString(122307));
@@ -75,7 +75,7 @@ internal class SshSession : SshTransport
 		{
 			// The name-to-index table is built once and cached in a shared field; later calls
 			// reuse it without locking.
-			Dictionary<string, int> dictionary = StringTables.acgn;
+			Dictionary<string, int> dictionary = StringTables.KeyExchangeIndex;
 			if (dictionary == null)
 			{
 				dictionary = new Dictionary<string, int>(14);
@@ -93,7 +93,7 @@ internal class SshSession : SshTransport
 				dictionary.Add(StringLookup.GetString(20580), 11);
 				dictionary.Add(StringLookup.GetString(20486), 12);
 				dictionary.Add(StringLookup.GetString(20520), 13);
-				StringTables.acgn = dictionary;
+				StringTables.KeyExchangeIndex = dictionary;
 			}
 			// An algorithm name not in the table, or a null name, yields null rather than an
 			// exception, so callers must handle a null result.

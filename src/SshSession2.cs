@@ -11,6 +11,7 @@ using System.Threading;
 
 using Rebex;
 using Rebex.Net;
+using Rebex.Net.Protocols.Ssh.Packets;
 internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
     private class SocketFactory : ISocketFactory {
         private readonly SshSession2 owner;
@@ -64,7 +65,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
 
     private PacketCipher sendCipher = new NullPacketCipher();
 
-    private SocketOptions options;
+    private SshOptions options;
 
     private byte[] sendBuffer = new byte[36864];
 
@@ -82,7 +83,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
 
     private ChannelSession lastClosedChannel;
 
-    private StatusCode connectionState;
+    private SshSessionState connectionState;
 
     private string closeReason;
 
@@ -169,11 +170,11 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             OnFingerprintVerifying(sshFingerprintEventArgs);
         } catch (Exception ex) {
             LogFormat(LogLevel.Info, StringLookup.GetString(12000), ex);
-            throw new SshException(ErrorLevel.KeyExchangeFailed, StringLookup.GetString(11957));
+            throw new SshException(SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(11957));
         }
         if (!sshFingerprintEventArgs.Accept) {
             LogMessage(LogLevel.Info, StringLookup.GetString(12116));
-            throw new SshException(ErrorLevel.KeyExchangeFailed, StringLookup.GetString(12159));
+            throw new SshException(SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(12159));
         }
     }
 
@@ -196,11 +197,11 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         OnAuthenticationRequesting(sshAuthenticationRequestEventArgs);
         if (sshAuthenticationRequestEventArgs.Cancel) {
             LogMessage(LogLevel.Info, StringLookup.GetString(12092));
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(12092));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(12092));
         }
         if (sshAuthenticationRequestEventArgs.IsUnhandled && prompts.Length > 0) {
             LogMessage(LogLevel.Info, StringLookup.GetString(12067));
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(12259));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(12259));
         }
         return sshAuthenticationRequestEventArgs.Items;
     }
@@ -253,7 +254,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             if (obj == null) {
                 throw new InvalidOperationException(StringLookup.GetString(10328));
             }
-            return obj.RemoteEndPoint;
+            return obj.LocalEndPoint;
         }
     }
 
@@ -263,7 +264,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             if (obj == null) {
                 throw new InvalidOperationException(StringLookup.GetString(10328));
             }
-            return obj.LocalEndPoint;
+            return obj.RemoteEndPoint;
         }
     }
 
@@ -318,7 +319,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
     }
 
-    public SocketOptions Options {
+    public SshOptions Options {
         get {
             return options;
         }
@@ -342,7 +343,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
 
     public SshPublicKey ServerHostKey => serverKey;
 
-    public StatusCode State => connectionState;
+    public SshSessionState State => connectionState;
 
     public string ServerVersion => serverVersion;
 
@@ -437,7 +438,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         if (socket != null) {
             this.socket = socket;
             if (socket.IsConnected) {
-                connectionState = StatusCode.Connecting;
+                connectionState = SshSessionState.Connecting;
             }
         }
         serverHostName = null;
@@ -454,12 +455,12 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         if (receivedLength >= required) {
             return true;
         }
-        if (connectionState == StatusCode.Closed) {
+        if (connectionState == SshSessionState.Closed) {
             return false;
         }
         if (required > receiveBuffer.Length) {
             if (required >= 1048576) {
-                throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(10299), required));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(10299), required));
             }
             int size = receiveBuffer.Length;
             while (size < required) {
@@ -481,7 +482,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 int count = (obj.IsConnected ? obj.Send(receiveBuffer, receivedLength, receiveBuffer.Length - receivedLength, SocketFlags.None) : 0);
                 if (count == 0) {
                     lock (syncRoot) {
-                        connectionState = StatusCode.Closed;
+                        connectionState = SshSessionState.Closed;
                         closeReason = StringLookup.GetString(10443);
                         obj.Close();
                     }
@@ -494,7 +495,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         } catch (SocketException ex) {
             if (receivedLength == 0 && NetworkHelper.ErrorCode(ex) == 10053) {
                 lock (syncRoot) {
-                    connectionState = StatusCode.Closed;
+                    connectionState = SshSessionState.Closed;
                     closeReason = StringLookup.GetString(10379);
                     obj.Close();
                 }
@@ -502,7 +503,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 return false;
             }
             closeReason = StringLookup.GetString(10569);
-            throw CreateSocketException(ErrorLevel.ConnectionLost, NetworkHelper.GetErrorMessage(ex), ex);
+            throw CreateSocketException(SshDisconnectReason.ConnectionLost, NetworkHelper.GetErrorMessage(ex), ex);
         }
     }
 
@@ -511,15 +512,15 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         while (true) {
             lock (syncRoot) {
                 switch (connectionState) {
-                    case StatusCode.Closed:
+                    case SshSessionState.Closed:
                         throw new SshException(SshExceptionStatus.ConnectionClosed, closeReason ?? StringLookup.GetString(10608));
-                    case StatusCode.Negotiating:
-                    case StatusCode.Ready:
+                    case SshSessionState.Negotiating:
+                    case SshSessionState.Ready:
                         break;
                     default:
-                        throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(10517));
+                        throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(10517));
                 }
-                if (connectionState != StatusCode.Negotiating || duringKeyExchange) {
+                if (connectionState != SshSessionState.Negotiating || duringKeyExchange) {
                     if (!sending) {
                         sending = true;
                     } else {
@@ -534,7 +535,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         if (queued) {
             while (!packet.IsMarked) {
                 if (sendException != null) {
-                    throw CreateSocketException(ErrorLevel.ProtocolError, StringLookup.GetString(10712), sendException);
+                    throw CreateSocketException(SshDisconnectReason.ProtocolError, StringLookup.GetString(10712), sendException);
                 }
                 Thread.Sleep(0);
             }
@@ -545,10 +546,10 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 packetStream.SetLength(0L);
                 packet.WriteTo(packetStream);
                 byte[] buffer = packetStream.GetBuffer();
-                PacketType type = (PacketType)buffer[0];
+                SshPacketType type = (SshPacketType)buffer[0];
                 int length = (int)packetStream.Length;
                 if (Source.Level <= LogLevel.Verbose) {
-                    if ((type == PacketType.SSH_MSG_USERAUTH_REQUEST || type == PacketType.SSH_MSG_USERAUTH_INFO_RESPONSE) && !Source.IncludeSecrets) {
+                    if ((type == SshPacketType.SSH_MSG_USERAUTH_REQUEST || type == SshPacketType.SSH_MSG_USERAUTH_INFO_RESPONSE) && !Source.Enabled) {
                         LogMessage(LogLevel.Verbose, StringUtilities.Format(StringLookup.GetString(10748), GetPacketName(type), length));
                     } else {
                         LogBytes(LogLevel.Verbose, StringUtilities.Format(StringLookup.GetString(10645), GetPacketName(type), length), buffer, 0, length);
@@ -574,7 +575,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                     error = new SshException(SshExceptionStatus.ConnectionClosed, StringLookup.GetString(10443));
                     cause = error;
                 } else {
-                    error = CreateSocketException(ErrorLevel.ProtocolError, StringLookup.GetString(10712), ex);
+                    error = CreateSocketException(SshDisconnectReason.ProtocolError, StringLookup.GetString(10712), ex);
                 }
                 lock (syncRoot) {
                     sending = false;
@@ -586,7 +587,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
     }
 
-    private static SshException CreateSocketException(ErrorLevel level, string message, Exception inner) {
+    private static SshException CreateSocketException(SshDisconnectReason level, string message, Exception inner) {
         SocketException socketError = inner as SocketException;
         if (socketError == null) {
             return new SshException(level, message, inner);
@@ -602,7 +603,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 message = StringLookup.GetString(10443);
                 break;
         }
-        return new SshException(ErrorLevel.ConnectionLost, message, inner);
+        return new SshException(SshDisconnectReason.ConnectionLost, message, inner);
     }
 
     internal void Send(SerializableBase packet) {
@@ -669,7 +670,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 }
                 lock (syncRoot) {
                     aborted = true;
-                    connectionState = StatusCode.Closed;
+                    connectionState = SshSessionState.Closed;
                     closeReason = StringLookup.GetString(10608);
                     socket.Close();
                 }
@@ -678,8 +679,8 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
     }
 
     internal void Fail(Exception error) {
-        StatusCode current = connectionState;
-        if (current == StatusCode.Idle || current == StatusCode.Closed) {
+        SshSessionState current = connectionState;
+        if (current == SshSessionState.Idle || current == SshSessionState.Closed) {
             return;
         }
         try {
@@ -715,7 +716,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         } finally {
             ISocket obj;
             lock (syncRoot) {
-                connectionState = StatusCode.Closed;
+                connectionState = SshSessionState.Closed;
                 obj = socket;
                 socket = null;
             }
@@ -744,10 +745,10 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
 
     public void Dispose() {
         lock (syncRoot) {
-            if (connectionState == StatusCode.Closed) {
+            if (connectionState == SshSessionState.Closed) {
                 return;
             }
-            connectionState = StatusCode.Closed;
+            connectionState = SshSessionState.Closed;
             if (socket != null) {
                 socket.Close();
             }
@@ -757,83 +758,83 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
     }
 
-    private static string GetPacketName(PacketType type) {
+    private static string GetPacketName(SshPacketType type) {
         switch (type) {
-            case PacketType.SSH_MSG_DISCONNECT:
+            case SshPacketType.SSH_MSG_DISCONNECT:
                 return StringLookup.GetString(10980);
-            case PacketType.SSH_MSG_IGNORE:
+            case SshPacketType.SSH_MSG_IGNORE:
                 return StringLookup.GetString(10897);
-            case PacketType.SSH_MSG_UNIMPLEMENTED:
+            case SshPacketType.SSH_MSG_UNIMPLEMENTED:
                 return StringLookup.GetString(10882);
-            case PacketType.SSH_MSG_DEBUG:
+            case SshPacketType.SSH_MSG_DEBUG:
                 return StringLookup.GetString(10924);
-            case PacketType.SSH_MSG_SERVICE_REQUEST:
+            case SshPacketType.SSH_MSG_SERVICE_REQUEST:
                 return StringLookup.GetString(11102);
-            case PacketType.SSH_MSG_SERVICE_ACCEPT:
+            case SshPacketType.SSH_MSG_SERVICE_ACCEPT:
                 return StringLookup.GetString(11078);
-            case PacketType.SSH_MSG_EXT_INFO:
+            case SshPacketType.SSH_MSG_EXT_INFO:
                 return StringLookup.GetString(11119);
-            case PacketType.SSH_MSG_KEXINIT:
+            case SshPacketType.SSH_MSG_KEXINIT:
                 return StringLookup.GetString(11038);
-            case PacketType.SSH_MSG_NEWKEYS:
+            case SshPacketType.SSH_MSG_NEWKEYS:
                 return StringLookup.GetString(11022);
-            case PacketType.SSH_MSG_KEXDH_INIT:
+            case SshPacketType.SSH_MSG_KEXDH_INIT:
                 return StringLookup.GetString(13742);
-            case PacketType.SSH_MSG_KEXDH_REPLY:
+            case SshPacketType.SSH_MSG_KEXDH_REPLY:
                 return StringLookup.GetString(13919);
-            case PacketType.SSH_MSG_KEX_DH_GEX_INIT:
+            case SshPacketType.SSH_MSG_KEX_DH_GEX_INIT:
                 return StringLookup.GetString(11070);
-            case PacketType.SSH_MSG_KEX_DH_GEX_REPLY:
+            case SshPacketType.SSH_MSG_KEX_DH_GEX_REPLY:
                 return StringLookup.GetString(11046);
-            case PacketType.SSH_MSG_KEX_DH_GEX_REQUEST:
+            case SshPacketType.SSH_MSG_KEX_DH_GEX_REQUEST:
                 return StringLookup.GetString(11213);
-            case PacketType.SSH_MSG_USERAUTH_REQUEST:
+            case SshPacketType.SSH_MSG_USERAUTH_REQUEST:
                 return StringLookup.GetString(11250);
-            case PacketType.SSH_MSG_USERAUTH_FAILURE:
+            case SshPacketType.SSH_MSG_USERAUTH_FAILURE:
                 return StringLookup.GetString(11161);
-            case PacketType.SSH_MSG_USERAUTH_SUCCESS:
+            case SshPacketType.SSH_MSG_USERAUTH_SUCCESS:
                 return StringLookup.GetString(11136);
-            case PacketType.SSH_MSG_USERAUTH_BANNER:
+            case SshPacketType.SSH_MSG_USERAUTH_BANNER:
                 return StringLookup.GetString(11175);
-            case PacketType.SSH_MSG_USERAUTH_GSSAPI_EXCHANGE_COMPLETE:
+            case SshPacketType.SSH_MSG_USERAUTH_GSSAPI_EXCHANGE_COMPLETE:
                 return StringLookup.GetString(13391);
-            case PacketType.SSH_MSG_USERAUTH_GSSAPI_ERROR:
+            case SshPacketType.SSH_MSG_USERAUTH_GSSAPI_ERROR:
                 return StringLookup.GetString(13413);
-            case PacketType.SSH_MSG_USERAUTH_GSSAPI_ERRTOK:
+            case SshPacketType.SSH_MSG_USERAUTH_GSSAPI_ERRTOK:
                 return StringLookup.GetString(13319);
-            case PacketType.SSH_MSG_USERAUTH_GSSAPI_MIC:
+            case SshPacketType.SSH_MSG_USERAUTH_GSSAPI_MIC:
                 return StringLookup.GetString(13352);
-            case PacketType.SSH_MSG_USERAUTH_PK_OK:
+            case SshPacketType.SSH_MSG_USERAUTH_PK_OK:
                 return StringLookup.GetString(13904);
-            case PacketType.SSH_MSG_USERAUTH_INFO_RESPONSE:
+            case SshPacketType.SSH_MSG_USERAUTH_INFO_RESPONSE:
                 return StringLookup.GetString(13948);
-            case PacketType.SSH_MSG_GLOBAL_REQUEST:
+            case SshPacketType.SSH_MSG_GLOBAL_REQUEST:
                 return StringLookup.GetString(13516);
-            case PacketType.SSH_MSG_REQUEST_SUCCESS:
+            case SshPacketType.SSH_MSG_REQUEST_SUCCESS:
                 return StringLookup.GetString(13557);
-            case PacketType.SSH_MSG_REQUEST_FAILURE:
+            case SshPacketType.SSH_MSG_REQUEST_FAILURE:
                 return StringLookup.GetString(13469);
-            case PacketType.SSH_MSG_CHANNEL_OPEN:
+            case SshPacketType.SSH_MSG_CHANNEL_OPEN:
                 return StringLookup.GetString(13445);
-            case PacketType.SSH_MSG_CHANNEL_OPEN_CONFIRMATION:
+            case SshPacketType.SSH_MSG_CHANNEL_OPEN_CONFIRMATION:
                 return StringLookup.GetString(13488);
-            case PacketType.SSH_MSG_CHANNEL_OPEN_FAILURE:
+            case SshPacketType.SSH_MSG_CHANNEL_OPEN_FAILURE:
                 return StringLookup.GetString(13646);
-            case PacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST:
+            case SshPacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST:
                 return StringLookup.GetString(13681);
-            case PacketType.SSH_MSG_CHANNEL_DATA:
+            case SshPacketType.SSH_MSG_CHANNEL_DATA:
                 return StringLookup.GetString(13587);
-            case PacketType.SSH_MSG_CHANNEL_EXTENDED_DATA:
+            case SshPacketType.SSH_MSG_CHANNEL_EXTENDED_DATA:
                 return StringLookup.GetString(13630);
-            case PacketType.SSH_MSG_CHANNEL_EOF:
+            case SshPacketType.SSH_MSG_CHANNEL_EOF:
                 return StringLookup.GetString(13600);
-            case PacketType.SSH_MSG_CHANNEL_CLOSE:
+            case SshPacketType.SSH_MSG_CHANNEL_CLOSE:
                 return StringLookup.GetString(13772);
-            case PacketType.SSH_MSG_CHANNEL_REQUEST:
+            case SshPacketType.SSH_MSG_CHANNEL_REQUEST:
                 return StringLookup.GetString(13814);
-            case PacketType.SSH_MSG_CHANNEL_SUCCESS:
+            case SshPacketType.SSH_MSG_CHANNEL_SUCCESS:
                 return StringLookup.GetString(13726);
-            case PacketType.SSH_MSG_CHANNEL_FAILURE:
+            case SshPacketType.SSH_MSG_CHANNEL_FAILURE:
                 return StringLookup.GetString(13702);
             default:
                 return StringLookup.GetString(13928) + (int)(byte)type;
@@ -849,22 +850,22 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             throw new SshException(SshExceptionStatus.ConnectionClosed, StringLookup.GetString(13848));
         }
         if (watchdog == null) {
-            if (connectionState == StatusCode.Closed) {
+            if (connectionState == SshSessionState.Closed) {
                 return false;
             }
             throw new SshException(SshExceptionStatus.ConnectionClosed, StringLookup.GetString(10608));
         }
         switch (connectionState) {
-            case StatusCode.Closed:
+            case SshSessionState.Closed:
                 if (aborted) {
                     throw new SshException(SshExceptionStatus.ConnectionClosed, StringLookup.GetString(10608));
                 }
                 return false;
-            case StatusCode.Negotiating:
-            case StatusCode.Ready:
+            case SshSessionState.Negotiating:
+            case SshSessionState.Ready:
                 return true;
             default:
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(10517));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(10517));
         }
     }
 
@@ -956,7 +957,9 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         watchdog.Start();
     }
 
-    bool IConnectionProbe.ProcessIncoming() {
+    ISocket IConnectionProbe.Peer => socket;
+
+    bool IConnectionProbe.IsAlive() {
         bool keepRunning = false;
         try {
             try {
@@ -1026,10 +1029,10 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 return true;
             }
             if (Source.Level <= LogLevel.Verbose) {
-                LogBytes(LogLevel.Verbose, StringUtilities.Format(StringLookup.GetString(13960), GetPacketName((PacketType)packet[0]), length), packet, 0, length);
+                LogBytes(LogLevel.Verbose, StringUtilities.Format(StringLookup.GetString(13960), GetPacketName((SshPacketType)packet[0]), length), packet, 0, length);
             }
-            if (packet[0] == 20 && connectionState != StatusCode.Negotiating) {
-                connectionState = StatusCode.Negotiating;
+            if (packet[0] == 20 && connectionState != SshSessionState.Negotiating) {
+                connectionState = SshSessionState.Negotiating;
                 pending.Payload = new byte[length];
                 Array.Copy(packet, 0, pending.Payload, 0, length);
             } else {
@@ -1073,20 +1076,20 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 }
             }
             if (!authenticating) {
-                throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), type));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), type));
             }
             return true;
         }
         if (type < 90) {
-            switch ((PacketType)(byte)type) {
-                case PacketType.SSH_MSG_GLOBAL_REQUEST:
+            switch ((SshPacketType)(byte)type) {
+                case SshPacketType.SSH_MSG_GLOBAL_REQUEST:
                     GlobalRequestMessage request = new GlobalRequestMessage(data, offset, forwardingState.Length, encoding);
                     if (request.WantReply) {
                         SendPacket(new ChannelSuccessMessage(), true);
                     }
                     break;
-                case PacketType.SSH_MSG_REQUEST_SUCCESS:
-                case PacketType.SSH_MSG_REQUEST_FAILURE:
+                case SshPacketType.SSH_MSG_REQUEST_SUCCESS:
+                case SshPacketType.SSH_MSG_REQUEST_FAILURE:
                     PendingGlobalRequest pendingRequest;
                     lock (globalRequests.SyncRoot) {
                         if (globalRequests.Count == 0) {
@@ -1096,15 +1099,15 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                     }
                     try {
                         if (type == 81) {
-                            RequestSuccessMessage reply = new RequestSuccessMessage(data, offset, forwardingState.Length, encoding, pendingRequest.Mode);
-                            pendingRequest.Complete(reply);
+                            RequestSuccessMessage reply = new RequestSuccessMessage(data, offset, forwardingState.Length, encoding, pendingRequest.Type);
+                            pendingRequest.SetResponse(reply);
                             int port;
-                            switch (pendingRequest.Mode) {
-                                case ShutdownMode2.PortInRequest:
+                            switch (pendingRequest.Type) {
+                                case GlobalRequestReplyMode.PortInRequest:
                                     port = (int)(uint)pendingRequest.Request.RequestData[1];
                                     break;
-                                case ShutdownMode2.PortInReply:
-                                    port = (int)(uint)pendingRequest.Result[0];
+                                case GlobalRequestReplyMode.PortInReply:
+                                    port = (int)(uint)pendingRequest.Response[0];
                                     break;
                                 default:
                                     port = 0;
@@ -1122,7 +1125,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                             new ChannelSuccessMessage(data, offset, forwardingState.Length, encoding);
                         }
                     } finally {
-                        pendingRequest.Finish();
+                        pendingRequest.SetFailed();
                     }
                     break;
                 default:
@@ -1132,7 +1135,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             return true;
         }
         if (type >= 128) {
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), type));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), type));
         }
         ChannelHolder holder = new ChannelHolder();
         if (type == 90) {
@@ -1166,7 +1169,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             return true;
         }
         if (forwardingState.Length < 5) {
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), type));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(23795), type));
         }
         uint channelId = ByteUtils.ReadUInt32BigEndian(data, offset + 1);
         holder.Channel = channels[channelId] as ChannelSession;
@@ -1183,9 +1186,9 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 LogMessage(LogLevel.Debug, StringLookup.GetString(14245));
                 return true;
             }
-            throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(12350));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(12350));
         }
-        if ((options & SocketOptions.DelayChannelClose) != 0 && type == 97) {
+        if ((options & SshOptions.DelayChannelClose) != 0 && type == 97) {
             ChannelDispatch channelDispatch = new ChannelDispatch();
             channelDispatch.Holder = holder;
             channelDispatch.State = forwardingState;
@@ -1227,12 +1230,12 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             case 20:
                 break;
             case 21:
-                if (connectionState != StatusCode.Negotiating) {
+                if (connectionState != SshSessionState.Negotiating) {
                     throw new SshException(ProtocolErrorStatus, StringUtilities.Format(StringLookup.GetString(14148), StringLookup.GetString(11022)));
                 }
                 lock (receiveCipherLock) {
                     if (receiveCipher == null) {
-                        throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(12614));
+                        throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(12614));
                     }
                     receiveCipher.ReleaseResources();
                     receiveCipher = null;
@@ -1241,7 +1244,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 break;
             default:
                 if (type < 30) {
-                    throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), data[offset]));
+                    throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), data[offset]));
                 }
                 break;
         }
@@ -1265,8 +1268,8 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         return packet != null;
     }
 
-    internal byte[] ReadPacket(TraceMode mode) {
-        Queue queue = mode == TraceMode.Authentication ? authQueue : transportQueue;
+    internal byte[] ReadPacket(PacketQueue mode) {
+        Queue queue = mode == PacketQueue.Authentication ? authQueue : transportQueue;
         byte[] packet = WaitForResult<byte[], Queue>(new WaitPredicate<byte[], Queue>(TryDequeue), queue);
         if (packet == null) {
             throw new SshException(SshExceptionStatus.Timeout, StringLookup.GetString(24030));
@@ -1290,10 +1293,10 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
         try {
             lock (syncRoot) {
-                if (connectionState != StatusCode.Idle) {
+                if (connectionState != SshSessionState.Idle) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(12642));
                 }
-                connectionState = StatusCode.Connecting;
+                connectionState = SshSessionState.Connecting;
                 if (socket == null) {
                     socket = new ProxiedSocket();
                     socket.Timeout = timeout;
@@ -1318,10 +1321,10 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
     public void Connect(EndPoint remoteEndPoint) {
         try {
             lock (syncRoot) {
-                if (connectionState != StatusCode.Idle) {
+                if (connectionState != SshSessionState.Idle) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(12642));
                 }
-                connectionState = StatusCode.Connecting;
+                connectionState = SshSessionState.Connecting;
                 if (socket == null) {
                     socket = new ProxiedSocket();
                     socket.Timeout = timeout;
@@ -1355,7 +1358,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         clientVersion.CopyTo(line, 0);
         line[line.Length - 2] = 13;
         line[line.Length - 1] = 10;
-        bool sendFirst = (options & SocketOptions.WaitForServerIdentification) == 0;
+        bool sendFirst = (options & SshOptions.WaitForServerIdentification) == 0;
         if (sendFirst) {
             LogBytes(LogLevel.Verbose, StringLookup.GetString(17110), line, 0, line.Length);
             socket.Write(line, 0, line.Length, SocketFlags.None);
@@ -1377,7 +1380,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 LogBytes(LogLevel.Verbose, StringLookup.GetString(31215), receiveBuffer, receivedLength, count);
             } catch (SocketException ex) {
                 lock (syncRoot) {
-                    connectionState = StatusCode.Closed;
+                    connectionState = SshSessionState.Closed;
                     socket.Close();
                 }
                 switch (NetworkHelper.ErrorCode(ex)) {
@@ -1391,7 +1394,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             }
             if (count == 0) {
                 lock (syncRoot) {
-                    connectionState = StatusCode.Closed;
+                    connectionState = SshSessionState.Closed;
                     socket.Close();
                 }
                 throw new SshException(SshExceptionStatus.ConnectionClosed, StringLookup.GetString(12925));
@@ -1418,9 +1421,9 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 if (lineCount == 1 && text.Length >= 4 && char.IsNumber(text[0]) && char.IsNumber(text[1]) && char.IsNumber(text[2])) {
                     if (text[3] == ' ' || text[3] == '-') {
                         if (text.IndexOf(StringLookup.GetString(13021), StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf(StringLookup.GetString(13016), StringComparison.OrdinalIgnoreCase) >= 0) {
-                            throw new SshException(ErrorLevel.ByApplication, StringLookup.GetString(13011));
+                            throw new SshException(SshDisconnectReason.ByApplication, StringLookup.GetString(13011));
                         }
-                        throw new SshException(ErrorLevel.ByApplication, StringLookup.GetString(12987));
+                        throw new SshException(SshDisconnectReason.ByApplication, StringLookup.GetString(12987));
                     }
                 }
                 if (text.StartsWith(StringLookup.GetString(13085)) && text.Length >= 6) {
@@ -1433,7 +1436,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                         supported = true;
                     }
                     if (!supported) {
-                        throw new SshException(ErrorLevel.ProtocolVersionNotSupported, StringLookup.GetString(13071));
+                        throw new SshException(SshDisconnectReason.ProtocolVersionNotSupported, StringLookup.GetString(13071));
                     }
                     LogFormat(LogLevel.Debug, StringLookup.GetString(13105), text);
                     serverVersion = text;
@@ -1446,7 +1449,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             }
             receivedLength += count;
             if (receivedLength >= receiveBuffer.Length) {
-                throw new SshException(ErrorLevel.ProtocolError, StringLookup.GetString(13249));
+                throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(13249));
             }
         }
         if (!sendFirst) {
@@ -1454,20 +1457,20 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             socket.Write(line, 0, line.Length, SocketFlags.None);
         }
         lock (syncRoot) {
-            connectionState = StatusCode.Negotiating;
+            connectionState = SshSessionState.Negotiating;
         }
     }
 
     private void NegotiateKeys(byte[] serverInitPacket) {
         lock (syncRoot) {
             switch (connectionState) {
-                case StatusCode.Ready:
+                case SshSessionState.Ready:
                     if (serverInitPacket != null) {
                         throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(10517));
                     }
-                    connectionState = StatusCode.Negotiating;
+                    connectionState = SshSessionState.Negotiating;
                     break;
-                case StatusCode.Negotiating:
+                case SshSessionState.Negotiating:
                     break;
                 default:
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(10517));
@@ -1482,7 +1485,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             SendPacket(clientInit, true);
             byte[] clientInitBytes = clientInit.ToBytes(encoding);
             if (serverInitPacket == null) {
-                serverInitPacket = ReadPacket(TraceMode.Transport);
+                serverInitPacket = ReadPacket(PacketQueue.Transport);
             }
             KeyExchangeInitMessage serverInit = new KeyExchangeInitMessage(serverInitPacket, 0, serverInitPacket.Length, encoding);
             ServerInfo = info = new SshServerInfo(serverInit);
@@ -1499,9 +1502,9 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             KeyExchange keyExchange = serverInit.NegotiateKeyExchange(clientInit, out keyExchangeAlgorithm, out keyExchangeName, out hostKeyAlgorithm, out hostKeyName);
             KeyExchangeUtilities.ValidateKeyExchange(serverInit, keyExchangeAlgorithm, hostKeyAlgorithm, encryptor, decryptor, sendMac, receiveMac);
             if (serverInit.FirstKexPacketFollows && !serverInit.HasCompatibleAlgorithms(clientInit)) {
-                byte[] guessedPacket = ReadPacket(TraceMode.Transport);
+                byte[] guessedPacket = ReadPacket(PacketQueue.Transport);
                 if (guessedPacket[0] < 30) {
-                    throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), guessedPacket[0]));
+                    throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), guessedPacket[0]));
                 }
             }
             PacketCipher previousReceiveCipher = receiveCipher;
@@ -1515,7 +1518,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 int minimumKeySize = currentSettings.SendBufferSize;
                 LogFormat(LogLevel.Debug, StringLookup.GetString(13199), keySize, minimumKeySize);
                 if (keySize < minimumKeySize) {
-                    throw new SshException(ErrorLevel.KeyExchangeFailed, StringUtilities.Format(StringLookup.GetString(15435), StringLookup.GetString(21616), keySize, minimumKeySize));
+                    throw new SshException(SshDisconnectReason.KeyExchangeFailed, StringUtilities.Format(StringLookup.GetString(15435), StringLookup.GetString(21616), keySize, minimumKeySize));
                 }
             }
             VerifyFingerprint(serverKey);
@@ -1552,7 +1555,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             if (sendCompression == StringLookup.GetString(20768)) {
                 sendCipher.MarkFinalBlock();
             }
-            byte[] newKeys = ReadPacket(TraceMode.Transport);
+            byte[] newKeys = ReadPacket(PacketQueue.Transport);
             new NewKeysMessage(newKeys, 0, newKeys.Length, encoding);
             lock (syncRoot) {
                 lock (receiveCipherLock) {
@@ -1561,7 +1564,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                         receiveCipher.MarkFinalBlock();
                     }
                     cipher = new SshCipher(sendMac, receiveMac, encryptor, decryptor, keyExchangeAlgorithm, keyExchangeName, hostKeyAlgorithm, hostKeyName, sendCompression != null, receiveCompression != null);
-                    connectionState = StatusCode.Ready;
+                    connectionState = SshSessionState.Ready;
                     receiveCipherReady.Set();
                 }
             }
@@ -1578,7 +1581,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             string message = StringLookup.GetString(15589) + ex.Message;
             LogMessage(LogLevel.Error, message);
             Fail(ex);
-            sshError = new SshException(ErrorLevel.KeyExchangeFailed, StringLookup.GetString(15500), ex);
+            sshError = new SshException(SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(15500), ex);
             sshError.SetServerInfo(info);
             throw sshError;
         }
@@ -1587,7 +1590,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
     public void Negotiate() {
         try {
             lock (syncRoot) {
-                if (connectionState == StatusCode.Connecting) {
+                if (connectionState == SshSessionState.Connecting) {
                     ExchangeVersions();
                 }
             }
@@ -1600,7 +1603,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
 
     private byte[] ReadAuthPacket() {
         while (true) {
-            byte[] packet = ReadPacket(TraceMode.Authentication);
+            byte[] packet = ReadPacket(PacketQueue.Authentication);
             switch (packet[0]) {
                 case 52:
                     LogMessage(LogLevel.Debug, StringLookup.GetString(15544));
@@ -1617,7 +1620,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
     }
 
-    public TransferDirection2 ExecuteRequest(string userName, string methodName, string methodData) {
+    public AuthenticationResult ExecuteRequest(string userName, string methodName, string methodData) {
         if (userName == null) {
             throw new ArgumentNullException(StringLookup.GetString(25719));
         }
@@ -1635,7 +1638,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 if (authenticated) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(15646));
                 }
-                if (connectionState != StatusCode.Ready && connectionState != StatusCode.Negotiating) {
+                if (connectionState != SshSessionState.Ready && connectionState != SshSessionState.Negotiating) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(10517));
                 }
                 authenticating = true;
@@ -1647,17 +1650,17 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 switch (response[0]) {
                     case 52:
                         authenticated = true;
-                        return TransferDirection2.Success;
+                        return AuthenticationResult.Success;
                     case 60:
-                        throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(15672));
+                        throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(15672));
                     case 51:
                         AuthFailureMessage failure = new AuthFailureMessage(response, 0, response.Length, encoding);
                         if (failure.PartialSuccess) {
-                            return TransferDirection2.PartialSuccess;
+                            return AuthenticationResult.PartialSuccess;
                         }
-                        return TransferDirection2.Failure;
+                        return AuthenticationResult.Failure;
                     default:
-                        throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
+                        throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
                 }
             } finally {
                 lock (syncRoot) {
@@ -1716,7 +1719,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             return;
         }
         SendPacket(new ServiceRequestMessage(StringLookup.GetString(15781)), false);
-        byte[] response = ReadPacket(TraceMode.Transport);
+        byte[] response = ReadPacket(PacketQueue.Transport);
         new ServiceAcceptMessage(response, 0, response.Length, encoding);
         serviceAccepted = true;
     }
@@ -1739,11 +1742,11 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
 
     private void AuthenticateGssapi(string targetHost, string userName, GssapiCredential credentials) {
         if (CoreUtilities.IsCompactPlatform) {
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(15882));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(15882));
         }
         string[] mechanisms = credentials.GetMechanisms();
         if (mechanisms.Length == 0) {
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(16077));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(16077));
         }
         LogFormat(LogLevel.Debug, StringLookup.GetString(16023), string.Join(StringLookup.GetString(27109), mechanisms));
         SendPacket(UserAuthRequestMessage.CreateWithAlgorithms(StringLookup.GetString(15623), userName, mechanisms), false);
@@ -1759,24 +1762,24 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 break;
             case 51:
                 new AuthFailureMessage(response, 0, response.Length, encoding);
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(16216));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(16216));
             default:
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
         }
         LogFormat(LogLevel.Debug, StringLookup.GetString(16051), mechanism);
         SspiContext context = null;
         try {
             TraceFlags flags = TraceFlags.Confidentiality | TraceFlags.Integrity;
             if (mechanism == StringLookup.GetString(23356)) {
-                context = new SspiContext(StringLookup.GetString(29696), Trace2.Client, targetHost, flags, credentials.UserName, credentials.Password, credentials.Domain);
+                context = new SspiContext(StringLookup.GetString(29696), Trace2.Native, targetHost, flags, credentials.UserName, credentials.Password, credentials.Domain);
             } else if (mechanism == StringLookup.GetString(23333)) {
                 flags |= TraceFlags.MutualAuth;
                 if (credentials.AllowDelegation) {
                     flags |= TraceFlags.Delegate;
                 }
-                context = new SspiContext(StringLookup.GetString(29745), Trace2.Client, StringLookup.GetString(16235) + targetHost, flags, credentials.UserName, credentials.Password, credentials.Domain);
+                context = new SspiContext(StringLookup.GetString(29745), Trace2.Native, StringLookup.GetString(16235) + targetHost, flags, credentials.UserName, credentials.Password, credentials.Domain);
             } else {
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(23504));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(23504));
             }
             byte[] token = null;
             while (true) {
@@ -1801,32 +1804,32 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                     } while (HandleAuthSideMessage(response));
                 } catch (SshException ex) {
                     if (complete && ex.Status == SshExceptionStatus.OperationFailure) {
-                        throw new SshException(ErrorLevel.ByApplication, StringLookup.GetString(16229));
+                        throw new SshException(SshDisconnectReason.ByApplication, StringLookup.GetString(16229));
                     }
                     throw;
                 }
                 byte kind = response[0];
                 if (kind == 51) {
                     new AuthFailureMessage(response, 0, response.Length, encoding);
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(16229));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(16229));
                 }
                 if (kind == 52) {
                     if (complete) {
                         return;
                     }
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(22150), response[0]));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(22150), response[0]));
                 }
                 if (kind != 61) {
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
                 }
                 if (complete) {
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(22150), response[0]));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(22150), response[0]));
                 }
                 AuthDataMessage data = new AuthDataMessage(response, 0, response.Length, encoding);
                 token = data.Data;
             }
         } catch (NativeErrorException ex) {
-            throw new SshException(ErrorLevel.AuthCancelledByUser, ex.Message, ex);
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, ex.Message, ex);
         } finally {
             if (context != null) {
                 context.Dispose();
@@ -1855,27 +1858,27 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 }
                 if (beforePublicKey) {
                     if (!failure.PartialSuccess) {
-                        throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(16361));
+                        throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(16361));
                     }
                     if (Array.IndexOf(methods, StringLookup.GetString(21089), 0, methods.Length) >= 0) {
                         return false;
                     }
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
                 }
                 if (failure.PartialSuccess) {
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
                 }
                 if (Array.IndexOf(methods, StringLookup.GetString(25626), 0, methods.Length) >= 0) {
                     return false;
                 }
                 if (methods.Length == 0) {
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14356));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14356));
                 }
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14356) + StringUtilities.Format(StringLookup.GetString(14373), string.Join(StringLookup.GetString(14358), methods)));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14356) + StringUtilities.Format(StringLookup.GetString(14373), string.Join(StringLookup.GetString(14358), methods)));
             case 60:
                 throw new SshException(SshExceptionStatus.PasswordChangeRequired, StringLookup.GetString(14537));
             default:
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
         }
     }
 
@@ -1897,7 +1900,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 return true;
             }
             if (response[0] != 60) {
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(22150), response[0]));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(22150), response[0]));
             }
             rounds++;
             KeyboardInteractiveInfoRequestMessage request = new KeyboardInteractiveInfoRequestMessage(response, 0, response.Length, encoding);
@@ -1925,7 +1928,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 reply = new InfoResponseMessage(new string[0]);
             }
             if (reply == null) {
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(14684), string.Join(StringLookup.GetString(14358), request.Prompts), rounds));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(14684), string.Join(StringLookup.GetString(14358), request.Prompts), rounds));
             }
             SendPacket(reply, false);
         }
@@ -1938,28 +1941,28 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         if (rounds > 0) {
             if (keyboardAllowed) {
                 if (answeredByUser || !passwordSent) {
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14631));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14631));
                 }
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(16361));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(16361));
             }
             if (failure.PartialSuccess) {
                 if (beforePublicKey && Array.IndexOf(methods, StringLookup.GetString(21089), 0, methods.Length) >= 0) {
                     return false;
                 }
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
             }
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14838));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14838));
         }
         if (failure.PartialSuccess) {
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), methods)));
         }
         if (keyboardAllowed) {
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14723));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14723));
         }
         if (methods.Length == 0) {
-            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14356));
+            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14356));
         }
-        throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14356) + StringUtilities.Format(StringLookup.GetString(14373), string.Join(StringLookup.GetString(14358), methods)));
+        throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14356) + StringUtilities.Format(StringLookup.GetString(14373), string.Join(StringLookup.GetString(14358), methods)));
     }
 
     private void Authenticate(string userName, string password, SshPrivateKey privateKey, GssapiCredential credentials, bool prompt) {
@@ -1988,7 +1991,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 if (authenticated) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(15646));
                 }
-                if (connectionState != StatusCode.Ready && connectionState != StatusCode.Negotiating) {
+                if (connectionState != SshSessionState.Ready && connectionState != SshSessionState.Negotiating) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(10517));
                 }
                 if (credentials != null) {
@@ -2040,14 +2043,14 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                             LogName = userName;
                             return;
                         default:
-                            throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
+                            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
                     }
                 }
-                ItemAttributes allowed = settings.PacketFormat;
-                bool usePublicKey = Array.IndexOf(methods, StringLookup.GetString(21089), 0, methods.Length) >= 0 && (allowed & ItemAttributes.PublicKey) != 0;
-                bool usePassword = Array.IndexOf(methods, StringLookup.GetString(25626), 0, methods.Length) >= 0 && (allowed & ItemAttributes.Password) != 0;
-                bool useKeyboard = Array.IndexOf(methods, StringLookup.GetString(21110), 0, methods.Length) >= 0 && (allowed & ItemAttributes.KeyboardInteractive) != 0;
-                bool useGssapi = Array.IndexOf(methods, StringLookup.GetString(21062), 0, methods.Length) >= 0 && (allowed & ItemAttributes.Gssapi) != 0;
+                AuthFlags allowed = settings.AuthenticationMethods;
+                bool usePublicKey = Array.IndexOf(methods, StringLookup.GetString(21089), 0, methods.Length) >= 0 && (allowed & AuthFlags.PublicKey) != 0;
+                bool usePassword = Array.IndexOf(methods, StringLookup.GetString(25626), 0, methods.Length) >= 0 && (allowed & AuthFlags.Password) != 0;
+                bool useKeyboard = Array.IndexOf(methods, StringLookup.GetString(21110), 0, methods.Length) >= 0 && (allowed & AuthFlags.KeyboardInteractive) != 0;
+                bool useGssapi = Array.IndexOf(methods, StringLookup.GetString(21062), 0, methods.Length) >= 0 && (allowed & AuthFlags.Gssapi) != 0;
                 if (credentials != null && useGssapi) {
                     AuthenticateGssapi(targetHost, userName, credentials);
                     authenticated = true;
@@ -2055,8 +2058,8 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                     return;
                 }
                 if (privateKey != null && usePublicKey) {
-                    if ((password != null || prompt) && (options & SocketOptions.PreferPasswordAuthentication) != 0) {
-                        if (useKeyboard && (options & SocketOptions.PreferKeyboardInteractive) != 0) {
+                    if ((password != null || prompt) && (options & SshOptions.PreferPasswordAuthentication) != 0) {
+                        if (useKeyboard && (options & SshOptions.PreferKeyboardInteractive) != 0) {
                             if (AuthenticateKeyboardInteractive(userName, password, true)) {
                                 authenticated = true;
                                 LogName = userName;
@@ -2071,10 +2074,10 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                     bool signFirst = true;
                     if (RequiresPublicKeyQuery()) {
                         signFirst = false;
-                    } else if ((options & SocketOptions.QueryPublicKeyFirst) != 0) {
+                    } else if ((options & SshOptions.QueryPublicKeyFirst) != 0) {
                         signFirst = false;
                     }
-                    bool useSha2 = privateKey.KeyAlgorithm == SshHostKeyAlgorithm.RSA && (options & SocketOptions.UseSha2RsaSignatures) != 0;
+                    bool useSha2 = privateKey.KeyAlgorithm == SshHostKeyAlgorithm.RSA && (options & SshOptions.UseSha2RsaSignatures) != 0;
                     LogFormat(LogLevel.Debug, StringLookup.GetString(14976), userName);
                     SendPacket(new UserAuthRequestMessage(StringLookup.GetString(15623), userName, sessionId, privateKey, signatureAlgorithm, signFirst, useSha2), false);
                     byte[] response = ReadAuthPacket();
@@ -2093,21 +2096,21 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                         case 51:
                             AuthFailureMessage failure = new AuthFailureMessage(response, 0, response.Length, encoding);
                             if (!failure.PartialSuccess) {
-                                throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(15200));
+                                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(15200));
                             }
                             LogMessage(LogLevel.Debug, StringLookup.GetString(16383));
                             usePassword = Array.IndexOf(failure.AllowedMethods, StringLookup.GetString(25626), 0, failure.AllowedMethods.Length) >= 0;
                             useKeyboard = Array.IndexOf(failure.AllowedMethods, StringLookup.GetString(21110), 0, failure.AllowedMethods.Length) >= 0;
                             if (password == null && !prompt || !usePassword && !useKeyboard) {
-                                throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), failure.AllowedMethods)));
+                                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(16314), string.Join(StringLookup.GetString(14358), failure.AllowedMethods)));
                             }
                             break;
                         default:
-                            throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
+                            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(23795), response[0]));
                     }
                 }
                 if (password != null || prompt) {
-                    if (useKeyboard && (options & SocketOptions.PreferKeyboardInteractive) != 0) {
+                    if (useKeyboard && (options & SshOptions.PreferKeyboardInteractive) != 0) {
                         AuthenticateKeyboardInteractive(userName, password, false);
                         return;
                     }
@@ -2118,18 +2121,18 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                         if (useKeyboard && passwordFallbackAllowed) {
                             LogMessage(LogLevel.Info, StringLookup.GetString(15339));
                         } else {
-                            throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(16361));
+                            throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(16361));
                         }
                     }
-                    if (useKeyboard && (options & SocketOptions.PreferKeyboardInteractive) == 0) {
+                    if (useKeyboard && (options & SshOptions.PreferKeyboardInteractive) == 0) {
                         AuthenticateKeyboardInteractive(userName, password, false);
                         return;
                     }
                 }
                 if (methods.Length == 0) {
-                    throw new SshException(ErrorLevel.AuthCancelledByUser, StringLookup.GetString(14356));
+                    throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringLookup.GetString(14356));
                 }
-                throw new SshException(ErrorLevel.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(15282), string.Join(StringLookup.GetString(14358), methods)));
+                throw new SshException(SshDisconnectReason.AuthCancelledByUser, StringUtilities.Format(StringLookup.GetString(15282), string.Join(StringLookup.GetString(14358), methods)));
             } finally {
                 lock (syncRoot) {
                     authenticating = false;
@@ -2154,7 +2157,9 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
     internal enum WaitOptions {
         None = 0x0,
         ThrowOnClosed = 0x1,
-        ThrowOnTimeout = 0x2
+        ThrowOnTimeout = 0x2,
+        Close = ThrowOnClosed,
+        Receive = ThrowOnClosed | ThrowOnTimeout
     }
 
     private bool TryGetGlobalResult(out object[] result, PendingGlobalRequest request) {
@@ -2162,11 +2167,11 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         if (!request.IsCompleted) {
             return false;
         }
-        result = request.Result;
+        result = request.Response;
         return true;
     }
 
-    private object[] SendGlobalRequest(GlobalRequestMessage request, ShutdownMode2 mode) {
+    private object[] SendGlobalRequest(GlobalRequestMessage request, GlobalRequestReplyMode mode) {
         PendingGlobalRequest pending = new PendingGlobalRequest(request, mode);
         lock (globalRequests.SyncRoot) {
             globalRequests.Enqueue(pending);
@@ -2248,7 +2253,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
     }
 
-    private ChannelSession CreateChannel(KeepAliveMode type, int windowSize) {
+    private ChannelSession CreateChannel(SshChannelType type, int windowSize) {
         lock (channels.SyncRoot) {
             uint channelId;
             if (channels.Count == 0) {
@@ -2268,11 +2273,11 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
     }
 
     private bool TryGetOpenedChannel(out ChannelSession result, ChannelSession channel) {
-        if (connectionState == StatusCode.Closed) {
+        if (connectionState == SshSessionState.Closed) {
             result = null;
             return true;
         }
-        if (channel.State != 0) {
+        if (channel.State != ChannelStatus.Opening) {
             result = channel;
             return true;
         }
@@ -2280,10 +2285,10 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         return false;
     }
 
-    private ChannelSession OpenChannel(KeepAliveMode type, int windowSize, params object[] args) {
+    private ChannelSession OpenChannel(SshChannelType type, int windowSize, params object[] args) {
         try {
             lock (syncRoot) {
-                if (connectionState != StatusCode.Ready && connectionState != StatusCode.Negotiating) {
+                if (connectionState != SshSessionState.Ready && connectionState != SshSessionState.Negotiating) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(10517));
                 }
             }
@@ -2306,23 +2311,23 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         }
     }
 
-    public ChannelSession OpenSession(KeepAliveMode type, int windowSize) {
-        if (type != KeepAliveMode.Session) {
+    public ChannelSession OpenSession(SshChannelType type, int windowSize) {
+        if (type != SshChannelType.Session) {
             throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(1224));
         }
         return OpenChannel(type, windowSize);
     }
 
     public ChannelSession OpenDefaultSession() {
-        return OpenChannel(KeepAliveMode.Session, 131072);
+        return OpenChannel(SshChannelType.Session, 131072);
     }
 
     public ChannelSession OpenDirectChannel(IPEndPoint endPoint) {
-        return OpenChannel(KeepAliveMode.DirectTcpip, 131072, endPoint.Address.ToString(), endPoint.Port);
+        return OpenChannel(SshChannelType.DirectTcpip, 131072, endPoint.Address.ToString(), endPoint.Port);
     }
 
     public ChannelSession OpenTcpChannel(string host, int port) {
-        return OpenChannel(KeepAliveMode.DirectTcpip, 131072, host, port);
+        return OpenChannel(SshChannelType.DirectTcpip, 131072, host, port);
     }
 
     public void SendKeepAlive() {
@@ -2364,7 +2369,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                         }
                     }
                     GlobalRequestMessage request = new GlobalRequestMessage(StringLookup.GetString(21015), true, address, candidate);
-                    if (SendGlobalRequest(request, ShutdownMode2.PortInRequest) != null) {
+                    if (SendGlobalRequest(request, GlobalRequestReplyMode.PortInRequest) != null) {
                         port = candidate;
                         break;
                     }
@@ -2374,7 +2379,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 }
             } else {
                 GlobalRequestMessage request = new GlobalRequestMessage(StringLookup.GetString(21015), true, address, port);
-                ShutdownMode2 mode = ((port == 0) ? ShutdownMode2.PortInReply : ShutdownMode2.PortInRequest);
+                GlobalRequestReplyMode mode = ((port == 0) ? GlobalRequestReplyMode.PortInReply : GlobalRequestReplyMode.PortInRequest);
                 object[] result = SendGlobalRequest(request, mode);
                 if (result == null) {
                     throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(1203));
@@ -2422,7 +2427,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 Send(failure);
             }
             GlobalRequestMessage cancel = new GlobalRequestMessage(StringLookup.GetString(21001), true, handle.Address, handle.Port);
-            if (SendGlobalRequest(cancel, ShutdownMode2.None) == null) {
+            if (SendGlobalRequest(cancel, GlobalRequestReplyMode.None) == null) {
                 throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(1303));
             }
         } catch (Exception ex) {
@@ -2437,7 +2442,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
     }
 
     internal ChannelSession AcceptForwarding(ChannelOpenRequestMessage request) {
-        ChannelSession channel = CreateChannel(KeepAliveMode.ForwardedTcpip, 131072);
+        ChannelSession channel = CreateChannel(SshChannelType.ForwardedTcpip, 131072);
         ChannelOpenConfirmationMessage message = channel.AcceptOpen(request);
         Send(message);
         return channel;

@@ -36,7 +36,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 	private PacketEncryptor _encryptor;
 	private IKeyAgreement _outboundCompression;
 	private TransportState _state;
-	private ChannelStatus _status;
+	private SshConnectionStatus _status;
 	private string _serverVersion;
 	private string _clientVersion;
 	private byte[] _remoteIdentification;
@@ -68,11 +68,13 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 	internal abstract PacketHandler CreateAuthenticator();
 
+	public abstract string UserName { get; set; }
+
 	public event EventHandler Authenticated;
 
 	public event EventHandler Disconnected;
 
-	public event EventHandler<ValueEventArgs<Exception>> Faulted;
+	public event EventHandler<ValueEventArgs<Exception>> Error;
 
 	/// <summary>
 	/// Returns a display name of a packet type, used for logging.
@@ -149,7 +151,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		get { return _channel; }
 	}
 
-	public int ConnectionId {
+	public int Id {
 		get { return _connectionId; }
 	}
 
@@ -170,7 +172,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		get { return _remoteEndPoint; }
 	}
 
-	ISshStreamEx[] ISshConnection.GetChannels() {
+	ISshStreamEx[] ISshConnection.GetStreams() {
 		if (_channelHost == null) {
 			return new ISshStreamEx[0];
 		}
@@ -187,15 +189,19 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		}
 	}
 
-	ChannelStatus ISshConnection.Status {
+	SshConnectionStatus ISshConnection.Status {
 		get { return _status; }
+	}
+
+	object ISshConnection.SyncRoot {
+		get { return _syncRoot; }
 	}
 
 	DateTime ISshConnection.ConnectedAt {
 		get { return _connectedAt; }
 	}
 
-	public ILogWriter Logger {
+	public ILogWriter LogWriter {
 		get { return _logger; }
 		set { _logger = value; }
 	}
@@ -294,7 +300,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		// The timer is created stopped. Connect starts it only after the identification line has
 		// been sent.
 		_timer = new Timer(new TimerCallback(OnTimer), null, Timeout.Infinite, TimerPeriod);
-		_status = ChannelStatus.Connecting;
+		_status = SshConnectionStatus.Connecting;
 	}
 
 	/// <summary>
@@ -319,7 +325,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 						// Before the first key exchange completes, only transport and key-exchange
 						// messages (below 50) may be sent.
 						if ((int)type >= 50) {
-							throw new ProtocolException(false, ErrorCodeRange.ByApplication, StringLookup.GetString(120197));
+							throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(120197));
 						}
 						break;
 					case TransportState.Established:
@@ -334,7 +340,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 						LogFormat(LogLevel.Info, StringLookup.GetString(120391), GetPacketTypeString(type));
 						return;
 					default:
-						throw new ProtocolException(false, ErrorCodeRange.ByApplication, StringLookup.GetString(120425));
+						throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(120425));
 				}
 
 				int now = Environment.TickCount;
@@ -397,7 +403,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				if (!packet.WantsReply) {
 					return;
 				}
-				throw new ProtocolException(false, ErrorCodeRange.ConnectionLost, StringLookup.GetString(120469));
+				throw new ProtocolException(false, SshDisconnectReason.ConnectionLost, StringLookup.GetString(120469));
 			}
 			throw;
 		} catch (Exception ex) {
@@ -407,7 +413,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				}
 				LogFormat(LogLevel.Error, StringLookup.GetString(120538), ex);
 			}
-			throw new ProtocolException(false, ErrorCodeRange.ByApplication, StringLookup.GetString(10712), ex);
+			throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(10712), ex);
 		}
 	}
 
@@ -621,19 +627,19 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 		if (clientIdent.StartsWith(StringLookup.GetString(13080)) == false &&
 			clientIdent.StartsWith(StringLookup.GetString(120741)) == false) {
-			throw new ProtocolException(true, ErrorCodeRange.ProtocolVersionNotSupported, StringLookup.GetString(13071));
+			throw new ProtocolException(true, SshDisconnectReason.ProtocolVersionNotSupported, StringLookup.GetString(13071));
 		}
 
 		// The software version is the text after the second dash. If there is no dash, IndexOf
 		// returns -1 and idx becomes 0, which the check below rejects.
 		int idx = clientIdent.IndexOf('-', 4) + 1;
 		if (idx < 4 || idx >= clientIdent.Length) {
-			throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(118878));
+			throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118878));
 		}
 
 		_serverVersion = clientIdent.Substring(idx);
 		if (_serverVersion.Length == 0) {
-			throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(118878));
+			throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118878));
 		}
 
 		// The local KEXINIT goes out right away unless SendIdentification already sent it. The
@@ -657,14 +663,14 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 			_timer.Change(TimerPeriod, TimerPeriod);
 			BeginReceive(1);
 		} catch (Exception e) {
-			_status = ChannelStatus.Closed;
+			_status = SshConnectionStatus.Closed;
 			_state = TransportState.Closed;
 			_channel.Close();
 			_timer.Dispose();
 			if (e is SocketException) {
 				throw;
 			}
-			throw new ProtocolException(false, ErrorCodeRange.ByApplication, StringLookup.GetString(118883), e);
+			throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(118883), e);
 		}
 	}
 
@@ -683,10 +689,10 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 					// bad or hostile length field cannot make the receive buffer grow without
 					// limit. A length shorter than one cipher block cannot hold a valid packet.
 					if (_pendingPacketLength > 131072) {
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringUtilities.Format(StringLookup.GetString(118787), _pendingPacketLength));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(118787), _pendingPacketLength));
 					}
 					if (_pendingPacketLength < _decryptor.BlockSize) {
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringUtilities.Format(StringLookup.GetString(118819), _pendingPacketLength));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(118819), _pendingPacketLength));
 					}
 				}
 
@@ -741,7 +747,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 			try {
 				payload = _inboundCompression.Decompress(_receiveBuffer);
 			} catch (Exception ex) {
-				throw new ProtocolException(true, ErrorCodeRange.CompressionError, StringLookup.GetString(119014), ex);
+				throw new ProtocolException(true, SshDisconnectReason.CompressionError, StringLookup.GetString(119014), ex);
 			}
 		} else {
 			payload = _receiveBuffer;
@@ -753,7 +759,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		LogLevel level;
 		switch (type) {
 			case SshPacketType.SSH_MSG_DISCONNECT:
-				_status = ChannelStatus.Disconnecting;
+				_status = SshConnectionStatus.Disconnecting;
 				_state = TransportState.Disconnecting;
 				level = LogLevel.Verbose;
 				break;
@@ -794,7 +800,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				case 3:
 				case 4:
 					if (_keyExchange == null) {
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(118953));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118953));
 					}
 					_keyExchange.HandleMessage(type, payload);
 					result = true;
@@ -803,11 +809,11 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				case 6:
 				case 7:
 					if (_packetHandler == null) {
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(119117));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119117));
 					}
 					// Authentication packets are refused while a key exchange is running.
 					if (_keyExchange != null) {
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(119150));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119150));
 					}
 					if (!_packetHandler.HandlePacket(type, payload)) {
 						OnAuthenticated();
@@ -816,7 +822,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 					break;
 				default:
 					if (_channelHost == null) {
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(119075));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119075));
 					}
 					_channelHost.HandlePacket(type, payload);
 					result = true;
@@ -826,7 +832,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 			string message = StringUtilities.Format(StringLookup.GetString(119243), GetPacketTypeString(type));
 			ProtocolException protocolError = e as ProtocolException;
 			if (protocolError == null) {
-				throw new ProtocolException(false, ErrorCodeRange.ProtocolError, message, e);
+				throw new ProtocolException(false, SshDisconnectReason.ProtocolError, message, e);
 			}
 			// Transient errors are rethrown unchanged so that CloseConnection can send their
 			// reason in a disconnect message. Any other error is wrapped with the name of the
@@ -847,11 +853,11 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 	private bool HandleTransportPacket(SshPacketType type, BinaryBuffer payload) {
 		switch (type) {
 			case SshPacketType.SSH_MSG_DISCONNECT:
-				_status = ChannelStatus.Disconnecting;
+				_status = SshConnectionStatus.Disconnecting;
 				_state = TransportState.Disconnecting;
 				new DisconnectPacket(payload);
 				try {
-					Disconnect(StringLookup.GetString(119272), ErrorCodeRange.ByApplication);
+					Disconnect(StringLookup.GetString(119272), SshDisconnectReason.ByApplication);
 				} catch (SocketException) {
 				}
 				return false;
@@ -861,7 +867,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 			case SshPacketType.SSH_MSG_UNIMPLEMENTED:
 				new UnimplementedPacket(payload);
-				throw new ProtocolException(false, ErrorCodeRange.ByApplication, StringLookup.GetString(119231));
+				throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(119231));
 
 			case SshPacketType.SSH_MSG_DEBUG:
 				new DebugPacket(payload);
@@ -869,17 +875,17 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 			case SshPacketType.SSH_MSG_SERVICE_REQUEST:
 				if (_requestKind != RequestKind.Server) {
-					throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(119388));
+					throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119388));
 				}
 				if (_state != TransportState.Established) {
-					throw new ProtocolException(true, ErrorCodeRange.ByApplication, StringLookup.GetString(119404));
+					throw new ProtocolException(true, SshDisconnectReason.ByApplication, StringLookup.GetString(119404));
 				}
 				if (_packetHandler != null) {
-					throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(15685));
+					throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(15685));
 				}
 				ServiceRequestPacket request = new ServiceRequestPacket(payload);
 				if (request.ServiceName != StringLookup.GetString(15781)) {
-					throw new ProtocolException(true, ErrorCodeRange.ServiceNotAvailable, StringLookup.GetString(119350));
+					throw new ProtocolException(true, SshDisconnectReason.ServiceNotAvailable, StringLookup.GetString(119350));
 				}
 				Log(LogLevel.Debug, StringLookup.GetString(119509));
 				_packetHandler = CreateAuthenticator();
@@ -890,7 +896,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 			case SshPacketType.SSH_MSG_SERVICE_ACCEPT:
 				if (_packetHandler == null) {
-					throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(119117));
+					throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119117));
 				}
 				_packetHandler.HandlePacket(type, payload);
 				break;
@@ -899,7 +905,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				// Only one remote KEXINIT may be outstanding. The field is cleared when NEWKEYS
 				// completes the exchange.
 				if (_remoteKexInit != null) {
-					throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(119546));
+					throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119546));
 				}
 				_remoteKexInit = new KexInitPacket(payload);
 				OnKexInitReceived();
@@ -907,7 +913,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 			case SshPacketType.SSH_MSG_NEWKEYS:
 				if (_keyExchange == null) {
-					throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(118953));
+					throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118953));
 				}
 				_keyExchange.HandleMessage(type, payload);
 				OnNewKeys();
@@ -930,7 +936,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				return;
 			}
 			Log(LogLevel.Debug, StringLookup.GetString(119445));
-			_status = ChannelStatus.Negotiating;
+			_status = SshConnectionStatus.Negotiating;
 			KeyExchangeManager exchange = CreateKeyExchange();
 			_localKexInit = exchange.GetAlgorithmLists();
 			SendPacket(_localKexInit);
@@ -966,11 +972,11 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		// After a rekey on an already authenticated connection, only the status is restored. The
 		// Authenticated event fires only for the first exchange.
 		if (_channelHost != null) {
-			_status = ChannelStatus.Connected;
+			_status = SshConnectionStatus.Connected;
 			return;
 		}
 
-		_status = ChannelStatus.Authenticating;
+		_status = SshConnectionStatus.Authenticating;
 		try {
 			EventHandler handler = Authenticated;
 			if (handler != null) {
@@ -1004,7 +1010,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 			LogFormat(LogLevel.Info, StringLookup.GetString(116721), _channelHost.ChannelTypeName);
 		}
 
-		_status = ChannelStatus.Connected;
+		_status = SshConnectionStatus.Connected;
 		_channelHost.Initialize(this);
 
 		try {
@@ -1028,8 +1034,8 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		// No identification line within 30 seconds of inactivity closes the connection.
 		if (_state == TransportState.VersionSent) {
 			if (idleSeconds >= VersionTimeout) {
-				LogFormat(LogLevel.Warning, StringLookup.GetString(119757), idleSeconds);
-				Disconnect(StringLookup.GetString(119691), ErrorCodeRange.ByApplication);
+				LogFormat(LogLevel.Info, StringLookup.GetString(119757), idleSeconds);
+				Disconnect(StringLookup.GetString(119691), SshDisconnectReason.ByApplication);
 			}
 			return;
 		}
@@ -1038,8 +1044,8 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		// runs while an exchange is pending.
 		if (_keyExchange != null) {
 			if (idleSeconds >= KeyExchangeTimeout) {
-				LogFormat(LogLevel.Warning, StringLookup.GetString(119721), idleSeconds);
-				Disconnect(StringLookup.GetString(121969), ErrorCodeRange.KeyExchangeFailed);
+				LogFormat(LogLevel.Info, StringLookup.GetString(119721), idleSeconds);
+				Disconnect(StringLookup.GetString(121969), SshDisconnectReason.KeyExchangeFailed);
 			}
 			return;
 		}
@@ -1052,8 +1058,8 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 			if (_packetHandler == null || _reconnectMinInterval < 10 || secondsSinceKeyExchange < _reconnectMinInterval) {
 				return;
 			}
-			LogFormat(LogLevel.Warning, StringLookup.GetString(121881), secondsSinceKeyExchange);
-			Disconnect(StringLookup.GetString(122065), ErrorCodeRange.ByApplication);
+			LogFormat(LogLevel.Info, StringLookup.GetString(121881), secondsSinceKeyExchange);
+			Disconnect(StringLookup.GetString(122065), SshDisconnectReason.ByApplication);
 			return;
 		}
 
@@ -1067,8 +1073,8 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				inactiveSeconds = idleSeconds;
 			}
 			if (inactiveSeconds >= _keepAliveInterval) {
-				LogFormat(LogLevel.Warning, StringLookup.GetString(122011), idleSeconds);
-				Disconnect(StringLookup.GetString(122018), ErrorCodeRange.ByApplication);
+				LogFormat(LogLevel.Info, StringLookup.GetString(122011), idleSeconds);
+				Disconnect(StringLookup.GetString(122018), SshDisconnectReason.ByApplication);
 				return;
 			}
 		}
@@ -1090,7 +1096,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 	public void RequestDisconnect() {
 		lock (_syncRoot) {
-			Disconnect(StringLookup.GetString(10996), ErrorCodeRange.ByApplication);
+			Disconnect(StringLookup.GetString(10996), SshDisconnectReason.ByApplication);
 		}
 	}
 
@@ -1100,7 +1106,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 	/// </summary>
 	public void Dispose() {
 		lock (_syncRoot) {
-			_status = ChannelStatus.Closed;
+			_status = SshConnectionStatus.Closed;
 			_state = TransportState.Closed;
 			try {
 				_channel.Close();
@@ -1119,7 +1125,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 	/// VersionSent, nothing is sent. A closed connection is only disposed again. Every path ends in
 	/// Dispose.
 	/// </summary>
-	private void Disconnect(string message, ErrorCodeRange reason) {
+	private void Disconnect(string message, SshDisconnectReason reason) {
 		if (_state != TransportState.Closed) {
 			try {
 				switch (_state) {
@@ -1159,7 +1165,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 					if (protocolError != null && protocolError.IsTransient) {
 						Disconnect(protocolError.Message, protocolError.ErrorKind);
 					} else if (!(error is SocketException)) {
-						Disconnect(StringLookup.GetString(130923), ErrorCodeRange.ByApplication);
+						Disconnect(StringLookup.GetString(130923), SshDisconnectReason.ByApplication);
 					}
 				}
 			} catch {
@@ -1170,7 +1176,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				// channel code never runs while the lock is held.
 				ChannelHost host;
 				lock (_syncRoot) {
-					_status = ChannelStatus.Closed;
+					_status = SshConnectionStatus.Closed;
 					_state = TransportState.Closed;
 					_channel.Close();
 					_timer.Dispose();
@@ -1183,9 +1189,9 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				Log(LogLevel.Error, e.Message);
 			}
 
-			// Faulted is raised even on a normal close; in that case the error is null.
+			// Error is raised even on a normal close; in that case the error is null.
 			try {
-				EventHandler<ValueEventArgs<Exception>> handler = Faulted;
+				EventHandler<ValueEventArgs<Exception>> handler = Error;
 				if (handler != null) {
 					handler(this, new ValueEventArgs<Exception>(error));
 				}

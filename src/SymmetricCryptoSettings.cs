@@ -271,8 +271,8 @@ internal class SymmetricCryptoSettings : IDisposable
 						ISymmetricAlgorithm impl = config.CreateTransform();
 						FeatureFlags2.CheckAndTransformKey(ref this.key, ref this.iv, this.keySize, this.blockSize, this.mode, impl.LegalKeySizes);
 						if (forEncryption)
-							return impl.CreateDecryptor(this.key, this.iv);
-						return impl.CreateEncryptor(this.key, this.iv);
+							return impl.CreateEncryptor(this.key, this.iv);
+						return impl.CreateDecryptor(this.key, this.iv);
 					}
 				}
 				break;

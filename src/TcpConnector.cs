@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using Rebex;
+using Rebex.Net;
 
 /// <summary>
 /// Opens an outgoing TCP connection for a client after the host approves it; the outcome reaches

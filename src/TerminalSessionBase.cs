@@ -32,7 +32,7 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 
 	private readonly ManualResetEvent m_completedEvent;
 
-	int ISshChannel.ExitStatus {
+	int ISshChannel.ExitCode {
 		get { return m_exitStatus; }
 	}
 
@@ -48,7 +48,7 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 		get {
 			return (
 				m_inputStream ??
-				(m_inputStream = m_session.CreateInputStream()));
+				(m_inputStream = m_session.GetInputStream()));
 		}
 	}
 
@@ -61,7 +61,7 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 			return m_outputStream ?? (
 				m_outputStream =
 					(m_frontend == null) ?
-						m_session.CreateOutputStream() :
+						m_session.GetOutputStream() :
 						m_frontend.Writer);
 		}
 	}
@@ -71,7 +71,7 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 			return m_errorStream ??  (
 				m_errorStream = 
 					(m_frontend == null) ?
-						m_session.CreateErrorStream() :
+						m_session.GetErrorStream() :
 						m_frontend.Writer);
 		}
 	}
@@ -86,14 +86,14 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 
 	protected TerminalSessionBase(ISshSession session) {
 		m_session = session;
-		m_sshStream = session.SshStream;
+		m_sshStream = session.Stream;
 		m_transport = session.Transport;
 		m_encoding = session.Transport.GetEncoding();
 		m_completedEvent = new ManualResetEvent(false);
 	}
 
 	internal void ReportError(Exception ex) {
-		m_transport.LogError(m_sshStream, ex);
+		m_transport.ReportError(m_sshStream, ex);
 	}
 
 
@@ -123,12 +123,12 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 	/// This only sets a flag; the IO thread notices it at the next ThrowIfClosed, which runs on
 	/// every write.
 	/// </summary>
-	void ISshChannel.ForceQuit() {
+	void ISshChannel.Abort() {
 		m_forceQuit = true;
 		OnClosing();
 	}
 
-	bool ISshChannel.WaitForCompleted(int milliseconds) {
+	bool ISshChannel.Wait(int milliseconds) {
 		return m_completedEvent.WaitOne(milliseconds, false);
 	}
 

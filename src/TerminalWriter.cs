@@ -40,7 +40,7 @@ internal class TerminalWriter {
     private void WriteRaw(byte[] buffer, int offset, int count) {
         System.IO.Stream stream = outputStream;
         if (stream == null) {
-            outputStream = stream = session.OpenOutputStream();
+            outputStream = stream = session.GetOutputStream();
         }
         stream.Write(buffer, offset, count);
     }
@@ -352,7 +352,7 @@ internal class TerminalWriter {
         /// <summary>
         /// Closing the stream also closes the session output, and later writes throw.
         /// </summary>
-        protected override void CloseCore() {
+        protected override void ReleaseResources() {
             disposed = true;
             owner.CloseOutput();
         }

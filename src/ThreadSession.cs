@@ -57,7 +57,7 @@ public class ThreadSession
     /// </summary>
     public int SessionId
     {
-        get { return _connection.afwj; }
+        get { return _connection.ConnectionId; }
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ public class ThreadSession
     {
         get
         {
-            return (TransferStage)_connection.afwp;
+            return (TransferStage)_connection.Status;
         }
     }
 
@@ -103,7 +103,7 @@ public class ThreadSession
     {
         get
         {
-            return _connection.afwl as UserAccount;
+            return _connection.ChannelToken as UserAccount;
         }
     }
 
@@ -115,7 +115,7 @@ public class ThreadSession
         get
         {
             // Endpoints that are not IP endpoints give IPAddress.None rather than null.
-            IPEndPoint endPoint = _connection.afwn as IPEndPoint;
+            IPEndPoint endPoint = _connection.RemoteEndPoint as IPEndPoint;
             if (endPoint == null) return IPAddress.None;
             return endPoint.Address;
         }
@@ -128,7 +128,7 @@ public class ThreadSession
     {
         get
         {
-            return _connection.afwn;
+            return _connection.RemoteEndPoint;
         }
     }
 
@@ -136,13 +136,13 @@ public class ThreadSession
     {
         get
         {
-            return DateTime.UtcNow - _connection.afwq;
+            return DateTime.UtcNow - _connection.ConnectedAt;
         }
     }
 
     internal string Banner
     {
-        get { return _connection.afwm; }
+        get { return _connection.ServerVersion; }
     }
 
     internal ThreadSession(ISshConnection connection)
@@ -172,15 +172,15 @@ public class ThreadSession
         if (message == null) throw new ArgumentNullException(StringLookup.GetString(11992));
         // The message is encoded once and the same bytes go to every channel.
         byte[] data = TextEncodings.DefaultEncoding.GetBytes(message);
-        ISshStreamEx[] channels = _connection.__n7f27c1b2d354d6a132384c5f();
+        ISshStreamEx[] channels = _connection.GetChannels();
         foreach (ISshStreamEx channel in channels)
         {
-            // Only channels whose afwa is an ISshSession receive the text; other channel kinds are
+            // Only channels whose handler is an ISshSession receive the text; other channel kinds are
             // skipped.
-            ISshSession session = channel.afwa as ISshSession;
+            ISshSession session = channel.Handler as ISshSession;
             if (session != null)
             {
-                session.afrc.zzl(data, 0, data.Length);
+                session.Terminal.ProcessBytes(data, 0, data.Length);
             }
         }
     }

@@ -5,5 +5,8 @@ public enum TransferDirection
 {
 	None,
 	Upload,
-	Download
+	Download,
+	Both,
+	Default,
+	Denied
 }

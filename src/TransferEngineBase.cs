@@ -29,10 +29,10 @@ internal abstract class TransferEngineBase
     protected char[] TargetSeparators;
     private TransferItemCollection items;
     private string targetPath;
-    private Result transferMethod;
+    private TransferMethod transferMethod;
     private Phase transferPhase;
-    private Level2 linkMode;
-    private Mode existingFileMode;
+    private LinkProcessingMode linkMode;
+    private ExistingFileMode existingFileMode;
     private int processedIndex;
     private char sourceSeparator;
     private char sourceAltSeparator;
@@ -117,14 +117,14 @@ internal abstract class TransferEngineBase
 
     protected bool IsMoveOperation
     {
-        get { return transferMethod == Result.Move; }
+        get { return transferMethod == TransferMethod.Move; }
     }
 
     protected bool IsMoveOfTree
     {
         // A tree move is a move in the default phase. In that case source directories are removed
         // once they are emptied.
-        get { return transferMethod == Result.Move && transferPhase == default(Phase); }
+        get { return transferMethod == TransferMethod.Move && transferPhase == default(Phase); }
     }
 
     protected virtual Options AttributeFlagsOption
@@ -189,44 +189,44 @@ internal abstract class TransferEngineBase
         }
     }
 
-    private static BatchProblemReactions GetDefaultReaction(Mode mode, bool targetIsFile, bool canResume)
+    private static BatchProblemReactions GetDefaultReaction(ExistingFileMode mode, bool targetIsFile, bool canResume)
     {
         switch (mode)
         {
-            case Mode.Skip:
+            case ExistingFileMode.Skip:
                 return BatchProblemReactions.Skip;
-            case Mode.Overwrite:
+            case ExistingFileMode.Overwrite:
                 return BatchProblemReactions.Overwrite;
-            case Mode.OverwriteIfOlder:
+            case ExistingFileMode.OverwriteIfOlder:
                 return BatchProblemReactions.OverwriteIfOlder;
-            case Mode.OverwriteIfDifferentSize:
+            case ExistingFileMode.OverwriteIfDifferentSize:
                 return BatchProblemReactions.OverwriteIfDifferentSize;
-            case Mode.OverwriteIfDifferentChecksum:
+            case ExistingFileMode.OverwriteIfDifferentChecksum:
                 return BatchProblemReactions.OverwriteIfDifferentChecksum;
-            case Mode.Resume:
+            case ExistingFileMode.Resume:
                 // Resume makes sense only when the existing target is a file. For a directory it
                 // becomes Fail, and for a file too short to resume it becomes Skip.
                 if (!targetIsFile)
                     return BatchProblemReactions.Fail;
                 return canResume ? BatchProblemReactions.Resume : BatchProblemReactions.Skip;
-            case Mode.Rename:
+            case ExistingFileMode.Rename:
                 return BatchProblemReactions.Rename;
-            case Mode.Fail:
+            case ExistingFileMode.Fail:
                 return BatchProblemReactions.Fail;
             default:
                 throw new ArgumentException(StringLookup.GetString(48985), StringLookup.GetString(49015));
         }
     }
 
-    private static BatchProblemReactions GetLinkReaction(Level2 mode)
+    private static BatchProblemReactions GetLinkReaction(LinkProcessingMode mode)
     {
         switch (mode)
         {
-            case Level2.Follow:
+            case LinkProcessingMode.Follow:
                 return BatchProblemReactions.FollowLink;
-            case Level2.Skip:
+            case LinkProcessingMode.Skip:
                 return BatchProblemReactions.Skip;
-            case Level2.Fail:
+            case LinkProcessingMode.Fail:
                 return BatchProblemReactions.Fail;
             default:
                 throw new ArgumentException(StringLookup.GetString(48998), StringLookup.GetString(48909));
@@ -345,13 +345,13 @@ internal abstract class TransferEngineBase
 
     private string GetTargetPath(PendingItem item)
     {
-        string sourcePath = item.SourcePath;
-        RequestItem request = item.Request;
+        string sourcePath = item.CurrentPath;
+        RequestItem request = item.PathFilter;
         string relativePath;
 
         if (request.Options.Flatten)
         {
-            if (item.Item.IsDirectory)
+            if (item.CurrentItem.IsDirectory)
                 return request.TargetPath;
 
             // When flattening, every file goes directly under the request target using only its
@@ -362,16 +362,16 @@ internal abstract class TransferEngineBase
         {
             // A source path no longer than the request path is the request root itself and maps
             // straight to the request's target path.
-            if (sourcePath.Length <= request.Path.Length)
+            if (sourcePath.Length <= request.BaseDirectory.Length)
                 return request.TargetPath;
 
             // Every child's path must start with its request path, compared without regard to
             // case. A path outside it means the hierarchy is inconsistent, so this throws and does
             // not produce a wrong target.
-            if (!sourcePath.StartsWith(request.Path, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException(StringUtilities.Format(StringLookup.GetString(49094), new object[] { sourcePath, request.Path }));
+            if (!sourcePath.StartsWith(request.BaseDirectory, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException(StringUtilities.Format(StringLookup.GetString(49094), new object[] { sourcePath, request.BaseDirectory }));
 
-            relativePath = sourcePath.Substring(request.Path.Length);
+            relativePath = sourcePath.Substring(request.BaseDirectory.Length);
         }
 
         if (relativePath.Length == 0)
@@ -472,31 +472,31 @@ internal abstract class TransferEngineBase
     {
         // Once a link has been followed, each child's link path extends the link's path, so loop
         // detection and target paths keep following the link chain and not the resolved location.
-        string linkPath = parent.LinkPath;
+        string linkPath = parent.Pattern;
         if (linkPath != null)
             linkPath = linkPath + sourceSeparator + child.Name;
         else if (child.IsLink)
             linkPath = child.Path;
 
-        PendingItems.Add(new PendingItem(child, parent.Request, linkPath));
+        PendingItems.Add(new PendingItem(child, parent.PathFilter, linkPath));
     }
 
     private void QueueRequestedItems(FileItem context)
     {
         foreach (RequestItem request in items)
         {
-            LogMessage(StringLookup.GetString(49036), request.Path);
-            request.Path = NormalizePath(request.Path, true);
-            LogMessage(StringLookup.GetString(49067), request.Path);
+            LogMessage(StringLookup.GetString(49036), request.BaseDirectory);
+            request.BaseDirectory = NormalizePath(request.BaseDirectory, true);
+            LogMessage(StringLookup.GetString(49067), request.BaseDirectory);
 
             // Uploading the excluded path is refused so that path is never sent as part of its own
             // batch.
-            if (IsUpload && ExcludedItemPath != null && ExcludedItemPath.Equals(request.Path, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException(BuildSelfTransferMessage(request.Path));
+            if (IsUpload && ExcludedItemPath != null && ExcludedItemPath.Equals(request.BaseDirectory, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException(BuildSelfTransferMessage(request.BaseDirectory));
 
-            FileItem item = FindItem(request.Path, true, false, context);
+            FileItem item = FindItem(request.BaseDirectory, true, false, context);
             if (item == null)
-                throw CreateNotFoundException(StringUtilities.Format(StringLookup.GetString(47181), new object[] { request.Path }));
+                throw CreateNotFoundException(StringUtilities.Format(StringLookup.GetString(47181), new object[] { request.BaseDirectory }));
 
             // Only directories, files and links are accepted. Special items are allowed only on
             // download when the engine allows them.
@@ -504,11 +504,11 @@ internal abstract class TransferEngineBase
             {
                 // A link keeps its requested path as its link path, so link tracking starts at the
                 // root.
-                PendingItems.Add(new PendingItem(item, request, item.IsLink ? request.Path : null));
+                PendingItems.Add(new PendingItem(item, request, item.IsLink ? request.BaseDirectory : null));
                 continue;
             }
 
-            throw CreateException(StringUtilities.Format(StringLookup.GetString(47209), new object[] { request.Path }));
+            throw CreateException(StringUtilities.Format(StringLookup.GetString(47209), new object[] { request.BaseDirectory }));
         }
     }
 
@@ -546,7 +546,7 @@ internal abstract class TransferEngineBase
     /// </summary>
     private void SkipDirectoryContents()
     {
-        string directoryPath = ProcessedItems[processedIndex].SourcePath;
+        string directoryPath = ProcessedItems[processedIndex].CurrentPath;
         LogMessage(StringLookup.GetString(47273), directoryPath);
 
         // The scan starts one step below the directory's own slot. After the loop the index is
@@ -556,12 +556,12 @@ internal abstract class TransferEngineBase
         while (processedIndex >= 0)
         {
             PendingItem item = ProcessedItems[processedIndex];
-            if (item.Item.IsFile)
+            if (item.CurrentItem.IsFile)
             {
                 State.FilesProcessed += 1;
-                State.BytesProcessed += item.Item.Length;
+                State.BytesProcessed += item.CurrentItem.Length;
             }
-            else if (!StartsWithPath(item.SourcePath, directoryPath))
+            else if (!StartsWithPath(item.CurrentPath, directoryPath))
             {
                 break;
             }
@@ -587,27 +587,27 @@ internal abstract class TransferEngineBase
     {
         for (int i = 0; i < ProcessedItems.Count; i++)
         {
-            FileItem item = ProcessedItems[i].Item;
+            FileItem item = ProcessedItems[i].CurrentItem;
             // Items marked for refresh are read again, and a null result means the item vanished
             // between collection and listing, which fails the batch.
-            if (item.NeedsRefresh)
-                item = GetItem(ProcessedItems[i].Item.Path, null);
+            if (item.IsVirtual)
+                item = GetItem(ProcessedItems[i].CurrentItem.Path, null);
 
             if (item == null)
             {
-                string kind = ProcessedItems[i].Item.IsFile ? StringLookup.GetString(47418) : StringLookup.GetString(47364);
-                throw CreateException(StringUtilities.Format(StringLookup.GetString(47437), new object[] { ProcessedItems[i].Item.Path, kind }));
+                string kind = ProcessedItems[i].CurrentItem.IsFile ? StringLookup.GetString(47418) : StringLookup.GetString(47364);
+                throw CreateException(StringUtilities.Format(StringLookup.GetString(47437), new object[] { ProcessedItems[i].CurrentItem.Path, kind }));
             }
 
-            ProcessedItems[i].UpdateItem(item);
+            ProcessedItems[i].ReplaceItem(item);
         }
     }
 
-    protected void StartBatch(TransferAction action, TransferItemCollection batchItems, string target, Result method, Phase phase, Level2 links, Mode existingFiles, FileItem context)
+    protected void StartBatch(TransferAction action, TransferItemCollection batchItems, string target, TransferMethod method, Phase phase, LinkProcessingMode links, ExistingFileMode existingFiles, FileItem context)
     {
         string description;
         if (batchItems.Count == 1)
-            description = StringUtilities.Format(StringLookup.GetString(47708), new object[] { batchItems[0].Path });
+            description = StringUtilities.Format(StringLookup.GetString(47708), new object[] { batchItems[0].BaseDirectory });
         else
             description = StringUtilities.Format(StringLookup.GetString(47702), new object[] { batchItems.Count });
 
@@ -671,11 +671,11 @@ internal abstract class TransferEngineBase
 
             foreach (RequestItem request in items)
             {
-                // With AppendName, the request's last segment becomes a subfolder of the target,
+                // With IsPartial set, the request's last segment becomes a subfolder of the target,
                 // so a/b copied to t goes to t/b. Without it, the contents go straight into t.
-                if (request.AppendName)
+                if (request.IsPartial)
                 {
-                    string name = GetPathSegment(request.Path, SourceSeparators, targetSeparator, true);
+                    string name = GetPathSegment(request.BaseDirectory, SourceSeparators, targetSeparator, true);
                     // A name that fails the name check, for example one left as only a separator,
                     // is joined with a plain separator and not through CombinePaths.
                     if (!IsValidName(name))
@@ -721,7 +721,7 @@ internal abstract class TransferEngineBase
         if (PendingItems.Count == 0)
             return;
 
-        State.SetCurrentItem(PendingItems[0].Item.Inner, SelectNameForDownload(items[0].Path, items[0].TargetPath), SelectNameForUpload(items[0].Path, items[0].TargetPath));
+        State.SetCurrentItem(PendingItems[0].CurrentItem.WrappedItem, SelectNameForDownload(items[0].BaseDirectory, items[0].TargetPath), SelectNameForUpload(items[0].BaseDirectory, items[0].TargetPath));
         TransferState saved = State.Clone();
         OnStepChanged(TransferStep.HierarchyRetrieving);
 
@@ -741,11 +741,11 @@ internal abstract class TransferEngineBase
                 if (item.Visited)
                 {
                     // second visit: the item's contents have been walked
-                    if (item.Item.IsDirectory && !item.Skipped)
+                    if (item.CurrentItem.IsDirectory && !item.Skipped)
                     {
                         if (!item.ListingSkipped)
                         {
-                            State.SetCurrentItem(item.Item.Inner, SelectNameForDownload(item.SourcePath, item.TargetPath), SelectNameForUpload(item.SourcePath, item.TargetPath));
+                            State.SetCurrentItem(item.CurrentItem.WrappedItem, SelectNameForDownload(item.CurrentPath, item.TargetPath), SelectNameForUpload(item.CurrentPath, item.TargetPath));
                             OnStepChanged(TransferStep.DirectoryListed);
                         }
 
@@ -763,25 +763,25 @@ internal abstract class TransferEngineBase
                 if (UsesRelativePaths)
                     item.TargetPath = GetTargetPath(item);
 
-                if (!item.Item.IsLink)
+                if (!item.CurrentItem.IsLink)
                 {
-                    if (!item.Item.IsFile && item.Item.IsDirectory && !item.Matches(SourceSeparators, ItemKind.Contents))
+                    if (!item.CurrentItem.IsFile && item.CurrentItem.IsDirectory && !item.Matches(SourceSeparators, ItemKind.TraversedDirectory))
                     {
                         item.ListingSkipped = true;
                         continue;
                     }
                 }
-                else if (!item.Item.IsFile)
+                else if (!item.CurrentItem.IsFile)
                 {
-                    if (item.Item.IsDirectory)
+                    if (item.CurrentItem.IsDirectory)
                     {
-                        if (!item.Matches(SourceSeparators, ItemKind.Contents) && !ShouldProcessDirectory(item))
+                        if (!item.Matches(SourceSeparators, ItemKind.TraversedDirectory) && !ShouldProcessDirectory(item))
                         {
                             item.Skipped = true;
                             continue;
                         }
                     }
-                    else if (!item.Matches(SourceSeparators, ItemKind.File) && !item.Matches(SourceSeparators, ItemKind.Contents) && !ShouldProcessDirectory(item))
+                    else if (!item.Matches(SourceSeparators, ItemKind.File) && !item.Matches(SourceSeparators, ItemKind.TraversedDirectory) && !ShouldProcessDirectory(item))
                     {
                         item.Skipped = true;
                         continue;
@@ -805,8 +805,8 @@ internal abstract class TransferEngineBase
     {
         // The request's own root directory is processed only when the request appends its name.
         // Without that, its contents go straight into the target path.
-        if (item.SourcePath.Length <= item.Request.Path.Length)
-            return item.Request.AppendName;
+        if (item.CurrentPath.Length <= item.PathFilter.BaseDirectory.Length)
+            return item.PathFilter.IsPartial;
 
         if (IsDeleting)
             return item.Matches(SourceSeparators, ItemKind.Directory);
@@ -815,9 +815,9 @@ internal abstract class TransferEngineBase
         // its first visit.
         bool hasChildren = item.ProcessedIndex != ProcessedItems.Count;
 
-        if (!item.Request.Options.IncludeDirectories && !IsUploadOrDownload)
+        if (!item.PathFilter.Options.IncludeDirectories && !IsUploadOrDownload)
         {
-            if (hasChildren || item.Request.Options.IncludeEmptyDirectories)
+            if (hasChildren || item.PathFilter.Options.IncludeEmptyDirectories)
                 return item.Matches(SourceSeparators, ItemKind.Directory);
             return false;
         }
@@ -825,7 +825,7 @@ internal abstract class TransferEngineBase
         if (hasChildren)
             return true;
 
-        if (item.Request.Options.IncludeEmptyDirectories)
+        if (item.PathFilter.Options.IncludeEmptyDirectories)
             return item.Matches(SourceSeparators, ItemKind.Directory);
 
         return false;
@@ -833,27 +833,27 @@ internal abstract class TransferEngineBase
 
     private void ProcessItem(PendingItem item)
     {
-        State.SetCurrentItem(item.Item.Inner, SelectNameForDownload(item.SourcePath, item.TargetPath), SelectNameForUpload(item.SourcePath, item.TargetPath));
+        State.SetCurrentItem(item.CurrentItem.WrappedItem, SelectNameForDownload(item.CurrentPath, item.TargetPath), SelectNameForUpload(item.CurrentPath, item.TargetPath));
 
         BatchProblemReactions reaction;
         if (IsUpload || RetriesMissingItems)
         {
             try
             {
-                FileItem current = FindItem(item.SourcePath, true, false, item.Item);
+                FileItem current = FindItem(item.CurrentPath, true, false, item.CurrentItem);
                 if (current == null)
                     throw new TransferException((string)null, (Exception)null);
 
-                item.UpdateItem(current);
-                State.SetCurrentItem(current.Inner, State.RemotePath, State.LocalPath);
+                item.ReplaceItem(current);
+                State.SetCurrentItem(current.WrappedItem, State.RemotePath, State.LocalPath);
             }
             catch (TransferException error)
             {
-                string kind = item.Item.IsLink ? StringLookup.GetString(47726) : item.Item.IsDirectory ? StringLookup.GetString(47364) : StringLookup.GetString(47418);
-                string message = StringUtilities.Format(StringLookup.GetString(47437), new object[] { item.SourcePath, kind });
-                TransferProblemType problemType = item.Item.IsLink ? MissingLinkProblem : item.Item.IsDirectory ? MissingDirectoryProblem : MissingFileProblem;
+                string kind = item.CurrentItem.IsLink ? StringLookup.GetString(47726) : item.CurrentItem.IsDirectory ? StringLookup.GetString(47364) : StringLookup.GetString(47418);
+                string message = StringUtilities.Format(StringLookup.GetString(47437), new object[] { item.CurrentPath, kind });
+                TransferProblemType problemType = item.CurrentItem.IsLink ? MissingLinkProblem : item.CurrentItem.IsDirectory ? MissingDirectoryProblem : MissingFileProblem;
 
-                ReportProblem(error.InnerException, message, problemType, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.SkipRetry, out reaction);
+                ReportProblem(error.InnerException, message, problemType, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.SkipRetry, out reaction);
                 if (reaction == BatchProblemReactions.Skip)
                     item.Skipped = true;
                 // A retry clears Visited so the same stack entry is processed again on the next
@@ -864,7 +864,7 @@ internal abstract class TransferEngineBase
             }
         }
 
-        if (item.Item.IsLink)
+        if (item.CurrentItem.IsLink)
         {
             HandleLink(item, BatchProblemReactions.SkipRetryFollowLink, out reaction);
             if (reaction == BatchProblemReactions.Skip)
@@ -877,24 +877,24 @@ internal abstract class TransferEngineBase
                 item.Visited = false;
                 return;
             }
-            if (item.Item.IsDirectory && !item.Matches(SourceSeparators, ItemKind.Contents))
+            if (item.CurrentItem.IsDirectory && !item.Matches(SourceSeparators, ItemKind.TraversedDirectory))
             {
                 item.ListingSkipped = true;
                 return;
             }
         }
 
-        if (item.Item.IsDirectory)
+        if (item.CurrentItem.IsDirectory)
         {
-            if (item.Request.Options.Flatten)
+            if (item.PathFilter.Options.Flatten)
             {
-                item.TargetPath = item.Request.TargetPath;
-                State.SetCurrentItem(State.CurrentItem, SelectNameForDownload(item.SourcePath, item.TargetPath), SelectNameForUpload(item.SourcePath, item.TargetPath));
+                item.TargetPath = item.PathFilter.TargetPath;
+                State.SetCurrentItem(State.CurrentItem, SelectNameForDownload(item.CurrentPath, item.TargetPath), SelectNameForUpload(item.CurrentPath, item.TargetPath));
             }
 
             // When deleting, a link to a directory is counted as one file and is not listed, so
             // the delete removes the link itself and not the contents it points to.
-            if (IsDeleting && item.Item.IsLink)
+            if (IsDeleting && item.CurrentItem.IsLink)
             {
                 State.FilesTotal += 1;
                 return;
@@ -909,7 +909,7 @@ internal abstract class TransferEngineBase
             {
                 try
                 {
-                    LogMessage(StringLookup.GetString(47721), item.SourcePath);
+                    LogMessage(StringLookup.GetString(47721), item.CurrentPath);
                     OnStepChanged(TransferStep.DirectoryListing);
                     if (IsUpload)
                         ListLocalDirectory(item, true);
@@ -919,7 +919,7 @@ internal abstract class TransferEngineBase
                 }
                 catch (TransferException error)
                 {
-                    ReportProblem(error.InnerException, error.Message, TransferProblemType.CannotReadFromDirectory, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.SkipRetry, out reaction);
+                    ReportProblem(error.InnerException, error.Message, TransferProblemType.CannotReadFromDirectory, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.SkipRetry, out reaction);
 
                     // drop children queued before the failure
                     if (pendingCount != PendingItems.Count)
@@ -941,27 +941,27 @@ internal abstract class TransferEngineBase
             return;
         }
 
-        if (!item.Item.IsFile && (!AllowsSpecialItems || IsUpload))
+        if (!item.CurrentItem.IsFile && (!AllowsSpecialItems || IsUpload))
         {
-            Exception problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(47826), new object[] { item.SourcePath }), null, TransferProblemType.NotFileOrDirectory);
+            Exception problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(47826), new object[] { item.CurrentPath }), null, TransferProblemType.NotFileOrDirectory);
             BatchProblemReactions ignored;
-            ResolveProblem(problem, TransferProblemType.NotFileOrDirectory, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.Fail, BatchProblemReactions.Skip, out ignored);
+            ResolveProblem(problem, TransferProblemType.NotFileOrDirectory, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.Fail, BatchProblemReactions.Skip, out ignored);
             return;
         }
 
         // An item that is the request path itself, and not a child of it, has to come from an
         // explicit request. Otherwise the batch fails.
-        if (item.SourcePath.Length <= item.Request.Path.Length && !item.Request.IsExplicit)
-            throw CreateException(StringUtilities.Format(StringLookup.GetString(47618), new object[] { item.SourcePath }));
+        if (item.CurrentPath.Length <= item.PathFilter.BaseDirectory.Length && !item.PathFilter.IsRecursive)
+            throw CreateException(StringUtilities.Format(StringLookup.GetString(47618), new object[] { item.CurrentPath }));
 
         ProcessedItems.Add(item);
-        State.BytesTotal += item.Item.Length;
+        State.BytesTotal += item.CurrentItem.Length;
         State.FilesTotal += 1;
     }
 
     private void HandleLink(PendingItem item, BatchProblemReactions allowed, out BatchProblemReactions reaction)
     {
-        LogMessage(StringLookup.GetString(47856), item.SourcePath);
+        LogMessage(StringLookup.GetString(47856), item.CurrentPath);
 
         BatchProblemReactions defaultReaction = GetLinkReaction(linkMode);
         // A download that cannot resolve links cannot follow them. FollowLink is removed from the
@@ -973,27 +973,27 @@ internal abstract class TransferEngineBase
                 defaultReaction = BatchProblemReactions.Fail;
         }
 
-        Exception problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(47768), new object[] { item.SourcePath }), null, TransferProblemType.LinkDetected);
-        ResolveProblem(problem, TransferProblemType.LinkDetected, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), defaultReaction, allowed, out reaction);
+        Exception problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(47768), new object[] { item.CurrentPath }), null, TransferProblemType.LinkDetected);
+        ResolveProblem(problem, TransferProblemType.LinkDetected, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), defaultReaction, allowed, out reaction);
         if (reaction != BatchProblemReactions.FollowLink)
             return;
 
         // The link is recorded before the loop check, so a path that leads back to a link already
         // on the chain is detected.
-        item.TrackLink(SourceSeparators);
-        if (item.HasLinkLoop(SourceSeparators))
+        item.TerminatePattern(SourceSeparators);
+        if (item.MatchesLastSegment(SourceSeparators))
         {
             ReportLoop(item, allowed, out reaction);
             if (reaction != BatchProblemReactions.FollowLink)
                 return;
         }
 
-        FileItem target = item.Item;
+        FileItem target = item.CurrentItem;
         if (!IsUpload && CanResolveLinks && !target.IsFile && !target.IsDirectory)
         {
             try
             {
-                target = ResolveItem(item.SourcePath, true, target);
+                target = ResolveItem(item.CurrentPath, true, target);
             }
             catch (TransferException error)
             {
@@ -1005,27 +1005,27 @@ internal abstract class TransferEngineBase
                 }
                 else
                 {
-                    string message = StringUtilities.Format(StringLookup.GetString(47745), new object[] { item.SourcePath, error.Message });
-                    ReportProblem(error.InnerException, message, TransferProblemType.CannotResolveLink, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), allowed & BatchProblemReactions.SkipRetry, out reaction);
+                    string message = StringUtilities.Format(StringLookup.GetString(47745), new object[] { item.CurrentPath, error.Message });
+                    ReportProblem(error.InnerException, message, TransferProblemType.CannotResolveLink, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), allowed & BatchProblemReactions.SkipRetry, out reaction);
                     return;
                 }
             }
         }
 
         // The resolved target keeps a reference to the link item it came from.
-        target.LinkItem = item.Item.Inner;
-        item.UpdateItem(target);
-        State.SetCurrentItem(target.Inner, State.RemotePath, State.LocalPath);
+        target.LinkTarget = item.CurrentItem.WrappedItem;
+        item.ReplaceItem(target);
+        State.SetCurrentItem(target.WrappedItem, State.RemotePath, State.LocalPath);
 
         if (target.IsDirectory)
         {
-            LogMessage(StringLookup.GetString(47776), item.SourcePath);
+            LogMessage(StringLookup.GetString(47776), item.CurrentPath);
             return;
         }
 
         if (target.IsFile)
         {
-            LogMessage(StringLookup.GetString(47941), item.SourcePath);
+            LogMessage(StringLookup.GetString(47941), item.CurrentPath);
             // A link that resolves to a file is kept only when the request's file filter matches
             // its path. Otherwise it is skipped.
             if (!item.Matches(SourceSeparators, ItemKind.File))
@@ -1035,19 +1035,19 @@ internal abstract class TransferEngineBase
 
         if (AllowsSpecialItems && !IsUpload)
         {
-            LogMessage(StringLookup.GetString(47983), item.SourcePath);
+            LogMessage(StringLookup.GetString(47983), item.CurrentPath);
             if (!item.Matches(SourceSeparators, ItemKind.File))
                 reaction = BatchProblemReactions.Skip;
             return;
         }
 
         if (target.IsLink)
-            LogMessage(StringLookup.GetString(47928), item.SourcePath);
+            LogMessage(StringLookup.GetString(47928), item.CurrentPath);
         else
-            LogMessage(StringLookup.GetString(48081), item.SourcePath);
+            LogMessage(StringLookup.GetString(48081), item.CurrentPath);
 
-        problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(48104), new object[] { item.SourcePath }), null, TransferProblemType.NotFileOrDirectory);
-        ResolveProblem(problem, TransferProblemType.NotFileOrDirectory, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.Fail, allowed & BatchProblemReactions.SkipRetry, out reaction);
+        problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(48104), new object[] { item.CurrentPath }), null, TransferProblemType.NotFileOrDirectory);
+        ResolveProblem(problem, TransferProblemType.NotFileOrDirectory, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.Fail, allowed & BatchProblemReactions.SkipRetry, out reaction);
     }
 
     private void ProcessItems()
@@ -1077,7 +1077,7 @@ internal abstract class TransferEngineBase
                 {
                     // The prefix test is case-insensitive and has no separator check, so a sibling
                     // whose name begins with the directory's name counts as inside it.
-                    if (StartsWithPath(item.SourcePath, directories[i].SourcePath))
+                    if (StartsWithPath(item.CurrentPath, directories[i].CurrentPath))
                         break;
 
                     DeleteItem(directories[i]);
@@ -1085,10 +1085,10 @@ internal abstract class TransferEngineBase
                 }
 
                 bool success = true;
-                if (item.Item.IsDirectory)
+                if (item.CurrentItem.IsDirectory)
                 {
                     EnterDirectory(item);
-                    if (!IsDeleting && !item.Request.Options.Flatten)
+                    if (!IsDeleting && !item.PathFilter.Options.Flatten)
                         success = CreateTargetDirectory(item);
 
                     // For a move, a directory is queued for deletion only when its target
@@ -1121,12 +1121,12 @@ internal abstract class TransferEngineBase
 
     private void EnterDirectory(PendingItem item)
     {
-        string sourcePath = item.SourcePath;
+        string sourcePath = item.CurrentPath;
         string itemTargetPath = item.TargetPath;
         string localPath = SelectNameForUpload(sourcePath, itemTargetPath);
         string remotePath = SelectNameForDownload(sourcePath, itemTargetPath);
 
-        State.SetCurrentItem(item.Item.Inner, remotePath, localPath);
+        State.SetCurrentItem(item.CurrentItem.WrappedItem, remotePath, localPath);
         OnStepChanged(TransferStep.DirectoryProcessing);
     }
 
@@ -1188,7 +1188,7 @@ internal abstract class TransferEngineBase
                 catch (TransferException error)
                 {
                     BatchProblemReactions reaction;
-                    ProblemReport report = ReportProblem(error.InnerException, error.Message, TransferProblemType.CannotCreateDirectory, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.SkipRetryRename, out reaction);
+                    ProblemReport report = ReportProblem(error.InnerException, error.Message, TransferProblemType.CannotCreateDirectory, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.SkipRetryRename, out reaction);
 
                     if (reaction == BatchProblemReactions.Retry)
                         continue;
@@ -1227,8 +1227,8 @@ internal abstract class TransferEngineBase
         bool resume = false;
         bool overwrite = false;
 
-        State.SetCurrentItem(item.Item.Inner, SelectNameForDownload(item.SourcePath, item.TargetPath), SelectNameForUpload(item.SourcePath, item.TargetPath));
-        LogMessage(StringLookup.GetString(33951), item.SourcePath);
+        State.SetCurrentItem(item.CurrentItem.WrappedItem, SelectNameForDownload(item.CurrentPath, item.TargetPath), SelectNameForUpload(item.CurrentPath, item.TargetPath));
+        LogMessage(StringLookup.GetString(33951), item.CurrentPath);
         OnStepChanged(TransferStep.FileProcessing);
 
         TransferStep step = TransferStep.FileFailed;
@@ -1248,13 +1248,13 @@ internal abstract class TransferEngineBase
                 // walk and do not look the source up again.
                 if (!IsUpload && !RetriesMissingItems)
                 {
-                    source = item.Item;
+                    source = item.CurrentItem;
                     break;
                 }
 
                 try
                 {
-                    source = FindItem(item.SourcePath, true, true, item.Item);
+                    source = FindItem(item.CurrentPath, true, true, item.CurrentItem);
                     if (source == null)
                         throw new TransferException((string)null, (Exception)null);
 
@@ -1264,22 +1264,22 @@ internal abstract class TransferEngineBase
                     // The file may have changed size since the hierarchy was built. The difference
                     // is added to the byte total, for example 500 bytes listed and 800 now found
                     // adds 300.
-                    if (source.Length != item.Item.Length)
-                        State.BytesTotal += source.Length - item.Item.Length;
+                    if (source.Length != item.CurrentItem.Length)
+                        State.BytesTotal += source.Length - item.CurrentItem.Length;
 
-                    item.UpdateItem(source);
-                    State.SetCurrentItem(source.Inner, State.RemotePath, State.LocalPath);
+                    item.ReplaceItem(source);
+                    State.SetCurrentItem(source.WrappedItem, State.RemotePath, State.LocalPath);
                     break;
                 }
                 catch (TransferException error)
                 {
                     string message;
                     if (error.InnerException == null)
-                        message = StringUtilities.Format(StringLookup.GetString(34128), new object[] { item.SourcePath });
+                        message = StringUtilities.Format(StringLookup.GetString(34128), new object[] { item.CurrentPath });
                     else
-                        message = StringUtilities.Format(StringLookup.GetString(34054), new object[] { item.SourcePath });
+                        message = StringUtilities.Format(StringLookup.GetString(34054), new object[] { item.CurrentPath });
 
-                    ReportProblem(error.InnerException, message, TransferProblemType.CannotFindFile, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.SkipRetry, out reaction);
+                    ReportProblem(error.InnerException, message, TransferProblemType.CannotFindFile, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.SkipRetry, out reaction);
                     if (reaction == BatchProblemReactions.Retry)
                         continue;
 
@@ -1303,7 +1303,7 @@ internal abstract class TransferEngineBase
                 catch (TransferException error)
                 {
                     string message = StringUtilities.Format(StringLookup.GetString(33860), new object[] { State.TargetPath });
-                    ReportProblem(error.InnerException, message, TransferProblemType.CannotTransferFile, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.SkipRetry, out reaction);
+                    ReportProblem(error.InnerException, message, TransferProblemType.CannotTransferFile, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.SkipRetry, out reaction);
                     if (reaction == BatchProblemReactions.Retry)
                         continue;
 
@@ -1442,13 +1442,13 @@ internal abstract class TransferEngineBase
                 break;
             }
 
-            step = TransferContents(item.SourcePath, State.TargetPath, source, target, remoteItem, localItem, append, resume, overwrite);
+            step = TransferContents(item.CurrentPath, State.TargetPath, source, target, remoteItem, localItem, append, resume, overwrite);
         }
         finally
         {
             // Files and bytes count as processed whether the file is transferred, skipped or
             // fails. FilesTransferred counts only real transfers.
-            State.BytesProcessed += item.Item.Length;
+            State.BytesProcessed += item.CurrentItem.Length;
             State.FilesProcessed += 1;
             if (step == TransferStep.FileTransferred)
                 State.FilesTransferred += 1;
@@ -1534,10 +1534,10 @@ internal abstract class TransferEngineBase
         string trimmed = path.TrimEnd(SecondarySeparators);
         // An empty or root path returns a root item without asking the engine.
         if (trimmed.Length == 0)
-            return FileItem.ForRoot(path);
+            return FileItem.CreateFromPath(path);
 
         if (trimmed.Equals(StringLookup.GetString(18389), StringComparison.Ordinal))
-            return FileItem.ForRoot(path);
+            return FileItem.CreateFromPath(path);
 
         // Links are resolved only when the caller asks and the engine supports it.
         if (resolveLinks && CanResolveLinks)
@@ -1549,17 +1549,17 @@ internal abstract class TransferEngineBase
     private void DeleteItem(PendingItem item)
     {
         bool delete = true;
-        string path = item.SourcePath;
+        string path = item.CurrentPath;
         string localPath = SelectNameForUpload(path, null);
         string remotePath = SelectNameForDownload(path, null);
 
-        State.SetCurrentItem(item.Item.Inner, remotePath, localPath);
+        State.SetCurrentItem(item.CurrentItem.WrappedItem, remotePath, localPath);
         LogMessage(StringLookup.GetString(34331), path);
 
-        if (IsDeleting && item.Item.IsFile)
+        if (IsDeleting && item.CurrentItem.IsFile)
             OnStepChanged(TransferStep.FileProcessing);
 
-        TransferStep step = item.Item.IsFile ? TransferStep.FileFailed : TransferStep.DirectoryFailed;
+        TransferStep step = item.CurrentItem.IsFile ? TransferStep.FileFailed : TransferStep.DirectoryFailed;
         try
         {
             if (IsDeleting)
@@ -1572,15 +1572,15 @@ internal abstract class TransferEngineBase
 
                     try
                     {
-                        FileItem current = FindItem(path, true, true, item.Item);
+                        FileItem current = FindItem(path, true, true, item.CurrentItem);
                         if (current == null)
                             throw new TransferException((string)null, (Exception)null);
 
                         // keep the byte total in line with the item as it is now
-                        if (item.Item.IsFile == current.IsFile)
+                        if (item.CurrentItem.IsFile == current.IsFile)
                         {
-                            if (current.IsFile && current.Length != item.Item.Length)
-                                State.BytesTotal += current.Length - item.Item.Length;
+                            if (current.IsFile && current.Length != item.CurrentItem.Length)
+                                State.BytesTotal += current.Length - item.CurrentItem.Length;
                         }
                         else if (current.IsFile)
                         {
@@ -1588,16 +1588,16 @@ internal abstract class TransferEngineBase
                         }
                         else
                         {
-                            State.BytesTotal -= item.Item.Length;
+                            State.BytesTotal -= item.CurrentItem.Length;
                         }
 
-                        item.UpdateItem(current);
-                        State.SetCurrentItem(current.Inner, remotePath, null);
+                        item.ReplaceItem(current);
+                        State.SetCurrentItem(current.WrappedItem, remotePath, null);
                         break;
                     }
                     catch (TransferException error)
                     {
-                        string kind = item.Item.IsFile ? StringLookup.GetString(47418) : StringLookup.GetString(47364);
+                        string kind = item.CurrentItem.IsFile ? StringLookup.GetString(47418) : StringLookup.GetString(47364);
                         string message;
                         if (error.InnerException == null)
                             message = StringUtilities.Format(StringLookup.GetString(47437), new object[] { path, kind });
@@ -1605,14 +1605,14 @@ internal abstract class TransferEngineBase
                             message = StringUtilities.Format(StringLookup.GetString(34308), new object[] { path, kind });
 
                         BatchProblemReactions reaction;
-                        ReportProblem(error.InnerException, message, item.Item.IsFile ? MissingFileProblem : MissingDirectoryProblem, item.Item, null, BatchProblemReactions.SkipRetry, out reaction);
+                        ReportProblem(error.InnerException, message, item.CurrentItem.IsFile ? MissingFileProblem : MissingDirectoryProblem, item.CurrentItem, null, BatchProblemReactions.SkipRetry, out reaction);
                         if (reaction == BatchProblemReactions.Retry)
                             continue;
                         return;
                     }
                 }
             }
-            else if (item.Item.IsDirectory)
+            else if (item.CurrentItem.IsDirectory)
             {
                 // a moved directory goes away only when it is empty
                 if (IsUpload)
@@ -1622,21 +1622,21 @@ internal abstract class TransferEngineBase
             }
 
             if (delete)
-                step = DeleteSourceItem(path, item.Item);
+                step = DeleteSourceItem(path, item.CurrentItem);
         }
         finally
         {
             // Deleting counts files and links as processed items. A deleted link is reported as
             // DirectoryDeleted, because DeleteSourceItem gives that step for anything that is not
             // a file, and it is still counted as transferred.
-            if (IsDeleting && (item.Item.IsFile || item.Item.IsLink))
+            if (IsDeleting && (item.CurrentItem.IsFile || item.CurrentItem.IsLink))
             {
                 State.FilesProcessed += 1;
-                if (item.Item.IsFile)
-                    State.BytesProcessed += item.Item.Length;
+                if (item.CurrentItem.IsFile)
+                    State.BytesProcessed += item.CurrentItem.Length;
                 if (step == TransferStep.FileDeleted)
                     State.FilesTransferred += 1;
-                if (step == TransferStep.DirectoryDeleted && item.Item.IsLink)
+                if (step == TransferStep.DirectoryDeleted && item.CurrentItem.IsLink)
                     State.FilesTransferred += 1;
             }
 
@@ -1674,13 +1674,13 @@ internal abstract class TransferEngineBase
 
     private void ReportLoop(PendingItem item, BatchProblemReactions allowed, out BatchProblemReactions reaction)
     {
-        Exception problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(34513), new object[] { item.SourcePath }), null, TransferProblemType.InfiniteLoopDetected);
-        ResolveProblem(problem, TransferProblemType.InfiniteLoopDetected, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.Fail, allowed, out reaction);
+        Exception problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(34513), new object[] { item.CurrentPath }), null, TransferProblemType.InfiniteLoopDetected);
+        ResolveProblem(problem, TransferProblemType.InfiniteLoopDetected, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.Fail, allowed, out reaction);
     }
 
     private void CheckName(bool isFile, PendingItem item, ref TransferStep step)
     {
-        string name = item.Item.Name;
+        string name = item.CurrentItem.Name;
         if (IsValidName(name))
             return;
 
@@ -1693,7 +1693,7 @@ internal abstract class TransferEngineBase
             problem = CreateProblem(StringUtilities.Format(StringLookup.GetString(34484), new object[] { name }), null, problemType);
 
         BatchProblemReactions reaction;
-        ProblemReport report = ResolveProblem(problem, problemType, SelectItemForDownload(item.Item, null), SelectItemForUpload(item.Item, null), BatchProblemReactions.Fail, BatchProblemReactions.SkipRename, out reaction);
+        ProblemReport report = ResolveProblem(problem, problemType, SelectItemForDownload(item.CurrentItem, null), SelectItemForUpload(item.CurrentItem, null), BatchProblemReactions.Fail, BatchProblemReactions.SkipRename, out reaction);
 
         if (reaction == BatchProblemReactions.Skip)
         {
@@ -1742,9 +1742,9 @@ internal abstract class TransferEngineBase
             State.Action,
             problemType,
             State.LocalPath,
-            localItem == null ? null : (LocalItem)localItem.Inner,
+            localItem == null ? null : (LocalItem)localItem.WrappedItem,
             State.RemotePath,
-            remoteItem == null ? null : remoteItem.Inner,
+            remoteItem == null ? null : remoteItem.WrappedItem,
             defaultReaction,
             allowed,
             IsUpload ? InvalidCharacters : DefaultInvalidCharacters,
@@ -1823,7 +1823,7 @@ internal abstract class TransferEngineBase
     {
         try
         {
-            ((LocalItem)item.Inner).Delete();
+            ((LocalItem)item.WrappedItem).Delete();
         }
         catch (SecurityException error)
         {
@@ -1847,7 +1847,7 @@ internal abstract class TransferEngineBase
 
     private int ListLocalDirectory(PendingItem item, bool enqueue)
     {
-        LocalItem directory = (LocalItem)item.Item.Inner;
+        LocalItem directory = (LocalItem)item.CurrentItem.WrappedItem;
         try
         {
             if (enqueue)
@@ -1860,7 +1860,7 @@ internal abstract class TransferEngineBase
                     if (ExcludedItemPath != null && string.Compare(ExcludedItemPath, file.FullPath, StringComparison.OrdinalIgnoreCase) == 0)
                         continue;
 
-                    if (item.Request.Matches(file.FullPath, SourceSeparators, ItemKind.File))
+                    if (item.PathFilter.IsMatch(file.FullPath, SourceSeparators, ItemKind.File))
                     {
                         QueueChildItem(item, new FileItem(file));
                         LogMessage(StringLookup.GetString(34733), file.FullPath);
@@ -1887,12 +1887,12 @@ internal abstract class TransferEngineBase
         }
         catch (SecurityException error)
         {
-            string message = StringUtilities.Format(StringLookup.GetString(32796) + error.Message, new object[] { item.SourcePath });
+            string message = StringUtilities.Format(StringLookup.GetString(32796) + error.Message, new object[] { item.CurrentPath });
             throw new TransferException(message, error);
         }
         catch (UnauthorizedAccessException error)
         {
-            string message = StringUtilities.Format(StringLookup.GetString(32796) + error.Message, new object[] { item.SourcePath });
+            string message = StringUtilities.Format(StringLookup.GetString(32796) + error.Message, new object[] { item.CurrentPath });
             throw new TransferException(message, error);
         }
         catch (IOException error)
@@ -1900,10 +1900,10 @@ internal abstract class TransferEngineBase
             string message;
             // A link whose directory still exists gets its own message, separate from an ordinary
             // read failure.
-            if (item.Item.IsLink && FileHelper.DirectoryExists(item.SourcePath))
-                message = StringUtilities.Format(StringLookup.GetString(32805) + error.Message, new object[] { item.SourcePath });
+            if (item.CurrentItem.IsLink && FileHelper.DirectoryExists(item.CurrentPath))
+                message = StringUtilities.Format(StringLookup.GetString(32805) + error.Message, new object[] { item.CurrentPath });
             else
-                message = StringUtilities.Format(StringLookup.GetString(32796) + error.Message, new object[] { item.SourcePath });
+                message = StringUtilities.Format(StringLookup.GetString(32796) + error.Message, new object[] { item.CurrentPath });
             throw new TransferException(message, error);
         }
     }
@@ -1972,7 +1972,7 @@ internal abstract class TransferEngineBase
             case TransferStep.DirectoryListing:
             case TransferStep.DirectoryListed:
                 if (ReportsStartEvents)
-                    RaiseOperationStarted(ProgressEventFactory.CreateStartedArgs(OperationCodes.GetStartedCode(step), State));
+                    RaiseOperationStarted(ProgressEventFactory.CreateStartedArgs(OperationCodes.ToTraversingState(step), State));
                 return;
 
             case TransferStep.HierarchyRetrievalFailed:
@@ -2000,7 +2000,7 @@ internal abstract class TransferEngineBase
                 case TransferStep.FileDeleted:
                 case TransferStep.DirectoryDeleted:
                 case TransferStep.BatchCompleted:
-                    RaiseItemCompleted(ProgressEventFactory.CreateCompletedArgs(OperationCodes.GetCompletedCode(step), State));
+                    RaiseItemCompleted(ProgressEventFactory.CreateCompletedArgs(OperationCodes.ToDeleteProgressState(step), State));
                     break;
             }
             return;
@@ -2016,18 +2016,18 @@ internal abstract class TransferEngineBase
                 // Directories and batch end use -1 to mean there is no current file length.
                 State.CurrentFileLength = State.CurrentItem.Length;
                 State.CurrentFileTransferred = 0L;
-                RaiseProgressChanged(ProgressEventFactory.CreateProgressArgs(OperationCodes.GetProgressCode(step), State, 0L, 0));
+                RaiseProgressChanged(ProgressEventFactory.CreateProgressArgs(OperationCodes.ToTransferProgressState(step), State, 0L, 0));
                 break;
 
             case TransferStep.FileTransferred:
-                RaiseProgressChanged(ProgressEventFactory.CreateProgressArgs(OperationCodes.GetProgressCode(step), State, 0L, 0));
+                RaiseProgressChanged(ProgressEventFactory.CreateProgressArgs(OperationCodes.ToTransferProgressState(step), State, 0L, 0));
                 break;
 
             case TransferStep.DirectoryProcessing:
             case TransferStep.BatchCompleted:
                 State.CurrentFileLength = -1L;
                 State.CurrentFileTransferred = 0L;
-                RaiseProgressChanged(ProgressEventFactory.CreateProgressArgs(OperationCodes.GetProgressCode(step), State, 0L, 0));
+                RaiseProgressChanged(ProgressEventFactory.CreateProgressArgs(OperationCodes.ToTransferProgressState(step), State, 0L, 0));
                 break;
 
             // The Unsupported step must never reach progress reporting while progress counters are

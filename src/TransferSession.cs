@@ -30,7 +30,7 @@ internal class TransferSession : ISshWriter, ISshSession
     private TerminalWriter terminal;
     private ISshChannel session;
     private ISshChannel process;
-    public ISshTransport ConnectionInfo
+    public ISshTransport Transport
     {
         get
         {
@@ -48,10 +48,10 @@ internal class TransferSession : ISshWriter, ISshSession
     {
         get
         {
-            return this.inputBuffer.Capacity;
+            return this.inputBuffer.WritableCount;
         }
     }
-    ISshStream ISshSession.Channel
+    ISshStream ISshSession.Stream
     {
         get
         {
@@ -81,9 +81,9 @@ internal class TransferSession : ISshWriter, ISshSession
         }
         properties[StringLookup.GetString(108479)] = this.transport.UserName;
         properties[StringLookup.GetString(108474)] = this.transport.GetOption<string>(ConnectionPhase.Icon, StringLookup.GetString(108468));
-        properties[StringLookup.GetString(108463)] = this.transport.GetOption<string>(ConnectionPhase.Title, StringLookup.GetString(18399));
+        properties[StringLookup.GetString(108463)] = this.transport.GetOption<string>(ConnectionPhase.HostName, StringLookup.GetString(18399));
         properties[StringLookup.GetString(108454)] = workingDirectory;
-        properties[StringLookup.GetString(108450)] = this.transport.GetOption<string>(ConnectionPhase.Ports, StringLookup.GetString(130025));
+        properties[StringLookup.GetString(108450)] = this.transport.GetOption<string>(ConnectionPhase.SystemName, StringLookup.GetString(130025));
         properties[StringLookup.GetString(106587)] = this.transport.GetOption<string>(ConnectionPhase.Parameters, StringLookup.GetString(106577));
     }
     void ISshWriter.SetTerminal(string type, int columns, int rows)
@@ -94,7 +94,7 @@ internal class TransferSession : ISshWriter, ISshSession
         UpdateTerminal();
     }
     /// <summary>
-    /// Terminal settings may come before Open, so they are stored and applied once a TerminalWriter
+    /// Terminal settings may come before Attach, so they are stored and applied once a TerminalWriter
     /// exists.
     /// </summary>
     private void UpdateTerminal()
@@ -108,17 +108,17 @@ internal class TransferSession : ISshWriter, ISshSession
         properties[StringLookup.GetString(106568)] = terminalColumns.ToString();
         properties[StringLookup.GetString(106560)] = terminalRows.ToString();
     }
-    void ISshWriter.Open(ISshStream stream, string command)
+    void ISshWriter.Attach(ISshStream stream, string command)
     {
         channel = stream;
-        properties[StringLookup.GetString(130619)] = channel.ClientAddress;
-        // The 131072-byte input pipe also sets MaxPacketSize; every read from it reopens the
-        // channel window through OnDataRead.
+        properties[StringLookup.GetString(130619)] = channel.ClientVersion;
+        // The free space of the 131072-byte input pipe is MaxPacketSize; a read that frees space
+        // in a full pipe reopens the channel window through OnDataRead.
         inputBuffer = new PipeBuffer(131072);
-        inputBuffer.DataRead += new System.EventHandler(OnDataRead);
-        inputWriter = inputBuffer.WriterStream;
-        inputReader = inputBuffer.ReaderStream;
-        // The session is created only once, even if Open runs again.
+        inputBuffer.SpaceFreed += new System.EventHandler(OnDataRead);
+        inputWriter = inputBuffer.Writer;
+        inputReader = inputBuffer.Reader;
+        // The session is created only once, even if Attach runs again.
         if (session == null)
         {
             if (command != null)
@@ -137,9 +137,9 @@ internal class TransferSession : ISshWriter, ISshSession
             UpdateTerminal();
         }
     }
-    void ISshWriter.Run()
+    void ISshWriter.Start()
     {
-        session.Exited += new System.EventHandler(OnSessionExited);
+        session.Completed += new System.EventHandler(OnSessionExited);
         session.Start();
     }
     System.IO.Stream ISshSession.GetInputStream()
@@ -161,7 +161,7 @@ internal class TransferSession : ISshWriter, ISshSession
                 outputThread.Name = System.Threading.Thread.CurrentThread.Name + StringLookup.GetString(106555);
                 outputThread.Start();
             }
-            return outputBuffer.WriterStream;
+            return outputBuffer.Writer;
         }
     }
     System.IO.Stream ISshSession.GetErrorStream()
@@ -177,7 +177,7 @@ internal class TransferSession : ISshWriter, ISshSession
                 errorThread.Name = System.Threading.Thread.CurrentThread.Name + StringLookup.GetString(106541);
                 errorThread.Start();
             }
-            return errorBuffer.WriterStream;
+            return errorBuffer.Writer;
         }
     }
     private void OnDataRead(object sender, System.EventArgs e)
@@ -248,7 +248,7 @@ internal class TransferSession : ISshWriter, ISshSession
                     // ms once the channel is closing.
                     if (written == 0)
                     {
-                        if (elapsed > 5000 && channel.IsClosing)
+                        if (elapsed > 5000 && channel.IsClosed)
                         {
                             transport.Log(Rebex.LogLevel.Info, StringLookup.GetString(106737), new object[0]);
                             break;
@@ -317,9 +317,9 @@ internal class TransferSession : ISshWriter, ISshSession
         ISshChannel running = process;
         if (running != null)
         {
-            running.RequestStop();
+            running.Stop();
         }
-        session.RequestStop();
+        session.Stop();
         bool exited = session.Wait(StopTimeout);
         inputBuffer.Close();
         lock (syncRoot)
@@ -353,11 +353,11 @@ internal class TransferSession : ISshWriter, ISshSession
         {
             if (outputBuffer != null)
             {
-                outputBuffer.WriterStream.Close();
+                outputBuffer.Writer.Close();
             }
             if (errorBuffer != null)
             {
-                errorBuffer.WriterStream.Close();
+                errorBuffer.Writer.Close();
             }
             // The exit code is stored under the lock so that a pump finishing later can close with
             // it.
@@ -369,7 +369,7 @@ internal class TransferSession : ISshWriter, ISshSession
             channel.Close(new int?(session.ExitCode));
         }
     }
-    string ISshSession.WorkingDirectory
+    string ISshSession.CurrentDirectory
     {
         get
         {
@@ -388,21 +388,21 @@ internal class TransferSession : ISshWriter, ISshSession
             return this.fileSystem;
         }
     }
-    System.Collections.Generic.Dictionary<string, string> ISshSession.Properties2
+    System.Collections.Generic.Dictionary<string, string> ISshSession.Environment
     {
         get
         {
             return this.properties;
         }
     }
-    TerminalWriter ISshSession.Handler
+    TerminalWriter ISshSession.Terminal
     {
         get
         {
             return this.terminal;
         }
     }
-    bool ISshSession.IsTransferring
+    bool ISshSession.HasTerminal
     {
         get
         {
@@ -412,7 +412,7 @@ internal class TransferSession : ISshWriter, ISshSession
     /// <summary>
     /// Outside Both mode only one exact command string is accepted.
     /// </summary>
-    bool ISshSession.IsAllowed(string command)
+    bool ISshSession.IsCommandEnabled(string command)
     {
         if (direction == TransferDirection.Both)
         {
@@ -424,7 +424,7 @@ internal class TransferSession : ISshWriter, ISshSession
     /// The running child is recorded so Close can stop or abort it; the field is cleared even if it
     /// throws.
     /// </summary>
-    int ISshSession.RunProcess(ISshChannel child)
+    int ISshSession.RunChannel(ISshChannel child)
     {
         try
         {
@@ -440,11 +440,11 @@ internal class TransferSession : ISshWriter, ISshSession
     }
     private void PumpOutput()
     {
-        PumpData(default(int?), outputBuffer.ReaderStream);
+        PumpData(default(int?), outputBuffer.Reader);
     }
     private void PumpError()
     {
         // Error output goes out as extended data type 2.
-        PumpData(new int?(2), errorBuffer.ReaderStream);
+        PumpData(new int?(2), errorBuffer.Reader);
     }
 }

@@ -8,7 +8,7 @@ internal class UnimplementedMessage : SerializableBase
 {
     private int sequenceNumber;
 
-    public override void Serialize(EncodedMemoryStream stream)
+    public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 3);
         // Written through WriteInt64 but read back with ReadInt32.
@@ -25,7 +25,7 @@ internal class UnimplementedMessage : SerializableBase
         DataReader reader = new DataReader(data, offset, length, encoding);
         byte type = reader.ReadByte();
         if (type != 3)
-            throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
+            throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { type }));
 
         sequenceNumber = reader.ReadInt32();
     }

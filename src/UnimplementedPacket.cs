@@ -30,7 +30,7 @@ internal class UnimplementedPacket : ChannelPacket {
             // Reading as unsigned keeps sequence numbers of 2^31 and above positive.
             this.sequenceNumber = buffer.ReadUInt32BigEndian();
         } catch (Exception e) {
-            throw new ProtocolException(false, ErrorCodeRange.ERROR_UNEXPECTED, StringLookup.GetString(116993), e);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }
     }
 

@@ -47,7 +47,7 @@ internal class UserAuthInfoRequestPacket : ChannelPacket
             int N = packet.ReadInt32BigEndian();
             if (N < 0)
             {
-                throw new ProtocolException(false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993));
+                throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993));
             }
             List<string> promptList = new List<string>();
             List<bool> echoList = new List<bool>();
@@ -61,7 +61,7 @@ internal class UserAuthInfoRequestPacket : ChannelPacket
         }
         catch (Exception exception)
         {
-            throw new ProtocolException(false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993), exception);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), exception);
         }
     }
 
@@ -75,7 +75,7 @@ internal class UserAuthInfoRequestPacket : ChannelPacket
         // The two arrays must be the same length so that WritePayload pairs them index by index.
         if (this.prompts.Length != this.echoFlags.Length)
         {
-            throw new ProtocolException(false, ErrorCodeRange.InternalError, StringLookup.GetString(119956));
+            throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(119956));
         }
     }
 

@@ -33,7 +33,7 @@ internal class UserAuthInfoResponsePacket : ChannelPacket
             // A negative count is rejected before any strings are read.
             if (numResponses < 0)
             {
-                throw new ProtocolException(false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993));
+                throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993));
             }
             List<string> responseList = new List<string>();
             for (int i = 0; i < numResponses; i++)
@@ -44,7 +44,7 @@ internal class UserAuthInfoResponsePacket : ChannelPacket
         }
         catch (Exception exception)
         {
-            throw new ProtocolException(false, ErrorCodeRange.ProtocolError, StringLookup.GetString(116993), exception);
+            throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), exception);
         }
     }
 

@@ -70,7 +70,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 		// carry over to the new user.
 		if (userName != request.UserName || serviceName != request.ServiceName)
 		{
-			keyHandler = clientFactory.CreateKeyHandler(session, channel.RemoteEndPoint, request.ServiceName, request.UserName);
+			keyHandler = clientFactory.CreateAuthenticator(session, channel.RemoteEndPoint, request.ServiceName, request.UserName);
 			if (keyHandler == null)
 			{
 				throw new ProtocolException(true, ErrorCodeRange.ABORTED, StringLookup.GetString(118246));
@@ -186,7 +186,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 					{
 						throw new ProtocolException(true, ErrorCodeRange.WRONG_MESSAGE_RECEIVED, "public key algorithm does not match");
 					}
-					if (keyHandler.IsKeyAccepted(key))
+					if (keyHandler.IsKeyAcceptable(key))
 					{
 						// A request without a signature only asks whether this key would be
 						// accepted. It gets PK_OK and does not use up a try.

@@ -13,7 +13,7 @@ internal class UserAuthRequestMessage : SerializableBase
 
 	private byte[] methodData;
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 50);
 		SerializableBase.WriteString(writer, this.userName);
@@ -112,7 +112,7 @@ internal class UserAuthRequestMessage : SerializableBase
 		// The flag tells the peer whether a signature follows the key blob.
 		SerializableBase.WriteBool(writer, withSignature);
 		SerializableBase.WriteString(writer, keyAlg);
-		SerializableBase.WriteBytes(writer, key.ExtractPublicKeyBlob(), false);
+		SerializableBase.WriteBytes(writer, key.GetPublicKeyBlob(), false);
 		if (withSignature)
 		{
 			// The signed data is the session id followed by a copy of this request's header and
@@ -125,7 +125,7 @@ internal class UserAuthRequestMessage : SerializableBase
 			SerializableBase.WriteString(packetWriter, this.methodName);
 			((Stream)packetWriter).Write(writer.GetBuffer(), 0, (int)((Stream)writer).Length);
 			byte[] dataToBeSigned = packetWriter.ToArray();
-			byte[] signature = key.CreateSignature(dataToBeSigned, keyAlg, lowercaseSignature);
+			byte[] signature = key.SignData(dataToBeSigned, keyAlg, lowercaseSignature);
 			// The signature is appended after it was computed over the preceding fields, so it is
 			// not part of the signed data.
 			SerializableBase.WriteBytes(writer, signature, false);

@@ -23,7 +23,7 @@ internal class WindowAdjustMessage : SerializableBase
 		}
 	}
 
-	public override void Save(EncodedMemoryStream writer)
+	public override void WriteTo(EncodedMemoryStream writer)
 	{
 		SerializableBase.WriteByte2(writer, 93);
 		SerializableBase.WriteUInt32(writer, this.recipientChannel);
@@ -42,7 +42,7 @@ internal class WindowAdjustMessage : SerializableBase
 		byte b = packetReader.ReadByte();
 		if (b != 93)
 		{
-			throw new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
+			throw new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(22150), new object[] { b }));
 		}
 		this.recipientChannel = packetReader.ReadUInt32();
 		// Read order mirrors Save.

@@ -240,7 +240,7 @@ internal class WindowsFileSystem : FileSystemBase
                 throw new System.ArgumentNullException(StringLookup.GetString(8526));
             }
             name = this.NormalizePath(name);
-            if (!NativeFile.CreateDirectory(name, System.IntPtr.Zero))
+            if (!NativeFile.DeleteFile(name))
             {
                 throw WindowsFileSystem.CreateLastException();
             }
@@ -268,7 +268,7 @@ internal class WindowsFileSystem : FileSystemBase
                 throw new System.ArgumentNullException(StringLookup.GetString(8526));
             }
             name = this.NormalizePath(name);
-            if (!NativeFile.DeleteFile(name))
+            if (!NativeFile.CreateDirectory(name, System.IntPtr.Zero))
             {
                 throw WindowsFileSystem.CreateLastException();
             }

@@ -155,6 +155,6 @@ internal class ConfigHolder
 
     public ConfigHolder(string package, string target)
     {
-        _settings = new SspiContext(package, TraceOption.Inbound, Trace2.Confidentiality, target, TraceFlags.Integrity, (string)null, (string)null, (string)null);
+        _settings = new SspiContext(package, TraceOption.Inbound, Trace2.Native, target, TraceFlags.Integrity, (string)null, (string)null, (string)null);
     }
 }

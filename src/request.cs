@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using Rebex.Net;
 using Rebex.Security.Cryptography;
 
 public class UserAccount

@@ -262,6 +262,16 @@ internal abstract class SerializableBase
 		var bytes = stream.Encoding.GetBytes(value);
 		WriteBytes(stream, bytes, false);
 	}
+	public static void WriteObjects(EncodedMemoryStream stream, object[] values)
+	{
+		if (values == null) return;
+		foreach (object value in values)
+		{
+			if (value is string) WriteString(stream, (string)value);
+			else if (value is uint) WriteUInt32(stream, (uint)value);
+			else throw new NotSupportedException();
+		}
+	}
 	public static string ToHexString(byte[] value)
 	{
 		string hex = BitConverter.ToString(value).Replace(StringLookup.GetString(21872), "").TrimStart('0');

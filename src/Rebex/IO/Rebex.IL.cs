@@ -633,6 +633,8 @@ abstract class RequestItem
     public bool IsRecursive;
     public bool IsPartial;
     public string SourcePattern;
+    public string TargetPath;
+    public RequestItemOptions Options = new RequestItemOptions();
     bool isLocal;
 
     protected abstract char[] SeparatorChars { get; }
@@ -889,15 +891,15 @@ class PendingItem
     FileItem file;
     string currentPath;
     string workingPath;
-    public bool MatchesDirectories;
-    public bool MatchesFiles;
-    public bool IsFinished;
-    public int Depth;
+    public bool ListingSkipped;
+    public bool Skipped;
+    public bool Visited;
+    public int ProcessedIndex;
 
     public FileItem CurrentItem { get { return file; } }
     public RequestItem PathFilter { get { return item; } }
     public string CurrentPath { get { return file.Path; } }
-    public string Prefix { get { return currentPath; } set { currentPath = value; } }
+    public string TargetPath { get { return currentPath; } set { currentPath = value; } }
     public string Pattern { get { return workingPath; } }
 
     public PendingItem(FileItem file, RequestItem item, string workingPath)

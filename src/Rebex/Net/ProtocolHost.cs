@@ -59,14 +59,14 @@ namespace Rebex.Net
 		/// Each call returns a new handler, so every listener gets its own instance; an unknown
 		/// protocol value throws instead of falling back to a default.
 		/// </summary>
-		private static NamedItem CreateHandler(ErrorReporting protocol)
+		private static NamedItem CreateHandler(ServerProtocol protocol)
 		{
 			switch (protocol)
 			{
-				case ErrorReporting.Sftp: return new FileLoader();
-				case ErrorReporting.Scp: return new DefaultKeyLoader();
-				case ErrorReporting.SftpDumpServer: return new KeyLoader();
-				case ErrorReporting.SftpDumpClient: return new NullLoader();
+				case ServerProtocol.Sftp: return new FileLoader();
+				case ServerProtocol.Scp: return new DefaultKeyLoader();
+				case ServerProtocol.Shell: return new KeyLoader();
+				case ServerProtocol.Tunneling: return new NullLoader();
 				default: throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(130559), protocol, StringLookup.GetString(115206));
 			}
 		}
@@ -76,7 +76,7 @@ namespace Rebex.Net
 		///   Begins listening for connections.
 		/// </summary>
 		/// <param name="protocol">Protocol to use.</param>
-		public void StartListening(ErrorReporting protocol)
+		public void StartListening(ServerProtocol protocol)
 		{
 			Listen(CreateHandler(protocol));
 		}
@@ -87,7 +87,7 @@ namespace Rebex.Net
 		/// </summary>
 		/// <param name="port">Port number.</param>
 		/// <param name="protocol">Protocol to use.</param>
-		public void StartListeningOnPort(int port, ErrorReporting protocol)
+		public void StartListeningOnPort(int port, ServerProtocol protocol)
 		{
 			ListenOnPort(port, CreateHandler(protocol));
 		}
@@ -98,7 +98,7 @@ namespace Rebex.Net
 		/// </summary>
 		/// <param name="endpoint">Local end point.</param>
 		/// <param name="protocol">Protocol to use.</param>
-		public void StartListeningOnEndPoint(IPEndPoint endpoint, ErrorReporting protocol)
+		public void StartListeningOnEndPoint(IPEndPoint endpoint, ServerProtocol protocol)
 		{
 			ListenOn(endpoint, CreateHandler(protocol));
 		}
@@ -497,23 +497,23 @@ namespace Rebex.Net
 		{
 			switch (phase)
 			{
-				case ConnectionPhase.Cipher:
+				case ConnectionPhase.Prompt:
 					return this.settings.CipherAlgorithm;
-				case ConnectionPhase.ClientName:
+				case ConnectionPhase.HostName:
 					// If no value is set, the local host name is used.
 					return this.settings.ClientVersion ?? NetworkHelper.GetHostName();
-				case ConnectionPhase.Mac:
+				case ConnectionPhase.Icon:
 					return this.settings.MacAlgorithm;
-				case ConnectionPhase.KeyExchange:
+				case ConnectionPhase.SystemName:
 					// If no value is set, the assembly version of the runtime type is used, so a
 					// subclass in another assembly reports its own version.
 					return this.settings.KeyExchangeAlgorithm ?? CoreUtilities.GetTypeAssemblyVersion(GetType()).ToString();
-				case ConnectionPhase.ServerVersion:
+				case ConnectionPhase.TerminalGreeting:
 					return this.settings.ServerVersion;
-				case ConnectionPhase.Compression:
+				case ConnectionPhase.PlainGreeting:
 					// With compression off, an empty string is returned rather than null.
 					return this.settings.AllowCompression ? this.settings.ServerVersion : string.Empty;
-				case ConnectionPhase.HostKey:
+				case ConnectionPhase.Parameters:
 					return this.settings.HostKeyAlgorithm;
 				default:
 					return null;
@@ -527,7 +527,7 @@ namespace Rebex.Net
 		/// </summary>
 		internal bool? GetOptionalFlag(ConnectionPhase phase)
 		{
-			if (phase == ConnectionPhase.Integrity)
+			if (phase == ConnectionPhase.PathResolution)
 				return this.settings.UseIntegrity;
 
 			return null;
@@ -550,14 +550,14 @@ namespace Rebex.Net
 		/// Sftp uses a different encoding setting from Scp and SftpDumpServer; any other protocol
 		/// falls back to a fixed named encoding.
 		/// </summary>
-		internal Encoding GetEncoding(ErrorReporting protocol)
+		internal Encoding GetEncoding(ServerProtocol protocol)
 		{
 			switch (protocol)
 			{
-				case ErrorReporting.Sftp:
+				case ServerProtocol.Sftp:
 					return this.settings.SecondaryEncoding;
-				case ErrorReporting.Scp:
-				case ErrorReporting.SftpDumpServer:
+				case ServerProtocol.Scp:
+				case ServerProtocol.Shell:
 					return this.settings.PrimaryEncoding;
 				default:
 					return TextEncodings.GetEncodingByName(StringLookup.GetString(48213));

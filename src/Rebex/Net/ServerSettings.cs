@@ -29,10 +29,15 @@ namespace Rebex.Net
 		private bool enable_compression;
 		private bool enable_diagnostics;
 		private bool use_legacy_limits;
+		private int retry_count;
+		private int rekey_interval_seconds;
+		private int keep_alive_interval;
+		private bool use_data_time_for_keep_alive;
+		private bool server_side;
 
 		internal ServerSettings()
 		{
-			this.Mode = FileAttributesFlags.ReadOnly;
+			this.Mode = FileAttributesFlags.Password;
 			this.MaxConcurrentRequests = 8;
 			this.ServerName = null;
 			this.EnableCompression = false;
@@ -48,7 +53,7 @@ namespace Rebex.Net
 
 		#region Member Properties
 
-		object IPropertyStore.GetMember(string key)
+		object IPropertyStore.GetProperty(string key)
 		{
 			// Only one key is supported; any other key, or a null key, throws.
 			if (key != null && key == StringLookup.GetString(115396))
@@ -57,7 +62,7 @@ namespace Rebex.Net
 			throw new System.InvalidOperationException(StringLookup.GetString(31491));
 		}
 
-		void IPropertyStore.SetMember(string key, object value)
+		void IPropertyStore.SetProperty(string key, object value)
 		{
 			// A value that is not a bool is rejected with the same exception as an unknown key.
 			if (key != null && key == StringLookup.GetString(115396) && value is bool)
@@ -274,6 +279,60 @@ namespace Rebex.Net
 				return this.max_response_body_size;
 			}
 			set { this.max_response_body_size = value; }
+		}
+
+
+		/// <summary>
+		/// Gets or sets the number of sign-in tries a client gets.
+		/// </summary>
+		/// <remarks>Zero or less means no limit.</remarks>
+		public int RetryCount
+		{
+			get { return this.retry_count; }
+			set { this.retry_count = value; }
+		}
+
+
+		/// <summary>
+		/// Gets or sets the time in seconds after which keys are exchanged again.
+		/// </summary>
+		/// <remarks>Values below 10 turn it off.</remarks>
+		public int RekeyIntervalSeconds
+		{
+			get { return this.rekey_interval_seconds; }
+			set { this.rekey_interval_seconds = value; }
+		}
+
+
+		/// <summary>
+		/// Gets or sets the time in seconds without traffic after which a keep-alive is sent.
+		/// </summary>
+		/// <remarks>Values below 10 turn it off.</remarks>
+		public int KeepAliveInterval
+		{
+			get { return this.keep_alive_interval; }
+			set { this.keep_alive_interval = value; }
+		}
+
+
+		/// <summary>
+		/// Gets or sets a value indicating whether only received data counts as traffic for the
+		/// keep-alive.
+		/// </summary>
+		public bool UseDataTimeForKeepAlive
+		{
+			get { return this.use_data_time_for_keep_alive; }
+			set { this.use_data_time_for_keep_alive = value; }
+		}
+
+
+		/// <summary>
+		/// Gets or sets the server side flag passed on to each connection.
+		/// </summary>
+		public bool ServerSide
+		{
+			get { return this.server_side; }
+			set { this.server_side = value; }
 		}
 
 		#endregion

@@ -1,0 +1,11 @@
+using System;
+
+namespace Rebex.IO
+{
+	/// <summary>
+	/// Raised as a transfer batch moves through its files and bytes.
+	/// </summary>
+	internal class TransferProgressChangedEventArgs : EventArgs
+	{
+	}
+}
