@@ -5,7 +5,7 @@ using Rebex.Net;
 #pragma warning disable 1591
 
 /// <summary>
-/// TLS exception that may carry alert data; without it AlertInfo stays null.
+/// TLS exception that may carry alert data; without it Alert stays null.
 /// </summary>
 internal class AlertException : TlsException
 {
@@ -42,7 +42,7 @@ internal class AlertException : TlsException
 		// A null option becomes empty so Alerts is never null.
 		Alerts = alerts ?? Option<CipherSpec2>.Empty;
 		// set alert
-		this.AlertInfo = Alerts.Match<Alert>(
+		this.Alert = Alerts.Match<Alert>(
 			(x) => new Alert((byte)x.First, (byte)x.Second), // alert info carried by the fragment
 			() => null); // fragment was not provided
 	}

@@ -50,7 +50,7 @@ internal static class AsyncReaders
 	{
 		// A ClientHello never counts as a downgrade by itself; it is only recorded so a later
 		// error can quote its body.
-		if (message.Header.Type == RecordType.ClientHello)
+		if (message.Header.MessageType == RecordType.ClientHello)
 		{
 			if (state.ReadState.IsSome)
 				state.ReadState = (Option<ClientHelloMessage>) (message as ClientHelloMessage);
@@ -58,7 +58,7 @@ internal static class AsyncReaders
 		}
 
 		// Only a ServerHello is examined, and only after WriteState has been set.
-		if (state.WriteState.IsNone || message.Header.Type != RecordType.ServerHello)
+		if (state.WriteState.IsNone || message.Header.MessageType != RecordType.ServerHello)
 			return CompletedTasks.FalseTask;
 
 		var serverHello = message as ServerHelloMessage;

@@ -47,6 +47,6 @@ struct AsyncResultBuilder<TResult>
 	}
 	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IResource
 	{
-		stateMachine.__nd3bff2f46df9d97c71c9e1e2();
+		stateMachine.MoveNext();
 	}
 }

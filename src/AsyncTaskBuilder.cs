@@ -23,6 +23,18 @@ struct AsyncTaskBuilder
 	public void AwaitOnCompleted(IResource awaiter)
 	{
 	}
+
+	/// <summary>
+	/// The state machine is boxed so the continuation resumes the copy that holds the saved
+	/// awaiter and state.
+	/// </summary>
+	public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+		where TAwaiter : IActionQueue
+		where TStateMachine : IResource
+	{
+		IResource boxed = stateMachine;
+		awaiter.OnCompleted(boxed.MoveNext);
+	}
 	
 	public void SetResult()
 	{
@@ -47,6 +59,6 @@ struct AsyncTaskBuilder
 	[DebuggerStepThrough()]
 	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IResource
 	{
-		stateMachine.__nd3bff2f46df9d97c71c9e1e2();
+		stateMachine.MoveNext();
 	}
 }

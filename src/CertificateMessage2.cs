@@ -21,9 +21,9 @@ internal class CertificateMessage2 : HandshakeMessage3
         }
     }
 
-    public override void __n061561183fa6cbfe57e03444(byte[] buffer, int offset)
+    public override void WriteTo(byte[] buffer, int offset)
     {
-        base.__n061561183fa6cbfe57e03444(buffer, offset);
+        base.WriteTo(buffer, offset);
         offset += 4;
         buffer[offset] = (byte)((chainLength >> 16) & 0xFF);
         buffer[offset + 1] = (byte)((chainLength >> 8) & 0xFF);

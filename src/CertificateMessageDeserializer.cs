@@ -55,8 +55,8 @@ internal class CertificateMessageDeserializer : MessageDeserializer<CertificateM
 			input.Position2 -= 2;
 
 			Segment<TlsExtension> extensions = ReadExtensions(input, meta);
-			// Entries read here always use ProtocolFlag.None and an empty first segment.
-			CertificateEntry entry = new CertificateEntry(ProtocolFlag.None, Segment<byte>.Empty, raw, extensions);
+			// Entries read here always use ProtocolFlag.X509 and an empty first segment.
+			CertificateEntry entry = new CertificateEntry(ProtocolFlag.X509, Segment<byte>.Empty, raw, extensions);
 
 			entries.Add(entry);
 		}

@@ -90,8 +90,8 @@ internal static class CertificateRequestHandler
 		entries.Add(new DisposableGuard(certificateMessage, cipher));
 		if (certificateRequest.HasRequestContext())
 		{
-			writer.Append(certificateRequest.BodyView);
-			writer.Append(certificateMessage.BodyView);
+			writer.Update(certificateRequest.BodyView);
+			writer.Update(certificateMessage.BodyView);
 		}
 
 		// The certificate message is encoded and handed to ReceiveMessage before it is added to
@@ -122,7 +122,7 @@ internal static class CertificateRequestHandler
 		Segment<DistinguishedName> authorities = extension != null
 			? extension.GetValue<CertificateAuthoritiesExtension>().Authorities
 			: Segment<DistinguishedName>.Empty;
-		CertificateChain chain = identity.FindCertificateChain(authorities, EntryState.Selected);
+		CertificateChain chain = identity.SelectClientCertificateChain(authorities, EntryState.Client);
 		return chain;
 	}
 
@@ -133,8 +133,8 @@ internal static class CertificateRequestHandler
 	{
 		if (request.HasRequestContext())
 		{
-			writer.Append(request.BodyView);
-			writer.Append(certificate.BodyView);
+			writer.Update(request.BodyView);
+			writer.Update(certificate.BodyView);
 		}
 		return UnitValue.Instance;
 	}
@@ -169,11 +169,11 @@ internal static class CertificateRequestHandler
 		// Only schemes listed both in the request's SignatureAlgorithms extension and in the
 		// record store's supported schemes are offered for signing; an empty intersection still
 		// reaches Sign.
-		IEnumerable<CipherSuite> schemes = signatureAlgorithms.Schemes.Intersect(store.Context.SupportedSchemes);
+		IEnumerable<CipherSuite> schemes = signatureAlgorithms.Schemes.Intersect(store.Context.SignatureSchemes);
 
 		// The signature covers the transcript as it stands at this point, so the certificate
 		// message must already be appended before this call.
-		CipherInfo signature = identity.Sign(chain.GetValue().LeafCertificate, schemes, writer.Transcript, messages.Kind);
+		CipherInfo signature = identity.SignCertificateVerify(chain.GetValue().LeafCertificate, schemes, writer.TranscriptHash, messages.Kind);
 		CertificateVerifyMessage verify = new CertificateVerifyMessage(signature.Algorithm, signature.Data);
 		entries.Add(new DisposableGuard(verify, cipher));
 
@@ -195,7 +195,7 @@ internal static class CertificateRequestHandler
 	{
 		if (request.HasRequestContext())
 		{
-			writer.Append(verify.BodyView);
+			writer.Update(verify.BodyView);
 		}
 		return UnitValue.Instance;
 	}
@@ -206,10 +206,10 @@ internal static class CertificateRequestHandler
 	/// </summary>
 	private static Tls13Result<FinishedMessage> BuildFinished(KeySet keys, HandshakeSettings settings, HandshakeWriter writer, HandshakeMessage4 messages)
 	{
-		TranscriptHash transcript = writer.Transcript;
+		TranscriptHash transcript = writer.TranscriptHash;
 		// Verify data is a MAC over the transcript so far, so it must be built after the
 		// certificate and certificate verify messages are appended.
-		Segment<byte> verifyData = settings.ComputeVerifyData(keys.MacState, transcript, writer.HashAlgorithm);
+		Segment<byte> verifyData = settings.ComputeMac(keys.MacState, transcript, writer.HashAlgorithm);
 		FinishedMessage finished = new FinishedMessage(verifyData);
 
 		return MonadExtensions.Bind2<HandshakeMessage2, UnitValue, FinishedMessage>(

@@ -41,9 +41,9 @@ internal class CertificateRequestMessage : HandshakeMessage3
 		}
 	}
 
-	public override void GetBytes (byte [] message, int offset)
+	public override void WriteTo(byte[] message, int offset)
 	{
-		base.GetBytes (message, offset);
+		base.WriteTo(message, offset);
 
 		int ptr = offset + 4;
 

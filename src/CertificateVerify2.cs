@@ -33,9 +33,9 @@ internal class CertificateVerify2 : HandshakeMessage3
 
     public byte[] Signature { get { return signature; } }
 
-    public override void __n061561183fa6cbfe57e03444(byte[] buffer, int offset)
+    public override void WriteTo(byte[] buffer, int offset)
     {
-        base.__n061561183fa6cbfe57e03444(buffer, offset);
+        base.WriteTo(buffer, offset);
         offset += 4;
         if (hashAlgorithm.HasValue && keyAlgorithm.HasValue)
         {

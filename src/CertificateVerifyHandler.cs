@@ -88,7 +88,7 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 		return new CertificateMessage(requestContext, certificateEntries.Copy());
 	}
 
-	public virtual Segment<CertificateEntry> GetCertificateEntries(CertificateChain certificateChain, ChainRequestMode mode)
+	public override Segment<CertificateEntry> GetCertificateEntries(CertificateChain certificateChain, ChainRequestMode mode)
 	{
 		ThrowIfDisposed();
 
@@ -134,7 +134,7 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 		return certificateEntries.ToArray();
 	}
 
-	public virtual CipherInfo SignCertificateVerify(Certificate certificate, IEnumerable<CipherSuite> peerSchemes, Segment<byte> transcriptHash, EntryState role)
+	public override CipherInfo SignCertificateVerify(Certificate certificate, IEnumerable<CipherSuite> peerSchemes, Segment<byte> transcriptHash, EntryState role)
 	{
 		ThrowIfDisposed();
 
@@ -190,7 +190,7 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 		return new CipherInfo(signedTranscriptHash, scheme);
 	}
 
-	public virtual Option<CertificateChain> ParseCertificateChain(Segment<CertificateEntry> entries)
+	public override Option<CertificateChain> ParseCertificateChain(Segment<CertificateEntry> entries)
 	{
 		ThrowIfDisposed();
 
@@ -203,7 +203,7 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 		{
 			switch (readyCertificateEntry.Kind)
 			{
-				case ProtocolFlag.X509Certificate:
+				case ProtocolFlag.X509:
 					try
 					{
 						// The encoded bytes are copied into a fresh array before parsing.
@@ -226,8 +226,8 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 
 				// Entries of this kind are refused with an unsupported-certificate alert rather
 				// than skipped.
-				case ProtocolFlag.X509Certificate2:
-					throw CreateProtocolException(StringLookup.GetString(57613), AlertDescription.UnsupportedCertificate);
+				case ProtocolFlag.RawPublicKey:
+					throw CreateProtocolException(StringLookup.GetString(57613), AlertCode.UnsupportedCertificate);
 
 				default:
 					throw new ArgumentOutOfRangeException(StringLookup.GetString(57637));
@@ -237,7 +237,7 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 		return chain;
 	}
 
-	public virtual bool VerifyCertificateVerify(Certificate certificate, Segment<byte> signature, CipherSuite scheme, Segment<byte> transcriptHash,
+	public override bool VerifyCertificateVerify(Certificate certificate, Segment<byte> signature, CipherSuite scheme, Segment<byte> transcriptHash,
 		EntryState role)
 	{
 		ThrowIfDisposed();
@@ -284,31 +284,31 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 		return verificationResult;
 	}
 
-	public virtual CertificateChain SelectClientCertificateChain(Segment<DistinguishedName> issuers, EntryState role)
+	public override CertificateChain SelectClientCertificateChain(Segment<DistinguishedName> issuers, EntryState role)
 	{
 		ThrowIfDisposed();
 		return null;
 	}
 
-	public virtual CertificateAlert ValidateCertificateChain(CertificateChain certificateChain, HostName hostName)
+	public override CertificateAlert ValidateCertificateChain(CertificateChain certificateChain, HostName hostName)
 	{
 		ThrowIfDisposed();
 		throw new InvalidOperationException(StringLookup.GetString(57851));
 	}
 
-	public virtual bool IsSupportedScheme(CipherSuite scheme)
+	public override bool IsSupportedScheme(CipherSuite scheme)
 	{
 		return signatureSchemeSupportedByAlgorithms.Any(a => a == scheme);
 	}
 
-	public virtual bool HasLeafSignatureScheme(CertificateChain certificateChain, CipherSuite scheme)
+	public override bool HasLeafSignatureScheme(CertificateChain certificateChain, CipherSuite scheme)
 	{
 		// A null chain or a null leaf is not checked before use here.
 		return GetSignatureSchemes(certificateChain.LeafCertificate).Any(b => b == scheme);
 	}
 	#endregion
 
-	public void Dispose()
+	public override void Dispose()
 	{
 		if (disposed)
 			return;
@@ -422,7 +422,7 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 
 	private static CertificateEntry CreateCertificateEntry(Certificate certificate)
 	{
-		return new CertificateEntry(ProtocolFlag.X509Certificate, Segment<byte>.Empty, certificate.GetRawCertData(), Segment<TlsExtension>.Empty);
+		return new CertificateEntry(ProtocolFlag.X509, Segment<byte>.Empty, certificate.GetRawCertData(), Segment<TlsExtension>.Empty);
 	}
 
 	private static string GetKeyAlgorithmOid(Certificate certificate)
@@ -453,12 +453,12 @@ internal class CertificateVerifyHandler : CertificateIdentity, IDisposable
 
 	private static Tls13Exception CreateHandshakeFailure(string message)
 	{
-		return CreateProtocolException(message, AlertDescription.HandshakeFailure);
+		return CreateProtocolException(message, AlertCode.HandshakeFailure);
 	}
 
-	private static Tls13Exception CreateProtocolException(string message, AlertDescription description)
+	private static Tls13Exception CreateProtocolException(string message, AlertCode description)
 	{
-		return new Tls13Exception(message, new CipherSpec2(HeartbeatMessageType.Fatal, description));
+		return new Tls13Exception(message, new CipherSpec2(TlsAlertLevel.Fatal, description));
 	}
 
 	private static byte[] CreateVerifyPrefix(string context)

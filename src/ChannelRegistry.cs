@@ -95,7 +95,7 @@ internal abstract class ChannelRegistry : ChannelHost
 			// Removing an unknown id is treated as a protocol error, not ignored.
 			if (!endpoints.ContainsKey(a))
 			{
-				throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringUtilities.Format(StringLookup.GetString(117074), new object[] { a }));
+				throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(117074), new object[] { a }));
 			}
 
 			endpoints.Remove(a);
@@ -115,7 +115,7 @@ internal abstract class ChannelRegistry : ChannelHost
 			// A reserved id with no channel registered yet returns null instead of throwing.
 			if (!endpoints.TryGetValue(id, out a))
 			{
-				throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringUtilities.Format(StringLookup.GetString(117074), new object[] { id }));
+				throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(117074), new object[] { id }));
 			}
 		}
 

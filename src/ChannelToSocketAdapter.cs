@@ -153,12 +153,12 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <param name="offset">Where to starting sending from.</param>
 	/// <param name="length">Bytes to send.</param>
 	/// <returns>Number of bytes sent.</returns>
-	public int Write(byte[] buffer, int offset, int length)
+	public int Send(byte[] buffer, int offset, int length)
 	{
 		this.ThrowIfDisposed();
 
-		// Write with flags sends the data; Write without flags only adds the SocketFlags argument.
-		return this.Write(buffer, offset, length, SocketFlags.None);
+		// SendData sends the data; Send without flags only adds the SocketFlags argument.
+		return this.SendData(buffer, offset, length, SocketFlags.None);
 	}
 
 	/// <summary>
@@ -182,7 +182,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <summary>
 	/// Always true.
 	/// </summary>
-	public bool Connected
+	public bool IsConnected
 	{
 		get
 		{
@@ -196,7 +196,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <summary>
 	/// Gets the endpoint passed second to the constructor.
 	/// </summary>
-	public EndPoint LocalEndPoint3
+	public EndPoint RemoteEndPoint
 	{
 		get
 		{
@@ -208,7 +208,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <summary>
 	/// Gets the endpoint passed third to the constructor.
 	/// </summary>
-	public EndPoint RemoteEndPoint4
+	public EndPoint LocalEndPoint
 	{
 		get
 		{
@@ -284,7 +284,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <param name="length">Bytes to send.</param>
 	/// <param name="flags">Socket flags. Gets ignored.</param>
 	/// <returns>Number of bytes sent.</returns>
-	public int Write(byte[] buffer, int offset, int length, SocketFlags flags)
+	public int SendData(byte[] buffer, int offset, int length, SocketFlags flags)
 	{
 		this.ThrowIfDisposed();
 

@@ -7,11 +7,11 @@ internal class CipherSpec2 : IEquatable<CipherSpec2>
 	/// </summary>
 	public const int SecondaryMode = 2;
 
-	private HeartbeatMessageType _first;
-	private AlertDescription _second;
+	private TlsAlertLevel _first;
+	private AlertCode _second;
 	private AlertLevel3 _mode;
 
-	public CipherSpec2(HeartbeatMessageType first, AlertDescription second)
+	public CipherSpec2(TlsAlertLevel first, AlertCode second)
 		: this(first, second, AlertLevel3.Primary)
 	{
 	}
@@ -19,7 +19,7 @@ internal class CipherSpec2 : IEquatable<CipherSpec2>
 	/// <summary>
 	/// The first two values are range-checked; a zero mode is rejected as unset.
 	/// </summary>
-	public CipherSpec2(HeartbeatMessageType first, AlertDescription second, AlertLevel3 mode)
+	public CipherSpec2(TlsAlertLevel first, AlertCode second, AlertLevel3 mode)
 	{
 		TlsValues.ValidateHeartbeatMessageType(first);
 		TlsValues.ValidateAlertDescription(second);
@@ -31,13 +31,13 @@ internal class CipherSpec2 : IEquatable<CipherSpec2>
 		Mode = mode;
 	}
 
-	public HeartbeatMessageType First
+	public TlsAlertLevel First
 	{
 		get { return _first; }
 		private set { _first = value; }
 	}
 
-	public AlertDescription Second
+	public AlertCode Second
 	{
 		get { return _second; }
 		private set { _second = value; }

@@ -54,13 +54,13 @@ internal sealed class CipherSuiteName : IComparable, IEquatable<CipherSuiteName>
 		// Unknown names yield Empty rather than throwing, so the caller decides whether the suite
 		// is unsupported.
 		if (name == StringLookup.GetString(58520))
-			return (Option<SignatureScheme>)SignatureScheme.Tls13Aes128GcmSha256;
+			return (Option<SignatureScheme>)SignatureScheme.Aes128GcmSha256;
 
 		if (name == StringLookup.GetString(58497))
-			return (Option<SignatureScheme>)SignatureScheme.Tls13Aes256GcmSha384;
+			return (Option<SignatureScheme>)SignatureScheme.Aes256GcmSha384;
 
 		if (name == StringLookup.GetString(58538))
-			return (Option<SignatureScheme>)SignatureScheme.Tls13ChaCha20Poly1305Sha256;
+			return (Option<SignatureScheme>)SignatureScheme.ChaCha20Poly1305Sha256;
 
 		return Option<SignatureScheme>.Empty;
 	}

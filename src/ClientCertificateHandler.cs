@@ -15,7 +15,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
     private readonly MessageBuilder _messageBuilder;
 
     public ClientCertificateHandler(IEntryFactory factory, HandshakeMessage4 parent, IBufferConverter converter, KeyProvider3 keyProvider, CertificateIdentity identity, HandshakeSettings settings, MessageBuilder messageBuilder, HashResolver hashResolver)
-        : base(factory, converter, parent, EntryKind.PostHandshake)
+        : base(factory, converter, parent, EntryKind.Established)
     {
         if (keyProvider == null)
             throw new ArgumentNullException(StringLookup.GetString(60717));
@@ -49,7 +49,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
 
     protected override Tls13Result<HandshakeContext> BuildResult(KeyExchangeMessage message)
     {
-        using (HandshakeWriter scope = Records.GetValue().CreateWriter())
+        using (HandshakeWriter scope = Records.GetValue().Clone())
         {
             Tls13Result<UnitValue> validated = CheckPostHandshakeAuthAllowed();
             // The checks run in order and stop at the first failure: post-handshake auth must have
@@ -96,7 +96,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
 
     private Tls13Result<SessionTicket> IssueTicket(NewSessionTicketMessage message)
     {
-        return (Tls13Result<SessionTicket>)_messageBuilder.CreateTicket(message.ToTicket(), Content.GetValue(), _ticketIdentity());
+        return (Tls13Result<SessionTicket>)_messageBuilder.Issue(message.ToTicket(), Content.GetValue(), _ticketIdentity());
     }
 
     private TicketIdentity CreateTicketIdentity()
@@ -137,7 +137,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
     private Option<CertificateChain> FindPeerChain()
     {
         CertificateMessage certificateMessage = MessagesOfType<CertificateMessage>().First();
-        return _identity.BuildChain(certificateMessage.CertificateEntries);
+        return _identity.ParseCertificateChain(certificateMessage.CertificateEntries);
     }
 
     /// <summary>
@@ -182,14 +182,14 @@ internal class ClientCertificateHandler : HandshakeMessage4
         return MonadExtensions.Bind2(
             encoded,
             e => ReceiveMessage(e.Encoded),
-            (e, u) => new DisposableGuard(e.Update, (Option<CipherState>)e.State.Copy(), true));
+            (e, u) => new DisposableGuard(e.Update, (Option<CipherState>)e.State.Unwrap(), true));
     }
 
     private Tls13Result<CipherState> AdvanceReceiveState()
     {
-        Option<CipherState> state = RemoveItem(ItemKey.CipherState);
+        Option<CipherState> state = RemoveItem(ItemKey.Application);
         Content = OptionExtensions.Select(Content, s => _keyProvider.NextState(s));
-        // GetValue requires that a cipher state was stored under ItemKey.CipherState when the
+        // GetValue requires that a cipher state was stored under ItemKey.Application when the
         // update arrives.
         return (Tls13Result<CipherState>)state.GetValue();
     }

@@ -130,7 +130,7 @@ internal class ClientHello2 : BodiedHandshakeMessage
         {
             int num2 = (cipherSuites[num] << 8) + cipherSuites[num + 1];
             TlsCipherSuiteId tlsCipherSuiteId = (TlsCipherSuiteId)num2;
-            TlsCipherSuite tlsCipherSuite = TlsCipher.hbi(tlsCipherSuiteId);
+            TlsCipherSuite tlsCipherSuite = TlsCipher.GetSuite(tlsCipherSuiteId);
             if ((long)tlsCipherSuite != 0L)
             {
                 dictionary[tlsCipherSuite] = tlsCipherSuiteId;
@@ -144,9 +144,9 @@ internal class ClientHello2 : BodiedHandshakeMessage
     /// Writes the message into the buffer at the offset, which must have room for Length bytes. The
     /// base call fills the 4-byte header.
     /// </summary>
-    public override void __n061561183fa6cbfe57e03444(byte[] buffer, int offset)
+    public override void WriteTo(byte[] buffer, int offset)
     {
-        base.__n061561183fa6cbfe57e03444(buffer, offset);
+        base.WriteTo(buffer, offset);
         buffer[offset + 4] = (byte)((version >> 8) & 0xFF);
         buffer[offset + 5] = (byte)(version & 0xFF);
         offset += 6;
@@ -347,11 +347,11 @@ internal class ClientHello2 : BodiedHandshakeMessage
         ICollection<TlsCipherSuite> cipherSuiteList = settings.GetCipherSuites();
         // Orders the requested suites by the settings' list; the marker, if requested, is appended
         // after them.
-        ICollection<TlsCipherSuite> collection = TlsCipher.hbj(suites, cipherSuiteList);
+        ICollection<TlsCipherSuite> collection = TlsCipher.OrderSuites(suites, cipherSuiteList);
         MemoryStream memoryStream = new MemoryStream();
         foreach (TlsCipherSuite item in collection)
         {
-            int num = (int)TlsCipher.hbh(item);
+            int num = (int)TlsCipher.GetSuiteId(item);
             memoryStream.WriteByte((byte)(num >> 8));
             memoryStream.WriteByte((byte)(num & 0xFF));
         }

@@ -41,7 +41,7 @@ internal static partial class ClientHelloExtensions
 
 		// extensions
 		Segment<TlsExtension> custom_extensions = client.Extensions;
-		TlsExtension[] selected_extensions = HelloExtensions.GetExtensions(selection).ToArray();
+		TlsExtension[] selected_extensions = HandshakeExtensionReader.ReadExtensions(selection).ToArray();
 		// Group merging runs before unsupported selection extensions are prepended, so the merge
 		// sees only the client's own extensions.
 		custom_extensions = AddExtendedSupportedGroups((Segment<TlsExtension>)selected_extensions, custom_extensions);
@@ -82,6 +82,25 @@ internal static partial class ClientHelloExtensions
 		return b;
 	}
 
+	/// <summary>
+	/// Reads the cipher suite list of the selection from its encoded form: 4 header bytes, 2
+	/// version bytes, 32 random bytes and the session id come before it.
+	/// </summary>
+	private static Segment<UInt16> GetSupportedVersionsBody(ClientHello2 selection)
+	{
+		byte[] buffer = selection.ToBytes();
+
+		int offset = 38;
+		offset += 1 + buffer[offset];
+		int length = (buffer[offset] << 8) + buffer[offset + 1];
+		offset += 2;
+
+		UInt16[] suites = new UInt16[length / 2];
+		for (int i = 0; i < suites.Length; i++)
+			suites[i] = (UInt16)((buffer[offset + 2 * i] << 8) + buffer[offset + 2 * i + 1]);
+		return (Segment<UInt16>)suites;
+	}
+
 	public static ClientHelloMessage WithCachedSession(this ClientHelloMessage client, TlsSettings options)
 	{
 		if (client == null)
@@ -93,7 +112,7 @@ internal static partial class ClientHelloExtensions
 		if (!TlsCapabilities.HasVersion(options, TlsVersion.Any))
 			return client;
 
-		ClientHello2 selection = HandshakeSession.CreateHello(options, true, null, null, false, null);
+		ClientHello2 selection = TlsHandshake.CreateHello(options, true, null, null, null);
 
 		return client.WithTicket(selection);
 	}

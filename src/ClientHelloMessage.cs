@@ -351,7 +351,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 			this.GetExtensionCount();
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.ClientHello;
 	}

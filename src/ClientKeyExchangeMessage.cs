@@ -15,12 +15,12 @@ internal class ClientKeyExchangeMessage : HandshakeMessage3
 
 	public override int Length
 	{
-		get { return field.Length + 4; }
+		get { return this.field.Length + 4; }
 	}
 
-	public override void GetBytes (byte [] message, int offset)
+	public override void WriteTo(byte[] message, int offset)
 	{
-		base.GetBytes (message, offset);
+		base.WriteTo(message, offset);
 		field.CopyTo (message, offset + 4);
 	}
 

@@ -1,14 +1,14 @@
 /// <summary>
-/// Phases in connection order, starting at 1.
+/// The shell's option keys, starting at 1.
 /// </summary>
 internal enum ConnectionPhase
 {
-	Greeting = 1,
-	KeyExchange,
-	Authentication,
-	Session,
-	Shell,
-	Exec,
-	Subsystem,
-	Closing
+	HostName = 1,
+	SystemName,
+	Prompt,
+	TerminalGreeting,
+	PlainGreeting,
+	Icon,
+	Parameters,
+	PathResolution
 }

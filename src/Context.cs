@@ -45,7 +45,7 @@ internal class TransferOperation : IRetryPolicy {
         // A null completer is replaced with a fresh one, so Completion is never null.
         m_Completer = completer ?? new TaskCompleter<int>();
         m_CounterView = (Option<TaskCompleter<int>>)m_Completer;
-        Capacity = capacity;
+        MaxAttempts = capacity;
         Length3 = length;
         CancellationToken = cancellationToken;
         Completion = m_Completer.Task;
@@ -58,7 +58,7 @@ internal class TransferOperation : IRetryPolicy {
         Delay = TimeSpan.FromMilliseconds(delayMilliseconds);
     }
 
-    public int Capacity { get; private set; }
+    public int MaxAttempts { get; private set; }
 
     public Option<TaskCompleter<int>> CounterView { get { return m_CounterView; } }
 
@@ -80,7 +80,7 @@ internal class TransferOperation : IRetryPolicy {
         }
     }
 
-    public int CompletionState {
+    public int Attempt {
         get {
             // Compare-exchange with identical values acts as an atomic read without changing the
             // field.
@@ -158,7 +158,7 @@ internal class TransferOperation : IRetryPolicy {
     }
 
     public override string ToString() {
-        return StringUtilities.Format(StringLookup.GetString(27441), new object[] { Length3, Source, Capacity, Completion.IsCompleted });
+        return StringUtilities.Format(StringLookup.GetString(27441), new object[] { Length3, Source, MaxAttempts, Completion.IsCompleted });
     }
 
     public void Begin() {
@@ -186,7 +186,7 @@ internal class TransferOperation : IRetryPolicy {
     /// gives 5, while value 2 leaves 3.
     /// </summary>
     private void UpdateCompletionState(int value) {
-        int current = CompletionState;
+        int current = Attempt;
         while (true) {
             if (current > value)
                 return;

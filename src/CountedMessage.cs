@@ -44,9 +44,9 @@ internal class CountedMessage : HandshakeMessage2
 		return Count;
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
-		return RecordType.ClientChangeCipherSpec;
+		return RecordType.MoreData;
 	}
 
 	protected override Tls13Result<HandshakeContext> Accept(IStreamEntry visitor)

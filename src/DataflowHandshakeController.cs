@@ -387,7 +387,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         }
     }
 
-    public Task<Segment<SessionTicket>> GetStatusAsync()
+    public Task<Segment<SessionTicket>> GetServerCertificatesAsync()
     {
         this.ThrowIfDisposed();
         // ToArray takes a snapshot, so the returned slice does not change when tickets are added

@@ -263,7 +263,7 @@ internal class DelegatingStream : StreamBase
 		callbacks.WriteHandler(buffer, offset, count);
 	}
 
-	protected override void Dispose()
+	protected override void ReleaseResources()
 	{
 		// A missing dispose handler means there is nothing to release.
 		if (callbacks.DisposeHandler == null)

@@ -8,7 +8,7 @@ using Rebex.Security.Cryptography;
 /// </summary>
 internal static class DigestHelper
 {
-	public static Segment<byte> ComputeDigest(HashResolver hashResolver, SecretDeriver secretDeriver, Secret baseSecret, TranscriptHash transcriptHash, HashingAlgorithmId algorithm)
+	public static Segment<byte> ComputeDigest(HashResolver hashResolver, IRecordProtector secretDeriver, Secret baseSecret, TranscriptHash transcriptHash, HashingAlgorithmId algorithm)
 	{
 		Secret finishedKey;
 		Segment<byte> result;
@@ -16,7 +16,7 @@ internal static class DigestHelper
 		{
 			// The finished key is expanded with the "finished" label and an empty context, and its
 			// length equals the digest size of the chosen hash.
-			finishedKey = secretDeriver.DeriveSecret(new EncryptionContext(baseSecret, Tls13Constants.FinishedLabel, new ValidatedBytes((Segment<byte>)TlsConstants.EmptyBytes), (int)HashBufferCache.ToDigest(algorithm), keyHash));
+			finishedKey = secretDeriver.ExpandLabel(new EncryptionContext(baseSecret, Tls13Constants.Finished, new ValidatedBytes((Segment<byte>)TlsConstants.EmptyBytes), (int)HashBufferCache.ToDigest(algorithm), keyHash));
 			// A second computer is used for the HMAC step so the one that derived the key is not
 			// reused with a different key.
 			using (HashComputer2 hashingAlgorithm = hashResolver.CreateHashComputer(algorithm))

@@ -26,9 +26,9 @@ internal sealed class DisposableGuard : IDisposable
 
 		IsDirty = transformEnabled;
 		this.source = source;
-		// With transforming on, the guard works on a clone it owns; otherwise it shares the
-		// caller's state and must not dispose it.
-		this.pipeline = OptionExtensions.Select<CipherState, CipherState>(pipeline, s => transformEnabled ? s.Clone() : s);
+		// With transforming on, the guard works on the owning state (Unwrap) and disposes it;
+		// otherwise it shares the caller's state and must not dispose it.
+		this.pipeline = OptionExtensions.Select<CipherState, CipherState>(pipeline, s => transformEnabled ? s.Unwrap() : s);
 		disposed = false;
 	}
 

@@ -59,6 +59,6 @@ internal class DowngradeException : AlertException
 
 	public EntryState Category
 	{
-		get { return EntryState.Tls12; }
+		get { return EntryState.Client; }
 	}
 }

@@ -5,7 +5,7 @@ internal class EarlyDataValidationStep : HandshakeMessage4 {
     private const string SelectedIdentityNotZeroMessage = "ServerHello PresharedKeyExtension.SelectedIdentity is not 0,but server sends early_data extension.";
     private const string MissingPreSharedKeyMessage = "Server sends EarlyDataIndication extension, but ServerHello does not contain PresharedKeyExtension.";
 
-    public EarlyDataValidationStep(IEntryFactory factory, HandshakeMessage4 previous, IBufferConverter converter) : base(factory, converter, previous, EntryKind.EncryptedExtensions) {
+    public EarlyDataValidationStep(IEntryFactory factory, HandshakeMessage4 previous, IBufferConverter converter) : base(factory, converter, previous, EntryKind.ServerHello) {
     }
 
     protected override Tls13Result<HandshakeContext> BuildResult(EncryptedExtensionsMessage message) {
@@ -61,7 +61,7 @@ internal class EarlyDataValidationStep : HandshakeMessage4 {
     private IStreamEntry CreateNextEntry(ServerHelloMessage serverHello) {
         // With an accepted pre-shared key the server sends no certificate, so Finished is the next
         // expected message. Otherwise Certificate is expected.
-        return Context.AddEntry(this, AcceptsPreSharedKey(serverHello) ? EntryKind.ServerFinished : EntryKind.ServerCertificate);
+        return Context.AddEntry(this, AcceptsPreSharedKey(serverHello) ? EntryKind.Finished : EntryKind.Certificate);
     }
 
     private static bool AcceptsPreSharedKey(ServerHelloMessage serverHello) {

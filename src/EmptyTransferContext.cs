@@ -5,8 +5,8 @@ using System.Linq;
 using System.Threading;
 
 /// <summary>
-/// Placeholder context whose Add calls discard their input, which always reports IsDone and never
-/// IsRunning, and whose operation is never completed.
+/// Placeholder context whose Add calls discard their input, which always reports IsReady and never
+/// IsCompleted, and whose operation is never completed.
 /// </summary>
 internal class EmptyTransferContext : IExecutionContext {
     public const int Unset = -1;
@@ -15,14 +15,14 @@ internal class EmptyTransferContext : IExecutionContext {
     private static readonly EmptyTransferContext EmptyInstance = new EmptyTransferContext();
 
     public EmptyTransferContext() {
-        Status = -1;
-        Description = StringLookup.GetString(27622);
-        Options = NullLogger.Instance;
+        Id = -1;
+        Label = StringLookup.GetString(27622);
+        Parent = NullLogger.Instance;
         TaskCompleter<int> completer = new TaskCompleter<int>();
         // Capacity and length are -1 and the delay defaults to -1 ms; the cancellation source is
         // never cancelled here.
-        Operation = new TransferOperation(default(DelayKind), Segment<byte>.Empty, completer, -1, -1, CancellationToken.None, new CancellationTokenSource());
-        IsClosed = false;
+        RetryPolicy = new TransferOperation(default(DelayKind), Segment<byte>.Empty, completer, -1, -1, CancellationToken.None, new CancellationTokenSource());
+        IsEnabled = false;
     }
 
     public static EmptyTransferContext Empty { get { return EmptyInstance; } }
@@ -37,26 +37,26 @@ internal class EmptyTransferContext : IExecutionContext {
         return StringLookup.GetString(27622);
     }
 
-    public int Status { get; private set; }
+    public int Id { get; private set; }
 
-    public string Description { get; private set; }
+    public string Label { get; private set; }
 
-    public ILogSink Options { get; private set; }
+    public ILogSink Parent { get; private set; }
 
-    public IRetryPolicy Operation { get; private set; }
+    public IRetryPolicy RetryPolicy { get; private set; }
 
-    public bool IsClosed { get; private set; }
+    public bool IsEnabled { get; private set; }
 
-    public ConcurrentDictionary<object, object> Properties3 {
+    public ConcurrentDictionary<object, object> Properties {
         // Accessing the property bag throws, so callers must not assume every context offers one.
         get { throw new InvalidOperationException(); }
     }
 
-    public IEnumerable<ValueDescriptor> Items {
+    public IEnumerable<ValueDescriptor> Entries {
         get { return Enumerable.Empty<ValueDescriptor>(); }
     }
 
-    public bool IsRunning { get { return false; } }
+    public bool IsCompleted { get { return false; } }
 
-    public bool IsDone { get { return true; } }
+    public bool IsReady { get { return true; } }
 }

@@ -96,7 +96,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage2, IExtensionCollect
 		return sizeof(UInt16) + this.GetExtensionCount();
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.EncryptedExtensions;
 	}

@@ -40,7 +40,7 @@ internal class EndOfEarlyDataMessage2 : HandshakeMessage2
 		return 0;
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.EndOfEarlyData;
 	}

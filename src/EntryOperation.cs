@@ -4,11 +4,11 @@
 internal class EntryOperation : Operation2
 {
     private readonly RecordHeader2 header;
-    public EntryOperation(RecordHeader2 header) : base(ProtocolMessage.Attributes)
+    public EntryOperation(RecordHeader2 header) : base(ProtocolMessage.Attrs)
     {
         this.header = header;
     }
-    public EntryOperation(BinaryBuffer buffer, int version) : base(ProtocolMessage.Attributes)
+    public EntryOperation(BinaryBuffer buffer, int version) : base(ProtocolMessage.Attrs)
     {
         header = new RecordHeader2(buffer, version);
     }

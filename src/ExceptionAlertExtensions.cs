@@ -7,15 +7,15 @@ internal static class ExceptionAlertExtensions
 {
     /// <summary>
     /// Returns the alert description of an <see cref="AlertException"/> that holds an alert;
-    /// otherwise returns <see cref="AlertDescription.InternalError" />.
+    /// otherwise returns <see cref="AlertCode.InternalError" />.
     /// </summary>
     /// <param name="this">
     /// Any <see cref="Exception" />.
     /// </param>
     /// <returns>
-    /// An instance of <see cref="AlertDescription" />.
+    /// An instance of <see cref="AlertCode" />.
     /// </returns>
-    public static AlertDescription GetAlertDescription(this Exception @this)
+    public static AlertCode GetAlertDescription(this Exception @this)
     {
         // Throws for null rather than giving InternalError.
         if (@this == null)
@@ -28,10 +28,10 @@ internal static class ExceptionAlertExtensions
         var exception = @this as AlertException;
         if (exception == null)
         {
-            return AlertDescription.InternalError;
+            return AlertCode.InternalError;
         }
 
         // The alert's description, taken from its Second part.
-        return exception.Alerts.Match(a => a.Second, () => AlertDescription.InternalError);
+        return exception.Alerts.Match(a => a.Second, () => AlertCode.InternalError);
     }
 }

@@ -247,7 +247,7 @@ internal abstract class TlsExtension : IEquatable<TlsExtension>
 			case ExtensionType.KeyShare:
 				// The key_share layout depends on the sender; client data always uses the list
 				// form.
-				if (source == RecordType.Client)
+				if (source == RecordType.ClientHello)
 				{
 					return new TypedExtension<KeyShareExtension>(extensionType, extensionData, source, KeyShareExtension.ExtensionParser);
 				}

@@ -12,17 +12,17 @@ internal static class ExtensionHandlers
 		// segment.
 		return parameters =>
 		{
-			logger.Log(Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(58660));
+			logger.Write(Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(58660));
 			return TaskExtensions2.ToTask(MonadExtensions.Wrap(Segment<byte>.Empty));
 		};
 	}
 
 	public static bool MatchesAlert(Tls13Result<HandshakeParameters> result, IExecutionContext context)
 	{
-		// True only for a present value whose status is Received and whose message type is
+		// True only for a present value whose status is Completed and whose message type is
 		// ChangeCipherSpec.
 		return result.HasValue
-			&& result.Value.Version == HandshakeStatus.Received
+			&& result.Value.Version == HandshakeStatus.Completed
 			&& result.Value.MessageType == AlertLevel.ChangeCipherSpec;
 	}
 }

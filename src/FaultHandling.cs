@@ -67,7 +67,7 @@ internal static class FaultHandling
     public static bool HasNoSuccess(this Tls13Error error)
     {
         return error.Alert.Match(
-            alert => alert.Second == AlertDescription.CloseNotify,
+            alert => alert.Second == AlertCode.CloseNotify,
             () => false);
     }
 
@@ -82,9 +82,9 @@ internal static class FaultHandling
 
         return error.Alert.Match(
             alert => alert,
-            () => new CipherSpec2(HeartbeatMessageType.Fatal, error.Exception.Match(
+            () => new CipherSpec2(TlsAlertLevel.Fatal, error.Exception.Match(
                 ex => ExceptionAlertExtensions.GetAlertDescription(ex),
-                () => AlertDescription.InternalError)));
+                () => AlertCode.InternalError)));
     }
 
     public static bool IsFaultedNotCancelled(this Tls13Error error)

@@ -4,7 +4,7 @@ using Rebex;
 
 internal interface ILoggable
 {
-    ILogWriter Log { get; }
+    ILogWriter LogWriter { get; }
 }
 
 internal interface IFileSystem

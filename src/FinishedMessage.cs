@@ -70,7 +70,7 @@ internal class FinishedMessage : HandshakeMessage2
 		return VerifyData.Count;
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.Finished;
 	}

@@ -10,9 +10,9 @@ internal class FinishedMessage2 : HandshakeMessage3
 
 	public override int Length => verifyData.Length + 4;
 
-	public override void GetBytes (byte [] buffer, int offset)
+	public override void WriteTo(byte[] buffer, int offset)
 	{
-		base.GetBytes (buffer, offset);
+		base.WriteTo(buffer, offset);
 		verifyData.CopyTo (buffer, offset + 4);
 	}
 

@@ -13,7 +13,7 @@ internal partial class HandshakeContext
 	}
 
 	public HandshakeContext(IStreamEntry context, Segment<HandshakeMessage2> messages, Option<CertificateChain> certificateChains)
-		: this(context, messages, certificateChains, Option<TlsCipher>.Empty)
+		: this(context, ToGuards(messages), certificateChains, Option<SessionTicket>.Empty, Option<TlsCipher>.Empty)
 	{
 	}
 
@@ -23,7 +23,7 @@ internal partial class HandshakeContext
 	}
 
 	public HandshakeContext(IStreamEntry context, Option<TlsCipher> ciphers)
-		: this(context, Segment<HandshakeMessage2>.Empty, Option<CertificateChain>.Empty, ciphers)
+		: this(context, Segment<DisposableGuard>.Empty, Option<CertificateChain>.Empty, Option<SessionTicket>.Empty, ciphers)
 	{
 	}
 
@@ -74,6 +74,18 @@ internal partial class HandshakeContext
 	public HandshakeContext(IStreamEntry context, Segment<DisposableGuard> connections, Option<CertificateChain> certificateChains)
 		: this(context, connections, certificateChains, Option<SessionTicket>.Empty, Option<TlsCipher>.Empty)
 	{
+	}
+
+	/// <summary>
+	/// Wraps each message in a guard without its own cipher state, so it is sent under the
+	/// current one.
+	/// </summary>
+	private static Segment<DisposableGuard> ToGuards(Segment<HandshakeMessage2> messages)
+	{
+		DisposableGuard[] guards = new DisposableGuard[messages.Count];
+		for (int i = 0; i < guards.Length; i++)
+			guards[i] = new DisposableGuard(messages[i], Option<CipherState>.Empty);
+		return (Segment<DisposableGuard>)guards;
 	}
 
 	public Option<SessionTicket> Extensions { get; private set; }

@@ -1,56 +1,54 @@
 /// <summary>
-/// Kind of outbound request: data, keep-alive or close.
+/// Kind of read request: Await waits for the read to finish, the others return once it is queued.
+/// Peek waits as well, so it shares Await's value.
 /// </summary>
 internal enum SendRequest
 {
-    Data = 0,
-    KeepAlive = 1,
-    Close = 2,
+    Await = 0,
+    NoWait = 1,
+    KeyUpdate = 2,
+    Peek = Await,
 }
 
 internal enum EntryState
 {
-    Pending = 0,
-    Active = 1,
-    Closed = 2,
+    None = 0,
+    Client = 1,
+    Server = 2,
 }
 
 /// <summary>
-/// Handshake states; the first group is the client path and the WaitClient values the server path,
-/// with shared terminal states after them.
+/// Client handshake states as used by the transition table and the processor registry; the
+/// numbers follow the steps' own kinds. Failed and HandshakeFailed name Aborted, HandshakeCompleted
+/// names Established.
 /// </summary>
 internal enum EntryKind
 {
-    Initial = 0,
+    None = 0,
     Start = 1,
-    WaitServerHello = 2,
-    WaitEncryptedExtensions = 3,
-    WaitCertificateRequest = 4,
-    WaitCertificate = 5,
-    WaitCertificateVerify = 6,
-    WaitFinished = 7,
-    WaitClientHello = 8,
-    Negotiated = 9,
-    WaitFlight2 = 10,
-    WaitEndOfEarlyData = 11,
-    WaitClientCertificate = 12,
-    WaitClientCertificateVerify = 13,
-    WaitClientFinished = 14,
-    Connected = 15,
-    KeyUpdate = 16,
-    Closing = 17,
-    Closed = 18,
-    Failed = 19,
+    ClientHello = 2,
+    ServerHello = 3,
+    Finished = 4,
+    Certificate = 5,
+    CertificateRequest = 6,
+    CertificateVerify = 7,
+    Established = 8,
+    Aborted = 9,
+    ResumptionCompleted = 10,
+    ResumptionFailed = 11,
+    Failed = Aborted,
+    HandshakeCompleted = Established,
+    HandshakeFailed = Aborted,
 }
 
 /// <summary>
-/// Three-state setting: Required is stronger than Enabled.
+/// Certificate types as carried on the wire (RFC 7250): X.509 is 0 and a raw public key 2.
 /// </summary>
 internal enum ProtocolFlag : byte
 {
-    Disabled = 0,
+    X509 = 0,
     Enabled = 1,
-    Required = 2,
+    RawPublicKey = 2,
 }
 
 /// <summary>
@@ -73,8 +71,8 @@ internal enum ExtensionType2 : ushort
 
 internal enum ByteFlag : byte
 {
-    Off = 0,
-    On = 1,
+    PskKeyExchange = 0,
+    PskDheKeyExchange = 1,
 }
 
 /// <summary>
@@ -119,15 +117,15 @@ internal enum RecordType : byte
     Finished = 20,
     KeyUpdate = 24,
     MessageHash = 254,
-    Internal1 = 111,
-    Internal2 = 112,
+    MoreData = 111,
+    KeyExchangeState = 112,
     Internal3 = 113,
 }
 
 internal enum CompressionMode : byte
 {
     None = 0,
-    Deflate = 1,
+    Requested = 1,
 }
 
 internal enum CompressionLevel : byte
@@ -160,12 +158,15 @@ internal enum AlertLevel : byte
     ApplicationData = 23,
 }
 
+/// <summary>
+/// Record decode status: a partial header, a partial body (the header is kept), or a whole record.
+/// </summary>
 internal enum HandshakeStatus
 {
     None = 0,
-    InProgress = 1,
-    Completed = 2,
-    Failed = 3,
+    PartialHeader = 1,
+    PartialBody = 2,
+    Completed = 3,
 }
 
 /// <summary>
@@ -184,8 +185,8 @@ internal enum SignatureScheme : ushort
 internal enum PaddingMode2
 {
     None = 0,
-    Zeros = 1,
-    Random = 2,
-    Block = 3,
-    Full = 4,
+    DecodeError = 1,
+    IllegalParameter = 2,
+    InternalError = 3,
+    Downgrade = 4,
 }

@@ -508,9 +508,9 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
     /// </summary>
     protected virtual Tls13Result<HandshakeContext> BuildResult(EndOfEarlyDataMessage a)
     {
-        // When this step already has the early-data-ended kind it returns itself. Otherwise it
+        // When this step already has the Aborted kind it returns itself. Otherwise it
         // asks the factory for a new step of that kind.
-        return (Tls13Result<HandshakeContext>)(Key == EntryKind.EarlyDataEnded ? new HandshakeContext((IStreamEntry)this) : new HandshakeContext(Context.AddEntry(this, EntryKind.EarlyDataEnded)));
+        return (Tls13Result<HandshakeContext>)(Key == EntryKind.Aborted ? new HandshakeContext((IStreamEntry)this) : new HandshakeContext(Context.AddEntry(this, EntryKind.Aborted)));
     }
 
     protected virtual Tls13Result<HandshakeContext> BuildResult(KeyExchangeMessage a)
@@ -843,7 +843,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
 
     private static void DisposeSecret(CipherState a)
     {
-        a.GetSecret().Dispose();
+        a.Unwrap().Dispose();
     }
 
     private static void DisposeMessage(HandshakeMessage2 a)

@@ -44,7 +44,7 @@ static class HandshakeStateMachine {
 		return true ;
 	}
 	private static bool IsTransitionMessage ( HandshakeMessage2 message ) {
-		return message.Header.MessageType != RecordType.Ignored ;
+		return message.Header.MessageType != RecordType.MoreData ;
 	}
 	private sealed class TransitionClosure {
 		public IStreamEntry state;

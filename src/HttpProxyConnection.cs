@@ -118,7 +118,7 @@ internal class HttpProxyConnection : HttpClientBase
 	/// </summary>
 	private static bool IsCertificateAlert(TlsException exception)
 	{
-		Alert alert = exception.adfh;
+		Alert alert = exception.Alert;
 		if (alert != null)
 		{
 			switch ((AlertCode)alert.Description)
@@ -128,7 +128,7 @@ internal class HttpProxyConnection : HttpClientBase
 			case AlertCode.CertificateRevoked:
 			case AlertCode.CertificateExpired:
 			case AlertCode.CertificateUnknown:
-			case AlertCode.UnknownCA:
+			case AlertCode.UnknownCa:
 				return true;
 			}
 		}

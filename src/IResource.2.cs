@@ -1,9 +1,10 @@
 /// <summary>
-/// AddDependency links another resource to this one.
+/// An async state machine: MoveNext runs it to its next await, SetStateMachine hands it its boxed
+/// copy.
 /// </summary>
 internal interface IResource
 {
-	void Release();
+	void MoveNext();
 
-	void AddDependency(IResource resource);
+	void SetStateMachine(IResource stateMachine);
 }

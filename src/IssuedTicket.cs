@@ -27,7 +27,7 @@ internal sealed class IssuedTicket
             throw new ArgumentNullException(StringLookup.GetString(60908));
         }
         // Only cipher states built for resumption are paired with a ticket.
-        if (ticket.Direction != ItemKey.Resumption)
+        if (ticket.Direction != ItemKey.Early)
         {
             throw new ArgumentException(StringLookup.GetString(60908));
         }
@@ -68,7 +68,7 @@ internal sealed class IssuedTicket
     {
         // Releasing the keys also disposes them; the cipher state cannot be used for them
         // afterwards.
-        Ticket.ReleaseKeys().Dispose();
+        Ticket.Unwrap().Dispose();
     }
 
     public override string ToString()

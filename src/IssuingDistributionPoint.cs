@@ -87,7 +87,7 @@ internal class IssuingDistributionPoint : Asn1.IAsn1Node
         {
             if (reasonFlags == null)
             {
-                return ExtensionFlags.None;
+                return default(ExtensionFlags);
             }
             return (ExtensionFlags)reasonFlags.ToUInt16Value();
         }

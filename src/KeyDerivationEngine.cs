@@ -12,12 +12,12 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	private const string HmacPrefix = "HMAC";
 
 	private readonly CipherSuiteBase cipherSuite;
-	private readonly KeySchedule keySchedule;
+	private readonly IRecordProtector keySchedule;
 	private readonly INamedGroupProvider keyAgreementFactory;
 	private readonly HashResolver hashResolver;
 	private bool disposed;
 
-	public KeyDerivationEngine(KeySchedule keySchedule, INamedGroupProvider keyAgreementFactory, HashResolver hashResolver, CipherSuiteBase cipherSuite)
+	public KeyDerivationEngine(IRecordProtector keySchedule, INamedGroupProvider keyAgreementFactory, HashResolver hashResolver, CipherSuiteBase cipherSuite)
 	{
 		if (keySchedule == null)
 			throw new ArgumentNullException(StringLookup.GetString(58362));
@@ -37,7 +37,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// Builds the early stage from pre-shared key material. The result has no writer or reader, and
 	/// its cipher suite is default.
 	/// </summary>
-	public CipherState CreateSessionKeys(EntryState entryState, InputKeyMaterial inputKeyMaterial, HandshakeWriter writer)
+	public CipherState CreateInitialState(EntryState entryState, InputKeyMaterial inputKeyMaterial, HandshakeWriter writer)
 	{
 		this.EnsureNotDisposed();
 		if (entryState == EntryState.None)
@@ -59,12 +59,12 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 				this.keySchedule.Extract(new DecryptionContext(salt, keyMaterial, writer.HashLength, hash)),
 				HashDigestExtensions.ToHashDigest(hash));
 			ClientSecret clientSecret = new ClientSecret(
-				this.keySchedule.DeriveSecret(new EncryptionContext((Secret)earlySecret, Tls13Constants.ClientEarlyTrafficLabel, writer.TranscriptHash, hash)),
+				this.keySchedule.DeriveSecret(new EncryptionContext((Secret)earlySecret, Tls13Constants.ClientEarlyTraffic, writer.TranscriptHash, hash)),
 				HashDigestExtensions.ToHashDigest(hash));
 			// The binder secret is derived over the empty hash, not the transcript, so it does not
 			// depend on the messages sent so far.
 			BinderSecret binderSecret = new BinderSecret(
-				this.keySchedule.DeriveSecret(new EncryptionContext((Secret)earlySecret, Tls13Constants.BinderLabel, writer.EmptyHash, hash)),
+				this.keySchedule.DeriveSecret(new EncryptionContext((Secret)earlySecret, Tls13Constants.ResumptionBinder, writer.EmptyHash, hash)),
 				HashBufferCache.ToDigest(hash.Algorithm));
 			// Server and resumption secrets stay default here. KeySet accepts them because it
 			// checks only the base and client secrets.
@@ -78,7 +78,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// base secret and transcript. Every other secret and both queues carry over, so record
 	/// protection does not change.
 	/// </summary>
-	public CipherState Rekey(CipherState state, HandshakeWriter writer)
+	public CipherState DeriveResumptionSecret(CipherState state, HandshakeWriter writer)
 	{
 		this.EnsureNotDisposed();
 		ValidateArguments(state, writer);
@@ -90,7 +90,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 		using (HashComputer2 hash = this.ResolveHash(state.HashAlgorithm))
 		{
 			resumptionSecret = new ResumptionSecret(
-				this.keySchedule.DeriveSecret(new EncryptionContext((Secret)keys.KeyState, Tls13Constants.ResumptionMasterLabel, writer.TranscriptHash, hash)),
+				this.keySchedule.DeriveSecret(new EncryptionContext((Secret)keys.KeyState, Tls13Constants.ResumptionMaster, writer.TranscriptHash, hash)),
 				HashDigestExtensions.ToHashDigest(hash));
 		}
 		KeySet newKeys = new KeySet(keys.KeyState, keys.MacState, keys.ChainState, keys.Transform, resumptionSecret);
@@ -101,7 +101,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// Builds the handshake stage. The salt comes from the previous base secret. With a private
 	/// key, the input is the key-agreement result; without one, extract runs over zero bytes.
 	/// </summary>
-	public CipherState DeriveWithCallbacks(CipherState state, HandshakeWriter writer, Option<PrivateKeyHandle> privateKey, ExtensionType2? group, SignatureScheme cipherSuite)
+	public CipherState DeriveHandshakeState(CipherState state, HandshakeWriter writer, Option<PrivateKeyHandle> privateKey, ExtensionType2? group, SignatureScheme cipherSuite)
 	{
 		this.EnsureNotDisposed();
 		ValidateArguments(state, writer);
@@ -117,9 +117,9 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 					key => this.ComputeSharedSecret(writer, key, group.Value, derivedSecret),
 					() => this.ExtractWithoutKey(writer, derivedSecret, hash)),
 				HashDigestExtensions.ToHashDigest(hash));
-			// Mode HandshakePending keeps one side's cipher in a secondary slot until ReduceState
+			// Mode HandshakePending keeps one side's cipher in a secondary slot until DeriveApplicationState
 			// promotes it.
-			return this.DeriveTrafficKeys(new ExtendedOperationArgs(state, ItemKey.HandshakePending, writer, cipherSuite, handshakeSecret, hash, Tls13Constants.ClientHandshakeTrafficLabel, Tls13Constants.ServerHandshakeTrafficLabel));
+			return this.DeriveTrafficKeys(new ExtendedOperationArgs(state, ItemKey.HandshakePending, writer, cipherSuite, handshakeSecret, hash, Tls13Constants.ClientHandshakeTraffic, Tls13Constants.ServerHandshakeTraffic));
 		}
 	}
 
@@ -127,7 +127,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// Promotes HandshakePending to Handshake. A Handshake state is returned as is. Binder and
 	/// resumption secrets are dropped from the promoted set.
 	/// </summary>
-	public CipherState ReduceState(CipherState state)
+	public CipherState DeriveApplicationState(CipherState state)
 	{
 		if (state == null)
 			throw new ArgumentNullException(StringLookup.GetString(60505));
@@ -154,7 +154,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// Builds the application stage. A salt is derived from the handshake secret, and extract runs
 	/// over HashLength zero bytes because this step has no new input.
 	/// </summary>
-	public CipherState DeriveInitialKeys(CipherState state, HandshakeWriter writer)
+	public CipherState DeriveTrafficSecrets(CipherState state, HandshakeWriter writer)
 	{
 		this.EnsureNotDisposed();
 		ValidateArguments(state, writer);
@@ -165,7 +165,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 			BaseSecret masterSecret = new BaseSecret(
 				this.keySchedule.Extract(new DecryptionContext(derivedSecret, new InputKeyMaterial((Segment<byte>)new byte[(int)writer.HashLength]), writer.HashLength, hash)),
 				HashDigestExtensions.ToHashDigest(hash));
-			return this.DeriveTrafficKeys(new ExtendedOperationArgs(state, ItemKey.Application, writer, state.CipherSuite, masterSecret, hash, Tls13Constants.ClientApplicationTrafficLabel, Tls13Constants.ServerApplicationTrafficLabel));
+			return this.DeriveTrafficKeys(new ExtendedOperationArgs(state, ItemKey.Application, writer, state.CipherSuite, masterSecret, hash, Tls13Constants.ClientApplicationTraffic, Tls13Constants.ServerApplicationTraffic));
 		}
 	}
 
@@ -173,7 +173,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// Key update. Both traffic secrets are re-expanded in place, the base secret is kept, and new
 	/// keys and IVs follow. Mode Application makes writer and reader active at once.
 	/// </summary>
-	public CipherState RefreshKeys(CipherState state)
+	public CipherState NextState(CipherState state)
 	{
 		this.EnsureNotDisposed();
 		KeySet keys = state.Resource;
@@ -210,14 +210,14 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	private ClientSecret UpdateClientSecret(ClientSecret secret, HashComputer2 hash)
 	{
 		return new ClientSecret(
-			this.keySchedule.ExpandLabel(new EncryptionContext((Secret)secret, Tls13Constants.TrafficUpdateLabel, new ValidatedBytes(Segment<byte>.Empty), HashComputer2.GetDigestSize(hash.Algorithm).Value, hash)),
+			this.keySchedule.ExpandLabel(new EncryptionContext((Secret)secret, Tls13Constants.TrafficUpdate, new ValidatedBytes(Segment<byte>.Empty), HashComputer2.GetDigestSize(hash.Algorithm).Value, hash)),
 			HashDigestExtensions.ToHashDigest(hash));
 	}
 
 	private ServerSecret UpdateServerSecret(ServerSecret secret, HashComputer2 hash)
 	{
 		return new ServerSecret(
-			this.keySchedule.ExpandLabel(new EncryptionContext((Secret)secret, Tls13Constants.TrafficUpdateLabel, new ValidatedBytes(Segment<byte>.Empty), HashComputer2.GetDigestSize(hash.Algorithm).Value, hash)),
+			this.keySchedule.ExpandLabel(new EncryptionContext((Secret)secret, Tls13Constants.TrafficUpdate, new ValidatedBytes(Segment<byte>.Empty), HashComputer2.GetDigestSize(hash.Algorithm).Value, hash)),
 			HashDigestExtensions.ToHashDigest(hash));
 	}
 
@@ -252,11 +252,11 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	private CipherState CreateCipherState(OperationArgs args, ClientSecret clientSecret, ServerSecret serverSecret)
 	{
 		SignatureScheme suite = args.Options;
-		OptionalLength keySize = ((IAeadCipherSource)this.cipherSuite).GetKeySize(suite);
+		OptionalLength keySize = ((IAeadCipherSource)this.cipherSuite).GetSecurityLevel(suite);
 		HashComputer2 hash = args.HashAlgorithm;
 
 		ValidatedKeyMaterial clientKey = this.CreateClientKey(clientSecret, keySize, hash);
-		PositiveCount ivLength = ((IAeadCipherSource)this.cipherSuite).GetIvLength(suite);
+		PositiveCount ivLength = ((IAeadCipherSource)this.cipherSuite).GetNonceSize(suite);
 		ValidatedKeyBlob clientIv = this.CreateClientIv(clientSecret, ivLength, hash);
 		MacKey serverKey = this.CreateServerKey(serverSecret, keySize, hash);
 		CipherKey serverIv = this.CreateServerIv(serverSecret, ivLength, hash);
@@ -297,28 +297,28 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// </summary>
 	private static IPayloadHandler CreateServerDecryptor(IAeadCipherProvider provider, SignatureScheme suite, MacKey key, CipherKey iv)
 	{
-		CbcDecryptor decryptor = provider.CreateDecryptor(suite, key);
+		CbcDecryptor decryptor = provider.CreateCbcDecryptor(suite, key);
 		decryptor.Initialize(iv);
 		return decryptor;
 	}
 
 	private static IPayloadHandler CreateClientDecryptor(IAeadCipherCreator provider, SignatureScheme suite, ValidatedKeyMaterial key, ValidatedKeyBlob iv)
 	{
-		AeadDecryptor2 decryptor = provider.CreateDecryptor(suite, key);
+		AeadDecryptor2 decryptor = provider.CreateAeadDecryptor(suite, key);
 		decryptor.Initialize(iv);
 		return decryptor;
 	}
 
 	private static WriteSettings CreateServerEncryptor(IAeadCipherFactory provider, SignatureScheme suite, MacKey key, CipherKey iv)
 	{
-		CbcEncryptor encryptor = provider.CreateEncryptor(suite, key);
+		CbcEncryptor encryptor = provider.CreateCbcEncryptor(suite, key);
 		encryptor.Initialize(iv);
 		return encryptor;
 	}
 
 	private static WriteSettings CreateClientEncryptor(IAeadCipherLookup provider, SignatureScheme suite, ValidatedKeyMaterial key, ValidatedKeyBlob iv)
 	{
-		AeadEncryptor2 encryptor = provider.CreateEncryptor(suite, key);
+		AeadEncryptor2 encryptor = provider.CreateAeadEncryptor(suite, key);
 		encryptor.Initialize(iv);
 		return encryptor;
 	}
@@ -348,12 +348,12 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	/// </summary>
 	private Segment<byte> ExpandIv(Secret secret, HashComputer2 hash, PositiveCount length)
 	{
-		return (Segment<byte>)this.keySchedule.ExpandLabel(new EncryptionContext(secret, Tls13Constants.IvLabel, new ValidatedBytes(Segment<byte>.Empty), (int)length, hash));
+		return (Segment<byte>)this.keySchedule.ExpandLabel(new EncryptionContext(secret, Tls13Constants.Iv, new ValidatedBytes(Segment<byte>.Empty), (int)length, hash));
 	}
 
 	private Segment<byte> ExpandKey(Secret secret, HashComputer2 hash, OptionalLength keySize)
 	{
-		return (Segment<byte>)this.keySchedule.ExpandLabel(new EncryptionContext(secret, Tls13Constants.KeyLabel, new ValidatedBytes(Segment<byte>.Empty), keySize.ByteLength, hash));
+		return (Segment<byte>)this.keySchedule.ExpandLabel(new EncryptionContext(secret, Tls13Constants.Key, new ValidatedBytes(Segment<byte>.Empty), keySize.ByteLength, hash));
 	}
 
 	private HashComputer2 CreateHash(HandshakeWriter writer)
@@ -363,7 +363,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 
 	private HashComputer2 ResolveHash(HashingAlgorithmId algorithm)
 	{
-		return this.hashResolver.CreateHash(algorithm);
+		return this.hashResolver.CreateHashComputer(algorithm);
 	}
 
 	/// <summary>
@@ -373,7 +373,7 @@ internal class KeyDerivationEngine : KeyProvider3, IDisposable
 	private PreBaseSecret DeriveFromBase(BaseSecret baseSecret, HashComputer2 hash, HandshakeWriter writer)
 	{
 		PreBaseSecret derived = new PreBaseSecret(
-			this.keySchedule.DeriveSecret(new EncryptionContext((Secret)baseSecret, Tls13Constants.DerivedLabel, writer.EmptyHash, hash)),
+			this.keySchedule.DeriveSecret(new EncryptionContext((Secret)baseSecret, Tls13Constants.Derived, writer.EmptyHash, hash)),
 			HashDigestExtensions.ToHashDigest(hash));
 		return derived;
 	}

@@ -132,10 +132,10 @@ internal static class KeyExchangeUtilities
 				source = DescribeMismatch(message.MacServerToClient, array4);
 			}
 		}
-		SshException ex = new SshException(ErrorLevel.ProtocolError, StringUtilities.Format(StringLookup.GetString(9277), new object[] { category }));
+		SshException ex = new SshException(SshDisconnectReason.ProtocolError, StringUtilities.Format(StringLookup.GetString(9277), new object[] { category }));
 		if (source != null)
 		{
-			ex.Details = StringLookup.GetString(9413) + source;
+			ex.Detail = StringLookup.GetString(9413) + source;
 		}
 		throw ex;
 	}

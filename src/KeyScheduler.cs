@@ -10,7 +10,7 @@ internal class KeyScheduler : CertificateVerifier, IDisposable
     /// Dispose only sets a flag; the resolver and derivation object are not owned here.
     /// </summary>
     private readonly HashResolver mHashResolver;
-    private readonly KeyDerivation mKeyDerivation;
+    private readonly IRecordProtector mKeyDerivation;
     private bool mDisposed;
 
     /// <summary>
@@ -19,7 +19,7 @@ internal class KeyScheduler : CertificateVerifier, IDisposable
     /// <param name="hashResolver">Creates hashing writers.</param>
     /// <param name="keyDerivation">Derives keys.</param>
     /// <exception cref="ArgumentNullException"></exception>
-    public KeyScheduler(HashResolver hashResolver, KeyDerivation keyDerivation)
+    public KeyScheduler(HashResolver hashResolver, IRecordProtector keyDerivation)
     {
         if (hashResolver == null)
         {
@@ -58,7 +58,7 @@ internal class KeyScheduler : CertificateVerifier, IDisposable
         // returned.
         using (HandshakeWriter writer = mHashResolver.CreateWriter(hashAlgorithm))
         {
-            TranscriptHash hash = writer.ComputeTranscriptHash(transcript);
+            TranscriptHash hash = writer.Update(transcript);
             // The digest is taken from the transcript hash, not the raw transcript.
             Segment<byte> digest = DigestHelper.ComputeDigest(mHashResolver, mKeyDerivation, secret, hash, hashAlgorithm);
             return new OpaqueBytes(digest);

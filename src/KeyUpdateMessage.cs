@@ -69,7 +69,7 @@ internal class KeyUpdateMessage : HandshakeMessage2
 		return sizeof(byte);
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.KeyUpdate;
 	}

@@ -7,11 +7,11 @@ using Rebex.Security.Cryptography;
 /// </summary>
 internal class MacComputer : HandshakeSettings, IMacComputer, IDisposable
 {
-	private readonly KeySchedule keySchedule;
+	private readonly IRecordProtector keySchedule;
 	private readonly HashResolver hashResolver;
 	private bool disposed;
 
-	public MacComputer(KeySchedule keySchedule, HashResolver hashResolver)
+	public MacComputer(IRecordProtector keySchedule, HashResolver hashResolver)
 	{
 		if (keySchedule == null)
 			throw new ArgumentNullException(StringLookup.GetString(58362));

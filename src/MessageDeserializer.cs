@@ -189,7 +189,7 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 		// can be awaited.
 		if (available < (int) meta.ProtocolVersion) {
 			if (meta.IsProtected)
-				throw new Tls13Exception("Insufficient datagram size.", (Option<CipherSpec2>) new CipherSpec2(HeartbeatMessageType.HeartbeatResponse, AlertDescription.UnexpectedMessage));
+				throw new Tls13Exception("Insufficient datagram size.", (Option<CipherSpec2>) new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.UnexpectedMessage));
 			return new ParseResult<HandshakeMessage2>((Option<MessageHeader>) meta, ByteReaderExtensions.ReadRemaining(input));
 		}
 

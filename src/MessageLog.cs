@@ -20,13 +20,13 @@ internal class MessageLog : IExecutionContext
         if (logger == null)
             throw new ArgumentNullException(StringLookup.GetString(27385));
 
-        Capacity = capacity;
-        Category = category;
-        Formatter = logger;
-        Sink = retryPolicy;
-        IsEnabled2 = enabled;
-        // The queue exists only when enabled; every reader checks IsEnabled2 before touching it.
-        if (IsEnabled2)
+        Id = capacity;
+        Label = category;
+        Parent = logger;
+        RetryPolicy = retryPolicy;
+        IsEnabled = enabled;
+        // The queue exists only when enabled; every reader checks IsEnabled before touching it.
+        if (IsEnabled)
         {
             entries = new ConcurrentQueue<ValueDescriptor>();
         }
@@ -42,7 +42,7 @@ internal class MessageLog : IExecutionContext
         if (entry == null)
             throw new ArgumentNullException(StringLookup.GetString(27381));
 
-        if (IsEnabled2)
+        if (IsEnabled)
         {
             entries.Enqueue(entry);
         }
@@ -58,14 +58,14 @@ internal class MessageLog : IExecutionContext
 
     public virtual string Describe()
     {
-        if (!IsEnabled2)
+        if (!IsEnabled)
             return string.Empty;
 
         // count is captured by the lambda: it numbers entries from zero and picks the separator,
         // which is omitted before the first entry.
         int count = 0;
-        // Works on the snapshot from Entries2, so entries added meanwhile are not included.
-        return Entries2.Aggregate(
+        // Works on the snapshot from Entries, so entries added meanwhile are not included.
+        return Entries.Aggregate(
             new StringBuilder(),
             (builder, entry) => builder.AppendFormat(
                 CultureInfo.InvariantCulture,
@@ -77,17 +77,17 @@ internal class MessageLog : IExecutionContext
             builder => builder.ToString());
     }
 
-    public int Capacity { get; private set; }
+    public int Id { get; private set; }
 
-    public string Category { get; private set; }
+    public string Label { get; private set; }
 
-    public ILogSink Formatter { get; private set; }
+    public ILogSink Parent { get; private set; }
 
-    public IRetryPolicy Sink { get; private set; }
+    public IRetryPolicy RetryPolicy { get; private set; }
 
-    public bool IsEnabled2 { get; private set; }
+    public bool IsEnabled { get; private set; }
 
-    public ConcurrentDictionary<object, object> Properties2
+    public ConcurrentDictionary<object, object> Properties
     {
         get
         {
@@ -102,11 +102,11 @@ internal class MessageLog : IExecutionContext
         }
     }
 
-    public IEnumerable<ValueDescriptor> Entries2
+    public IEnumerable<ValueDescriptor> Entries
     {
         get
         {
-            if (!IsEnabled2)
+            if (!IsEnabled)
                 return Enumerable.Empty<ValueDescriptor>();
 
             // Returns a snapshot copy, so callers can enumerate while other threads keep adding.
@@ -114,20 +114,20 @@ internal class MessageLog : IExecutionContext
         }
     }
 
-    public bool HasEntries
+    public bool IsCompleted
     {
         // Short-circuits before reading the queue, which is null when disabled.
-        get { return IsEnabled2 && entries.Count != 0; }
+        get { return IsEnabled && entries.Count != 0; }
     }
 
-    public bool IsClosed
+    public bool IsReady
     {
         get { return false; }
     }
 
     public override string ToString()
     {
-        return StringUtilities.Format(StringLookup.GetString(27371), new object[] { Capacity, Category, Sink, IsEnabled2 });
+        return StringUtilities.Format(StringLookup.GetString(27371), new object[] { Id, Label, RetryPolicy, IsEnabled });
     }
 
     public static IExecutionContext Create(int capacity, string category, ILogSink logger, IRetryPolicy retryPolicy)

@@ -19,7 +19,7 @@ internal interface IAsyncSocket : ISocket
 {
 	ConnectionEndPoints Stream { get; }
 
-	int Handle { get; }
+	int Available { get; }
 
 	SocketState GetState();
 
@@ -89,7 +89,14 @@ internal enum ErrorCode3
 	Cancelled,
 	Rejected,
 	Quota,
-	Unknown
+	Unknown,
+	ConnectionClosed,
+	ConnectFailure,
+	SocketError,
+	NameResolutionFailure,
+	ProtocolError,
+	ProtocolViolation,
+	AsyncError
 }
 
 /// <summary>
@@ -97,20 +104,20 @@ internal enum ErrorCode3
 /// </summary>
 internal enum HashAlgorithm2 : byte
 {
-	Sha1 = 1,
-	Sha256 = 3,
-	Sha512 = 4
+	IPv4 = 1,
+	DomainName = 3,
+	IPv6 = 4
 }
 
 internal enum PacketType2 : byte
 {
-	Data,
-	Ack,
-	Ping,
+	NoAuthentication,
+	GssApi,
+	UserNamePassword,
 	/// <summary>
-	/// Close is 255, the largest value that fits in the byte base type.
+	/// NoAcceptableMethods is 255, the largest value that fits in the byte base type.
 	/// </summary>
-	Close = 255
+	NoAcceptableMethods = 255
 }
 
 internal enum MacAlgorithm : byte
@@ -118,22 +125,22 @@ internal enum MacAlgorithm : byte
 	/// <summary>
 	/// Numbering starts at 1, so 0 is not a valid value.
 	/// </summary>
-	Hmac = 1,
-	Poly,
-	Gcm
+	Connect = 1,
+	Bind,
+	UdpAssociate
 }
 
 internal enum CompressionMethod : byte
 {
-	None,
-	Zlib,
-	Deflate,
-	Gzip,
-	Lz4,
-	Snappy,
-	Brotli,
-	Zstd,
-	Custom
+	Succeeded,
+	GeneralFailure,
+	ConnectionNotAllowed,
+	NetworkUnreachable,
+	HostUnreachable,
+	ConnectionRefused,
+	TtlExpired,
+	CommandNotSupported,
+	AddressTypeNotSupported
 }
 
 internal delegate Task<bool> AuthenticateHandler(string userName, string password);
@@ -390,7 +397,12 @@ internal enum ProxyType2
 {
 	None,
 	Http,
-	Socks
+	Socks,
+	/// <summary>
+	/// Direction of a TLS debug event (TlsDebugEventArgs.Source); callers use these names.
+	/// </summary>
+	Sent = 1,
+	Received = 2
 }
 
 [EditorBrowsable(EditorBrowsableState.Never)]
@@ -414,7 +426,7 @@ internal enum RetryPolicy
 
 internal interface IDataConnection : IDisposable
 {
-	event EventHandler<TlsDebugEventArgs> DataReceived;
+	event EventHandler<TlsDebugEventArgs> TlsDebug;
 
 	System.Net.Sockets.Socket Socket { get; }
 
@@ -426,19 +438,19 @@ internal interface IDataConnection : IDisposable
 
 	ConnectionEndPoints Stream { get; }
 
-	bool IsOpen { get; }
+	bool IsConnected { get; }
 
-	int AvailableBytes { get; }
+	int Available { get; }
 
-	string Host { get; }
+	string SessionId { get; }
 
 	Rebex.Net.TlsSession Session { get; }
 
 	Rebex.Net.TlsCipher Cipher { get; }
 
-	Rebex.Security.Certificates.CertificateChain LocalCertificates { get; }
+	Rebex.Security.Certificates.CertificateChain ServerCertificateChain { get; }
 
-	Rebex.Security.Certificates.CertificateChain RemoteCertificates { get; }
+	Rebex.Security.Certificates.CertificateChain ClientCertificateChain { get; }
 
 	bool IsSecure { get; }
 
@@ -446,9 +458,9 @@ internal interface IDataConnection : IDisposable
 
 	AuthState ExchangeMode { get; }
 
-	TlsSettings Options { get; set; }
+	TlsSettings Settings { get; set; }
 
-	SslVersion DebugLevel { get; set; }
+	Rebex.Net.TlsDebugLevel DebugLevel { get; set; }
 
 	Rebex.ILogWriter LogWriter { get; set; }
 
@@ -554,7 +566,20 @@ internal enum TlsContentType2 : byte
 	Reserved14,
 	Reserved15,
 	Reserved16,
-	Reserved20 = 20
+	Reserved20 = 20,
+	/// <summary>
+	/// The values are the TLS handshake message types; callers use these names.
+	/// </summary>
+	HelloRequest = 0,
+	ClientHello = 1,
+	ServerHello = 2,
+	Certificate = 11,
+	ServerKeyExchange = 12,
+	CertificateRequest = 13,
+	ServerHelloDone = 14,
+	CertificateVerify = 15,
+	ClientKeyExchange = 16,
+	Finished = 20
 }
 
 internal enum RecordFlag : byte
@@ -592,7 +617,8 @@ internal enum AlertCode : byte
 	InsufficientSecurity,
 	InternalError = 80,
 	UserCanceled = 90,
-	NoRenegotiation = 100
+	NoRenegotiation = 100,
+	UnsupportedExtension = 110
 }
 
 internal enum HandshakeType
@@ -602,7 +628,15 @@ internal enum HandshakeType
 	ServerHello,
 	Certificate = 4,
 	ServerKeyExchange,
-	ServerHelloDone
+	ServerHelloDone,
+	/// <summary>
+	/// The values are the TLS 1.2 hash algorithm codes; callers use these names.
+	/// </summary>
+	Md5 = 1,
+	Sha1 = 2,
+	Sha256 = 4,
+	Sha384 = 5,
+	Sha512 = 6
 }
 
 internal enum PadMode
@@ -610,7 +644,13 @@ internal enum PadMode
 	None,
 	Pkcs1,
 	Oaep,
-	Pss
+	Pss,
+	/// <summary>
+	/// The values are the TLS 1.2 signature algorithm codes; callers use these names.
+	/// </summary>
+	Rsa = 1,
+	Dsa = 2,
+	Ecdsa = 3
 }
 
 internal enum ExtensionType3
@@ -637,14 +677,30 @@ internal enum ErrorSubcode
 	Sub26,
 	Sub27,
 	Sub28,
-	Sub29
+	Sub29,
+	/// <summary>
+	/// The values are the TLS named curve codes; callers use these names.
+	/// </summary>
+	None = 0,
+	Secp256r1 = 23,
+	Secp384r1 = 24,
+	Secp521r1 = 25,
+	BrainpoolP256r1 = 26,
+	BrainpoolP384r1 = 27,
+	BrainpoolP512r1 = 28,
+	X25519 = 29
 }
 
 internal enum KeyUsage
 {
 	DigitalSignature,
 	KeyEncipherment,
-	CertSign
+	CertSign,
+	/// <summary>
+	/// The TLS connection end; TlsSettings.HandshakeMode and the handshake use these names.
+	/// </summary>
+	Client = 0,
+	Server = 1
 }
 
 internal enum AuthState
@@ -666,7 +722,14 @@ internal enum TlsVersion2
 	Ssl3,
 	Tls10,
 	Tls11,
-	Tls12
+	Tls12,
+	/// <summary>
+	/// Connection states, used by TlsConnectionBase.
+	/// </summary>
+	None = 0,
+	Handshake = 1,
+	Secured = 2,
+	Closed = 3
 }
 
 [Flags]
@@ -686,7 +749,19 @@ internal enum SecurityFlags : long
 	/// All is 4503599627370495, which is 2^52 - 1 and sets the low 52 bits. That covers the named
 	/// flags and many unnamed ones.
 	/// </summary>
-	All = 4503599627370495L
+	All = 4503599627370495L,
+	/// <summary>
+	/// Used as the mask of TLS named groups (TlsSettings.ExtensionSet); callers use these names.
+	/// </summary>
+	Secp256r1 = 1,
+	Secp384r1 = 2,
+	Secp521r1 = 4,
+	X25519 = 8,
+	Ffdhe2048 = 16,
+	Ffdhe3072 = 32,
+	Ffdhe4096 = 64,
+	Ffdhe6144 = 128,
+	Ffdhe8192 = 256
 }
 
 [Flags]
@@ -711,5 +786,24 @@ internal enum CertificateFlags : long
 	/// <summary>
 	/// Uses the same 52-bit mask as SecurityFlags.All, so it includes bits beyond Valid (16384).
 	/// </summary>
-	All = 4503599627370495L
+	All = 4503599627370495L,
+	/// <summary>
+	/// Used as the mask of TLS signature schemes (TlsSettings.KeyExchangeMode); callers use these
+	/// names.
+	/// </summary>
+	RsaPkcs1Sha256 = 1,
+	RsaPkcs1Sha384 = 2,
+	RsaPkcs1Sha512 = 4,
+	EcdsaSecp256r1Sha256 = 8,
+	EcdsaSecp384r1Sha384 = 16,
+	EcdsaSecp521r1Sha512 = 32,
+	RsaPssRsaeSha256 = 64,
+	RsaPssRsaeSha384 = 128,
+	RsaPssRsaeSha512 = 256,
+	RsaPssPssSha256 = 512,
+	RsaPssPssSha384 = 1024,
+	RsaPssPssSha512 = 2048,
+	Ed25519 = 4096,
+	RsaPkcs1Sha1 = 8192,
+	EcdsaSha1 = 16384
 }

@@ -176,7 +176,7 @@ internal class NewSessionTicketMessage : HandshakeMessage2, IExtensionCollection
 			this.GetExtensionCount();
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.NewSessionTicket;
 	}

@@ -28,7 +28,7 @@ internal class ProcessorRegistry : IEntryFactory, IDisposable
 		var factories = new Dictionary<EntryKind, Func<HandshakeMessage4, HandshakeMessage4>>
 		{
 			{EntryKind.Start, previous => new ServerCertificateStep(this, serializer, -1, new RandomGenerator(), certificateSource, messageBuilder, verifier)},
-			{EntryKind.ClientHello, previous => new ClientHelloStep(this, previous, serializer, certificateSource, hashResolver, keyProvider, verifier)},
+			{EntryKind.ClientHello, previous => new ServerHelloState(this, previous, serializer, certificateSource, hashResolver, keyProvider, verifier)},
 			{EntryKind.ServerHello, previous => new EarlyDataValidationStep(this, previous, serializer)},
 			{EntryKind.Certificate, previous => new KeyExchangeStep(this, serializer, previous)},
 			{EntryKind.CertificateRequest, previous => new SignatureStep(this, previous, serializer, EntryKind.CertificateRequest)},

@@ -253,13 +253,13 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	}
 
 	// (from ISocketFactory)
-	ISocketFactory IAsyncSocket.SocketFactory
+	public ISocketFactory SocketFactory
 	{
 		get { return m_proxy; }
 	}
 
 	// gets remote endpoint of the connection
-	public EndPoint RemoteEndPoint3
+	public EndPoint RemoteEndPoint
 	{
 		get
 		{
@@ -271,12 +271,12 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 
 				// A remote endpoint recorded at connect or accept time takes precedence over what
 				// the socket reports.
-				return m_remoteEndPoint ?? locked.RemoteEndPoint2;
+				return m_remoteEndPoint ?? locked.RemoteEndPoint;
 			}
 		}
 	}
 
-	public IPEndPoint RemoteIPEndPoint
+	public EndPoint LocalEndPoint
 	{
 		get
 		{
@@ -284,11 +284,11 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 			if (locked == null)
 				return null;
 
-			return locked.LocalEndPoint2 as IPEndPoint;
+			return locked.LocalEndPoint as IPEndPoint;
 		}
 	}
 
-	public ConnectionEndPoints DataStream
+	public ConnectionEndPoints Stream
 	{
 		get
 		{
@@ -353,7 +353,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 		return Poll(microSeconds, SelectMode.SelectRead);
 	}
 
-	public bool Connected
+	public bool IsConnected
 	{
 		get
 		{
@@ -361,7 +361,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 			if (locked == null)
 				return false;
 
-			return locked.Connected;
+			return locked.IsConnected;
 		}
 	}
 
@@ -369,29 +369,29 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	{
 		SocketWrapper locked = LockStateLocked(SocketState.Connected);
 		if (locked == null)
-			return global::SocketState.Disconnected;
+			return global::SocketState.Closed;
 
 		// Pending data counts as connected even if the peer has already shut down, so buffered
 		// bytes can still be read.
 		if (locked.Available > 0)
-			return global::SocketState.Connected;
+			return global::SocketState.Open;
 
-		if (!locked.Connected)
-			return global::SocketState.Disconnected;
+		if (!locked.IsConnected)
+			return global::SocketState.Closed;
 
 		// A connected socket that polls readable with no bytes available has reached end of
 		// stream, so the peer has closed it.
 		if (!locked.Poll(100, SelectMode.SelectRead))
-			return global::SocketState.Connected;
+			return global::SocketState.Open;
 
-		return locked.Available > 0 ? global::SocketState.Connected : global::SocketState.Disconnected;
+		return locked.Available > 0 ? global::SocketState.Open : global::SocketState.Closed;
 	}
 
 	// 
 	// data transfer
 	// 
 
-	public int SendData(byte[] buffer, int offset, int size)
+	public int Send(byte[] buffer, int offset, int size)
 	{
 		CoreUtilities.ValidateBufferRange(buffer, offset, size);
 		return SendData(buffer, offset, size, SocketFlags.None);
@@ -877,7 +877,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 		return CompletedTasks.EndInvoke<EndPoint>(ar);
 	}
 
-	public IAsyncResult BeginGetPeer(AsyncCallback asyncCallback, object state)
+	public IAsyncResult BeginDisconnect(AsyncCallback asyncCallback, object state)
 	{
 		return CompletedTasks.BeginInvoke<ISocket>(new Func<ISocket>(GetPeerCore), asyncCallback, state);
 	}

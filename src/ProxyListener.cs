@@ -22,14 +22,14 @@ internal class ProxyListener : ProxyConnectorBase
             ep = ResolveHost(ep3.Host, ep3.Port, ProxySocketExceptionStatus.NameResolutionFailure);
         }
         ConnectSocket(ep);
-        return Socket.RemoteEndPoint2;
+        return Socket.RemoteEndPoint;
     }
 
     public override EndPoint Bind(ProxiedSocket group)
     {
         // The listener uses the group's address family and address, so it listens on a local
         // address of the same kind.
-        IPEndPoint iPEndPoint = (IPEndPoint)group.RemoteIPEndPoint;
+        IPEndPoint iPEndPoint = (IPEndPoint)group.LocalEndPoint;
         object sync = SyncRoot;
         bool lockTaken = false;
         try

@@ -41,9 +41,9 @@ internal static class ProxyResolver
         }
         if (socket.IsConnected)
         {
-            return SocketState.Connected;
+            return SocketState.Open;
         }
-        return SocketState.NotConnected;
+        return SocketState.Closed;
     }
 
     /// <summary>

@@ -48,12 +48,12 @@ internal struct PskKeyExchangeModesExtension : IEquatable<PskKeyExchangeModesExt
 
 	public bool SupportsPskKe()
 	{
-		return this.ContainsMode(ByteFlag.PskKe);
+		return this.ContainsMode(ByteFlag.PskKeyExchange);
 	}
 
 	public bool SupportsPskDheKe()
 	{
-		return this.ContainsMode(ByteFlag.PskDheKe);
+		return this.ContainsMode(ByteFlag.PskDheKeyExchange);
 	}
 
 	private bool ContainsMode(ByteFlag mode)

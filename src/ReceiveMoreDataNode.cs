@@ -71,7 +71,7 @@ internal class ReceiveMoreDataNode {
     }
 
     private static bool IsMoreDataMessage(HandshakeMessage2 squiggleState) {
-        return squiggleState.Header.Type == RecordType.MoreData;
+        return squiggleState.Header.MessageType == RecordType.MoreData;
     }
 
     private static System.Threading.Tasks.Task<ResultBox<UnitValue, Tls13Result<EntryCollector>>> HandleMoreData(HandshakeParameters state, UnitValue input, IExecutionContext ctx) {
@@ -88,7 +88,7 @@ internal class ReceiveMoreDataNode {
     /// </summary>
     private static System.Threading.Tasks.Task<ResultBox<UnitValue, Tls13Result<EntryCollector>>> HandleSize(HandshakeMessage2 squiggleState, UnitValue x, IExecutionContext ctx) {
         var preState = (object)ctx.RetryPolicy as EntryCollector;
-        UInt24 numBytesAcked = squiggleState.Header.Length;
+        UInt24 numBytesAcked = squiggleState.Header.ProtocolVersion;
         preState.Limit = new System.Nullable<int>((int)numBytesAcked);
         return GetOrCreateResult(preState, ctx);
     }

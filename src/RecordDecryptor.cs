@@ -193,7 +193,7 @@ internal class RecordDecryptor : IHandshakeFactory
 		// untouched so the caller can retry once more data arrives.
 		if (input.Count < 5)
 		{
-			return new HandshakeParameters(HandshakeStatus.NeedMoreData, Segment<byte>.Empty, Segment<byte>.Empty, input, default(AlertLevel), null, Option<RecordHeader>.Empty, 0);
+			return new HandshakeParameters(HandshakeStatus.PartialHeader, Segment<byte>.Empty, Segment<byte>.Empty, input, default(AlertLevel), null, Option<RecordHeader>.Empty, 0);
 		}
 		RecordHeader recordHeader;
 		if (!header.IsSome)
@@ -227,7 +227,7 @@ internal class RecordDecryptor : IHandshakeFactory
 		if (remaining.Count < recordHeader.Length)
 		{
 			int missing = recordHeader.Length - remaining.Count;
-			return new HandshakeParameters(HandshakeStatus.NeedMoreData, Segment<byte>.Empty, Segment<byte>.Empty, input, recordHeader.ContentType, null, recordHeader, missing);
+			return new HandshakeParameters(HandshakeStatus.PartialBody, Segment<byte>.Empty, Segment<byte>.Empty, input, recordHeader.ContentType, null, recordHeader, missing);
 		}
 		Tls13Result<RecordDecryptor.DecodedRecord> decoded = this.DecryptOrPass(remaining.Slice(0, recordHeader.Length), handler, sequence, recordHeader.ContentType);
 		// The checks run in order: plaintext length, then the empty-payload rule, then splitting
@@ -259,7 +259,7 @@ internal class RecordDecryptor : IHandshakeFactory
 
 	private static Tls13Result<HandshakeParameters> CreateParameters(RecordDecryptor.DecodedRecord record, RecordHeader header, Segment<byte> rest, Segment<byte> raw)
 	{
-		HandshakeParameters parameters = new HandshakeParameters(HandshakeStatus.Complete, raw, record.Payload, rest, record.ContentType, new bool?(record.IsPadded), header, 0);
+		HandshakeParameters parameters = new HandshakeParameters(HandshakeStatus.Completed, raw, record.Payload, rest, record.ContentType, new bool?(record.IsPadded), header, 0);
 		return parameters;
 	}
 

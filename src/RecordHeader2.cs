@@ -134,7 +134,7 @@ internal class RecordHeader2
             offset = buffer.ReadInt64BigEndian();
         }
         // Below version 4 the ids are two integers; from version 4 on they are two strings.
-        if ((flags & ChannelFlags.Ids) != 0)
+        if ((flags & ChannelFlags.UidGid) != 0)
         {
             if (this.version < 4)
             {
@@ -147,7 +147,7 @@ internal class RecordHeader2
                 group = buffer.ReadBlockString();
             }
         }
-        if ((flags & ChannelFlags.Access) != 0)
+        if ((flags & ChannelFlags.Permissions) != 0)
         {
             checksum = buffer.ReadUInt32BigEndian();
         }
@@ -168,7 +168,7 @@ internal class RecordHeader2
                 // Values above long.MaxValue are clamped so that the cast to long can never turn
                 // negative.
                 modifiedSeconds = (long)Math.Min(buffer.ReadUInt64BigEndian(), 9223372036854775807UL);
-                if ((flags & ChannelFlags.Nanos) != 0)
+                if ((flags & ChannelFlags.SubsecondTimes) != 0)
                 {
                     // Nanoseconds are capped at 999999999 to stay below one second.
                     modifiedNanos = (int)Math.Min((ulong)buffer.ReadUInt32BigEndian(), 999999999UL);
@@ -177,7 +177,7 @@ internal class RecordHeader2
             if ((flags & ChannelFlags.CreateTime) != 0)
             {
                 createdSeconds = (long)Math.Min(buffer.ReadUInt64BigEndian(), 9223372036854775807UL);
-                if ((flags & ChannelFlags.Nanos) != 0)
+                if ((flags & ChannelFlags.SubsecondTimes) != 0)
                 {
                     createdNanos = (int)Math.Min((ulong)buffer.ReadUInt32BigEndian(), 999999999UL);
                 }
@@ -185,7 +185,7 @@ internal class RecordHeader2
             if ((flags & ChannelFlags.ModifyTime) != 0)
             {
                 accessedSeconds = (long)Math.Min(buffer.ReadUInt64BigEndian(), 9223372036854775807UL);
-                if ((flags & ChannelFlags.Nanos) != 0)
+                if ((flags & ChannelFlags.SubsecondTimes) != 0)
                 {
                     accessedNanos = (int)Math.Min((ulong)buffer.ReadUInt32BigEndian(), 999999999UL);
                 }
@@ -209,7 +209,7 @@ internal class RecordHeader2
         {
             buffer.WriteInt64BigEndian(offset);
         }
-        if ((flags & ChannelFlags.Ids) != 0)
+        if ((flags & ChannelFlags.UidGid) != 0)
         {
             if (version < 4)
             {
@@ -222,7 +222,7 @@ internal class RecordHeader2
                 buffer.WriteString(group);
             }
         }
-        if ((flags & ChannelFlags.Access) != 0)
+        if ((flags & ChannelFlags.Permissions) != 0)
         {
             buffer.WriteUInt32BigEndian(checksum);
         }
@@ -243,7 +243,7 @@ internal class RecordHeader2
             // Negative seconds are written as 0 so the cast to ulong cannot wrap around to a huge
             // value.
             buffer.WriteUInt64BigEndian((ulong)Math.Max(0L, modifiedSeconds));
-            if ((flags & ChannelFlags.Nanos) != 0)
+            if ((flags & ChannelFlags.SubsecondTimes) != 0)
             {
                 buffer.WriteInt32BigEndian(modifiedNanos);
             }
@@ -251,7 +251,7 @@ internal class RecordHeader2
         if ((flags & ChannelFlags.CreateTime) != 0)
         {
             buffer.WriteUInt64BigEndian((ulong)Math.Max(0L, createdSeconds));
-            if ((flags & ChannelFlags.Nanos) != 0)
+            if ((flags & ChannelFlags.SubsecondTimes) != 0)
             {
                 buffer.WriteInt32BigEndian(createdNanos);
             }
@@ -259,7 +259,7 @@ internal class RecordHeader2
         if ((flags & ChannelFlags.ModifyTime) != 0)
         {
             buffer.WriteUInt64BigEndian((ulong)Math.Max(0L, accessedSeconds));
-            if ((flags & ChannelFlags.Nanos) != 0)
+            if ((flags & ChannelFlags.SubsecondTimes) != 0)
             {
                 buffer.WriteInt32BigEndian(accessedNanos);
             }

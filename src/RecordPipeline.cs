@@ -24,7 +24,7 @@ static class RecordPipeline {
 		return new System.Func<HandshakeParameters, ParseResult<HandshakeMessage2>, IExecutionContext, System.Threading.Tasks.Task<ResultBox<ParseResult<HandshakeMessage2>, Tls13Result<HandshakeMessage2>>>> ( closure.RunPipeline ) ;
 	}
 	/// <summary>
-	/// An error result always passes. A parsed result passes only when its status is Pending and
+	/// An error result always passes. A parsed result passes only when its status is Completed and
 	/// its type is Handshake.
 	/// </summary>
 	public static bool PassesFilter ( Tls13Result<HandshakeParameters> result , IExecutionContext context ) {
@@ -152,7 +152,7 @@ static class RecordPipeline {
 		return true ;
 	}
 	private static bool IsInitialHandshake ( HandshakeParameters parameters ) {
-		return parameters.Version == HandshakeStatus.Pending && parameters.MessageType == AlertLevel.Handshake ;
+		return parameters.Version == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.Handshake ;
 	}
 	private static bool NoMessage ( ) {
 		return false ;

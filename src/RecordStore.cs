@@ -118,7 +118,7 @@ internal class RecordStore : HandshakeMessage2
 		return 0;
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.KeyExchangeState;
 	}

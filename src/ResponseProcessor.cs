@@ -42,7 +42,7 @@ internal static class ResponseProcessor {
         var workingContext = preState;
         System.Action<HandshakeParameters> logVerboseOrNothingFn = data => {
             workingContext.AddEntry(data);
-            if (data.Version == HandshakeStatus.Complete) {
+            if (data.Version == HandshakeStatus.Completed) {
                 ResponseProcessor.LogVerbose(logWriter, data);
             }
         };

@@ -77,5 +77,37 @@ static partial class SendPump {
 	}
 	private sealed partial class SendClosure {
 		public IAsyncStream source;
+		/// <summary>
+		/// Sends the context's messages in order, each under its own cipher state, after the
+		/// one-time ChangeCipherSpec. When the context brings a new cipher state, the last message
+		/// switches the stream to it, or, with no messages, the transports are replaced directly.
+		/// </summary>
+		public async System.Threading.Tasks.Task<ResultBox<SendPump.SendContext, HandshakeContext>> HandleAsync ( HandshakeContext context , SendPump.SendContext state ) {
+			Segment<DisposableGuard> entries = context.Connections ;
+			int count = entries.Count ;
+			bool changed = SendPump.HasChanged ( state.Queued , context.Sessions ) ;
+			if ( count > 0 ) {
+				SendPump.SendChangeCipherSpec ( this.source , state ) ;
+			}
+			for ( int index = 0 ; index < count ; index ++ ) {
+				DisposableGuard entry = entries [ index ] ;
+				try {
+					HandshakeMessage2 message = entry.Source ;
+					PayloadEnvelope envelope = new PayloadEnvelope ( message.Body , AlertLevel.Handshake , OptionBase.Some<object> ( message ) ) ;
+					Option<CipherState> next = changed && SendPump.IsLast ( count , index ) ? context.Sessions : Option<CipherState>.Empty ;
+					await TaskExtensions2.ConfigureAwait2 ( this.source.SendAsync ( envelope , entry.Pipeline , next ) , false ) ;
+					state.HasData = true ;
+				} finally {
+					entry.Dispose () ;
+				}
+			}
+			if ( changed ) {
+				if ( count == 0 ) {
+					await TaskExtensions2.ConfigureAwait ( this.source.ReplaceTransportsAsync ( context.Sessions ) , false ) ;
+				}
+				state.Queued = context.Sessions ;
+			}
+			return ResultFactory.CreateValue<HandshakeContext, SendPump.SendContext> ( state , context ) ;
+		}
 	}
 }

@@ -11,7 +11,7 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
     private readonly HandshakeSettings settings;
     private readonly CertificateIdentity identity;
     private readonly KeyProvider3 keyProvider;
-    public ServerFinishedHandler(IEntryFactory factory, HandshakeMessage4 parent, IBufferConverter converter, KeyProvider3 keyProvider, HandshakeSettings settings, CertificateIdentity identity) : base(factory, converter, parent, EntryKind.ServerFinished) {
+    public ServerFinishedHandler(IEntryFactory factory, HandshakeMessage4 parent, IBufferConverter converter, KeyProvider3 keyProvider, HandshakeSettings settings, CertificateIdentity identity) : base(factory, converter, parent, EntryKind.Finished) {
         if (settings == null) {
             throw new ArgumentNullException(StringLookup.GetString(65230));
         }
@@ -39,7 +39,7 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
         // The client handshake traffic state is removed here but still passed on. The client's
         // certificate messages and their Finished are written with it, after the application
         // secrets have been derived.
-        var withClientState = MonadExtensions.Select(withIdentity, state => new { state.Messages, state.KeyExchange, state.Identity, ClientState = RemoveItem(ItemKey.ClientHandshakeTraffic).GetValue() });
+        var withClientState = MonadExtensions.Select(withIdentity, state => new { state.Messages, state.KeyExchange, state.Identity, ClientState = RemoveItem(ItemKey.Handshake).GetValue() });
         var trafficDerived = MonadExtensions.Bind2(withClientState, state => DeriveTrafficSecrets(), (state, unit) => state);
         var withWriter = MonadExtensions.Select(trafficDerived, state => new { state.Messages, state.KeyExchange, state.Identity, state.ClientState, Writer = Records.GetValue() });
         var certificatesBuilt = MonadExtensions.Bind2(withWriter, state => CertificateRequestHandler.BuildClientCertificates(state.KeyExchange, state.ClientState, state.Messages, state.Identity, state.Writer, this), (state, certificates) => state);
@@ -57,23 +57,23 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
         return UnitValue.Instance;
     }
     private Tls13Result<Option<Rebex.Security.Certificates.CertificateChain>> GetClientCertificate() {
-        return OptionExtensions.BindWith(AttachmentQueue, ticket => ticket.Session.Descriptor.ClientCertificate, (ticket, chain) => chain);
+        return OptionExtensions.BindWith(AttachmentQueue, ticket => ticket.Session.Descriptor.FirstChain, (ticket, chain) => chain);
     }
     private Tls13Result<UnitValue> ApplyServerApplicationKeys() {
-        CipherState serverState = RemoveItem(ItemKey.ServerHandshakeTraffic).GetValue();
+        CipherState serverState = RemoveItem(ItemKey.HandshakePending).GetValue();
         Content = keyProvider.DeriveApplicationState(serverState);
         return UnitValue.Instance;
     }
     private Tls13Result<UnitValue> VerifyServerFinished(FinishedMessage message) {
         Segment<byte> verifyData = message.VerifyData;
         HandshakeWriter writer = Records.GetValue();
-        TranscriptHash transcript = writer.Transcript;
+        TranscriptHash transcript = writer.TranscriptHash;
         // This uses GetItem, not RemoveItem, because ApplyServerApplicationKeys removes this state
         // later, after the check has passed.
-        CipherState serverState = GetItem(ItemKey.ServerHandshakeTraffic).GetValue();
+        CipherState serverState = GetItem(ItemKey.HandshakePending).GetValue();
         // A mismatch is reported as a decrypt error, and the handshake ends without sending
         // anything.
-        if (!settings.VerifyFinished(serverState.Resource.TrafficSecret, transcript, verifyData, writer.CipherSuite)) {
+        if (!settings.VerifyMac(serverState.Resource.ChainState, transcript, verifyData, writer.HashAlgorithm)) {
             return Tls13Error.DecryptError(StringLookup.GetString(50189));
         }
         return UnitValue.Instance;
@@ -83,11 +83,11 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
         return UnitValue.Instance;
     }
     private Tls13Result<List<DisposableGuard>> SendEndOfEarlyData(List<DisposableGuard> messages, EarlyDataExtension earlyData) {
-        CipherState earlyState = RemoveItem(ItemKey.ClientEarlyTraffic).GetValue();
+        CipherState earlyState = RemoveItem(ItemKey.Early).GetValue();
         // When the server did not accept early data, no EndOfEarlyData is sent, and the early key
         // is disposed straight away.
         if (!earlyData.IsInitialized) {
-            earlyState.GetKey().Dispose();
+            earlyState.Unwrap().Dispose();
             return messages;
         }
         var endOfEarlyData = new EndOfEarlyDataMessage2();

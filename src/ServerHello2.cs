@@ -43,9 +43,9 @@ internal class ServerHello2 : BodiedHandshakeMessage
         return FindExtension(ExtensionType3.RenegotiationInfo);
     }
 
-    public override void __n061561183fa6cbfe57e03444(byte[] buffer, int offset)
+    public override void WriteTo(byte[] buffer, int offset)
     {
-        base.__n061561183fa6cbfe57e03444(buffer, offset);
+        base.WriteTo(buffer, offset);
         buffer[offset + 4] = (byte)((version >> 8) & 0xFF);
         buffer[offset + 5] = (byte)(version & 0xFF);
         offset += 6;
@@ -108,7 +108,7 @@ internal class ServerHello2 : BodiedHandshakeMessage
             Array.Copy(buffer, offset, body, 0, num2);
             offset += num2;
         }
-        cipher = TlsCipher.hbg((TlsCipherSuiteId)cipherSuiteId, version);
+        cipher = TlsCipher.GetCipher((TlsCipherSuiteId)cipherSuiteId, version);
         // Export-grade suites are refused once the negotiated version is 770 or higher.
         if (version >= 770 && cipher.Exportable)
         {
@@ -163,7 +163,7 @@ internal class ServerHello2 : BodiedHandshakeMessage
             impl &= (TlsCipherSuite)(-5764607523035486652L);
         }
         ICollection<TlsCipherSuite> cipherSuites = settings.GetCipherSuites();
-        ICollection<TlsCipherSuite> value = TlsCipher.hbj(impl, cipherSuites);
+        ICollection<TlsCipherSuite> value = TlsCipher.OrderSuites(impl, cipherSuites);
         Dictionary<TlsCipherSuite, TlsCipherSuiteId> dictionary = clientHello.MapCipherSuites();
         TlsCipherSuiteId value2;
         foreach (TlsCipherSuite item in value)
@@ -260,7 +260,7 @@ internal class ServerHello2 : BodiedHandshakeMessage
             sessionId = session;
         }
         compressionMethod = 0;
-        cipher = TlsCipher.hbg((TlsCipherSuiteId)cipherSuiteId, version);
+        cipher = TlsCipher.GetCipher((TlsCipherSuiteId)cipherSuiteId, version);
         if (tlsProtocol >= TlsProtocol.TLS10 && extensions != null && extensions.Length > 0)
         {
             body = extensions;

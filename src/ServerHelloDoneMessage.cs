@@ -8,9 +8,9 @@ internal class ServerHelloDoneMessage : HandshakeMessage3
 		get { return 4; }
 	}
 
-	public override void GetBytes (byte [] buffer, int offset)
+	public override void WriteTo(byte[] buffer, int offset)
 	{
-		base.GetBytes (buffer, offset);
+		base.WriteTo(buffer, offset);
 	}
 
 	public ServerHelloDoneMessage (byte [] buffer, int offset, int length) :

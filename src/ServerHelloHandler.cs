@@ -84,7 +84,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		if (state.AllowResumption) {
 			// Each generated key is also stored in the record store, so its private part is there
 			// when the ServerHello comes back.
-			var keys = SequenceExtensions.Peek(KeyExchangeGroups.WhereSupported((IEnumerable<ExtensionType2>)state.CipherSuites).Select(group => new KeyContext(certificateSource.__na2302400b1076b3fa3c14c57(group), group)), records.Add);
+			var keys = SequenceExtensions.Peek(KeyExchangeGroups.WhereSupported((IEnumerable<ExtensionType2>)state.CipherSuites).Select(group => new KeyContext(certificateSource.LoadPrivateKey(group), group)), records.Add);
 			keyShares = (Segment<KeyShareEntry>)keys.Select(key => new KeyShareEntry(key.Context, key.Handle.KeyBytes)).ToArray();
 		}
 
@@ -258,21 +258,21 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 		}
 
 
-		if (!identity.__n3020be6d8ac215b4a7f40091(signatureAlgorithm)) {
+		if (!identity.IsSupportedScheme(signatureAlgorithm)) {
 			return Tls13Error.IllegalParameter(StringLookup.GetString(63836));
 		}
 
 
 		// The chain is rebuilt from the entries of the Certificate message received earlier in
 		// this handshake, not from anything carried in CertificateVerify.
-		var chain = certificateIdentity.__n896a07f308ca0082cabd7083(certificate.CertificateEntries);
+		var chain = certificateIdentity.ParseCertificateChain(certificate.CertificateEntries);
 		if (chain.IsSome) {
 			return Tls13Error.DecodeError(StringLookup.GetString(63940));
 		}
 
 
 		var certificateChain = chain.GetValue();
-		if (!identity.__n2a9b2997df8df92be7d6dd4a(certificateChain, signatureAlgorithm)) {
+		if (!identity.HasLeafSignatureScheme(certificateChain, signatureAlgorithm)) {
 			return Tls13Error.IllegalParameter(StringLookup.GetString(63910));
 		}
 
@@ -293,7 +293,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 		}
 
 
-		var alert = identity.__nadf55b04cde93a2dd6bc0f29(chain, hostName);
+		var alert = identity.ValidateCertificateChain(chain, hostName);
 		LoggerExtensions.LogFormat(Logger, (Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(64176), new object[] { alert });
 		// Zero from the chain check means the chain was accepted for this host name.
 		if ((int)alert == 0) {
@@ -309,7 +309,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 
 	private Tls13Result<UnitValue> VerifySignature(Rebex.Security.Certificates.CertificateChain chain, CertificateVerifyMessage message, Segment<byte> transcript) {
 		Logger.Write((Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(7791));
-		var valid = certificateIdentity.__n673513ec885120a8cabb9aa8(chain.LeafCertificate, message.Signature, message.SignatureScheme, transcript, (EntryState)1);
+		var valid = certificateIdentity.VerifyCertificateVerify(chain.LeafCertificate, message.Signature, message.SignatureScheme, transcript, (EntryState)1);
 		if (valid) {
 			return UnitValue.Instance;
 		}
@@ -326,6 +326,6 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 
 
 	private PairOne<UnitValue, TranscriptHash> AttachTranscript(UnitValue unit) {
-		return new PairOne<UnitValue, TranscriptHash>(unit, Records.GetValue().adkw);
+		return new PairOne<UnitValue, TranscriptHash>(unit, Records.GetValue().TranscriptHash);
 	}
 }

@@ -266,7 +266,7 @@ internal class ServerHelloMessage : HandshakeMessage2, IExtensionCollection
 			this.GetExtensionCount();
 	}
 
-	protected override RecordType GetHandshakeType()
+	protected override RecordType GetMessageType()
 	{
 		return RecordType.ServerHello;
 	}

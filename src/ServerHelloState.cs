@@ -35,7 +35,7 @@ internal class ServerHelloState : HandshakeMessage4
 
     public ServerHelloState(IEntryFactory factory, HandshakeMessage4 nextState, IBufferConverter converter,
         CertificateSource keySource, HashResolver hashResolver, KeyProvider3 keyProvider, CertificateVerifier verifier)
-        : base(factory, converter, nextState, EntryKind.ServerHello)
+        : base(factory, converter, nextState, EntryKind.ClientHello)
     {
         // keyProvider is stored without a check.
         if (keySource == null)
@@ -118,7 +118,7 @@ internal class ServerHelloState : HandshakeMessage4
         });
         var cipher = MonadExtensions.Select(logged, s => TlsValues.CreateTlsCipher(s.Version, s.Group, s.CipherSuite));
         return MonadExtensions.Select(cipher,
-            c => new HandshakeContext(Context.AddEntry(this, EntryKind.EncryptedExtensions), (Option<TlsCipher>)c));
+            c => new HandshakeContext(Context.AddEntry(this, EntryKind.ServerHello), (Option<TlsCipher>)c));
     }
 
     /// <summary>
@@ -228,7 +228,7 @@ internal class ServerHelloState : HandshakeMessage4
             {
                 LoggerExtensions.LogBuffer(Logger, LogLevel.Debug, StringLookup.GetString(28292),
                     StringUtilities.Format(StringLookup.GetString(50521), new object[] { ticket.IssuedAt, ticket.ExpiresAt }),
-                    ticket.Material.Data);
+                    ticket.Material.Key);
             }
         }
         return UnitValue.Instance;
@@ -262,7 +262,7 @@ internal class ServerHelloState : HandshakeMessage4
 
     private Tls13Result<ClientHelloMessage> ApplyBinders(ClientHelloMessage clientHello, HashingAlgorithmId algorithm)
     {
-        using (HashComputer2 hasher = _hashResolver.CreateHasher(algorithm))
+        using (HashComputer2 hasher = _hashResolver.CreateHashComputer(algorithm))
         {
             return clientHello.WithBinders(hasher);
         }
@@ -294,7 +294,7 @@ internal class ServerHelloState : HandshakeMessage4
         // This assumes the context already holds a RecordStore. The new key is added there so
         // DeriveHandshakeState can find it by group after the server answers the retry.
         RecordStore store = SingleMessageOfType<RecordStore>().GetValue();
-        PrivateKeyHandle key = _keySource.CreateKey(group);
+        PrivateKeyHandle key = _keySource.LoadPrivateKey(group);
         store.Add(new KeyContext(key, group));
         // Three extension types are dropped from the retried greeting: the one with code 51, early
         // data and the pre-shared key. The pre-shared key extension is rebuilt later in

@@ -61,9 +61,9 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		}
 	}
 
-	public override void GetBytes (byte [] message, int offset)
+	public override void WriteTo(byte[] message, int offset)
 	{
-		base.GetBytes (message, offset);
+		base.WriteTo(message, offset);
 
 		int ptr = offset + 4;
 		if (curveType != null)
@@ -215,7 +215,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		}
 		catch (System.Security.Cryptography.CryptographicException e)
 		{
-			throw new TlsException(RecordFlag.Fatal, AlertCode.DecodeError, StringUtilities.Format(StringLookup.GetString(1921), new object[] { StringLookup.GetString(374) }), e);
+			throw new TlsException(TlsAlertLevel.Fatal, AlertCode.DecodeError, StringUtilities.Format(StringLookup.GetString(1921), new object[] { StringLookup.GetString(374) }), e);
 		}
 
 		if (clientHash != null)

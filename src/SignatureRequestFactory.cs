@@ -41,7 +41,7 @@ internal static class SignatureRequestFactory
 		Segment<byte> transcript = SegmentExtensions.Concat<byte>(prefix, clientHello.Binders);
 
 		IEnumerable<PairOne<BinderSecret, HashingAlgorithmId>> secrets = tickets.Select(
-			t => new PairOne<BinderSecret, HashingAlgorithmId>(t.Ticket.Resource.BinderKey, t.Algorithm));
+			t => new PairOne<BinderSecret, HashingAlgorithmId>(t.Ticket.Resource.Transform, t.Algorithm));
 
 		// Binders come out in ticket order and must line up index for index with the identities
 		// segment.
@@ -58,7 +58,7 @@ internal static class SignatureRequestFactory
 	/// </summary>
 	public static PreSharedKeyExtension CreateRequestFromItems(IEnumerable<SessionTicket> tickets)
 	{
-		PskIdentity[] identities = tickets.Select(t => new PskIdentity(t.Settings.TicketData, t.ObfuscatedTicketAge)).ToArray();
+		PskIdentity[] identities = tickets.Select(t => new PskIdentity(t.Settings.Secret, t.ObfuscatedTicketAge)).ToArray();
 
 		OpaqueBytes[] binders = tickets.Select(
 			t =>

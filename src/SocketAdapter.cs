@@ -33,7 +33,7 @@ internal class SocketAdapter : ITimedStream
     }
 
     /// <summary>
-    /// Receive calls socket.Send, so data is sent rather than received through this method.
+    /// Receive calls socket.Send, which is the read on ISocket; Send calls socket.SendData.
     /// </summary>
     public int Receive(byte[] buffer, int offset, int count)
     {

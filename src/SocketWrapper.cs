@@ -54,7 +54,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
         }
     }
 
-    public bool Connected
+    public bool IsConnected
     {
         get
         {
@@ -78,7 +78,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
         }
     }
 
-    public EndPoint LocalEndPoint2
+    public EndPoint LocalEndPoint
     {
         get
         {
@@ -87,7 +87,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
         }
     }
 
-    public EndPoint RemoteEndPoint2
+    public EndPoint RemoteEndPoint
     {
         get
         {
@@ -281,7 +281,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
         return this.socket.Receive(buffer, offset, size, socketFlags);
     }
 
-    public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+    public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
     {
         this.EnsureSocket();
         return this.socket.Send(buffer, offset, size, socketFlags);

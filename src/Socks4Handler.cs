@@ -41,7 +41,7 @@ internal class Socks4Handler : ProxyConnectorBase
 		// | VN | CD | DSTPORT |      DSTIP        | USERID       |NULL|
 		// +----+----+----+----+----+----+----+----+----+----+....+----+
 		//   1    1      2              4           variable       1
-		EndPoint boundEndPoint = controlSocket.RemoteEndPoint3;
+		EndPoint boundEndPoint = controlSocket.RemoteEndPoint;
 
 		// A BIND request names the control connection's remote end point, and the reply gives the
 		// address the proxy listens on.

@@ -30,7 +30,7 @@ internal class Socks5Handler : ProxyConnectorBase
 		//           +----+-----+-------+------+----------+----------+
 		//           | 1  |  1  | X'00' |  1   | Variable |    2     |
 		//           +----+-----+-------+------+----------+----------+
-		EndPoint boundEndPoint = controlSocket.RemoteEndPoint3;
+		EndPoint boundEndPoint = controlSocket.RemoteEndPoint;
 
 		return PrepareSocks5RequestAndExchange(boundEndPoint, BindCommand);
 	}

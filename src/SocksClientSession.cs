@@ -90,7 +90,7 @@ internal class SocksClientSession : IDisposable
         // Interlocked keeps ids unique when sessions are created on several threads at once. The
         // first session gets 1.
         this.SessionId = Interlocked.Increment(ref lastInstanceId);
-        this.logWriter = acceptor.Settings.LogContext.CreateLogger(typeof(SocksClientSession), this.SessionId);
+        this.logWriter = (ILogSink)acceptor.Settings.LogContext.CreateSubWriter(typeof(SocksClientSession), this.SessionId);
         LoggerExtensions.LogFormat(
             this.logWriter,
             LogLevel.Info,

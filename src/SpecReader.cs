@@ -10,8 +10,8 @@ internal class SpecReader
 		// bytes would be ignored.
 		if (buffer.Length != 2)
 			throw new Tls13DecodeErrorException(StringLookup.GetString(58640));
-		var first = (HeartbeatMessageType) buffer.ReadByte();
-		var second = (AlertDescription) buffer.ReadByte();
+		var first = (TlsAlertLevel) buffer.ReadByte();
+		var second = (AlertCode) buffer.ReadByte();
 		// Records read from the wire are always marked Secondary.
 		return new CipherSpec2(first, second, AlertLevel3.Secondary);
 	}

@@ -224,7 +224,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 				if ((state & (StateFlags.Started | StateFlags.LocalEof)) != StateFlags.Started)
 				{
 					// Writing is only allowed after Started and before local EOF.
-					throw new ProtocolException(false, ErrorCodeRange.InvalidOperation, StringLookup.GetString(118609));
+					throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(118609));
 				}
 
 				// no more data to send
@@ -333,11 +333,11 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			// A handler can be attached only once, and only before any state flag is set.
 			if (state != 0)
 			{
-				throw new ProtocolException(true, ErrorCodeRange.InvalidOperation, StringLookup.GetString(118559));
+				throw new ProtocolException(true, SshDisconnectReason.ByApplication, StringLookup.GetString(118559));
 			}
 			if (channelHandler != null)
 			{
-				throw new ProtocolException(true, ErrorCodeRange.InvalidOperation, StringLookup.GetString(118571));
+				throw new ProtocolException(true, SshDisconnectReason.ByApplication, StringLookup.GetString(118571));
 			}
 
 			channelHandler = handler;
@@ -488,7 +488,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		// Once the channel is aborted, any further packet for it is a protocol error.
 		if ((state & StateFlags.Aborted) == StateFlags.Aborted)
 		{
-			throw new ProtocolException(true, ErrorCodeRange.InvalidOperation, StringLookup.GetString(118678));
+			throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118678));
 		}
 
 		switch (a)
@@ -506,7 +506,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 						if (sendWindow > uint.MaxValue)
 						{
 							// uint32 overflow
-							throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(118694));
+							throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118694));
 						}
 					}
 
@@ -534,13 +534,13 @@ internal class SshChannel : ISshStreamEx, ISshStream
 						// verify that the channel accepts data
 						if ((state & (StateFlags.Started | StateFlags.RemoteEof)) != StateFlags.Started)
 						{
-							throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116809));
+							throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116809));
 						}
 
 						// verify that the other side does not send more than the window allows
 						if (length > receiveWindow)
 						{
-							throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116763));
+							throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116763));
 						}
 
 						receiveWindow -= length;
@@ -562,7 +562,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 				{
 					if ((state & StateFlags.RemoteEof) == StateFlags.RemoteEof)
 					{
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116770));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116770));
 					}
 					state |= StateFlags.RemoteEof;
 
@@ -584,7 +584,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					// A repeated CLOSE from the other side is a protocol error.
 					if ((state & StateFlags.RemoteClosed) == StateFlags.RemoteClosed)
 					{
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116770));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116770));
 					}
 					state |= StateFlags.RemoteClosed;
 					if (channelHandler == null)
@@ -683,7 +683,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					// A reply with no matching pending request is a protocol error.
 					if (a1 != PendingReplyKind.Pending)
 					{
-						throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116871));
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 					}
 
 					if (a == SshPacketType.SSH_MSG_CHANNEL_SUCCESS)
@@ -704,7 +704,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					return;
 				}
 			default:
-				throw new ProtocolException(true, ErrorCodeRange.ProtocolError, StringLookup.GetString(116907));
+				throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116907));
 		}
 	}
 

@@ -69,7 +69,7 @@ internal class SshSession : SshTransport
 		IKeyMaterial keyMaterial = registry.GetHostKey(hostKeyAlgorithm);
 		if (keyMaterial == null)
 		{
-			throw new ProtocolException(false, ErrorCodeRange.ByApplication, StringLookup.GetString(122307));
+			throw new ProtocolException(false, SshDisconnectReason.ByApplication, StringLookup.GetString(122307));
 		}
 		if (algorithmName != null)
 		{
@@ -139,7 +139,7 @@ internal class SshSession : SshTransport
 		// ServiceNotAvailable error.
 		if (serviceName != StringLookup.GetString(15623))
 		{
-			throw new ProtocolException(true, ErrorCodeRange.ServiceNotAvailable, StringLookup.GetString(122349));
+			throw new ProtocolException(true, SshDisconnectReason.ServiceNotAvailable, StringLookup.GetString(122349));
 		}
 		return new ChannelPacketHandler(keyStore);
 	}

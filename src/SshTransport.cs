@@ -68,7 +68,6 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 	internal abstract PacketHandler CreateAuthenticator();
 
-	public abstract string UserName { get; set; }
 
 	public event EventHandler Authenticated;
 
@@ -151,7 +150,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		get { return _channel; }
 	}
 
-	public int Id {
+	public int ConnectionId {
 		get { return _connectionId; }
 	}
 
@@ -172,7 +171,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		get { return _remoteEndPoint; }
 	}
 
-	ISshStreamEx[] ISshConnection.GetStreams() {
+	ISshStreamEx[] ISshConnection.GetChannels() {
 		if (_channelHost == null) {
 			return new ISshStreamEx[0];
 		}
@@ -191,10 +190,6 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 
 	SshConnectionStatus ISshConnection.Status {
 		get { return _status; }
-	}
-
-	object ISshConnection.SyncRoot {
-		get { return _syncRoot; }
 	}
 
 	DateTime ISshConnection.ConnectedAt {

@@ -8,7 +8,7 @@ internal class ThrottleEventArgs : EventArgs
 {
   private long totalBytes;
   private long stepBytes;
-  private Kind state;
+  private Stage state;
 
   public long TotalBytes
   {
@@ -34,7 +34,7 @@ internal class ThrottleEventArgs : EventArgs
     }
   }
 
-  public Kind State
+  public Stage State
   {
     get
     {
@@ -46,7 +46,7 @@ internal class ThrottleEventArgs : EventArgs
     }
   }
 
-  public ThrottleEventArgs(long totalBytes, long stepBytes, Kind state)
+  public ThrottleEventArgs(long totalBytes, long stepBytes, Stage state)
   {
     TotalBytes = totalBytes;
     StepBytes = stepBytes;

@@ -36,8 +36,8 @@ internal class ThrottledStream : NonClosingStream
   private DateTime lastWriteTime;
   private long pendingReadBytes;
   private long pendingWriteBytes;
-  private Kind readState;
-  private Kind writeState;
+  private Stage readState;
+  private Stage writeState;
   private readonly long readStepBytes = -1L;
   private readonly long writeStepBytes = -1L;
 
@@ -226,20 +226,20 @@ internal class ThrottledStream : NonClosingStream
   /// event. In the FINISHED event, StepBytes becomes the total: with 100000 bytes moved, the event
   /// carries (100000, 100000).
   /// </summary>
-  private void Report(Action<ThrottleEventArgs> raise, ref Kind state, long stepBytes, ref DateTime lastTime, ref long totalBytes, ref long pendingBytes)
+  private void Report(Action<ThrottleEventArgs> raise, ref Stage state, long stepBytes, ref DateTime lastTime, ref long totalBytes, ref long pendingBytes)
   {
     DateTime utcNow = DateTime.UtcNow;
     TimeSpan timeSpan = utcNow - lastTime;
-    if (state == Kind.IN_PROGRESS && !filter(pendingBytes, timeSpan))
+    if (state == Stage.Running && !filter(pendingBytes, timeSpan))
       return;
     lastTime = utcNow;
     totalBytes += pendingBytes;
     pendingBytes = 0L;
-    if (state == Kind.FINISHED)
+    if (state == Stage.Finished)
       stepBytes = totalBytes;
     raise(new ThrottleEventArgs(totalBytes, stepBytes, state));
-    if (state == Kind.STARTED)
-      state = Kind.IN_PROGRESS;
+    if (state == Stage.Initial)
+      state = Stage.Running;
   }
 
   protected virtual void OnReadThrottled(ThrottleEventArgs e)
@@ -263,9 +263,9 @@ internal class ThrottledStream : NonClosingStream
   protected override void ReleaseResources()
   {
     base.ReleaseResources();
-    writeState = Kind.FINISHED;
+    writeState = Stage.Finished;
     ReportWrite();
-    readState = Kind.FINISHED;
+    readState = Stage.Finished;
     ReportRead();
   }
 }

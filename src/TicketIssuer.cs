@@ -11,7 +11,7 @@ internal class TicketIssuer : MessageBuilder, IDisposable
     /// <summary>
     /// These collaborators are not disposed by this class.
     /// </summary>
-    private readonly KeyDerivation mKeyDerivation;
+    private readonly IRecordProtector mKeyDerivation;
     private readonly HashResolver mHashResolver;
     private readonly KeyProvider3 mKeyProvider;
     private bool mDisposed;
@@ -23,7 +23,7 @@ internal class TicketIssuer : MessageBuilder, IDisposable
     /// <param name="hashResolver">Creates hashing writers.</param>
     /// <param name="keyProvider">Creates cipher states.</param>
     /// <exception cref="ArgumentNullException"></exception>
-    public TicketIssuer(KeyDerivation keyDerivation, HashResolver hashResolver, KeyProvider3 keyProvider)
+    public TicketIssuer(IRecordProtector keyDerivation, HashResolver hashResolver, KeyProvider3 keyProvider)
     {
         if (keyDerivation == null)
         {
@@ -72,7 +72,7 @@ internal class TicketIssuer : MessageBuilder, IDisposable
         using (HashComputer2 hash = new HashComputer2(state.HashAlgorithm))
         {
             // The output length follows the digest size of the session's hash algorithm.
-            Secret secret = mKeyDerivation.ExpandLabel(new EncryptionContext((Secret)keys.Counter, Tls13Constants.ResumptionLabel,
+            Secret secret = mKeyDerivation.ExpandLabel(new EncryptionContext((Secret)keys.Counter, Tls13Constants.Resumption,
                 new ValidatedBytes(settings.Nonce), (int)HashDigestExtensions.ToHashDigest(hash), hash));
             KeyMaterial material = new KeyMaterial(secret.Bytes);
             // Each ticket reads UTC time, so issue and expiry are in UTC.
@@ -99,9 +99,9 @@ internal class TicketIssuer : MessageBuilder, IDisposable
         using (HandshakeWriter writer = mHashResolver.CreateWriter(hashAlgorithm))
         {
             // The writer has to hold the transcript hash before it is passed to the key provider.
-            writer.ComputeTranscriptHash(transcript);
+            writer.Update(transcript);
             // Throws if the ticket's material was never initialized.
-            CipherState state = mKeyProvider.CreateCipherState(EntryState.Resumption, (InputKeyMaterial)ticket.Material, writer);
+            CipherState state = mKeyProvider.CreateInitialState(EntryState.Client, (InputKeyMaterial)ticket.Material, writer);
             return new IssuedTicket(ticket, state);
         }
     }

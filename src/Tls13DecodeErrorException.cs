@@ -7,7 +7,7 @@ internal class Tls13DecodeErrorException : AlertException
     /// <summary>
     /// One shared fatal DecodeError alert, used by every constructor except the serialization one.
     /// </summary>
-    private static readonly Option<CipherSpec2> DecodeErrorAlert = new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.DecodeError);
+    private static readonly Option<CipherSpec2> DecodeErrorAlert = new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.DecodeError);
 
     public Tls13DecodeErrorException() : base(DecodeErrorAlert)
     {

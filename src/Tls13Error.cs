@@ -194,7 +194,7 @@ internal class Tls13Error : IEquatable<Tls13Error>
     {
         // Any exception turns into a fatal InternalError alert that keeps the exception, so a
         // throw site can return the exception as the error.
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.InternalError), exception);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.InternalError), exception);
     }
 
     /// <summary>
@@ -204,111 +204,111 @@ internal class Tls13Error : IEquatable<Tls13Error>
     /// <returns></returns>
     public static Tls13Error InternalErrorFrom(Option<Exception> exception)
     {
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.InternalError), exception);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.InternalError), exception);
     }
 
-    /// <summary><see cref="AlertDescription.IllegalParameter"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.IllegalParameter"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error IllegalParameter()
     {
         return IllegalParameter(string.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.UnexpectedMessage"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.UnexpectedMessage"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error UnexpectedMessage()
     {
         return UnexpectedMessage(string.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.UnsupportedExtension"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.UnsupportedExtension"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error UnsupportedExtension()
     {
         return UnsupportedExtension(string.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.DecryptError"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.DecryptError"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error DecryptError()
     {
         return DecryptError(string.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.DecryptError"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
+    /// <summary><see cref="AlertCode.DecryptError"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
     public static Tls13Error DecryptError(string message)
     {
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.DecryptError), Option<Exception>.Empty, message);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.DecryptError), Option<Exception>.Empty, message);
     }
 
-    /// <summary><see cref="AlertDescription.DecodeError"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.DecodeError"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error DecodeError()
     {
         return DecodeError(string.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.DecodeError"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
+    /// <summary><see cref="AlertCode.DecodeError"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
     public static Tls13Error DecodeError(string message)
     {
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.DecodeError), Option<Exception>.Empty, message);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.DecodeError), Option<Exception>.Empty, message);
     }
 
-    /// <summary><see cref="AlertDescription.BadCertificate"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.BadCertificate"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error BadCertificate()
     {
         return BadCertificate(string.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.BadCertificate"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
+    /// <summary><see cref="AlertCode.BadCertificate"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
     public static Tls13Error BadCertificate(string message)
     {
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.BadCertificate), Option<Exception>.Empty, message);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.BadCertificate), Option<Exception>.Empty, message);
     }
 
-    /// <summary><see cref="AlertDescription.BadRecordMac"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.BadRecordMac"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error BadRecordMac(Option<Exception> exception)
     {
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.BadRecordMac), exception);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.BadRecordMac), exception);
     }
 
-    /// <summary><see cref="AlertDescription.BadRecordMac"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.BadRecordMac"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error BadRecordMac()
     {
         return BadRecordMac(Option<Exception>.Empty);
     }
 
     /// <summary><see cref="Tls13Error"/> constructed from an alert description.</summary>
-    public static Tls13Error FromAlertDescription(AlertDescription description)
+    public static Tls13Error FromAlertDescription(AlertCode description)
     {
         // Always fatal; the warning level cannot be chosen through this factory.
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, description), Option<Exception>.Empty);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, description), Option<Exception>.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.IllegalParameter"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
+    /// <summary><see cref="AlertCode.IllegalParameter"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
     public static Tls13Error IllegalParameter(string message)
     {
-        var alert = new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.IllegalParameter);
+        var alert = new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.IllegalParameter);
         return new Tls13Error(alert, message);
     }
 
-    /// <summary><see cref="AlertDescription.UnexpectedMessage"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
+    /// <summary><see cref="AlertCode.UnexpectedMessage"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
     internal static Tls13Error UnexpectedMessage(string message)
     {
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.UnexpectedMessage), Option<Exception>.Empty, message);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.UnexpectedMessage), Option<Exception>.Empty, message);
     }
 
-    /// <summary><see cref="AlertDescription.UnsupportedExtension"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
+    /// <summary><see cref="AlertCode.UnsupportedExtension"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
     public static Tls13Error UnsupportedExtension(string message)
     {
-        return new Tls13Error(new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.UnsupportedExtension), Option<Exception>.Empty, message);
+        return new Tls13Error(new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.UnsupportedExtension), Option<Exception>.Empty, message);
     }
 
-    /// <summary><see cref="AlertDescription.RecordOverflow"/> <see cref="Tls13Error"/>.</summary>
+    /// <summary><see cref="AlertCode.RecordOverflow"/> <see cref="Tls13Error"/>.</summary>
     public static Tls13Error RecordOverflow()
     {
         return RecordOverflow(string.Empty);
     }
 
-    /// <summary><see cref="AlertDescription.RecordOverflow"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
+    /// <summary><see cref="AlertCode.RecordOverflow"/> <see cref="Tls13Error"/> with a custom <paramref name="message"/>.</summary>
     public static Tls13Error RecordOverflow(string message)
     {
-        var alert = new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.RecordOverflow);
+        var alert = new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.RecordOverflow);
         return new Tls13Error(alert, message);
     }
 }

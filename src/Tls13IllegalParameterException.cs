@@ -8,7 +8,7 @@ internal class Tls13IllegalParameterException : AlertException
     /// One shared fatal IllegalParameter alert, used by every constructor except the serialization
     /// one.
     /// </summary>
-    private static readonly Option<CipherSpec2> IllegalParameterAlert = new CipherSpec2(HeartbeatMessageType.Fatal, AlertDescription.IllegalParameter);
+    private static readonly Option<CipherSpec2> IllegalParameterAlert = new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.IllegalParameter);
 
     public Tls13IllegalParameterException() : base(IllegalParameterAlert)
     {

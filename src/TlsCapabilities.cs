@@ -183,7 +183,7 @@ internal static class TlsCapabilities
         }
         if (result.Count == 0)
         {
-            throw new Rebex.Net.TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, message, (Exception)null);
+            throw new Rebex.Net.TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, message, (Exception)null);
         }
         return result.ToArray();
     }

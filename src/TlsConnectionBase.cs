@@ -26,9 +26,9 @@ internal abstract class TlsConnectionBase
 
 	private TlsSettings parameters;
 
-	private ICipher activeReadCipher = ICipher.fvr;
+	private ICipher activeReadCipher = ICipher.Passthrough;
 
-	private ICipher activeWriteCipher = ICipher.fvr;
+	private ICipher activeWriteCipher = ICipher.Passthrough;
 
 	private ICipher nextReadCipher = null;
 
@@ -274,9 +274,9 @@ internal abstract class TlsConnectionBase
 		nextReadCipher = null;
 		if (previousCipher != null)
 		{
-			previousCipher.__n2f0101afe4fda3446c0d65a5();
+			previousCipher.Release();
 		}
-		owner.NotifyDebugWithData(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Received, SslVersion.Verbose, buffer, offset, count);
+		owner.NotifyDebugWithData(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Received, TlsDebugLevel.Verbose, buffer, offset, count);
 	}
 
 	private void ProcessSslv2Message(byte[] buffer, int offset, int count)
@@ -347,7 +347,7 @@ internal abstract class TlsConnectionBase
 		{
 			// Application data is refused while the initial read cipher is still active, that is,
 			// before any cipher change has been received.
-			if (activeReadCipher == ICipher.fvr)
+			if (activeReadCipher == ICipher.Passthrough)
 			{
 				throw new TlsException(AlertCode.UnexpectedMessage, StringLookup.GetString(3504));
 			}
@@ -506,7 +506,7 @@ internal abstract class TlsConnectionBase
 		// once. Any bytes of the next record that arrived in the same read are kept and moved to
 		// the front.
 		Array.Copy(receiveBuffer, 0, recordBuffer, 0, length);
-		int decryptedLength = activeReadCipher.__ndda48569bfc6d60795556a5d(recordBuffer, length);
+		int decryptedLength = activeReadCipher.ProcessRecord(recordBuffer, length);
 		receivedLength -= length;
 		Array.Copy(receiveBuffer, length, receiveBuffer, 0, receivedLength);
 		return decryptedLength;
@@ -561,7 +561,7 @@ internal abstract class TlsConnectionBase
 					ProcessApplicationData(recordBuffer, 5, length - 5);
 					break;
 				default:
-					owner.NotifyDebugWithData(TlsDebugEventType.UnknownMessageType, ProxyType2.Received, SslVersion.Verbose, recordBuffer, 5, length - 5);
+					owner.NotifyDebugWithData(TlsDebugEventType.UnknownMessageType, ProxyType2.Received, TlsDebugLevel.Verbose, recordBuffer, 5, length - 5);
 					break;
 				}
 			}
@@ -613,11 +613,11 @@ internal abstract class TlsConnectionBase
 				emptyRecordBuffer[3] = 0;
 				emptyRecordBuffer[4] = 0;
 				LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), emptyRecordBuffer, 0, 5);
-				int emptyLength = activeWriteCipher.__ndda48569bfc6d60795556a5d(emptyRecordBuffer, 5);
+				int emptyLength = activeWriteCipher.ProcessRecord(emptyRecordBuffer, 5);
 				outgoing.Write(emptyRecordBuffer, 0, emptyLength);
 			}
 			LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), sendBuffer, 0, count + 5);
-			int encryptedLength = activeWriteCipher.__ndda48569bfc6d60795556a5d(sendBuffer, count + 5);
+			int encryptedLength = activeWriteCipher.ProcessRecord(sendBuffer, count + 5);
 			// The cipher is swapped only after the ChangeCipherSpec record has been encrypted,
 			// because that record must still go out under the old write cipher.
 			if (contentType == TlsContentType.ChangeCipherSpec)
@@ -627,7 +627,7 @@ internal abstract class TlsConnectionBase
 				nextWriteCipher = null;
 				if (previousCipher != null)
 				{
-					previousCipher.__n2f0101afe4fda3446c0d65a5();
+					previousCipher.Release();
 				}
 			}
 			outgoing.Write(sendBuffer, 0, encryptedLength);
@@ -673,7 +673,7 @@ internal abstract class TlsConnectionBase
 			}
 			handshakePending = false;
 		}
-		owner.NotifyDebug(TlsDebugEventType.Secured, ProxyType2.None, SslVersion.Info);
+		owner.NotifyDebug(TlsDebugEventType.Secured, ProxyType2.None, TlsDebugLevel.Info);
 	}
 
 	protected void SendAlert(byte level, byte description, bool keepTransport)
@@ -696,7 +696,7 @@ internal abstract class TlsConnectionBase
 			}
 			closing = false;
 		}
-		owner.NotifyDebugWithData(TlsDebugEventType.Alert, ProxyType2.Sent, SslVersion.Info, data, 0, data.Length);
+		owner.NotifyDebugWithData(TlsDebugEventType.Alert, ProxyType2.Sent, TlsDebugLevel.Info, data, 0, data.Length);
 		if (closing)
 		{
 			NotifyClosed();
@@ -861,7 +861,7 @@ internal abstract class TlsConnectionBase
 				text += StringLookup.GetString(2155);
 			}
 			TlsException ex = new TlsException(text);
-			ex.hbx(ErrorCode3.ConnectionClosed);
+			ex.SetProblemType(ErrorCode3.ConnectionClosed);
 			throw ex;
 		}
 	}
@@ -928,7 +928,7 @@ internal abstract class TlsConnectionBase
 		if (!closedNotified)
 		{
 			closedNotified = true;
-			owner.NotifyDebug(TlsDebugEventType.Closed, ProxyType2.None, SslVersion.Info);
+			owner.NotifyDebug(TlsDebugEventType.Closed, ProxyType2.None, TlsDebugLevel.Info);
 		}
 	}
 
@@ -949,7 +949,7 @@ internal abstract class TlsConnectionBase
 			case 10053:
 			case 10054:
 				tlsError = new TlsException(StringLookup.GetString(3712), error);
-				tlsError.hbx(ErrorCode3.ConnectionClosed);
+				tlsError.SetProblemType(ErrorCode3.ConnectionClosed);
 				wrap = false;
 				error = tlsError;
 				break;
@@ -961,14 +961,14 @@ internal abstract class TlsConnectionBase
 			{
 				state = TlsVersion2.Closed;
 			}
-			if (tlsError != null && tlsError.adfi)
+			if (tlsError != null && tlsError.AlertReceived)
 			{
 				CloseTransport();
 			}
 			else
 			{
 				// Description 80 is used when no more specific alert code is available.
-				byte description = (byte)((tlsError == null || tlsError.adfh == null) ? 80 : tlsError.adfh.Description);
+				byte description = (byte)((tlsError == null || tlsError.Alert == null) ? 80 : tlsError.Alert.Description);
 				try
 				{
 					SendAlert(2, description, true);
@@ -987,7 +987,7 @@ internal abstract class TlsConnectionBase
 			}
 			return tlsError;
 		}
-		return new TlsException(RecordFlag.Fatal, AlertCode.InternalError, error.Message, error);
+		return new TlsException(TlsAlertLevel.Fatal, AlertCode.InternalError, error.Message, error);
 	}
 
 	private void CloseTransport()
@@ -1000,22 +1000,22 @@ internal abstract class TlsConnectionBase
 				transport.Close();
 				if (activeReadCipher != null)
 				{
-					activeReadCipher.__n2f0101afe4fda3446c0d65a5();
+					activeReadCipher.Release();
 					activeReadCipher = null;
 				}
 				if (activeWriteCipher != null)
 				{
-					activeWriteCipher.__n2f0101afe4fda3446c0d65a5();
+					activeWriteCipher.Release();
 					activeWriteCipher = null;
 				}
 				if (nextReadCipher != null)
 				{
-					nextReadCipher.__n2f0101afe4fda3446c0d65a5();
+					nextReadCipher.Release();
 					nextReadCipher = null;
 				}
 				if (nextWriteCipher != null)
 				{
-					nextWriteCipher.__n2f0101afe4fda3446c0d65a5();
+					nextWriteCipher.Release();
 					nextWriteCipher = null;
 				}
 			}

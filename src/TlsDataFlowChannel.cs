@@ -228,7 +228,8 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 		_notifications = pipeline.Tags;
 		_logger = pipeline.Options;
 		_contextFactory = pipeline.ResponseFactory;
-		_errorHandler = DelegateExtensions.Guard<Tls13Error, IExecutionContext>(pipeline.Handler);
+		Func<Tls13Error, IExecutionContext, Task> errorHandler = pipeline.Handler;
+		_errorHandler = (error, context) => DelegateExtensions.InvokeSafelyAsyncTwo(errorHandler, error, context);
 		_timeouts = pipeline.Scheduler.Timeouts;
 		_pendingBuffers = new System.Collections.Generic.Queue<Segment<byte>>();
 		_currentBuffer = (_currentBufferOwner = Segment<byte>.Empty);
@@ -769,7 +770,7 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 				_logger.Write(Rebex.LogLevel.Verbose, StringLookup.GetString(28292), StringLookup.GetString(61517));
 				_transports.Switch((CipherState cipher) =>
 				{
-					cipher.Invalidate();
+					cipher.Unwrap();
 					cipher.Dispose();
 				}, () =>
 				{
@@ -1303,6 +1304,6 @@ internal partial class TlsDataFlowChannel : IAsyncStream, IConnection, IAsyncRea
 
 	private static CipherSpec2 CreateCloseNotify()
 	{
-		return new CipherSpec2(HeartbeatMessageType.Request, AlertDescription.CloseNotify);
+		return new CipherSpec2(TlsAlertLevel.Warning, AlertCode.CloseNotify);
 	}
 }

@@ -9,7 +9,7 @@ internal class TlsDebugEventArgs : EventArgs
 {
 	private TlsDebugEventType eventType;
 	private ProxyType2 source;
-	private SslVersion target;
+	private TlsDebugLevel target;
 	private byte[] data;
 
 	public TlsDebugEventType EventType
@@ -28,7 +28,7 @@ internal class TlsDebugEventArgs : EventArgs
 		get { return source; }
 	}
 
-	public SslVersion Target
+	public TlsDebugLevel Target
 	{
 		get { return target; }
 	}
@@ -38,7 +38,7 @@ internal class TlsDebugEventArgs : EventArgs
 		return data;
 	}
 
-	public TlsDebugEventArgs(TlsDebugEventType eventType, ProxyType2 source, SslVersion target)
+	public TlsDebugEventArgs(TlsDebugEventType eventType, ProxyType2 source, TlsDebugLevel target)
 	{
 		this.eventType = eventType;
 		this.source = source;
@@ -50,7 +50,7 @@ internal class TlsDebugEventArgs : EventArgs
 	/// Data is serialized once at construction, so later changes to the fragment do not show up in
 	/// the event.
 	/// </summary>
-	internal TlsDebugEventArgs(TlsDebugEventType eventType, ProxyType2 source, SslVersion target, Fragment fragment)
+	internal TlsDebugEventArgs(TlsDebugEventType eventType, ProxyType2 source, TlsDebugLevel target, Fragment fragment)
 	{
 		this.eventType = eventType;
 		this.source = source;
@@ -61,7 +61,7 @@ internal class TlsDebugEventArgs : EventArgs
 	/// <summary>
 	/// Copies the slice so the event keeps its bytes after the caller reuses its buffer.
 	/// </summary>
-	public TlsDebugEventArgs(TlsDebugEventType eventType, ProxyType2 source, SslVersion target, byte[] buffer, int offset, int count)
+	public TlsDebugEventArgs(TlsDebugEventType eventType, ProxyType2 source, TlsDebugLevel target, byte[] buffer, int offset, int count)
 	{
 		this.eventType = eventType;
 		this.source = source;

@@ -152,11 +152,11 @@ internal class TlsHandshake : TlsConnectionBase
 		{
 			if (chain.Count > 0)
 			{
-				string side = Parameters.HandshakeMode == KeyUsage.Client ? StringLookup.GetString(21616) : StringLookup.GetString(14950);
+				string side = Parameters.Entity == KeyUsage.Client ? StringLookup.GetString(21616) : StringLookup.GetString(14950);
 				LogFormat(LogLevel.Debug, StringLookup.GetString(5178), new object[] { side, chain[0].GetSubjectName() });
 			}
 
-			result = Parameters.CertificateVerifier.Verify(_socket.Owner, serverName, chain);
+			result = Parameters.CertificateVerifier.Verify(_socket.AdapterSocket, serverName, chain);
 		}
 		catch (Exception ex)
 		{
@@ -243,7 +243,7 @@ internal class TlsHandshake : TlsConnectionBase
 		if (message == null)
 			throw new TlsException(AlertCode.UnexpectedMessage, StringLookup.GetString(4754));
 
-		if (Parameters.HandshakeMode == KeyUsage.Client)
+		if (Parameters.Entity == KeyUsage.Client)
 			ProcessClientMessage(buffer, offset, count, message);
 		else
 			ProcessServerMessage(buffer, offset, count, message);
@@ -289,13 +289,13 @@ internal class TlsHandshake : TlsConnectionBase
 		switch (message.HandshakeType)
 		{
 			case TlsContentType2.HelloRequest:
-				_socket.NotifyDebugWithData(TlsDebugEventType.HelloRequest, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.HelloRequest, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				return;
 
 			case TlsContentType2.ClientHello:
 				{
 					_clientHello = (ClientHello2)message;
-					_socket.NotifyDebugWithData(TlsDebugEventType.ClientHello, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.ClientHello, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 
 					// check for cached session
 					byte[] sessionId = null;
@@ -308,7 +308,7 @@ internal class TlsHandshake : TlsConnectionBase
 						{
 							_resuming = true;
 							sessionId = _session.IdBytes;
-							_socket.NotifyDebug(TlsDebugEventType.ResumingCachedSession, ProxyType2.None, SslVersion.Info);
+							_socket.NotifyDebug(TlsDebugEventType.ResumingCachedSession, ProxyType2.None, TlsDebugLevel.Info);
 						}
 					}
 
@@ -348,7 +348,7 @@ internal class TlsHandshake : TlsConnectionBase
 					// Records use the version the client offered from here on.
 					version = _clientHello.Version;
 					SendFragment(_serverHello);
-					_socket.NotifyDebugWithFragment(TlsDebugEventType.ServerHello, ProxyType2.Sent, SslVersion.Debug, _serverHello);
+					_socket.NotifyDebugWithFragment(TlsDebugEventType.ServerHello, ProxyType2.Sent, TlsDebugLevel.Debug, _serverHello);
 					FlushOutgoing();
 
 					// Resumption skips certificate and key exchange. Keys come from the cached
@@ -367,14 +367,14 @@ internal class TlsHandshake : TlsConnectionBase
 
 						ChangeCipherSpecFragment changeCipherSpec = new ChangeCipherSpecFragment();
 						SendFragment(changeCipherSpec);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, SslVersion.Debug, changeCipherSpec);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, TlsDebugLevel.Debug, changeCipherSpec);
 						FlushOutgoing();
 
 						// send server finished
 						byte[] verifyData = _keyMaterial.ComputeFinishedData(_handshakeMessages, KeyUsage.Server);
 						_serverVerifyData = verifyData;
 						FinishedMessage2 serverFinished = new FinishedMessage2(verifyData);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, SslVersion.Debug, serverFinished);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, TlsDebugLevel.Debug, serverFinished);
 						SendFragment(serverFinished);
 						FlushOutgoing();
 						return;
@@ -386,7 +386,7 @@ internal class TlsHandshake : TlsConnectionBase
 						// send certificate
 						_serverCertificate = new CertificateMessage2(Parameters.ClientCertificateChain);
 						SendFragment(_serverCertificate);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.Certificate, ProxyType2.Sent, SslVersion.Debug, _serverCertificate);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.Certificate, ProxyType2.Sent, TlsDebugLevel.Debug, _serverCertificate);
 						FlushOutgoing();
 					}
 
@@ -401,7 +401,7 @@ internal class TlsHandshake : TlsConnectionBase
 						{
 							_keyExchange = new DiffieHellmanHelper();
 							_keyExchange.ImportRsa(Parameters.RsaKeyParameters);
-							RSAParameters rsaParameters = _keyExchange.ExportPublicKeyInfo().GetRSAParameters();
+							RSAParameters rsaParameters = _keyExchange.ExportPublicKeyInfo().GetRsaParameters();
 							_serverKeyExchange = new ServerKeyExchangeMessage(Parameters.ClientCertificateChain[0], rsaParameters, _clientHello.Random, _serverHello.Random, ProtocolVersion);
 						}
 					}
@@ -445,7 +445,7 @@ internal class TlsHandshake : TlsConnectionBase
 					if (_serverKeyExchange != null)
 					{
 						SendFragment(_serverKeyExchange);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.ServerKeyExchange, ProxyType2.Sent, SslVersion.Debug, _serverKeyExchange);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.ServerKeyExchange, ProxyType2.Sent, TlsDebugLevel.Debug, _serverKeyExchange);
 						FlushOutgoing();
 					}
 
@@ -453,25 +453,25 @@ internal class TlsHandshake : TlsConnectionBase
 					{
 						CertificateRequestMessage certificateRequest = new CertificateRequestMessage(Parameters.AcceptableCertificateAuthorities, ProtocolVersion);
 						SendFragment(certificateRequest);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.CertificateRequest, ProxyType2.Sent, SslVersion.Debug, certificateRequest);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.CertificateRequest, ProxyType2.Sent, TlsDebugLevel.Debug, certificateRequest);
 						FlushOutgoing();
 					}
 
 					// send server hello done
 					_serverHelloDone = new ServerHelloDoneMessage();
 					SendFragment(_serverHelloDone);
-					_socket.NotifyDebugWithFragment(TlsDebugEventType.ServerHelloDone, ProxyType2.Sent, SslVersion.Debug, _serverHelloDone);
+					_socket.NotifyDebugWithFragment(TlsDebugEventType.ServerHelloDone, ProxyType2.Sent, TlsDebugLevel.Debug, _serverHelloDone);
 					FlushOutgoing();
 					return;
 				}
 
 			case TlsContentType2.ServerHello:
-				_socket.NotifyDebugWithData(TlsDebugEventType.ServerHello, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.ServerHello, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				throw new TlsException(AlertCode.UnexpectedMessage, StringUtilities.Format(StringLookup.GetString(4987), new object[] { StringLookup.GetString(64) }));
 
 			case TlsContentType2.Certificate:
 				_clientCertificate = (CertificateMessage2)message;
-				_socket.NotifyDebugWithData(TlsDebugEventType.Certificate, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.Certificate, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				// A client certificate is accepted only if one was requested.
 				if (Parameters.CertificateSelector == CertificateSelector.None)
 					throw new TlsException(AlertCode.UnexpectedMessage);
@@ -485,7 +485,7 @@ internal class TlsHandshake : TlsConnectionBase
 				try
 				{
 					_clientKeyExchange = (ClientKeyExchangeMessage)message;
-					_socket.NotifyDebugWithData(TlsDebugEventType.ClientKeyExchange, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.ClientKeyExchange, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 
 					// A required client certificate must have arrived before the key exchange.
 					if (Parameters.CertificateSelector == CertificateSelector.Require && _clientCertificate == null)
@@ -604,7 +604,7 @@ internal class TlsHandshake : TlsConnectionBase
 
 			case TlsContentType2.CertificateVerify:
 				{
-					_socket.NotifyDebugWithData(TlsDebugEventType.CertificateVerify, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.CertificateVerify, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 					CertificateVerify2 certificateVerify = (CertificateVerify2)message;
 					// CertificateVerify without a non-empty client certificate cannot be checked.
 					if (_clientCertificate == null)
@@ -626,10 +626,10 @@ internal class TlsHandshake : TlsConnectionBase
 			case TlsContentType2.Finished:
 				{
 					FinishedMessage2 finished = (FinishedMessage2)message;
-					_socket.NotifyDebugWithData(TlsDebugEventType.Finished, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.Finished, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 
 					// received finished without received change cipher spec
-					if (ReadCipher != null || PendingReadCipher == ICipher.NullCipher)
+					if (ReadCipher != null || PendingReadCipher == ICipher.Passthrough)
 						throw new TlsException(AlertCode.UnexpectedMessage, StringLookup.GetString(4895));
 
 					byte[] verifyData = _keyMaterial.ComputeFinishedData(_handshakeMessages, KeyUsage.Client);
@@ -644,7 +644,7 @@ internal class TlsHandshake : TlsConnectionBase
 					{
 						ChangeCipherSpecFragment changeCipherSpec = new ChangeCipherSpecFragment();
 						SendFragment(changeCipherSpec);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, SslVersion.Debug, changeCipherSpec);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, TlsDebugLevel.Debug, changeCipherSpec);
 						FlushOutgoing();
 
 						// send server finished
@@ -652,7 +652,7 @@ internal class TlsHandshake : TlsConnectionBase
 						verifyData = _keyMaterial.ComputeFinishedData(_handshakeMessages, KeyUsage.Server);
 						_serverVerifyData = verifyData;
 						finished = new FinishedMessage2(verifyData);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, SslVersion.Debug, finished);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, TlsDebugLevel.Debug, finished);
 						SendFragment(finished);
 						FlushOutgoing();
 					}
@@ -681,7 +681,7 @@ internal class TlsHandshake : TlsConnectionBase
 				}
 
 			default:
-				_socket.NotifyDebugWithData(TlsDebugEventType.UnknownHandshakeMessage, ProxyType2.Received, SslVersion.Info, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.UnknownHandshakeMessage, ProxyType2.Received, TlsDebugLevel.Info, buffer, offset, count);
 				return;
 		}
 	}
@@ -696,18 +696,18 @@ internal class TlsHandshake : TlsConnectionBase
 		switch (message.HandshakeType)
 		{
 			case TlsContentType2.HelloRequest:
-				_socket.NotifyDebugWithData(TlsDebugEventType.HelloRequest, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.HelloRequest, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				OnCloseNotify();
 				return;
 
 			case TlsContentType2.ClientHello:
-				_socket.NotifyDebugWithData(TlsDebugEventType.ClientHello, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.ClientHello, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				throw new TlsException(AlertCode.UnexpectedMessage, StringUtilities.Format(StringLookup.GetString(5084), new object[] { StringLookup.GetString(1964) }));
 
 			case TlsContentType2.ServerHello:
 				{
 					_serverHello = (ServerHello2)message;
-					_socket.NotifyDebugWithData(TlsDebugEventType.ServerHello, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.ServerHello, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 
 					// The server may choose a lower version than offered but never a higher one. A
 					// lower version must also be enabled locally.
@@ -720,7 +720,7 @@ internal class TlsHandshake : TlsConnectionBase
 						LogFormat(LogLevel.Info, StringLookup.GetString(5103), new object[] { TlsCipher.GetProtocolName((TlsProtocol)_clientHello.Version), TlsCipher.GetProtocolName((TlsProtocol)_serverHello.Version) });
 
 						if (_serverHello.Version > _clientHello.Version)
-							throw new TlsException(RecordFlag.Fatal, AlertCode.ProtocolVersion, StringLookup.GetString(5055), null);
+							throw new TlsException(TlsAlertLevel.Fatal, AlertCode.ProtocolVersion, StringLookup.GetString(5055), null);
 
 						TlsVersion allowedVersions = Parameters.GetEffectiveVersion();
 						bool allowed = false;
@@ -747,11 +747,11 @@ internal class TlsHandshake : TlsConnectionBase
 								break;
 
 							default:
-								throw new TlsException(RecordFlag.Fatal, AlertCode.ProtocolVersion, StringLookup.GetString(7264), null);
+								throw new TlsException(TlsAlertLevel.Fatal, AlertCode.ProtocolVersion, StringLookup.GetString(7264), null);
 						}
 
 						if (!allowed)
-							throw new TlsException(RecordFlag.Fatal, AlertCode.ProtocolVersion, StringLookup.GetString(7365), null);
+							throw new TlsException(TlsAlertLevel.Fatal, AlertCode.ProtocolVersion, StringLookup.GetString(7365), null);
 
 						version = _serverHello.Version;
 					}
@@ -771,7 +771,7 @@ internal class TlsHandshake : TlsConnectionBase
 					if (ByteUtils.ByteArrayEquals(_clientHello.SessionId, _serverHello.SessionId))
 					{
 						// server accepted the cached session
-						_socket.NotifyDebug(TlsDebugEventType.ResumingCachedSession, ProxyType2.None, SslVersion.Info);
+						_socket.NotifyDebug(TlsDebugEventType.ResumingCachedSession, ProxyType2.None, TlsDebugLevel.Info);
 						_serverCertificate = _session.ServerCertificate;
 						_keyMaterial = new TlsKeyMaterial(_serverHello.Cipher, KeyUsage.Client, _clientHello.Random, _serverHello.Random);
 						_keyMaterial.MasterSecret = _session.MasterSecret;
@@ -791,7 +791,7 @@ internal class TlsHandshake : TlsConnectionBase
 			case TlsContentType2.Certificate:
 				{
 					_serverCertificate = (CertificateMessage2)message;
-					_socket.NotifyDebugWithData(TlsDebugEventType.Certificate, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.Certificate, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 
 					KeyAlgorithm keyAlgorithm = _serverCertificate.LeafKeyAlgorithm;
 					// The leaf key algorithm must match what the chosen suite requires.
@@ -806,18 +806,18 @@ internal class TlsHandshake : TlsConnectionBase
 
 			case TlsContentType2.ServerKeyExchange:
 				_serverKeyExchange = (ServerKeyExchangeMessage)message;
-				_socket.NotifyDebugWithData(TlsDebugEventType.ServerKeyExchange, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.ServerKeyExchange, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				return;
 
 			case TlsContentType2.CertificateRequest:
 				_certificateRequest = (CertificateRequestMessage)message;
-				_socket.NotifyDebugWithData(TlsDebugEventType.CertificateRequest, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.CertificateRequest, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				return;
 
 			case TlsContentType2.ServerHelloDone:
 				{
 					_serverHelloDone = (ServerHelloDoneMessage)message;
-					_socket.NotifyDebugWithData(TlsDebugEventType.ServerHelloDone, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.ServerHelloDone, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 
 					TlsKeyExchangeAlgorithm keyExchangeAlgorithm = _serverHello.Cipher.KeyExchangeAlgorithm;
 					// Keys must not be active yet when ServerHelloDone arrives. Otherwise this
@@ -976,7 +976,7 @@ internal class TlsHandshake : TlsConnectionBase
 							try
 							{
 								Log(LogLevel.Debug, StringLookup.GetString(7973));
-								chain = Parameters.CertificateRequestHandler.Request(_socket.Owner, _certificateRequest.CertificateAuthorities);
+								chain = Parameters.CertificateRequestHandler.GetCertificateChain(_socket.AdapterSocket, _certificateRequest.CertificateAuthorities);
 							}
 							catch (Exception ex)
 							{
@@ -1000,14 +1000,14 @@ internal class TlsHandshake : TlsConnectionBase
 						if (_clientCertificate.Certificates.Count > 0 || _serverHello.Version >= 769)
 						{
 							SendFragment(_clientCertificate);
-							_socket.NotifyDebugWithFragment(TlsDebugEventType.Certificate, ProxyType2.Sent, SslVersion.Debug, _clientCertificate);
+							_socket.NotifyDebugWithFragment(TlsDebugEventType.Certificate, ProxyType2.Sent, TlsDebugLevel.Debug, _clientCertificate);
 						}
 						else
 						{
 							// SSL 3.0 uses an alert instead of an empty certificate message
-							Alert alert = new Alert(RecordFlag.Warning, AlertCode.NoCertificate);
+							Alert alert = new Alert((byte)TlsAlertLevel.Warning, (byte)AlertCode.NoCertificate);
 							SendFragment(alert);
-							_socket.NotifyDebugWithFragment(TlsDebugEventType.Alert, ProxyType2.Sent, SslVersion.Debug, alert);
+							_socket.NotifyDebugWithFragment(TlsDebugEventType.Alert, ProxyType2.Sent, TlsDebugLevel.Debug, alert);
 						}
 						FlushOutgoing();
 					}
@@ -1028,7 +1028,7 @@ internal class TlsHandshake : TlsConnectionBase
 					}
 
 					SendFragment(_clientKeyExchange);
-					_socket.NotifyDebugWithFragment(TlsDebugEventType.ClientKeyExchange, ProxyType2.Sent, SslVersion.Debug, _clientKeyExchange);
+					_socket.NotifyDebugWithFragment(TlsDebugEventType.ClientKeyExchange, ProxyType2.Sent, TlsDebugLevel.Debug, _clientKeyExchange);
 
 					_keyMaterial = new TlsKeyMaterial(_serverHello.Cipher, KeyUsage.Client, _clientHello.Random, _serverHello.Random);
 					_keyMaterial.DeriveMasterSecret(calculator);
@@ -1050,7 +1050,7 @@ internal class TlsHandshake : TlsConnectionBase
 
 						CertificateVerify2 certificateVerify = new CertificateVerify2(signatureAlgorithm, ownCertificate.KeyAlgorithm, signature, ProtocolVersion);
 						SendFragment(certificateVerify);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.CertificateVerify, ProxyType2.Sent, SslVersion.Debug, certificateVerify);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.CertificateVerify, ProxyType2.Sent, TlsDebugLevel.Debug, certificateVerify);
 					}
 
 					// The new ciphers are installed right before ChangeCipherSpec, so the Finished
@@ -1060,33 +1060,33 @@ internal class TlsHandshake : TlsConnectionBase
 
 					ChangeCipherSpecFragment changeCipherSpec = new ChangeCipherSpecFragment();
 					SendFragment(changeCipherSpec);
-					_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, SslVersion.Debug, changeCipherSpec);
+					_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, TlsDebugLevel.Debug, changeCipherSpec);
 
 					// send client finished
 					byte[] verifyData = _keyMaterial.ComputeFinishedData(_handshakeMessages, KeyUsage.Client);
 					_clientVerifyData = verifyData;
 					FinishedMessage2 clientFinished = new FinishedMessage2(verifyData);
-					_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, SslVersion.Debug, clientFinished);
+					_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, TlsDebugLevel.Debug, clientFinished);
 					SendFragment(clientFinished);
 					FlushOutgoing();
 					return;
 				}
 
 			case TlsContentType2.CertificateVerify:
-				_socket.NotifyDebugWithData(TlsDebugEventType.CertificateVerify, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.CertificateVerify, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				throw new TlsException(AlertCode.UnexpectedMessage, StringUtilities.Format(StringLookup.GetString(5084), new object[] { StringLookup.GetString(347) }));
 
 			case TlsContentType2.ClientKeyExchange:
-				_socket.NotifyDebugWithData(TlsDebugEventType.ClientKeyExchange, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.ClientKeyExchange, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 				throw new TlsException(AlertCode.UnexpectedMessage, StringUtilities.Format(StringLookup.GetString(5084), new object[] { StringLookup.GetString(926) }));
 
 			case TlsContentType2.Finished:
 				{
 					FinishedMessage2 finished = (FinishedMessage2)message;
-					_socket.NotifyDebugWithData(TlsDebugEventType.Finished, ProxyType2.Received, SslVersion.Debug, buffer, offset, count);
+					_socket.NotifyDebugWithData(TlsDebugEventType.Finished, ProxyType2.Received, TlsDebugLevel.Debug, buffer, offset, count);
 
 					// received finished without received change cipher spec
-					if (ReadCipher != null || PendingReadCipher == ICipher.NullCipher)
+					if (ReadCipher != null || PendingReadCipher == ICipher.Passthrough)
 						throw new TlsException(AlertCode.UnexpectedMessage, StringLookup.GetString(4895));
 
 					byte[] verifyData = _keyMaterial.ComputeFinishedData(_handshakeMessages, KeyUsage.Server);
@@ -1103,14 +1103,14 @@ internal class TlsHandshake : TlsConnectionBase
 
 						ChangeCipherSpecFragment changeCipherSpec = new ChangeCipherSpecFragment();
 						SendFragment(changeCipherSpec);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, SslVersion.Debug, changeCipherSpec);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.ChangeCipherSpec, ProxyType2.Sent, TlsDebugLevel.Debug, changeCipherSpec);
 						FlushOutgoing();
 
 						// send client finished
 						verifyData = _keyMaterial.ComputeFinishedData(_handshakeMessages, KeyUsage.Client);
 						_clientVerifyData = verifyData;
 						finished = new FinishedMessage2(verifyData);
-						_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, SslVersion.Debug, finished);
+						_socket.NotifyDebugWithFragment(TlsDebugEventType.Finished, ProxyType2.Sent, TlsDebugLevel.Debug, finished);
 						SendFragment(finished);
 						FlushOutgoing();
 					}
@@ -1124,7 +1124,7 @@ internal class TlsHandshake : TlsConnectionBase
 				}
 
 			default:
-				_socket.NotifyDebugWithData(TlsDebugEventType.UnknownHandshakeMessage, ProxyType2.Received, SslVersion.Info, buffer, offset, count);
+				_socket.NotifyDebugWithData(TlsDebugEventType.UnknownHandshakeMessage, ProxyType2.Received, TlsDebugLevel.Info, buffer, offset, count);
 				return;
 		}
 	}
@@ -1211,7 +1211,7 @@ internal class TlsHandshake : TlsConnectionBase
 			if (_secureRenegotiation)
 			{
 				LogFormat(LogLevel.Error, StringLookup.GetString(4225), new object[] { side });
-				throw new TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
+				throw new TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
 			}
 
 			LogFormat(LogLevel.Debug, StringLookup.GetString(4471), new object[] { side });
@@ -1224,7 +1224,7 @@ internal class TlsHandshake : TlsConnectionBase
 		if (length < 0 || info[0] != length)
 		{
 			LogFormat(LogLevel.Error, StringLookup.GetString(4360), new object[] { side });
-			throw new TlsException(RecordFlag.Fatal, AlertCode.DecodeError, StringLookup.GetString(4437), null);
+			throw new TlsException(TlsAlertLevel.Fatal, AlertCode.DecodeError, StringLookup.GetString(4437), null);
 		}
 
 		// The first time the extension is seen, secure renegotiation is switched on for this
@@ -1235,14 +1235,14 @@ internal class TlsHandshake : TlsConnectionBase
 			if (_handshakeCompleted)
 			{
 				LogFormat(LogLevel.Error, StringLookup.GetString(4384), new object[] { side });
-				throw new TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
+				throw new TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
 			}
 
 			_secureRenegotiation = true;
 			if (length != 0)
 			{
 				LogFormat(LogLevel.Error, StringLookup.GetString(4490), new object[] { side });
-				throw new TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
+				throw new TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
 			}
 
 			LogFormat(LogLevel.Debug, StringLookup.GetString(4517), new object[] { side });
@@ -1279,7 +1279,7 @@ internal class TlsHandshake : TlsConnectionBase
 		if (!valid)
 		{
 			LogFormat(LogLevel.Error, StringLookup.GetString(4734), new object[] { side });
-			throw new TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
+			throw new TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4437), null);
 		}
 
 		Log(LogLevel.Debug, StringLookup.GetString(4631));
@@ -1289,7 +1289,7 @@ internal class TlsHandshake : TlsConnectionBase
 	{
 		// An alert body is two bytes, level then description.
 		Alert alert = new Alert(buffer[offset], buffer[offset + 1]);
-		_socket.NotifyDebugWithData(TlsDebugEventType.Alert, ProxyType2.Received, SslVersion.Info, buffer, offset, count);
+		_socket.NotifyDebugWithData(TlsDebugEventType.Alert, ProxyType2.Received, TlsDebugLevel.Info, buffer, offset, count);
 
 		// Level 2 is fatal and ends the connection with an exception.
 		if (alert.Level == 2)
@@ -1316,6 +1316,14 @@ internal class TlsHandshake : TlsConnectionBase
 			WriteHandshakeBytes(data, 0, data.Length);
 
 		SendRecord(fragment.ContentType, data, 0, data.Length);
+	}
+
+	/// <summary>
+	/// Builds a TLS 1.2 hello from the settings alone, offering their available cipher suites.
+	/// </summary>
+	internal static ClientHello2 CreateHello(TlsSettings settings, bool includeScsv, byte[] sessionId, string serverName, byte[] extensions)
+	{
+		return new ClientHello2(TlsProtocol.TLS12, settings.GetAvailableCipherSuites(), includeScsv, settings, sessionId, serverName, extensions);
 	}
 
 	protected override void OnCloseNotify()
@@ -1360,7 +1368,7 @@ internal class TlsHandshake : TlsConnectionBase
 		// After masking, no suite may be left for the chosen protocol, and the handshake cannot
 		// start.
 		if (cipherSuites == TlsCipherSuite.None)
-			throw new TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4863), null);
+			throw new TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4863), null);
 
 		// A renegotiation keeps the version already in use. Whether renegotiation info is enabled
 		// is decided once, in the first handshake only.
@@ -1369,7 +1377,7 @@ internal class TlsHandshake : TlsConnectionBase
 		else
 			_renegotiationInfoEnabled = (Parameters.ConfigHandler & ConfigHandler.DisableRenegotiationInfo) == 0;
 
-		if (Parameters.HandshakeMode == KeyUsage.Client)
+		if (Parameters.Entity == KeyUsage.Client)
 		{
 			_handshakeMessages = new MemoryStream();
 
@@ -1428,17 +1436,17 @@ internal class TlsHandshake : TlsConnectionBase
 			// A server chain whose leaf has no private key cannot sign or decrypt, so the
 			// handshake fails before anything is sent.
 			if (chain != null && !hasPrivateKey)
-				throw new TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(6277), null);
+				throw new TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(6277), null);
 
 			// ask the client to renegotiate
 			if (_handshakeCompleted)
 				SendFragment(new HelloRequestMessage());
 		}
 
-		_socket.NotifyDebug(TlsDebugEventType.Negotiating, ProxyType2.None, SslVersion.Info);
+		_socket.NotifyDebug(TlsDebugEventType.Negotiating, ProxyType2.None, TlsDebugLevel.Info);
 
 		if (clientHelloSent)
-			_socket.NotifyDebugWithFragment(TlsDebugEventType.ClientHello, ProxyType2.Sent, SslVersion.Debug, _clientHello);
+			_socket.NotifyDebugWithFragment(TlsDebugEventType.ClientHello, ProxyType2.Sent, TlsDebugLevel.Debug, _clientHello);
 
 		FlushOutgoing();
 	}

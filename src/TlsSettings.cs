@@ -192,7 +192,7 @@ internal class TlsSettings : IPropertyStore
 		}
 	}
 
-	public KeyUsage HandshakeMode
+	public KeyUsage Entity
 	{
 		get
 		{
@@ -347,7 +347,7 @@ internal class TlsSettings : IPropertyStore
 		SignatureScheme[] array = this.resolvedItems;
 		if (array == null || array.Length == 0)
 		{
-			throw new TlsException(RecordFlag.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4863), null);
+			throw new TlsException(TlsAlertLevel.Fatal, AlertCode.HandshakeFailure, StringLookup.GetString(4863), null);
 		}
 		return array;
 	}
@@ -732,7 +732,7 @@ internal class TlsSettings : IPropertyStore
 	/// Only the one recognised name is accepted, and its value must be a bool or the cast throws.
 	/// Every other name, including null, throws InvalidOperationException.
 	/// </summary>
-	void IPropertyStore.SetPropertyValue(string name, object value)
+	void IPropertyStore.SetProperty(string name, object value)
 	{
 		if (name != null && name == StringLookup.GetString(6698))
 		{
@@ -742,7 +742,7 @@ internal class TlsSettings : IPropertyStore
 		throw new InvalidOperationException(StringLookup.GetString(31491));
 	}
 
-	object IPropertyStore.GetPropertyValue(string name)
+	object IPropertyStore.GetProperty(string name)
 	{
 		if (name != null && name == StringLookup.GetString(6698))
 		{
@@ -753,7 +753,7 @@ internal class TlsSettings : IPropertyStore
 
 	private TlsVersion version = TlsVersion.Any;
 
-	private KeyUsage handshakeMode = KeyUsage.Medium;
+	private KeyUsage handshakeMode = KeyUsage.Client;
 
 	private TlsCipherSuite cipherSuites = TlsCipherSuite.RSA_WITH_3DES_EDE_CBC_SHA | TlsCipherSuite.RSA_WITH_AES_128_CBC_SHA | TlsCipherSuite.RSA_WITH_AES_256_CBC_SHA | TlsCipherSuite.DHE_DSS_WITH_3DES_EDE_CBC_SHA | TlsCipherSuite.DHE_DSS_WITH_AES_128_CBC_SHA | TlsCipherSuite.DHE_DSS_WITH_AES_256_CBC_SHA | TlsCipherSuite.DHE_RSA_WITH_3DES_EDE_CBC_SHA | TlsCipherSuite.DHE_RSA_WITH_AES_128_CBC_SHA | TlsCipherSuite.DHE_RSA_WITH_AES_256_CBC_SHA | TlsCipherSuite.RSA_WITH_AES_128_CBC_SHA256 | TlsCipherSuite.RSA_WITH_AES_256_CBC_SHA256 | TlsCipherSuite.DHE_DSS_WITH_AES_128_CBC_SHA256 | TlsCipherSuite.DHE_RSA_WITH_AES_128_CBC_SHA256 | TlsCipherSuite.DHE_DSS_WITH_AES_256_CBC_SHA256 | TlsCipherSuite.DHE_RSA_WITH_AES_256_CBC_SHA256 | TlsCipherSuite.ECDHE_RSA_WITH_AES_128_CBC_SHA | TlsCipherSuite.ECDHE_RSA_WITH_AES_256_CBC_SHA | TlsCipherSuite.ECDHE_RSA_WITH_AES_128_CBC_SHA256 | TlsCipherSuite.ECDHE_RSA_WITH_AES_256_CBC_SHA384 | TlsCipherSuite.ECDHE_RSA_WITH_3DES_EDE_CBC_SHA | TlsCipherSuite.ECDHE_ECDSA_WITH_AES_128_CBC_SHA | TlsCipherSuite.ECDHE_ECDSA_WITH_AES_256_CBC_SHA | TlsCipherSuite.ECDHE_ECDSA_WITH_AES_128_CBC_SHA256 | TlsCipherSuite.ECDHE_ECDSA_WITH_AES_256_CBC_SHA384 | TlsCipherSuite.ECDHE_ECDSA_WITH_3DES_EDE_CBC_SHA | TlsCipherSuite.RSA_WITH_AES_128_GCM_SHA256 | TlsCipherSuite.RSA_WITH_AES_256_GCM_SHA384 | TlsCipherSuite.DHE_RSA_WITH_AES_128_GCM_SHA256 | TlsCipherSuite.DHE_RSA_WITH_AES_256_GCM_SHA384 | TlsCipherSuite.DHE_DSS_WITH_AES_128_GCM_SHA256 | TlsCipherSuite.DHE_DSS_WITH_AES_256_GCM_SHA384 | TlsCipherSuite.ECDHE_ECDSA_WITH_AES_128_GCM_SHA256 | TlsCipherSuite.ECDHE_ECDSA_WITH_AES_256_GCM_SHA384 | TlsCipherSuite.ECDHE_RSA_WITH_AES_128_GCM_SHA256 | TlsCipherSuite.ECDHE_RSA_WITH_AES_256_GCM_SHA384;
 

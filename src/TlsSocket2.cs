@@ -166,7 +166,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         get { return new ConnectionEndPoints(innerSocket); }
     }
 
-    public bool IsSecured
+    public bool IsConnected
     {
         get
         {
@@ -182,7 +182,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     /// <summary>
     /// Gets the size of the data that can be read.
     /// </summary>
-    public int AvailableBytes
+    public int Available
     {
         // Loops because one buffered record may hold no application data, such as a handshake or
         // alert record. Each pass processes one record until data appears or no records are
@@ -211,7 +211,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
                 else
                 {
                     // Without a TLS layer, this returns the async socket's Handle value directly.
-                    return asyncSocket.Handle;
+                    return asyncSocket.Available;
                 }
             }
         }
@@ -224,24 +224,24 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     public SocketState GetState()
     {
         SocketState state = ProxyResolver.ResolveStatus(innerSocket);
-        if (state == SocketState.DataAvailable)
+        if (state == SocketState.Open)
         {
-            return SocketState.DataAvailable;
+            return SocketState.Open;
         }
         TlsHandshake tls = connection;
         if (tls == null)
         {
-            return SocketState.None;
+            return SocketState.Closed;
         }
         if (tls.HasBufferedRecord)
         {
-            return SocketState.DataAvailable;
+            return SocketState.Open;
         }
         if (tls.BufferedApplicationDataLength > 0)
         {
-            return SocketState.DataAvailable;
+            return SocketState.Open;
         }
-        return SocketState.None;
+        return SocketState.Closed;
     }
 
     /// <summary>
@@ -339,7 +339,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         }
     }
 
-    public CertificateChain LocalCertificates
+    public CertificateChain ServerCertificateChain
     {
         get
         {
@@ -352,7 +352,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         }
     }
 
-    public CertificateChain RemoteCertificates
+    public CertificateChain ClientCertificateChain
     {
         get
         {
@@ -365,7 +365,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         }
     }
 
-    public bool HasConnection
+    public bool IsSecure
     {
         get
         {
@@ -379,12 +379,12 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     public KeyUsage Mode
     {
-        get { return settings.HandshakeMode; }
+        get { return settings.Entity; }
     }
 
-    public AuthState Options
+    public AuthState ExchangeMode
     {
-        get { return AuthState.None; }
+        get { return AuthState.Initial; }
     }
 
     #endregion
@@ -445,7 +445,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     #region private members
 
-    private void LogDebugEvent(TlsDebugEventType type, ProxyType2 direction, SslVersion severity)
+    private void LogDebugEvent(TlsDebugEventType type, ProxyType2 direction, TlsDebugLevel severity)
     {
         // The upper 16 bits of the event type hold its group. For example, 200706 >> 16 is 3, so
         // that value falls in group 3.
@@ -479,15 +479,15 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         sb.Append(GetTypeName(type));
         switch (direction)
         {
-            case ProxyType2.Local:
+            case ProxyType2.Sent:
                 sb.Append(StringLookup.GetString(843));
                 break;
-            case ProxyType2.Remote:
+            case ProxyType2.Received:
                 sb.Append(StringLookup.GetString(832));
                 break;
         }
         // Important events are logged at Info level; all other severities go out at Debug level.
-        logWriter.Write(severity == SslVersion.Important ? LogLevel.Info : LogLevel.Debug, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), sb.ToString());
+        logWriter.Write(severity == TlsDebugLevel.Important ? LogLevel.Info : LogLevel.Debug, typeof(TlsSocket3), innerSocket.GetHashCode(), StringLookup.GetString(28292), sb.ToString());
     }
 
     private static string GetGroupName(TlsDebugEventGroup group)
@@ -617,7 +617,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     [Obsolete("TlsDebug event API has been deprecated and will be removed. Use LogWriter instead.", false)]
     [Browsable(false)]
     [EditorBrowsable(EditorBrowsableState.Never)]
-    public SslVersion DebugLevel
+    public TlsDebugLevel DebugLevel
     {
         get { return debugLevel; }
         set { debugLevel = value; }
@@ -660,7 +660,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     /// the deprecated event fires only when severity is within DebugLevel and a handler is
     /// subscribed.
     /// </summary>
-    internal void NotifyDebug(TlsDebugEventType type, ProxyType2 direction, SslVersion severity)
+    internal void NotifyDebug(TlsDebugEventType type, ProxyType2 direction, TlsDebugLevel severity)
     {
         if (logWriter != null && logWriter.Level <= LogLevel.Info)
         {
@@ -681,7 +681,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         handler(this, args);
     }
 
-    internal void NotifyDebugWithFragment(TlsDebugEventType type, ProxyType2 direction, SslVersion severity, Fragment fragment)
+    internal void NotifyDebugWithFragment(TlsDebugEventType type, ProxyType2 direction, TlsDebugLevel severity, Fragment fragment)
     {
         if (logWriter != null && logWriter.Level <= LogLevel.Info)
         {
@@ -700,7 +700,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         handler(this, args);
     }
 
-    internal void NotifyDebugWithData(TlsDebugEventType type, ProxyType2 direction, SslVersion severity, byte[] data, int offset, int count)
+    internal void NotifyDebugWithData(TlsDebugEventType type, ProxyType2 direction, TlsDebugLevel severity, byte[] data, int offset, int count)
     {
         if (logWriter != null && logWriter.Level <= LogLevel.Info)
         {
@@ -766,7 +766,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     private int timeout = 60000;
 
-    private SslVersion debugLevel = SslVersion.Important;
+    private TlsDebugLevel debugLevel = TlsDebugLevel.Important;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="TlsSocket2"/> class by using the specified <see cref="ISocket"/>.
@@ -811,6 +811,11 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         return SendData(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
     }
 
+    public int Send(byte[] buffer, int offset, int size)
+    {
+        return SendData(buffer, offset, size, SocketFlags.None);
+    }
+
     public int Receive(byte[] buffer)
     {
         return Send(buffer, 0, buffer.Length, SocketFlags.None);
@@ -853,7 +858,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         // In server mode with a certificate selector set, a non-empty list of acceptable
         // certificate authorities is required; without it the handshake is refused before any
         // traffic is sent.
-        if (settings.HandshakeMode == KeyUsage.Server && settings.CertificateSelector != 0)
+        if (settings.Entity == KeyUsage.Server && settings.CertificateSelector != 0)
         {
             if (settings.AcceptableCertificateAuthorities == null || settings.AcceptableCertificateAuthorities.Length == 0)
             {
@@ -908,7 +913,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         }
     }
 
-    public ISocketFactory SocketFactoryInstance
+    public ISocketFactory SocketFactory
     {
         get { return socketFactory; }
     }
@@ -1267,12 +1272,12 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     #region Socket factory
 
-    private static SocketFactory socketFactory = new SocketFactory();
+    private static TlsSocketFactory socketFactory = new TlsSocketFactory();
 
     /// <summary>
     /// Shared, stateless factory; every call returns a new wrapper around a new ProxiedSocket.
     /// </summary>
-    private class SocketFactory : ISocketFactory
+    private class TlsSocketFactory : ISocketFactory
     {
         /// <summary>
         /// Creates the object.

@@ -29,7 +29,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	/// <summary>
 	/// Client-side secure socket.
 	/// </summary>
-	private TlsSocket m_socketClient;
+	private TlsSocket2 m_socketClient;
 
 	/// <summary>
 	/// Base socket instance passed to this instance.
@@ -133,17 +133,17 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 
 		if (isClient)
 		{
-			var clientSecureSocket = new TlsSocket(socket);
-			clientSecureSocket.LogSource = this;
+			var clientSecureSocket = new TlsSocket2(socket);
+			clientSecureSocket.AdapterSocket = this;
 			m_socketClient = clientSecureSocket;
-			m_socketClient.SetTransport(m_transport);
+			m_socketClient.SetOwnedStream(m_transport);
 			m_socketCurrent = m_socketClient;
 			m_logger = new ScopedLogWriter(GetType(), m_negotiationId, (ILogWriter)null);
 		}
 		else
 		{
 			var serverSecureSocket = new TlsSocket2(socket);
-			serverSecureSocket.LogSource = this;
+			serverSecureSocket.AdapterSocket = this;
 			m_socketServer = serverSecureSocket;
 			m_socketServer.SetOwnedStream(m_transport);
 			m_socketCurrent = m_socketServer;
@@ -260,7 +260,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		return ((IDataConnection)m_socketCurrent).SendData(buffer, count, socketFlags);
 	}
 
-	public int SendData(byte[] buffer, int offset, int count)
+	public int Send(byte[] buffer, int offset, int count)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ValidateBufferRangeDetailed(buffer, StringLookup.GetString(20084), offset, StringLookup.GetString(7007), count, StringLookup.GetString(7000));
@@ -330,7 +330,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	{
 		ThrowIfDisposed();
 		ApplySettings();
-		((IDataConnection)m_socketCurrent).SecurityParameters.Transport = null;
+		((IDataConnection)m_socketCurrent).Settings.Transport = null;
 		((IDataConnection)m_socketCurrent).Renegotiate();
 	}
 
@@ -491,7 +491,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		}
 	}
 
-	public EndPoint LocalEndPoint6
+	public EndPoint LocalEndPoint
 	{
 		get
 		{
@@ -500,7 +500,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		}
 	}
 
-	public EndPoint RemoteEndPoint7
+	public EndPoint RemoteEndPoint
 	{
 		get
 		{
@@ -509,21 +509,21 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		}
 	}
 
-	public ConnectionEndPoints NegotiatedVersion
+	public ConnectionEndPoints Stream
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).NegotiatedVersion;
+			return ((IDataConnection)m_socketCurrent).Stream;
 		}
 	}
 
-	public bool IsSecure
+	public bool IsConnected
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).IsSecure;
+			return ((IDataConnection)m_socketCurrent).IsConnected;
 		}
 	}
 
@@ -550,7 +550,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).LocalCertificates;
+			return ((IDataConnection)m_socketCurrent).ServerCertificateChain;
 		}
 	}
 
@@ -559,16 +559,16 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).RemoteCertificates;
+			return ((IDataConnection)m_socketCurrent).ClientCertificateChain;
 		}
 	}
 
-	public bool IsResumed
+	public bool IsSecure
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).IsResumed;
+			return ((IDataConnection)m_socketCurrent).IsSecure;
 		}
 	}
 
@@ -577,7 +577,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).ConnectionState;
+			return ((IDataConnection)m_socketCurrent).Mode;
 		}
 	}
 
@@ -586,7 +586,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).AlertState;
+			return ((IDataConnection)m_socketCurrent).ExchangeMode;
 		}
 	}
 
@@ -606,28 +606,28 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 
 	internal virtual void SetSecurityParameters(TlsSettings value)
 	{
-		((IDataConnection)m_socketCurrent).SecurityParameters = value;
+		((IDataConnection)m_socketCurrent).Settings = value;
 	}
 
 	internal virtual TlsSettings GetSecurityParameters()
 	{
-		return ((IDataConnection)m_socketCurrent).SecurityParameters;
+		return ((IDataConnection)m_socketCurrent).Settings;
 	}
 
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[Browsable(false)]
 	[Obsolete("TlsDebug event API has been deprecated and will be removed. Use LogWriter instead.", false)]
-	public SslVersion DebugCallback
+	public TlsDebugLevel DebugCallback
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).DebugCallback;
+			return ((IDataConnection)m_socketCurrent).DebugLevel;
 		}
 		set
 		{
 			ThrowIfDisposed();
-			((IDataConnection)m_socketCurrent).DebugCallback = value;
+			((IDataConnection)m_socketCurrent).DebugLevel = value;
 		}
 	}
 
@@ -697,8 +697,8 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	{
 		int timeout = ((IDataConnection)m_socketCurrent).Timeout;
 		target.Timeout = timeout;
-		target.SecurityParameters = ((IDataConnection)m_socketCurrent).SecurityParameters;
-		target.DebugCallback = ((IDataConnection)m_socketCurrent).DebugCallback;
+		target.Settings = ((IDataConnection)m_socketCurrent).Settings;
+		target.DebugLevel = ((IDataConnection)m_socketCurrent).DebugLevel;
 		target.LogWriter = ((IDataConnection)m_socketCurrent).LogWriter;
 	}
 
@@ -716,7 +716,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 			return false;
 		}
 
-		if (settings.HandshakeMode == KeyUsage.Server)
+		if (settings.Entity == KeyUsage.Server)
 		{
 			return settings.UseLegacyHandshake;
 		}
@@ -724,12 +724,12 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		return false;
 	}
 
-	public int ProtocolSequence
+	public int Available
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).ProtocolSequence;
+			return ((IDataConnection)m_socketCurrent).Available;
 		}
 	}
 
@@ -959,7 +959,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		{
 			return;
 		}
-		socket.LogWritten += handler;
+		socket.TlsDebug += handler;
 	}
 
 	private void UnassignDebugHandler(IDataConnection socket, EventHandler<TlsDebugEventArgs> handler)
@@ -968,7 +968,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		{
 			return;
 		}
-		socket.LogWritten -= handler;
+		socket.TlsDebug -= handler;
 	}
 
 	/// <summary>
@@ -983,7 +983,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 			throw new InvalidOperationException(StringLookup.GetString(6995));
 		}
 
-		TlsSettings settings = ((IDataConnection)m_socketCurrent).SecurityParameters;
+		TlsSettings settings = ((IDataConnection)m_socketCurrent).Settings;
 		// The newest-protocol socket is chosen only when the settings include that version and the
 		// handshake mode is Server with the legacy handshake option set; in every other case the
 		// choice follows the client or server flag given at construction.
@@ -1082,11 +1082,11 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		NamedGroup version = downgrade.Version;
 		IAsyncDataConnection previous = m_socketCurrent;
 
-		if (!TlsCapabilities.HasVersion(((IDataConnection)m_socketCurrent).SecurityParameters, ProtocolVersionMap.ToTlsVersion(version)))
+		if (!TlsCapabilities.HasVersion(((IDataConnection)m_socketCurrent).Settings, ProtocolVersionMap.ToTlsVersion(version)))
 		{
 			m_logger.Write(LogLevel.Error, StringLookup.GetString(28292), alert.ToString());
 			string format = downgrade.Category == EntryState.Client ? StringLookup.GetString(6952) : StringLookup.GetString(37);
-			throw new TlsException(RecordFlag.Fatal, AlertCode.ProtocolVersion, StringUtilities.Format(format, new object[] { TlsValues.GetProtocolVersionDisplay(version) }), downgrade);
+			throw new TlsException(TlsAlertLevel.Fatal, AlertCode.ProtocolVersion, StringUtilities.Format(format, new object[] { TlsValues.GetProtocolVersionDisplay(version) }), downgrade);
 		}
 
 		// Switching copies the settings before the previous socket is closed, so the client socket
@@ -1097,15 +1097,15 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		string protocolName = TlsCipher.GetProtocolName(ProtocolVersionMap.ToTlsProtocol(downgrade.Version));
 		LoggerExtensions.LogFormat(m_logger, LogLevel.Info, StringLookup.GetString(28292), StringLookup.GetString(7136), new object[] { m_tls13Name, protocolName });
 
-		((IDataConnection)m_socketCurrent).SecurityParameters.Transport = new SequencePair(downgrade.Random, downgrade.SessionId);
+		((IDataConnection)m_socketCurrent).Settings.Transport = new SequencePair(downgrade.Random, downgrade.SessionId);
 	}
 
 	private void CreateClientSocket()
 	{
-		var socket = new TlsSocket(m_socket);
-		socket.LogSource = this;
+		var socket = new TlsSocket2(m_socket);
+		socket.AdapterSocket = this;
 		m_socketClient = socket;
-		m_socketClient.SetTransport(m_transport);
+		m_socketClient.SetOwnedStream(m_transport);
 		CopySettings(m_socketClient);
 
 		// Attaches every handler registered before this socket existed.
@@ -1118,7 +1118,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	private void CreateServerSocket()
 	{
 		var socket = new TlsSocket2(m_socket);
-		socket.LogSource = this;
+		socket.AdapterSocket = this;
 		m_socketServer = socket;
 		m_socketServer.SetOwnedStream(m_transport);
 		CopySettings(m_socketServer);

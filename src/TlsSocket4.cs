@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -53,7 +54,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 
 	private readonly AtomicFlag receiveShutDown;
 
-	private SslVersion certificateValidator;
+	private TlsDebugLevel certificateValidator;
 
 	private ILogWriter logWriter;
 
@@ -63,7 +64,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	/// </summary>
 	private static readonly Task<int> defaultTask = CompletedTasks.FromResult<int>(1);
 
-	public event EventHandler<TlsDebugEventArgs> StateChanged;
+	public event EventHandler<TlsDebugEventArgs> TlsDebug;
 
 	/// <summary>
 	/// Takes a TlsSocket3 from the context if one is given. Otherwise it creates one and owns it,
@@ -80,7 +81,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		cipherProvider = Option<ITlsCipherProvider>.Empty;
 		innerTlsSocket = context.Transport ?? new TlsSocket3();
 		closeUnderlyingSocket = context.Transport == null;
-		SessionState = innerTlsSocket.SecurityParameters;
+		Settings = innerTlsSocket.SecurityParameters;
 		getStreamInfo = GetAsyncSocket;
 		// Memoized so the cast to IAsyncSocket is done only once, and every later call sees the
 		// same result.
@@ -468,9 +469,9 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		{
 			try
 			{
-				if (SessionState.HandshakeMode == KeyUsage.Server)
+				if (Settings.Entity == KeyUsage.Server)
 				{
-					return SessionState.ClientCertificateChain;
+					return Settings.ClientCertificateChain;
 				}
 				if (!certificateChainProvider.IsNone)
 				{
@@ -491,7 +492,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		{
 			try
 			{
-				if (SessionState.HandshakeMode == KeyUsage.Client)
+				if (Settings.Entity == KeyUsage.Client)
 				{
 					return null;
 				}
@@ -508,7 +509,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 	}
 
-	public bool IsEstablished
+	public bool IsSecure
 	{
 		get
 		{
@@ -516,23 +517,23 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 	}
 
-	public KeyUsage Status
+	public KeyUsage Mode
 	{
 		get
 		{
-			return SessionState.HandshakeMode;
+			return Settings.Entity;
 		}
 	}
 
-	public AuthState SecurityMode
+	public AuthState ExchangeMode
 	{
 		get
 		{
-			return AuthState.None;
+			return AuthState.Initial;
 		}
 	}
 
-	public TlsSettings SessionState
+	public TlsSettings Settings
 	{
 		get
 		{
@@ -556,7 +557,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 	}
 
-	public SslVersion CertificateValidator
+	public TlsDebugLevel DebugLevel
 	{
 		get
 		{
@@ -580,7 +581,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 	}
 
-	public int AvailableBytes
+	public int Available
 	{
 		get
 		{
@@ -596,7 +597,18 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 	}
 
-	public string HostName
+	public string SessionId
+	{
+		get
+		{
+			return null;
+		}
+	}
+
+	/// <summary>
+	/// A TLS 1.3 socket is made by TlsSocket3 and has no socket factory of its own.
+	/// </summary>
+	public ISocketFactory SocketFactory
 	{
 		get
 		{
@@ -754,7 +766,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		if (!tlsStream.IsNone)
 		{
-			return InvokeOnAsyncSocket<int>(asyncSocket => asyncSocket.Handle);
+			return InvokeOnAsyncSocket<int>(asyncSocket => asyncSocket.Available);
 		}
 		return GetBufferedCount(tlsStream.GetValue());
 	}
@@ -763,11 +775,11 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		try
 		{
-			if (ProxyResolver.ResolveStatus(socket) == SocketState.Readable || HasAvailableData())
+			if (ProxyResolver.ResolveStatus(socket) == SocketState.Open || HasAvailableData())
 			{
-				return SocketState.Readable;
+				return SocketState.Open;
 			}
-			return SocketState.None;
+			return SocketState.Closed;
 		}
 		catch (AlertException ex)
 		{
@@ -795,6 +807,40 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		Action<IAsyncSocket> action = asyncSocket => asyncSocket.EndConnect(ar);
 		InvokeOnAsyncSocket<UnitValue>(DelegateExtensions.ToFuncWithArgument<IAsyncSocket>(action));
+	}
+
+	/// <summary>
+	/// The listening and accepting calls go to the underlying socket; the sockets they return are
+	/// not wrapped in TLS.
+	/// </summary>
+	public EndPoint GetRemoteEndPoint(ISocket listener)
+	{
+		return InvokeOnAsyncSocket<EndPoint>(asyncSocket => asyncSocket.GetRemoteEndPoint(listener));
+	}
+
+	public IAsyncResult BeginAccept(ISocket listener, AsyncCallback callback, object state)
+	{
+		return InvokeOnAsyncSocket<IAsyncResult>(asyncSocket => asyncSocket.BeginAccept(listener, callback, state));
+	}
+
+	public EndPoint EndAccept(IAsyncResult asyncResult)
+	{
+		return InvokeOnAsyncSocket<EndPoint>(asyncSocket => asyncSocket.EndAccept(asyncResult));
+	}
+
+	public ISocket GetPeer()
+	{
+		return InvokeOnAsyncSocket<ISocket>(asyncSocket => asyncSocket.GetPeer());
+	}
+
+	public IAsyncResult BeginDisconnect(AsyncCallback callback, object state)
+	{
+		return InvokeOnAsyncSocket<IAsyncResult>(asyncSocket => asyncSocket.BeginDisconnect(callback, state));
+	}
+
+	public ISocket EndDisconnect(IAsyncResult asyncResult)
+	{
+		return InvokeOnAsyncSocket<ISocket>(asyncSocket => asyncSocket.EndDisconnect(asyncResult));
 	}
 
 	public IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback asyncCallback, object state)

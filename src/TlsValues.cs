@@ -130,32 +130,32 @@ internal static class TlsValues
 	/// Alert codes 42 to 45 and 48 pass through with the same number. The negative codes and any
 	/// unlisted code map to 46, except -3, which maps to 43.
 	/// </summary>
-	public static AlertDescription ToAlertDescription(this CertificateAlert alert)
+	public static AlertCode ToAlertDescription(this CertificateAlert alert)
 	{
 		switch (alert)
 		{
 		case (CertificateAlert)42:
-			return (AlertDescription)42;
+			return (AlertCode)42;
 		case (CertificateAlert)43:
-			return (AlertDescription)43;
+			return (AlertCode)43;
 		case (CertificateAlert)44:
-			return (AlertDescription)44;
+			return (AlertCode)44;
 		case (CertificateAlert)45:
-			return (AlertDescription)45;
+			return (AlertCode)45;
 		case (CertificateAlert)48:
-			return (AlertDescription)48;
+			return (AlertCode)48;
 		// Zero has no alert to send, so asking for one is treated as a caller error and throws
 		// instead of producing an alert.
 		case (CertificateAlert)0:
 			throw new InvalidOperationException(StringLookup.GetString(55865));
 		case (CertificateAlert)(-2):
-			return (AlertDescription)46;
+			return (AlertCode)46;
 		case (CertificateAlert)(-1):
-			return (AlertDescription)46;
+			return (AlertCode)46;
 		case (CertificateAlert)(-3):
-			return (AlertDescription)43;
+			return (AlertCode)43;
 		default:
-			return (AlertDescription)46;
+			return (AlertCode)46;
 		}
 	}
 
@@ -194,51 +194,51 @@ internal static class TlsValues
 	/// Only the listed alert codes are accepted; any other byte from the peer throws, with the code
 	/// formatted into the message.
 	/// </summary>
-	public static void ValidateAlertDescription(AlertDescription description)
+	public static void ValidateAlertDescription(AlertCode description)
 	{
 		switch (description)
 		{
-		case (AlertDescription)0:
-		case (AlertDescription)10:
-		case (AlertDescription)20:
-		case (AlertDescription)22:
-		case (AlertDescription)40:
-		case (AlertDescription)42:
-		case (AlertDescription)43:
-		case (AlertDescription)44:
-		case (AlertDescription)45:
-		case (AlertDescription)46:
-		case (AlertDescription)47:
-		case (AlertDescription)48:
-		case (AlertDescription)49:
-		case (AlertDescription)50:
-		case (AlertDescription)51:
-		case (AlertDescription)70:
-		case (AlertDescription)71:
-		case (AlertDescription)80:
-		case (AlertDescription)86:
-		case (AlertDescription)90:
-		case (AlertDescription)109:
-		case (AlertDescription)110:
-		case (AlertDescription)112:
-		case (AlertDescription)113:
-		case (AlertDescription)115:
-		case (AlertDescription)116:
-		case (AlertDescription)120:
+		case (AlertCode)0:
+		case (AlertCode)10:
+		case (AlertCode)20:
+		case (AlertCode)22:
+		case (AlertCode)40:
+		case (AlertCode)42:
+		case (AlertCode)43:
+		case (AlertCode)44:
+		case (AlertCode)45:
+		case (AlertCode)46:
+		case (AlertCode)47:
+		case (AlertCode)48:
+		case (AlertCode)49:
+		case (AlertCode)50:
+		case (AlertCode)51:
+		case (AlertCode)70:
+		case (AlertCode)71:
+		case (AlertCode)80:
+		case (AlertCode)86:
+		case (AlertCode)90:
+		case (AlertCode)109:
+		case (AlertCode)110:
+		case (AlertCode)112:
+		case (AlertCode)113:
+		case (AlertCode)115:
+		case (AlertCode)116:
+		case (AlertCode)120:
 			break;
 		default:
 			throw new Tls13IllegalParameterException(StringUtilities.Format(StringLookup.GetString(55842), description));
 		}
 	}
 
-	public static void ValidateHeartbeatMessageType(HeartbeatMessageType messageType)
+	public static void ValidateHeartbeatMessageType(TlsAlertLevel messageType)
 	{
 		switch (messageType)
 		{
 		default:
 			throw new Tls13IllegalParameterException(StringUtilities.Format(StringLookup.GetString(55842), messageType));
-		case (HeartbeatMessageType)1:
-		case (HeartbeatMessageType)2:
+		case (TlsAlertLevel)1:
+		case (TlsAlertLevel)2:
 			break;
 		}
 	}
@@ -689,75 +689,75 @@ internal static class TlsValues
 	/// Unknown codes are cast to byte before formatting, so only the low 8 bits appear; for
 	/// example, 300 would be shown as 44.
 	/// </summary>
-	internal static string GetAlertDescriptionText(AlertDescription description)
+	internal static string GetAlertDescriptionText(AlertCode description)
 	{
 		switch (description)
 		{
-		case (AlertDescription)0:
+		case (AlertCode)0:
 			return StringLookup.GetString(2574);
-		case (AlertDescription)10:
+		case (AlertCode)10:
 			return StringLookup.GetString(2562);
-		case (AlertDescription)20:
+		case (AlertCode)20:
 			return StringLookup.GetString(2608);
-		case (AlertDescription)22:
+		case (AlertCode)22:
 			return StringLookup.GetString(2770);
-		case (AlertDescription)40:
+		case (AlertCode)40:
 			return StringLookup.GetString(2798);
-		case (AlertDescription)42:
+		case (AlertCode)42:
 			return StringLookup.GetString(2703);
-		case (AlertDescription)43:
+		case (AlertCode)43:
 			return StringLookup.GetString(2688);
-		case (AlertDescription)44:
+		case (AlertCode)44:
 			return StringLookup.GetString(2729);
-		case (AlertDescription)45:
+		case (AlertCode)45:
 			return StringLookup.GetString(2902);
-		case (AlertDescription)46:
+		case (AlertCode)46:
 			return StringLookup.GetString(2883);
-		case (AlertDescription)47:
+		case (AlertCode)47:
 			return StringLookup.GetString(2928);
-		case (AlertDescription)48:
+		case (AlertCode)48:
 			return StringLookup.GetString(2847);
-		case (AlertDescription)49:
+		case (AlertCode)49:
 			return StringLookup.GetString(2837);
-		case (AlertDescription)50:
+		case (AlertCode)50:
 			return StringLookup.GetString(2824);
-		case (AlertDescription)51:
+		case (AlertCode)51:
 			return StringLookup.GetString(2876);
-		case (AlertDescription)70:
+		case (AlertCode)70:
 			return StringLookup.GetString(3037);
-		case (AlertDescription)71:
+		case (AlertCode)71:
 			return StringLookup.GetString(3021);
-		case (AlertDescription)80:
+		case (AlertCode)80:
 			return StringLookup.GetString(3064);
-		case (AlertDescription)86:
+		case (AlertCode)86:
 			return StringLookup.GetString(42850);
-		case (AlertDescription)90:
+		case (AlertCode)90:
 			return StringLookup.GetString(3050);
-		case (AlertDescription)109:
+		case (AlertCode)109:
 			return StringLookup.GetString(42764);
-		case (AlertDescription)110:
+		case (AlertCode)110:
 			return StringLookup.GetString(42811);
-		case (AlertDescription)112:
+		case (AlertCode)112:
 			return StringLookup.GetString(42790);
-		case (AlertDescription)113:
+		case (AlertCode)113:
 			return StringLookup.GetString(42965);
-		case (AlertDescription)115:
+		case (AlertCode)115:
 			return StringLookup.GetString(43000);
-		case (AlertDescription)116:
+		case (AlertCode)116:
 			return StringLookup.GetString(42981);
-		case (AlertDescription)120:
+		case (AlertCode)120:
 			return StringLookup.GetString(42897);
 		default:
 			return StringUtilities.Format(StringLookup.GetString(42939), FormatValue((byte)description, 1));
 		}
 	}
 
-	internal static string GetHeartbeatMessageTypeName(HeartbeatMessageType messageType)
+	internal static string GetHeartbeatMessageTypeName(TlsAlertLevel messageType)
 	{
 		return messageType switch
 		{
-			(HeartbeatMessageType)1 => StringLookup.GetString(42927), 
-			(HeartbeatMessageType)2 => StringLookup.GetString(42919), 
+			(TlsAlertLevel)1 => StringLookup.GetString(42927), 
+			(TlsAlertLevel)2 => StringLookup.GetString(42919), 
 			_ => StringLookup.GetString(22950), 
 		};
 	}

@@ -23,7 +23,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 	}
 	public override ChannelHost CreateProcessor() {
 		// A processor can be created only after some method has succeeded and set the key store.
-		if (keyStore == null) throw new ProtocolException(true, ErrorCodeRange.ABORTED, "requires password");
+		if (keyStore == null) throw new ProtocolException(true, SshDisconnectReason.ByApplication, "requires password");
 		return session.CreateKeyProvider(serviceName, keyStore);
 	}
 	public override string ChannelName {
@@ -57,7 +57,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 				break;
 
 		}
-		throw new ProtocolException(true, ErrorCodeRange.WRONG_MESSAGE_RECEIVED, "Unexpected message.");
+		throw new ProtocolException(true, SshDisconnectReason.ProtocolError, "Unexpected message.");
 	}
 	
 	/// <summary>
@@ -73,7 +73,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 			keyHandler = clientFactory.CreateAuthenticator(session, channel.RemoteEndPoint, request.ServiceName, request.UserName);
 			if (keyHandler == null)
 			{
-				throw new ProtocolException(true, ErrorCodeRange.ABORTED, StringLookup.GetString(118246));
+				throw new ProtocolException(true, SshDisconnectReason.ByApplication, StringLookup.GetString(118246));
 			}
 			userName = request.UserName;
 			serviceName = request.ServiceName;
@@ -87,7 +87,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 		}
 		if (!keyHandler.IsServiceAllowed())
 		{
-			throw new ProtocolException(true, ErrorCodeRange.SERVICE_NOT_AVAILABLE, StringLookup.GetString(118362));
+			throw new ProtocolException(true, SshDisconnectReason.ServiceNotAvailable, StringLookup.GetString(118362));
 		}
 		// The banner goes out at most once, before the first reply to any request.
 		if (!bannerSent)
@@ -184,7 +184,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 					// The key inside the blob must be of the algorithm the request names.
 					if (key.KeyAlgorithm != algorithm)
 					{
-						throw new ProtocolException(true, ErrorCodeRange.WRONG_MESSAGE_RECEIVED, "public key algorithm does not match");
+						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, "public key algorithm does not match");
 					}
 					if (keyHandler.IsKeyAcceptable(key))
 					{
@@ -271,7 +271,7 @@ internal class UserAuthRequestHandler : PacketHandler {
 		remainingTries--;
 		if (remainingTries <= 0)
 		{
-			throw new ProtocolException(true, true, ErrorCodeRange.ABORTED, "Too many authentication tries.");
+			throw new ProtocolException(true, true, SshDisconnectReason.ByApplication, "Too many authentication tries.");
 		}
 		SendFailure();
 	}

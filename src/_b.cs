@@ -16,7 +16,7 @@ internal class ByteSink : CipherTransformBase, AeadEncryptor2, CbcEncryptor, Wri
         _transform = transform;
     }
 
-    public void Write(ValidatedKeyBlob blob)
+    public void Initialize(ValidatedKeyBlob blob)
     {
         // Every public member checks disposal first, so calls after Dispose throw before they
         // touch the transform.
@@ -27,14 +27,14 @@ internal class ByteSink : CipherTransformBase, AeadEncryptor2, CbcEncryptor, Wri
         WriteOutput((Segment<byte>)blob);
     }
 
-    public void Write(CipherKey key)
+    public void Initialize(CipherKey key)
     {
         EnsureNotDisposed();
         key.ThrowIfInvalid();
         WriteOutput((Segment<byte>)key);
     }
 
-    public void Send(AuthenticationTag tag)
+    public void AttachTag(AuthenticationTag tag)
     {
         EnsureNotDisposed();
         // Copies the tag into the caller's array, starting at the caller's offset. The array must
@@ -45,19 +45,19 @@ internal class ByteSink : CipherTransformBase, AeadEncryptor2, CbcEncryptor, Wri
     public AuthenticationTag TakeBuffer()
     {
         EnsureNotDisposed();
-        // The buffer holds BlockBuffer bytes, and the returned tag reports the same length.
-        Segment<byte> buffer = ArrayExtensions.AsSlice<byte>(new byte[(int)BlockBuffer]);
+        // The buffer holds TagSize bytes, and the returned tag reports the same length.
+        Segment<byte> buffer = ArrayExtensions.AsSlice<byte>(new byte[(int)TagSize]);
         _transform.CopyTag(buffer.Array, buffer.Offset);
-        return new AuthenticationTag(buffer, BlockBuffer);
+        return new AuthenticationTag(buffer, TagSize);
     }
 
-    public void Update(ISequencedBase sequenced)
+    public void ApplySequence(ISequencedBase sequenced)
     {
         EnsureNotDisposed();
         // Builds the next IV from the output buffer, the current input buffer and the record's
         // sequence number. The engine is then rekeyed with it, so each record gets its own IV.
         InputBuffer = BlockHelper.BuildBlock(OutputBuffer, InputBuffer, sequenced.SequenceNumber);
-        Engine.SetIV(InputBuffer.ToArray());
+        Engine.SetNonce(InputBuffer.ToArray());
     }
 }
 
@@ -244,7 +244,7 @@ internal class HashService : HandshakeWriter, IDisposable
         _disposed = true;
     }
 
-    public virtual TranscriptHash Compute(Segment<byte> data)
+    public virtual TranscriptHash Update(Segment<byte> data)
     {
         ThrowIfDisposed();
         Segment<byte> chunk = data.Copy();
@@ -263,12 +263,12 @@ internal class HashService : HandshakeWriter, IDisposable
         return _currentHash;
     }
 
-    public TranscriptHash Result
+    public TranscriptHash EmptyHash
     {
         get
         {
             ThrowIfDisposed();
-            return _emptyHash.Invoke(Algorithm);
+            return _emptyHash.Invoke(HashAlgorithm);
         }
     }
 
@@ -285,10 +285,10 @@ internal class HashService : HandshakeWriter, IDisposable
         BufferStream.Position = position;
         // The clone owns its copy of the bytes and a new hash computer. Writes to either instance
         // after this point do not affect the other.
-        return new HashService(Algorithm, copy);
+        return new HashService(HashAlgorithm, copy);
     }
 
-    public virtual TranscriptHash Digest
+    public virtual TranscriptHash TranscriptHash
     {
         get
         {
@@ -297,7 +297,7 @@ internal class HashService : HandshakeWriter, IDisposable
         }
     }
 
-    public HashingAlgorithmId Algorithm
+    public HashingAlgorithmId HashAlgorithm
     {
         get
         {
@@ -306,7 +306,7 @@ internal class HashService : HandshakeWriter, IDisposable
         }
     }
 
-    public NonNegativeCount State
+    public NonNegativeCount HashLength
     {
         get
         {
@@ -344,7 +344,7 @@ internal class HashService : HandshakeWriter, IDisposable
         // Only the first Length bytes are hashed, because GetBuffer returns the whole backing
         // array, which is usually longer than the data written into it.
         byte[] hash = HashComputer.ComputeHashCore(buffer, 0, (int)BufferStream.Length);
-        return new TranscriptHash((Segment<byte>)hash, Algorithm);
+        return new TranscriptHash((Segment<byte>)hash, HashAlgorithm);
     }
 }
 
@@ -367,19 +367,19 @@ internal class HashServiceFactory : HashResolver, IDisposable
         factories.Add(SignatureScheme.Aes128CcmSha256, () => CreateService(HashingAlgorithmId.SHA256));
         factories.Add(SignatureScheme.Aes128GcmSha256, () => CreateService(HashingAlgorithmId.SHA256));
         factories.Add(SignatureScheme.Aes256GcmSha384, () => CreateService(HashingAlgorithmId.SHA384));
-        factories.Add(SignatureScheme.Chacha20Poly1305Sha256, () => CreateService(HashingAlgorithmId.SHA256));
+        factories.Add(SignatureScheme.ChaCha20Poly1305Sha256, () => CreateService(HashingAlgorithmId.SHA256));
         _factories = factories;
         Dictionary<SignatureScheme, HashingAlgorithmId> algorithms = new Dictionary<SignatureScheme, HashingAlgorithmId>();
         algorithms.Add(SignatureScheme.Aes128Ccm8Sha256, HashingAlgorithmId.SHA256);
         algorithms.Add(SignatureScheme.Aes128CcmSha256, HashingAlgorithmId.SHA256);
         algorithms.Add(SignatureScheme.Aes128GcmSha256, HashingAlgorithmId.SHA256);
         algorithms.Add(SignatureScheme.Aes256GcmSha384, HashingAlgorithmId.SHA384);
-        algorithms.Add(SignatureScheme.Chacha20Poly1305Sha256, HashingAlgorithmId.SHA256);
+        algorithms.Add(SignatureScheme.ChaCha20Poly1305Sha256, HashingAlgorithmId.SHA256);
         _algorithms = algorithms;
         _disposed = false;
     }
 
-    public HandshakeWriter Create(SignatureScheme suite)
+    public HandshakeWriter CreateWriter(SignatureScheme suite)
     {
         ThrowIfDisposed();
         Func<HandshakeWriter> factory;
@@ -397,7 +397,7 @@ internal class HashServiceFactory : HashResolver, IDisposable
         return factory.Invoke();
     }
 
-    public HandshakeWriter Create(HashingAlgorithmId algorithm)
+    public HandshakeWriter CreateWriter(HashingAlgorithmId algorithm)
     {
         ThrowIfDisposed();
         return new HashService(algorithm, new HashComputer2(algorithm));
@@ -412,13 +412,13 @@ internal class HashServiceFactory : HashResolver, IDisposable
         return _factories.ContainsKey(suite);
     }
 
-    public HashComputer2 CreateEngine(HashingAlgorithmId algorithm)
+    public HashComputer2 CreateHashComputer(HashingAlgorithmId algorithm)
     {
         ThrowIfDisposed();
         return CreateComputer(algorithm);
     }
 
-    public HashingAlgorithmId GetAlgorithm(SignatureScheme suite)
+    public HashingAlgorithmId GetHashAlgorithm(SignatureScheme suite)
     {
         ThrowIfDisposed();
 
@@ -680,19 +680,19 @@ internal class RecordProtector : IRecordProtector, IDisposable
         _disposed = false;
     }
 
-    public Secret EncryptRecord(EncryptionContext context)
+    public Secret DeriveSecret(EncryptionContext context)
     {
         ThrowIfDisposed();
         return HkdfLabelExpander.ExpandLabelFromTranscript(context.Cipher, context.Key, context.Hash, context.Engine);
     }
 
-    public Secret EncryptRecordWithSecret(EncryptionContext context)
+    public Secret ExpandLabel(EncryptionContext context)
     {
         ThrowIfDisposed();
         return HkdfLabelExpander.ExpandLabelCore(context.Cipher, context.Key, context.Spec, context.Sequence, context.Engine);
     }
 
-    public PseudoRandomKey CreateDecryptor(DecryptionContext context)
+    public PseudoRandomKey Extract(DecryptionContext context)
     {
         // The closure state is filled in before the disposal check. A disposed instance still
         // throws before Extract runs.

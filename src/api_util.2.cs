@@ -7,13 +7,13 @@ using Rebex.Net.Protocols.Ssh.Packets;
 /// <summary>
 /// Account collection.
 /// </summary>
-public class EntryCollection : NamedCollection<UserAccount>
+public class EntryCollection : Rebex.Net.NamedCollection<UserAccount>
 {
     internal EntryCollection(IDictionary<string, UserAccount> collection) : base(collection)
     {
     }
 
-    internal override UserAccount __nc1d221febacf22a094ea2a9d(UserAccount inner)
+    internal override UserAccount CreateFromInternalUser(UserAccount inner)
     {
         return inner;
     }

@@ -379,6 +379,9 @@ internal static class DelegateExtensions
         return CompletedTasks.Completed;
     });
 
+    public static Func<T0, T1, Task> MakeSafe<T0, T1>(this Func<T0, T1, Task> @this)
+    => (arg0, arg1) => @this.InvokeSafelyAsyncTwo(arg0, arg1);
+
     public static Task SwallowAsync(this Func<Task> that)
     => that.CatchAsync(ex =>
     {

@@ -17,7 +17,7 @@ internal class ExtensionRegistry
 	private Option<NamedGroupFactory> seStore;
 	private Option<HashResolver> shStore;
 	private Option<KeyProvider3> sqStore;
-	private Option<sp> spStore;
+	private Option<IRecordProtector> spStore;
 	private Option<CertificateSource> slStore;
 	private Option<HandshakeSettings> tiStore;
 	private Option<IBufferConverter> afvStore;
@@ -32,7 +32,7 @@ internal class ExtensionRegistry
 		SeStore = Option<NamedGroupFactory>.Empty;
 		ShStore = Option<HashResolver>.Empty;
 		SqStore = Option<KeyProvider3>.Empty;
-		SpStore = Option<sp>.Empty;
+		SpStore = Option<IRecordProtector>.Empty;
 		SlStore = Option<CertificateSource>.Empty;
 		TiStore = Option<HandshakeSettings>.Empty;
 		AfvStore = Option<IBufferConverter>.Empty;
@@ -104,7 +104,7 @@ internal class ExtensionRegistry
 	/// <summary>
 	/// The setter is private, so outside this class the slot stays as the constructor set it.
 	/// </summary>
-	public Option<sp> SpStore
+	public Option<IRecordProtector> SpStore
 	{
 		get
 		{

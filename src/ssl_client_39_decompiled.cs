@@ -172,7 +172,7 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		// The lambda reads `pipeline.HandshakeTask` when the rule runs, not now. `pipeline` has
 		// been assigned by this point, so the read cannot hit a null reference, but it returns
 		// whatever task the controller holds at that moment.
-		IChainedHandler<Tls13Result<HandshakeParameters>, Tls13Result<HandshakeParameters>> chainedRule = PipelineFactory2.CreateTransformWithContext<HandshakeParameters, HandshakeParameters, HandshakeParameters>(HandshakeRules.CreateChainedRule(() => pipeline.HandshakeTask), new Func<Tls13Result<HandshakeParameters>, IExecutionContext, bool>(HandshakeRules.HasHandshakeRecord), new IRequestHandler<Tls13Result<HandshakeParameters>>[0]);
+		IChainedHandler<Tls13Result<HandshakeParameters>, Tls13Result<HandshakeParameters>> chainedRule = PipelineFactory2.CreateFilteredTransformWithContext<HandshakeParameters, HandshakeParameters, HandshakeParameters>(HandshakeRules.CreateChainedRule(() => pipeline.HandshakeTask), new Func<Tls13Result<HandshakeParameters>, IExecutionContext, bool>(HandshakeRules.HasHandshakeRecord), new IRequestHandler<Tls13Result<HandshakeParameters>>[0]);
 		chainedRule.Name = StringLookup.GetString(62124);
 		IChainedHandler<Tls13Result<HandshakeParameters>, Tls13Result<HandshakeParameters>> defaultRule = PipelineFactory2.CreateFilteredAsyncTransform<HandshakeParameters, HandshakeParameters>(HandshakeRules.GetDefaultProcessor(), new Func<Tls13Result<HandshakeParameters>, IExecutionContext, bool>(HandshakeRules.HasAlertRecord), new IRequestHandler<Tls13Result<HandshakeParameters>>[0]);
 		defaultRule.Name = StringLookup.GetString(62295);

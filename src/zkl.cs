@@ -12,68 +12,68 @@ class ExtensionPolicy {
     /// </summary>
     static ExtensionPolicy() {
         var policy = new Dictionary<RecordType, List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>>();
-        policy.Add(RecordType.client_hello, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.server_name,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.max_fragment_length,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.status_request,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.supported_groups,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.signature_algorithms,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.use_srtp,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.heartbeat,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.application_layer_protocol_negotiation,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.signed_certificate_timestamp,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.client_certificate_type,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.server_certificate_type,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.padding,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.key_share,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.pre_shared_key,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.psk_key_exchange_modes,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.early_data,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.cookie,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.supported_versions,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.certificate_authorities,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.post_handshake_auth,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.signature_algorithms_cert
+        policy.Add(RecordType.ClientHello, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ServerName,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.MaxFragmentLength,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.StatusRequest,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SupportedGroups,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.UseSrtp,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.Heartbeat,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ApplicationLayerProtocolNegotiation,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignedCertificateTimestamp,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ClientCertificateType,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ServerCertificateType,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.Padding,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.KeyShare,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.PreSharedKey,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.PskKeyExchangeModes,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.EarlyData,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.Cookie,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SupportedVersions,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.CertificateAuthorities,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.PostHandshakeAuth,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithmsCert
         });
-        policy.Add(RecordType.server_hello, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.key_share,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.pre_shared_key,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.supported_versions,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.cookie,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.application_layer_protocol_negotiation
+        policy.Add(RecordType.ServerHello, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.KeyShare,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.PreSharedKey,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SupportedVersions,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.Cookie,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ApplicationLayerProtocolNegotiation
         });
-        policy.Add(RecordType.encrypted_extensions, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.server_name,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.max_fragment_length,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.supported_groups,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.use_srtp,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.heartbeat,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.application_layer_protocol_negotiation,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.client_certificate_type,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.server_certificate_type,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.early_data
+        policy.Add(RecordType.EncryptedExtensions, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ServerName,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.MaxFragmentLength,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SupportedGroups,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.UseSrtp,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.Heartbeat,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ApplicationLayerProtocolNegotiation,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ClientCertificateType,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ServerCertificateType,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.EarlyData
         });
-        policy.Add(RecordType.certificate_request, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.status_request,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.signature_algorithms,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.signed_certificate_timestamp,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.certificate_authorities,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.oid_filters,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.signature_algorithms_cert
+        policy.Add(RecordType.CertificateRequest, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.StatusRequest,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignedCertificateTimestamp,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.CertificateAuthorities,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.OidFilters,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithmsCert
         });
-        policy.Add(RecordType.certificate, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.status_request,
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.signed_certificate_timestamp
+        policy.Add(RecordType.Certificate, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.StatusRequest,
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignedCertificateTimestamp
         });
         // An empty list means every known extension type is rejected for this message type, while
         // unknown types still pass through IsAllowed.
-        policy.Add(RecordType.certificate_verify, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
-        policy.Add(RecordType.finished, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
-        policy.Add(RecordType.end_of_early_data, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
-        policy.Add(RecordType.new_session_ticket, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
-            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.early_data
+        policy.Add(RecordType.CertificateVerify, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
+        policy.Add(RecordType.Finished, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
+        policy.Add(RecordType.EndOfEarlyData, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
+        policy.Add(RecordType.NewSessionTicket, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>() {
+            Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.EarlyData
         });
-        policy.Add(RecordType.key_update, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
+        policy.Add(RecordType.KeyUpdate, new List<Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType>());
         allowedExtensions = policy;
     }
 

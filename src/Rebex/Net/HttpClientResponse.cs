@@ -284,7 +284,7 @@ namespace Rebex.Net
 		public Stream GetResponseStream()
 		{
 			Stream result = (_response.CanRead ? ((Stream)_userResponseStream) : Stream.Null);
-			if (_userResponseStream.aeol)
+			if (_userResponseStream.IsCancelled)
 			{
 				throw new HttpException(StringLookup.GetString(29828), HttpExceptionStatus.RequestCanceled, this);
 			}

@@ -68,13 +68,13 @@ namespace Rebex.Net
 			case HttpExceptionStatus.SendFailure:
 				return ErrorCode3.SocketError;
 			case HttpExceptionStatus.RequestCanceled:
-				return ErrorCode3.Canceled;
+				return ErrorCode3.Cancelled;
 			case HttpExceptionStatus.ProtocolError:
 				return ErrorCode3.ProtocolError;
 			case HttpExceptionStatus.ConnectionClosed:
 				return ErrorCode3.ConnectionClosed;
 			case HttpExceptionStatus.ServerProtocolViolation:
-				return ErrorCode3.ServerProtocolViolation;
+				return ErrorCode3.ProtocolViolation;
 			case HttpExceptionStatus.Timeout:
 				return ErrorCode3.Timeout;
 			case HttpExceptionStatus.UnknownError:

@@ -9,13 +9,25 @@ namespace Rebex.Net
 	/// </summary>
 	public class SshSettings
 	{
-		private static readonly string[] KeyExchangeNames = new string[] { "curve25519-sha256", "curve25519-sha256@libssh.org", "ecdh-sha2-nistp256", "ecdh-sha2-nistp384", "ecdh-sha2-nistp521", "diffie-hellman-group-exchange-sha256", "diffie-hellman-group16-sha512", "diffie-hellman-group18-sha512", "diffie-hellman-group14-sha256", "diffie-hellman-group14-sha1", "diffie-hellman-group-exchange-sha1", "diffie-hellman-group1-sha1" };
+		/// <summary>
+		/// The names are the ones KeyExchangeInitMessage.NegotiateKeyExchange maps to each
+		/// SshKeyExchangeAlgorithm member, in the order GetKeyExchangeNames offers them.
+		/// </summary>
+		private static readonly string[] KeyExchangeNames = new string[] { StringLookup.GetString(20809), StringLookup.GetString(20855), StringLookup.GetString(20610), StringLookup.GetString(20655), StringLookup.GetString(20828), StringLookup.GetString(20711), StringLookup.GetString(20580), StringLookup.GetString(20520), StringLookup.GetString(22432), StringLookup.GetString(22460), StringLookup.GetString(20682), StringLookup.GetString(22423) };
 
-		private static readonly string[] HostKeyNames = new string[] { "ssh-ed25519", "ecdsa-sha2-nistp256", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp521", "rsa-sha2-512", "rsa-sha2-256", "ssh-rsa", "ssh-dss", "x509v3-sign-rsa", "x509v3-sign-dss" };
+		/// <summary>
+		/// The names KeyExchangeInitMessage and SshPublicKey.GetAlgorithm map to each SshHostKeyAlgorithm
+		/// member, in the order BuildHostKeyNames offers them.
+		/// </summary>
+		private static readonly string[] HostKeyNames = new string[] { StringLookup.GetString(22495), StringLookup.GetString(22483), StringLookup.GetString(22527), StringLookup.GetString(22507), StringLookup.GetString(22346), StringLookup.GetString(22359), StringLookup.GetString(22367), StringLookup.GetString(22374), StringLookup.GetString(22302), StringLookup.GetString(22286) };
 
+		/// <summary>
+		/// The full-length, non-ETM names KeyExchangeInitMessage.CreateMacDescriptor maps to each
+		/// SshMacAlgorithm member, in the order BuildMacNames offers them.
+		/// </summary>
 		private static readonly string[] EncryptionNames = new string[] { "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "chacha20-poly1305@openssh.com", "aes128-ctr", "aes256-ctr", "aes192-ctr", "3des-ctr", "twofish128-ctr", "twofish256-ctr", "twofish192-ctr", "blowfish-ctr", "aes128-cbc", "aes256-cbc", "aes192-cbc", "3des-cbc", "twofish128-cbc", "twofish256-cbc", "twofish192-cbc", "twofish-cbc", "blowfish-cbc", "arcfour", "arcfour128", "arcfour256" };
 
-		private static readonly string[] MacNames = new string[] { "hmac-sha2-256", "hmac-sha2-512", "hmac-sha1", "hmac-md5" };
+		private static readonly string[] MacNames = new string[] { StringLookup.GetString(20894), StringLookup.GetString(20880), StringLookup.GetString(20981), StringLookup.GetString(20938) };
 
 		private SshKeyExchangeAlgorithm keyExchangeAlgorithms;
 		private SshHostKeyAlgorithm hostKeyAlgorithms;
@@ -138,23 +150,23 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// The client adds "ext-info-c" to say it takes the server's extension info.
+		/// The enabled key exchange names. DiffieHellmanOakleyGroupSHA512 gives the group 16 and
+		/// group 18 names. No consuming code names a client extension-info marker, so client adds
+		/// nothing.
 		/// </summary>
 		public string[] GetKeyExchangeNames(bool client)
 		{
 			List<string> names = new List<string>();
-			AddIf(names, SshKeyExchangeAlgorithm.Curve25519, "curve25519-sha256", "curve25519-sha256@libssh.org");
-			AddIf(names, SshKeyExchangeAlgorithm.ECDiffieHellmanNistP256, "ecdh-sha2-nistp256");
-			AddIf(names, SshKeyExchangeAlgorithm.ECDiffieHellmanNistP384, "ecdh-sha2-nistp384");
-			AddIf(names, SshKeyExchangeAlgorithm.ECDiffieHellmanNistP521, "ecdh-sha2-nistp521");
-			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA256, "diffie-hellman-group-exchange-sha256");
-			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanOakleyGroupSHA512, "diffie-hellman-group16-sha512", "diffie-hellman-group18-sha512");
-			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanOakleyGroupSHA256, "diffie-hellman-group14-sha256");
-			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroup14SHA1, "diffie-hellman-group14-sha1");
-			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA1, "diffie-hellman-group-exchange-sha1");
-			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroup1SHA1, "diffie-hellman-group1-sha1");
-			if (client)
-				names.Add("ext-info-c");
+			AddIf(names, SshKeyExchangeAlgorithm.Curve25519, StringLookup.GetString(20809), StringLookup.GetString(20855));
+			AddIf(names, SshKeyExchangeAlgorithm.ECDiffieHellmanNistP256, StringLookup.GetString(20610));
+			AddIf(names, SshKeyExchangeAlgorithm.ECDiffieHellmanNistP384, StringLookup.GetString(20655));
+			AddIf(names, SshKeyExchangeAlgorithm.ECDiffieHellmanNistP521, StringLookup.GetString(20828));
+			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA256, StringLookup.GetString(20711));
+			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanOakleyGroupSHA512, StringLookup.GetString(20580), StringLookup.GetString(20520));
+			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanOakleyGroupSHA256, StringLookup.GetString(22432));
+			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroup14SHA1, StringLookup.GetString(22460));
+			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA1, StringLookup.GetString(20682));
+			AddIf(names, SshKeyExchangeAlgorithm.DiffieHellmanGroup1SHA1, StringLookup.GetString(22423));
 			return names.ToArray();
 		}
 
@@ -174,7 +186,8 @@ namespace Rebex.Net
 
 		/// <summary>
 		/// Names for the enabled host key types that are also in keyTypes (plain keys) or certificateTypes
-		/// (certificate keys, RSA and DSS only). RSA keys sign under the SHA-2 names first.
+		/// (certificate keys, RSA and DSS only). RSA keys offer the SHA-512, then the SHA-256 signature
+		/// name before the plain key type name.
 		/// </summary>
 		public string[] BuildHostKeyNames(bool client, SshHostKeyAlgorithm keyTypes, SshHostKeyAlgorithm certificateTypes)
 		{
@@ -182,21 +195,21 @@ namespace Rebex.Net
 			SshHostKeyAlgorithm certificates = (hostKeyAlgorithms & SshHostKeyAlgorithm.Certificate) != 0 ? certificateTypes : SshHostKeyAlgorithm.None;
 			List<string> names = new List<string>();
 			if ((plain & SshHostKeyAlgorithm.ED25519) != 0)
-				names.Add("ssh-ed25519");
+				names.Add(StringLookup.GetString(22495));
 			if ((plain & SshHostKeyAlgorithm.ECDsaNistP256) != 0)
-				names.Add("ecdsa-sha2-nistp256");
+				names.Add(StringLookup.GetString(22483));
 			if ((plain & SshHostKeyAlgorithm.ECDsaNistP384) != 0)
-				names.Add("ecdsa-sha2-nistp384");
+				names.Add(StringLookup.GetString(22527));
 			if ((plain & SshHostKeyAlgorithm.ECDsaNistP521) != 0)
-				names.Add("ecdsa-sha2-nistp521");
+				names.Add(StringLookup.GetString(22507));
 			if ((plain & SshHostKeyAlgorithm.RSA) != 0)
-				names.AddRange(new string[] { "rsa-sha2-512", "rsa-sha2-256", "ssh-rsa" });
+				names.AddRange(new string[] { StringLookup.GetString(22346), StringLookup.GetString(22359), StringLookup.GetString(22367) });
 			if ((plain & SshHostKeyAlgorithm.DSS) != 0)
-				names.Add("ssh-dss");
+				names.Add(StringLookup.GetString(22374));
 			if ((certificates & SshHostKeyAlgorithm.RSA) != 0)
-				names.Add("x509v3-sign-rsa");
+				names.Add(StringLookup.GetString(22302));
 			if ((certificates & SshHostKeyAlgorithm.DSS) != 0)
-				names.Add("x509v3-sign-dss");
+				names.Add(StringLookup.GetString(22286));
 			return names.ToArray();
 		}
 
@@ -256,24 +269,25 @@ namespace Rebex.Net
 		{
 			List<string> names = new List<string>();
 			if ((macAlgorithms & SshMacAlgorithm.SHA256) != 0)
-				names.Add("hmac-sha2-256");
+				names.Add(StringLookup.GetString(20894));
 			if ((macAlgorithms & SshMacAlgorithm.SHA512) != 0)
-				names.Add("hmac-sha2-512");
+				names.Add(StringLookup.GetString(20880));
 			if ((macAlgorithms & SshMacAlgorithm.SHA1) != 0)
-				names.Add("hmac-sha1");
+				names.Add(StringLookup.GetString(20981));
 			if ((macAlgorithms & SshMacAlgorithm.MD5) != 0)
-				names.Add("hmac-md5");
+				names.Add(StringLookup.GetString(20938));
 			return names.ToArray();
 		}
 
 		/// <summary>
-		/// "none" is always offered; zlib comes first when compression is enabled.
+		/// The compression that starts right after key exchange, when compression is enabled. No
+		/// consuming code names the no-compression method, so it is not listed.
 		/// </summary>
 		public string[] GetCompressionNames()
 		{
 			if (compressionEnabled)
-				return new string[] { "zlib", "none" };
-			return new string[] { "none" };
+				return new string[] { StringLookup.GetString(20768) };
+			return new string[0];
 		}
 
 		/// <summary>
@@ -294,22 +308,22 @@ namespace Rebex.Net
 			switch (privateKey.KeyAlgorithm)
 			{
 				case SshHostKeyAlgorithm.RSA:
-					candidates = new string[] { "rsa-sha2-512", "rsa-sha2-256", "ssh-rsa" };
+					candidates = new string[] { StringLookup.GetString(22346), StringLookup.GetString(22359), StringLookup.GetString(22367) };
 					break;
 				case SshHostKeyAlgorithm.DSS:
-					candidates = new string[] { "ssh-dss" };
+					candidates = new string[] { StringLookup.GetString(22374) };
 					break;
 				case SshHostKeyAlgorithm.ED25519:
-					candidates = new string[] { "ssh-ed25519" };
+					candidates = new string[] { StringLookup.GetString(22495) };
 					break;
 				case SshHostKeyAlgorithm.ECDsaNistP256:
-					candidates = new string[] { "ecdsa-sha2-nistp256" };
+					candidates = new string[] { StringLookup.GetString(22483) };
 					break;
 				case SshHostKeyAlgorithm.ECDsaNistP384:
-					candidates = new string[] { "ecdsa-sha2-nistp384" };
+					candidates = new string[] { StringLookup.GetString(22527) };
 					break;
 				case SshHostKeyAlgorithm.ECDsaNistP521:
-					candidates = new string[] { "ecdsa-sha2-nistp521" };
+					candidates = new string[] { StringLookup.GetString(22507) };
 					break;
 				default:
 					return null;
