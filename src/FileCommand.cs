@@ -39,7 +39,8 @@ internal class FileCommand : TerminalSessionBase
 		}
 
 		pattern = remotePath.Substring(index + 1);
-		remotePath = remotePath.Substring(0, index);
+		// A pattern right under the root keeps the root separator as its folder.
+		remotePath = remotePath.Substring(0, index == 0 ? 1 : index);
 		return remotePath;
 	}
 

@@ -5,7 +5,7 @@
 /// </summary>
 internal enum ItemKey
 {
-	Early,
+	Early = 1,
 	HandshakePending,
 	Handshake,
 	Application,

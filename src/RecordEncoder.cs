@@ -178,7 +178,11 @@ internal class RecordEncoder : IHandshakeBuilder
 		// read and skipped over.
 		RecordEncoder.EnsureTagCapacity(settings, writer);
 		Segment<byte> tag = ByteReaderExtensions.ReadRemaining(writer).Slice(0, (int)((ComponentBase)settings).TagSize);
-		settings.AttachTag(new AuthenticationTag(tag));
+		AuthenticationTag attached = new AuthenticationTag(tag);
+		settings.AttachTag(attached);
+		// AuthenticationTag keeps a copy of the slice, so the tag written into that copy is moved
+		// into the record.
+		attached.Tag.CopyTo(tag);
 		writer.Position2 += (int)((ComponentBase)settings).TagSize;
 		// Clears the rented plaintext copy once the ciphertext has been written.
 		TlsBufferExtensions.Wipe(plain);
