@@ -11,7 +11,6 @@ using Rebex.Security.Cryptography.Pkcs;
 /// </summary>
 internal class PssParametersNode : IAsn1Node
 {
-	private const string Mgf1Oid = "1.2.840.113549.1.1.8";
 	private const int DefaultSaltLength = 20;
 
 	private AlgorithmIdentifier _hashAlgorithm;
@@ -31,7 +30,7 @@ internal class PssParametersNode : IAsn1Node
 	{
 		HashingAlgorithmId hash = AlgorithmNames.ToHashAlgorithmId(spec.SignatureHash);
 		_hashAlgorithm = AlgorithmIdentifier.ForHashAlgorithm(hash);
-		_maskGenAlgorithm = new AlgorithmIdentifier(new ObjectIdentifier(Mgf1Oid), DerWriter.Encode(AlgorithmIdentifier.ForHashAlgorithm(hash)));
+		_maskGenAlgorithm = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifiers.Mgf1), DerWriter.Encode(AlgorithmIdentifier.ForHashAlgorithm(hash)));
 		_saltLength = new IntegerValue(spec.OutputLength);
 	}
 
