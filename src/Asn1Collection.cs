@@ -29,11 +29,6 @@ public abstract class Asn1Collection<T> : Asn1CollectionBase, IEnumerable<T>
 		InsertItem(item);
 	}
 
-	public bool Remove(T item)
-	{
-		return RemoveItem(item);
-	}
-
 	/// <summary>
 	/// Appends an item.
 	/// </summary>

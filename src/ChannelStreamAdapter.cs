@@ -72,10 +72,6 @@ internal class ChannelStreamAdapter : ISocket
 
 	public void Connect(EndPoint endPoint)
 	{
-		if (endPoint == null)
-		{
-			throw new ArgumentNullException(nameof(endPoint));
-		}
 		IPEndPoint ipEndPoint = endPoint as IPEndPoint;
 		if (ipEndPoint != null)
 		{

@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 
 /// <summary>
@@ -10,11 +9,6 @@ internal class ConnectionAcceptor
 
 	public ConnectionAcceptor(ListenerSettings settings)
 	{
-		if (settings == null)
-		{
-			throw new ArgumentNullException();
-		}
-
 		this.Settings = settings;
 		this.InstanceId = Interlocked.Increment(ref lastInstanceId);
 	}

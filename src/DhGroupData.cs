@@ -1,5 +1,3 @@
-using System;
-
 /// <summary>
 /// The published Diffie-Hellman primes: the Oakley groups of RFC 2409, the MODP groups of RFC 3526
 /// and the ffdhe groups of RFC 7919. All of them use the generator 2.
@@ -9,7 +7,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 2409 6.1, First Oakley Group (768 bits).
 	/// </summary>
-	internal static readonly byte[] Oakley768 = FromHex(
+	internal static readonly byte[] Oakley768 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A63A3620FFFFFFFFFFFFFFFF");
@@ -17,7 +15,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 2409 6.2, Second Oakley Group (1024 bits).
 	/// </summary>
-	internal static readonly byte[] Oakley1024 = FromHex(
+	internal static readonly byte[] Oakley1024 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -26,7 +24,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 3526 2, 1536-bit MODP Group (group 5).
 	/// </summary>
-	internal static readonly byte[] Modp1536 = FromHex(
+	internal static readonly byte[] Modp1536 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -37,7 +35,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 3526 3, 2048-bit MODP Group (group 14).
 	/// </summary>
-	internal static readonly byte[] Modp2048 = FromHex(
+	internal static readonly byte[] Modp2048 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -50,7 +48,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 3526 4, 3072-bit MODP Group (group 15).
 	/// </summary>
-	internal static readonly byte[] Modp3072 = FromHex(
+	internal static readonly byte[] Modp3072 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -67,7 +65,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 3526 5, 4096-bit MODP Group (group 16).
 	/// </summary>
-	internal static readonly byte[] Modp4096 = FromHex(
+	internal static readonly byte[] Modp4096 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -88,7 +86,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 3526 6, 6144-bit MODP Group (group 17).
 	/// </summary>
-	internal static readonly byte[] Modp6144 = FromHex(
+	internal static readonly byte[] Modp6144 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -117,7 +115,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 3526 7, 8192-bit MODP Group (group 18).
 	/// </summary>
-	internal static readonly byte[] Modp8192 = FromHex(
+	internal static readonly byte[] Modp8192 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74" +
 		"020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F1437" +
 		"4FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7ED" +
@@ -154,7 +152,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 7919 A.1, ffdhe2048.
 	/// </summary>
-	internal static readonly byte[] Ffdhe2048 = FromHex(
+	internal static readonly byte[] Ffdhe2048 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFADF85458A2BB4A9AAFDC5620273D3CF1D8B9C583CE2D3695" +
 		"A9E13641146433FBCC939DCE249B3EF97D2FE363630C75D8F681B202AEC4617A" +
 		"D3DF1ED5D5FD65612433F51F5F066ED0856365553DED1AF3B557135E7F57C935" +
@@ -167,7 +165,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 7919 A.2, ffdhe3072.
 	/// </summary>
-	internal static readonly byte[] Ffdhe3072 = FromHex(
+	internal static readonly byte[] Ffdhe3072 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFADF85458A2BB4A9AAFDC5620273D3CF1D8B9C583CE2D3695" +
 		"A9E13641146433FBCC939DCE249B3EF97D2FE363630C75D8F681B202AEC4617A" +
 		"D3DF1ED5D5FD65612433F51F5F066ED0856365553DED1AF3B557135E7F57C935" +
@@ -184,7 +182,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 7919 A.3, ffdhe4096.
 	/// </summary>
-	internal static readonly byte[] Ffdhe4096 = FromHex(
+	internal static readonly byte[] Ffdhe4096 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFADF85458A2BB4A9AAFDC5620273D3CF1D8B9C583CE2D3695" +
 		"A9E13641146433FBCC939DCE249B3EF97D2FE363630C75D8F681B202AEC4617A" +
 		"D3DF1ED5D5FD65612433F51F5F066ED0856365553DED1AF3B557135E7F57C935" +
@@ -205,7 +203,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 7919 A.4, ffdhe6144.
 	/// </summary>
-	internal static readonly byte[] Ffdhe6144 = FromHex(
+	internal static readonly byte[] Ffdhe6144 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFADF85458A2BB4A9AAFDC5620273D3CF1D8B9C583CE2D3695" +
 		"A9E13641146433FBCC939DCE249B3EF97D2FE363630C75D8F681B202AEC4617A" +
 		"D3DF1ED5D5FD65612433F51F5F066ED0856365553DED1AF3B557135E7F57C935" +
@@ -234,7 +232,7 @@ internal static class DhGroupData
 	/// <summary>
 	/// RFC 7919 A.5, ffdhe8192.
 	/// </summary>
-	internal static readonly byte[] Ffdhe8192 = FromHex(
+	internal static readonly byte[] Ffdhe8192 = StringUtilities.HexToBytes(
 		"FFFFFFFFFFFFFFFFADF85458A2BB4A9AAFDC5620273D3CF1D8B9C583CE2D3695" +
 		"A9E13641146433FBCC939DCE249B3EF97D2FE363630C75D8F681B202AEC4617A" +
 		"D3DF1ED5D5FD65612433F51F5F066ED0856365553DED1AF3B557135E7F57C935" +
@@ -287,12 +285,4 @@ internal static class DhGroupData
 		Modp6144, Generator,
 		Modp8192, Generator
 	};
-
-	private static byte[] FromHex(string hex)
-	{
-		byte[] result = new byte[hex.Length / 2];
-		for (int i = 0; i < result.Length; i++)
-			result[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-		return result;
-	}
 }

@@ -192,11 +192,6 @@ internal static class DsaStructures
 	/// </summary>
 	public sealed class KeyReference : SafeHandleZeroOrMinusOneIsInvalid
 	{
-		public KeyReference()
-			: base(true)
-		{
-		}
-
 		public KeyReference(IntPtr memory)
 			: base(true)
 		{

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Security.Cryptography;
 using Rebex.Security.Certificates;
@@ -15,54 +14,18 @@ internal static class FeatureFlags2
 
 	private static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
 
-	private static readonly Lazy<bool> aesRestricted = new Lazy<bool>(delegate
+	private static readonly Lazy<bool> aesRestricted = ProbeRestricted(delegate
 	{
-		try
-		{
-			using (new AesCryptoServiceProvider())
-			{
-			}
-			return false;
-		}
-		catch (CryptographicException)
-		{
-			return true;
-		}
-		catch (PlatformNotSupportedException)
-		{
-			return true;
-		}
-		catch (InvalidOperationException)
-		{
-			return true;
-		}
+		new AesCryptoServiceProvider().Dispose();
 	});
 
-	private static readonly Lazy<bool> desRc2Restricted = new Lazy<bool>(delegate
+	private static readonly Lazy<bool> desRc2Restricted = ProbeRestricted(delegate
 	{
-		try
+		using (DES.Create())
+		using (RC2.Create())
 		{
-			using (DES.Create())
-			using (RC2.Create())
-			{
-			}
-			return false;
-		}
-		catch (CryptographicException)
-		{
-			return true;
-		}
-		catch (PlatformNotSupportedException)
-		{
-			return true;
-		}
-		catch (InvalidOperationException)
-		{
-			return true;
 		}
 	});
-
-	private static readonly HashSet<Assembly> registeredAssemblies = new HashSet<Assembly>();
 
 	#region Random data
 
@@ -148,6 +111,33 @@ internal static class FeatureFlags2
 		get { return RSACryptoServiceProvider.UseMachineKeyStore; }
 	}
 
+	/// <summary>
+	/// True when creating the providers fails because the platform does not offer them.
+	/// </summary>
+	private static Lazy<bool> ProbeRestricted(Action create)
+	{
+		return new Lazy<bool>(delegate
+		{
+			try
+			{
+				create();
+				return false;
+			}
+			catch (CryptographicException)
+			{
+				return true;
+			}
+			catch (PlatformNotSupportedException)
+			{
+				return true;
+			}
+			catch (InvalidOperationException)
+			{
+				return true;
+			}
+		});
+	}
+
 	#endregion
 
 	#region Switches
@@ -225,7 +215,7 @@ internal static class FeatureFlags2
 		if (key == null)
 			throw new ArgumentNullException("key");
 		if (!IsLegalKeySize(key.Length * 8, legalKeySizes))
-			throw new CryptographicException("Specified key is not a valid size for this algorithm.");
+			throw new CryptographicException();
 		key = (byte[])key.Clone();
 
 		if (mode == CipherMode.ECB)
@@ -238,7 +228,7 @@ internal static class FeatureFlags2
 			return;
 		}
 		if (iv.Length < blockLength)
-			throw new CryptographicException("Specified initialization vector (IV) does not match the block size for this algorithm.");
+			throw new CryptographicException();
 		byte[] block = new byte[blockLength];
 		Array.Copy(iv, 0, block, 0, blockLength);
 		iv = block;
@@ -274,7 +264,7 @@ internal static class FeatureFlags2
 		if (signature == null)
 			throw new ArgumentNullException("signature");
 		if (algorithm != KeyAlgorithm.DSA)
-			throw new CryptographicException("Unsupported key algorithm.");
+			throw new CryptographicException();
 		return EcPoint.Decode(signature, signature.Length);
 	}
 
@@ -287,7 +277,7 @@ internal static class FeatureFlags2
 		if (signature == null)
 			throw new ArgumentNullException("signature");
 		if (algorithm != KeyAlgorithm.DSA)
-			throw new CryptographicException("Unsupported key algorithm.");
+			throw new CryptographicException();
 		EcPoint point = new EcPoint();
 		Asn1DecodingStream.Decode(point, signature);
 		int half = Math.Max(point.GetXBytes().Length, point.GetYBytes().Length);
@@ -354,22 +344,16 @@ internal static class FeatureFlags2
 	}
 
 	/// <summary>
-	/// Records the assembly of a key object that is used through reflection.
+	/// Called with the assembly of a key object that is used through reflection; nothing reads
+	/// the assemblies back, so none is kept.
 	/// </summary>
 	internal static void RegisterAssembly(Assembly assembly)
 	{
-		lock (registeredAssemblies)
-		{
-			registeredAssemblies.Add(assembly);
-		}
 	}
 
 	internal static void WriteUInt32BigEndian(uint value, byte[] buffer, int offset)
 	{
-		buffer[offset] = (byte)(value >> 24);
-		buffer[offset + 1] = (byte)(value >> 16);
-		buffer[offset + 2] = (byte)(value >> 8);
-		buffer[offset + 3] = (byte)value;
+		ByteArrayUtilities.WriteInt32BigEndian(buffer, offset, (int)value);
 	}
 
 	#endregion

@@ -50,8 +50,7 @@ internal abstract class GhashBase : IHashAlgorithm, IDisposable
 	/// </summary>
 	protected static void Xor(byte[] a, byte[] b, byte[] c)
 	{
-		for (int i = 0; i < 16; i++)
-			c[i] = (byte)(a[i] ^ b[i]);
+		ByteArrayUtilities.CopyBlock(a, 0, b, 0, c, 0, 16);
 	}
 
 	/// <summary>

@@ -16,9 +16,6 @@ internal static class HandshakeRules
 	/// </summary>
 	public static Func<Tls13Result<HandshakeParameters>, HandshakeParameters, Task<ResultBox<HandshakeParameters, Tls13Result<HandshakeParameters>>>> CreateChainedRule(Func<Task> handshakeTask)
 	{
-		if (handshakeTask == null)
-			throw new ArgumentNullException("handshakeTask");
-
 		return (result, state) =>
 		{
 			HandshakeParameters next = state;

@@ -21,10 +21,6 @@ internal static class HuffmanTreeBuilder
 		3, 4, 5, 6, 7, 8, 9, 10, 11, 13, 15, 17, 19, 23, 27, 31,
 		35, 43, 51, 59, 67, 83, 99, 115, 131, 163, 195, 227, 258 };
 
-	private static readonly int[] LengthExtraBits = new int[] {
-		0, 0, 0, 0, 0, 0, 0, 0, 1, 1, 1, 1, 2, 2, 2, 2,
-		3, 3, 3, 3, 4, 4, 4, 4, 5, 5, 5, 5, 0 };
-
 	/// <summary>
 	/// Trees of the fixed codes.
 	/// </summary>
@@ -36,7 +32,7 @@ internal static class HuffmanTreeBuilder
 	internal static void GetLength(int symbol, out int baseLength, out int extraBits)
 	{
 		baseLength = LengthBase[symbol - 257];
-		extraBits = LengthExtraBits[symbol - 257];
+		extraBits = MatchFinder.LengthExtraBits[symbol - 257];
 	}
 
 	/// <summary>

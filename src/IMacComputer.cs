@@ -1,13 +1,8 @@
 using System;
 
-using Rebex.Security.Cryptography;
-
 /// <summary>
-/// Computes and checks an HMAC over the transcript hash, keyed from a traffic secret.
+/// Marks the handshake MAC computer; callers never invoke a member through it.
 /// </summary>
 internal interface IMacComputer : IDisposable
 {
-	Segment<byte> ComputeHmac(Secret secret, TranscriptHash transcriptHash, HashingAlgorithmId algorithm);
-
-	bool VerifyTag(Secret secret, TranscriptHash transcriptHash, Segment<byte> tag, HashingAlgorithmId algorithm);
 }

@@ -12,13 +12,6 @@ internal class KeyDerivation2
 
 	public KeyDerivation2(IDerivedTransform transform, byte[] exchangeHash, byte[] sessionId)
 	{
-		if (transform == null)
-			throw new ArgumentNullException("transform");
-		if (exchangeHash == null)
-			throw new ArgumentNullException("exchangeHash");
-		if (sessionId == null)
-			throw new ArgumentNullException("sessionId");
-
 		this.transform = transform;
 		this.exchangeHash = exchangeHash;
 		this.sessionId = sessionId;

@@ -55,7 +55,8 @@ internal class OidInfo
 
 	/// <summary>
 	/// Looks up a dotted identifier, optionally written with the "OID." prefix. Identifiers not in
-	/// the table are accepted with their dotted value as the name; malformed ones throw.
+	/// the table are accepted with their dotted value as the name; a malformed one throws when its
+	/// Oid is read.
 	/// </summary>
 	public static OidInfo FromValue(string oid)
 	{
@@ -68,9 +69,6 @@ internal class OidInfo
 			if (info.value == text)
 				return info;
 		}
-
-		// Validates the text.
-		new ObjectIdentifier(text);
 
 		return new OidInfo(text, text, Asn1Type.Unknown);
 	}

@@ -27,7 +27,7 @@ internal static class Platform2
 	internal static IntPtr CreateAlgorithmProvider(bool verifyContext)
 	{
 		IntPtr provider;
-		if (!CryptAcquireContext(out provider, null, null, PROV_DSS_DH, verifyContext ? CRYPT_VERIFYCONTEXT : 0))
+		if (FeatureFlags.CryptAcquireContext(out provider, null, null, PROV_DSS_DH, verifyContext ? CRYPT_VERIFYCONTEXT : 0) == 0)
 			throw new CryptographicException(Marshal.GetLastWin32Error());
 		return provider;
 	}
@@ -43,7 +43,7 @@ internal static class Platform2
 			return false;
 
 		IntPtr provider;
-		if (!CryptAcquireContext(out provider, null, null, PROV_DSS_DH, CRYPT_VERIFYCONTEXT))
+		if (FeatureFlags.CryptAcquireContext(out provider, null, null, PROV_DSS_DH, CRYPT_VERIFYCONTEXT) == 0)
 			return false;
 		try
 		{
@@ -61,16 +61,10 @@ internal static class Platform2
 		}
 		finally
 		{
-			CryptReleaseContext(provider, 0);
+			FeatureFlags.CryptReleaseContext(provider, 0);
 		}
 	}
 
-	[DllImport("advapi32.dll", EntryPoint = "CryptAcquireContextW", CharSet = CharSet.Unicode, SetLastError = true)]
-	private static extern bool CryptAcquireContext(out IntPtr provider, string container, string providerName, int providerType, uint flags);
-
 	[DllImport("advapi32.dll", SetLastError = true)]
 	private static extern bool CryptGetProvParam(IntPtr provider, int parameter, byte[] data, ref int dataLength, int flags);
-
-	[DllImport("advapi32.dll", SetLastError = true)]
-	private static extern bool CryptReleaseContext(IntPtr provider, int flags);
 }

@@ -36,9 +36,6 @@ internal class RC2KeySchedule : ICipherState
 
 	public RC2KeySchedule(byte[] key, int effectiveKeyBits)
 	{
-		if (key == null)
-			throw new ArgumentNullException("key");
-
 		byte[] l = new byte[128];
 		int t = key.Length;
 		Array.Copy(key, l, t);

@@ -7,7 +7,8 @@ internal static class RsaHelpers
 {
 	/// <summary>
 	/// Brings the public parameters to the form the native key blobs take: the modulus and the
-	/// exponent without leading zero bytes, and an exponent of at most four bytes.
+	/// exponent lose their leading zero bytes. A missing modulus or exponent, or an exponent
+	/// longer than four bytes, throws CryptographicException.
 	/// </summary>
 	public static void PrepareParameters(ref RSAParameters parameters)
 	{

@@ -6,7 +6,6 @@ using System;
 [Flags]
 internal enum SshOptions
 {
-	None = 0,
 	DisableFlowControl = 1,
 	DelayChannelClose = 2,
 	WaitForServerIdentification = 4,

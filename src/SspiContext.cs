@@ -12,7 +12,6 @@ using System.Security;
 internal class SspiContext : IDisposable
 {
 	private const int SEC_E_OK = 0;
-	private const int SEC_I_CONTINUE_NEEDED = 0x90312;
 	private const int SEC_I_COMPLETE_NEEDED = 0x90313;
 	private const int SEC_I_COMPLETE_AND_CONTINUE = 0x90314;
 	private const int SECBUFFER_VERSION = 0;

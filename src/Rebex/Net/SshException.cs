@@ -12,8 +12,6 @@ namespace Rebex.Net
 
 		private readonly SshDisconnectReason _disconnectReason;
 
-		private SshServerInfo _serverInfo;
-
 		/// <summary>
 		/// Gets the status that classifies the error. Errors made with a disconnect reason are
 		/// protocol errors; errors made with a message only are unclassifiable.
@@ -107,9 +105,11 @@ namespace Rebex.Net
 			_disconnectReason = reason;
 		}
 
+		/// <summary>
+		/// Nothing reads the server information back, so it is not kept.
+		/// </summary>
 		internal void SetServerInfo(SshServerInfo info)
 		{
-			_serverInfo = info;
 		}
 
 		/// <summary>

@@ -56,8 +56,6 @@ namespace Rebex.Net
 		/// </summary>
 		public SshPrivateKey(Certificate certificate)
 		{
-			if (certificate == null)
-				throw new ArgumentNullException("certificate");
 			this.keyAlgorithm = SshHostKeyAlgorithm.Certificate;
 			this.certificate = certificate;
 		}
@@ -129,9 +127,6 @@ namespace Rebex.Net
 		/// </summary>
 		public byte[] SignData(byte[] data, string algorithmName, bool useSha2)
 		{
-			if (data == null)
-				throw new ArgumentNullException("data");
-
 			HashingAlgorithmId hashId = SshPublicKey.GetHashAlgorithm(algorithmName);
 			string signatureName = algorithmName;
 			byte[] signature;

@@ -120,9 +120,8 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// The hash a signature algorithm signs with. The plain RSA and DSS names and the X.509
-		/// names of RSA and DSS use SHA-1; which of the SHA-2 RSA names takes SHA-512 rather than
-		/// SHA-256 is inferred from the server's preference order (strongest first).
+		/// The hash a signature algorithm signs with: SHA-512 for one SHA-2 RSA name, SHA-256 for
+		/// the other SHA-2 names, SHA-1 for the plain RSA and DSS names and the rest.
 		/// </summary>
 		internal static HashingAlgorithmId GetHashAlgorithm(string algorithmName)
 		{

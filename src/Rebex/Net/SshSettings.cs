@@ -22,11 +22,14 @@ namespace Rebex.Net
 		private static readonly string[] HostKeyNames = new string[] { StringLookup.GetString(22495), StringLookup.GetString(22483), StringLookup.GetString(22527), StringLookup.GetString(22507), StringLookup.GetString(22346), StringLookup.GetString(22359), StringLookup.GetString(22367), StringLookup.GetString(22374), StringLookup.GetString(22302), StringLookup.GetString(22286) };
 
 		/// <summary>
-		/// The full-length, non-ETM names KeyExchangeInitMessage.CreateMacDescriptor maps to each
-		/// SshMacAlgorithm member, in the order BuildMacNames offers them.
+		/// The cipher names BuildEncryptionNames can offer, in its order.
 		/// </summary>
 		private static readonly string[] EncryptionNames = new string[] { "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "chacha20-poly1305@openssh.com", "aes128-ctr", "aes256-ctr", "aes192-ctr", "3des-ctr", "twofish128-ctr", "twofish256-ctr", "twofish192-ctr", "blowfish-ctr", "aes128-cbc", "aes256-cbc", "aes192-cbc", "3des-cbc", "twofish128-cbc", "twofish256-cbc", "twofish192-cbc", "twofish-cbc", "blowfish-cbc", "arcfour", "arcfour128", "arcfour256" };
 
+		/// <summary>
+		/// The full-length, non-ETM names KeyExchangeInitMessage.CreateMacDescriptor maps to each
+		/// SshMacAlgorithm member, in the order BuildMacNames offers them.
+		/// </summary>
 		private static readonly string[] MacNames = new string[] { StringLookup.GetString(20894), StringLookup.GetString(20880), StringLookup.GetString(20981), StringLookup.GetString(20938) };
 
 		private SshKeyExchangeAlgorithm keyExchangeAlgorithms;
@@ -151,8 +154,7 @@ namespace Rebex.Net
 
 		/// <summary>
 		/// The enabled key exchange names. DiffieHellmanOakleyGroupSHA512 gives the group 16 and
-		/// group 18 names. No consuming code names a client extension-info marker, so client adds
-		/// nothing.
+		/// group 18 names. The client flag makes no difference.
 		/// </summary>
 		public string[] GetKeyExchangeNames(bool client)
 		{
@@ -280,8 +282,8 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// The compression that starts right after key exchange, when compression is enabled. No
-		/// consuming code names the no-compression method, so it is not listed.
+		/// The compression that starts right after key exchange, when compression is enabled; the
+		/// no-compression method is not listed.
 		/// </summary>
 		public string[] GetCompressionNames()
 		{
@@ -291,8 +293,8 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// Whether the server needs the old single-size group exchange request. No server is known to
-		/// need it, so the current request is always used.
+		/// Whether the server needs the old single-size group exchange request; always false, so the
+		/// current request is used.
 		/// </summary>
 		internal bool ShouldApplyServerWorkaround(string serverVersion, SshServerInfo serverInfo)
 		{

@@ -148,7 +148,7 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// Size of the write key taken from the key block; smaller than KeySize for export suites.
+		/// Size of the write key taken from the key block; smaller than KeySize for most export suites.
 		/// </summary>
 		public int KeyMaterialSize
 		{

@@ -1,5 +1,3 @@
-using System;
-
 namespace Rebex.Security.Certificates
 {
 	/// <summary>

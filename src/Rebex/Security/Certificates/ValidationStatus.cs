@@ -10,7 +10,6 @@ namespace Rebex.Security.Certificates
 	public enum ValidationStatus : long
 	{
 		TimeNotValid = 0x1,
-		Revoked = 0x4,
 		SignatureNotValid = 0x8,
 		WrongUsage = 0x10,
 		RootNotTrusted = 0x20,

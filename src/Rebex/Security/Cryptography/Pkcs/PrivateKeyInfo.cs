@@ -408,9 +408,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <summary>
-		/// Saves the private key into a stream. Only the binary PKCS#8 form (encrypted with
-		/// PBKDF2 and AES-256 when a password is given) is written; the armored text formats need
-		/// texts this library does not have.
+		/// Saves the private key into a stream. Only PrivateKeyFormat.RawPkcs8 is written (encrypted
+		/// with AES-256 when a password is given); any other format throws NotSupportedException.
 		/// </summary>
 		/// <param name="output">The stream to write the key to.</param>
 		/// <param name="password">The password to encrypt the key with, or null.</param>

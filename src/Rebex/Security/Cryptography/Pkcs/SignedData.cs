@@ -14,7 +14,6 @@ namespace Rebex.Security.Cryptography.Pkcs
 	{
 		private ICertificateFinder _certificateFinder;
 		private bool _silent;
-		private ContentParserBase _parser;
 
 		private IntegerValue _version;
 		private AlgorithmIdentifierSet _digestAlgorithms = new AlgorithmIdentifierSet();
@@ -47,11 +46,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <summary>
-		/// Remembers the ContentInfo parser this instance is being read by.
+		/// Nothing reads the ContentInfo parser back, so it is not kept.
 		/// </summary>
 		internal void SetParser(ContentParserBase parser)
 		{
-			_parser = parser;
 		}
 
 		/// <summary>
@@ -89,13 +87,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 		internal override void SaveTo(SafeSerializer serializer)
 		{
 			// As in the other PKCS classes, SaveTo restores the object from its DER encoding.
-			byte[] der = (byte[])serializer.GetValue("Data", typeof(byte[]));
+			byte[] der = (byte[])serializer.GetValue(StringLookup.GetString(8531), typeof(byte[]));
 			Asn1DecodingStream.Decode(this, der);
 		}
 
 		internal override void LoadFrom(SafeSerializer serializer)
 		{
-			serializer.AddValue("Data", DerWriter.Encode(this));
+			serializer.AddValue(StringLookup.GetString(8531), DerWriter.Encode(this));
 		}
 
 		void IAsn1Node.WriteTag(Asn1Type type, bool constructed, int tag)
