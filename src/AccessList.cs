@@ -152,8 +152,8 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 
 	/// <summary>
 	/// An entry matches when any one criterion matches, so the result is the union, not the
-	/// intersection. Channel and address are compared by reference, not by value, so an equal but
-	/// distinct IPAddress or NamedItem never matches. A null filter value still matches entries
+	/// intersection. The channel is compared by reference, so an equal but distinct NamedItem never
+	/// matches, while the address is compared by value. A null filter value still matches entries
 	/// whose own value is null.
 	/// </summary>
 	private EndpointBindingCollection FilterByEndPoint(
@@ -164,7 +164,7 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 		foreach (var entry in m_list) {
 			// an entry is returned when its channel, address or port matches
 			if ((object)entry.Channel == (object)filterChannel
-				|| (object)entry.Address == (object)ipAddress
+				|| object.Equals(entry.Address, ipAddress)
 				|| (entry.Port == port && port > 0)) {
 				result.m_list.Add(entry);
 			}
