@@ -49,9 +49,9 @@ internal abstract class AeadTransformBase : ICryptoTransformEx, ICryptoTransform
 
 	public bool CanTransformMultipleBlocks => true;
 
-	public int InputBlockSize => _cipher.InputBlockSize;
+	public int InputBlockSize { get { EnsureInitialized(); return _cipher.InputBlockSize; } }
 
-	public int OutputBlockSize => _cipher.OutputBlockSize;
+	public int OutputBlockSize { get { EnsureInitialized(); return _cipher.OutputBlockSize; } }
 
 	public void Dispose()
 	{
