@@ -320,7 +320,7 @@ internal static class AlgorithmNames {
 		}
 		if (IsOneOf(name, 83225)) {
 			canonicalName = StringLookup.GetString(83225);
-			algorithm = AsymmetricKeyAlgorithmId.ECDsa;
+			algorithm = AsymmetricKeyAlgorithmId.ECDH;
 			curveOid = StringLookup.GetString(83205);
 			keySize = 256;
 			coordinateSize = 32;
