@@ -79,8 +79,8 @@ internal class Asn1DecodingStream : StreamBase
 	public static bool IsNonNegative(byte[] a, int b, int i)
 	{
 		int num = i;
-		// Only the first array element is tested, and the offset argument is not applied.
-		if (num > 0 && a[0] == 45)
+		// The sign bit of the first byte at the offset decides the sign.
+		if (num > 0 && (a[b] & 128) != 0)
 		{
 			return false;
 		}
@@ -105,7 +105,7 @@ internal class Asn1DecodingStream : StreamBase
 		}
 		if (this.constructed && this.state == Asn1DecodingStream.ParseState.EndOfContents)
 		{
-			this.finished = true;
+			throw new CryptographicException(StringLookup.GetString(91828));
 		}
 		if (!this.finished)
 		{
