@@ -67,10 +67,10 @@ return base.GetPrivateKeyInfo(forceExport);}public override CspParameters GetCsp
 =key.Provider.Provider;parameters.ProviderType=0;parameters.KeyNumber=-1;parameters.Flags=key.IsMachineKey?CspProviderFlags.UseMachineKeyStore:CspProviderFlags.NoFlags;return parameters;}
 // ProviderType 0 and KeyNumber -1 mark this as a CNG key rather than a CryptoAPI container. An
 // unnamed (ephemeral) key returns null.
-return null;}return base.GetCspParameters();}public static CngEcKeyAdapter ImportFromName(AsymmetricKeyAlgorithmId algorithm,string curve){string cngCurve;switch(curve){case"P256":cngCurve="NistP256";
+return null;}return base.GetCspParameters();}public static CngEcKeyAdapter ImportFromName(AsymmetricKeyAlgorithmId algorithm,string curve){string cngCurve;switch(curve){case"P256":cngCurve="P256";
 // Only the three NIST prime curves are mapped; any other curve name returns null instead of
 // throwing.
-break;case"P384":cngCurve="NistP384";break;case"P521":cngCurve="NistP521";break;default:return null;}switch(algorithm){case AsymmetricKeyAlgorithmId.ECDsa:{CngKey key=
+break;case"P384":cngCurve="P384";break;case"P521":cngCurve="P521";break;default:return null;}switch(algorithm){case AsymmetricKeyAlgorithmId.ECDsa:{CngKey key=
 CreateExportableKey("ECDsa_"+cngCurve);ECDsaCng ecdsa=new ECDsaCng(key);return new CngEcKeyAdapter(ecdsa,true);}case AsymmetricKeyAlgorithmId.ECDH:{CngKey key=CreateExportableKey("ECDH_"+cngCurve);ECDiffieHellmanCng ecdh=new
 ECDiffieHellmanCng(key);return new CngEcKeyAdapter(ecdh,true);}default:throw new CryptographicException("Unsupportedasymmetricalgorithm");}}private static CngKey CreateExportableKey(string cngAlgorithmName){CngKeyCreationParameters
 creationParameters=new CngKeyCreationParameters{ExportPolicy=CngExportPolicies.AllowExport|CngExportPolicies.AllowPlaintextExport};CngKey key=CngKey.Create(new CngAlgorithm(cngAlgorithmName),null,creationParameters);
