@@ -79,11 +79,11 @@ internal class AsyncInvoker {
             return;
         }
 
-        // Send blocks until the posted callback signals. If the callback throws, the event is
-        // never set and the wait never ends.
+        // Send blocks until the callback has run on the context's thread; an exception from the
+        // callback propagates to the caller.
         var doneEvent = new ManualResetEvent(false);
         try {
-            operation.Post(state => {
+            operation.SynchronizationContext.Send(state => {
                 action(arg);
                 doneEvent.Set();
             }, null);
