@@ -122,8 +122,8 @@ internal class BitStringNode : IAsn1Node
 
     #region Composite bit string support
     /// <summary>
-    /// Receives the one primitive segment of a constructed BIT STRING and hands it on to the parent
-    /// as if it were primitive content.
+    /// Receives a primitive segment of a constructed BIT STRING and hands its bits and unused-bits
+    /// count on to the parent.
     /// </summary>
     private class BitStringPayload : IAsn1Node
     {
@@ -162,12 +162,11 @@ internal class BitStringNode : IAsn1Node
                 throw new CryptographicException(StringLookup.GetString(90496));
             }
             byte[] buffer = m_ms.GetBuffer();
-            // The whole buffer, including the leading octet, goes to the parent's WriteContent. On
-            // the parent's first write that call takes the leading octet as the unused-bits count
-            // again.
+            // The leading octet is taken as the unused-bits count, and only the bytes after it are
+            // appended to the parent's content.
             m_parent.UnusedBits = buffer[0];
 
-            m_parent.WriteContent(buffer, 0, (int)m_ms.Length);
+            m_parent.m_ms.Write(buffer, 1, (int)length - 1);
             m_ms.Close();
         }
 
