@@ -28,6 +28,10 @@ class BlockCipherTransform : ICryptoTransform
 	/// </summary>
 	private byte[] iv2;
 	/// <summary>
+	/// Copy of the IV given at construction, used to restart the chain after the final block.
+	/// </summary>
+	private readonly byte[] initialIV;
+	/// <summary>
 	/// When decrypting with PKCS7, this holds the most recent ciphertext block. That block is kept
 	/// back so TransformFinalBlock can strip its padding.
 	/// </summary>
@@ -78,6 +82,7 @@ class BlockCipherTransform : ICryptoTransform
 			// The IV is cloned because iv2 is overwritten as chaining proceeds, and the caller's
 			// array must stay unchanged.
 			this.iv2 = (byte[])rgbIV.Clone();
+			this.initialIV = (byte[])rgbIV.Clone();
 		}
 		this.cipherMode = mode;
 		this.paddingMode = padding;
@@ -310,7 +315,10 @@ class BlockCipherTransform : ICryptoTransform
 						throw new CryptographicException(StringLookup.GetString(78846));
 
 					if (count == 0)
+					{
+						Reset();
 						return new byte[0];
+					}
 
 					output = new byte[count];
 					padChar = 0;
@@ -318,7 +326,10 @@ class BlockCipherTransform : ICryptoTransform
 				case PaddingMode.Zeros:
 					// if we don't have anything to produce here, don't do any work, just return
 					if (count == 0)
+					{
+						Reset();
 						return new byte[0];
+					}
 
 					// 16 * ceil(count / 16)
 					output = new byte[((count - 1) | (blockSize - 1)) + 1];
@@ -341,6 +352,7 @@ class BlockCipherTransform : ICryptoTransform
 			// When encrypting, no block is held back, so TransformBlock writes all output.Length
 			// bytes. It also advances the CBC chain.
 			TransformBlock(output, 0, output.Length, outputWithPadding, 0);
+			Reset();
 			return outputWithPadding;
 		}
 
@@ -356,6 +368,7 @@ class BlockCipherTransform : ICryptoTransform
 
 			// Without unpadding, having no data and no held block is allowed and yields empty
 			// output.
+			Reset();
 			return new byte[0];
 		}
 
@@ -383,6 +396,7 @@ class BlockCipherTransform : ICryptoTransform
 
 		// perform decryption
 		ProcessBlocks(vlupOutput, 0, count);
+		Reset();
 
 		if (paddingMode != PaddingMode.PKCS7)
 		{
@@ -418,6 +432,16 @@ class BlockCipherTransform : ICryptoTransform
 		var finalOutput = new byte[count];
 		Array.Copy(vlupOutput, 0, finalOutput, 0, count);
 		return finalOutput;
+	}
+
+	/// <summary>
+	/// Restores the chaining value and held-block state so the next message starts afresh.
+	/// </summary>
+	private void Reset()
+	{
+		if (initialIV != null)
+			iv2 = (byte[])initialIV.Clone();
+		beforeEnd = false;
 	}
 
 	/// <summary>
