@@ -61,24 +61,28 @@ internal class BufferedAsyncResult : IAsyncResult
     /// </summary>
     public int Supply(byte[] data, int offset, int count)
     {
+        int copied;
+        AsyncCallback callback;
         lock (_syncRoot)
         {
             if (!_isPending)
             {
                 return 0;
             }
+
+            copied = Math.Min(_remaining, count);
+            Array.Copy(data, offset, _buffer, _offset, copied);
+            _offset += copied;
+            _remaining -= copied;
+            _transferred += copied;
+            _isPending = false;
+            callback = _callback;
+            _completedEvent.Set();
         }
 
-        int copied = Math.Min(_remaining, count);
-        Array.Copy(data, offset, _buffer, _offset, copied);
-        _offset += copied;
-        _remaining -= copied;
-        _transferred += copied;
-        _isPending = false;
-        _completedEvent.Set();
-        if (_callback != null)
+        if (callback != null)
         {
-            _callback.Invoke(this);
+            callback.Invoke(this);
         }
 
         return copied;
