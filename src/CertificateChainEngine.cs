@@ -277,7 +277,7 @@ internal sealed class SystemCertificateValidator : CertificateValidator
 		// A null parameter set validates with no options rather than failing.
 		ValidationOptions options = parameters != null ? parameters.Options : ValidationOptions.None;
 
-		ValidationResult result = chain.ValidateChain(null, options, CertificateChain.GetDefaultEngine());
+		ValidationResult result = chain.ValidateChain(parameters != null ? parameters.HostName : null, options, CertificateChain.GetDefaultEngine());
 
 		LogValidationResult(chain, result);
 
