@@ -102,7 +102,6 @@ internal class CertificateRequestMessage : HandshakeMessage3
 		if ((int)protocol >= Tls12Version)
 			sig_hash = new ushort []
 			{
-				0x0101, // MD5 with RSA
 				0x0201, // SHA-1 with RSA
 				0x0401, // SHA-256 with RSA
 				0x0501, // SHA-384 with RSA
