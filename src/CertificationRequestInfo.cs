@@ -60,8 +60,8 @@ internal class CertificationRequestInfo : Asn1.IAsn1Node
 
     internal CertificationRequestInfo()
     {
-        // Defaults a new request to the integer value 1; decoding replaces it.
-        version = new IntegerValue(1);
+        // Defaults a new request to the integer value 0 (v1); decoding replaces it.
+        version = new IntegerValue(0);
     }
 
     void Asn1.IAsn1Node.WriteTag(Asn1.Asn1Type tagType, bool constructed, int index)
