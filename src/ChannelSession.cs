@@ -286,9 +286,10 @@ internal class ChannelSession : IDisposable
 				{
 					if (eventQueue.Count == 0)
 						return;
-					// The dequeue happens under the lock but the handler runs outside it, so a
-					// slow handler never blocks incoming packets.
-					args = eventQueue.Dequeue();
+					// The event is read under the lock but the handler runs outside it, so a
+					// slow handler never blocks incoming packets. It is removed only after the
+					// handler finishes, so the queue stays non-empty while this worker runs.
+					args = eventQueue.Peek();
 				}
 				try
 				{
@@ -299,6 +300,12 @@ internal class ChannelSession : IDisposable
 					// Handler exceptions are logged and swallowed, so one faulty subscriber cannot
 					// stop later events from being delivered.
 					session.LogFormat(LogLevel.Error, StringLookup.GetString(24355), new object[] { ex });
+				}
+				lock (eventQueue)
+				{
+					eventQueue.Dequeue();
+					if (eventQueue.Count == 0)
+						return;
 				}
 			}
 		}))
