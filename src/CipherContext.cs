@@ -189,6 +189,8 @@ internal sealed class CipherContext : IDisposable
 		// nothing to update.
 		if(!HasStructure() && (current.Flags & 1) == 0)
 			return;
+		if(!HasStructure())
+			struct_ptr_func();
 
 		// When only CreateStructure ran, no native block exists yet, so ReadStructure and the
 		// rewrite below need structHandle to be set.
