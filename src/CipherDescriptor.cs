@@ -171,6 +171,7 @@ internal class CipherDescriptor
                 keySizeBits = 128;
                 encryptionAlgorithm = Rebex.Net.SshEncryptionAlgorithm.RC4;
                 algorithmId = Rebex.Security.Cryptography.SymmetricKeyAlgorithmId.ArcFour;
+                kind = CipherDescriptor.CipherKind.Discard;
                 KeyLength = 16;
                 // ArcFour sets no IvLength, so it stays 0.
                 blockSize = 1;
