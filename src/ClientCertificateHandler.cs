@@ -177,7 +177,7 @@ internal class ClientCertificateHandler : HandshakeMessage4
     {
         // The current cipher state is removed and the stored entries move to the next state before
         // the reply is encoded, so the reply and everything after it use the new keys.
-        var prepared = MonadExtensions.Select(AdvanceReceiveState(), state => new { State = state, Update = new KeyUpdateMessage(CompressionMode.Requested) });
+        var prepared = MonadExtensions.Select(AdvanceReceiveState(), state => new { State = state, Update = new KeyUpdateMessage(CompressionMode.None) });
         var encoded = MonadExtensions.Bind2(prepared, p => EncodeMessage(p.Update), (p, message) => new { p.State, p.Update, Encoded = message });
         return MonadExtensions.Bind2(
             encoded,
