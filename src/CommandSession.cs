@@ -188,14 +188,15 @@ internal class CommandSession : TerminalSessionBase {
         int position = 0;
         exitCode = 0;
         while (position < commandLine.Length) {
-            // Leading spaces are skipped. The name ends at the first space, or at the first ';'
-            // only when the rest of the line has no space.
+            // Leading spaces are skipped. The name ends at the first space or the first ';',
+            // whichever comes first.
             while (position < commandLine.Length && commandLine[position] == ' ') {
                 position++;
             }
             int end = commandLine.IndexOf(' ', position);
-            if (end < 0) {
-                end = commandLine.IndexOf(';', position);
+            int semicolon = commandLine.IndexOf(';', position);
+            if (end < 0 || (semicolon >= 0 && semicolon < end)) {
+                end = semicolon;
             }
             if (end < 0) {
                 end = commandLine.Length;
@@ -206,7 +207,7 @@ internal class CommandSession : TerminalSessionBase {
             // Skips the delimiter after the name; argument text runs to the next ';' outside
             // double quotes, with the quotes kept for the parser.
             position = end + 1;
-            while (position < commandLine.Length) {
+            while (position < commandLine.Length && commandLine[end] != ';') {
                 char c = commandLine[position];
                 position++;
                 bool stop = false;
