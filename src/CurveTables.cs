@@ -85,11 +85,11 @@ internal static class CurveTables
         Dictionary<ErrorCode2, ErrorCode2> dictionary4 = new Dictionary<ErrorCode2, ErrorCode2>();
         dictionary4.Add((ErrorCode2)0, (ErrorCode2)0);
         dictionary4.Add((ErrorCode2)1162036224, (ErrorCode2)1162036304);
-        dictionary4.Add((ErrorCode2)4539211, (ErrorCode2)1162038102);
+        dictionary4.Add((ErrorCode2)4539211, (ErrorCode2)1162038096);
         dictionary4.Add((ErrorCode2)1162036304, (ErrorCode2)1162036304);
         dictionary4.Add((ErrorCode2)1162036310, (ErrorCode2)1162036304);
-        dictionary4.Add((ErrorCode2)1162038096, (ErrorCode2)1162038102);
-        dictionary4.Add((ErrorCode2)1162038102, (ErrorCode2)1162038102);
+        dictionary4.Add((ErrorCode2)1162038096, (ErrorCode2)1162038096);
+        dictionary4.Add((ErrorCode2)1162038102, (ErrorCode2)1162038096);
         dictionary4.Add((ErrorCode2)1162038016, (ErrorCode2)1162038016);
         dictionary4.Add((ErrorCode2)1162040064, (ErrorCode2)1162040064);
         secondaryKinds = dictionary4;
