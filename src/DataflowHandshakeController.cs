@@ -441,10 +441,12 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         IExecutionContext request = await TaskExtensions2.ConfigureAwait2(this.stream.RunPipelineAsync(), false);
         Tls13Result<HandshakeMessage2> message = MonadExtensions.Wrap<HandshakeMessage2>(new RecordStore(handshakeContext));
         // If the connection node rejects the initial message, this throws before any processing is
-        // awaited. The completer stays installed and pending.
+        // awaited. The installed completer is faulted first, so later callers are released too.
         if (!this.connectionNode.TryProcess(message, request))
         {
-            throw new Tls13Exception(StringLookup.GetString(59411));
+            Tls13Exception startException = new Tls13Exception(StringLookup.GetString(59411));
+            this.FailHandshake(startException);
+            throw startException;
         }
 
         try
