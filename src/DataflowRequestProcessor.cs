@@ -197,7 +197,7 @@ internal class DataflowRequestProcessor<T0, T1, T2> : TransformBlock<Tls13Result
 		return result;
 	}
 
-	private Task<ResultBox<T2, Tls13Result<T1>>> ProcessChecked(
+	private async Task<ResultBox<T2, Tls13Result<T1>>> ProcessChecked(
 		ContextValue<Tls13Result<T0>> inputData, T2 state, IRetryPolicy requestContext)
 	{
 		// Once the outcome has completed, no more work is accepted; the completion's exception is
@@ -212,7 +212,7 @@ internal class DataflowRequestProcessor<T0, T1, T2> : TransformBlock<Tls13Result
 		// This runs after the completion check, so a finished outcome is reported as such rather
 		// than as a cancellation.
 		requestContext.CancellationToken.ThrowIfCancellationRequested();
-		return ProcessPartialAsync(inputData, state);
+		return await TaskExtensions2.ConfigureAwait2(ProcessPartialAsync(inputData, state), false);
 	}
 
 	private static void LogException(
