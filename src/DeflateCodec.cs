@@ -378,10 +378,17 @@ internal sealed class DeflateCodec {
 
 		internal void ReadBytes(byte[] buffer, int offset, int count) {
 			int read;
-			read = stream.Read(buffer, offset, count);
-			// The stream may return fewer bytes than requested, and only the bytes actually read
-			// are counted.
-			Position += (long)(read << 3);
+			while (count > 0) {
+				read = stream.Read(buffer, offset, count);
+				if (read <= 0) {
+					throw new EndOfStreamException();
+				}
+				// The stream may return fewer bytes than requested, and only the bytes actually read
+				// are counted.
+				Position += (long)(read << 3);
+				offset += read;
+				count -= read;
+			}
 		}
 	}
 	
@@ -409,10 +416,10 @@ internal sealed class DeflateCodec {
 
 		internal void WriteBytes(byte[] source, int start, int count) {
 			TotalWritten += count;
-			// Writes at least as large as the window keep only the first Size bytes and reset
+			// Writes at least as large as the window keep only the last Size bytes and reset
 			// offset to 0.
 			if (count >= Size) {
-				Array.Copy(source, start, buffer, 0, Size);
+				Array.Copy(source, start + count - Size, buffer, 0, Size);
 				offset = 0;
 				return;
 			}
