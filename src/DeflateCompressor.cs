@@ -199,6 +199,10 @@ internal class DeflateCompressor : IStreamReader {
 		this.treeHeader = null;
 		this.literalLengths = (this.literalCodes = (this.distanceLengths = (this.distanceCodes = null)));
 		this.matchFinder = null;
+		this.bufferOffset = (this.bufferCount = (this.inputOffset = (this.inputCount = 0)));
+		this.pendingBits = (this.pendingBitCount = (this.bitPosition = 0));
+		this.symbolIndex = (this.symbolCount = (this.treeHeaderIndex = (this.pending = 0)));
+		this.matchState = DeflateCompressor.MatchState.Literal;
 		this.status = CompressionState.NeedsInput;
 		this.blockNumber = -1;
 		this.configurable = true;
