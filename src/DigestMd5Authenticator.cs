@@ -247,12 +247,12 @@
 			string roundTrip = encoding.GetString(dt, 0, dt.Length);
 
 			// If the value survives a round trip through the fixed encoding, its bytes are used.
-			// Otherwise the raw string is sent, but only when the server named a charset.
+			// Otherwise the bytes of the charset encoding are used, but only when the server named a charset.
 			if (roundTrip == value)
 				return ConvertToString(dt);
 
 			if (GetChallengeValue(StringLookup.GetString(73823)).Length > 0)
-				return value;
+				return ConvertToString(TextEncodings.GetEncodingByName(StringLookup.GetString(45931)).GetBytes(value));
 
 			throw new CryptographicException(StringLookup.GetString(73910));
 		}
