@@ -96,7 +96,7 @@ internal class DsaBcryptKeyCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 
 		if (isPrivate)
 		{
-			writer.WriteZeros(pLength);
+			writer.WriteBytes(dsaParam.Y);
 			writer.WriteBytes(dsaParam.X);
 		}
 		else
