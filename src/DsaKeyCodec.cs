@@ -44,8 +44,8 @@ internal class DsaKeyCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 
 		DsaParameterValidator.ValidateParameters(ref dsaParam, isPrivate);
 
-		// The extra space beyond the header and P and G is sized as P length and serves either the
-		// zeroed P-sized field for a private key or Y for a public key.
+		// The extra space beyond the header and P and G is sized as P length and holds Y for both
+		// private and public keys.
 		int bufferSize = dsaParam.P.Length;
 		int totalsize = Marshal.SizeOf(typeof(DsaStructures.PrivateBlobHeader));
 		totalsize += dsaParam.P.Length + dsaParam.G.Length + bufferSize;
@@ -82,8 +82,8 @@ internal class DsaKeyCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 
 		if (isPrivate)
 		{
-			// A private blob holds a P-sized run of zeros before X instead of Y.
-			writer.WriteZeros(bufferSize);
+			// A private blob holds Y before X.
+			writer.WriteBytes(dsaParam.Y);
 			writer.WriteBytes(dsaParam.X);
 		}
 		else
