@@ -26,7 +26,7 @@ internal class EnumeratedNode : PrimitiveNode
     }
     public override void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 dataLength)
     {
-        Asn1DecodingStream.ValidateTagType(Asn1Type.OctetString, identifier, constructedEncoding);
+        Asn1DecodingStream.ValidateTagType(Asn1Type.Enumerated, identifier, constructedEncoding);
         base.WriteTag(identifier, constructedEncoding, dataLength);
     }
     public static EnumeratedNode Decode(byte[] data)
