@@ -426,7 +426,7 @@ internal class FileCommand : TerminalSessionBase
 			return false;
 		}
 
-		if ((parentInfo.Flags & Permission.ReadOnly) != 0)
+		if (!force && (parentInfo.Flags & Permission.ReadOnly) != 0)
 		{
 			this.errorMessage = StringLookup.GetString(129901) + name + StringLookup.GetString(129834);
 			return false;
