@@ -320,10 +320,10 @@ internal abstract class FrameProcessor : ISshWriter {
         public void Drain(object o) {
             Tuple<ArraySegment<byte>, Action<Exception>> next = null;
             try {
+                // The start time is taken once per send, so the 180-second limit is measured
+                // from the start of the send.
+                int start = Environment.TickCount;
                 while (true) {
-                    // The start time is reset on every pass, so the 180-second limit is measured
-                    // per pass and not from the start of the send.
-                    int start = Environment.TickCount;
                     lock (owner.writeLock) {
                         if (owner.closed) {
                             this.done = true;
@@ -361,6 +361,7 @@ internal abstract class FrameProcessor : ISshWriter {
                             this.offset = this.segment.Offset;
                             this.count = this.segment.Count;
                             next = null;
+                            start = Environment.TickCount;
                             continue;
                         }
                         else {
@@ -369,8 +370,7 @@ internal abstract class FrameProcessor : ISshWriter {
                     }
                     else {
                         if (Environment.TickCount - start > 180000) {
-                            this.callback(new ProtocolException2(StringLookup.GetString(122726)));
-                            break;
+                            throw new ProtocolException2(StringLookup.GetString(122726));
                         }
                         // A partial write leaves the remainder for polling every millisecond.
                         Thread.Sleep(1);
@@ -379,7 +379,16 @@ internal abstract class FrameProcessor : ISshWriter {
                 }
             }
             catch (Exception exception) {
+                List<Tuple<ArraySegment<byte>, Action<Exception>>> failed;
+                lock (owner.writeLock) {
+                    failed = owner.pendingWrites.ToList();
+                    owner.pendingWrites.Clear();
+                    owner.writing = false;
+                }
                 this.callback(exception);
+                foreach (var item in failed) {
+                    item.Item2(exception);
+                }
             }
         }
     }
