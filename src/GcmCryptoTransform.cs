@@ -143,7 +143,7 @@ internal class GcmCryptoTransform : BcryptTransformBase, IEncryptTransform, IDec
 			// the end of the message and completes the tag.
 			context.Finish();
 			int count = RunTransform(inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset);
-			// Reads the tag back only when decrypting; when encrypting the tag buffer already
+			// Reads the tag back only when encrypting; when decrypting the tag buffer already
 			// given to the context is left as the stored tag.
 			CaptureTag();
 			return count;
@@ -270,7 +270,7 @@ internal class GcmCryptoTransform : BcryptTransformBase, IEncryptTransform, IDec
 
 	private void CaptureTag()
 	{
-		if (IsEncrypting()) return;
+		if (!IsEncrypting()) return;
 		Tag = context.ReadOutput();
 	}
 
