@@ -176,6 +176,10 @@ internal class HmacAlgorithm: KeyedHashAlgorithm, IHashAlgorithm, IDisposable
 	{
 		byte[] hash1;
 		
+		// An empty message still needs the inner pad hashed before the inner digest.
+		if (!_hashStarted)
+			HashCore(KeyValue, 0, 0);
+
 		hash1 = _hash.HashFinal2();
 		// The same transform is reused for the outer hash, so it must be reset after the inner
 		// digest.
