@@ -198,6 +198,8 @@ abstract class HttpClientBase: IDisposable
   /// </summary>
   public void Cancel()
   {
+    if (this._cancellation == null)
+      this._cancellation = new CancellationTokenSource();
     this._cancellation.Cancel();
     if (this._reader == null)
       return;
