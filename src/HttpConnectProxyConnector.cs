@@ -261,8 +261,8 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 							DigestMd5Authenticator digestClient = new DigestMd5Authenticator(authResponse, StringLookup.GetString(16639), false);
 							string challenge = digestClient.BuildResponse(this.UserName, this.Password, this.requestMethod, this.destHostPort, StringLookup.GetString(29168), true);
 							// The digest header is added to the stored request so that a new
-							// connection sends it too; the request already ends with its blank
-							// line.
+							// connection sends it too; the blank line is added whenever the
+							// request is sent.
 							this.request = this.request + StringLookup.GetString(17314) + challenge + StringLookup.GetString(28511);
 							this.authStage = AuthStage.Done;
 
@@ -274,7 +274,7 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 								return HandshakeStep.Connecting;
 							}
 
-							byte[] bytesToSend = this.Encoding.GetBytes(this.request);
+							byte[] bytesToSend = this.Encoding.GetBytes(this.request + StringLookup.GetString(28511));
 							this.SendAll(bytesToSend);
 							return HandshakeStep.Authenticating;
 						}
