@@ -67,9 +67,8 @@ internal struct KeyShareServerHelloExtension : IEquatable<KeyShareServerHelloExt
 			throw new InvalidOperationException(StringLookup.GetString(52222));
 
 		var keyShare = KeyShare;
-		// The extra 2 is added to the entry length; for an entry of 36 bytes the declared length
-		// is 38.
-		var length = (ushort)(keyShare.GetLength() + 2);
+		// The extension data is the single entry; for an entry of 36 bytes the length is 36.
+		var length = keyShare.GetLength();
 
 		return new TypedExtension<KeyShareServerHelloExtension>(
 			ExtensionType.KeyShare,
