@@ -879,7 +879,7 @@ internal class LargeInteger : System.IComparable {
     /// <param name="n">How many 32-bit words to shift left.</param>
     /// <returns>Left-shifted LargeInteger.</returns>
     public LargeInteger ShiftWordsLeft(int n) {
-        if (n == 0) return this;
+        if (n == 0 || sign == 0) return this;
         // n zero words are placed at the low end, which multiplies the value by 2^(32*n).
         uint[] bval = new uint[words.Length + n];
         words.CopyTo(bval, n);
@@ -922,7 +922,7 @@ internal class LargeInteger : System.IComparable {
         uint[] u = b.PadWords(n);
         // The accumulator starts at 1 in plain form, not Montgomery form. Each Montgomery product
         // with p cancels the R factor, so s ends as the ordinary result.
-        uint[] s = One.PadWords(n);
+        uint[] s = (uint[])One.PadWords(n).Clone();
         uint[] p = r.PadWords(n);
 
         // Exponent bits are scanned from low to high. s takes the current power when the bit is
@@ -1032,12 +1032,19 @@ internal class LargeInteger : System.IComparable {
         }
 
         // This is a single conditional subtraction. It keeps the result below c when it overflowed
-        // into the carry word or its top word is larger than that of c.
-        if (d[d.Length - 2] != 0 || d[d.Length - 3] > c[c.Length - 1]) {
+        // into the carry word or its low words are not below c.
+        if (d[d.Length - 2] != 0 || WordsAtLeast(d, c)) {
             d = SubtractMagnitudes(d, c);
         }
 
         Array.Copy(d, 0, a, 0, _len);
+    }
+
+    private static bool WordsAtLeast(uint[] d, uint[] c) {
+        for (int k = c.Length - 1; k >= 0; k--) {
+            if (d[k] != c[k]) return d[k] > c[k];
+        }
+        return true;
     }
 
     /// <summary>
@@ -1105,6 +1112,11 @@ internal class LargeInteger : System.IComparable {
             LargeInteger large = LargeInteger.FromInt((int)1 << 8 * (h % 4)).ShiftWordsLeft(h / 4);
             large = large + this;
             byte[] d = large.ToByteArray(false);
+            if (d.Length < h) {
+                byte[] padded = new byte[h];
+                d.CopyTo(padded, h - d.Length);
+                d = padded;
+            }
 
             // A set top bit already marks the value as negative. Otherwise an 0xFF sign byte is
             // prepended.
