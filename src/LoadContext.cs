@@ -127,9 +127,12 @@ internal class LoadContext : ISshTransport {
     }
 
     /// <summary>
-    /// This dereferences host, so it expects a ProtocolHost-backed context.
+    /// Raises the host's error event; without a host the error is not reported.
     /// </summary>
     void ISshTransport.ReportError(ISshStream stream, System.Exception ex) {
+        if (this.host == null) {
+            return;
+        }
         this.host.InvokeErrorOccurred(this.session, this.loader.GetType(), ex);
     }
 
