@@ -374,7 +374,7 @@ internal class LocalFileSystem : FileSystemBase
 
 	/// <summary>
 	/// Yields the self entry, then the parent entry, then each listed path. An entry removed after
-	/// listing comes back null from TryGetItemInfo, the same value that marks the end.
+	/// listing comes back null from TryGetItemInfo and is skipped, since null marks the end.
 	/// </summary>
 	private class DirectoryEntryEnumerator : IFileWriter, IFileOptions
 	{
@@ -426,19 +426,24 @@ internal class LocalFileSystem : FileSystemBase
 				return item;
 			}
 			string path = null;
-			try
+			do
 			{
-				path = NextPath();
+				try
+				{
+					path = NextPath();
+				}
+				catch (System.Exception originalException)
+				{
+					throw LocalFileSystem.ConvertException(originalException);
+				}
+				if (path == null)
+				{
+					return null;
+				}
+				item = LocalFileSystem.TryGetItemInfo(path);
 			}
-			catch (System.Exception originalException)
-			{
-				throw LocalFileSystem.ConvertException(originalException);
-			}
-			if (path == null)
-			{
-				return null;
-			}
-			return LocalFileSystem.TryGetItemInfo(path);
+			while (item == null);
+			return item;
 		}
 
 		public void SetItemInfo(ItemInfo fse)
