@@ -47,7 +47,7 @@ internal class MacComputer : HandshakeSettings, IMacComputer, IDisposable
 		Segment<byte> expected = this.Compute(secret, transcriptHash, algorithm);
 		// The comparison runs in constant time over the expected length, so timing does not depend
 		// on where the bytes first differ.
-		return ByteArrayUtilities.RangeEqualsConstantTime(expected.ToArray(), 0, mac.ToArray(), 0, expected.Count);
+		return mac.Count == expected.Count && ByteArrayUtilities.RangeEqualsConstantTime(expected.ToArray(), 0, mac.ToArray(), 0, expected.Count);
 	}
 
 	/// <summary>
@@ -77,7 +77,7 @@ internal class MacComputer : HandshakeSettings, IMacComputer, IDisposable
 		if (tag.IsEmpty)
 			throw new ArgumentException(StringLookup.GetString(60459));
 		Segment<byte> expected = this.Compute(secret, transcriptHash, algorithm);
-		return ByteArrayUtilities.RangeEqualsConstantTime(expected.ToArray(), 0, tag.ToArray(), 0, expected.Count);
+		return tag.Count == expected.Count && ByteArrayUtilities.RangeEqualsConstantTime(expected.ToArray(), 0, tag.ToArray(), 0, expected.Count);
 	}
 
 	/// <summary>
