@@ -782,9 +782,9 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 		// which keeps its value below n.
 		var block = CreatePaddedBlock((provider.KeySize + 7) / 8, oao, 1);
 
-		// Signing applies the private exponent and throws if D is unknown. The result is not
-		// left-padded, so it can be shorter than the modulus.
-		return provider.DecryptValue(block); // RSA - s(a) = a^d mod n
+		// Signing applies the private exponent and throws if D is unknown. The result is
+		// left-padded to the modulus length.
+		return ByteArrayUtilities.PadLeft(provider.DecryptValue(block), (provider.KeySize + 7) / 8); // RSA - s(a) = a^d mod n
 	}
 
 	public byte[] SignHashPkcs1(byte[] hash, string oid)
