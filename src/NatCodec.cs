@@ -239,10 +239,10 @@ internal static class NatCodec
         // if positive, convert and calc sign
         if (!negative)
         {
-            sign = 1;
-
             // convert
-            return ToTrimmedMagnitude(bytes, offset, length);
+            uint[] magnitude = ToTrimmedMagnitude(bytes, offset, length);
+            sign = magnitude.Length == 0 ? 0 : 1;
+            return magnitude;
         }
         else
         {
