@@ -72,7 +72,8 @@ internal static class NatDivider
             // Special case: we have only one uint-sized digit
             uint value = dividend[0];
             uint digit = value / divisor;
-            quotient[0] = digit;
+            if (quotient != null)
+                quotient[0] = digit;
             quotientLength = 1;
             uint remainder = value - digit * divisor;
             dividend[0] = remainder;
@@ -203,7 +204,7 @@ internal static class NatDivider
                     for (int index = 0; index < divisorLength; index++)
                     {
                         borrow += (ulong)(divisor[index]) + (ulong)(dividend[position + index]);
-                        dividend[quotientLength + index] = (uint)borrow; // There can be a carry in the end
+                        dividend[position + index] = (uint)borrow; // There can be a carry in the end
                         borrow >>= 32;
                     }
                 }
