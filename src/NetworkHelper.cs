@@ -443,10 +443,10 @@ internal static class NetworkHelper
         {
             return flag;
         }
-        // A successful parse with a port is returned as it is. A URI without a port is rebuilt
+        // A successful parse that is relative or has a port is returned as it is. A URI without a port is rebuilt
         // with an explicit 80 or 443 for the two recognised schemes. Any other scheme fails and
         // sets result to null.
-        if (result.Port >= 0)
+        if (!result.IsAbsoluteUri || result.Port >= 0)
         {
             return flag;
         }
