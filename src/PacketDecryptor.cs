@@ -56,7 +56,7 @@ internal class PacketDecryptor : PacketCipherBase
         }
         // The padding must leave room inside the packet, or the payload length computed later
         // would go negative.
-        if (packetLength <= paddingLength)
+        if ((packetLength - 5) < paddingLength)
         {
             throw new ProtocolException(false, true, SshDisconnectReason.ProtocolError, StringLookup.GetString(119930));
         }
