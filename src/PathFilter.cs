@@ -361,7 +361,7 @@ internal class PathFilter
     while (fileIndex < files.Length)
     {
       Rebex.IO.LocalItem localItem = files[fileIndex];
-      if (this.MatchesPath(localItem.Path, ItemKind.File))
+      if (this.MatchFiles && this.MatchesPath(localItem.Path, ItemKind.File))
         items.Add(localItem);
       ++fileIndex;
     }
