@@ -190,9 +190,9 @@ internal class PathSyntax
             }
             else if (part == global::StringLookup.GetString(48700))
             {
-                // Removes the segment together with the one before it. At i of 1 or less, only the
-                // segment itself is removed, so the root is never removed.
-                if (i > 1)
+                // Removes the segment together with the one before it. At the first position after
+                // the root, only the segment itself is removed, so the root is never removed.
+                if (i > (rooted ? 1 : 0))
                 {
                     parts.RemoveRange(i - 1, 2);
                     i -= 2;
@@ -208,11 +208,11 @@ internal class PathSyntax
         {
             return "";
         }
-        // A root that is left alone gets an empty first segment, so the join still produces a
-        // leading separator.
+        // A root that is left alone gets an empty last segment, so the join still produces a
+        // separator after the root.
         if (parts.Count == 1 && rooted)
         {
-            parts.Insert(0, "");
+            parts.Add("");
         }
         return string.Join(this.Separator.ToString(), parts.ToArray());
     }
