@@ -168,6 +168,8 @@ internal class PipeBuffer
             flag = true;
             continue;
           }
+          else if (readerClosed)
+            throw new ObjectDisposedException(StringLookup.GetString(39402));
           else
             spaceAvailable.Reset();
         }
@@ -290,7 +292,10 @@ internal class PipeBuffer
   private void CloseReader()
   {
     lock (stateLock)
+    {
       readerClosed = true;
+      spaceAvailable.Set();
+    }
   }
 
   /// <summary>
