@@ -191,19 +191,19 @@ internal class Pkcs12KeyDerivation2 : DeriveBytes
       {
          byte[] block = ComputeBlock();
          remaining = cb - copied;
-         // Each block supplies 20 bytes; any unused tail of the last block is kept in buffer for
-         // the next call.
-         if( ( remaining > 20 ) )
+         // Each block supplies one full digest; any unused tail of the last block is kept in buffer
+         // for the next call.
+         if( ( remaining > block.Length ) )
          {
-            System.Array.Copy( block , 0 , result , copied , 20 );
-            copied += 20;
+            System.Array.Copy( block , 0 , result , copied , block.Length );
+            copied += block.Length;
          }
          else
          {
             System.Array.Copy( block , 0 , result , copied , remaining );
             copied += remaining;
-            System.Array.Copy( block , remaining , buffer , bufferPosition , 20 - remaining );
-            bufferLength = bufferLength + 20 - remaining;
+            System.Array.Copy( block , remaining , buffer , bufferPosition , block.Length - remaining );
+            bufferLength = bufferLength + block.Length - remaining;
             return result;
          }
       }
