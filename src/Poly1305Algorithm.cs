@@ -15,6 +15,8 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
    private readonly uint[] r;
    private readonly uint[] s;
    private bool finalized = false;
+   private readonly byte[] pending = new byte[16];
+   private int pendingLength = 0;
    public Poly1305Algorithm( byte[] key )
    {
       if( key == null )
@@ -96,12 +98,18 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
    public void Reset()
    {
       System.Array.Clear( accumulator , 0 , accumulator.Length );
+      pendingLength = 0;
       finalized = false;
    }
    private void FinishTag()
    {
       if( finalized == false )
       {
+         if( pendingLength > 0 )
+         {
+            ProcessBlock( pending , 0 , pendingLength );
+            pendingLength = 0;
+         }
          // Adding s only once is what the flag guarantees; taking only the low 16 bytes afterwards
          // makes this addition wrap mod 2^128.
          NatAdder.AddInto( accumulator , s );
@@ -146,9 +154,14 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
       }
       for( int position = offset ;
       ( position < ( offset + count ) ) ;
-      position += InputBlockSize )
+      position++ )
       {
-         ProcessBlock( array , position , System.Math.Min( InputBlockSize , offset + count - position ) );
+         pending[pendingLength++] = array[position];
+         if( pendingLength == InputBlockSize )
+         {
+            ProcessBlock( pending , 0 , InputBlockSize );
+            pendingLength = 0;
+         }
       }
    }
    protected override byte[] HashFinal()
