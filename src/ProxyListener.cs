@@ -8,6 +8,8 @@ internal class ProxyListener : ProxyConnectorBase
 {
     private Socket _listener;
 
+    private Socket _acceptingListener;
+
     public override EndPoint Connect(EndPoint localEP)
     {
         IPEndPoint ep = localEP as IPEndPoint;
@@ -77,9 +79,10 @@ internal class ProxyListener : ProxyConnectorBase
         {
             Monitor.Enter(sync, ref lockTaken);
             tcpSocket = _listener;
-            // The listener is taken out under the lock so Close3 and a second call cannot both use
-            // it; a second call throws.
+            // The listener is taken out under the lock so a second call cannot use it; a second
+            // call throws. Close3 can still reach it while Accept blocks.
             _listener = null;
+            _acceptingListener = tcpSocket;
         }
         finally
         {
@@ -110,10 +113,11 @@ internal class ProxyListener : ProxyConnectorBase
         try
         {
             Monitor.Enter(sync, ref lockTaken);
-            // Swaps the listener out under the lock so it is closed at most once, even when
-            // GetLocalEndPoint runs at the same time.
-            listener = _listener;
+            // Swaps the listener out under the lock so Close3 closes it at most once, including
+            // one that GetLocalEndPoint is waiting on.
+            listener = _listener ?? _acceptingListener;
             _listener = null;
+            _acceptingListener = null;
         }
         finally
         {
