@@ -171,7 +171,7 @@ internal class DistinguishedNameParser
 				return ind;
 
 			// Once the search passes the current quoted section, move on to the next one.
-			if (quotes != null && quotes.EndsBefore(ind))
+			while (quotes != null && quotes.EndsBefore(ind))
 				quotes = quotes.Next(s);
 
 			// ...is escaped or inside a quoted part
