@@ -97,14 +97,14 @@ internal class DistinguishedNameFormatter
 		for (int i = 0; i < value.Length; i++)
 		{
 			char c = value[i];
-			// Any of these characters causes the whole value to be wrapped. The characters inside
-			// are left as they are.
-			if (c == '"' || c == ',' || c == '\\')
+			// Any of these characters causes the whole value to be wrapped. Quotes and backslashes
+			// inside are escaped with a backslash.
+			if (c == '"' || c == ',' || c == '\\' || c == '+' || c == ';')
 				quote = true;
 		}
 
 		if (quote)
-			return StringLookup.GetString(97696) + value + StringLookup.GetString(97696);
+			return StringLookup.GetString(97696) + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + StringLookup.GetString(97696);
 
 		return value;
 	}
