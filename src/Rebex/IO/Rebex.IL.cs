@@ -239,7 +239,7 @@ class BufferedStreamWrapper : StreamBase
 
     internal Stream InnerStream { get { return innerStream; } }
 
-    public override int ReadByte() { return innerStream.ReadByte(); }
+    public override int ReadByte() { int b = innerStream.ReadByte(); if (b != -1) position++; return b; }
 
     public override void Flush()
     {
@@ -278,6 +278,7 @@ class BufferedStreamWrapper : StreamBase
     public override void Write(byte[] buffer, int offset, int count)
     {
         innerStream.Write(buffer, offset, count);
+        position += count;
     }
 
     /// <summary>
