@@ -118,9 +118,9 @@ namespace Rebex.Net
 		/// <param name="index">The index at which the user copying begins.</param>
 		void ICollection<T0>.CopyTo(T0[] array, int index)
 		{
-			// Copies the stored values as they are; a value that is not a T0 is not wrapped here
-			// the way the indexer and enumerator wrap it.
-			this.users.Values.CopyTo(array, index);
+			// Values that are not a T0 are wrapped the same way the indexer and enumerator wrap them.
+			foreach (UserAccount user in this.users.Values)
+				array[index++] = user == null ? null : (user as T0) ?? CreateFromInternalUser(user);
 		}
 
 
