@@ -48,6 +48,7 @@ namespace Rebex.Net
         internal ITimedStream Detach(out System.ArraySegment<byte> bufferedData)
         {
             bufferedData = new System.ArraySegment<byte>(_buffer, _offset, _total - _offset);
+            _offset = _total = 0;
             _closed = _detached = true;
             return _socket;
         }
