@@ -106,7 +106,8 @@ namespace Rebex.Net
 				// never removed here.
 				string[] toBeRemoved = (string[])keys.ToArray(typeof(string));
 				for (int i = 0; i < toBeRemoved.Length; i++) {
-					_cache.Remove(toBeRemoved[i]);
+					if (toBeRemoved[i] != null)
+						_cache.Remove(toBeRemoved[i]);
 				}
 			}
 		}
