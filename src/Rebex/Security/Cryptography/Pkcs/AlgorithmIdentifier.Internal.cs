@@ -202,7 +202,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					if (_parameters == null)
 						_parametersClone = new byte[0];
 					else
-						_parametersClone = _parameters.Data;
+						_parametersClone = (byte[])_parameters.Data.Clone();
 				}
 
 				return _parametersClone;
