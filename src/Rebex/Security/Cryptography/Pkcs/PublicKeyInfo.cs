@@ -439,10 +439,13 @@ namespace Rebex.Security.Cryptography.Pkcs
             if (this.seen)
                 throw new CryptographicException(StringLookup.GetString(70050));
 
-            // The whole key is taken from a single Read into a fixed 32767-byte buffer; a stream
-            // that returns fewer bytes per call than it holds will yield a truncated key.
+            // The whole key is read into a fixed 32767-byte buffer, until the stream ends or
+            // the buffer is full.
             byte[] buffer = new byte[32767];
-            int length = input.Read(buffer, 0, buffer.Length);
+            int length = 0;
+            int read;
+            while (length < buffer.Length && (read = input.Read(buffer, length, buffer.Length - length)) > 0)
+                length += read;
             // The input stream is closed here even though the caller supplied it, so the same
             // stream cannot be reused after this call.
             input.Close();
