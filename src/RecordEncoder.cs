@@ -83,9 +83,9 @@ internal class RecordEncoder : IHandshakeBuilder
 		while (result.HasValue)
 		{
 			Segment<byte> chunk = result.Value.EncodedBytes;
-			// The loop stops once no data remains. Empty input therefore produces no record at
-			// all.
-			if (chunk.IsEmpty)
+			// The loop stops once no data remains after at least one record. Empty input therefore
+			// produces a single empty record.
+			if (chunk.IsEmpty && context.SequenceNumber != startSequence)
 			{
 				break;
 			}
