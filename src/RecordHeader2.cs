@@ -197,6 +197,8 @@ internal class RecordHeader2
                 buffer.ReadBlock();
             }
         }
+        // Acl and Extended are cleared because WriteTo never writes their data.
+        flags &= ~(ChannelFlags.Acl | ChannelFlags.Extended);
     }
     public void WriteTo(BinaryBuffer buffer)
     {
