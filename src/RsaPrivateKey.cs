@@ -42,8 +42,8 @@ internal class RsaPrivateKey : IAsn1Node
             LargeInteger d = LargeInteger.FromUnsignedBytes(parameters.D);
             LargeInteger dp = d.ModPositive(pMinusOne);
             LargeInteger dq = d.ModPositive(qMinusOne);
-            this._exponent1 = new IntegerValue(dp.ToByteArray(false));
-            this._exponent2 = new IntegerValue(dq.ToByteArray(false));
+            this._exponent1 = new IntegerValue(dp.ToByteArray(false), false);
+            this._exponent2 = new IntegerValue(dq.ToByteArray(false), false);
         }
         else
         {
