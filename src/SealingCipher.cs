@@ -57,7 +57,7 @@ internal class SealingCipher : SequencedRecordTransform
                         {
                             // The data moves up one block so a random block can sit at offset 5 as
                             // the explicit IV.
-                            Array.Copy(buffer, 5, buffer, 5 + blockSize, length + macValue.Length);
+                            Array.Copy(buffer, 5, buffer, 5 + blockSize, length - 5 + macValue.Length);
                             length += blockSize;
                             total += blockSize;
                             ByteUtils.FillRandom(buffer, 5, blockSize);
