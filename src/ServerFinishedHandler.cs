@@ -31,9 +31,7 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
     protected override Tls13Result<HandshakeContext> BuildResult(FinishedMessage message) {
         var started = MonadExtensions.Select(VerifyServerFinished(message), unit => new { Messages = new List<DisposableGuard>() });
         var received = MonadExtensions.Bind2(started, state => ReceiveMessage(message), (state, unit) => state);
-        var withEarlyData = MonadExtensions.Bind2(received, state => GetEarlyDataExtension(), (state, earlyData) => new { state.Messages, EarlyData = earlyData });
-        var earlyDataClosed = MonadExtensions.Bind2(withEarlyData, state => SendEndOfEarlyData(state.Messages, state.EarlyData), (state, messages) => state.Messages);
-        var serverKeysApplied = MonadExtensions.Bind2(earlyDataClosed, messages => ApplyServerApplicationKeys(), (messages, unit) => messages);
+        var serverKeysApplied = MonadExtensions.Bind2(received, state => ApplyServerApplicationKeys(), (state, unit) => state.Messages);
         var withKeyExchange = MonadExtensions.Select(serverKeysApplied, messages => new { Messages = messages, KeyExchange = SingleMessageOfType<KeyExchangeMessage>() });
         var withIdentity = MonadExtensions.Select(withKeyExchange, state => new { state.Messages, state.KeyExchange, Identity = ResolveAgainstParent(identity) });
         // The client handshake traffic state is removed here but still passed on. The client's
@@ -41,7 +39,9 @@ internal class ServerFinishedHandler : HandshakeMessage4 {
         // secrets have been derived.
         var withClientState = MonadExtensions.Select(withIdentity, state => new { state.Messages, state.KeyExchange, state.Identity, ClientState = RemoveItem(ItemKey.Handshake).GetValue() });
         var trafficDerived = MonadExtensions.Bind2(withClientState, state => DeriveTrafficSecrets(), (state, unit) => state);
-        var withWriter = MonadExtensions.Select(trafficDerived, state => new { state.Messages, state.KeyExchange, state.Identity, state.ClientState, Writer = Records.GetValue() });
+        var withEarlyData = MonadExtensions.Bind2(trafficDerived, state => GetEarlyDataExtension(), (state, earlyData) => new { state.Messages, state.KeyExchange, state.Identity, state.ClientState, EarlyData = earlyData });
+        var earlyDataClosed = MonadExtensions.Bind2(withEarlyData, state => SendEndOfEarlyData(state.Messages, state.EarlyData), (state, messages) => state);
+        var withWriter = MonadExtensions.Select(earlyDataClosed, state => new { state.Messages, state.KeyExchange, state.Identity, state.ClientState, Writer = Records.GetValue() });
         var certificatesBuilt = MonadExtensions.Bind2(withWriter, state => CertificateRequestHandler.BuildClientCertificates(state.KeyExchange, state.ClientState, state.Messages, state.Identity, state.Writer, this), (state, certificates) => state);
         var entriesBuilt = MonadExtensions.Bind2(certificatesBuilt, state => CertificateRequestHandler.BuildCertificateEntries(state.Messages, settings, state.ClientState, true, state.Writer, this), (state, entries) => state.Messages);
         // The resumption secret comes after the client certificate messages are built, so the
