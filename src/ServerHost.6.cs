@@ -170,7 +170,13 @@ public partial class ServerHost : IDisposable
 		{
 			handler.OnClosing();
 			OnListenerRemoved(handler);
-			handlers.Remove(handler);
+			lock (syncRoot)
+			{
+				lock (handlers)
+				{
+					handlers.Remove(handler);
+				}
+			}
 		}
 	}
 
