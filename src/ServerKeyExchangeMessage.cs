@@ -422,7 +422,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		{
 			// For ECDHE the signed parameter block runs from initPointer up to the start of the
 			// signature/hash pair; it is copied raw into field_G.
-			BinaryBuffer reader = new BinaryBuffer (buffer, length);
+			BinaryBuffer reader = new BinaryBuffer (buffer, offset + length);
 			int initPointer = bound;
 			reader.Advance (bound);
 			byte type = reader.ReadByte();
