@@ -173,9 +173,9 @@ internal class SftpRequestHandler : FrameProcessor
 		else
 			flags |= ChannelFlags.AccessTime;
 
-		// 384 grants owner read and write; 128 grants owner write when the item is not read-only.
+		// 256 grants owner read; 128 grants owner write when the item is not read-only.
 		// Devices and unknown types replace the value entirely rather than adding to it.
-		uint permissions = 384u;
+		uint permissions = 256u;
 		if ((info.Flags & Permission.ReadOnly) == 0)
 			permissions |= 128u;
 
@@ -978,6 +978,7 @@ internal class SftpRequestHandler : FrameProcessor
 
 		// The length prefix covers everything after itself. Only its low three bytes are written,
 		// as the first was left zero by the initial write, so packets must stay below 16 MiB.
+		buf = packet.GetBuffer();
 		int length = packet.Length;
 		length -= 4;
 		buf[1] = (byte)(length >> 16 & 255);
