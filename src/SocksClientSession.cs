@@ -227,20 +227,25 @@ internal class SocksClientSession : IDisposable
     /// <returns>Task representing the current operation.</returns>
     private async Task CopyAsync(IConnection source, IConnection destination, int bufferSize, bool isUpload)
     {
-        using (var buffer = PoolExtensions.RentSegmentFrom(ObjectPool<byte>.Shared, bufferSize))
+        try
         {
-            var segment = buffer.Value;
-            int n;
-            // A read of zero bytes marks the end of the source and stops the loop.
-            while ((n = await source.ReadSegmentAsync2(segment).ConfigureAwait2(false)) != 0)
+            using (var buffer = PoolExtensions.RentSegmentFrom(ObjectPool<byte>.Shared, bufferSize))
             {
-                // Only the n bytes just read are forwarded; the rented segment may be larger.
-                await StreamExtensions2.WriteMemoryAsync(destination, new Segment<byte>(segment.Array, 0, n)).ConfigureAwait(false);
+                var segment = buffer.Value;
+                int n;
+                // A read of zero bytes marks the end of the source and stops the loop.
+                while ((n = await source.ReadSegmentAsync2(segment).ConfigureAwait2(false)) != 0)
+                {
+                    // Only the n bytes just read are forwarded; the rented segment may be larger.
+                    await StreamExtensions2.WriteMemoryAsync(destination, new Segment<byte>(segment.Array, 0, n)).ConfigureAwait(false);
+                }
             }
         }
-
-        // Closing the destination passes the end of stream on to the other side.
-        await destination.CloseAsync2();
+        finally
+        {
+            // Closing the destination passes the end of stream on to the other side.
+            await destination.CloseAsync2();
+        }
     }
 
     /// <summary>
