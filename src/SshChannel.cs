@@ -68,7 +68,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			peerId = confirmationPacket.SenderChannel;
 			sendWindow = confirmationPacket.InitialWindowSize;
 			id = openPacket.SenderChannel;
-			receiveWindow = confirmationPacket.InitialWindowSize;
+			receiveWindow = openPacket.InitialWindowSize;
 			// The requested packet size is clamped to 256..32768 bytes; for example, 100 becomes
 			// 256 and 65536 becomes 32768.
 			sendPacketSize = System.Math.Min(32768u, System.Math.Max(confirmationPacket.MaxPacketSize, 256u));
@@ -538,7 +538,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 						}
 
 						// verify that the other side does not send more than the window allows
-						if (length > receiveWindow)
+						if (length < 0 || length > receiveWindow)
 						{
 							throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116763));
 						}
