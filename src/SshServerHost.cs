@@ -32,6 +32,7 @@ internal class SshServerHost : SessionHandlerBase
         this._parentSessionId = this._server.InstanceId;
         this._sessions = new Dictionary<int, ThreadSession>();
         this._algorithmSettings = new SshSettings();
+        this._keyStore = new DiffieHellmanPool();
         this._algorithmProvider = new ServerAlgorithmProvider(server, this);
         this._subsystems = new Dictionary<string, ResourceLoader>();
     }
