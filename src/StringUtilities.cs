@@ -615,13 +615,17 @@ using System.IO;
 					value <<= 5;
 				}
 
-				if ((Char.IsLetter(s[i])))
+				if ((s[i] >= 'A') && (s[i] <= 'Z'))
 				{
 					value += s[i] - s_firstCharBase32;
 				}
-				else if ((Char.IsDigit(s[i])))
+				else if ((s[i] >= '2') && (s[i] <= '7'))
 				{
 					value += s[i] - s_firstDigitBase32;
+				}
+				else if (Char.IsLetterOrDigit(s[i]))
+				{
+					throw new FormatException(StringLookup.GetString(125779));
 				}
 			}
 
@@ -802,7 +806,7 @@ using System.IO;
         /// <returns>True is converted successfully.</returns>
         public static bool TryParseHexByte(string s, out byte record)
         {
-            // Every character must be a hex digit before Convert.ToByte runs, so invalid
+            // Every character must be a hex digit before the value is parsed, so invalid
             // characters give false instead of an exception.
             for (int offset = 0; offset < s.Length; offset++)
             {
@@ -814,9 +818,7 @@ using System.IO;
                 return false;
             }
 
-            record = Convert.ToByte(s, 16);
-
-            return true;
+            return byte.TryParse(s, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out record);
         }
 
 		/// <summary>
