@@ -308,9 +308,10 @@ internal static class TaskCompletionSourceExtensions
         }
         finally
         {
-            // Every caller returns its transition to the pool, whether or not it was queued.
+            // A caller returns its transition to the pool unless it was queued. A queued transition
+            // is returned by the pool thread after it runs.
             // Pooling resets the item, so the transition must not be read after this point.
-            transition.ReturnToPool();
+            if (!forceAsync) transition.ReturnToPool();
 
             // Only the caller that counted 1 removes the entry. Later callers leave it as it is.
             // After removal, the next finisher of the same task starts again at 1.
@@ -363,7 +364,20 @@ internal static class TaskCompletionSourceExtensions
     /// </summary>
     private static void WaitCallbackShim(object state)
     {
-        ((TransitionBase)state).TryExecute();
+        var transition = (TransitionBase)state;
+        try
+        {
+            transition.TryExecute();
+        }
+        catch (Exception x)
+        {
+            // Faults the task so that waiting callers are released.
+            transition.TryFault(x);
+        }
+        finally
+        {
+            transition.ReturnToPool();
+        }
     }
 
     /// <summary>
@@ -377,6 +391,8 @@ internal static class TaskCompletionSourceExtensions
         protected const int DefaultPoolCapacity = 10;
 
         public abstract bool TryExecute();
+
+        public abstract bool TryFault(Exception exception);
 
         public abstract void Reset();
 
@@ -638,6 +654,11 @@ internal static class TaskCompletionSourceExtensions
                     // transition that was reset before it ran.
                     throw new InvalidOperationException(StringLookup.GetString(128093));
             }
+        }
+
+        public override bool TryFault(Exception exception)
+        {
+            return this.TaskSource.TrySetException(exception);
         }
 
         public override void Reset()
