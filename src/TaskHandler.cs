@@ -49,13 +49,13 @@ internal class TaskHandler<T> : MessageDispatcher2<T, UnitValue, object>
     {
         // The action runs synchronously here; only its returned task may still be pending.
         Task task = action(item.Value, item.Context);
-        if (!task.IsCompleted)
+        if (task.Status != TaskStatus.RanToCompletion)
         {
-            // Pending work is wrapped so completionSelector turns the finished task into the
+            // Pending or unsuccessful work is wrapped so completionSelector turns the finished task into the
             // result.
             return TaskExtensions2.ContinueWithResult<ResultBox<object, UnitValue>>(task, completionSelector);
         }
-        // An already finished task shares one cached result, so no continuation is allocated per
+        // An already successfully finished task shares one cached result, so no continuation is allocated per
         // item.
         return CompletedResult;
     }
