@@ -11,6 +11,7 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 	private const int ExitStatusAborted = 127;
 
 	private readonly Encoding m_encoding;
+	private Decoder m_decoder;
 
 	private readonly ISshSession m_session;
 
@@ -267,7 +268,10 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 				if (m_commandLine.Length == 0) {
 					return null;
 				}
-				return m_commandLine.ToString();
+				string partial_command = m_commandLine.ToString();
+				m_commandLine.Length = 0;
+				m_cursorPosition = 0;
+				return partial_command;
 			}
 
 			// Without a terminal there is no editing: control characters are dropped, and either
@@ -551,7 +555,7 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 
 			buffer[0] = (byte)characterValue;
 
-			if (m_encoding.GetChars(buffer, 0, 1, bufferChar, 0) == 0) {
+			if ((m_decoder ?? (m_decoder = m_encoding.GetDecoder())).GetChars(buffer, 0, 1, bufferChar, 0) == 0) {
 				continue;
 			}
 
