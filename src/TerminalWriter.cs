@@ -146,9 +146,9 @@ internal class TerminalWriter {
 
     public void HomeCursor() {
         WriteAscii(StringLookup.GetString(116224));
-        // Column and row become 0, so later moves treat the row as unknown.
-        column = 0;
-        row = 0;
+        // Column and row become 1, so row tracking starts from the top line.
+        column = 1;
+        row = 1;
     }
 
     public void SaveCursor() {
