@@ -232,10 +232,8 @@ internal struct Tls13Result<T0> : IEquatable<Tls13Result<T0>>
     /// <returns>true if the specified Tls13Result{T0} is equal to the current object; otherwise, false.</returns>
     public bool Equals(Tls13Result<T0> other)
     {
-        // Only other's state is looked at: a success compared with an error can come out equal
-        // when this.error is null and other.error is also null, or when both result fields are
-        // equal.
-        return !other.HasValue ? Equals(this.error, other.error) : EqualityComparer<T0>.Default.Equals(this.result, other.result);
+        // Results in different states are never equal; otherwise the field for the shared state is compared.
+        return this.isError == other.isError && (this.isError ? Equals(this.error, other.error) : EqualityComparer<T0>.Default.Equals(this.result, other.result));
     }
 
     /// <summary>
