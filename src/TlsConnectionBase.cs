@@ -817,10 +817,6 @@ internal abstract class TlsConnectionBase
 			}
 			finally
 			{
-				lock (syncRoot)
-				{
-					receiving = false;
-				}
 			}
 		}
 	}
