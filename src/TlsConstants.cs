@@ -90,9 +90,9 @@ internal class TlsConstants
     public const int NoIndex = -1;
 
     /// <summary>
-    /// Handshake header size in bytes, the same value as RecordHeaderLength.
+    /// Handshake header size in bytes: one byte of message type and three bytes of length.
     /// </summary>
-    public const int HandshakeHeaderLength = 5;
+    public const int HandshakeHeaderLength = 4;
 
     /// <summary>
     /// Gets a zero length array reference.
