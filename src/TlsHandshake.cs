@@ -345,8 +345,8 @@ internal class TlsHandshake : TlsConnectionBase
 
 					// send server hello
 					_serverHello = new ServerHello2(Parameters, _clientHello, sessionId, extensions.ToArray());
-					// Records use the version the client offered from here on.
-					version = _clientHello.Version;
+					// Records use the negotiated version from here on.
+					version = _serverHello.Version;
 					SendFragment(_serverHello);
 					_socket.NotifyDebugWithFragment(TlsDebugEventType.ServerHello, ProxyType2.Sent, TlsDebugLevel.Debug, _serverHello);
 					FlushOutgoing();
