@@ -925,7 +925,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	/// <summary>
 	/// Opened lazily on first use of the transport. If the enabled flag is clear, the base socket
 	/// is closed and a null connection is returned. A socket without a wrapped handle is used as a
-	/// stream; a wrapped socket whose handle is present causes the socket to be closed and an
+	/// stream; a wrapped socket whose handle is absent causes the socket to be closed and an
 	/// exception thrown.
 	/// </summary>
 	private IConnection CreateChannel(ISocket socket, AtomicFlag enabled)
