@@ -11,8 +11,8 @@ internal class UnimplementedMessage : SerializableBase
     public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 3);
-        // Written through WriteInt64 but read back with ReadInt32.
-        WriteInt64(stream, sequenceNumber);
+        // Written as four bytes and read back with ReadInt32.
+        WriteUInt32(stream, (uint)sequenceNumber);
     }
 
     public UnimplementedMessage(int sequenceNumber)
