@@ -43,14 +43,14 @@ internal class ValueDescriptor {
     }
 
     private static string DescribeSequence(IEnumerable sequence) {
-        // The sequence is enumerated once, at description time; a null element makes ToString
-        // throw.
+        // The sequence is enumerated once, at description time; a lone null element is shown as
+        // null text.
         object[] items = sequence.Cast<object>().ToArray();
         if (!items.Any())
             return StringLookup.GetString(27557);
 
         if (items.Length == 1)
-            return items[0].ToString();
+            return items[0] == null ? NullText : items[0].ToString();
 
         int index = 0;
         // Each element is formatted with its zero-based position, e.g. three items use indices 0,
