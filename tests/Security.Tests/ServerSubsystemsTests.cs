@@ -367,4 +367,48 @@ public class ServerSubsystemsTests : IDisposable
 			listener.Stop();
 		}
 	}
+
+	// A channel that takes nothing (full window) until it is told to fail.
+	private sealed class StalledStream : ISshStream
+	{
+		public volatile bool Fail;
+		public bool IsClosed { get { return false; } }
+		public int ChannelId { get { return 0; } }
+		public string ClientVersion { get { return null; } }
+		public int Write4(byte[] buffer, int offset, int count)
+		{
+			if (Fail)
+				throw new IOException();
+			return 0;
+		}
+		public int Write3(int channel, byte[] buffer, int offset, int count) { return Write4(buffer, offset, count); }
+		public void AdjustWindow() { }
+		public void Close(int? exitCode) { }
+		public void SendEof() { }
+	}
+
+	private sealed class Sender : FrameProcessor
+	{
+		public Sender() : base("test") { }
+		protected override bool ProcessPacket(BinaryBuffer q) { return true; }
+		public void Send(byte[] data, Action<Exception> completed) { SendAsync(new ArraySegment<byte>(data), completed); }
+	}
+
+	[Fact]
+	public void FrameProcessor_WriteFails_QueuedSendIsCompletedWithTheError()
+	{
+		var stream = new StalledStream();
+		var sender = new Sender();
+		((ISshWriter)sender).Attach(stream, null);
+		Exception first = null, queued = null;
+		var done = new ManualResetEvent(false);
+		// The first send stays pending on the writer thread, so the second one is queued behind it.
+		sender.Send(new byte[] { 1 }, e => first = e);
+		sender.Send(new byte[] { 2 }, e => { queued = e; done.Set(); });
+		stream.Fail = true;
+
+		Assert.True(done.WaitOne(5000));
+		Assert.IsType<IOException>(first);
+		Assert.IsType<IOException>(queued);
+	}
 }
