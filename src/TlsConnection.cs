@@ -821,13 +821,7 @@ internal abstract class TlsConnection
                 }
             }
 
-            return await DelegateExtensions.ThenAsyncResult(ReadBufferedAsync(buffer, offset, count, singleRecord), async () =>
-            {
-                using (await stateLock.LockAsync().ConfigureAwait2(false))
-                {
-                    receiving = false;
-                }
-            }).ConfigureAwait2(false);
+            return await ReadBufferedAsync(buffer, offset, count, singleRecord).ConfigureAwait2(false);
         }
     }
 
