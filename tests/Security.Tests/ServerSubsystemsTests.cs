@@ -245,6 +245,30 @@ public class ServerSubsystemsTests : IDisposable
 		Assert.Equal(0, new FileInfo(Path.Combine(root, "a.txt")).Length);
 	}
 
+	[Fact]
+	public void Sftp_SetStatStampsTheFilesAccessAndModificationTimes()
+	{
+		string file = Path.Combine(root, "t.txt");
+		File.WriteAllText(file, "t");
+		var sftp = new Sftp(UserTransport());
+		// version 3 ATTRS: the times flag, then atime and mtime in Unix seconds
+		Assert.Equal(0, Sftp.Status(sftp.Request(ProtocolMessage.SetStat, Sftp.Str("/t.txt"), Sftp.Int(8), Sftp.Int(1000000000), Sftp.Int(1500000000))));
+		Assert.Equal(new DateTime(2017, 7, 14, 2, 40, 0, DateTimeKind.Utc), File.GetLastWriteTimeUtc(file));
+		Assert.Equal(new DateTime(2001, 9, 9, 1, 46, 40, DateTimeKind.Utc), File.GetLastAccessTimeUtc(file));
+	}
+
+	[Fact]
+	public void Sftp_StatReportsAReadOnlyFileWithoutOwnerWrite()
+	{
+		string file = Path.Combine(root, "r.txt");
+		File.WriteAllText(file, "r");
+		File.SetAttributes(file, FileAttributes.ReadOnly);
+		var sftp = new Sftp(UserTransport());
+		byte[] attrs = sftp.Request(ProtocolMessage.Stat, Sftp.Str("/r.txt"));
+		Assert.Equal(105, attrs[0]);
+		Assert.Equal(Sftp.Int(0x8100), attrs.Skip(13).Take(4)); // permissions after the flags and size: a regular file, owner read
+	}
+
 	// ---- shell and SCP, through TransferSession (the program's own ISshSession) ----
 
 	private static ISshWriter Exec(Transport transport, Channel channel, string commandLine)
@@ -287,6 +311,28 @@ public class ServerSubsystemsTests : IDisposable
 		Exec(UserTransport(), channel, Name(129385) + " missing.txt");
 		Assert.True(channel.Closed.WaitOne(10000));
 		Assert.Equal(1, channel.ExitCode);
+	}
+
+	[Fact]
+	public void Shell_SemicolonRightAfterACommandNameStartsTheNextCommand()
+	{
+		File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+		var channel = new Channel();
+		Exec(UserTransport(), channel, Name(116076) + ";" + Name(129385) + " a.txt"); // pwd;rm a.txt
+		Assert.True(channel.Closed.WaitOne(10000));
+		Assert.False(File.Exists(Path.Combine(root, "a.txt")));
+	}
+
+	[Fact]
+	public void Shell_RunsTheLastTypedLineOnceWithItsNonAsciiName()
+	{
+		var channel = new Channel();
+		ISshWriter session = Exec(UserTransport(), channel, null);
+		byte[] line = Encoding.UTF8.GetBytes(Name(129376) + " \u00e9t\u00e9"); // mkdir, with no newline before the input ends
+		session.Write(line, 0, line.Length);
+		session.CloseInput();
+		Assert.True(channel.Closed.WaitOne(10000));
+		Assert.True(Directory.Exists(Path.Combine(root, "\u00e9t\u00e9")));
 	}
 
 	[Fact]
