@@ -223,7 +223,7 @@ internal class ChannelSession : IDisposable
 				// length 20 on plain data, 20 - 5 - 4 = 11 bytes can follow.
 				int available = length - headerLength - 4;
 				int dataLength = ByteArrayUtilities.ReadInt32Fixed(data, offset + headerLength);
-				if (dataLength > available)
+				if (dataLength < 0 || dataLength > available)
 				{
 					session.LogFormat(LogLevel.Error, StringLookup.GetString(21420), new object[] { available, dataLength });
 					throw new SshException(SshDisconnectReason.ProtocolError, StringLookup.GetString(23571));
