@@ -221,6 +221,26 @@ public class SshClientTests
 	}
 
 	[Fact]
+	public void PacketCipher_Arcfour128_DropsFirst1536KeystreamBytes()
+	{
+		// RFC 4345: arcfour128 discards the first 1536 bytes of the RC4 keystream.
+		byte[] key = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+		CipherDescriptor arcfour = new CipherDescriptor("arcfour128", true);
+		arcfour.SetKey(key);
+		byte[] sent = new byte[32];
+		arcfour.CreateTransform().TransformBlock(sent, 0, sent.Length, sent, 0);
+
+		SymmetricCryptoSettings rc4 = new SymmetricCryptoSettings(SymmetricKeyAlgorithmId.ArcFour);
+		rc4.Padding = System.Security.Cryptography.PaddingMode.None;
+		rc4.Mode = System.Security.Cryptography.CipherMode.ECB;
+		rc4.BlockSize = 8;
+		rc4.SetKey(key);
+		byte[] keystream = new byte[1536 + 32];
+		rc4.CreateEncryptor().TransformBlock(keystream, 0, keystream.Length, keystream, 0);
+		Assert.Equal(keystream.Skip(1536).ToArray(), sent);
+	}
+
+	[Fact]
 	public void PacketCipher_ServerPacketsDecryptOnClient()
 	{
 		byte[] key = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
