@@ -161,6 +161,7 @@ internal class Asn1DecodingStream : StreamBase
 			case Asn1Type.Integer:
 			case Asn1Type.Null:
 			case Asn1Type.Oid:
+			case Asn1Type.Enumerated:
 			{
 				if (i)
 				{
