@@ -138,6 +138,41 @@ public class CertificatesTests
 		}
 	}
 
+	// BER may split a BIT STRING into segments, each with its own unused-bits octet:
+	// 23 { 03 { 00 AA }, 03 { 04 B0 } }.
+	[Fact]
+	public void BitString_InSegments_DecodesToTheJoinedBits()
+	{
+		BitStringNode bits = new BitStringNode();
+		Asn1DecodingStream.Decode(bits, new byte[] { 0x23, 0x08, 0x03, 0x02, 0x00, 0xAA, 0x03, 0x02, 0x04, 0xB0 });
+
+		Assert.Equal(new byte[] { 0xAA, 0xB0 }, bits.Content);
+		Assert.Equal(4, bits.UnusedBits);
+	}
+
+	// Network and pipe streams may return fewer bytes per Read than they hold.
+	private class ShortReadStream : System.IO.MemoryStream
+	{
+		public ShortReadStream(byte[] data) : base(data) { }
+
+		public override int Read(byte[] buffer, int offset, int count)
+		{
+			return base.Read(buffer, offset, Math.Min(count, 100));
+		}
+	}
+
+	[Fact]
+	public void PublicKeyInfo_ReadFrom_StreamGivingShortReads_LoadsWholeKey()
+	{
+		using (RSA key = new RSACryptoServiceProvider(1024))
+		{
+			PublicKeyInfo loaded = new PublicKeyInfo();
+			loaded.ReadFrom(new ShortReadStream(DerWriter.Encode(PublicKeyOf(key))));
+
+			Assert.Equal(PublicKeyOf(key).GetKeyBytes(), loaded.GetKeyBytes());
+		}
+	}
+
 	// CertificateRequest2.Sign and Verify stop at the hidden key and signature algorithm names; the
 	// request body is made with CertificationRequestInfo and signed by the platform RSA.
 	[Fact]
@@ -157,6 +192,21 @@ public class CertificatesTests
 			Assert.Equal(RsaEncryptionOid, request.PublicKey.KeyAlgorithm.Oid.Value);
 			Assert.Equal(0, request.Extensions.Count);
 			Assert.Equal(der, request.GetEncoded());
+		}
+	}
+
+	// RFC 2986: version INTEGER { v1(0) }, subject, key, [0] attributes.
+	[Fact]
+	public void CertificateRequest_Body_IsVersion1()
+	{
+		using (RSA key = new RSACryptoServiceProvider(1024))
+		{
+			CertificationRequestInfo info = new CertificationRequestInfo();
+			info.SubjectName = new DistinguishedName("CN=host");
+			info.SubjectPublicKey = PublicKeyOf(key);
+
+			byte[] content = Concat(new byte[] { 0x02, 0x01, 0x00 }, new DistinguishedName("CN=host").CloneBytes(), DerWriter.Encode(PublicKeyOf(key)), new byte[] { 0xA0, 0x00 });
+			Assert.Equal(Concat(new byte[] { 0x30, 0x81, (byte)content.Length }, content), DerWriter.Encode(info));
 		}
 	}
 
