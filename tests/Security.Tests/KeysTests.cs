@@ -59,6 +59,27 @@ public class KeysTests
 		Assert.ThrowsAny<Exception>(() => Asn1DecodingStream.Decode(new RsaPrivateKey(), Bytes("3005020100")));
 	}
 
+	// ---- big integers ----
+
+	[Fact]
+	public void LargeInteger_ModPow_ResultIsFullyReduced()
+	{
+		// 175652717898042^3 mod (2^48 + 1): the last Montgomery step ends just above the modulus.
+		Assert.Equal(Bytes("3B7711AA"), LargeInteger.FromLong(175652717898042).ModPow(3, LargeInteger.FromLong(0x1000000000001)).ToByteArray(false));
+		// One-word moduli, one after the other.
+		Assert.Equal(Bytes("02"), LargeInteger.FromInt(3).ModPow(2, 7).ToByteArray(false));
+		Assert.Equal(Bytes("08"), LargeInteger.FromInt(2).ModPow(3, 11).ToByteArray(false));
+	}
+
+	[Fact]
+	public void LargeInteger_Remainder_WhenTheDigitGuessMustBeLowered()
+	{
+		// Knuth's algorithm D adds the divisor back for this pair.
+		LargeInteger dividend = LargeInteger.FromUnsignedBytes(Bytes("7FFFFFFF800000000000000000000000"));
+		LargeInteger divisor = LargeInteger.FromUnsignedBytes(Bytes("800000000000000000000001"));
+		Assert.Equal(Bytes("7FFFFFFFFFFFFFFF00000002"), (dividend % divisor).ToByteArray(false));
+	}
+
 	// ---- keys ----
 
 	[Fact]
@@ -214,6 +235,16 @@ public class KeysTests
 		DSAParameters d = dsa.ToDsaParameters();
 		Assert.Equal(Dsa.P, d.P);
 		Assert.Equal(Dsa.X, d.X);
+	}
+
+	[Fact]
+	public void Format_TraditionalRsa_DerivedCrtExponentsAreWrittenAsGiven()
+	{
+		// Without DP and DQ both are derived: 200 mod (251 - 1) and 200 mod (241 - 1), 0xC8 each.
+		RSAParameters key = new RSAParameters { Modulus = Bytes("EC4B"), Exponent = Bytes("03"), D = Bytes("C8"), P = Bytes("FB"), Q = Bytes("F1"), InverseQ = Bytes("01") };
+		byte[] derived = DerWriter.Encode(new RsaPrivateKey(key));
+		key.DP = key.DQ = Bytes("C8");
+		Assert.Equal(DerWriter.Encode(new RsaPrivateKey(key)), derived);
 	}
 
 	[Fact]
