@@ -171,6 +171,33 @@ public class HttpAndProxyTests
 		}
 	}
 
+	[Fact]
+	public void Http_CancelAfterRequestSent_ResponseRefusedAsCanceled()
+	{
+		TcpListener listener = Listen();
+		try
+		{
+			// The server never answers; it reads until the client closes the connection.
+			Task server = Task.Run(() =>
+			{
+				using (Socket s = Accept(listener))
+					while (s.Receive(new byte[4096]) > 0) { }
+			});
+			using (DirectHttpClient client = new DirectHttpClient(PortOf(listener)))
+			{
+				client.SendRequest("/");
+				client.Cancel();
+				HttpException error = Assert.Throws<HttpException>(() => client.GetResponse());
+				Assert.Equal(HttpExceptionStatus.RequestCanceled, error.Status);
+			}
+			Assert.True(server.Wait(Wait));
+		}
+		finally
+		{
+			listener.Stop();
+		}
+	}
+
 	// A SOCKS5 listener as the program runs one: each accepted socket gets a SocksClientSession.
 	private sealed class SocksProxy : IDisposable
 	{
@@ -306,6 +333,26 @@ public class HttpAndProxyTests
 		}
 	}
 
+	// A target that drops its connection ends the client's connection too.
+	[Fact]
+	public void Socks5_TargetResets_ClientSeesEndOfStream()
+	{
+		TcpListener target = Listen();
+		Task reset = Task.Run(() =>
+		{
+			Socket s = Accept(target);
+			s.LingerState = new LingerOption(true, 0);
+			s.Close();
+		});
+		using (SocksProxy proxy = new SocksProxy())
+		using (ProxiedSocket socket = ConnectVia(ProxyType.Socks5, proxy.Port, PortOf(target), null, null))
+		{
+			Assert.True(reset.Wait(Wait));
+			Assert.Equal(0, socket.Receive(new byte[16], 0, 16));
+		}
+		target.Stop();
+	}
+
 	// SocksClientSession serves SOCKS version 5 only: a SOCKS4 request ends the session and the
 	// client sees the connection close.
 	[Fact]
@@ -344,6 +391,31 @@ public class HttpAndProxyTests
 			// VN 4, CD 1 (connect), port 8080, address 0.0.0.1 (name follows), user id, NUL, host, NUL.
 			Assert.Equal("04-01-1F-90-00-00-00-01", BitConverter.ToString(request, 0, 8));
 			Assert.Equal("bob\0localhost\0", Encoding.ASCII.GetString(request, 8, request.Length - 8));
+		}
+		finally
+		{
+			listener.Stop();
+		}
+	}
+
+	// Closing a data connection that waits for its peer ends the wait.
+	[Fact]
+	public void DirectAccept_ClosedWhileWaiting_AcceptEnds()
+	{
+		TcpListener listener = Listen();
+		try
+		{
+			using (ProxiedSocket control = new ProxiedSocket())
+			using (ProxiedSocket data = new ProxiedSocket())
+			{
+				control.Connect(new IPEndPoint(IPAddress.Loopback, PortOf(listener)));
+				data.GetRemoteEndPoint(control);
+				Task<ISocket> accept = Task.Run(() => data.GetPeer());
+				WaitHandle ended = ((IAsyncResult)accept).AsyncWaitHandle;
+				Assert.False(ended.WaitOne(500), "accept ended with no peer");
+				data.Close();
+				Assert.True(ended.WaitOne(Wait), "accept still waits after Close");
+			}
 		}
 		finally
 		{
