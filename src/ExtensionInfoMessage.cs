@@ -23,7 +23,7 @@ internal class ExtensionInfoMessage : SerializableBase
     public override void WriteTo(EncodedMemoryStream stream)
     {
         WriteByte2(stream, 7);
-        WriteInt64(stream, extensions.Count);
+        WriteUInt32(stream, (uint)extensions.Count);
         foreach (KeyValuePair<string, byte[]> extension in extensions)
         {
             WriteString(stream, extension.Key);
