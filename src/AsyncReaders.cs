@@ -52,13 +52,13 @@ internal static class AsyncReaders
 		// error can quote its body.
 		if (message.Header.MessageType == RecordType.ClientHello)
 		{
-			if (state.ReadState.IsSome)
+			if (state.ReadState.IsNone)
 				state.ReadState = (Option<ClientHelloMessage>) (message as ClientHelloMessage);
 			return CompletedTasks.FalseTask;
 		}
 
 		// Only a ServerHello is examined, and only after WriteState has been set.
-		if (state.WriteState.IsNone || message.Header.MessageType != RecordType.ServerHello)
+		if (state.WriteState.IsSome || message.Header.MessageType != RecordType.ServerHello)
 			return CompletedTasks.FalseTask;
 
 		var serverHello = message as ServerHelloMessage;

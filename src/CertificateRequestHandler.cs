@@ -73,7 +73,7 @@ internal static class CertificateRequestHandler
 	/// </summary>
 	public static Tls13Result<List<DisposableGuard>> BuildClientCertificates(Option<KeyExchangeMessage> request, CipherState cipher, List<DisposableGuard> entries, CertificateIdentity identity, HandshakeWriter writer, HandshakeMessage4 messages)
 	{
-		if (request.IsSome)
+		if (request.IsNone)
 		{
 			return entries;
 		}
@@ -157,7 +157,7 @@ internal static class CertificateRequestHandler
 	/// </summary>
 	private static Tls13Result<List<DisposableGuard>> BuildCertificateVerify(List<DisposableGuard> entries, KeyExchangeMessage request, CertificateIdentity identity, Option<CertificateChain> chain, Option<CipherState> cipher, HandshakeWriter writer, HandshakeMessage4 messages)
 	{
-		if (chain.IsSome)
+		if (chain.IsNone)
 		{
 			return entries;
 		}

@@ -255,7 +255,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		get
 		{
 			CheckDisposed();
-			return this.extensionList.IsNone;
+			return this.extensionList.IsSome;
 		}
 	}
 

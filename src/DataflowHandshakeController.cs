@@ -537,9 +537,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
 
     private Task UpdateCipherAsync(HandshakeContext transform)
     {
-        bool isNone = transform.Ciphers.IsNone;
-
-        if (isNone)
+        if (transform.Ciphers.IsSome)
         {
             this.cipher = transform.Ciphers;
         }
@@ -550,7 +548,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
     private async Task UpdateCertificateChainAsync(HandshakeContext transform)
     {
         Option<CertificateChain> chain = transform.CertificateChains;
-        if (chain.IsSome)
+        if (chain.IsNone)
         {
             return;
         }

@@ -84,7 +84,7 @@ internal abstract class HandshakeMessage4 : IStreamEntry, System.IDisposable, Sy
             // A newly set writer first replays the queued messages up to the second Finished, so
             // it ends up with the same transcript that earlier messages built.
             records = OptionExtensions.Select(value, new System.Func<HandshakeWriter, HandshakeWriter>(this.ReplayPendingMessages));
-            ownsRecords = value.IsNone;
+            ownsRecords = value.IsSome;
         }
     }
 

@@ -15,24 +15,24 @@ internal abstract class OptionBase
 {
 	protected OptionBase(bool hasNoValue)
 	{
-		this.IsSome = hasNoValue;
-	}
-	public bool IsSome
-	{
-		get
-		{
-			return this.isSome;
-		}
-		private set
-		{
-			this.isSome = value;
-		}
+		this.IsNone = hasNoValue;
 	}
 	public bool IsNone
 	{
 		get
 		{
-			return !this.IsSome;
+			return this.isNone;
+		}
+		private set
+		{
+			this.isNone = value;
+		}
+	}
+	public bool IsSome
+	{
+		get
+		{
+			return !this.IsNone;
 		}
 	}
 	/// <summary>
@@ -57,7 +57,7 @@ internal abstract class OptionBase
 	/// </summary>
 	public string ToStringFormat = "<None>";
 	protected const string EmptyMessage = "Optional is empty (none).";
-	private bool isSome;
+	private bool isNone;
 }
 [System.Diagnostics.DebuggerStepThrough]
 internal struct SomeValue<T0>
@@ -116,7 +116,7 @@ internal sealed class Option<T0> : OptionBase
 	}
 	public T0 GetValue()
 	{
-		if (this.IsSome)
+		if (this.IsNone)
 		{
 			throw new InvalidOperationException("Value of None cannot be accessed.");
 		}
@@ -160,7 +160,7 @@ internal sealed class Option<T0> : OptionBase
 		{
 			throw new ArgumentNullException("noneFunction");
 		}
-		if (this.IsNone)
+		if (this.IsSome)
 		{
 			return someFunction.Invoke(this.GetValue());
 		}
@@ -196,7 +196,7 @@ internal sealed class Option<T0> : OptionBase
 	private static Func<T0, T0> identityFunction;
 	public override int GetHashCode()
 	{
-		if (this.IsSome)
+		if (this.IsNone)
 		{
 			return 0;
 		}
@@ -240,11 +240,11 @@ internal sealed class Option<T0> : OptionBase
 		{
 			return true;
 		}
-		if (this.IsSome && other.IsSome)
+		if (this.IsNone && other.IsNone)
 		{
 			return true;
 		}
-		if (this.IsSome || other.IsSome)
+		if (this.IsNone || other.IsNone)
 		{
 			return false;
 		}
@@ -265,7 +265,7 @@ internal sealed class Option<T0> : OptionBase
 		{
 			return false;
 		}
-		if (this.IsSome && other.IsSome)
+		if (this.IsNone && other.IsNone)
 		{
 			return true;
 		}
@@ -279,7 +279,7 @@ internal sealed class Option<T0> : OptionBase
 	}
 	public override string ToString()
 	{
-		if (this.IsNone)
+		if (this.IsSome)
 		{
 			return StringUtilities.Format(this.ToStringFormat, new object[]
 			{
@@ -382,7 +382,7 @@ internal static class OptionExtensions
 		{
 			throw new ArgumentNullException("option");
 		}
-		if (option.IsSome)
+		if (option.IsNone)
 		{
 			yield break;
 		}

@@ -71,12 +71,12 @@ internal static class ReceiveHandlers {
                     LoggerExtensions.LogFormat(logWriter, Rebex.LogLevel.Error, StringLookup.GetString(28292), StringLookup.GetString(59839), error.Message);
                 }
 
-                if (error.Exception.IsNone) {
+                if (error.Exception.IsSome) {
                     LoggerExtensions.LogFormat(logWriter, Rebex.LogLevel.Error, StringLookup.GetString(28292), StringLookup.GetString(59839), error.Exception.GetValue());
                     return;
                 }
 
-                if (error.Alert.IsNone) {
+                if (error.Alert.IsSome) {
                     LoggerExtensions.LogFormat(logWriter, Rebex.LogLevel.Error, StringLookup.GetString(28292), StringLookup.GetString(59816), error.Alert.GetValue());
                 }
             }

@@ -87,7 +87,7 @@ internal class RecordDecryptor : IHandshakeFactory
 	protected virtual Tls13Result<RecordDecryptor.DecodedRecord> DecryptOrPass(Segment<byte> record, Option<IPayloadHandler> handler, ISequencedWriter sequence, AlertLevel contentType)
 	{
 		Tls13Result<RecordDecryptor.DecodedRecord> result;
-		if (!handler.IsNone)
+		if (!handler.IsSome)
 		{
 			result = new RecordDecryptor.DecodedRecord(record, contentType, false);
 		}
@@ -196,7 +196,7 @@ internal class RecordDecryptor : IHandshakeFactory
 			return new HandshakeParameters(HandshakeStatus.PartialHeader, Segment<byte>.Empty, Segment<byte>.Empty, input, default(AlertLevel), null, Option<RecordHeader>.Empty, 0);
 		}
 		RecordHeader recordHeader;
-		if (!header.IsSome)
+		if (!header.IsNone)
 		{
 			recordHeader = header.GetValue();
 		}

@@ -266,7 +266,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 		// The chain is rebuilt from the entries of the Certificate message received earlier in
 		// this handshake, not from anything carried in CertificateVerify.
 		var chain = certificateIdentity.ParseCertificateChain(certificate.CertificateEntries);
-		if (chain.IsSome) {
+		if (chain.IsNone) {
 			return Tls13Error.DecodeError(StringLookup.GetString(63940));
 		}
 

@@ -199,11 +199,11 @@ internal class ServerHelloState : HandshakeMessage4
         Option<KeyShareServerHelloExtension> keyShare = state.PskIdentities;
         // The two checks cover only the single-mode greetings. When both modes or neither mode are
         // offered, the server's choice is not rejected here.
-        if (modes.SupportsPskKe() && !modes.SupportsPskDheKe() && keyShare.IsNone)
+        if (modes.SupportsPskKe() && !modes.SupportsPskDheKe() && keyShare.IsSome)
         {
             return Tls13Error.IllegalParameter(StringLookup.GetString(52833));
         }
-        if (!modes.SupportsPskKe() && modes.SupportsPskDheKe() && keyShare.IsSome)
+        if (!modes.SupportsPskKe() && modes.SupportsPskDheKe() && keyShare.IsNone)
         {
             return Tls13Error.IllegalParameter(StringLookup.GetString(53083));
         }
@@ -220,7 +220,7 @@ internal class ServerHelloState : HandshakeMessage4
                 TlsValues.GetNamedGroupDisplayName(group),
                 TlsValues.GetCipherSuiteHashName(cipherSuite)
             }));
-        if (state.PskTicketEntries.IsNone)
+        if (state.PskTicketEntries.IsSome)
         {
             SessionTicket ticket = state.PskTicketEntries.GetValue().Session;
             Logger.Write(LogLevel.Info, StringLookup.GetString(28292), StringLookup.GetString(50308));

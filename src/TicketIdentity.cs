@@ -37,7 +37,7 @@ internal class TicketIdentity : IEquatable<TicketIdentity>
             throw new ArgumentException(StringLookup.GetString(61055));
         }
         // Only profiles with a single chain are accepted.
-        if (profile.SecondChain.IsSome)
+        if (profile.SecondChain.IsNone)
         {
             throw new ArgumentException(StringLookup.GetString(61007));
         }

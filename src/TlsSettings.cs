@@ -311,7 +311,7 @@ internal class TlsSettings : IPropertyStore
 				throw new ArgumentException(StringUtilities.Format(StringLookup.GetString(6524), new object[] { i }), StringLookup.GetString(6468));
 			}
 			Option<SignatureScheme> option = item.GetCipherCode();
-			if (option.IsSome)
+			if (option.IsNone)
 			{
 				throw new ArgumentException(StringUtilities.Format(StringLookup.GetString(6405), new object[] { item }), StringLookup.GetString(6468));
 			}

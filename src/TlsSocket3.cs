@@ -943,7 +943,7 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 			return new StreamWrapper(socket);
 		}
 
-		if (info.Handle.IsSome)
+		if (info.Handle.IsNone)
 		{
 			DelegateExtensions.InvokeSafely(socket.Close);
 			throw new InvalidOperationException(StringLookup.GetString(7082));

@@ -97,7 +97,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		try
 		{
-			if (tlsStream.IsNone)
+			if (tlsStream.IsSome)
 			{
 				return PollConnection(microSeconds, tlsStream.GetValue());
 			}
@@ -280,7 +280,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 			// is disposed.
 			Option<IAsyncConnection> stream = tlsStream;
 			ResetLayers();
-			if (stream.IsNone)
+			if (stream.IsSome)
 			{
 				stream.GetValue().Dispose();
 			}
@@ -322,7 +322,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		try
 		{
 			ResetLayers();
-			if (ownedConnection.IsNone)
+			if (ownedConnection.IsSome)
 			{
 				ownedConnection.GetValue().Dispose();
 			}
@@ -426,7 +426,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		{
 			try
 			{
-				if (!tlsStream.IsNone)
+				if (!tlsStream.IsSome)
 				{
 					return null;
 				}
@@ -450,7 +450,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		{
 			try
 			{
-				if (cipherProvider.IsNone)
+				if (cipherProvider.IsSome)
 				{
 					return cipherProvider.GetValue().GetTlsCipherAsync().Result.ValueOr(TlsCipher.None);
 				}
@@ -473,7 +473,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 				{
 					return Settings.ClientCertificateChain;
 				}
-				if (!certificateChainProvider.IsNone)
+				if (!certificateChainProvider.IsSome)
 				{
 					return null;
 				}
@@ -496,7 +496,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 				{
 					return null;
 				}
-				if (!certificateChainProvider.IsNone)
+				if (!certificateChainProvider.IsSome)
 				{
 					return null;
 				}
@@ -513,7 +513,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		get
 		{
-			return tlsStream.IsNone;
+			return tlsStream.IsSome;
 		}
 	}
 
@@ -737,7 +737,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	private int GetBufferedCount(IAsyncConnection stream)
 	{
 		WaitForOpen(stream);
-		if (!streamProvider.IsNone)
+		if (!streamProvider.IsSome)
 		{
 			return ReadEmptyStream();
 		}
@@ -755,7 +755,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	private T0 InvokeOnAsyncSocket<T0>(Func<IAsyncSocket, T0> function)
 	{
 		Option<IAsyncSocket> asyncSocket = getStreamInfo();
-		if (asyncSocket.IsNone)
+		if (asyncSocket.IsSome)
 		{
 			return function(asyncSocket.GetValue());
 		}
@@ -764,7 +764,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 
 	private int GetAvailable()
 	{
-		if (!tlsStream.IsNone)
+		if (!tlsStream.IsSome)
 		{
 			return InvokeOnAsyncSocket<int>(asyncSocket => asyncSocket.Available);
 		}
@@ -848,7 +848,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		Segment<byte> segment = ArrayExtensions.SliceRange<byte>(buffer, offset, size);
 		try
 		{
-			Task task = (tlsStream.IsNone ? ((IAsyncReader)tlsStream.GetValue()).ReadSegmentAsync((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncReader)connection).ReadSegmentAsync((ArraySegment<byte>)segment), Timeout));
+			Task task = (tlsStream.IsSome ? ((IAsyncReader)tlsStream.GetValue()).ReadSegmentAsync((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncReader)connection).ReadSegmentAsync((ArraySegment<byte>)segment), Timeout));
 			return CreateAsyncResult(asyncCallback, state, task);
 		}
 		catch (AlertException ex)
@@ -867,7 +867,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		Segment<byte> segment = ArrayExtensions.SliceRange<byte>(buffer, offset, size);
 		try
 		{
-			Task task = (tlsStream.IsNone ? ((IAsyncSource)tlsStream.GetValue()).ReadSegmentAsync2((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncSource)connection).ReadSegmentAsync2((ArraySegment<byte>)segment), Timeout));
+			Task task = (tlsStream.IsSome ? ((IAsyncSource)tlsStream.GetValue()).ReadSegmentAsync2((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncSource)connection).ReadSegmentAsync2((ArraySegment<byte>)segment), Timeout));
 			return CreateAsyncResult(asyncCallback, state, task);
 		}
 		catch (AlertException ex)
@@ -967,7 +967,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		{
 			return CompletedTasks.Zero;
 		}
-		if (!tlsStream.IsNone)
+		if (!tlsStream.IsSome)
 		{
 			return TaskExtensions2.ToTask<int>(socket.Send(buffer, offset, size, SocketFlags.None));
 		}
@@ -977,7 +977,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	private Task<int> SendCore(byte[] buffer, int offset, int size)
 	{
 		Segment<byte> segment = ArrayExtensions.SliceRange<byte>(buffer, offset, size);
-		return tlsStream.IsNone ? ((IAsyncReader)tlsStream.GetValue()).ReadSegmentAsync((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncReader)connection).ReadSegmentAsync((ArraySegment<byte>)segment), Timeout);
+		return tlsStream.IsSome ? ((IAsyncReader)tlsStream.GetValue()).ReadSegmentAsync((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncReader)connection).ReadSegmentAsync((ArraySegment<byte>)segment), Timeout);
 	}
 
 	/// <summary>
@@ -993,7 +993,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 				receiveShutDown.TrySet();
 				return;
 			}
-			if (tlsStream.IsNone)
+			if (tlsStream.IsSome)
 			{
 				await TaskExtensions2.ConfigureAwait(((IAsyncReader)tlsStream.GetValue()).CloseAsync2(), false);
 				return;

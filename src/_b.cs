@@ -1074,7 +1074,7 @@ internal sealed class ManagedCipherState : CipherState
         {
             ThrowIfDisposed();
 
-            return OutputQueue.IsNone;
+            return OutputQueue.IsSome;
         }
     }
 
@@ -1084,7 +1084,7 @@ internal sealed class ManagedCipherState : CipherState
         {
             ThrowIfDisposed();
 
-            return InputQueue.IsNone;
+            return InputQueue.IsSome;
         }
     }
 

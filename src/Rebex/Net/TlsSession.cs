@@ -189,7 +189,7 @@ namespace Rebex.Net
 		}
 		internal bool HasTicket {
 			get {
-				return PskTicket.IsNone;
+				return PskTicket.IsSome;
 			}
 		}
 		#endregion
