@@ -114,12 +114,12 @@ internal class ChannelStreamAdapter : ISocket
 	}
 
 	// The channel's Write takes received data out of its buffer and its Read sends data.
-	public int Send(byte[] buffer, int offset, int size, SocketFlags flags)
+	public int Receive(byte[] buffer, int offset, int size, SocketFlags flags)
 	{
 		return GetChannel().Write(buffer, offset, size);
 	}
 
-	public int SendData(byte[] buffer, int offset, int size, SocketFlags flags)
+	public int Send(byte[] buffer, int offset, int size, SocketFlags flags)
 	{
 		return GetChannel().Read(buffer, offset, size);
 	}

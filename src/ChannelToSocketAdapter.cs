@@ -143,7 +143,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 
 		// Send is the method that performs the read here, despite its name; Receive delegates to
 		// it.
-		return this.Send(buffer, offset, length, SocketFlags.None);
+		return this.Receive(buffer, offset, length, SocketFlags.None);
 	}
 
 	/// <summary>
@@ -157,8 +157,8 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	{
 		this.ThrowIfDisposed();
 
-		// SendData sends the data; Send without flags only adds the SocketFlags argument.
-		return this.SendData(buffer, offset, length, SocketFlags.None);
+		// Send without flags only adds the SocketFlags argument.
+		return this.Send(buffer, offset, length, SocketFlags.None);
 	}
 
 	/// <summary>
@@ -284,7 +284,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <param name="length">Bytes to send.</param>
 	/// <param name="flags">Socket flags. Gets ignored.</param>
 	/// <returns>Number of bytes sent.</returns>
-	public int SendData(byte[] buffer, int offset, int length, SocketFlags flags)
+	public int Send(byte[] buffer, int offset, int length, SocketFlags flags)
 	{
 		this.ThrowIfDisposed();
 
@@ -305,7 +305,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <param name="length">Bytes to read.</param>
 	/// <param name="flags">Command flags.</param>
 	/// <returns>Number of bytes received, zero at the end of data.</returns>
-	public int Send(byte[] buffer, int offset, int length, SocketFlags flags)
+	public int Receive(byte[] buffer, int offset, int length, SocketFlags flags)
 	{
 		this.ThrowIfDisposed();
 

@@ -111,7 +111,7 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 		// Twelve bytes are read first, enough to cover the status code at positions 9 to 11.
 		int toRead = 12;
 		do {
-			int ret = Socket.Send(t_buffer, pos, toRead, SocketFlags.None);
+			int ret = Socket.Receive(t_buffer, pos, toRead, SocketFlags.None);
 			if (ret == 0) {
 				throw new ProxySocketException(StringLookup.GetString(17363), ProxySocketExceptionStatus.ConnectionClosed);
 			}
@@ -138,7 +138,7 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 		while (true) {
 			// The rest of the headers is read one byte at a time so that no byte after the blank
 			// line is consumed from the socket.
-			int ret = Socket.Send(t_buffer, 0, 1, SocketFlags.None);
+			int ret = Socket.Receive(t_buffer, 0, 1, SocketFlags.None);
 			response.Write(t_buffer, 0, ret);
 
 			byte[] data2 = response.GetBuffer();
@@ -180,7 +180,7 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 						byte[] body = new byte[contentLength];
 
 						while (contentLength > 0) {
-							ret = Socket.Send(body, 0, contentLength, SocketFlags.None);
+							ret = Socket.Receive(body, 0, contentLength, SocketFlags.None);
 							if (ret == 0)
 								throw new ProxySocketException(StringLookup.GetString(17397), ProxySocketExceptionStatus.ConnectionClosed);
 							WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(17310), body, 0, ret);

@@ -33,8 +33,8 @@ internal interface ISocket {
 	/// <summary>
 	/// Returns the number of bytes actually received, which may be fewer than size.
 	/// </summary>
+	int Receive(byte[] buffer, int offset, int size, System.Net.Sockets.SocketFlags flags);
 	int Send(byte[] buffer, int offset, int size, System.Net.Sockets.SocketFlags flags);
-	int SendData(byte[] buffer, int offset, int size, System.Net.Sockets.SocketFlags flags);
 	void Shutdown(System.Net.Sockets.SocketShutdown how);
 	void Close();
 }

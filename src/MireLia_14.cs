@@ -471,17 +471,17 @@ internal interface IDataConnection : IDisposable
 	bool Poll(int microseconds, System.Net.Sockets.SelectMode flags);
 
 	/// <summary>
-	/// The SendData overloads mirror the Receive overloads one for one. Both return an int count.
+	/// The Send overloads mirror the Receive overloads one for one. Both return an int count.
 	/// </summary>
-	int SendData(byte[] buffer);
+	int Send(byte[] buffer);
 
-	int SendData(byte[] buffer, System.Net.Sockets.SocketFlags flags);
+	int Send(byte[] buffer, System.Net.Sockets.SocketFlags flags);
 
-	int SendData(byte[] buffer, int count, System.Net.Sockets.SocketFlags flags);
+	int Send(byte[] buffer, int count, System.Net.Sockets.SocketFlags flags);
 
-	int SendData(byte[] buffer, int offset, int count);
+	int Send(byte[] buffer, int offset, int count);
 
-	int SendData(System.ArraySegment<byte> buffer);
+	int Send(System.ArraySegment<byte> buffer);
 
 	int Receive(byte[] buffer);
 
@@ -521,13 +521,13 @@ internal interface IDataConnection : IDisposable
 
 	ISocket GetPeer();
 
-	int SendData(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags);
+	int Send(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags);
 
 	IAsyncResult BeginReceive(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags, AsyncCallback callback, object state);
 
 	int EndReceive(IAsyncResult asyncResult);
 
-	int Send(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags);
+	int Receive(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags);
 
 	IAsyncResult BeginSend(byte[] buffer, int offset, int count, System.Net.Sockets.SocketFlags flags, AsyncCallback callback, object state);
 

@@ -394,11 +394,11 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	public int Send(byte[] buffer, int offset, int size)
 	{
 		CoreUtilities.ValidateBufferRange(buffer, offset, size);
-		return SendData(buffer, offset, size, SocketFlags.None);
+		return Send(buffer, offset, size, SocketFlags.None);
 	}
 
 	// sends the data and retries until all bytes are sent or the retry timeout exceeds
-	public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		CoreUtilities.ValidateBufferRange(buffer, offset, size);
 		SocketWrapper locked = GetConnectedSocket();
@@ -406,7 +406,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 		int remaining = size;
 		// The first send is tried once before any timing, so a send that completes at once never
 		// reads the clock or the retry setting.
-		int sent = locked.SendData(buffer, offset, remaining, socketFlags);
+		int sent = locked.Send(buffer, offset, remaining, socketFlags);
 		if (sent == remaining)
 			return size;
 
@@ -423,7 +423,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 
 		while (size > 0)
 		{
-			sent = locked.SendData(buffer, offset, remaining, socketFlags);
+			sent = locked.Send(buffer, offset, remaining, socketFlags);
 			offset += sent;
 			remaining -= sent;
 
@@ -447,31 +447,31 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	{
 		CoreUtilities.ValidateBufferRange(buffer, offset, size);
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.Send(buffer, offset, size, SocketFlags.None);
+		return locked.Receive(buffer, offset, size, SocketFlags.None);
 	}
 
-	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		CoreUtilities.ValidateBufferRange(buffer, offset, size);
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.Send(buffer, offset, size, socketFlags);
+		return locked.Receive(buffer, offset, size, socketFlags);
 	}
 
 	public int Send(byte[] buffer)
 	{
 		CoreUtilities.ThrowIfNull(buffer, StringLookup.GetString(20084));
-		return SendData(buffer, 0, buffer.Length, SocketFlags.None);
+		return Send(buffer, 0, buffer.Length, SocketFlags.None);
 	}
 
 	public int Send(byte[] buffer, SocketFlags socketFlags)
 	{
 		CoreUtilities.ThrowIfNull(buffer, StringLookup.GetString(20084));
-		return SendData(buffer, 0, buffer.Length, socketFlags);
+		return Send(buffer, 0, buffer.Length, socketFlags);
 	}
 
 	public int Send(byte[] buffer, int size, SocketFlags socketFlags)
 	{
-		return SendData(buffer, 0, size, socketFlags);
+		return Send(buffer, 0, size, socketFlags);
 	}
 
 	public IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags,
@@ -492,21 +492,21 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	{
 		CoreUtilities.ThrowIfNull(buffer, StringLookup.GetString(20084));
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.Send(buffer, 0, buffer.Length, SocketFlags.None);
+		return locked.Receive(buffer, 0, buffer.Length, SocketFlags.None);
 	}
 
 	public int Receive(byte[] buffer, SocketFlags socketFlags)
 	{
 		CoreUtilities.ThrowIfNull(buffer, StringLookup.GetString(20084));
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.Send(buffer, 0, buffer.Length, socketFlags);
+		return locked.Receive(buffer, 0, buffer.Length, socketFlags);
 	}
 
 	public int Receive(byte[] buffer, int size, SocketFlags socketFlags)
 	{
 		CoreUtilities.ValidateBufferRange(buffer, 0, size);
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.Send(buffer, 0, size, socketFlags);
+		return locked.Receive(buffer, 0, size, socketFlags);
 	}
 
 	public IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags socketFlags,

@@ -352,10 +352,10 @@ internal abstract class ProxyConnectorBase
 		// The whole buffer is logged once before sending, not once per partial send.
 		WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(17110), bytes, 0, bytes.Length);
 		int pos = 0, count = bytes.Length;
-		// SendData may accept fewer bytes than requested, so the loop keeps going until every byte
+		// Send may accept fewer bytes than requested, so the loop keeps going until every byte
 		// is sent.
 		while (count > 0) {
-			int sent = this.Socket.SendData(bytes, pos, count, SocketFlags.None);
+			int sent = this.Socket.Send(bytes, pos, count, SocketFlags.None);
 			pos += sent;
 			count -= sent;
 		}

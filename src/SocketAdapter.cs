@@ -32,17 +32,14 @@ internal class SocketAdapter : ITimedStream
         return this.socket.Poll(microseconds, SelectMode.SelectRead);
     }
 
-    /// <summary>
-    /// Receive calls socket.Send, which is the read on ISocket; Send calls socket.SendData.
-    /// </summary>
     public int Receive(byte[] buffer, int offset, int count)
     {
-        return this.socket.Send(buffer, offset, count, SocketFlags.None);
+        return this.socket.Receive(buffer, offset, count, SocketFlags.None);
     }
 
     public int Send(byte[] buffer, int offset, int count)
     {
-        return this.socket.SendData(buffer, offset, count, SocketFlags.None);
+        return this.socket.Send(buffer, offset, count, SocketFlags.None);
     }
 
     public ISocket GetSocket()

@@ -275,13 +275,13 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
         return this.socket.Poll(microSeconds, mode);
     }
 
-    public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+    public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
     {
         this.EnsureSocket();
         return this.socket.Receive(buffer, offset, size, socketFlags);
     }
 
-    public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+    public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
     {
         this.EnsureSocket();
         return this.socket.Send(buffer, offset, size, socketFlags);

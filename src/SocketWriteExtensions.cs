@@ -9,7 +9,7 @@ internal static class SocketWriteExtensions
 	{
 		while (count > 0)
 		{
-			int sent = socket.SendData(buffer, offset, count, flags);
+			int sent = socket.Send(buffer, offset, count, flags);
 			offset += sent;
 			count -= sent;
 		}

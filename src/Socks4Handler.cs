@@ -153,10 +153,10 @@ internal class Socks4Handler : ProxyConnectorBase
 		byte[] resp = new byte[8];
 
 		// read first 8 bytes
-		int readPos = Socket.Send(resp, 0, 8, SocketFlags.None);
+		int readPos = Socket.Receive(resp, 0, 8, SocketFlags.None);
 		while (readPos < 8)
 		{
-			int read = Socket.Send(resp, readPos, 8 - readPos, SocketFlags.None);
+			int read = Socket.Receive(resp, readPos, 8 - readPos, SocketFlags.None);
 			if (read == 0)
 				break;
 

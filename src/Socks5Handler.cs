@@ -49,7 +49,7 @@ internal class Socks5Handler : ProxyConnectorBase
 	{
 		while (count > 0)
 		{
-			int read = Socket.Send(buf, offset, count, SocketFlags.None);
+			int read = Socket.Receive(buf, offset, count, SocketFlags.None);
 			if (read == 0)
 				break;
 
@@ -221,7 +221,7 @@ internal class Socks5Handler : ProxyConnectorBase
 		var buffer = new byte[4];
 
 		// Only the first 4 bytes are read here. How many bytes follow depends on ATYP.
-		int got = Socket.Send(buffer, 0, 4, SocketFlags.None);	/* Read first 4 bytes to determine ATYP */
+		int got = Socket.Receive(buffer, 0, 4, SocketFlags.None);	/* Read first 4 bytes to determine ATYP */
 
 		if (got < 4)
 			ReceiveExact(buffer, got, 4 - got); /* read the remaining */

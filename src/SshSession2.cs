@@ -479,7 +479,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
                 if (waitMilliseconds >= 0 && !obj.Poll(waitMilliseconds * 1000, SelectMode.SelectRead)) {
                     return null;
                 }
-                int count = (obj.IsConnected ? obj.Send(receiveBuffer, receivedLength, receiveBuffer.Length - receivedLength, SocketFlags.None) : 0);
+                int count = (obj.IsConnected ? obj.Receive(receiveBuffer, receivedLength, receiveBuffer.Length - receivedLength, SocketFlags.None) : 0);
                 if (count == 0) {
                     lock (syncRoot) {
                         connectionState = SshSessionState.Closed;
@@ -1376,7 +1376,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             }
             int count;
             try {
-                count = socket.Send(receiveBuffer, receivedLength, receiveBuffer.Length - receivedLength, SocketFlags.None);
+                count = socket.Receive(receiveBuffer, receivedLength, receiveBuffer.Length - receivedLength, SocketFlags.None);
                 LogBytes(LogLevel.Verbose, StringLookup.GetString(31215), receiveBuffer, receivedLength, count);
             } catch (SocketException ex) {
                 lock (syncRoot) {

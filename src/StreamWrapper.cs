@@ -40,7 +40,7 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
 				int result;
 				try
 				{
-					result = this.socket.Send(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
+					result = this.socket.Receive(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
 				}
 				catch (System.Net.Sockets.SocketException ex)
 				{
@@ -77,7 +77,7 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
 				int result;
 				try
 				{
-					result = this.socket.SendData(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
+					result = this.socket.Send(segment.Array, segment.Offset, segment.Count, System.Net.Sockets.SocketFlags.None);
 				}
 				finally
 				{

@@ -385,7 +385,7 @@ internal abstract class TlsConnectionBase
 			int received;
 			try
 			{
-				received = ((!transport.IsConnected) ? 0 : transport.Send(receiveBuffer, receivedLength, 18437 - receivedLength, SocketFlags.None));
+				received = ((!transport.IsConnected) ? 0 : transport.Receive(receiveBuffer, receivedLength, 18437 - receivedLength, SocketFlags.None));
 			}
 			catch (SocketException)
 			{
@@ -497,7 +497,7 @@ internal abstract class TlsConnectionBase
 				if (recordVersion < 768)
 				{
 					byte[] array = new byte[5] { 128, 3, 0, 0, 1 };
-					transport.SendData(array, 0, array.Length, SocketFlags.None);
+					transport.Send(array, 0, array.Length, SocketFlags.None);
 				}
 				version = recordVersion;
 			}
@@ -648,7 +648,7 @@ internal abstract class TlsConnectionBase
 			}
 			try
 			{
-				transport.SendData(outgoing.GetBuffer(), 0, (int)outgoing.Length, SocketFlags.None);
+				transport.Send(outgoing.GetBuffer(), 0, (int)outgoing.Length, SocketFlags.None);
 			}
 			finally
 			{

@@ -564,54 +564,54 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 			? GetHashCode() : this.implementationSocket.GetHashCode();
 	}
 
-	public int SendData(byte[] buffer)
-	{
-		return SendData(buffer, 0, buffer.Length, SocketFlags.None);
-	}
-
-	public int SendData(byte[] buffer, SocketFlags socketFlags)
-	{
-		return SendData(buffer, 0, buffer.Length, socketFlags);
-	}
-
-	public int SendData(byte[] buffer, int size, SocketFlags socketFlags)
-	{
-		return SendData(buffer, 0, size, socketFlags);
-	}
-
-	public int SendData(byte[] buffer, int offset, int size)
-	{
-		return SendData(buffer, offset, size, SocketFlags.None);
-	}
-
-	public int SendData(ArraySegment<byte> segment)
-	{
-		return SendData(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
-	}
-
-	public int Receive(byte[] buffer)
+	public int Send(byte[] buffer)
 	{
 		return Send(buffer, 0, buffer.Length, SocketFlags.None);
 	}
 
-	public int Receive(byte[] buffer, SocketFlags socketFlags)
+	public int Send(byte[] buffer, SocketFlags socketFlags)
 	{
 		return Send(buffer, 0, buffer.Length, socketFlags);
 	}
 
-	public int Receive(byte[] buffer, int size, SocketFlags socketFlags)
+	public int Send(byte[] buffer, int size, SocketFlags socketFlags)
 	{
 		return Send(buffer, 0, size, socketFlags);
 	}
 
-	public int Receive(byte[] buffer, int offset, int size)
+	public int Send(byte[] buffer, int offset, int size)
 	{
 		return Send(buffer, offset, size, SocketFlags.None);
 	}
 
-	public int Receive(ArraySegment<byte> segment)
+	public int Send(ArraySegment<byte> segment)
 	{
 		return Send(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
+	}
+
+	public int Receive(byte[] buffer)
+	{
+		return Receive(buffer, 0, buffer.Length, SocketFlags.None);
+	}
+
+	public int Receive(byte[] buffer, SocketFlags socketFlags)
+	{
+		return Receive(buffer, 0, buffer.Length, socketFlags);
+	}
+
+	public int Receive(byte[] buffer, int size, SocketFlags socketFlags)
+	{
+		return Receive(buffer, 0, size, socketFlags);
+	}
+
+	public int Receive(byte[] buffer, int offset, int size)
+	{
+		return Receive(buffer, offset, size, SocketFlags.None);
+	}
+
+	public int Receive(ArraySegment<byte> segment)
+	{
+		return Receive(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
 	}
 
 	public void Handshake()
@@ -752,7 +752,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 	/// Returns the requested size, not a count from the channel, because the send either writes
 	/// everything or throws.
 	/// </summary>
-	public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		Task task = SendAsync(buffer, offset, size, socketFlags);
 		TaskExtensions2.WaitFirstException(task);
@@ -761,7 +761,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	public IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
-		return CompletedTasks.BeginInvoke<int>(() => SendData(buffer, offset, size, socketFlags), callback, state);
+		return CompletedTasks.BeginInvoke<int>(() => Send(buffer, offset, size, socketFlags), callback, state);
 	}
 
 	public int EndReceive(IAsyncResult asyncResult)
@@ -769,7 +769,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		return CompletedTasks.EndInvoke<int>(asyncResult);
 	}
 
-	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		Task<int> task = ReceiveAsync(buffer, offset, size, socketFlags);
 		TaskExtensions2.WaitFirstException(task);
@@ -787,7 +787,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	public IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
-		return CompletedTasks.BeginInvoke<int>(() => Send(buffer, offset, size, socketFlags), callback, state);
+		return CompletedTasks.BeginInvoke<int>(() => Receive(buffer, offset, size, socketFlags), callback, state);
 	}
 
 	public int EndSend(IAsyncResult asyncResult)

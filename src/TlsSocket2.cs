@@ -786,59 +786,54 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     #region Send/Receive overloads
 
-    public int SendData(byte[] buffer)
-    {
-        return SendData(buffer, 0, buffer.Length, SocketFlags.None);
-    }
-
-    public int SendData(byte[] buffer, SocketFlags socketFlags)
-    {
-        return SendData(buffer, 0, buffer.Length, socketFlags);
-    }
-
-    public int SendData(byte[] buffer, int size, SocketFlags socketFlags)
-    {
-        return SendData(buffer, 0, size, socketFlags);
-    }
-
-    public int SendData(byte[] buffer, int offset, int size)
-    {
-        return SendData(buffer, offset, size, SocketFlags.None);
-    }
-
-    public int SendData(ArraySegment<byte> segment)
-    {
-        return SendData(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
-    }
-
-    public int Send(byte[] buffer, int offset, int size)
-    {
-        return SendData(buffer, offset, size, SocketFlags.None);
-    }
-
-    public int Receive(byte[] buffer)
+    public int Send(byte[] buffer)
     {
         return Send(buffer, 0, buffer.Length, SocketFlags.None);
     }
 
-    public int Receive(byte[] buffer, SocketFlags socketFlags)
+    public int Send(byte[] buffer, SocketFlags socketFlags)
     {
         return Send(buffer, 0, buffer.Length, socketFlags);
     }
 
-    public int Receive(byte[] buffer, int size, SocketFlags socketFlags)
+    public int Send(byte[] buffer, int size, SocketFlags socketFlags)
     {
         return Send(buffer, 0, size, socketFlags);
     }
 
-    public int Receive(byte[] buffer, int offset, int size)
+    public int Send(byte[] buffer, int offset, int size)
     {
         return Send(buffer, offset, size, SocketFlags.None);
     }
 
-    public int Receive(ArraySegment<byte> segment)
+    public int Send(ArraySegment<byte> segment)
     {
         return Send(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
+    }
+
+    public int Receive(byte[] buffer)
+    {
+        return Receive(buffer, 0, buffer.Length, SocketFlags.None);
+    }
+
+    public int Receive(byte[] buffer, SocketFlags socketFlags)
+    {
+        return Receive(buffer, 0, buffer.Length, socketFlags);
+    }
+
+    public int Receive(byte[] buffer, int size, SocketFlags socketFlags)
+    {
+        return Receive(buffer, 0, size, socketFlags);
+    }
+
+    public int Receive(byte[] buffer, int offset, int size)
+    {
+        return Receive(buffer, offset, size, SocketFlags.None);
+    }
+
+    public int Receive(ArraySegment<byte> segment)
+    {
+        return Receive(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
     }
 
     #endregion
@@ -1043,14 +1038,14 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     #region Send
 
-    public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+    public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
     {
         TlsHandshake tls = connection;
         // With no TLS layer, bytes pass straight to the inner socket. With one, the full size is
         // reported as written once Write5 returns.
         if (tls == null)
         {
-            return innerSocket.SendData(buffer, offset, size, socketFlags);
+            return innerSocket.Send(buffer, offset, size, socketFlags);
         }
         tls.Write5(buffer, offset, size);
         return size;
@@ -1078,12 +1073,12 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     #region Receive
 
-    public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+    public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
     {
         TlsHandshake tls = connection;
         if (tls == null)
         {
-            return innerSocket.Send(buffer, offset, size, socketFlags);
+            return innerSocket.Receive(buffer, offset, size, socketFlags);
         }
         // With a TLS layer, data comes from the handshake object's Read with its flag set to
         // false.
@@ -1307,7 +1302,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
         public int Execute()
         {
-            return owner.SendData(buffer, offset, size, flags);
+            return owner.Send(buffer, offset, size, flags);
         }
     }
 
@@ -1325,7 +1320,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
         public int Execute()
         {
-            return owner.Send(buffer, offset, size, flags);
+            return owner.Receive(buffer, offset, size, flags);
         }
     }
 

@@ -243,35 +243,35 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ThrowIfNull(buffer, StringLookup.GetString(20084));
-		return ((IDataConnection)m_socketCurrent).SendData(buffer);
+		return ((IDataConnection)m_socketCurrent).Send(buffer);
 	}
 
 	public int Send(byte[] buffer, SocketFlags socketFlags)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ThrowIfNull(buffer, StringLookup.GetString(20084));
-		return ((IDataConnection)m_socketCurrent).SendData(buffer, socketFlags);
+		return ((IDataConnection)m_socketCurrent).Send(buffer, socketFlags);
 	}
 
 	public int Send(byte[] buffer, int count, SocketFlags socketFlags)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ValidateBufferRangeDetailed(buffer, StringLookup.GetString(20084), 0, StringLookup.GetString(7007), count, StringLookup.GetString(7000));
-		return ((IDataConnection)m_socketCurrent).SendData(buffer, count, socketFlags);
+		return ((IDataConnection)m_socketCurrent).Send(buffer, count, socketFlags);
 	}
 
 	public int Send(byte[] buffer, int offset, int count)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ValidateBufferRangeDetailed(buffer, StringLookup.GetString(20084), offset, StringLookup.GetString(7007), count, StringLookup.GetString(7000));
-		return ((IDataConnection)m_socketCurrent).SendData(buffer, offset, count);
+		return ((IDataConnection)m_socketCurrent).Send(buffer, offset, count);
 	}
 
 	public int Send(ArraySegment<byte> buffer)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ThrowIfArrayNull(buffer, StringLookup.GetString(20084));
-		return ((IDataConnection)m_socketCurrent).SendData(buffer);
+		return ((IDataConnection)m_socketCurrent).Send(buffer);
 	}
 
 	public int Receive(byte[] buffer)
@@ -375,18 +375,18 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		((IDataConnection)m_socketCurrent).Connect(host, port);
 	}
 
-	public int SendData(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+	public int Send(byte[] buffer, int offset, int count, SocketFlags socketFlags)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ValidateBufferRangeDetailed(buffer, StringLookup.GetString(20084), offset, StringLookup.GetString(7007), count, StringLookup.GetString(7000));
-		return ((IDataConnection)m_socketCurrent).SendData(buffer, offset, count, socketFlags);
+		return ((IDataConnection)m_socketCurrent).Send(buffer, offset, count, socketFlags);
 	}
 
-	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ValidateBufferRangeDetailed(buffer, StringLookup.GetString(20084), offset, StringLookup.GetString(7007), size, StringLookup.GetString(7000));
-		return ((IDataConnection)m_socketCurrent).Send(buffer, offset, size, socketFlags);
+		return ((IDataConnection)m_socketCurrent).Receive(buffer, offset, size, socketFlags);
 	}
 
 	public object ReadOption(object serviceType)

@@ -176,32 +176,32 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		return new TlsException(ex.Message, ex);
 	}
 
-	public int SendData(byte[] buffer)
+	public int Send(byte[] buffer)
 	{
-		return SendData(buffer, 0, buffer.Length, SocketFlags.None);
+		return Send(buffer, 0, buffer.Length, SocketFlags.None);
 	}
 
-	public int SendData(byte[] buffer, SocketFlags socketFlags)
+	public int Send(byte[] buffer, SocketFlags socketFlags)
 	{
-		return SendData(buffer, 0, buffer.Length, socketFlags);
+		return Send(buffer, 0, buffer.Length, socketFlags);
 	}
 
-	public int SendData(byte[] buffer, int size, SocketFlags socketFlags)
+	public int Send(byte[] buffer, int size, SocketFlags socketFlags)
 	{
-		return SendData(buffer, 0, size, socketFlags);
+		return Send(buffer, 0, size, socketFlags);
 	}
 
-	public int SendData(byte[] buffer, int offset, int size)
+	public int Send(byte[] buffer, int offset, int size)
 	{
-		return SendData(buffer, offset, size, SocketFlags.None);
+		return Send(buffer, offset, size, SocketFlags.None);
 	}
 
-	public int SendData(ArraySegment<byte> segment)
+	public int Send(ArraySegment<byte> segment)
 	{
-		return SendData(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
+		return Send(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
 	}
 
-	public int SendData(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		try
 		{
@@ -217,30 +217,30 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 
 	public int Receive(byte[] buffer)
 	{
-		return Send(buffer, 0, buffer.Length, SocketFlags.None);
+		return Receive(buffer, 0, buffer.Length, SocketFlags.None);
 	}
 
 	public int Receive(byte[] buffer, SocketFlags socketFlags)
 	{
-		return Send(buffer, 0, buffer.Length, socketFlags);
+		return Receive(buffer, 0, buffer.Length, socketFlags);
 	}
 
 	public int Receive(byte[] buffer, int size, SocketFlags socketFlags)
 	{
-		return Send(buffer, 0, size, socketFlags);
+		return Receive(buffer, 0, size, socketFlags);
 	}
 
 	public int Receive(byte[] buffer, int offset, int size)
 	{
-		return Send(buffer, offset, size, SocketFlags.None);
+		return Receive(buffer, offset, size, SocketFlags.None);
 	}
 
 	public int Receive(ArraySegment<byte> segment)
 	{
-		return Send(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
+		return Receive(segment.Array, segment.Offset, segment.Count, SocketFlags.None);
 	}
 
-	public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
+	public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 	{
 		try
 		{
@@ -969,7 +969,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 		if (!tlsStream.IsSome)
 		{
-			return TaskExtensions2.ToTask<int>(socket.Send(buffer, offset, size, SocketFlags.None));
+			return TaskExtensions2.ToTask<int>(socket.Receive(buffer, offset, size, SocketFlags.None));
 		}
 		return ((IAsyncSource)tlsStream.GetValue()).ReadSegmentAsync2((ArraySegment<byte>)segment);
 	}
