@@ -21,7 +21,7 @@ internal class BigIntegerPairPacket : ChannelPacket {
     /// <summary> Packet serialization. </summary>
     /// <param name="buffer">Buffer to write</param>
     protected override void WritePayload(BinaryBuffer buffer) {
-        // WriteEncodedBytes is paired with ReadTerminatedBytes in the parsing constructor, so the
+        // WriteEncodedBytes is paired with ReadEncodedBytes in the parsing constructor, so the
         // two encodings must stay matched.
         buffer.WriteEncodedBytes(this.firstValue);
         buffer.WriteEncodedBytes(this.secondValue);
@@ -44,8 +44,8 @@ internal class BigIntegerPairPacket : ChannelPacket {
         try {
             // The first value has to be read in full before the second, because each read moves
             // the buffer position forward.
-            this.firstValue = buffer.ReadTerminatedBytes();
-            this.secondValue = buffer.ReadTerminatedBytes();
+            this.firstValue = buffer.ReadEncodedBytes();
+            this.secondValue = buffer.ReadEncodedBytes();
         } catch (Exception e) {
             throw new ProtocolException(false, SshDisconnectReason.ProtocolError, StringLookup.GetString(116993), e);
         }

@@ -668,7 +668,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     /// Example: length 3 with bytes 00 7F 01 returns {7F,01}. A field of only zeros, or a zero
     /// length, returns an empty array.
     /// </summary>
-    public byte[] ReadTerminatedBytes()
+    public byte[] ReadEncodedBytes()
     {
         int count = ReadInt32BigEndian();
         while (count < 0 || count > 4096)

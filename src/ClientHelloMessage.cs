@@ -197,10 +197,10 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		return loggerContext.GetExtensions(expectedType);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		CheckDisposed();
-		return loggerContext.GetExtensionCount();
+		return loggerContext.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType type)
@@ -348,7 +348,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 			sizeof(UInt16) + CipherSuites.Count * sizeof(UInt16) +
 			sizeof(Byte) + CompressionMethods.Count +
 			sizeof(UInt16) +
-			this.GetExtensionCount();
+			this.GetExtensionsLength();
 	}
 
 	protected override RecordType GetMessageType()

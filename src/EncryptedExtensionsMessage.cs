@@ -61,10 +61,10 @@ internal class EncryptedExtensionsMessage : HandshakeMessage2, IExtensionCollect
 		return this.loggerContext.GetExtensions(type);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		CheckDisposed();
-		return this.loggerContext.GetExtensionCount();
+		return this.loggerContext.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType type)
@@ -93,7 +93,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage2, IExtensionCollect
 	protected override Int32 ComputeBodyLength()
 	{
 		// The body is a 2-byte extension list length followed by the extensions.
-		return sizeof(UInt16) + this.GetExtensionCount();
+		return sizeof(UInt16) + this.GetExtensionsLength();
 	}
 
 	protected override RecordType GetMessageType()

@@ -53,7 +53,7 @@ internal class ExtensionCollection : IExtensionCollection
 			return Enumerable.Empty<TlsExtension>();
 		}
 
-		public int GetExtensionCount()
+		public int GetExtensionsLength()
 		{
 			return 0;
 		}
@@ -70,10 +70,9 @@ internal class ExtensionCollection : IExtensionCollection
 	}
 
 	/// <summary>
-	/// Despite the name, this returns the summed encoded length of all extensions, not how many
-	/// there are.
+	/// The summed encoded length of all extensions.
 	/// </summary>
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		return _totalBytes();
 	}

@@ -348,7 +348,7 @@ internal interface IStreamBuffer : IDisposable
 
     string[] ReadStringArray();
 
-    byte[] ReadTerminatedBytes();
+    byte[] ReadEncodedBytes();
 
     string ReadBlockStringRaw();
 

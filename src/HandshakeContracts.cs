@@ -181,7 +181,7 @@ internal interface IExtensionCollection
 
     IEnumerable<TlsExtension> GetExtensions(ExtensionType type);
 
-    int GetExtensionCount();
+    int GetExtensionsLength();
 
     bool HasExtension(ExtensionType type);
 }

@@ -21,7 +21,7 @@ internal abstract class KexDhPacketBase : ChannelPacket
     {
         try
         {
-            this.payload = packet.ReadTerminatedBytes();
+            this.payload = packet.ReadEncodedBytes();
         }
         catch (Exception exception)
         {

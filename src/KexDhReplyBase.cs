@@ -25,7 +25,7 @@ internal abstract class KexDhReplyBase : ChannelPacket
             this.hostKey = packet.ReadBlock();
             // The middle value uses the same encoding as the init payload rather than a plain
             // block.
-            this.serverPublicValue = packet.ReadTerminatedBytes();
+            this.serverPublicValue = packet.ReadEncodedBytes();
             this.signature = packet.ReadBlock();
         }
         catch (Exception exception)

@@ -33,7 +33,7 @@ internal class KeyDescriptor {
         get { return !string.IsNullOrEmpty(Label); }
     }
 
-    public bool IsValid() {
+    public bool IsEmpty() {
         // True only when there is no label and the size is either absent or zero or negative.
         return string.IsNullOrEmpty(Label) && (!Size.HasValue || Size.GetValueOrDefault() <= 0);
     }

@@ -233,7 +233,7 @@ internal class KeyExchangeManager
 		// still uses the old keys.
 		transport.SendPacket(newKeys);
 		IKeyAgreement compression = registry.CreateCompression(outgoingCompression);
-		transport.PushInboundTransform(outgoingMac, outgoingCipher.CreateTransform(), compression);
+		transport.PushOutboundTransform(outgoingMac, outgoingCipher.CreateTransform(), compression);
 		StringBuilder stringBuilder = new StringBuilder();
 		stringBuilder.Append(StringUtilities.Format(StringLookup.GetString(117578), new object[1] { outgoingDescription }));
 		if (compression != null)
@@ -261,7 +261,7 @@ internal class KeyExchangeManager
 				{
 					new NewKeysPacket(buffer);
 					IKeyAgreement compression = registry.CreateCompression(incomingCompression);
-					transport.PushOutboundTransform(incomingMac, incomingTransform, compression);
+					transport.PushInboundTransform(incomingMac, incomingTransform, compression);
 					StringBuilder stringBuilder = new StringBuilder();
 					stringBuilder.Append(StringUtilities.Format(StringLookup.GetString(117531), new object[1] { incomingDescription }));
 					if (compression != null)

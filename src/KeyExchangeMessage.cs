@@ -121,10 +121,10 @@ internal class KeyExchangeMessage
 	/// Gets the count of extensions in this message.
 	/// </summary>
 	/// <returns>The count of extensions in this message.</returns>
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		CheckDisposed();
-		return extensionCollection.GetExtensionCount();
+		return extensionCollection.GetExtensionsLength();
 	}
 
 	/// <summary>
@@ -179,7 +179,7 @@ internal class KeyExchangeMessage
 	protected override int ComputeBodyLength()
 	{
 		// The length adds the number of extensions, not their serialized size.
-		return 1 + RequestContext.Count + GetExtensionCount();
+		return 1 + RequestContext.Count + GetExtensionsLength();
 	}
 
 	protected override RecordType GetMessageType()

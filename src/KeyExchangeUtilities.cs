@@ -14,8 +14,8 @@ internal static class KeyExchangeUtilities
 	public static byte[] ComputeKeyBlock(byte[] data, int size)
 	{
 		BinaryBuffer buffer = new BinaryBuffer(data);
-		byte[] array = buffer.ReadTerminatedBytes();
-		byte[] array2 = buffer.ReadTerminatedBytes();
+		byte[] array = buffer.ReadEncodedBytes();
+		byte[] array2 = buffer.ReadEncodedBytes();
 		if (array.Length > size || array2.Length > size)
 		{
 			throw new CryptographicException(StringLookup.GetString(9294));

@@ -43,8 +43,8 @@ internal abstract class MessageSerializer<TMessage> : IBufferConverter
 		if (extensions == null)
 			throw new ArgumentNullException(StringLookup.GetString(53445));
 
-		// The 2-byte prefix holds GetExtensionCount(), and each extension then writes itself.
-		int signpost = extensions.GetExtensionCount();
+		// The 2-byte prefix holds GetExtensionsLength(), and each extension then writes itself.
+		int signpost = extensions.GetExtensionsLength();
 		output.WriteUInt16BigEndian((ushort) signpost);
 
 		extensions.Extensions.ForEach(val => val.WriteTo(output));

@@ -146,10 +146,10 @@ internal class NewSessionTicketMessage : HandshakeMessage2, IExtensionCollection
 		return loggerContext.GetExtensions(expectedType);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		CheckDisposed();
-		return loggerContext.GetExtensionCount();
+		return loggerContext.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType type)
@@ -173,7 +173,7 @@ internal class NewSessionTicketMessage : HandshakeMessage2, IExtensionCollection
 			sizeof(UInt16) +
 			TicketNonce.Count +
 			sizeof(UInt16) +
-			this.GetExtensionCount();
+			this.GetExtensionsLength();
 	}
 
 	protected override RecordType GetMessageType()

@@ -170,9 +170,8 @@ internal class PublicKeyAlgorithm
 
 		if (info == null)
 			throw new ArgumentNullException(StringLookup.GetString(88906));
-		// This throws when IsValid() returns true; the test is inverted compared with what the
-		// name suggests.
-		if (info.IsValid())
+		// An empty descriptor (no label and no positive size) is refused.
+		if (info.IsEmpty())
 			throw new ArgumentException(StringLookup.GetString(88906));
 		if (!FeatureFlags2.IsCngAvailable)
 			return null;

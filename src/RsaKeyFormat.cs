@@ -9,12 +9,12 @@ public PrivateKeyInfo DecodePrivateKey(BinaryBuffer reader, string keyType)
 {
 RSAParameters rSAParameters = new RSAParameters
 {
-Modulus = reader.ReadTerminatedBytes(),
-Exponent = reader.ReadTerminatedBytes(),
-D = reader.ReadTerminatedBytes(),
-InverseQ = reader.ReadTerminatedBytes(),
-P = reader.ReadTerminatedBytes(),
-Q = reader.ReadTerminatedBytes()
+Modulus = reader.ReadEncodedBytes(),
+Exponent = reader.ReadEncodedBytes(),
+D = reader.ReadEncodedBytes(),
+InverseQ = reader.ReadEncodedBytes(),
+P = reader.ReadEncodedBytes(),
+Q = reader.ReadEncodedBytes()
 };
 return (new PrivateKeyInfo(rSAParameters));
 }

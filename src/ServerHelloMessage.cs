@@ -170,10 +170,10 @@ internal class ServerHelloMessage : HandshakeMessage2, IExtensionCollection
 		return loggerContext.GetExtensions(expectedType);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		CheckDisposed();
-		return this.loggerContext.GetExtensionCount();
+		return this.loggerContext.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType type)
@@ -263,7 +263,7 @@ internal class ServerHelloMessage : HandshakeMessage2, IExtensionCollection
 			sizeof(UInt16) +
 			1 +
 			sizeof(UInt16) +
-			this.GetExtensionCount();
+			this.GetExtensionsLength();
 	}
 
 	protected override RecordType GetMessageType()

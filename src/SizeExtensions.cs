@@ -30,7 +30,7 @@ internal static class SizeExtensions
         return entries.Aggregate(0, (total, entry) =>
         {
             var name = entry.SelectBytes();
-            total += 3 + name.Count + sizeof(ushort) + entry.GetExtensionCount();
+            total += 3 + name.Count + sizeof(ushort) + entry.GetExtensionsLength();
             return total;
         });
     }

@@ -301,12 +301,12 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 	/// <summary>
 	/// The new encryptor wraps the previous one.
 	/// </summary>
-	internal void PushInboundTransform(HashComputer2 hash, ICryptoTransform transform, IKeyAgreement compression) {
+	internal void PushOutboundTransform(HashComputer2 hash, ICryptoTransform transform, IKeyAgreement compression) {
 		_encryptor = new PacketEncryptor(_encryptor, hash, transform);
 		_outboundCompression = compression;
 	}
 
-	internal void PushOutboundTransform(HashComputer2 hash, ICryptoTransform transform, IKeyAgreement compression) {
+	internal void PushInboundTransform(HashComputer2 hash, ICryptoTransform transform, IKeyAgreement compression) {
 		_decryptor = new PacketDecryptor(_decryptor, hash, transform);
 		_inboundCompression = compression;
 	}

@@ -993,9 +993,9 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 		return ExtensionSet.GetExtensions(a);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
-		return ExtensionSet.GetExtensionCount();
+		return ExtensionSet.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType a)

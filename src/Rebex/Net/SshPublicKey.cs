@@ -27,16 +27,16 @@ namespace Rebex.Net
 			if (keyType == StringLookup.GetString(22367))
 			{
 				this.keyAlgorithm = SshHostKeyAlgorithm.RSA;
-				this.rsaParameters.Exponent = reader.ReadTerminatedBytes();
-				this.rsaParameters.Modulus = reader.ReadTerminatedBytes();
+				this.rsaParameters.Exponent = reader.ReadEncodedBytes();
+				this.rsaParameters.Modulus = reader.ReadEncodedBytes();
 			}
 			else if (keyType == StringLookup.GetString(22374))
 			{
 				this.keyAlgorithm = SshHostKeyAlgorithm.DSS;
-				this.dsaParameters.P = reader.ReadTerminatedBytes();
-				this.dsaParameters.Q = reader.ReadTerminatedBytes();
-				this.dsaParameters.G = reader.ReadTerminatedBytes();
-				this.dsaParameters.Y = reader.ReadTerminatedBytes();
+				this.dsaParameters.P = reader.ReadEncodedBytes();
+				this.dsaParameters.Q = reader.ReadEncodedBytes();
+				this.dsaParameters.G = reader.ReadEncodedBytes();
+				this.dsaParameters.Y = reader.ReadEncodedBytes();
 			}
 			else
 			{
