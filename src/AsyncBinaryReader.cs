@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 /// <summary>
@@ -180,7 +181,7 @@ class AsyncBinaryReader
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct ReadBytesStateMachine : IResource
+	private struct ReadBytesStateMachine : IAsyncStateMachine
 	{
 		public int state;
 		public AsyncTaskBuilder builder;
@@ -188,7 +189,7 @@ class AsyncBinaryReader
 		public int count;
 		private ResultAwaiter<int> awaiter;
 
-		void IResource.MoveNext()
+		void IAsyncStateMachine.MoveNext()
 		{
 			try
 			{
@@ -239,7 +240,7 @@ class AsyncBinaryReader
 		}
 
 		[DebuggerHidden]
-		void IResource.SetStateMachine(IResource stateMachine)
+		void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
 		{
 			builder.AwaitOnCompleted(stateMachine);
 		}

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Security.Permissions;
+using System.Runtime.CompilerServices;
 
 
 
@@ -22,7 +23,7 @@ struct AsyncResultBuilder<TResult>
 
 	public System.Threading.Tasks.Task<TResult> Task { get { return this.source.Task; } }
 
-	public void AwaitOnCompleted(IResource awaiter)
+	public void AwaitOnCompleted(IAsyncStateMachine awaiter)
 	{
 	}
 
@@ -45,7 +46,7 @@ struct AsyncResultBuilder<TResult>
 			this.source.SetException(exception);
 		}
 	}
-	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IResource
+	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine
 	{
 		stateMachine.MoveNext();
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Security.Permissions;
+using System.Runtime.CompilerServices;
 
 [HostProtection(SecurityAction.LinkDemand, Synchronization = true, ExternalThreading = true)]
 [DebuggerStepThrough()]
@@ -20,7 +21,7 @@ struct AsyncTaskBuilder
 
 	public System.Threading.Tasks.Task Task { get { return this.source.Task; } }
 
-	public void AwaitOnCompleted(IResource awaiter)
+	public void AwaitOnCompleted(IAsyncStateMachine awaiter)
 	{
 	}
 
@@ -30,9 +31,9 @@ struct AsyncTaskBuilder
 	/// </summary>
 	public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
 		where TAwaiter : IActionQueue
-		where TStateMachine : IResource
+		where TStateMachine : IAsyncStateMachine
 	{
-		IResource boxed = stateMachine;
+		IAsyncStateMachine boxed = stateMachine;
 		awaiter.OnCompleted(boxed.MoveNext);
 	}
 	
@@ -57,7 +58,7 @@ struct AsyncTaskBuilder
 	}
 
 	[DebuggerStepThrough()]
-	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IResource
+	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine
 	{
 		stateMachine.MoveNext();
 	}

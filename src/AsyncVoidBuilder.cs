@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Diagnostics;
 using System.Security.Permissions;
+using System.Runtime.CompilerServices;
 
 
 [HostProtection(SecurityAction.LinkDemand, Synchronization = true, ExternalThreading = true)]
@@ -18,7 +19,7 @@ struct AsyncVoidBuilder
 
 		return builder;
 	}
-	public void AwaitOnCompleted(IResource awaiter)
+	public void AwaitOnCompleted(IAsyncStateMachine awaiter)
 	{
 	}
 	public void SetResult()
@@ -41,7 +42,7 @@ struct AsyncVoidBuilder
 	}
 
 	[DebuggerStepThrough()]
-	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IResource
+	public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine
 	{
 		stateMachine.MoveNext();
 	}
