@@ -10,8 +10,8 @@ internal class HandshakeState : IDisposable
 	private HostName session;
 	private Segment<NamedGroup> supportedVersions;
 	private Option<CertificateIdentity> messageHandlers;
-	private readonly Segment<SignatureScheme> supportedGroups;
-	private readonly Segment<ExtensionType2> cipherSuites;
+	private readonly Segment<SignatureScheme> cipherSuites;
+	private readonly Segment<ExtensionType2> supportedGroups;
 	private readonly Segment<CipherSuite> signatureSchemes;
 	private bool sendEarlyData;
 	private bool allowResumption;
@@ -21,24 +21,24 @@ internal class HandshakeState : IDisposable
 	private Segment<SessionTicket> pskIdentities;
 	private Segment<ByteFlag> pskBinders;
 
-	public HandshakeState(Segment<SignatureScheme> supportedGroups, Segment<ExtensionType2> cipherSuites, Segment<CipherSuite> signatureSchemes)
+	public HandshakeState(Segment<SignatureScheme> cipherSuites, Segment<ExtensionType2> supportedGroups, Segment<CipherSuite> signatureSchemes)
 	{
 		// All three lists must be non-default; empty lists still pass this check.
-		if (supportedGroups.IsNull)
-			throw new ArgumentException(StringLookup.GetString(54700), StringLookup.GetString(54864));
 		if (cipherSuites.IsNull)
+			throw new ArgumentException(StringLookup.GetString(54700), StringLookup.GetString(54864));
+		if (supportedGroups.IsNull)
 			throw new ArgumentException(StringLookup.GetString(54700), StringLookup.GetString(60566));
 		if (signatureSchemes.IsNull)
 			throw new ArgumentException(StringLookup.GetString(54700), StringLookup.GetString(54851));
 
-		this.supportedGroups = supportedGroups;
 		this.cipherSuites = cipherSuites;
-		// When filtering is active, cipherSuites is narrowed to supported entries, and an empty
+		this.supportedGroups = supportedGroups;
+		// When filtering is active, supportedGroups is narrowed to supported entries, and an empty
 		// result fails construction instead of producing a state that cannot negotiate.
 		if (!Flags.Disabled)
 		{
-			this.cipherSuites = (Segment<ExtensionType2>)KeyExchangeGroups.WhereSupported(cipherSuites).ToArray();
-			if (this.cipherSuites.Count == 0)
+			this.supportedGroups = (Segment<ExtensionType2>)KeyExchangeGroups.WhereSupported(supportedGroups).ToArray();
+			if (this.supportedGroups.Count == 0)
 				throw new ArgumentException(StringLookup.GetString(54895));
 		}
 
@@ -116,21 +116,21 @@ internal class HandshakeState : IDisposable
 		}
 	}
 
-	public Segment<SignatureScheme> SupportedGroups
-	{
-		get
-		{
-			CheckDisposed();
-			return supportedGroups;
-		}
-	}
-
-	public Segment<ExtensionType2> CipherSuites
+	public Segment<SignatureScheme> CipherSuites
 	{
 		get
 		{
 			CheckDisposed();
 			return cipherSuites;
+		}
+	}
+
+	public Segment<ExtensionType2> SupportedGroups
+	{
+		get
+		{
+			CheckDisposed();
+			return supportedGroups;
 		}
 	}
 

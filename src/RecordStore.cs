@@ -25,7 +25,7 @@ internal class RecordStore : HandshakeMessage2
 		this.configuration = configuration;
 		// Copies the configured groups into an array once, so later changes to the configuration's
 		// list are not seen here.
-		this.supportedNamedGroups = (Segment<UInt16>)((IEnumerable)Context.SupportedGroups).Cast<UInt16>().ToArray();
+		this.supportedNamedGroups = (Segment<UInt16>)((IEnumerable)Context.CipherSuites).Cast<UInt16>().ToArray();
 		this.sharedKeyCacheMap = new Dictionary<ExtensionType2, KeyContext>();
 	}
 

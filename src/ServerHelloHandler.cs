@@ -84,7 +84,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		if (state.AllowResumption) {
 			// Each generated key is also stored in the record store, so its private part is there
 			// when the ServerHello comes back.
-			var keys = SequenceExtensions.Peek(KeyExchangeGroups.WhereSupported((IEnumerable<ExtensionType2>)state.CipherSuites).Select(group => new KeyContext(certificateSource.LoadPrivateKey(group), group)), records.Add);
+			var keys = SequenceExtensions.Peek(KeyExchangeGroups.WhereSupported((IEnumerable<ExtensionType2>)state.SupportedGroups).Select(group => new KeyContext(certificateSource.LoadPrivateKey(group), group)), records.Add);
 			keyShares = (Segment<KeyShareEntry>)keys.Select(key => new KeyShareEntry(key.Context, key.Handle.KeyBytes)).ToArray();
 		}
 
@@ -92,7 +92,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		var extensions = new List<TlsExtension>();
 		extensions.Add(new PskKeyExchangeModesExtension(state.PskBinders));
 		extensions.Add(new SupportedVersionsExtension(GetSupportedVersions(state), (RecordType)1));
-		extensions.Add(new SupportedGroupsExtension(state.CipherSuites));
+		extensions.Add(new SupportedGroupsExtension(state.SupportedGroups));
 		extensions.Add(new SignatureSchemeListExtension(state.SignatureSchemes));
 		extensions.Add(new KeyShareExtension(keyShares));
 		if (!state.SendEarlyData) {
