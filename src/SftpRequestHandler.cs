@@ -966,7 +966,6 @@ internal class SftpRequestHandler : FrameProcessor
 	{
 		var packet = _largeBufferPool.Rent();
 		packet.Encoding = _textEncoding;
-		byte[] buf = packet.GetBuffer();
 
 		packet.Length = 0;
 		packet.WriteInt32BigEndian(0);
@@ -978,7 +977,7 @@ internal class SftpRequestHandler : FrameProcessor
 
 		// The length prefix covers everything after itself. Only its low three bytes are written,
 		// as the first was left zero by the initial write, so packets must stay below 16 MiB.
-		buf = packet.GetBuffer();
+		byte[] buf = packet.GetBuffer();
 		int length = packet.Length;
 		length -= 4;
 		buf[1] = (byte)(length >> 16 & 255);
