@@ -177,17 +177,16 @@ internal class LocalFileSystem : FileSystemBase
 			name = fsi.Name;
 		}
 		// Directories have no size, so theirs is left null.
-		long? y;
+		long? size;
 		if (!(fsi is System.IO.FileInfo))
 		{
-			long? x = null;
-			y = x;
+			size = null;
 		}
 		else
 		{
-			y = ((System.IO.FileInfo)fsi).Length;
+			size = ((System.IO.FileInfo)fsi).Length;
 		}
-		return new ItemInfo(itemType, attributes, name, y, fsi.CreationTime, fsi.LastWriteTime, fsi.LastAccessTime);
+		return new ItemInfo(itemType, attributes, name, size, fsi.CreationTime, fsi.LastWriteTime, fsi.LastAccessTime);
 	}
 
 	public override void SetItemInfo(string path, ItemInfo fse)
