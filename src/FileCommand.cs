@@ -344,10 +344,10 @@ internal class FileCommand : TerminalSessionBase
 
 	/// <summary>
 	/// Removes one item, or every match when the last path segment holds a wildcard. Returns false
-	/// with errorMessage set on the first failure. parentInfo may be passed in when the caller
-	/// already has it, which saves a lookup.
+	/// with errorMessage set on the first failure. itemInfo, the item's own info, may be passed in
+	/// when the caller already has it, which saves a lookup.
 	/// </summary>
-	private bool RemoveItem(string name, ItemInfo parentInfo, bool verbose, bool force, bool recursive)
+	private bool RemoveItem(string name, ItemInfo itemInfo, bool verbose, bool force, bool recursive)
 	{
 		// handle wildcards
 		string pattern;
@@ -404,15 +404,15 @@ internal class FileCommand : TerminalSessionBase
 			// Falls through to the checks below with the remembered folder as a directory. With
 			// recursion off, they end in the "is a directory" error.
 			name = this.pathSyntax.Combine(name, StringLookup.GetString(129905) + folderHint.Name);
-			parentInfo = folderHint;
+			itemInfo = folderHint;
 		}
 
-		if (parentInfo == null)
+		if (itemInfo == null)
 		{
-			parentInfo = this.fileSystem.GetItemInfo(name);
+			itemInfo = this.fileSystem.GetItemInfo(name);
 		}
 
-		if (parentInfo == null)
+		if (itemInfo == null)
 		{
 			this.errorMessage = StringLookup.GetString(129901) + name + StringLookup.GetString(129821);
 			return false;
@@ -420,19 +420,19 @@ internal class FileCommand : TerminalSessionBase
 
 		// Reparse points are refused before type handling, so removal never goes through a link
 		// into its target. The read-only check comes next, before any delete call.
-		if ((parentInfo.Flags & Permission.ReparsePoint) != 0)
+		if ((itemInfo.Flags & Permission.ReparsePoint) != 0)
 		{
 			this.errorMessage = StringLookup.GetString(129901) + name + StringLookup.GetString(129792);
 			return false;
 		}
 
-		if (!force && (parentInfo.Flags & Permission.ReadOnly) != 0)
+		if (!force && (itemInfo.Flags & Permission.ReadOnly) != 0)
 		{
 			this.errorMessage = StringLookup.GetString(129901) + name + StringLookup.GetString(129834);
 			return false;
 		}
 
-		switch (parentInfo.ItemType)
+		switch (itemInfo.ItemType)
 		{
 			case ItemType.File:
 				{
@@ -467,7 +467,7 @@ internal class FileCommand : TerminalSessionBase
 				break;
 			default:
 				{
-					this.errorMessage = StringLookup.GetString(129901) + name + StringLookup.GetString(130044) + parentInfo.ItemType.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture);
+					this.errorMessage = StringLookup.GetString(129901) + name + StringLookup.GetString(130044) + itemInfo.ItemType.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture);
 					return false;
 				}
 		}
