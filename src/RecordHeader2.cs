@@ -8,13 +8,13 @@ internal class RecordHeader2
 {
     private int version;
     private readonly ChannelFlags flags;
-    private readonly AlertLevel2 mode;
-    private readonly long offset;
-    private readonly int firstA;
-    private readonly int firstB;
+    private readonly AlertLevel2 fileType;
+    private readonly long size;
+    private readonly int uid;
+    private readonly int gid;
     private readonly string owner;
     private readonly string group;
-    private readonly uint checksum;
+    private readonly uint permissions;
     private readonly long modifiedSeconds;
     private readonly int modifiedNanos;
     private readonly long createdSeconds;
@@ -42,39 +42,39 @@ internal class RecordHeader2
             return this.flags;
         }
     }
-    public AlertLevel2 Mode
+    public AlertLevel2 FileType
     {
         get
         {
-            return this.mode;
+            return this.fileType;
         }
     }
-    public long Offset
+    public long Size
     {
         get
         {
-            return this.offset;
+            return this.size;
         }
     }
-    public int FirstA
+    public int Uid
     {
         get
         {
-            return this.firstA;
+            return this.uid;
         }
     }
-    public int FirstB
+    public int Gid
     {
         get
         {
-            return this.firstB;
+            return this.gid;
         }
     }
-    public uint Checksum
+    public uint Permissions
     {
         get
         {
-            return this.checksum;
+            return this.permissions;
         }
     }
     public System.DateTime Created
@@ -99,19 +99,19 @@ internal class RecordHeader2
         }
     }
 
-    public RecordHeader2(int version, ChannelFlags flags, long offset, int firstA, int firstB, string owner, string group, uint checksum, AlertLevel2 mode, System.DateTime created, System.DateTime modified, System.DateTime accessed)
+    public RecordHeader2(int version, ChannelFlags flags, long size, int uid, int gid, string owner, string group, uint permissions, AlertLevel2 fileType, System.DateTime created, System.DateTime modified, System.DateTime accessed)
     {
         this.version = version;
         // Acl and Extended are cleared because WriteTo never writes their data; leaving them set
         // would announce fields that never follow.
         this.flags = flags & ~(ChannelFlags.Acl | ChannelFlags.Extended);
-        this.mode = mode;
-        this.offset = offset;
+        this.fileType = fileType;
+        this.size = size;
         this.owner = owner;
         this.group = group;
-        this.firstA = firstA;
-        this.firstB = firstB;
-        this.checksum = checksum;
+        this.uid = uid;
+        this.gid = gid;
+        this.permissions = permissions;
         createdSeconds = UnixTime.ToUnixTime(created);
         createdNanos = UnixTime.GetNanoseconds(created);
         modifiedSeconds = UnixTime.ToUnixTime(modified);
@@ -127,19 +127,19 @@ internal class RecordHeader2
         flags = (ChannelFlags)buffer.ReadUInt32BigEndian();
         if (this.version >= 4)
         {
-            mode = (AlertLevel2)buffer.ReadByte();
+            fileType = (AlertLevel2)buffer.ReadByte();
         }
         if ((flags & ChannelFlags.Size) != 0)
         {
-            offset = buffer.ReadInt64BigEndian();
+            size = buffer.ReadInt64BigEndian();
         }
         // Below version 4 the ids are two integers; from version 4 on they are two strings.
         if ((flags & ChannelFlags.UidGid) != 0)
         {
             if (this.version < 4)
             {
-                firstA = buffer.ReadInt32BigEndian();
-                firstB = buffer.ReadInt32BigEndian();
+                uid = buffer.ReadInt32BigEndian();
+                gid = buffer.ReadInt32BigEndian();
             }
             else
             {
@@ -149,7 +149,7 @@ internal class RecordHeader2
         }
         if ((flags & ChannelFlags.Permissions) != 0)
         {
-            checksum = buffer.ReadUInt32BigEndian();
+            permissions = buffer.ReadUInt32BigEndian();
         }
         if (this.version < 4)
         {
@@ -205,18 +205,18 @@ internal class RecordHeader2
         buffer.WriteUInt32BigEndian((uint)flags);
         if (version >= 4)
         {
-            buffer.WriteByte((byte)mode);
+            buffer.WriteByte((byte)fileType);
         }
         if ((flags & ChannelFlags.Size) != 0)
         {
-            buffer.WriteInt64BigEndian(offset);
+            buffer.WriteInt64BigEndian(size);
         }
         if ((flags & ChannelFlags.UidGid) != 0)
         {
             if (version < 4)
             {
-                buffer.WriteInt32BigEndian(firstA);
-                buffer.WriteInt32BigEndian(firstB);
+                buffer.WriteInt32BigEndian(uid);
+                buffer.WriteInt32BigEndian(gid);
             }
             else
             {
@@ -226,7 +226,7 @@ internal class RecordHeader2
         }
         if ((flags & ChannelFlags.Permissions) != 0)
         {
-            buffer.WriteUInt32BigEndian(checksum);
+            buffer.WriteUInt32BigEndian(permissions);
         }
         // Old versions write modified then accessed times only, each clamped to 0..4294967295; a
         // negative time becomes 0.

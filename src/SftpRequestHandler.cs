@@ -244,7 +244,7 @@ internal class SftpRequestHandler : FrameProcessor
 
 		long? size = null;
 		if ((flags & ChannelFlags.Size) != 0)
-			size = attributes.Offset;
+			size = attributes.Size;
 
 		ItemType? itemType = null;
 
