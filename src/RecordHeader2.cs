@@ -15,12 +15,12 @@ internal class RecordHeader2
     private readonly string owner;
     private readonly string group;
     private readonly uint permissions;
-    private readonly long modifiedSeconds;
-    private readonly int modifiedNanos;
-    private readonly long createdSeconds;
-    private readonly int createdNanos;
     private readonly long accessedSeconds;
     private readonly int accessedNanos;
+    private readonly long createdSeconds;
+    private readonly int createdNanos;
+    private readonly long modifiedSeconds;
+    private readonly int modifiedNanos;
     public int Version
     {
         get
@@ -84,13 +84,6 @@ internal class RecordHeader2
             return UnixTime.FromUnixTime(createdSeconds, createdNanos);
         }
     }
-    public System.DateTime Modified
-    {
-        get
-        {
-            return UnixTime.FromUnixTime(modifiedSeconds, modifiedNanos);
-        }
-    }
     public System.DateTime Accessed
     {
         get
@@ -98,8 +91,15 @@ internal class RecordHeader2
             return UnixTime.FromUnixTime(accessedSeconds, accessedNanos);
         }
     }
+    public System.DateTime Modified
+    {
+        get
+        {
+            return UnixTime.FromUnixTime(modifiedSeconds, modifiedNanos);
+        }
+    }
 
-    public RecordHeader2(int version, ChannelFlags flags, long size, int uid, int gid, string owner, string group, uint permissions, AlertLevel2 fileType, System.DateTime created, System.DateTime modified, System.DateTime accessed)
+    public RecordHeader2(int version, ChannelFlags flags, long size, int uid, int gid, string owner, string group, uint permissions, AlertLevel2 fileType, System.DateTime created, System.DateTime accessed, System.DateTime modified)
     {
         this.version = version;
         // Acl and Extended are cleared because WriteTo never writes their data; leaving them set
@@ -114,10 +114,10 @@ internal class RecordHeader2
         this.permissions = permissions;
         createdSeconds = UnixTime.ToUnixTime(created);
         createdNanos = UnixTime.GetNanoseconds(created);
-        modifiedSeconds = UnixTime.ToUnixTime(modified);
-        modifiedNanos = UnixTime.GetNanoseconds(modified);
         accessedSeconds = UnixTime.ToUnixTime(accessed);
         accessedNanos = UnixTime.GetNanoseconds(accessed);
+        modifiedSeconds = UnixTime.ToUnixTime(modified);
+        modifiedNanos = UnixTime.GetNanoseconds(modified);
     }
     public RecordHeader2(BinaryBuffer buffer, int version)
     {
@@ -157,8 +157,8 @@ internal class RecordHeader2
             {
                 // Old versions store 32-bit unsigned seconds, widened without a sign so values
                 // above 2^31 stay positive.
-                modifiedSeconds = (long)((ulong)buffer.ReadUInt32BigEndian());
                 accessedSeconds = (long)((ulong)buffer.ReadUInt32BigEndian());
+                modifiedSeconds = (long)((ulong)buffer.ReadUInt32BigEndian());
             }
         }
         else
@@ -167,11 +167,11 @@ internal class RecordHeader2
             {
                 // Values above long.MaxValue are clamped so that the cast to long can never turn
                 // negative.
-                modifiedSeconds = (long)Math.Min(buffer.ReadUInt64BigEndian(), 9223372036854775807UL);
+                accessedSeconds = (long)Math.Min(buffer.ReadUInt64BigEndian(), 9223372036854775807UL);
                 if ((flags & ChannelFlags.SubsecondTimes) != 0)
                 {
                     // Nanoseconds are capped at 999999999 to stay below one second.
-                    modifiedNanos = (int)Math.Min((ulong)buffer.ReadUInt32BigEndian(), 999999999UL);
+                    accessedNanos = (int)Math.Min((ulong)buffer.ReadUInt32BigEndian(), 999999999UL);
                 }
             }
             if ((flags & ChannelFlags.CreateTime) != 0)
@@ -184,10 +184,10 @@ internal class RecordHeader2
             }
             if ((flags & ChannelFlags.ModifyTime) != 0)
             {
-                accessedSeconds = (long)Math.Min(buffer.ReadUInt64BigEndian(), 9223372036854775807UL);
+                modifiedSeconds = (long)Math.Min(buffer.ReadUInt64BigEndian(), 9223372036854775807UL);
                 if ((flags & ChannelFlags.SubsecondTimes) != 0)
                 {
-                    accessedNanos = (int)Math.Min((ulong)buffer.ReadUInt32BigEndian(), 999999999UL);
+                    modifiedNanos = (int)Math.Min((ulong)buffer.ReadUInt32BigEndian(), 999999999UL);
                 }
             }
             // The ACL block is read and thrown away so the cursor moves past it; the data is not
@@ -228,14 +228,14 @@ internal class RecordHeader2
         {
             buffer.WriteUInt32BigEndian(permissions);
         }
-        // Old versions write modified then accessed times only, each clamped to 0..4294967295; a
+        // Old versions write accessed then modified times only, each clamped to 0..4294967295; a
         // negative time becomes 0.
         if (version < 4)
         {
             if ((flags & ChannelFlags.AccessTime) != 0)
             {
-                buffer.WriteUInt32BigEndian((uint)Math.Min(4294967295L, Math.Max(0L, modifiedSeconds)));
                 buffer.WriteUInt32BigEndian((uint)Math.Min(4294967295L, Math.Max(0L, accessedSeconds)));
+                buffer.WriteUInt32BigEndian((uint)Math.Min(4294967295L, Math.Max(0L, modifiedSeconds)));
             }
             // Create times and nanoseconds exist only from version 4, so older output stops here.
             return;
@@ -244,10 +244,10 @@ internal class RecordHeader2
         {
             // Negative seconds are written as 0 so the cast to ulong cannot wrap around to a huge
             // value.
-            buffer.WriteUInt64BigEndian((ulong)Math.Max(0L, modifiedSeconds));
+            buffer.WriteUInt64BigEndian((ulong)Math.Max(0L, accessedSeconds));
             if ((flags & ChannelFlags.SubsecondTimes) != 0)
             {
-                buffer.WriteInt32BigEndian(modifiedNanos);
+                buffer.WriteInt32BigEndian(accessedNanos);
             }
         }
         if ((flags & ChannelFlags.CreateTime) != 0)
@@ -260,10 +260,10 @@ internal class RecordHeader2
         }
         if ((flags & ChannelFlags.ModifyTime) != 0)
         {
-            buffer.WriteUInt64BigEndian((ulong)Math.Max(0L, accessedSeconds));
+            buffer.WriteUInt64BigEndian((ulong)Math.Max(0L, modifiedSeconds));
             if ((flags & ChannelFlags.SubsecondTimes) != 0)
             {
-                buffer.WriteInt32BigEndian(accessedNanos);
+                buffer.WriteInt32BigEndian(modifiedNanos);
             }
         }
     }

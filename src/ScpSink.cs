@@ -598,8 +598,8 @@ internal class ScpSink : TerminalSessionBase
         {
             if (preserveTimes)
             {
-                // The source item's Accessed value goes into modifiedTime and Modified into
-                // accessedTime, so the T line carries them in that crossed order.
+                // ItemInfo's Accessed holds the modification time and its Modified the access
+                // time, so each lands in the field named for it.
                 modifiedTime = item.Accessed;
                 accessedTime = item.Modified;
                 if (legacyTimes)

@@ -200,11 +200,12 @@ internal class SftpRequestHandler : FrameProcessor
 				break;
 		}
 
-		DateTime modified = info.Modified;
-		DateTime accessed = info.Accessed;
+		// ItemInfo's Modified holds the access time and its Accessed the modification time.
+		DateTime accessed = info.Modified;
+		DateTime modified = info.Accessed;
 		DateTime created = info.Created;
 
-		return new RecordHeader2(_protocolVersion, flags, info.Size, 0, 0, null, null, permissions, fileType, created, modified, accessed);
+		return new RecordHeader2(_protocolVersion, flags, info.Size, 0, 0, null, null, permissions, fileType, created, accessed, modified);
 	}
 
 	private FieldEntry CreateEntry(ItemInfo info, DateTime now)
@@ -223,23 +224,23 @@ internal class SftpRequestHandler : FrameProcessor
 	{
 		ChannelFlags flags = attributes.Flags;
 
-		DateTime? modified = null, created = null, accessed = null;
+		DateTime? accessed = null, created = null, modified = null;
 		if (attributes.Version < 4)
 		{
 			if ((flags & ChannelFlags.AccessTime) != 0)
 			{
-				modified = attributes.Modified;
 				accessed = attributes.Accessed;
+				modified = attributes.Modified;
 			}
 		}
 		else
 		{
 			if ((flags & ChannelFlags.AccessTime) != 0)
-				modified = attributes.Modified;
+				accessed = attributes.Accessed;
 			if ((flags & ChannelFlags.CreateTime) != 0)
 				created = attributes.Created;
 			if ((flags & ChannelFlags.ModifyTime) != 0)
-				accessed = attributes.Accessed;
+				modified = attributes.Modified;
 		}
 
 		long? size = null;
@@ -248,7 +249,9 @@ internal class SftpRequestHandler : FrameProcessor
 
 		ItemType? itemType = null;
 
-		return new ItemInfo(itemType, null, null, size, created, accessed, modified);
+		// ItemInfo takes the modification time in its accessed slot and the access time in its
+		// modified slot.
+		return new ItemInfo(itemType, null, null, size, created, modified, accessed);
 	}
 
 	private static Operation ToOperation(ModeFlags mode)
