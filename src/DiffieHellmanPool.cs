@@ -57,7 +57,7 @@ public class DiffieHellmanPool {
     }
 
     /// <summary>
-    /// Returns the allowed sizes at or above the given size, ascending.
+    /// Returns the allowed sizes at or above the given size, ascending, despite the name.
     /// </summary>
     public int[] GetSizesBelow(int minimumSize) {
         System.Collections.Generic.List<int> result = new System.Collections.Generic.List<int>();

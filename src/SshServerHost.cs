@@ -388,7 +388,7 @@ internal class SshServerHost : SessionHandlerBase
 
         int[] IAlgorithmRegistry.GetGroupSizes()
         {
-            // Offers only pool sizes below the same ReceiveBufferSize threshold.
+            // Offers only pool sizes at or above the same ReceiveBufferSize threshold.
             return this._parent.KeyStore.GetSizesBelow(this._parent.AlgorithmSettings.ReceiveBufferSize);
         }
 
