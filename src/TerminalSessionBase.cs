@@ -436,7 +436,7 @@ internal abstract class TerminalSessionBase : ISshChannel, ILogSink2
 						// is it the last char or do we have to repaint the control?
 						if (m_cursorPosition == m_commandLine.Length) {
 							m_cursorPosition--;
-							m_frontend.ClearScreen();
+							m_frontend.EraseBack();
 							m_commandLine.Remove(m_cursorPosition, 1);
 						} else {
 							m_cursorPosition--;

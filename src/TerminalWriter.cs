@@ -167,7 +167,7 @@ internal class TerminalWriter {
         WriteAscii(StringLookup.GetString(116275));
     }
 
-    public void ClearScreen() {
+    public void EraseBack() {
         System.IO.MemoryStream output = new System.IO.MemoryStream();
         EraseBack(output);
         WriteBuffer(output);
