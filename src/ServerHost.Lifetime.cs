@@ -149,16 +149,16 @@ public partial class ServerHost : IDisposable
 			isDisposed = true;
 			isStarted = false;
 
-			foreach (ConnectionListener f44 in listeners.Values)
+			foreach (ConnectionListener listener in listeners.Values)
 			{
-				f44.Dispose();
+				listener.Dispose();
 			}
 
 			// Sessions are enumerated before handlers is cleared, since the enumeration walks the
 			// handlers.
-			foreach (ThreadSession e in sessions)
+			foreach (ThreadSession session in sessions)
 			{
-				e.Terminate();
+				session.Terminate();
 			}
 
 			listeners.Clear();

@@ -26,7 +26,7 @@ public partial class ServerHost : IDisposable
 			throw new InvalidOperationException(ex.Message);
 		}
 
-		bool aw;
+		bool allStarted;
 
 		lock (syncRoot)
 		{
@@ -39,7 +39,7 @@ public partial class ServerHost : IDisposable
 
 			// Stays false until every listener has started; the finally block uses it to roll back
 			// a partial start.
-			aw = false;
+			allStarted = false;
 
 			try
 			{
@@ -65,14 +65,14 @@ public partial class ServerHost : IDisposable
 				{
 					StartEndPoint(p);
 				}
-				aw = true;
+				allStarted = true;
 				WriteLog(LogLevel.Info, "server started");
 			}
 			finally
 			{
 				// Only listeners that did start are unbound, returning the host to its state
 				// before Start.
-				if (!aw)
+				if (!allStarted)
 				{
 					foreach (ConnectionListener listener in listeners.Values)
 					{
@@ -116,9 +116,9 @@ public partial class ServerHost : IDisposable
 			// the listeners.
 			if (options.EnableCompression == false)
 			{
-				foreach (ThreadSession e in sessions)
+				foreach (ThreadSession session in sessions)
 				{
-					e.Close();
+					session.Close();
 				}
 			}
 

@@ -24,14 +24,14 @@ public partial class ServerHost : IDisposable
 			throw new ArgumentNullException("key");
 
 		// Unknown items throw instead of being ignored.
-		EndpointBindingCollection w = bindings.FilterByChannel(key);
+		EndpointBindingCollection matching = bindings.FilterByChannel(key);
 
-		if (w.Count == 0)
+		if (matching.Count == 0)
 		{
 			throw new InvalidOperationException("No pass");
 		}
 
-		RemoveBindings(w);
+		RemoveBindings(matching);
 	}
 
 	/// <summary>
@@ -43,14 +43,14 @@ public partial class ServerHost : IDisposable
 		if (locEP == null)
 			throw new ArgumentNullException(StringLookup.GetString(130518));
 
-		EndpointBindingCollection d = bindings.FilterByEndPoint(locEP);
+		EndpointBindingCollection matching = bindings.FilterByEndPoint(locEP);
 
-		if (d.Count == 0)
+		if (matching.Count == 0)
 		{
 			throw new InvalidOperationException("No endpoint is bound.");
 		}
 
-		RemoveBindings(d);
+		RemoveBindings(matching);
 	}
 
 	/// <summary>
@@ -62,14 +62,14 @@ public partial class ServerHost : IDisposable
 		if (address == null)
 			throw new ArgumentNullException(StringLookup.GetString(17051));
 
-		EndpointBindingCollection d = bindings.FilterByAddress(address);
+		EndpointBindingCollection matching = bindings.FilterByAddress(address);
 
-		if (d.Count == 0)
+		if (matching.Count == 0)
 		{
 			throw new InvalidOperationException(StringLookup.GetString(115072));
 		}
 
-		RemoveBindings(d);
+		RemoveBindings(matching);
 	}
 
 	/// <summary>
@@ -81,14 +81,14 @@ public partial class ServerHost : IDisposable
 		if (port <= 0 || port > 65535)
 			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(29679), port, StringLookup.GetString(130509));
 
-		EndpointBindingCollection d = bindings.FilterByPort(port);
+		EndpointBindingCollection matching = bindings.FilterByPort(port);
 
-		if (d.Count == 0)
+		if (matching.Count == 0)
 		{
 			throw new InvalidOperationException(StringLookup.GetString(115114));
 		}
 
-		RemoveBindings(d);
+		RemoveBindings(matching);
 	}
 
 	/// <summary>
@@ -110,7 +110,7 @@ public partial class ServerHost : IDisposable
 	/// Bindings are removed one by one under the lock; an exception part-way leaves earlier ones
 	/// removed.
 	/// </summary>
-	void RemoveBindings(EndpointBindingCollection key)
+	void RemoveBindings(EndpointBindingCollection toRemove)
 	{
 		List<ConnectionListener> closedListeners = new List<ConnectionListener>();
 		List<SessionHandlerBase> closedHandlers = new List<SessionHandlerBase>();
@@ -119,32 +119,32 @@ public partial class ServerHost : IDisposable
 		{
 			ThrowIfDisposed();
 
-			foreach (EndpointBinding v in key)
+			foreach (EndpointBinding binding in toRemove)
 			{
-				IPEndPoint ep = v.EndPoint as IPEndPoint;
+				IPEndPoint ep = binding.EndPoint as IPEndPoint;
 				if (ep == null)
 				{
 					throw new InvalidOperationException("EndPoint must be IPEndPoint.");
 				}
 
-				ConnectionListener os;
-				if (!listeners.TryGetValue(ep, out os))
+				ConnectionListener listener;
+				if (!listeners.TryGetValue(ep, out listener))
 				{
 					throw new InvalidOperationException("No endpoint is bound.");
 				}
 
-				SessionHandlerBase handler = os.Handler as SessionHandlerBase;
+				SessionHandlerBase handler = listener.Handler as SessionHandlerBase;
 				if (handler == null)
 				{
 					throw new InvalidOperationException(StringLookup.GetString(115268));
 				}
 
-				if (!handler.RemoveHandler(v.Channel))
+				if (!handler.RemoveHandler(binding.Channel))
 				{
 					throw new InvalidOperationException(StringLookup.GetString(115314));
 				}
 
-				if (!bindings.RemoveBinding(v))
+				if (!bindings.RemoveBinding(binding))
 				{
 					throw new InvalidOperationException(StringLookup.GetString(115296));
 				}
@@ -153,7 +153,7 @@ public partial class ServerHost : IDisposable
 				if (!handler.HasHandlers)
 				{
 					listeners.Remove(ep);
-					closedListeners.Add(os);
+					closedListeners.Add(listener);
 					closedHandlers.Add(handler);
 				}
 			}
@@ -184,13 +184,13 @@ public partial class ServerHost : IDisposable
 	/// Stops listening by recreating the socket rather than disposing, so the listener stays
 	/// registered and can start again.
 	/// </summary>
-	void RemoveHostEndPoint(ConnectionListener ohz)
+	void RemoveHostEndPoint(ConnectionListener listener)
 	{
-		if (!ohz.IsListening)
+		if (!listener.IsListening)
 			return;
 
-		ohz.RecreateSocket();
-		WriteLogFormat(LogLevel.Info, "unbound from {0}", ohz.LocalEndPoint);
+		listener.RecreateSocket();
+		WriteLogFormat(LogLevel.Info, "unbound from {0}", listener.LocalEndPoint);
 	}
 
 	void DisposeEndPoint(ConnectionListener listener)

@@ -90,7 +90,7 @@ public partial class ServerHost : IDisposable
 	/// </summary>
 	internal FileAttributesFlags InvokeSessionStarting(ThreadSession session, string userName)
 	{
-		AuthMethodsEventArgs dph;
+		AuthMethodsEventArgs args;
 
 		FileAttributesFlags methods = options.Mode;
 
@@ -101,7 +101,7 @@ public partial class ServerHost : IDisposable
 		if (eSessionStarting == null)
 			return methods;
 
-		dph = new AuthMethodsEventArgs(userName, session, entries, methods);
+		args = new AuthMethodsEventArgs(userName, session, entries, methods);
 
 		// Handlers run inside the session scope so anything they log or touch is attributed to
 		// this session.
@@ -109,8 +109,8 @@ public partial class ServerHost : IDisposable
 		{
 			try
 			{
-				eSessionStarting(this, dph);
-				methods = dph.PartialMethods;
+				eSessionStarting(this, args);
+				methods = args.PartialMethods;
 			}
 			catch (Exception ex)
 			{
@@ -131,9 +131,9 @@ public partial class ServerHost : IDisposable
 		UserAccount user = null;
 		object state = null;
 
-		EventHandler<PublicKeyEventArgs> ch = AuthenticationRequested;
+		EventHandler<PublicKeyEventArgs> handler = AuthenticationRequested;
 
-		if (ch == null)
+		if (handler == null)
 		{
 			// Lookup is case-insensitive because the dictionary uses OrdinalIgnoreCase.
 			accounts.TryGetValue(userName, out user);
@@ -145,13 +145,13 @@ public partial class ServerHost : IDisposable
 		}
 		else
 		{
-			PublicKeyEventArgs vlbe = new PublicKeyEventArgs(userName, session, entries, password, publicKey, isCompleted);
+			PublicKeyEventArgs args = new PublicKeyEventArgs(userName, session, entries, password, publicKey, isCompleted);
 
 			using (session.EnterScope())
 			{
 				try
 				{
-					ch(this, vlbe);
+					handler(this, args);
 				}
 				catch (Exception ex)
 				{
@@ -162,9 +162,9 @@ public partial class ServerHost : IDisposable
 				}
 			}
 
-			user = vlbe.Transport;
-			state = vlbe.State;
-			isCompleted = vlbe.IsCompleted;
+			user = args.Transport;
+			state = args.State;
+			isCompleted = args.IsCompleted;
 		}
 
 		// Overwritten on every attempt, so the state from a previous attempt never survives; on
@@ -186,19 +186,19 @@ public partial class ServerHost : IDisposable
 	/// <summary>
 	/// Connections are allowed when nobody subscribes, but denied if a handler throws.
 	/// </summary>
-	internal bool InvokeConnectionAccepting(EndPoint a)
+	internal bool InvokeConnectionAccepting(EndPoint remoteEndPoint)
 	{
-		ConnectionRequestEventArgs bp;
+		ConnectionRequestEventArgs args;
 
-		EventHandler<ConnectionRequestEventArgs> cy = ConnectionAccepting;
+		EventHandler<ConnectionRequestEventArgs> handler = ConnectionAccepting;
 
-		if (cy == null)
+		if (handler == null)
 			return true;
 
-		bp = new ConnectionRequestEventArgs(a);
+		args = new ConnectionRequestEventArgs(remoteEndPoint);
 		try
 		{
-			cy(this, bp);
+			handler(this, args);
 		}
 		catch (Exception ex)
 		{
@@ -206,25 +206,25 @@ public partial class ServerHost : IDisposable
 			return false;
 		}
 
-		return bp.Allowed;
+		return args.Allowed;
 	}
 
-	internal void InvokeSessionClosing(ThreadSession sf)
+	internal void InvokeSessionClosing(ThreadSession session)
 	{
-		ConnectionAcceptedEventArgs xj;
+		ConnectionAcceptedEventArgs args;
 
-		EventHandler<ConnectionAcceptedEventArgs> dq = SessionClosing;
+		EventHandler<ConnectionAcceptedEventArgs> handler = SessionClosing;
 
-		if (dq == null)
+		if (handler == null)
 			return;
 
-		xj = new ConnectionAcceptedEventArgs(sf);
+		args = new ConnectionAcceptedEventArgs(session);
 
-		using (sf.EnterScope())
+		using (session.EnterScope())
 		{
 			try
 			{
-				dq(this, xj);
+				handler(this, args);
 			}
 			catch (Exception ex)
 			{
