@@ -31,19 +31,19 @@ internal class LoadContext : ISshTransport {
         get { return this.id; }
     }
 
-    public LoadContext(ServerHost server, ResourceLoader user, SshServerHost threadContext, ThreadSession adapter, UserAccount connection) {
+    public LoadContext(ServerHost server, ResourceLoader loader, SshServerHost serverHost, ThreadSession session, UserAccount account) {
         // A sender that is not a ProtocolHost leaves host null; the context then uses UTF-8,
         // writes no log, opens no file system and runs no commands.
         this.host = server as ProtocolHost;
-        this.loader = user;
-        this.serverHost = threadContext;
-        this.session = adapter;
-        this.account = UserHomeAccount.FromAccount(connection);
-        this.userName = connection.Name;
+        this.loader = loader;
+        this.serverHost = serverHost;
+        this.session = session;
+        this.account = UserHomeAccount.FromAccount(account);
+        this.userName = account.Name;
         if (this.host == null) {
             this.encoding = Encoding.UTF8;
         } else {
-            this.encoding = this.host.GetEncoding(user.Kind);
+            this.encoding = this.host.GetEncoding(loader.Kind);
             this.logWriter = this.host.LogWriter;
         }
     }
@@ -92,31 +92,31 @@ internal class LoadContext : ISshTransport {
     }
 
     /// <summary>
-    /// Returns false without a host or when no handler takes the event; argsConsumed carries the
+    /// Returns false without a host or when no handler takes the event; exitCode carries the
     /// event's exit code once a handler runs.
     /// </summary>
-    bool ISshTransport.TryExecuteCommand(ISshSession command, ILogSink2 access, string path, CommandLineParser switches, out int argsConsumed, out ISshChannel newCommand) {
-        argsConsumed = 0;
-        newCommand = null;
+    bool ISshTransport.TryExecuteCommand(ISshSession session, ILogSink2 log, string command, CommandLineParser parser, out int exitCode, out ISshChannel channel) {
+        exitCode = 0;
+        channel = null;
         if (this.host == null) {
             return false;
         }
         string[] args;
-        if (switches == null) {
+        if (parser == null) {
             args = new string[0];
         }
         else {
-            args = switches.AllTokens.ToArray();
+            args = parser.AllTokens.ToArray();
         }
-        var arg = new ExecuteCommandEventArgs(this.account.GetRootAccount(), path, args, this.session, access);
+        var arg = new ExecuteCommandEventArgs(this.account.GetRootAccount(), command, args, this.session, log);
         if (!this.host.RaiseErrorOccurred(this.session, arg)) {
             return false;
         }
-        argsConsumed = arg.ExitCode;
+        exitCode = arg.ExitCode;
         // A handler supplied by the event wins: the command then runs as a task and counts as
         // handled whatever Executed says.
         if (arg.Handler != null) {
-            newCommand = new CommandTask(command, path, args, arg.Handler);
+            channel = new CommandTask(session, command, args, arg.Handler);
             return true;
         }
         return arg.Executed;

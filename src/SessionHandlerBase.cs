@@ -71,9 +71,9 @@ public abstract class SessionHandlerBase : ISocketEventSink
 
     protected internal abstract void AcceptSocket(Socket socket);
 
-    internal abstract ISshWriter OpenFile(UserAccount account, ThreadSession session, string path, out string resolvedPath);
+    internal abstract ISshWriter OpenFile(UserAccount account, ThreadSession session, string subsystemName, out string error);
 
-    internal abstract bool TryOpenFile(UserAccount account, ThreadSession session, string path, int mode, Action<ISshWriter> callback);
+    internal abstract bool TryOpenFile(UserAccount account, ThreadSession session, string host, int port, Action<ISshWriter> callback);
 
     protected SessionHandlerBase(ServerHost host)
     {

@@ -61,14 +61,14 @@ internal class SshServerHost : SessionHandlerBase
 
     internal override ISshWriter OpenFile(UserAccount account, ThreadSession session, string name, out string error)
     {
-        string name2 = name;
+        string subsystemName = name;
         // With no name given, a default subsystem name is looked up.
-        if (name2 == null)
-            name2 = StringLookup.GetString(24306);
+        if (subsystemName == null)
+            subsystemName = StringLookup.GetString(24306);
         ISshWriter result = null;
 
         ResourceLoader sshSubsystem;
-        this._subsystems.TryGetValue(name2, out sshSubsystem);
+        this._subsystems.TryGetValue(subsystemName, out sshSubsystem);
         if (sshSubsystem != null)
         {
             var context = new LoadContext(this._server, sshSubsystem, this, session, account);
@@ -77,7 +77,7 @@ internal class SshServerHost : SessionHandlerBase
         }
         else
         {
-            error = "Unknown subsystem '" + name2 + "' requested and no service for this subsystem is configured.";
+            error = "Unknown subsystem '" + subsystemName + "' requested and no service for this subsystem is configured.";
         }
 
         // A non-null writer always clears error, even if the loader set one.
@@ -89,8 +89,8 @@ internal class SshServerHost : SessionHandlerBase
 
         // If the loader failed without a message, a generic one is built around the name.
         if (error == null)
-            error = StringLookup.GetString(120948) + name2 + StringLookup.GetString(120861);
-        this._server.WriteLogForType(LogLevel.Debug, this._logSource, session.SessionId, StringLookup.GetString(120848), new object[] { name2 });
+            error = StringLookup.GetString(120948) + subsystemName + StringLookup.GetString(120861);
+        this._server.WriteLogForType(LogLevel.Debug, this._logSource, session.SessionId, StringLookup.GetString(120848), new object[] { subsystemName });
 
         return result;
     }
