@@ -333,8 +333,8 @@ internal class FileCommand : TerminalSessionBase
 
 		foreach (string arg in this.parser.Arguments)
 		{
-			string p = this.pathSyntax.Combine(this.currentDirectory, arg);
-			if (!this.RemoveItem(p, null, verbose, force, recursive))
+			string path = this.pathSyntax.Combine(this.currentDirectory, arg);
+			if (!this.RemoveItem(path, null, verbose, force, recursive))
 			{
 				this.exitStatus = FailureStatus;
 				return;
@@ -364,9 +364,9 @@ internal class FileCommand : TerminalSessionBase
 
 				while ((info = enumerator.ReadNext()) != null)
 				{
-					string n = info.Name;
+					string entryName = info.Name;
 					// These two names are skipped so the enumeration does not act on them.
-					if (n == StringLookup.GetString(18389) || n == StringLookup.GetString(48700))
+					if (entryName == StringLookup.GetString(18389) || entryName == StringLookup.GetString(48700))
 						continue;
 
 					// Without recursion, folders are not removed while the loop runs. The first
@@ -382,7 +382,7 @@ internal class FileCommand : TerminalSessionBase
 						continue;
 					}
 
-					string entryPath = this.pathSyntax.Combine(name, n);
+					string entryPath = this.pathSyntax.Combine(name, entryName);
 
 					if (!this.RemoveItem(entryPath, info, verbose, force, recursive))
 					{
@@ -452,11 +452,11 @@ internal class FileCommand : TerminalSessionBase
 
 					// Builds a wildcard path inside the folder. The contents must be removed
 					// first, because DeleteFolder is reached only after they all succeed.
-					string x = this.pathSyntax.Combine(name, "");
-					x = x + this.pathSyntax.Separator + StringLookup.GetString(48888);
+					string contentsPattern = this.pathSyntax.Combine(name, "");
+					contentsPattern = contentsPattern + this.pathSyntax.Separator + StringLookup.GetString(48888);
 
 					// remove the contents first
-					if (!this.RemoveItem(x, null, verbose, force, recursive))
+					if (!this.RemoveItem(contentsPattern, null, verbose, force, recursive))
 						return false;
 
 					this.fileSystem.DeleteDirectory(name);
