@@ -115,29 +115,29 @@ internal class KeyExchangeManager
 		buffer.Accept(clientInit);
 		clientKexInit = buffer.ToArray();
 		buffer.Clear();
-		string text = serverInit.NegotiateKeyExchange(clientInit);
-		string text2 = serverInit.NegotiateServerHostKey(clientInit);
-		if (text2 != null && text != null)
+		string kexAlgorithm = serverInit.NegotiateKeyExchange(clientInit);
+		string hostKeyAlgorithm = serverInit.NegotiateServerHostKey(clientInit);
+		if (hostKeyAlgorithm != null && kexAlgorithm != null)
 		{
 			// The exchange object is only created once both algorithms are agreed; any failure is
 			// reported below in a fixed order, host key first.
-			keyExchange = transport.CreateServerIdentity(text, text2);
+			keyExchange = transport.CreateServerIdentity(kexAlgorithm, hostKeyAlgorithm);
 		}
-		string text3 = serverInit.NegotiateEncryptionClientToServer(clientInit);
-		string text4 = serverInit.NegotiateEncryptionServerToClient(clientInit);
-		string text5 = serverInit.NegotiateMacClientToServer(clientInit);
-		string text6 = serverInit.NegotiateMacServerToClient(clientInit);
-		clientToServerCipher = registry.CreateCipher(text3, role != RequestKind.Server);
-		serverToClientCipher = registry.CreateCipher(text4, role == RequestKind.Server);
-		clientToServerMac = registry.CreateMac(text5, out clientToServerMacKeyLength);
-		serverToClientMac = registry.CreateMac(text6, out serverToClientMacKeyLength);
+		string clientToServerEncryption = serverInit.NegotiateEncryptionClientToServer(clientInit);
+		string serverToClientEncryption = serverInit.NegotiateEncryptionServerToClient(clientInit);
+		string clientToServerMacName = serverInit.NegotiateMacClientToServer(clientInit);
+		string serverToClientMacName = serverInit.NegotiateMacServerToClient(clientInit);
+		clientToServerCipher = registry.CreateCipher(clientToServerEncryption, role != RequestKind.Server);
+		serverToClientCipher = registry.CreateCipher(serverToClientEncryption, role == RequestKind.Server);
+		clientToServerMac = registry.CreateMac(clientToServerMacName, out clientToServerMacKeyLength);
+		serverToClientMac = registry.CreateMac(serverToClientMacName, out serverToClientMacKeyLength);
 		clientToServerCompression = serverInit.NegotiateCompressionClientToServer(clientInit);
 		serverToClientCompression = serverInit.NegotiateCompressionServerToClient(clientInit);
-		if (text2 == null)
+		if (hostKeyAlgorithm == null)
 		{
 			throw new ProtocolException(true, true, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117368));
 		}
-		if (text == null || keyExchange == null)
+		if (kexAlgorithm == null || keyExchange == null)
 		{
 			throw new ProtocolException(true, true, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117273));
 		}
@@ -155,30 +155,26 @@ internal class KeyExchangeManager
 		}
 		// A guessed first packet from the peer must be discarded when its guess of the
 		// key-exchange or host-key algorithm was wrong.
-		bool flag = serverInit.KeyExchangeAlgorithm != clientInit.KeyExchangeAlgorithm || serverInit.ServerHostKeyAlgorithm != clientInit.ServerHostKeyAlgorithm;
-		ignoreNextKexPacket = remoteKexInit.FirstKexPacketFollows && flag;
-		kexHash = registry.CreateKeyExchangeHash(text);
+		bool guessWrong = serverInit.KeyExchangeAlgorithm != clientInit.KeyExchangeAlgorithm || serverInit.ServerHostKeyAlgorithm != clientInit.ServerHostKeyAlgorithm;
+		ignoreNextKexPacket = remoteKexInit.FirstKexPacketFollows && guessWrong;
+		kexHash = registry.CreateKeyExchangeHash(kexAlgorithm);
 		if (kexHash == null)
 		{
 			throw new ProtocolException(isProtocolError: false, SshDisconnectReason.KeyExchangeFailed, StringLookup.GetString(117405));
 		}
-		string text7 = StringLookup.GetString(117438);
-		object[] arg = new object[2] { text4, text6 };
-		string text8 = StringUtilities.Format(text7, arg);
-		string text9 = StringLookup.GetString(117438);
-		object[] arg2 = new object[2] { text3, text5 };
-		string text10 = StringUtilities.Format(text9, arg2);
+		string serverToClientDescription = StringUtilities.Format(StringLookup.GetString(117438), new object[2] { serverToClientEncryption, serverToClientMacName });
+		string clientToServerDescription = StringUtilities.Format(StringLookup.GetString(117438), new object[2] { clientToServerEncryption, clientToServerMacName });
 		if (role == RequestKind.Server)
 		{
-			outgoingDescription = text8;
-			incomingDescription = text10;
+			outgoingDescription = serverToClientDescription;
+			incomingDescription = clientToServerDescription;
 		}
 		else
 		{
-			outgoingDescription = text10;
-			incomingDescription = text8;
+			outgoingDescription = clientToServerDescription;
+			incomingDescription = serverToClientDescription;
 		}
-		transport.LogFormat(LogLevel.Debug, StringLookup.GetString(117430), new object[2] { text, text2 });
+		transport.LogFormat(LogLevel.Debug, StringLookup.GetString(117430), new object[2] { kexAlgorithm, hostKeyAlgorithm });
 		keyExchange.Initialize(kexHash, clientIdentity, serverIdentity, clientKexInit, serverKexInit);
 	}
 
