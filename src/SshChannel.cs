@@ -40,10 +40,10 @@ internal class SshChannel : ISshStreamEx, ISshStream
 	private ISshWriter channelHandler;
 
 	// requests sent to the other side that still wait for an answer
-	private readonly System.Collections.Generic.Queue<PendingReplyKind> taskTypes;
+	private readonly System.Collections.Generic.Queue<PendingReplyKind> pendingReplies;
 
 	// terminal type and size requested by the other side
-	private string typeString;
+	private string terminalType;
 	private int width;
 	private int height;
 
@@ -85,7 +85,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		this.writer = new ChannelPacketWriter(peerId);
 		this.transport = transport;
 		this.registry = registry;
-		this.taskTypes = new System.Collections.Generic.Queue<PendingReplyKind>();
+		this.pendingReplies = new System.Collections.Generic.Queue<PendingReplyKind>();
 	}
 
 	public int LocalId
@@ -268,12 +268,12 @@ internal class SshChannel : ISshStreamEx, ISshStream
 	/// <summary>
 	/// Sends a packet without content.
 	/// </summary>
-	/// <param name="a">A type of packet.</param>
-	private void SendPacket(SshPacketType a)
+	/// <param name="packetType">A type of packet.</param>
+	private void SendPacket(SshPacketType packetType)
 	{
 		lock (writer)
 		{
-			writer.SetPacketType(a);
+			writer.SetPacketType(packetType);
 			transport.SendPacket(writer);
 		}
 	}
@@ -281,11 +281,11 @@ internal class SshChannel : ISshStreamEx, ISshStream
 	/// <summary>
 	/// Sends a channel message.
 	/// </summary>
-	private void SendPacket(ChannelMessageBase a)
+	private void SendPacket(ChannelMessageBase message)
 	{
 		lock (writer)
 		{
-			writer.SetMessage(a);
+			writer.SetMessage(message);
 			transport.SendPacket(writer);
 		}
 	}
@@ -345,37 +345,36 @@ internal class SshChannel : ISshStreamEx, ISshStream
 
 		// The terminal settings are passed on before Initialize so the handler sees them from the
 		// start.
-		channelHandler.SetTerminal(typeString, width, height);
+		channelHandler.SetTerminal(terminalType, width, height);
 
-		var req = handler.TransportName;
+		var requestType = handler.TransportName;
 		// A null or known request name gets the request type chosen by whether cmd is null; any
 		// other handler name is sent as the argument of another request type.
-		if (req == null || req == StringLookup.GetString(24211) || req == StringLookup.GetString(24306))
+		if (requestType == null || requestType == StringLookup.GetString(24211) || requestType == StringLookup.GetString(24306))
 		{
 			channelHandler.Attach(this, cmd);
 			if (cmd == null)
 			{
-				req = StringLookup.GetString(24306);
+				requestType = StringLookup.GetString(24306);
 			}
 			else
 			{
-				req = StringLookup.GetString(24211);
+				requestType = StringLookup.GetString(24211);
 			}
 		}
 		else
 		{
 			channelHandler.Attach(this, null);
 			cmd = handler.TransportName;
-			req = StringLookup.GetString(24242);
+			requestType = StringLookup.GetString(24242);
 		}
 
 		lock (syncRoot)
 		{
-			ChannelRequestPacket op = new ChannelRequestPacket(req, cmd);
-			SendPacket(op);
+			SendPacket(new ChannelRequestPacket(requestType, cmd));
 			// Each request recorded here is matched in order by the next CHANNEL_SUCCESS or
 			// CHANNEL_FAILURE from the other side.
-			taskTypes.Enqueue(PendingReplyKind.Pending);
+			pendingReplies.Enqueue(PendingReplyKind.Pending);
 		}
 	}
 
@@ -408,7 +407,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			channelHandler = registry.CreateHandler(command, subsystem, out error);
 			if (channelHandler != null)
 			{
-				channelHandler.SetTerminal(typeString, width, height);
+				channelHandler.SetTerminal(terminalType, width, height);
 				channelHandler.Attach(this, subsystem);
 				started = true;
 			}
@@ -450,10 +449,10 @@ internal class SshChannel : ISshStreamEx, ISshStream
 	/// <summary>
 	/// Sets the handler of this channel and starts it.
 	/// </summary>
-	/// <param name="a">The handler.</param>
-	internal bool TrySetHandler(ISshWriter a)
+	/// <param name="handler">The handler.</param>
+	internal bool TrySetHandler(ISshWriter handler)
 	{
-		if (a == null)
+		if (handler == null)
 		{
 			throw new ArgumentNullException(StringLookup.GetString(24242));
 		}
@@ -471,7 +470,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 
 		// The handler is assigned outside the lock; the checks above and this assignment are not
 		// atomic.
-		channelHandler = a;
+		channelHandler = handler;
 
 		lock (syncRoot)
 		{
@@ -483,7 +482,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		return true;
 	}
 
-	internal void ProcessMessage(SshPacketType a, BinaryBuffer b)
+	internal void ProcessMessage(SshPacketType packetType, BinaryBuffer buffer)
 	{
 		// Once the channel is aborted, any further packet for it is a protocol error.
 		if ((state & StateFlags.Aborted) == StateFlags.Aborted)
@@ -491,16 +490,16 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118678));
 		}
 
-		switch (a)
+		switch (packetType)
 		{
 			case SshPacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST:
 				{
 					// read WINDOW_ADJUST command
-					uint i = b.ReadUInt32BigEndian();
+					uint bytesToAdd = buffer.ReadUInt32BigEndian();
 					lock (syncRoot)
 					{
 						// grant additional send window
-						sendWindow += i;
+						sendWindow += bytesToAdd;
 						// The peer may not grant a window beyond 2^32-1 in total; sendWindow is a
 						// long so this sum cannot wrap before the check.
 						if (sendWindow > uint.MaxValue)
@@ -515,14 +514,14 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			case SshPacketType.SSH_MSG_CHANNEL_EXTENDED_DATA:
 			case SshPacketType.SSH_MSG_CHANNEL_DATA:
 				{
-					if (a == SshPacketType.SSH_MSG_CHANNEL_EXTENDED_DATA)
+					if (packetType == SshPacketType.SSH_MSG_CHANNEL_EXTENDED_DATA)
 					{
 						// skip the extended data type
-						b.ReadInt32BigEndian();
+						buffer.ReadInt32BigEndian();
 					}
 
 					// read length of data being sent
-					int length = b.ReadInt32BigEndian();
+					int length = buffer.ReadInt32BigEndian();
 					// Empty data packets are ignored, even before the channel is started.
 					if (length == 0)
 					{
@@ -548,11 +547,11 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					}
 
 					// pass the data to the handler
-					this.DeliverData(b.GetBuffer(), b.Position2, length);
+					this.DeliverData(buffer.GetBuffer(), buffer.Position2, length);
 
 					// The buffer is advanced only after delivery, because DeliverData reads from
 					// the current position.
-					b.Advance(length);
+					buffer.Advance(length);
 
 					return;
 				}
@@ -597,7 +596,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 				return;
 			case SshPacketType.SSH_MSG_CHANNEL_REQUEST:
 				{
-					var request = new ChannelRequestPacket(b);
+					var request = new ChannelRequestPacket(buffer);
 					transport.LogFormat(LogLevel.Debug, StringLookup.GetString(116981), new object[] { request.RequestType, request.Argument });
 
 					// action specified by the other side
@@ -628,7 +627,7 @@ internal class SshChannel : ISshStreamEx, ISshStream
 						// requesting a terminal
 						if (channelHandler == null)
 						{
-							typeString = request.Argument;
+							terminalType = request.Argument;
 							width = request.Columns;
 							height = request.Rows;
 							if (request.WantReply)
@@ -642,13 +641,13 @@ internal class SshChannel : ISshStreamEx, ISshStream
 					else if (requestType == StringLookup.GetString(24127))
 					{
 						// changing the terminal size
-						if (typeString != null)
+						if (terminalType != null)
 						{
 							width = request.Columns;
 							height = request.Rows;
 							if (channelHandler != null)
 							{
-								channelHandler.SetTerminal(typeString, width, height);
+								channelHandler.SetTerminal(terminalType, width, height);
 							}
 							if (request.WantReply)
 							{
@@ -671,22 +670,22 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			case SshPacketType.SSH_MSG_CHANNEL_SUCCESS:
 			case SshPacketType.SSH_MSG_CHANNEL_FAILURE:
 				{
-					var a1 = PendingReplyKind.None;
+					var reply = PendingReplyKind.None;
 					lock (syncRoot)
 					{
-						if (taskTypes.Count > 0)
+						if (pendingReplies.Count > 0)
 						{
-							a1 = taskTypes.Dequeue();
+							reply = pendingReplies.Dequeue();
 						}
 					}
 
 					// A reply with no matching pending request is a protocol error.
-					if (a1 != PendingReplyKind.Pending)
+					if (reply != PendingReplyKind.Pending)
 					{
 						throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(116871));
 					}
 
-					if (a == SshPacketType.SSH_MSG_CHANNEL_SUCCESS)
+					if (packetType == SshPacketType.SSH_MSG_CHANNEL_SUCCESS)
 					{
 						// remote succeeded; start the handler
 						lock (syncRoot)
@@ -766,18 +765,18 @@ internal class SshChannel : ISshStreamEx, ISshStream
 			a.WriteBlock(data, dataOffset, dataCount);
 		}
 
-		public void SetMessage(ChannelMessageBase a)
+		public void SetMessage(ChannelMessageBase channelMessage)
 		{
-			message = a;
+			message = channelMessage;
 			data = null;
-			PacketType = a.MessageType;
+			PacketType = channelMessage.MessageType;
 		}
 
-		public void SetPacketType(SshPacketType a)
+		public void SetPacketType(SshPacketType packetType)
 		{
 			message = null;
 			data = null;
-			PacketType = a;
+			PacketType = packetType;
 		}
 
 		public void SetData(int type, byte[] buffer, int offset, int count)
