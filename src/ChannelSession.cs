@@ -430,7 +430,7 @@ internal class ChannelSession : IDisposable
 		return count != 0;
 	}
 
-	internal int WaitForWindow(int timeout)
+	internal int WaitForReceivedData(int timeout)
 	{
 		try
 		{
@@ -703,8 +703,8 @@ internal class ChannelSession : IDisposable
 			{
 				return count;
 			}
-			// The timeout is divided by 1000 before being passed to WaitForWindow.
-			return this.WaitForWindow(timeout / 1000);
+			// The timeout is divided by 1000 before being passed to WaitForReceivedData.
+			return this.WaitForReceivedData(timeout / 1000);
 		}
 		catch (Exception ex)
 		{
@@ -788,7 +788,7 @@ internal class ChannelSession : IDisposable
 	{
 		try
 		{
-			return WriteInternal(data, offset, count);
+			return ReceiveInternal(data, offset, count);
 		}
 		catch (Exception ex)
 		{
@@ -797,7 +797,7 @@ internal class ChannelSession : IDisposable
 		}
 	}
 
-	internal int WriteInternal(byte[] data, int offset, int count)
+	internal int ReceiveInternal(byte[] data, int offset, int count)
 	{
 		switch (state)
 		{
@@ -817,7 +817,7 @@ internal class ChannelSession : IDisposable
 		}
 		lock (readLock)
 		{
-			// WriteInternal reads buffered incoming data into the caller's array. It waits only
+			// ReceiveInternal reads buffered incoming data into the caller's array. It waits only
 			// when nothing was available, and returns 0 with endOfStream set once the channel is
 			// closed and drained.
 			int read = buffer.Read(data, offset, count);
@@ -865,7 +865,7 @@ internal class ChannelSession : IDisposable
 	{
 		try
 		{
-			return ReadInternal(data, offset, count);
+			return SendInternal(data, offset, count);
 		}
 		catch (Exception ex)
 		{
@@ -875,10 +875,10 @@ internal class ChannelSession : IDisposable
 	}
 
 	/// <summary>
-	/// ReadInternal sends the caller's bytes as channel data. It splits them into chunks no larger
+	/// SendInternal sends the caller's bytes as channel data. It splits them into chunks no larger
 	/// than the packet size and the peer's current window, and blocks while the window is zero.
 	/// </summary>
-	internal int ReadInternal(byte[] data, int offset, int count)
+	internal int SendInternal(byte[] data, int offset, int count)
 	{
 		switch (state)
 		{
