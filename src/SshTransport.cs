@@ -439,7 +439,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		// than called directly. This keeps a burst of buffered packets from nesting calls ever
 		// deeper.
 		if (length - position >= needed) {
-			ThreadPoolQueue.QueueWorkItem(new WaitCallback(OnReceiveFirstPacket));
+			ThreadPoolQueue.QueueWorkItem(new WaitCallback(ProcessBufferedData));
 			return;
 		}
 
@@ -536,7 +536,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		}
 	}
 
-	private void OnReceiveFirstPacket(object obj) {
+	private void ProcessBufferedData(object obj) {
 		try {
 			ProcessReceived();
 		} catch (Exception e) {
@@ -583,26 +583,26 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 			return;
 		}
 
-		string clientIdent = null;
+		string remoteIdent = null;
 		byte[] identData = null;
 		found = false;
 		// Lines of three characters or fewer, and lines without the expected prefix, are dropped
 		// whole, including their line feed. The read then continues, so text sent before the
 		// identification line is skipped.
 		if (crlf > 3) {
-			int clientIdentLen = crlf;
+			int remoteIdentLen = crlf;
 			// A trailing carriage return is not part of the identification string. Because it is
 			// not included, it does not enter the exchange hash either.
-			if (_receiveBuffer[clientIdentLen - 1] == 13) {
-				clientIdentLen--;
+			if (_receiveBuffer[remoteIdentLen - 1] == 13) {
+				remoteIdentLen--;
 			}
-			identData = _receiveBuffer.ReadBytes(clientIdentLen);
-			clientIdent = TextEncodings.GetDisplayString(Encoding.UTF8, identData, 0, clientIdentLen);
+			identData = _receiveBuffer.ReadBytes(remoteIdentLen);
+			remoteIdent = TextEncodings.GetDisplayString(Encoding.UTF8, identData, 0, remoteIdentLen);
 
-			if (clientIdent.StartsWith(StringLookup.GetString(13085))) {
+			if (remoteIdent.StartsWith(StringLookup.GetString(13085))) {
 				// Skips whatever ReadBytes left before the next line. For example, crlf = 20 with
-				// a CR gives clientIdentLen = 19, so 2 bytes (CR and LF) are skipped.
-				_receiveBuffer.Advance(crlf + 1 - clientIdentLen);
+				// a CR gives remoteIdentLen = 19, so 2 bytes (CR and LF) are skipped.
+				_receiveBuffer.Advance(crlf + 1 - remoteIdentLen);
 				found = true;
 			}
 		}
@@ -614,25 +614,25 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		}
 
 		_remoteIdentification = identData;
-		LogFormat(LogLevel.Info, StringLookup.GetString(120765), clientIdent);
+		LogFormat(LogLevel.Info, StringLookup.GetString(120765), remoteIdent);
 
 		// The state moves on before the version check, so a rejection can be answered with a
 		// disconnect packet.
 		_state = TransportState.VersionReceived;
 
-		if (clientIdent.StartsWith(StringLookup.GetString(13080)) == false &&
-			clientIdent.StartsWith(StringLookup.GetString(120741)) == false) {
+		if (remoteIdent.StartsWith(StringLookup.GetString(13080)) == false &&
+			remoteIdent.StartsWith(StringLookup.GetString(120741)) == false) {
 			throw new ProtocolException(true, SshDisconnectReason.ProtocolVersionNotSupported, StringLookup.GetString(13071));
 		}
 
 		// The software version is the text after the second dash. If there is no dash, IndexOf
 		// returns -1 and idx becomes 0, which the check below rejects.
-		int idx = clientIdent.IndexOf('-', 4) + 1;
-		if (idx < 4 || idx >= clientIdent.Length) {
+		int idx = remoteIdent.IndexOf('-', 4) + 1;
+		if (idx < 4 || idx >= remoteIdent.Length) {
 			throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118878));
 		}
 
-		_serverVersion = clientIdent.Substring(idx);
+		_serverVersion = remoteIdent.Substring(idx);
 		if (_serverVersion.Length == 0) {
 			throw new ProtocolException(true, SshDisconnectReason.ProtocolError, StringLookup.GetString(118878));
 		}
