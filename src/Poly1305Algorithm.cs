@@ -15,7 +15,7 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
    private readonly uint[] r;
    private readonly uint[] s;
    private bool finalized = false;
-   private readonly byte[] pending = new byte[16];
+   private readonly byte[] pending = new byte[BlockLength];
    private int pendingLength = 0;
    public Poly1305Algorithm( byte[] key )
    {
@@ -23,9 +23,9 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
       {
          throw new ArgumentNullException( StringLookup.GetString( 23397 ) );
       }
-      if( key.Length != 32 )
+      if( key.Length != Poly1305KeySize )
       {
-         throw new ArgumentException( StringLookup.GetString( 79745 ) + 32 + StringLookup.GetString( 79794 ) , StringLookup.GetString( 23397 ) );
+         throw new ArgumentException( StringLookup.GetString( 79745 ) + Poly1305KeySize + StringLookup.GetString( 79794 ) , StringLookup.GetString( 23397 ) );
       }
       r = NatCodec.BytesToWords( key , 0 , 16 );
       // Clamping clears the top 4 bits of key bytes 3, 7, 11, 15 and the low 2 bits of bytes 4, 8,
@@ -33,7 +33,7 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
       NatBitwise.AndInPlace( r , ClampMask );
       s = NatCodec.BytesToWords( key , 16 , 16 );
       Reset();
-      HashSizeValue = 128;
+      HashSizeValue = HashBits;
    }
    private readonly uint[] blockWords = new uint[5];
    private readonly uint[] accumulator = new uint[5];
@@ -79,12 +79,12 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
    {
       get
       {
-         return 16;
+         return BlockLength;
       }
    }
    public byte[] HashFinal2()
    {
-      byte[] tag = new byte[16];
+      byte[] tag = new byte[TagLength];
       WriteTag( tag , 0 );
       return tag;
    }
@@ -142,7 +142,7 @@ internal class Poly1305Algorithm : KeyedHashAlgorithm , IHashAlgorithm , System.
    public void WriteTag( byte[] output , int offset )
    {
       FinishTag();
-      NatCodec.CopyWordsToBytes( accumulator , output , offset , 16 );
+      NatCodec.CopyWordsToBytes( accumulator , output , offset , TagLength );
    }
    protected override void HashCore( byte[] array , int offset , int count )
    {
