@@ -21,12 +21,12 @@ class BlockCipherTransform : ICryptoTransform
 	/// Scratch buffer for CBC. During decryption it receives each ciphertext block before that
 	/// block is decrypted in place.
 	/// </summary>
-	private byte[] iv;
+	private byte[] scratchBlock;
 	/// <summary>
 	/// Chaining value for CBC. It starts as a copy of the IV and then always holds the previous
 	/// ciphertext block. When encrypting, it is also the buffer the XOR happens in.
 	/// </summary>
-	private byte[] iv2;
+	private byte[] chainBlock;
 	/// <summary>
 	/// Copy of the IV given at construction, used to restart the chain after the final block.
 	/// </summary>
@@ -78,10 +78,10 @@ class BlockCipherTransform : ICryptoTransform
 		this.blockSize = cipher.BlockSize;
 		if (rgbIV != null)
 		{
-			this.iv = new byte[blockSize];
-			// The IV is cloned because iv2 is overwritten as chaining proceeds, and the caller's
+			this.scratchBlock = new byte[blockSize];
+			// The IV is cloned because chainBlock is overwritten as chaining proceeds, and the caller's
 			// array must stay unchanged.
-			this.iv2 = (byte[])rgbIV.Clone();
+			this.chainBlock = (byte[])rgbIV.Clone();
 			this.initialIV = (byte[])rgbIV.Clone();
 		}
 		this.cipherMode = mode;
@@ -216,7 +216,7 @@ class BlockCipherTransform : ICryptoTransform
 				// decryption overwrites it. The saved block is the chaining value for the next
 				// block.
 				if (cipherMode == CipherMode.CBC)
-					Array.Copy(output, offset, iv, 0, blockSize);
+					Array.Copy(output, offset, scratchBlock, 0, blockSize);
 
 				cipher.DecryptBlock(output, offset, output, offset);
 
@@ -224,14 +224,14 @@ class BlockCipherTransform : ICryptoTransform
 				{
 					// xor with iv
 					for (int i = 0; i < blockSize; i++)
-						output[offset + i] ^= iv2[i];
+						output[offset + i] ^= chainBlock[i];
 
-					// swap iv1 and iv2
-					byte[] tmp = iv;
-					// After the swap, iv2 holds this block's ciphertext for the next XOR, and the
+					// swap scratchBlock and chainBlock
+					byte[] tmp = scratchBlock;
+					// After the swap, chainBlock holds this block's ciphertext for the next XOR, and the
 					// old chaining buffer becomes scratch space.
-					iv = iv2;
-					iv2 = tmp;
+					scratchBlock = chainBlock;
+					chainBlock = tmp;
 				}
 
 				offset += blockSize;
@@ -246,11 +246,11 @@ class BlockCipherTransform : ICryptoTransform
 				{
 					for (int i = 0; i < blockSize; i++)
 					{
-						// The plaintext is XORed into the chaining value in place, so iv2 becomes
+						// The plaintext is XORed into the chaining value in place, so chainBlock becomes
 						// the cipher input without needing a separate buffer.
-						iv2[i] ^= output[offset + i];
+						chainBlock[i] ^= output[offset + i];
 					}
-					cipher.EncryptBlock(iv2, 0, output, offset);
+					cipher.EncryptBlock(chainBlock, 0, output, offset);
 				}
 				else
 				{
@@ -263,7 +263,7 @@ class BlockCipherTransform : ICryptoTransform
 				{
 					// The ciphertext just written is the chaining value for the next block and for
 					// the next call.
-					Array.Copy(output, offset, iv2, 0, blockSize);
+					Array.Copy(output, offset, chainBlock, 0, blockSize);
 				}
 
 				offset += blockSize;
@@ -376,38 +376,38 @@ class BlockCipherTransform : ICryptoTransform
 		if (((count % blockSize) != 0) || (count < 0))
 			throw new CryptographicException(StringLookup.GetString(78846));
 
-		byte[] vlupOutput;
+		byte[] decrypted;
 		if (!beforeEnd)
 		{
 			// first encryption
-			vlupOutput = new byte[count];
-			Array.Copy(input, inputOffset, vlupOutput, 0, count);
+			decrypted = new byte[count];
+			Array.Copy(input, inputOffset, decrypted, 0, count);
 		}
 		else
 		{
 			// fill the parameters with the last block stored in the buffer
-			vlupOutput = new byte[count + blockSize];
+			decrypted = new byte[count + blockSize];
 			// The held block comes before the final input, so decryption happens in stream order.
 			// It is the last block only when count is 0.
-			Array.Copy(endBlock, 0, vlupOutput, 0, blockSize);
-			Array.Copy(input, inputOffset, vlupOutput, blockSize, count);
+			Array.Copy(endBlock, 0, decrypted, 0, blockSize);
+			Array.Copy(input, inputOffset, decrypted, blockSize, count);
 			count += blockSize;
 		}
 
 		// perform decryption
-		ProcessBlocks(vlupOutput, 0, count);
+		ProcessBlocks(decrypted, 0, count);
 		Reset();
 
 		if (paddingMode != PaddingMode.PKCS7)
 		{
 			// no unpad, don't touch the data
-			return vlupOutput;
+			return decrypted;
 		}
 		else
 		{
 			// The last decrypted byte gives the pad length. It must be between 1 and the data
 			// length.
-			int padChar = vlupOutput[count - 1];
+			int padChar = decrypted[count - 1];
 
 			// sanity check on character.
 			if ((count < padChar) || (padChar == 0))
@@ -422,7 +422,7 @@ class BlockCipherTransform : ICryptoTransform
 			for (int i = 1; i < padChar; i++)
 			{
 				count--;
-				if (vlupOutput[count] != padChar)
+				if (decrypted[count] != padChar)
 					throw new CryptographicException(StringLookup.GetString(78738));
 			}
 		}
@@ -430,7 +430,7 @@ class BlockCipherTransform : ICryptoTransform
 		// The result is trimmed to the data without padding. When the whole buffer was padding,
 		// the result is empty.
 		var finalOutput = new byte[count];
-		Array.Copy(vlupOutput, 0, finalOutput, 0, count);
+		Array.Copy(decrypted, 0, finalOutput, 0, count);
 		return finalOutput;
 	}
 
@@ -440,7 +440,7 @@ class BlockCipherTransform : ICryptoTransform
 	private void Reset()
 	{
 		if (initialIV != null)
-			iv2 = (byte[])initialIV.Clone();
+			chainBlock = (byte[])initialIV.Clone();
 		beforeEnd = false;
 	}
 
