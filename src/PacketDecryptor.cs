@@ -75,16 +75,16 @@ internal class PacketDecryptor : PacketCipherBase
     {
         if (base.transform != null)
         {
-            byte[] paddingBuffer = packet.GetBuffer();
-            int paddingOffset = packet.Position2 + this.cipherBlockSize;
+            byte[] packetBuffer = packet.GetBuffer();
+            int remainingOffset = packet.Position2 + this.cipherBlockSize;
             // Bytes still encrypted after the first block. This can be 0 when the packet is a
             // single block.
-            int offset = (packetLength - this.cipherBlockSize) - this.hashLength;
-            if (offset > 0)
+            int remainingLength = (packetLength - this.cipherBlockSize) - this.hashLength;
+            if (remainingLength > 0)
             {
-                base.transform.TransformBlock(paddingBuffer, paddingOffset, offset, paddingBuffer, paddingOffset);
+                base.transform.TransformBlock(packetBuffer, remainingOffset, remainingLength, packetBuffer, remainingOffset);
             }
-            base.hash.HashCore2(paddingBuffer, paddingOffset, offset);
+            base.hash.HashCore2(packetBuffer, remainingOffset, remainingLength);
             byte[] hmacValue = base.hash.HashFinal2();
             for (int i = 0; i < this.hashLength; i++)
             {
