@@ -47,13 +47,13 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	}
 
 	/// <summary>
-	/// Gets the default key sizes of the provider.
+	/// Gets the block sizes of the provider.
 	/// </summary>
 	public virtual KeySizes[] SupportedBlockSizes
 	{
 		get
 		{
-			return descriptor.DefaultKeySizes;
+			return descriptor.BlockSizes;
 		}
 	}
 
@@ -197,9 +197,9 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	/// </summary>
 	public virtual void CreateRandomIV()
 	{
-		// The random IV is sized by the descriptor's default size, the same value IsValidIVSize
+		// The random IV is sized by the descriptor's block length, the same value IsValidIVSize
 		// compares against, so the setter's check always passes here.
-		this.IV = descriptor.GenerateDefaultKey();
+		this.IV = descriptor.GenerateBlockSizedIV();
 	}
 
 	/// <summary>
@@ -220,7 +220,7 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	protected virtual bool IsValidIVSize(byte[] bytes)
 	{
 		// Null passes so the IV can be cleared and generated again on the next read.
-		return bytes == null || bytes.Length == descriptor.DefaultKeySize;
+		return bytes == null || bytes.Length == descriptor.BlockLength;
 	}
 
 	/// <summary>
@@ -237,7 +237,7 @@ internal abstract class BcryptSymmetricAlgorithm : ISymmetricAlgorithm
 	{
 		// A fresh native handle is opened for every transform; the transform takes ownership and
 		// disposes it together with its key handle.
-		return new NativeCipherTransform(new CipherOperationParams(descriptor.OpenNativeHandle(), operation, rgbKey, rgbKey.Length, rgbIV, descriptor.DefaultKeySize));
+		return new NativeCipherTransform(new CipherOperationParams(descriptor.OpenNativeHandle(), operation, rgbKey, rgbKey.Length, rgbIV, descriptor.BlockLength));
 	}
 
 	/// <summary>

@@ -17,8 +17,8 @@ internal class SymmetricAlgorithmDescriptor {
 	private List<int> keySizeList;
 	private CipherMode? mode;
 	private KeySizes[] legalKeySizes;
-	private int defaultKeySize;
-	private KeySizes[] defaultKeySizes;
+	private int blockLength;
+	private KeySizes[] blockSizes;
 	private AlgorithmName algorithm;
 
 
@@ -62,7 +62,7 @@ internal class SymmetricAlgorithmDescriptor {
 		// Both initializers open native handles, so building a descriptor fails at once if the
 		// provider rejects the algorithm or the chaining mode.
 		this.InitializeLegalKeySizes();
-		this.InitializeDefaultKeySize();
+		this.InitializeBlockLength();
 	}
 
 	public CipherMode? Mode { get { return mode; } private set { mode = value; } }
@@ -71,10 +71,10 @@ internal class SymmetricAlgorithmDescriptor {
 	public KeySizes[] LegalKeySizes { get { return legalKeySizes; } private set { legalKeySizes = value; } }
 
 
-	public int DefaultKeySize { get { return defaultKeySize; } private set { defaultKeySize = value; } }
+	public int BlockLength { get { return blockLength; } private set { blockLength = value; } }
 
 
-	public KeySizes[] DefaultKeySizes { get { return defaultKeySizes; } private set { defaultKeySizes = value; } }
+	public KeySizes[] BlockSizes { get { return blockSizes; } private set { blockSizes = value; } }
 
 
 	internal AlgorithmName Algorithm { get { return algorithm; } private set { algorithm = value; } }
@@ -104,8 +104,8 @@ internal class SymmetricAlgorithmDescriptor {
 	}
 
 
-	public byte[] GenerateDefaultKey() {
-		return this.GenerateRandomBytes(this.DefaultKeySize);
+	public byte[] GenerateBlockSizedIV() {
+		return this.GenerateRandomBytes(this.BlockLength);
 	}
 
 
@@ -182,10 +182,10 @@ internal class SymmetricAlgorithmDescriptor {
 	}
 
 
-	private void InitializeDefaultKeySize() {
+	private void InitializeBlockLength() {
 		// The handle opened here is never disposed, unlike the one in QueryKeySizes.
-		this.DefaultKeySize = DsaBlobUtil.GetIntProperty(StringLookup.GetString(88237), this.OpenNativeHandle());
-		this.DefaultKeySizes = new[] { new KeySizes(DefaultKeySize, DefaultKeySize, 0) };
+		this.BlockLength = DsaBlobUtil.GetIntProperty(StringLookup.GetString(88237), this.OpenNativeHandle());
+		this.BlockSizes = new[] { new KeySizes(BlockLength, BlockLength, 0) };
 	}
 
 
