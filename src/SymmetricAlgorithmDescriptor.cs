@@ -81,14 +81,12 @@ internal class SymmetricAlgorithmDescriptor {
 
 
 	public static SymmetricAlgorithmDescriptor CreateByMode(string algorithm, CipherMode mode) {
-		var a = new AlgorithmName(algorithm);
-		return CreateWithProvider(a, mode.ToString());
+		return CreateWithProvider(new AlgorithmName(algorithm), mode.ToString());
 	}
 
 
 	public static SymmetricAlgorithmDescriptor CreateByModeName(string algorithm, string chainMode) {
-		var a = new AlgorithmName(algorithm);
-		return CreateWithProvider(a, chainMode);
+		return CreateWithProvider(new AlgorithmName(algorithm), chainMode);
 	}
 
 
@@ -177,8 +175,7 @@ internal class SymmetricAlgorithmDescriptor {
 
 
 	private static string GetProviderKey(AlgorithmName algorithm, string chainMode) {
-		string ret = (algorithm.FullName + chainMode);
-		return ret;
+		return algorithm.FullName + chainMode;
 	}
 
 
