@@ -2,9 +2,9 @@ using System;
 
 internal class CipherDescriptor
 {
-    internal const int DefaultKeyBytes = 16;
+    internal const int GcmBlockSize = 16;
 
-    internal const int DefaultIvBytes = 16;
+    internal const int GcmTagSize = 16;
 
     private enum CipherKind : int
     {
@@ -71,7 +71,7 @@ internal class CipherDescriptor
 
     internal static bool IsAvailable()
     {
-        return CipherEngineFactory.IsSupported(DefaultKeyBytes, DefaultIvBytes);
+        return CipherEngineFactory.IsSupported(GcmBlockSize, GcmTagSize);
     }
 
     internal Rebex.Net.SshEncryptionMode GetEncryptionMode()
@@ -292,7 +292,7 @@ internal class CipherDescriptor
                     case Rebex.Security.Cryptography.SymmetricKeyAlgorithmId.AES:
                         // The AES-GCM engine is built from the raw key and blockSize here, not
                         // through CreateTransform.
-                        var decryptor = CipherEngineFactory.CreateGcmDecryptor(key, blockSize, DefaultKeyBytes);
+                        var decryptor = CipherEngineFactory.CreateGcmDecryptor(key, blockSize, GcmTagSize);
                         return new EncryptedPacketReader(inner, decryptor, iv, flag);
                     default:
                         return new AeadDecryptCipher(inner, key, flag);
@@ -317,7 +317,7 @@ internal class CipherDescriptor
                 switch (algorithmId)
                 {
                     case Rebex.Security.Cryptography.SymmetricKeyAlgorithmId.AES:
-                        var encryptor = CipherEngineFactory.CreateGcmEncryptor(key, blockSize, DefaultKeyBytes);
+                        var encryptor = CipherEngineFactory.CreateGcmEncryptor(key, blockSize, GcmTagSize);
                         return new CounterModeCipher(inner, encryptor, iv, limit);
                     default:
                         return new AeadEncryptCipher(inner, key, limit);
