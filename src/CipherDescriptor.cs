@@ -282,7 +282,7 @@ internal class CipherDescriptor
     /// authentication and ignore mac. Other ciphers pair the transform with mac's hash, and mac's
     /// EncryptThenMac flag picks the packet layout.
     /// </summary>
-    internal PacketCipher CreateCryptoStream(PacketCipher inner, MacDescriptor mac, bool flag)
+    internal PacketCipher CreateCryptoStream(PacketCipher inner, MacDescriptor mac, bool compressed)
     {
         switch (kind)
         {
@@ -293,15 +293,15 @@ internal class CipherDescriptor
                         // The AES-GCM engine is built from the raw key and blockSize here, not
                         // through CreateTransform.
                         var decryptor = CipherEngineFactory.CreateGcmDecryptor(key, blockSize, GcmTagSize);
-                        return new EncryptedPacketReader(inner, decryptor, iv, flag);
+                        return new EncryptedPacketReader(inner, decryptor, iv, compressed);
                     default:
-                        return new AeadDecryptCipher(inner, key, flag);
+                        return new AeadDecryptCipher(inner, key, compressed);
                 }
 
             default:
                 if (mac.EncryptThenMac)
-                    return new DecompressedStreamCipher(inner, mac.CreateHash(), CreateTransform(), flag);
-                return new DecompressedBlockCipher(inner, mac.CreateHash(), CreateTransform(), flag);
+                    return new DecompressedStreamCipher(inner, mac.CreateHash(), CreateTransform(), compressed);
+                return new DecompressedBlockCipher(inner, mac.CreateHash(), CreateTransform(), compressed);
         }
     }
 
