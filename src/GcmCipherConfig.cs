@@ -7,20 +7,20 @@ internal class GcmCipherConfig
 {
 	private CipherOperationParams cipher;
 	private int tagSize;
-	private byte[] nonce;
+	private byte[] tag;
 	private byte[] associatedData;
 
-	public GcmCipherConfig(CipherOperationParams args, byte[] ad, int at, byte[] ab)
+	public GcmCipherConfig(CipherOperationParams args, byte[] tag, int tagSize, byte[] associatedData)
 	{
 		if (args == null) throw new ArgumentNullException(StringLookup.GetString(88294));
 
 		Cipher = args;
-		TagSize = at;
+		TagSize = tagSize;
 		// Copied so that later changes to the caller's array cannot alter a transform already
 		// configured.
-		Nonce = ad == null ? null : ByteArrayUtilities.CloneArray(ad);
+		Tag = tag == null ? null : ByteArrayUtilities.CloneArray(tag);
 		// A missing value is stored as an empty array, so this property is never null.
-		AssociatedData = ab != null ? ByteArrayUtilities.CloneArray(ab) : new byte[0];
+		AssociatedData = associatedData != null ? ByteArrayUtilities.CloneArray(associatedData) : new byte[0];
 	}
 
 	public CipherOperationParams Cipher
@@ -51,17 +51,17 @@ internal class GcmCipherConfig
 	}
 
 	/// <summary>
-	/// Gets a copy of the nonce, or <b>null</b>.
+	/// Gets a copy of the tag, or <b>null</b>.
 	/// </summary>
-	public byte[] Nonce
+	public byte[] Tag
 	{
 		get
 		{
-			return nonce;
+			return tag;
 		}
 		private set
 		{
-			nonce = value;
+			tag = value;
 		}
 	}
 

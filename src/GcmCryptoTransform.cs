@@ -41,7 +41,7 @@ internal class GcmCryptoTransform : BcryptTransformBase, IEncryptTransform, IDec
 		tagLength = message.TagSize;
 
 		// TAG BUFFER
-		tag = PrepareTagBuffer(message.Nonce);
+		tag = PrepareTagBuffer(message.Tag);
 
 		// Begins idle so the caller can set the tag and associated data before the first block.
 		MarkIdle();
