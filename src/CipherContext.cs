@@ -3,7 +3,7 @@ using System.Security;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Holds the nonce, key, additional data and tag buffer of an authenticated cipher operation
+/// Holds the nonce, tag, additional data and MAC context of an authenticated cipher operation
 /// and marshals them into a native parameter structure.
 /// </summary>
 /// <remarks>
@@ -18,18 +18,18 @@ internal sealed class CipherContext : IDisposable
 	/// </summary>
 	DsaStructures.KeyReference nonceHandle;
 	DsaStructures.KeyReference additionalDataHandle;
+	DsaStructures.KeyReference macContextHandle;
 	DsaStructures.KeyReference tagHandle;
-	DsaStructures.KeyReference keyHandle;
 	DsaStructures.KeyReference structHandle;
 
 	bool disposed;
 	readonly Func<DsaStructures.NativeCipherParams> struct_func;
 	readonly Func<IntPtr> struct_ptr_func;
-	readonly byte[] key;
+	readonly byte[] tag;
 	readonly byte[] additionalData;
 	readonly byte[] nonce;
 	bool finished;
-	int tagLength;
+	int macContextLength;
 
 	/// <summary>
 	/// Initializes a new instance of the <b>CipherContext</b> class with a zeroed nonce.
@@ -49,44 +49,44 @@ internal sealed class CipherContext : IDisposable
 	}
 
 	/// <summary>
-	/// Initializes a new instance of the <b>CipherContext</b> class using the specified nonce, key and tag length.
+	/// Initializes a new instance of the <b>CipherContext</b> class using the specified nonce, tag and MAC context length.
 	/// </summary>
 	/// <param name="nonce"><b>Byte</b> array with the nonce. 12 bytes in length. If null, a nonce with all bytes set to zero is used.</param>
-	/// <param name="key"><b>Byte</b> array with the key.</param>
-	/// <param name="tagLength">Length of the tag buffer.</param>
-	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="tagLength"/> is less than 0.</exception>
-	/// <exception cref="System.ArgumentNullException"><paramref name="key"/> is <b>null</b>.</exception>
-	/// <exception cref="System.ArgumentException">The length of <paramref name="key"/> is 0</exception>
-	public CipherContext(byte[] nonce, byte[] key, int tagLength)
-		: this(nonce, key, tagLength, null)
+	/// <param name="tag"><b>Byte</b> array with the tag.</param>
+	/// <param name="macContextLength">Length of the MAC context.</param>
+	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="macContextLength"/> is less than 0.</exception>
+	/// <exception cref="System.ArgumentNullException"><paramref name="tag"/> is <b>null</b>.</exception>
+	/// <exception cref="System.ArgumentException">The length of <paramref name="tag"/> is 0</exception>
+	public CipherContext(byte[] nonce, byte[] tag, int macContextLength)
+		: this(nonce, tag, macContextLength, null)
 	{
 	}
 
 	/// <summary>
-	/// Initializes a new instance of the <b>CipherContext</b> class using the specified nonce, key, tag length and additional data.
+	/// Initializes a new instance of the <b>CipherContext</b> class using the specified nonce, tag, MAC context length and additional data.
 	/// </summary>
 	/// <param name="nonce"><b>Byte</b> array with the nonce. 12 bytes in length. If null, a nonce with all bytes set to zero is used.</param>
-	/// <param name="key"><b>Byte</b> array with the key.</param>
-	/// <param name="tagLength">Length of the tag buffer.</param>
+	/// <param name="tag"><b>Byte</b> array with the tag.</param>
+	/// <param name="macContextLength">Length of the MAC context.</param>
 	/// <param name="additionalData">Additional data. If null, an empty array is used.</param>
-	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="tagLength"/> is less than 0.</exception>
-	/// <exception cref="System.ArgumentNullException"><paramref name="key"/> is <b>null</b>.</exception>
-	/// <exception cref="System.ArgumentException">The length of <paramref name="key"/> is 0</exception>
-	public CipherContext(byte[] nonce, byte[] key, int tagLength, byte[] additionalData)
+	/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="macContextLength"/> is less than 0.</exception>
+	/// <exception cref="System.ArgumentNullException"><paramref name="tag"/> is <b>null</b>.</exception>
+	/// <exception cref="System.ArgumentException">The length of <paramref name="tag"/> is 0</exception>
+	public CipherContext(byte[] nonce, byte[] tag, int macContextLength, byte[] additionalData)
 	{
 		// A null nonce is allowed and replaced by 12 zero bytes; any other array must be exactly
 		// 12 bytes long.
 		if(nonce != null && nonce.Length != 12)
 			throw new ArgumentException(StringLookup.GetString(75563));
-		if(tagLength < 0)
+		if(macContextLength < 0)
 			throw new ArgumentOutOfRangeException(StringLookup.GetString(75756));
-		if(key == null)
+		if(tag == null)
 			throw new ArgumentNullException(StringLookup.GetString(75677));
-		if(key.Length == 0)
+		if(tag.Length == 0)
 			throw new ArgumentException(StringLookup.GetString(75677));
 	
 		this.nonce = nonce ?? new byte[12];
-		this.key = key;
+		this.tag = tag;
 		this.additionalData = additionalData ?? new byte[0];
 
 		// Memoizing means the buffers and the native structure are allocated at most once per
@@ -97,36 +97,36 @@ internal sealed class CipherContext : IDisposable
 		struct_ptr_func = DelegateExtensions.MemoizeOnce(struct_ptr_func);
 
 		disposed = false;
-		// TagLength must be set before any serialization, because UsesTagBuffer reads it when
-		// deciding whether to allocate the tag buffer.
-		this.TagLength = tagLength;
+		// MacContextLength must be set before any serialization, because UsesMacContext reads it when
+		// deciding whether to allocate the MAC context.
+		this.MacContextLength = macContextLength;
 		finished = false;
 	}
 
 	/// <summary>
-	/// Gets the length of the tag buffer.
+	/// Gets the length of the MAC context.
 	/// </summary>
-	public int TagLength
+	public int MacContextLength
 	{
 		get
 		{
-			return tagLength;
+			return macContextLength;
 		}
 		private set	
 		{
-			tagLength = value;
+			macContextLength = value;
 		}
 	}
 
 	/// <summary>
-	/// Gets the byte array containing the key.
+	/// Gets the byte array containing the tag.
 	/// </summary>
-	public byte[] Key
+	public byte[] Tag
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return this.key;
+			return this.tag;
 		}
 	}
 
@@ -155,10 +155,10 @@ internal sealed class CipherContext : IDisposable
 	}
 
 	/// <summary>
-	/// Reads back the key buffer from the native structure.
+	/// Reads back the tag buffer from the native structure.
 	/// </summary>
-	/// <returns>The content of the key buffer, or an empty array when no native structure was created.</returns>
-	public byte[] ReadOutput()
+	/// <returns>The content of the tag buffer, or an empty array when no native structure was created.</returns>
+	public byte[] ReadTag()
 	{
 		ThrowIfDisposed();
 
@@ -168,7 +168,7 @@ internal sealed class CipherContext : IDisposable
 			return new byte[0];
 
 		DsaStructures.NativeCipherParams native = ReadStructure();
-		return CopyKey(native);
+		return CopyTag(native);
 	}
 
 	/// <summary>
@@ -179,8 +179,8 @@ internal sealed class CipherContext : IDisposable
 		if(finished)
 			return;
 
-		// Setting finished first makes UsesTagBuffer return false, so a structure first built
-		// after this call gets flags 0 and no tag buffer.
+		// Setting finished first makes UsesMacContext return false, so a structure first built
+		// after this call gets flags 0 and no MAC context.
 		finished = true;
 		// This call may serialize the structure for the first time, which allocates the managed
 		// buffers but not the native structure itself.
@@ -201,7 +201,7 @@ internal sealed class CipherContext : IDisposable
 		serializeStructToPtr(native);
 	}
 
-	private byte[] CopyKey(DsaStructures.NativeCipherParams native)
+	private byte[] CopyTag(DsaStructures.NativeCipherParams native)
 	{
 		byte[] output = new byte[native.KeyLength];
 		Marshal.Copy(native.Key, output, 0, native.KeyLength);
@@ -237,10 +237,10 @@ internal sealed class CipherContext : IDisposable
 			this.nonceHandle.Dispose();
 		if(this.additionalDataHandle != null)
 			this.additionalDataHandle.Dispose();
-		if(this.keyHandle != null)
-			this.keyHandle.Dispose();
 		if(this.tagHandle != null)
 			this.tagHandle.Dispose();
+		if(this.macContextHandle != null)
+			this.macContextHandle.Dispose();
 		if(this.structHandle != null)
 			this.structHandle.Dispose();
 
@@ -314,12 +314,12 @@ internal sealed class CipherContext : IDisposable
 	// serializes the whole structure
 	private DsaStructures.NativeCipherParams serializeStruct()
 	{
-		// The buffers must be allocated before their handles are read below; the Nonce, Key and
+		// The buffers must be allocated before their handles are read below; the Nonce, Tag and
 		// AdditionalData getters also throw once the context is disposed.
 		AllocateNonce();
-		AllocateKey();
+		AllocateTag();
 		AllocateAdditionalData();
-		AllocateTagBuffer();
+		AllocateMacContext();
 		DsaStructures.NativeCipherParams pStruct = new DsaStructures.NativeCipherParams();
 		pStruct.Size = Marshal.SizeOf(typeof(DsaStructures.NativeCipherParams));
 		pStruct.Version = 1;
@@ -327,10 +327,10 @@ internal sealed class CipherContext : IDisposable
 		pStruct.NonceLength = this.Nonce.Length;
 		pStruct.AdditionalData = additionalDataHandle.DangerousGetHandle();
 		pStruct.AdditionalDataLength = this.AdditionalData.Length;
-		pStruct.Key = keyHandle.DangerousGetHandle();
-		pStruct.KeyLength = this.Key.Length;
-		pStruct.TagBuffer = GetTagBufferPointer();
-		pStruct.TagBufferLength = GetTagBufferLength();
+		pStruct.Key = tagHandle.DangerousGetHandle();
+		pStruct.KeyLength = this.Tag.Length;
+		pStruct.TagBuffer = GetMacContextPointer();
+		pStruct.TagBufferLength = GetMacContextLength();
 		// Running totals start at zero for a new operation.
 		pStruct.TotalAdditionalDataLength = 0;
 		pStruct.TotalDataLength = 0L;
@@ -338,25 +338,25 @@ internal sealed class CipherContext : IDisposable
 		return pStruct;
 	}
 
-	private int GetTagBufferLength()
+	private int GetMacContextLength()
 	{
-		if(tagHandle != null)
-			return this.TagLength;
+		if(macContextHandle != null)
+			return this.MacContextLength;
 
 		return 0;
 	}
 
-	private IntPtr GetTagBufferPointer()
+	private IntPtr GetMacContextPointer()
 	{
-		if(tagHandle != null)
-			return tagHandle.DangerousGetHandle();
+		if(macContextHandle != null)
+			return macContextHandle.DangerousGetHandle();
 
 		return IntPtr.Zero;
 	}
 
 	private int GetFlags()
 	{
-		if(UsesTagBuffer())
+		if(UsesMacContext())
 			return 1;
 		return 0;
 	}
@@ -366,24 +366,24 @@ internal sealed class CipherContext : IDisposable
 		return (DsaStructures.NativeCipherParams)Marshal.PtrToStructure(structHandle.DangerousGetHandle(), typeof(DsaStructures.NativeCipherParams));
 	}
 
-	private void AllocateTagBuffer()
+	private void AllocateMacContext()
 	{
-		if(UsesTagBuffer())
+		if(UsesMacContext())
 		{
-			byte[] tmpByteArray = new byte[this.TagLength];
-			// The tag buffer starts as TagLength zero bytes for the native code to fill.
-			SmartAllocByteArray(tmpByteArray, out this.tagHandle);
+			byte[] tmpByteArray = new byte[this.MacContextLength];
+			// The MAC context starts as MacContextLength zero bytes for the native code to fill.
+			SmartAllocByteArray(tmpByteArray, out this.macContextHandle);
 		}
 		else
-			this.tagHandle = null;
+			this.macContextHandle = null;
 	}
 
-	// is a tag buffer needed?
-	private bool UsesTagBuffer()
+	// is a MAC context needed?
+	private bool UsesMacContext()
 	{
-		// A tag buffer is used only while the operation is not finished and a positive tag length
+		// A MAC context is used only while the operation is not finished and a positive length
 		// was given.
-		return !finished && this.TagLength > 0;
+		return !finished && this.MacContextLength > 0;
 	}
 
 	private void AllocateAdditionalData()
@@ -391,9 +391,9 @@ internal sealed class CipherContext : IDisposable
 		SmartAllocByteArray(this.AdditionalData, out this.additionalDataHandle);
 	}
 
-	private void AllocateKey()
+	private void AllocateTag()
 	{
-		SmartAllocByteArray(this.Key, out this.keyHandle);
+		SmartAllocByteArray(this.Tag, out this.tagHandle);
 	}
 
 	private void AllocateNonce()
@@ -404,7 +404,7 @@ internal sealed class CipherContext : IDisposable
 	// an empty array is represented by a null handle
 	private void SmartAllocByteArray(byte[] ar, out DsaStructures.KeyReference bo)
 	{
-		// Only the additional data can be empty here, because the constructor rejects an empty key
+		// Only the additional data can be empty here, because the constructor rejects an empty tag
 		// and the nonce always has 12 bytes.
 		if(ar.Length == 0)
 		{

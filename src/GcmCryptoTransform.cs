@@ -271,7 +271,7 @@ internal class GcmCryptoTransform : BcryptTransformBase, IEncryptTransform, IDec
 	private void CaptureTag()
 	{
 		if (!IsEncrypting()) return;
-		Tag = context.ReadOutput();
+		Tag = context.ReadTag();
 	}
 
 	private int InvokeTransform(ref PinnedByteArraySpan inputBuffer, ref PinnedByteArraySpan outputBuffer)
