@@ -353,11 +353,11 @@ internal class DeflateCompressor : IStreamReader {
 	}
 
 	private static int SumBitLengths(int[] frequencies, int[] lengths) {
-		int num = 0;
+		int totalBits = 0;
 		for (int i = 0; i < frequencies.Length; i++) {
-			num += frequencies[i] * lengths[i];
+			totalBits += frequencies[i] * lengths[i];
 		}
-		return num;
+		return totalBits;
 	}
 
 	/// <summary>
@@ -460,9 +460,9 @@ internal class DeflateCompressor : IStreamReader {
 			case DeflateCompressor.MatchState.LengthBits: {
 				// In large-window mode length code 285 carries 16 extra bits instead of the table
 				// value.
-				int num = (this.deflate64 && this.symbol == 285) ? 16 : MatchFinder.LengthExtraBits[this.symbol - 257];
-				if (num > 0) {
-					this.WriteBits(this.symbols[this.symbolIndex], num);
+				int extraBits = (this.deflate64 && this.symbol == 285) ? 16 : MatchFinder.LengthExtraBits[this.symbol - 257];
+				if (extraBits > 0) {
+					this.WriteBits(this.symbols[this.symbolIndex], extraBits);
 				}
 				this.matchState = DeflateCompressor.MatchState.DistanceCode;
 				break;
@@ -478,9 +478,9 @@ internal class DeflateCompressor : IStreamReader {
 				break;
 			}
 			case DeflateCompressor.MatchState.DistanceBits: {
-				int num3 = MatchFinder.DistanceExtraBits[this.symbol];
-				if (num3 > 0) {
-					this.WriteBits(this.symbols[this.symbolIndex], num3);
+				int extraBits = MatchFinder.DistanceExtraBits[this.symbol];
+				if (extraBits > 0) {
+					this.WriteBits(this.symbols[this.symbolIndex], extraBits);
 				}
 				this.matchState = DeflateCompressor.MatchState.Literal;
 				break;
@@ -532,10 +532,10 @@ internal class DeflateCompressor : IStreamReader {
 			// Writes the part of a 10-bit empty fixed block that fits the current byte and leaves
 			// the rest pending, so the flushed output ends byte-aligned.
 			if (this.flush) {
-				int num = 8 - this.bitPosition;
-				this.WriteBits(2, num);
-				this.pendingBits = 2 >> num;
-				this.pendingBitCount = 10 - num;
+				int bitsToByteEnd = 8 - this.bitPosition;
+				this.WriteBits(2, bitsToByteEnd);
+				this.pendingBits = 2 >> bitsToByteEnd;
+				this.pendingBitCount = 10 - bitsToByteEnd;
 			} else {
 				// Without flush the partial byte is held back as pending bits and rewritten at the
 				// start of the next call.
