@@ -10,7 +10,7 @@ internal class DeflateCompressor : IStreamReader {
 				throw new System.InvalidOperationException(StringLookup.GetString(36308));
 			if (value < 0)
 				throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8210));
-			if (value > 9)
+			if (value > MaxLevel)
 				throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8210));
 			this.level = value;
 			if (this.matchFinder != null)
@@ -297,8 +297,8 @@ internal class DeflateCompressor : IStreamReader {
 					// The end-of-block symbol gets frequency 1 so it always receives a code in the
 					// custom table.
 					this.literalFrequencies[256] = 1;
-					int literalCount = HuffmanTables.BuildCodes(this.literalFrequencies, this.literalLengths, this.literalCodes, 15);
-					int distanceCount = HuffmanTables.BuildCodes(this.distanceFrequencies, this.distanceLengths, this.distanceCodes, 15);
+					int literalCount = HuffmanTables.BuildCodes(this.literalFrequencies, this.literalLengths, this.literalCodes, MaxCodeLength);
+					int distanceCount = HuffmanTables.BuildCodes(this.distanceFrequencies, this.distanceLengths, this.distanceCodes, MaxCodeLength);
 					// Raw size plus 5 bytes of stored header, in bits; the shift binds after the
 					// addition. Example: 1000 bytes gives 8040 bits.
 					storedBits = this.blockSize + 5 << 3;
@@ -306,15 +306,15 @@ internal class DeflateCompressor : IStreamReader {
 					int dynamicBits = extraBits + DeflateCompressor.SumBitLengths(this.literalFrequencies, this.literalLengths) + DeflateCompressor.SumBitLengths(this.distanceFrequencies, this.distanceLengths);
 					// The 512-bit margin skips building the tree header when custom codes cannot
 					// plausibly pay for it.
-					if (dynamicBits < compressedBits - 512) {
+					if (dynamicBits < compressedBits - DynamicHeaderMargin) {
 						if (this.treeHeader == null) {
-							this.treeHeader = new byte[256];
+							this.treeHeader = new byte[TreeHeaderSize];
 						} else {
 							System.Array.Clear(this.treeHeader, 0, this.treeHeader.Length);
 						}
 						HuffmanTables.BuildTreeHeader(this.treeHeader, out this.treeHeaderBytes, out this.treeHeaderBits, this.literalLengths, literalCount, this.distanceLengths, distanceCount);
 						dynamicBits += (this.treeHeaderBytes << 3) + this.treeHeaderBits;
-						if (dynamicBits < compressedBits - 256) {
+						if (dynamicBits < compressedBits - DynamicGainMargin) {
 							this.blockType = DeflateBlockType.Dynamic;
 							compressedBits = dynamicBits;
 						}
@@ -511,12 +511,12 @@ internal class DeflateCompressor : IStreamReader {
 			if (this.partialFlush) {
 				// An empty fixed block is 10 bits. More blocks are started until a marker would
 				// end exactly on a byte boundary.
-				if (this.bitPosition != 0 && (10 + this.bitPosition) % 8 != 0) {
+				if (this.bitPosition != 0 && (EmptyBlockBits + this.bitPosition) % 8 != 0) {
 					this.blockState = FileAccess2.StartBlock;
 					return;
 				}
 				if (this.bitPosition > 0) {
-					this.WriteBits(2, 10);
+					this.WriteBits(EmptyBlockCode, EmptyBlockBits);
 				}
 				if (this.pendingBitCount > 0) {
 					this.status = CompressionState.HasOutput;
@@ -533,9 +533,9 @@ internal class DeflateCompressor : IStreamReader {
 			// the rest pending, so the flushed output ends byte-aligned.
 			if (this.flush) {
 				int bitsToByteEnd = 8 - this.bitPosition;
-				this.WriteBits(2, bitsToByteEnd);
-				this.pendingBits = 2 >> bitsToByteEnd;
-				this.pendingBitCount = 10 - bitsToByteEnd;
+				this.WriteBits(EmptyBlockCode, bitsToByteEnd);
+				this.pendingBits = EmptyBlockCode >> bitsToByteEnd;
+				this.pendingBitCount = EmptyBlockBits - bitsToByteEnd;
 			} else {
 				// Without flush the partial byte is held back as pending bits and rewritten at the
 				// start of the next call.
@@ -683,10 +683,10 @@ internal class DeflateCompressor : IStreamReader {
 
 	private DeflateCompressor.MatchState matchState;
 
-	public DeflateCompressor() : this(false, 6, 49152, 9) {
+	public DeflateCompressor() : this(false, DefaultLevel, DefaultBufferSize, MaxLevel) {
 	}
 
-	public DeflateCompressor(int level) : this(false, level, 49152, 9) {
+	public DeflateCompressor(int level) : this(false, level, DefaultBufferSize, MaxLevel) {
 	}
 
 	public DeflateCompressor(bool deflate64, int level, int bufferSize, int maxLevel) : this(deflate64, level, bufferSize, maxLevel, null) {
@@ -697,7 +697,7 @@ internal class DeflateCompressor : IStreamReader {
 		if (bufferSize < 4096 || bufferSize > 65535)
 			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(36184), bufferSize, StringLookup.GetString(36174));
 		if (level < 0 || level > maxLevel)
-			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(36119), level, StringLookup.GetString(36102) + 9 + StringLookup.GetString(18389));
+			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(36119), level, StringLookup.GetString(36102) + MaxLevel + StringLookup.GetString(18389));
 		
 		this.level = level;
 		this.bufferSize = bufferSize;
