@@ -18,7 +18,7 @@ internal class DeflateCompressor : IStreamReader {
 		}
 	}
 
-	public bool KeepTrees {
+	public bool Deflate64 {
 		get {
 			return this.deflate64;
 		}
