@@ -34,10 +34,10 @@ internal abstract class KexDhReplyBase : ChannelPacket
         }
     }
 
-    public KexDhReplyBase(byte[] rsaKeyBlob, byte[] e, byte[] signature, SshPacketType packetType) : base(packetType)
+    public KexDhReplyBase(byte[] hostKey, byte[] serverPublicValue, byte[] signature, SshPacketType packetType) : base(packetType)
     {
-        this.hostKey = rsaKeyBlob;
-        this.serverPublicValue = e;
+        this.hostKey = hostKey;
+        this.serverPublicValue = serverPublicValue;
         this.signature = signature;
     }
 
