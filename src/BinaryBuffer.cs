@@ -69,7 +69,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     /// The position moves back by count and is clamped at zero, so it stays within the shortened
     /// data.
     /// </summary>
-    public void TrimEnd(int count)
+    public void TrimStart(int count)
     {
         int newLength = this.length - count;
 

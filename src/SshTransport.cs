@@ -452,7 +452,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 				length = 0;
 				position = 0;
 			} else if (position > 36000) {
-				_receiveBuffer.TrimEnd(position);
+				_receiveBuffer.TrimStart(position);
 				length = _receiveBuffer.Length;
 				position = 0;
 			}
@@ -608,7 +608,7 @@ internal abstract class SshTransport : ISshConnection, IDisposable {
 		}
 
 		if (found == false) {
-			_receiveBuffer.TrimEnd(crlf + 1);
+			_receiveBuffer.TrimStart(crlf + 1);
 			this.BeginReceive(_receiveBuffer.Length + 1);
 			return;
 		}
