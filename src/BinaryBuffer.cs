@@ -468,8 +468,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public long ReadInt64BigEndian()
     {
-        byte[] bytes = scratch;
-        ReadBytes(bytes, 0, 8);
+        ReadBytes(scratch, 0, 8);
         // The wire order is big-endian, so the bytes are reversed on little-endian hosts before
         // BitConverter interprets them.
         if (System.BitConverter.IsLittleEndian)
@@ -479,8 +478,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public ulong ReadUInt64BigEndian()
     {
-        byte[] bytes = scratch;
-        ReadBytes(bytes, 0, 8);
+        ReadBytes(scratch, 0, 8);
 
         if (System.BitConverter.IsLittleEndian)
             System.Array.Reverse(scratch, 0, 8);
@@ -490,8 +488,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public int ReadInt32BigEndian()
     {
-        byte[] bytes = scratch;
-        ReadBytes(bytes, 0, 4);
+        ReadBytes(scratch, 0, 4);
 
         if (System.BitConverter.IsLittleEndian)
             System.Array.Reverse(scratch, 0, 4);
@@ -510,8 +507,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public uint ReadUInt32BigEndian()
     {
-        byte[] bytes = scratch;
-        ReadBytes(bytes, 0, 4);
+        ReadBytes(scratch, 0, 4);
         if (System.BitConverter.IsLittleEndian)
             System.Array.Reverse(scratch, 0, 4);
         return System.BitConverter.ToUInt32(scratch, 0);
@@ -525,8 +521,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public short ReadInt16BigEndian()
     {
-        byte[] bytes = scratch;
-        ReadBytes(bytes, 0, 2);
+        ReadBytes(scratch, 0, 2);
 
         if (System.BitConverter.IsLittleEndian)
             System.Array.Reverse(scratch, 0, 2);
@@ -536,8 +531,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
 
     public ushort ReadUInt16BigEndian()
     {
-        byte[] bytes = scratch;
-        ReadBytes(bytes, 0, 2);
+        ReadBytes(scratch, 0, 2);
 
         if (System.BitConverter.IsLittleEndian)
             System.Array.Reverse(scratch, 0, 2);
