@@ -24,74 +24,74 @@ internal static class CurveTables
     static CurveTables()
     {
         System.Collections.Generic.List<ErrorCode2> list = new System.Collections.Generic.List<ErrorCode2>();
-        list.Add((ErrorCode2)1162036310);
-        list.Add((ErrorCode2)1162036304);
-        list.Add((ErrorCode2)1162038102);
-        list.Add((ErrorCode2)1162038096);
-        list.Add((ErrorCode2)1162036224);
-        list.Add((ErrorCode2)4539211);
+        list.Add(ErrorCode2.Ecdv);
+        list.Add(ErrorCode2.Ecdp);
+        list.Add(ErrorCode2.Eckv);
+        list.Add(ErrorCode2.Eckp);
+        list.Add(ErrorCode2.Ecd);
+        list.Add(ErrorCode2.EckShort);
         genericKinds = list;
 
         List<ErrorCode2> list2 = new List<ErrorCode2>();
-        list2.Add((ErrorCode2)1162036224);
-        list2.Add((ErrorCode2)1162040064);
-        list2.Add((ErrorCode2)1162036310);
-        list2.Add((ErrorCode2)1162036304);
+        list2.Add(ErrorCode2.Ecd);
+        list2.Add(ErrorCode2.Ecs);
+        list2.Add(ErrorCode2.Ecdv);
+        list2.Add(ErrorCode2.Ecdp);
         compressibleKinds = list2;
 
         List<ErrorCode2> list3 = new List<ErrorCode2>();
-        list3.Add((ErrorCode2)4539211);
-        list3.Add((ErrorCode2)1162038016);
-        list3.Add((ErrorCode2)1162038102);
-        list3.Add((ErrorCode2)1162038096);
+        list3.Add(ErrorCode2.EckShort);
+        list3.Add(ErrorCode2.Eck);
+        list3.Add(ErrorCode2.Eckv);
+        list3.Add(ErrorCode2.Eckp);
         compressedOnlyKinds = list3;
 
         Dictionary<ErrorCode2, ErrorCode2> dictionary = new Dictionary<ErrorCode2, ErrorCode2>();
-        dictionary.Add((ErrorCode2)0, (ErrorCode2)0);
-        dictionary.Add((ErrorCode2)1162036224, (ErrorCode2)4539211);
-        dictionary.Add((ErrorCode2)4539211, (ErrorCode2)1162036224);
-        dictionary.Add((ErrorCode2)1162036304, (ErrorCode2)1162038096);
-        dictionary.Add((ErrorCode2)1162036310, (ErrorCode2)1162038102);
-        dictionary.Add((ErrorCode2)1162038096, (ErrorCode2)1162036304);
-        dictionary.Add((ErrorCode2)1162038102, (ErrorCode2)1162036310);
-        dictionary.Add((ErrorCode2)1162038016, (ErrorCode2)1162040064);
-        dictionary.Add((ErrorCode2)1162040064, (ErrorCode2)1162038016);
+        dictionary.Add(ErrorCode2.None, ErrorCode2.None);
+        dictionary.Add(ErrorCode2.Ecd, ErrorCode2.EckShort);
+        dictionary.Add(ErrorCode2.EckShort, ErrorCode2.Ecd);
+        dictionary.Add(ErrorCode2.Ecdp, ErrorCode2.Eckp);
+        dictionary.Add(ErrorCode2.Ecdv, ErrorCode2.Eckv);
+        dictionary.Add(ErrorCode2.Eckp, ErrorCode2.Ecdp);
+        dictionary.Add(ErrorCode2.Eckv, ErrorCode2.Ecdv);
+        dictionary.Add(ErrorCode2.Eck, ErrorCode2.Ecs);
+        dictionary.Add(ErrorCode2.Ecs, ErrorCode2.Eck);
         oppositeKinds = dictionary;
 
         Dictionary<ErrorCode2, ErrorCode2> dictionary2 = new Dictionary<ErrorCode2, ErrorCode2>();
-        dictionary2.Add((ErrorCode2)0, (ErrorCode2)0);
-        dictionary2.Add((ErrorCode2)1162036224, (ErrorCode2)1162036224);
-        dictionary2.Add((ErrorCode2)4539211, (ErrorCode2)4539211);
-        dictionary2.Add((ErrorCode2)1162036304, (ErrorCode2)1162036224);
-        dictionary2.Add((ErrorCode2)1162036310, (ErrorCode2)1162036224);
-        dictionary2.Add((ErrorCode2)1162038096, (ErrorCode2)4539211);
-        dictionary2.Add((ErrorCode2)1162038102, (ErrorCode2)4539211);
-        dictionary2.Add((ErrorCode2)1162038016, (ErrorCode2)1162038016);
-        dictionary2.Add((ErrorCode2)1162040064, (ErrorCode2)1162040064);
+        dictionary2.Add(ErrorCode2.None, ErrorCode2.None);
+        dictionary2.Add(ErrorCode2.Ecd, ErrorCode2.Ecd);
+        dictionary2.Add(ErrorCode2.EckShort, ErrorCode2.EckShort);
+        dictionary2.Add(ErrorCode2.Ecdp, ErrorCode2.Ecd);
+        dictionary2.Add(ErrorCode2.Ecdv, ErrorCode2.Ecd);
+        dictionary2.Add(ErrorCode2.Eckp, ErrorCode2.EckShort);
+        dictionary2.Add(ErrorCode2.Eckv, ErrorCode2.EckShort);
+        dictionary2.Add(ErrorCode2.Eck, ErrorCode2.Eck);
+        dictionary2.Add(ErrorCode2.Ecs, ErrorCode2.Ecs);
         canonicalKinds = dictionary2;
 
         Dictionary<ErrorCode2, ErrorCode2> dictionary3 = new Dictionary<ErrorCode2, ErrorCode2>();
-        dictionary3.Add((ErrorCode2)0, (ErrorCode2)0);
-        dictionary3.Add((ErrorCode2)1162036224, (ErrorCode2)1162036310);
-        dictionary3.Add((ErrorCode2)4539211, (ErrorCode2)1162038102);
-        dictionary3.Add((ErrorCode2)1162036304, (ErrorCode2)1162036310);
-        dictionary3.Add((ErrorCode2)1162036310, (ErrorCode2)1162036310);
-        dictionary3.Add((ErrorCode2)1162038096, (ErrorCode2)1162038102);
-        dictionary3.Add((ErrorCode2)1162038102, (ErrorCode2)1162038102);
-        dictionary3.Add((ErrorCode2)1162038016, (ErrorCode2)1162038016);
-        dictionary3.Add((ErrorCode2)1162040064, (ErrorCode2)1162040064);
+        dictionary3.Add(ErrorCode2.None, ErrorCode2.None);
+        dictionary3.Add(ErrorCode2.Ecd, ErrorCode2.Ecdv);
+        dictionary3.Add(ErrorCode2.EckShort, ErrorCode2.Eckv);
+        dictionary3.Add(ErrorCode2.Ecdp, ErrorCode2.Ecdv);
+        dictionary3.Add(ErrorCode2.Ecdv, ErrorCode2.Ecdv);
+        dictionary3.Add(ErrorCode2.Eckp, ErrorCode2.Eckv);
+        dictionary3.Add(ErrorCode2.Eckv, ErrorCode2.Eckv);
+        dictionary3.Add(ErrorCode2.Eck, ErrorCode2.Eck);
+        dictionary3.Add(ErrorCode2.Ecs, ErrorCode2.Ecs);
         primaryKinds = dictionary3;
 
         Dictionary<ErrorCode2, ErrorCode2> dictionary4 = new Dictionary<ErrorCode2, ErrorCode2>();
-        dictionary4.Add((ErrorCode2)0, (ErrorCode2)0);
-        dictionary4.Add((ErrorCode2)1162036224, (ErrorCode2)1162036304);
-        dictionary4.Add((ErrorCode2)4539211, (ErrorCode2)1162038096);
-        dictionary4.Add((ErrorCode2)1162036304, (ErrorCode2)1162036304);
-        dictionary4.Add((ErrorCode2)1162036310, (ErrorCode2)1162036304);
-        dictionary4.Add((ErrorCode2)1162038096, (ErrorCode2)1162038096);
-        dictionary4.Add((ErrorCode2)1162038102, (ErrorCode2)1162038096);
-        dictionary4.Add((ErrorCode2)1162038016, (ErrorCode2)1162038016);
-        dictionary4.Add((ErrorCode2)1162040064, (ErrorCode2)1162040064);
+        dictionary4.Add(ErrorCode2.None, ErrorCode2.None);
+        dictionary4.Add(ErrorCode2.Ecd, ErrorCode2.Ecdp);
+        dictionary4.Add(ErrorCode2.EckShort, ErrorCode2.Eckp);
+        dictionary4.Add(ErrorCode2.Ecdp, ErrorCode2.Ecdp);
+        dictionary4.Add(ErrorCode2.Ecdv, ErrorCode2.Ecdp);
+        dictionary4.Add(ErrorCode2.Eckp, ErrorCode2.Eckp);
+        dictionary4.Add(ErrorCode2.Eckv, ErrorCode2.Eckp);
+        dictionary4.Add(ErrorCode2.Eck, ErrorCode2.Eck);
+        dictionary4.Add(ErrorCode2.Ecs, ErrorCode2.Ecs);
         secondaryKinds = dictionary4;
         // A single cached delegate is shared by every padding check instead of a new one being
         // created on each call.
@@ -155,7 +155,7 @@ internal static class CurveTables
     {
         BinaryBuffer reader = new BinaryBuffer(blob);
         int magic = reader.ReadInt32BigEndian();
-        if (magic != 1162036310 && magic != 1162038102) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89112));
+        if (magic != (int)ErrorCode2.Ecdv && magic != (int)ErrorCode2.Eckv) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89112));
         int length = reader.ReadByte();
         reader.Advance(3);
         // A pair blob is an 8-byte header followed by three fields of length bytes each: public
@@ -221,7 +221,7 @@ internal static class CurveTables
         }
         else
         {
-            if (family != (ErrorCode2)1162040064 && family != (ErrorCode2)1162038016) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89112));
+            if (family != ErrorCode2.Ecs && family != ErrorCode2.Eck) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89112));
             byte suffix = GetMagicSuffix(length, true);
             // For non-generic kinds the low byte of the magic must equal the suffix derived from
             // the coordinate length, so a header whose family matches but whose size does not is
@@ -345,7 +345,7 @@ internal static class CurveTables
         if (!IsGeneric((ErrorCode2)magic))
         {
             ErrorCode2 family = (ErrorCode2)(int)(magic & 4294967040L);
-            if (family != (ErrorCode2)1162040064 && family != (ErrorCode2)1162038016) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89467));
+            if (family != ErrorCode2.Ecs && family != ErrorCode2.Eck) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89467));
             byte suffix = GetMagicSuffix(length, false);
             if ((magic & 255) != suffix) throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(89467));
         }
