@@ -11,9 +11,9 @@ internal static class CurveTables
 
     private static System.Collections.Generic.List<ErrorCode2> compressedOnlyKinds;
 
-    private static System.Collections.Generic.Dictionary<ErrorCode2, ErrorCode2> primaryKinds;
+    private static System.Collections.Generic.Dictionary<ErrorCode2, ErrorCode2> privateBlobKinds;
 
-    private static System.Collections.Generic.Dictionary<ErrorCode2, ErrorCode2> secondaryKinds;
+    private static System.Collections.Generic.Dictionary<ErrorCode2, ErrorCode2> publicBlobKinds;
 
     private static System.Collections.Generic.Dictionary<ErrorCode2, ErrorCode2> canonicalKinds;
 
@@ -80,7 +80,7 @@ internal static class CurveTables
         dictionary3.Add(ErrorCode2.Eckv, ErrorCode2.Eckv);
         dictionary3.Add(ErrorCode2.Eck, ErrorCode2.Eck);
         dictionary3.Add(ErrorCode2.Ecs, ErrorCode2.Ecs);
-        primaryKinds = dictionary3;
+        privateBlobKinds = dictionary3;
 
         Dictionary<ErrorCode2, ErrorCode2> dictionary4 = new Dictionary<ErrorCode2, ErrorCode2>();
         dictionary4.Add(ErrorCode2.None, ErrorCode2.None);
@@ -92,7 +92,7 @@ internal static class CurveTables
         dictionary4.Add(ErrorCode2.Eckv, ErrorCode2.Eckp);
         dictionary4.Add(ErrorCode2.Eck, ErrorCode2.Eck);
         dictionary4.Add(ErrorCode2.Ecs, ErrorCode2.Ecs);
-        secondaryKinds = dictionary4;
+        publicBlobKinds = dictionary4;
         // A single cached delegate is shared by every padding check instead of a new one being
         // created on each call.
         nonZeroPaddingError = new System.Func<System.Exception>(CreateNonZeroPaddingException);
@@ -115,10 +115,10 @@ internal static class CurveTables
         => compressedOnlyKinds.Contains(kind);
 
     public static ErrorCode2 GetPrimary(this ErrorCode2 kind)
-        => primaryKinds[kind];
+        => privateBlobKinds[kind];
 
     public static ErrorCode2 GetSecondary(this ErrorCode2 kind)
-        => secondaryKinds[kind];
+        => publicBlobKinds[kind];
 
     public static byte[] EncodePair(byte[] privateKey, byte[] publicKey, ErrorCode2 kind, int keyLength)
     {
