@@ -250,8 +250,7 @@ internal static class CurveTables
     private static string GetGenericCurveOid(int length)
     {
         string oid;
-        int size = length;
-        switch (size)
+        switch (length)
         {
             case 32:
                 oid = StringLookup.GetString(6541);
@@ -272,8 +271,7 @@ internal static class CurveTables
     private static string GetNamedCurveOid(int length)
     {
         string oid;
-        int size = length;
-        switch (size)
+        switch (length)
         {
             case 32:
                 oid = StringLookup.GetString(20762);
@@ -330,8 +328,7 @@ internal static class CurveTables
             buffer.WriteBytes(padding);
         }
 
-        key = buffer.ToArray();
-        return key;
+        return buffer.ToArray();
     }
 
     public static byte[] DecodeKeyInfo(byte[] blob, bool isSingleCoordinate)
@@ -389,8 +386,7 @@ internal static class CurveTables
     private static byte GetMagicSuffix(int length, bool isPrivate)
     {
         int digit;
-        int size = length;
-        switch (size)
+        switch (length)
         {
             case 32:
                 digit = 1;
