@@ -150,8 +150,7 @@ internal static class NatCodec
         else
             next = 0;
 
-        ulong high = (next);
-        return (uint)(current >> bitOffset | high << (64 - bitOffset));
+        return (uint)(current >> bitOffset | next << (64 - bitOffset));
     }
 
     /// <summary>
@@ -173,8 +172,7 @@ internal static class NatCodec
         else
             next = 0;
 
-        ulong high = next;
-        return current >> shift | high << (64 - shift);
+        return current >> shift | next << (64 - shift);
     }
 
     public static uint[] BytesToWords(byte[] bytes, int offset, int length)
