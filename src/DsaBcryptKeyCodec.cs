@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 //https://msdn.microsoft.com/en-us/library/windows/desktop/aa375528(v=vs.85).aspx
 internal class DsaBcryptKeyCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 {
-	public Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo DecodePrivateKey(byte[] pkcs8)
+	public Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo DecodePrivateKey(byte[] data)
 	{
-		var param = DecodeBlob(pkcs8, true);
+		var param = DecodeBlob(data, true);
 		return new Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo(param);
 	}
 

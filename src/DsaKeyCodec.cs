@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 //https://msdn.microsoft.com/en-us/library/windows/desktop/aa375531(v=vs.85).aspx
 internal class DsaKeyCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 {
-	public Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo DecodePrivateKey(byte[] pkcs8)
+	public Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo DecodePrivateKey(byte[] data)
 	{
-		var param = DecodeBlob(pkcs8, true);
+		var param = DecodeBlob(data, true);
 		return new Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo(param);
 	}
 
@@ -57,10 +57,10 @@ internal class DsaKeyCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 
 		var writer = new BinaryBuffer(keyBlob);
 
-		int mode = isPrivate ? DsaParameterValidator.BCRYPT_DSA_PRIVATE_MAGIC : DsaParameterValidator.BCRYPT_DSA_PUBLIC_MAGIC;
+		int magic = isPrivate ? DsaParameterValidator.BCRYPT_DSA_PRIVATE_MAGIC : DsaParameterValidator.BCRYPT_DSA_PUBLIC_MAGIC;
 
 		// append header
-		writer.WriteInt32(mode);
+		writer.WriteInt32(magic);
 		writer.WriteInt32(dsaParam.P.Length);
 
 		// Seed and counter are written only when both are present; otherwise 24 bytes of 0xff take
@@ -103,16 +103,16 @@ internal class DsaKeyCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 
 		DsaParameterValidator.ValidateHeader(reader, isPrivate);
 		// The field after the magic is read as a byte count and used for P, G and Y alike.
-		int bitLength = reader.ReadInt32();
+		int pLength = reader.ReadInt32();
 
 		int counter = reader.ReadInt32();
 
 		var seed = reader.ReadBytes(DsaParameterValidator.SeedLength);
 		// Q and the private X are read as fixed 20-byte fields, the same length as the seed.
 		var q = reader.ReadBytes(DsaParameterValidator.SeedLength);
-		var p = reader.ReadBytes(bitLength);
-		var g = reader.ReadBytes(bitLength);
-		var y = reader.ReadBytes(bitLength);
+		var p = reader.ReadBytes(pLength);
+		var g = reader.ReadBytes(pLength);
+		var y = reader.ReadBytes(pLength);
 
 		var x = isPrivate ? reader.ReadBytes(DsaParameterValidator.SeedLength) : null;
 
