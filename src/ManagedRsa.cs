@@ -511,23 +511,23 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 		WrapKeyOptionsToAlgorithmId(options, out useOaep);
 
 		// decrypt
-		var encryptedData = DecryptValue(data);
+		var decryptedData = DecryptValue(data);
 
 		if (useOaep)
 		{
-			int keySize = ((KeySizeValue + 7) / 8);
+			int modulusLength = ((KeySizeValue + 7) / 8);
 			var hashProvider = new HashComputer2(options.HashId);
 			var maskGeneratorHashProvider = new HashComputer2(options.SecondHashId);
-			var mgf = new IesEngine(hashProvider, new Mgf1(maskGeneratorHashProvider));
+			var oaep = new IesEngine(hashProvider, new Mgf1(maskGeneratorHashProvider));
 			// OAEP decoding expects a full modulus-length block, so leading zeros lost in
 			// DecryptValue are restored first.
-			return mgf.DecryptCore(keySize, ByteArrayUtilities.PadLeft(encryptedData, keySize), options.Key);
+			return oaep.DecryptCore(modulusLength, ByteArrayUtilities.PadLeft(decryptedData, modulusLength), options.Key);
 		}
 		else
 		{
 			// The decrypted integer drops its leading zero byte, which lines up with the layout
 			// RemovePkcs1Padding expects. exact=true makes bad padding throw.
-			return RemovePkcs1Padding(encryptedData, 2, true);
+			return RemovePkcs1Padding(decryptedData, 2, true);
 		}
 	}
 
@@ -549,27 +549,27 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 		bool useOaep;
 		WrapKeyOptionsToAlgorithmId(options, out useOaep);
 
-		int keySize = ((KeySizeValue + 7) / 8);
+		int modulusLength = ((KeySizeValue + 7) / 8);
 
 		byte[] paddedKeyData;
 		if (useOaep)
 		{
 			var hashProvider = new HashComputer2(options.HashId);
 			var maskGeneratorHashProvider = new HashComputer2(options.SecondHashId);
-			var mgf = new IesEngine(hashProvider, new Mgf1(maskGeneratorHashProvider));
+			var oaep = new IesEngine(hashProvider, new Mgf1(maskGeneratorHashProvider));
 
-			paddedKeyData = mgf.EncryptCore(keySize, keyData, 0, keyData.Length, options.Key);
+			paddedKeyData = oaep.EncryptCore(modulusLength, keyData, 0, keyData.Length, options.Key);
 		}
 		else
 		{
-			paddedKeyData = CreatePaddedBlock(keySize, keyData, 2);
+			paddedKeyData = CreatePaddedBlock(modulusLength, keyData, 2);
 		}
 
 		var encryptedData = EncryptValue(paddedKeyData);
 
 		// EncryptValue drops leading zero bytes, so the ciphertext is padded back to the modulus
 		// length.
-		return ByteArrayUtilities.PadLeft(encryptedData, keySize);
+		return ByteArrayUtilities.PadLeft(encryptedData, modulusLength);
 	}
 
 	private static void WrapKeyOptionsToAlgorithmId(HashSpec options, out bool useOaep)
@@ -767,20 +767,20 @@ internal class ManagedRsa : System.Security.Cryptography.RSA, IKeyAlgorithm, ISi
 
 		var objectIdentifier = ToObjectIdentifier(oid);
 
-		byte[] oao;
+		byte[] blockData;
 		if (objectIdentifier == null)
 		{
-			oao = rgbHash;
+			blockData = rgbHash;
 		}
 		else
 		{
 			var digestInfo = new KeyAlgorithmInfo(objectIdentifier, rgbHash);
-			oao = DerWriter.Encode(digestInfo);
+			blockData = DerWriter.Encode(digestInfo);
 		}
 
 		// The block is one byte shorter than the modulus because the leading zero is omitted,
 		// which keeps its value below n.
-		var block = CreatePaddedBlock((provider.KeySize + 7) / 8, oao, 1);
+		var block = CreatePaddedBlock((provider.KeySize + 7) / 8, blockData, 1);
 
 		// Signing applies the private exponent and throws if D is unknown. The result is
 		// left-padded to the modulus length.
