@@ -53,34 +53,33 @@ internal class Asn1DecodingStream : StreamBase
 		}
 	}
 
-	public Asn1DecodingStream(IAsn1Node a)
+	public Asn1DecodingStream(IAsn1Node node)
 	{
-		if (a == null)
+		if (node == null)
 		{
 			throw new ArgumentNullException(StringLookup.GetString(91833));
 		}
-		this.currentNode = new TaggedNode(a, 0);
+		this.currentNode = new TaggedNode(node, 0);
 	}
 
-	public static void Decode(IAsn1Node a, byte[] b)
+	public static void Decode(IAsn1Node node, byte[] data)
 	{
-		Asn1DecodingStream.Decode(a, b, 0, b.Length);
+		Asn1DecodingStream.Decode(node, data, 0, data.Length);
 	}
 
-	public static void Decode(IAsn1Node a, byte[] b, int i, int m)
+	public static void Decode(IAsn1Node node, byte[] data, int offset, int count)
 	{
-		Asn1DecodingStream decodingStream = new Asn1DecodingStream(a);
-		decodingStream.Write(b, i, m);
+		Asn1DecodingStream decodingStream = new Asn1DecodingStream(node);
+		decodingStream.Write(data, offset, count);
 		// Checks that the data ended on a complete element; a truncated input throws here instead
 		// of passing silently.
 		decodingStream.CloseStream();
 	}
 
-	public static bool IsNonNegative(byte[] a, int b, int i)
+	public static bool IsNonNegative(byte[] data, int offset, int length)
 	{
-		int num = i;
 		// The sign bit of the first byte at the offset decides the sign.
-		if (num > 0 && (a[b] & 128) != 0)
+		if (length > 0 && (data[offset] & 128) != 0)
 		{
 			return false;
 		}
@@ -117,13 +116,13 @@ internal class Asn1DecodingStream : StreamBase
 	/// Checks a decoded tag against what the handler expects: string and time families match their
 	/// wildcard, simple types must be primitive, Sequence and Set constructed.
 	/// </summary>
-	internal static void ValidateTagType(Asn1Type a, Asn1Type b, bool i)
+	internal static void ValidateTagType(Asn1Type expected, Asn1Type actual, bool constructed)
 	{
-		if (a == Asn1Type.Any || a == Asn1Type.Choice)
+		if (expected == Asn1Type.Any || expected == Asn1Type.Choice)
 		{
 			return;
 		}
-		Asn1Type asn1Type = b;
+		Asn1Type asn1Type = actual;
 		switch (asn1Type)
 		{
 			case Asn1Type.AnyString:
@@ -141,9 +140,9 @@ internal class Asn1DecodingStream : StreamBase
 			{
 				// The wildcard accepts any member of its family, so the value is mapped to it
 				// before the final equality check.
-				if (a == Asn1Type.AnyString)
+				if (expected == Asn1Type.AnyString)
 				{
-					b = a;
+					actual = expected;
 				}
 				break;
 			}
@@ -151,9 +150,9 @@ internal class Asn1DecodingStream : StreamBase
 			case Asn1Type.UtcTime:
 			case Asn1Type.GeneralizedTime:
 			{
-				if (a == Asn1Type.AnyTime)
+				if (expected == Asn1Type.AnyTime)
 				{
-					b = a;
+					actual = expected;
 				}
 				break;
 			}
@@ -163,7 +162,7 @@ internal class Asn1DecodingStream : StreamBase
 			case Asn1Type.Oid:
 			case Asn1Type.Enumerated:
 			{
-				if (i)
+				if (constructed)
 				{
 					throw new CryptographicException(StringUtilities.Format(StringLookup.GetString(91930), new object[] { asn1Type.ToString().ToUpperInvariant() }));
 				}
@@ -172,7 +171,7 @@ internal class Asn1DecodingStream : StreamBase
 			case Asn1Type.Sequence:
 			case Asn1Type.Set:
 			{
-				if (!i)
+				if (!constructed)
 				{
 					throw new CryptographicException(StringLookup.GetString(91965));
 				}
@@ -187,15 +186,15 @@ internal class Asn1DecodingStream : StreamBase
 				throw new CryptographicException(StringLookup.GetString(92030));
 			}
 		}
-		if (b != a)
+		if (actual != expected)
 		{
 			throw new CryptographicException(StringLookup.GetString(92118));
 		}
 	}
 
-	private static Asn1Type ToAsn1Type(int a)
+	private static Asn1Type ToAsn1Type(int typeCode)
 	{
-		Asn1Type asn1Type = (Asn1Type)a;
+		Asn1Type asn1Type = (Asn1Type)typeCode;
 		switch (asn1Type)
 		{
 			case Asn1Type.AnyString:
@@ -227,11 +226,11 @@ internal class Asn1DecodingStream : StreamBase
 			}
 		}
 		// Tag numbers outside the known list become Unknown rather than an unchecked enum value.
-		if (!Enum.IsDefined(typeof(Asn1Type), a))
+		if (!Enum.IsDefined(typeof(Asn1Type), typeCode))
 		{
 			return Asn1Type.Unknown;
 		}
-		return (Asn1Type)Enum.ToObject(typeof(Asn1Type), a);
+		return (Asn1Type)Enum.ToObject(typeof(Asn1Type), typeCode);
 	}
 
 	private void PushState()
@@ -330,23 +329,23 @@ internal class Asn1DecodingStream : StreamBase
 				}
 				else
 				{
-					int num = 0;
+					int chunkLength = 0;
 					if (this.contentEnd >= 0)
 					{
 						// Copies no further than the end of this element, so bytes past it are
 						// parsed as the next tag.
-						num = Math.Min(count, this.contentEnd - this.position);
+						chunkLength = Math.Min(count, this.contentEnd - this.position);
 					}
 					else
 					{
-						num = count;
+						chunkLength = count;
 					}
-					count -= num;
-					this.position += num;
-					bool flag = this.position == this.contentEnd;
-					this.currentNode.WriteContent(buffer, offset, num);
-					offset += num;
-					if (!flag)
+					count -= chunkLength;
+					this.position += chunkLength;
+					bool reachedEnd = this.position == this.contentEnd;
+					this.currentNode.WriteContent(buffer, offset, chunkLength);
+					offset += chunkLength;
+					if (!reachedEnd)
 					{
 						continue;
 					}
@@ -368,7 +367,7 @@ internal class Asn1DecodingStream : StreamBase
 				}
 				this.PopState();
 			}
-			int num1 = buffer[offset];
+			int octet = buffer[offset];
 			this.position++;
 			offset++;
 			count--;
@@ -378,27 +377,27 @@ internal class Asn1DecodingStream : StreamBase
 				{
 					// A zero byte in Start is taken as end-of-contents only inside an
 					// indefinite-length parent.
-					if (num1 == 0 && this.contentEnd < 0)
+					if (octet == 0 && this.contentEnd < 0)
 					{
 						this.state = Asn1DecodingStream.ParseState.EndOfContents;
 					}
 					else
 					{
-						bool isConstructed = (num1 & 32) != 0;
+						bool isConstructed = (octet & 32) != 0;
 						int typeCode;
 						int tag;
-						if ((num1 & 128) != 0)
+						if ((octet & 128) != 0)
 						{
 							// Context-specific tags are offset by 65536 so they never clash with
 							// child positions; the type is left unknown.
-							tag = 65536 + (num1 & 31);
+							tag = 65536 + (octet & 31);
 							typeCode = -1;
 						}
 						else
 						{
 							this.childIndex++;
 							tag = this.childIndex;
-							typeCode = num1 & 31;
+							typeCode = octet & 31;
 						}
 						if (this.finished)
 						{
@@ -427,16 +426,16 @@ internal class Asn1DecodingStream : StreamBase
 				}
 				case Asn1DecodingStream.ParseState.Length2:
 				{
-					if (num1 < 128)
+					if (octet < 128)
 					{
 						this.lengthBytesLeft = 0;
 						this.state = Asn1DecodingStream.ParseState.Content;
 						this.contentStart = this.position;
 						// Short form: the byte is the length, e.g. 0x05 means five content bytes
 						// follow.
-						this.contentEnd = this.position + num1;
+						this.contentEnd = this.position + octet;
 					}
-					else if (num1 == 128)
+					else if (octet == 128)
 					{
 						this.lengthBytesLeft = 0;
 						this.state = Asn1DecodingStream.ParseState.Content;
@@ -449,7 +448,7 @@ internal class Asn1DecodingStream : StreamBase
 					}
 					else
 					{
-						this.lengthBytesLeft = num1 & 127;
+						this.lengthBytesLeft = octet & 127;
 						// At most four length bytes keep the length within an int.
 						if (this.lengthBytesLeft > 4)
 						{
@@ -462,7 +461,7 @@ internal class Asn1DecodingStream : StreamBase
 				}
 				case Asn1DecodingStream.ParseState.LongLength:
 				{
-					this.lengthValue = (this.lengthValue << 8) + num1;
+					this.lengthValue = (this.lengthValue << 8) + octet;
 					// A fourth length byte with the top bit set makes the value negative, which is
 					// rejected.
 					if (this.lengthValue < 0)
@@ -480,7 +479,7 @@ internal class Asn1DecodingStream : StreamBase
 				}
 				case Asn1DecodingStream.ParseState.EndOfContents:
 				{
-					if (num1 != 0)
+					if (octet != 0)
 					{
 						throw new CryptographicException(StringLookup.GetString(90140));
 					}
@@ -549,13 +548,13 @@ internal class Asn1DecodingStream : StreamBase
 
 		public readonly IAsn1Node Node;
 
-		public SavedState(int a, int b, int i, bool m, IAsn1Node n)
+		public SavedState(int childIndex, int contentStart, int contentEnd, bool isConstructed, IAsn1Node node)
 		{
-			this.ChildIndex = a;
-			this.ContentStart = b;
-			this.ContentEnd = i;
-			this.IsConstructed = m;
-			this.Node = n;
+			this.ChildIndex = childIndex;
+			this.ContentStart = contentStart;
+			this.ContentEnd = contentEnd;
+			this.IsConstructed = isConstructed;
+			this.Node = node;
 		}
 	}
 
