@@ -418,13 +418,13 @@ internal class Asn1DecodingStream : StreamBase
 							this.currentNode = NullNode.Instance;
 						}
 						this.currentNode.WriteTag(asn1Type, isConstructed, tag);
-						this.state = Asn1DecodingStream.ParseState.Length2;
+						this.state = Asn1DecodingStream.ParseState.Length;
 						// Counting restarts for the new element's own children.
 						this.childIndex = -1;
 					}
 					break;
 				}
-				case Asn1DecodingStream.ParseState.Length2:
+				case Asn1DecodingStream.ParseState.Length:
 				{
 					if (octet < 128)
 					{
@@ -561,7 +561,7 @@ internal class Asn1DecodingStream : StreamBase
 	private enum ParseState
 	{
 		Start,
-		Length2,
+		Length,
 		LongLength,
 		Content,
 		EndOfContents
