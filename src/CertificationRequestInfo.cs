@@ -71,14 +71,13 @@ internal class CertificationRequestInfo : Asn1.IAsn1Node
 
     Asn1.IAsn1Node Asn1.IAsn1Node.AddChild(Asn1.Asn1Type tagType, bool constructed, int index)
     {
-        int num = index;
         Asn1.IAsn1Node result;
-        switch (num)
+        switch (index)
         {
             default:
                 // Index 65536 is context tag [0], decoded as a SET into the existing attributes
                 // collection.
-                result = ((num == 65536) ? new Asn1TaggedNode(attributes, 0, Asn1.Asn1Type.Set) : null);
+                result = ((index == 65536) ? new Asn1TaggedNode(attributes, 0, Asn1.Asn1Type.Set) : null);
                 break;
             case 0:
                 version = new IntegerValue();
@@ -96,7 +95,7 @@ internal class CertificationRequestInfo : Asn1.IAsn1Node
         return result;
     }
 
-    void Asn1.IAsn1Node.WriteContent(byte[] data, int offset, int tagLength)
+    void Asn1.IAsn1Node.WriteContent(byte[] data, int offset, int count)
     {
     }
 
