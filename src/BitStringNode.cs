@@ -33,7 +33,7 @@ internal class BitStringNode : IAsn1Node
         get { return m_unusedBits; }
         set { m_unusedBits = value; }
     }
-    public virtual void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 dataLength)
+    public virtual void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 tag)
     {
         m_ms = new MemoryStream();
         if (constructedEncoding)
@@ -41,7 +41,7 @@ internal class BitStringNode : IAsn1Node
             m_inner = new BitStringPayload(this);
         }
     }
-    public virtual IAsn1Node AddChild(Asn1Type identifier, Boolean dataLengthDetermined, Int32 dataLength)
+    public virtual IAsn1Node AddChild(Asn1Type identifier, Boolean constructedEncoding, Int32 tag)
     {
         return m_inner;
     }
@@ -134,7 +134,7 @@ internal class BitStringNode : IAsn1Node
         {
             m_parent = parent;
         }
-        public void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 dataLength)
+        public void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 tag)
         {
             // A segment may only follow when no unused-bits count has been set yet; otherwise it
             // throws.
@@ -145,7 +145,7 @@ internal class BitStringNode : IAsn1Node
             m_ms = new MemoryStream();
         }
 
-        public IAsn1Node AddChild(Asn1Type identifier, Boolean dataLengthDetermined, Int32 dataLength)
+        public IAsn1Node AddChild(Asn1Type identifier, Boolean constructedEncoding, Int32 tag)
         {
             // Nested constructed segments are not accepted.
             throw new CryptographicException(StringLookup.GetString(90438));

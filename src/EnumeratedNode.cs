@@ -24,10 +24,10 @@ internal class EnumeratedNode : PrimitiveNode
         // The copy keeps the node apart from later changes to the caller's array.
         return (byte[])data.Clone();
     }
-    public override void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 dataLength)
+    public override void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 tag)
     {
         Asn1DecodingStream.ValidateTagType(Asn1Type.Enumerated, identifier, constructedEncoding);
-        base.WriteTag(identifier, constructedEncoding, dataLength);
+        base.WriteTag(identifier, constructedEncoding, tag);
     }
     public static EnumeratedNode Decode(byte[] data)
     {
