@@ -215,13 +215,13 @@ internal class DerWriter
         }
 
         // Asn1Node children get a real explicit wrapper. The outer length is the child's whole
-        // encoding (tag, length and content) from GetHeaderLength, and the child then writes its
+        // encoding (tag, length and content) from GetEncodedLength, and the child then writes its
         // own header.
         if (node is Asn1Node) {
             var constructed = (Asn1Node)node;
 
             stream.WriteByte((byte)(0xa0 + tag));
-            WriteLength(constructed.GetHeaderLength());
+            WriteLength(constructed.GetEncodedLength());
             constructed.Accept(this);
 
             return;
@@ -395,11 +395,9 @@ internal abstract class Asn1Node : IAsn1Node
     /// Returns the full encoded size of the node, content plus one tag byte plus length bytes,
     /// using the same ranges as WriteLength. For example, 200 content bytes give 203.
     /// </summary>
-    public int GetHeaderLength() 
+    public int GetEncodedLength() 
 {
-        var val = Length;
-
-        int size = val;
+        int size = Length;
 
         if (size < 128) {
             return size + 2;
