@@ -368,24 +368,25 @@ internal abstract class Asn1Node : IAsn1Node
     }
 
     /// <summary>
-    /// An explicit tag makes AddChild return a wrapper that feeds inner content back into this
-    /// node. Otherwise AddChild returns whatever wrapper was set before, which is null if none was.
+    /// A constructed encoding makes AddChild return a wrapper that feeds inner content back into
+    /// this node. Otherwise AddChild returns whatever wrapper was set before, which is null if none
+    /// was.
     /// </summary>
     public virtual void WriteTag(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
         this.tag = tag;
 
-        if (exp) {
+        if (constructed) {
             current = new WrapperNode(this);
         }
     }
 
     public virtual IAsn1Node AddChild(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
         return current;
@@ -426,38 +427,38 @@ internal abstract class Asn1Node : IAsn1Node
     /// </summary>
     protected class WrapperNode : IAsn1Node 
 {
-        readonly Asn1Node base_;
+        readonly Asn1Node owner;
 
         public void WriteTag(
-            Asn1Type t,
-            bool p,
+            Asn1Type tag,
+            bool constructed,
             int tagNo) 
 {
         }
 
-        public WrapperNode(Asn1Node base_) 
+        public WrapperNode(Asn1Node owner) 
 {
-            this.base_ = base_;
+            this.owner = owner;
         }
 
         public IAsn1Node AddChild(
-            Asn1Type t,
-            bool p,
+            Asn1Type tag,
+            bool constructed,
             int tagNo) 
 {
             throw new CryptographicException(StringLookup.GetString(90438));
         }
 
-        public void WriteContent(byte[] b, int s, int l) 
+        public void WriteContent(byte[] buffer, int offset, int count) 
 {
-            base_.WriteContent(b, s, l);
+            owner.WriteContent(buffer, offset, count);
         }
 
         public void Close2() 
 {
         }
 
-        void IAsn1Node.Accept(DerWriter b) 
+        void IAsn1Node.Accept(DerWriter writer) 
 {
         }
     }
@@ -494,12 +495,12 @@ internal abstract class PrimitiveNode : Asn1Node
     /// </summary>
     public override void WriteTag(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
         raw = null;
         rawLength = 0;
-        base.WriteTag(tag, exp, tagNo);
+        base.WriteTag(tag, constructed, tagNo);
     }
 
     #region IAsn1Node Members
@@ -627,15 +628,15 @@ internal class IntegerValue : PrimitiveNode
 
     public override void WriteTag(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
         Asn1DecodingStream.ValidateTagType(
             Asn1Type.Integer,
             tag,
-            exp);
+            constructed);
 
-        base.WriteTag(tag, exp, tagNo);
+        base.WriteTag(tag, constructed, tagNo);
     }
 
     #region Value conversions
@@ -736,15 +737,15 @@ internal class TimeValue : PrimitiveNode
 
     public override void WriteTag(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
         Asn1DecodingStream.ValidateTagType(
             Asn1Type.AnyTime,
             tag,
-            exp);
+            constructed);
 
-        base.WriteTag(tag, exp, tagNo);
+        base.WriteTag(tag, constructed, tagNo);
     }
 
     #region Conversion methods
@@ -1010,7 +1011,7 @@ internal class StringValue : PrimitiveNode
 
     public override void WriteTag(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
         Encoding tmpEnc;
@@ -1018,7 +1019,7 @@ internal class StringValue : PrimitiveNode
         Asn1DecodingStream.ValidateTagType(
             Asn1Type.AnyString,
             tag,
-            exp);
+            constructed);
 
         // Only these string types are converted to text. For other string tags Text stays null and
         // ToString returns an empty string.
@@ -1043,7 +1044,7 @@ internal class StringValue : PrimitiveNode
         
 
         encoding = tmpEnc;
-        base.WriteTag(tag, exp, tagNo);
+        base.WriteTag(tag, constructed, tagNo);
     }
 
     public override void Close2() 
@@ -1090,11 +1091,11 @@ internal class NullValue : PrimitiveNode
 
     public override void WriteTag(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
-        Asn1DecodingStream.ValidateTagType(Asn1Type.Null, tag, exp);
-        base.WriteTag(tag, exp, tagNo);
+        Asn1DecodingStream.ValidateTagType(Asn1Type.Null, tag, constructed);
+        base.WriteTag(tag, constructed, tagNo);
     }
 
     public override string ToString() 
@@ -1155,11 +1156,11 @@ internal class OctetStringValue : PrimitiveNode
 
     public override void WriteTag(
         Asn1Type tag,
-        bool exp,
+        bool constructed,
         int tagNo) 
 {
-        Asn1DecodingStream.ValidateTagType(Asn1Type.OctetString, tag, exp);
-        base.WriteTag(tag, exp, tagNo);
+        Asn1DecodingStream.ValidateTagType(Asn1Type.OctetString, tag, constructed);
+        base.WriteTag(tag, constructed, tagNo);
     }
 
     public static OctetStringValue Decode(
