@@ -138,8 +138,8 @@ internal class DerWriter
             // A definite length must precede the content, so children are first rendered into a
             // buffer. The helper writer is fixed to definite length so nested items are definite
             // too.
-            using (var legacy = new MemoryStream()) {
-                var cloneWriter = new DerWriter(legacy);
+            using (var buffer = new MemoryStream()) {
+                var cloneWriter = new DerWriter(buffer);
 
                 cloneWriter.defLengthLimit = -1;
 
@@ -151,10 +151,10 @@ internal class DerWriter
 
                 stream.WriteByte(first);
 
-                WriteLength((int)(legacy.Length));
+                WriteLength((int)(buffer.Length));
                 // GetBuffer can be larger than the data, so only the first Length bytes are
                 // copied.
-                stream.Write(legacy.GetBuffer(), 0, (int)(legacy.Length));
+                stream.Write(buffer.GetBuffer(), 0, (int)(buffer.Length));
             }
 
             return;
@@ -218,11 +218,11 @@ internal class DerWriter
         // encoding (tag, length and content) from GetEncodedLength, and the child then writes its
         // own header.
         if (node is Asn1Node) {
-            var constructed = (Asn1Node)node;
+            var child = (Asn1Node)node;
 
             stream.WriteByte((byte)(0xa0 + tag));
-            WriteLength(constructed.GetEncodedLength());
-            constructed.Accept(this);
+            WriteLength(child.GetEncodedLength());
+            child.Accept(this);
 
             return;
         }
@@ -237,14 +237,14 @@ internal class DerWriter
     }
 
     public void WriteEncodedBytes(
-        byte[] node) 
+        byte[] encoded) 
 {
-        if (node == null) {
+        if (encoded == null) {
             throw new ArgumentNullException(StringLookup.GetString(20084));
         }
 
         if (forceExplicitTag < 0) {
-            stream.Write(node, 0, node.Length);
+            stream.Write(encoded, 0, encoded.Length);
 
             return;
         }
@@ -252,21 +252,21 @@ internal class DerWriter
         // This is implicit retagging. The constructed bit 0x20 of the original first byte is kept,
         // the class becomes context-specific (0x80), and the tag number is added. For example,
         // 0x30 with tag 1 becomes 0xA1. The array must hold at least the tag byte.
-        byte b = node[0];
-        b &= 0x20;
-        b |= 0x80;
-        b += (byte)forceExplicitTag;
-        stream.WriteByte(b);
+        byte first = encoded[0];
+        first &= 0x20;
+        first |= 0x80;
+        first += (byte)forceExplicitTag;
+        stream.WriteByte(first);
 
-        stream.Write(node, 1, node.Length - 1);
+        stream.Write(encoded, 1, encoded.Length - 1);
         forceExplicitTag = -1;
     }
 
     public void WritePrimitive(
         Asn1Type tag,
-        byte[] node) 
+        byte[] content) 
 {
-        if (node == null) {
+        if (content == null) {
             throw new ArgumentNullException(StringLookup.GetString(20084));
         }
 
@@ -287,15 +287,15 @@ internal class DerWriter
         }
 
         stream.WriteByte((byte)first);
-        WriteLength(node.Length);
-        stream.Write(node, 0, node.Length);
+        WriteLength(content.Length);
+        stream.Write(content, 0, content.Length);
     }
 
     public void WriteEncodable(
         Asn1Type tag,
-        BufferedStream node) 
+        BufferedStream content) 
 {
-        if (node == null) {
+        if (content == null) {
             throw new ArgumentNullException(StringLookup.GetString(29800));
         }
 
@@ -314,8 +314,8 @@ internal class DerWriter
         }
 
         stream.WriteByte((byte)first);
-        WriteLength((int)node.Length);
-        node.WriteValueToStream(stream);
+        WriteLength((int)content.Length);
+        content.WriteValueToStream(stream);
     }
 
     /// <summary>
@@ -328,15 +328,15 @@ internal class DerWriter
             throw new ArgumentNullException(StringLookup.GetString(27376));
         }
 
-        using (var legacy = new MemoryStream()) {
-            var cloneWriter = new DerWriter(legacy);
+        using (var buffer = new MemoryStream()) {
+            var cloneWriter = new DerWriter(buffer);
 
             cloneWriter.defLengthLimit = -1;
 
             node.Accept(cloneWriter);
             cloneWriter.ReleaseStream();
 
-            return legacy.ToArray();
+            return buffer.ToArray();
         }
     }
 }
