@@ -83,14 +83,11 @@ internal class DerWriter
     static IEnumerable SortNodes(
         IEnumerable src) 
 {
-        IAsn1Node node;
         var ret = new SortedSet<ContentNode>();
 
-        foreach (IAsn1Node v in src) {
-            node = v;
-
-            var v1 = Encode(node);
-            ret.Add(new ContentNode(v1));
+        foreach (IAsn1Node node in src) {
+            var encoded = Encode(node);
+            ret.Add(new ContentNode(encoded));
         }
 
         return ret;
@@ -270,16 +267,14 @@ internal class DerWriter
             throw new ArgumentNullException(StringLookup.GetString(20084));
         }
 
-        var t = tag;
-
         int first;
 
         // Same retagging as WriteEncodedBytes. For example, INTEGER 0x02 with tag 0 becomes 0x80,
         // because the primitive bit is 0.
         if (forceExplicitTag < 0) {
-            first = (int)t;
+            first = (int)tag;
         } else {
-            first = (int)t;
+            first = (int)tag;
             first &= 0x20;
             first |= 0x80;
             first += forceExplicitTag;
@@ -299,14 +294,12 @@ internal class DerWriter
             throw new ArgumentNullException(StringLookup.GetString(29800));
         }
 
-        var t = tag;
-
         int first;
 
         if (forceExplicitTag < 0) {
-            first = (int)t;
+            first = (int)tag;
         } else {
-            first = (int)t;
+            first = (int)tag;
             first &= 0x20;
             first |= 0x80;
             first += forceExplicitTag;
@@ -759,8 +752,7 @@ internal class TimeValue : PrimitiveNode
 {
         var bytes = Content;
 
-        var stBytes = TextEncodings.AsciiEncoding.GetString(bytes, 0, bytes.Length);
-        var st = stBytes;
+        var st = TextEncodings.AsciiEncoding.GetString(bytes, 0, bytes.Length);
         // The first 'Z', '+' or '-' ends the date digits. Everything before it is parsed, and
         // everything after it is the zone.
         var zi = st.IndexOfAny(new [] { 'Z', '+', '-' } );
