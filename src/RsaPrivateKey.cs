@@ -37,8 +37,8 @@ internal class RsaPrivateKey : IAsn1Node
         // For example, d=7 with p=5 gives dp = 7 mod 4 = 3.
         if (parameters.DP == null || parameters.DQ == null)
         {
-            LargeInteger pMinusOne = LargeInteger.FromUnsignedBytes(parameters.P) - (LargeInteger)1;
-            LargeInteger qMinusOne = LargeInteger.FromUnsignedBytes(parameters.Q) - (LargeInteger)1;
+            LargeInteger pMinusOne = LargeInteger.FromUnsignedBytes(parameters.P) - 1;
+            LargeInteger qMinusOne = LargeInteger.FromUnsignedBytes(parameters.Q) - 1;
             LargeInteger d = LargeInteger.FromUnsignedBytes(parameters.D);
             LargeInteger dp = d.ModPositive(pMinusOne);
             LargeInteger dq = d.ModPositive(qMinusOne);
@@ -83,8 +83,8 @@ internal class RsaPrivateKey : IAsn1Node
         this._prime1 = new IntegerValue(p, false);
         this._prime2 = new IntegerValue(q, false);
         this._coefficient = new IntegerValue(inverseQ, false);
-        LargeInteger pMinusOne = LargeInteger.FromUnsignedBytes(p) - (LargeInteger)1;
-        LargeInteger qMinusOne = LargeInteger.FromUnsignedBytes(q) - (LargeInteger)1;
+        LargeInteger pMinusOne = LargeInteger.FromUnsignedBytes(p) - 1;
+        LargeInteger qMinusOne = LargeInteger.FromUnsignedBytes(q) - 1;
         LargeInteger d = LargeInteger.FromUnsignedBytes(privateExponent);
         LargeInteger dp = d.ModPositive(pMinusOne);
         LargeInteger dq = d.ModPositive(qMinusOne);
