@@ -235,7 +235,7 @@ class CertificateIssuer
             SetExtension(extensions, new CertificateExtension(new ObjectIdentifier("2.5.29.19"), true, new byte[] { 0x30, 0x03, 0x01, 0x01, 0xFF }));
 
         SetExtension(extensions, new CertificateExtension(
-            new ObjectIdentifier("2.5.29.14"),
+            new ObjectIdentifier(CertificateExtension.SubjectKeyIdentifierOid),
             false,
             new OctetStringValue(keyIdentifier).EncodeToBytes()));
 
