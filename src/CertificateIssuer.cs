@@ -10,35 +10,31 @@ using Rebex.Security.Certificates;
 
 class CertificateIssuer
 {
-    /// <summary>
-    /// Parameter names in the exceptions follow the public meaning (issuer, subject key, options),
-    /// not the short names.
-    /// </summary>
-    static void ValidateIssueArguments(Certificate a, PublicKeyInfo b, CertificateOptions i)
+    static void ValidateIssueArguments(Certificate issuerCert, PublicKeyInfo certPublicKeyInfo, CertificateOptions certInfo)
     {
-        if (a == null)
+        if (issuerCert == null)
             throw new ArgumentNullException("issuerCert");
-        if (b == null)
+        if (certPublicKeyInfo == null)
             throw new ArgumentNullException("certPublicKeyInfo");
-        if (i == null)
+        if (certInfo == null)
             throw new ArgumentNullException("certInfo");
-        if (b.KeyAlgorithm == null)
+        if (certPublicKeyInfo.KeyAlgorithm == null)
             throw new InvalidOperationException("PublicKeyInfo.KeyAlgorithm is not set to valid public signing key algorithm");
     }
 
-    public static Certificate IssueForPublicKey(Certificate a, CertificateOptions b, PublicKeyInfo i)
+    public static Certificate IssueForPublicKey(Certificate issuerCert, CertificateOptions certInfo, PublicKeyInfo certPublicKeyInfo)
     {
         // Argument order differs from the call: the public key goes second to the validator.
-        ValidateIssueArguments(a, i, b);
-        return IssueFromCertificate(a, b, i, b.GetSignatureHashAlgorithm());
+        ValidateIssueArguments(issuerCert, certPublicKeyInfo, certInfo);
+        return IssueFromCertificate(issuerCert, certInfo, certPublicKeyInfo, certInfo.GetSignatureHashAlgorithm());
     }
 
-    static Certificate IssueFromCertificate(Certificate a, CertificateOptions b, PublicKeyInfo i, SignatureHashAlgorithm? m)
+    static Certificate IssueFromCertificate(Certificate issuerCert, CertificateOptions certInfo, PublicKeyInfo certPublicKeyInfo, SignatureHashAlgorithm? signatureHashAlgorithm)
     {
-        CmsSigner c = new CmsSigner(a, m);
+        CmsSigner signer = new CmsSigner(issuerCert, signatureHashAlgorithm);
 
-        DistinguishedName issuer = a.GetSubject();
-        byte[] authorityKeyIdentifier = a.GetKeyIdentifier();
+        DistinguishedName issuer = issuerCert.GetSubject();
+        byte[] authorityKeyIdentifier = issuerCert.GetKeyIdentifier();
         // An empty identifier is treated as absent so that no empty extension gets written.
         if (authorityKeyIdentifier != null && authorityKeyIdentifier.Length == 0)
             authorityKeyIdentifier = null;
@@ -46,106 +42,106 @@ class CertificateIssuer
         byte[] extensionValue;
         // The IP address list takes precedence; the issuer's subject key identifier is used only
         // when the list is empty.
-        if (b == null)
+        if (certInfo == null)
             extensionValue = null;
-        else if (b.IpAddresses.Count != 0)
-            extensionValue = DerWriter.Encode(b.IpAddresses);
+        else if (certInfo.IpAddresses.Count != 0)
+            extensionValue = DerWriter.Encode(certInfo.IpAddresses);
         else
         {
-            CertificateExtension issuerExtension = a.Extensions[CertificateExtension.SubjectKeyIdentifierOid];
+            CertificateExtension issuerExtension = issuerCert.Extensions[CertificateExtension.SubjectKeyIdentifierOid];
             if (issuerExtension != null && issuerExtension.Value.Length > 0)
                 extensionValue = issuerExtension.Value;
             else
                 extensionValue = null;
         }
 
-        return CreateCertificate(c, i, issuer, b, authorityKeyIdentifier, extensionValue);
+        return CreateCertificate(signer, certPublicKeyInfo, issuer, certInfo, authorityKeyIdentifier, extensionValue);
     }
 
-    public static Certificate IssueForPrivateKey(CertificateOptions a, PrivateKeyInfo b)
+    public static Certificate IssueForPrivateKey(CertificateOptions certInfo, PrivateKeyInfo subjectPrivateKey)
     {
-        if (a == null)
+        if (certInfo == null)
             throw new ArgumentNullException("certInfo");
-        if (b == null)
+        if (subjectPrivateKey == null)
             throw new ArgumentNullException("subjectPrivateKey");
 
-        SignatureHashAlgorithm? alg = a.GetSignatureHashAlgorithm();
+        SignatureHashAlgorithm? alg = certInfo.GetSignatureHashAlgorithm();
         // The helper holds the subject private key, which both signs and supplies the public key,
         // so the result is self-signed.
-        using (DiffieHellmanHelper publicKey = new DiffieHellmanHelper())
+        using (DiffieHellmanHelper subjectKey = new DiffieHellmanHelper())
         {
-            publicKey.ImportPrivateKeyInfo(b);
-            return IssueFromKey(publicKey, a, alg);
+            subjectKey.ImportPrivateKeyInfo(subjectPrivateKey);
+            return IssueFromKey(subjectKey, certInfo, alg);
         }
     }
 
-    static Certificate IssueFromKey(DiffieHellmanHelper a, CertificateOptions b, SignatureHashAlgorithm? i)
+    static Certificate IssueFromKey(DiffieHellmanHelper subjectKey, CertificateOptions certInfo, SignatureHashAlgorithm? signatureHashAlgorithm)
     {
-        CmsSigner c = new CmsSigner(a, i);
-        PublicKeyInfo publicKeyInfo = a.ExportPublicKeyInfo();
+        CmsSigner signer = new CmsSigner(subjectKey, signatureHashAlgorithm);
+        PublicKeyInfo publicKeyInfo = subjectKey.ExportPublicKeyInfo();
 
         // Self-signed: the subject name is also the issuer name.
-        DistinguishedName issuer = b.SubjectName;
+        DistinguishedName issuer = certInfo.SubjectName;
         byte[] authorityKeyIdentifier;
-        if (b.IpAddresses.Count > 0)
-            authorityKeyIdentifier = DerWriter.Encode(b.IpAddresses);
+        if (certInfo.IpAddresses.Count > 0)
+            authorityKeyIdentifier = DerWriter.Encode(certInfo.IpAddresses);
         else
             authorityKeyIdentifier = null;
 
-        return CreateCertificate(c, publicKeyInfo, issuer, b, null, authorityKeyIdentifier);
+        return CreateCertificate(signer, publicKeyInfo, issuer, certInfo, null, authorityKeyIdentifier);
     }
 
     /// <summary>
     /// Creates a certificate issued from issuing certificate and subject public key.
     /// </summary>
-    /// <param name="a">Issuing certificate.</param>
-    /// <param name="b">Signature hash algorithm used for calculating certificate signature.</param>
-    /// <param name="i">Subject <see cref="PublicKeyInfo"/>.</param>
-    /// <param name="m">Custom certificate info.</param>
+    /// <param name="issuerCert">Issuing certificate.</param>
+    /// <param name="signatureHashAlgorithm">Signature hash algorithm used for calculating certificate signature.</param>
+    /// <param name="certPublicKeyInfo">Subject <see cref="PublicKeyInfo"/>.</param>
+    /// <param name="certInfo">Custom certificate info.</param>
     /// <returns>Generated certificate.</returns>
-    /// <exception cref="ArgumentNullException">Thrown when <paramref name="a"/>, <paramref name="i"/> or <paramref name="m"/> is <b>null</b>.</exception>
+    /// <exception cref="ArgumentNullException">Thrown when <paramref name="issuerCert"/>, <paramref name="certPublicKeyInfo"/> or <paramref name="certInfo"/> is <b>null</b>.</exception>
     [EditorBrowsable(EditorBrowsableState.Never),
         Browsable(false),
         Obsolete("This overload of Issue method has been deprecated. Please use Issue(Certificate, CertificateInfo, PublicKeyInfo) overload instead.")]
-    public static Certificate IssueWithPublicKey(Certificate a, SignatureHashAlgorithm b, PublicKeyInfo i, CertificateOptions m)
+    public static Certificate IssueWithPublicKey(Certificate issuerCert, SignatureHashAlgorithm signatureHashAlgorithm, PublicKeyInfo certPublicKeyInfo, CertificateOptions certInfo)
     {
-        ValidateIssueArguments(a, i, m);
-        return IssueFromCertificate(a, m, i, b);
+        ValidateIssueArguments(issuerCert, certPublicKeyInfo, certInfo);
+        return IssueFromCertificate(issuerCert, certInfo, certPublicKeyInfo, signatureHashAlgorithm);
     }
 
     /// <summary>
     /// Creates a self-signed certificate for a newly generated key pair.
     /// </summary>
-    /// <param name="a">Key algorithm</param>
-    /// <param name="b">Key size</param>
-    /// <param name="i">Signature hash algorithm (must be SHA-512 for Ed25519)</param>
-    /// <param name="m">Custom certificate info.</param>
-    /// <param name="n">Private key associated with certificate.</param>
+    /// <param name="algorithm">Key algorithm</param>
+    /// <param name="keySize">Key size</param>
+    /// <param name="signatureHashAlgorithm">Signature hash algorithm (must be SHA-512 for Ed25519)</param>
+    /// <param name="certInfo">Custom certificate info.</param>
+    /// <param name="privateKey">Private key associated with certificate.</param>
     /// <returns>Generated certificate.</returns>
-    /// <exception cref="ArgumentNullException">Thrown when <paramref name="m"/> is <b>null</b>.</exception>
+    /// <exception cref="ArgumentNullException">Thrown when <paramref name="certInfo"/> is <b>null</b>.</exception>
     [EditorBrowsable(EditorBrowsableState.Never),
         Browsable(false),
         Obsolete("This overload of Issue method has been deprecated. Please use Issue(CertificateInfo, PrivateKeyInfo) overload instead.")]
-    public static Certificate IssueWithGeneratedKey(KeyAlgorithm a, int b, SignatureHashAlgorithm i, CertificateOptions m, out PrivateKeyInfo n)
+    public static Certificate IssueWithGeneratedKey(KeyAlgorithm algorithm, int keySize, SignatureHashAlgorithm signatureHashAlgorithm, CertificateOptions certInfo, out PrivateKeyInfo privateKey)
     {
-        if (m == null)
+        if (certInfo == null)
             throw new ArgumentNullException("certInfo");
 
-        using (DiffieHellmanHelper x = new DiffieHellmanHelper())
+        using (DiffieHellmanHelper subjectKey = new DiffieHellmanHelper())
         {
-            switch (a)
+            switch (algorithm)
             {
                 case KeyAlgorithm.RSA:
-                    x.GenerateKeyBySize(AsymmetricKeyAlgorithmId.RSA, b);
+                    subjectKey.GenerateKeyBySize(AsymmetricKeyAlgorithmId.RSA, keySize);
                     break;
                 case KeyAlgorithm.DSA:
-                    x.GenerateKeyBySize(AsymmetricKeyAlgorithmId.DSA, b);
+                    subjectKey.GenerateKeyBySize(AsymmetricKeyAlgorithmId.DSA, keySize);
                     break;
                 case KeyAlgorithm.ECDsa:
                     {
                         string curveName;
                         // SHA-224 shares P-256 with SHA-256; SHA-512 maps to P-521, not to P-512.
-                        switch (i)
+                        switch (signatureHashAlgorithm)
                         {
                             case SignatureHashAlgorithm.SHA224:
                                 curveName = "P-256";
@@ -162,59 +158,59 @@ class CertificateIssuer
                             default:
                                 throw new InvalidOperationException("Unable to determine EC key curve based on certInfo.SignatureHashAlgorithm");
                         }
-                        x.GenerateKeyImpl(AsymmetricKeyAlgorithmId.ECDsa, curveName, b);
+                        subjectKey.GenerateKeyImpl(AsymmetricKeyAlgorithmId.ECDsa, curveName, keySize);
                         break;
                     }
                 case KeyAlgorithm.ED25519:
                     // Ed25519 is accepted only together with SHA-512.
-                    if (i != SignatureHashAlgorithm.SHA512)
+                    if (signatureHashAlgorithm != SignatureHashAlgorithm.SHA512)
                         throw new InvalidOperationException("Unable to determine EC key curve based on certInfo.SignatureHashAlgorithm");
 
-                    x.GenerateKeyImpl(AsymmetricKeyAlgorithmId.EdDsa, "Ed25519", b);
+                    subjectKey.GenerateKeyImpl(AsymmetricKeyAlgorithmId.EdDsa, "Ed25519", keySize);
                     break;
                 default:
-                    throw ExceptionFactory.ArgumentOutOfRange("algorithm", a, "Unrecognized key algorithm value was detected");
+                    throw ExceptionFactory.ArgumentOutOfRange("algorithm", algorithm, "Unrecognized key algorithm value was detected");
             }
 
             // The private key is exported before the helper is disposed at the end of the using
             // block.
-            n = x.ExportPrivateKeyInfo();
-            return IssueFromKey(x, m, i);
+            privateKey = subjectKey.ExportPrivateKeyInfo();
+            return IssueFromKey(subjectKey, certInfo, signatureHashAlgorithm);
         }
     }
 
-    static Certificate CreateCertificate(CmsSigner a, PublicKeyInfo b, DistinguishedName i, CertificateOptions m, byte[] n, byte[] o)
+    static Certificate CreateCertificate(CmsSigner signingAlg, PublicKeyInfo publicKeyInfo, DistinguishedName issuerName, CertificateOptions certInfo, byte[] n, byte[] o)
     {
-        if (a == null)
+        if (signingAlg == null)
             throw new ArgumentNullException("signingAlg");
-        if (b == null)
+        if (publicKeyInfo == null)
             throw new ArgumentNullException("publicKeyInfo");
-        if (i == null)
+        if (issuerName == null)
             throw new ArgumentNullException("issuerName");
-        if (m == null)
+        if (certInfo == null)
             throw new ArgumentNullException("certInfo");
 
-        byte[] b2 = DerWriter.Encode(b);
+        byte[] publicKeyInfoBytes = DerWriter.Encode(publicKeyInfo);
         // Key identifier = SHA-1 over the DER-encoded public key info, so it is always 20 bytes.
-        byte[] keyIdentifier = HashComputer2.ComputeHash(HashingAlgorithmId.SHA1, b2);
-        byte[] serial = m.GetSerialNumber();
-        DistinguishedName subjectName = m.SubjectName;
-        KeyUses keyUsage = m.KeyUsage;
-        string[] extendedKeyUsageOids = m.GetPurposes();
-        DateTime notBefore = m.NotBefore;
-        DateTime notAfter = m.NotAfter;
+        byte[] keyIdentifier = HashComputer2.ComputeHash(HashingAlgorithmId.SHA1, publicKeyInfoBytes);
+        byte[] serial = certInfo.GetSerialNumber();
+        DistinguishedName subjectName = certInfo.SubjectName;
+        KeyUses keyUsage = certInfo.KeyUsage;
+        string[] extendedKeyUsageOids = certInfo.GetPurposes();
+        DateTime notBefore = certInfo.NotBefore;
+        DateTime notAfter = certInfo.NotAfter;
 
         CertificateExtensionCollection extensions = new CertificateExtensionCollection();
         // Caller-supplied extensions are copied first; SetExtension calls below replace any with
         // the same OID, while the key usage Add does not replace.
-        using (IEnumerator<CertificateExtension> enumerator = m.Extensions.GetItemEnumerator())
+        using (IEnumerator<CertificateExtension> enumerator = certInfo.Extensions.GetItemEnumerator())
         {
             while (enumerator.MoveNext())
                 extensions.Add(enumerator.Current);
         }
 
-        String url = m.EmailAddress;
-        String[] names = m.GetAlternativeNames();
+        String url = certInfo.EmailAddress;
+        String[] names = certInfo.GetAlternativeNames();
 
         // if needed, validate the parameters
 
@@ -303,11 +299,11 @@ class CertificateIssuer
         Certificate cert;
 
         SignedCertificate tbsCrt = new SignedCertificate(
-            a,
-            i,
+            signingAlg,
+            issuerName,
             serial,
             subjectName,
-            b,
+            publicKeyInfo,
             extensions,
             notBefore,
             notAfter);
@@ -332,25 +328,25 @@ class CertificateIssuer
     /// <summary>
     /// Creates a certificate revocation list.
     /// </summary>
-    /// <param name="a">Issuing certificate</param>
-    /// <param name="b">Signature hash algorithm used for calculating certificate signature.</param>
-    /// <param name="i">Custom CRL info.</param>
-    /// <param name="m">Revoked certificates.</param>
+    /// <param name="issuerCert">Issuing certificate</param>
+    /// <param name="signatureHashAlgorithm">Signature hash algorithm used for calculating certificate signature.</param>
+    /// <param name="crlInfo">Custom CRL info.</param>
+    /// <param name="revokedCertificates">Revoked certificates.</param>
     /// <returns>Generated certificate revocation list.</returns>
-    /// <exception cref="ArgumentNullException">Thrown when <paramref name="a"/>, <paramref name="i"/> or <paramref name="m"/> is <b>null</b>.</exception>
-    public static CertificateRevocationList IssueRevocationList(Certificate a, SignatureHashAlgorithm b, RevocationListOptions i, IEnumerable m)
+    /// <exception cref="ArgumentNullException">Thrown when <paramref name="issuerCert"/>, <paramref name="crlInfo"/> or <paramref name="revokedCertificates"/> is <b>null</b>.</exception>
+    public static CertificateRevocationList IssueRevocationList(Certificate issuerCert, SignatureHashAlgorithm signatureHashAlgorithm, RevocationListOptions crlInfo, IEnumerable revokedCertificates)
     {
-        if (a == null)
+        if (issuerCert == null)
             throw new ArgumentNullException("issuerCert");
-        if (i == null)
+        if (crlInfo == null)
             throw new ArgumentNullException("crlInfo");
-        if (m == null)
+        if (revokedCertificates == null)
             throw new ArgumentNullException("revokedCertificates");
 
-        CmsSigner signingAlg = new CmsSigner(a, b);
+        CmsSigner signingAlg = new CmsSigner(issuerCert, signatureHashAlgorithm);
 
-        var thisUpdate = i.ThisUpdate;
-        var nextUpdate = i.NextUpdate;
+        var thisUpdate = crlInfo.ThisUpdate;
+        var nextUpdate = crlInfo.NextUpdate;
 
         // As with certificates, equal update times are rejected.
         if (nextUpdate <= thisUpdate)
@@ -358,25 +354,25 @@ class CertificateIssuer
 
         return new CertificateRevocationList(
             signingAlg,
-            a,
+            issuerCert,
             thisUpdate,
             nextUpdate,
-            m);
+            revokedCertificates);
     }
 
-    static void SetExtension(CertificateExtensionCollection a, CertificateExtension b)
+    static void SetExtension(CertificateExtensionCollection extensions, CertificateExtension extension)
     {
         // Replaces the first extension whose OID matches, keeping its position; otherwise appends.
         // At most one entry is replaced.
-        for (int i = 0; i < a.Count; i++)
+        for (int i = 0; i < extensions.Count; i++)
         {
-            if (a[i].Oid == b.Oid)
+            if (extensions[i].Oid == extension.Oid)
             {
-                ((Asn1Collection<CertificateExtension>)a)[i] = b;
+                ((Asn1Collection<CertificateExtension>)extensions)[i] = extension;
                 return;
             }
         }
 
-        a.Add(b);
+        extensions.Add(extension);
     }
 }
