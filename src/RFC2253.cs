@@ -27,7 +27,7 @@ internal class DistinguishedNameParser
 
 		// extract RDNs
 
-		int index = FindUnquotedResultant(str, ',', 0);
+		int index = FindUnquoted(str, ',', 0);
 		int bound = 0;
 		Stack<AttributeSet> rdns = new Stack<AttributeSet>();
 
@@ -39,7 +39,7 @@ internal class DistinguishedNameParser
 			rdns.Push(StringToRDN(str.Substring(bound, index - bound)));
 			// Move past the separator and any spaces that start the next piece.
 			bound = ConsumeWhitespace(str, index);
-			index = FindUnquotedResultant(str, ',', bound);
+			index = FindUnquoted(str, ',', bound);
 		}
 
 		// The piece after the last comma. If it is empty, StringToRDN throws, so a trailing comma
@@ -68,7 +68,7 @@ internal class DistinguishedNameParser
 
 		// allow ravd, e.g. cn=joe+mail=joe@example.com+street=123 Example Street,ou=Test
 
-		int index = FindUnquotedResultant(s, '+', 0);
+		int index = FindUnquoted(s, '+', 0);
 		int bound = 0;
 		AttributeSet der = new AttributeSet();
 
@@ -77,7 +77,7 @@ internal class DistinguishedNameParser
 		{
 			der.Add(StringToAVA(s.Substring(bound, index - bound)));
 			bound = ConsumeWhitespace(s, index);
-			index = FindUnquotedResultant(s, '+', bound);
+			index = FindUnquoted(s, '+', bound);
 		}
 
 		der.Add(StringToAVA(s.Substring(bound)));
@@ -92,7 +92,7 @@ internal class DistinguishedNameParser
 			throw new ParseException(StringLookup.GetString(97372));
 
 
-		int index = FindUnquotedResultant(s, '=', 0);
+		int index = FindUnquoted(s, '=', 0);
 		if (index < 0)
 			throw new ParseException(StringLookup.GetString(97341));
 
@@ -150,7 +150,7 @@ internal class DistinguishedNameParser
 		return index;
 	}
 
-	private static int FindUnquotedResultant(string s, char c, int bound)
+	private static int FindUnquoted(string s, char c, int bound)
 	{
 		// A bound past the end means there is no match.
 		if (bound >= s.Length)
@@ -263,13 +263,13 @@ internal class QuotedRange
 			// A quote is returned when it is neither escaped nor doubled. A doubled quote is
 			// skipped as a pair.
 			if (q < 0 || q == 0 ||
-				q == s.Length - 1 && !IsQuoted(s, q) ||
-				!IfQuoted(s, q) && !IsQuoted(s, q))
+				q == s.Length - 1 && !IsEscaped(s, q) ||
+				!IsDoubled(s, q) && !IsEscaped(s, q))
 				return q;
 
-			if (IsQuoted(s, q)) // \x
+			if (IsEscaped(s, q)) // \x
 				q++;
-			else if (IfQuoted(s, q)) // ""
+			else if (IsDoubled(s, q)) // ""
 				q += 2;
 			else
 				throw new ParseException(StringLookup.GetString(97584));
@@ -280,7 +280,7 @@ internal class QuotedRange
 		}
 	}
 
-	private static bool IsQuoted(string s, int pos)
+	private static bool IsEscaped(string s, int pos)
 	{
 		int x = pos - 1;
 		if (x >= 0)
@@ -288,7 +288,7 @@ internal class QuotedRange
 		return false;
 	}
 
-	private static bool IfQuoted(string s, int pos)
+	private static bool IsDoubled(string s, int pos)
 	{
 		int x = pos + 1;
 		if (x < s.Length)
