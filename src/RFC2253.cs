@@ -20,14 +20,12 @@ internal class DistinguishedNameParser
 		if (s == null)
 			return new byte[0];
 
-		string str = s;
-
-		if (str.Length == 0)
+		if (s.Length == 0)
 			return new byte[0]; // EMPTY
 
 		// extract RDNs
 
-		int index = FindUnquoted(str, ',', 0);
+		int index = FindUnquoted(s, ',', 0);
 		int bound = 0;
 		Stack<AttributeSet> rdns = new Stack<AttributeSet>();
 
@@ -36,15 +34,15 @@ internal class DistinguishedNameParser
 		// encoded as O=b followed by CN=a.
 		while (index >= bound)
 		{
-			rdns.Push(StringToRDN(str.Substring(bound, index - bound)));
+			rdns.Push(StringToRDN(s.Substring(bound, index - bound)));
 			// Move past the separator and any spaces that start the next piece.
-			bound = ConsumeWhitespace(str, index);
-			index = FindUnquoted(str, ',', bound);
+			bound = ConsumeWhitespace(s, index);
+			index = FindUnquoted(s, ',', bound);
 		}
 
 		// The piece after the last comma. If it is empty, StringToRDN throws, so a trailing comma
 		// is rejected.
-		rdns.Push(StringToRDN(str.Substring(bound)));
+		rdns.Push(StringToRDN(s.Substring(bound)));
 
 		// build output Der
 
@@ -62,8 +60,7 @@ internal class DistinguishedNameParser
 
 	private static AttributeSet StringToRDN(string s)
 	{
-		int len = s.Length;
-		if (len == 0)
+		if (s.Length == 0)
 			throw new ParseException(StringLookup.GetString(95230));
 
 		// allow ravd, e.g. cn=joe+mail=joe@example.com+street=123 Example Street,ou=Test
@@ -87,8 +84,7 @@ internal class DistinguishedNameParser
 
 	private static AttributeEntry StringToAVA(string s)
 	{
-		int len = s.Length;
-		if (len == 0)
+		if (s.Length == 0)
 			throw new ParseException(StringLookup.GetString(97372));
 
 
