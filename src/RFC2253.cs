@@ -67,19 +67,19 @@ internal class DistinguishedNameParser
 
 		int index = FindUnquoted(s, '+', 0);
 		int bound = 0;
-		AttributeSet der = new AttributeSet();
+		AttributeSet rdn = new AttributeSet();
 
 		// Unquoted '+' characters split one RDN into several attribute entries.
 		while (index >= bound)
 		{
-			der.Add(StringToAVA(s.Substring(bound, index - bound)));
+			rdn.Add(StringToAVA(s.Substring(bound, index - bound)));
 			bound = ConsumeWhitespace(s, index);
 			index = FindUnquoted(s, '+', bound);
 		}
 
-		der.Add(StringToAVA(s.Substring(bound)));
+		rdn.Add(StringToAVA(s.Substring(bound)));
 
-		return der;
+		return rdn;
 	}
 
 	private static AttributeEntry StringToAVA(string s)
