@@ -311,7 +311,7 @@ internal class PublicKeyAlgorithm
 		return new PublicKeyAlgorithm(
 			new KeySpec(
 				StringLookup.GetString(97275),
-				0,
+				ErrorCode2.None,
 				AlgorithmName.BaseTen,
 				AsymmetricKeyAlgorithmId.RSA),
 			parameters,
@@ -325,7 +325,7 @@ internal class PublicKeyAlgorithm
 		return new PublicKeyAlgorithm(
 			new KeySpec(
 				StringLookup.GetString(97271),
-				0,
+				ErrorCode2.None,
 				AlgorithmName.BaseEleven,
 				AsymmetricKeyAlgorithmId.DSA),
 			parameters,
@@ -516,67 +516,67 @@ internal class PublicKeyAlgorithm
 	private static void RegisterAlgorithms()
 	{
 		KeySpec baseOneSpec = new KeySpec(StringLookup.GetString(20610),
-			(ErrorCode2)1162038016,
+			ErrorCode2.Eck,
 			AlgorithmName.BaseOne,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec baseTwoSpec = new KeySpec(StringLookup.GetString(20655),
-			(ErrorCode2)1162038016,
+			ErrorCode2.Eck,
 			AlgorithmName.BaseTwo,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec baseThreeSpec = new KeySpec(StringLookup.GetString(20828),
-			(ErrorCode2)1162038016,
+			ErrorCode2.Eck,
 			AlgorithmName.BaseThree,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec baseFourSpec = new KeySpec(StringLookup.GetString(22483),
-			(ErrorCode2)1162040064,
+			ErrorCode2.Ecs,
 			AlgorithmName.BaseFour,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		KeySpec baseFiveSpec = new KeySpec(StringLookup.GetString(22527),
-			(ErrorCode2)1162040064,
+			ErrorCode2.Ecs,
 			AlgorithmName.BaseFive,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		KeySpec baseSixSpec = new KeySpec(StringLookup.GetString(22507),
-			(ErrorCode2)1162040064,
+			ErrorCode2.Ecs,
 			AlgorithmName.BaseSix,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		KeySpec familyAFirstSpec = new KeySpec(StringLookup.GetString(83111),
-			(ErrorCode2)4539211,
+			ErrorCode2.EckShort,
 			AlgorithmName.FamilyAFirst,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec familyASecondSpec = new KeySpec(StringLookup.GetString(83277),
-			(ErrorCode2)4539211,
+			ErrorCode2.EckShort,
 			AlgorithmName.FamilyASecond,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec familyAThirdSpec = new KeySpec(StringLookup.GetString(83315),
-			(ErrorCode2)4539211,
+			ErrorCode2.EckShort,
 			AlgorithmName.FamilyAThird,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec familyAEighthSpec = new KeySpec(StringLookup.GetString(97211),
-			(ErrorCode2)4539211,
+			ErrorCode2.EckShort,
 			AlgorithmName.FamilyAEighth,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec familyBFirstSpec = new KeySpec(StringLookup.GetString(83149),
-			(ErrorCode2)1162036224,
+			ErrorCode2.Ecd,
 			AlgorithmName.FamilyBFirst,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		KeySpec familyBSecondSpec = new KeySpec(StringLookup.GetString(83186),
-			(ErrorCode2)1162036224,
+			ErrorCode2.Ecd,
 			AlgorithmName.FamilyBSecond,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		KeySpec familyBThirdSpec = new KeySpec(StringLookup.GetString(83095),
-			(ErrorCode2)1162036224,
+			ErrorCode2.Ecd,
 			AlgorithmName.FamilyBThird,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		KeySpec familyAFourthSpec = new KeySpec(StringLookup.GetString(83225),
-			(ErrorCode2)4539211,
+			ErrorCode2.EckShort,
 			AlgorithmName.FamilyAFourth,
 			AsymmetricKeyAlgorithmId.ECDH);
 		KeySpec familyBFourthSpec = new KeySpec(StringLookup.GetString(83132),
-			(ErrorCode2)1162036224,
+			ErrorCode2.Ecd,
 			AlgorithmName.FamilyBFourth,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		KeySpec familyBEighthSpec = new KeySpec(StringLookup.GetString(88890),
-			(ErrorCode2)1162036224,
+			ErrorCode2.Ecd,
 			AlgorithmName.FamilyBEighth,
 			AsymmetricKeyAlgorithmId.ECDsa);
 		Dictionary<string, PublicKeyAlgorithm> dictionary = new Dictionary<string, PublicKeyAlgorithm>();
@@ -707,7 +707,7 @@ internal class PublicKeyAlgorithm
 			new PublicKeyAlgorithm(
 				new KeySpec(
 					StringLookup.GetString(97275),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseTen,
 					AsymmetricKeyAlgorithmId.RSA),
 				KeyAlgorithm2.ForPrivateKey(
@@ -718,7 +718,7 @@ internal class PublicKeyAlgorithm
 			new PublicKeyAlgorithm(
 				new KeySpec(
 					StringLookup.GetString(97275),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseTen,
 					AsymmetricKeyAlgorithmId.RSA),
 				KeyAlgorithm2.ForPrivateKey(
@@ -729,7 +729,7 @@ internal class PublicKeyAlgorithm
 			new PublicKeyAlgorithm(
 				new KeySpec(
 					StringLookup.GetString(97275),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseTen,
 					AsymmetricKeyAlgorithmId.RSA),
 				KeyAlgorithm2.ForPrivateKey(
@@ -740,7 +740,7 @@ internal class PublicKeyAlgorithm
 			new PublicKeyAlgorithm(
 				new KeySpec(
 					StringLookup.GetString(97275),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseTen,
 					AsymmetricKeyAlgorithmId.RSA),
 				KeyAlgorithm2.ForPrivateKey(
@@ -751,7 +751,7 @@ internal class PublicKeyAlgorithm
 			new PublicKeyAlgorithm(
 				new KeySpec(
 					StringLookup.GetString(97275),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseTen,
 					AsymmetricKeyAlgorithmId.RSA),
 				KeyAlgorithm2.ForPrivateKey(
@@ -762,7 +762,7 @@ internal class PublicKeyAlgorithm
 			new PublicKeyAlgorithm(
 				new KeySpec(
 					StringLookup.GetString(97275),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseTen,
 					AsymmetricKeyAlgorithmId.RSA),
 				KeyAlgorithm2.ForPrivateKey(
@@ -772,7 +772,7 @@ internal class PublicKeyAlgorithm
 		dictionary.Add(string.Concat(StringLookup.GetString(97271), KeySize.Size512.Bits),
 			new PublicKeyAlgorithm(
 				new KeySpec(StringLookup.GetString(97271),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseEleven,
 					AsymmetricKeyAlgorithmId.DSA),
 				KeyAlgorithm2.ForKeySize(
@@ -782,7 +782,7 @@ internal class PublicKeyAlgorithm
 		dictionary.Add(string.Concat(StringLookup.GetString(97271), KeySize.Size1024.Bits),
 			new PublicKeyAlgorithm(
 				new KeySpec(StringLookup.GetString(97271),
-					0,
+					ErrorCode2.None,
 					AlgorithmName.BaseEleven,
 					AsymmetricKeyAlgorithmId.DSA),
 				KeyAlgorithm2.ForKeySize(
