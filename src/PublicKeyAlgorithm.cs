@@ -166,8 +166,6 @@ internal class PublicKeyAlgorithm
 	public static PublicKeyAlgorithm GetByKeyInfo(
 		KeyDescriptor info)
 	{
-		string str;
-
 		if (info == null)
 			throw new ArgumentNullException(StringLookup.GetString(88906));
 		// An empty descriptor (no label and no positive size) is refused.
@@ -177,8 +175,7 @@ internal class PublicKeyAlgorithm
 			return null;
 		// Both the name built here and the registered keys must come out in the same form, or the
 		// lookup misses.
-		str = BuildName(info);
-		return GetByName(str);
+		return GetByName(BuildName(info));
 	}
 
 	public virtual PublicKeyAlgorithm GetCounterpart()
@@ -199,14 +196,11 @@ internal class PublicKeyAlgorithm
 	/// </summary>
 	public static void InitializeRegistry()
 	{
-		Func<string, PublicKeyAlgorithm> func;
-
 		// This must run before anything reads PrimaryList and the other lists, and before
 		// RegisterAlgorithms.
 		listsByCategory = new ConcurrentDictionary<AlgorithmCategory, SynchronizedList<PublicKeyAlgorithm>>();
 
-		func = CreateLookup();
-		lookup = func;
+		lookup = CreateLookup();
 		lookup = DelegateExtensions.MemoizeConcurrent<PublicKeyAlgorithm, string>(lookup);
 
 		RegisterAlgorithms();
