@@ -345,16 +345,16 @@ internal static class AlgorithmNames {
 	/// the allowed range falls through to the error path.
 	/// </summary>
 	public static string BuildSignatureName(AsymmetricKeyAlgorithmId algorithm, string curveName, int keySize, bool throwOnError) {
-		string text = null;
+		string name = null;
 		switch (algorithm) {
 		case AsymmetricKeyAlgorithmId.ECDsa:
-			text = StringLookup.GetString(83256);
+			name = StringLookup.GetString(83256);
 			break;
 		case AsymmetricKeyAlgorithmId.ECDH:
-			text = StringLookup.GetString(83250);
+			name = StringLookup.GetString(83250);
 			break;
 		case AsymmetricKeyAlgorithmId.EdDsa:
-			text = StringLookup.GetString(83245);
+			name = StringLookup.GetString(83245);
 			break;
 		case AsymmetricKeyAlgorithmId.DiffieHellman:
 			// DiffieHellman always produces the same fixed name, whatever its size, as long as the
@@ -374,7 +374,7 @@ internal static class AlgorithmNames {
 			}
 			break;
 		}
-		if (text == null) {
+		if (name == null) {
 			if (throwOnError) {
 				throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(83242));
 			}
@@ -383,44 +383,44 @@ internal static class AlgorithmNames {
 		// Curve names are lower-cased with the invariant culture, so the stored curve strings must
 		// be lower case to match.
 		curveName = curveName != null ? curveName.ToLower(CoreUtilities.InvariantCulture) : null;
-		AsymmetricKeyAlgorithmId asymmetricKeyAlgorithmId = algorithm;
-		int num;
+		AsymmetricKeyAlgorithmId curveAlgorithm = algorithm;
+		int curveSize;
 		// With no curve, or the curve given by 27622, nothing is appended and the key size check
 		// is turned off. The bare prefix is then returned.
 		if (curveName == null || IsOneOf(curveName, 27622)) {
-			num = 0;
+			curveSize = 0;
 			keySize = 0;
 		} else if (IsOneOf(curveName, 83409, 60634, 20762)) {
-			num = 256;
-			text += StringLookup.GetString(83349);
+			curveSize = 256;
+			name += StringLookup.GetString(83349);
 		} else if (IsOneOf(curveName, 83400, 60624, 20742)) {
-			num = 384;
-			text += StringLookup.GetString(83334);
+			curveSize = 384;
+			name += StringLookup.GetString(83334);
 		} else if (IsOneOf(curveName, 83455, 60614, 20793)) {
-			num = 521;
-			text += StringLookup.GetString(83383);
+			curveSize = 521;
+			name += StringLookup.GetString(83383);
 		} else if (IsOneOf(curveName, 42297, 8308, 83446)) {
 			// These curves force the algorithm to a specific kind. If the caller asked for a
 			// different kind, the check below rejects the request.
-			asymmetricKeyAlgorithmId = AsymmetricKeyAlgorithmId.EdDsa;
-			num = 256;
-			text += StringLookup.GetString(83368);
+			curveAlgorithm = AsymmetricKeyAlgorithmId.EdDsa;
+			curveSize = 256;
+			name += StringLookup.GetString(83368);
 		} else if (IsOneOf(curveName, 56141, 6657, 20780)) {
-			asymmetricKeyAlgorithmId = AsymmetricKeyAlgorithmId.ECDH;
-			num = 256;
-			text += StringLookup.GetString(83547);
+			curveAlgorithm = AsymmetricKeyAlgorithmId.ECDH;
+			curveSize = 256;
+			name += StringLookup.GetString(83547);
 		} else if (IsOneOf(curveName, 56079, 6541)) {
-			num = 256;
-			text += StringLookup.GetString(83530);
+			curveSize = 256;
+			name += StringLookup.GetString(83530);
 		} else if (IsOneOf(curveName, 56127, 6751)) {
-			num = 384;
-			text += StringLookup.GetString(83572);
+			curveSize = 384;
+			name += StringLookup.GetString(83572);
 		} else if (IsOneOf(curveName, 56111, 6768)) {
-			num = 512;
-			text += StringLookup.GetString(83486);
+			curveSize = 512;
+			name += StringLookup.GetString(83486);
 		} else if (IsOneOf(curveName, 83359, 83205)) {
-			num = 256;
-			text += StringLookup.GetString(83464);
+			curveSize = 256;
+			name += StringLookup.GetString(83464);
 		} else {
 			if (throwOnError) {
 				throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(83512));
@@ -429,17 +429,17 @@ internal static class AlgorithmNames {
 		}
 		// A mismatch between the requested algorithm and the curve's algorithm always throws, even
 		// when throwOnError is false.
-		if (algorithm != asymmetricKeyAlgorithmId) {
+		if (algorithm != curveAlgorithm) {
 			throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(83670));
 		}
 		// A key size of 0 means the size is not checked. Otherwise it must equal the curve size,
 		// for example 384 for a 384-bit curve. Without throwOnError a mismatch returns null.
-		if (keySize != 0 && keySize != num) {
+		if (keySize != 0 && keySize != curveSize) {
 			if (throwOnError) {
 				throw new System.Security.Cryptography.CryptographicException(StringLookup.GetString(83685));
 			}
 		} else {
-			return text;
+			return name;
 		}
 		return null;
 	}
@@ -468,7 +468,7 @@ internal static class AlgorithmNames {
 	}
 	public static HashingAlgorithmId GetHashAlgorithmFromName(string name) {
 		// Unknown names fall back to SHA256 instead of failing.
-		return (!TryGetCurveParameters(name, out string _, out AsymmetricKeyAlgorithmId _, out string _, out int _, out int _, out int _, out HashingAlgorithmId x)) ? HashingAlgorithmId.SHA256 : x;
+		return (!TryGetCurveParameters(name, out string _, out AsymmetricKeyAlgorithmId _, out string _, out int _, out int _, out int _, out HashingAlgorithmId hashAlgorithm)) ? HashingAlgorithmId.SHA256 : hashAlgorithm;
 	}
 	/// <summary>
 	/// The input is lower-cased with the invariant culture, so the aliases must be stored in lower
@@ -510,7 +510,7 @@ internal static class AlgorithmNames {
 	/// Uses the same alias groups as GetHashOid but returns a curve name. Keep the two methods in
 	/// step when adding aliases.
 	/// </summary>
-	public static string GetCanonicalHashName(string name) {
+	public static string GetCanonicalCurveName(string name) {
 		string lowered = name.ToLower(CoreUtilities.InvariantCulture);
 		if (IsOneOf(lowered, 83587, 11541, 20762, 22483, 83409)) {
 			return StringLookup.GetString(83409);
@@ -543,7 +543,7 @@ internal static class AlgorithmNames {
 	}
 	public static string GetHashNameOf(AlgorithmIdentifier identifier) {
 		string text = GetAlgorithmOid(identifier);
-		return (text == null) ? null : GetCanonicalHashName(text);
+		return (text == null) ? null : GetCanonicalCurveName(text);
 	}
 	/// <summary>
 	/// Identifiers for Ed25519 and the 20780 key are returned as is. Other ECDsa keys carry their
