@@ -69,7 +69,7 @@ internal class AttributeSequence : Asn1Collection<AttributeSet>, IAsn1Node
 	/// <summary>
 	/// Creates a new node at given index (in sequence).
 	/// </summary>
-	IAsn1Node IAsn1Node.AddChild(Asn1Type type, bool packed, int index)
+	IAsn1Node IAsn1Node.AddChild(Asn1Type type, bool constructed, int index)
 	{
 		// Each child element becomes a new set, and the index is ignored, so sets are kept in the
 		// order they are read.
@@ -92,7 +92,7 @@ internal class AttributeSet : Asn1Collection<AttributeEntry>, IAsn1Node
 	/// <summary>
 	/// Creates a new node at given index (in set).
 	/// </summary>
-	IAsn1Node IAsn1Node.AddChild(Asn1Type type, bool packed, int index)
+	IAsn1Node IAsn1Node.AddChild(Asn1Type type, bool constructed, int index)
 	{
 		// Each child of a set is read as one entry in the order it arrives.
 		AttributeEntry value = new AttributeEntry();
@@ -144,12 +144,12 @@ internal class AttributeEntry : IAsn1Node
 
 	// internals
 
-	void IAsn1Node.WriteTag(Asn1Type tag, bool packed, int index)
+	void IAsn1Node.WriteTag(Asn1Type tag, bool constructed, int index)
 	{
-		Asn1DecodingStream.ValidateTagType(Asn1Type.Sequence, tag, packed);
+		Asn1DecodingStream.ValidateTagType(Asn1Type.Sequence, tag, constructed);
 	}
 
-	IAsn1Node IAsn1Node.AddChild(Asn1Type tag, bool packed, int index)
+	IAsn1Node IAsn1Node.AddChild(Asn1Type tag, bool constructed, int index)
 	{
 		// Index 0 is the identifier and index 1 the value, kept as raw DER bytes; further elements
 		// are ignored.
