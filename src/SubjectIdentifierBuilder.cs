@@ -41,12 +41,12 @@ internal class SubjectIdentifierBuilder
     }
 
     /// <summary>
-    /// Any flag other than the two handled values gives a NullNode, and ToSubjectIdentifier then
+    /// Any tag other than the two handled values gives a NullNode, and ToSubjectIdentifier then
     /// returns null.
     /// </summary>
-    public SubjectIdentifierBuilder(int flag)
+    public SubjectIdentifierBuilder(int tag)
     {
-        switch (flag)
+        switch (tag)
         {
             case 65536:
                 this.issuerAndSerialNumber = new IssuerAndSerialNumber2();
