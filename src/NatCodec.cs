@@ -27,7 +27,7 @@ internal static class NatCodec
             throw new ArgumentOutOfRangeException(StringLookup.GetString(29800), StringLookup.GetString(125095));
 
         for (int index = 0; index < buffer.Count / 4; index++)
-            ByteArrayUtilities.WriteUInt32BigEndian(buffer.Array, buffer.Offset + index * 4, words[offset + index]);
+            ByteArrayUtilities.WriteUInt32LittleEndian(buffer.Array, buffer.Offset + index * 4, words[offset + index]);
     }
 
     private static readonly uint[] EmptyWords = new uint[0];
@@ -296,7 +296,7 @@ internal static class NatCodec
         int position;
         for (position = 0; position < limit; )
         {
-            ByteArrayUtilities.WriteUInt32BigEndian(bytes, offset + position, words[position / 4]);
+            ByteArrayUtilities.WriteUInt32LittleEndian(bytes, offset + position, words[position / 4]);
 
             position += 4;
         }

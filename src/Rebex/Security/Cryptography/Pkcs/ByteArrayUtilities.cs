@@ -76,7 +76,7 @@ internal static class ByteArrayUtilities
 {
     private static Func<string, Exception> defaultExceptionFactory;
 
-    public static int ReadInt32BigEndian(byte[] data, int off)
+    public static int ReadInt32HostOrder(byte[] data, int off)
     {
         if (!BitConverter.IsLittleEndian)
         {
@@ -111,7 +111,7 @@ internal static class ByteArrayUtilities
 
     public static uint ReadUInt32(byte[] bs, int off)
     {
-        return (uint)ReadInt32BigEndian(bs, off);
+        return (uint)ReadInt32HostOrder(bs, off);
     }
 
     public static long ReadInt64(byte[] bs, int off)
@@ -572,15 +572,15 @@ internal static class ByteArrayUtilities
     {
         if (OverlapsRange(src1, src1offset, dst, dstOffset, length))
         {
-            OP_XOR_R(src1, src1offset, src2, src2offset, dst, dstOffset, length);
+            XorBackward(src1, src1offset, src2, src2offset, dst, dstOffset, length);
         }
         else if (OverlapsRange(src2, src2offset, dst, dstOffset, length))
         {
-            OP_XOR_R(src2, src2offset, src1, src1offset, dst, dstOffset, length);
+            XorBackward(src2, src2offset, src1, src1offset, dst, dstOffset, length);
         }
         else
         {
-            OP_XOR_NO_R(src1, src1offset, src2, src2offset, dst, dstOffset, length);
+            XorForward(src1, src1offset, src2, src2offset, dst, dstOffset, length);
         }
     }
 
@@ -588,7 +588,7 @@ internal static class ByteArrayUtilities
     /// Four bytes are packed into an int per step and unpacked in the same order, so the result
     /// matches a byte-by-byte XOR. The remaining 0 to 3 bytes are done singly.
     /// </summary>
-    private static void OP_XOR_NO_R(byte[] src1, int src1offset, byte[] src2, int src2offset, byte[] dst, int dstOffset, int length)
+    private static void XorForward(byte[] src1, int src1offset, byte[] src2, int src2offset, byte[] dst, int dstOffset, int length)
     {
         while (length >= 4)
         {
@@ -611,7 +611,7 @@ internal static class ByteArrayUtilities
     /// All three indexes start at the last byte of their range and move down. Packing and unpacking
     /// are mirrored, so the result again equals a byte-by-byte XOR.
     /// </summary>
-    private static void OP_XOR_R(byte[] src1, int src1offset, byte[] src2, int src2offset, byte[] dst, int dstOffset, int length)
+    private static void XorBackward(byte[] src1, int src1offset, byte[] src2, int src2offset, byte[] dst, int dstOffset, int length)
     {
         int num = src1offset + (length - 1);
         int num2 = src2offset + (length - 1);
@@ -653,7 +653,7 @@ internal static class ByteArrayUtilities
         buf[off++] = (byte)((value >> 0) & 0xFF);
     }
 
-    public static void WriteUInt32BigEndian(byte[] buf, int off, uint value)
+    public static void WriteUInt32LittleEndian(byte[] buf, int off, uint value)
     {
         buf[off++] = (byte)((value >> 0) & 0xFF);
         buf[off++] = (byte)((value >> 8) & 0xFF);
