@@ -108,7 +108,7 @@ internal class LargeInteger : System.IComparable {
     public static LargeInteger FromUnsignedBytes(byte[] vb) {
         return FromBytes(vb, false);
     }
-    private static LargeInteger FromBytes(Byte[] vb, bool a) {
+    private static LargeInteger FromBytes(Byte[] vb, bool signed) {
         // Skip leading zero bytes.
         int start = 0;
         while (start < vb.Length && vb[start] == 0) start++;
@@ -140,7 +140,7 @@ internal class LargeInteger : System.IComparable {
         // In two's complement a set top bit in the first byte marks a negative value. The
         // magnitude is then v minus 2^(8*m), where m is the full input length including any
         // leading zeros.
-        if (a && (vb[0] & 128) != 0) {
+        if (signed && (vb[0] & 128) != 0) {
             int m = vb.Length;
             // The value built here is 2^(8*m) from words and bits. For m = 5 it is 1 << 8 shifted
             // left one word, which is 2^40.
@@ -782,7 +782,7 @@ internal class LargeInteger : System.IComparable {
     /// Computes the Montgomery constant -this^-1 mod 2^32 for an odd positive modulus.
     /// </summary>
     /// <returns>The Montgomery constant.</returns>
-    public UInt64 ToUInt64() {
+    public UInt64 GetMontgomeryConstant() {
         // The constant only exists for an odd modulus, since an even one has no inverse mod 2^32.
         if (IsEven) throw new ArithmeticException(StringLookup.GetString(125022));
         // This works modulo 2^32, the word size used by MontgomeryReduce, where 4294967296 is
@@ -886,32 +886,32 @@ internal class LargeInteger : System.IComparable {
         return new LargeInteger(bval, sign);
     }
 
-    public LargeInteger ModPow(LargeInteger a, LargeInteger b) {
+    public LargeInteger ModPow(LargeInteger exponent, LargeInteger modulus) {
         // A zero base returns zero even for exponent 0.
         if (this == 0)
             return this;
 
-        if (a.sign == 0)
-            return One.ModPositive(b);
+        if (exponent.sign == 0)
+            return One.ModPositive(modulus);
 
         // Montgomery multiplication needs an odd modulus.
-        if (b.IsEven)
+        if (modulus.IsEven)
             throw new NotSupportedException(StringLookup.GetString(124944));
 
-        // This is the Montgomery constant -b^-1 mod 2^32, not a numeric conversion.
-        UInt64 p = b.ToUInt64();
+        // This is the Montgomery constant -modulus^-1 mod 2^32.
+        UInt64 montgomeryConstant = modulus.GetMontgomeryConstant();
 
-        return ModPowOdd(a, b, p);
+        return ModPowOdd(exponent, modulus, montgomeryConstant);
     }
 
-    private LargeInteger ModPowOdd(LargeInteger a, LargeInteger b, UInt64 v) {
+    private LargeInteger ModPowOdd(LargeInteger exponent, LargeInteger modulus, UInt64 montgomeryConstant) {
         // odd modulus
 
-        Int32 n = b.words.Length;
+        Int32 n = modulus.words.Length;
 
-        // This is the base in Montgomery form: this * 2^(32n) mod b, where n is the word count of
-        // the modulus.
-        LargeInteger r = ShiftWordsLeft(n).ModPositive(b);
+        // This is the base in Montgomery form: this * 2^(32n) mod modulus, where n is the word count
+        // of the modulus.
+        LargeInteger r = ShiftWordsLeft(n).ModPositive(modulus);
 
         if (r == 0) { return 0; }
 
@@ -919,7 +919,7 @@ internal class LargeInteger : System.IComparable {
         // reduction.
         uint[] t = new uint[n + 2];
 
-        uint[] u = b.PadWords(n);
+        uint[] u = modulus.PadWords(n);
         // The accumulator starts at 1 in plain form, not Montgomery form. Each Montgomery product
         // with p cancels the R factor, so s ends as the ordinary result.
         uint[] s = (uint[])One.PadWords(n).Clone();
@@ -927,24 +927,24 @@ internal class LargeInteger : System.IComparable {
 
         // Exponent bits are scanned from low to high. s takes the current power when the bit is
         // set, and p is then squared.
-        for (int i = 0; i < a.words.Length; i++) {
-            uint ei = a.words[i];
+        for (int i = 0; i < exponent.words.Length; i++) {
+            uint ei = exponent.words[i];
 
             for (Int32 j = 0; j < 32; j++) {
                 if (ei != 0) {
                     if ((ei & 1) != 0) {
-                        MontgomeryReduce(s, p, u, t, v);
+                        MontgomeryReduce(s, p, u, t, montgomeryConstant);
                     }
 
                     ei >>= 1;
                 }
 
                 // After the last set bit of the top word, no further squaring is needed.
-                if (ei == 0 && i == a.words.Length - 1) {
+                if (ei == 0 && i == exponent.words.Length - 1) {
                     break;
                 }
 
-                MontgomeryReduce(p, p, u, t, v);
+                MontgomeryReduce(p, p, u, t, montgomeryConstant);
 
                 bool pZero = true;
 
@@ -1005,39 +1005,39 @@ internal class LargeInteger : System.IComparable {
         a[n.Length + 1] = (uint)(c >> 32);
     }
 
-    public static void MontgomeryReduce(uint[] a, uint[] b, uint[] c, uint[] d, UInt64 e) {
-        Int32 _len = c.Length;
+    public static void MontgomeryReduce(uint[] value, uint[] factor, uint[] modulus, uint[] scratch, UInt64 montgomeryConstant) {
+        Int32 _len = modulus.Length;
 
-        var tsize = d.Length;
-        Array.Clear(d, 0, tsize);
+        var tsize = scratch.Length;
+        Array.Clear(scratch, 0, tsize);
 
         for (int i = 0; i < _len; i++) {
-            UInt64 bi = a[i];
+            UInt64 bi = value[i];
 
-            // mi makes the lowest word of d + a[i]*b + mi*c equal to zero mod 2^32, so the
-            // following one-word shift drops no bits.
-            UInt64 mi = ((d[0] + bi * b[0]) * e) & 0xFFFFFFFF;
+            // mi makes the lowest word of scratch + value[i]*factor + mi*modulus equal to zero mod
+            // 2^32, so the following one-word shift drops no bits.
+            UInt64 mi = ((scratch[0] + bi * factor[0]) * montgomeryConstant) & 0xFFFFFFFF;
 
-            MultiplyAddWords(d, bi, b);
+            MultiplyAddWords(scratch, bi, factor);
 
-            MultiplyAddWords(d, mi, c);
+            MultiplyAddWords(scratch, mi, modulus);
 
-            // d >>= 32
+            // scratch >>= 32
 
-            for (int j = 0; j < d.Length - 1; j++) {
-                d[j] = d[j + 1];
+            for (int j = 0; j < scratch.Length - 1; j++) {
+                scratch[j] = scratch[j + 1];
             }
 
-            d[d.Length - 1] = 0;
+            scratch[scratch.Length - 1] = 0;
         }
 
-        // This is a single conditional subtraction. It keeps the result below c when it overflowed
-        // into the carry word or its low words are not below c.
-        if (d[d.Length - 2] != 0 || WordsAtLeast(d, c)) {
-            d = SubtractMagnitudes(d, c);
+        // This is a single conditional subtraction. It keeps the result below modulus when it
+        // overflowed into the carry word or its low words are not below modulus.
+        if (scratch[scratch.Length - 2] != 0 || WordsAtLeast(scratch, modulus)) {
+            scratch = SubtractMagnitudes(scratch, modulus);
         }
 
-        Array.Copy(d, 0, a, 0, _len);
+        Array.Copy(scratch, 0, value, 0, _len);
     }
 
     private static bool WordsAtLeast(uint[] d, uint[] c) {
@@ -1074,11 +1074,11 @@ internal class LargeInteger : System.IComparable {
         NatCodec.CopyWordsToBytes(words, outb, index, length);
     }
     /// <summary>
-    /// Write the LargeInteger as big-endian bytes. When <paramref name="a"/> is true, a leading
+    /// Write the LargeInteger as big-endian bytes. When <paramref name="signed"/> is true, a leading
     /// sign byte is added where needed and negative values are written in two's complement;
     /// otherwise negative values are not allowed.
     /// </summary>
-    public byte[] ToByteArray(bool a) {
+    public byte[] ToByteArray(bool signed) {
         if (words == null || sign == 0)
             return new byte[1];
 
@@ -1105,7 +1105,7 @@ internal class LargeInteger : System.IComparable {
         }
 
         if (sign < 0) {
-            if (!a)
+            if (!signed)
                 throw new CryptographicException(StringLookup.GetString(125182));
 
             // The two's complement value is 2^(8h) + this, which lies in [0, 2^(8h)).
@@ -1134,7 +1134,7 @@ internal class LargeInteger : System.IComparable {
         Int32 newIndex;
         // For signed output a leading 0x00 is added when the top bit is set, so the value is not
         // read back as negative.
-        if (fb >= 0x80 && a == true) {
+        if (fb >= 0x80 && signed == true) {
             newBytes = new byte[h + 1];
             newIndex = 1;
         } else {
@@ -1253,7 +1253,7 @@ internal class LargeInteger : System.IComparable {
         LargeInteger m = nPrime >> b;
 
         // The Montgomery constant for the candidate is computed once and reused for every round.
-        UInt64 B = A.ToUInt64();
+        UInt64 B = A.GetMontgomeryConstant();
 
         // certainty + 1 rounds run, each with a fresh random base in [2, n-1].
         for (Int32 i = 0; i <= certainty; i++) {
