@@ -36,13 +36,13 @@ internal abstract class TlsConnectionBase
 
 	private readonly ByteBuffer handshakeData = new ByteBuffer();
 
-	private int handshakeMessageLength = 2147483647;
+	private int handshakeMessageLength = int.MaxValue;
 
 	private int pendingAlertByte = -1;
 
-	private readonly byte[] recordBuffer = new byte[18437];
+	private readonly byte[] recordBuffer = new byte[RecordBufferSize];
 
-	private readonly byte[] receiveBuffer = new byte[18437];
+	private readonly byte[] receiveBuffer = new byte[RecordBufferSize];
 
 	private int receivedLength = 0;
 
@@ -56,9 +56,9 @@ internal abstract class TlsConnectionBase
 
 	private bool shutdownStarted;
 
-	private readonly byte[] sendBuffer = new byte[18437];
+	private readonly byte[] sendBuffer = new byte[RecordBufferSize];
 
-	private byte[] emptyRecordBuffer = new byte[18437];
+	private byte[] emptyRecordBuffer = new byte[RecordBufferSize];
 
 	private MemoryStream outgoing = new MemoryStream();
 
@@ -149,7 +149,7 @@ internal abstract class TlsConnectionBase
 		set
 		{
 			// Zero, negative and int.MaxValue values are all stored as -1, meaning no timeout.
-			if (value <= 0 || value == 2147483647)
+			if (value <= 0 || value == int.MaxValue)
 			{
 				value = -1;
 			}
@@ -385,7 +385,7 @@ internal abstract class TlsConnectionBase
 			int received;
 			try
 			{
-				received = ((!transport.IsConnected) ? 0 : transport.Receive(receiveBuffer, receivedLength, 18437 - receivedLength, SocketFlags.None));
+				received = ((!transport.IsConnected) ? 0 : transport.Receive(receiveBuffer, receivedLength, RecordBufferSize - receivedLength, SocketFlags.None));
 			}
 			catch (SocketException)
 			{
