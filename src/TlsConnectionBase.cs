@@ -789,35 +789,29 @@ internal abstract class TlsConnectionBase
 					return 0;
 				}
 			}
-			try
+			do
 			{
-				do
+				lock (syncRoot)
 				{
-					lock (syncRoot)
+					if (applicationData.Length > 0)
 					{
-						if (applicationData.Length > 0)
-						{
-							break;
-						}
-						if (state == TlsVersion2.Closed)
-						{
-							return 0;
-						}
+						break;
 					}
-					ReceiveRecord();
+					if (state == TlsVersion2.Closed)
+					{
+						return 0;
+					}
 				}
-				while (!singleAttempt);
-				// Only what is already buffered is returned, so a read may return fewer bytes than
-				// requested. With singleAttempt, it may return 0 while the connection is still
-				// open.
-				int num = Math.Min(count, (int)applicationData.Length);
-				Array.Copy(applicationData.GetBuffer(), 0, buffer, offset, num);
-				applicationData.DiscardPrefix(num);
-				return num;
+				ReceiveRecord();
 			}
-			finally
-			{
-			}
+			while (!singleAttempt);
+			// Only what is already buffered is returned, so a read may return fewer bytes than
+			// requested. With singleAttempt, it may return 0 while the connection is still
+			// open.
+			int num = Math.Min(count, (int)applicationData.Length);
+			Array.Copy(applicationData.GetBuffer(), 0, buffer, offset, num);
+			applicationData.DiscardPrefix(num);
+			return num;
 		}
 	}
 
