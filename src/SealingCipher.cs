@@ -37,7 +37,7 @@ internal class SealingCipher : SequencedRecordTransform
         {
             // Padding brings payload + MAC + length byte up to a block multiple. For example,
             // block 16, payload 20, MAC 20: 41 % 16 = 9, so the padding is 7.
-            int padding = (blockSize - (length - 5 + macValue.Length + 1) % blockSize) % blockSize;
+            int padding = (blockSize - (length - TlsConstants.RecordHeaderLength + macValue.Length + 1) % blockSize) % blockSize;
             total = length + macValue.Length + 1 + padding;
             Array.Copy(macValue, 0, buffer, length, macValue.Length);
             switch (Protocol)
@@ -57,10 +57,10 @@ internal class SealingCipher : SequencedRecordTransform
                         {
                             // The data moves up one block so a random block can sit at offset 5 as
                             // the explicit IV.
-                            Array.Copy(buffer, 5, buffer, 5 + blockSize, length - 5 + macValue.Length);
+                            Array.Copy(buffer, TlsConstants.RecordHeaderLength, buffer, TlsConstants.RecordHeaderLength + blockSize, length - TlsConstants.RecordHeaderLength + macValue.Length);
                             length += blockSize;
                             total += blockSize;
-                            ByteUtils.FillRandom(buffer, 5, blockSize);
+                            ByteUtils.FillRandom(buffer, TlsConstants.RecordHeaderLength, blockSize);
                         }
 
                         // Fills padding + 1 bytes, so the length byte also holds the padding
@@ -74,20 +74,20 @@ internal class SealingCipher : SequencedRecordTransform
                     }
             }
 
-            transform.TransformBlock(buffer, 5, total - 5, buffer, 5);
+            transform.TransformBlock(buffer, TlsConstants.RecordHeaderLength, total - TlsConstants.RecordHeaderLength, buffer, TlsConstants.RecordHeaderLength);
         }
         else
         {
             total = length + macValue.Length;
             // A stream cipher encrypts the payload, then the MAC goes right after it in the same
             // keystream.
-            transform.TransformBlock(buffer, 5, length - 5, buffer, 5);
+            transform.TransformBlock(buffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength, buffer, TlsConstants.RecordHeaderLength);
             transform.TransformBlock(macValue, 0, macValue.Length, buffer, length);
         }
 
         // The header length is rewritten as the big-endian size of the encrypted part.
-        buffer[3] = (byte)((total - 5) >> 8);
-        buffer[4] = (byte)((total - 5) & 255);
+        buffer[3] = (byte)((total - TlsConstants.RecordHeaderLength) >> 8);
+        buffer[4] = (byte)((total - TlsConstants.RecordHeaderLength) & 255);
         IncrementSequenceNumber();
         return total;
     }

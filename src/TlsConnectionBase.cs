@@ -289,7 +289,7 @@ internal abstract class TlsConnectionBase
 		handshakeData.Write(buffer, offset, count);
 		// One record may hold several handshake messages, or only part of one. The loop dispatches
 		// every complete message and keeps any tail for the next record.
-		while (handshakeData.Length >= 4)
+		while (handshakeData.Length >= TlsConstants.HandshakeHeaderLength)
 		{
 			// int.MaxValue marks that no length has been parsed for the message at the front of
 			// handshakeData. It must be reset after each message so the next header is read
@@ -299,7 +299,7 @@ internal abstract class TlsConnectionBase
 				// Handshake messages carry a 4-byte header: one type byte, then a 24-bit
 				// big-endian body length. The header is added back in, so a body of 0x000120 gives
 				// 4 + 288 = 292 bytes to wait for before dispatching.
-				handshakeMessageLength = 4 + handshakeData[1] * 65536 + handshakeData[2] * 256 + handshakeData[3];
+				handshakeMessageLength = TlsConstants.HandshakeHeaderLength + handshakeData[1] * 65536 + handshakeData[2] * 256 + handshakeData[3];
 			}
 			if (handshakeData.Length < handshakeMessageLength)
 			{
@@ -412,7 +412,7 @@ internal abstract class TlsConnectionBase
 
 	private int ReadRecord()
 	{
-		if (!FillReceiveBuffer(5))
+		if (!FillReceiveBuffer(TlsConstants.RecordHeaderLength))
 		{
 			return 0;
 		}
@@ -472,7 +472,7 @@ internal abstract class TlsConnectionBase
 		{
 			// The 16-bit payload length is taken from bytes 3-4 and the 5-byte header is added.
 			// For example, 0x4000 gives 16384 + 5 = 16389 bytes.
-			length = (receiveBuffer[3] << 8) + receiveBuffer[4] + 5;
+			length = (receiveBuffer[3] << 8) + receiveBuffer[4] + TlsConstants.RecordHeaderLength;
 		}
 		// RecordBufferSize is MaxCiphertextLength (18432) plus the 5-byte header, so anything
 		// longer cannot fit in receiveBuffer and is rejected before it is read.
@@ -541,7 +541,7 @@ internal abstract class TlsConnectionBase
 			LogBytes(LogLevel.Verbose, StringLookup.GetString(3916), recordBuffer, 0, length);
 			// A record of exactly 5 bytes is a header with an empty payload; it is logged but not
 			// dispatched.
-			if (length > 5)
+			if (length > TlsConstants.RecordHeaderLength)
 			{
 				switch (recordBuffer[0])
 				{
@@ -549,19 +549,19 @@ internal abstract class TlsConnectionBase
 					ProcessSslv2Message(recordBuffer, 0, length);
 					break;
 				case 22:
-					ProcessHandshake(recordBuffer, 5, length - 5);
+					ProcessHandshake(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength);
 					break;
 				case 20:
-					ProcessChangeCipherSpec(recordBuffer, 5, length - 5);
+					ProcessChangeCipherSpec(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength);
 					break;
 				case 21:
-					ProcessAlertData(recordBuffer, 5, length - 5);
+					ProcessAlertData(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength);
 					break;
 				case 23:
-					ProcessApplicationData(recordBuffer, 5, length - 5);
+					ProcessApplicationData(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength);
 					break;
 				default:
-					owner.NotifyDebugWithData(TlsDebugEventType.UnknownMessageType, ProxyType2.Received, TlsDebugLevel.Verbose, recordBuffer, 5, length - 5);
+					owner.NotifyDebugWithData(TlsDebugEventType.UnknownMessageType, ProxyType2.Received, TlsDebugLevel.Verbose, recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength);
 					break;
 				}
 			}
@@ -596,7 +596,7 @@ internal abstract class TlsConnectionBase
 		}
 		lock (sendLock)
 		{
-			Array.Copy(buffer, offset, sendBuffer, 5, count);
+			Array.Copy(buffer, offset, sendBuffer, TlsConstants.RecordHeaderLength, count);
 			sendBuffer[0] = (byte)contentType;
 			sendBuffer[1] = (byte)(version >> 8);
 			sendBuffer[2] = (byte)(version & 0xFF);
@@ -612,12 +612,12 @@ internal abstract class TlsConnectionBase
 				emptyRecordBuffer[2] = sendBuffer[2];
 				emptyRecordBuffer[3] = 0;
 				emptyRecordBuffer[4] = 0;
-				LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), emptyRecordBuffer, 0, 5);
-				int emptyLength = activeWriteCipher.ProcessRecord(emptyRecordBuffer, 5);
+				LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), emptyRecordBuffer, 0, TlsConstants.RecordHeaderLength);
+				int emptyLength = activeWriteCipher.ProcessRecord(emptyRecordBuffer, TlsConstants.RecordHeaderLength);
 				outgoing.Write(emptyRecordBuffer, 0, emptyLength);
 			}
-			LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), sendBuffer, 0, count + 5);
-			int encryptedLength = activeWriteCipher.ProcessRecord(sendBuffer, count + 5);
+			LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), sendBuffer, 0, count + TlsConstants.RecordHeaderLength);
+			int encryptedLength = activeWriteCipher.ProcessRecord(sendBuffer, count + TlsConstants.RecordHeaderLength);
 			// The cipher is swapped only after the ChangeCipherSpec record has been encrypted,
 			// because that record must still go out under the old write cipher.
 			if (contentType == TlsContentType.ChangeCipherSpec)
