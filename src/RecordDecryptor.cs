@@ -162,7 +162,7 @@ internal class RecordDecryptor : IHandshakeFactory
 	protected virtual Tls13Result<UnitValue> CheckCiphertextLength(ushort length)
 	{
 		Tls13Result<UnitValue> result;
-		if (length > 16640)
+		if (length > TlsConstants.MaxCiphertextLength)
 		{
 			result = Tls13Error.RecordOverflow(StringLookup.GetString(54170));
 		}
@@ -191,7 +191,7 @@ internal class RecordDecryptor : IHandshakeFactory
 	{
 		// A header is 5 bytes long. With fewer bytes available, the whole input is handed back
 		// untouched so the caller can retry once more data arrives.
-		if (input.Count < 5)
+		if (input.Count < TlsConstants.RecordHeaderLength)
 		{
 			return new HandshakeParameters(HandshakeStatus.PartialHeader, Segment<byte>.Empty, Segment<byte>.Empty, input, default(AlertLevel), null, Option<RecordHeader>.Empty, 0);
 		}
@@ -220,7 +220,7 @@ internal class RecordDecryptor : IHandshakeFactory
 			}
 			recordHeader = new RecordHeader(contentType, version, length);
 		}
-		Segment<byte> remaining = input.Slice(5);
+		Segment<byte> remaining = input.Slice(TlsConstants.RecordHeaderLength);
 		// The record body is incomplete, so the result reports how many bytes are still missing.
 		// For example, a length of 100 with 60 bytes present gives 40. The parsed header is
 		// returned so it is not parsed again on the next call.
@@ -246,7 +246,7 @@ internal class RecordDecryptor : IHandshakeFactory
 			bond => new PairOne<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>(bond, remaining.Slice(recordHeader.Length)));
 		Tls13Result<HandshakeParameters> result = MonadExtensions.Bind2<PairOne<PairOne<PairOne<RecordDecryptor.DecodedRecord, RecordDecryptor.DecodedRecord>, RecordDecryptor.DecodedRecord>, Segment<byte>>, HandshakeParameters, HandshakeParameters>(
 			withRemainder,
-			link => RecordDecryptor.CreateParameters(link.LeftValue.RightValue, recordHeader, link.RightValue, input.Slice(0, 5 + link.LeftValue.RightValue.Payload.Count)),
+			link => RecordDecryptor.CreateParameters(link.LeftValue.RightValue, recordHeader, link.RightValue, input.Slice(0, TlsConstants.RecordHeaderLength + link.LeftValue.RightValue.Payload.Count)),
 			(link, parameters) => parameters);
 		// The read sequence advances only after a record has been fully accepted, and never for
 		// change-cipher-spec records, so the next decryption uses the right nonce.
@@ -281,7 +281,7 @@ internal class RecordDecryptor : IHandshakeFactory
 	/// </summary>
 	private static Tls13Result<RecordDecryptor.DecodedRecord> CheckPlainTextLength(RecordDecryptor.DecodedRecord record)
 	{
-		if (record.Payload.Count > 16384)
+		if (record.Payload.Count > TlsConstants.MaxPlaintextLength)
 		{
 			return Tls13Error.RecordOverflow(StringLookup.GetString(56487));
 		}

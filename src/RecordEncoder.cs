@@ -72,8 +72,8 @@ internal class RecordEncoder : IHandshakeBuilder
 	{
 		// Sizes the buffer for the worst case: 2^14 + 256 bytes of body plus a 5-byte header per
 		// record. For example, 20000 bytes gives 2 chunks and 2*16640 + 10 = 33290 bytes.
-		int chunks = data.Count / 16384 + 1;
-		int size = chunks * 16640 + chunks * 5;
+		int chunks = data.Count / TlsConstants.MaxPlaintextLength + 1;
+		int size = chunks * TlsConstants.MaxCiphertextLength + chunks * TlsConstants.RecordHeaderLength;
 		byte[] buffer = ObjectPool<byte>.Shared.Rent(size);
 		BinaryBuffer writer = new BinaryBuffer(buffer);
 		Tls13Result<RecordEncoder.EncodedPayload> result = RecordEncoder.CreatePayload(data, writer);
@@ -211,7 +211,7 @@ internal class RecordEncoder : IHandshakeBuilder
 	{
 		// Each fragment carries at most 2^14 bytes. Anything left over is written as later
 		// records.
-		int length = System.Math.Min(data.Count, 16384);
+		int length = System.Math.Min(data.Count, TlsConstants.MaxPlaintextLength);
 		CacheDescriptor descriptor = new CacheDescriptor(contentType, data.Slice(0, length), version);
 		return descriptor;
 	}
