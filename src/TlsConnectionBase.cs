@@ -363,7 +363,7 @@ internal abstract class TlsConnectionBase
 		}
 		if (state == TlsVersion2.Closed)
 		{
-			LogBytes((LogLevel)20, StringLookup.GetString(3657), receiveBuffer, 0, receivedLength);
+			LogBytes(LogLevel.Debug, StringLookup.GetString(3657), receiveBuffer, 0, receivedLength);
 			receivedLength = 0;
 			return false;
 		}
@@ -389,7 +389,7 @@ internal abstract class TlsConnectionBase
 			}
 			catch (SocketException)
 			{
-				LogFormat((LogLevel)20, StringLookup.GetString(3600), new object[1] { receivedLength });
+				LogFormat(LogLevel.Debug, StringLookup.GetString(3600), new object[1] { receivedLength });
 				throw;
 			}
 			// A zero-byte read means the peer closed the connection, or the transport is no longer
@@ -397,7 +397,7 @@ internal abstract class TlsConnectionBase
 			// next call.
 			if (received == 0)
 			{
-				LogFormat((LogLevel)20, StringLookup.GetString(3805), new object[1] { receivedLength });
+				LogFormat(LogLevel.Debug, StringLookup.GetString(3805), new object[1] { receivedLength });
 				CloseTransport();
 				NotifyClosed();
 				return false;
@@ -924,7 +924,7 @@ internal abstract class TlsConnectionBase
 
 	private Exception HandleError(Exception error, string context)
 	{
-		LogFormat((LogLevel)20, context + StringLookup.GetString(2193), new object[1] { error });
+		LogFormat(LogLevel.Debug, context + StringLookup.GetString(2193), new object[1] { error });
 		bool wrap = true;
 		TlsException tlsError = error as TlsException;
 		if (tlsError == null)
@@ -1017,7 +1017,7 @@ internal abstract class TlsConnectionBase
 
 	public void Abort()
 	{
-		Log((LogLevel)20, StringLookup.GetString(2187));
+		Log(LogLevel.Debug, StringLookup.GetString(2187));
 		lock (syncRoot)
 		{
 			// Aborting twice only releases the transport again. The close alert is sent on the
