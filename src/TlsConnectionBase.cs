@@ -78,7 +78,7 @@ internal abstract class TlsConnectionBase
 
 	private ILogWriter logger = null;
 
-	protected abstract void ProcessSslv2Hello(byte[] buffer, int offset, int count);
+	protected abstract void ProcessHandshakeMessage(byte[] buffer, int offset, int count);
 
 	protected abstract void ProcessAlert(byte[] buffer, int offset, int count);
 
@@ -281,7 +281,7 @@ internal abstract class TlsConnectionBase
 
 	private void ProcessSslv2Message(byte[] buffer, int offset, int count)
 	{
-		ProcessSslv2Hello(buffer, offset, count);
+		ProcessHandshakeMessage(buffer, offset, count);
 	}
 
 	private void ProcessHandshake(byte[] buffer, int offset, int count)
@@ -305,7 +305,7 @@ internal abstract class TlsConnectionBase
 			{
 				break;
 			}
-			ProcessSslv2Hello(handshakeData.GetBuffer(), 0, handshakeMessageLength);
+			ProcessHandshakeMessage(handshakeData.GetBuffer(), 0, handshakeMessageLength);
 			handshakeData.DiscardPrefix(handshakeMessageLength);
 			handshakeMessageLength = int.MaxValue;
 		}

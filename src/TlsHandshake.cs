@@ -234,7 +234,7 @@ internal class TlsHandshake : TlsConnectionBase
 		throw new TlsException(alert, message);
 	}
 
-	protected override void ProcessSslv2Hello(byte[] buffer, int offset, int count)
+	protected override void ProcessHandshakeMessage(byte[] buffer, int offset, int count)
 	{
 		ServerHello2 serverHello = _serverHello;
 		TlsCipher cipher = serverHello != null ? serverHello.Cipher : null;
