@@ -18,9 +18,9 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 	private byte[] field_G;
 	private byte[] field_Y;
 	private byte[] field_signature;
-	private SignatureHashAlgorithm? clientHash;
-	private KeyAlgorithm? clientAlghorithmIdentifier;
-	private ErrorSubcode? curveType;
+	private SignatureHashAlgorithm? signatureHash;
+	private KeyAlgorithm? signatureAlgorithm;
+	private ErrorSubcode? namedCurve;
 	private bool tlsForward;
 	private SignatureParameters signatureParams;
 
@@ -32,7 +32,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 
 			// For EC, field_G holds the whole serialized curve block (type, curve id, point),
 			// already length-prefixed internally.
-			if (curveType != null)
+			if (namedCurve != null)
 			{
 				// curve parameters (variable)
 				length += field_G.Length;
@@ -49,8 +49,8 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 				length += field_Y.Length + 2;
 			}
 
-			// field_clientHash and field_clientAlgIden (optional)
-			if (clientHash != null || clientAlghorithmIdentifier != null)
+			// signatureHash and signatureAlgorithm (optional)
+			if (signatureHash != null || signatureAlgorithm != null)
 				length += 2;
 
 			// field_signature (optional)
@@ -66,7 +66,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		base.WriteTo(message, offset);
 
 		int ptr = offset + 4;
-		if (curveType != null)
+		if (namedCurve != null)
 		{
 			field_G.CopyTo (message, ptr);
 			ptr += field_G.Length;
@@ -83,12 +83,12 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			PutData(message, ref ptr, field_Y);
 		}
 
-		// field_clientHash and field_clientAlghorithm identifier(optional)
-		if (clientHash != null || clientAlghorithmIdentifier != null)
+		// signatureHash and signatureAlgorithm (optional)
+		if (signatureHash != null || signatureAlgorithm != null)
 		{
 			// Throws if only one of the two values is set, because both .Value reads are
 			// unconditional.
-			HandshakeMessage3.WriteSignatureAndHash(clientHash.Value, clientAlghorithmIdentifier.Value, message, ref ptr);
+			HandshakeMessage3.WriteSignatureAndHash(signatureHash.Value, signatureAlgorithm.Value, message, ref ptr);
 		}
 
 		// field_signature (optional)
@@ -127,7 +127,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		{
 			a.Write (clientRandom, 0, clientRandom.Length);
 			a.Write (serverRandom, 0, serverRandom.Length);
-			if (curveType != null)
+			if (namedCurve != null)
 			{
 				a.Write (field_G, 0, field_G.Length);
 			}
@@ -158,7 +158,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		KeyAlgorithm algorithm = key.KeyAlgorithm;
 
 		// The key in the certificate must match the algorithm the peer claims to have signed with.
-		if (clientAlghorithmIdentifier != null && algorithm != clientAlghorithmIdentifier.Value)
+		if (signatureAlgorithm != null && algorithm != signatureAlgorithm.Value)
 			throw new TlsException(AlertCode.InternalError, StringLookup.GetString(1943));
 
 		byte[] cipher;
@@ -182,7 +182,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 
 			// Before TLS 1.2 no hash is sent, and RSA signatures use the combined MD5+SHA-1
 			// digest.
-			hash = clientHash.GetValueOrDefault(SignatureHashAlgorithm.MD5SHA1);
+			hash = signatureHash.GetValueOrDefault(SignatureHashAlgorithm.MD5SHA1);
 			using (Md5Sha1Hash md5sha1 = new Md5Sha1Hash (hash))
 			{
 				PutData(md5sha1, client_random, server_random);
@@ -198,7 +198,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			SignatureParameters parameters = new SignatureParameters();
 			parameters.Format = SignatureFormat.Pkcs;
 			// Without a transmitted hash, ECDSA defaults to SHA-1.
-			parameters.HashAlgorithm = AlgorithmNames.ToHashAlgorithmId(clientHash.GetValueOrDefault(SignatureHashAlgorithm.SHA1));
+			parameters.HashAlgorithm = AlgorithmNames.ToHashAlgorithmId(signatureHash.GetValueOrDefault(SignatureHashAlgorithm.SHA1));
 			byte[] data = BytesForSigning(client_random, server_random);
 			return key.VerifyData(data, cipher, parameters);
 		}
@@ -218,10 +218,10 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			throw new TlsException(TlsAlertLevel.Fatal, AlertCode.DecodeError, StringUtilities.Format(StringLookup.GetString(1921), new object[] { StringLookup.GetString(374) }), e);
 		}
 
-		if (clientHash != null)
+		if (signatureHash != null)
 		{
 			// Only SHA-1 is supported for DSA here; any other advertised hash is refused.
-			if (clientHash.Value != SignatureHashAlgorithm.SHA1)
+			if (signatureHash.Value != SignatureHashAlgorithm.SHA1)
 				throw new TlsException(AlertCode.InternalError, StringLookup.GetString(31575));
 		}
 
@@ -236,7 +236,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 	{
 		// Returns the default value when the message carries no curve, i.e. for DH or RSA
 		// parameters.
-		return curveType.GetValueOrDefault ();
+		return namedCurve.GetValueOrDefault ();
 	}
 
 	public byte[] GetModulus ()
@@ -282,11 +282,11 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			SignatureHashAlgorithm hash;
 			if ((int)protocol >= Tls12Version)
 			{
-				clientAlghorithmIdentifier = KeyAlgorithm.RSA;
+				signatureAlgorithm = KeyAlgorithm.RSA;
 				// Value 4 is the hash code placed in the signature/hash pair for TLS 1.2 RSA
 				// signatures.
 				hash = (SignatureHashAlgorithm)4;
-				clientHash = hash;
+				signatureHash = hash;
 			}
 			else
 			{
@@ -302,8 +302,8 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		{
 			if ((int)protocol >= Tls12Version)
 			{
-				clientAlghorithmIdentifier = KeyAlgorithm.DSA;
-				clientHash = SignatureHashAlgorithm.SHA1;
+				signatureAlgorithm = KeyAlgorithm.DSA;
+				signatureHash = SignatureHashAlgorithm.SHA1;
 			}
 
 			IHashAlgorithm rawMessage = new HashComputer2 (HashingAlgorithmId.SHA1).CreateHashTransform ();
@@ -337,13 +337,13 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		}
 	}
 
-	public ServerKeyExchangeMessage (Certificate key, ErrorSubcode curveType, byte [] p,
+	public ServerKeyExchangeMessage (Certificate key, ErrorSubcode namedCurve, byte [] p,
 		byte [] client_random, byte [] server_random, TlsProtocol protocol) : base(TlsContentType2.ServerKeyExchange)
 	{
-		this.curveType = curveType;
+		this.namedCurve = namedCurve;
 		field_P = p;
 		KeyAlgorithm algorithm = key.KeyAlgorithm;
-		SignatureHashAlgorithm clientHash;
+		SignatureHashAlgorithm hash;
 		switch (algorithm)
 		{
 			case KeyAlgorithm.RSA:
@@ -355,7 +355,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 				// Curve type 3 marks a named curve, followed by the 2-byte curve id and the
 				// 1-byte-prefixed point.
 				writer.WriteByte (3);
-				writer.WriteUInt16BigEndian ((ushort)curveType);
+				writer.WriteUInt16BigEndian ((ushort)namedCurve);
 				writer.WriteByte ((byte)p.Length);
 				writer.WriteBytes (p);
 				// field_G is built before signing, because BytesForSigning reads it.
@@ -367,24 +367,24 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 					{
 						AlgorithmIdentifier algOdj = key.GetPublicKeyAlgorithm ();
 						string algOid = AlgorithmNames.GetAlgorithmOid (algOdj);
-						clientHash = AlgorithmNames.GetSignatureHashAlgorithm (algOid);
-						this.clientAlghorithmIdentifier = KeyAlgorithm.ECDsa;
+						hash = AlgorithmNames.GetSignatureHashAlgorithm (algOid);
+						this.signatureAlgorithm = KeyAlgorithm.ECDsa;
 					}
 					else
 					{
-						clientHash = SignatureHashAlgorithm.SHA256;
-						this.clientAlghorithmIdentifier = KeyAlgorithm.RSA;
+						hash = SignatureHashAlgorithm.SHA256;
+						this.signatureAlgorithm = KeyAlgorithm.RSA;
 					}
 
-					this.clientHash = clientHash;
+					this.signatureHash = hash;
 				}
 				else if (algorithm == KeyAlgorithm.ECDsa)
 				{
-					clientHash = SignatureHashAlgorithm.SHA1;
+					hash = SignatureHashAlgorithm.SHA1;
 				}
 				else
 				{
-					clientHash = SignatureHashAlgorithm.MD5SHA1;
+					hash = SignatureHashAlgorithm.MD5SHA1;
 				}
 
 				if (algorithm == KeyAlgorithm.ECDsa)
@@ -392,7 +392,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 					SignatureParameters parameters = new SignatureParameters();
 					parameters.Format = SignatureFormat.Pkcs;
 
-					parameters.HashAlgorithm = AlgorithmNames.ToHashAlgorithmId(clientHash);
+					parameters.HashAlgorithm = AlgorithmNames.ToHashAlgorithmId(hash);
 					byte[] data = BytesForSigning(client_random, server_random);
 					field_signature = key.SignData(data, parameters);
 
@@ -400,10 +400,10 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 					// below is skipped.
 					return;
 				}
-				using (Md5Sha1Hash md5sha1 = new Md5Sha1Hash (clientHash))
+				using (Md5Sha1Hash md5sha1 = new Md5Sha1Hash (hash))
 				{
 					PutData(md5sha1, client_random, server_random);
-					field_signature = key.SignHash (md5sha1.HashFinal2 (), clientHash, true);
+					field_signature = key.SignHash (md5sha1.HashFinal2 (), hash, true);
 				}
 				break;
 			default:
@@ -432,14 +432,14 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 					AlertCode.DecodeError,
 					StringUtilities.Format (StringLookup.GetString (1921), new object [] { StringLookup.GetString (374) })
 				);
-			ErrorSubcode curveType = (ErrorSubcode) reader.ReadUInt16BigEndian ();
+			ErrorSubcode namedCurve = (ErrorSubcode) reader.ReadUInt16BigEndian ();
 			int lengthNumbers = reader.ReadByte ();
 			byte [] p = reader.ReadBytes (lengthNumbers);
 
 			int initialBound = bound = reader.Position2;
 			if ((int)protocol >= Tls12Version)
 			{
-				HandshakeMessage3.ReadSignatureAndHash (buffer, ref bound, out clientHash, out clientAlghorithmIdentifier, out signatureParams);
+				HandshakeMessage3.ReadSignatureAndHash (buffer, ref bound, out signatureHash, out signatureAlgorithm, out signatureParams);
 			}
 			// ReadSignatureAndHash advanced bound, so the reader is moved to match before reading
 			// the signature.
@@ -447,7 +447,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			int pLength = reader.ReadUInt16BigEndian ();
 			byte[] signature = reader.ReadBytes (pLength);
 
-			this.curveType = curveType;
+			this.namedCurve = namedCurve;
 			this.field_P = p;
 			this.field_G = new byte [initialBound - initPointer];
 			Array.Copy (buffer, initPointer, field_G, 0, field_G.Length);
@@ -519,10 +519,10 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		if (offset + length < bound + 2)
 			return;
 
-		// field_clientHash and field_clientIdentifier (optional)
+		// signatureHash and signatureAlgorithm (optional)
 		if ((int)protocol >= Tls12Version)
 		{
-			HandshakeMessage3.ReadSignatureAndHash (buffer, ref bound, out clientHash, out clientAlghorithmIdentifier, out signatureParams);
+			HandshakeMessage3.ReadSignatureAndHash (buffer, ref bound, out signatureHash, out signatureAlgorithm, out signatureParams);
 
 			if (offset + length < bound + 2)
 				throw new TlsException (
