@@ -21,7 +21,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 	private SignatureHashAlgorithm? signatureHash;
 	private KeyAlgorithm? signatureAlgorithm;
 	private ErrorSubcode? namedCurve;
-	private bool tlsForward;
+	private bool yHoldsSignature;
 	private SignatureParameters signatureParams;
 
 	public override int Length
@@ -123,33 +123,33 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 	{
 		// Signed data is client random, then server random, then the parameters exactly as they
 		// appear on the wire; any change in order breaks signature checks on both sides.
-		using (MemoryStream a = new MemoryStream ())
+		using (MemoryStream stream = new MemoryStream ())
 		{
-			a.Write (clientRandom, 0, clientRandom.Length);
-			a.Write (serverRandom, 0, serverRandom.Length);
+			stream.Write (clientRandom, 0, clientRandom.Length);
+			stream.Write (serverRandom, 0, serverRandom.Length);
 			if (namedCurve != null)
 			{
-				a.Write (field_G, 0, field_G.Length);
+				stream.Write (field_G, 0, field_G.Length);
 			}
 			else
 			{
-				a.WriteByte ((byte)(field_P.Length >> 8));
-				a.WriteByte ((byte)(field_P.Length & 0xff));
-				a.Write (field_P, 0, field_P.Length);
-				a.WriteByte ((byte)(field_G.Length >> 8));
-				a.WriteByte ((byte)(field_G.Length & 0xff));
-				a.Write (field_G, 0, field_G.Length);
-				// With tlsForward the third value is the signature itself, not a public value, so
+				stream.WriteByte ((byte)(field_P.Length >> 8));
+				stream.WriteByte ((byte)(field_P.Length & 0xff));
+				stream.Write (field_P, 0, field_P.Length);
+				stream.WriteByte ((byte)(field_G.Length >> 8));
+				stream.WriteByte ((byte)(field_G.Length & 0xff));
+				stream.Write (field_G, 0, field_G.Length);
+				// With yHoldsSignature the third value is the signature itself, not a public value, so
 				// it is left out of the signed data.
-				if (field_Y != null && !tlsForward)
+				if (field_Y != null && !yHoldsSignature)
 				{
-					a.WriteByte ((byte)(field_Y.Length >> 8));
-					a.WriteByte ((byte)(field_Y.Length & 0xff));
-					a.Write (field_Y, 0, field_Y.Length);
+					stream.WriteByte ((byte)(field_Y.Length >> 8));
+					stream.WriteByte ((byte)(field_Y.Length & 0xff));
+					stream.Write (field_Y, 0, field_Y.Length);
 				}
 			}
 
-			return a.ToArray ();
+			return stream.ToArray ();
 		}
 	}
 
@@ -161,24 +161,24 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 		if (signatureAlgorithm != null && algorithm != signatureAlgorithm.Value)
 			throw new TlsException(AlertCode.InternalError, StringLookup.GetString(1943));
 
-		byte[] cipher;
+		byte[] signature;
 
 		if (signatureParams != null)
 		{
 			// For the temporary RSA form the signature sits in field_Y, so fall back to it when no
 			// separate signature was read.
-			if (field_signature != null) cipher = field_signature;
-			else cipher = field_Y;
+			if (field_signature != null) signature = field_signature;
+			else signature = field_Y;
 			byte [] dataSign = BytesForSigning (client_random, server_random);
-			return key.VerifyData (dataSign, cipher, signatureParams);
+			return key.VerifyData (dataSign, signature, signatureParams);
 		}
 
 		SignatureHashAlgorithm hash;
 
 		if (algorithm == KeyAlgorithm.RSA)
 		{
-			if (field_signature != null) cipher = field_signature;
-			else cipher = field_Y;
+			if (field_signature != null) signature = field_signature;
+			else signature = field_Y;
 
 			// Before TLS 1.2 no hash is sent, and RSA signatures use the combined MD5+SHA-1
 			// digest.
@@ -186,21 +186,21 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			using (Md5Sha1Hash md5sha1 = new Md5Sha1Hash (hash))
 			{
 				PutData(md5sha1, client_random, server_random);
-				return key.VerifyHash (md5sha1.HashFinal2 (), hash, cipher);
+				return key.VerifyHash (md5sha1.HashFinal2 (), hash, signature);
 			}
 		}
 
 		if (algorithm == KeyAlgorithm.ECDsa)
 		{
-			if (field_signature != null) cipher = field_signature;
-			else cipher = field_Y;
+			if (field_signature != null) signature = field_signature;
+			else signature = field_Y;
 
 			SignatureParameters parameters = new SignatureParameters();
 			parameters.Format = SignatureFormat.Pkcs;
 			// Without a transmitted hash, ECDSA defaults to SHA-1.
 			parameters.HashAlgorithm = AlgorithmNames.ToHashAlgorithmId(signatureHash.GetValueOrDefault(SignatureHashAlgorithm.SHA1));
 			byte[] data = BytesForSigning(client_random, server_random);
-			return key.VerifyData(data, cipher, parameters);
+			return key.VerifyData(data, signature, parameters);
 		}
 
 		// Any remaining key type is treated as DSA, whose signature is DER-encoded and must be
@@ -225,11 +225,11 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 				throw new TlsException(AlertCode.InternalError, StringLookup.GetString(31575));
 		}
 
-		IHashAlgorithm rawMessage = new HashComputer2 (HashingAlgorithmId.SHA1).CreateHashTransform ();
+		IHashAlgorithm sha1 = new HashComputer2 (HashingAlgorithmId.SHA1).CreateHashTransform ();
 
-		PutData(rawMessage, client_random, server_random);
+		PutData(sha1, client_random, server_random);
 
-		return key.VerifyHash (rawMessage.HashFinal2 (), SignatureHashAlgorithm.SHA1, algorithmSignature);
+		return key.VerifyHash (sha1.HashFinal2 (), SignatureHashAlgorithm.SHA1, algorithmSignature);
 	}
 
 	public ErrorSubcode GetNamedCurve ()
@@ -283,9 +283,8 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			if ((int)protocol >= Tls12Version)
 			{
 				signatureAlgorithm = KeyAlgorithm.RSA;
-				// Value 4 is the hash code placed in the signature/hash pair for TLS 1.2 RSA
-				// signatures.
-				hash = (SignatureHashAlgorithm)4;
+				// TLS 1.2 RSA signatures name SHA-256 in the signature/hash pair.
+				hash = SignatureHashAlgorithm.SHA256;
 				signatureHash = hash;
 			}
 			else
@@ -306,11 +305,11 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 				signatureHash = SignatureHashAlgorithm.SHA1;
 			}
 
-			IHashAlgorithm rawMessage = new HashComputer2 (HashingAlgorithmId.SHA1).CreateHashTransform ();
-			PutData(rawMessage, client_random, server_random);
+			IHashAlgorithm sha1 = new HashComputer2 (HashingAlgorithmId.SHA1).CreateHashTransform ();
+			PutData(sha1, client_random, server_random);
 
-			byte[] rawKey = key.SignHash(rawMessage.HashFinal2 (), SignatureHashAlgorithm.SHA1, true);
-			field_signature = FeatureFlags2.EncodeSignature(rawKey, KeyAlgorithm.DSA);
+			byte[] rawSignature = key.SignHash(sha1.HashFinal2 (), SignatureHashAlgorithm.SHA1, true);
+			field_signature = FeatureFlags2.EncodeSignature(rawSignature, KeyAlgorithm.DSA);
 		}
 	}
 
@@ -333,7 +332,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			field_Y = key.SignHash (md5sha1.HashFinal2 (), SignatureHashAlgorithm.MD5SHA1, true);
 			// Set after signing, so the signature itself is kept out of the signed data; Y then
 			// holds the signature on the wire.
-			tlsForward = true;
+			yHoldsSignature = true;
 		}
 	}
 
@@ -365,8 +364,8 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 				{
 					if (algorithm == KeyAlgorithm.ECDsa)
 					{
-						AlgorithmIdentifier algOdj = key.GetPublicKeyAlgorithm ();
-						string algOid = AlgorithmNames.GetAlgorithmOid (algOdj);
+						AlgorithmIdentifier publicKeyAlgorithm = key.GetPublicKeyAlgorithm ();
+						string algOid = AlgorithmNames.GetAlgorithmOid (publicKeyAlgorithm);
 						hash = AlgorithmNames.GetSignatureHashAlgorithm (algOid);
 						this.signatureAlgorithm = KeyAlgorithm.ECDsa;
 					}
@@ -433,8 +432,8 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 					StringUtilities.Format (StringLookup.GetString (1921), new object [] { StringLookup.GetString (374) })
 				);
 			ErrorSubcode namedCurve = (ErrorSubcode) reader.ReadUInt16BigEndian ();
-			int lengthNumbers = reader.ReadByte ();
-			byte [] p = reader.ReadBytes (lengthNumbers);
+			int pointLength = reader.ReadByte ();
+			byte [] p = reader.ReadBytes (pointLength);
 
 			int initialBound = bound = reader.Position2;
 			if ((int)protocol >= Tls12Version)
@@ -444,8 +443,8 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 			// ReadSignatureAndHash advanced bound, so the reader is moved to match before reading
 			// the signature.
 			reader.Position2 = bound;
-			int pLength = reader.ReadUInt16BigEndian ();
-			byte[] signature = reader.ReadBytes (pLength);
+			int signatureLength = reader.ReadUInt16BigEndian ();
+			byte[] signature = reader.ReadBytes (signatureLength);
 
 			this.namedCurve = namedCurve;
 			this.field_P = p;
@@ -512,7 +511,7 @@ internal class ServerKeyExchangeMessage : HandshakeMessage3
 
 		// in case this message specified moduli size > 512
 		if (cipher.Exportable && cipher.KeyExchangeAlgorithm == TlsKeyExchangeAlgorithm.RSA)
-			tlsForward = true;
+			yHoldsSignature = true;
 
 		// No bytes left after Y means an unsigned message, for example anonymous DH; the signature
 		// stays null.
