@@ -6,7 +6,7 @@ internal class ServerHelloHandler : HandshakeMessage4 {
 
 
 	public ServerHelloHandler(IEntryFactory entryFactory, HandshakeMessage4 parent, IBufferConverter converter)
-		: base(entryFactory, converter, parent, (EntryKind)9) {
+		: base(entryFactory, converter, parent, EntryKind.Aborted) {
 	}
 }
 
@@ -26,7 +26,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 
 
 	public ServerCertificateStep(IEntryFactory entryFactory, IBufferConverter converter, int sequenceNumber, KeyProvider2 keyProvider, CertificateSource certificateSource, MessageBuilder messageBuilder, CertificateVerifier certificateVerifier)
-		: base(entryFactory, converter, (EntryState)1, (EntryKind)1, sequenceNumber, Option<HandshakeWriter>.Empty) {
+		: base(entryFactory, converter, EntryState.Client, EntryKind.Start, sequenceNumber, Option<HandshakeWriter>.Empty) {
 		// All four collaborators are required; the checks run before any field is set, so the
 		// object is never half built.
 		if (keyProvider == null) {
@@ -67,7 +67,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		var created = MonadExtensions.Bind2(ReceiveMessage(records), received => CreateClientHello(records), (received, clientHello) => new PairOne<UnitValue, ClientHelloMessage>(received, clientHello));
 		var encoded = MonadExtensions.Bind2(created, pair => EncodeMessage(pair.RightValue), (pair, message) => new PairOne<PairOne<UnitValue, ClientHelloMessage>, HandshakeMessage2>(pair, message));
 		var sent = MonadExtensions.Bind2(encoded, pair => ReceiveMessage(pair.LeftValue.RightValue), (pair, received) => new PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, HandshakeMessage2>, UnitValue>(pair, received));
-		var added = MonadExtensions.Select(sent, pair => new PairOne<PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, HandshakeMessage2>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, (EntryKind)2)));
+		var added = MonadExtensions.Select(sent, pair => new PairOne<PairOne<PairOne<PairOne<UnitValue, ClientHelloMessage>, HandshakeMessage2>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, EntryKind.ClientHello)));
 		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.RightValue, pair.LeftValue.LeftValue.RightValue));
 	}
 
@@ -91,7 +91,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 
 		var extensions = new List<TlsExtension>();
 		extensions.Add(new PskKeyExchangeModesExtension(state.PskBinders));
-		extensions.Add(new SupportedVersionsExtension(GetSupportedVersions(state), (RecordType)1));
+		extensions.Add(new SupportedVersionsExtension(GetSupportedVersions(state), RecordType.ClientHello));
 		extensions.Add(new SupportedGroupsExtension(state.SupportedGroups));
 		extensions.Add(new SignatureSchemeListExtension(state.SignatureSchemes));
 		extensions.Add(new KeyShareExtension(keyShares));
@@ -132,7 +132,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 
 		// Legacy fields: 771 is the legacy_version value, and a single zero byte is the
 		// compression method list.
-		var hello = new ClientHelloMessage((NamedGroup)771, random, sessionId, records.Identifiers, (Segment<byte>)new byte[1], (Segment<TlsExtension>)extensions.ToArray(), preSharedKey);
+		var hello = new ClientHelloMessage(NamedGroup.Tls12, random, sessionId, records.Identifiers, (Segment<byte>)new byte[1], (Segment<TlsExtension>)extensions.ToArray(), preSharedKey);
 		var result = state.PostHandshakeHandlers.Match(settings => ClientHelloExtensions.WithCachedSession(hello, settings), () => hello);
 		// Binders are only computed when the hello carries an extension list; otherwise the hello
 		// is returned as built.
@@ -162,7 +162,7 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		var versions = state.SupportedVersions;
 		// The list must contain 772, the TLS 1.3 value in supported_versions; without it this
 		// handshake cannot go on, so it throws instead of returning an error result.
-		if (!versions.Contains((NamedGroup)772)) {
+		if (!versions.Contains(NamedGroup.Tls13)) {
 			throw new Rebex.Net.TlsException(StringLookup.GetString(63594));
 		}
 
@@ -174,13 +174,13 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 internal class SignatureStep : HandshakeMessage4 {
 
 
-	public SignatureStep(IEntryFactory entryFactory, HandshakeMessage4 parent, IBufferConverter converter, EntryKind kind = (EntryKind)6)
+	public SignatureStep(IEntryFactory entryFactory, HandshakeMessage4 parent, IBufferConverter converter, EntryKind kind = EntryKind.CertificateRequest)
 		: base(entryFactory, converter, parent, kind) {
 	}
 
 
 	protected override Tls13Result<HandshakeContext> BuildResult(CertificateMessage message) {
-		var added = MonadExtensions.Select(ReceiveMessage(message), received => new PairOne<UnitValue, IStreamEntry>(received, Context.AddEntry(this, (EntryKind)7)));
+		var added = MonadExtensions.Select(ReceiveMessage(message), received => new PairOne<UnitValue, IStreamEntry>(received, Context.AddEntry(this, EntryKind.CertificateVerify)));
 		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.RightValue));
 	}
 }
@@ -188,7 +188,7 @@ internal class SignatureStep : HandshakeMessage4 {
 internal class KeyExchangeStep : SignatureStep {
 
 	public KeyExchangeStep(IEntryFactory entryFactory, IBufferConverter converter, HandshakeMessage4 parent)
-		: base(entryFactory, parent, converter, (EntryKind)5) {
+		: base(entryFactory, parent, converter, EntryKind.Certificate) {
 	}
 
 
@@ -198,7 +198,7 @@ internal class KeyExchangeStep : SignatureStep {
 		var algorithms = MonadExtensions.Bind2(CertificateRequestHandler.ValidateRequestContextIsZeroLength(message), requestContext => CertificateRequestHandler.ValidateSignatureAlgorithmsExtension(message), (requestContext, signatureAlgorithms) => new PairOne<UnitValue, UnitValue>(requestContext, signatureAlgorithms));
 		var authorities = MonadExtensions.Bind2(algorithms, pair => CertificateRequestHandler.ValidateCertificateAuthoritiesExtension(message), (pair, certificateAuthorities) => new PairOne<PairOne<UnitValue, UnitValue>, UnitValue>(pair, certificateAuthorities));
 		var received = MonadExtensions.Bind2(authorities, pair => ReceiveMessage(message), (pair, unit) => new PairOne<PairOne<PairOne<UnitValue, UnitValue>, UnitValue>, UnitValue>(pair, unit));
-		var added = MonadExtensions.Select(received, pair => new PairOne<PairOne<PairOne<PairOne<UnitValue, UnitValue>, UnitValue>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, (EntryKind)6)));
+		var added = MonadExtensions.Select(received, pair => new PairOne<PairOne<PairOne<PairOne<UnitValue, UnitValue>, UnitValue>, UnitValue>, IStreamEntry>(pair, Context.AddEntry(this, EntryKind.CertificateRequest)));
 		return MonadExtensions.Select(added, pair => new HandshakeContext(pair.RightValue));
 	}
 }
@@ -222,7 +222,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 
 
 	public CertificateVerifyStep(IEntryFactory entryFactory, HandshakeMessage4 parent, IBufferConverter converter, CertificateIdentity certificateIdentity)
-		: base(entryFactory, converter, parent, (EntryKind)7) {
+		: base(entryFactory, converter, parent, EntryKind.CertificateVerify) {
 		// The identity is used for both chain building and signature checks, so null is rejected
 		// at construction.
 		if (certificateIdentity == null) {
@@ -287,14 +287,14 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 	private Tls13Result<UnitValue> VerifyChain(CertificateIdentity identity, Rebex.Security.Certificates.CertificateChain chain, HostName hostName) {
 		var leaf = chain.LeafCertificate;
 		if (leaf != null) {
-			LoggerExtensions.LogFormat(Logger, (Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(64150), new object[] { chain.LeafCertificate.GetLogDescription() });
+			LoggerExtensions.LogFormat(Logger, Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(64150), new object[] { chain.LeafCertificate.GetLogDescription() });
 		} else {
 			Logger.Write(Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(64244));
 		}
 
 
 		var alert = identity.ValidateCertificateChain(chain, hostName);
-		LoggerExtensions.LogFormat(Logger, (Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(64176), new object[] { alert });
+		LoggerExtensions.LogFormat(Logger, Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(64176), new object[] { alert });
 		// Zero from the chain check means the chain was accepted for this host name.
 		if ((int)alert == 0) {
 			return UnitValue.Instance;
@@ -308,8 +308,8 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 
 
 	private Tls13Result<UnitValue> VerifySignature(Rebex.Security.Certificates.CertificateChain chain, CertificateVerifyMessage message, Segment<byte> transcript) {
-		Logger.Write((Rebex.LogLevel)20, StringLookup.GetString(28292), StringLookup.GetString(7791));
-		var valid = certificateIdentity.VerifyCertificateVerify(chain.LeafCertificate, message.Signature, message.SignatureScheme, transcript, (EntryState)1);
+		Logger.Write(Rebex.LogLevel.Debug, StringLookup.GetString(28292), StringLookup.GetString(7791));
+		var valid = certificateIdentity.VerifyCertificateVerify(chain.LeafCertificate, message.Signature, message.SignatureScheme, transcript, EntryState.Client);
 		if (valid) {
 			return UnitValue.Instance;
 		}
@@ -321,7 +321,7 @@ internal class CertificateVerifyStep : HandshakeMessage4 {
 
 
 	private PairOne<PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue>, IStreamEntry> AddVerifyEntry(PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue> verified) {
-		return new PairOne<PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue>, IStreamEntry>(verified, Context.AddEntry(this, (EntryKind)4));
+		return new PairOne<PairOne<Rebex.Security.Certificates.CertificateChain, UnitValue>, IStreamEntry>(verified, Context.AddEntry(this, EntryKind.Finished));
 	}
 
 

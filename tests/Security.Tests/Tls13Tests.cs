@@ -116,7 +116,7 @@ public class Tls13Tests
 			ParseResult<HandshakeMessage2> parsed = new ExtensionsDeserializer(new ExtensionPolicy()).Read(hello.Body);
 			var back = (ClientHelloMessage)parsed.Value.GetValue();
 
-			Assert.Equal((NamedGroup)0x0303, back.LegacyVersion);
+			Assert.Equal(NamedGroup.Tls12, back.LegacyVersion);
 			Assert.Equal(Hex(hello.Random), Hex(back.Random));
 			Assert.Equal(32, back.SessionId.Count);
 			Assert.Equal(new ushort[] { 0x1301 }, back.CipherSuites.ToArray());
