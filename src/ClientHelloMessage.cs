@@ -31,9 +31,9 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 
 	private Segment<byte> messageTruncatedBase;
 	private Segment<byte> pskBinders;
-	private Option<PreSharedKeyExtension> extensionList;
+	private Option<PreSharedKeyExtension> preSharedKey;
 	private bool preSharedKeyBinderLabelSet;
-	private IExtensionCollection loggerContext;
+	private IExtensionCollection extensionLookup;
 
 	/// <summary>
 	/// Initializes a new instance of <see cref="ClientHelloMessage"/> class.
@@ -60,7 +60,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 	/// </summary>
 	public ClientHelloMessage(MessageHeader header, NamedGroup legacyVersion, Segment<byte> random,
 		Segment<byte> legacySessionIdEcho, Segment<UInt16> cipherSuites,
-		Segment<byte> legacyCompressionMethods, Segment<TlsExtension> extensions, Option<PreSharedKeyExtension> extensionList)
+		Segment<byte> legacyCompressionMethods, Segment<TlsExtension> extensions, Option<PreSharedKeyExtension> preSharedKey)
 		: base(header)
 	{
 		if (header != null)
@@ -89,13 +89,13 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		this.messageExtensions = extensions;
 		// A null option is turned into the empty one, so later checks on this field never meet
 		// null.
-		this.extensionList = extensionList ?? Option<PreSharedKeyExtension>.Empty;
+		this.preSharedKey = preSharedKey ?? Option<PreSharedKeyExtension>.Empty;
 		this.messageTruncatedBase = Segment<byte>.Empty;
 		this.pskBinders = Segment<byte>.Empty;
 		this.preSharedKeyBinderLabelSet = false;
 		// The extension lookup is built from the array once. Any change to the array must rebuild
 		// it, as AddExtension does.
-		this.loggerContext = ExtensionCollection.Create(messageExtensions);
+		this.extensionLookup = ExtensionCollection.Create(messageExtensions);
 	}
 
 	public ClientHelloMessage(NamedGroup legacyVersion, Segment<byte> random,
@@ -108,8 +108,8 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 
 	public ClientHelloMessage(NamedGroup legacyVersion, Segment<byte> random,
 		Segment<byte> legacySessionIdEcho, Segment<UInt16> cipherSuites,
-		Segment<byte> legacyCompressionMethods, Segment<TlsExtension> extensions, Option<PreSharedKeyExtension> extensionList)
-		: this(null, legacyVersion, random, legacySessionIdEcho, cipherSuites, legacyCompressionMethods, extensions, extensionList)
+		Segment<byte> legacyCompressionMethods, Segment<TlsExtension> extensions, Option<PreSharedKeyExtension> preSharedKey)
+		: this(null, legacyVersion, random, legacySessionIdEcho, cipherSuites, legacyCompressionMethods, extensions, preSharedKey)
 	{
 	}
 
@@ -194,19 +194,19 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 	public IEnumerable<TlsExtension> GetExtensions(ExtensionType expectedType)
 	{
 		CheckDisposed();
-		return loggerContext.GetExtensions(expectedType);
+		return extensionLookup.GetExtensions(expectedType);
 	}
 
 	public int GetExtensionsLength()
 	{
 		CheckDisposed();
-		return loggerContext.GetExtensionsLength();
+		return extensionLookup.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType type)
 	{
 		CheckDisposed();
-		return this.loggerContext.HasExtension(type);
+		return this.extensionLookup.HasExtension(type);
 	}
 
 	/// <summary>
@@ -243,19 +243,19 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		{
 			CheckDisposed();
 
-			if (!HasExtensionList)
+			if (!HasPreSharedKey)
 				throw new InvalidOperationException(StringLookup.GetString(54966));
 
 			this.pskBinders = value;
 		}
 	}
 
-	public bool HasExtensionList
+	public bool HasPreSharedKey
 	{
 		get
 		{
 			CheckDisposed();
-			return this.extensionList.IsSome;
+			return this.preSharedKey.IsSome;
 		}
 	}
 
@@ -264,7 +264,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		get
 		{
 			CheckDisposed();
-			return this.extensionList;
+			return this.preSharedKey;
 		}
 	}
 
@@ -303,7 +303,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 	{
 		CheckDisposed();
 
-		if (!HasExtensionList)
+		if (!HasPreSharedKey)
 			throw new InvalidOperationException(StringLookup.GetString(54966));
 
 		if (extension.IsAppended)
@@ -313,8 +313,8 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		// at the end of the list.
 		this.messageExtensions[this.messageExtensions.Count - 1] = extension;
 		// Rebuilds the lookup because the array it was built from has just changed.
-		this.loggerContext = ExtensionCollection.Create(this.messageExtensions);
-		this.extensionList = Option<PreSharedKeyExtension>.Empty;
+		this.extensionLookup = ExtensionCollection.Create(this.messageExtensions);
+		this.preSharedKey = Option<PreSharedKeyExtension>.Empty;
 		// Records that the extension list was replaced, which IsModified reports.
 		this.preSharedKeyBinderLabelSet = true;
 

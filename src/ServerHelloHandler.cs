@@ -134,9 +134,9 @@ internal class ServerCertificateStep : HandshakeMessage4 {
 		// compression method list.
 		var hello = new ClientHelloMessage(NamedGroup.Tls12, random, sessionId, records.Identifiers, (Segment<byte>)new byte[1], (Segment<TlsExtension>)extensions.ToArray(), preSharedKey);
 		var result = state.PostHandshakeHandlers.Match(settings => ClientHelloExtensions.WithCachedSession(hello, settings), () => hello);
-		// Binders are only computed when the hello carries an extension list; otherwise the hello
-		// is returned as built.
-		if (!result.HasExtensionList) {
+		// Binders are only computed when the hello carries a pre_shared_key extension; otherwise
+		// the hello is returned as built.
+		if (!result.HasPreSharedKey) {
 			return result;
 		}
 
