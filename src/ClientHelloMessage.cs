@@ -287,15 +287,15 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		// Builds a synthetic handshake message: type byte 254, a 24-bit length equal to the digest
 		// size, then the hash of the current body. For a 32-byte digest the result is 1 + 3 + 32 =
 		// 36 bytes.
-		BinaryBuffer logger = new BinaryBuffer();
-		logger.WriteByte((byte)254);
+		BinaryBuffer writer = new BinaryBuffer();
+		writer.WriteByte((byte)RecordType.MessageHash);
 		int hashLength = HashComputer2.GetDigestSize(hasher.Algorithm).Value;
-		ByteWriterExtensions.WriteUInt24(logger, (UInt24)hashLength);
+		ByteWriterExtensions.WriteUInt24(writer, (UInt24)hashLength);
 		// The hash covers Body as it is at this moment, so extensions must be final before this
 		// call.
 		byte[] hash = hasher.ComputeHash(Body.ToArray());
-		ByteWriterExtensions.WriteBuffer(logger, (Segment<byte>)hash);
-		this.messageTruncatedBase = (Segment<byte>)logger.ToArray();
+		ByteWriterExtensions.WriteBuffer(writer, (Segment<byte>)hash);
+		this.messageTruncatedBase = (Segment<byte>)writer.ToArray();
 		return this;
 	}
 
