@@ -35,9 +35,9 @@ internal abstract class AeadTransformBase : ICryptoTransformEx, ICryptoTransform
 		{
 			throw new ArgumentNullException(StringLookup.GetString(23397));
 		}
-		if (key.Length != 32)
+		if (key.Length != KeySize)
 		{
-			throw new ArgumentException(StringLookup.GetString(78415) + 32 + StringLookup.GetString(78458));
+			throw new ArgumentException(StringLookup.GetString(78415) + KeySize + StringLookup.GetString(78458));
 		}
 		_direction = direction;
 		// The key array is kept, not copied, and Dispose clears it, so the caller's array is wiped
@@ -85,9 +85,9 @@ internal abstract class AeadTransformBase : ICryptoTransformEx, ICryptoTransform
 		{
 			throw new ArgumentNullException(StringLookup.GetString(73801));
 		}
-		if (nonce.Length != 12)
+		if (nonce.Length != NonceSize)
 		{
-			throw new ArgumentException(StringLookup.GetString(78445) + 12 + StringLookup.GetString(79794), StringLookup.GetString(73801));
+			throw new ArgumentException(StringLookup.GetString(78445) + NonceSize + StringLookup.GetString(79794), StringLookup.GetString(73801));
 		}
 		_nonce = nonce;
 		Reset();
@@ -103,14 +103,14 @@ internal abstract class AeadTransformBase : ICryptoTransformEx, ICryptoTransform
 		{
 			throw new ArgumentNullException(StringLookup.GetString(78342));
 		}
-		if (prefix.Length + suffix.Length != 12)
+		if (prefix.Length + suffix.Length != NonceSize)
 		{
-			throw new ArgumentException(StringLookup.GetString(78339) + 12);
+			throw new ArgumentException(StringLookup.GetString(78339) + NonceSize);
 		}
-		byte[] array = new byte[12];
-		Array.Copy(prefix, array, prefix.Length);
-		Array.Copy(suffix, 0, array, prefix.Length, suffix.Length);
-		SetNonce(array);
+		byte[] nonce = new byte[NonceSize];
+		Array.Copy(prefix, nonce, prefix.Length);
+		Array.Copy(suffix, 0, nonce, prefix.Length, suffix.Length);
+		SetNonce(nonce);
 	}
 
 	public int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
