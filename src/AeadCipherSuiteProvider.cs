@@ -8,8 +8,8 @@ using System.Linq;
 internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAeadCipherFactory, IAeadCipherCreator, IAeadCipherProvider, IAeadCipherSource, System.IDisposable
 {
     private const string UnsupportedAeadMessage = "Unsupported AEAD in the CipherSuite: {0}";
-    private readonly System.Collections.Generic.Dictionary<SignatureScheme, ByteCount> ivLengths;
-    private readonly System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes> keyLengths;
+    private readonly System.Collections.Generic.Dictionary<SignatureScheme, ByteCount> tagSizes;
+    private readonly System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes> blockSizes;
     private readonly System.Collections.Generic.Dictionary<SignatureScheme, System.Func<SignatureScheme, Segment<byte>, AeadKeyParameters, CipherTransform>> decryptorFactories;
     private readonly System.Collections.Generic.Dictionary<SignatureScheme, System.Func<SignatureScheme, Segment<byte>, AeadKeyParameters, ByteSink>> encryptorFactories;
     private readonly System.Collections.Generic.Dictionary<SignatureScheme, PositiveCount> nonceSizes;
@@ -19,28 +19,29 @@ internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAe
     {
         // All three suites use a 12-byte nonce.
         PositiveCount nonceSize = new PositiveCount(12);
-        KeyBytes keyLength;
-        ByteCount ivLength;
+        KeyBytes blockSize;
+        ByteCount tagSize;
         System.Collections.Generic.Dictionary<SignatureScheme, PositiveCount> nonces = new System.Collections.Generic.Dictionary<SignatureScheme, PositiveCount>();
         nonces.Add(SignatureScheme.Aes128GcmSha256, nonceSize);
         nonces.Add(SignatureScheme.Aes256GcmSha384, nonceSize);
         nonces.Add(SignatureScheme.ChaCha20Poly1305Sha256, new PositiveCount(12));
         nonceSizes = nonces;
-        // Every suite gets a 16-byte key length here, including the suite whose security level is
-        // listed as 256.
-        keyLength = new KeyBytes(16);
-        System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes> keys = new System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes>();
-        keys.Add(SignatureScheme.Aes128GcmSha256, keyLength);
-        keys.Add(SignatureScheme.Aes256GcmSha384, keyLength);
-        keys.Add(SignatureScheme.ChaCha20Poly1305Sha256, new KeyBytes(16));
-        keyLengths = keys;
-        // The IV length is 16 for every suite, which differs from the 12-byte nonce size above.
-        ivLength = new ByteCount(16);
-        System.Collections.Generic.Dictionary<SignatureScheme, ByteCount> ivs = new System.Collections.Generic.Dictionary<SignatureScheme, ByteCount>();
-        ivs.Add(SignatureScheme.Aes128GcmSha256, ivLength);
-        ivs.Add(SignatureScheme.Aes256GcmSha384, ivLength);
-        ivs.Add(SignatureScheme.ChaCha20Poly1305Sha256, new ByteCount(16));
-        ivLengths = ivs;
+        // Every suite gets the 16-byte AES block size here; it is passed on as the parameters'
+        // KeyLength.
+        blockSize = new KeyBytes(16);
+        System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes> blocks = new System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes>();
+        blocks.Add(SignatureScheme.Aes128GcmSha256, blockSize);
+        blocks.Add(SignatureScheme.Aes256GcmSha384, blockSize);
+        blocks.Add(SignatureScheme.ChaCha20Poly1305Sha256, new KeyBytes(16));
+        blockSizes = blocks;
+        // The GCM tag size is 16 bytes for every suite; it is passed on as the parameters'
+        // IvLength.
+        tagSize = new ByteCount(16);
+        System.Collections.Generic.Dictionary<SignatureScheme, ByteCount> tags = new System.Collections.Generic.Dictionary<SignatureScheme, ByteCount>();
+        tags.Add(SignatureScheme.Aes128GcmSha256, tagSize);
+        tags.Add(SignatureScheme.Aes256GcmSha384, tagSize);
+        tags.Add(SignatureScheme.ChaCha20Poly1305Sha256, new ByteCount(16));
+        tagSizes = tags;
         System.Collections.Generic.Dictionary<SignatureScheme, OptionalLength> levels = new System.Collections.Generic.Dictionary<SignatureScheme, OptionalLength>();
         levels.Add(SignatureScheme.Aes128GcmSha256, new OptionalLength(128));
         levels.Add(SignatureScheme.Aes256GcmSha384, new OptionalLength(256));
@@ -87,11 +88,11 @@ internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAe
         nonceSizes.TryGetValue(suite, out size);
         return size;
     }
-    public virtual ByteCount GetIvLength(SignatureScheme suite)
+    public virtual ByteCount GetTagSize(SignatureScheme suite)
     {
         ThrowIfDisposed();
         ByteCount length;
-        ivLengths.TryGetValue(suite, out length);
+        tagSizes.TryGetValue(suite, out length);
         return length;
     }
     public virtual Segment<SignatureScheme> GetSupportedSuites()
@@ -99,11 +100,11 @@ internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAe
         ThrowIfDisposed();
         return (Segment<SignatureScheme>)encryptorFactories.Keys.ToArray();
     }
-    public virtual KeyBytes GetKeyLength(SignatureScheme suite)
+    public virtual KeyBytes GetBlockSize(SignatureScheme suite)
     {
         ThrowIfDisposed();
         KeyBytes length;
-        keyLengths.TryGetValue(suite, out length);
+        blockSizes.TryGetValue(suite, out length);
         return length;
     }
     /// <summary>
@@ -233,9 +234,9 @@ internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAe
     /// </summary>
     private AeadKeyParameters CreateParameters(SignatureScheme suite)
     {
-        ByteCount ivLength = GetIvLength(suite);
-        KeyBytes keyLength = GetKeyLength(suite);
-        AeadKeyParameters parameters = new AeadKeyParameters(ivLength, keyLength);
+        ByteCount tagSize = GetTagSize(suite);
+        KeyBytes blockSize = GetBlockSize(suite);
+        AeadKeyParameters parameters = new AeadKeyParameters(tagSize, blockSize);
         return parameters;
     }
     private static CipherTransform CreateEngineDecryptor(SignatureScheme suite, Segment<byte> key, AeadKeyParameters parameters)
