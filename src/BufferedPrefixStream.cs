@@ -26,9 +26,8 @@ internal class BufferedPrefixStream: IConnection, IAsyncReader, IAsyncSource, IF
     /// even while buffered bytes remain.
     /// </summary>
     public Task<int> ReadSegmentAsync2(ArraySegment<byte> buffer) {
-        int bufferRemainding = this.remainder.Count;
-        int pos = 0;
-        if (bufferRemainding > pos) {
+        int bufferedCount = this.remainder.Count;
+        if (bufferedCount > 0) {
             // Returns at most the buffered bytes, never mixing in base-stream data: with 5
             // buffered and a 3-byte buffer, it returns 3 and keeps 2 for the next call.
             int availableBytes = Math.Min(this.remainder.Count, buffer.Count);
