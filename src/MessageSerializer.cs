@@ -18,10 +18,10 @@ internal abstract class MessageSerializer<TMessage> : IBufferConverter
 			throw new ArgumentException(nameof(value));
 
 		BinaryBuffer output = new BinaryBuffer();
-		SerializeHouseKeeping(output, value.Header);
+		WriteHeader(output, value.Header);
 
-		TMessage j = (TMessage) value;
-		WriteBody(output, j);
+		TMessage message = (TMessage) value;
+		WriteBody(output, message);
 
 		return (Segment<byte>) output.ToArray();
 	}
@@ -29,10 +29,10 @@ internal abstract class MessageSerializer<TMessage> : IBufferConverter
 	/// <summary>
 	/// Writes the 1-byte type and the 3-byte length that ReadEnvelope expects.
 	/// </summary>
-	protected virtual void SerializeHouseKeeping( BinaryBuffer output, MessageHeader datagram)
+	protected virtual void WriteHeader( BinaryBuffer output, MessageHeader header)
 	{
-		output.WriteByte((byte) datagram.MessageType);
-		ByteWriterExtensions.WriteUInt24(output, datagram.ProtocolVersion);
+		output.WriteByte((byte) header.MessageType);
+		ByteWriterExtensions.WriteUInt24(output, header.ProtocolVersion);
 	}
 
 	protected virtual void WriteExtensions( BinaryBuffer output, IExtensionCollection extensions)
@@ -44,8 +44,8 @@ internal abstract class MessageSerializer<TMessage> : IBufferConverter
 			throw new ArgumentNullException(StringLookup.GetString(53445));
 
 		// The 2-byte prefix holds GetExtensionsLength(), and each extension then writes itself.
-		int signpost = extensions.GetExtensionsLength();
-		output.WriteUInt16BigEndian((ushort) signpost);
+		int extensionsLength = extensions.GetExtensionsLength();
+		output.WriteUInt16BigEndian((ushort) extensionsLength);
 
 		extensions.Extensions.ForEach(val => val.WriteTo(output));
 	}
