@@ -48,10 +48,10 @@ internal static class PipelineFactory
 	/// True for a completed handshake carrying an alert-type message. Any error result also
 	/// matches, so errors are routed to this handler.
 	/// </summary>
-	public static bool Matches(Tls13Result<HandshakeParameters> cmdResponse, IExecutionContext context)
+	public static bool Matches(Tls13Result<HandshakeParameters> result, IExecutionContext context)
 	{
-		Func<Tls13Error, bool> fatalError = (Tls13Error error) => true;
-		return cmdResponse.Match<bool>(fatalError, (HandshakeParameters parameters) => parameters.Version == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.Alert);
+		Func<Tls13Error, bool> onError = (Tls13Error error) => true;
+		return result.Match<bool>(onError, (HandshakeParameters parameters) => parameters.Version == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.Alert);
 	}
 
 	private sealed class PipelineClosure
