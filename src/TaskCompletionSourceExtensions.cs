@@ -61,7 +61,7 @@ internal static class TaskCompletionSourceExtensions
     public static bool TryComplete<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source, T0 result)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        return TaskSetStatus(TransitionBase.CreateResultTransition(source, result), @async: false);
+        return TaskSetStatus(TransitionBase.CreateResultTransition(source, result), throwIfNotQueued: false);
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ internal static class TaskCompletionSourceExtensions
     public static void Complete<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source, T0 result)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        TaskSetStatus(TransitionBase.CreateResultSetTransition(source, result), @async: true);
+        TaskSetStatus(TransitionBase.CreateResultSetTransition(source, result), throwIfNotQueued: true);
     }
 
     /// <summary>
@@ -96,7 +96,7 @@ internal static class TaskCompletionSourceExtensions
     public static bool TryFail<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source, System.Exception exception)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        return TaskSetStatus(TransitionBase.CreateExceptionTransition(source, exception), @async: false);
+        return TaskSetStatus(TransitionBase.CreateExceptionTransition(source, exception), throwIfNotQueued: false);
     }
 
     /// <summary>
@@ -111,7 +111,7 @@ internal static class TaskCompletionSourceExtensions
     public static void Fail<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source, System.Exception exception)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        TaskSetStatus(TransitionBase.CreateExceptionSetTransition(source, exception), @async: true);
+        TaskSetStatus(TransitionBase.CreateExceptionSetTransition(source, exception), throwIfNotQueued: true);
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ internal static class TaskCompletionSourceExtensions
     public static bool TryFailAll<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source, System.Collections.Generic.IEnumerable<System.Exception> exceptions)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        return TaskSetStatus(TransitionBase.CreateExceptionsTransition(source, exceptions), @async: false);
+        return TaskSetStatus(TransitionBase.CreateExceptionsTransition(source, exceptions), throwIfNotQueued: false);
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ internal static class TaskCompletionSourceExtensions
     public static void FailAll<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source, System.Collections.Generic.IEnumerable<System.Exception> exceptions)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        TaskSetStatus(TransitionBase.CreateExceptionsSetTransition(source, exceptions), @async: true);
+        TaskSetStatus(TransitionBase.CreateExceptionsSetTransition(source, exceptions), throwIfNotQueued: true);
     }
 
     /// <summary>
@@ -165,7 +165,7 @@ internal static class TaskCompletionSourceExtensions
     public static bool TryCancel<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        return TaskSetStatus(TransitionBase.CreateCancelTransition(source), @async: false);
+        return TaskSetStatus(TransitionBase.CreateCancelTransition(source), throwIfNotQueued: false);
     }
 
     /// <summary>
@@ -179,7 +179,7 @@ internal static class TaskCompletionSourceExtensions
     public static void Cancel<T0>(this System.Threading.Tasks.TaskCompletionSource<T0> source)
     {
         if (source is null) throw new ArgumentNullException(StringLookup.GetString(125903));
-        TaskSetStatus(TransitionBase.CreateCancelSetTransition(source), @async: true);
+        TaskSetStatus(TransitionBase.CreateCancelSetTransition(source), throwIfNotQueued: true);
     }
 
     /// <summary>
@@ -272,22 +272,22 @@ internal static class TaskCompletionSourceExtensions
     /// <typeparam name="T0">The specific type of the result the underlying
     /// <see cref="System.Threading.Tasks.Task{TResult}"/> will be completed with.</typeparam>
     /// <param name="transition">The transition to perform.</param>
-    /// <param name="async">A flag indicating whether a transition that could not be queued is an error.</param>
+    /// <param name="throwIfNotQueued">A flag indicating whether a transition that could not be queued is an error.</param>
     /// <returns><c>true</c> if the transition was queued; otherwise <c>false</c>.</returns>
-    private static bool TaskSetStatus<T0>(PooledTransition<T0> transition, bool @async)
+    private static bool TaskSetStatus<T0>(PooledTransition<T0> transition, bool throwIfNotQueued)
     {
-        var task = transition.TaskSource;
-        var managedThreadId = task.Task.Id;
+        var source = transition.TaskSource;
+        var taskId = source.Task.Id;
 
         // Counts the callers that are finishing the same task at once, keyed by the task id. The
         // first caller stores 1 and each later caller raises the count by one. For example, three
         // concurrent finishers of one pending task see 1, 2 and 3.
-        var n = s_waiters.AddOrUpdate(managedThreadId, s_addWaiter, s_updateWaiter);
+        var callerCount = s_waiters.AddOrUpdate(taskId, s_addWaiter, s_updateWaiter);
 
         // Only the first caller, and only while the task is still pending, hands its transition to
         // the thread pool. Every other caller waits on the task without ever executing its own
         // transition.
-        var forceAsync = n == 1 && !task.Task.IsCompleted;
+        var forceAsync = callerCount == 1 && !source.Task.IsCompleted;
 
         try
         {
@@ -296,8 +296,8 @@ internal static class TaskCompletionSourceExtensions
             // reaches a final state, whoever completes it.
             if (forceAsync) ThreadPoolQueue.QueueWorkItem(s_waitCallback, transition);
 
-            // Note, 'task.Wait()' may throw.
-            task.Task.Wait();
+            // Note, 'source.Task.Wait()' may throw.
+            source.Task.Wait();
         }
         catch (Exception x)
         {
@@ -315,7 +315,7 @@ internal static class TaskCompletionSourceExtensions
 
             // Only the caller that counted 1 removes the entry. Later callers leave it as it is.
             // After removal, the next finisher of the same task starts again at 1.
-            if (n == 1) s_waiters.TryRemove(managedThreadId, out _);
+            if (callerCount == 1) s_waiters.TryRemove(taskId, out _);
         }
 
         // True means this caller was the one that queued its transition. The result of running it
@@ -325,7 +325,7 @@ internal static class TaskCompletionSourceExtensions
         // A mandatory finisher that was not first, or that found the task already completed,
         // throws. For example, with counts 1, 2 and 3 where the third call is Complete, the first
         // returns true, a TryComplete at 2 returns false and Complete at 3 throws.
-        if (@async) throw new InvalidOperationException(StringLookup.GetString(125942));
+        if (throwIfNotQueued) throw new InvalidOperationException(StringLookup.GetString(125942));
 
         // Try variants report a lost race as false instead of throwing.
         return false;
@@ -620,11 +620,9 @@ internal static class TaskCompletionSourceExtensions
 
                 case TransitionKind.SetResult:
                     {
-                        var tcs = this.TaskSource;
-                        var result = this.Result;
                         // Set variants either succeed or throw InvalidOperationException when the
                         // task is already final. Returning false only satisfies the signature.
-                        tcs.SetResult(result);
+                        this.TaskSource.SetResult(this.Result);
                         return false;
                     }
 
