@@ -431,9 +431,9 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         this.disposed = true;
     }
 
-    private async Task FaultAsync(Option<Exception> cancelException)
+    private async Task FaultAsync(Option<Exception> fault)
     {
-        await TaskExtensions2.ConfigureAwait(this.handshakeHandler.ProcessAsync((Tls13Result<HandshakeContext>)Tls13Error.InternalErrorFrom(cancelException), EmptyTransferContext.Empty), false);
+        await TaskExtensions2.ConfigureAwait(this.handshakeHandler.ProcessAsync((Tls13Result<HandshakeContext>)Tls13Error.InternalErrorFrom(fault), EmptyTransferContext.Empty), false);
     }
 
     private async Task BeginHandshakeAsync(HandshakeState handshakeContext)
@@ -506,13 +506,13 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         return CompletedTasks.Completed;
     }
 
-    private async Task HandleHandshakeMessageAsync(HandshakeContext transform, IExecutionContext request)
+    private async Task HandleHandshakeMessageAsync(HandshakeContext context, IExecutionContext request)
     {
         try
         {
-            EntryKind newState = transform.ContentType;
-            await TaskExtensions2.ConfigureAwait(this.UpdateCertificateChainAsync(transform), false);
-            await TaskExtensions2.ConfigureAwait(this.UpdateCipherAsync(transform), false);
+            EntryKind newState = context.ContentType;
+            await TaskExtensions2.ConfigureAwait(this.UpdateCertificateChainAsync(context), false);
+            await TaskExtensions2.ConfigureAwait(this.UpdateCipherAsync(context), false);
             // The state is assigned only after the chain and cipher updates. When
             // UpdateHandshakeState resolves the completer, those values are already recorded.
             this.protocolState = newState;
@@ -522,7 +522,7 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
             // completer exists.
             if (this.HandshakeTask.IsCompleted)
             {
-                await TaskExtensions2.ConfigureAwait(this.CollectSessionTicketsAsync((Tls13Result<HandshakeContext>)transform), false);
+                await TaskExtensions2.ConfigureAwait(this.CollectSessionTicketsAsync((Tls13Result<HandshakeContext>)context), false);
             }
             else if (this.ShouldSendUpdate(request))
             {
@@ -535,19 +535,19 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         }
     }
 
-    private Task UpdateCipherAsync(HandshakeContext transform)
+    private Task UpdateCipherAsync(HandshakeContext context)
     {
-        if (transform.Ciphers.IsSome)
+        if (context.Ciphers.IsSome)
         {
-            this.cipher = transform.Ciphers;
+            this.cipher = context.Ciphers;
         }
 
         return CompletedTasks.Completed;
     }
 
-    private async Task UpdateCertificateChainAsync(HandshakeContext transform)
+    private async Task UpdateCertificateChainAsync(HandshakeContext context)
     {
-        Option<CertificateChain> chain = transform.CertificateChains;
+        Option<CertificateChain> chain = context.CertificateChains;
         if (chain.IsNone)
         {
             return;
@@ -602,21 +602,21 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
         }
     }
 
-    private async Task HandleErrorAsync(Tls13Error cancellationRequest, IRetryPolicy message)
+    private async Task HandleErrorAsync(Tls13Error error, IRetryPolicy retryPolicy)
     {
         try
         {
-            if (FaultHandling.HasQdFailure(cancellationRequest))
+            if (FaultHandling.HasQdFailure(error))
             {
                 // The outcome is awaited with its exceptions turned into a default value, so a
                 // failure there cannot replace the handshake error reported below.
-                await TaskExtensions2.ConfigureAwait2(DelegateExtensions.CatchAsyncDefault<int>(() => message.Completion), false);
+                await TaskExtensions2.ConfigureAwait2(DelegateExtensions.CatchAsyncDefault<int>(() => retryPolicy.Completion), false);
             }
 
             // An exception carried by the error takes precedence. Otherwise the alert text is
             // used, or a fixed message when there is no alert.
-            Exception exception = cancellationRequest.Exception.ValueOr(
-                new AlertException(cancellationRequest.Alert.Match<string>(alert => alert.ToString(), () => StringLookup.GetString(59493))));
+            Exception exception = error.Exception.ValueOr(
+                new AlertException(error.Alert.Match<string>(alert => alert.ToString(), () => StringLookup.GetString(59493))));
             this.FailHandshake(exception);
         }
         catch (Exception ex)
@@ -644,8 +644,8 @@ internal class DataflowHandshakeController : IHandshakeSession, ICertificateChai
 
         // With a null cause, this wraps nothing and the handshake task is faulted with a plain
         // handshake failure.
-        var dex = new Tls13Exception(StringLookup.GetString(59493), ex);
-        this.handshakeCompleter.Value.TrySetException(dex);
+        var failure = new Tls13Exception(StringLookup.GetString(59493), ex);
+        this.handshakeCompleter.Value.TrySetException(failure);
     }
 
     private void CollectSessionTickets(HandshakeContext context)
