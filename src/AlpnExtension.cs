@@ -233,31 +233,31 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 	private string protocolName;
 
 	/// <summary>
-	/// An empty segment (afpc) is refused, so a list-form value always holds at least one name.
+	/// A null segment (IsNull) is refused; an empty one is accepted.
 	/// </summary>
-	public AlpnExtension(Segment<string> a, RecordType b)
+	public AlpnExtension(Segment<string> names, RecordType role)
 	{
 		this = default(AlpnExtension);
-		if (a.IsNull)
+		if (names.IsNull)
 		{
 			throw new ArgumentException(StringLookup.GetString(51836));
 		}
-		role = b;
-		protocolNames = a;
+		this.role = role;
+		protocolNames = names;
 		isProtocolList = true;
 		isSingleProtocol = false;
 		isInitialized = true;
 	}
 
-	public AlpnExtension(string a, RecordType b)
+	public AlpnExtension(string name, RecordType role)
 	{
 		this = default(AlpnExtension);
 		if (string.IsNullOrEmpty(StringLookup.GetString(51819)))
 		{
 			throw new ArgumentException(StringLookup.GetString(51819));
 		}
-		role = b;
-		protocolName = a;
+		this.role = role;
+		protocolName = name;
 		isProtocolList = false;
 		isSingleProtocol = true;
 		isInitialized = true;
@@ -329,22 +329,22 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		return Parse(@extension);
 	}
 
-	private static AlpnExtension Parse(TlsExtension a)
+	private static AlpnExtension Parse(TlsExtension extension)
 	{
-		if (a.ExtensionType != ExtensionType.ApplicationLayerProtocolNegotiation)
+		if (extension.ExtensionType != ExtensionType.ApplicationLayerProtocolNegotiation)
 		{
 			throw new InvalidCastException();
 		}
 		// The extension's Flags carry the handshake message it came from, and that is also the
 		// role kept on the parsed value.
-		Segment<byte> m = a.Data;
+		Segment<byte> data = extension.Data;
 		// Only a ClientHello is read as a list of names. Any other role is read as exactly one
-		// name, and ParseSingle keeps only the name that ynq selects.
-		if (a.Flags != RecordType.ClientHello)
+		// name, which ParseSingle takes with Single().
+		if (extension.Flags != RecordType.ClientHello)
 		{
-			return ParseSingle(m, a.Flags);
+			return ParseSingle(data, extension.Flags);
 		}
-		return ParseList(m, a.Flags);
+		return ParseList(data, extension.Flags);
 	}
 
 	public TlsExtension ToExtension()
@@ -353,12 +353,12 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		{
 			ExceptionHelpers.ThrowInvalidType<AlpnExtension>();
 		}
-		ushort a;
+		ushort length;
 		// A list entry becomes the list writer and a single name becomes the single writer, so the
 		// encoded form always matches the constructor that built the value. The out length is the
 		// extension length the writer puts first.
-		Action<BinaryBuffer> b = (!IsSingleProtocol) ? CreateListWriter(out a) : CreateSingleWriter(out a);
-		return new TypedExtension<AlpnExtension>(ExtensionType.ApplicationLayerProtocolNegotiation, this, b, role, a);
+		Action<BinaryBuffer> writer = (!IsSingleProtocol) ? CreateListWriter(out length) : CreateSingleWriter(out length);
+		return new TypedExtension<AlpnExtension>(ExtensionType.ApplicationLayerProtocolNegotiation, this, writer, role, length);
 	}
 
 	/// <summary>
@@ -410,55 +410,55 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		});
 	}
 
-	private static AlpnExtension ParseSingle(Segment<byte> a, RecordType b)
+	private static AlpnExtension ParseSingle(Segment<byte> data, RecordType role)
 	{
-		IStreamBuffer a2 = new BinaryBuffer(a);
-		ushort num = a2.ReadUInt16BigEndian();
-		CheckListLength(num);
-		ushort listLength = a2.ReadUInt16BigEndian();
+		IStreamBuffer reader = new BinaryBuffer(data);
+		ushort extensionLength = reader.ReadUInt16BigEndian();
+		CheckListLength(extensionLength);
+		ushort listLength = reader.ReadUInt16BigEndian();
 		// The reader is handed the declared list length, so the entries have to fit within it. The
 		// IsAtEnd check below rejects any bytes left after the list.
-		string item = ReadProtocolNames(a2, listLength).Single();
-		if (ByteReaderExtensions.IsAtEnd(a2))
+		string name = ReadProtocolNames(reader, listLength).Single();
+		if (ByteReaderExtensions.IsAtEnd(reader))
 		{
-			return new AlpnExtension(item, b);
+			return new AlpnExtension(name, role);
 		}
 		throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 	}
 
-	private static string DecodeName(byte[] a)
+	private static string DecodeName(byte[] bytes)
 	{
-		return TextEncodings.Utf8WithoutBom.GetString(a);
+		return TextEncodings.Utf8WithoutBom.GetString(bytes);
 	}
 
-	private static AlpnExtension ParseList(Segment<byte> a, RecordType b)
+	private static AlpnExtension ParseList(Segment<byte> data, RecordType role)
 	{
-		IStreamBuffer a2 = new BinaryBuffer(a);
-		ushort num = a2.ReadUInt16BigEndian();
-		CheckListLength(num);
-		ushort listLength = a2.ReadUInt16BigEndian();
-		string[] item = ReadProtocolNames(a2, listLength).ToArray();
-		if (ByteReaderExtensions.IsAtEnd(a2))
+		IStreamBuffer reader = new BinaryBuffer(data);
+		ushort extensionLength = reader.ReadUInt16BigEndian();
+		CheckListLength(extensionLength);
+		ushort listLength = reader.ReadUInt16BigEndian();
+		string[] names = ReadProtocolNames(reader, listLength).ToArray();
+		if (ByteReaderExtensions.IsAtEnd(reader))
 		{
-			return new AlpnExtension((Segment<string>)item, b);
+			return new AlpnExtension((Segment<string>)names, role);
 		}
 		throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 	}
 
-	private static Segment<string> ReadProtocolNames(IStreamBuffer a, int b)
+	private static Segment<string> ReadProtocolNames(IStreamBuffer reader, int listLength)
 	{
-		return ByteReaderExtensions.ReadList<string>(a, protocolNameReader, b);
+		return ByteReaderExtensions.ReadList<string>(reader, protocolNameReader, listLength);
 	}
 
 	/// <summary>
 	/// Each name is a 1-byte length followed by that many UTF-8 bytes. A zero length is rejected
 	/// before reading, so an empty name never decodes.
 	/// </summary>
-	private static string ReadProtocolName(IStreamBuffer a)
+	private static string ReadProtocolName(IStreamBuffer reader)
 	{
-		byte b = a.ReadByte();
-		CheckNameLength(b);
-		byte[] bytes = a.ReadBytes((int)b);
+		byte length = reader.ReadByte();
+		CheckNameLength(length);
+		byte[] bytes = reader.ReadBytes((int)length);
 		return DecodeName(bytes);
 	}
 
@@ -470,8 +470,8 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 	{
 		if (!IsSingleProtocol)
 		{
-			Segment<string> a = ProtocolNames;
-			return ((object)a.Aggregate(new StringBuilder(), new Func<StringBuilder, string, StringBuilder>(AppendName))).ToString();
+			Segment<string> names = ProtocolNames;
+			return ((object)names.Aggregate(new StringBuilder(), new Func<StringBuilder, string, StringBuilder>(AppendName))).ToString();
 		}
 		return ProtocolName;
 	}
@@ -481,7 +481,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 	/// bad name fails here and never during writing. Worked example: "h2" (2 bytes) and "http/1.1"
 	/// (8 bytes) give entries of 3 and 9, a list length of 12 and an extension length of 14.
 	/// </summary>
-	private Action<BinaryBuffer> CreateListWriter(out ushort a)
+	private Action<BinaryBuffer> CreateListWriter(out ushort extensionLength)
 	{
 		ProtocolListBuilder builder = new ProtocolListBuilder();
 		IEnumerable<Segment<byte>> encoded = Enumerable.Select<string, Segment<byte>>((IEnumerable<string>)ProtocolNames, new Func<string, Segment<byte>>(EncodeName));
@@ -493,7 +493,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		// must land in 2..65535.
 		builder.ExtensionLength = (ushort)(builder.ListLength + 2);
 		CheckListLength(builder.ExtensionLength);
-		a = builder.ExtensionLength;
+		extensionLength = builder.ExtensionLength;
 		return new Action<BinaryBuffer>(builder.WriteTo);
 	}
 
@@ -501,7 +501,7 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 	/// Worked example: "h2" is 2 bytes, giving an entry length of 3 (length byte plus name) and an
 	/// extension length of 5. WriteSingle then emits 5, 3, 2 and the two name bytes.
 	/// </summary>
-	private Action<BinaryBuffer> CreateSingleWriter(out ushort a)
+	private Action<BinaryBuffer> CreateSingleWriter(out ushort extensionLength)
 	{
 		SingleProtocolWriter writer = new SingleProtocolWriter();
 		writer.NameBytes = EncodeName(ProtocolName);
@@ -509,49 +509,49 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		writer.EntryLength = writer.NameBytes.Count + 1;
 		writer.ExtensionLength = (ushort)(writer.EntryLength + 2);
 		CheckListLength(writer.ExtensionLength);
-		a = writer.ExtensionLength;
+		extensionLength = writer.ExtensionLength;
 		return new Action<BinaryBuffer>(writer.WriteSingle);
 	}
 
 	/// <summary>
 	/// 2 is the smallest valid value, because the 2-byte list-length field alone is counted in it.
 	/// </summary>
-	private static void CheckListLength(int a)
+	private static void CheckListLength(int length)
 	{
-		if (a >= 2 && a <= 65535)
+		if (length >= MinListLength && length <= MaxListLength)
 		{
 			return;
 		}
 		throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 	}
 
-	private static Segment<byte> EncodeName(string a)
+	private static Segment<byte> EncodeName(string name)
 	{
-		return (Segment<byte>)TextEncodings.Utf8WithoutBom.GetBytes(a);
+		return (Segment<byte>)TextEncodings.Utf8WithoutBom.GetBytes(name);
 	}
 
-	private static void CheckNameLength(int a)
+	private static void CheckNameLength(int length)
 	{
-		if (a >= 1 && a <= 255)
+		if (length >= MinNameLength && length <= MaxNameLength)
 		{
 			return;
 		}
 		throw new Tls13DecodeErrorException(StringLookup.GetString(51913));
 	}
 
-	private static StringBuilder AppendName(StringBuilder a, string b)
+	private static StringBuilder AppendName(StringBuilder builder, string name)
 	{
-		return a.AppendLine(b);
+		return builder.AppendLine(name);
 	}
 
-	private static void CheckEncodedNameLength(Segment<byte> a)
+	private static void CheckEncodedNameLength(Segment<byte> name)
 	{
-		CheckNameLength(a.Count);
+		CheckNameLength(name.Count);
 	}
 
-	private static int GetEntryLength(Segment<byte> a)
+	private static int GetEntryLength(Segment<byte> name)
 	{
-		return a.Count + 1;
+		return name.Count + 1;
 	}
 
 	[FieldOnly]
@@ -576,11 +576,11 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		/// The order is fixed: extension length, list length, then each name as a length byte plus
 		/// its bytes.
 		/// </summary>
-		public void WriteTo(BinaryBuffer a)
+		public void WriteTo(BinaryBuffer writer)
 		{
 			ProtocolWriteState state = new ProtocolWriteState();
 			state.Owner = this;
-			state.Writer = a;
+			state.Writer = writer;
 			state.Writer.WriteUInt16BigEndian(ExtensionLength);
 			state.Writer.WriteUInt16BigEndian((ushort)ListLength);
 			SequenceExtensions.ForEach<Segment<byte>>(Names, new Action<Segment<byte>>(state.WriteProtocol));
@@ -596,10 +596,10 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 			{
 			}
 
-			public void WriteProtocol(Segment<byte> a)
+			public void WriteProtocol(Segment<byte> name)
 			{
-				Writer.WriteByte((byte)a.Count);
-				ByteWriterExtensions.WriteBuffer(Writer, a);
+				Writer.WriteByte((byte)name.Count);
+				ByteWriterExtensions.WriteBuffer(Writer, name);
 			}
 		}
 	}
@@ -616,12 +616,12 @@ internal struct AlpnExtension : IEquatable<AlpnExtension>
 		{
 		}
 
-		public void WriteSingle(BinaryBuffer a)
+		public void WriteSingle(BinaryBuffer writer)
 		{
-			a.WriteUInt16BigEndian(ExtensionLength);
-			a.WriteUInt16BigEndian((ushort)EntryLength);
-			a.WriteByte((byte)NameBytes.Count);
-			ByteWriterExtensions.WriteBuffer(a, NameBytes);
+			writer.WriteUInt16BigEndian(ExtensionLength);
+			writer.WriteUInt16BigEndian((ushort)EntryLength);
+			writer.WriteByte((byte)NameBytes.Count);
+			ByteWriterExtensions.WriteBuffer(writer, NameBytes);
 		}
 	}
 }
