@@ -650,14 +650,14 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 	/// An empty segment is refused, so HasAuthorities being true means there is at least one name.
 	/// A default value has HasAuthorities false, and ToExtension rejects it.
 	/// </summary>
-	public CertificateAuthoritiesExtension(Segment<DistinguishedName> a)
+	public CertificateAuthoritiesExtension(Segment<DistinguishedName> authorities)
 	{
 		this = default(CertificateAuthoritiesExtension);
-		if (a.IsNull)
+		if (authorities.IsNull)
 		{
 			throw new ArgumentException(StringLookup.GetString(51887));
 		}
-		authorities = a;
+		this.authorities = authorities;
 		hasAuthorities = true;
 	}
 
@@ -727,30 +727,30 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 	/// The layout is a 2-byte extension length of at least 5, then a 2-byte list length of at least
 	/// 3, then entries of a 2-byte length plus name bytes. Data after the list is a decode error.
 	/// </summary>
-	private static CertificateAuthoritiesExtension Parse(TlsExtension a)
+	private static CertificateAuthoritiesExtension Parse(TlsExtension extension)
 	{
-		if (a.ExtensionType != ExtensionType.CertificateAuthorities)
+		if (extension.ExtensionType != ExtensionType.CertificateAuthorities)
 		{
 			throw new InvalidCastException();
 		}
-		Segment<byte> v = a.Data;
-		IStreamBuffer a2 = new BinaryBuffer(v);
-		ushort num = a2.ReadUInt16BigEndian();
-		if (num < 5)
+		Segment<byte> data = extension.Data;
+		IStreamBuffer reader = new BinaryBuffer(data);
+		ushort extensionLength = reader.ReadUInt16BigEndian();
+		if (extensionLength < MinPayloadLength)
 		{
 			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 		}
-		if (num > 65535)
+		if (extensionLength > MaxPayloadLength)
 		{
 			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 		}
-		ushort n = a2.ReadUInt16BigEndian();
-		if (n >= 3 && num <= 65535)
+		ushort listLength = reader.ReadUInt16BigEndian();
+		if (listLength >= 3 && extensionLength <= 65535)
 		{
-			Segment<DistinguishedName> o = ByteReaderExtensions.ReadList<DistinguishedName>(a2, nameReader, n);
-			if (ByteReaderExtensions.IsAtEnd(a2))
+			Segment<DistinguishedName> names = ByteReaderExtensions.ReadList<DistinguishedName>(reader, nameReader, listLength);
+			if (ByteReaderExtensions.IsAtEnd(reader))
 			{
-				return new CertificateAuthoritiesExtension(o);
+				return new CertificateAuthoritiesExtension(names);
 			}
 			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 		}
@@ -763,38 +763,34 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 	/// </summary>
 	public TlsExtension ToExtension()
 	{
-		AuthorityListBuilder a = new AuthorityListBuilder();
+		AuthorityListBuilder builder = new AuthorityListBuilder();
 		if (!HasAuthorities)
 		{
 			ExceptionHelpers.ThrowInvalidType<CertificateAuthoritiesExtension>();
 		}
-		AuthorityListBuilder obj = a;
-		IEnumerable<DistinguishedName> module = (IEnumerable<DistinguishedName>)Authorities;
-		obj.Encoded = Enumerable.ToArray<byte[]>(Enumerable.Select<DistinguishedName, byte[]>(module, new Func<DistinguishedName, byte[]>(EncodeName)));
-		AuthorityListBuilder obj2 = a;
-		byte[][] array = a.Encoded;
-		int num = 0;
-		obj2.ListLength = (ushort)Enumerable.Aggregate<byte[], int>((IEnumerable<byte[]>)array, num, new Func<int, byte[], int>(AddEntryLength));
-		a.ExtensionLength = (ushort)(a.ListLength + 2);
-		return new TypedExtension<CertificateAuthoritiesExtension>(ExtensionType.CertificateAuthorities, this, new Action<BinaryBuffer>(a.WriteTo), a.ExtensionLength);
+		IEnumerable<DistinguishedName> authorities = (IEnumerable<DistinguishedName>)Authorities;
+		builder.Encoded = Enumerable.ToArray<byte[]>(Enumerable.Select<DistinguishedName, byte[]>(authorities, new Func<DistinguishedName, byte[]>(EncodeName)));
+		builder.ListLength = (ushort)Enumerable.Aggregate<byte[], int>((IEnumerable<byte[]>)builder.Encoded, 0, new Func<int, byte[], int>(AddEntryLength));
+		builder.ExtensionLength = (ushort)(builder.ListLength + 2);
+		return new TypedExtension<CertificateAuthoritiesExtension>(ExtensionType.CertificateAuthorities, this, new Action<BinaryBuffer>(builder.WriteTo), builder.ExtensionLength);
 	}
 
 	/// <summary>
 	/// A name must hold at least one byte. Its bytes are read as they stand and wrapped in a
 	/// DistinguishedName.
 	/// </summary>
-	private static DistinguishedName ReadName(IStreamBuffer a)
+	private static DistinguishedName ReadName(IStreamBuffer reader)
 	{
-		ushort num = a.ReadUInt16BigEndian();
-		if (num < 1)
+		ushort length = reader.ReadUInt16BigEndian();
+		if (length < MinNameLength)
 		{
 			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 		}
-		if (num > 65535)
+		if (length > MaxNameLength)
 		{
 			throw new Tls13DecodeErrorException(StringLookup.GetString(51762));
 		}
-		byte[] bytes = a.ReadBytes((int)num);
+		byte[] bytes = reader.ReadBytes((int)length);
 		return new DistinguishedName(bytes);
 	}
 
@@ -805,31 +801,30 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 	/// </summary>
 	private string FormatAuthorities()
 	{
-		Segment<DistinguishedName> a = Authorities;
-		string a2 = string.Empty;
-		return a.Aggregate(a2, new Func<string, DistinguishedName, string>(AppendAuthority));
+		Segment<DistinguishedName> authorities = Authorities;
+		return authorities.Aggregate(string.Empty, new Func<string, DistinguishedName, string>(AppendAuthority));
 	}
 
-	private static byte[] EncodeName(DistinguishedName a)
+	private static byte[] EncodeName(DistinguishedName name)
 	{
-		return a.CloneBytes();
+		return name.CloneBytes();
 	}
 
-	private static int AddEntryLength(int a, byte[] b)
+	private static int AddEntryLength(int total, byte[] name)
 	{
-		return a + b.Length + 2;
+		return total + name.Length + 2;
 	}
 
 	/// <summary>
 	/// The first name is added without a separator, and every later one is preceded by ';'.
 	/// </summary>
-	private static string AppendAuthority(string a, DistinguishedName b)
+	private static string AppendAuthority(string text, DistinguishedName name)
 	{
-		if (!(a == string.Empty))
+		if (!(text == string.Empty))
 		{
-			return string.Concat(a, (object)';', b);
+			return string.Concat(text, (object)';', name);
 		}
-		return b.ToString();
+		return name.ToString();
 	}
 
 	[FieldOnly]
@@ -854,11 +849,11 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 		/// The order is fixed: extension length, list length, then each name as a 2-byte length
 		/// plus its bytes.
 		/// </summary>
-		public void WriteTo(BinaryBuffer a)
+		public void WriteTo(BinaryBuffer writer)
 		{
 			AuthorityWriteState state = new AuthorityWriteState();
 			state.Owner = this;
-			state.Writer = a;
+			state.Writer = writer;
 			state.Writer.WriteUInt16BigEndian(ExtensionLength);
 			state.Writer.WriteUInt16BigEndian(ListLength);
 			SequenceExtensions.ForEach<byte[]>(Encoded, new Action<byte[]>(state.WriteAuthority));
@@ -874,10 +869,10 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
 			{
 			}
 
-			public void WriteAuthority(byte[] a)
+			public void WriteAuthority(byte[] name)
 			{
-				Writer.WriteUInt16BigEndian((ushort)a.Length);
-				Writer.WriteBytes(a);
+				Writer.WriteUInt16BigEndian((ushort)name.Length);
+				Writer.WriteBytes(name);
 			}
 		}
 	}
@@ -907,19 +902,19 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 	/// RawPublicKey a non-empty public key. The other segment is stored without any check. Any
 	/// other kind throws.
 	/// </summary>
-	public CertificateEntry(ProtocolFlag a, Segment<byte> b, Segment<byte> i, Segment<TlsExtension> m)
+	public CertificateEntry(ProtocolFlag kind, Segment<byte> publicKey, Segment<byte> certificate, Segment<TlsExtension> extensions)
 	{
 		this = default(CertificateEntry);
-		switch (a)
+		switch (kind)
 		{
 			case ProtocolFlag.X509:
-				if (i.IsNull)
+				if (certificate.IsNull)
 				{
 					throw new ArgumentNullException(StringLookup.GetString(51875));
 				}
 				break;
 			case ProtocolFlag.RawPublicKey:
-				if (b.IsNull)
+				if (publicKey.IsNull)
 				{
 					throw new ArgumentNullException(StringLookup.GetString(52058));
 				}
@@ -927,10 +922,10 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 			default:
 				throw new ArgumentException(StringLookup.GetString(16862));
 		}
-		kind = a;
-		publicKey = b;
-		certificate = i;
-		extensions = m;
+		this.kind = kind;
+		this.publicKey = publicKey;
+		this.certificate = certificate;
+		this.extensions = extensions;
 		// Lookups by extension type go through this collection, which is built once from the same
 		// segment that Extensions returns.
 		extensionSet = ExtensionCollection.Create(extensions);
@@ -988,9 +983,9 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 		}
 	}
 
-	public IEnumerable<TlsExtension> GetExtensions(ExtensionType a)
+	public IEnumerable<TlsExtension> GetExtensions(ExtensionType type)
 	{
-		return ExtensionSet.GetExtensions(a);
+		return ExtensionSet.GetExtensions(type);
 	}
 
 	public int GetExtensionsLength()
@@ -998,9 +993,9 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
 		return ExtensionSet.GetExtensionsLength();
 	}
 
-	public bool HasExtension(ExtensionType a)
+	public bool HasExtension(ExtensionType type)
 	{
-		return ExtensionSet.HasExtension(a);
+		return ExtensionSet.HasExtension(type);
 	}
 
 	/// <summary>
