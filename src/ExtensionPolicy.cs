@@ -556,11 +556,11 @@ struct ValidatedBytes : IEquatable<ValidatedBytes> {
     /// <summary>
     /// Converting a default instance throws instead of yielding an unset segment.
     /// </summary>
-    public static implicit operator Segment<byte>(ValidatedBytes context) {
-        if (!context.IsValid) {
+    public static implicit operator Segment<byte>(ValidatedBytes validatedBytes) {
+        if (!validatedBytes.IsValid) {
             ExceptionHelpers.ThrowInvalidType<ValidatedBytes>();
         }
-        return context.Bytes;
+        return validatedBytes.Bytes;
     }
 }
 
