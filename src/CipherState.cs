@@ -683,13 +683,13 @@ internal class RecordProtector : IRecordProtector, IDisposable
     public Secret DeriveSecret(EncryptionContext context)
     {
         ThrowIfDisposed();
-        return HkdfLabelExpander.ExpandLabelFromTranscript(context.Cipher, context.Key, context.Hash, context.Engine);
+        return HkdfLabelExpander.ExpandLabelFromTranscript(context.Secret, context.Label, context.Hash, context.HashComputer);
     }
 
     public Secret ExpandLabel(EncryptionContext context)
     {
         ThrowIfDisposed();
-        return HkdfLabelExpander.ExpandLabelCore(context.Cipher, context.Key, context.Spec, context.Sequence, context.Engine);
+        return HkdfLabelExpander.ExpandLabelCore(context.Secret, context.Label, context.Context, context.Length, context.HashComputer);
     }
 
     public PseudoRandomKey Extract(DecryptionContext context)
@@ -699,9 +699,9 @@ internal class RecordProtector : IRecordProtector, IDisposable
         TransformState transform = new TransformState();
         transform.state = context;
         ThrowIfDisposed();
-        // The sequence is converted to int, giving a non-negative value. Extract uses Transform as
+        // The length is converted to int, giving a non-negative value. Extract uses Transform as
         // its keyed HMAC.
-        return Hkdf.Extract((Segment<byte>)transform.state.Header, transform.state.Nonce, (int)transform.state.Sequence, new Func<Segment<byte>, Segment<byte>, Segment<byte>>(transform.Transform));
+        return Hkdf.Extract((Segment<byte>)transform.state.Salt, transform.state.KeyMaterial, (int)transform.state.Length, new Func<Segment<byte>, Segment<byte>, Segment<byte>>(transform.Transform));
     }
 
     public void Dispose()
@@ -732,7 +732,7 @@ internal class RecordProtector : IRecordProtector, IDisposable
 
         public Segment<byte> Transform(Segment<byte> key, Segment<byte> data)
         {
-            HashComputer2 computer = state.Engine;
+            HashComputer2 computer = state.HashComputer;
             // This mutates the caller's engine, switching it to HMAC mode and rekeying it.
             // Anything else sharing the engine sees the new mode and key.
             computer.State = ChannelMode.Hmac;
@@ -748,87 +748,87 @@ internal class EncryptionContext
     [FieldOnly]
     private TranscriptHash _hash;
     [FieldOnly]
-    private Secret _cipher;
+    private Secret _secret;
     [FieldOnly]
-    private ProtocolLabel _key;
+    private ProtocolLabel _label;
     [FieldOnly]
-    private ValidatedBytes _spec;
-    private int _sequence;
-    private HashComputer2 _engine;
+    private ValidatedBytes _context;
+    private int _length;
+    private HashComputer2 _hashComputer;
     /// <summary>
-    /// The sequence must be zero or more. Negative values throw before any field is set.
+    /// The length must be zero or more. Negative values throw before any field is set.
     /// </summary>
-    public EncryptionContext(Secret cipher, ProtocolLabel key, ValidatedBytes spec, int sequence, HashComputer2 engine)
+    public EncryptionContext(Secret secret, ProtocolLabel label, ValidatedBytes context, int length, HashComputer2 hashComputer)
     {
-        if (sequence < 0)
+        if (length < 0)
         {
             throw new ArgumentOutOfRangeException(StringLookup.GetString(58145));
         }
 
-        _cipher = cipher;
-        _key = key;
-        _spec = spec;
-        Sequence = sequence;
-        Engine = engine;
+        _secret = secret;
+        _label = label;
+        _context = context;
+        Length = length;
+        HashComputer = hashComputer;
     }
 
     /// <summary>
-    /// This form stores the transcript hash as the spec and sets the sequence to 0. The hash is
+    /// This form stores the transcript hash as the context and sets the length to 0. The hash is
     /// validated only after the main constructor has run.
     /// </summary>
-    public EncryptionContext(Secret cipher, ProtocolLabel key, TranscriptHash hash, HashComputer2 engine) : this(cipher, key, (ValidatedBytes)hash, 0, engine)
+    public EncryptionContext(Secret secret, ProtocolLabel label, TranscriptHash hash, HashComputer2 hashComputer) : this(secret, label, (ValidatedBytes)hash, 0, hashComputer)
     {
         hash.Validate();
         _hash = hash;
     }
 
-    public Secret Cipher
+    public Secret Secret
     {
         get
         {
-            return _cipher;
+            return _secret;
         }
     }
 
-    public ProtocolLabel Key
+    public ProtocolLabel Label
     {
         get
         {
-            return _key;
+            return _label;
         }
     }
 
-    public ValidatedBytes Spec
+    public ValidatedBytes Context
     {
         get
         {
-            return _spec;
+            return _context;
         }
     }
 
-    public int Sequence
+    public int Length
     {
         get
         {
-            return _sequence;
+            return _length;
         }
 
         private set
         {
-            _sequence = value;
+            _length = value;
         }
     }
 
-    public HashComputer2 Engine
+    public HashComputer2 HashComputer
     {
         get
         {
-            return _engine;
+            return _hashComputer;
         }
 
         private set
         {
-            _engine = value;
+            _hashComputer = value;
         }
     }
 
@@ -846,67 +846,67 @@ internal class EncryptionContext
 /// </summary>
 internal class DecryptionContext
 {
-    private PreBaseSecret _header;
-    private InputKeyMaterial _nonce;
-    private NonNegativeCount _sequence;
-    private HashComputer2 _engine;
-    public DecryptionContext(PreBaseSecret header, InputKeyMaterial nonce, NonNegativeCount sequence, HashComputer2 engine)
+    private PreBaseSecret _salt;
+    private InputKeyMaterial _keyMaterial;
+    private NonNegativeCount _length;
+    private HashComputer2 _hashComputer;
+    public DecryptionContext(PreBaseSecret salt, InputKeyMaterial keyMaterial, NonNegativeCount length, HashComputer2 hashComputer)
     {
-        Header = header;
-        Nonce = nonce;
-        Sequence = sequence;
-        Engine = engine;
+        Salt = salt;
+        KeyMaterial = keyMaterial;
+        Length = length;
+        HashComputer = hashComputer;
     }
 
-    public PreBaseSecret Header
+    public PreBaseSecret Salt
     {
         get
         {
-            return _header;
+            return _salt;
         }
 
         private set
         {
-            _header = value;
+            _salt = value;
         }
     }
 
-    public InputKeyMaterial Nonce
+    public InputKeyMaterial KeyMaterial
     {
         get
         {
-            return _nonce;
+            return _keyMaterial;
         }
 
         private set
         {
-            _nonce = value;
+            _keyMaterial = value;
         }
     }
 
-    public NonNegativeCount Sequence
+    public NonNegativeCount Length
     {
         get
         {
-            return _sequence;
+            return _length;
         }
 
         private set
         {
-            _sequence = value;
+            _length = value;
         }
     }
 
-    public HashComputer2 Engine
+    public HashComputer2 HashComputer
     {
         get
         {
-            return _engine;
+            return _hashComputer;
         }
 
         private set
         {
-            _engine = value;
+            _hashComputer = value;
         }
     }
 }
