@@ -616,24 +616,24 @@ internal struct PositiveCount : IEquatable<PositiveCount>
 
 internal class KeyExchange2 : IKeyExchange, IDisposable
 {
-    private readonly DiffieHellmanHelper _suite;
+    private readonly DiffieHellmanHelper _helper;
     private bool _disposed;
-    public KeyExchange2(DiffieHellmanHelper suite)
+    public KeyExchange2(DiffieHellmanHelper helper)
     {
-        if (suite == null) {
+        if (helper == null) {
             throw new ArgumentNullException(StringLookup.GetString(58168));
         }
 
-        _suite = suite;
+        _helper = helper;
         _disposed = false;
     }
 
-    public DiffieHellmanHelper Suite
+    public DiffieHellmanHelper Helper
     {
         get
         {
             ThrowIfDisposed();
-            return _suite;
+            return _helper;
         }
     }
 
@@ -644,7 +644,7 @@ internal class KeyExchange2 : IKeyExchange, IDisposable
     public Secret Decrypt(Segment<byte> peerKey, HashRequest request)
     {
         ThrowIfDisposed();
-        using (KeyAgreement agreement = Suite.CreateDigestKey(peerKey.ToArray()))
+        using (KeyAgreement agreement = Helper.CreateDigestKey(peerKey.ToArray()))
         {
             return new Secret((Segment<byte>)agreement.DeriveKeyMaterial(request));
         }
@@ -655,9 +655,9 @@ internal class KeyExchange2 : IKeyExchange, IDisposable
         if (_disposed)
         return;
         // Disposing the exchange also disposes the helper passed into its constructor.
-        DiffieHellmanHelper suite = Suite;
-        if (suite != null)
-            suite.Dispose();
+        DiffieHellmanHelper helper = Helper;
+        if (helper != null)
+            helper.Dispose();
         _disposed = true;
     }
 
