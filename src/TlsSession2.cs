@@ -102,7 +102,7 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 	{
 		// This must run before the argument checks, so a closed session always throws its disposed
 		// error rather than an argument error.
-		WarnIfNotDisposed();
+		ThrowIfDisposed();
 		if (connection == null)
 		{
 			throw new ArgumentNullException(StringLookup.GetString(3345));
@@ -283,7 +283,7 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		return CompletedTasks.Completed;
 	}
 
-	protected void WarnIfNotDisposed()
+	protected void ThrowIfDisposed()
 	{
 		if (disposed)
 		{
