@@ -858,9 +858,9 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	}
 
 	/// <summary>
-	/// Calls ReceiveAsync on the current socket even though the method name says send.
+	/// Calls ReceiveAsync on the current socket.
 	/// </summary>
-	public async Task<int> SendSegmentAsync(ArraySegment<byte> buffer)
+	public async Task<int> ReceiveSegmentAsync(ArraySegment<byte> buffer)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ThrowIfArrayNull(buffer, StringLookup.GetString(20084));
@@ -868,9 +868,9 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 	}
 
 	/// <summary>
-	/// Calls SendAsync on the current socket even though the method name says receive.
+	/// Calls SendAsync on the current socket.
 	/// </summary>
-	public async Task<int> ReceiveSegmentAsync(ArraySegment<byte> buffer)
+	public async Task<int> SendSegmentAsync(ArraySegment<byte> buffer)
 	{
 		ThrowIfDisposed();
 		CoreUtilities.ThrowIfArrayNull(buffer, StringLookup.GetString(20084));
