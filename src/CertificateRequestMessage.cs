@@ -72,7 +72,7 @@ internal class CertificateRequestMessage : HandshakeMessage3
 
 		// names
 		ptr += 2;
-		int offset1 = ptr;
+		int namesStart = ptr;
 		for (int i = 0; i < names.Length; i++)
 		{
 			byte [] name = names [i].CloneBytes ();
@@ -84,9 +84,9 @@ internal class CertificateRequestMessage : HandshakeMessage3
 		}
 
 		// Converts ptr into the byte count of the names list, excluding its own 2-byte prefix.
-		ptr -= offset1;
-		message [offset1 - 2] = (byte)((ptr >> 8) & 0xff);
-		message [offset1 - 1] = (byte)(ptr & 0xff);
+		ptr -= namesStart;
+		message [namesStart - 2] = (byte)((ptr >> 8) & 0xff);
+		message [namesStart - 1] = (byte)(ptr & 0xff);
 	}
 
 	public CertificateRequestMessage (DistinguishedName [] names, TlsProtocol protocol) : base (TlsContentType2.CertificateRequest)
