@@ -80,7 +80,7 @@ internal class ServerHelloState : HandshakeMessage4
         var pskState = MonadExtensions.Bind2(cipherSuite, s => ResolvePskState(message, s.ClientHello),
             (s, state) => new { s.Version, s.ClientHello, s.CipherSuite, State = state });
         var modesChecked = MonadExtensions.Bind2(pskState, s => ValidatePskModes(s.State, s.ClientHello), (s, unit) => s);
-        var ticketChecked = MonadExtensions.Bind2(modesChecked, s => ValidateTicketHash(s.State.PskTicketEntries, s.CipherSuite), (s, unit) => s);
+        var ticketChecked = MonadExtensions.Bind2(modesChecked, s => ValidateTicketHash(s.State.Ticket, s.CipherSuite), (s, unit) => s);
         // Single() assumes the greeting always carries exactly one supported-groups extension. If
         // it does not, this throws instead of returning an error.
         var groups = MonadExtensions.Select(ticketChecked, s => new
@@ -90,10 +90,10 @@ internal class ServerHelloState : HandshakeMessage4
             s.State,
             Groups = s.ClientHello.GetExtensions(ExtensionType.SupportedGroups).Single().GetValue<SupportedGroupsExtension>()
         });
-        var keyShareChecked = MonadExtensions.Bind2(groups, s => ValidateKeyShare(s.State.PskIdentities, s.Groups), (s, unit) => s);
+        var keyShareChecked = MonadExtensions.Bind2(groups, s => ValidateKeyShare(s.State.KeyShare, s.Groups), (s, unit) => s);
         // Tickets and the writer are stored only after every check has passed. ComputeCipherState
         // and DeriveHandshakeState then read them back.
-        var ticketsStored = MonadExtensions.Bind2(keyShareChecked, s => StoreTickets(s.State.PskTicketEntries), (s, unit) => s);
+        var ticketsStored = MonadExtensions.Bind2(keyShareChecked, s => StoreTickets(s.State.Ticket), (s, unit) => s);
         var writer = MonadExtensions.Bind2(ticketsStored, s => PrepareWriter(s.CipherSuite),
             (s, w) => new { s.Version, s.CipherSuite, s.State, Writer = w });
         var writerStored = MonadExtensions.Bind2(writer, s => StoreWriter(s.Writer), (s, unit) => s);
@@ -102,14 +102,14 @@ internal class ServerHelloState : HandshakeMessage4
         // The reply is added to the transcript after the initial state is computed and before
         // handshake keys are derived from it.
         var received = MonadExtensions.Bind2(cipherState, s => ReceiveMessage(message), (s, unit) => s);
-        var derived = MonadExtensions.Bind2(received, s => DeriveHandshakeState(s.CipherState, s.State.PskIdentities, s.CipherSuite),
+        var derived = MonadExtensions.Bind2(received, s => DeriveHandshakeState(s.CipherState, s.State.KeyShare, s.CipherSuite),
             (s, state) => s);
         var withGroup = MonadExtensions.Select(derived, s => new
         {
             s.Version,
             s.CipherSuite,
             s.State,
-            Group = s.State.PskIdentities.Match<ExtensionType2>(share => share.KeyShare.Group, () => default(ExtensionType2))
+            Group = s.State.KeyShare.Match<ExtensionType2>(share => share.KeyShare.Group, () => default(ExtensionType2))
         });
         var logged = MonadExtensions.Select(withGroup, s =>
         {
@@ -187,7 +187,7 @@ internal class ServerHelloState : HandshakeMessage4
 
     private static Tls13Result<UnitValue> ValidatePskModes(PreSharedKeyState state, ClientHelloMessage clientHello)
     {
-        return state.PskTicketEntries.Match<Tls13Result<UnitValue>>(
+        return state.Ticket.Match<Tls13Result<UnitValue>>(
             ticket => ValidatePskKeyExchangeModes(state, clientHello),
             () => UnitValue.Instance);
     }
@@ -196,7 +196,7 @@ internal class ServerHelloState : HandshakeMessage4
     {
         PskKeyExchangeModesExtension modes = clientHello.GetExtensions(ExtensionType.PskKeyExchangeModes).Single()
             .GetValue<PskKeyExchangeModesExtension>();
-        Option<KeyShareServerHelloExtension> keyShare = state.PskIdentities;
+        Option<KeyShareServerHelloExtension> keyShare = state.KeyShare;
         // The two checks cover only the single-mode greetings. When both modes or neither mode are
         // offered, the server's choice is not rejected here.
         if (modes.SupportsPskKe() && !modes.SupportsPskDheKe() && keyShare.IsSome)
@@ -220,9 +220,9 @@ internal class ServerHelloState : HandshakeMessage4
                 TlsValues.GetNamedGroupDisplayName(group),
                 TlsValues.GetCipherSuiteHashName(cipherSuite)
             }));
-        if (state.PskTicketEntries.IsSome)
+        if (state.Ticket.IsSome)
         {
-            SessionTicket ticket = state.PskTicketEntries.GetValue().Session;
+            SessionTicket ticket = state.Ticket.GetValue().Session;
             Logger.Write(LogLevel.Info, StringLookup.GetString(28292), StringLookup.GetString(50308));
             if (LoggerExtensions.IsEnabled(Logger, LogLevel.Verbose))
             {
@@ -468,7 +468,7 @@ internal class ServerHelloState : HandshakeMessage4
     private Tls13Result<CipherState> ComputeCipherState(PreSharedKeyState state)
     {
         HandshakeWriter writer = Records.GetValue();
-        CipherState result = state.PskTicketEntries.Match<CipherState>(
+        CipherState result = state.Ticket.Match<CipherState>(
             ticket => ticket.Ticket,
             () => _keyProvider.CreateInitialState(Kind, new InputKeyMaterial((Segment<byte>)new byte[(int)writer.HashLength]), writer));
         Content = result;
@@ -521,8 +521,8 @@ internal class ServerHelloState : HandshakeMessage4
         }
 
         PreSharedKeyState state = new PreSharedKeyState();
-        state.PskIdentities = keyShare;
-        state.PskTicketEntries = ticket;
+        state.KeyShare = keyShare;
+        state.Ticket = ticket;
         return new Tls13Result<PreSharedKeyState>(state);
     }
 
@@ -627,21 +627,21 @@ internal class ServerHelloState : HandshakeMessage4
     /// </summary>
     private class PreSharedKeyState
     {
-        private Option<KeyShareServerHelloExtension> _pskIdentities;
-        private Option<IssuedTicket> _pskTicketEntries;
+        private Option<KeyShareServerHelloExtension> _keyShare;
+        private Option<IssuedTicket> _ticket;
 
-        public Option<KeyShareServerHelloExtension> PskIdentities
+        public Option<KeyShareServerHelloExtension> KeyShare
         {
-            get { return _pskIdentities; }
+            get { return _keyShare; }
             // A null assignment is stored as an empty option, so readers can call Match without a
             // null check.
-            set { _pskIdentities = value ?? Option<KeyShareServerHelloExtension>.Empty; }
+            set { _keyShare = value ?? Option<KeyShareServerHelloExtension>.Empty; }
         }
 
-        public Option<IssuedTicket> PskTicketEntries
+        public Option<IssuedTicket> Ticket
         {
-            get { return _pskTicketEntries; }
-            set { _pskTicketEntries = value ?? Option<IssuedTicket>.Empty; }
+            get { return _ticket; }
+            set { _ticket = value ?? Option<IssuedTicket>.Empty; }
         }
     }
 }
