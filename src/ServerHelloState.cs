@@ -60,7 +60,7 @@ internal class ServerHelloState : HandshakeMessage4
     {
         if (message.IsRetryRequest)
         {
-            return ProcessClientHelloCore(message);
+            return ProcessHelloRetryRequest(message);
         }
 
         // This is the normal reply path. Each Bind2 step stops the chain at the first error, so
@@ -126,7 +126,7 @@ internal class ServerHelloState : HandshakeMessage4
     /// new greeting with a fresh key share for the requested group, and returns a context whose
     /// next message is that greeting.
     /// </summary>
-    protected virtual Tls13Result<HandshakeContext> ProcessClientHelloCore(ServerHelloMessage message)
+    protected virtual Tls13Result<HandshakeContext> ProcessHelloRetryRequest(ServerHelloMessage message)
     {
         // The retry request is added to the transcript before the single-retry check, so the count
         // there includes it.
@@ -392,7 +392,7 @@ internal class ServerHelloState : HandshakeMessage4
     private Tls13Result<UnitValue> ValidateKeyShare(Option<KeyShareServerHelloExtension> keyShare, SupportedGroupsExtension groups)
     {
         // SingleOrDefault throws if more than one retry request was recorded.
-        // ProcessClientHelloCore limits processing to one through ValidateSingleServerHello.
+        // ProcessHelloRetryRequest limits processing to one through ValidateSingleServerHello.
         ServerHelloMessage retryRequest = MessagesOfType<ServerHelloMessage>().SingleOrDefault(m => m.IsRetryRequest);
         return keyShare.Match<Tls13Result<UnitValue>>(
             share => ValidateSelectedGroup(share, groups, retryRequest),
