@@ -808,10 +808,10 @@ internal abstract class TlsConnectionBase
 			// Only what is already buffered is returned, so a read may return fewer bytes than
 			// requested. With singleAttempt, it may return 0 while the connection is still
 			// open.
-			int num = Math.Min(count, (int)applicationData.Length);
-			Array.Copy(applicationData.GetBuffer(), 0, buffer, offset, num);
-			applicationData.DiscardPrefix(num);
-			return num;
+			int copied = Math.Min(count, (int)applicationData.Length);
+			Array.Copy(applicationData.GetBuffer(), 0, buffer, offset, copied);
+			applicationData.DiscardPrefix(copied);
+			return copied;
 		}
 	}
 
