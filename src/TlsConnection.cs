@@ -248,7 +248,7 @@ internal abstract class TlsConnection
     private async Task ProcessHandshakeAsync(byte[] buffer, int offset, int count)
     {
         handshakeBuffer.Write(buffer, offset, count);
-        while (handshakeBuffer.Length >= 4L)
+        while (handshakeBuffer.Length >= TlsConstants.HandshakeHeaderLength)
         {
             // int.MaxValue marks that the current message's length is not yet known; it is reset
             // after each message is forwarded, so the next header is parsed fresh.
@@ -257,7 +257,7 @@ internal abstract class TlsConnection
                 // A handshake message starts with a one-byte type and a three-byte big-endian
                 // length, so the full message is four bytes plus that length, e.g. header bytes 00
                 // 01 2C give 4 + 300 = 304 bytes.
-                handshakeMessageLength = 4 + handshakeBuffer[1] * 65536 + handshakeBuffer[2] * 256 + handshakeBuffer[3];
+                handshakeMessageLength = TlsConstants.HandshakeHeaderLength + handshakeBuffer[1] * 65536 + handshakeBuffer[2] * 256 + handshakeBuffer[3];
             }
             // A message may span several records; bytes stay buffered until the whole message has
             // arrived.
@@ -375,7 +375,7 @@ internal abstract class TlsConnection
         {
             // Five bytes are enough for a record header: type, two version bytes and a two-byte
             // length.
-            if (!await TaskExtensions2.WithTimeout(FillBufferAsync(5), timeout).ConfigureAwait2(false))
+            if (!await TaskExtensions2.WithTimeout(FillBufferAsync(TlsConstants.RecordHeaderLength), timeout).ConfigureAwait2(false))
             {
                 return 0;
             }
@@ -454,7 +454,7 @@ internal abstract class TlsConnection
         {
             // For a normal header the record length is the two-byte payload length plus the
             // five-byte header, e.g. 00 20 gives 37.
-            recordLength = (receiveBuffer[3] << 8) + receiveBuffer[4] + 5;
+            recordLength = (receiveBuffer[3] << 8) + receiveBuffer[4] + TlsConstants.RecordHeaderLength;
         }
 
         if (recordLength > RecordBufferSize)
@@ -551,7 +551,7 @@ internal abstract class TlsConnection
 
             LogBytes(LogLevel.Verbose, StringLookup.GetString(3916), recordBuffer, 0, length);
             // Records of five bytes or fewer carry only a header and are skipped.
-            if (length > 5)
+            if (length > TlsConstants.RecordHeaderLength)
             {
                 switch (recordBuffer[0])
                 {
@@ -559,19 +559,19 @@ internal abstract class TlsConnection
                         await ProcessSsl2RecordAsync(recordBuffer, 0, length).ConfigureAwait(false);
                         break;
                     case 22:
-                        await ProcessHandshakeAsync(recordBuffer, 5, length - 5).ConfigureAwait(false);
+                        await ProcessHandshakeAsync(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength).ConfigureAwait(false);
                         break;
                     case 20:
-                        ProcessChangeCipherSpec(recordBuffer, 5, length - 5);
+                        ProcessChangeCipherSpec(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength);
                         break;
                     case 21:
-                        await ProcessAlertAsync(recordBuffer, 5, length - 5).ConfigureAwait(false);
+                        await ProcessAlertAsync(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength).ConfigureAwait(false);
                         break;
                     case 23:
-                        await ProcessApplicationDataAsync(recordBuffer, 5, length - 5).ConfigureAwait(false);
+                        await ProcessApplicationDataAsync(recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength).ConfigureAwait(false);
                         break;
                     default:
-                        socket.RaiseDebugEventBuffer(TlsDebugEventType.UnknownMessageType, ProxyType2.Received, SslVersion.Detailed, recordBuffer, 5, length - 5);
+                        socket.RaiseDebugEventBuffer(TlsDebugEventType.UnknownMessageType, ProxyType2.Received, SslVersion.Detailed, recordBuffer, TlsConstants.RecordHeaderLength, length - TlsConstants.RecordHeaderLength);
                         break;
                 }
             }
@@ -604,7 +604,7 @@ internal abstract class TlsConnection
 
         using (await writeLock.LockAsync().ConfigureAwait2(false))
         {
-            Array.Copy(buffer, offset, sendBuffer, 5, count);
+            Array.Copy(buffer, offset, sendBuffer, TlsConstants.RecordHeaderLength, count);
             sendBuffer[0] = (byte)contentType;
             sendBuffer[1] = (byte)(negotiatedVersion >> 8);
             sendBuffer[2] = (byte)(negotiatedVersion & 255);
@@ -620,15 +620,15 @@ internal abstract class TlsConnection
                 emptyRecordBuffer[2] = sendBuffer[2];
                 emptyRecordBuffer[3] = 0;
                 emptyRecordBuffer[4] = 0;
-                LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), emptyRecordBuffer, 0, 5);
-                int emptyLength = activeWriteCipher.TransformRecord(emptyRecordBuffer, 5);
+                LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), emptyRecordBuffer, 0, TlsConstants.RecordHeaderLength);
+                int emptyLength = activeWriteCipher.TransformRecord(emptyRecordBuffer, TlsConstants.RecordHeaderLength);
                 writeBuffer.Write(emptyRecordBuffer, 0, emptyLength);
             }
 
-            LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), sendBuffer, 0, count + 5);
+            LogBytes(LogLevel.Verbose, StringLookup.GetString(3936), sendBuffer, 0, count + TlsConstants.RecordHeaderLength);
             // The length is replaced by the encrypted record length, which may differ from count +
             // 5.
-            count = activeWriteCipher.TransformRecord(sendBuffer, count + 5);
+            count = activeWriteCipher.TransformRecord(sendBuffer, count + TlsConstants.RecordHeaderLength);
 
             // The ChangeCipherSpec record itself is encrypted with the old cipher; the new cipher
             // applies only to the records after it.
