@@ -69,8 +69,8 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 				this.sspiContext = new SspiContext(StringLookup.GetString(29696), Trace2.Native, this.Host, TraceFlags.None, this.UserName, this.Password, this.Domain);
 				bool complete;
 				byte[] outgoing = this.sspiContext.GetNextToken(null, out complete);
-				string outCrace = Convert.ToBase64String(outgoing, 0, outgoing.Length);
-				requestText = requestText + StringLookup.GetString(17162) + outCrace + StringLookup.GetString(28511);
+				string token = Convert.ToBase64String(outgoing, 0, outgoing.Length);
+				requestText = requestText + StringLookup.GetString(17162) + token + StringLookup.GetString(28511);
 				// NTLM waits for a challenge in the next response, which is handled by the
 				// BasicSent branch.
 				this.authStage = AuthStage.BasicSent;
@@ -87,10 +87,10 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 				// otherwise the request goes out without them.
 				if (this.UserName.Length > 0 && this.Password.Length > 0) {
 					// basic authentication sends login info the first time
-					byte[] hash = this.Encoding.GetBytes(UserName + StringLookup.GetString(29297) + Password);
+					byte[] credentials = this.Encoding.GetBytes(UserName + StringLookup.GetString(29297) + Password);
 
-					string buff = Convert.ToBase64String(hash, 0, hash.Length);
-					requestText = requestText + StringLookup.GetString(17199) + buff + StringLookup.GetString(28511);
+					string encodedCredentials = Convert.ToBase64String(credentials, 0, credentials.Length);
+					requestText = requestText + StringLookup.GetString(17199) + encodedCredentials + StringLookup.GetString(28511);
 				}
 				this.authStage = AuthStage.Done;
 				break;
@@ -111,24 +111,24 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 		// Twelve bytes are read first, enough to cover the status code at positions 9 to 11.
 		int toRead = 12;
 		do {
-			int ret = Socket.Receive(t_buffer, pos, toRead, SocketFlags.None);
+			int ret = Socket.Receive(buffer, pos, toRead, SocketFlags.None);
 			if (ret == 0) {
 				throw new ProxySocketException(StringLookup.GetString(17363), ProxySocketExceptionStatus.ConnectionClosed);
 			}
-			WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(31215), t_buffer, pos, ret);
+			WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(31215), buffer, pos, ret);
 			pos += ret;
 			toRead -= ret;
 		}
 		while (toRead != 0);
 
-		string prefix = this.Encoding.GetString(t_buffer, 0, 12);
+		string prefix = this.Encoding.GetString(buffer, 0, 12);
 		// The first five characters must match the expected protocol prefix, otherwise the reply
 		// is treated as a protocol violation.
 		if (prefix.Substring(0, 5) != StringLookup.GetString(17403))
 			throw new ProxySocketException(StringLookup.GetString(17397), ProxySocketExceptionStatus.ServerProtocolViolation);
 
 		MemoryStream toReturn = new MemoryStream();
-		toReturn.Write(t_buffer, 0, 12);
+		toReturn.Write(buffer, 0, 12);
 		return toReturn;
 	}
 
@@ -138,13 +138,13 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 		while (true) {
 			// The rest of the headers is read one byte at a time so that no byte after the blank
 			// line is consumed from the socket.
-			int ret = Socket.Receive(t_buffer, 0, 1, SocketFlags.None);
-			response.Write(t_buffer, 0, ret);
+			int ret = Socket.Receive(buffer, 0, 1, SocketFlags.None);
+			response.Write(buffer, 0, ret);
 
-			byte[] data2 = response.GetBuffer();
-			int dataLength2 = (int)response.Length;
+			byte[] data = response.GetBuffer();
+			int length = (int)response.Length;
 			if (ret == 0) {
-				WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(17310), data2, 12, dataLength2 - 12);
+				WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(17310), data, 12, length - 12);
 
 				WriteFormattedLog(LogLevel.Debug, StringLookup.GetString(17116), StringLookup.GetString(30501), new object[0]);
 
@@ -152,10 +152,10 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 			}
 
 			// The headers end once the last four bytes read are CR LF CR LF.
-			if (data2[dataLength2 - 4] == (byte)'\r' && data2[dataLength2 - 3] == (byte)'\n' && data2[dataLength2 - 2] == (byte)'\r' && data2[dataLength2 - 1] == (byte)'\n') {
-				WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(31215), data2, 12, dataLength2 - 12);
+			if (data[length - 4] == (byte)'\r' && data[length - 3] == (byte)'\n' && data[length - 2] == (byte)'\r' && data[length - 1] == (byte)'\n') {
+				WriteLog(LogLevel.Verbose, StringLookup.GetString(17116), StringLookup.GetString(31215), data, 12, length - 12);
 
-				string head = this.Encoding.GetString(data2, 0, dataLength2);
+				string head = this.Encoding.GetString(data, 0, length);
 
 				int bodyStart = head.IndexOf(StringLookup.GetString(28511), StringComparison.OrdinalIgnoreCase);
 				// The first line break must come after the 12-byte status prefix, so a shorter
@@ -230,10 +230,10 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 							byte[] incAll = Convert.FromBase64String(challenge);
 							bool completeResult;
 							byte[] outBytes = this.sspiContext.GetNextToken(incAll, out completeResult);
-							string outCrace = Convert.ToBase64String(outBytes, 0, outBytes.Length);
+							string token = Convert.ToBase64String(outBytes, 0, outBytes.Length);
 
 							string nextRequest = this.request;
-							nextRequest = nextRequest + StringLookup.GetString(17162) + outCrace + StringLookup.GetString(28511);
+							nextRequest = nextRequest + StringLookup.GetString(17162) + token + StringLookup.GetString(28511);
 							nextRequest += StringLookup.GetString(28511);
 							// After this token the next response must be final, handled by the
 							// default branch.
@@ -294,7 +294,7 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 		}
 	}
 
-	private static string FindHeaderValue(string head, string headerName, bool expect) {
+	private static string FindHeaderValue(string head, string headerName, bool required) {
 		// The header pattern is matched case-insensitively anywhere in the head, and the first
 		// match is used.
 		string headerPattern = headerName + StringLookup.GetString(19463);
@@ -302,7 +302,7 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 		int startAt = head.IndexOf(headerPattern, StringComparison.OrdinalIgnoreCase);
 		if (startAt < 0) {
 			// no such header found
-			if (expect)
+			if (required)
 				throw new ProxySocketException(StringLookup.GetString(17397), ProxySocketExceptionStatus.ProtocolError);
 			else
 				return null;
@@ -350,7 +350,7 @@ internal class HttpConnectProxyConnector : ProxyConnectorBase
 	/// <summary>
 	/// The 16-byte buffer is enough for the 12-byte prefix and single-byte reads.
 	/// </summary>
-	private byte[] t_buffer = new byte[16];
+	private byte[] buffer = new byte[16];
 
 	private enum AuthStage {
 		Start = 0,
