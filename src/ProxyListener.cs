@@ -15,23 +15,23 @@ internal class ProxyListener : ProxyConnectorBase
         IPEndPoint ep = localEP as IPEndPoint;
         if (ep == null)
         {
-            DnsEndPoint ep3 = localEP as DnsEndPoint;
-            if (ep3 == null)
+            DnsEndPoint dnsEndPoint = localEP as DnsEndPoint;
+            if (dnsEndPoint == null)
             {
                 // Only IP or DNS endpoints are accepted.
                 throw new ProxySocketException(StringLookup.GetString(17043), ProxySocketExceptionStatus.UnclassifiableError);
             }
-            ep = ResolveHost(ep3.Host, ep3.Port, ProxySocketExceptionStatus.NameResolutionFailure);
+            ep = ResolveHost(dnsEndPoint.Host, dnsEndPoint.Port, ProxySocketExceptionStatus.NameResolutionFailure);
         }
         ConnectSocket(ep);
         return Socket.RemoteEndPoint;
     }
 
-    public override EndPoint Bind(ProxiedSocket group)
+    public override EndPoint Bind(ProxiedSocket controlSocket)
     {
-        // The listener uses the group's address family and address, so it listens on a local
+        // The listener uses the control socket's address family and address, so it listens on a local
         // address of the same kind.
-        IPEndPoint iPEndPoint = (IPEndPoint)group.LocalEndPoint;
+        IPEndPoint iPEndPoint = (IPEndPoint)controlSocket.LocalEndPoint;
         object sync = SyncRoot;
         bool lockTaken = false;
         try
@@ -99,8 +99,8 @@ internal class ProxyListener : ProxyConnectorBase
         // connections are accepted.
         Socket socket = tcpSocket.Accept();
         tcpSocket.Close();
-        SocketWrapper socket2 = new SocketWrapper(socket);
-        SetSocket(socket2);
+        SocketWrapper wrapper = new SocketWrapper(socket);
+        SetSocket(wrapper);
         return socket.RemoteEndPoint;
     }
 
