@@ -46,7 +46,7 @@ abstract class HttpClientBase: IDisposable
   }
 
   protected ScopedLogWriter LogSource => this._logger;
-  public void SetLogWriter(ILogWriter writer) => this.SetLogWriterAndCancelCheck(writer, (Func<bool>) null);
+  public void SetLogWriter(ILogWriter writer) => this.SetLogWriterAndCancelCheck(writer, null);
 
   public void SetLogWriterAndCancelCheck(ILogWriter writer, Func<bool> logSensitiveData)
   {
@@ -156,7 +156,7 @@ abstract class HttpClientBase: IDisposable
     // Interlocked keeps ids unique when clients are built on several threads. The first client
     // gets 1.
     this._id = Interlocked.Increment(ref HttpClientBase.s_lastId);
-    this._logger = new ScopedLogWriter((Type) null, new int?(), (ILogWriter) null);
+    this._logger = new ScopedLogWriter(null, new int?(), null);
     this._logSensitiveData = new Func<bool>(HttpClientBase.InitialLogCheck);
     this._scheme = uri.Scheme;
     this._host = uri.Host;
@@ -170,7 +170,7 @@ abstract class HttpClientBase: IDisposable
     this._timeout = 120000;
     // UTF8Encoding(false) writes no byte-order mark, so the StreamWriter in WriteHeaders adds no
     // preamble bytes before the request line.
-    this._encoding = (Encoding) new UTF8Encoding(false);
+    this._encoding = new UTF8Encoding(false);
   }
 
   /// <summary>
@@ -182,7 +182,7 @@ abstract class HttpClientBase: IDisposable
     SocketReader socketReader = this._reader;
     if (socketReader == null)
       throw new InvalidOperationException(StringLookup.GetString(29843));
-    this._reader = (SocketReader) null;
+    this._reader = null;
     return socketReader;
   }
 
@@ -205,12 +205,12 @@ abstract class HttpClientBase: IDisposable
       return;
     try
     {
-      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(29863), (object) this.Id);
+      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(29863), this.Id);
       this._reader.Close();
     }
     catch (Exception ex)
     {
-      this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30063), (object) this.Id, (object) ex);
+      this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30063), this.Id, ex);
     }
   }
 
@@ -222,15 +222,15 @@ abstract class HttpClientBase: IDisposable
     {
       try
       {
-        this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30000), (object) this.Id);
+        this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30000), this.Id);
         this._reader.Close();
       }
       catch (Exception ex)
       {
-        this.LogMessage(LogLevel.Error, StringLookup.GetString(29868), StringLookup.GetString(30164), (object) this.Id, (object) ex);
+        this.LogMessage(LogLevel.Error, StringLookup.GetString(29868), StringLookup.GetString(30164), this.Id, ex);
       }
     }
-    this._reader = (SocketReader) null;
+    this._reader = null;
   }
 
   public bool IsConnectionAlive()
@@ -251,13 +251,13 @@ abstract class HttpClientBase: IDisposable
       // Socket, TLS and disposed-object errors are logged at Debug and anything else at Error.
       // Each counts as a dead connection and closes it.
       LogLevel logLevel = !(ex is SocketException) ? (!(ex is TlsException) ? (!(ex is ObjectDisposedException) ? LogLevel.Error : LogLevel.Debug) : LogLevel.Debug) : LogLevel.Debug;
-      this.LogMessage(logLevel, StringLookup.GetString(29868), StringLookup.GetString(30110), (object) ex);
+      this.LogMessage(logLevel, StringLookup.GetString(29868), StringLookup.GetString(30110), ex);
       this.CloseConnection();
       return false;
     }
   }
 
-  public void SendRequest(string target) => this.SendRequestWithHeaders(StringLookup.GetString(29928), target, (HttpHeaders) null);
+  public void SendRequest(string target) => this.SendRequestWithHeaders(StringLookup.GetString(29928), target, null);
 
   public void SendRequestWithHeaders(string method, string target, HttpHeaders headers)
   {
@@ -266,10 +266,10 @@ abstract class HttpClientBase: IDisposable
       throw new InvalidOperationException(StringLookup.GetString(30142));
     this._target = target;
     this.Method = method;
-    this._body = (Stream) null;
+    this._body = null;
     this._chunked = false;
     this._contentLength = new long?();
-    this._progress = (Action<int>) null;
+    this._progress = null;
     // A non-null collection replaces the current one by reference, so later header edits,
     // including the Authorization value, land in the caller's object.
     if (headers == null)
@@ -278,7 +278,7 @@ abstract class HttpClientBase: IDisposable
       this._headers = headers;
   }
 
-  public void SendBody(BufferedStream body, Action<int> progress) => this.SetRequestBody((Stream) body, false, new long?(), progress);
+  public void SendBody(BufferedStream body, Action<int> progress) => this.SetRequestBody(body, false, new long?(), progress);
 
   public void SetRequestBody(Stream body, bool chunked, long? contentLength, Action<int> progress)
   {
@@ -305,9 +305,9 @@ abstract class HttpClientBase: IDisposable
         this.CloseConnection();
       if (this._reader == null)
       {
-        this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30304), this._connected ? (object) StringLookup.GetString(30267) : (object) StringLookup.GetString(30269), (object) this._scheme, (object) this._host, (object) this._port);
+        this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30304), this._connected ? StringLookup.GetString(30267) : StringLookup.GetString(30269), this._scheme, this._host, this._port);
         if (!this.LogSuppressed)
-          LogWriterBase.LogSessionDetails(this.LogSource, OptionsFactory.Create(), new Choice?(), (Type) null, this._id, true);
+          LogWriterBase.LogSessionDetails(this.LogSource, OptionsFactory.Create(), new Choice?(), null, this._id, true);
         // A new connection resets per-connection state: expect-continue is allowed again and the
         // request count restarts.
         ITimedStream socket = this.CreateConnection(this._host, this._port, this.IsSecure);
@@ -343,13 +343,13 @@ abstract class HttpClientBase: IDisposable
 
   private void SendHeaders(BufferedStream headers, bool hasCredentials)
   {
-    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30253), (object) headers.Length);
+    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30253), headers.Length);
     // Headers carrying credentials are sent with logging suspended unless _logSensitiveData
     // returns true.
     bool suspend = hasCredentials && !this._logSensitiveData();
     using (this._logger.Suspend(suspend))
     {
-      headers.ForEachBlock((Action<byte[], int>) ((byte[] block, int length) => this.WriteBytes(block, 0, length)));
+      headers.ForEachBlock((byte[] block, int length) => this.WriteBytes(block, 0, length));
     }
     if (!suspend)
       return;
@@ -360,7 +360,7 @@ abstract class HttpClientBase: IDisposable
     BufferedStream logCopy = new BufferedStream(16384);
     // forLog replaces the Authorization value, so the logged copy never holds the real token.
     this.WriteHeaders(logCopy, true);
-    logCopy.ForEachBlock((Action<byte[], int>) ((byte[] block, int length) => this.LogBytes(LogLevel.Verbose, StringLookup.GetString(29868), StringLookup.GetString(30263), block, 0, length)));
+    logCopy.ForEachBlock((byte[] block, int length) => this.LogBytes(LogLevel.Verbose, StringLookup.GetString(29868), StringLookup.GetString(30263), block, 0, length));
   }
 
   private void SendRequestBody()
@@ -381,14 +381,14 @@ abstract class HttpClientBase: IDisposable
       // Non-buffered streams are read in 16384-byte chunks and can only be consumed once.
       buffer = StreamReaders.AsChunkSource(this._body, 16384);
     }
-    string lengthInfo = !this._contentLength.HasValue ? "" : StringUtilities.Format(StringLookup.GetString(30416), new object[] { (object) this._contentLength.Value });
+    string lengthInfo = !this._contentLength.HasValue ? "" : StringUtilities.Format(StringLookup.GetString(30416), new object[] { this._contentLength.Value });
     string str1 = bufferedBody == null ? StringLookup.GetString(30402) : "";
     string str2 = this._chunked ? StringLookup.GetString(30452) : "";
-    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30435), (object) lengthInfo, (object) str1, (object) str2);
+    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30435), lengthInfo, str1, str2);
     int position = 0;
     if (!this._chunked)
     {
-      buffer.ForEachSegment((Action<ArraySegment<byte>>) (segment =>
+      buffer.ForEachSegment(segment =>
       {
         byte[] array = segment.Array;
         int offset = segment.Offset;
@@ -398,7 +398,7 @@ abstract class HttpClientBase: IDisposable
         if (progress == null)
           return;
         progress(position);
-      }));
+      });
     }
     else
     {
@@ -408,10 +408,10 @@ abstract class HttpClientBase: IDisposable
       MemoryStream tempBuffer = new MemoryStream();
       try
       {
-        buffer.ForEachSegment((Action<ArraySegment<byte>>) (segment =>
+        buffer.ForEachSegment(segment =>
         {
           int num = segment.Count;
-          string str = num.ToString(StringLookup.GetString(29487), (IFormatProvider) CoreUtilities.InvariantCulture);
+          string str = num.ToString(StringLookup.GetString(29487), CoreUtilities.InvariantCulture);
           int index = 0;
           while (index < str.Length)
           {
@@ -431,7 +431,7 @@ abstract class HttpClientBase: IDisposable
             progress(position);
           // Rewinding reuses the buffer for the next chunk without growing it.
           tempBuffer.Position = 0L;
-        }));
+        });
         // '0' CR LF CR LF is the zero-length last chunk that ends a chunked body.
         tempBuffer.WriteByte((byte) 48);
         tempBuffer.WriteByte((byte) 13);
@@ -461,8 +461,8 @@ abstract class HttpClientBase: IDisposable
   private void WriteRequest(bool hasCredentials)
   {
     this.EnsureConnected();
-    this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30348), (object) this.Method, (object) this._target);
-    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30387), (object) this.AllowsAuthentication, (object) (this.AllowsAuthentication && this.Headers[StringLookup.GetString(30555)] == null ? StringLookup.GetString(30541) : ""));
+    this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30348), this.Method, this._target);
+    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30387), this.AllowsAuthentication, this.AllowsAuthentication && this.Headers[StringLookup.GetString(30555)] == null ? StringLookup.GetString(30541) : "");
     BufferedStream headers = this.BuildRequestHeaders();
     bool success = false;
     try
@@ -472,7 +472,7 @@ abstract class HttpClientBase: IDisposable
     }
     catch (Exception ex)
     {
-      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30580), (object) ex);
+      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30580), ex);
       // Only exceptions accepted by IsRetryableException get one more try on a fresh connection. A
       // second failure propagates.
       if (!this.IsRetryableException(ex))
@@ -510,9 +510,9 @@ abstract class HttpClientBase: IDisposable
     bool flag1 = false;
     try
     {
-      SspiContext context = (SspiContext) null;
+      SspiContext context = null;
       bool completed = false;
-      string authType = (string) null;
+      string authType = null;
       bool hasCredentials = false;
       if (this.PreAuthenticate)
       {
@@ -530,7 +530,7 @@ abstract class HttpClientBase: IDisposable
       }
       if (hasCredentials)
       {
-        authType = this.BuildAuthorization((string) null, out context, out completed);
+        authType = this.BuildAuthorization(null, out context, out completed);
         // Sending credentials reopens the chance to use expect-continue on this request.
         this._mayExpectContinue = true;
       }
@@ -589,7 +589,7 @@ abstract class HttpClientBase: IDisposable
             if (this.AllowsAuthentication && authType == StringLookup.GetString(30602) && (this.Authentication & HttpAuthentication.Basic) != HttpAuthentication.None && this.UserName != null)
               this.OnAuthenticated();
             this._authenticated = true;
-            this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30596), (object) authType);
+            this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30596), authType);
           }
           flag1 = true;
           return httpClientResponse;
@@ -617,7 +617,7 @@ abstract class HttpClientBase: IDisposable
     }
     catch (HttpException ex)
     {
-      this.LogFailure(StringLookup.GetString(28764), (Exception) ex);
+      this.LogFailure(StringLookup.GetString(28764), ex);
       throw;
     }
     catch (Exception ex)
@@ -631,7 +631,7 @@ abstract class HttpClientBase: IDisposable
     {
       // The finally block always frees the client for a new request. The connection is closed
       // unless a response was handed to the caller.
-      this._target = (string) null;
+      this._target = null;
       if (!flag1 && this._reader != null)
         this.CloseConnection();
     }
@@ -640,8 +640,8 @@ abstract class HttpClientBase: IDisposable
   private bool HandleAuthChallenge(HttpClientResponse response, ref string authType, ref SspiContext context, ref bool completed)
   {
     IList<string> stringList = response.Headers.GetValues(StringLookup.GetString(28768));
-    foreach (string str in (IEnumerable<string>) stringList)
-      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28687), (object) str);
+    foreach (string str in stringList)
+      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28687), str);
     // On the first 401, the scheme is picked from the methods the server offered. No allowed
     // scheme returns the 401 to the caller.
     if (authType == null)
@@ -650,11 +650,11 @@ abstract class HttpClientBase: IDisposable
       if (this.Authentication == HttpAuthentication.None)
         return false;
       this.ReleaseResponse(response);
-      string str1 = (string) null;
+      string str1 = null;
       string str2 = StringLookup.GetString(28715);
       // The first challenge starting with lookup 28715 supplies the Digest parameters, without the
       // prefix.
-      foreach (string str3 in (IEnumerable<string>) stringList)
+      foreach (string str3 in stringList)
       {
         if (str3.StartsWith(str2, StringComparison.OrdinalIgnoreCase))
         {
@@ -669,7 +669,7 @@ abstract class HttpClientBase: IDisposable
     // single-shot and give up here.
     if (context != null && authType != StringLookup.GetString(30602) && authType != StringLookup.GetString(28707) && !completed)
     {
-      foreach (string str in (IEnumerable<string>) stringList)
+      foreach (string str in stringList)
       {
         int num = str.IndexOf(authType + StringLookup.GetString(28892), StringComparison.OrdinalIgnoreCase);
         if (num >= 0)
@@ -682,7 +682,7 @@ abstract class HttpClientBase: IDisposable
           if (index < 0)
             index = str.Length;
           string s = str.Substring(startIndex, index - startIndex);
-          this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28890), (object) s);
+          this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28890), s);
           byte[] buffer = Convert.FromBase64String(s);
           byte[] bytes = context.GetNextToken(buffer, out completed);
           this.ReleaseResponse(response);
@@ -705,14 +705,14 @@ abstract class HttpClientBase: IDisposable
   {
     if (!this.IsCancelled)
     {
-      this.LogMessage(LogLevel.Error, StringLookup.GetString(29868), StringLookup.GetString(28806), (object) operation, (object) error);
+      this.LogMessage(LogLevel.Error, StringLookup.GetString(29868), StringLookup.GetString(28806), operation, error);
     }
     else
     {
       if (HttpClientBase.IsCancellationException(error))
-        this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(28923), (object) operation);
+        this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(28923), operation);
       else
-        this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(28901), (object) operation, (object) error);
+        this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(28901), operation, error);
     }
   }
 
@@ -751,7 +751,7 @@ abstract class HttpClientBase: IDisposable
     string value = scheme + StringLookup.GetString(28892) + Convert.ToBase64String(token);
     // Basic tokens are kept out of the debug log.
     if (scheme != StringLookup.GetString(30602))
-      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(29017), (object) value);
+      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(29017), value);
     this._headers[StringLookup.GetString(30555)] = value;
   }
 
@@ -768,20 +768,20 @@ abstract class HttpClientBase: IDisposable
     else if ((httpAuthentication & HttpAuthentication.Kerberos) != HttpAuthentication.None && !CoreUtilities.IsCompactPlatform)
       name = StringLookup.GetString(29745);
     else
-      name = (string) null;
+      name = null;
     string str1 = this.UserName;
     string str2 = this.Password;
     // An empty user name is passed on as null. Digest and Basic then throw, while the SSPI context
     // receives null.
     if (string.IsNullOrEmpty(str1))
-      str1 = (string) null;
+      str1 = null;
     if (str2 == null)
       str2 = "";
     if (name != null)
     {
-      this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(29052), (object) name, (object) (str1 == null ? StringLookup.GetString(28952) : ""));
-      context = new SspiContext(name, Trace2.Native, this._host, TraceFlags.None, str1, str2, (string) null);
-      byte[] authenticationStepMessage = context.GetNextToken((byte[]) null, out completed);
+      this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(29052), name, str1 == null ? StringLookup.GetString(28952) : "");
+      context = new SspiContext(name, Trace2.Native, this._host, TraceFlags.None, str1, str2, null);
+      byte[] authenticationStepMessage = context.GetNextToken(null, out completed);
       this.SetAuthorization(name, authenticationStepMessage);
       return name;
     }
@@ -789,7 +789,7 @@ abstract class HttpClientBase: IDisposable
     {
       if (str1 == null)
         throw new HttpException(StringLookup.GetString(28936), HttpExceptionStatus.RequestCanceled);
-      context = (SspiContext) null;
+      context = null;
       completed = true;
       string str3 = new DigestMd5Authenticator(digestChallenge, this._scheme, false).BuildResponse(this.UserName, this.Password, this.Method, this._target, StringLookup.GetString(29168), true);
       name = StringLookup.GetString(28707);
@@ -801,7 +801,7 @@ abstract class HttpClientBase: IDisposable
       throw new HttpException(StringLookup.GetString(29196), HttpExceptionStatus.RequestCanceled);
     if (str1 == null)
       throw new HttpException(StringLookup.GetString(29064), HttpExceptionStatus.RequestCanceled);
-    context = (SspiContext) null;
+    context = null;
     completed = true;
     // The user name and password are joined by lookup 29297 and UTF-8 encoded. SetAuthorization
     // Base64-encodes the result.
@@ -821,7 +821,7 @@ abstract class HttpClientBase: IDisposable
       if (this._chunked)
         this._headers[StringLookup.GetString(29420)] = StringLookup.GetString(29338);
       else
-        this._headers[StringLookup.GetString(29420)] = (string) null;
+        this._headers[StringLookup.GetString(29420)] = null;
       if (this._contentLength.HasValue)
         this._headers[StringLookup.GetString(29330)] = this._contentLength.ToString();
       // Expect-continue needs a fresh connection or auth round, the option enabled, and a chunked
@@ -835,7 +835,7 @@ abstract class HttpClientBase: IDisposable
     if (defaultPort)
       this._headers[StringLookup.GetString(29315)] = this._host;
     else
-      this._headers[StringLookup.GetString(29315)] = StringUtilities.Format(StringLookup.GetString(29374), new object[] { (object) this._host, (object) this._port });
+      this._headers[StringLookup.GetString(29315)] = StringUtilities.Format(StringLookup.GetString(29374), new object[] { this._host, this._port });
     if (this._headers[StringLookup.GetString(29366)] == null && this.DecompressionMethods != DecompressionMethods.None)
       this._headers[StringLookup.GetString(29366)] = DecompressionExtensions.ToHeaderValue(this.DecompressionMethods);
     if (this._headers[StringLookup.GetString(29350)] == null && this.Accept != null)
@@ -848,7 +848,7 @@ abstract class HttpClientBase: IDisposable
     if (connection == null)
       this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(29531), new object[0]);
     else
-      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(29554), (object) connection);
+      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(29554), connection);
     BufferedStream target = new BufferedStream(16384);
     this.WriteHeaders(target, false);
     return target;
@@ -858,13 +858,13 @@ abstract class HttpClientBase: IDisposable
   {
     // The writer is flushed but not disposed, so the target stream stays open for sending or
     // logging.
-    StreamWriter writer = new StreamWriter((Stream) target, this._encoding);
+    StreamWriter writer = new StreamWriter(target, this._encoding);
     writer.NewLine = StringLookup.GetString(28511);
     writer.AutoFlush = false;
-    writer.WriteLine(StringLookup.GetString(29465), (object) this.Method, (object) this._target, (object) StringLookup.GetString(29453));
+    writer.WriteLine(StringLookup.GetString(29465), this.Method, this._target, StringLookup.GetString(29453));
     // The host line is written right after the request line and skipped in the loop, so it appears
     // once.
-    writer.WriteLine(StringLookup.GetString(28806), (object) StringLookup.GetString(29315), (object) this._headers[StringLookup.GetString(29315)]);
+    writer.WriteLine(StringLookup.GetString(28806), StringLookup.GetString(29315), this._headers[StringLookup.GetString(29315)]);
     bool sendExpect = this._expectContinue;
     this._headers.ForEachHeader(new Action<string, string>((name, value) =>
     {
@@ -874,17 +874,17 @@ abstract class HttpClientBase: IDisposable
       // not added again.
       if (sendExpect && string.Equals(name, StringLookup.GetString(29485), StringComparison.OrdinalIgnoreCase))
       {
-        writer.WriteLine(StringLookup.GetString(28806), (object) name, (object) value);
+        writer.WriteLine(StringLookup.GetString(28806), name, value);
         if (HttpHeaders.ContainsToken(value, StringLookup.GetString(29478), StringComparison.OrdinalIgnoreCase, new char[] { ',' }))
           sendExpect = false;
         return;
       }
       if (forLog && string.Equals(name, StringLookup.GetString(30555), StringComparison.OrdinalIgnoreCase))
       {
-        writer.WriteLine(StringLookup.GetString(28806), (object) name, (object) StringLookup.GetString(29657));
+        writer.WriteLine(StringLookup.GetString(28806), name, StringLookup.GetString(29657));
         return;
       }
-      writer.WriteLine(StringLookup.GetString(28806), (object) name, (object) value);
+      writer.WriteLine(StringLookup.GetString(28806), name, value);
     }));
     if (sendExpect)
       writer.WriteLine(StringLookup.GetString(29444));
