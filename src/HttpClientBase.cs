@@ -296,7 +296,7 @@ abstract class HttpClientBase: IDisposable
 
   public void EnsureConnected()
   {
-    bool flag = false;
+    bool success = false;
     try
     {
       // An idle connection that reports pending state on Poll(0) is dropped and reopened instead
@@ -316,12 +316,12 @@ abstract class HttpClientBase: IDisposable
         this._mayExpectContinue = true;
         this._requestCount = 0;
       }
-      flag = true;
+      success = true;
     }
     finally
     {
       // Any failure while connecting leaves no half-open reader behind.
-      if (!flag)
+      if (!success)
         this.CloseConnection();
     }
   }
@@ -333,11 +333,11 @@ abstract class HttpClientBase: IDisposable
     while (count > 0)
     {
       this.ThrowIfCancelled();
-      int num = this._reader.Send(buffer, offset, count);
+      int sent = this._reader.Send(buffer, offset, count);
       if (!this._logger.IsSuspended)
-        this.LogBytes(LogLevel.Verbose, StringLookup.GetString(29868), StringLookup.GetString(30263), buffer, offset, num);
-      offset += num;
-      count -= num;
+        this.LogBytes(LogLevel.Verbose, StringLookup.GetString(29868), StringLookup.GetString(30263), buffer, offset, sent);
+      offset += sent;
+      count -= sent;
     }
   }
 
@@ -382,18 +382,15 @@ abstract class HttpClientBase: IDisposable
       buffer = StreamReaders.AsChunkSource(this._body, 16384);
     }
     string lengthInfo = !this._contentLength.HasValue ? "" : StringUtilities.Format(StringLookup.GetString(30416), new object[] { this._contentLength.Value });
-    string str1 = bufferedBody == null ? StringLookup.GetString(30402) : "";
-    string str2 = this._chunked ? StringLookup.GetString(30452) : "";
-    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30435), lengthInfo, str1, str2);
+    string unbufferedInfo = bufferedBody == null ? StringLookup.GetString(30402) : "";
+    string chunkedInfo = this._chunked ? StringLookup.GetString(30452) : "";
+    this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(30435), lengthInfo, unbufferedInfo, chunkedInfo);
     int position = 0;
     if (!this._chunked)
     {
       buffer.ForEachSegment(segment =>
       {
-        byte[] array = segment.Array;
-        int offset = segment.Offset;
-        int count = segment.Count;
-        this.WriteBytes(array, offset, count);
+        this.WriteBytes(segment.Array, segment.Offset, segment.Count);
         position += segment.Count;
         if (progress == null)
           return;
@@ -410,12 +407,11 @@ abstract class HttpClientBase: IDisposable
       {
         buffer.ForEachSegment(segment =>
         {
-          int num = segment.Count;
-          string str = num.ToString(StringLookup.GetString(29487), CoreUtilities.InvariantCulture);
+          string sizeText = segment.Count.ToString(StringLookup.GetString(29487), CoreUtilities.InvariantCulture);
           int index = 0;
-          while (index < str.Length)
+          while (index < sizeText.Length)
           {
-            tempBuffer.WriteByte((byte) str[index]);
+            tempBuffer.WriteByte((byte) sizeText[index]);
             ++index;
           }
           tempBuffer.WriteByte((byte) 13);
@@ -507,7 +503,7 @@ abstract class HttpClientBase: IDisposable
   {
     if (this._target == null)
       throw new InvalidOperationException(StringLookup.GetString(30466));
-    bool flag1 = false;
+    bool responseReturned = false;
     try
     {
       SspiContext context = null;
@@ -563,7 +559,7 @@ abstract class HttpClientBase: IDisposable
         // 101 is returned at once and the connection is kept for the caller.
         if (httpClientResponse.StatusCode == HttpStatusCode.SwitchingProtocols)
         {
-          flag1 = true;
+          responseReturned = true;
           return httpClientResponse;
         }
         // After an informational reply a held-back body is sent, then the real response is read.
@@ -591,13 +587,13 @@ abstract class HttpClientBase: IDisposable
             this._authenticated = true;
             this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(30596), authType);
           }
-          flag1 = true;
+          responseReturned = true;
           return httpClientResponse;
         }
         // Any other status except 401, including 417, goes to the caller unchanged.
         if (httpClientResponse.StatusCode == HttpStatusCode.ExpectationFailed || httpClientResponse.StatusCode != HttpStatusCode.Unauthorized)
         {
-          flag1 = true;
+          responseReturned = true;
           return httpClientResponse;
         }
         // A held-back body must still be sent so the connection is in a consistent state for the
@@ -607,7 +603,7 @@ abstract class HttpClientBase: IDisposable
         this._mayExpectContinue = true;
         if (!this.HandleAuthChallenge(httpClientResponse, ref authType, ref context, ref completed))
         {
-          flag1 = true;
+          responseReturned = true;
           return httpClientResponse;
         }
         // The 401 body is discarded before the loop writes the next request on the same
@@ -632,16 +628,16 @@ abstract class HttpClientBase: IDisposable
       // The finally block always frees the client for a new request. The connection is closed
       // unless a response was handed to the caller.
       this._target = null;
-      if (!flag1 && this._reader != null)
+      if (!responseReturned && this._reader != null)
         this.CloseConnection();
     }
   }
 
   private bool HandleAuthChallenge(HttpClientResponse response, ref string authType, ref SspiContext context, ref bool completed)
   {
-    IList<string> stringList = response.Headers.GetValues(StringLookup.GetString(28768));
-    foreach (string str in stringList)
-      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28687), str);
+    IList<string> challenges = response.Headers.GetValues(StringLookup.GetString(28768));
+    foreach (string challenge in challenges)
+      this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28687), challenge);
     // On the first 401, the scheme is picked from the methods the server offered. No allowed
     // scheme returns the 401 to the caller.
     if (authType == null)
@@ -650,45 +646,44 @@ abstract class HttpClientBase: IDisposable
       if (this.Authentication == HttpAuthentication.None)
         return false;
       this.ReleaseResponse(response);
-      string str1 = null;
-      string str2 = StringLookup.GetString(28715);
+      string digestChallenge = null;
+      string digestPrefix = StringLookup.GetString(28715);
       // The first challenge starting with lookup 28715 supplies the Digest parameters, without the
       // prefix.
-      foreach (string str3 in stringList)
+      foreach (string challenge in challenges)
       {
-        if (str3.StartsWith(str2, StringComparison.OrdinalIgnoreCase))
+        if (challenge.StartsWith(digestPrefix, StringComparison.OrdinalIgnoreCase))
         {
-          str1 = str3.Substring(str2.Length);
+          digestChallenge = challenge.Substring(digestPrefix.Length);
           break;
         }
       }
-      authType = this.BuildAuthorization(str1, out context, out completed);
+      authType = this.BuildAuthorization(digestChallenge, out context, out completed);
       return true;
     }
     // Later rounds continue only an unfinished multi-leg SSPI exchange. Basic and Digest are
     // single-shot and give up here.
     if (context != null && authType != StringLookup.GetString(30602) && authType != StringLookup.GetString(28707) && !completed)
     {
-      foreach (string str in stringList)
+      foreach (string challenge in challenges)
       {
-        int num = str.IndexOf(authType + StringLookup.GetString(28892), StringComparison.OrdinalIgnoreCase);
-        if (num >= 0)
+        int schemeIndex = challenge.IndexOf(authType + StringLookup.GetString(28892), StringComparison.OrdinalIgnoreCase);
+        if (schemeIndex >= 0)
         {
           // The token is assumed to follow the scheme name plus a one-character separator and to
           // end at the next comma or the end of the value. For example, a 9-character scheme at
           // index 0 starts the token at 10.
-          int startIndex = num + authType.Length + 1;
-          int index = str.IndexOf(',', startIndex);
-          if (index < 0)
-            index = str.Length;
-          string s = str.Substring(startIndex, index - startIndex);
-          this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28890), s);
-          byte[] buffer = Convert.FromBase64String(s);
-          byte[] bytes = context.GetNextToken(buffer, out completed);
+          int startIndex = schemeIndex + authType.Length + 1;
+          int tokenEnd = challenge.IndexOf(',', startIndex);
+          if (tokenEnd < 0)
+            tokenEnd = challenge.Length;
+          string token = challenge.Substring(startIndex, tokenEnd - startIndex);
+          this.LogMessage(LogLevel.Debug, StringLookup.GetString(29868), StringLookup.GetString(28890), token);
+          byte[] incomingToken = Convert.FromBase64String(token);
+          byte[] outgoingToken = context.GetNextToken(incomingToken, out completed);
           this.ReleaseResponse(response);
-          this.SetAuthorization(authType, bytes);
-          bool flag = true;
-          return flag;
+          this.SetAuthorization(authType, outgoingToken);
+          return true;
         }
       }
     }
@@ -769,46 +764,46 @@ abstract class HttpClientBase: IDisposable
       name = StringLookup.GetString(29745);
     else
       name = null;
-    string str1 = this.UserName;
-    string str2 = this.Password;
+    string userName = this.UserName;
+    string password = this.Password;
     // An empty user name is passed on as null. Digest and Basic then throw, while the SSPI context
     // receives null.
-    if (string.IsNullOrEmpty(str1))
-      str1 = null;
-    if (str2 == null)
-      str2 = "";
+    if (string.IsNullOrEmpty(userName))
+      userName = null;
+    if (password == null)
+      password = "";
     if (name != null)
     {
-      this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(29052), name, str1 == null ? StringLookup.GetString(28952) : "");
-      context = new SspiContext(name, Trace2.Native, this._host, TraceFlags.None, str1, str2, null);
+      this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(29052), name, userName == null ? StringLookup.GetString(28952) : "");
+      context = new SspiContext(name, Trace2.Native, this._host, TraceFlags.None, userName, password, null);
       byte[] authenticationStepMessage = context.GetNextToken(null, out completed);
       this.SetAuthorization(name, authenticationStepMessage);
       return name;
     }
     if (digestChallenge != null && (httpAuthentication & HttpAuthentication.Digest) != HttpAuthentication.None)
     {
-      if (str1 == null)
+      if (userName == null)
         throw new HttpException(StringLookup.GetString(28936), HttpExceptionStatus.RequestCanceled);
       context = null;
       completed = true;
-      string str3 = new DigestMd5Authenticator(digestChallenge, this._scheme, false).BuildResponse(this.UserName, this.Password, this.Method, this._target, StringLookup.GetString(29168), true);
+      string digestResponse = new DigestMd5Authenticator(digestChallenge, this._scheme, false).BuildResponse(this.UserName, this.Password, this.Method, this._target, StringLookup.GetString(29168), true);
       name = StringLookup.GetString(28707);
       this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(29164), new object[0]);
-      this._headers[StringLookup.GetString(30555)] = StringLookup.GetString(28715) + str3;
+      this._headers[StringLookup.GetString(30555)] = StringLookup.GetString(28715) + digestResponse;
       return name;
     }
     if ((httpAuthentication & HttpAuthentication.Basic) == HttpAuthentication.None)
       throw new HttpException(StringLookup.GetString(29196), HttpExceptionStatus.RequestCanceled);
-    if (str1 == null)
+    if (userName == null)
       throw new HttpException(StringLookup.GetString(29064), HttpExceptionStatus.RequestCanceled);
     context = null;
     completed = true;
     // The user name and password are joined by lookup 29297 and UTF-8 encoded. SetAuthorization
     // Base64-encodes the result.
-    byte[] bytes = Encoding.UTF8.GetBytes(str1 + StringLookup.GetString(29297) + str2);
+    byte[] credentials = Encoding.UTF8.GetBytes(userName + StringLookup.GetString(29297) + password);
     name = StringLookup.GetString(30602);
     this.LogMessage(LogLevel.Info, StringLookup.GetString(29868), StringLookup.GetString(29295), new object[0]);
-    this.SetAuthorization(name, bytes);
+    this.SetAuthorization(name, credentials);
     return name;
   }
 
