@@ -802,9 +802,9 @@ using System.IO;
         /// Converts the Base16 string to a single 8-bit value.
         /// </summary>
         /// <param name="s">The string to convert.</param>
-        /// <param name="record">The converted value.</param>
+        /// <param name="value">The converted value.</param>
         /// <returns>True is converted successfully.</returns>
-        public static bool TryParseHexByte(string s, out byte record)
+        public static bool TryParseHexByte(string s, out byte value)
         {
             // Every character must be a hex digit before the value is parsed, so invalid
             // characters give false instead of an exception.
@@ -814,11 +814,11 @@ using System.IO;
                     (s[offset] >= 'A') && (s[offset] <= 'F') ||
                     (s[offset] >= '0') && (s[offset] <= '9'))
                     continue;
-                record = 0;
+                value = 0;
                 return false;
             }
 
-            return byte.TryParse(s, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out record);
+            return byte.TryParse(s, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
 
 		/// <summary>

@@ -72,15 +72,15 @@ namespace Rebex.Net
                 }
             }
             _client.ThrowIfCancelled();
-            int num2 = _socket.Receive(buffer, offset, count);
-            if (num2 > 0)
+            int received = _socket.Receive(buffer, offset, count);
+            if (received > 0)
             {
-                _client.LogBytes(LogLevel.Verbose, StringLookup.GetString(29868), StringLookup.GetString(31215), buffer, offset, num2);
-                return num2;
+                _client.LogBytes(LogLevel.Verbose, StringLookup.GetString(29868), StringLookup.GetString(31215), buffer, offset, received);
+                return received;
             }
             _client.LogMessage(LogLevel.Verbose, StringLookup.GetString(29868), StringLookup.GetString(31200), new object[0]);
             CloseSocket();
-            return num2;
+            return received;
         }
 
         /// <summary>
