@@ -65,27 +65,27 @@ internal class PipeBuffer
   {
     add
     {
-      EventHandler eventHandler1 = spaceFreed;
-      EventHandler eventHandler2;
+      EventHandler current = spaceFreed;
+      EventHandler expected;
       do
       {
-        eventHandler2 = eventHandler1;
-        EventHandler eventHandler3 = (EventHandler) Delegate.Combine(eventHandler2, value);
-        eventHandler1 = Interlocked.CompareExchange<EventHandler>(ref spaceFreed, eventHandler3, eventHandler2);
+        expected = current;
+        EventHandler updated = (EventHandler) Delegate.Combine(expected, value);
+        current = Interlocked.CompareExchange<EventHandler>(ref spaceFreed, updated, expected);
       }
-      while (eventHandler1 != eventHandler2);
+      while (current != expected);
     }
     remove
     {
-      EventHandler eventHandler1 = spaceFreed;
-      EventHandler eventHandler2;
+      EventHandler current = spaceFreed;
+      EventHandler expected;
       do
       {
-        eventHandler2 = eventHandler1;
-        EventHandler eventHandler3 = (EventHandler) Delegate.Remove(eventHandler2, value);
-        eventHandler1 = Interlocked.CompareExchange<EventHandler>(ref spaceFreed, eventHandler3, eventHandler2);
+        expected = current;
+        EventHandler updated = (EventHandler) Delegate.Remove(expected, value);
+        current = Interlocked.CompareExchange<EventHandler>(ref spaceFreed, updated, expected);
       }
-      while (eventHandler1 != eventHandler2);
+      while (current != expected);
     }
   }
 
@@ -93,27 +93,27 @@ internal class PipeBuffer
   {
     add
     {
-      EventHandler eventHandler1 = dataWritten;
-      EventHandler eventHandler2;
+      EventHandler current = dataWritten;
+      EventHandler expected;
       do
       {
-        eventHandler2 = eventHandler1;
-        EventHandler eventHandler3 = (EventHandler) Delegate.Combine(eventHandler2, value);
-        eventHandler1 = Interlocked.CompareExchange<EventHandler>(ref dataWritten, eventHandler3, eventHandler2);
+        expected = current;
+        EventHandler updated = (EventHandler) Delegate.Combine(expected, value);
+        current = Interlocked.CompareExchange<EventHandler>(ref dataWritten, updated, expected);
       }
-      while (eventHandler1 != eventHandler2);
+      while (current != expected);
     }
     remove
     {
-      EventHandler eventHandler1 = dataWritten;
-      EventHandler eventHandler2;
+      EventHandler current = dataWritten;
+      EventHandler expected;
       do
       {
-        eventHandler2 = eventHandler1;
-        EventHandler eventHandler3 = (EventHandler) Delegate.Remove(eventHandler2, value);
-        eventHandler1 = Interlocked.CompareExchange<EventHandler>(ref dataWritten, eventHandler3, eventHandler2);
+        expected = current;
+        EventHandler updated = (EventHandler) Delegate.Remove(expected, value);
+        current = Interlocked.CompareExchange<EventHandler>(ref dataWritten, updated, expected);
       }
-      while (eventHandler1 != eventHandler2);
+      while (current != expected);
     }
   }
 
@@ -146,7 +146,7 @@ internal class PipeBuffer
   private void WriteInternal(byte[] buffer, int offset, int count)
   {
     CoreUtilities.ValidateBufferRange(buffer, offset, count);
-    bool flag = false;
+    bool wroteAny = false;
     lock (writeLock)
     {
       while (count > 0)
@@ -155,17 +155,17 @@ internal class PipeBuffer
         {
           if (writerClosed)
             throw new ObjectDisposedException(StringLookup.GetString(39402));
-          int num = Math.Min(count, this.ringBuffer.FreeSpace);
-          if (num > 0)
+          int chunk = Math.Min(count, this.ringBuffer.FreeSpace);
+          if (chunk > 0)
           {
             // Signal only on the empty-to-non-empty transition. The reader resets dataAvailable
             // only when it finds the buffer empty.
             if (ringBuffer.Count == 0)
               dataAvailable.Set();
-            this.ringBuffer.Write(buffer, offset, num);
-            offset += num;
-            count -= num;
-            flag = true;
+            this.ringBuffer.Write(buffer, offset, chunk);
+            offset += chunk;
+            count -= chunk;
+            wroteAny = true;
             continue;
           }
           else if (readerClosed)
@@ -177,7 +177,7 @@ internal class PipeBuffer
       }
     }
     // DataWritten is raised after all locks are released, and only if at least one byte went in.
-    if (!flag)
+    if (!wroteAny)
       return;
     EventHandler eventHandler = dataWritten;
     if (eventHandler == null)
@@ -195,7 +195,7 @@ internal class PipeBuffer
     CoreUtilities.ValidateBufferRange(buffer, offset, count);
     if (count == 0)
       return 0;
-    bool flag = false;
+    bool wasFull = false;
     lock (readLock)
     {
       while (true)
@@ -211,7 +211,7 @@ internal class PipeBuffer
             if (ringBuffer.FreeSpace == 0)
             {
               spaceAvailable.Set();
-              flag = true;
+              wasFull = true;
             }
             count = ringBuffer.Read(buffer, offset, count);
             break;
@@ -224,7 +224,7 @@ internal class PipeBuffer
         dataAvailable.WaitOne(-1, false);
       }
     }
-    if (flag)
+    if (wasFull)
     {
       EventHandler eventHandler = spaceFreed;
       if (eventHandler != null)
@@ -238,8 +238,8 @@ internal class PipeBuffer
     // Unlike ReadInternal, a closed reader throws here instead of returning end-of-stream.
     if (readerClosed)
       throw new ObjectDisposedException(StringLookup.GetString(39402));
-    bool flag = false;
-    int num;
+    bool wasFull = false;
+    int value;
     lock (readLock)
     {
       while (true)
@@ -251,9 +251,9 @@ internal class PipeBuffer
             if (ringBuffer.FreeSpace == 0)
             {
               spaceAvailable.Set();
-              flag = true;
+              wasFull = true;
             }
-            num = ringBuffer.ReadByte();
+            value = ringBuffer.ReadByte();
             break;
           }
           if (writerClosed)
@@ -263,13 +263,13 @@ internal class PipeBuffer
         dataAvailable.WaitOne(-1, false);
       }
     }
-    if (flag)
+    if (wasFull)
     {
       EventHandler eventHandler = spaceFreed;
       if (eventHandler != null)
         eventHandler(this, EventArgs.Empty);
     }
-    return num;
+    return value;
   }
 
   /// <summary>
