@@ -110,11 +110,11 @@ internal static class NetworkHelper
 
     public static string GetFullHostName()
     {
-        string text;
+        string hostName;
         try
         {
-            text = Dns.GetHostName();
-            if (string.IsNullOrEmpty(text))
+            hostName = Dns.GetHostName();
+            if (string.IsNullOrEmpty(hostName))
             {
                 return StringLookup.GetString(18399);
             }
@@ -128,9 +128,9 @@ internal static class NetworkHelper
                     string domainName = ipglobalProperties.DomainName;
                     if (!string.IsNullOrEmpty(domainName))
                     {
-                        if (!text.Contains(domainName))
+                        if (!hostName.Contains(domainName))
                         {
-                            text = text + StringLookup.GetString(18389) + domainName;
+                            hostName = hostName + StringLookup.GetString(18389) + domainName;
                         }
                     }
                 }
@@ -138,18 +138,18 @@ internal static class NetworkHelper
         }
         catch (SecurityException)
         {
-            text = Environment.MachineName;
+            hostName = Environment.MachineName;
         }
-        return text.ToLower(CultureInfo.InvariantCulture);
+        return hostName.ToLower(CultureInfo.InvariantCulture);
     }
 
     public static string ParseJsonResponse(string encodedResponse, out string statusMessage)
     {
-        string @string;
+        string decoded;
         try
         {
             byte[] bytes = Convert.FromBase64String(encodedResponse);
-            @string = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+            decoded = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
         }
         catch
         {
@@ -159,7 +159,7 @@ internal static class NetworkHelper
         int status = 0;
         // Braces, quotes and tabs are blanked so the status value can be found by a plain
         // substring search. The value runs up to the next comma or to the end of the text.
-        string text = @string.Replace('{', ' ').Replace('}', ' ').Replace('"', ' ').Replace('\t', ' ').Replace(StringLookup.GetString(28892), "");
+        string text = decoded.Replace('{', ' ').Replace('}', ' ').Replace('"', ' ').Replace('\t', ' ').Replace(StringLookup.GetString(28892), "");
         string value = StringLookup.GetString(18427);
         int start = text.IndexOf(value);
         if (start >= 0)
@@ -192,7 +192,7 @@ internal static class NetworkHelper
                 statusMessage = StringLookup.GetString(16464) + status + StringLookup.GetString(16496);
                 break;
         }
-        return @string;
+        return decoded;
     }
 
     internal static string ToAsciiHostName(string hostName)
@@ -212,9 +212,9 @@ internal static class NetworkHelper
 
     public static IPHostEntry GetHostEntry(string hostName)
     {
-        string text = NetworkHelper.ToAsciiHostName(hostName);
-        IPHostEntry hostEntry = Dns.GetHostEntry(text);
-        return NetworkHelper.NormalizeLocalHostEntry(hostEntry, text);
+        string asciiHostName = NetworkHelper.ToAsciiHostName(hostName);
+        IPHostEntry hostEntry = Dns.GetHostEntry(asciiHostName);
+        return NetworkHelper.NormalizeLocalHostEntry(hostEntry, asciiHostName);
     }
 
     public static IAsyncResult BeginGetHostEntry(string hostName, AsyncCallback callback)
@@ -228,8 +228,8 @@ internal static class NetworkHelper
         IPHostEntry iPHostEntry = Dns.EndGetHostEntry(asyncResult);
         // BeginGetHostEntry stores the ASCII name as AsyncState, so this cast depends on that
         // method being used.
-        string text = (string)asyncResult.AsyncState;
-        return NetworkHelper.NormalizeLocalHostEntry(iPHostEntry, text);
+        string asciiHostName = (string)asyncResult.AsyncState;
+        return NetworkHelper.NormalizeLocalHostEntry(iPHostEntry, asciiHostName);
     }
 
     private static IPHostEntry NormalizeLocalHostEntry(IPHostEntry hostEntry, string hostName)
@@ -336,19 +336,19 @@ internal static class NetworkHelper
         // neither family throws.
         for (int i = 0; i < hostEntry.AddressList.Length; i++)
         {
-            IPAddress iPAddress = hostEntry.AddressList[i];
-            if (iPAddress.AddressFamily == AddressFamily.InterNetwork)
+            IPAddress address = hostEntry.AddressList[i];
+            if (address.AddressFamily == AddressFamily.InterNetwork)
             {
-                return new IPEndPoint(iPAddress, port);
+                return new IPEndPoint(address, port);
             }
         }
         int j = 0;
         while (j < hostEntry.AddressList.Length)
         {
-            IPAddress iPAddress2 = hostEntry.AddressList[j];
-            if (iPAddress2.AddressFamily == AddressFamily.InterNetworkV6)
+            IPAddress address = hostEntry.AddressList[j];
+            if (address.AddressFamily == AddressFamily.InterNetworkV6)
             {
-                return new IPEndPoint(iPAddress2, port);
+                return new IPEndPoint(address, port);
             }
             j++;
         }
@@ -438,17 +438,17 @@ internal static class NetworkHelper
 
     public static bool TryCreateUri(string uriString, UriKind uriKind, out Uri result)
     {
-        bool flag = Uri.TryCreate(uriString, uriKind, out result);
-        if (!flag)
+        bool created = Uri.TryCreate(uriString, uriKind, out result);
+        if (!created)
         {
-            return flag;
+            return created;
         }
         // A successful parse that is relative or has a port is returned as it is. A URI without a port is rebuilt
         // with an explicit 80 or 443 for the two recognised schemes. Any other scheme fails and
         // sets result to null.
         if (!result.IsAbsoluteUri || result.Port >= 0)
         {
-            return flag;
+            return created;
         }
         if (result.Scheme == StringLookup.GetString(16634) || result.Scheme == StringLookup.GetString(16631))
         {
@@ -456,28 +456,28 @@ internal static class NetworkHelper
             builder.Append(result.Authority + StringLookup.GetString(29297));
             StringBuilderExtensions.AppendValue(builder, result.Scheme == StringLookup.GetString(16634) ? 80 : 443);
             builder.Append(result.PathAndQuery);
-            flag = Uri.TryCreate(builder.ToString(), uriKind, out result);
+            created = Uri.TryCreate(builder.ToString(), uriKind, out result);
             // The rebuilt URI must also end up with a positive port, or the call reports failure.
-            flag &= (result.Port > 0);
+            created &= (result.Port > 0);
         }
         else
         {
             result = null;
             return false;
         }
-        return flag;
+        return created;
     }
 
     public static bool TryCreateUri(Uri baseUri, string relativeUri, out Uri result)
     {
-        bool flag = Uri.TryCreate(baseUri, relativeUri, out result);
-        if (!flag)
+        bool created = Uri.TryCreate(baseUri, relativeUri, out result);
+        if (!created)
         {
-            return flag;
+            return created;
         }
         if (result.Port >= 0)
         {
-            return flag;
+            return created;
         }
         if (result.Scheme == StringLookup.GetString(16634) || result.Scheme == StringLookup.GetString(16631))
         {
@@ -485,14 +485,14 @@ internal static class NetworkHelper
             builder.Append(result.Authority + StringLookup.GetString(29297));
             StringBuilderExtensions.AppendValue(builder, result.Scheme == StringLookup.GetString(16634) ? 80 : 443);
             builder.Append(result.PathAndQuery);
-            flag = Uri.TryCreate(builder.ToString(), UriKind.Absolute, out result);
-            flag &= (result.Port > 0);
+            created = Uri.TryCreate(builder.ToString(), UriKind.Absolute, out result);
+            created &= (result.Port > 0);
         }
         else
         {
             result = null;
             return false;
         }
-        return flag;
+        return created;
     }
 }
