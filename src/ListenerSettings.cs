@@ -16,20 +16,20 @@ internal class ListenerSettings
 	/// <summary>
 	/// Checks user name and password; null means clients connect without authentication.
 	/// </summary>
-	public AuthenticateHandler Pool { get; set; }
+	public AuthenticateHandler Authenticator { get; set; }
 
 	/// <summary>
 	/// Whether BIND requests are served.
 	/// </summary>
-	public bool Enabled { get; set; }
+	public bool BindAllowed { get; set; }
 
 	/// <summary>
 	/// Opens a listening end point for a BIND request; a null result refuses it.
 	/// </summary>
-	public Func<EndPoint, CancellationToken, PendingConnection> ReceiveHandler { get; set; }
+	public Func<EndPoint, CancellationToken, PendingConnection> BindRequestHandler { get; set; }
 
 	/// <summary>
 	/// Connects to the end point of a CONNECT request; a null result refuses it.
 	/// </summary>
-	public Func<EndPoint, Task<ConnectionInfo>> Factory { get; set; }
+	public Func<EndPoint, Task<ConnectionInfo>> ConnectRequestHandler { get; set; }
 }

@@ -156,7 +156,7 @@ internal class SocksClientSession : IDisposable
         {
             case PacketType2.UserNamePassword:
                 {
-                    var authenticated = await this.AuthenticateAsync(reader, this.clientSocket, this.options.Pool).ConfigureAwait2(false);
+                    var authenticated = await this.AuthenticateAsync(reader, this.clientSocket, this.options.Authenticator).ConfigureAwait2(false);
                     // The failure status has already been written, so the session simply ends.
                     if (!authenticated)
                     {
@@ -187,7 +187,7 @@ internal class SocksClientSession : IDisposable
                 return;
 
             case MacAlgorithm.Bind:
-                if (this.options.Enabled)
+                if (this.options.BindAllowed)
                 {
                     await this.BindAsync(request.Address).ConfigureAwait(false);
                     return;
@@ -196,7 +196,7 @@ internal class SocksClientSession : IDisposable
                 break;
         }
 
-        // Reached for an unrecognised command, or for Bind when Enabled is false.
+        // Reached for an unrecognised command, or for Bind when BindAllowed is false.
         await this.SendReplyAsync(CompressionMethod.CommandNotSupported, null).ConfigureAwait(false);
     }
 
@@ -306,10 +306,10 @@ internal class SocksClientSession : IDisposable
     private async Task BindAsync(EndPoint endPoint)
     {
         PendingConnection pendingConnection = null;
-        var connectHandler = this.options.ReceiveHandler;
-        if (connectHandler != null)
+        var bindHandler = this.options.BindRequestHandler;
+        if (bindHandler != null)
         {
-            pendingConnection = connectHandler(endPoint, this.cancellationTokenSource.Token);
+            pendingConnection = bindHandler(endPoint, this.cancellationTokenSource.Token);
         }
 
         if (pendingConnection == null)
@@ -355,11 +355,11 @@ internal class SocksClientSession : IDisposable
     /// <returns>Task representing the proxying operation.</returns>
     private async Task ConnectAsync(EndPoint endPoint)
     {
-        var factory = this.options.Factory;
+        var connectHandler = this.options.ConnectRequestHandler;
         ConnectionInfo connection = null;
-        if (factory != null)
+        if (connectHandler != null)
         {
-            connection = await factory(endPoint).ConfigureAwait2(false);
+            connection = await connectHandler(endPoint).ConfigureAwait2(false);
         }
 
         if (connection == null)
@@ -412,11 +412,11 @@ internal class SocksClientSession : IDisposable
         foreach (byte value in reader.ByteBuffer.GetWrittenMemory(numberMethods))
         {
             var method = (PacketType2)value;
-            // Exactly one method is acceptable: no authentication when Pool is null, otherwise
+            // Exactly one method is acceptable: no authentication when Authenticator is null, otherwise
             // user name and password. The first match in the client's order wins. With no match,
             // NoAcceptableMethods is sent and RunAsync falls into its default case and returns.
-            if (this.options.Pool == null && method == PacketType2.NoAuthentication ||
-                this.options.Pool != null && method == PacketType2.UserNamePassword)
+            if (this.options.Authenticator == null && method == PacketType2.NoAuthentication ||
+                this.options.Authenticator != null && method == PacketType2.UserNamePassword)
             {
                 clientAuthenticationMethod = method;
                 break;

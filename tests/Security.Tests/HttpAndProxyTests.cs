@@ -209,7 +209,7 @@ public class HttpAndProxyTests
 		public SocksProxy()
 		{
 			Settings.LogContext = new ScopedLogWriter(null, null, null);
-			Settings.Factory = endPoint =>
+			Settings.ConnectRequestHandler = endPoint =>
 			{
 				Socket target = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				target.Connect(endPoint);
@@ -308,13 +308,13 @@ public class HttpAndProxyTests
 		AuthenticateHandler check = (user, password) => Task.FromResult(user == "alice" && password == "secret");
 		using (SocksProxy proxy = new SocksProxy())
 		{
-			proxy.Settings.Pool = check;
+			proxy.Settings.Authenticator = check;
 			ProxySocketException error = Assert.Throws<ProxySocketException>(() => ConnectVia(ProxyType.Socks5, proxy.Port, PortOf(echo), "alice", "wrong"));
 			Assert.Equal(ProxySocketExceptionStatus.ProtocolError, error.Status);
 		}
 		using (SocksProxy proxy = new SocksProxy())
 		{
-			proxy.Settings.Pool = check;
+			proxy.Settings.Authenticator = check;
 			using (ProxiedSocket socket = ConnectVia(ProxyType.Socks5, proxy.Port, PortOf(echo), "alice", "secret"))
 				AssertEcho(socket);
 		}
@@ -326,7 +326,7 @@ public class HttpAndProxyTests
 	{
 		using (SocksProxy proxy = new SocksProxy())
 		{
-			proxy.Settings.Factory = endPoint => Task.FromResult<ConnectionInfo>(null);
+			proxy.Settings.ConnectRequestHandler = endPoint => Task.FromResult<ConnectionInfo>(null);
 			ProxySocketException error = Assert.Throws<ProxySocketException>(() => ConnectVia(ProxyType.Socks5, proxy.Port, 9, null, null));
 			Assert.Equal(ProxySocketExceptionStatus.ProtocolError, error.Status);
 			Assert.Equal(2, error.ErrorCode);
