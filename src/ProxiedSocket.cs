@@ -643,7 +643,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 						if (!completed)
 						{
 							timedOut = true;
-							connector.Close3();
+							connector.Close();
 						}
 					}
 				}, null, m_timeout);
@@ -695,7 +695,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 				else
 				{
 					m_state = SocketState.Closed;
-					connector.Close3();
+					connector.Close();
 				}
 			}
 		}
@@ -732,7 +732,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 					lock (m_locker)
 					{
 						if (!completed)
-							connector.Close3();
+							connector.Close();
 					}
 				}, null, m_timeout);
 			}
@@ -765,7 +765,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 				{
 					m_state = SocketState.Closed;
 					m_connector = null;
-					connector.Close3();
+					connector.Close();
 				}
 			}
 		}
@@ -792,7 +792,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 					lock (m_locker)
 					{
 						if (!completed)
-							connector.Close3();
+							connector.Close();
 					}
 				}, null, m_timeout);
 			}
@@ -821,7 +821,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 				completed = true;
 				m_state = SocketState.Closed;
 				m_connector = null;
-				connector.Close3();
+				connector.Close();
 			}
 		}
 	}
@@ -846,7 +846,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 			locked.Close();
 
 		if (connector != null)
-			connector.Close3();
+			connector.Close();
 	}
 
 	public IAsyncResult BeginConnect(string host, int port, AsyncCallback asyncCallback, object state)

@@ -100,7 +100,7 @@ internal abstract class ProxyConnectorBase
 	/// Constructor. Creates a new instance of the ProxyConnectorBase abstract class
 	/// </summary>
 	protected ProxyConnectorBase() {
-		// Every connector gets its own lock object; Close3, TakeSocket, SetSocket and
+		// Every connector gets its own lock object; Close, TakeSocket, SetSocket and
 		// ConnectSocket swap the socket field under it so that a close on another thread and a
 		// connect cannot interleave.
 		SyncRoot = new object();
@@ -149,7 +149,7 @@ internal abstract class ProxyConnectorBase
 	/// <summary>
 	/// Closes the socket and marks the object as closed.
 	/// </summary>
-	public virtual void Close3() {
+	public virtual void Close() {
 		object lockObject = null;
 		bool lockTaken = false;
 		SocketWrapper s;
@@ -343,7 +343,7 @@ internal abstract class ProxyConnectorBase
 		else
 			WriteFormattedLog(LogLevel.Debug, StringLookup.GetString(17116), StringLookup.GetString(16958), Rebex.Net.Proxy.GetProxyTypeString(this.ProxyKind), endpoint.Address, endpoint.Port);
 
-		// The connect happens outside the lock, so Close3 on another thread can close the socket
+		// The connect happens outside the lock, so Close on another thread can close the socket
 		// during a blocking connect.
 		this.Socket.Connect(endpoint);
 	}

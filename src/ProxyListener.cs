@@ -80,7 +80,7 @@ internal class ProxyListener : ProxyConnectorBase
             Monitor.Enter(sync, ref lockTaken);
             tcpSocket = _listener;
             // The listener is taken out under the lock so a second call cannot use it; a second
-            // call throws. Close3 can still reach it while Accept blocks.
+            // call throws. Close can still reach it while Accept blocks.
             _listener = null;
             _acceptingListener = tcpSocket;
         }
@@ -104,16 +104,16 @@ internal class ProxyListener : ProxyConnectorBase
         return socket.RemoteEndPoint;
     }
 
-    public override void Close3()
+    public override void Close()
     {
-        base.Close3();
+        base.Close();
         object sync = SyncRoot;
         Socket listener;
         bool lockTaken = false;
         try
         {
             Monitor.Enter(sync, ref lockTaken);
-            // Swaps the listener out under the lock so Close3 closes it at most once, including
+            // Swaps the listener out under the lock so Close closes it at most once, including
             // one that GetLocalEndPoint is waiting on.
             listener = _listener ?? _acceptingListener;
             _listener = null;
