@@ -180,7 +180,7 @@ internal class SocksClientSession : IDisposable
             return;
         }
 
-        switch (request.Status)
+        switch (request.Command)
         {
             case MacAlgorithm.Connect:
                 await this.ConnectAsync(request.Address).ConfigureAwait(false);
@@ -492,10 +492,10 @@ internal class SocksClientSession : IDisposable
                 }
         }
 
-        var reply = new ConnectReply();
-        reply.Status = command;
-        reply.Address = endpoint;
-        return reply;
+        var request = new ConnectReply();
+        request.Command = command;
+        request.Address = endpoint;
+        return request;
     }
 
     /// <summary>
@@ -614,7 +614,7 @@ internal class SocksClientSession : IDisposable
 
     private class ConnectReply
     {
-        public MacAlgorithm Status;
+        public MacAlgorithm Command;
 
         public EndPoint Address;
     }
