@@ -10,12 +10,12 @@ internal class ProxyListener : ProxyConnectorBase
 
     private Socket _acceptingListener;
 
-    public override EndPoint Connect(EndPoint localEP)
+    public override EndPoint Connect(EndPoint destination)
     {
-        IPEndPoint ep = localEP as IPEndPoint;
+        IPEndPoint ep = destination as IPEndPoint;
         if (ep == null)
         {
-            DnsEndPoint dnsEndPoint = localEP as DnsEndPoint;
+            DnsEndPoint dnsEndPoint = destination as DnsEndPoint;
             if (dnsEndPoint == null)
             {
                 // Only IP or DNS endpoints are accepted.

@@ -19,7 +19,7 @@ internal class Socks4Handler : ProxyConnectorBase
 		this.resolveRemotely = resolveRemotely;
 	}
 
-	public override EndPoint Connect(EndPoint toaddr)
+	public override EndPoint Connect(EndPoint destination)
 	{
 		// The CONNECT request
 		//
@@ -28,9 +28,9 @@ internal class Socks4Handler : ProxyConnectorBase
 		// +----+----+----+----+----+----+----+----+----+----+....+----+
 		//   1    1      2              4           variable       1
 		//
-		PrepareSocks4RequestAndExchange(toaddr, ConnectCommand);
+		PrepareSocks4RequestAndExchange(destination, ConnectCommand);
 
-		return toaddr;
+		return destination;
 	}
 
 	public override EndPoint Bind(ProxiedSocket controlSocket)
@@ -41,11 +41,11 @@ internal class Socks4Handler : ProxyConnectorBase
 		// | VN | CD | DSTPORT |      DSTIP        | USERID       |NULL|
 		// +----+----+----+----+----+----+----+----+----+----+....+----+
 		//   1    1      2              4           variable       1
-		EndPoint boundEndPoint = controlSocket.RemoteEndPoint;
+		EndPoint controlRemoteEndPoint = controlSocket.RemoteEndPoint;
 
 		// A BIND request names the control connection's remote end point, and the reply gives the
 		// address the proxy listens on.
-		return PrepareSocks4RequestAndExchange(boundEndPoint, BindCommand);
+		return PrepareSocks4RequestAndExchange(controlRemoteEndPoint, BindCommand);
 	}
 
 	public override EndPoint GetLocalEndPoint()

@@ -9,16 +9,16 @@ internal class Socks5Handler : ProxyConnectorBase
 	private const int ConnectCommand = 1;
 	private const int BindCommand = 2;
 
-	public override EndPoint Connect(EndPoint toaddr)
+	public override EndPoint Connect(EndPoint destination)
 	{
 		//       +----+-----+-------+------+----------+----------+
 		//       |VER | CMD |  RSV  | ATYP | DST.ADDR | DST.PORT |
 		//       +----+-----+-------+------+----------+----------+
 		//       | 1  |  1  | X'00' |  1   | Variable |    2     |
 		//       +----+-----+-------+------+----------+----------+
-		PrepareSocks5RequestAndExchange(toaddr, ConnectCommand);
+		PrepareSocks5RequestAndExchange(destination, ConnectCommand);
 
-		return toaddr;
+		return destination;
 	}
 
 	public override EndPoint Bind(ProxiedSocket controlSocket)
@@ -30,9 +30,9 @@ internal class Socks5Handler : ProxyConnectorBase
 		//           +----+-----+-------+------+----------+----------+
 		//           | 1  |  1  | X'00' |  1   | Variable |    2     |
 		//           +----+-----+-------+------+----------+----------+
-		EndPoint boundEndPoint = controlSocket.RemoteEndPoint;
+		EndPoint controlRemoteEndPoint = controlSocket.RemoteEndPoint;
 
-		return PrepareSocks5RequestAndExchange(boundEndPoint, BindCommand);
+		return PrepareSocks5RequestAndExchange(controlRemoteEndPoint, BindCommand);
 	}
 
 	public override EndPoint GetLocalEndPoint()
