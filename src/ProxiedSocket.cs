@@ -304,7 +304,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	}
 
 	// gets handle to the underlying socket
-	public IntPtr Handle2
+	public IntPtr Handle
 	{
 		get
 		{
