@@ -339,7 +339,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 			// Error 10038 is WSAENOTSOCK, raised when the handle is no longer a socket; the
 			// wrapper is then closed and the poll reports ready so the caller's next read
 			// discovers the closed state.
-			if (NetworkHelper.ErrorCode(e) != 10038)
+			if (NetworkHelper.ErrorCode(e) != NetworkHelper.NotASocket)
 				throw;
 
 			// the underlying socket has already been disposed
@@ -585,7 +585,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 			throw new ArgumentOutOfRangeException(StringLookup.GetString(20139));
 
 		DnsEndPoint remoteEndPoint = new DnsEndPoint(host, port);
-		Connect((EndPoint)remoteEndPoint);
+		Connect(remoteEndPoint);
 	}
 
 	public void Connect(EndPoint remoteEndPoint)

@@ -244,7 +244,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
             {
                 throw;
             }
-            throw new SocketException(995);
+            throw new SocketException(NetworkHelper.OperationAborted);
         }
         catch (SocketException)
         {
@@ -252,7 +252,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
             {
                 throw;
             }
-            throw new SocketException(995);
+            throw new SocketException(NetworkHelper.OperationAborted);
         }
     }
 
@@ -266,7 +266,7 @@ internal class SocketWrapper : ISocket, IDisposable, HandledSocket
             IPHostEntry hostEntry = NetworkHelper.GetHostEntry(host);
             iPEndPoint = NetworkHelper.SelectEndPoint(hostEntry, port);
         }
-        this.Connect((EndPoint)iPEndPoint);
+        this.Connect(iPEndPoint);
     }
 
     public bool Poll(int microSeconds, SelectMode mode)
