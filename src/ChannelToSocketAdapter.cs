@@ -65,7 +65,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	/// <summary>
 	/// Set when the channel has reported the end of data.
 	/// </summary>
-	private readonly AtomicFlag entryGate;
+	private readonly AtomicFlag endOfData;
 	#endregion
 
 	/// <summary>
@@ -97,7 +97,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 		this.remoteEndPoint = endPoint;
 		this.localEndPoint = localEndPoint;
 
-		this.entryGate = new AtomicFlag();
+		this.endOfData = new AtomicFlag();
 		// Reads and writes start with no time-out until Timeout is set.
 		this.timeoutInMs = ChannelToSocketAdapter.NoTimeout;
 	}
@@ -141,8 +141,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 	{
 		this.ThrowIfDisposed();
 
-		// Send is the method that performs the read here, despite its name; Receive delegates to
-		// it.
+		// Receive without flags only adds the SocketFlags argument.
 		return this.Receive(buffer, offset, length, SocketFlags.None);
 	}
 
@@ -245,14 +244,14 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 
 		// After the end of data Poll reports readable so the caller proceeds to a Receive that
 		// returns zero.
-		if (this.entryGate.IsSet)
+		if (this.endOfData.IsSet)
 			return true;
 
 		// The 8 kB buffer is allocated once and reused; later polls only start a new read into it.
 		if (this.readBuffer.IsNull)
 			this.readBuffer = ArrayExtensions.AsSlice(new byte[READ_BUFFER_SIZE]);
 
-		// The background read fills the internal buffer; Send later consumes it, so a caller that
+		// The background read fills the internal buffer; Receive later consumes it, so a caller that
 		// polls before receiving never loses data.
 		this.readTask = ((IAsyncSource)this.NetworkChannel).ReadSegmentAsync2((ArraySegment<byte>)this.readBuffer);
 		return this.WaitForTimeoutOrFinish(microSeconds);
@@ -319,7 +318,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 
 		// Once the channel has reported the end of data, every later read returns zero without
 		// calling the channel.
-		if (this.entryGate.IsSet)
+		if (this.endOfData.IsSet)
 			return 0;
 
 		// Leftover bytes are served before any new read so data stays in order.
@@ -352,7 +351,7 @@ internal class ChannelToSocketAdapter : ISocket, ITimedStream, IDisposable
 		if (bytesReceived == 0)
 		{
 			// the socket has shut down, signal the end of data
-			this.entryGate.TrySet();
+			this.endOfData.TrySet();
 		}
 
 		// The buffer is narrowed to the bytes actually received, e.g. 300 of 8192, before copying
