@@ -19,8 +19,8 @@ internal static class ReceiveHandlers {
 
         // A null onError becomes a handler that does nothing, so the code below never has to check
         // for null.
-        var onError0 = onError ?? new System.Func<Tls13Error, IExecutionContext, System.Threading.Tasks.Task>(ReceiveHandlers.IgnoreError<T0>);
-        var handler = DelegateExtensions.MakeSafe<Tls13Error, IExecutionContext>(onError0);
+        var errorHandler = onError ?? new System.Func<Tls13Error, IExecutionContext, System.Threading.Tasks.Task>(ReceiveHandlers.IgnoreError<T0>);
+        var handler = DelegateExtensions.MakeSafe<Tls13Error, IExecutionContext>(errorHandler);
         return new System.Func<Tls13Result<T0>, UnitValue, IExecutionContext, System.Threading.Tasks.Task<ResultBox<UnitValue, Tls13Result<T0>>>>(async (state, input, ctx) => {
             System.Exception caught = null;
             try {
@@ -101,9 +101,9 @@ internal static class ReceiveHandlers {
     /// <summary>
     /// Writes the spec into a fresh buffer and returns a copy of its contents as a segment.
     /// </summary>
-    private static Segment<byte> Serialize(CipherSpec2 protoClassRegisterer, SpecWriter messageSerialiser) {
+    private static Segment<byte> Serialize(CipherSpec2 spec, SpecWriter specWriter) {
         var resultBuffer = new BinaryBuffer();
-        messageSerialiser.Write(protoClassRegisterer, resultBuffer);
+        specWriter.Write(spec, resultBuffer);
         return (Segment<byte>)resultBuffer.ToArray();
     }
 
