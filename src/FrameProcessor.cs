@@ -66,12 +66,12 @@ internal abstract class FrameProcessor : ISshWriter {
     /// <returns>
     /// <c>true</c> if processing may continue; otherwise <c>false</c>.
     /// </returns>
-    protected abstract bool ProcessPacket(BinaryBuffer q);
+    protected abstract bool ProcessPacket(BinaryBuffer packet);
 
     /// <summary>
     /// Controls session state.
     /// </summary>
-    protected virtual void OnOpen(ISshStream q) {
+    protected virtual void OnOpen(ISshStream stream) {
     }
 
     protected virtual void OnFinish() {
@@ -98,7 +98,7 @@ internal abstract class FrameProcessor : ISshWriter {
     }
 
     /// <summary>Connection has been started.</summary>
-    public bool IsFinished {
+    public bool IsStarted {
         get { return started; }
     }
 
@@ -131,7 +131,7 @@ internal abstract class FrameProcessor : ISshWriter {
     private void ProcessQueue(object ignored) {
         try {
             while (true) {
-                int remainder;
+                int length;
                 lock (readLock) {
                     // anything to parse?
                     int count = this.packets.Count;
@@ -141,13 +141,13 @@ internal abstract class FrameProcessor : ISshWriter {
                         this.processing = false;
                         return;
                     }
-                    remainder = this.packets.Dequeue();
+                    length = this.packets.Dequeue();
                 }
                 // The buffer is limited to the current packet, so ProcessPacket cannot read into
                 // the next one.
-                packetBuffer.Length = packetBuffer.Position2 + remainder;
+                packetBuffer.Length = packetBuffer.Position2 + length;
                 bool isStillValid = this.ProcessPacket(packetBuffer);
-                int newGap = packetBuffer.Position2 = packetBuffer.Length;
+                int consumed = packetBuffer.Position2 = packetBuffer.Length;
                 // parse error? abort!
                 if (!isStillValid) {
                     CloseStream();
@@ -158,11 +158,11 @@ internal abstract class FrameProcessor : ISshWriter {
                     byte[] content = this.packetBuffer.GetBuffer();
                     // The buffer is compacted only when the queue is empty or 64 KiB or more has
                     // been consumed, which avoids copying after every packet.
-                    if (this.packets.Count() == 0 || 65536 <= newGap) {
+                    if (this.packets.Count() == 0 || 65536 <= consumed) {
                         // shift to left
-                        int toMove = this.bufferUsed - newGap;
+                        int toMove = this.bufferUsed - consumed;
                         if (toMove > 0) {
-                            Array.Copy(content, newGap, content, 0, toMove);
+                            Array.Copy(content, consumed, content, 0, toMove);
                             this.bufferUsed = toMove;
                         }
                         else {
@@ -204,11 +204,11 @@ internal abstract class FrameProcessor : ISshWriter {
                 if (this.remaining <= 0) {
                     // Takes only as many bytes as the prefix still lacks; for example, with 1 byte
                     // held already, up to 3 more are taken.
-                    int m = Math.Min(count, 4 - this.headerLength);
-                    Array.Copy(buffer, offset, this.header, this.headerLength, m);
-                    this.headerLength += m;
-                    offset += m;
-                    count -= m;
+                    int taken = Math.Min(count, 4 - this.headerLength);
+                    Array.Copy(buffer, offset, this.header, this.headerLength, taken);
+                    this.headerLength += taken;
+                    offset += taken;
+                    count -= taken;
                     if (this.headerLength != 4) {
                         continue;
                     }
@@ -225,7 +225,7 @@ internal abstract class FrameProcessor : ISshWriter {
                     if (this.packetLength < 1) {
                         throw new ProtocolException2(StringLookup.GetString(121773));
                     }
-                    if (this.packetLength > 0x20000) {
+                    if (this.packetLength > MaxPacketLength) {
                         throw new ProtocolException2(StringLookup.GetString(107610));
                     }
                     this.headerLength = 0;
