@@ -30,7 +30,7 @@
 		readonly string challengeString = "";
 		readonly string credentialsName = "";
 		readonly string clientNonce = "";
-		string outputHash = "";
+		string expectedServerProof = "";
 
 		/// <summary>
 		/// The challenge is parsed before the name and nonce are set, so a malformed Base64
@@ -70,7 +70,7 @@
 
 		public string BuildResponse(string userName, string password, string method, string digestUri, string uriDirective, bool httpStyle) {
 
-			StringBuilder o = new StringBuilder();
+			StringBuilder builder = new StringBuilder();
 
 			string charset = GetChallengeValue(StringLookup.GetString(73823));
 			string authorizationId = GetChallengeValue(StringLookup.GetString(73815));
@@ -91,44 +91,44 @@
 			string response = CalculateResponse(userName, password, qop, method, uri, httpStyle);
 
 			if (charset.Length > 0)
-				o.Append(StringLookup.GetString(73838) + charset + StringLookup.GetString(27109));
+				builder.Append(StringLookup.GetString(73838) + charset + StringLookup.GetString(27109));
 
-			o.Append(StringLookup.GetString(73829) + userName + StringLookup.GetString(97696));
+			builder.Append(StringLookup.GetString(73829) + userName + StringLookup.GetString(97696));
 
 			if (realm.Length > 0)
-				o.Append(StringLookup.GetString(73754) + realm + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(73754) + realm + StringLookup.GetString(97696));
 
 			if (nonce.Length > 0)
-				o.Append(StringLookup.GetString(73744) + nonce + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(73744) + nonce + StringLookup.GetString(97696));
 
 			if (uri.Length > 0)
-				o.Append(StringLookup.GetString(27109) + uriDirective + StringLookup.GetString(73734) + uri + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(27109) + uriDirective + StringLookup.GetString(73734) + uri + StringLookup.GetString(97696));
 
 			if (algorithm.Length > 0)
-				o.Append(StringLookup.GetString(73731) + algorithm + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(73731) + algorithm + StringLookup.GetString(97696));
 
-			o.Append(StringLookup.GetString(73781) + response + StringLookup.GetString(97696));
+			builder.Append(StringLookup.GetString(73781) + response + StringLookup.GetString(97696));
 
 			if (qop.Length > 0)
-				o.Append(StringLookup.GetString(73768) + qop + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(73768) + qop + StringLookup.GetString(97696));
 
 			// The nonce count is appended unquoted.
 			if (nc.Length > 0)
-				o.Append(StringLookup.GetString(73760) + nc);
+				builder.Append(StringLookup.GetString(73760) + nc);
 
 			if (cnonce.Length > 0)
-				o.Append(StringLookup.GetString(73946) + cnonce + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(73946) + cnonce + StringLookup.GetString(97696));
 
 			if (authorizationId.Length > 0)
-				o.Append(StringLookup.GetString(73935) + authorizationId + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(73935) + authorizationId + StringLookup.GetString(97696));
 
 			if (extra.Length > 0)
-				o.Append(StringLookup.GetString(73923) + extra + StringLookup.GetString(97696));
+				builder.Append(StringLookup.GetString(73923) + extra + StringLookup.GetString(97696));
 
 			if (isBase64Encoded)
-				return EncodeBase64(o.ToString());
+				return EncodeBase64(builder.ToString());
 
-			return o.ToString();
+			return builder.ToString();
 		}
 
 		internal string SelectQop() {
@@ -230,14 +230,14 @@
 			// a2buf.
 			responseAuthA2 = CalculateHashString(hashFunc.ComputeHash(StringToBytes(responseAuthA2)));
 
-			string tmp = ha1 + colon + nonce + colon + nc + colon + cnonce + colon + qop + colon + a2buf;
-			tmp = CalculateHashString(hashFunc.ComputeHash(StringToBytes(tmp)));
+			string response = ha1 + colon + nonce + colon + nc + colon + cnonce + colon + qop + colon + a2buf;
+			response = CalculateHashString(hashFunc.ComputeHash(StringToBytes(response)));
 
 			// expected value of the server's response proof
-			this.outputHash = ha1 + colon + nonce + colon + nc + colon + cnonce + colon + qop + colon + responseAuthA2;
-			this.outputHash = CalculateHashString(hashFunc.ComputeHash(StringToBytes(this.outputHash)));
+			this.expectedServerProof = ha1 + colon + nonce + colon + nc + colon + cnonce + colon + qop + colon + responseAuthA2;
+			this.expectedServerProof = CalculateHashString(hashFunc.ComputeHash(StringToBytes(this.expectedServerProof)));
 
-			return tmp;
+			return response;
 		}
 
 		private string EncodeCredential(string value) {
@@ -274,11 +274,11 @@
 			if (start < 0)
 				return false;
 
-			string rh = recvHash.Substring(start + 1);
+			string proof = recvHash.Substring(start + 1);
 
-			// Returns false unless CalculateResponse has already run, because outputHash starts
-			// empty.
-			return rh == this.outputHash;
+			// Returns false unless CalculateResponse has already run, because expectedServerProof
+			// starts empty.
+			return proof == this.expectedServerProof;
 		}
 
 		internal string GetChallengeValue(string directive) {
@@ -299,43 +299,43 @@
 		 */
 		private void ParseChallenge() {
 
-			int a = 0, b, pos;
+			int start = 0, end, pos;
 
 			do {
 
-				pos = this.challengeString.IndexOf('=', a);
+				pos = this.challengeString.IndexOf('=', start);
 				// Parsing stops quietly at the first pair with no '=' or an empty name, keeping
 				// the directives read so far.
-				if (pos <= a)
+				if (pos <= start)
 					return;
 
-				string dr = this.challengeString.Substring(a, pos - a).Trim();
+				string name = this.challengeString.Substring(start, pos - start).Trim();
 
 				if (pos + 1 >= challengeString.Length)
 					return;
 
-				string am;
+				string value;
 				if (challengeString[pos + 1] == '"') {
-					b = GetQuotedString(challengeString, pos + 1, out am);
-					if (b < 0) {
+					end = GetQuotedString(challengeString, pos + 1, out value);
+					if (end < 0) {
 						return;
 					}
 				} else {
 					int valueStart = pos + 1;
-					b = challengeString.IndexOf(StringLookup.GetString(14358), valueStart);
-					if (b < 0)
-						b = challengeString.Length;
+					end = challengeString.IndexOf(StringLookup.GetString(14358), valueStart);
+					if (end < 0)
+						end = challengeString.Length;
 
-					am = challengeString.Substring(valueStart, b - valueStart).Trim();
+					value = challengeString.Substring(valueStart, end - valueStart).Trim();
 				}
 
 				// A repeated directive name makes Dictionary.Add throw ArgumentException.
-				_directives.Add(dr.ToUpper(CultureInfo.InvariantCulture), am);
+				_directives.Add(name.ToUpper(CultureInfo.InvariantCulture), value);
 
-				// When no further separator is found IndexOf returns -1, so a becomes 0 and the
+				// When no further separator is found IndexOf returns -1, so start becomes 0 and the
 				// loop ends.
-				a = challengeString.IndexOf(StringLookup.GetString(14358), b) + 1;
-			} while (a > 0);
+				start = challengeString.IndexOf(StringLookup.GetString(14358), end) + 1;
+			} while (start > 0);
 		}
 
 		/* 
@@ -349,37 +349,37 @@
 			char c = data[start];
 			if (c != '"') {
 
-				string e = StringLookup.GetString(74046);
-				throw new InvalidOperationException(StringUtilities.Format(e, new object[] { start }));
+				string format = StringLookup.GetString(74046);
+				throw new InvalidOperationException(StringUtilities.Format(format, new object[] { start }));
 			}
 
 			// find a quote
-			int p = start + 1;
+			int valueStart = start + 1;
 
-			if (p >= data.Length)
+			if (valueStart >= data.Length)
 				return -1;
 
-			int n = data.IndexOf('"', p);
+			int end = data.IndexOf('"', valueStart);
 
-			if (n < 0)
+			if (end < 0)
 				return -1;
 
 			// A quote preceded by a backslash is escaped, so the scan continues to the next quote.
-			while (challengeString[n - 1] == '\\') {
+			while (challengeString[end - 1] == '\\') {
 
-				if (n + 1 >= challengeString.Length)
+				if (end + 1 >= challengeString.Length)
 					return -1;
 
-				n = challengeString.IndexOf('"', n + 1);
+				end = challengeString.IndexOf('"', end + 1);
 
-				if (n < 0)
+				if (end < 0)
 					return -1;
 			}
 
-			dest = challengeString.Substring(p, n - p);
+			dest = challengeString.Substring(valueStart, end - valueStart);
 
 			dest = UnescapeQuotedString(dest);
-			return n;
+			return end;
 		}
 
 		private string UnescapeQuotedString(string inputString) {
