@@ -82,8 +82,7 @@ internal class NonClosingStream : StreamBase {
 		return this.InnerStream.Read(buffer, offset, count);
 	}
 	public override long Seek(long offset, System.IO.SeekOrigin origin) {
-		long position = this.InnerStream.Seek(offset, origin);
-		return position;
+		return this.InnerStream.Seek(offset, origin);
 	}
 	public override void SetLength(long value) {
 		this.InnerStream.SetLength(value);
@@ -333,8 +332,7 @@ internal class CancellableStream : NonClosingStream {
 		return base.ReadByte();
 	}
 	private int ReadByteCore() {
-		int value = this.BaseReadByte();
-		return value;
+		return this.BaseReadByte();
 	}
 	private void BaseWriteByte(byte value) {
 		base.WriteByte(value);
