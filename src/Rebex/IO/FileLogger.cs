@@ -9,7 +9,7 @@ using Rebex;
 class FileLogger : LogWriterBase
 {
     readonly string path;
-    LogFileWriter data;
+    LogFileWriter fileWriter;
     public FileLogger(string path)
         : this(path, LogLevel.Info)
     {
@@ -31,23 +31,23 @@ class FileLogger : LogWriterBase
         // The pool maps one full path to one writer, so loggers on the same file share a single
         // open stream. Lookup, add and the reference count change happen under this lock so
         // Dispose cannot remove the entry in between.
-        lock (data_pool)
+        lock (sharedWriters)
         {
-            if (!data_pool.TryGetValue(pathKey, out data))
+            if (!sharedWriters.TryGetValue(pathKey, out fileWriter))
             {
-                data = new LogFileWriter(pathKey, path);
-                data_pool.Add(pathKey, data);
+                fileWriter = new LogFileWriter(pathKey, path);
+                sharedWriters.Add(pathKey, fileWriter);
                 // The header is written only by the logger that opens the file, and only when
                 // logging is on. It is not flushed, so it goes out with the first flushed entry.
                 if (Level != LogLevel.Off)
                 {
-                    data.WriteText(StringUtilities.Format("\r\n\r\nLogging started: {0}{1}", new object[] { DateTime.Now, Environment.NewLine }), false);
+                    fileWriter.WriteText(StringUtilities.Format("\r\n\r\nLogging started: {0}{1}", new object[] { DateTime.Now, Environment.NewLine }), false);
                     LogCreation();
                 }
             }
             else
             {
-                data.AddReference();
+                fileWriter.AddReference();
             }
         }
     }
@@ -60,28 +60,28 @@ class FileLogger : LogWriterBase
 
     protected override bool IsDisposed
     {
-        get { return data == null; }
+        get { return fileWriter == null; }
     }
 
     /// <summary>
     /// Runs under the pool lock so releasing the last reference, removing the key and closing the
     /// writer cannot interleave with a constructor reusing the same entry. Disposing twice is a
-    /// no-op because data is already null.
+    /// no-op because fileWriter is already null.
     /// </summary>
     protected override void Dispose(bool disposing)
     {
         LogFileWriter d;
-        lock (data_pool)
+        lock (sharedWriters)
         {
-            d = data;
+            d = fileWriter;
             if (d == null)
             {
                 return;
             }
-            data = null;
+            fileWriter = null;
             if (d.ReleaseReference() == 0)
             {
-                data_pool.Remove(d.FileKey);
+                sharedWriters.Remove(d.FileKey);
                 d.CloseWriter();
             }
         }
@@ -91,7 +91,7 @@ class FileLogger : LogWriterBase
     {
         // The field is copied to a local so a concurrent Dispose that nulls it cannot cause a null
         // dereference between the check and the write.
-        LogFileWriter d = data;
+        LogFileWriter d = fileWriter;
         if (d == null)
         {
             throw new ObjectDisposedException(GetType().Name);
@@ -108,11 +108,11 @@ class FileLogger : LogWriterBase
         Dispose(false);
     }
 
-    private readonly static Dictionary<string, LogFileWriter> data_pool = new Dictionary<string, LogFileWriter>();
+    private readonly static Dictionary<string, LogFileWriter> sharedWriters = new Dictionary<string, LogFileWriter>();
 
     private class LogFileWriter
     {
-        readonly object lock_sync_write = new object();
+        readonly object writeLock = new object();
         readonly string key;
         readonly Stream stream;
         readonly TextWriter writer;
@@ -151,7 +151,7 @@ class FileLogger : LogWriterBase
         {
             // Serializes writes from every logger that shares this file so entries do not
             // interleave.
-            lock (lock_sync_write)
+            lock (writeLock)
             {
                 writer.Write(text);
                 if (flush)
@@ -610,9 +610,9 @@ internal static class OperationCodes
 
     public static bool IsNormalizedDirectory(string path, char[] separators)
     {
-        bool s, d;
-        string normalizedPath = NormalizePath(path, separators, false, out s, out d);
-        return s || d;
+        bool directory, mustExist;
+        NormalizePath(path, separators, false, out directory, out mustExist);
+        return directory || mustExist;
     }
 
     public static bool HasWildcardBeforeSeparator(string path, char[] separators)
@@ -680,8 +680,8 @@ abstract class RequestItem
             }
         }
 
-        var cworkingPath = path.Substring(BaseDirectory.Length).TrimStart(pathSeparators);
-        return this.fileSystem.MatchesPath(cworkingPath, caseAction);
+        var relativePath = path.Substring(BaseDirectory.Length).TrimStart(pathSeparators);
+        return this.fileSystem.MatchesPath(relativePath, caseAction);
     }
 
     /// <summary>
@@ -707,8 +707,8 @@ abstract class RequestItem
         // Backslashes become "/" after normalization, so the filter always sees forward slashes.
         p = OperationCodes.ReplaceRepeatedly(p, @"\", "/");
         fileSystem = new PathFilter(p, pathSeparators);
-        int lastIndexOfProgram = path.IndexOfAny(CoreUtilities.WildcardChars);
-        if (lastIndexOfProgram >= 0)
+        int wildcardIndex = path.IndexOfAny(CoreUtilities.WildcardChars);
+        if (wildcardIndex >= 0)
         {
             int lastIndexOfSeparator = p.LastIndexOf(pathSeparators[0]);
             string itemName;
@@ -719,7 +719,7 @@ abstract class RequestItem
             }
             else
             {
-                if (lastIndexOfProgram < lastIndexOfSeparator)
+                if (wildcardIndex < lastIndexOfSeparator)
                     throw new ArgumentException(@"File path cannot contain path to program file with backslash.", "path");
                 itemName = p.Substring(lastIndexOfSeparator + 1);
                 if (lastIndexOfSeparator == 0)
@@ -887,11 +887,11 @@ abstract class RequestItem
 
 class PendingItem
 {
-    const char etcData = '\uffff';
+    const char PatternTerminator = '\uffff';
     RequestItem item;
     FileItem file;
-    string currentPath;
-    string workingPath;
+    string targetPath;
+    string pattern;
     public bool ListingSkipped;
     public bool Skipped;
     public bool Visited;
@@ -900,14 +900,14 @@ class PendingItem
     public FileItem CurrentItem { get { return file; } }
     public RequestItem PathFilter { get { return item; } }
     public string CurrentPath { get { return file.Path; } }
-    public string TargetPath { get { return currentPath; } set { currentPath = value; } }
-    public string Pattern { get { return workingPath; } }
+    public string TargetPath { get { return targetPath; } set { targetPath = value; } }
+    public string Pattern { get { return pattern; } }
 
-    public PendingItem(FileItem file, RequestItem item, string workingPath)
+    public PendingItem(FileItem file, RequestItem item, string pattern)
     {
         this.file = file;
         this.item = item;
-        this.workingPath = workingPath;
+        this.pattern = pattern;
     }
 
     public bool Matches(char[] pathSeparator, ItemKind caseAction)
@@ -924,8 +924,8 @@ class PendingItem
         file = link;
         if (link.IsLink == false)
             return;
-        if (workingPath == null)
-            workingPath = link.Path;
+        if (pattern == null)
+            pattern = link.Path;
     }
 
     /// <summary>
@@ -934,13 +934,13 @@ class PendingItem
     /// </summary>
     public void TerminatePattern(char[] separators)
     {
-        workingPath = workingPath.TrimEnd(separators);
-        if (workingPath.Length > 0)
+        pattern = pattern.TrimEnd(separators);
+        if (pattern.Length > 0)
         {
-            if (workingPath[workingPath.Length - 1] == etcData)
+            if (pattern[pattern.Length - 1] == PatternTerminator)
                 return;
         }
-        workingPath += etcData;
+        pattern += PatternTerminator;
     }
 
     /// <summary>
@@ -951,31 +951,31 @@ class PendingItem
     /// </summary>
     public bool MatchesLastSegment(char[] separators)
     {
-        int etc = (StringUtilities.LastIndexOfAny(workingPath, separators));
-        if (etc > 0)
+        int lastSeparator = (StringUtilities.LastIndexOfAny(pattern, separators));
+        if (lastSeparator > 0)
         {
-            string found_etc = workingPath.Substring(etc);
-            string separated_paths = workingPath.Substring(0, etc);
+            string lastSegment = pattern.Substring(lastSeparator);
+            string head = pattern.Substring(0, lastSeparator);
 
-            int index_of_found_etc = separated_paths.LastIndexOf(found_etc, StringComparison.Ordinal);
+            int previousIndex = head.LastIndexOf(lastSegment, StringComparison.Ordinal);
 
-            if (index_of_found_etc <= 0)
+            if (previousIndex <= 0)
             {
                 return false;
             }
 
-            string rejoindered_etc = separated_paths.Substring(index_of_found_etc);
-            string current_separated_paths = separated_paths.Substring(0, index_of_found_etc);
+            string lastRepeat = head.Substring(previousIndex);
+            string earlierHead = head.Substring(0, previousIndex);
 
-            int index_of_begin_path = current_separated_paths.LastIndexOf(found_etc, StringComparison.Ordinal);
+            int earlierIndex = earlierHead.LastIndexOf(lastSegment, StringComparison.Ordinal);
 
-            if (index_of_begin_path < 0)
+            if (earlierIndex < 0)
             {
                 return false;
             }
 
-            string begin_path = current_separated_paths.Substring(index_of_begin_path);
-            if (rejoindered_etc == begin_path)
+            string earlierRepeat = earlierHead.Substring(earlierIndex);
+            if (lastRepeat == earlierRepeat)
             {
                 return true;
             }
