@@ -241,12 +241,12 @@ internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAe
     }
     private static CipherTransform CreateEngineDecryptor(SignatureScheme suite, Segment<byte> key, AeadKeyParameters parameters)
     {
-        IDecryptTransform transform = CipherEngineFactory.CreateGcmDecryptor(key.ToArray(), parameters.KeyLength, parameters.IvLength);
+        IDecryptTransform transform = CipherEngineFactory.CreateGcmDecryptor(key.ToArray(), parameters.BlockSize, parameters.TagSize);
         return new CipherTransform(transform);
     }
     private static ByteSink CreateEngineEncryptor(SignatureScheme suite, Segment<byte> key, AeadKeyParameters parameters)
     {
-        IEncryptTransform transform = CipherEngineFactory.CreateGcmEncryptor(key.ToArray(), parameters.KeyLength, parameters.IvLength);
+        IEncryptTransform transform = CipherEngineFactory.CreateGcmEncryptor(key.ToArray(), parameters.BlockSize, parameters.TagSize);
         return new ByteSink(transform);
     }
     /// <summary>

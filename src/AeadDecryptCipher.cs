@@ -103,7 +103,7 @@ internal class AeadDecryptCipher : DecompressingCipherBase
         if (lengthBuffer[0] == 0)
         {
             // valid packet length
-            var length = ByteArrayUtilities.ReadInt32Fixed(lengthBuffer, 0);
+            var length = ByteArrayUtilities.ReadInt32BigEndian(lengthBuffer, 0);
 
             packetLength = length;
 

@@ -8,10 +8,10 @@ internal class AeadKeyParameters
     private ByteCount ivLength;
     public AeadKeyParameters(ByteCount ivLength, KeyBytes keyLength)
     {
-        IvLength = ivLength;
-        KeyLength = keyLength;
+        TagSize = ivLength;
+        BlockSize = keyLength;
     }
-    public KeyBytes KeyLength
+    public KeyBytes BlockSize
     {
         get
         {
@@ -22,7 +22,7 @@ internal class AeadKeyParameters
             keyLength = value;
         }
     }
-    public ByteCount IvLength
+    public ByteCount TagSize
     {
         get
         {

@@ -213,8 +213,8 @@ internal abstract class AeadTransformBase : ICryptoTransformEx, ICryptoTransform
 		long associatedDataLength = _associatedData?.Length ?? 0;
 		// Lengths block: associated data length then data length, 8 bytes each, e.g. 5 and 20
 		// bytes give 16 bytes holding 5 then 20.
-		ByteArrayUtilities.WriteUInt64BigEndian(array, 0, (ulong)associatedDataLength);
-		ByteArrayUtilities.WriteUInt64BigEndian(array, 8, (ulong)_dataLength);
+		ByteArrayUtilities.WriteUInt64LittleEndian(array, 0, (ulong)associatedDataLength);
+		ByteArrayUtilities.WriteUInt64LittleEndian(array, 8, (ulong)_dataLength);
 		_authenticator.HashCore2(array, 0, 16);
 		return _tag = _authenticator.HashFinal2();
 	}

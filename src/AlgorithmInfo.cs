@@ -94,7 +94,7 @@ internal class AlgorithmInfo : IAsn1Node
 
 	private static ObjectIdentifier GetCurveOid(string name)
 	{
-		string oid = AlgorithmNames.GetHashOid(name);
+		string oid = AlgorithmNames.GetCurveOid(name);
 		if (oid == null)
 			throw new CryptographicException();
 		return new ObjectIdentifier(oid);

@@ -472,10 +472,9 @@ internal static class AlgorithmNames {
 	}
 	/// <summary>
 	/// The input is lower-cased with the invariant culture, so the aliases must be stored in lower
-	/// case. A null name throws here rather than returning null. The result is a curve identifier
-	/// and not a digest identifier, despite the method name.
+	/// case. A null name throws here rather than returning null.
 	/// </summary>
-	public static string GetHashOid(string name) {
+	public static string GetCurveOid(string name) {
 		string lowered = name.ToLower(CoreUtilities.InvariantCulture);
 		if (IsOneOf(lowered, 83587, 11541, 20762, 22483, 20610, 83409)) {
 			return StringLookup.GetString(20762);
@@ -541,7 +540,7 @@ internal static class AlgorithmNames {
 		}
 		return null;
 	}
-	public static string GetHashNameOf(AlgorithmIdentifier identifier) {
+	public static string GetCurveNameOf(AlgorithmIdentifier identifier) {
 		string text = GetAlgorithmOid(identifier);
 		return (text == null) ? null : GetCanonicalCurveName(text);
 	}
@@ -572,7 +571,7 @@ internal static class AlgorithmNames {
 		return null;
 	}
 	public static SignatureHashAlgorithm GetSignatureHashAlgorithm(string name) {
-		string text = GetHashOid(name);
+		string text = GetCurveOid(name);
 		if (text != null) {
 			if (IsOneOf(text, 20762, 6541, 83205)) {
 				return SignatureHashAlgorithm.SHA256;
@@ -831,7 +830,7 @@ internal static class AlgorithmNames {
 	/// number. Unknown names give 0, and a null name throws inside GetHashOid.
 	/// </summary>
 	public static int GetKeySize(string name) {
-		string oid = GetHashOid(name);
+		string oid = GetCurveOid(name);
 		if (IsOneOf(oid, 6541, 20762, 83205)) {
 			return 256;
 		}

@@ -12,179 +12,179 @@ using Rebex.Security.Certificates;
 /// </summary>
 internal class ExtensionRegistry
 {
-	private Option<CipherSuiteBase> rbStore;
-	private Option<CertificateIdentity> rhStore;
-	private Option<NamedGroupFactory> seStore;
-	private Option<HashResolver> shStore;
-	private Option<KeyProvider3> sqStore;
-	private Option<IRecordProtector> spStore;
-	private Option<CertificateSource> slStore;
-	private Option<HandshakeSettings> tiStore;
-	private Option<IBufferConverter> afvStore;
-	private Option<IEntryComparer> acgStore;
-	private Option<TicketIssuer> ttStore;
-	private Option<KeyScheduler> trStore;
+	private Option<CipherSuiteBase> cipherSuite;
+	private Option<CertificateIdentity> certificateIdentity;
+	private Option<NamedGroupFactory> namedGroupFactory;
+	private Option<HashResolver> hashResolver;
+	private Option<KeyProvider3> keyProvider;
+	private Option<IRecordProtector> recordProtector;
+	private Option<CertificateSource> certificateSource;
+	private Option<HandshakeSettings> handshakeSettings;
+	private Option<IBufferConverter> bufferConverter;
+	private Option<IEntryComparer> entryComparer;
+	private Option<TicketIssuer> ticketIssuer;
+	private Option<KeyScheduler> keyScheduler;
 
 	public ExtensionRegistry()
 	{
-		RbStore = Option<CipherSuiteBase>.Empty;
-		RhStore = Option<CertificateIdentity>.Empty;
-		SeStore = Option<NamedGroupFactory>.Empty;
-		ShStore = Option<HashResolver>.Empty;
-		SqStore = Option<KeyProvider3>.Empty;
-		SpStore = Option<IRecordProtector>.Empty;
-		SlStore = Option<CertificateSource>.Empty;
-		TiStore = Option<HandshakeSettings>.Empty;
-		AfvStore = Option<IBufferConverter>.Empty;
-		AcgStore = Option<IEntryComparer>.Empty;
-		TrStore = Option<KeyScheduler>.Empty;
-		TtStore = Option<TicketIssuer>.Empty;
+		CipherSuite = Option<CipherSuiteBase>.Empty;
+		CertificateIdentity = Option<CertificateIdentity>.Empty;
+		NamedGroupFactory = Option<NamedGroupFactory>.Empty;
+		HashResolver = Option<HashResolver>.Empty;
+		KeyProvider = Option<KeyProvider3>.Empty;
+		RecordProtector = Option<IRecordProtector>.Empty;
+		CertificateSource = Option<CertificateSource>.Empty;
+		HandshakeSettings = Option<HandshakeSettings>.Empty;
+		BufferConverter = Option<IBufferConverter>.Empty;
+		EntryComparer = Option<IEntryComparer>.Empty;
+		KeyScheduler = Option<KeyScheduler>.Empty;
+		TicketIssuer = Option<TicketIssuer>.Empty;
 	}
 
-	public Option<CipherSuiteBase> RbStore
+	public Option<CipherSuiteBase> CipherSuite
 	{
 		get
 		{
-			return rbStore;
+			return cipherSuite;
 		}
 		set
 		{
-			rbStore = value;
+			cipherSuite = value;
 		}
 	}
 
-	public Option<CertificateIdentity> RhStore
+	public Option<CertificateIdentity> CertificateIdentity
 	{
 		get
 		{
-			return rhStore;
+			return certificateIdentity;
 		}
 		set
 		{
-			rhStore = value;
+			certificateIdentity = value;
 		}
 	}
 
-	public Option<NamedGroupFactory> SeStore
+	public Option<NamedGroupFactory> NamedGroupFactory
 	{
 		get
 		{
-			return seStore;
+			return namedGroupFactory;
 		}
 		set
 		{
-			seStore = value;
+			namedGroupFactory = value;
 		}
 	}
 
-	public Option<HashResolver> ShStore
+	public Option<HashResolver> HashResolver
 	{
 		get
 		{
-			return shStore;
+			return hashResolver;
 		}
 		set
 		{
-			shStore = value;
+			hashResolver = value;
 		}
 	}
 
-	public Option<KeyProvider3> SqStore
+	public Option<KeyProvider3> KeyProvider
 	{
 		get
 		{
-			return sqStore;
+			return keyProvider;
 		}
 		set
 		{
-			sqStore = value;
+			keyProvider = value;
 		}
 	}
 
 	/// <summary>
 	/// The setter is private, so outside this class the slot stays as the constructor set it.
 	/// </summary>
-	public Option<IRecordProtector> SpStore
+	public Option<IRecordProtector> RecordProtector
 	{
 		get
 		{
-			return spStore;
+			return recordProtector;
 		}
 		private set
 		{
-			spStore = value;
+			recordProtector = value;
 		}
 	}
 
-	public Option<CertificateSource> SlStore
+	public Option<CertificateSource> CertificateSource
 	{
 		get
 		{
-			return slStore;
+			return certificateSource;
 		}
 		set
 		{
-			slStore = value;
+			certificateSource = value;
 		}
 	}
 
-	public Option<HandshakeSettings> TiStore
+	public Option<HandshakeSettings> HandshakeSettings
 	{
 		get
 		{
-			return tiStore;
+			return handshakeSettings;
 		}
 		set
 		{
-			tiStore = value;
+			handshakeSettings = value;
 		}
 	}
 
-	public Option<IBufferConverter> AfvStore
+	public Option<IBufferConverter> BufferConverter
 	{
 		get
 		{
-			return afvStore;
+			return bufferConverter;
 		}
 		set
 		{
-			afvStore = value;
+			bufferConverter = value;
 		}
 	}
 
-	public Option<IEntryComparer> AcgStore
+	public Option<IEntryComparer> EntryComparer
 	{
 		get
 		{
-			return acgStore;
+			return entryComparer;
 		}
 		set
 		{
-			acgStore = value;
+			entryComparer = value;
 		}
 	}
 
-	public Option<TicketIssuer> TtStore
+	public Option<TicketIssuer> TicketIssuer
 	{
 		get
 		{
-			return ttStore;
+			return ticketIssuer;
 		}
 		set
 		{
-			ttStore = value;
+			ticketIssuer = value;
 		}
 	}
 
-	public Option<KeyScheduler> TrStore
+	public Option<KeyScheduler> KeyScheduler
 	{
 		get
 		{
-			return trStore;
+			return keyScheduler;
 		}
 		set
 		{
-			trStore = value;
+			keyScheduler = value;
 		}
 	}
 

@@ -91,7 +91,7 @@ internal class ChaCha20Transform : ICryptoTransformEx, ICryptoTransform, IDispos
             // The last block may be short, e.g. 100 bytes gives 64 then 36. The unused 28
             // key-stream bytes are discarded, but the counter has still advanced.
             int num3 = Math.Min(InputBlockSize, inputOffset + inputCount - num);
-            ByteArrayUtilities.CopyBlock(inputBuffer, num, keyStream, 0, outputBuffer, num2, num3);
+            ByteArrayUtilities.XorBlock(inputBuffer, num, keyStream, 0, outputBuffer, num2, num3);
             num += InputBlockSize;
             num2 += InputBlockSize;
         }

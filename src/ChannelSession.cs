@@ -211,7 +211,7 @@ internal class ChannelSession : IDisposable
 				int dataType;
 				if (extended)
 				{
-					dataType = ByteArrayUtilities.ReadInt32Fixed(data, offset + headerLength);
+					dataType = ByteArrayUtilities.ReadInt32BigEndian(data, offset + headerLength);
 					headerLength += 4;
 				}
 				else
@@ -222,7 +222,7 @@ internal class ChannelSession : IDisposable
 				// data-type for extended data, then a 4-byte length prefix. For example, with
 				// length 20 on plain data, 20 - 5 - 4 = 11 bytes can follow.
 				int available = length - headerLength - 4;
-				int dataLength = ByteArrayUtilities.ReadInt32Fixed(data, offset + headerLength);
+				int dataLength = ByteArrayUtilities.ReadInt32BigEndian(data, offset + headerLength);
 				if (dataLength < 0 || dataLength > available)
 				{
 					session.LogFormat(LogLevel.Error, StringLookup.GetString(21420), new object[] { available, dataLength });
@@ -784,7 +784,7 @@ internal class ChannelSession : IDisposable
 		return false;
 	}
 
-	public int Write(byte[] data, int offset, int count)
+	public int Receive(byte[] data, int offset, int count)
 	{
 		try
 		{
@@ -861,7 +861,7 @@ internal class ChannelSession : IDisposable
 		return true;
 	}
 
-	public int Read(byte[] data, int offset, int count)
+	public int Send(byte[] data, int offset, int count)
 	{
 		try
 		{

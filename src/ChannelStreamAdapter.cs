@@ -113,15 +113,14 @@ internal class ChannelStreamAdapter : ISocket
 		return current;
 	}
 
-	// The channel's Write takes received data out of its buffer and its Read sends data.
 	public int Receive(byte[] buffer, int offset, int size, SocketFlags flags)
 	{
-		return GetChannel().Write(buffer, offset, size);
+		return GetChannel().Receive(buffer, offset, size);
 	}
 
 	public int Send(byte[] buffer, int offset, int size, SocketFlags flags)
 	{
-		return GetChannel().Read(buffer, offset, size);
+		return GetChannel().Send(buffer, offset, size);
 	}
 
 	/// <summary>

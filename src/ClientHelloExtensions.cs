@@ -49,7 +49,7 @@ internal static partial class ClientHelloExtensions
 		// extensions of the selection that are not supported go first
 		custom_extensions = SegmentExtensions.Concat(ArrayExtensions.AsSlice(selected_extensions.Where(x => !x.IsSupported).ToArray()), custom_extensions);
 
-		return new ClientHelloMessage(NamedGroup.Tls12, random, session_id, (Segment<UInt16>)ciphersuites, client.CompressionMethods, custom_extensions, client.ExtensionList);
+		return new ClientHelloMessage(NamedGroup.Tls12, random, session_id, (Segment<UInt16>)ciphersuites, client.CompressionMethods, custom_extensions, client.PreSharedKey);
 	}
 
 	/// <summary>

@@ -259,7 +259,7 @@ internal class ClientHelloMessage : HandshakeMessage2, IExtensionCollection
 		}
 	}
 
-	public Option<PreSharedKeyExtension> ExtensionList
+	public Option<PreSharedKeyExtension> PreSharedKey
 	{
 		get
 		{

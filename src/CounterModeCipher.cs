@@ -43,7 +43,7 @@ internal class CounterModeCipher : CompressingCipherBase
         blockSize = Math.Max(((ICryptoTransform)cipher).InputBlockSize, 8);
         nonce = initialNonce;
         // Reads the counter from bytes 4 to 11 of the starting nonce given.
-        invocationCounter = ByteArrayUtilities.ReadInt64Fixed(initialNonce, 4);
+        invocationCounter = ByteArrayUtilities.ReadInt64BigEndian(initialNonce, 4);
         associatedData = new byte[4];
     }
 

@@ -114,10 +114,10 @@ internal static class CurveTables
     public static bool IsCompressedOnly(this ErrorCode2 kind)
         => compressedOnlyKinds.Contains(kind);
 
-    public static ErrorCode2 GetPrimary(this ErrorCode2 kind)
+    public static ErrorCode2 GetPrivateBlobKind(this ErrorCode2 kind)
         => privateBlobKinds[kind];
 
-    public static ErrorCode2 GetSecondary(this ErrorCode2 kind)
+    public static ErrorCode2 GetPublicBlobKind(this ErrorCode2 kind)
         => publicBlobKinds[kind];
 
     public static byte[] EncodePair(byte[] privateKey, byte[] publicKey, ErrorCode2 kind, int keyLength)

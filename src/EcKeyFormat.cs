@@ -9,7 +9,7 @@ public PrivateKeyInfo DecodePrivateKey(BinaryBuffer reader, string keyType)
 reader.ReadBlockString();
 byte[] x = reader.ReadBlock();
 byte[] y = reader.ReadBlock();
-string item = AlgorithmNames.GetHashOid(keyType);
+string item = AlgorithmNames.GetCurveOid(keyType);
 AlgorithmInfo d = new AlgorithmInfo(y, x, (ObjectIdentifier)item);
 return (new PrivateKeyInfo(d, AsymmetricKeyAlgorithmId.ECDsa));
 }
@@ -19,7 +19,7 @@ public KeyParts GetKeyParts(PrivateKeyInfo key)
 byte[] b = key.GetPublicKeyInfo().GetKeyBytes();
 
 BinaryBuffer privateData = new BinaryBuffer();
-string curveOid = AlgorithmNames.GetHashNameOf(key.KeyAlgorithm);
+string curveOid = AlgorithmNames.GetCurveNameOf(key.KeyAlgorithm);
 privateData.WriteString(curveOid);
 privateData.WriteBlock(b);
 byte[] encodedKey = key.GetPrivateKeyBytes();

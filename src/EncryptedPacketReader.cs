@@ -23,7 +23,7 @@ internal class EncryptedPacketReader : DecompressingCipherBase
         this.nonce = nonce;
         // The counter starts from the last 8 bytes of the nonce, so the first packet uses the
         // nonce as given.
-        invocationCounter = ByteArrayUtilities.ReadInt64Fixed(nonce, 4);
+        invocationCounter = ByteArrayUtilities.ReadInt64BigEndian(nonce, 4);
         associatedData = new byte[LengthFieldSize];
         packetLength = -1;
     }

@@ -52,7 +52,7 @@ internal class EntryCollector : TransferOperation, ITransfer, IVisitable
 			// An empty collector counts as not completed, so IsDone stays false until an entry
 			// arrives.
 			if (m_entries.Count != 0)
-				return m_entries.All(e => e.Version == HandshakeStatus.PartialBody);
+				return m_entries.All(e => e.Status == HandshakeStatus.PartialBody);
 
 			return false;
 		}
@@ -76,7 +76,7 @@ internal class EntryCollector : TransferOperation, ITransfer, IVisitable
 			if (last.MessageType != AlertLevel.ApplicationData)
 				return Segment<byte>.Empty;
 
-			if (last == null || last.Version == HandshakeStatus.PartialBody)
+			if (last == null || last.Status == HandshakeStatus.PartialBody)
 				return Segment<byte>.Empty;
 
 			return last.SecondBytes;

@@ -22,7 +22,7 @@ internal static class ExtensionHandlers
 		// True only for a present value whose status is Completed and whose message type is
 		// ChangeCipherSpec.
 		return result.HasValue
-			&& result.Value.Version == HandshakeStatus.Completed
+			&& result.Value.Status == HandshakeStatus.Completed
 			&& result.Value.MessageType == AlertLevel.ChangeCipherSpec;
 	}
 }

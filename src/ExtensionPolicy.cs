@@ -99,7 +99,7 @@ class RawMessageReader : MessageDeserializer<FinishedMessage> {
     }
 
     protected override FinishedMessage ReadBody(IStreamBuffer buffer, MessageHeader header) {
-        var verifyData = buffer.ReadBytes((int)header.ProtocolVersion);
+        var verifyData = buffer.ReadBytes((int)header.BodyLength);
         return new FinishedMessage(header, (Segment<byte>)verifyData);
     }
 }

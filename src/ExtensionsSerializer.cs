@@ -18,6 +18,6 @@ internal class ExtensionsSerializer : MessageSerializer<ClientHelloMessage>
 		WriteExtensions(output, value);
 		// When an extension list is present, the output is cut back by its binders length,
 		// dropping those trailing bytes.
-		value.ExtensionList.Switch(x => output.Length -= x.GetBindersLength(), () => { });
+		value.PreSharedKey.Switch(x => output.Length -= x.GetBindersLength(), () => { });
 	}
 }

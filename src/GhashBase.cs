@@ -50,7 +50,7 @@ internal abstract class GhashBase : IHashAlgorithm, IDisposable
 	/// </summary>
 	protected static void Xor(byte[] a, byte[] b, byte[] c)
 	{
-		ByteArrayUtilities.CopyBlock(a, 0, b, 0, c, 0, 16);
+		ByteArrayUtilities.XorBlock(a, 0, b, 0, c, 0, 16);
 	}
 
 	/// <summary>

@@ -9,7 +9,7 @@ internal class HandshakeParameters {
   private int flags;
   private System.Nullable<bool> sessionResumed;
   private bool isComplete;
-  private HandshakeStatus version;
+  private HandshakeStatus status;
   private Segment<byte> firstBytes;
   private AlertLevel messageType;
   private Segment<byte> secondBytes;
@@ -26,7 +26,7 @@ internal class HandshakeParameters {
     if ((int) version == 0) {
       throw new ArgumentNullException(StringLookup.GetString(16862));
     }
-    this.Version = version;
+    this.Status = version;
     this.FirstBytes = firstBytes;
     this.SecondBytes = secondBytes;
     this.ThirdBytes = thirdBytes;
@@ -77,13 +77,13 @@ internal class HandshakeParameters {
     }
   }
 
-  public HandshakeStatus Version {
+  public HandshakeStatus Status {
     get {
-      return this.version;
+      return this.status;
     }
 
     private set {
-      this.version = value;
+      this.status = value;
     }
   }
 
@@ -150,6 +150,6 @@ internal class HandshakeParameters {
   }
 
   public override string ToString() {
-    return StringUtilities.Format(StringLookup.GetString(53801), this.MessageType, this.ThirdBytes, this.IsComplete, this.Version);
+    return StringUtilities.Format(StringLookup.GetString(53801), this.MessageType, this.ThirdBytes, this.IsComplete, this.Status);
   }
 }

@@ -40,7 +40,7 @@ internal static class HandshakeRules
 	public static bool HasHandshakeRecord(Tls13Result<HandshakeParameters> result, IExecutionContext context)
 	{
 		return result.HasValue
-			&& result.Value.Version == HandshakeStatus.Completed
+			&& result.Value.Status == HandshakeStatus.Completed
 			&& result.Value.MessageType == AlertLevel.Handshake;
 	}
 

@@ -48,7 +48,7 @@ internal static class KeyExchangeUtilities
 		byte[] array = reader.ReadCountedBytes(false);
 		// The key is accepted only when the curve name in the data maps to the expected OID;
 		// otherwise it throws.
-		if (oid == AlgorithmNames.GetHashOid(text))
+		if (oid == AlgorithmNames.GetCurveOid(text))
 		{
 			DiffieHellmanHelper key = new DiffieHellmanHelper();
 			key.ImportRaw(algorithm, oid, array, PublicKeyFormat.PublicKey);

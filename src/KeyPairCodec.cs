@@ -78,7 +78,7 @@ class KeyPairCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 		byte[] d = privateKeyInfo.GetPrivateKeyBytes();
 		// The private form uses the primary format for the mode, while EncodePublicKey uses the
 		// secondary one.
-		ErrorCode2 asymKeyFormat = CurveTables.GetPrimary(this.keySpec.Mode);
+		ErrorCode2 asymKeyFormat = CurveTables.GetPrivateBlobKind(this.keySpec.Mode);
 		// The size in bytes pads or checks the encoded values against the configured key size.
 		int size = this.keySize.Bytes;
 		if (privateKeyInfo.KeyAlgorithm.Oid.Value == StringLookup.GetString(20780))
@@ -115,7 +115,7 @@ class KeyPairCodec : IKeyCodec, IPrivateKeyCodec, IPublicKeyCodec
 		if (publicKeyInfo == null) throw new ArgumentNullException(StringLookup.GetString(8573));
 
 		bool isRSA = publicKeyInfo.KeyAlgorithm.Oid.Value == StringLookup.GetString(20780);
-		ErrorCode2 asymKeyFormat = CurveTables.GetSecondary(keySpec.Mode);
+		ErrorCode2 asymKeyFormat = CurveTables.GetPublicBlobKind(keySpec.Mode);
 		return CurveTables.EncodeKeyInfo(publicKeyInfo.GetKeyBytes(), asymKeyFormat, keySize.Bytes, isRSA);
 	}
 }

@@ -8,7 +8,7 @@ internal struct KeyingMaterial : IEquatable<KeyingMaterial> {
   [FieldOnly] private Segment<byte> key;
   public KeyingMaterial(Segment<byte> key) {
     this = default(KeyingMaterial);
-    // The constructor rejects a segment that the Segment type flags through afpc.
+    // The constructor rejects a segment that the Segment type flags through IsNull.
     if (key.IsNull) {
       throw new ArgumentNullException(StringLookup.GetString(23397));
     }

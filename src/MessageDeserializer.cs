@@ -187,17 +187,17 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 		// The header's 24-bit length is held in ProtocolVersion. If the body is not complete, a
 		// protected record fails, otherwise the header and all input are returned so more bytes
 		// can be awaited.
-		if (available < (int) meta.ProtocolVersion) {
+		if (available < (int) meta.BodyLength) {
 			if (meta.IsProtected)
 				throw new Tls13Exception("Insufficient datagram size.", (Option<CipherSpec2>) new CipherSpec2(TlsAlertLevel.Fatal, AlertCode.UnexpectedMessage));
 			return new ParseResult<HandshakeMessage2>((Option<MessageHeader>) meta, ByteReaderExtensions.ReadRemaining(input));
 		}
 
-		Segment<byte> preview = ByteReaderExtensions.ReadRemaining(input).Slice(4, (int) meta.ProtocolVersion);
+		Segment<byte> preview = ByteReaderExtensions.ReadRemaining(input).Slice(4, (int) meta.BodyLength);
 
 		IStreamBuffer inputPay = new BinaryBuffer(preview);
 		TMessage value = ReadBody(inputPay, meta);
-		int total = (int) meta.ProtocolVersion + 4;
+		int total = (int) meta.BodyLength + 4;
 
 		// Body keeps a copy of the whole framed message, header included, e.g. a length of 20
 		// copies 24 bytes.

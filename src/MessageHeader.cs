@@ -26,7 +26,7 @@ internal class MessageHeader
 		TlsValues.ValidateHandshakeType(type);
 		this.MessageType = type;
 		// This property holds the message length passed in, not a protocol version.
-		this.ProtocolVersion = length;
+		this.BodyLength = length;
 	}
 
 	/// <summary>
@@ -41,7 +41,7 @@ internal class MessageHeader
 	/// <summary>
 	/// Gets or sets the length of the handshake message.
 	/// </summary>
-	public UInt24 ProtocolVersion
+	public UInt24 BodyLength
 	{
 		get { return length; }
 		private set { length = value; }
@@ -91,7 +91,7 @@ internal class MessageHeader
 		IndentedTextWriter printer = new IndentedTextWriter();
 		printer.WriteBlockHeader(StringLookup.GetString(55257));
 		printer.WriteKeyValueLine(StringLookup.GetString(55247), TlsValues.GetHandshakeTypeName(MessageType));
-		printer.WriteKeyValueLine(StringLookup.GetString(58145), ProtocolVersion);
+		printer.WriteKeyValueLine(StringLookup.GetString(58145), BodyLength);
 		return printer.EndList().ToString();
 	}
 }

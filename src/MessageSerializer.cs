@@ -32,7 +32,7 @@ internal abstract class MessageSerializer<TMessage> : IBufferConverter
 	protected virtual void WriteHeader( BinaryBuffer output, MessageHeader header)
 	{
 		output.WriteByte((byte) header.MessageType);
-		ByteWriterExtensions.WriteUInt24(output, header.ProtocolVersion);
+		ByteWriterExtensions.WriteUInt24(output, header.BodyLength);
 	}
 
 	protected virtual void WriteExtensions( BinaryBuffer output, IExtensionCollection extensions)

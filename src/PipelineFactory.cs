@@ -51,7 +51,7 @@ internal static class PipelineFactory
 	public static bool Matches(Tls13Result<HandshakeParameters> result, IExecutionContext context)
 	{
 		Func<Tls13Error, bool> onError = (Tls13Error error) => true;
-		return result.Match<bool>(onError, (HandshakeParameters parameters) => parameters.Version == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.Alert);
+		return result.Match<bool>(onError, (HandshakeParameters parameters) => parameters.Status == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.Alert);
 	}
 
 	private sealed class PipelineClosure

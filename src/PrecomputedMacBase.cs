@@ -57,7 +57,7 @@ internal abstract class PrecomputedMacBase : GhashBase
 			{
 				for (int n = 1; n < m; n = n + 1)
 				{
-					ByteArrayUtilities.CopyBlock(precomputedTable, GetOffset(a, m), precomputedTable, GetOffset(a, n), precomputedTable, GetOffset(a, m + n), 16);
+					ByteArrayUtilities.XorBlock(precomputedTable, GetOffset(a, m), precomputedTable, GetOffset(a, n), precomputedTable, GetOffset(a, m + n), 16);
 				}
 			}
 		}

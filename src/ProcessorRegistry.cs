@@ -11,17 +11,17 @@ internal class ProcessorRegistry : IEntryFactory, IDisposable
 	{
 		// Each service comes from the registry's store when set, otherwise a default is built;
 		// order matters because later defaults take earlier ones as arguments.
-		this.recordProtector = registry.SpStore.ValueOr(new RecordProtector());
-		this.hashResolver = registry.ShStore.ValueOr(new HashServiceFactory());
-		this.namedGroups = registry.SeStore.ValueOr(new NamedGroupFactory());
-		this.cipherSuites = registry.RbStore.ValueOr(new AeadCipherSuiteProvider());
-		this.keyProvider = registry.SqStore.ValueOr(new KeyDerivationEngine(recordProtector, namedGroups, hashResolver, cipherSuites));
-		this.certificateSource = registry.SlStore.ValueOr(new PrivateKeyLoader());
-		this.settings = registry.TiStore.ValueOr(new MacComputer(recordProtector, hashResolver));
-		this.certificateIdentity = registry.RhStore.ValueOr(new CertificateVerifyHandler());
-		this.serializer = registry.AfvStore.ValueOr(CreateSerializer());
-		this.messageBuilder = registry.TtStore.ValueOr(new TicketIssuer(recordProtector, hashResolver, keyProvider));
-		this.verifier = registry.TrStore.ValueOr(new KeyScheduler(hashResolver, recordProtector));
+		this.recordProtector = registry.RecordProtector.ValueOr(new RecordProtector());
+		this.hashResolver = registry.HashResolver.ValueOr(new HashServiceFactory());
+		this.namedGroups = registry.NamedGroupFactory.ValueOr(new NamedGroupFactory());
+		this.cipherSuites = registry.CipherSuite.ValueOr(new AeadCipherSuiteProvider());
+		this.keyProvider = registry.KeyProvider.ValueOr(new KeyDerivationEngine(recordProtector, namedGroups, hashResolver, cipherSuites));
+		this.certificateSource = registry.CertificateSource.ValueOr(new PrivateKeyLoader());
+		this.settings = registry.HandshakeSettings.ValueOr(new MacComputer(recordProtector, hashResolver));
+		this.certificateIdentity = registry.CertificateIdentity.ValueOr(new CertificateVerifyHandler());
+		this.serializer = registry.BufferConverter.ValueOr(CreateSerializer());
+		this.messageBuilder = registry.TicketIssuer.ValueOr(new TicketIssuer(recordProtector, hashResolver, keyProvider));
+		this.verifier = registry.KeyScheduler.ValueOr(new KeyScheduler(hashResolver, recordProtector));
 
 		// Maps the kind being entered to a factory that builds its handler from the previous
 		// handler.

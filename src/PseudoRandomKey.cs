@@ -8,7 +8,7 @@ internal struct PseudoRandomKey : IEquatable<PseudoRandomKey> {
   [FieldOnly] private bool isValid;
   public PseudoRandomKey(Segment<byte> key) {
     this = default(PseudoRandomKey);
-    // The constructor rejects a segment flagged through afpc with ArgumentException, while Secret
+    // The constructor rejects a segment flagged through IsNull with ArgumentException, while Secret
     // rejects the same case with ArgumentNullException.
     if (key.IsNull) {
       throw new ArgumentException(StringLookup.GetString(23397));

@@ -88,7 +88,7 @@ internal class ReceiveMoreDataNode {
     /// </summary>
     private static System.Threading.Tasks.Task<ResultBox<UnitValue, Tls13Result<EntryCollector>>> HandleSize(HandshakeMessage2 squiggleState, UnitValue x, IExecutionContext ctx) {
         var preState = (object)ctx.RetryPolicy as EntryCollector;
-        UInt24 numBytesAcked = squiggleState.Header.ProtocolVersion;
+        UInt24 numBytesAcked = squiggleState.Header.BodyLength;
         preState.Limit = new System.Nullable<int>((int)numBytesAcked);
         return GetOrCreateResult(preState, ctx);
     }
@@ -98,6 +98,6 @@ internal class ReceiveMoreDataNode {
     }
 
     private static bool IsPending(HandshakeParameters state) {
-        return state.Version == HandshakeStatus.PartialBody || state.Version == HandshakeStatus.PartialHeader;
+        return state.Status == HandshakeStatus.PartialBody || state.Status == HandshakeStatus.PartialHeader;
     }
 }

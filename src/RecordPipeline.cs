@@ -152,7 +152,7 @@ static class RecordPipeline {
 		return true ;
 	}
 	private static bool IsInitialHandshake ( HandshakeParameters parameters ) {
-		return parameters.Version == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.Handshake ;
+		return parameters.Status == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.Handshake ;
 	}
 	private static bool NoMessage ( ) {
 		return false ;
@@ -203,7 +203,7 @@ static class RecordPipeline {
 	private sealed class CountClosure {
 		public int baseline;
 		public int Distance ( MessageHeader header ) {
-			return ( int ) header.ProtocolVersion - baseline ;
+			return ( int ) header.BodyLength - baseline ;
 		}
 	}
 	private struct PipelineResult {

@@ -23,7 +23,7 @@ internal static class ResponseProcessor {
             var workingState = (object)ctx.RetryPolicy as EntryCollector;
             // The previous header is passed only when a body is partial; otherwise decoding starts
             // from a new header.
-            var stateResult = stream.DecodeRecord(packetData, stateUpdate.Version == HandshakeStatus.PartialBody ? stateUpdate.Messages : Option<RecordHeader>.Empty, workingState.Roots, workingState.Context);
+            var stateResult = stream.DecodeRecord(packetData, stateUpdate.Status == HandshakeStatus.PartialBody ? stateUpdate.Messages : Option<RecordHeader>.Empty, workingState.Roots, workingState.Context);
             ResponseProcessor.LogResult(stateResult, (EntryCollector)(object)ctx.RetryPolicy, logWriter);
             // After a failed decode the carried state resets to default, so leftover bytes are
             // dropped.
@@ -42,7 +42,7 @@ internal static class ResponseProcessor {
         var workingContext = preState;
         System.Action<HandshakeParameters> logVerboseOrNothingFn = data => {
             workingContext.AddEntry(data);
-            if (data.Version == HandshakeStatus.Completed) {
+            if (data.Status == HandshakeStatus.Completed) {
                 ResponseProcessor.LogVerbose(logWriter, data);
             }
         };

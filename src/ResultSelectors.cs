@@ -54,6 +54,6 @@ internal static class ResultSelectors
 	public static bool MatchesSuccess(Tls13Result<HandshakeParameters> result, IExecutionContext context)
 	{
 		Func<Tls13Error, bool> onError = (Tls13Error error) => true;
-		return result.Match<bool>(onError, (HandshakeParameters parameters) => parameters.Version == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.ApplicationData);
+		return result.Match<bool>(onError, (HandshakeParameters parameters) => parameters.Status == HandshakeStatus.Completed && parameters.MessageType == AlertLevel.ApplicationData);
 	}
 }

@@ -9,7 +9,7 @@ internal struct Secret : IEquatable<Secret> {
   [FieldOnly] private bool isValid;
   public Secret(Segment<byte> bytes) {
     this = default(Secret);
-    // The afpc check is shared with the other wrappers, so every conversion into Secret applies
+    // The IsNull check is shared with the other wrappers, so every conversion into Secret applies
     // the same rejection.
     if (bytes.IsNull) {
       throw new ArgumentNullException(StringLookup.GetString(53406));
@@ -69,7 +69,7 @@ internal struct Secret : IEquatable<Secret> {
 
   /// <summary>
   /// These conversions do not validate the source, but the Secret constructor still applies its
-  /// afpc check.
+  /// IsNull check.
   /// </summary>
   public static implicit operator Secret(PseudoRandomKey pseudoRandomKey) {
     return new Secret(pseudoRandomKey.Key);

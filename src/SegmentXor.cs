@@ -15,7 +15,7 @@ class SegmentXor
 			throw new ArgumentException(StringLookup.GetString(127024));
 
 		// Combines the left and right bytes into output over the shared length.
-		ByteArrayUtilities.CopyBlock(left.GetArray(), 0, right.GetArray(), 0, output.GetArray(), 0, left.Count);
+		ByteArrayUtilities.XorBlock(left.GetArray(), 0, right.GetArray(), 0, output.GetArray(), 0, left.Count);
 		return output;
 	}
 }

@@ -78,7 +78,7 @@ public partial class ServerHost : IDisposable
 	/// <summary>
 	/// Gets user accounts by name.
 	/// </summary>
-	internal IDictionary<string, UserAccount> SubsystemsByName
+	internal IDictionary<string, UserAccount> AccountsByName
 	{
 		get { return accounts; }
 	}

@@ -370,7 +370,7 @@ internal class TlsSession2 : IRecordProcessor, IClosable
 		{
 			return true;
 		}
-		return result.Value.MessageType == AlertLevel.ApplicationData && result.Value.Version == HandshakeStatus.Completed;
+		return result.Value.MessageType == AlertLevel.ApplicationData && result.Value.Status == HandshakeStatus.Completed;
 	}
 }
 

@@ -36,7 +36,7 @@ public class ServerTests
 		public Server()
 		{
 			Host.PrivateKeys.Add(HostKey);
-			Users = new UserCollection(Host.SubsystemsByName);
+			Users = new UserCollection(Host.AccountsByName);
 			Users.AddUserWithRole("alice", "secret", Path.GetTempPath());
 			Host.ListenOn(EndPoint, new FileLoader());
 		}

@@ -27,9 +27,9 @@ namespace Rebex.Net
 			// user collection use it.
 			this.settings = new SftpSession(this);
 			this.Options = this.settings;
-			// Users live in the SubsystemsByName dictionary, so adding or removing a user here
+			// Users live in the AccountsByName dictionary, so adding or removing a user here
 			// changes that dictionary as well.
-			this.users = new UserCollection(SubsystemsByName);
+			this.users = new UserCollection(AccountsByName);
 		}
 
 

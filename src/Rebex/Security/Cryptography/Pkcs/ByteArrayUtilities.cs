@@ -568,7 +568,7 @@ internal static class ByteArrayUtilities
     /// Writes src1 XOR src2 into dst. When dst lies ahead of either source within the same array,
     /// the work runs backward so each source byte is read before it is overwritten.
     /// </summary>
-    public static void CopyBlock(byte[] src1, int src1offset, byte[] src2, int src2offset, byte[] dst, int dstOffset, int length)
+    public static void XorBlock(byte[] src1, int src1offset, byte[] src2, int src2offset, byte[] dst, int dstOffset, int length)
     {
         if (OverlapsRange(src1, src1offset, dst, dstOffset, length))
         {
@@ -673,7 +673,7 @@ internal static class ByteArrayUtilities
         buf[off++] = (byte)((value >> 0) & 0xFF);
     }
 
-    public static void WriteUInt64BigEndian(byte[] buf, int off, ulong value)
+    public static void WriteUInt64LittleEndian(byte[] buf, int off, ulong value)
     {
         buf[off++] = (byte)((value >> 0) & 0xFF);
         buf[off++] = (byte)((value >> 8) & 0xFF);
@@ -708,7 +708,7 @@ internal static class ByteArrayUtilities
         return (ushort)num;
     }
 
-    public static int ReadInt32Fixed(byte[] buf, int off)
+    public static int ReadInt32BigEndian(byte[] buf, int off)
     {
         uint num = buf[off];
         for (int i = 1; i < 4; i++)
@@ -721,7 +721,7 @@ internal static class ByteArrayUtilities
     /// <summary>
     /// Reads eight bytes with the first byte most significant.
     /// </summary>
-    public static long ReadInt64Fixed(byte[] buf, int off)
+    public static long ReadInt64BigEndian(byte[] buf, int off)
     {
         ulong num = buf[off];
         for (int i = 1; i < 8; i++)

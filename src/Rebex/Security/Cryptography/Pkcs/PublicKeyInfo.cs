@@ -84,7 +84,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
             // Any blob algorithm without a known identifier is rejected before the point is
             // encoded.
-            string publicKeyClrOid = AlgorithmNames.GetHashOid(blob.Algorithm);
+            string publicKeyClrOid = AlgorithmNames.GetCurveOid(blob.Algorithm);
             if (publicKeyClrOid == null)
                 throw new CryptographicException(StringLookup.GetString(11719));
 
@@ -238,7 +238,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
                     byte[] derPublicKey = this.publicKey.Content;
                     KeyBlob blob = EcPointCodec.DecodePoint(derPublicKey);
-                    blob.Algorithm = AlgorithmNames.GetHashNameOf(this.algorithm);
+                    blob.Algorithm = AlgorithmNames.GetCurveNameOf(this.algorithm);
                     return blob;
                 default:
                     throw new CryptographicException(StringLookup.GetString(69889));
