@@ -15,8 +15,8 @@ internal class ItemInfo
         string name, 
         long? size,
         DateTime? created, 
-        DateTime? accessed, 
-        DateTime? modified)
+        DateTime? modified, 
+        DateTime? accessed)
     {
         if (type.HasValue)
         {
@@ -51,16 +51,16 @@ internal class ItemInfo
             Created = created.Value;
         }
         
-        if (accessed.HasValue)
-        {
-            Fields |= Flags2.AccessTime;
-            Accessed = accessed.Value;
-        }
-
         if (modified.HasValue)
         {
             Fields |= Flags2.ModificationTime;
             Modified = modified.Value;
+        }
+
+        if (accessed.HasValue)
+        {
+            Fields |= Flags2.AccessTime;
+            Accessed = accessed.Value;
         }
     }
 
@@ -76,7 +76,7 @@ internal class ItemInfo
 
     public DateTime Created { get; private set; }
 
-    public DateTime Accessed { get; private set; }
-
     public DateTime Modified { get; private set; }
+
+    public DateTime Accessed { get; private set; }
 }

@@ -207,15 +207,15 @@ internal class LocalFileSystem : FileSystemBase
 			}
 			throw FileSystemBase.CreateException(ErrorKind.PathNotFound);
 		}
-		if ((fse.Fields & (Flags2.CreationTime | Flags2.AccessTime | Flags2.ModificationTime)) != 0)
+		if ((fse.Fields & (Flags2.CreationTime | Flags2.ModificationTime | Flags2.AccessTime)) != 0)
 		{
-			if ((fse.Fields & Flags2.ModificationTime) != 0)
-			{
-				fi.LastAccessTime = fse.Modified;
-			}
 			if ((fse.Fields & Flags2.AccessTime) != 0)
 			{
-				fi.LastWriteTime = fse.Accessed;
+				fi.LastAccessTime = fse.Accessed;
+			}
+			if ((fse.Fields & Flags2.ModificationTime) != 0)
+			{
+				fi.LastWriteTime = fse.Modified;
 			}
 			if ((fse.Fields & Flags2.CreationTime) != 0)
 			{

@@ -220,8 +220,8 @@ internal static class PathFormatter
             StringBuilderExtensions.AppendFormattedParams(builder, StringLookup.GetString(115528), new object[] { linkCount, owner, StringLookup.GetString(116295) });
             builder.Append(item.Size.ToString().PadLeft(10));
             builder.Append(StringLookup.GetString(28892));
-            DateTime accessed = item.Accessed;
-            DateTime local = accessed.ToLocalTime();
+            DateTime modified = item.Modified;
+            DateTime local = modified.ToLocalTime();
             // When adjusting is on and the local time falls in daylight saving, an hour is taken
             // off.
             if (adjustDaylightSaving && local.IsDaylightSavingTime())
@@ -232,7 +232,7 @@ internal static class PathFormatter
             {
                 // 600000000 ticks make one minute. For a local time 2 h 30 min ahead of the stored
                 // time, this gives 150, written as + 2 and 30.
-                long offsetMinutes = (local.Ticks - accessed.Ticks) / 600000000L;
+                long offsetMinutes = (local.Ticks - modified.Ticks) / 600000000L;
                 bool positive = offsetMinutes >= 0L;
                 offsetMinutes = Math.Abs(offsetMinutes);
                 StringBuilderExtensions.AppendFormatted(builder, StringLookup.GetString(115579), local);

@@ -598,10 +598,8 @@ internal class ScpSink : TerminalSessionBase
         {
             if (preserveTimes)
             {
-                // ItemInfo's Accessed holds the modification time and its Modified the access
-                // time, so each lands in the field named for it.
-                modifiedTime = item.Accessed;
-                accessedTime = item.Modified;
+                modifiedTime = item.Modified;
+                accessedTime = item.Accessed;
                 if (legacyTimes)
                 {
                     if (modifiedTime.ToLocalTime().IsDaylightSavingTime())

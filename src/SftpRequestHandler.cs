@@ -200,9 +200,8 @@ internal class SftpRequestHandler : FrameProcessor
 				break;
 		}
 
-		// ItemInfo's Modified holds the access time and its Accessed the modification time.
-		DateTime accessed = info.Modified;
-		DateTime modified = info.Accessed;
+		DateTime accessed = info.Accessed;
+		DateTime modified = info.Modified;
 		DateTime created = info.Created;
 
 		return new RecordHeader2(_protocolVersion, flags, info.Size, 0, 0, null, null, permissions, fileType, created, accessed, modified);
@@ -249,8 +248,6 @@ internal class SftpRequestHandler : FrameProcessor
 
 		ItemType? itemType = null;
 
-		// ItemInfo takes the modification time in its accessed slot and the access time in its
-		// modified slot.
 		return new ItemInfo(itemType, null, null, size, created, modified, accessed);
 	}
 

@@ -288,7 +288,7 @@ internal class WindowsFileSystem : FileSystemBase
             name = this.NormalizePath(name);
             // When none of the size or time fields are set, the call returns before touching the
             // file system.
-            if ((info.Fields & (Flags2.Size | Flags2.CreationTime | Flags2.AccessTime | Flags2.ModificationTime)) == 0)
+            if ((info.Fields & (Flags2.Size | Flags2.CreationTime | Flags2.ModificationTime | Flags2.AccessTime)) == 0)
             {
                 return;
             }
@@ -726,26 +726,26 @@ internal class WindowsFileSystem : FileSystemBase
                 // Each time is passed as a one-element array, and a null array leaves that
                 // timestamp unchanged.
                 NativeFile.FileTime[] created = null;
-                NativeFile.FileTime[] modified = null;
                 NativeFile.FileTime[] accessed = null;
+                NativeFile.FileTime[] modified = null;
                 if ((info.Fields & Flags2.CreationTime) != 0)
                 {
                     created = new NativeFile.FileTime[] { WindowsFileSystem.ToFileTime(info.Created) };
-                }
-                if ((info.Fields & Flags2.ModificationTime) != 0)
-                {
-                    modified = new NativeFile.FileTime[] { WindowsFileSystem.ToFileTime(info.Modified) };
                 }
                 if ((info.Fields & Flags2.AccessTime) != 0)
                 {
                     accessed = new NativeFile.FileTime[] { WindowsFileSystem.ToFileTime(info.Accessed) };
                 }
+                if ((info.Fields & Flags2.ModificationTime) != 0)
+                {
+                    modified = new NativeFile.FileTime[] { WindowsFileSystem.ToFileTime(info.Modified) };
+                }
                 // When no time fields are set, the native call is skipped entirely.
-                if (created == null && modified == null && accessed == null)
+                if (created == null && accessed == null && modified == null)
                 {
                     return;
                 }
-                if (!NativeFile.SetFileTime(this.fileHandle, created, modified, accessed))
+                if (!NativeFile.SetFileTime(this.fileHandle, created, accessed, modified))
                 {
                     throw WindowsFileSystem.CreateLastException();
                 }
