@@ -559,7 +559,7 @@ internal class BinaryBuffer : IStreamBuffer, System.IDisposable
     /// bytes. If no zero byte appears before the length, this throws with the position already
     /// moved past the bytes scanned.
     /// </summary>
-    public string ReadString()
+    public string ReadCString()
     {
         int start;
         byte[] data = this.GetRawArray(out start);

@@ -203,8 +203,8 @@ internal sealed class CipherContext : IDisposable
 
 	private byte[] CopyTag(DsaStructures.NativeCipherParams native)
 	{
-		byte[] output = new byte[native.KeyLength];
-		Marshal.Copy(native.Key, output, 0, native.KeyLength);
+		byte[] output = new byte[native.TagLength];
+		Marshal.Copy(native.Tag, output, 0, native.TagLength);
 		return output;
 	}
 
@@ -327,10 +327,10 @@ internal sealed class CipherContext : IDisposable
 		pStruct.NonceLength = this.Nonce.Length;
 		pStruct.AdditionalData = additionalDataHandle.DangerousGetHandle();
 		pStruct.AdditionalDataLength = this.AdditionalData.Length;
-		pStruct.Key = tagHandle.DangerousGetHandle();
-		pStruct.KeyLength = this.Tag.Length;
-		pStruct.TagBuffer = GetMacContextPointer();
-		pStruct.TagBufferLength = GetMacContextLength();
+		pStruct.Tag = tagHandle.DangerousGetHandle();
+		pStruct.TagLength = this.Tag.Length;
+		pStruct.MacContext = GetMacContextPointer();
+		pStruct.MacContextLength = GetMacContextLength();
 		// Running totals start at zero for a new operation.
 		pStruct.TotalAdditionalDataLength = 0;
 		pStruct.TotalDataLength = 0L;

@@ -132,10 +132,10 @@ internal static class DsaStructures
 		public int NonceLength;
 		public IntPtr AdditionalData;
 		public int AdditionalDataLength;
-		public IntPtr Key;
-		public int KeyLength;
-		public IntPtr TagBuffer;
-		public int TagBufferLength;
+		public IntPtr Tag;
+		public int TagLength;
+		public IntPtr MacContext;
+		public int MacContextLength;
 		public int TotalAdditionalDataLength;
 		public long TotalDataLength;
 		public int Flags;

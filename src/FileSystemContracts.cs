@@ -342,7 +342,7 @@ internal interface IStreamBuffer : IDisposable
 
     byte[] ReadBlock();
 
-    string ReadString();
+    string ReadCString();
 
     string ReadBlockString();
 

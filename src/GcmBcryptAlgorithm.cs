@@ -117,7 +117,7 @@ internal class GcmBcryptAlgorithm : BcryptSymmetricAlgorithm, ITransformFactory
 	/// </summary>
 	public override void CreateRandomIV()
 	{
-		// GCM uses a 12-byte IV instead of the descriptor's default size, matching IsValidIVSize
+		// GCM uses a 12-byte IV instead of the descriptor's block length, matching IsValidIVSize
 		// below.
 		this.IV = Provider.GenerateIV(12);
 	}
@@ -187,17 +187,17 @@ internal class GcmBcryptAlgorithm : BcryptSymmetricAlgorithm, ITransformFactory
 	/// <param name="rgbKey">The secret key to use for the symmetric algorithm (cannot be <b>null</b>).</param>
 	/// <param name="rgbIV">The initialization vector to use for the symmetric algorithm.</param>
 	/// <param name="AuthenticationTagLength">Length of the authentication tag.</param>
-	/// <param name="ad">The nonce passed to the message (may be <b>null</b>).</param>
-	/// <param name="ac">The associated data passed to the message (may be <b>null</b>).</param>
+	/// <param name="tag">The authentication tag passed to the message (may be <b>null</b>).</param>
+	/// <param name="associatedData">The associated data passed to the message (may be <b>null</b>).</param>
 	/// <returns>
 	/// A symmetric transform object (based on <paramref name="operation"/> parameter)
 	/// using the <paramref name="rgbKey"/> and <paramref name="rgbIV"/>.
 	/// </returns>
 	private GcmCryptoTransform CreateGcmTransform(BlockMode operation, byte[] rgbKey,
-		byte[] rgbIV, int AuthenticationTagLength, byte[] ad, byte[] ac)
+		byte[] rgbIV, int AuthenticationTagLength, byte[] tag, byte[] associatedData)
 	{
-		// The block size passed is always 16 bytes, whatever the descriptor's default size is.
+		// The block size passed is always 16 bytes, whatever the descriptor's block length is.
 		CipherOperationParams args = new CipherOperationParams(Provider.OpenNativeHandle(), operation, rgbKey, rgbKey.Length, rgbIV, 16);
-		return new GcmCryptoTransform(new GcmCipherConfig(args, ad, AuthenticationTagLength, ac));
+		return new GcmCryptoTransform(new GcmCipherConfig(args, tag, AuthenticationTagLength, associatedData));
 	}
 }

@@ -17,7 +17,7 @@ internal enum ConnectFlags
 [Browsable(false)]
 internal interface IAsyncSocket : ISocket
 {
-	ConnectionEndPoints Stream { get; }
+	ConnectionEndPoints EndPoints { get; }
 
 	int Available { get; }
 
@@ -436,7 +436,7 @@ internal interface IDataConnection : IDisposable
 
 	System.Net.EndPoint RemoteEndPoint { get; }
 
-	ConnectionEndPoints Stream { get; }
+	ConnectionEndPoints EndPoints { get; }
 
 	bool IsConnected { get; }
 

@@ -29,7 +29,7 @@ keyParsers.Add(StringLookup.GetString(22507), ecFormat);
 public PrivateKeyInfo ImportPrivateKey(byte[] data, string password)
 {
 BinaryBuffer reader = new BinaryBuffer(data);
-string magic = reader.ReadString();
+string magic = reader.ReadCString();
 if (magic != StringLookup.GetString(79554))
 {
 throw new CryptographicException(StringLookup.GetString(79603));

@@ -288,7 +288,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 		}
 	}
 
-	public ConnectionEndPoints Stream
+	public ConnectionEndPoints EndPoints
 	{
 		get
 		{

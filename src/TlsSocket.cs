@@ -123,7 +123,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		get { return this.implementationSocket.LocalEndPoint; }
 	}
 
-	public ConnectionEndPoints Stream
+	public ConnectionEndPoints EndPoints
 	{
 		get
 		{

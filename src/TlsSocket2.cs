@@ -161,7 +161,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     /// <summary>
     /// Gets the information about lower-level connection.
     /// </summary>
-    public ConnectionEndPoints Stream
+    public ConnectionEndPoints EndPoints
     {
         get { return new ConnectionEndPoints(innerSocket); }
     }

@@ -509,12 +509,12 @@ internal class TlsSocket3 : ITimedStream, IAsyncSocket, ISocket, IDisposable
 		}
 	}
 
-	public ConnectionEndPoints Stream
+	public ConnectionEndPoints EndPoints
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return ((IDataConnection)m_socketCurrent).Stream;
+			return ((IDataConnection)m_socketCurrent).EndPoints;
 		}
 	}
 

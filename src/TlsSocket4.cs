@@ -404,7 +404,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		}
 	}
 
-	public ConnectionEndPoints Stream
+	public ConnectionEndPoints EndPoints
 	{
 		get
 		{
