@@ -42,12 +42,12 @@ internal class Asn1Oid : PrimitiveNode
 		}
 	}
 
-	public override void WriteTag(Asn1Type tag, bool exp, int tagNo)
+	public override void WriteTag(Asn1Type tag, bool constructed, int tagNo)
 	{
-		Asn1DecodingStream.ValidateTagType(Asn1Type.Oid, tag, exp);
+		Asn1DecodingStream.ValidateTagType(Asn1Type.Oid, tag, constructed);
 
 		oid = null;
-		base.WriteTag(tag, exp, tagNo);
+		base.WriteTag(tag, constructed, tagNo);
 	}
 
 	public static Asn1Oid Decode(byte[] value)

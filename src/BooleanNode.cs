@@ -20,10 +20,10 @@ internal class BooleanNode : PrimitiveNode
         tmp[0] = value ? (byte)0xff : (byte)0x00;
         return tmp;
     }
-    public override void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 dataLength)
+    public override void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 tagNo)
     {
         Asn1DecodingStream.ValidateTagType(Asn1Type.Boolean, identifier, constructedEncoding);
-        base.WriteTag(identifier, constructedEncoding, dataLength);
+        base.WriteTag(identifier, constructedEncoding, tagNo);
     }
 
     public bool GetValue()

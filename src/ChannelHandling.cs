@@ -12,7 +12,7 @@ internal abstract class ChannelPacket : IHandler
 	/// Serializes the packet body.
 	/// </summary>
 	/// <param name="a">Target buffer.</param>
-	protected abstract void WritePayload(BinaryBuffer a);
+	protected abstract void WritePayload(BinaryBuffer buffer);
 
 	/// <summary>
 	/// Gets or sets the packet type.

@@ -9,7 +9,7 @@ internal class KexDhReplyPacket : KexDhReplyBase
     {
     }
 
-    public KexDhReplyPacket(byte[] rsaKeyBlob, byte[] e, byte[] signature) : base(rsaKeyBlob, e, signature, SshPacketType.SSH_MSG_KEXDH_REPLY)
+    public KexDhReplyPacket(byte[] hostKey, byte[] serverPublicValue, byte[] signature) : base(hostKey, serverPublicValue, signature, SshPacketType.SSH_MSG_KEXDH_REPLY)
     {
     }
 }

@@ -39,14 +39,14 @@ internal class OctetStringNode : Asn1Node, IAsn1Node
 
     #region IAsn1Node Members
 
-    public override void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 dataLength)
+    public override void WriteTag(Asn1Type identifier, Boolean constructedEncoding, Int32 tagNo)
     {
         Asn1DecodingStream.ValidateTagType(Asn1Type.OctetString, identifier, constructedEncoding);
 
         // Each decode starts a fresh stream, so content from an earlier use of the node is
         // dropped.
         m_data = new BufferedStream();
-        base.WriteTag(identifier, constructedEncoding, dataLength);
+        base.WriteTag(identifier, constructedEncoding, tagNo);
     }
     public override void WriteContent(Byte[] buffer, int offset, Int32 count)
     {

@@ -742,13 +742,13 @@ internal class SshChannel : ISshStreamEx, ISshStream
 		/// Every payload starts with the recipient channel id. An extended type code is written
 		/// only when the type is not -1.
 		/// </summary>
-		protected override void WritePayload(BinaryBuffer a)
+		protected override void WritePayload(BinaryBuffer buffer)
 		{
-			a.WriteInt32BigEndian(recipientChannel);
+			buffer.WriteInt32BigEndian(recipientChannel);
 
 			if (message != null)
 			{
-				message.WriteBody(a);
+				message.WriteBody(buffer);
 				return;
 			}
 
@@ -759,10 +759,10 @@ internal class SshChannel : ISshStreamEx, ISshStream
 
 			if (dataType != -1)
 			{
-				a.WriteInt32BigEndian(dataType);
+				buffer.WriteInt32BigEndian(dataType);
 			}
 
-			a.WriteBlock(data, dataOffset, dataCount);
+			buffer.WriteBlock(data, dataOffset, dataCount);
 		}
 
 		public void SetMessage(ChannelMessageBase channelMessage)
