@@ -15,7 +15,7 @@ internal abstract class BcryptTransformBase : ICryptoTransform, IDisposable
 	/// other.
 	/// </summary>
 	private readonly DsaStructures.TransformFunction transformFunction;
-	private readonly byte[] iv;
+	private readonly byte[] key;
 	private readonly int blockSizeBytes;
 	private readonly BlockMode direction;
 	private bool disposed;
@@ -38,9 +38,8 @@ internal abstract class BcryptTransformBase : ICryptoTransform, IDisposable
 		if (args == null) throw new ArgumentNullException(StringLookup.GetString(88294));
 
 		transformFunction = (args.Direction == BlockMode.Decrypt) ? new DsaStructures.TransformFunction(DsaStructures.DecryptBuffer) : new DsaStructures.TransformFunction(DsaStructures.EncryptBuffer);
-		// This field takes the key bytes from args; CreateKeyHandle builds the native key from it,
-		// despite the name.
-		iv = args.Key;
+		// CreateKeyHandle builds the native key from these bytes.
+		key = args.Key;
 		blockSizeBytes = args.BlockSize;
 		chainBuffer = args.Iv;
 		// The chaining buffer starts as the IV from args and is handed to the GCM context when
@@ -53,7 +52,7 @@ internal abstract class BcryptTransformBase : ICryptoTransform, IDisposable
 		// Must run after algorithmHandle is assigned, because with no explicit size the block
 		// length is read from that handle.
 		InitializeBlockSizes(args.OptionalValue);
-		// Creating the key needs IV (the key bytes) and BlockSizeBytes, so it has to follow those
+		// Creating the key needs Key and BlockSizeBytes, so it has to follow those
 		// assignments.
 		CreateKeyHandle();
 
@@ -78,12 +77,12 @@ internal abstract class BcryptTransformBase : ICryptoTransform, IDisposable
 		}
 	}
 
-	public byte[] IV
+	public byte[] Key
 	{
 		get
 		{
 			ThrowIfDisposed();
-			return iv;
+			return key;
 		}
 	}
 
@@ -315,7 +314,7 @@ internal abstract class BcryptTransformBase : ICryptoTransform, IDisposable
 	private void CreateKeyHandle()
 	{
 		keyHandle = DsaBlobUtil.AllocateBuffer(AlgorithmHandle);
-		uint ntStatus = DsaStructures.GenerateSymmetricKey((DsaStructures.AlgorithmHandle)AlgorithmHandle, out keyHandle, keyHandle.KeyObject, keyHandle.KeyObjectLength, IV, BlockSizeBytes, 0);
+		uint ntStatus = DsaStructures.GenerateSymmetricKey((DsaStructures.AlgorithmHandle)AlgorithmHandle, out keyHandle, keyHandle.KeyObject, keyHandle.KeyObjectLength, Key, BlockSizeBytes, 0);
 		DsaStructures.ThrowOnError(ntStatus);
 	}
 

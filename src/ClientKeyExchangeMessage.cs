@@ -138,10 +138,10 @@ internal class ClientKeyExchangeMessage : HandshakeMessage3
 		preMaster = helper.Decrypt (encrypted);
 	}
 
-	public void EncryptWithCertificate (int protocol, Certificate key)
+	public void DecryptWithCertificate (int protocol, Certificate key)
 	{
 		byte [] encrypted = GetProtocolField (protocol);
-		// Despite the name, this decrypts the received secret with the certificate's private key.
+		// The received secret is decrypted with the certificate's private key.
 		preMaster = key.Decrypt (encrypted, true);
 	}
 

@@ -239,13 +239,9 @@ internal interface INode : IEnumerable<INode>
 
     long Size { get; }
 
-    /// <summary>
-    /// Timestamp is typed as FileAttributeSet and Attributes as FileTimes; the names are swapped
-    /// relative to the types.
-    /// </summary>
-    FileAttributeSet Timestamp { get; }
+    FileAttributeSet Attributes { get; }
 
-    FileTimes Attributes { get; }
+    FileTimes Timestamp { get; }
 
     bool IsHidden { get; }
 

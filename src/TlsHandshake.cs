@@ -534,7 +534,7 @@ internal class TlsHandshake : TlsConnectionBase
 						{
 							if (_serverKeyExchange == null)
 							{
-								_clientKeyExchange.EncryptWithCertificate(_serverHello.Version, _serverCertificate.Certificates[0]);
+								_clientKeyExchange.DecryptWithCertificate(_serverHello.Version, _serverCertificate.Certificates[0]);
 							}
 							else
 							{
