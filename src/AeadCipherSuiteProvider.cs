@@ -27,7 +27,7 @@ internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAe
         nonces.Add(SignatureScheme.ChaCha20Poly1305Sha256, new PositiveCount(12));
         nonceSizes = nonces;
         // Every suite gets the 16-byte AES block size here; it is passed on as the parameters'
-        // KeyLength.
+        // BlockSize.
         blockSize = new KeyBytes(16);
         System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes> blocks = new System.Collections.Generic.Dictionary<SignatureScheme, KeyBytes>();
         blocks.Add(SignatureScheme.Aes128GcmSha256, blockSize);
@@ -35,7 +35,7 @@ internal class AeadCipherSuiteProvider : CipherSuiteBase, IAeadCipherLookup, IAe
         blocks.Add(SignatureScheme.ChaCha20Poly1305Sha256, new KeyBytes(16));
         blockSizes = blocks;
         // The GCM tag size is 16 bytes for every suite; it is passed on as the parameters'
-        // IvLength.
+        // TagSize.
         tagSize = new ByteCount(16);
         System.Collections.Generic.Dictionary<SignatureScheme, ByteCount> tags = new System.Collections.Generic.Dictionary<SignatureScheme, ByteCount>();
         tags.Add(SignatureScheme.Aes128GcmSha256, tagSize);

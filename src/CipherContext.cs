@@ -189,11 +189,11 @@ internal sealed class CipherContext : IDisposable
 		// nothing to update.
 		if(!HasStructure() && (current.Flags & 1) == 0)
 			return;
-		if(!HasStructure())
-			struct_ptr_func();
 
 		// When only CreateStructure ran, no native block exists yet, so ReadStructure and the
 		// rewrite below need structHandle to be set.
+		if(!HasStructure())
+			struct_ptr_func();
 		DsaStructures.NativeCipherParams native = ReadStructure();
 		native.Flags = native.Flags & ~1;
 		// The overload that takes a structure rewrites the existing native block in place instead

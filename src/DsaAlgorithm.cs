@@ -323,8 +323,8 @@ internal class DsaAlgorithm : DSA, IKeyAlgorithm, ISignatureAlgorithm, IKeyExpor
 		Array.Copy(rgbSignature, 20, sBytes, 0, 20);
 		LargeInteger r = LargeInteger.FromUnsignedBytes(rBytes);
 		LargeInteger s = LargeInteger.FromUnsignedBytes(sBytes);
-		// Both r and s must lie in [1, q-1]; r and s are unsigned, so r mod q equals r exactly when r is below q.
-		if (r == (LargeInteger)0 || s == (LargeInteger)0 || r.ModPositive(q) != r || s.ModPositive(q) != s)
+		// Both r and s must lie in [1, q-1].
+		if (r == (LargeInteger)0 || s == (LargeInteger)0 || r >= q || s >= q)
 		{
 			return false;
 		}

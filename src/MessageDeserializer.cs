@@ -184,7 +184,7 @@ internal abstract class MessageDeserializer<TMessage> : IBufferFactory
 		int bodyStart = input.Position2 + 4;
 		int available = input.Length - bodyStart;
 
-		// The header's 24-bit length is held in ProtocolVersion. If the body is not complete, a
+		// The header's 24-bit length is held in BodyLength. If the body is not complete, a
 		// protected record fails, otherwise the header and all input are returned so more bytes
 		// can be awaited.
 		if (available < (int) meta.BodyLength) {

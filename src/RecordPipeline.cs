@@ -114,7 +114,7 @@ static class RecordPipeline {
 		LoggerExtensions.LogFormat ( logger , Rebex.LogLevel.Debug , format2 , msg2 , array2 ) ;
 	}
 	/// <summary>
-	/// Returns the header's ProtocolVersion minus the remaining byte count, plus 5. For example, 20
+	/// Returns the header's BodyLength minus the remaining byte count, plus 5. For example, 20
 	/// and 12 remaining give 8 + 5 = 13. With no header the result is 4 + 5 = 9.
 	/// </summary>
 	private static int ComputeCount ( ParseResult<HandshakeMessage2> result ) {
