@@ -40,11 +40,11 @@ internal sealed class CipherContext : IDisposable
 	}
 
 	/// <summary>
-	/// Initializes a new instance of the <b>CipherContext</b> class with the specified nonce.
+	/// Initializes a new instance of the <b>CipherContext</b> class with the specified nonce and a zeroed 16-byte tag.
 	/// </summary>
 	/// <param name="nonce"><b>Byte</b> array with the nonce. 12 bytes in length. If null, a nonce with all bytes set to zero is used.</param>
 	public CipherContext(byte[] nonce)
-		: this(nonce, null, 0)
+		: this(nonce, new byte[16], 0)
 	{
 	}
 

@@ -263,6 +263,18 @@ public class PrimitivesTests
 	}
 
 	[Fact]
+	public void GcmModeInfo_NonceOnlyContextMarshalsZeroedTag()
+	{
+		// The native GCM mode info built from a nonce alone carries that nonce and a 16-byte tag.
+		using (var context = new CipherContext(Bytes("000102030405060708090a0b")))
+		{
+			context.GetContextHandle();
+			Assert.Equal(12, context.CreateStructure().NonceLength);
+			Assert.Equal(new byte[16], context.ReadTag());
+		}
+	}
+
+	[Fact]
 	public void OpenSshBcryptPbkdf_MatchesReference()
 	{
 		// bcrypt_pbkdf("password", "salt", 4 rounds, 32 bytes) as OpenSSH and pyca/bcrypt give it;
