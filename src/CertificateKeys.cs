@@ -22,7 +22,8 @@ internal static class CertificateKeys
 		CspParameters parameters = CertificateKeyBase.ReadCspParameters(certificate, false);
 		if (parameters != null)
 		{
-			// Provider type 0 uses CryptoAPI; types 1, 2, 12 and 13 use CNG.
+			// Provider type 0 is a CNG key storage provider, opened through CspKey; types 1, 2, 12
+			// and 13 are CryptoAPI providers, opened through CngKeyHandle.
 			switch (parameters.ProviderType)
 			{
 				case 0:
@@ -33,7 +34,7 @@ internal static class CertificateKeys
 				case 12:
 				case 13:
 					key = CngKeyHandle.Open(parameters, certificate.KeyAlgorithm, silent, throwOnError, out errorCode);
-					// For these two provider names a failed CNG open retries through the
+					// For these two provider names a failed CryptoAPI open retries through the
 					// certificate's own private key.
 					if (key == null
 						&& (parameters.ProviderName.Equals(StringLookup.GetString(85505), StringComparison.Ordinal)

@@ -25,6 +25,11 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	const int CERT_STORE_PROV_MEMORY = 2;
 	const int CERT_STORE_PROV_SYSTEM = 10;
 	const int CERT_STORE_OPEN_EXISTING_FLAG = 0x4000;
+	/// <summary>
+	/// The system store location id sits at this bit; the ids of the current user (1) and local
+	/// machine (2) stores are one above CertificateChainEngine's CurrentUser and LocalMachine.
+	/// </summary>
+	const int CERT_SYSTEM_STORE_LOCATION_SHIFT = 16;
 	const int CERT_STORE_ADD_NEW = 1;
 	const int CERT_STORE_ADD_REPLACE_EXISTING_INHERIT_PROPERTIES = 5;
 	const int CERT_FIND_ISSUER_NAME = 0x20004;
@@ -179,15 +184,16 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	/// <param name="collectionAccess">The location of the store.</param>
 	/// <exception cref="CertificateException">Store cannot be opened with requested access or does not exist.</exception>
 	/// <exception cref="ArgumentNullException"><c>collectionName</c> is null.</exception>
-	/// <exception cref="ArgumentException">Name of the certificate store is empty or access is zero.</exception>
+	/// <exception cref="ArgumentException">Name of the certificate store is empty or access is not a store location.</exception>
 	public CertificateStore(string collectionName, CertificateChainEngine collectionAccess)
 	{
 		if (collectionName == null) throw new ArgumentNullException(StringLookup.GetString(95976));
 		if (collectionName.Length == 0)
 			throw new ArgumentException(StringLookup.GetString(95925), StringLookup.GetString(95976));
 
-		// A zero location is rejected before any store is opened.
-		if (collectionAccess == 0)
+		// A location other than the current user or local machine is rejected before any store is
+		// opened.
+		if (collectionAccess != CertificateChainEngine.CurrentUser && collectionAccess != CertificateChainEngine.LocalMachine)
 			throw new ArgumentException(StringLookup.GetString(95907), StringLookup.GetString(96075));
 
 		collectionName = NormalizeStoreName(collectionName);
@@ -1101,7 +1107,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	private void OpenNativeStore(string collectionName, CertificateChainEngine access)
 	{
 		_hstore = FeatureFlags.CertOpenStore(new IntPtr(CERT_STORE_PROV_SYSTEM), X509_PKCS7_ENCODING, IntPtr.Zero,
-			CERT_STORE_OPEN_EXISTING_FLAG | (int)access, collectionName);
+			CERT_STORE_OPEN_EXISTING_FLAG | (((int)access + 1) << CERT_SYSTEM_STORE_LOCATION_SHIFT), collectionName);
 
 		if (_hstore == IntPtr.Zero)
 			throw new CertificateException(StringUtilities.Format(StringLookup.GetString(94808), new object[] { Marshal.GetLastWin32Error() }));
@@ -1139,7 +1145,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	private static bool ExistsNative(string collectionName, CertificateChainEngine access)
 	{
 		IntPtr hstore = FeatureFlags.CertOpenStore(new IntPtr(CERT_STORE_PROV_SYSTEM), X509_PKCS7_ENCODING, IntPtr.Zero,
-			CERT_STORE_OPEN_EXISTING_FLAG | (int)access, collectionName);
+			CERT_STORE_OPEN_EXISTING_FLAG | (((int)access + 1) << CERT_SYSTEM_STORE_LOCATION_SHIFT), collectionName);
 
 		if (hstore == IntPtr.Zero)
 		{

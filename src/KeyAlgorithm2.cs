@@ -8,7 +8,7 @@ internal class KeyAlgorithm2
 {
 	/// <summary>
 	/// Instances are shared per cache key, so two lookups with the same names and bit count return
-	/// the same object.
+	/// the same object, unless CreateWithCodec asks for another codec.
 	/// </summary>
 	static readonly ConcurrentDictionary<string, KeyAlgorithm2> cache = new ConcurrentDictionary<string, KeyAlgorithm2>();
 
@@ -135,9 +135,14 @@ internal class KeyAlgorithm2
 		return CreateWithCodec(keySize, algorithmName, keyAlgorithmName, null);
 	}
 
+	/// <summary>
+	/// The cache key leaves out the codec, so an instance cached with another codec is not
+	/// returned; a new one holding the requested codec is.
+	/// </summary>
 	public static KeyAlgorithm2 CreateWithCodec(KeySize keySize, string algorithmName, string keyAlgorithmName, IKeyCodec cryptoProvider)
 	{
-		return GetOrCreate(algorithmName, keyAlgorithmName, keySize, cryptoProvider, null);
+		KeyAlgorithm2 key = GetOrCreate(algorithmName, keyAlgorithmName, keySize, cryptoProvider, null);
+		return key.Codec == cryptoProvider ? key : new KeyAlgorithm2(keySize, algorithmName, keyAlgorithmName, cryptoProvider);
 	}
 
 	/// <summary>

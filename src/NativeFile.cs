@@ -157,7 +157,7 @@ internal static class NativeFile
     public static bool IsValidHandle(IntPtr handle)
     {
         long value = handle.ToInt64();
-        if (value != 0L && value != -1L)
+        if (value == 0L || value == -1L)
             return false;
         return true;
     }

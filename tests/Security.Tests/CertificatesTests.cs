@@ -221,4 +221,13 @@ public class CertificatesTests
 			Assert.Throws<CryptographicException>(() => new CertificateRequest2(Signed(body, key)));
 		}
 	}
+
+	// The current user's location is CertificateChainEngine value 0, the default of the name-only
+	// constructors. Here the store name then maps to a hidden text, so opening it fails later.
+	[Fact]
+	public void CertificateStore_CurrentUserLocation_IsAccepted()
+	{
+		Exception error = Record.Exception(() => new CertificateStore(StoreName.My).Dispose());
+		Assert.False(error is ArgumentException, error?.ToString());
+	}
 }

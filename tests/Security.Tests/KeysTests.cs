@@ -218,6 +218,25 @@ public class KeysTests
 		Assert.Throws<InvalidOperationException>(() => keys.Add(rsa));
 	}
 
+	[Fact]
+	public void KeyAlgorithm_SameNamesAndSize_GivesTheRequestedCodec()
+	{
+		// ForKeySize caches its entry under these names and size, with its own codec.
+		KeyAlgorithm2 cached = KeyAlgorithm2.ForKeySize(KeySize.Size2048);
+		IKeyCodec codec = new DsaKeyCodec();
+		Assert.Same(codec, KeyAlgorithm2.CreateWithCodec(KeySize.Size2048, "EC", "ECDSA", codec).Codec);
+		Assert.Null(KeyAlgorithm2.CreateNamed(KeySize.Size2048, "EC", "ECDSA").Codec);
+		Assert.Same(cached, KeyAlgorithm2.ForKeySize(KeySize.Size2048));
+	}
+
+	[Fact]
+	public void NativeFile_IsValidHandle_RefusesNullAndInvalidHandleValue()
+	{
+		Assert.True(NativeFile.IsValidHandle(new IntPtr(0x1234)));
+		Assert.False(NativeFile.IsValidHandle(IntPtr.Zero));
+		Assert.False(NativeFile.IsValidHandle(NativeFile.InvalidHandleValue));
+	}
+
 	// ---- key formats ----
 
 	[Fact]
