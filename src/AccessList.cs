@@ -77,7 +77,7 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 	}
 
 	/// <summary>
-	/// Filters entries that match the address or the port of the specified endpoint.
+	/// Filters entries that match both the address and the port of the specified endpoint.
 	/// </summary>
 	/// <param name="endPoint">The endpoint to filter entries. Cannot be null.</param>
 	public EndpointBindingCollection FilterByEndPoint(EndPoint endPoint) {
@@ -86,8 +86,8 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 		}
 
 		if (endPoint is IPEndPoint ipEndPoint) {
-			// Address and port are matched separately, so an entry bound to another address on the
-			// same port is still returned.
+			// Address and port must both match, so an entry bound to another address on the same
+			// port is not returned.
 			return FilterByEndPoint(ipEndPoint.Address, ipEndPoint.Port, null);
 		} else {
 			// Endpoints that are not IPEndPoint have no address or port to compare, so the result
@@ -107,8 +107,7 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 			throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(29679), port, StringLookup.GetString(130509));
 		}
 
-		// The address filter is null, so entries without an IP address (Address returns null) also
-		// match.
+		// The address filter is null, so entries on any address match.
 		return FilterByEndPoint(null, port);
 	}
 
@@ -151,10 +150,9 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 	}
 
 	/// <summary>
-	/// An entry matches when any one criterion matches, so the result is the union, not the
-	/// intersection. The channel is compared by reference, so an equal but distinct NamedItem never
-	/// matches, while the address is compared by value. A null filter value still matches entries
-	/// whose own value is null.
+	/// An entry matches when every given criterion matches; a null filter value or a port of zero
+	/// or less matches any entry. The channel is compared by reference, so an equal but distinct
+	/// NamedItem never matches, while the address is compared by value.
 	/// </summary>
 	private EndpointBindingCollection FilterByEndPoint(
 		IPAddress ipAddress, int port, NamedItem filterChannel = null) {
@@ -162,10 +160,10 @@ public class EndpointBindingCollection : ICollection<EndpointBinding>
 		var result = new EndpointBindingCollection();
 		
 		foreach (var entry in m_list) {
-			// an entry is returned when its channel, address or port matches
-			if ((object)entry.Channel == (object)filterChannel
-				|| object.Equals(entry.Address, ipAddress)
-				|| (entry.Port == port && port > 0)) {
+			// an entry is returned when its channel, address and port all match
+			if ((filterChannel == null || (object)entry.Channel == (object)filterChannel)
+				&& (ipAddress == null || object.Equals(entry.Address, ipAddress))
+				&& (port <= 0 || entry.Port == port)) {
 				result.m_list.Add(entry);
 			}
 		}

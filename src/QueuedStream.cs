@@ -55,7 +55,7 @@ void ISshStream.SendEof() { CloseCore(); }
 
     /// <summary>
     /// A close from the user also disconnects the writer, while a close from the SSH side only
-    /// marks the stream closed, which avoids calling back into the writer.
+    /// marks the stream closed and ends a pending read, which avoids calling back into the writer.
     /// </summary>
     public override void Close() {
         this.writer.Close();
@@ -64,6 +64,8 @@ void ISshStream.SendEof() { CloseCore(); }
 
     private void CloseCore() {
         this.closed = true;
+        // A pending read ends with zero bytes, the end of the stream.
+        this.readResult.Supply(new byte[0], 0, 0);
         base.Close();
     }
 
@@ -72,6 +74,10 @@ void ISshStream.SendEof() { CloseCore(); }
     /// </summary>
     public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state) {
         this.readResult.Start(buffer, offset, count, callback, state);
+        if (this.closed) {
+            // After closure a read ends at once with zero bytes.
+            this.readResult.Supply(new byte[0], 0, 0);
+        }
         return this.readResult;
     }
 
@@ -85,7 +91,7 @@ void ISshStream.SendEof() { CloseCore(); }
 
     /// <summary>
     /// The synchronous read is the async pair run back to back, blocking in EndRead until data
-    /// arrives.
+    /// arrives or the stream is closed.
     /// </summary>
     public override int Read(byte[] buffer, int offset, int count) {
         BeginRead(buffer, offset, count, null, null);

@@ -160,7 +160,7 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
         if ((object)eventHandler != null) {
             eventHandler(this, args);
         } else {
-            args.Accept = true;
+            args.Accept = false;
         }
     }
 

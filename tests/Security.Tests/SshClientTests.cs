@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Rebex.IO;
 using Rebex.Net;
 using Rebex.Net.Protocols.Ssh.Packets;
@@ -74,6 +76,11 @@ public class SshClientTests
 		public IKeyAgreement CreateCompression(string algorithm) => throw new NotSupportedException();
 	}
 
+	private sealed class Item : NamedItem
+	{
+		public Item(string name) : base(name) { }
+	}
+
 	private static byte[] Serialize(ChannelPacket packet)
 	{
 		BinaryBuffer buffer = new BinaryBuffer();
@@ -92,6 +99,43 @@ public class SshClientTests
 	public void Session_WithoutLicenceKey_IsRefused()
 	{
 		Assert.Throws<SshException>(() => new SshSession2());
+	}
+
+	[Fact]
+	public void Bindings_FiltersReturnOnlyEntriesMatchingEveryCriterion()
+	{
+		Item a = new Item("a"), b = new Item("b");
+		IPEndPoint a22 = new IPEndPoint(IPAddress.Parse("10.0.0.1"), 22);
+		IPEndPoint b2222 = new IPEndPoint(IPAddress.Parse("10.0.0.1"), 2222);
+		IPEndPoint a2222 = new IPEndPoint(IPAddress.Parse("10.0.0.2"), 2222);
+		EndpointBindingCollection bindings = new EndpointBindingCollection();
+		bindings.AddBinding(a22, a);
+		bindings.AddBinding(b2222, b);
+		bindings.AddBinding(a2222, a);
+
+		Assert.Equal(new EndPoint[] { b2222 }, bindings.FilterByEndPoint(b2222).Select(e => e.EndPoint).ToArray());
+		Assert.Equal(new EndPoint[] { b2222, a2222 }, bindings.FilterByPort(2222).Select(e => e.EndPoint).ToArray());
+		Assert.Equal(new EndPoint[] { a22, b2222 }, bindings.FilterByAddress(IPAddress.Parse("10.0.0.1")).Select(e => e.EndPoint).ToArray());
+		Assert.Equal(new EndPoint[] { a22, a2222 }, bindings.FilterByChannel(a).Select(e => e.EndPoint).ToArray());
+	}
+
+	[Fact]
+	public void QueuedStream_ClosedBySshSide_ReadsEndWithZero()
+	{
+		QueuedStream stream = new QueuedStream(null, null);
+		byte[] buffer = new byte[8];
+		IAsyncResult read = stream.BeginRead(buffer, 0, buffer.Length, null, null);
+		Assert.Equal(3, ((ISshStream)stream).Write4(new byte[] { 1, 2, 3 }, 0, 3));
+		Assert.Equal(3, stream.EndRead(read));
+
+		read = stream.BeginRead(buffer, 0, buffer.Length, null, null);
+		((ISshStream)stream).SendEof();
+		Assert.True(read.AsyncWaitHandle.WaitOne(0));
+		Assert.Equal(0, stream.EndRead(read));
+
+		Task<int> later = Task.Run(() => stream.Read(buffer, 0, buffer.Length));
+		Assert.True(later.Wait(5000));
+		Assert.Equal(0, later.Result);
 	}
 
 	[Fact]
