@@ -266,6 +266,7 @@ internal class GzipDecompressor: IBufferedStream, IStreamReader
 
 					status = CompressionState.Finished;
 					// Bytes after the trailer stay in the input range for the next gzip member.
+					inputBuffer = buffer;
 					inputOffset = offset;
 					inputCount = count;
 					return;

@@ -155,7 +155,12 @@ sealed class AsyncSemaphore : IDisposable
             // receives the handle as state, so it knows which waiter to drop.
             CancellationTokenRegistration cancellationRegistration =
                 cancellationToken.Register(_waitingHandleTimeoutRegistrationAction, handle);
-            _waitingHandles.Add(handle);
+            // A token cancelled since the check above runs the callback inline during Register,
+            // which has already cancelled the handle; queued, it would swallow a later Release.
+            if (!handle.Task.IsCanceled)
+            {
+                _waitingHandles.Add(handle);
+            }
             Task task = handle.Task;
             // When the wait ends in any way, the token registration is disposed, so a long-lived
             // token does not keep the handle alive.

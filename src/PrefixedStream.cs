@@ -53,8 +53,8 @@ internal class PrefixedStream : IConnection, IAsyncReader, IAsyncSource, IFlusha
 
 	public Task<int> ReadSegmentAsync(ArraySegment<byte> buffer)
 	{
-		// Only the first call reports the full buffer count without reading; later calls read from
-		// the connection.
+		// This is the send (see IConnection). Only the first call reports the full buffer count
+		// without sending; later calls send on the connection.
 		if (!m_first_read.TrySet())
 			return ((IAsyncReader)m_ns).ReadSegmentAsync(buffer);
 

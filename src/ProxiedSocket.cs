@@ -479,13 +479,13 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	{
 		CoreUtilities.ValidateBufferRange(buffer, offset, size);
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.BeginSend(buffer, offset, size, socketFlags, asyncCallback, state);
+		return locked.BeginReceive(buffer, offset, size, socketFlags, asyncCallback, state);
 	}
 
 	public int EndReceive(IAsyncResult ar)
 	{
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.EndSend(ar);
+		return locked.EndReceive(ar);
 	}
 
 	public int Receive(byte[] buffer)
@@ -514,13 +514,13 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	{
 		CoreUtilities.ValidateBufferRange(buffer, offset, size);
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.BeginReceive(buffer, offset, size, socketFlags, asyncCallback, state);
+		return locked.BeginSend(buffer, offset, size, socketFlags, asyncCallback, state);
 	}
 
 	public int EndSend(IAsyncResult ar)
 	{
 		SocketWrapper locked = GetConnectedSocket();
-		return locked.EndReceive(ar);
+		return locked.EndSend(ar);
 	}
 
 	// 

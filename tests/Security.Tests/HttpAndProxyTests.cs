@@ -423,6 +423,79 @@ public class HttpAndProxyTests
 		}
 	}
 
+	// Without a proxy the socket's asynchronous receive fills the buffer and its send delivers.
+	[Fact]
+	public void DirectSocket_BeginReceiveReadsAndBeginSendDelivers()
+	{
+		TcpListener listener = Listen();
+		try
+		{
+			using (ProxiedSocket socket = new ProxiedSocket())
+			{
+				socket.Timeout = Wait;
+				socket.Connect(new IPEndPoint(IPAddress.Loopback, PortOf(listener)));
+				using (Socket peer = Accept(listener))
+				{
+					byte[] message = Encoding.ASCII.GetBytes("asynchronous");
+					peer.Send(message);
+					byte[] received = new byte[64];
+					IAsyncResult receiving = socket.BeginReceive(received, 0, received.Length, SocketFlags.None, null, null);
+					Assert.True(receiving.AsyncWaitHandle.WaitOne(Wait), "receive did not end");
+					Assert.Equal(message.Length, socket.EndReceive(receiving));
+					Assert.Equal(message, Slice(received, message.Length));
+
+					IAsyncResult sending = socket.BeginSend(message, 0, message.Length, SocketFlags.None, null, null);
+					Assert.True(sending.AsyncWaitHandle.WaitOne(Wait), "send did not end");
+					Assert.Equal(message.Length, socket.EndSend(sending));
+					Assert.Equal(message, ReadUntilEndsWith(peer, message));
+				}
+			}
+		}
+		finally
+		{
+			listener.Stop();
+		}
+	}
+
+	private static byte[] Slice(byte[] data, int count)
+	{
+		byte[] result = new byte[count];
+		Array.Copy(data, result, count);
+		return result;
+	}
+
+	// HttpResponseStream inflates gzip bodies with GzipDecompressor. Here a member's 8-byte trailer
+	// is split over two inputs in separate arrays, and the second also holds the next member.
+	[Fact]
+	public void Gzip_TrailerSplitAcrossInputs_NextMemberReadFromTheLaterInput()
+	{
+		byte[] text = Encoding.ASCII.GetBytes("one gzip member of several");
+		MemoryStream packed = new MemoryStream();
+		using (System.IO.Compression.GZipStream gzip = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionMode.Compress, true))
+			gzip.Write(text, 0, text.Length);
+		byte[] member = packed.ToArray();
+		byte[] first = Slice(member, member.Length - 4);
+		byte[] second = new byte[4 + member.Length];
+		Array.Copy(member, member.Length - 4, second, 0, 4);
+		member.CopyTo(second, 4);
+
+		GzipDecompressor decompressor = new GzipDecompressor();
+		MemoryStream output = new MemoryStream();
+		byte[] buffer = new byte[100];
+		decompressor.SetInput(first, 0, first.Length, ReadOptions.None);
+		while (decompressor.State == CompressionState.HasOutput)
+			output.Write(buffer, 0, decompressor.Deflate(buffer, 0, buffer.Length));
+		decompressor.SetInput(second, 0, second.Length, ReadOptions.None);
+		Assert.Equal(CompressionState.Finished, decompressor.State);
+
+		// The next member is parsed from the bytes that followed the trailer.
+		Assert.True(decompressor.TryReadFromStream(new MemoryStream(), buffer));
+		while (decompressor.State == CompressionState.HasOutput)
+			output.Write(buffer, 0, decompressor.Deflate(buffer, 0, buffer.Length));
+		Assert.Equal(CompressionState.Finished, decompressor.State);
+		Assert.Equal(Encoding.ASCII.GetString(text) + Encoding.ASCII.GetString(text), Encoding.ASCII.GetString(output.ToArray()));
+	}
+
 	[Fact]
 	public void HttpConnect_RequestNamesTarget_ReplyRefusedByHiddenPrefix()
 	{

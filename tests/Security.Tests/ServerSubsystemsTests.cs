@@ -457,4 +457,28 @@ public class ServerSubsystemsTests : IDisposable
 		Assert.IsType<IOException>(first);
 		Assert.IsType<IOException>(queued);
 	}
+
+	// The token is cancelled while WaitAsync, past its own cancellation check, waits for the
+	// semaphore's lock (held here through its private waiter list), so Register runs the callback
+	// inline. The cancelled wait must not take the entry a later Release hands out.
+	[Fact]
+	public void AsyncSemaphore_CancelledBeforeRegistering_LaterReleaseIsKept()
+	{
+		var semaphore = new AsyncSemaphore(0, 1);
+		object waiters = typeof(AsyncSemaphore).GetField("_waitingHandles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(semaphore);
+		var cancel = new CancellationTokenSource();
+		System.Threading.Tasks.Task wait = null;
+		var waiter = new Thread(() => wait = semaphore.WaitAsync(cancel.Token));
+		lock (waiters)
+		{
+			waiter.Start();
+			while ((waiter.ThreadState & ThreadState.WaitSleepJoin) == 0)
+				Thread.Sleep(1);
+			cancel.Cancel();
+		}
+		Assert.True(waiter.Join(5000));
+		Assert.True(wait.IsCanceled);
+		semaphore.Release();
+		Assert.Equal(1, semaphore.CurrentCount);
+	}
 }
