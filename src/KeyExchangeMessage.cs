@@ -118,9 +118,9 @@ internal class KeyExchangeMessage
 	}
 
 	/// <summary>
-	/// Gets the count of extensions in this message.
+	/// Gets the encoded length of the extensions in this message.
 	/// </summary>
-	/// <returns>The count of extensions in this message.</returns>
+	/// <returns>The summed encoded length of the extensions, in bytes.</returns>
 	public int GetExtensionsLength()
 	{
 		CheckDisposed();
@@ -147,8 +147,9 @@ internal class KeyExchangeMessage
 	public bool HasRequestContext()
 	{
 		CheckDisposed();
-		// A default segment means no context, while an empty one still counts as present.
-		return !requestContext.IsNull;
+		// An empty context (the one in the handshake) counts as absent; only a request sent after the
+		// handshake carries one.
+		return !requestContext.IsEmpty;
 	}
 
 	public override string GetDescription()
@@ -178,8 +179,8 @@ internal class KeyExchangeMessage
 
 	protected override int ComputeBodyLength()
 	{
-		// The length adds the number of extensions, not their serialized size.
-		return 1 + RequestContext.Count + GetExtensionsLength();
+		// A 1-byte context length, the context, a 2-byte extension list length and the extensions.
+		return 1 + RequestContext.Count + sizeof(UInt16) + GetExtensionsLength();
 	}
 
 	protected override RecordType GetMessageType()

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography;
+using Rebex.Security.Certificates;
 using Xunit;
 using HashingAlgorithmId = Rebex.Security.Cryptography.HashingAlgorithmId;
 using ExtensionType = Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType;
@@ -224,5 +225,70 @@ public class Tls13Tests
 		Assert.Equal(AlertLevel.Handshake, opened.Value.MessageType);
 		Assert.Equal(Hex((Segment<byte>)message), Hex(opened.Value.SecondBytes));
 		Assert.Equal(1UL, read.ReadSequence);
+	}
+
+	private static byte[] CertificateRequest(byte[] context)
+	{
+		// RFC 8446 4.3.2: context<0..255>, then extensions<2..2^16-1> holding signature_algorithms
+		// with ecdsa_secp256r1_sha256.
+		var message = new System.Collections.Generic.List<byte> { 13, 0, 0, (byte)(context.Length + 11), (byte)context.Length };
+		message.AddRange(context);
+		message.AddRange(new byte[] { 0, 8, 0, 13, 0, 4, 0, 2, 4, 3 });
+		return message.ToArray();
+	}
+
+	[Fact]
+	public void CertificateRequest_WithExtension_SerializesBackToTheBytesItWasReadFrom()
+	{
+		byte[] request = CertificateRequest(new byte[] { 1, 2 });
+		var parsed = (KeyExchangeMessage)new KeyExchangeDeserializer(new ExtensionPolicy()).Read((Segment<byte>)request).Value.GetValue();
+		var built = new KeyExchangeMessage(parsed.RequestContext, parsed.Extensions);
+		Assert.Equal(Hex((Segment<byte>)request), Hex(new KeyExchangeSerializer().Serialize(built)));
+	}
+
+	// A step with no handler of its own; it holds the transcript the handshake steps share.
+	private sealed class Step : HandshakeMessage4
+	{
+		public Step(IEntryFactory factory, Option<HandshakeWriter> records)
+			: base(factory, new CertificateSerializer(), EntryState.Client, EntryKind.Finished, 0, records)
+		{
+		}
+	}
+
+	// A client with no certificate, so a request is answered by an empty Certificate message.
+	private sealed class NoCertificate : CertificateIdentity
+	{
+		public override CertificateChain SelectClientCertificateChain(Segment<DistinguishedName> issuers, EntryState role) { return null; }
+		public override Segment<CertificateEntry> GetCertificateEntries(CertificateChain certificateChain, ChainRequestMode mode) { throw new NotSupportedException(); }
+		public override CipherInfo SignCertificateVerify(Certificate certificate, System.Collections.Generic.IEnumerable<CipherSuite> peerSchemes, Segment<byte> transcriptHash, EntryState role) { throw new NotSupportedException(); }
+		public override Option<CertificateChain> ParseCertificateChain(Segment<CertificateEntry> entries) { throw new NotSupportedException(); }
+		public override bool VerifyCertificateVerify(Certificate certificate, Segment<byte> signature, CipherSuite scheme, Segment<byte> transcriptHash, EntryState role) { throw new NotSupportedException(); }
+		public override CertificateAlert ValidateCertificateChain(CertificateChain certificateChain, HostName hostName) { throw new NotSupportedException(); }
+		public override bool IsSupportedScheme(CipherSuite scheme) { throw new NotSupportedException(); }
+		public override bool HasLeafSignatureScheme(CertificateChain certificateChain, CipherSuite scheme) { throw new NotSupportedException(); }
+		public override void Dispose() { }
+	}
+
+	[Fact]
+	public void ClientCertificate_AnsweringRequest_EntersRequestAndCertificateInTranscriptOnce()
+	{
+		// RFC 8446 4.4.1. In the handshake the request (empty context) is already in the shared
+		// transcript when the Certificate is sent.
+		byte[] requestBytes = CertificateRequest(new byte[0]);
+		var request = (KeyExchangeMessage)new KeyExchangeDeserializer(new ExtensionPolicy()).Read((Segment<byte>)requestBytes).Value.GetValue();
+		byte[] certificate = { 11, 0, 0, 4, 0, 0, 0, 0 };
+
+		using (var registry = new ProcessorRegistry())
+		using (HandshakeWriter writer = new HashServiceFactory().CreateWriter(SignatureScheme.Aes128GcmSha256))
+		using (var step = new Step(registry, OptionBase.Some(writer)))
+		{
+			step.ReceiveMessage(request);
+			var sent = new System.Collections.Generic.List<DisposableGuard>();
+			Tls13Result<System.Collections.Generic.List<DisposableGuard>> result = CertificateRequestHandler.BuildClientCertificates((Option<KeyExchangeMessage>)request, null, sent, new NoCertificate(), writer, step);
+			Assert.False(result.IsError);
+			Assert.Single(sent);
+			using (var sha = SHA256.Create())
+				Assert.Equal(Hex((Segment<byte>)sha.ComputeHash(requestBytes.Concat(certificate).ToArray())), Hex(writer.TranscriptHash));
+		}
 	}
 }
