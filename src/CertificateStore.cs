@@ -25,11 +25,8 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	const int CERT_STORE_PROV_MEMORY = 2;
 	const int CERT_STORE_PROV_SYSTEM = 10;
 	const int CERT_STORE_OPEN_EXISTING_FLAG = 0x4000;
-	/// <summary>
-	/// The system store location id sits at this bit; the ids of the current user (1) and local
-	/// machine (2) stores are one above CertificateChainEngine's CurrentUser and LocalMachine.
-	/// </summary>
-	const int CERT_SYSTEM_STORE_LOCATION_SHIFT = 16;
+	const int CERT_SYSTEM_STORE_CURRENT_USER = 0x10000;
+	const int CERT_SYSTEM_STORE_LOCAL_MACHINE = 0x20000;
 	const int CERT_STORE_ADD_NEW = 1;
 	const int CERT_STORE_ADD_REPLACE_EXISTING_INHERIT_PROPERTIES = 5;
 	const int CERT_FIND_ISSUER_NAME = 0x20004;
@@ -1100,6 +1097,11 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 
 	#region API for Windows
 
+	private static int GetSystemStoreLocation(CertificateChainEngine access)
+	{
+		return access == CertificateChainEngine.LocalMachine ? CERT_SYSTEM_STORE_LOCAL_MACHINE : CERT_SYSTEM_STORE_CURRENT_USER;
+	}
+
 	/// <summary>
 	/// Opens a system store by name.
 	/// </summary>
@@ -1107,7 +1109,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	private void OpenNativeStore(string collectionName, CertificateChainEngine access)
 	{
 		_hstore = FeatureFlags.CertOpenStore(new IntPtr(CERT_STORE_PROV_SYSTEM), X509_PKCS7_ENCODING, IntPtr.Zero,
-			CERT_STORE_OPEN_EXISTING_FLAG | (((int)access + 1) << CERT_SYSTEM_STORE_LOCATION_SHIFT), collectionName);
+			CERT_STORE_OPEN_EXISTING_FLAG | GetSystemStoreLocation(access), collectionName);
 
 		if (_hstore == IntPtr.Zero)
 			throw new CertificateException(StringUtilities.Format(StringLookup.GetString(94808), new object[] { Marshal.GetLastWin32Error() }));
@@ -1145,7 +1147,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	private static bool ExistsNative(string collectionName, CertificateChainEngine access)
 	{
 		IntPtr hstore = FeatureFlags.CertOpenStore(new IntPtr(CERT_STORE_PROV_SYSTEM), X509_PKCS7_ENCODING, IntPtr.Zero,
-			CERT_STORE_OPEN_EXISTING_FLAG | (((int)access + 1) << CERT_SYSTEM_STORE_LOCATION_SHIFT), collectionName);
+			CERT_STORE_OPEN_EXISTING_FLAG | GetSystemStoreLocation(access), collectionName);
 
 		if (hstore == IntPtr.Zero)
 		{
