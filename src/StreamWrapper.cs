@@ -106,10 +106,16 @@ internal sealed class StreamWrapper : IConnection, IAsyncReader, IAsyncSource, I
 	{
 		try
 		{
-			// Shutdown comes before close so the peer receives an end of stream; any failure is
-			// swallowed so CloseAsync never faults.
-			await TaskExtensions2.ConfigureAwait(this.ShutdownOutputAsync(), false);
-			await TaskExtensions2.ConfigureAwait(this.gate.RunClose(new System.Func<System.Threading.Tasks.Task>(this.CloseSocketAsync)), false);
+			// Shutdown comes before close so the peer receives an end of stream; the close runs
+			// even when the shutdown fails, and any failure is swallowed so CloseAsync never faults.
+			try
+			{
+				await TaskExtensions2.ConfigureAwait(this.ShutdownOutputAsync(), false);
+			}
+			finally
+			{
+				await TaskExtensions2.ConfigureAwait(this.gate.RunClose(new System.Func<System.Threading.Tasks.Task>(this.CloseSocketAsync)), false);
+			}
 		}
 		catch (System.Exception)
 		{

@@ -198,6 +198,45 @@ public class HttpAndProxyTests
 		}
 	}
 
+	// On a kept-alive connection a read larger than what has arrived returns the bytes that came.
+	[Fact]
+	public void SocketReader_ReadLargerThanArrived_ReturnsWhatArrived()
+	{
+		TcpListener listener = Listen();
+		try
+		{
+			using (DirectHttpClient client = new DirectHttpClient(PortOf(listener)))
+			using (ProxiedSocket socket = new ProxiedSocket())
+			{
+				client.Timeout = 1000;
+				socket.Connect(new IPEndPoint(IPAddress.Loopback, PortOf(listener)));
+				using (Socket peer = Accept(listener))
+				{
+					SocketReader reader = new SocketReader(socket, client);
+					byte[] message = Encoding.ASCII.GetBytes("short body");
+					peer.Send(message);
+					byte[] received = new byte[64];
+					Assert.Equal(message.Length, reader.Receive(received, 0, received.Length));
+					Assert.Equal(message, Slice(received, message.Length));
+				}
+			}
+		}
+		finally
+		{
+			listener.Stop();
+		}
+	}
+
+	// A never-connected socket fails its shutdown; closing the wrapper still disposes it.
+	[Fact]
+	public void StreamWrapper_ShutdownFails_SocketStillClosed()
+	{
+		Socket raw = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+		StreamWrapper wrapper = new StreamWrapper(new SocketWrapper(raw));
+		wrapper.Dispose();
+		Assert.Throws<ObjectDisposedException>(() => raw.Available);
+	}
+
 	// A SOCKS5 listener as the program runs one: each accepted socket gets a SocksClientSession.
 	private sealed class SocksProxy : IDisposable
 	{

@@ -184,8 +184,8 @@ namespace Rebex.Net
         /// </summary>
         public int Receive(byte[] buffer, int offset, int count)
         {
-            // Buffered bytes are used first, then the socket is read until count is filled or the
-            // connection closes, so this can block across several packets.
+            // Buffered bytes are returned first; only when none are buffered is the socket read,
+            // once, so this returns what has arrived instead of waiting for count bytes.
             int total = 0;
             if (_offset < _total)
             {
@@ -198,7 +198,7 @@ namespace Rebex.Net
                 count -= fetched;
             }
 
-            while (count > 0)
+            while (count > 0 && total == 0)
             {
                 var got = ReceiveFromSocket(buffer, offset, count);
                 if (got == 0)
