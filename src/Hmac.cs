@@ -123,6 +123,7 @@ internal class Hmac : IHashAlgorithm, IDisposable
 
     public void Dispose()
     {
-        this.inner.Dispose();
+        if (this.inner != null)
+            this.inner.Dispose();
     }
 }

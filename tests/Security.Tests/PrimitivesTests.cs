@@ -275,6 +275,18 @@ public class PrimitivesTests
 	}
 
 	[Fact]
+	public void Hmac_DisposedBeforeAnyDataOrAfterReset_DoesNotThrow()
+	{
+		// An SSL 3.0 record MAC released before it sealed a record, and one released after Reset.
+		var unused = new Hmac(HashingAlgorithmId.SHA1, new byte[20], Ssl3MacMode.Record);
+		Assert.Null(Record.Exception(() => unused.Dispose()));
+		var reset = new Hmac(HashingAlgorithmId.MD5, new byte[16], Ssl3MacMode.Record);
+		reset.HashCore2(new byte[8], 0, 8);
+		reset.Reset();
+		Assert.Null(Record.Exception(() => reset.Dispose()));
+	}
+
+	[Fact]
 	public void OpenSshBcryptPbkdf_MatchesReference()
 	{
 		// bcrypt_pbkdf("password", "salt", 4 rounds, 32 bytes) as OpenSSH and pyca/bcrypt give it;
