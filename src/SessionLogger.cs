@@ -74,21 +74,20 @@ public class SessionLogger
 	}
 
 	/// <summary>
-	/// Each getter returns a differently named task stream; callers get exactly the mapping shown
-	/// here.
+	/// Each getter returns the task stream of the same name.
 	/// </summary>
 	public Stream GetStandardOutput()
-	{
-		return task.StandardInput;
-	}
-
-	public Stream GetStandardError()
 	{
 		return task.StandardOutput;
 	}
 
-	public Stream GetStandardInput()
+	public Stream GetStandardError()
 	{
 		return task.StandardError;
+	}
+
+	public Stream GetStandardInput()
+	{
+		return task.StandardInput;
 	}
 }

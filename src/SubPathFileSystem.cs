@@ -122,8 +122,8 @@ internal class SubPathFileSystem : FileSystemBase
     public override void CopyItem(string sourcePath, string destinationPath)
     {
         // The root itself may never be moved or renamed. This is checked before mapping, on the
-        // remote form.
-        if (sourcePath == StringLookup.GetString(24508))
+        // remote form as MapPath normalizes it.
+        if (this.virtualSyntax.Combine(sourcePath, "") == StringLookup.GetString(24508))
             throw new ErrorCodeException(ErrorKind.AccessDenied, StringLookup.GetString(91226));
         sourcePath = this.MapPath(sourcePath, true);
         destinationPath = this.MapPath(destinationPath, true);
@@ -132,7 +132,7 @@ internal class SubPathFileSystem : FileSystemBase
 
     public override void MoveItem(string sourcePath, string destinationPath)
     {
-        if (sourcePath == StringLookup.GetString(24508))
+        if (this.virtualSyntax.Combine(sourcePath, "") == StringLookup.GetString(24508))
             throw new ErrorCodeException(ErrorKind.AccessDenied, StringLookup.GetString(91262));
         sourcePath = this.MapPath(sourcePath, true);
         destinationPath = this.MapPath(destinationPath, true);

@@ -444,7 +444,7 @@ internal class TransferSession : ISshWriter, ISshSession
     }
     private void PumpError()
     {
-        // Error output goes out as extended data type 2.
-        PumpData(new int?(2), errorBuffer.Reader);
+        // Error output goes out as extended data type 1, SSH's stderr.
+        PumpData(new int?(1), errorBuffer.Reader);
     }
 }

@@ -22,12 +22,13 @@ public class ServerSubsystemsTests : IDisposable
 		public IFileSystem FileSystem;
 		public string Home = "/";
 		public List<Exception> Errors = new List<Exception>();
+		public Func<string[], SessionLogger, int> Command; // an external command handler, run for every command
 		public T GetOption<T>(ConnectionPhase option, T defaultValue) { return defaultValue; }
 		public IFileSystem GetFileSystem() { return FileSystem; }
 		public string GetHomeDirectory() { return Home; }
 		public object Account { get { return null; } }
 		public string UserName { get { return "tester"; } }
-		public bool TryExecuteCommand(ISshSession session, ILogSink2 log, string command, CommandLineParser parser, out int exitCode, out ISshChannel channel) { exitCode = 0; channel = null; return false; }
+		public bool TryExecuteCommand(ISshSession session, ILogSink2 log, string command, CommandLineParser parser, out int exitCode, out ISshChannel channel) { exitCode = 0; channel = Command == null ? null : new CommandTask(session, command, new string[0], Command); return channel != null; }
 		public Encoding GetEncoding() { return new UTF8Encoding(false); }
 		public void ReportError(ISshStream stream, Exception error) { lock (Errors) Errors.Add(error); }
 		public void Log(LogLevel level, string format, params object[] args) { }
@@ -39,11 +40,12 @@ public class ServerSubsystemsTests : IDisposable
 		private readonly MemoryStream data = new MemoryStream();
 		public readonly ManualResetEvent Closed = new ManualResetEvent(false);
 		public int? ExitCode;
+		public int? ExtendedType; // the type of the last extended data sent
 		public bool IsClosed { get { return Closed.WaitOne(0); } }
 		public int ChannelId { get { return 0; } }
 		public string ClientVersion { get { return "SSH-2.0-Test"; } }
 		public int Write4(byte[] buffer, int offset, int count) { lock (data) { data.Write(buffer, offset, count); Monitor.PulseAll(data); } return count; }
-		public int Write3(int channel, byte[] buffer, int offset, int count) { return count; }
+		public int Write3(int channel, byte[] buffer, int offset, int count) { ExtendedType = channel; return count; }
 		public void AdjustWindow() { }
 		public void Close(int? exitCode) { ExitCode = exitCode; Closed.Set(); }
 		public void SendEof() { }
@@ -336,6 +338,30 @@ public class ServerSubsystemsTests : IDisposable
 	}
 
 	[Fact]
+	public void Command_HandlerWritesStandardOutput_ClientGetsItAsData()
+	{
+		var transport = UserTransport();
+		transport.Command = (args, console) => { console.GetStandardOutput().Write(new[] { (byte)'o', (byte)'k' }, 0, 2); return 0; };
+		var channel = new Channel();
+		Exec(transport, channel, "hello");
+		Assert.True(channel.Closed.WaitOne(10000));
+		Assert.Equal(0, channel.ExitCode);
+		Assert.Equal("ok", channel.Text);
+	}
+
+	[Fact]
+	public void Command_HandlerWritesStandardError_ClientGetsItAsStderr()
+	{
+		var transport = UserTransport();
+		transport.Command = (args, console) => { console.GetStandardError().Write(new[] { (byte)'e' }, 0, 1); return 0; };
+		var channel = new Channel();
+		Exec(transport, channel, "hello");
+		Assert.True(channel.Closed.WaitOne(10000));
+		Assert.Equal(1, channel.ExtendedType); // SSH_EXTENDED_DATA_STDERR
+		Assert.Equal("", channel.Text);
+	}
+
+	[Fact]
 	public void Scp_UploadsAFileIntoTheUsersRoot()
 	{
 		var channel = new Channel();
@@ -369,6 +395,14 @@ public class ServerSubsystemsTests : IDisposable
 		session.CloseInput();
 		Assert.True(channel.Closed.WaitOne(10000));
 		Assert.Equal(0, channel.ExitCode);
+	}
+
+	[Fact]
+	public void SubPathFileSystem_MoveOfTheRootWithATrailingSeparator_IsRefused()
+	{
+		var fs = new SubPathFileSystem(root, new LocalFileSystem());
+		// the root's name (a hidden text, #24508) followed by a separator
+		Assert.Equal(ErrorKind.AccessDenied, Assert.Throws<ErrorCodeException>(() => fs.MoveItem(Name(24508) + "/", "/x")).ErrorCode);
 	}
 
 	// ---- tunnel ----
