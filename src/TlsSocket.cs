@@ -761,7 +761,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	public IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
-		return CompletedTasks.BeginInvoke<int>(() => Send(buffer, offset, size, socketFlags), callback, state);
+		return CompletedTasks.BeginInvoke<int>(() => Receive(buffer, offset, size, socketFlags), callback, state);
 	}
 
 	public int EndReceive(IAsyncResult asyncResult)
@@ -787,7 +787,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	public IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
-		return CompletedTasks.BeginInvoke<int>(() => Receive(buffer, offset, size, socketFlags), callback, state);
+		return CompletedTasks.BeginInvoke<int>(() => Send(buffer, offset, size, socketFlags), callback, state);
 	}
 
 	public int EndSend(IAsyncResult asyncResult)

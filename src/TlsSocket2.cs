@@ -148,12 +148,12 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     public EndPoint LocalEndPoint
     {
-        get { return innerSocket.RemoteEndPoint; }
+        get { return innerSocket.LocalEndPoint; }
     }
 
     public EndPoint RemoteEndPoint
     {
-        get { return innerSocket.LocalEndPoint; }
+        get { return innerSocket.RemoteEndPoint; }
     }
 
     #region advanced 
@@ -1053,7 +1053,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     public IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
     {
-        SendState operation = new SendState();
+        ReceiveState operation = new ReceiveState();
         operation.buffer = buffer;
         operation.offset = offset;
         operation.size = size;
@@ -1101,7 +1101,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
 
     public IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
     {
-        ReceiveState operation = new ReceiveState();
+        SendState operation = new SendState();
         operation.buffer = buffer;
         operation.offset = offset;
         operation.size = size;
@@ -1289,8 +1289,8 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     #region Operation state
 
     /// <summary>
-    /// Holds the arguments for one BeginReceive call until Execute runs, which forwards to the
-    /// four-argument send-path overload.
+    /// Holds the arguments for one BeginSend call until Execute runs, which forwards to the
+    /// four-argument Send overload.
     /// </summary>
     private sealed class SendState
     {
@@ -1307,8 +1307,8 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     }
 
     /// <summary>
-    /// Holds the arguments for one BeginSend call until Execute runs, which forwards to the
-    /// four-argument Send overload.
+    /// Holds the arguments for one BeginReceive call until Execute runs, which forwards to the
+    /// four-argument Receive overload.
     /// </summary>
     private sealed class ReceiveState
     {

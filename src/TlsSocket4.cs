@@ -79,6 +79,8 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		streamProvider = Option<IStreamProvider>.Empty;
 		certificateChainProvider = Option<ICertificateChainProvider>.Empty;
 		cipherProvider = Option<ITlsCipherProvider>.Empty;
+		tlsStream = Option<IAsyncConnection>.Empty;
+		ownedConnection = Option<IAsyncConnection>.Empty;
 		innerTlsSocket = context.Transport ?? new TlsSocket3();
 		closeUnderlyingSocket = context.Transport == null;
 		Settings = innerTlsSocket.SecurityParameters;
@@ -392,7 +394,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		get
 		{
-			return socket.RemoteEndPoint;
+			return socket.LocalEndPoint;
 		}
 	}
 
@@ -400,7 +402,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 	{
 		get
 		{
-			return socket.LocalEndPoint;
+			return socket.RemoteEndPoint;
 		}
 	}
 
@@ -848,7 +850,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		Segment<byte> segment = ArrayExtensions.SliceRange<byte>(buffer, offset, size);
 		try
 		{
-			Task task = (tlsStream.IsSome ? ((IAsyncReader)tlsStream.GetValue()).ReadSegmentAsync((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncReader)connection).ReadSegmentAsync((ArraySegment<byte>)segment), Timeout));
+			Task task = (tlsStream.IsSome ? ((IAsyncSource)tlsStream.GetValue()).ReadSegmentAsync2((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncSource)connection).ReadSegmentAsync2((ArraySegment<byte>)segment), Timeout));
 			return CreateAsyncResult(asyncCallback, state, task);
 		}
 		catch (AlertException ex)
@@ -867,7 +869,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 		Segment<byte> segment = ArrayExtensions.SliceRange<byte>(buffer, offset, size);
 		try
 		{
-			Task task = (tlsStream.IsSome ? ((IAsyncSource)tlsStream.GetValue()).ReadSegmentAsync2((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncSource)connection).ReadSegmentAsync2((ArraySegment<byte>)segment), Timeout));
+			Task task = (tlsStream.IsSome ? ((IAsyncReader)tlsStream.GetValue()).ReadSegmentAsync((ArraySegment<byte>)segment) : TaskExtensions2.WithTimeout<int>(((IAsyncReader)connection).ReadSegmentAsync((ArraySegment<byte>)segment), Timeout));
 			return CreateAsyncResult(asyncCallback, state, task);
 		}
 		catch (AlertException ex)

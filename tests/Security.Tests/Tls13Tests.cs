@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using Rebex.Security.Certificates;
 using Xunit;
@@ -289,6 +291,36 @@ public class Tls13Tests
 			Assert.Single(sent);
 			using (var sha = SHA256.Create())
 				Assert.Equal(Hex((Segment<byte>)sha.ComputeHash(requestBytes.Concat(certificate).ToArray())), Hex(writer.TranscriptHash));
+		}
+	}
+
+	[Fact]
+	public void Tls13Socket_BeginReceiveAndBeginSend_ReceiveFromAndSendToThePeer()
+	{
+		// Before the handshake the socket passes bytes through its connection unchanged.
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+		{
+			client.Connect(listener.LocalEndpoint);
+			using (Socket peer = listener.AcceptSocket())
+			{
+				listener.Stop();
+				peer.ReceiveTimeout = 10000;
+				var socket = new TlsSocket4(new HandshakeContext2(new SocketConnection(client), new SocketWrapper(client), new TlsSocket3(client), TlsSession2.Instance), NullLogger.Instance);
+				// TlsSocket3 copies its timeout to the socket it switches to.
+				socket.Timeout = 10000;
+
+				peer.Send(new byte[] { 1, 2, 3 });
+				byte[] received = new byte[3];
+				Assert.Equal(3, socket.EndReceive(socket.BeginReceive(received, 0, 3, SocketFlags.None, null, null)));
+				Assert.Equal(new byte[] { 1, 2, 3 }, received);
+
+				Assert.Equal(2, socket.EndSend(socket.BeginSend(new byte[] { 4, 5 }, 0, 2, SocketFlags.None, null, null)));
+				byte[] sent = new byte[2];
+				Assert.Equal(2, peer.Receive(sent));
+				Assert.Equal(new byte[] { 4, 5 }, sent);
+			}
 		}
 	}
 }

@@ -183,4 +183,23 @@ public class TlsTests
 			Assert.NotNull(pair.ClientError);
 		}
 	}
+
+	[Fact]
+	public void BeginSendAndBeginReceive_AfterHandshake_DataPassesToThePeer()
+	{
+		const TlsCipherSuite Suite = TlsCipherSuite.DH_anon_WITH_3DES_EDE_CBC_SHA;
+		using (Pair pair = new Pair(Settings(TlsVersion.SSL30, Suite), Settings(TlsVersion.SSL30, Suite)))
+		{
+			pair.Handshake();
+			Assert.Null(pair.ClientError);
+
+			byte[] data = System.Text.Encoding.ASCII.GetBytes("async data");
+			byte[] received = new byte[data.Length];
+			IAsyncResult receive = pair.Server.BeginReceive(received, 0, received.Length, SocketFlags.None, null, null);
+			IAsyncResult send = pair.Client.BeginSend(data, 0, data.Length, SocketFlags.None, null, null);
+			Assert.Equal(data.Length, pair.Client.EndSend(send));
+			Assert.Equal(data.Length, pair.Server.EndReceive(receive));
+			Assert.Equal("async data", System.Text.Encoding.ASCII.GetString(received));
+		}
+	}
 }
