@@ -1074,12 +1074,13 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 	{
 		if (disposing)
 		{
-			// Closing the wrapper also sets the cached list to null, so later list-based
-			// operations on the store cannot run.
+			// Closing the wrapper frees the handle it owns, so _hstore is cleared with it, and the
+			// cached list is set to null, so later list-based operations on the store cannot run.
 			if (_store != null)
 			{
 				_store.Close();
 				_store = null;
+				_hstore = IntPtr.Zero;
 				entries = null;
 			}
 		}

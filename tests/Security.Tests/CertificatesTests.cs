@@ -222,6 +222,21 @@ public class CertificatesTests
 		}
 	}
 
+	[Fact]
+	public void RecipientInfoCollection_ReplacedItem_IsBoundToTheEnvelope()
+	{
+		EnvelopedData envelope = new EnvelopedData();
+		RecipientInfoCollection recipients = new RecipientInfoCollection(envelope);
+		recipients.Add(new KeyAgreeRecipientInfo());
+		KeyAgreeRecipientInfo replacement = new KeyAgreeRecipientInfo();
+
+		recipients.ReplaceItem(0, replacement);
+
+		Assert.Same(envelope, replacement.Envelope);
+		Assert.True(recipients.RemoveItem(replacement));
+		Assert.Equal(0, recipients.Count);
+	}
+
 	// The current user's location is CertificateChainEngine value 0, the default of the name-only
 	// constructors. Here the store name then maps to a hidden text, so opening it fails later.
 	[Fact]

@@ -146,6 +146,23 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <exclude/>
+		internal override void SetItem (int index, RecipientInfo value)
+		{
+			if (value == null)
+			{
+				throw new System.ArgumentNullException(StringLookup.GetString(72947));
+			}
+			if (value.Envelope != null)
+			{
+				throw new System.Security.Cryptography.CryptographicException (StringLookup.GetString(70202));
+			}
+
+			base.SetItem (index, value);
+
+			value.SetEnvelope(_envelopedData);
+		}
+
+		/// <exclude/>
 		internal override void ReplaceItem(int index, RecipientInfo newValue)
 		{
 			RecipientInfo existingValue = this[index];
@@ -158,8 +175,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 			RecipientInfo item = newValue;
 
-			// Unlike InsertItem and Insert, this path neither checks newValue for null or an existing
-			// envelope nor binds it to _envelopedData.
+			// Goes through the indexer, so SetItem checks newValue and binds it to _envelopedData
+			// before the old item is detached.
 			this[index] = item;
 
 			existingValue.SetEnvelope(null);
