@@ -135,6 +135,14 @@ public class TlsTests
 			byte[] download = System.Text.Encoding.ASCII.GetBytes("reply from the server");
 			pair.Server.Send(download, 0, download.Length);
 			Assert.Equal(download, ReceiveExactly(pair.Client, download.Length));
+
+			// The asynchronous calls take the same paths: BeginSend sends and BeginReceive receives.
+			byte[] received = new byte[download.Length];
+			IAsyncResult receive = pair.Server.BeginReceive(received, 0, received.Length, SocketFlags.None, null, null);
+			IAsyncResult sent = pair.Client.BeginSend(download, 0, download.Length, SocketFlags.None, null, null);
+			Assert.Equal(download.Length, pair.Client.EndSend(sent));
+			Assert.Equal(download.Length, pair.Server.EndReceive(receive));
+			Assert.Equal("reply from the server", System.Text.Encoding.ASCII.GetString(received));
 		}
 	}
 
@@ -181,25 +189,6 @@ public class TlsTests
 			TlsException server = Assert.IsType<TlsException>(pair.ServerError);
 			Assert.IsType<ArgumentException>(server.InnerException);
 			Assert.NotNull(pair.ClientError);
-		}
-	}
-
-	[Fact]
-	public void BeginSendAndBeginReceive_AfterHandshake_DataPassesToThePeer()
-	{
-		const TlsCipherSuite Suite = TlsCipherSuite.DH_anon_WITH_3DES_EDE_CBC_SHA;
-		using (Pair pair = new Pair(Settings(TlsVersion.SSL30, Suite), Settings(TlsVersion.SSL30, Suite)))
-		{
-			pair.Handshake();
-			Assert.Null(pair.ClientError);
-
-			byte[] data = System.Text.Encoding.ASCII.GetBytes("async data");
-			byte[] received = new byte[data.Length];
-			IAsyncResult receive = pair.Server.BeginReceive(received, 0, received.Length, SocketFlags.None, null, null);
-			IAsyncResult send = pair.Client.BeginSend(data, 0, data.Length, SocketFlags.None, null, null);
-			Assert.Equal(data.Length, pair.Client.EndSend(send));
-			Assert.Equal(data.Length, pair.Server.EndReceive(receive));
-			Assert.Equal("async data", System.Text.Encoding.ASCII.GetString(received));
 		}
 	}
 }
