@@ -95,6 +95,8 @@ internal class Hmac : IHashAlgorithm, IDisposable
 
     public byte[] HashFinal2()
     {
+        if (this.inner == null)
+            this.HashCore2(new byte[0], 0, 0);
         return this.ComputeHmac(this.inner);
     }
 

@@ -287,6 +287,18 @@ public class PrimitivesTests
 	}
 
 	[Fact]
+	public void Hmac_EmptyMessageOrAfterReset_GivesMacOfZeroBytes()
+	{
+		// SSL 3.0 record MACs over no data: H(key + pad2 + H(key + pad1)) with a zero key.
+		var empty = new Hmac(HashingAlgorithmId.SHA1, new byte[20], Ssl3MacMode.Record);
+		Assert.Equal("cc6373c7f8f2b836f709a6243183314c17e24fd1", Hex(empty.HashFinal2()));
+		var reset = new Hmac(HashingAlgorithmId.MD5, new byte[16], Ssl3MacMode.Record);
+		reset.HashCore2(new byte[8], 0, 8);
+		reset.Reset();
+		Assert.Equal("0dd63c1140e878814cabf2dff9981e11", Hex(reset.HashFinal2()));
+	}
+
+	[Fact]
 	public void OpenSshBcryptPbkdf_MatchesReference()
 	{
 		// bcrypt_pbkdf("password", "salt", 4 rounds, 32 bytes) as OpenSSH and pyca/bcrypt give it;
