@@ -15,7 +15,11 @@ class SegmentXor
 			throw new ArgumentException(StringLookup.GetString(127024));
 
 		// Combines the left and right bytes into output over the shared length.
-		ByteArrayUtilities.XorBlock(left.GetArray(), 0, right.GetArray(), 0, output.GetArray(), 0, left.Count);
+		// A chained output is written through a flat copy and copied back into its parts.
+		Segment<byte> target = output.Flatten();
+		ByteArrayUtilities.XorBlock(left.GetArray(), 0, right.GetArray(), 0, target.Array, target.Offset, left.Count);
+		if (!output.IsContiguous)
+			target.CopyTo(output);
 		return output;
 	}
 }
