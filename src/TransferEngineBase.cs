@@ -541,13 +541,16 @@ internal abstract class TransferEngineBase
     /// <summary>
     /// This method runs when a directory's target cannot be made. It walks back over the
     /// directory's contents, which sit just before it in ProcessedItems, and counts their files and
-    /// bytes as processed so the totals still add up. It stops at the first non-file outside the
+    /// bytes as processed so the totals still add up. It stops at the first item outside the
     /// directory's path.
     /// </summary>
     private void SkipDirectoryContents()
     {
         string directoryPath = ProcessedItems[processedIndex].CurrentPath;
         LogMessage(StringLookup.GetString(47273), directoryPath);
+        // Contents start with the directory's path and a separator, so a sibling such as "a.txt"
+        // beside "a" is not taken for content.
+        string contentsPrefix = directoryPath.TrimEnd(SourceSeparators) + sourceSeparator;
 
         // The scan starts one step below the directory's own slot. After the loop the index is
         // moved forward by one, so it points at the last item the scan consumed, and the caller's
@@ -556,14 +559,12 @@ internal abstract class TransferEngineBase
         while (processedIndex >= 0)
         {
             PendingItem item = ProcessedItems[processedIndex];
+            if (!StartsWithPath(item.CurrentPath, contentsPrefix))
+                break;
             if (item.CurrentItem.IsFile)
             {
                 State.FilesProcessed += 1;
                 State.BytesProcessed += item.CurrentItem.Length;
-            }
-            else if (!StartsWithPath(item.CurrentPath, directoryPath))
-            {
-                break;
             }
             processedIndex--;
         }

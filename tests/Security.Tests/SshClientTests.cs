@@ -81,6 +81,55 @@ public class SshClientTests
 		public Item(string name) : base(name) { }
 	}
 
+	// A transfer batch needs an engine and requests, which the library only defines abstractly,
+	// so these doubles upload from the local disk to a remote side that refuses to make
+	// directories and records the files it is sent; every problem is skipped.
+	private sealed class Request : RequestItem
+	{
+		public Request(string path) : base(new PathFilter(path, "*")) { BaseDirectory = path; IsPartial = true; IsRecursive = true; }
+		protected override char[] SeparatorChars => new[] { '/' };
+		protected override string RootPath => "/";
+	}
+
+	private sealed class Uploader : TransferEngineBase
+	{
+		public readonly List<string> Uploaded = new List<string>();
+		public void Upload(params string[] paths)
+		{
+			TransferItemCollection batch = new TransferItemCollection();
+			foreach (string path in paths)
+				batch.Add(new Request(path));
+			StartBatch(TransferAction.Uploading, batch, "/", TransferMethod.Copy, Phase.Start, LinkProcessingMode.Skip, ExistingFileMode.Overwrite, null);
+		}
+		protected override bool CanResolveLinks => false;
+		protected override char PrimarySeparator => '/';
+		protected override char AlternateSeparator => '/';
+		protected override char[] InvalidCharacters => new char[0];
+		protected override string ConvertPath(string path) => path;
+		protected override FileItem ResolveItem(string path, bool strict, FileItem original) => throw new NotSupportedException();
+		protected override FileItem GetItem(string path, FileItem original) => null;
+		protected override int CountEntries(PendingItem item, bool enqueue) => throw new NotSupportedException();
+		protected override bool HasProblemHandler() => true;
+		protected override Exception CreateException(string message) => new InvalidOperationException(message);
+		protected override Exception CreateProblem(string message, Exception innerException, TransferProblemType problemType) => new Exception(message, innerException);
+		protected override void CreateRemoteDirectory(string path) => throw new TransferException("refused", null);
+		protected override long UploadFile(FileItem source, FileItem target, string sourcePath, string targetPath, bool overwrite) { Uploaded.Add(targetPath); return source.Length; }
+		protected override long UploadFile(FileItem source, FileItem target, string sourcePath, string targetPath, long sourceOffset, long targetOffset) => throw new NotSupportedException();
+		protected override long DownloadFile(FileItem source, FileItem target, string sourcePath, string targetPath, bool overwrite) => throw new NotSupportedException();
+		protected override long DownloadFile(FileItem source, FileItem target, string sourcePath, string targetPath, long sourceOffset, long targetOffset) => throw new NotSupportedException();
+		protected override void CreateLink(FileItem item, string path) => throw new NotSupportedException();
+		protected override void ThrowIfCancelled() { }
+		protected override Exception WrapException(Exception error) => null;
+		protected override void OnProblem(ProblemReport report, FileItem remoteItem, FileItem localItem) => report.Reaction = BatchProblemReactions.Skip;
+		protected override object UserState => null;
+		protected override bool ReportsStartEvents => false;
+		protected override bool ReportsProgressCounters => false;
+		protected override bool ReportsCompletionEvents => false;
+		protected override void RaiseOperationStarted(object e) { }
+		protected override void RaiseProgressChanged(object e) { }
+		protected override void RaiseItemCompleted(object e) { }
+	}
+
 	private static byte[] Serialize(ChannelPacket packet)
 	{
 		BinaryBuffer buffer = new BinaryBuffer();
@@ -356,6 +405,28 @@ public class SshClientTests
 
 			Assert.False(new LocalItem(Path.Combine(root, "missing")).Exists);
 			Assert.Throws<InvalidOperationException>(() => new LocalItem(Path.Combine(root, "missing")).Length);
+		}
+		finally
+		{
+			Directory.Delete(root, true);
+		}
+	}
+
+	[Fact]
+	public void TransferBatch_SkippedDirectory_LeavesFilesOfOtherRequests()
+	{
+		string root = Path.Combine(Path.GetTempPath(), "ssh-client-tests-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(Path.Combine(root, "a"));
+		try
+		{
+			File.WriteAllBytes(Path.Combine(root, "a", "f.txt"), new byte[3]);
+			File.WriteAllBytes(Path.Combine(root, "a.txt"), new byte[5]);
+
+			// "a" cannot be made on the remote side, so it is skipped with its contents; the file
+			// "a.txt" of the second request lies just before them and is outside "a".
+			Uploader uploader = new Uploader();
+			uploader.Upload(Path.Combine(root, "a"), Path.Combine(root, "a.txt"));
+			Assert.Equal(new[] { "/a.txt" }, uploader.Uploaded);
 		}
 		finally
 		{
