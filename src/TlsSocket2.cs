@@ -1173,17 +1173,16 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
         closed = true;
         TlsHandshake tls = connection;
         connection = null;
-        // When a TLS layer exists, Abort tears it down and the owned stream reference is dropped
-        // without being disposed here. The owned stream is disposed only when no TLS layer was
-        // active.
+        // When a TLS layer exists, Abort tears it down; the owned stream is then disposed whether
+        // or not a TLS layer was active, and the reference is dropped.
         if (tls != null)
         {
             tls.Abort();
-            ownedStream = null;
         }
         if (ownedStream != null)
         {
             ownedStream.Dispose();
+            ownedStream = null;
         }
     }
 
@@ -1210,7 +1209,7 @@ internal class TlsSocket2 : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConne
     }
 
     /// <summary>
-    /// The stream is disposed on Close only if no TLS layer is active at that time.
+    /// The stream is disposed on Close.
     /// </summary>
     public void SetOwnedStream(IConnection stream)
     {

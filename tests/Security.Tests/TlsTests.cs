@@ -143,6 +143,13 @@ public class TlsTests
 			Assert.Equal(download.Length, pair.Client.EndSend(sent));
 			Assert.Equal(download.Length, pair.Server.EndReceive(receive));
 			Assert.Equal("reply from the server", System.Text.Encoding.ASCII.GetString(received));
+
+			// Close disposes the owned stream after the handshake too. A NoDelay lazy transport
+			// (the kind TlsSocket3 owns) builds its connection on Dispose only to dispose it.
+			bool disposed = false;
+			pair.Client.SetOwnedStream(new LazyTransport(() => { disposed = true; return NullConnection.Instance; }, ConnectionOptions.NoDelay));
+			pair.Client.Close();
+			Assert.True(disposed);
 		}
 	}
 
