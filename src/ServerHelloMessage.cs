@@ -68,7 +68,7 @@ internal class ServerHelloMessage : HandshakeMessage2, IExtensionCollection
 		this.messageExtensions = extensions;
 		this.loggerContext = ExtensionCollection.Create(extensions);
 		// This is a retry request only when the whole random equals the constant exactly.
-		this.isServerHelloRetryRequest = ByteArrayUtilities.ArrayEquals(Random.ToArray(), Tls13Constants.EmptyHashSalt);
+		this.isServerHelloRetryRequest = ByteArrayUtilities.ArrayEquals(Random.ToArray(), Tls13Constants.HelloRetryRequestRandom);
 		// The marker checks run once here. The random is not reassigned later, so the cached
 		// result stays valid.
 		this.containsHelloRetryRequestRandomValue = MatchesRetryRandom() || MatchesDowngradeRandom();

@@ -36,6 +36,7 @@ internal static class Tls13Constants
 	public static readonly byte[] DowngradeMarkerTls12;
 	public static readonly byte[] DowngradeMarkerTls11;
 	public static byte[] EmptyHashSalt;
+	public static readonly byte[] HelloRetryRequestRandom;
 
 	[FieldOnly]
 	private static ProtocolLabel clientEarlyTraffic;
@@ -138,6 +139,8 @@ internal static class Tls13Constants
 		// The salt is computed once here; EmptyHashSalt is a writable field, so callers must not
 		// replace or change it.
 		EmptyHashSalt = HashComputer2.ComputeHash(HashingAlgorithmId.SHA256, Encoding.ASCII.GetBytes(StringLookup.GetString(54609)));
+		// A HelloRetryRequest carries SHA-256 of HelloRetryRequestName as its random (RFC 8446 4.1.3).
+		HelloRetryRequestRandom = HashComputer2.ComputeHash(HashingAlgorithmId.SHA256, Encoding.ASCII.GetBytes(HelloRetryRequestName));
 
 		// The labels are created from lookup strings, not from the constants above, so the two
 		// sets are kept in step by hand.

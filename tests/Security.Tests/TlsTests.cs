@@ -153,6 +153,23 @@ public class TlsTests
 		}
 	}
 
+	// RFC 8446 4.1.3: a TLS 1.3 ServerHello whose random is SHA-256 of "HelloRetryRequest" is a
+	// HelloRetryRequest.
+	[Fact]
+	public void ServerHello_WithHelloRetryRequestRandom_IsRetryRequest()
+	{
+		// Header, version 3.3, random, empty session id, suite 13 01, no compression, no extensions.
+		byte[] message = new byte[44];
+		message[0] = 2;
+		message[3] = 40;
+		message[4] = message[5] = 3;
+		HexToBytes("CF21AD74E59A6111BE1D8C021E65B891C2A211167ABB8C5E079E09E2C8A8339C").CopyTo(message, 6);
+		message[39] = 0x13;
+		message[40] = 0x01;
+		ServerHelloMessage hello = (ServerHelloMessage)new ServerHelloReader(new ExtensionPolicy()).Read((Segment<byte>)message).Value.GetValue();
+		Assert.True(hello.IsRetryRequest);
+	}
+
 	[Fact]
 	public void Handshake_NoCommonSuite_ServerRefusesAndClientGetsHandshakeFailureAlert()
 	{
