@@ -129,9 +129,9 @@ internal class ScpSink : TerminalSessionBase
             ItemInfo item;
             if (sinkMode)
             {
-                // A target with no '/' that is not an existing directory is taken to name a file,
-                // so the parent is used as the directory to receive into.
-                if (path.IndexOf('/') < 0)
+                // A target that is not an existing directory is taken to name a file, so the parent
+                // is used as the directory to receive into; a recursive target with a '/' is made.
+                if (!recursive || path.IndexOf('/') < 0)
                 {
                     // does the target directory exist?
                     item = fileSystem.GetItemInfo(currentPath);

@@ -365,7 +365,7 @@ public class ServerSubsystemsTests : IDisposable
 	public void Scp_UploadsAFileIntoTheUsersRoot()
 	{
 		var channel = new Channel();
-		ISshWriter session = Exec(UserTransport(), channel, Name(116088) + " --" + Name(130601) + " /up");
+		ISshWriter session = Exec(UserTransport(), channel, Name(116088) + " --" + Name(130601) + " /new.txt"); // a new file name as the target: its parent receives
 		int read = 0;
 		Assert.Equal(0, channel.Take(ref read, 1)[0]);
 		byte[] header = Encoding.ASCII.GetBytes("C0644 5 u.txt\n");
@@ -376,7 +376,7 @@ public class ServerSubsystemsTests : IDisposable
 		session.CloseInput();
 		Assert.True(channel.Closed.WaitOne(10000));
 		Assert.Equal(0, channel.ExitCode);
-		Assert.Equal("hello", File.ReadAllText(Path.Combine(root, "up", "u.txt")));
+		Assert.Equal("hello", File.ReadAllText(Path.Combine(root, "u.txt")));
 	}
 
 	[Fact]
