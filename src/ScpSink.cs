@@ -406,9 +406,10 @@ internal class ScpSink : TerminalSessionBase
                 // At most one buffer (8192 bytes) is read per pass, so a 20000-byte file takes
                 // reads of 8192, 8192 and 3616.
                 count = (int)Math.Min(size, buffer.Length);
-                // The loop ends only when the announced size has been written; a Read that returns
-                // 0 would keep it spinning.
+                // The loop ends when the announced size has been written, or fails when the input
+                // ends first.
                 count = InputStream.Read(buffer, 0, count);
+                if (count == 0) return false;
                 stream.Write(buffer, 0, count);
                 size -= count;
             }

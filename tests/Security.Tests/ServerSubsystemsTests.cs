@@ -380,6 +380,21 @@ public class ServerSubsystemsTests : IDisposable
 	}
 
 	[Fact]
+	public void Scp_UploadCutShortByTheClient_EndsTheSession()
+	{
+		var channel = new Channel();
+		ISshWriter session = Exec(UserTransport(), channel, Name(116088) + " --" + Name(130601) + " /");
+		int read = 0;
+		Assert.Equal(0, channel.Take(ref read, 1)[0]);
+		byte[] header = Encoding.ASCII.GetBytes("C0644 5 u.txt\n");
+		session.Write(header, 0, header.Length);
+		Assert.Equal(0, channel.Take(ref read, 1)[0]);
+		session.Write(new byte[] { (byte)'h', (byte)'e' }, 0, 2); // 2 of the 5 bytes, then the input ends
+		session.CloseInput();
+		Assert.True(channel.Closed.WaitOne(10000));
+	}
+
+	[Fact]
 	public void Scp_DownloadsAFileFromTheUsersRoot()
 	{
 		File.WriteAllText(Path.Combine(root, "f.txt"), "data!");
