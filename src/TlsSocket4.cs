@@ -385,7 +385,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 			{
 				num = ((value >= 1000) ? value : 1000);
 			}
-			socketTimeout = new TimeoutSet(value, value, 60000);
+			socketTimeout = new TimeoutSet(num, num, 60000);
 			socket.Timeout = num;
 		}
 	}

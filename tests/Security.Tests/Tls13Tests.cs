@@ -323,4 +323,31 @@ public class Tls13Tests
 			}
 		}
 	}
+
+	[Fact]
+	public void Tls13Socket_TimeoutZeroOrBelowOneSecond_DoesNotCutAReceiveShort()
+	{
+		// 0 means no limit and 250 is raised to 1000, so a reply that comes after 300 ms is received.
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+		{
+			client.Connect(listener.LocalEndpoint);
+			using (Socket peer = listener.AcceptSocket())
+			{
+				listener.Stop();
+				var socket = new TlsSocket4(new HandshakeContext2(new SocketConnection(client), new SocketWrapper(client), new TlsSocket3(client), TlsSession2.Instance), NullLogger.Instance);
+				foreach (int timeout in new[] { 0, 250 })
+				{
+					socket.Timeout = timeout;
+					byte[] received = new byte[1];
+					IAsyncResult pending = socket.BeginReceive(received, 0, 1, SocketFlags.None, null, null);
+					System.Threading.Thread.Sleep(300);
+					peer.Send(new byte[] { 7 });
+					Assert.Equal(1, socket.EndReceive(pending));
+					Assert.Equal(7, received[0]);
+				}
+			}
+		}
+	}
 }
