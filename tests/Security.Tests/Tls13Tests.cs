@@ -320,27 +320,11 @@ public class Tls13Tests
 				byte[] sent = new byte[2];
 				Assert.Equal(2, peer.Receive(sent));
 				Assert.Equal(new byte[] { 4, 5 }, sent);
-			}
-		}
-	}
 
-	[Fact]
-	public void Tls13Socket_TimeoutZeroOrBelowOneSecond_DoesNotCutAReceiveShort()
-	{
-		// 0 means no limit and 250 is raised to 1000, so a reply that comes after 300 ms is received.
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
-		{
-			client.Connect(listener.LocalEndpoint);
-			using (Socket peer = listener.AcceptSocket())
-			{
-				listener.Stop();
-				var socket = new TlsSocket4(new HandshakeContext2(new SocketConnection(client), new SocketWrapper(client), new TlsSocket3(client), TlsSession2.Instance), NullLogger.Instance);
+				// 0 means no limit and 250 is raised to 1000, so a reply that comes after 300 ms is received.
 				foreach (int timeout in new[] { 0, 250 })
 				{
 					socket.Timeout = timeout;
-					byte[] received = new byte[1];
 					IAsyncResult pending = socket.BeginReceive(received, 0, 1, SocketFlags.None, null, null);
 					System.Threading.Thread.Sleep(300);
 					peer.Send(new byte[] { 7 });
