@@ -956,7 +956,7 @@ internal class TlsHandshake : TlsConnectionBase
 							agreement.ImportDiffieHellman(dhParameters);
 
 							int keySize = agreement.KeySize;
-							int minimumKeySize = Parameters.MaxFragmentLength;
+							int minimumKeySize = Parameters.MinimumDiffieHellmanKeySize;
 							LogFormat(LogLevel.Debug, StringLookup.GetString(7813), new object[] { keySize, minimumKeySize });
 							if (keySize < minimumKeySize)
 								throw new TlsException(AlertCode.HandshakeFailure, StringLookup.GetString(8049));

@@ -77,7 +77,7 @@ internal class TlsSettings : IPropertyStore
 			certificateSelector = this.certificateSelector,
 			rsaKeyParameters = this.rsaKeyParameters,
 			diffieHellmanGroup = this.diffieHellmanGroup,
-			maxFragmentLength = this.maxFragmentLength,
+			minimumDiffieHellmanKeySize = this.minimumDiffieHellmanKeySize,
 			cipherSuiteList = this.cipherSuiteList,
 			UseLegacyHandshake = this.useLegacyHandshake,
 			transport = this.transport,
@@ -536,11 +536,11 @@ internal class TlsSettings : IPropertyStore
 		}
 	}
 
-	public int MaxFragmentLength
+	public int MinimumDiffieHellmanKeySize
 	{
 		get
 		{
-			return this.maxFragmentLength;
+			return this.minimumDiffieHellmanKeySize;
 		}
 		// Accepts 512 to 16384 inclusive. The default is 1024.
 		set
@@ -549,7 +549,7 @@ internal class TlsSettings : IPropertyStore
 			{
 				throw ExceptionFactory.ArgumentOutOfRange(StringLookup.GetString(26928), value, StringLookup.GetString(8296));
 			}
-			this.maxFragmentLength = value;
+			this.minimumDiffieHellmanKeySize = value;
 		}
 	}
 
@@ -769,7 +769,7 @@ internal class TlsSettings : IPropertyStore
 
 	private ICertificateRequestHandler certificateRequestHandler = CertificateRequestHandlers.NoRequest;
 
-	private int maxFragmentLength = 1024;
+	private int minimumDiffieHellmanKeySize = 1024;
 
 	private string[] applicationProtocols = EmptyStrings;
 
