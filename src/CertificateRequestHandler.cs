@@ -214,7 +214,7 @@ internal static class CertificateRequestHandler
 
 		return MonadExtensions.Bind2<HandshakeMessage2, UnitValue, FinishedMessage>(
 			messages.EncodeMessage(finished),
-			message => messages.ReceiveMessage(finished),
+			message => messages.ReceiveMessage(message),
 			(message, unit) => finished);
 	}
 
