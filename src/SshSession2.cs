@@ -2178,9 +2178,6 @@ internal class SshSession2 : LoggingObject, IConnectionProbe, IDisposable {
             Send(request);
         }
         object[] result = WaitForResult<object[], PendingGlobalRequest>(new WaitPredicate<object[], PendingGlobalRequest>(TryGetGlobalResult), pending);
-        if (result == null) {
-            throw new SshException(SshExceptionStatus.OperationFailure, StringLookup.GetString(1056));
-        }
         return result;
     }
 
