@@ -530,7 +530,7 @@ internal class ProxiedSocket : ITimedStream, IAsyncSocket, ISocket, IDisposable,
 	// determines whether the specified string is an IP address
 	public static bool IsIPAddress(string addr)
 	{
-		return NetworkHelper.IsValidHostName(addr);
+		return NetworkHelper.ParseEndPoint(addr, 0) != null;
 	}
 
 	// converts from port number and host name to IPEndPoint

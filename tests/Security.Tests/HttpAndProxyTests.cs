@@ -561,4 +561,10 @@ public class HttpAndProxyTests
 			listener.Stop();
 		}
 	}
+
+	[Fact]
+	public void IsIPAddress_HostNameIsNotAnAddress()
+	{
+		Assert.False(ProxiedSocket.IsIPAddress("localhost"));
+	}
 }
