@@ -832,7 +832,7 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 
 	/// <summary>
 	/// Close runs only once. With a channel it is reset; without one the transport set through
-	/// SetTransport is disposed, so that transport must be set before Close.
+	/// SetTransport is disposed, or, if none was set, the wrapped socket (if any) is closed.
 	/// </summary>
 	public void Close()
 	{
@@ -847,8 +847,10 @@ internal class TlsSocket : IAsyncSocket, ISocket, ITimedStream, IAsyncDataConnec
 		securitySocket = null;
 		if (channel != null)
 			TaskExtensions2.WaitFirstException(channel.ResetAsync());
-		else
+		else if (internalSocket != null)
 			internalSocket.Dispose();
+		else if (implementationSocket != null)
+			implementationSocket.Close();
 	}
 
 	public void Dispose()
