@@ -802,6 +802,7 @@ internal class TlsSocket4 : IAsyncDataConnection, IDataConnection, IDisposable
 
 	public IAsyncResult BeginConnect(string host, int port, AsyncCallback asyncCallback, object state)
 	{
+		hostName = new HostName(host);
 		return InvokeOnAsyncSocket<IAsyncResult>(asyncSocket => asyncSocket.BeginConnect(host, port, asyncCallback, state));
 	}
 
