@@ -886,7 +886,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 			foundCerts.Clear();
 			for (int j = 0; j < found.Count; j++)
 			{
-				authorities.SearchCertificatesByIssuer(foundCerts, (DistinguishedName)found[j], null, CertificateFindOptions.RequirePrivateKey);
+				authorities.SearchCertificatesByIssuer(foundCerts, (DistinguishedName)found[j], null, CertificateFindOptions.None);
 			}
 
 			found.Clear();
