@@ -260,7 +260,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 			storeAccess = OpenFlags.OpenExistingOnly;
 		}
 
-		if (writable)
+		if (writable && !CoreUtilities.IsBrowserHost)
 		{
 			storeAccess |= OpenFlags.ReadWrite;
 		}
