@@ -659,7 +659,7 @@ public sealed class CertificateStore : IEnumerable<Certificate>, IEnumerable, ID
 
 		foreach (CertificateKeyPair entry in entries)
 		{
-			if (!entry.MatchesHash(issuerName))
+			if (!IntegerValue.AreEqual(entry.ToX509().IssuerName.RawData, issuerName))
 				continue;
 
 			Certificate cert = entry.ToCertificate(this);

@@ -245,4 +245,18 @@ public class CertificatesTests
 		Exception error = Record.Exception(() => new CertificateStore(StoreName.My).Dispose());
 		Assert.False(error is ArgumentException, error?.ToString());
 	}
+
+	[Fact]
+	public void CertificateStore_FindByIssuer_FindsTheCertificatesThatIssuerSigned()
+	{
+		using (RSA key = new RSACryptoServiceProvider(1024))
+		{
+			Certificate cert = new Certificate(Issue(key, "CN=Test Root", key, "CN=leaf.example.com", new byte[] { 0x05 }));
+			using (CertificateStore store = new CertificateStore((System.Collections.ICollection)new[] { cert }))
+			{
+				Assert.Single(store.FindByIssuer(cert.GetIssuer(), new byte[] { 0x05 }, CertificateFindOptions.None));
+				Assert.Empty(store.FindByIssuer(cert.GetSubject(), new byte[] { 0x05 }, CertificateFindOptions.None));
+			}
+		}
+	}
 }
